@@ -1,0 +1,47 @@
+using Galdezo.Agent.Shared;
+using System;
+using System.Collections.Generic;
+
+namespace Galdezo.Agent.Module.App.Win.Filters;
+
+[System.Runtime.Versioning.SupportedOSPlatform("windows")]
+public sealed class MsiInstalledVersion : FilterHandler<MsiInstalledVersion.Data>
+{
+    public sealed class Data : ContextData
+    {
+        public string ProductCode { get; init; }
+    }
+
+    public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
+    {
+        yield return new(context.Filter.Context, executeContext =>
+        {
+            if (Guid.TryParse(executeContext.Variables.Parse(executeContext, executeContext.Data.ProductCode), out Guid productCodeGuid) == false)
+            {
+                return null;
+            }
+
+            var hive = executeContext.Filter.Context == Shared.FilterContext.System ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+            try
+            {
+                using var subKey = hive.OpenSubKey($@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{productCodeGuid:B}");
+                if (subKey is not null)
+                    return subKey.GetValue("DisplayVersion", null, Microsoft.Win32.RegistryValueOptions.None)?.ToString();
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                using var subKey = hive.OpenSubKey($@"Software\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\{productCodeGuid:B}");
+
+                return subKey?.GetValue("DisplayVersion", null, Microsoft.Win32.RegistryValueOptions.None)?.ToString();
+            }
+            catch
+            {
+                return null;
+            }
+        });
+    }
+}

@@ -1,0 +1,6 @@
+internal enum ConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected
+}

@@ -1,0 +1,262 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Galdezo.Agent.BLL;
+using Galdezo.Cache;
+using Galdezo.DAL;
+
+internal sealed class EntityCache<T0, T1, T2> : CacheBase where T1: DataObject<T0> where T2: Entity<T0, T1>
+	{
+		private readonly Dictionary<T0, CacheSlot> mCache;
+		private readonly int mTimeOut;
+  private readonly int mCapacity;
+		private readonly ReaderWriterLockSlim mLock = new ReaderWriterLockSlim( LockRecursionPolicy.NoRecursion );
+  private readonly EntityLoader mCreateEntity;
+  protected override bool Dirty => mCache.Count > 0;
+
+  public EntityCache() : this( 300, 0, CreateEntity )
+  {
+  }
+
+  public EntityCache( int seconds ): this( seconds, 0, CreateEntity )
+  {
+  }
+
+  public EntityCache( int seconds, int capacity ) : this( seconds, capacity, CreateEntity )
+  {
+  }
+
+  public EntityCache( int seconds, int capacity, EntityLoader createEntity )
+  {
+    mTimeOut = seconds*1000;
+    mCreateEntity = createEntity;
+    mCapacity = capacity;
+    mCache = new Dictionary<T0, CacheSlot>( capacity );
+  }
+
+  [System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage( "AssemblyLoadTrimming", "IL2090:DynamicallyAccessedMemberTypes.NonPublicConstructors", Justification = "Agent libraries are not trimmed" )]
+  private static T2 CreateEntity( T1 data )
+		{
+			try
+			{
+      var constructor = typeof( T2 ).GetConstructor( System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.CreateInstance, null, new[]{ typeof( T1 ) }, null );
+      return constructor == null ? null : ( T2 )constructor.Invoke( new object[]{ data } );
+    }
+    catch (System.Reflection.TargetInvocationException tie)
+    {
+      if (tie.InnerException != null)
+        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(tie.InnerException).Throw();
+      else
+        throw;
+      return null;
+    }
+		}
+
+  protected override void Maintenance()
+		{
+			var claimed = new List<T0>( mCache.Count );
+			var minTick = CacheTicker.Current - mTimeOut;
+
+    mLock.EnterReadLock();
+			try
+			{
+				foreach ( var kv in mCache )
+					if ( minTick >= kv.Value.lastAccessTicks )
+						claimed.Add( kv.Key );
+			}
+			finally
+			{
+				mLock.ExitReadLock();
+			}
+
+			if ( claimed.Count <= 0 )
+				return;
+
+			mLock.EnterWriteLock();
+			try
+			{
+				// NOTE: we need to check the stale date again as it could have been changed in the meantime!
+				foreach ( var id in claimed )
+					if ( mCache.TryGetValue( id, out var ci ) && minTick >= ci.lastAccessTicks )
+						mCache.Remove( id );
+			}
+			finally
+			{
+				mLock.ExitWriteLock();
+			}
+		}
+
+  public T2 GetCached( T0 id )
+  {
+    mLock.EnterReadLock();
+
+    try
+    {
+      if ( mCache.TryGetValue( id, out var ci ) )
+      {
+        ci.lastAccessTicks = CacheTicker.Current;
+        return ci.Entity;
+      }
+    }
+    finally
+    {
+      mLock.ExitReadLock();
+    }
+
+    return default;
+  }
+
+  public T2 Get( T1 data )
+  {
+			if ( data == null )
+				return default;
+
+    if (data.ObjectState == DataObjectState.Deleted)
+      return mCreateEntity(data);
+
+			mLock.EnterReadLock();
+
+			try
+			{
+				// NOTE: if we have the current version, return it
+				if ( mCache.TryGetValue( data.ID, out var ci ) && ci.Entity.CompareTo( data ) == 0 )
+				{
+					ci.lastAccessTicks = CacheTicker.Current;
+					return ci.Entity;
+				}
+			}
+			finally
+			{
+      mLock.ExitReadLock();
+    }
+
+			// NOTE: since we don't have the current, lock completely, recheck and potentially update
+			mLock.EnterWriteLock();
+
+			try
+			{
+				if ( !mCache.TryGetValue( data.ID, out var ci ) || ci.Entity.CompareTo( data ) < 0 )
+				{
+					var entity = mCreateEntity( data );
+					mCache[ data.ID ] = new CacheSlot { lastAccessTicks = CacheTicker.Current, Entity = entity };
+					return entity;
+				}
+
+				if ( ci.Entity.CompareTo( data ) == 0 )
+				{
+					ci.lastAccessTicks = CacheTicker.Current;
+					return ci.Entity;
+				}
+
+				// NOTE: This is the scenario of a newer version of the entity created in memory.
+				//       This might be the fix for the "missing entity" issue for items coming in in the wrong order.
+				return mCreateEntity( data );
+			}
+			finally
+			{
+				mLock.ExitWriteLock();
+			}
+		}
+
+  public IEnumerable<T2> GetMany( IEnumerable<T1> data )
+  {
+    var request = new List<T1>( 4 );
+    var result = new List<T2>( mCapacity );
+
+    var compare = 0;
+
+    mLock.EnterReadLock();
+
+    try
+    {
+      var tick = CacheTicker.Current;
+      
+				foreach ( var item in data )
+				{
+        if (item.ObjectState == DataObjectState.Deleted)
+        {
+          result.Add(mCreateEntity(item));
+          continue;
+        }
+
+        if ( mCache.TryGetValue( item.ID, out var ci ) && ( compare = ci.Entity.CompareTo( item ) ) >= 0 )
+					{
+						if ( compare == 0 )
+						{
+							// NOTE: This is the scenario that we have the entry in the same version.
+							ci.lastAccessTicks = tick;
+							result.Add( ci.Entity );
+						}
+						else
+						{
+							// NOTE: This is the scenario of a newer version of the entity created in memory.
+							//       This might be the fix for the "missing entity" issue for items coming in in the wrong order.
+							result.Add( mCreateEntity( item ) );
+						}
+
+						continue;
+					}
+
+					request.Add( item );
+      }
+    }
+    finally
+    {
+      mLock.ExitReadLock();
+    }
+
+    if ( request.Count > 0 )
+    {
+      mLock.EnterWriteLock();
+      
+      try
+				{
+					var tick = CacheTicker.Current;
+
+        foreach ( var item in request )
+					{
+						if ( mCache.TryGetValue( item.ID, out var ci ) && ( compare = ci.Entity.CompareTo( item ) ) >= 0 )
+						{
+							if ( compare == 0 )
+							{
+								// NOTE: This is the scenario that we have the entry in the same version.
+								ci.lastAccessTicks = tick;
+								result.Add( ci.Entity );
+							}
+							else
+							{
+								// NOTE: This is the scenario of a newer version of the entity created in memory.
+								//       This might be the fix for the "missing entity" issue for items coming in in the wrong order.
+								result.Add( mCreateEntity( item ) );
+							}
+
+							continue;
+						}
+
+          var entity = mCreateEntity( item );
+
+          mCache[item.ID] = new CacheSlot
+          {
+            lastAccessTicks = tick,
+            Entity = entity
+          };
+
+          result.Add( entity );
+        }
+      }
+      finally
+      {
+        mLock.ExitWriteLock();
+      }
+    }
+
+    return result;
+  }
+
+  public delegate T2 EntityLoader( T1 data );
+  private sealed class CacheSlot
+  {
+    internal long lastAccessTicks;
+    internal T2 Entity;
+  }
+	}

@@ -1,0 +1,10 @@
+namespace Galdezo.Agent.BLL
+{
+    public enum AgentContentServerAuth
+    {
+        None,
+        ContentToken,
+        QuerySignature,
+        HeaderSignature
+    }
+}

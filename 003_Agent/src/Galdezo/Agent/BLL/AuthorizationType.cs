@@ -1,0 +1,12 @@
+using System;
+
+namespace Galdezo.Agent.BLL
+{
+    [Flags]
+    public enum AuthorizationType
+    {
+        None = 0,
+        Self = 1,
+        Parent = 2
+    }
+}

@@ -1,0 +1,12 @@
+namespace Galdezo.Agent.BLL
+{
+    public enum ContentState
+    {
+        Download,
+        Downloading,
+        Available,
+        Delete,
+        Deleting,
+        Unavailable
+    }
+}

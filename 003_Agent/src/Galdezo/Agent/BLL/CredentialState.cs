@@ -1,0 +1,8 @@
+namespace Galdezo.Agent.BLL
+{
+    public enum CredentialState
+    {
+        Local,
+        Stored
+    }
+}

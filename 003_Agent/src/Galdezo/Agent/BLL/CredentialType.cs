@@ -1,0 +1,9 @@
+namespace Galdezo.Agent.BLL
+{
+    public enum CredentialType
+    {
+        Static,
+        Template,
+        TemplateCache
+    }
+}

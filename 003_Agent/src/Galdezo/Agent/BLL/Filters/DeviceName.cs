@@ -1,0 +1,16 @@
+using Galdezo.Agent.BLL.Filters.Shared;
+using Galdezo.Agent.Shared;
+
+namespace Galdezo.Agent.BLL.Filters
+{
+	public sealed class DeviceName : Galdezo.Agent.Shared.FilterHandler
+	{
+		public override System.Collections.Generic.IEnumerable<Galdezo.Agent.Shared.FilterHandler<Galdezo.Agent.Shared.ContextData, Galdezo.Agent.Shared.ContextState>.FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+		{
+			yield return new Galdezo.Agent.Shared.FilterHandler<Galdezo.Agent.Shared.ContextData, Galdezo.Agent.Shared.ContextState>.FilterContextHandler(
+				default,
+				(Galdezo.Agent.Shared.FilterHandler<Galdezo.Agent.Shared.ContextData, Galdezo.Agent.Shared.ContextState>.FilterExecuteContext _) => Inventory.Get(Galdezo.Cache.CacheBehavior.PreferCache).Name
+			);
+		}
+	}
+}

@@ -1,0 +1,17 @@
+using System;
+using Galdezo.Agent.Shared;
+using System.Collections.Generic;
+
+// ReSharper disable once CheckNamespace
+namespace Galdezo.Agent.BLL.Filters
+{
+	public sealed class Platform : FilterHandler
+	{
+		public override bool Predictable => true;
+
+		public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+		{
+			yield return new FilterContextHandler(FilterContext.Environment, _ => Inventory.Get().Platform.ID);
+		}
+	}
+}

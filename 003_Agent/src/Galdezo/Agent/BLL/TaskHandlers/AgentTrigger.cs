@@ -1,0 +1,219 @@
+using Galdezo.Agent.Config;
+using Galdezo.Agent.Shared;
+using Galdezo.API.ServerAgent.V1;
+using Galdezo.Common;
+using Galdezo.Json.Rpc;
+using Galdezo.Logger;
+using System;
+using System.Collections.Generic;
+
+namespace Galdezo.Agent.BLL.TaskHandlers;
+
+public sealed class AgentTrigger : Task
+{
+    private readonly TriggerEvent _event;
+    private readonly bool _includeDevice;
+
+    public AgentTrigger(ExecuteContext context, TriggerEvent @event, bool includeDevice) :
+        base(context: context)
+    {
+        this._event = @event;
+        this._includeDevice = includeDevice;
+
+        this.Context.Progress.Action = $"Executing triggers for {@event}";
+    }
+
+    protected override Dictionary<string, object?>? Execute()
+    {
+        var environment = EnvironmentContextToken.Get(context: this.Context);
+        var user = environment.UserSession;
+
+        var userName = user?.Name ?? "UNKNOWN";
+
+        if (!Configuration.Zone.Triggers.Enabled)
+        {
+            LogManager.Write(
+                level: LogLevel.INFORMATION,
+                message: $"#{this._event} for {userName} does not execute because this endpoint does not need triggers.");
+            return default;
+        }
+
+        if (Configuration.Zone.Triggers.Primary && !environment.Primary)
+        {
+            LogManager.Write(
+                level: LogLevel.INFORMATION,
+                message: $"#{this._event} for {userName} does not execute because this endpoint is not primary by config.");
+            return default;
+        }
+
+        if (Agent.DeploymentMode != DeploymentMode.None && !Configuration.Zone.Deployment.Triggers)
+        {
+            LogManager.Write(
+                level: LogLevel.INFORMATION,
+                message: $"#{this._event} for {userName} does not execute because this endpoint is deployment and doesn't need to execute triggers.");
+            return default;
+        }
+
+        var zone = environment.Zone;
+        var webSession = environment.WebSession;
+        var workspace = environment.Workspace;
+
+        LogManager.Write(
+            level: LogLevel.INFORMATION,
+            message: $"#{this._event} executing triggers for {userName}.");
+
+        try
+        {
+            var triggers = new List<TriggerHandler>(
+                capacity: 16);
+
+            if (workspace != null)
+            {
+                if (user?.SyncGate.Contains(value: this._event) != true)
+                {
+                    if (webSession?.StateHolder.Contains(value: this._event) != true)
+                    {
+                        return default;
+                    }
+                }
+
+                triggers.AddRange(
+                    collection: workspace.TriggerSet.Select(
+                        context: environment,
+                        @event: this._event,
+                        includeWorkspace: true));
+
+                if (this._includeDevice == true && zone.Status.Contains(value: this._event) == true)
+                {
+                    try
+                    {
+                        foreach (var trigger in zone.Triggers.Select(
+                                     context: environment,
+                                     @event: this._event,
+                                     includeWorkspace: false))
+                        {
+                            if (this.FoundOverride(
+                                    trigger: trigger,
+                                    triggers: triggers,
+                                    trigger2: out var trigger2))
+                            {
+                                if (trigger2 != null)
+                                {
+                                    triggers.Remove(
+                                        item: trigger2);
+
+                                    triggers.Add(
+                                        item: trigger);
+                                }
+                            }
+                            else
+                            {
+                                triggers.Add(
+                                    item: trigger);
+                            }
+                        }
+                    }
+                    catch (Exception exception)
+                    {
+                        LogManager.Write(
+                            level: LogLevel.EXCEPTION,
+                            message: $"#{this._event} triggers failed for workspace.",
+                            exception: exception);
+                        return default;
+                    }
+                }
+            }
+            else
+            {
+                if (zone.Status.Contains(value: this._event) == false)
+                {
+                    return default;
+                }
+
+                triggers.AddRange(
+                    collection: zone.Triggers.Select(
+                        context: environment,
+                        @event: this._event,
+                        includeWorkspace: true));
+            }
+
+            triggers.Sort(
+                comparison: (left, right) =>
+                {
+                    var result = left.Order.CompareTo(
+                        value: right.Order);
+                    if (result == 0)
+                    {
+                        return StringComparer.OrdinalIgnoreCase.Compare(
+                            x: left.HandlerName,
+                            y: right.HandlerName);
+                    }
+
+                    return result;
+                });
+
+            var result = (workspace?.TriggerSet ?? zone.Triggers).Execute(
+                context: environment,
+                triggers: triggers);
+            if (result.IsEmpty == true)
+            {
+                LogManager.Write(
+                    level: LogLevel.INFORMATION,
+                    message: $"#{this._event} for {userName} stopped from executing.");
+
+                return default;
+            }
+
+            result.Wait();
+        }
+        catch (Exception exception)
+        {
+            LogManager.Write(
+                level: LogLevel.EXCEPTION,
+                message: $"#{this._event} for {userName} force stopped due to failure.",
+                exception: exception);
+            return default;
+        }
+
+        LogManager.Write(
+            level: LogLevel.INFORMATION,
+            message: $"#{this._event} for {userName} completed.");
+
+        return default;
+    }
+
+    private bool FoundOverride(TriggerHandler trigger, List<TriggerHandler> triggers, out TriggerHandler? trigger2)
+    {
+        trigger2 = default;
+
+        if (triggers.Count == 0)
+        {
+            return false;
+        }
+
+        if (trigger is not PackageActionTrigger custom)
+        {
+            return false;
+        }
+
+        for (var i = 0; i < triggers.Count; i++)
+        {
+            if (triggers[index: i] is not PackageActionTrigger custom2)
+            {
+                continue;
+            }
+
+            if (custom.HandlerName.Equals(custom2.HandlerName) && Equals(objA: custom.CollectionName, objB: custom2.CollectionName))
+            {
+                if (custom.ExecuteStage < custom2.ExecuteStage)
+                {
+                    trigger2 = triggers[index: i];
+                }
+
+                return true;
+            }
+        }
+
+        return false;
+    }
+}

@@ -1,0 +1,130 @@
+using Galdezo.API.ServerAgent.V1;
+using Galdezo.Agent.Config;
+using Galdezo.Agent.DAL;
+using Galdezo.Agent.Shared;
+using Galdezo.Cache;
+using Galdezo.Common;
+using Galdezo.Json.Db;
+using Galdezo.Logger;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+
+namespace Galdezo.Agent.BLL.TaskHandlers;
+
+public sealed class OfflineUIFetch : Task
+{
+	private const int BufferSize = 327680;
+	private readonly Zone _zone;
+
+
+	public OfflineUIFetch(ExecuteContext context, Zone zone):
+		base(context, null)
+	{
+		this._zone = zone;
+		this.Context.Progress.Action = "Preparing OfflineUI download";
+	}
+
+
+	protected override Dictionary<string, object> Execute()
+	{
+		Progress progress = this.Context.Progress;
+		string filePath = Path.Combine(Configuration.CachePath, "OfflineUI.zip");
+		Servers.ContentPayload val;
+
+		lock (syncRoot)
+		{
+			if (!Directory.Exists(Configuration.CachePath))
+			{
+				Directory.CreateDirectory(Configuration.CachePath);
+			}
+
+			progress.Action = "Checking for OfflineUI file changes";
+			val = null;
+			DateTime? localWriteTime = File.Exists(filePath) ? File.GetLastWriteTimeUtc(filePath) : null;
+			ContentRef contentRef = this._zone.Settings.GetValue<ContentRef>("OfflineUI", CacheBehavior.Preferable);
+
+			if ( contentRef != null )
+			{
+				LogManager.Write( LogLevel.Debug, "Fetching new OfflineUI file from API" );
+
+				try
+				{
+					EnvironmentContextToken environmentContextToken = EnvironmentContextToken.Get(this._zone);
+					ExecuteContext executeContext = new ExecuteContext(environmentContextToken, null, null, false,
+					                                                   ExecuteContextStage.ZoneConfiguration,
+					                                                   null,
+					                                                   TriggerEvent.None);
+					Content content = this._zone.Contents.Get(environmentContextToken, EntityRef.Create(contentRef));
+
+					if ( content.EnsureFetched(executeContext, true) )
+					{
+						FileInfo info = new FileInfo(content.FilePath);
+						DateTime updateWriteTime = info.LastWriteTimeUtc;
+
+						val = new Servers.ContentPayload(localWriteTime == updateWriteTime ? Stream.Null : content.OpenStream(executeContext), content.Size, info.LastWriteTimeUtc);
+					}
+				}
+				catch (Exception exception)
+				{
+					LogManager.Write( LogLevel.Error, "Failed to fetch new OfflineUI file from API", exception );
+				}
+			}
+
+			if (val == null)
+			{
+				LogManager.Write( LogLevel.Debug, "Fetching OfflineUI file defaults from upstream servers" );
+				val = this._zone.ServerPool.GetContentPayload( localWriteTime );
+			}
+
+			if (val.Stream == Stream.Null)
+			{
+				LogManager.Write( LogLevel.Info, "OFFLINEUI => No updates found!" );
+				return null;
+			}
+
+			LogManager.Write( LogLevel.Info, $"OFFLINEUI => File update found with size {val.Length}!" );
+
+			progress.Action = "Updating OfflineUI file";
+			progress.Total  = val.Length.GetValueOrDefault(long.MaxValue);
+
+			using (Stream stream = val.Stream)
+			{
+				using (FileStream fileStream = File.Open(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
+				{
+					byte[] buffer = new byte[327680];
+					int num;
+
+					while ((num = stream.Read(buffer, 0, 327680)) != 0)
+					{
+						fileStream.Write(buffer, 0, num);
+						progress.Increase(num);
+					}
+				}
+
+				try
+				{
+					if ( val.LastModified != null )
+					{
+						File.SetLastWriteTimeUtc( filePath, val.LastModified.Value );
+					}
+				}
+				catch {}
+			}
+
+			progress.Complete();
+
+			LogManager.Write( LogLevel.Info, "OFFLINEUI => Update done!");
+
+			Agent.ReloadWebServerDecl localWebServerVar = Agent.ReloadWebServer;
+			if (localWebServerVar != null)
+			{
+				localWebServerVar();
+			}
+		}
+		return null;
+	}
+
+	private static readonly object syncRoot = new object();
+}

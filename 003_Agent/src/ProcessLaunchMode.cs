@@ -1,0 +1,6 @@
+internal enum ProcessLaunchMode
+{
+    Default,
+    Elevated,
+    Hidden
+}

@@ -1,0 +1,7 @@
+internal enum SessionType
+{
+    Console,
+    Remote,
+    Service,
+    Unknown
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+using Galdezo.Agent.Shared;
+
+namespace Galdezo.Agent.Module.Printer.Actions;
+
+public sealed class ConnectPrinter: ActionHandler<ConnectPrinter.Data, ConnectPrinter.State>
+{
+    public sealed class Data: ContextData
+    {
+        public string Printer { get; init; }
+
+        public string Name { get; init; }
+
+        public string Description { get; init; }
+
+        public string Location { get; init; }
+
+        public bool Default { get; init; }
+    }
+
+    public sealed class State: ContextState
+    {
+        public Printers.PrinterDescriptor Printer { get; set; }
+    }
+
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Wait;
+    public override string ConcurrencyScope => "PrintersChange";
+
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
+    {
+        yield return new ActionContextHandler(RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? ActionContext.Execute : context.Action.Context, actionContext =>
+        {
+            Credential credential = null;
+
+            if (actionContext.Action.Attributes.TryGetValue(CredentialAttributeKey, out Shared.Attribute attribute))
+            {
+                if (attribute.Link != null)
+                    credential = Shared.Agent.Instance.GetCredential(actionContext.Environment, attribute.Link.ID);
+            }
+
+            actionContext.State.Printer = new ()
+            {
+                Address = actionContext.Variables.Parse(actionContext.Environment, actionContext.Data.Printer),
+                Name = actionContext.Variables.Parse(actionContext.Environment, actionContext.Data.Name),
+                Description = actionContext.Variables.Parse(actionContext.Environment, actionContext.Data.Description),
+                Location = actionContext.Variables.Parse(actionContext.Environment, actionContext.Data.Location)
+            };
+
+            Printers.InstallPrinter(actionContext.State.Printer, credential);
+
+            if (!RuntimeInformation.IsOSPlatform(OSPlatform.OSX) && actionContext.Data.Default)
+                Printers.RemovePrinter(actionContext.State.Printer);
+        });
+
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+        {
+            yield return new ActionContextHandler(ActionContext.Cleanup, actionContext =>
+            {
+                if (actionContext.Data.Default)
+                    Printers.RemovePrinter(actionContext.State.Printer);
+            });
+        }
+    }
+}

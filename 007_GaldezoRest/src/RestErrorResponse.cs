@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using Galdezo.Json;
+
+namespace Galdezo.Rest {
+	[JsonObject(MemberSerialization = MemberSerialization.Fields)]
+	public sealed class RestErrorResponse {
+
+		public RestErrorResponse() {
+		}
+
+		public RestErrorResponse(Exception ex) {
+
+			if (ex is RestException rx) {
+				Error = new RestPrimaryError {
+					Code    = rx.Code,
+					Message = ex.Message,
+					Target  = rx.Target
+				};
+				if (ex.Data != null) {
+					Error.Data = new Dictionary<string, object>();
+					foreach (System.Collections.DictionaryEntry en in ex.Data)
+						Error.Data[en.Key.ToString()] = en.Value;
+				}
+			} else {
+				Error = new RestPrimaryError {
+					Code    = "InternalError",
+					Message = "An internal error occurred",
+					Details = new List<RestError> { new RestError { Code = ex.GetType().FullName, Message = ex.Message } }
+				};
+			}
+
+			Error.InnerError = new RestInnerError {
+				Date = DateTime.UtcNow
+			};
+		}
+
+    [JsonProperty(Name = "error")]
+    public RestPrimaryError Error {
+			get;set;
+		}
+
+	}
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Net;
+
+namespace Galdezo.Rest
+{
+    [Serializable]
+    public class RestMissingPropertyException : RestException
+    {
+        public RestMissingPropertyException()
+            : base(HttpStatusCode.InternalServerError, "", "")
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Galdezo.Agent.Module.Process;
+
+public enum ProcessDisplay
+{
+    Normal,
+    Hidden,
+    Minimized,
+    Maximized
+}

@@ -1,0 +1,7 @@
+namespace Galdezo.Agent.Module.Process;
+
+public enum ScriptFilterResultType
+{
+    ExitCode,
+    Output,
+}

@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using Galdezo.Agent.Shared;
+using Galdezo.Agent.Module.FileSystem.Actions.Data;
+using static Galdezo.Agent.Shared.ActionHandler<Galdezo.Agent.Module.FileSystem.Actions.DirDelete.Data>;
+using Galdezo.Vfs;
+
+namespace Galdezo.Agent.Module.FileSystem.Actions {
+    public sealed class DirDelete : ActionHandler<DirDelete.Data> {
+
+        public sealed class Data : ContextData {
+            public string Path { get; init; }
+            public bool Recursive { get; init; } = true;
+        }
+
+        public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context) {
+            yield return new(context.Action.Context, context => {
+                Credential credential = null;
+                {
+                    if(context.Action.Attributes.TryGetValue("credential", out Attribute attrib)) {
+                        if(attrib.Link != null) {
+                            credential = Agent.Instance.GetCredential(context.Environment, attrib.Link.ID);
+                        }
+                    }
+                }
+                using VfsDirectory dir = VfsDirectory.Open(context.Variables.Parse(context, context.Data.Path), credential?.ToNetworkCredential());
+                dir.Delete();
+            });
+        }
+
+    }
+}

@@ -1,0 +1,54 @@
+using System.Collections.Generic;
+
+using Galdezo.Vfs;
+using Galdezo.Agent.Shared;
+using static Galdezo.Agent.Shared.ActionHandler<Galdezo.Agent.Module.FileSystem.Actions.FileCopy.Data>;
+
+namespace Galdezo.Agent.Module.FileSystem.Actions;
+
+public sealed class FileMove : ActionHandler<FileCopy.Data>
+{
+    public sealed class Data : ContextData
+    {
+        public string Source { get; init; }
+        public string Destination { get; init; }
+        public bool Force { get; init; }
+    }
+
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
+    {
+        yield return new(context.Action.Context, (ActionExecuteContext context) =>
+        {
+            Credential credential = null;
+            if(context.Action.Attributes.TryGetValue("CredentialID", out var attributeCredential) && attributeCredential.Link != null)
+                credential = Agent.Instance.GetCredential(context.Environment, attributeCredential.Link.ID);
+
+            string sourcePath = context.Variables.Parse(context, context.Data.Source);
+            string destinationPath = context.Variables.Parse(context, context.Data.Destination);
+            string sourceName = VfsEntry.GetFileName(sourcePath);
+
+            using VfsDirectory sourceDirectory = VfsDirectory.Open(VfsEntry.GetDirectoryName(sourcePath), credential?.ToNetworkCredential());
+            using VfsDirectory destinationDirectory = VfsDirectory.Open(VfsEntry.GetDirectoryName(destinationPath), credential?.ToNetworkCredential());
+
+            if(sourceName.Contains('*') || (sourceDirectory.Native && sourceName.Contains('?')))
+            {
+                if(context.Data.Policy != CopyPolicy.Override)
+                    if(!destinationDirectory.Exists)
+                        destinationDirectory.Create();
+
+                foreach(VfsFile sourceFile in sourceDirectory.GetFiles(sourceName))
+                    sourceFile.MoveTo(destinationDirectory.OpenFile(sourceFile.Name));
+            }
+            else
+            {
+                VfsFile sourceFile = sourceDirectory.OpenFile(sourceName);
+
+                if(context.Data.Policy != CopyPolicy.Override)
+                    if(!destinationDirectory.Exists)
+                        destinationDirectory.Create();
+
+                sourceFile.MoveTo(destinationDirectory.OpenFile(destinationPath.EndsWith('/') || destinationPath.EndsWith('\\') ? sourceFile.Name : VfsEntry.GetFileName(destinationPath)));
+            }
+        });
+    }
+}

@@ -1,0 +1,7 @@
+namespace Galdezo.Agent.Module.FileSystem;
+
+public enum FontContext
+{
+    Device,
+    User
+}

@@ -1,0 +1,6 @@
+namespace Galdezo.Json;
+
+public abstract class JsonMergedValue
+{
+    protected JsonMergedValue() { }
+}

@@ -1,0 +1,21 @@
+using System.Collections.Generic;
+using Galdezo.Agent.Shared;
+
+namespace Galdezo.Agent.Module.Generic.Filters;
+
+public sealed class VarExists : FilterHandler<VarExists.Data>
+{
+	public sealed class Data : ContextData
+	{
+		public string Name { get; init; }
+	}
+
+	public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
+	{
+		yield return new FilterContextHandler(ctx =>
+		{
+			string name = ctx.Variables.Parse(ctx, ctx.Data.Name, true);
+			return ctx.Variables.TryGetValue(name, out string _, false);
+		});
+	}
+}

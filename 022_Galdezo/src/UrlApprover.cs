@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using Galdezo.Agent.Config;
+using Galdezo.Agent.Shared;
+using Galdezo.Common;
+using Galdezo.Logger;
+
+internal sealed class UrlApprover
+{
+    static readonly object controllock = new object();
+    static readonly Dictionary<Uri, ApprovalState> requestedtrustedzones = new Dictionary<Uri, ApprovalState>(4);
+
+    internal static ApprovalState GetApprovalState(string url, ProcessContext? context = null)
+    {
+        Uri zoneuri = new Uri(url);
+
+        if (zoneuri.IsMatch(Configuration.UserHost.TrustedZones))
+        {
+            return ApprovalState.APPROVED;
+        }
+        else if (AgentProgram.CurrentMode == OperatingMode.HIDDEN)
+        {
+            return ApprovalState.DENIED;
+        }
+
+        lock (controllock)
+        {
+            if (requestedtrustedzones.TryGetValue(zoneuri, out ApprovalState approvalstate))
+            {
+                return approvalstate;
+            }
+            else
+            {
+                requestedtrustedzones[zoneuri] = ApprovalState.WAITING;
+            }
+        }
+
+        DialogPrompt.DialogResult result;
+
+        try
+        {
+            result = DialogPrompt.Show(new DialogPrompt.Data
+            {
+                icon = DialogPrompt.PromptIcon.QUESTION,
+                buttons = DialogPrompt.PromptButtons.YES_NO,
+                title = Strings.Warning,
+                message = $"{Strings.TrustThisSourceAlt1}\n{zoneuri}{Strings.TrustThisSourceAlt2}",
+                parent = context?.WindowHandle
+            });
+        }
+        catch (Exception)
+        {
+            lock (controllock)
+            {
+                requestedtrustedzones.Remove(zoneuri);
+            }
+            return ApprovalState.DENIED;
+        }
+
+        if (result == DialogPrompt.DialogResult.YES)
+        {
+            Configuration.UserHost.AddTrustedZone(url);
+
+            try
+            {
+                Configuration.Save();
+
+                lock (controllock)
+                {
+                    requestedtrustedzones.Remove(zoneuri);
+                }
+            }
+            catch (Exception e)
+            {
+                LogManager.Write(LogLevel.ERROR, Strings.ErrorStoringConfig, e);
+
+                lock (controllock)
+                {
+                    requestedtrustedzones[zoneuri] = ApprovalState.APPROVED;
+                }
+            }
+            return ApprovalState.APPROVED;
+        }
+        else
+        {
+            lock (controllock)
+            {
+                requestedtrustedzones[zoneuri] = ApprovalState.DENIED;
+            }
+            return ApprovalState.DENIED;
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using Galdezo.Json;
+using System.Collections.Generic;
+
+namespace Galdezo.Agent.DAL
+{
+    [JsonObject(MemberSerialization.Default)]
+    public sealed class Attribute
+    {
+        public Attribute()
+	    {
+	    }
+
+        public string ID { get; set; }
+
+        [JsonProperty(Ignore = IgnoreCondition.IfNull)]
+        public EntityRef Link { get; set; }
+
+        [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
+        public Dictionary<string, object> Settings { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+using Galdezo.Json;
+
+namespace Galdezo.Agent.DAL
+{
+    [JsonObject(MemberSerialization.Default)]
+    public sealed class Context
+    {
+        public Context()
+	    {
+	    }
+
+        public Guid ID { get; set; }
+        public string Name { get; set; }
+    }
+}

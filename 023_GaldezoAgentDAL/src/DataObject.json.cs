@@ -1,0 +1,21 @@
+using Galdezo.Json;
+using Galdezo.DAL;
+
+namespace Galdezo.Agent.DAL
+{
+    public class DataObject<TID> : Galdezo.DAL.DataObject<TID>
+    {
+        protected DataObject(DataObjectState state, TID id) : base(state, id)
+	    {
+	    }
+
+        [JsonProperty(Ignore = IgnoreCondition.IfZero)]
+        public new DataObjectState ObjectState
+        {
+            get
+            {
+                return base.ObjectState;
+            }
+        }
+    }
+}

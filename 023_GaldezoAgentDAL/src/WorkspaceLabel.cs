@@ -1,0 +1,20 @@
+using Galdezo.Json;
+using System;
+
+namespace Galdezo.Agent.DAL;
+
+[JsonObject]
+public class WorkspaceLabel
+{
+    public Guid ID { get; set; }
+
+    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    public ContentRef Icon { get; set; }
+
+    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    public String Name { get; set; }
+    public String Color { get; set; }
+
+    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    public String Description { get; set; }
+}

@@ -1,0 +1,24 @@
+using Galdezo.Json;
+using System;
+
+namespace Galdezo.Agent.DAL;
+
+[JsonObject]
+public sealed class WorkspaceTeam
+{
+    public Guid ID { get; set; }
+
+    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    public ContentRef Icon { get; set; }
+
+    public String Name { get; set; }
+
+    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    public String Description { get; set; }
+
+    [JsonProperty(Ignore = IgnoreCondition.WhenWriting)]
+    public Boolean Updatable { get; set; }
+
+    [JsonProperty(Ignore = IgnoreCondition.WhenWriting)]
+    public Boolean Removable { get; set; }
+}

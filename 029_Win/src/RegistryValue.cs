@@ -1,0 +1,138 @@
+using Galdezo.Agent.Module.Registry.Win;
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Text.RegularExpressions;
+
+#nullable disable
+internal sealed class RegistryValue
+{
+  private ChoiceKind operation;
+  private RegValueType valueKind;
+  private static readonly Regex CleanupRegex = new Regex(ResourceTextDecoder.DecodeText("", 60997), RegexOptions.Compiled);
+  private static readonly Regex SeparatorRegex = new Regex(ResourceTextDecoder.DecodeText("", 62480), RegexOptions.Compiled);
+  internal object Data;
+  internal ChoiceKind Operation
+  {
+    get => this.operation;
+    private set
+    {
+      this.operation = value;
+    }
+  }
+
+  internal RegValueType ValueKind
+  {
+    get => this.valueKind;
+    private set
+    {
+      this.valueKind = value;
+    }
+  }
+
+  internal RegistryValue(string text, SwitchState encoding)
+  {
+    this.Operation = ChoiceKind.AssumeTrue;
+    this.ParseData(text.Trim(), encoding);
+  }
+
+  private static byte[] ParseHexBytes(string text)
+  {
+    if (text.Length == 0)
+      return Array.Empty<byte>();
+    string[] strArray = RegistryValue.SeparatorRegex.Split(RegistryValue.CleanupRegex.Replace(text, string.Empty));
+    byte[] numArray = new byte[strArray.Length];
+    for (int index = 0; index < numArray.Length; ++index)
+      numArray[index] = Convert.ToByte(strArray[index], 16 /*0x10*/);
+    return numArray;
+  }
+
+  private static string[] ParseStrings(string text, SwitchState encoding)
+  {
+    List<string> stringList = new List<string>();
+    byte[] numArray = RegistryValue.ParseHexBytes(text);
+    StringBuilder stringBuilder = new StringBuilder();
+    switch (encoding)
+    {
+      case SwitchState.Unicode:
+        for (int index = 0; index < numArray.Length; index += 2)
+        {
+          if ((int) BitConverter.ToUInt16(numArray, index) == 0)
+          {
+            stringList.Add(stringBuilder.ToString());
+            stringBuilder.Clear();
+          }
+          else
+            stringBuilder.Append(Convert.ToChar(BitConverter.ToUInt16(numArray, index)));
+        }
+        break;
+      case SwitchState.Ansi:
+        for (int index = 0; index < numArray.Length; ++index)
+        {
+          if ((int) numArray[index] == 0)
+          {
+            stringList.Add(stringBuilder.ToString());
+            stringBuilder.Clear();
+          }
+          else
+            stringBuilder.Append(Convert.ToChar(numArray[index]));
+        }
+        break;
+    }
+    return stringList.ToArray();
+  }
+
+  private void ParseData(string text, SwitchState encoding)
+  {
+    if (text.StartsWith(ResourceTextDecoder.DecodeText("", 62968), StringComparison.OrdinalIgnoreCase))
+    {
+      this.ValueKind = RegValueType.REG_DWORD;
+      this.Data = (object) Convert.ToInt32(text.Substring(6), 16 /*0x10*/);
+    }
+    else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 63562), StringComparison.OrdinalIgnoreCase))
+    {
+      this.ValueKind = RegValueType.REG_BINARY;
+      this.Data = (object) RegistryValue.ParseHexBytes(text.Substring(4));
+    }
+    else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 63052), StringComparison.OrdinalIgnoreCase))
+    {
+      this.ValueKind = RegValueType.REG_EXPAND_SZ;
+      string[] strArray = RegistryValue.ParseStrings(text.Substring(7), encoding);
+      this.Data = strArray.Length != 0 ? (object) strArray[0] : (object) "";
+    }
+    else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 58462), StringComparison.OrdinalIgnoreCase))
+    {
+      this.ValueKind = RegValueType.REG_LINK;
+      string[] strArray = RegistryValue.ParseStrings(text.Substring(7), encoding);
+      this.Data = strArray.Length != 0 ? (object) strArray[0] : (object) "";
+    }
+    else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 61216), StringComparison.OrdinalIgnoreCase))
+    {
+      this.ValueKind = RegValueType.REG_MULTI_SZ;
+      this.Data = (object) RegistryValue.ParseStrings(text.Substring(7), encoding);
+    }
+    else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 62352), StringComparison.OrdinalIgnoreCase))
+    {
+      this.ValueKind = RegValueType.REG_QWORD;
+      byte[] numArray = RegistryValue.ParseHexBytes(text.Substring(7));
+      if (numArray.Length == 8)
+        this.Data = (object) BitConverter.ToUInt64(numArray, 0);
+    }
+    else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 57750)))
+    {
+      this.ValueKind = RegValueType.REG_NONE;
+      this.Data = (object) Array.Empty<byte>();
+    }
+    else if (text.StartsWith('"') && text.EndsWith('"'))
+    {
+      this.ValueKind = RegValueType.REG_SZ;
+      this.Data = (object) text.Substring(1, text.Length - 2).Replace(ResourceTextDecoder.DecodeText("", 57989), ResourceTextDecoder.DecodeText("", 63172)).Replace(ResourceTextDecoder.DecodeText("", 63163), ResourceTextDecoder.DecodeText("", 60702));
+    }
+    else
+    {
+      if (text != ResourceTextDecoder.DecodeText("", 60089))
+        return;
+      this.Operation = ChoiceKind.Delete;
+    }
+  }
+}

@@ -1,0 +1,12 @@
+using Galdezo.Agent.Config.Configuration;
+using Galdezo.Json;
+
+namespace Galdezo.Agent.Shared
+{
+    [JsonObject(MemberSerialization = MemberSerialization.OptOut)]
+    public sealed class AgentData
+    {
+		[JsonProperty(Ignore = IgnoreCondition.Never)]
+		public ConfigZone Configuration { get; set; } = new ConfigZone();
+	}
+}

@@ -1,0 +1,10 @@
+using Galdezo.Json;
+
+namespace Galdezo.Agent.Shared
+{
+    [JsonDerivedAny]
+    [JsonObject(MemberSerialization.OptOut)]
+    public class ContextState
+    {
+    }
+}

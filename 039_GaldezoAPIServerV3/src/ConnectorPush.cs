@@ -1,0 +1,15 @@
+using Galdezo.Rest;
+using System;
+
+namespace Galdezo.API.Server.V3
+{
+	[RestResource(Type = RestResourceType.Object, Name = "Galdezo.Server.BLL.ConnectorPush")]
+	public class ConnectorPush : Connector
+	{
+		public ConnectorPush() { }
+
+		public ConnectorPush(Guid id) : base(id) { }
+
+		public ConnectorPush(Connector connector) : base(connector) { }
+	}
+}

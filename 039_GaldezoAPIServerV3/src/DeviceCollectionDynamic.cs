@@ -1,0 +1,16 @@
+using Galdezo.Rest;
+using System;
+
+namespace Galdezo.API.Server.V3
+{
+	[RestResource(Type = RestResourceType.Object, Name = "Galdezo.Server.BLL.DeviceCollectionDynamic")]
+	public class DeviceCollectionDynamic : DeviceCollection
+	{
+		[RestProperty]
+		public Script Script { get; set; }
+
+		public DeviceCollectionDynamic() { }
+
+		public DeviceCollectionDynamic(Guid id) : base(id) { }
+	}
+}

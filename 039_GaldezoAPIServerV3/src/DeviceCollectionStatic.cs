@@ -1,0 +1,13 @@
+using Galdezo.Rest;
+using System;
+
+namespace Galdezo.API.Server.V3
+{
+	[RestResource(Type = RestResourceType.Object, Name = "Galdezo.Server.BLL.DeviceCollectionStatic")]
+	public class DeviceCollectionStatic : DeviceCollection
+	{
+		public DeviceCollectionStatic() { }
+
+		public DeviceCollectionStatic(Guid id) : base(id) { }
+	}
+}

@@ -1,0 +1,12 @@
+using Galdezo.Rest;
+
+
+namespace Galdezo.API.Server.V3 {
+    [RestResource(Type = RestResourceType.ValueType, Name = "Galdezo.Server.BLL.EnvironmentContextScriptFilter")]
+    public class EnvironmentContextScriptFilter : Script {
+        [RestProperty] public ContextFilters Filters { get; set; }
+
+        public EnvironmentContextScriptFilter() : base()
+        {}
+    }
+}

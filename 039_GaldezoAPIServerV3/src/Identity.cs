@@ -1,0 +1,29 @@
+using Galdezo.Rest.Client;
+using Galdezo.Rest;
+using System;
+using System.Collections.Generic;
+using System.Web;
+
+namespace Galdezo.API.Server.V3 {
+	[RestResource(Type = RestResourceType.Main, Name = "Galdezo.Server.BLL.Identity")]
+	public class Identity : Entity<string> {
+		[RestProperty]
+		public string Name { get; protected set; }
+
+		[RestProperty]
+		public IdentityType Type { get; protected set; }
+
+		[RestProperty]
+		public string DisplayName { get; protected set; }
+
+		public Events Events { get { return new Events( client, path, EventKind.Events ); } }
+
+		protected Identity() { }
+		protected Identity( string id ) : base( id ) { }
+
+		public IEnumerable<Package> GetEffectivePackages( Dictionary<string, object> parameters ) {
+			foreach ( var package in client.Function<List<EffectivePackage>>( path + "/package", parameters ) )
+				yield return package.Package;
+		}
+	}
+}

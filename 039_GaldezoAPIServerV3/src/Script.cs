@@ -1,0 +1,15 @@
+namespace Galdezo.API.Server.V3
+{
+	using Galdezo.Rest;
+	using global::System;
+	using global::System.Collections.Generic;
+
+	[RestResource(Name = "Galdezo.Server.BLL.Script", Type = RestResourceType.Property)]
+	public abstract class Script
+	{
+		protected Script()
+			: base()
+		{
+		}
+	}
+}

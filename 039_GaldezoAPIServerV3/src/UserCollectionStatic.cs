@@ -1,0 +1,31 @@
+using System;
+using System.Linq.Expressions;
+using System.Net.Http;
+
+using Galdezo.Rest;
+using SPath = System.Linq.Expressions.Expression<System.Func<Galdezo.API.Server.V3.UserCollectionStatic, object>>;
+
+
+namespace Galdezo.API.Server.V3
+{
+	/// <summary>
+	/// Represents a static user collection.
+	/// </summary>
+	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.UserCollectionStatic")]
+	public class UserCollectionStatic : UserCollection
+	{
+        #region Constructor(s)
+
+        public UserCollectionStatic()
+            : base()
+        {
+        }
+
+        public UserCollectionStatic(Guid id)
+		: base(id)
+		{
+		}
+
+		#endregion   
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using Galdezo.Json;
+
+namespace Galdezo.API.SetupStore.V2.Types  {
+
+	public class PackageLanguage {
+
+		#region Members
+		/// <summary>
+		/// Identifier
+		/// </summary>
+		[JsonProperty]
+		public Guid id;
+
+		/// <summary>
+		/// Name
+		/// </summary>
+		[JsonProperty]
+		public string name;
+
+
+		/// <summary>
+		/// Code
+		/// </summary>
+		[JsonProperty]
+		public string code;
+		#endregion Members
+	}
+}

@@ -1,0 +1,23 @@
+using System;
+using Galdezo.Json;
+
+namespace Galdezo.API.SetupStore.V2.Types  {
+
+	public class PackagePlatform {
+
+		#region Members
+		/// <summary>
+		/// Identifier
+		/// </summary>
+		[JsonProperty]
+		public Guid id;
+
+
+		/// <summary>
+		/// Name
+		/// </summary>
+		[JsonProperty]
+		public string name;
+		#endregion Members
+	}
+}

@@ -1,0 +1,42 @@
+using System;
+using Microsoft.Win32;
+
+namespace Galdezo.Deploy.Registry.Filters;
+
+public class MSIInstalledVersion : FilterHandler<MSIInstalledVersion.Data>
+{
+	public class Data
+	{
+		public string productCode;
+	}
+
+	public override FilterContext Context => FilterContext.Pc;
+
+	public override object Execute(DeployContext context, Filter filter, Data data, VariableSet variables, ExecuteContext executeContext)
+	{
+		if (!Guid.TryParse(variables.Parse(data.productCode), out var result))
+		{
+			return null;
+		}
+		try
+		{
+			using RegistryKey registryKey = RegistryHelper.OpenKey("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + result.ToString() + "_is1");
+			if (registryKey != null)
+			{
+				return registryKey.GetValue("DisplayVersion")?.ToString();
+			}
+		}
+		catch
+		{
+		}
+		try
+		{
+			using RegistryKey registryKey2 = RegistryHelper.OpenKey("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432NODE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + result.ToString() + "_is1");
+			return registryKey2?.GetValue("DisplayVersion")?.ToString();
+		}
+		catch
+		{
+			return null;
+		}
+	}
+}

@@ -1,0 +1,39 @@
+using System;
+using System.DirectoryServices.Protocols;
+
+namespace Galdezo.Ldap {
+	public class Group : DirectoryObject {
+		private string description;
+		private string displayName;
+
+		public Group(string dn) : base(dn, DirectoryObjectType.Group) {
+		}
+
+		internal Group(SearchResultEntry entry, AttributeNameMap names) : base(entry.DistinguishedName, DirectoryObjectType.Group) {
+			this.ID = entry.Attributes[names.GroupAttributes.ObjectGUID]?.Count > 0 ? (entry.Attributes[names.GroupAttributes.ObjectGUID][0].GetType() == typeof(byte[]) ? new Guid((byte[]) entry.Attributes[names.GroupAttributes.ObjectGUID][0]) : Guid.Parse(entry.Attributes[names.GroupAttributes.ObjectGUID][0].ToString())) : Guid.Empty;
+			this.Name = entry.Attributes[names.GroupAttributes.Name]?.Count > 0 ? entry.Attributes[names.GroupAttributes.Name][0].ToString() : null;
+			this.DisplayName = entry.Attributes[names.GroupAttributes.DisplayName]?.Count > 0 ? entry.Attributes[names.GroupAttributes.DisplayName][0].ToString() : null;
+			this.Description = names.GroupAttributes.Description != null && entry.Attributes[names.GroupAttributes.Description]?.Count > 0 ? entry.Attributes[names.GroupAttributes.Description][0].ToString() : null;
+		}
+
+		public string Description {
+			get {
+				return this.description;
+			}
+
+			set {
+				this.description = value;
+			}
+		}
+
+		public string DisplayName {
+			get {
+				return this.displayName;
+			}
+
+			set {
+				this.displayName = value;
+			}
+		}
+	}
+}

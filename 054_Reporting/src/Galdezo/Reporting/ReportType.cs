@@ -1,0 +1,7 @@
+namespace Galdezo.Reporting {
+	public enum ReportType : int {
+		External = 0,
+		PowerBI = 1
+	}
+	
+}

@@ -1,0 +1,123 @@
+using Galdezo.Json.Db;
+
+namespace Galdezo.Satellite.DAL
+{
+    public static class Database
+    {
+        public static JsonDatabase Connection { get; private set; }
+
+        internal static JsonCollection<Zone> ZoneTable { get; private set; }
+        internal static JsonCollection<Connector> ConnectorTable { get; private set; }
+        internal static JsonCollection<Content> ContentTable { get; private set; }
+        internal static JsonCollection<ZoneContent> ZoneContentTable { get; private set; }
+        internal static JsonCollection<Server> ServerTable { get; private set; }
+        internal static JsonCollection<System> SystemTable { get; private set; }
+        internal static JsonCollection<Setting> SettingTable { get; private set; }
+        internal static JsonCollection<User> UserTable { get; private set; }
+
+        public static JsonTransaction BeginTransaction()
+        {
+            return Connection.BeginTransaction();
+        }
+
+        public static void Initialize(string filename, bool compress = true)
+        {
+            Connection = new JsonDatabase(filename, compress);
+
+            Connection.Start();
+
+            #region Zone's
+
+            ZoneTable = Connection.Get<Zone>("zone");
+            ZoneTable.RowVersion("version");
+            ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "ID"));
+            ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_name", true, JsonCollectionIndexType.String, "Name"));
+            ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_path", true, JsonCollectionIndexType.String, "Path"));
+
+            #endregion
+
+            #region Connector's
+
+            ConnectorTable = Connection.Get<Connector>("connector");
+            ConnectorTable.RowVersion("version");
+            ConnectorTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "Parent",
+                "ID"));
+
+            #endregion
+
+            #region Content's
+
+            ContentTable = Connection.Get<Content>("content");
+            ContentTable.RowVersion("version");
+            ContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "ID"));
+            ContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_content", true, JsonCollectionIndexType.String, "Size",
+                "Hash"));
+
+            #endregion
+
+            #region ZoneContent's
+
+            ZoneContentTable = Connection.Get<ZoneContent>("zonecontent");
+            ZoneContentTable.RowVersion("version");
+            ZoneContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "Parent",
+                "ID"));
+
+            #endregion
+
+            #region Server's
+
+            ServerTable = Connection.Get<Server>("server");
+            ServerTable.RowVersion("version");
+            ServerTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "Parent",
+                "ID"));
+
+            #endregion
+
+            #region Setting's
+
+            SettingTable = Connection.Get<Setting>("setting");
+            SettingTable.RowVersion("version");
+            SettingTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "Parent",
+                "ID"));
+
+            #endregion
+
+            #region User's
+
+            UserTable = Connection.Get<User>("user");
+            UserTable.RowVersion("version");
+            UserTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "ID"));
+            UserTable.EnsureIndex(JsonCollectionIndex.Create("idx_username", true, JsonCollectionIndexType.String,
+                "Username"));
+
+            #endregion
+
+            #region System's
+
+            SystemTable = Connection.Get<System>("system");
+            SystemTable.RowVersion("version");
+            SystemTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "ID"));
+
+            #endregion
+
+            #region Apply initial information
+
+            if (UserTable.Count == 0)
+            {
+                UserTable.Insert(new User
+                {
+                    Username = "galdezo",
+                    DisplayName = "Galdezo",
+                    Enabled = true
+                });
+            }
+
+            #endregion
+        }
+
+        public static void TruncateJournal()
+        {
+            Connection.TruncateJournal();
+        }
+    }
+}

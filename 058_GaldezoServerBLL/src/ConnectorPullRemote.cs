@@ -1,0 +1,45 @@
+using Galdezo.Server.Connector;
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Galdezo.Server.BLL
+{
+    public class ConnectorPullRemote: ConnectorPull
+    {
+        readonly Rpc.RpcSatelliteServer m_satellite;
+        readonly ConnectorPull m_connector;
+
+        public override Type ConfigType => m_connector.ConfigType;
+        public override FeatureFlags Features => m_connector.Features;
+        public override bool UseQuery => m_connector.UseQuery;
+
+        public ConnectorPullRemote(Rpc.RpcSatelliteServer server, ConnectorPull provider) 
+        {
+            m_satellite = server;
+            m_connector = provider;
+        }
+
+        internal Stream OpenContent(ConnectorPackageContext context, Content content) => m_satellite.Open("Get_Content", content.ID);
+
+
+        public override Package Create(ConnectorContext context, string id, IEnumerable<Setting> settings)
+            => m_satellite.Connector_Create(context, id, settings);
+
+        public override OptionSet Options(ConnectorContext context, string id) 
+            => m_satellite.Connector_Options(context, id);
+
+        public override IEnumerable<ResourceSync> Updates(ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.None)
+            => m_satellite.Connector_Updates(context, packages, flags);
+
+        public override Resource Get(ConnectorContext context, string id)
+            => m_satellite.Connector_Get(context, id);
+
+        public override ResultSet List(ConnectorContext context, int skip, int top, QueryFilters filters, IEnumerable<string> search, IList<QuerySort> sorting)
+            => m_satellite.Connector_List(context, skip, top, filters, sorting, search);
+
+        public override void Initialize(object config)
+        {
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using Galdezo.Cache;
+using Galdezo.Rest;
+using Galdezo.Server.DAL;
+
+namespace Galdezo.Server.BLL
+{
+	public class DeploymentItem
+	{
+		private Server.BLL.Deployment deployment;
+		private Server.BLL.Package package;
+
+		public Server.BLL.Deployment Deployment
+		{
+			get { return this.deployment; }
+			internal set { this.deployment = value; }
+		}
+
+		public Server.BLL.Package Package
+		{
+			get { return this.package; }
+			internal set { this.package = value; }
+		}
+
+		public PackageEntitlementStage Stage
+		{
+			get { return this.stage; }
+			internal set { this.stage = value; }
+		}
+		private PackageEntitlementStage stage = PackageEntitlementStage.Production;
+
+		internal DeploymentItem(Deployment deployment)
+		{
+			this.Deployment = deployment;
+			this.Package = deployment.InternalPackage;
+		}
+	}
+}

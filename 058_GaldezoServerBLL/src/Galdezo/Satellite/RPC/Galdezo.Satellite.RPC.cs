@@ -1,0 +1,4 @@
+namespace Galdezo.Satellite.RPC
+{
+	
+}

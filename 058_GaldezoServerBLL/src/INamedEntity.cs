@@ -1,0 +1,7 @@
+namespace Galdezo.Server.BLL
+{
+    public interface INamedEntity
+    {
+        string Name { get; }
+    }
+}

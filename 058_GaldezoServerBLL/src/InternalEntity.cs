@@ -1,0 +1,21 @@
+using System;
+using Galdezo.DAL;
+using Galdezo.Server.DAL;
+
+namespace Galdezo.Server.BLL
+{
+    internal class InternalEntity : Entity<Guid, Server.DAL.Entity>
+    {
+        internal EntityType Type {  get { return (EntityType)data.Type; } }
+
+        public override IEntity Parent
+        {
+            get { return null; }
+        }
+
+        internal InternalEntity(Server.DAL.Entity data) :
+            base(data)
+        {
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Xml.Serialization;
+using Galdezo.Server.DAL;
+using Galdezo.Cache;
+using Galdezo.Rest;
+
+namespace Galdezo.Server.BLL
+{
+    [RestResource]
+    public class NamedEntityRef : EntityRef
+    {
+        /// <summary>
+        /// Gets the name of the entity (if any).
+        /// </summary>
+        [RestProperty]
+        public string Name { get; }
+
+        protected NamedEntityRef(Guid id, EntityType type, string name) : base(id, type)
+            => this.Name = name;
+
+        internal static NamedEntityRef Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.CachedAccess)
+        {
+            var entity = Entities.Get(context, id, behavior, CacheAccess.ModelOnly);
+
+            return entity == null ? new NamedEntityRef(id, EntityType.Unknown, id.ToString()) : Get(entity);
+        }
+
+        internal static NamedEntityRef Get(EnvironmentContext context, EntityType type, Guid id, CacheBehavior behavior = CacheBehavior.CachedAccess)
+        {
+            var entity = Entities.Get(context, type, id, behavior, CacheAccess.ModelOnly);
+
+            return entity == null ? new NamedEntityRef(id, EntityType.Unknown, id.ToString()) : Get(entity);
+        }
+
+        internal static NamedEntityRef Get(Entity<Guid> entity)
+        {
+            switch(entity)
+            {
+                case Package package when package.Type.Equals(TypeStrings.Deployment):
+                    return new NamedEntityRef(entity.ID, Entities.GetType(typeof(Deployment)), package.Name);
+
+                case INamedEntity named:
+                    return new NamedEntityRef(entity.ID, Entities.GetType(entity.GetType()), named.Name);
+
+                case null:
+                    break;
+
+                default:
+                    return new NamedEntityRef(entity.ID, Entities.GetType(entity.GetType()), null);
+            }
+
+            return null;
+        }
+    }
+}

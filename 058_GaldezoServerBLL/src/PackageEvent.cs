@@ -1,0 +1,21 @@
+namespace Galdezo.Server.BLL
+{
+    public enum PackageEvent
+    {
+        /// <summary>
+        /// Value 3 is unused; keep the gap, since the numbers may be stored.
+        /// </summary>
+        GaldezoLogon = 0,
+        DeviceStartup = 1,
+        Refresh = 2,
+        SessionConnect = 4,
+        SessionDisconnect = 5,
+        SessionLock = 6,
+        SessionUnlock = 7,
+        AgentStartup = 8,
+        DeviceShutdown = 9,
+        UserLogin = 10,
+        UserLogout = 11,
+        NetworkChange = 12
+    }
+}

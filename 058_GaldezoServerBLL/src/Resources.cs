@@ -1,0 +1,279 @@
+using System;
+using System.Collections.Generic;
+using Galdezo.Cache;
+using Galdezo.DAL;
+using Galdezo.Rest;
+using Galdezo.Rest.QueryParser;
+using Galdezo.Server.Connector;
+
+namespace Galdezo.Server.BLL
+{
+    [RestResource]
+    public class Resources : EntitySet<string, Resource>, IRestQueryable
+    {
+        private readonly ConnectorPull parent;
+
+        protected override IEntity Parent => parent;
+        
+        public bool UseQuery => parent?.UseQuery ?? false;
+
+        public Resources(ConnectorPull parent) => this.parent = parent;
+
+        protected internal override bool IsAuthorized(EnvironmentContext environment, string action)
+        {
+            if (action.Equals("execute")) return false;
+            if (parent.Enabled == false) return false;
+            if (parent.Method == ConnectorMethod.Synchronize) return false;
+            return base.IsAuthorized(environment, action);
+        }
+
+        public override Resource Get(EnvironmentContext context, string id, CacheBehavior behavior, CacheAccess access)
+        {
+            var d = parent?.Get(new ConnectorContext(parent), id);
+            if (d == null) return null;
+            var s = new Resource(parent, d);
+            if (s.Authorized(context, "show") == false) throw new RestAccessDeniedException();
+            return s;
+        }
+
+        [RestOperation(Type = RestOperationKind.EntitySet)]
+        public IEnumerable<ResourceUpdate> Updates(RestRequestContext request)
+        {
+            return Updates(CacheBehavior.DestinationAndSource);
+        }
+
+        public IEnumerable<ResourceUpdate> Updates(CacheBehavior behavior)
+        {
+            var packages = new Dictionary<Guid, Package>(16);
+            var sync = new List<PackageSync>();
+            var zone = parent.Parent as Zone;
+
+            using (new CacheScope(behavior, CacheAccess.Backup))
+            {
+                foreach (var ca in EntityAttributes.Linked(parent, behavior, CacheAccess.Backup))
+                {
+                    if (ca.Settings != null && ca.Settings.ContainsKey("id"))
+                    {
+                        var p = zone.Packages.Get(ca.ParentID, behavior, CacheAccess.Backup);
+                        if (p != null)
+                        {
+                            PackageSyncVersion packageVersion = null;
+
+                            foreach (var s in p.Snapshots.List(behavior, CacheAccess.Backup))
+                            {
+                                if (s.Type == PackageSnapshotType.Cancelled || s.Type == PackageSnapshotType.Deprecated) continue; //Skip cancelled and deprecated snapshots
+
+                                if ((int)parent.Snapshots.Staging.Destination != (int)s.Type && packageVersion != null && s.Type != PackageSnapshotType.Development) continue; //Select Release/Production, fallback to Development only
+                                
+                                var ea = s.Attributes.Get("version", behavior, CacheAccess.ReadOnly);
+                                if (ea == null || ea.Settings.TryGetValue("id", out var pid) == false || pid == null) continue;
+
+                                if (ea.Settings.TryGetValue("datecreated", out var c) == false || c == null)
+                                    c = s.CreatedAt.ToString();
+                                
+                                if (ea.Settings.TryGetValue("arguments", out var a) == false || a == null)
+                                    a = "";
+
+                                packageVersion = new PackageSyncVersion(
+                                    pid.ToString(),
+                                    a.ToString(),
+                                    DateTime.Parse(c.ToString())
+                                );
+                            }
+
+                            sync.Add(new PackageSync(p.ID, ca.Settings["id"].ToString(), packageVersion));
+                            packages[p.ID] = p;
+                        }
+                    }
+                }
+            }
+
+            if (sync.Count == 0) yield break;
+            foreach (var r in parent.Synchronize(new ConnectorContext(parent), sync, SynchronizeFlags.NoPackageLogging))
+                if (packages.TryGetValue(r.PackageID, out var p))
+                    yield return new ResourceUpdate
+                    {
+                        ID = r.PackageID,
+                        Package = p,
+                        Resource = new Resource(parent, r.Resource),
+                    };
+        }
+        
+        private IEnumerable<Resource> List(ResultSet resultSet)
+        {
+            if (resultSet == null) yield break;
+            foreach (var s in resultSet.Resources)
+                yield return new Resource(parent, s);
+        }
+
+        public override IEnumerable<Resource> List(EnvironmentContext context, CacheBehavior behavior = default(CacheBehavior), CacheAccess access = CacheAccess.ReadOnly)
+        {
+            foreach (var p in Authorized(context, "show", List(parent?.List(new ConnectorContext(parent)))))
+                yield return p;
+        }
+        
+        private string ParseProperty(RestNode node)
+        {
+            switch (node)
+            {
+                case RestSingleValueFunctionNode rf:
+                    if (rf.Name.Equals("is_enabled", StringComparison.OrdinalIgnoreCase) ||
+                        rf.Name.Equals("is_synchronize", StringComparison.OrdinalIgnoreCase))
+                        return ParseProperty(rf.Parameters[0]);
+                    break;
+                default: return node.ToString();
+            }
+
+            throw new InvalidOperationException();
+        }
+        
+        private QueryFilters Optimize(QueryFilterBase filter)
+        {
+            if (filter is QueryFilters fs)
+            {
+                var component = filter as QueryFilters;
+                var next = new Queue<QueryFilters>();
+
+                var logic = component.Logic;
+                var filters = new List<QueryFilterBase>();
+
+                while (component != null)
+                {
+                    if (logic != component.Logic) filters.Add(component);
+                    else
+                    {
+                        foreach (var item in component.Filters)
+                        {
+                            if (item is QueryFilters) next.Enqueue(item as QueryFilters);
+                            else if (item is QueryFilter) filters.Add(item);
+                        }
+                    }
+
+                    component = next.Count > 0 ? next.Dequeue() : null;
+                }
+
+                return new QueryFilters { Logic = logic, Filters = filters };
+            }
+            
+            return new QueryFilters { Logic = QueryFilterLogic.And, Filters = new List<QueryFilterBase> { filter } };
+        }
+
+        private QueryFilterBase Parse(RestSingleValueNode expression)
+        {
+            switch (expression)
+            {
+                case RestBinaryOperatorNode b:
+                    if (b.Type == RestBinaryOperatorType.And || b.Type == RestBinaryOperatorType.Or)
+                    {
+                        return new QueryFilters
+                        {
+                            Logic = b.Type == RestBinaryOperatorType.And
+                                ? QueryFilterLogic.And
+                                : QueryFilterLogic.Or,
+                            Filters = new List<QueryFilterBase>
+                            {
+                                Parse(b.Left),
+                                Parse(b.Right)
+                            }
+                        };
+                    }
+
+                    var op = QueryFilterOperator.Equal;
+                    
+                    var swapped =
+                        b.Left is RestSingleValuePropertyNode ||
+                        b.Left is RestSingleValueOpenPropertyNode ||
+                        b.Left is RestSingleValueFunctionNode;
+                    
+                    var property = swapped ? b.Left : b.Right;
+                    var value = !swapped ? b.Left : b.Right;
+
+                    if (property == null) throw new InvalidOperationException();
+
+                    switch (property)
+                    {
+                        case RestSingleValueFunctionNode f:
+                            if (f.Name.Equals("startswith", StringComparison.OrdinalIgnoreCase))
+                                return new QueryFilter
+                                {
+                                    Property = ParseProperty(f.Parameters[0]),
+                                    Operator = value.ToString().Equals("null", StringComparison.OrdinalIgnoreCase) ? QueryFilterOperator.Null : QueryFilterOperator.StartsWith,
+                                    Value = f.Parameters[1].ToString(),
+                                };
+                            if (!f.Name.Equals("ne", StringComparison.OrdinalIgnoreCase) &&
+                                !f.Name.Equals("notlike", StringComparison.OrdinalIgnoreCase))
+                                throw new InvalidOperationException();
+                            break;
+                    }
+
+                    if (value is RestConstantNode == false)
+                        throw new InvalidOperationException();
+                    
+                    switch (b.Type)
+                    {
+                        case RestBinaryOperatorType.Eq: op = QueryFilterOperator.Equal; break;
+                        case RestBinaryOperatorType.Ne: op = QueryFilterOperator.NotEqual; break;
+                        case RestBinaryOperatorType.Lt: op = QueryFilterOperator.LessThan; break;
+                        case RestBinaryOperatorType.Le: op = QueryFilterOperator.LessThanOrEqual; break;
+                        case RestBinaryOperatorType.Ge: op = QueryFilterOperator.GreaterThanOrEqual; break;
+                        case RestBinaryOperatorType.Gt: op = QueryFilterOperator.GreaterThan; break;
+                    }
+
+                    return new QueryFilter
+                    {
+                        Property = ParseProperty(property),
+                        Operator = op,
+                        Value = value.ToString(),
+                    };
+
+                case RestSingleValueFunctionNode f:
+                    if (f.Name.Equals("notlike", StringComparison.OrdinalIgnoreCase))
+                        return new QueryFilter
+                        {
+                            Property = ParseProperty(f.Parameters[0]),
+                            Operator = QueryFilterOperator.NotLike,
+                            Value = f.Parameters[1].ToString(),
+                        };
+                    if (f.Name.Equals("like", StringComparison.OrdinalIgnoreCase))
+                        return new QueryFilter
+                        {
+                            Property = ParseProperty(f.Parameters[0]),
+                            Operator = QueryFilterOperator.Like,
+                            Value = f.Parameters[1].ToString(),
+                        };
+                    if (f.Name.Equals("startswith", StringComparison.OrdinalIgnoreCase))
+                        return new QueryFilter
+                        {
+                            Property = ParseProperty(f.Parameters[0]),
+                            Operator = QueryFilterOperator.StartsWith,
+                            Value = f.Parameters[1].ToString(),
+                        };
+                    break;
+            }
+
+            throw new InvalidOperationException();
+        }
+
+        public IEnumerable<IRestEntity> List(RestRequestContext request, RestQuery query, out int count)
+        {           
+            var order = query.ParseOrderBy();
+            var filter = query.ParseFilter();
+            var search = query.ParseSearch();
+            
+            var sorts = new List<QuerySort>();
+            var filters = filter != null ? Optimize(Parse(filter.Expression)) : null;
+            var criteria = search?.Criteria ?? new List<string>();
+
+            while (order != null)
+            {
+                sorts.Add(new QuerySort(order.Expression.ToString(), order.Direction == RestOrderByDirection.Ascending ? QuerySortDirection.Ascending : QuerySortDirection.Descending));
+                order = order.ThenBy;
+            }
+
+            var resultSet = parent?.List(new ConnectorContext(parent), query.ParseSkip() ?? 0, query.ParseTop() ?? 2000, filters, criteria, sorts) ?? new ResultSet();
+            
+            count = resultSet.Count;
+            return List(resultSet);
+        }
+    }
+}

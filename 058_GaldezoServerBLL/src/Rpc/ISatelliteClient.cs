@@ -1,0 +1,26 @@
+using System;
+using System.Collections.Generic;
+using Galdezo.Json.Rpc;
+using Galdezo.Satellite.RPC;
+
+namespace Galdezo.Server.BLL.Rpc
+{
+	interface ISatelliteClient
+	{
+		#region Methods
+
+		string Ping(string echo);
+
+		ServerInformation UpdateInfo(ServerInformation info);
+
+		ConnectorConfiguration Connector_GetConfiguration(Server.Connector.ConnectorContext context);
+
+		string Connector_CreateAccessToken(Server.Connector.ConnectorContext context, Guid cacheInfoID, int secondsValid);
+
+		Content Content_Get(Guid contentInfoID);
+
+		IEnumerable<ContentSync> Content_Sync(ICollection<Guid> currentContents);
+		
+		#endregion
+	}
+}

@@ -1,0 +1,46 @@
+using Galdezo.Json;
+using Galdezo.Json.Rpc;
+using Galdezo.Rest;
+using Galdezo.Satellite.RPC;
+using Galdezo.Server.Connector;
+using System;
+using System.Collections.Generic;
+
+namespace Galdezo.Server.BLL.Rpc
+{
+	interface ISatelliteServer
+	{
+		#region Methods
+
+		string Ping(string echo);
+
+		ServerInformation UpdateInfo(ServerInformation info);
+
+		#region Update
+
+		string SystemUpdate_Stage(Guid id, string version, string streamName, string hash = null);
+
+		string SystemUpdate_Validate(Guid id, string version, string hash = null);
+
+		string SystemUpdate_Install(Guid id, string version, string hash = null);
+
+		#endregion
+
+		#region Connector
+
+		ResultSet Connector_List(ConnectorContext context, Int32 skip, Int32 top, Server.Connector.QueryFilters filters, IList<QuerySort> sorting, IEnumerable<String> search = null);
+
+		Package Connector_Create(ConnectorContext context, String id, IEnumerable<Setting> settings);
+
+		OptionSet Connector_Options(ConnectorContext context, String id);
+
+		Resource Connector_Get(ConnectorContext context, String id);
+
+		IEnumerable<ResourceSync> Connector_Updates(ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.None);
+
+		SyncReport ConnectorPush_Update(ConnectorContext context, string id, Package package);
+
+		#endregion
+		#endregion
+	}
+}

@@ -1,0 +1,97 @@
+using System;
+using System.Text;
+using System.Net;
+
+using Galdezo.Common;
+using Galdezo.DAL;
+using Galdezo.Rest;
+using Galdezo.Rest.Client;
+using Galdezo.Server.BLL.Rpc;
+using Galdezo.Server.Connector;
+using System.IO;
+
+namespace Galdezo.Server.BLL
+{
+    public class ServerSatellite : Server
+    {
+        private readonly ClusterOptions options;
+
+        internal ClusterOptions ClusterOptions
+        {
+            get
+            {
+                return options;
+            }
+        }
+
+        internal ServerSatellite(byte[] c) : base(new DAL.Server() { Type = 2 })
+        {
+            options = new ClusterOptions(c);
+        }
+
+        public ServerSatellite(Galdezo.Server.DAL.Server data) : base(data)
+        {
+            if (data.Secret == null)
+                options = new ClusterOptions();
+            else
+            {
+                options = new ClusterOptions(Convert.FromBase64String(Encryption.Decrypt(data.Parent, Encoding.ASCII.GetString(data.Secret), Database.System.ID)));
+            }
+        }
+
+        [RestOperation(Type = RestOperationKind.Read)]
+        public override ServerContentSummary GetContentStatus(RestRequestContext request)
+        {
+            return new ServerContentSummary(Settings.GetValue<ContentSyncStatus>(EnvironmentContext.System, GaldezoSettings.ContentSyncStatus, Galdezo.Cache.CacheBehavior.Global));
+        }
+
+        protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state)
+        {
+            if (data.Secret == null)
+                data.Secret = Encoding.ASCII.GetBytes(Encryption.Encrypt(data.Parent, Convert.ToBase64String(ClusterOptions.Secret), Database.System.ID, true));
+
+            base.InternalCommit(context, state);
+        }
+
+        internal void SystemUpdate_Stage(SystemUpdate data)
+        {
+            RpcSatelliteServer client = RpcClient.Create(this);
+
+            Stream stream;
+
+            if (data.Content != null)
+                stream = data.Content.Open();
+            else if (!String.IsNullOrEmpty(data.PackageUrl))
+            {
+                using (WebClient web = new WebClient())
+                    stream = web.OpenRead(data.PackageUrl);
+            }
+            else
+                throw new SystemException(GaldezoStrings.NoSourceSpecifiedForSystemUpdate);
+
+            client.SystemUpdate_UploadPackage(stream, data.Name);
+
+            client.SystemUpdate_Stage(data.ID, data.Version.ToString(), data.Name, data.PackageHash != null ? ConvertBytes.FromByteArray(data.PackageHash) : null);
+        }
+
+        internal void SystemUpdate_Prepare(SystemUpdate data)
+        {
+            RpcClient.Create(this).SystemUpdate_Validate(data.ID, data.Version.ToString(), data.PackageHash != null ? ConvertBytes.FromByteArray(data.PackageHash) : null);
+        }
+
+        internal void SystemUpdate_Install(SystemUpdate data)
+        {
+            RpcClient.Create(this).SystemUpdate_Install(data.ID, data.Version.ToString(), data.PackageHash != null ? ConvertBytes.FromByteArray(data.PackageHash) : null);
+        }
+
+        internal void ConnectionTest()
+        {
+            RpcSatelliteServer client = RpcClient.Create(this);
+
+            string state = Guid.NewGuid().ToString();
+
+            if (!client.Ping(state).Equals(state))
+                throw new RestException(HttpStatusCode.GatewayTimeout, GaldezoStrings.NoResponseFromSatellite, GaldezoStrings.UnexpectedValue);
+        }
+    }
+}

@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+
+using Galdezo.Json;
+
+using Galdezo.Common;
+using Galdezo.DAL;
+
+using Galdezo.Server.DAL;
+using Galdezo.Server.Connector;
+
+namespace Galdezo.Server.BLL.TaskHandlers
+{
+	public class CreateResource : Task
+	{
+		#region Classes
+
+		[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
+		private class Input
+		{
+			[JsonProperty(Ignore = IgnoreCondition.WhenNull)]
+			internal Guid? package;
+			[JsonProperty(Required = true)]
+			internal Guid connector;
+			[JsonProperty(Required = true)]
+			internal String resource;
+			[JsonProperty(Ignore = IgnoreCondition.WhenNull)]
+			internal string name;
+
+			[JsonProperty]
+			internal bool update = false;
+			[JsonProperty]
+			internal ConnectorPackageType type;
+			[JsonProperty]
+			internal bool ignoreMissingDependencies = false;
+			[JsonProperty]
+			internal PackageEntitlementStage stage = PackageEntitlementStage.Production;
+			[JsonProperty]
+			internal PackageEntitlementStage publish = PackageEntitlementStage.Production;
+
+			[JsonProperty]
+			internal Setting[] settings;
+			[JsonProperty]
+			internal Entitlement[] entitlements;
+		}
+
+		[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
+		private class Output
+		{
+			[JsonProperty]
+			internal Guid package;
+		}
+
+		#endregion
+
+		#region Constructors
+
+		public CreateResource(DAL.Task data) : base(data)
+		{
+		}
+
+		#endregion
+
+		#region Methods
+
+		internal static CreateResource Create(
+			EnvironmentContext context, Resource Resource, string Name, bool Update, ConnectorPackageType Type, PackageEntitlementStage Stage, PackageEntitlementStage Publish, Entitlement[] Entitlements, Setting[] Settings, Guid? Package, bool IgnoreMissingDependencies
+		)
+		{
+			var _connector = Resource.Parent as Connector;
+			return (_connector.Parent as Zone).Tasks.Create<CreateResource>(context,
+				"Install on connector: " + (Name ?? Resource.Name),
+				new Input { connector = _connector.ID, resource = Resource.ID, name = Name, update = Update, type = Type, stage = Stage, publish = Publish, entitlements = Entitlements, settings = Settings, package = Package, ignoreMissingDependencies = IgnoreMissingDependencies
+				});
+		}
+
+		/// <summary>
+		/// Executes the task.
+		/// </summary>
+		protected override void Execute()
+		{
+			var _progress = new Progress(100);
+			_progress.ProgressChanged += (c, e) => Update((int)(c as Progress).Percentage);
+
+			using (new CacheScope())
+			{
+				var _input = JsonSerializer.FromString<Input>(data.Settings);
+
+				_progress.Increase(2);
+
+				var _zone = Find<Zone>() ?? throw new InvalidOperationException("could not lookup zone");
+				var _connector = _zone.Connectors.Get(_input.connector, Cache.CacheBehavior.Default, Cache.CacheAccess.Default) as ConnectorPull
+					?? throw new InvalidOperationException("could not lookup connector");
+
+				if (!_connector.Enabled)
+					throw new InvalidOperationException("connector must be enabled");
+
+				_progress.Increase(3);
+
+				var _connectorResource = _connector.Resources.Get(_input.resource, Cache.CacheBehavior.Default, Cache.CacheAccess.Default)
+					?? throw new InvalidOperationException("could not lookup connector resource");
+
+				_progress.Increase(5);
+
+				var _context = new ConnectorPackageContext(new ConnectorContext(_connector), _progress.Span(85))
+				{
+					Data = _connectorResource.Data,
+					Publish = _input.publish,
+					Settings = _input.settings,
+					Update = _input.update ? DuplicatePackageMode.Keep : DuplicatePackageMode.Ignore,
+					New = !_input.update,
+					Type = _input.type == ConnectorPackageType.Managed || (_input.type == ConnectorPackageType.Unset && _connector.PackageType == ConnectorPackageType.Managed)
+						? ManagedPackageType.Managed
+						: ManagedPackageType.Unmanaged,
+					IgnoreMissingDependencies = _input.ignoreMissingDependencies ? ManagedPackageDependency.Ignore : ManagedPackageDependency.Enforce,
+				};
+				
+				_context.AddProfile(_connector.SyncProfile.List(Cache.CacheBehavior.Cached, Cache.CacheAccess.Read));
+				if (_input.package != null)
+				{
+					_context.Package = _zone.Packages.Get(_input.package.Value, Cache.CacheBehavior.Cached, Cache.CacheAccess.Write);
+				}
+
+				var _package = _context.Package = _connector.Install(_context, _input.name);
+			
+				_progress.Increase(2);
+
+				if (_input.entitlements != null)
+				{
+					foreach (var _entitlement in _input.entitlements)
+					{
+						_package.Entitlements.Set(new PackageEntitlement(_entitlement));
+					}
+				}
+
+				Completed(new Output { package = _package.ID });
+			}
+		}
+
+		#endregion
+	}
+}

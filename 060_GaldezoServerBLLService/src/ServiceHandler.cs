@@ -1,0 +1,77 @@
+using System;
+using System.Reflection;
+using System.Security.Cryptography;
+using Galdezo.Cache;
+using Galdezo.Rest;
+using Galdezo.Rest.Model;
+using Galdezo.DAL;
+using Galdezo.Server.BLL.Datastore;
+using Galdezo.Server.BLL.Service.Session;
+
+namespace Galdezo.Server.BLL.Service
+{
+  /// <summary>
+  /// Summary description for ServiceHandler.
+  /// </summary>
+  public class ServiceHandler : RestService
+  {
+    #region Construction
+
+    /// <summary>
+    /// Initializes a new instance of the service handler.
+    /// </summary>
+    public ServiceHandler()
+      : base(ServiceConstants.ConfigNamespace, null)
+    {
+      // Load the service model for the current assembly.
+      Model.Load(Assembly.GetAssembly(typeof(ServiceHandler)));
+    }
+
+    #endregion
+
+    #region Methods override
+
+    /// <summary>
+    /// Gets called by the BeginRequest
+    /// </summary>
+    /// <param name="request"></param>
+    protected override void BeginRequest(RestRequestContext request)
+    {
+      // Create a cache scope for the request.
+      request.SetData<CacheScope>(ServiceContextTag.CacheScope, new CacheScope(CacheBehavior.Bypass, CacheAccess.Default, QueryOptions.None));
+    }
+
+    /// <summary>
+    /// Gets called by the EndRequest.
+    /// </summary>
+    /// <param name="request">The request.</param>
+    protected override void EndRequest(RestRequestContext request)
+    {
+      // Dispose of the cache scope.
+      request.GetData<CacheScope>(ServiceContextTag.CacheScope).Dispose();
+    }
+
+    /// <summary>
+    /// Gets called when a root response object needs to be created.
+    /// </summary>
+    /// <returns>A valid object.</returns>
+    protected override object Root(object session)
+    {
+      EnvironmentContext context = session as EnvironmentContext;
+
+      // Validate the token of the session.
+      if (context == null || context.Token == null || context.Token.Type == TokenType.Anonymous)
+        throw new RestMissingTokenException();
+
+      if (context.Token.Expired)
+        throw new RestExpiredTokenException();
+
+      if (context.Token.Environment != EnvironmentType.Zone)
+        throw new RestAccessDeniedException("Access denied.");
+
+      return new Zone(context.Zone);
+    }
+
+    #endregion
+  }
+}

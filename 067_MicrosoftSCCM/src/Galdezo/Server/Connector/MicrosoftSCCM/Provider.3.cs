@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+using Galdezo.Logger;
+using Galdezo.Server;
+using Galdezo.Services;
+using Galdezo.Utilities;
+
+namespace Galdezo.Server.Connector.MicrosoftSCCM
+{
+    public partial class Provider : ConnectorPush<Provider.Config>
+    {
+        public dynamic CreateDeploymentProcessStart(SCCM sccm, SyncReport report, Galdezo.Core.Package package, Galdezo.Core.Action action, Filters filters, dynamic app, dynamic content, string contentPath)
+        {
+            LogManager.Write(LogLevel.DEBUG, "");
+
+            dynamic deploymentType = sccm.CreateObjectByName("");
+            deploymentType.Title = !string.IsNullOrEmpty(action.Name) ? action.Name : "";
+            deploymentType.Version = 1;
+
+            dynamic installer = deploymentType.Installer;
+            installer.UniqueName = Guid.NewGuid().ToString();
+            installer.InstallationBehavior = Enum.Parse(installer.InstallationBehavior.GetType(), "");
+
+            dynamic catalog = sccm.NewEmptyCollection();
+
+            dynamic metaDataInfo = sccm.CreateEnumInstance("DeploymentMetaData");
+
+            dynamic deploymentInfo = sccm.InitializeDeploymentType(app, metaDataInfo, "");
+
+            string _installName, _installLocation;
+            dynamic installBehavior;
+
+            if (TryGetPrimaryFilter(filters, out _installLocation, out _installName) && !_installName.Equals("nothing"))
+            {
+                deploymentInfo.Priority = "Medium";
+                deploymentInfo.InstallationBehavior = sccm.GetStaticFieldValue("InstallationBehaviorType");
+                installBehavior = sccm.CreateFromFieldValue(_installName, "InstallationBehaviorType");
+            }
+            else if (TryGetSecondaryFilter(filters, out _installLocation, out string installCommand))
+            {
+                deploymentInfo.Priority = "Medium";
+                deploymentInfo.InstallationBehavior = sccm.GetStaticFieldValue("InstallationBehaviorType");
+                installBehavior = sccm.CreateFromFieldValue(installCommand, "InstallationBehaviorType");
+            }
+            else
+            {
+                report.AddDetails(EntityType.ACTION, SyncSeverity.INFO, "No installation behaviour found for action", null);
+                LogManager.Write(LogLevel.WARNING, "No installation behavior found for action");
+                return null;
+            }
+
+            if (!ContainsIgnoreCase(_installLocation)) metaDataInfo.Publish = true;
+
+            string installLocationType = ReplaceIgnoreCase(_installLocation);
+
+            metaDataInfo.InstallationCommandLine = System.IO.Path.GetFileName(installLocationType);
+            metaDataInfo.WorkingDirectory = System.IO.Path.GetDirectoryName(installLocationType);
+
+            catalog.Args.Add(metaDataInfo);
+
+            dynamic executableCommandInfo = sccm.CreateExecutableCommand("ExecuteInstallAction", deploymentInfo, installBehavior);
+
+            catalog.DetectAction = sccm.CreateProperty("DefaultSetting", "", executableCommandInfo);
+
+            installer.DetectionMethod = catalog;
+
+            string uninstallCommand = ReplaceIgnoreCase(((Dictionary<string, object>)action.Settings)["UninstallCommand"] as string);
+
+            installer.InstallCommandLine = Path.GetFileName(uninstallCommand);
+
+            if (((Dictionary<string, object>)action.Settings).TryGetValue("SuccessExitCodes", out var _successExitCodes))
+            {
+                string successCodes = _successExitCodes as string;
+
+                if (successCodes != null && !string.IsNullOrEmpty(successCodes))
+                {
+                    installer.InstallCommandLine += @"|" + successCodes.Replace("%CONTENTROOT%", contentPath);
+                }
+            }
+
+            installer.RequireUserInteraction = Enum.Parse(installer.RequireUserInteraction.GetType(), "");
+            installer.RepairInstallationSupported = Enum.Parse(installer.RepairInstallationSupported.GetType(), "");
+
+            if (content != null)
+            {
+                installer.Contents.Add(content);
+                installer.Source = sccm.UpdateDeploymentTypeContent(content);
+            }
+
+            return deploymentType;
+        }
+    }
+}

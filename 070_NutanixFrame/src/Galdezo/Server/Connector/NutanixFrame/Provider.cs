@@ -1,0 +1,264 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using Galdezo.Cache;
+using Galdezo.Json;
+using Galdezo.Server.Connector;
+using Attribute = Galdezo.Server.Connector.Attribute;
+
+namespace Galdezo.Server.Connector.NutanixFrame
+{
+	public class Provider : ConnectorPull<Provider.Config>
+	{
+		[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
+		public class Config
+		{
+			[JsonProperty(Required = true)]
+			internal string clientId;
+
+			[JsonProperty(Required = true, Transform = true)]
+			internal string clientSecret;
+
+			[JsonProperty]
+			internal List<int> types;
+
+			[JsonProperty]
+			internal Guid? installDependencyId;
+
+			[JsonProperty]
+			internal int webClientBrowser;
+
+			[JsonProperty]
+			internal bool needAuthSession = true;
+
+			[JsonProperty]
+			internal bool useNativeClient = true;
+
+			[JsonProperty]
+			internal bool useWebClient = true;
+		}
+
+		private static readonly byte[] packageIcon;
+
+		private static readonly byte[] resourceIcon;
+
+		private readonly CacheSynchronizer<Dictionary<string, Resource>> cache;
+
+		private Config _config;
+
+		private ContentClient _client;
+
+		private bool all;
+
+		private bool application;
+
+		public override bool UseQuery => false;
+
+		public override FeatureFlags Features => FeatureFlags.Publication | FeatureFlags.Reporting;
+
+		internal ContentClient Client
+		{
+			get
+			{
+				if (_client == null)
+				{
+					_client = new ContentClient(_config.clientId, _config.clientSecret);
+				}
+				return _client;
+			}
+		}
+
+		public Provider()
+		{
+			cache = new CacheSynchronizer<Dictionary<string, Resource>>(null, synchronize, 5000, 60, 5000);
+		}
+
+		static Provider()
+		{
+			using (MemoryStream memoryStream = new MemoryStream())
+			{
+				Resources.PrimaryIcon.Save(memoryStream, ImageFormat.Png);
+				memoryStream.Position = 0L;
+				packageIcon = memoryStream.ToArray();
+			}
+			using (MemoryStream memoryStream2 = new MemoryStream())
+			{
+				Resources.SecondaryIcon.Save(memoryStream2, ImageFormat.Png);
+				memoryStream2.Position = 0L;
+				resourceIcon = memoryStream2.ToArray();
+			}
+		}
+
+		private string createVersionIdentifier(ContentClient.CacheEntry entry)
+		{
+			return CreateVersion(entry.IconUrl + entry.Name);
+		}
+
+		protected override void Initialize(Config config)
+		{
+			_config = config;
+			if (config.types != null)
+			{
+				foreach (int type in config.types)
+				{
+					switch (type)
+					{
+						case 1:
+							all = true;
+							break;
+						case 2:
+							application = true;
+							break;
+					}
+				}
+			}
+		}
+
+		private Resource convertEntryToResource(ContentClient.CacheEntry entry)
+		{
+			byte[] array = entry.IconBytes;
+			if (array == null || array.Length == 0)
+			{
+				array = (ContentClient.ParseFrameType(entry.Details) != 0) ? resourceIcon : packageIcon;
+			}
+			Resource resource = new Resource(entry.Id)
+			{
+				Name = entry.Name,
+				Icon = array,
+				Type = entry.KindLabel,
+				Version = new ResourceVersion(createVersionIdentifier(entry))
+				{
+					Data = 
+					{
+						["FQDN"] = entry.Link.ToString()
+					}
+				}
+			};
+			if (_config.installDependencyId.HasValue)
+			{
+				resource.Version.Dependencies.Add(new EntityReference(EntityType.Connector, _config.installDependencyId.Value));
+			}
+			return resource;
+		}
+
+		private Dictionary<string, Resource> synchronize(object sender, Dictionary<string, Resource> items)
+		{
+			Dictionary<string, Resource> dictionary = new Dictionary<string, Resource>();
+			foreach (ContentClient.CacheEntry entry in Client.GetCacheEntries(all, application))
+			{
+				dictionary[entry.Id] = convertEntryToResource(entry);
+			}
+			return dictionary;
+		}
+
+		public override Package Create(ConnectorContext context, string id, IEnumerable<Setting> settings)
+		{
+			Resource resource = Get(context, id);
+			PackageVersion val = new PackageVersion(resource.Version.ID, null);
+			if (_config.installDependencyId.HasValue)
+			{
+				ActionSet val2 = new ActionSet("Install Dependencies")
+				{
+					Frequency = ActionSetFrequency.AfterVersionChange,
+					Enabled = true,
+					Process = ActionSetProcess.PreCache,
+					Type = ActionSetType.Install
+				};
+				val.ActionSets.Add(val2);
+				val2.Actions.Add(new Action("Dependency", "Install Dependency", "SetupDependency")
+				{
+					Enabled = true,
+					IgnoreError = false,
+					Context = ActionContext.Server,
+					Settings = new Dictionary<string, object>
+					{
+						["ExecuteIn"] = "Connector",
+						["Id"] = _config.installDependencyId.Value
+					},
+					Attributes = { new Attribute("Connector")
+					{
+						Entity = new EntityReference(EntityType.Connector, _config.installDependencyId.Value)
+					} }
+				});
+			}
+			ActionSet val3 = new ActionSet("Install Resource")
+			{
+				Frequency = ActionSetFrequency.AfterVersionChange,
+				Enabled = true,
+				Process = ActionSetProcess.PreCache,
+				Type = ActionSetType.Launch
+			};
+			val.ActionSets.Add(val3);
+			if (_config.useNativeClient)
+			{
+				Action val4 = new Action("Galdezo", "GaldezoShellStart: " + resource.Type, "TriggerLGSLAppStart")
+				{
+					Enabled = true,
+					IgnoreError = false,
+					Context = ActionContext.Publication,
+					Settings = new Dictionary<string, object>
+					{
+						["ClientType"] = "native",
+						["LaunchUrl"] = "NFWC://connectto/FQDN=" + (resource.Version.Data["FQDN"] as string) + "\r\nAppId=PluginInstalled"
+					}
+				};
+				if (_config.useWebClient)
+				{
+					val4.Filters.Sets.Add(new FilterSet("OSIsClientR2")
+					{
+						Filters = {
+							new Filter("ClientOSVersion", "ClientOSVersion")
+							{
+								Operator = FilterOperator.SmallerThanOrEquals,
+								Value = "6.3.9600.00000"
+							}
+						}
+					});
+				}
+				val3.Actions.Add(val4);
+			}
+			if (_config.useWebClient)
+			{
+				Action val5 = new Action("Install Resource", "GaldezoShellStart: " + resource.Type, "TriggerLGSLAppStart")
+				{
+					Enabled = true,
+					IgnoreError = false,
+					Context = ActionContext.Publication,
+					Settings = new Dictionary<string, object>
+					{
+						["LaunchUrl"] = resource.Version.Data["FQDN"] as string,
+						["UseBrowser"] = _config.webClientBrowser,
+						["ShowAuthSession"] = _config.needAuthSession
+					}
+				};
+				val3.Actions.Add(val5);
+			}
+			return new Package(resource.ID, resource.Name, resource.Type)
+			{
+				Icon = resource.Icon,
+				Description = null,
+				DisplayName = null,
+				Enabled = true,
+				Offline = false,
+				Web = true,
+				Version = val
+			};
+		}
+
+		public override Resource Get(ConnectorContext context, string id)
+		{
+			if (!cache.Value(CacheBehavior.Default).TryGetValue(id, out Resource value))
+			{
+				return null;
+			}
+			return value;
+		}
+
+		public override ResultSet List(ConnectorContext context)
+		{
+			return new ResultSet(cache.Value(CacheBehavior.Default).Values);
+		}
+	}
+}

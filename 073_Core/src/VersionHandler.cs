@@ -1,0 +1,78 @@
+using System;
+
+using Galdezo.API.Server.V2;
+using Galdezo.API.Server.V2.Version;
+using Galdezo.Server.BLL;
+using Galdezo.WebServer;
+using Galdezo.Json;
+
+internal class VersionHandler : RequestHandler
+{
+    private static readonly Response _Response;
+
+    static VersionHandler()
+    {
+        System.Version assemblyVersion = typeof( VersionHandler ).Assembly.GetName().Version;
+
+        _Response = new Response()	{
+            api = new Response.ResponseAPI()	{
+                major = assemblyVersion.Major,
+                minor = 0,
+                revision = 0,
+                version = assemblyVersion.Major + "." + 0 + "." + 0,
+            },
+            server = new Response.ResponseServer()	{
+                major = assemblyVersion.Major,
+                minor = 0,
+                revision = 0,
+                build = 0,
+                buildType = "development",
+                version = assemblyVersion.Major + "." + 0 + "." + 0,
+            },
+        };
+        JsonSerializer.Optimize( typeof( Response ) );
+    }
+
+    internal VersionHandler( string path ) : base( path )
+    {
+    }
+
+    protected override void HandleRequest( Galdezo.WebServer.HttpContext context, EnvironmentContext environment )
+    {
+        HttpRequest request = context.Request;
+        HttpResponse response = context.Response;
+
+        try
+        {
+            response.Headers.Add( "Access-Control-Allow-Origin", "*" );
+            response.Headers.Add( "Access-Control-Allow-Headers", "Galdezo-API-Key, Galdezo-Client-Id, Galdezo-Client-Timestamp, Galdezo-Client-Signature" );
+
+            if( request.Method != "GET" )
+            {
+                throw new FaultException( FaultCode.UNKNOWN_ERROR, "Invalid HTTP method, expected GET." );
+            }
+
+            response.ContentType = "application/json";
+            JsonSerializer.ToStream( _Response, response.OutputStream );
+        }
+        catch( Exception e )
+        {
+            ResponseBase responseFAULT = new ResponseBase();
+            responseFAULT.fault = new ResponseFault( FaultCode.UNKNOWN_ERROR, e.ToString() );
+
+            response.ContentType = "application/json";
+            response.StatusCode = System.Net.HttpStatusCode.InternalServerError;
+            JsonSerializer.ToStream( responseFAULT, response.OutputStream );
+        }
+        finally
+        {
+            try
+            {
+                response.Close();
+            }
+            catch
+            {
+            }
+        }
+    }
+}

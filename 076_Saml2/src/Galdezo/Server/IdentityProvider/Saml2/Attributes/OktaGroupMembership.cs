@@ -1,0 +1,6 @@
+namespace Galdezo.Server.IdentityProvider.Saml2.Attributes
+{
+  public class OktaGroupMembership : Attribute
+  {
+  }
+}

@@ -1,0 +1,6 @@
+namespace Galdezo.Server.IdentityProvider.Saml2.ProfileAttributes
+{
+	public class OktaGroupMembership : ProfileAttribute
+	{
+	}
+}

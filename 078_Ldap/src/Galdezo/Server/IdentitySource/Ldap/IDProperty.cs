@@ -1,0 +1,8 @@
+namespace Galdezo.Server.IdentitySource.Ldap
+{
+    public enum IDProperty
+    {
+        Name,
+        ID
+    }
+}

@@ -1,0 +1,9 @@
+namespace Galdezo.Server.IdentitySource.Ldap
+{
+    public enum WriteMode
+    {
+        Disabled,
+        Passwords,
+        Enabled
+    }
+}

@@ -1,0 +1,23 @@
+using Galdezo.API.Server.V3;
+using System.Management.Automation;
+using Galdezo.Server.PowerShell.Types;
+
+namespace Galdezo.Server.PowerShell.Commands
+{
+    [Cmdlet(VerbsCommon.New, "GaldezoPermission", SupportsShouldProcess = true), OutputType("Permission")]
+    public class NewPermission : BaseCmdlet
+    {
+        private readonly EntityPermission internalObject = new EntityPermission();
+        
+        [Parameter(Mandatory = true), ValidateNotNull]
+        public Identity Identity { get { return (Identity.FromInternal(internalObject.Identity) as Identity); } set { internalObject.Identity = value?.ToInternal(); } }
+
+        [Parameter(Mandatory = true), ValidateNotNull]
+        public AccessPolicy AccessPolicy { get { return (Entity.FromInternal(internalObject.Identity) as AccessPolicy); } set { internalObject.Policy = value?.ToInternal(); } }
+
+        protected override void ProcessRecord(GaldezoContext context)
+        {
+            if (ShouldProcess(internalObject.Identity?.Name ?? internalObject.Identity.ID)) WriteObject(context.API.Permissions.Create(internalObject));
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using Galdezo.API.Server.V3;
+using System.Management.Automation;
+using Galdezo.Server.PowerShell.Types;
+
+namespace Galdezo.Server.PowerShell.Commands
+{
+    [Cmdlet(VerbsCommon.New, "GaldezoTeamPermission", SupportsShouldProcess = true), OutputType("TeamPermission")]
+    public class NewTeamPermission : BaseCmdlet
+    {
+        private readonly TeamPermission internalObject = new TeamPermission
+        {
+            Privilege = TeamPrivilege.Installer
+        };
+        
+        [Parameter(Position = 0, ValueFromPipeline = true, Mandatory = true), ValidateNotNull]
+        public Team Team { get; set; }
+
+        [Parameter(Position = 1, Mandatory = true), ValidateNotNullOrEmpty]
+        public Identity Identity { get { return (Identity.FromInternal(internalObject.Identity) as Identity); } set { internalObject.Identity = value.ToInternal(); } }
+
+        [Parameter]
+        public TeamPrivilege Privilege { get { return internalObject.Privilege; } set { internalObject.Privilege = value; } }
+
+        protected override void ProcessRecord(GaldezoContext context)
+        {
+            if (ShouldProcess(Team.Name)) WriteObject(Team.ToInternal().Permissions.Create(internalObject));
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using API = Galdezo.API.Server.V3;
+
+namespace Galdezo.Server.PowerShell.Types
+{
+	public abstract class Entity<TID> : Entity
+	{
+		private readonly TID _ID;
+
+		public TID ID
+		{
+			get { return _ID; }
+		}
+
+		protected Entity(TID id)
+		{
+			_ID = id;
+		}
+	}
+}

@@ -1,0 +1,24 @@
+using System;
+using System.Net.Sockets;
+using Galdezo.API.Common;
+using Galdezo.JSON;
+
+namespace Galdezo.API.Agent
+{
+	public static class Extract
+	{
+		[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
+		public class IconRequest : RequestBase
+		{
+			[JsonProperty]
+			public string path;
+		}
+
+		[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
+		public class IconResponse : ResponseBase
+		{
+			[JsonProperty]
+			public Guid contentId;
+		}
+	}
+}

@@ -1,0 +1,16 @@
+using Galdezo.JSON;
+
+namespace Galdezo.API.Common
+{
+    [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
+    public class ApiContext
+    {
+        [JsonProperty(Name = "zoneUri")]
+        public string ZoneURI { get; set; }
+
+        public ApiContext(string uri)
+        {
+            ZoneURI = uri;
+        }
+    }
+}

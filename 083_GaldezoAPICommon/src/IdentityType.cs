@@ -1,0 +1,11 @@
+namespace Galdezo.API.Common
+{
+    public enum IdentityType
+    {
+        Unknown = 0,
+        User = 1,
+        Group = 2,
+        Device = 3,
+        Collection = 4
+    }
+}

@@ -1,0 +1,13 @@
+using Galdezo.JSON;
+
+namespace Galdezo.API.Common.ListView
+{
+    [JsonObject]
+    public class Sort
+    {
+        [JsonProperty(Required = true)]
+        public string id;
+        [JsonProperty]
+        public string dir = "";
+    }
+}

@@ -1,0 +1,40 @@
+using Galdezo.API.Common;
+
+namespace Galdezo.API.Server
+{
+    /// <summary>
+    /// Core interface plugin that implements the deployment namespace of the API.
+    /// This is used when removing packages from a deployments on the server.
+    /// </summary>
+    public static partial class Deployment
+    {
+        /// <summary>
+        /// Handle single deployment package.
+        /// </summary>
+        public static partial class Package
+        {
+            /// <summary>
+            /// API 'request'.
+            /// </summary>
+            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            public class RemoveRequest : RequestBase
+            {
+                /// <summary>
+                /// The deployment package id to remove from the deployment.
+                /// </summary>
+                [Galdezo.JSON.JsonProperty(Required = true)]
+                public System.Guid deploymentPackageId;
+            }
+
+            /// <summary>
+            /// API 'remove' call.
+            /// </summary>
+            /// <param name="context">Authentication context.</param>
+            /// <param name="request">API 'request', used by client.</param>
+            public static void Remove(ApiContext context, RemoveRequest request)
+            {
+                ApiRequest.Send(context, typeof(RemoveRequest).Name, request);
+            }
+        }
+    }
+}

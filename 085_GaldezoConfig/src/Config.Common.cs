@@ -1,0 +1,8 @@
+namespace Galdezo.Config
+{
+    public enum ConfigurationType
+    {
+        User = 0,
+        Device
+    }
+}
