@@ -158,7 +158,7 @@ internal sealed class PackageSnapshotActionRunner
 		object lockObject;
 		if (executeMode != PackageSnapshotExecuteMode.None)
 		{
-			LogManager.Write(LogLevel.Information, string.Format("Starting {0} for package {1}-({2}) PackageVersion={3} Type={4} Execution={5} PackageExecution={6} Collection={7}.", type, package.Name, package.ID, snapshot.Version, snapshot.Type, executeMode, forceMode, collection));
+			LogManager.Write(LogLevel.Info, string.Format("Starting {0} for package {1}-({2}) PackageVersion={3} Type={4} Execution={5} PackageExecution={6} Collection={7}.", type, package.Name, package.ID, snapshot.Version, snapshot.Type, executeMode, forceMode, collection));
 		}
 		token = EnvironmentContextToken.Get(context);
 		lockObject = package.ActionStates.aez(context, type, executeMode);
@@ -235,11 +235,11 @@ internal sealed class PackageSnapshotActionRunner
 						ResumeAction = ResumeAction.Continue
 					};
 				}
-				LogManager.Write(LogLevel.Information, $"Complete {type} for package {package.Name}-({package.ID}) PackageVersion={snapshot.Version} Type={snapshot.Type} Status=Updated.");
+				LogManager.Write(LogLevel.Info, $"Complete {type} for package {package.Name}-({package.ID}) PackageVersion={snapshot.Version} Type={snapshot.Type} Status=Updated.");
 			}
 			else
 			{
-				LogManager.Write(LogLevel.Information, $"Complete {type} for package {package.Name}-({package.ID}) PackageVersion={snapshot.Version} Type={snapshot.Type} Status=UpToDate.");
+				LogManager.Write(LogLevel.Info, $"Complete {type} for package {package.Name}-({package.ID}) PackageVersion={snapshot.Version} Type={snapshot.Type} Status=UpToDate.");
 				package.ActionStates.afd(context, snapshot, type, false);
 				childContext.Progress.Complete();
 			}
@@ -260,7 +260,7 @@ internal sealed class PackageSnapshotActionRunner
 			}
 			else
 			{
-				LogManager.Write(LogLevel.Information, $"Complete {type} for package {package.Name}-({package.ID}) PackageVersion={snapshot.Version} Type={snapshot.Type} Status=UpToDate.");
+				LogManager.Write(LogLevel.Info, $"Complete {type} for package {package.Name}-({package.ID}) PackageVersion={snapshot.Version} Type={snapshot.Type} Status=UpToDate.");
 			}
 			AgentException resumeException = exception as AgentException;
 			if (resumeException != null && resumeException.ResumeAction == ResumeAction.Continue)

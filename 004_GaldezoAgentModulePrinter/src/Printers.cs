@@ -337,7 +337,7 @@ public static class Printers
         {
             if (normalizedAddress.StartsWith("lpd://"))
             {
-                LogManager.Write(LogLevel.WARN, "Must use file:/// scheme on macOS. Using printer address as given.");
+                LogManager.Write(LogLevel.Warning, "Must use file:/// scheme on macOS. Using printer address as given.");
                 return;
             }
             else if (normalizedAddress.StartsWith("smb://", StringComparison.OrdinalIgnoreCase) ||
@@ -392,7 +392,7 @@ public static class Printers
         {
             if (printer.Address.StartsWith("\\\\"))
             {
-                LogManager.Write(LogLevel.WARN, "Must use file:/// scheme on macOS. Using printer address as given.");
+                LogManager.Write(LogLevel.Warning, "Must use file:/// scheme on macOS. Using printer address as given.");
                 return;
             }
 
@@ -440,7 +440,7 @@ public static class Printers
         {
             if (printer.Name.StartsWith("\\\\"))
             {
-                LogManager.Write(LogLevel.WARN, "Must use file:/// scheme on macOS. Using printer address as given.");
+                LogManager.Write(LogLevel.Warning, "Must use file:/// scheme on macOS. Using printer address as given.");
                 return;
             }
 

@@ -203,7 +203,7 @@ internal sealed class CredentialDialog
     private void OnWindowClosed(object? sender, EventArgs e)
     {
         _resetEvent.Set();
-        LogManager.Write(LogLevel.INFO, "Authorization window closed");
+        LogManager.Write(LogLevel.Info, "Authorization window closed");
     }
 
     internal void ResizeWindow(int width, int height)

@@ -368,12 +368,12 @@ class AgentProgram
                 }
                 catch (IOException)
                 {
-                    LogManager.Write(LogLevel.Fatal, $@"Failed to write log file. Stopping {title}...");
+                    LogManager.Write(LogLevel.Critical, $@"Failed to write log file. Stopping {title}...");
                     Environment.Exit(-2);
                 }
                 catch (Exception ex)
                 {
-                    LogManager.Write(LogLevel.Fatal, "Unable to initialize log file. Stopping userhost", ex);
+                    LogManager.Write(LogLevel.Critical, "Unable to initialize log file. Stopping userhost", ex);
                     Environment.Exit(-3);
                 }
 
@@ -417,7 +417,7 @@ class AgentProgram
                 }
                 catch (Exception ex)
                 {
-                    LogManager.Write(LogLevel.Fatal, "Failed to start agent client!", ex);
+                    LogManager.Write(LogLevel.Critical, "Failed to start agent client!", ex);
                     Environment.Exit(-4);
                 }
 
@@ -464,7 +464,7 @@ class AgentProgram
         }
         catch (Exception ex)
         {
-            LogManager.Write(LogLevel.Fatal, "Catched unhandled exception in program main!", ex);
+            LogManager.Write(LogLevel.Critical, "Catched unhandled exception in program main!", ex);
             Environment.Exit(-5);
         }
 

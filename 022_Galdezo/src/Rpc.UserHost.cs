@@ -134,7 +134,7 @@ sealed class UserHostService : RpcService, IUserHost {
 	public void ToggleOfflineMode(bool offline) {
 		if (AgentClient.IsEnabled != offline) {
 			AgentClient.IsEnabled = offline;
-			LogManager.Write(LogLevel.Notice, "Offline mode " + (offline ? "enabled" : "disabled") + ".");
+			LogManager.Write(LogLevel.Info, "Offline mode " + (offline ? "enabled" : "disabled") + ".");
 
 			if (AgentProgram.AppliedMode == OperatingMode.Optional) {
 				return;
@@ -153,7 +153,7 @@ sealed class UserHostService : RpcService, IUserHost {
 	public void ToggleLauncher(bool show, bool startup) {
 		if (show) {
 			if (AgentProgram.CurrentMode != OperatingMode.Mandatory) {
-				LogManager.Write(LogLevel.Notice, $"Manual operating mode change from {AgentProgram.CurrentMode} to {OperatingMode.Mandatory}");
+				LogManager.Write(LogLevel.Info, $"Manual operating mode change from {AgentProgram.CurrentMode} to {OperatingMode.Mandatory}");
 				AgentProgram.CurrentMode = OperatingMode.Mandatory;
 			}
 
@@ -200,7 +200,7 @@ sealed class UserHostService : RpcService, IUserHost {
 		bool isDirectory = Directory.Exists(path);
 
 		if (!isFile && !isDirectory) {
-			LogManager.Write(LogLevel.Warn, "Unable to find object " + path);
+			LogManager.Write(LogLevel.Warning, "Unable to find object " + path);
 			return null;
 		}
 
@@ -273,7 +273,7 @@ sealed class UserHostService : RpcService, IUserHost {
 						};
 					}
 					catch (Exception ex) {
-						LogManager.Write(LogLevel.Warn, "Failed to get Pe info for " + path, ex);
+						LogManager.Write(LogLevel.Warning, "Failed to get Pe info for " + path, ex);
 					}
 
 					break;
@@ -285,7 +285,7 @@ sealed class UserHostService : RpcService, IUserHost {
 				answer["Size"] = new FileInfo(path).Length;
 			}
 			catch (Exception ex) {
-				LogManager.Write(LogLevel.Warn, "Failed to get file size for " + path, ex);
+				LogManager.Write(LogLevel.Warning, "Failed to get file size for " + path, ex);
 			}
 		}
 
@@ -303,7 +303,7 @@ sealed class UserHostService : RpcService, IUserHost {
 					}
 				}
 				catch (Exception ex) {
-					LogManager.Write(LogLevel.Warn, "Failed to get bundle info for " + path, ex);
+					LogManager.Write(LogLevel.Warning, "Failed to get bundle info for " + path, ex);
 				}
 			}
 
@@ -325,7 +325,7 @@ sealed class UserHostService : RpcService, IUserHost {
 			}
 		}
 		catch (Exception ex) {
-			LogManager.Write(LogLevel.Warn, "Failed to check shortcut file " + path, ex);
+			LogManager.Write(LogLevel.Warning, "Failed to check shortcut file " + path, ex);
 		}
 
 		return answer;

@@ -48,11 +48,11 @@ internal static class SessionMonitor
                     locations.Contains(AppLocation.CONFIG_FOLDER) ||
                     locations.Contains(AppLocation.LOG_FOLDER))
                 {
-                    LogManager.Write(LogLevel.INFO, "Galdezo folder has changed");
+                    LogManager.Write(LogLevel.Info, "Galdezo folder has changed");
                     PinIconUtils.RefreshIcons();
                 }
 
-                LogManager.Write(LogLevel.INFO, "Folder locations have changed");
+                LogManager.Write(LogLevel.Info, "Folder locations have changed");
                 AgentClient.FetchAgentData();
             }
 

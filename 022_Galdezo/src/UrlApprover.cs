@@ -72,7 +72,7 @@ internal sealed class UrlApprover
             }
             catch (Exception e)
             {
-                LogManager.Write(LogLevel.ERROR, Strings.ErrorStoringConfig, e);
+                LogManager.Write(LogLevel.Error, Strings.ErrorStoringConfig, e);
 
                 lock (controllock)
                 {

@@ -21,7 +21,7 @@ internal static class IconDirectoryReader
 
             if (!File.Exists(info_plist))
             {
-                LogManager.Write(LogLevel.WARNING, "No Info.Plist found in " + path);
+                LogManager.Write(LogLevel.Warning, "No Info.Plist found in " + path);
                 return null;
             }
 
@@ -44,18 +44,18 @@ internal static class IconDirectoryReader
                     }
                     else
                     {
-                        LogManager.Write(LogLevel.WARNING, "No icns icon file found in " + path);
+                        LogManager.Write(LogLevel.Warning, "No icns icon file found in " + path);
                     }
                 }
                 else
                 {
-                    LogManager.Write(LogLevel.WARNING, "No 'CFBundleIconFile' entry found in Info.Plist! @path: " + path);
+                    LogManager.Write(LogLevel.Warning, "No 'CFBundleIconFile' entry found in Info.Plist! @path: " + path);
                 }
             }
         }
         catch (Exception e)
         {
-            LogManager.Write(LogLevel.WARNING, "An unexpected error occurred while trying to extract icon from: " + path, e);
+            LogManager.Write(LogLevel.Warning, "An unexpected error occurred while trying to extract icon from: " + path, e);
         }
 
         return null;

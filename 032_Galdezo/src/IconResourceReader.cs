@@ -22,7 +22,7 @@ internal sealed class IconResourceReader
         }
         catch (Exception e)
         {
-            LogManager.Write(LogLevel.WARNING, "An unexpected error occurred while trying to extract icon from: ", e);
+            LogManager.Write(LogLevel.Warning, "An unexpected error occurred while trying to extract icon from: ", e);
         }
 
         return null;

@@ -72,7 +72,7 @@ namespace Galdezo.Deploy
                     modules.Add(load);
 
                 // Log entry
-                LogManager.Write(LogLevel.Information, "Loaded module '{0}'", path);
+                LogManager.Write(LogLevel.Info, "Loaded module '{0}'", path);
             }
             catch (ReflectionTypeLoadException ex)
             {

@@ -230,7 +230,7 @@ namespace Galdezo.Server.BLL
 				}
 				catch (Exception ex)
 				{
-					LogManager.Write(LogLevel.High, Strings.elr("UqtnLxr1EKM2EvUaSbzzQA(("), e.Name, ex);
+					LogManager.Write(LogLevel.Critical, Strings.elr("UqtnLxr1EKM2EvUaSbzzQA(("), e.Name, ex);
 					continue;
 				}
 				yield return e;

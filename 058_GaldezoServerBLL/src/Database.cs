@@ -107,7 +107,7 @@ namespace Galdezo.Server.BLL
                     // Create Microsoft Azure Storage
                     if (serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_PROVIDER, CacheBehavior.Uncached).ToLower() == ConfigASShell.STORAGE_PROVIDER_AZURE)
                     {
-                        LogManager.Write(LogLevel.Information, "Database::InitializeStorage [Azure Direct Access Backup Disabled]");
+                        LogManager.Write(LogLevel.Info, "Database::InitializeStorage [Azure Direct Access Backup Disabled]");
                         
                         // Get Azure Variables
                         DirectStorageAccess   backup       = serverPrimary.Settings.GetValue<DirectStorageAccess>(ConfigASShell.STORAGE_BACKUP, CacheBehavior.Uncached);
@@ -140,14 +140,14 @@ namespace Galdezo.Server.BLL
             // Fallback on System Disk Storage 
             if (storage == null)
             {
-                LogManager.Write(LogLevel.Information, "Database::InitializeStorage [System Disk Storage Enabled]");
+                LogManager.Write(LogLevel.Info, "Database::InitializeStorage [System Disk Storage Enabled]");
                 storage = new SystemStorage();
             }
 
             // Direct Storage Access
             if (storage.DirectAccess != DirectStorageAccess.Disabled)
             {
-                LogManager.Write(LogLevel.Information, "Database::InitializeStorage [{0} Storage Backup Enabled]", storage.DirectAccess);
+                LogManager.Write(LogLevel.Info, "Database::InitializeStorage [{0} Storage Backup Enabled]", storage.DirectAccess);
             }
 
             // Assign Storage

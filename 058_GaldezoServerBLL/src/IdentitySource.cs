@@ -800,7 +800,7 @@ namespace Galdezo.Server.BLL
 
                     if (!source.Enabled)
                     {
-                        LogManager.Write(LogLevel.Success, "directory_synchronize_abort identity_source={0} identity_source_id={1}", source.Name, source.ID);
+                        LogManager.Write(LogLevel.Info, "directory_synchronize_abort identity_source={0} identity_source_id={1}", source.Name, source.ID);
                         return new Dictionary<string, Identity>();
                     }
 
@@ -816,7 +816,7 @@ namespace Galdezo.Server.BLL
                             this.needsUpdate = source.ObjectVersion;
                         }
 
-                        LogManager.Write(LogLevel.Success, "directory_synchronize_snapshot_begin identity_source={0} identity_source_id={1}", source.Name, source.ID);
+                        LogManager.Write(LogLevel.Info, "directory_synchronize_snapshot_begin identity_source={0} identity_source_id={1}", source.Name, source.ID);
 
                         if (context == null)
                         {
@@ -827,7 +827,7 @@ namespace Galdezo.Server.BLL
                         Dictionary<string, Identity> identities;
                         if (context != null && values != null)
                         {
-                            LogManager.Write(LogLevel.Success, "directory_synchronize_delta_begin identity_source={0} identity_source_id={1}", source.Name, source.ID);
+                            LogManager.Write(LogLevel.Info, "directory_synchronize_delta_begin identity_source={0} identity_source_id={1}", source.Name, source.ID);
                             identities = new Dictionary<string, Identity>(values, StringComparer.OrdinalIgnoreCase);
                         }
                         else
@@ -838,7 +838,7 @@ namespace Galdezo.Server.BLL
                         token.ThrowIfCancellationRequested();
                         try
                         {
-                            LogManager.Write(LogLevel.Success, "directory_synchronize_enumerate_begin identity_source={0} identity_source_id={1}", source.Name, source.ID);
+                            LogManager.Write(LogLevel.Info, "directory_synchronize_enumerate_begin identity_source={0} identity_source_id={1}", source.Name, source.ID);
 
                             if (context != null)
                             {
@@ -860,11 +860,11 @@ namespace Galdezo.Server.BLL
 
                                 if (values == null)
                                 {
-                                    LogManager.Write(LogLevel.Success, "directory_synchronize_enumerate_snapshot identity_source={0} identity_source_id={1} identities=[{2}]", source.Name, source.ID, identities.Count);
+                                    LogManager.Write(LogLevel.Info, "directory_synchronize_enumerate_snapshot identity_source={0} identity_source_id={1} identities=[{2}]", source.Name, source.ID, identities.Count);
                                 }
                                 else
                                 {
-                                    LogManager.Write(LogLevel.Success, "directory_synchronize_enumerate_delta identity_source={0} identity_source_id={1} changes=[{2}]", source.Name, source.ID, changes);
+                                    LogManager.Write(LogLevel.Info, "directory_synchronize_enumerate_delta identity_source={0} identity_source_id={1} changes=[{2}]", source.Name, source.ID, changes);
                                 }
                             }
                             else
@@ -875,7 +875,7 @@ namespace Galdezo.Server.BLL
                                     identities[identity.ID] = identity;
                                 }
 
-                                LogManager.Write(LogLevel.Success, "directory_synchronize_enumerate_snapshot identity_source={0} identity_source_id={1} identities=[{2}]", source.Name, source.ID, identities.Count);
+                                LogManager.Write(LogLevel.Info, "directory_synchronize_enumerate_snapshot identity_source={0} identity_source_id={1} identities=[{2}]", source.Name, source.ID, identities.Count);
                             }
                         }
                         catch (Exception ex)
@@ -890,7 +890,7 @@ namespace Galdezo.Server.BLL
 
                             if (values == null)
                             {
-                                LogManager.Write(LogLevel.Failure, "directory_synchronize_complete identity_source={0} identity_source_id={1} exception=[{2}]", source.Name, source.ID, ex);
+                                LogManager.Write(LogLevel.Error, "directory_synchronize_complete identity_source={0} identity_source_id={1} exception=[{2}]", source.Name, source.ID, ex);
                                 throw;
                             }
 

@@ -12,7 +12,7 @@ namespace Galdezo.Server.BLL
 
 		public LocalStorage()
 		{
-			LogManager.Write(LogLevel.Fine, $"Storage opened in {Configuration.ContentPath}");
+			LogManager.Write(LogLevel.Verbose, $"Storage opened in {Configuration.ContentPath}");
 		}
 
 		internal static string GetTempFilePath(Guid file)

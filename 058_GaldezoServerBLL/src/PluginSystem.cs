@@ -75,7 +75,7 @@ namespace Galdezo.Server.BLL
             AddAssembly(Galdezo.Server.Config.Configuration.BasePath, "Galdezo.Server.Messages.*.dll", PluginRestModel.Include);
             AddAssembly(Galdezo.Server.Config.Configuration.BasePath, "Galdezo.WebModule.*.dll", PluginRestModel.Include);
 
-            Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Information, "Versions which are loaded:");
+            Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Info, "Versions which are loaded:");
             foreach (KeyValuePair<string, PluginEntry> p in plugins)
             {
                 if (p.Value.model != PluginRestModel.Exclude)
@@ -99,9 +99,9 @@ namespace Galdezo.Server.BLL
                     }
                 }
             }
-            Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Information, "Dependency properties are loaded");
+            Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Info, "Dependency properties are loaded");
 
-            Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Information, "Plugin initialization starting....");
+            Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Info, "Plugin initialization starting....");
 
             foreach (KeyValuePair<string, PluginEntry> p in plugins)
             {
@@ -126,7 +126,7 @@ namespace Galdezo.Server.BLL
                     if (!plugins.ContainsKey(filename))
                     {
                         plugins[filename] = new PluginEntry(Assembly.LoadFile(filename), model);
-                        Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Information, "Added '{0}' to inspection list", filename);
+                        Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Info, "Added '{0}' to inspection list", filename);
                     }
                 }
             }
@@ -149,7 +149,7 @@ namespace Galdezo.Server.BLL
                             if (!plugins.ContainsKey(filename))
                             {
                                 plugins[filename] = new PluginEntry(Assembly.LoadFile(filename), model);
-                                Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Information, "Added '{0}' to plugin list", filename);
+                                Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Info, "Added '{0}' to plugin list", filename);
                             }
                         }
                     }

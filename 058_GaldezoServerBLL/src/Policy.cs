@@ -226,7 +226,7 @@ namespace Galdezo.Server.BLL
                         }
                         catch(Exception e)
                         {
-                            LogManager.Write(LogLevel.Warn, Resources.PolicyGenerateFailure, Name, e.ToString());
+                            LogManager.Write(LogLevel.Warning, Resources.PolicyGenerateFailure, Name, e.ToString());
                             _CachedFilter = new RestEntryFilter(Database.Model, "false" /* Block, i.e. DENY */);
                         }
                     }

@@ -151,7 +151,7 @@ namespace Galdezo.Server.BLL
 				}
 				catch (Exception ex)
 				{
-					LogManager.Write(LogLevel.Fatal, "Error in 'Work': {0}", ex.ToString());
+					LogManager.Write(LogLevel.Critical, "Error in 'Work': {0}", ex.ToString());
 					signaled.WaitOne(2000);
 				}
 			}

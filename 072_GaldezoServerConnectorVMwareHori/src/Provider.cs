@@ -234,7 +234,7 @@ namespace Galdezo.Server.Connector.VMwareHorizon
                         }
                         catch (Exception e)
                         {
-                            LogManager.Write(LogLevel.Exception, e);
+                            LogManager.Write(LogLevel.Error, e);
                         }
                     }
 

@@ -13,7 +13,7 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 			try {
 				this.RegisterHandler (constructor.Invoke (new object [0]) as global::Galdezo.WebServer.RequestHandler);
 			} catch (global::System.Exception ex) {
-				global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Fatal, "", new object[2] {(object)pluginType.FullName, (object)ex.ToString ()});
+				global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Critical, "", new object[2] {(object)pluginType.FullName, (object)ex.ToString ()});
 			}
 		}
 
@@ -163,7 +163,7 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 				cacheScope.Dispose ();
 			return token;
 		} catch (global::System.Exception ex) {
-			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Fatal, "", ex);
+			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Critical, "", ex);
 			return null;
 		}
 	}

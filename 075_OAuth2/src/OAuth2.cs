@@ -187,7 +187,7 @@ class OAuth2EndpointHandler : RequestHandler
                         {
                             isJSON = false;
 
-                            LogManager.Write(LogLevel.OAuth2, "Logoff");
+                            LogManager.Write(LogLevel.Info, "Logoff");
 
                             AuthorizeEndpoint.HandleAuthorizeRequest(httpContext, context ?? EnvironmentContextToken.Get(httpContext, httpContext.Session as Galdezo.Server.BLL.Session, true), provider);
 
@@ -197,7 +197,7 @@ class OAuth2EndpointHandler : RequestHandler
                         {
                             isJSON = true;
 
-                            LogManager.Write(LogLevel.OAuth2, "Session");
+                            LogManager.Write(LogLevel.Info, "Session");
 
                             AuthorizationEndpoint.ProcessAuthorizationRequest(httpContext, zone, provider);
 
@@ -207,7 +207,7 @@ class OAuth2EndpointHandler : RequestHandler
                         {
                             isJSON = true;
 
-                            LogManager.Write(LogLevel.OAuth2, "UserInfo");
+                            LogManager.Write(LogLevel.Info, "UserInfo");
 
                             UserInfoEndpoint.HandleUserInfoRequest(httpContext, zone, provider);
 
@@ -219,7 +219,7 @@ class OAuth2EndpointHandler : RequestHandler
                         {
                             isJSON = true;
 
-                            LogManager.Write(LogLevel.OAuth2, "totp");
+                            LogManager.Write(LogLevel.Info, "totp");
 
                             Galdezo.Server.IdentityProvider.OAuth2.EndPoints.Configuration.HandleRequest(httpContext, zone, provider);
                             break;

@@ -23,7 +23,7 @@ class LdapSession
 			{
 				var now = DateTime.UtcNow;
 				if (disabledUntil < now)
-					LogManager.Write(LogLevel.CRITICAL, "LDAP server {0} ({1}) temporarily disabled", server.Name, server.Address);
+					LogManager.Write(LogLevel.Critical, "LDAP server {0} ({1}) temporarily disabled", server.Name, server.Address);
 				disabledUntil = now.AddSeconds(30);
 			}
 			else

@@ -282,7 +282,7 @@ namespace Galdezo.API.Server
 			}
 			catch (Exception Exception)
 			{
-				LogManager.Write(LogLevel.Fatal, "Server unavailable: {0}", Exception);
+				LogManager.Write(LogLevel.Critical, "Server unavailable: {0}", Exception);
 				Available = false;
 				return RequestResult.Unavailable;
 			}

@@ -99,7 +99,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             csrReference = zone.Certificates.CreateSelfSigned("Galdezo Bootstrap Certificate", "S=NA;L=NA;O=Galdezo;OU=Bootstrap;CN=" + zone.VirtualHost, 7300, 2048);
             zone.Options.acme.certificate = csrReference.ID;
             zone.Options.acme.accountUrl = null;
-            LogManager.Write(LogLevel.Operation, "Zone '{0}' certificate reset", zone.VirtualHost);
+            LogManager.Write(LogLevel.Info, "Zone '{0}' certificate reset", zone.VirtualHost);
           }
 
           zone.Options.acme.orderAuthorizations = null;
@@ -161,7 +161,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             throw new Exception("Failed to authorize order");
 
           // Finalize the order..
-          LogManager.Write(LogLevel.Operation, "Conformed '{0}' on '{1}'", zone.VirtualHost, zone.Options.acme.provider);
+          LogManager.Write(LogLevel.Info, "Conformed '{0}' on '{1}'", zone.VirtualHost, zone.Options.acme.provider);
 
           Certificates.SigningRequest csr = Certificates.CreateSigningRequest(zone.VirtualHost, 90, 4096);
 

@@ -250,20 +250,20 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                     if (email != null && email.Enabled && email.Recipients != null && email.Recipients.Length > 0)
                                         ctx.recipients = email.Recipients;
                                 }
-                                LogManager.Write(LogLevel.info, "uploading resource: {0} version: {1} ({2})", connector.ID, res.Name, res.ID);
+                                LogManager.Write(LogLevel.Info, "uploading resource: {0} version: {1} ({2})", connector.ID, res.Name, res.ID);
                                 ctx.settings = null;
                                 ctx.action = SynchronizeAction.Upload;
                                 ctx.target = SynchronizeTarget.Direction;
                                 ctx.sync = connector.Method == ConnectorMethod.Synchronize;
                                 ctx.package = pkg = connector.Merge(ctx);
                                 
-                                LogManager.Write(LogLevel.info, "uploaded resource: {0} version: {1} ({2})", connector.ID, res.Name, res.ID);
+                                LogManager.Write(LogLevel.Info, "uploaded resource: {0} version: {1} ({2})", connector.ID, res.Name, res.ID);
                                 sb.AppendFormat("Updated metadata for {0}\r\n", pkg.Name);
                                 entitlements.Add(row);
                             }
                             catch (Exception e)
                             {
-                                LogManager.Write(LogLevel.error, "failed to update external resource: {0}, version: {1} ({2}){3}", connector.ID, pkg.Name, diff.PackageID, e.ToString());
+                                LogManager.Write(LogLevel.Error, "failed to update external resource: {0}, version: {1} ({2}){3}", connector.ID, pkg.Name, diff.PackageID, e.ToString());
                                 sb.AppendFormat("Failed to update metadata for {0}: {1}\r\n", res.Name, e.Message);
                                 row["reason"] = e.Message;
                                 errors.Add(row);
@@ -294,15 +294,15 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                         {
                                             try
                                             {
-                                                LogManager.Write(LogLevel.info, "deleting resource: {0}, version: {1} ({2})", connector.ID, pkg.Name, diff.PackageID);
+                                                LogManager.Write(LogLevel.Info, "deleting resource: {0}, version: {1} ({2})", connector.ID, pkg.Name, diff.PackageID);
                                                 pkg.Delete();
-                                                LogManager.Write(LogLevel.info, "deleted resource: {0}, version: {1} ({2})", connector.ID, pkg.Name, diff.PackageID);
+                                                LogManager.Write(LogLevel.Info, "deleted resource: {0}, version: {1} ({2})", connector.ID, pkg.Name, diff.PackageID);
                                                 sb.AppendFormat("Deleted {0}\r\n", pkg.Name);
                                                 entitlements.Add(row);
                                             }
                                             catch (Exception e)
                                             {
-                                                LogManager.Write(LogLevel.error, "failed to delete external resource: {0}, version: {1} ({2}){3}", connector.ID, pkg.Name, diff.PackageID, e.ToString());
+                                                LogManager.Write(LogLevel.Error, "failed to delete external resource: {0}, version: {1} ({2}){3}", connector.ID, pkg.Name, diff.PackageID, e.ToString());
                                                 sb.AppendFormat("Failed to delete {0}: {1}\r\n", pkg.Name, e.Message);
                                                 row["reason"] = e.Message;
                                                 errors.Add(row);
@@ -313,7 +313,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                     case ResourceSyncType.PackageCreated:
                                         try
                                         {
-                                            LogManager.Write(LogLevel.info, "creating resource: {0}, {1} ({2})", connector.ID, res.Name, res.ID);
+                                            LogManager.Write(LogLevel.Info, "creating resource: {0}, {1} ({2})", connector.ID, res.Name, res.ID);
                                             pkg = zone.Packages.First(connector.ConvertImportName(res.Name), cb, Cache.CacheAccess.ReadWrite);
                                             ctx.settings = new Server.Connector.Setting[0];
                                             ctx.action = pkg?.Type?.Equals(Rest.Api.V2.Package.TYPE_CONNECTOR) == true ? SynchronizeAction.Upload : SynchronizeAction.Create;
@@ -331,13 +331,13 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                                 }
                                                 throw;
                                             }
-                                            LogManager.Write(LogLevel.info, "created resource: {0}, {1} ({2})", connector.ID, res.Name, res.ID);
+                                            LogManager.Write(LogLevel.Info, "created resource: {0}, {1} ({2})", connector.ID, res.Name, res.ID);
                                             sb.AppendFormat("Created package: {0}\r\n", pkg.Name);
                                             entitlements.Add(row);
                                         }
                                         catch (Exception e)
                                         {
-                                            LogManager.Write(LogLevel.error, "failed to create external resource: {0}, {1} ({2}){3}", connector.ID, res.Name, res.ID, e.ToString());
+                                            LogManager.Write(LogLevel.Error, "failed to create external resource: {0}, {1} ({2}){3}", connector.ID, res.Name, res.ID, e.ToString());
                                             sb.AppendFormat("Failed to create resource: {0}: {1}\r\n", res.Name, e.Message);
                                             row["reason"] = e.Message;
                                             errors.Add(row);

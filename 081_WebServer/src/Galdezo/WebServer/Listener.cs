@@ -176,11 +176,11 @@ namespace Galdezo.WebServer
                     if (prefix.OffloadingPort != 0)
                     {
                         _offloadingTlsPorts[ipHashCode ^ prefix.Port] = prefix.OffloadingPort;
-                        LogManager.Write(LogLevel.Detailed, string.Format("Binding TLS offloading port {0} to {1}", prefix.Prefix, prefix.OffloadingPort));
+                        LogManager.Write(LogLevel.Verbose, string.Format("Binding TLS offloading port {0} to {1}", prefix.Prefix, prefix.OffloadingPort));
                     }
                     else
                     {
-                        LogManager.Write(LogLevel.Detailed, "Binding " + (prefix.Secure ? "secure" : "insecure") + " prefix " + prefix.Prefix + ".");
+                        LogManager.Write(LogLevel.Verbose, "Binding " + (prefix.Secure ? "secure" : "insecure") + " prefix " + prefix.Prefix + ".");
                     }
 
                     _httpListener.Prefixes.Add(prefix.Prefix);
@@ -199,14 +199,14 @@ namespace Galdezo.WebServer
                         ushort port = prefix.RedirectPort;
                         if (port != 0 || defaultRedirectMap.TryGetValue(ipHashCode, out port))
                         {
-                            LogManager.Write(LogLevel.Detailed, string.Format("Redirecting traffic on binding {0}:{1} to port {2}", prefix.Ip, prefix.Port, port));
+                            LogManager.Write(LogLevel.Verbose, string.Format("Redirecting traffic on binding {0}:{1} to port {2}", prefix.Ip, prefix.Port, port));
                             _redirectPorts[ipHashCode ^ prefix.Port] = port;
                         }
                     }
                 }
                 else
                 {
-                    LogManager.Write(LogLevel.Detailed, "Server does not support secure redirection");
+                    LogManager.Write(LogLevel.Verbose, "Server does not support secure redirection");
                 }
             }
 

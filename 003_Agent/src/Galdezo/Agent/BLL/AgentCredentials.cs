@@ -113,7 +113,7 @@ internal static class AgentCredentials
             rsa?.Dispose();
         }
 
-        LogManager.Write(LogLevel.Information, "New self-signed certificate has been created and will be used for Agent authentication. Certificate thumbprint: \"" + agentCertificate.Thumbprint + "\".");
+        LogManager.Write(LogLevel.Info, "New self-signed certificate has been created and will be used for Agent authentication. Certificate thumbprint: \"" + agentCertificate.Thumbprint + "\".");
         CertificateStore.Add(CertificateStore.StoreType.CurrentUser, agentCertificate);
         return agentCertificate;
     }
@@ -172,11 +172,11 @@ internal static class AgentCredentials
 
                         if (CertificateStore.Find(CertificateStore.StoreType.CurrentUser, X509FindType.FindByThumbprint, thumbprint, false).Any())
                         {
-                            LogManager.Write(LogLevel.Information, "Already installed certificate with thumbprint \"" + deployed.Thumbprint + "\" found.");
+                            LogManager.Write(LogLevel.Info, "Already installed certificate with thumbprint \"" + deployed.Thumbprint + "\" found.");
                         }
                         else
                         {
-                            LogManager.Write(LogLevel.Information, "New certificate with thumbprint \"" + deployed.Thumbprint + "\" found and being installed.");
+                            LogManager.Write(LogLevel.Info, "New certificate with thumbprint \"" + deployed.Thumbprint + "\" found and being installed.");
                             CertificateStore.Add(CertificateStore.StoreType.CurrentUser, deployed);
                         }
 
@@ -197,7 +197,7 @@ internal static class AgentCredentials
                 {
                     if (!IsValid(certificate, registrationType == RegistrationType.UnprotectedCertificate))
                     {
-                        LogManager.Write(LogLevel.Information, "Invalid certificate with thumbprint \"" + certificate.Thumbprint + "\" found.");
+                        LogManager.Write(LogLevel.Info, "Invalid certificate with thumbprint \"" + certificate.Thumbprint + "\" found.");
                         continue;
                     }
 
@@ -213,7 +213,7 @@ internal static class AgentCredentials
                 {
                     if (!IsValid(certificate, registrationType == RegistrationType.UnprotectedCertificate))
                     {
-                        LogManager.Write(LogLevel.Information, "Invalid certificate with thumbprint \"" + certificate.Thumbprint + "\" found.");
+                        LogManager.Write(LogLevel.Info, "Invalid certificate with thumbprint \"" + certificate.Thumbprint + "\" found.");
                         continue;
                     }
 
@@ -237,7 +237,7 @@ internal static class AgentCredentials
         if (certificate == null)
             return null;
 
-        LogManager.Write(LogLevel.Information, "Sending self-authenticating registration certificate with thumbprint \"" + certificate.Thumbprint + "\".");
+        LogManager.Write(LogLevel.Info, "Sending self-authenticating registration certificate with thumbprint \"" + certificate.Thumbprint + "\".");
         var now = DateTime.UtcNow;
         var encryption = new JsonWebEncryption(new JweHeader(JweAlgorithm.RsaOaep)
         {
@@ -259,7 +259,7 @@ internal static class AgentCredentials
         if (certificate == null)
             return null;
 
-        LogManager.Write(LogLevel.Information, "Sending unprotected registration certificate with thumbprint \"" + certificate.Thumbprint + "\".");
+        LogManager.Write(LogLevel.Info, "Sending unprotected registration certificate with thumbprint \"" + certificate.Thumbprint + "\".");
         var now = DateTime.UtcNow;
         var key = new JsonWebKey
         {

@@ -88,7 +88,7 @@ namespace Galdezo.Agent.BLL
                         Credential credential2 = credential.PromptForTemplate(token);
                         if (credential2 == null)
                         {
-                            LogManager.Write(LogLevel.Warn, "Credential template " + credential.Name + " can't be specialized.");
+                            LogManager.Write(LogLevel.Warning, "Credential template " + credential.Name + " can't be specialized.");
                             return null;
                         }
                         credential = credential2;

@@ -181,7 +181,7 @@ namespace Galdezo.Agent.BLL
                 // vergeigt, da diese sich noch nicht verbunden hatte und daher
                 // alle Ablaufpläne verworfen hat.
 
-                LogManager.Write(LogLevel.Information, "Lade Anwendungsverteilungen nach");
+                LogManager.Write(LogLevel.Info, "Lade Anwendungsverteilungen nach");
 
                 context!.Zone!.Refresh(context, ZoneRefreshType.Plan);
             }

@@ -39,7 +39,7 @@ namespace Galdezo.Agent.BLL
                 {
                     if (negativeMatch)
                     {
-                        LogManager.Write(LogLevel.Information, $"Cross filter match {Type} {Operator} {Value} for retrieving content, no match found");
+                        LogManager.Write(LogLevel.Info, $"Cross filter match {Type} {Operator} {Value} for retrieving content, no match found");
                         return;
                     }
 
@@ -70,7 +70,7 @@ namespace Galdezo.Agent.BLL
                     }
                     if (knownNoMatch)
                     {
-                        LogManager.Write(LogLevel.Information, $"Cross filter match {Type} {Operator} {Value} for retrieving content, no match found");
+                        LogManager.Write(LogLevel.Info, $"Cross filter match {Type} {Operator} {Value} for retrieving content, no match found");
                         yield break;
                     }
 
@@ -129,7 +129,7 @@ namespace Galdezo.Agent.BLL
                     return false;
                 }
 
-                LogManager.Write(LogLevel.Information, $"Executing {(Context == FilterContext.User ? "User" : "Computer")} filter {Type} {Operator.ToString().ToLower()} {Value}");
+                LogManager.Write(LogLevel.Info, $"Executing {(Context == FilterContext.User ? "User" : "Computer")} filter {Type} {Operator.ToString().ToLower()} {Value}");
                 var executeContext = filter.Create(context, this);
 
                 var id = 0;
@@ -148,7 +148,7 @@ namespace Galdezo.Agent.BLL
 
                 bool ret = IsMatch(executeContext, result);
 
-                LogManager.Write(LogLevel.Information, $"{(Context == FilterContext.User ? "User" : "Computer")} filter {Type} result: {(ret ? "Match" : "Not matched")} for value: {((result as IEnumerable<string>) is IEnumerable<string> strings ? $"[{string.Join("; ", strings)}]" : (result != null ? $"\"{result}\"" : "NULL"))} {Operator.ToString().ToLower()} {Value}");
+                LogManager.Write(LogLevel.Info, $"{(Context == FilterContext.User ? "User" : "Computer")} filter {Type} result: {(ret ? "Match" : "Not matched")} for value: {((result as IEnumerable<string>) is IEnumerable<string> strings ? $"[{string.Join("; ", strings)}]" : (result != null ? $"\"{result}\"" : "NULL"))} {Operator.ToString().ToLower()} {Value}");
                 return ret;
             }
             catch (Exception e)
@@ -170,7 +170,7 @@ namespace Galdezo.Agent.BLL
                     return false;
                 }
 
-                LogManager.Write(LogLevel.Information, $"Executing {(Context == FilterContext.User ? "User" : "Computer")} filter {Type} {Operator.ToString().ToLower()} {Value}");
+                LogManager.Write(LogLevel.Info, $"Executing {(Context == FilterContext.User ? "User" : "Computer")} filter {Type} {Operator.ToString().ToLower()} {Value}");
                 var executeContext = filter.Create(context, this);
 
                 var id = 0;
@@ -189,7 +189,7 @@ namespace Galdezo.Agent.BLL
 
                 bool ret = IsMatch(executeContext, result);
 
-                LogManager.Write(LogLevel.Information, $"{(Context == FilterContext.User ? "User" : "Computer")} filter {Type} result: {(ret ? "Match" : "Not matched")} for value: {((result as IEnumerable<string>) is IEnumerable<string> strings ? $"[{string.Join("; ", strings)}]" : (result != null ? $"\"{result}\"" : "NULL"))} {Operator.ToString().ToLower()} {Value}");
+                LogManager.Write(LogLevel.Info, $"{(Context == FilterContext.User ? "User" : "Computer")} filter {Type} result: {(ret ? "Match" : "Not matched")} for value: {((result as IEnumerable<string>) is IEnumerable<string> strings ? $"[{string.Join("; ", strings)}]" : (result != null ? $"\"{result}\"" : "NULL"))} {Operator.ToString().ToLower()} {Value}");
                 return ret;
             }
             catch (Exception e)

@@ -38,7 +38,7 @@ public static class PluginSystem {
                     sb.AppendLine(exception.ToString());
                 }
 
-                LogManager.Write(LogLevel.Fatal, $"Loading failed: {sb}");
+                LogManager.Write(LogLevel.Critical, $"Loading failed: {sb}");
 
                 throw;
             }

@@ -52,7 +52,7 @@ public sealed class Tasks : EntitySet<Guid, Task>
 			throw new InvalidOperationException();
 		}
 		TaskHandlers.RemoteTask remoteTask = new TaskHandlers.RemoteTask(context, task);
-		LogManager.Write(LogLevel.Information, $"{StringDecoder.DecodeString("f825636fe0d749f5a726babbc997bb03", 58346)}{task.ID}{StringDecoder.DecodeString("", 60882)}{task.Type}{StringDecoder.DecodeString("", 61563)}");
+		LogManager.Write(LogLevel.Info, $"{StringDecoder.DecodeString("f825636fe0d749f5a726babbc997bb03", 58346)}{task.ID}{StringDecoder.DecodeString("", 60882)}{task.Type}{StringDecoder.DecodeString("", 61563)}");
 		remoteTasks[remoteTask.ID] = remoteTask;
 		remoteTask.Run(false);
 		return remoteTask;

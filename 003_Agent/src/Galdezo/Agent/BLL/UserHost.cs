@@ -261,7 +261,7 @@ public sealed class UserHost : IUserHost
     {
         UserSessions.Remove(this.ProcessContext.SessionId);
 
-        LogManager.Write(LogLevel.Information, $"User process disconnected (#{this.ProcessContext.SessionId})");
+        LogManager.Write(LogLevel.Info, $"User process disconnected (#{this.ProcessContext.SessionId})");
 
         Zones.Logout(this.ProcessContext.SessionId);
     }
@@ -346,7 +346,7 @@ public sealed class UserHost : IUserHost
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
 
-            LogManager.Write(LogLevel.Information, $"UserHost successfully launched in {mode} mode in session #{sessionID}.");
+            LogManager.Write(LogLevel.Info, $"UserHost successfully launched in {mode} mode in session #{sessionID}.");
 
             return true;
         }

@@ -192,7 +192,7 @@ namespace Galdezo.Agent.BLL
                 bool hadID = !this.data.ID.Equals(Guid.Empty);
                 if (hadID)
                 {
-                    LogManager.Write(LogLevel.WARNING, $"Agent GUID changed from {this.data.ID} to {info.ID}");
+                    LogManager.Write(LogLevel.Warning, $"Agent GUID changed from {this.data.ID} to {info.ID}");
                 }
 
                 this.data.ID = info.ID;
@@ -237,7 +237,7 @@ namespace Galdezo.Agent.BLL
             this.ZoneServer.Supported = info.Version >= MINIMUM_WEBSOCKET_REFRESH_VERSION
                 && Configuration.Zone.WebSocket.Enabled;
 
-            LogManager.Write(LogLevel.DEBUG, $"Agent supports persistent websocket connections: {this.ZoneServer.Supported}");
+            LogManager.Write(LogLevel.Debug, $"Agent supports persistent websocket connections: {this.ZoneServer.Supported}");
 
             if (flags.HasFlag(RefreshFlags.Deployments)) // Deployments
             {
@@ -325,16 +325,16 @@ namespace Galdezo.Agent.BLL
                 return;
             }
 
-            LogManager.Write(LogLevel.INFO, "Initiating scheduled event based agent refreshes for zone " + Uri + "...");
+            LogManager.Write(LogLevel.Info, "Initiating scheduled event based agent refreshes for zone " + Uri + "...");
 
             try
             {
                 ServerPool.Logout();
-                LogManager.Write(LogLevel.INFO, "Triggered refresh(es) for zone " + Uri + " successfully.");
+                LogManager.Write(LogLevel.Info, "Triggered refresh(es) for zone " + Uri + " successfully.");
             }
             catch (Exception ex)
             {
-                LogManager.Write(LogLevel.WARNING, "Failed to trigger agent refresh for zone " + Uri + ".", ex);
+                LogManager.Write(LogLevel.Warning, "Failed to trigger agent refresh for zone " + Uri + ".", ex);
             }
         }
 
@@ -344,17 +344,17 @@ namespace Galdezo.Agent.BLL
 
             if (sessions.Length > 0)
             {
-                LogManager.Write(LogLevel.INFO, "Session(s) were logged out for subscriber id " + userID + " on zone " + this.Uri + ".");
+                LogManager.Write(LogLevel.Info, "Session(s) were logged out for subscriber id " + userID + " on zone " + this.Uri + ".");
 
                 try
                 {
                     ServerPool.LogoutSessions(sessions);
 
-                    LogManager.Write(LogLevel.INFO, "Agent(s) for subscriber id " + userID + " on zone " + this.Uri + " has terminated session(s) successfully.");
+                    LogManager.Write(LogLevel.Info, "Agent(s) for subscriber id " + userID + " on zone " + this.Uri + " has terminated session(s) successfully.");
                 }
                 catch (Exception ex)
                 {
-                    LogManager.Write(LogLevel.WARNING, "Session kill for subscriber id " + userID + " on zone " + this.Uri +
+                    LogManager.Write(LogLevel.Warning, "Session kill for subscriber id " + userID + " on zone " + this.Uri +
                                                     " failed; agent could not be contacted, a restart on the client device is required.",
                         ex);
                 }
@@ -435,7 +435,7 @@ namespace Galdezo.Agent.BLL
 
         internal bool WaitUntilOnline(int attemptLimit)
         {
-            LogManager.Write(LogLevel.DEBUG, "Zone checking for validity...");
+            LogManager.Write(LogLevel.Debug, "Zone checking for validity...");
 
             int maximumTries = attemptLimit * 2;
 
@@ -445,12 +445,12 @@ namespace Galdezo.Agent.BLL
             {
                 attempted++;
 
-                LogManager.Write(LogLevel.DEBUG, $"Ping attempt {attempted} of {maximumTries} to check validtiy...");
+                LogManager.Write(LogLevel.Debug, $"Ping attempt {attempted} of {maximumTries} to check validtiy...");
 
                 Thread.Sleep(500);
             }
 
-            LogManager.Write(LogLevel.DEBUG,
+            LogManager.Write(LogLevel.Debug,
                 $"Validity check has {(mistake == PingResult.Success ? "successfully completed" : "totally failed")} after {attempted * 500} ms");
 
             return mistake == PingResult.Success;
@@ -476,16 +476,16 @@ namespace Galdezo.Agent.BLL
                     switch (result)
                     {
                         case PingResult.Success:
-                            LogManager.Write(LogLevel.INFO, "Agent for zone " + this.Uri + " is available, restoring connection...");
+                            LogManager.Write(LogLevel.Info, "Agent for zone " + this.Uri + " is available, restoring connection...");
                             break;
                         case PingResult.Timeout:
-                            LogManager.Write(LogLevel.WARNING, "Agent for zone " + this.Uri + " timed out!");
+                            LogManager.Write(LogLevel.Warning, "Agent for zone " + this.Uri + " timed out!");
                             break;
                         case PingResult.Unidentified:
-                            LogManager.Write(LogLevel.ERROR, "Agent for zone " + this.Uri + " gave an unknown response!");
+                            LogManager.Write(LogLevel.Error, "Agent for zone " + this.Uri + " gave an unknown response!");
                             break;
                         default:
-                            LogManager.Write(LogLevel.WARNING, "Agent for zone " + this.Uri + " is down or unreachable!");
+                            LogManager.Write(LogLevel.Warning, "Agent for zone " + this.Uri + " is down or unreachable!");
                             break;
                     }
 
@@ -499,7 +499,7 @@ namespace Galdezo.Agent.BLL
                     {
                         State = ZoneState.Online;
 
-                        LogManager.Write(LogLevel.DEBUG, "Agent is back and a connection is established, allowing clients to continue to execute jobs...");
+                        LogManager.Write(LogLevel.Debug, "Agent is back and a connection is established, allowing clients to continue to execute jobs...");
 
                         UserSessions.SetOfflineMode(false);
                     }
@@ -520,7 +520,7 @@ namespace Galdezo.Agent.BLL
                     {
                         State = ZoneState.Offline;
 
-                        LogManager.Write(LogLevel.INFO, "Agent connection determined to be unstable, switching to offline mode...");
+                        LogManager.Write(LogLevel.Info, "Agent connection determined to be unstable, switching to offline mode...");
 
                         UserSessions.SetOfflineMode(true);
                     }

@@ -75,11 +75,11 @@ namespace Galdezo.Satellite.BLL
 								// Check status regularly and reattempt failures.
 								if ((counter % (zone.Settings.GetValue<int>(Setting.CONTENTRECHECKINTERVAL, CacheBehavior.Refresh) / cacheInterval)) == 0)
 								{
-									Logger.LogManager.Write(Logger.LogLevel.Information, "Checking {0} for missing or failed content replication", zone.Name);
+									Logger.LogManager.Write(Logger.LogLevel.Info, "Checking {0} for missing or failed content replication", zone.Name);
 									try
 									{
 										int count = zone.Contents.ListReplicationComplete();
-										Logger.LogManager.Write(Logger.LogLevel.Information, "Matched {1} contents between {0} and the zone registered upstream", zone.Name, count);
+										Logger.LogManager.Write(Logger.LogLevel.Info, "Matched {1} contents between {0} and the zone registered upstream", zone.Name, count);
 									}
 									catch (Exception ex)
 									{
@@ -109,8 +109,8 @@ namespace Galdezo.Satellite.BLL
 
 					if ((counter % (controlInterval / cacheInterval)) == 0)
 					{
-						Logger.LogManager.Write(Logger.LogLevel.Information, "Checking local cache for broken content links");
-						Logger.LogManager.Write(Logger.LogLevel.Information, "Found {0} broken file system links.", Contents.ListBrokenLinks());
+						Logger.LogManager.Write(Logger.LogLevel.Info, "Checking local cache for broken content links");
+						Logger.LogManager.Write(Logger.LogLevel.Info, "Found {0} broken file system links.", Contents.ListBrokenLinks());
 					}
 
 					counter++;

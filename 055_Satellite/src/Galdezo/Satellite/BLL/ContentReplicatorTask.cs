@@ -247,7 +247,7 @@ namespace Galdezo.Satellite.BLL
                         Stream responseStream = httpWebRequest.GetResponse().GetResponseStream();
                         if (responseStream == null || responseStream == Stream.Null)
                         {
-                            LogManager.Write(LogLevel.Warn, string.Format("{0}: Stream null {1}", content.ID, baseUri));
+                            LogManager.Write(LogLevel.Warning, string.Format("{0}: Stream null {1}", content.ID, baseUri));
                         }
                         else
                         {
@@ -262,7 +262,7 @@ namespace Galdezo.Satellite.BLL
                     }
                     catch (Exception ex)
                     {
-                        LogManager.Write(LogLevel.Warn, string.Format("{0}: Failed to replicate from sources No. {1}", content.ID, baseUri), ex);
+                        LogManager.Write(LogLevel.Warning, string.Format("{0}: Failed to replicate from sources No. {1}", content.ID, baseUri), ex);
                     }
                 }
                 foreach (ContentReplicatorTask.DownloadSource s in sources)
@@ -279,7 +279,7 @@ namespace Galdezo.Satellite.BLL
                         Stream stream = s.peer.OpenChannel("api/Satellite/GetContent", s.sourceId.ToString());
                         if (stream == null || stream == Stream.Null)
                         {
-                            LogManager.Write(LogLevel.Warn, "{0}: Stream null - {1} - {2}, Sats-Token {3}", new object[]
+                            LogManager.Write(LogLevel.Warning, "{0}: Stream null - {1} - {2}, Sats-Token {3}", new object[]
                             {
                                 content.ID,
                                 s.peer.Zone?.Name,
@@ -306,7 +306,7 @@ namespace Galdezo.Satellite.BLL
                     }
                     catch (Exception ex2)
                     {
-                        LogManager.Write(LogLevel.Warn, "{0}: Failed to replicate from - {1} - {2} - {3} {4}", new object[]
+                        LogManager.Write(LogLevel.Warning, "{0}: Failed to replicate from - {1} - {2} - {3} {4}", new object[]
                         {
                             content.ID,
                             s.peer.Zone?.Name,

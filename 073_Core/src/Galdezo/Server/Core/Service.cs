@@ -175,7 +175,7 @@ namespace Galdezo.Server.Core
 			try { _ConfigLoader($"{Path.GetFileNameWithoutExtension(assembly.Location)}.json"); }
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Fatality, "Unable to load configuration: {0}", e.ToString());
+				LogManager.Write(LogLevel.Critical, "Unable to load configuration: {0}", e.ToString());
 				return;
 			}
 
@@ -192,22 +192,22 @@ namespace Galdezo.Server.Core
 			}
 			catch (IOException)
 			{
-				LogManager.Write(LogLevel.Fatality, @"""{0}"" is already running", fileVersionInfo.FileDescription);
+				LogManager.Write(LogLevel.Critical, @"""{0}"" is already running", fileVersionInfo.FileDescription);
 				return;
 			}
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Fatality, @"Unable to create log file: {0}", e.ToString());
+				LogManager.Write(LogLevel.Critical, @"Unable to create log file: {0}", e.ToString());
 				return;
 			}
 
 			LogManager.Write(LogLevel.Trace, @"Starting {0} on {1}", fileVersionInfo.ProductName, VersionInfo.FormatVersion());
 			LogManager.Write(LogLevel.Trace, @"Logging Level: {0}", Configuration.Logging.Level);
-			LogManager.Write(LogLevel.Delimiter, @"ServerID: {0}", Configuration.ServerID);
-			LogManager.Write(LogLevel.Delimiter, @"SystemID:  {0}", Configuration.SystemID);
-			LogManager.Write(LogLevel.Delimiter, @"BasePath:  {0}", Configuration.BasePath);
-			LogManager.Write(LogLevel.Delimiter, @"DataPath:  {0}", Configuration.DataPath);
-			LogManager.Write(LogLevel.Delimiter, @"UIPath:    {0}", Configuration.UIPath);
+			LogManager.Write(LogLevel.Info, @"ServerID: {0}", Configuration.ServerID);
+			LogManager.Write(LogLevel.Info, @"SystemID:  {0}", Configuration.SystemID);
+			LogManager.Write(LogLevel.Info, @"BasePath:  {0}", Configuration.BasePath);
+			LogManager.Write(LogLevel.Info, @"DataPath:  {0}", Configuration.DataPath);
+			LogManager.Write(LogLevel.Info, @"UIPath:    {0}", Configuration.UIPath);
 
 			// Validate thread count
 			int workers, iocp;
@@ -226,11 +226,11 @@ namespace Galdezo.Server.Core
 			if (!ThreadPool.SetMinThreads(minWorkers, minIOCP))
 			{
 				ThreadPool.GetMinThreads(out minWorkers, out minIOCP);
-				LogManager.Write(LogLevel.Delimiter, @"ThreadPool.MinThreads: {0}, IOCP: {2} (Max Supported {1} and {3})", minWorkers, workers, minIOCP, iocp);
+				LogManager.Write(LogLevel.Info, @"ThreadPool.MinThreads: {0}, IOCP: {2} (Max Supported {1} and {3})", minWorkers, workers, minIOCP, iocp);
 				LogManager.Write(LogLevel.Warning, "Running in degraded mode, unable to optimize thread count with any level of IO concurrency");
 			}
 			else
-				LogManager.Write(LogLevel.Delimiter, @"ThreadPool.MinThreads: {0}, IOCP: {2} (Max Supported {1} and {3})", minWorkers, workers, minIOCP, iocp);
+				LogManager.Write(LogLevel.Info, @"ThreadPool.MinThreads: {0}, IOCP: {2} (Max Supported {1} and {3})", minWorkers, workers, minIOCP, iocp);
 
 			// Create directories if needed
 			try
@@ -241,7 +241,7 @@ namespace Galdezo.Server.Core
 			}
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Fatality, e.ToString());
+				LogManager.Write(LogLevel.Critical, e.ToString());
 				return;
 			}
 			try
@@ -251,7 +251,7 @@ namespace Galdezo.Server.Core
 			}
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Fatality, e.ToString());
+				LogManager.Write(LogLevel.Critical, e.ToString());
 				return;
 			}
 
@@ -260,7 +260,7 @@ namespace Galdezo.Server.Core
 			try { PluginSystem.Initialize(); }
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Fatality, e.ToString());
+				LogManager.Write(LogLevel.Critical, e.ToString());
 				return;
 			}
 
@@ -270,33 +270,33 @@ namespace Galdezo.Server.Core
 			try { Database.Initialize(); }
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Fatality, e.ToString());
+				LogManager.Write(LogLevel.Critical, e.ToString());
 				return;
 			}
 
 			// Update server runtime information
 			BLL.Server server = null;
 			try { server = Database.System.Servers.Get(Database.ServerID); }
-			catch (AggregateException e) { LogManager.Write(LogLevel.Fatality, e.InnerException.Message); return; }
-			catch (Exception e) { LogManager.Write(LogLevel.Fatality, e.ToString()); return; }
+			catch (AggregateException e) { LogManager.Write(LogLevel.Critical, e.InnerException.Message); return; }
+			catch (Exception e) { LogManager.Write(LogLevel.Critical, e.ToString()); return; }
 			if (server == null)
 			{
-				LogManager.Write(LogLevel.Fatality, @"No server registration exists for configured server instance {0}", Configuration.ServerID);
+				LogManager.Write(LogLevel.Critical, @"No server registration exists for configured server instance {0}", Configuration.ServerID);
 				return;
 			}
 			Database.ReloadWebServer = new Database.ReloadWebServerDecl(Certificates.Synchronize);
 			UpdateServerRuntimeInformation(server);
 			LogManager.Write(LogLevel.Trace, "DONE");
 			LogManager.Write(LogLevel.Trace, @"Server interface information updated ({0})", server.Name);
-			LogManager.Write(LogLevel.Delimiter, @"Updated Server field: FQDN = ""{0}""", server.FQDN);
-			LogManager.Write(LogLevel.Delimiter, @"Updated Server field: IP   = ""{0}""", server.IP);
-			LogManager.Write(LogLevel.Delimiter, @"Updated Server field: URL  = ""{0}""", server.URL);
+			LogManager.Write(LogLevel.Info, @"Updated Server field: FQDN = ""{0}""", server.FQDN);
+			LogManager.Write(LogLevel.Info, @"Updated Server field: IP   = ""{0}""", server.IP);
+			LogManager.Write(LogLevel.Info, @"Updated Server field: URL  = ""{0}""", server.URL);
 
 			// Initialize storage
 			try { Database.InitializeStorage(); }
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Fatality, e.ToString());
+				LogManager.Write(LogLevel.Critical, e.ToString());
 				return;
 			}
 
@@ -304,7 +304,7 @@ namespace Galdezo.Server.Core
 			try { Events.Initialize(); }
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Fatality, e.ToString());
+				LogManager.Write(LogLevel.Critical, e.ToString());
 				return;
 			}
 
@@ -312,7 +312,7 @@ namespace Galdezo.Server.Core
 			try { Insights.Initialize(); }
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Fatality, e.ToString());
+				LogManager.Write(LogLevel.Critical, e.ToString());
 				return;
 			}
 
@@ -347,7 +347,7 @@ namespace Galdezo.Server.Core
 			try { WebServer.Start(true); }
 			catch (Exception e)
 			{
-				LogManager.Write(LogLevel.Fatality, e.ToString());
+				LogManager.Write(LogLevel.Critical, e.ToString());
 				return;
 			}
 			LogManager.Write(LogLevel.Trace, "DONE");

@@ -33,7 +33,7 @@ public sealed class AgentTrigger : Task
         if (!Configuration.Zone.Triggers.Enabled)
         {
             LogManager.Write(
-                level: LogLevel.INFORMATION,
+                level: LogLevel.Info,
                 message: $"#{this._event} for {userName} does not execute because this endpoint does not need triggers.");
             return default;
         }
@@ -41,7 +41,7 @@ public sealed class AgentTrigger : Task
         if (Configuration.Zone.Triggers.Primary && !environment.Primary)
         {
             LogManager.Write(
-                level: LogLevel.INFORMATION,
+                level: LogLevel.Info,
                 message: $"#{this._event} for {userName} does not execute because this endpoint is not primary by config.");
             return default;
         }
@@ -49,7 +49,7 @@ public sealed class AgentTrigger : Task
         if (Agent.DeploymentMode != DeploymentMode.None && !Configuration.Zone.Deployment.Triggers)
         {
             LogManager.Write(
-                level: LogLevel.INFORMATION,
+                level: LogLevel.Info,
                 message: $"#{this._event} for {userName} does not execute because this endpoint is deployment and doesn't need to execute triggers.");
             return default;
         }
@@ -59,7 +59,7 @@ public sealed class AgentTrigger : Task
         var workspace = environment.Workspace;
 
         LogManager.Write(
-            level: LogLevel.INFORMATION,
+            level: LogLevel.Info,
             message: $"#{this._event} executing triggers for {userName}.");
 
         try
@@ -116,7 +116,7 @@ public sealed class AgentTrigger : Task
                     catch (Exception exception)
                     {
                         LogManager.Write(
-                            level: LogLevel.EXCEPTION,
+                            level: LogLevel.Error,
                             message: $"#{this._event} triggers failed for workspace.",
                             exception: exception);
                         return default;
@@ -158,7 +158,7 @@ public sealed class AgentTrigger : Task
             if (result.IsEmpty == true)
             {
                 LogManager.Write(
-                    level: LogLevel.INFORMATION,
+                    level: LogLevel.Info,
                     message: $"#{this._event} for {userName} stopped from executing.");
 
                 return default;
@@ -169,14 +169,14 @@ public sealed class AgentTrigger : Task
         catch (Exception exception)
         {
             LogManager.Write(
-                level: LogLevel.EXCEPTION,
+                level: LogLevel.Error,
                 message: $"#{this._event} for {userName} force stopped due to failure.",
                 exception: exception);
             return default;
         }
 
         LogManager.Write(
-            level: LogLevel.INFORMATION,
+            level: LogLevel.Info,
             message: $"#{this._event} for {userName} completed.");
 
         return default;

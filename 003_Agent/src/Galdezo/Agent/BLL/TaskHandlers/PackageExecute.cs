@@ -93,11 +93,11 @@ namespace Galdezo.Agent.BLL.TaskHandlers
         {
             if (!snapshot.Filters.Check(Context))
             {
-                LogManager.Write(LogLevel.Information, $"Applicability check (filter) resulted in false for package {package.Name}, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type}");
+                LogManager.Write(LogLevel.Info, $"Applicability check (filter) resulted in false for package {package.Name}, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type}");
                 return GetExecuteResult();
             }
 
-            LogManager.Write(LogLevel.Information, $"{Translation.Verb} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type}");
+            LogManager.Write(LogLevel.Info, $"{Translation.Verb} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type}");
 
             if (LogManager.HasLogLevel(LogLevel.Debug))
                 LogVariables(Context.Variables);
@@ -114,19 +114,19 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 
                 if (ex.ResumeAction == ResumeAction.Shutdown)
                 {
-                    LogManager.Write(LogLevel.Information, $"Skipping the {Translation.Nuon} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type} because the environment is being shut down");
+                    LogManager.Write(LogLevel.Info, $"Skipping the {Translation.Nuon} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type} because the environment is being shut down");
                     if (throwShutdown)
                         throw;
                 }
                 else if (ex.ResumeAction == ResumeAction.ResumeUnsafe)
                 {
-                    LogManager.Write(LogLevel.Information, $"Skipping the {Translation.Nuon} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type} because the action sets contain unsafe actions");
+                    LogManager.Write(LogLevel.Info, $"Skipping the {Translation.Nuon} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type} because the action sets contain unsafe actions");
                     if (throwShutdown)
                         throw;
                 }
                 else
                 {
-                    LogManager.Write(LogLevel.Information, $"The {Translation.Nuon} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type} triggered a resume action");
+                    LogManager.Write(LogLevel.Info, $"The {Translation.Nuon} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type} triggered a resume action");
                     throw;
                 }
                 return GetExecuteResult();
@@ -135,7 +135,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
             VariableSet delta = Context.Variables.Delta(context);
             if (LogManager.HasLogLevel(LogLevel.Debug))
                 LogVariables(delta, "Variables changed:");
-            LogManager.Write(LogLevel.Information, $"Done {Translation.Nuon} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type}");
+            LogManager.Write(LogLevel.Info, $"Done {Translation.Nuon} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type}");
             return GetExecuteResult(delta);
         }
 

@@ -35,7 +35,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
             if ( token?.UserHost is null )
             {
 
-                LogManager.Write( LogLevel.DEBUG, "Galdezo User Manager not available" );
+                LogManager.Write( LogLevel.Debug, "Galdezo User Manager not available" );
 
                 return null;
 
@@ -44,7 +44,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
             if ( token?.Workspace is null )
             {
 
-                LogManager.Write( LogLevel.DEBUG, "Workspace not available" );
+                LogManager.Write( LogLevel.Debug, "Workspace not available" );
 
                 return null;
 
@@ -53,7 +53,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
             if ( token.Zone is null )
             {
 
-                LogManager.Write( LogLevel.DEBUG, "Zone not available" );
+                LogManager.Write( LogLevel.Debug, "Zone not available" );
 
                 return null;
 
@@ -71,7 +71,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 
                 } // if
 
-                LogManager.Write( LogLevel.DEBUG, "Collecting native icons for workspace" );
+                LogManager.Write( LogLevel.Debug, "Collecting native icons for workspace" );
 
                 foreach ( var item in token.Workspace.Items.List() )
                 {
@@ -110,7 +110,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
                             if ( bytes is null )
                             {
 
-                                LogManager.Write( LogLevel.WARNING, $"Icon ({item.Icon.ID}) is unable to be read for workspace item ({item.ID})" );
+                                LogManager.Write( LogLevel.Warning, $"Icon ({item.Icon.ID}) is unable to be read for workspace item ({item.ID})" );
 
                             } // if
 
@@ -118,7 +118,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
                         catch ( Exception e )
                         {
 
-                            LogManager.Write( LogLevel.WARNING, $"Icon ({item.Icon.ID}) is unable to be read for workspace item ({item.ID}", e );
+                            LogManager.Write( LogLevel.Warning, $"Icon ({item.Icon.ID}) is unable to be read for workspace item ({item.ID}", e );
 
                         } // catch
 

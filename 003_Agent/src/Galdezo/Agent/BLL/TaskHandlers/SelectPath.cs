@@ -61,7 +61,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
             if ( ccx?.UserHost is null )
             {
 
-                LogManager.Write( LogLevel.DEBUG, "Galdezo User Manager not available" );
+                LogManager.Write( LogLevel.Debug, "Galdezo User Manager not available" );
 
                 throw new AgentException( AgentErrorCode.BAD_VALUE, "Galdezo User Agent not available" );
 

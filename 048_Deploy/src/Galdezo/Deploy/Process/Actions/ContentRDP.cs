@@ -157,7 +157,7 @@ namespace Galdezo.Deploy.Process.Actions
 				}
 				catch (Exception e)
 				{			
-					LogManager.Write(LogLevel.Warn, "unable to set password for rdp config file: ", e.ToString());
+					LogManager.Write(LogLevel.Warning, "unable to set password for rdp config file: ", e.ToString());
 				}
 			}
 

@@ -8,7 +8,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
         public dynamic CreateDeploymentMsi(SCCM sccm, SyncReport report, Package package, Action action, Filters filters, dynamic app, dynamic content, string contentPath)
         {
 #pragma warning disable CS0618
-            LogManager.Write(LogLevel.INFORMATION, "Creating Deployment Type for MSI Installer...");
+            LogManager.Write(LogLevel.Info, "Creating Deployment Type for MSI Installer...");
 
             var filePath = (action.Settings["file"] as string).Replace("%conent%", contentPath);
             var fileName = System.IO.Path.GetFileName(filePath);

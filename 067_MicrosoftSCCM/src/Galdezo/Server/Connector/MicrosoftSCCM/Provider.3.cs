@@ -13,7 +13,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
     {
         public dynamic CreateDeploymentProcessStart(SCCM sccm, SyncReport report, Galdezo.Core.Package package, Galdezo.Core.Action action, Filters filters, dynamic app, dynamic content, string contentPath)
         {
-            LogManager.Write(LogLevel.DEBUG, "");
+            LogManager.Write(LogLevel.Debug, "");
 
             dynamic deploymentType = sccm.CreateObjectByName("");
             deploymentType.Title = !string.IsNullOrEmpty(action.Name) ? action.Name : "";
@@ -47,7 +47,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
             else
             {
                 report.AddDetails(EntityType.ACTION, SyncSeverity.INFO, "No installation behaviour found for action", null);
-                LogManager.Write(LogLevel.WARNING, "No installation behavior found for action");
+                LogManager.Write(LogLevel.Warning, "No installation behavior found for action");
                 return null;
             }
 

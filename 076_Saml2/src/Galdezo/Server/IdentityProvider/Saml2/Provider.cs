@@ -237,7 +237,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
             var serviceProvider = this.settings.serviceProviders?.Get(ID);
             if (serviceProvider == null)
             {
-                LogManager.Write(LogLevel.ERROR, "Request for an unknown or unconfigured ServiceProvider ID [" + ID + "] for IdentityProvider [" + this.ID + "]. Either update this IdentityProvider to include the Service Provider trust, or determine why an unknown Identity Provider is being specified.");
+                LogManager.Write(LogLevel.Error, "Request for an unknown or unconfigured ServiceProvider ID [" + ID + "] for IdentityProvider [" + this.ID + "]. Either update this IdentityProvider to include the Service Provider trust, or determine why an unknown Identity Provider is being specified.");
             }
 
             return serviceProvider;
@@ -247,7 +247,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
         {
             if (string.IsNullOrEmpty(entityId) || this.settings.serviceProviders == null)
             {
-                LogManager.Write(LogLevel.ERROR, "Request for an unknown or unconfigured ServiceProvider EntityId ["+ entityId + "]. Either update this IdentityProvider to include the ServiceProvider trust, or determine why an unknown Identity Provider is being specified.");
+                LogManager.Write(LogLevel.Error, "Request for an unknown or unconfigured ServiceProvider EntityId ["+ entityId + "]. Either update this IdentityProvider to include the ServiceProvider trust, or determine why an unknown Identity Provider is being specified.");
                 return null;
             }
 
@@ -259,7 +259,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
                 }
             }
 
-            LogManager.Write(LogLevel.ERROR, "ServiceProvider with ID [" + entityId + "] is not added to the configured list of ServiceProviders for IdentityProvider [" + this.ID + "]. Either update this IdentityProvider to include the ServiceProvider trust, or determine why an unknown Identity Provider is being specified.");
+            LogManager.Write(LogLevel.Error, "ServiceProvider with ID [" + entityId + "] is not added to the configured list of ServiceProviders for IdentityProvider [" + this.ID + "]. Either update this IdentityProvider to include the ServiceProvider trust, or determine why an unknown Identity Provider is being specified.");
             return null;
         }
 

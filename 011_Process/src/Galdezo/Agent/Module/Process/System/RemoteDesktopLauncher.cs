@@ -193,14 +193,14 @@ internal sealed class RemoteDesktopLauncher
 
                 if (!VfsFile.Open(mstscAXLibrary, null).Exists)
                 {
-                    LogManager.Write(LogLevel.Information, "mstscax.dll can not be found on the workstation, attempting shellexecute of RDP file");
+                    LogManager.Write(LogLevel.Info, "mstscax.dll can not be found on the workstation, attempting shellexecute of RDP file");
                 }
                 else
                 {
 
                     if ( Address == null )
                     {
-                        LogManager.Write(LogLevel.Information, "Could not determine library path in registry, attempting to register using pub-key, giving up");
+                        LogManager.Write(LogLevel.Info, "Could not determine library path in registry, attempting to register using pub-key, giving up");
                     }
                     else
                     {

@@ -1,4 +1,4 @@
-namespace Galdezo.Deploy {
+namespace Galdezo.Common {
     using System;
     using System.Collections.Generic;
     using System.Text.RegularExpressions;
@@ -19,19 +19,19 @@ namespace Galdezo.Deploy {
             var matches = patternRegex.Match(match);
 
             while(matches.Success && (matches.Groups.Count >= 4)) {
-                if(!string.IsNullOrEmpty(matches.Groups[1].Value) && !string.Equals(input.GetComponents(UriComponents.Scheme, UriFormat.Unescaped), matches.Groups[1].Value, StringComparison.OrdinalIgnoreCase)) {
+                if(!string.IsNullOrEmpty(matches.Groups[2].Value) && !string.Equals(input.GetComponents(UriComponents.Scheme, UriFormat.Unescaped), matches.Groups[2].Value, StringComparison.OrdinalIgnoreCase)) {
                     return false;
                 }
 
-                if(string.IsNullOrEmpty(matches.Groups[2].Value)) {
+                if(string.IsNullOrEmpty(matches.Groups[3].Value)) {
                     return false;
                 }
 
-                if(!string.IsNullOrEmpty(matches.Groups[3].Value) && input.Port != int.Parse(matches.Groups[3].Value)) {
+                if(!string.IsNullOrEmpty(matches.Groups[4].Value) && input.Port != int.Parse(matches.Groups[4].Value.Substring(1))) {
                     return false;
                 }
 
-                return Regex.Match(input.GetComponents(UriComponents.Host, UriFormat.Unescaped), @"^(.*\.)?" + Regex.Escape(matches.Groups[2].Value).Replace(@"\*", "[^.]*") + @"$").Success;
+                return Regex.Match(input.GetComponents(UriComponents.Host, UriFormat.Unescaped), @"^(.*\.)?" + Regex.Escape(matches.Groups[3].Value).Replace(@"\*", "[^.]*") + @"$").Success;
             }
 
             return false;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 
-namespace Galdezo.Server.BLL {
+namespace Galdezo.Common {
     public static class Singleton<T> where T : class, new() {
 		private static volatile T instance;
 
