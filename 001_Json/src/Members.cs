@@ -78,7 +78,7 @@ internal sealed class TypeContract
             else if (field.IsPublic || propertyAttribute != null)
             {
                 var effective = propertyAttribute ?? defaults;
-                if (effective.ignoreCondition != IgnoreCondition.Ignore)
+                if (effective.ignoreCondition != IgnoreCondition.Always)
                 {
                     memberList.Add(new FieldMember(contract, field, effective));
                 }
@@ -99,7 +99,7 @@ internal sealed class TypeContract
                 else if (property.GetGetMethod(true) == null || property.GetGetMethod(true).IsPublic || propertyAttribute != null)
                 {
                     var effective = propertyAttribute ?? defaults;
-                    if (effective.ignoreCondition != IgnoreCondition.Ignore)
+                    if (effective.ignoreCondition != IgnoreCondition.Always)
                     {
                         memberList.Add(new PropertyMember(contract, property, effective));
                     }
@@ -125,6 +125,11 @@ internal sealed class TypeContract
         if (type.IsAbstract)
         {
             creator = ThrowMissingMethod;
+            return;
+        }
+        if (type.IsValueType)
+        {
+            creator = () => Activator.CreateInstance(type);
             return;
         }
         if (contract.callConstructor == CallConstructor.Never)
@@ -284,6 +289,7 @@ internal abstract class MemberBase
     internal IgnoreCondition Condition { get { return attribute.ignoreCondition; } }
     internal bool Required { get { return attribute.isRequired; } }
     internal bool Transform { get { return attribute.useTransform; } }
+    internal DictionaryFormat? DictionaryFormat { get { return attribute.dictionaryFormat; } }
     internal string Name { get { return name; } }
     internal Type MemberType { get { return memberType; } }
     internal abstract bool CanRead { get; }

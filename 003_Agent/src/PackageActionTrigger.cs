@@ -15,7 +15,7 @@ internal sealed class PackageActionTrigger : TriggerHandler
     private static readonly JsonObjectContract SerializerJsonObjectContract = new JsonObjectContract()
     {
         MemberSerialization = MemberSerialization.OptOut,
-        DictionaryFormat = DictionaryFormat.CamelCase
+        DictionaryFormat = DictionaryFormat.Auto
     };
 
     [JsonObject(MemberSerialization = MemberSerialization.OptIn)]

@@ -285,7 +285,7 @@ internal sealed class PackageStateRegistry
 
         lock( this.create )
         {
-            foreach( PackageState state in PackageStates.List( this.package.ParentId, this.package.ID, behavior: CacheBehavior.UseCacheOnFault ) )
+            foreach( PackageState state in PackageStates.List( this.package.ParentId, this.package.ID, behavior: CacheBehavior.Stale ) )
             {
                 // A state without a user name is the device-wide one; if several exist, the last
                 // read wins.

@@ -9,17 +9,17 @@ namespace Galdezo.Server
         /// Empty values are left out of the serialized request, so absent parameters are omitted
         /// rather than sent blank.
         /// </summary>
-        [JsonProperty(Ignore = IgnoreCondition.IfEmpty, Name = "response_type")]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty, Name = "response_type")]
         public string responseType;
-        [JsonProperty(Ignore = IgnoreCondition.IfEmpty, Name = "client_id")]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty, Name = "client_id")]
         public string clientId;
-        [JsonProperty(Ignore = IgnoreCondition.IfEmpty, Name = "state")]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty, Name = "state")]
         public string state;
-        [JsonProperty(Ignore = IgnoreCondition.IfEmpty, Name = "scope")]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty, Name = "scope")]
         public string scope;
-        [JsonProperty(Ignore = IgnoreCondition.IfEmpty, Name = "nonce")]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty, Name = "nonce")]
         public string nonce;
-        [JsonProperty(Ignore = IgnoreCondition.IfEmpty, Name = "redirect_uri")]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty, Name = "redirect_uri")]
         public string redirectUri;
     }
 

@@ -12,6 +12,6 @@ internal sealed class BoundOperation
 	}
 	public override object Invoke(object instance, object[] arguments)
 	{
-		return inner.Invoke((instance as IRestExtendable).Extensions.bb(this.inner.Parent as RestComplexType, instance as IRestExtendable), arguments);
+		return inner.Invoke((instance as IRestExtendable).Extensions.GetOrCreateExtension(this.inner.Parent as RestComplexType, instance as IRestExtendable), arguments);
 	}
 }

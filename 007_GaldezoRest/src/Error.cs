@@ -2,7 +2,7 @@ using Galdezo.Json;
 using System.Collections.Generic;
 
 namespace Galdezo.Rest {
-	[JsonObject(MemberSerialization = MemberSerialization.Fields)]
+	[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
 	public class RestError {
 
 		[JsonProperty(Name="code")]
@@ -15,26 +15,26 @@ namespace Galdezo.Rest {
 			get;set;
 		}
 
-		[JsonProperty(Name= "data", Ignore = IgnoreCondition.IfEmpty)]
+		[JsonProperty(Name= "data", Ignore = IgnoreCondition.WhenEmpty)]
 		public Dictionary<string, object> Data {
 			get;set;
 		}
 	}
 
-	[JsonObject(MemberSerialization = MemberSerialization.Fields)]
+	[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
 	public sealed class RestPrimaryError : RestError {
 
-		[JsonProperty(Ignore = IgnoreCondition.IfEmpty)]
+		[JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
 		public string Target {
 			get;set;
 		}
 
-		[JsonProperty(Ignore = IgnoreCondition.IfEmpty)]
+		[JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
 		public RestInnerError InnerError {
 			get;set;
 		}
 
-		[JsonProperty(Ignore = IgnoreCondition.IfNullOrEmpty)]
+		[JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
 		public List<RestError> Details { get; set; } = new List<RestError>();
 	}
 

@@ -31,11 +31,11 @@ internal sealed class NavigationPropertyProxy
 		}
 		internal object ReadProperty(object instance)
 		{
-			return Owner.target.GetValue((instance as IRestExtendable).Extensions.bb(this.Property.Parent, instance as IRestExtendable));
+			return Owner.target.GetValue((instance as IRestExtendable).Extensions.GetOrCreateExtension(this.Property.Parent, instance as IRestExtendable));
 		}
 		internal void WriteProperty(object instance, object value)
 		{
-			Owner.target.SetValue((instance as IRestExtendable).Extensions.bb(this.Property.Parent, instance as IRestExtendable), value);
+			Owner.target.SetValue((instance as IRestExtendable).Extensions.GetOrCreateExtension(this.Property.Parent, instance as IRestExtendable), value);
 		}
 	}
 }

@@ -16,10 +16,10 @@ namespace Galdezo.Rest
     {
         private static readonly JsonObjectContract jsonObjectContract = new JsonObjectContract()
                                                                         {
-                                                                            CallConstructor = CallConstructor.Id,
-                                                                            DictionaryFormat = DictionaryFormat.List,
-                                                                            EnumFormat = EnumFormat.Default,
-                                                                            MemberSerialization = MemberSerialization.AllowReferences,
+                                                                            CallConstructor = CallConstructor.IfAvailable,
+                                                                            DictionaryFormat = DictionaryFormat.Array,
+                                                                            EnumFormat = EnumFormat.Numeric,
+                                                                            MemberSerialization = MemberSerialization.OptOut,
                                                                             NameConversion      = JsonNameConverter.StrictCamelBack,
                                                                             DateTimeFormat      = DateTimeFormat.Iso8601
                                                                         };
@@ -106,7 +106,7 @@ namespace Galdezo.Rest
             RestType type = this.model.Get(typeof(T2));
             object   initialInput;
 
-            if (type is RestMappedType)
+            if (type is RestComplexType)
             {
                 initialInput = values;
             }
@@ -115,7 +115,7 @@ namespace Galdezo.Rest
                 throw new RestBadRequestException("Invalid response entity, a entity that does not map to the base class must have a local property");
             }
 
-            return (T2)type.Initialize(this, this.TrimODataQuery(relative), initialInput, inheritParent);
+            return (T2)type.Load(this, this.TrimODataQuery(relative), initialInput, inheritParent);
         }
 
         public void Action(string path)
@@ -723,13 +723,13 @@ namespace Galdezo.Rest
             HashSet<string>     set       = properties == null ? null : new HashSet<string>(properties, StringComparer.OrdinalIgnoreCase);
             RestEntryWriter     writer    = new RestEntryWriter(new JsonStreamWriter(jsonObjectContract, stream, true));
 
-            writer.WriteEntry(entry, properties != null ? new RestPropertyFilter(properties) : RestPropertyFilter.All, flags, null);
+            writer.WriteStart(entry, properties != null ? new RestEntrySelector(properties) : RestEntrySelector.Wildcard, flags, null);
 
-            foreach (RestPropertyDescription description in entry.Type.Properties)
+            foreach (RestPropertyType description in entry.Type.Properties)
             {
-                if (description is RestPropertyMappedDescription)
+                if (description is RestNavigationPropertyType)
                 {
-                    if ((description.Flags & flags) == flags)
+                    if ((description.Access & flags) == flags)
                     {
                         if (set == null || set.Contains(description.Name))
                         {
@@ -743,20 +743,20 @@ namespace Galdezo.Rest
 
                                     if (item != null)
                                     {
-                                        writer.WriteProperty(description.Name + "@odata.bind",  this.baseUri + item.Path);
+                                        writer.WriteKeyValue(description.Name + "@odata.bind",  this.baseUri + item.Path);
 
                                         continue;
                                     }
                                 }
 
-                                writer.WriteProperty(description.Name, null);
+                                writer.WriteKeyValue(description.Name, null);
                             }
                         }
                     }
                 }
             }
 
-            writer.Flush();
+            writer.WriteEnd();
 
             stream.Position = 0;
         }

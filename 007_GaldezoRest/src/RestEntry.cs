@@ -76,7 +76,7 @@ namespace Galdezo.Rest {
       if (type == null || value == null)
         return null;
 
-			if (type.Type == RestValueType.Primitive)
+			if (type.Type == RestValueType.Simple)
 				return value;
 
       if (type is RestCollectionType) {
@@ -101,7 +101,7 @@ namespace Galdezo.Rest {
 
 			var t = Model.Get(resource, true);
 
-			if (t.Type == RestValueType.Primitive)
+			if (t.Type == RestValueType.Simple)
 				throw new RestBadRequestException("Resource cannot be primitive.");
 
       (t as RestComplexType).PopulateFromEntry(
@@ -186,7 +186,7 @@ namespace Galdezo.Rest {
           value = an.Value;
 
         } else {
-          bool isNavigation = p is RestNavigationProperty;
+          bool isNavigation = p is LazyNavigationProperty;
 
           if (isNavigation)
             name += ODataAnnotation.TypeToType;
@@ -237,7 +237,7 @@ namespace Galdezo.Rest {
           value = an.Value;
   
         } else {
-          bool isNavigation = p is RestNavigationProperty;
+          bool isNavigation = p is LazyNavigationProperty;
 
           if (isNavigation)
             name += ODataAnnotation.TypeToType;
@@ -269,7 +269,7 @@ namespace Galdezo.Rest {
 		public bool Is(string type) => Type.NativeType == typeof(Dictionary<string, object>) ? false : Type.MatchesFullName(type);
 
 		public bool IsOf(RestType type) => Type.NativeType == typeof(Dictionary<string, object>) ? false : Type.InheritsFrom(type);
-    public bool IsOf(string type) => Type.NativeType == typeof(Dictionary<string, object>) ? false : Type.IsType(type);
+    public bool IsOf(string type) => Type.NativeType == typeof(Dictionary<string, object>) ? false : Type.MatchesTypeName(type);
 
     public RestEntry Cast(string type) {
 

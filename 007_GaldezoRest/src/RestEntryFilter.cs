@@ -87,7 +87,7 @@ namespace Galdezo.Rest {
             object outcome;
 
             try {
-                outcome = _expression.Expression.Invoke( entry, null, flags );
+                outcome = _expression.Expression.Evaluate( entry, null, flags );
             } catch( RestMissingPropertyException ) when ( ( flags & RestFilterFlags.SkipMissingProperties ) == RestFilterFlags.SkipMissingProperties ) {
                 outcome = ( flags & RestFilterFlags.IncludeMissingProperties ) == RestFilterFlags.IncludeMissingProperties;
             }

@@ -25,7 +25,7 @@ namespace Galdezo.Rest {
                     continue;
                 }
 
-                if( property.Type.Type == RestEntityTypeEnum.String ) {
+                if( property.Type.Type == RestValueType.Simple ) {
                     var text = value.ToString();
 
                     for( var i = 0; i < _criteria.Length; i++ ) {

@@ -38,8 +38,8 @@ namespace Galdezo.Rest {
             var outcome = 0;
 
             for( ; item != null; item = item.ThenBy ) {
-                var left = item.Expression.Invoke( item.Direction == RestOrderByDirection.Asc ? a : b, null, RestFilterFlags.Default );
-                var right = item.Expression.Invoke( item.Direction == RestOrderByDirection.Desc ? a : b, null, RestFilterFlags.Default );
+                var left = item.Expression.Evaluate( item.Direction == RestOrderByDirection.Asc ? a : b, null, RestFilterFlags.Default );
+                var right = item.Expression.Evaluate( item.Direction == RestOrderByDirection.Desc ? a : b, null, RestFilterFlags.Default );
 
                 if( left == null ) {
                     outcome = right != null ? -1 : 0;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Galdezo.Json;
 
 namespace Galdezo.Rest {
-	[JsonObject(MemberSerialization = MemberSerialization.Fields)]
+	[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
 	public sealed class RestErrorResponse {
 
 		public RestErrorResponse() {
@@ -35,7 +35,7 @@ namespace Galdezo.Rest {
 			};
 		}
 
-    [JsonProperty(Name = "error")]
+    [JsonProperty(Name = "status")]
     public RestPrimaryError Error {
 			get;set;
 		}

@@ -46,9 +46,9 @@ namespace Galdezo.Rest {
 
 			if (p != null && (p.Access & flags) == flags) {
 				if (p is RestNavigationPropertyType)
-					return new RestNavigationProperty(Resource, p as RestNavigationPropertyType);
+					return new LazyNavigationProperty(Resource, p as RestNavigationPropertyType);
 				else
-					return new RestStandardProperty(Resource, p);
+					return new ModelPropertyBase(Resource, p);
 			}
 
 			if (Type.OpenType && (Resource as IDictionary<string, object>).TryGetValue(name, out var value)) {

@@ -23,15 +23,15 @@ internal sealed class QueryTokenizer
 
     #region - Construction -
 
-    internal QueryTokenizer(string text, ParseMode flags = ParseMode.None)
+    internal QueryTokenizer(string text, ParseMode flags = ParseMode.Default)
         : this(new StringReader(text), flags)
     { }
 
-    internal QueryTokenizer(Stream stream, ParseMode flags = ParseMode.None)
+    internal QueryTokenizer(Stream stream, ParseMode flags = ParseMode.Default)
         : this(new StreamReader(stream, Encoding.UTF8), flags)
     { }
 
-    internal QueryTokenizer(TextReader reader, ParseMode flags = ParseMode.None)
+    internal QueryTokenizer(TextReader reader, ParseMode flags = ParseMode.Default)
     {
         _reader = reader;
         _flags = flags;
@@ -41,7 +41,7 @@ internal sealed class QueryTokenizer
 
     #region - Public Properties -
 
-    internal bool AtEnd => this.Matches(TokenKind.EOF);
+    internal bool AtEnd => this.Matches(TokenKind.EndOfPath);
 
     #endregion
 
@@ -140,7 +140,7 @@ internal sealed class QueryTokenizer
         {
             // If there's no next character, return EOF as the token since no tokens were read.
             c = _reader.Read();
-            if (c == -1) return TokenKind.EOF;
+            if (c == -1) return TokenKind.EndOfPath;
         } while (c == ' ' || c == '\t' || c == '\n' || c == '\r');
 
         /***
@@ -150,11 +150,11 @@ internal sealed class QueryTokenizer
             into a longer token.
         */
 
-        if (c == '(') return TokenKind.LeftParen;
-        if (c == ')') return TokenKind.RightParen;
+        if (c == '(') return TokenKind.OpenParen;
+        if (c == ')') return TokenKind.CloseParen;
         if (c == '=') return TokenKind.Equal;
         if (c == ',') return TokenKind.Comma;
-        if (c == '/') return TokenKind.ForwardSlash;
+        if (c == '/') return TokenKind.Slash;
         if (c == ';') return TokenKind.Semicolon;
         if (c == ':') return TokenKind.Colon;
         if (c == '*') return TokenKind.Star;
@@ -182,10 +182,10 @@ internal sealed class QueryTokenizer
                     }
 
                     o = builder.ToString();
-                    return TokenKind.Str;
+                    return TokenKind.String;
                 }
 
-                if (c == -1) return TokenKind.EOF;
+                if (c == -1) return TokenKind.EndOfPath;
                 builder.Append((char)c);
             } while (true);
         }
@@ -211,10 +211,10 @@ internal sealed class QueryTokenizer
                     }
 
                     o = builder.ToString();
-                    return TokenKind.QuotedIdent;
+                    return TokenKind.StringLiteral;
                 }
 
-                if (c == -1) return TokenKind.EOF;
+                if (c == -1) return TokenKind.EndOfPath;
                 builder.Append((char)c);
             } while (true);
         }
@@ -254,16 +254,16 @@ internal sealed class QueryTokenizer
             if (value.Equals("true", StringComparison.Ordinal))
             {
                 o = _true;
-                return TokenKind.Const;
+                return TokenKind.Boolean;
             }
             if (value.Equals("false", StringComparison.Ordinal))
             {
                 o = _false;
-                return TokenKind.Const;
+                return TokenKind.Boolean;
             }
             if (value.Equals("null", StringComparison.Ordinal))
             {
-                return TokenKind.Null;
+                return TokenKind.NullValue;
             }
 
             if ((value[0] >= '0' && value[0] <= '9') || value[0] == '-' || value[0] == '+')
@@ -271,7 +271,7 @@ internal sealed class QueryTokenizer
                 if (long.TryParse(value, out var _l))
                 {
                     o = _l;
-                    return TokenKind.Long;
+                    return TokenKind.Int32;
                 }
                 if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var _d))
                 {
@@ -311,7 +311,7 @@ internal sealed class QueryTokenizer
         }
 
         o = value;
-        return TokenKind.Ident;
+        return TokenKind.Identifier;
     }
 
     #endregion

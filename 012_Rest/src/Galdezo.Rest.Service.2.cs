@@ -200,7 +200,7 @@ internal sealed class HttpRestRequestContext : Galdezo.Rest.RestRequestContext
         string markdownOp = Query?[StringTable.lt("UESLeocuXXerCTyM5oR6bb1wxRiISO", 60271)];
         markdownOutput = markdownOp != null && Enum.TryParse(markdownOp, true, out RestMarkdownOutput mo)
             ? mo
-            : RestMarkdownOutput.None;
+            : RestMarkdownOutput.Markdown;
 
         readOnly = (this.State == null && (Method == RestMethodType.GET || Method == RestMethodType.PATCH || Method == RestMethodType.OPTIONS));
     }

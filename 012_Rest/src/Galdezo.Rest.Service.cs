@@ -120,7 +120,7 @@ internal AnnotationWriter(global::Galdezo.Json.JsonStreamWriter writer) : base(w
 }
 public async Task WriteAnnotations(AnnotationSet annotations) {
 if (this.writer.Depth == 0) {
-this.type = global::Galdezo.Rest.RestEntryWriter.RestEntryWriterType.Object;
+this.type = global::Galdezo.Rest.RestEntryWriter.RestEntryWriterType.ResourceSet;
 await this.writer.WriteStartObjectAsync().ConfigureAwait(false);
 foreach (global::Galdezo.Rest.IRestAnnotation annotation in annotations.Annotations) {
 await this.writer.WriteKeyValueAsync(StringTable.Get("", 57846) + annotation.Name, (object)annotation.Value).ConfigureAwait(false);
@@ -138,7 +138,7 @@ await this.writer.WriteStartArrayAsync().ConfigureAwait(false);
 }
 public override async Task WriteEndAsync() {
 await base.WriteEndAsync().ConfigureAwait(false);
-if (this.type == global::Galdezo.Rest.RestEntryWriter.RestEntryWriterType.Object && this.writer.Depth == 2) {
+if (this.type == global::Galdezo.Rest.RestEntryWriter.RestEntryWriterType.ResourceSet && this.writer.Depth == 2) {
 await this.writer.WriteEndAsync().ConfigureAwait(false);
 await this.writer.WriteEndAsync().ConfigureAwait(false);
 }

@@ -68,4 +68,9 @@ internal class ResponseStreamTarget : ResponseTarget
 		// Returns the stream's own task, so callers that await it wait for the real flush.
 		return _response.OutputStream.FlushAsync();
 	}
+
+	/// <summary>
+	///   Completes the part: writes its status line and headers when no body was written.
+	/// </summary>
+	internal Task CompleteAsync() => FlushAsync();
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Agent.DAL
 {
-    [JsonObject(MemberSerialization.Default)]
+    [JsonObject(MemberSerialization.OptOut)]
     public sealed class Action
     {
         public Action()
@@ -21,7 +21,7 @@ namespace Galdezo.Agent.DAL
         [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
         public Dictionary<string, object> Settings { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfNull)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public Filters Filters { get; set; }
         
         [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Agent.DAL
 {
-    [JsonObject(MemberSerialization.Default)]
+    [JsonObject(MemberSerialization.OptOut)]
     public sealed class ActionSet
     {
         public ActionSet()
@@ -15,21 +15,21 @@ namespace Galdezo.Agent.DAL
         public Guid ID { get; set; }
         public int Type { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfNull)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public string Name { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfNull)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public string Collection { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+        [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
         public bool IgnoreErrors { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+        [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
         public bool SingleAction { get; set; }
 
         public int Frequency { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfNull)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public Filters Filters { get; set; }
 
         [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]

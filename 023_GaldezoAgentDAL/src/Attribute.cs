@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Agent.DAL
 {
-    [JsonObject(MemberSerialization.Default)]
+    [JsonObject(MemberSerialization.OptOut)]
     public sealed class Attribute
     {
         public Attribute()
@@ -13,7 +13,7 @@ namespace Galdezo.Agent.DAL
 
         public string ID { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfNull)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public EntityRef Link { get; set; }
 
         [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]

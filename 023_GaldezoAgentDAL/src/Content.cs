@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Agent.DAL
 {
-    [JsonObject(MemberSerialization.Default)]
+    [JsonObject(MemberSerialization.OptOut)]
     public sealed class Content : DataObject<Guid>
     {
         public Content() : base(DataObjectState.New, SequentialGuid.NewGuid())

@@ -3,7 +3,7 @@ using Galdezo.Json;
 
 namespace Galdezo.Agent.DAL
 {
-    [JsonObject(MemberSerialization.Default)]
+    [JsonObject(MemberSerialization.OptOut)]
     [JsonDerivedType(typeof(ContentRef), nameof(ContentRef))]
     public class EntityRef
     {
@@ -14,11 +14,11 @@ namespace Galdezo.Agent.DAL
         public Guid ID { get; set; }
         public int Type { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfNull)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public string Name { get; set; }
     }
 
-    [JsonObject(MemberSerialization.Default)]
+    [JsonObject(MemberSerialization.OptOut)]
     public sealed class ContentRef : EntityRef
     {
         public ContentRef()

@@ -3,7 +3,7 @@ using Galdezo.Json;
 
 namespace Galdezo.Agent.DAL
 {
-    [JsonObject(MemberSerialization.Default)]
+    [JsonObject(MemberSerialization.OptOut)]
     public sealed class Credential
     {
         public Credential()

@@ -9,7 +9,7 @@ namespace Galdezo.Agent.DAL
 	    {
 	    }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfZero)]
+        [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
         public new DataObjectState ObjectState
         {
             get

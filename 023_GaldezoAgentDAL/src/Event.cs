@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Agent.DAL
 {
-    [JsonObject(MemberSerialization.Default)]
+    [JsonObject(MemberSerialization.OptOut)]
     public sealed class Event : DataObject<Guid>
     {
         public Event() : base(DataObjectState.New, SequentialGuid.NewGuid())
@@ -22,11 +22,11 @@ namespace Galdezo.Agent.DAL
         public int Type { get; set; }
         public int Status { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfNull)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public string Identity { get; set; }
         public DateTime CreatedAt { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.IfNull)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public Dictionary<string, object> Details { get; set; }
         public bool Sent { get; set; }
 
@@ -77,7 +77,7 @@ namespace Galdezo.Agent.DAL
                 i.Sent = true;
 
                 Database.Events.Update(i, JsonQuery.Equal(nameof(Event.ID), i.ID));
-                events.Add(i.InstanceSelf<Event>(Galdezo.Cache.CacheAccess.Commands));
+                events.Add(i.InstanceSelf<Event>(Galdezo.Cache.CacheAccess.ReadWrite));
             }
 
             return events;

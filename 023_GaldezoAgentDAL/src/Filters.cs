@@ -9,7 +9,7 @@ namespace Galdezo.Agent.DAL
 		[JsonProperty( Ignore = IgnoreCondition.WhenEmpty, Name = "Sets" )]
 		public List<FilterSet> Sets { get; private set; } = new List<FilterSet>();
 
-		[JsonProperty( Ignore = IgnoreCondition.WhenDefault, Name = "Operator" )]
+		[JsonProperty( Ignore = IgnoreCondition.IfDefaultValue, Name = "Operator" )]
 		public int Operator { get; set; }
 	}
 }

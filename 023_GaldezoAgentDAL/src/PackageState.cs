@@ -8,7 +8,7 @@ namespace Galdezo.Agent.DAL
 {
 	public sealed class PackageStateActionSet
 	{
-		[JsonProperty( Ignore = IgnoreCondition.Never, Name = "FromDatabase" )]
+		[JsonProperty( Ignore = IgnoreCondition.Default, Name = "FromDatabase" )]
 		public bool FromDatabase { get; set; } = true;
 
 		[JsonProperty( Ignore = IgnoreCondition.Default, Name = "Status" )]

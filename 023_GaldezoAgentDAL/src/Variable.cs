@@ -11,7 +11,7 @@ namespace Galdezo.Agent.DAL
 		[JsonProperty( Ignore = IgnoreCondition.WhenNull, Name = "Value" )]
 		public string Value { get; set; }
 
-		[JsonProperty( Ignore = IgnoreCondition.WhenDefault, Name = "Sensitive" )]
+		[JsonProperty( Ignore = IgnoreCondition.IfDefaultValue, Name = "Sensitive" )]
 		public bool Sensitive { get; set; }
 
 		[JsonProperty( Ignore = IgnoreCondition.WhenNull, Name = "Path" )]

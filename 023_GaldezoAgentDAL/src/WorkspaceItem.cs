@@ -9,28 +9,28 @@ namespace Galdezo.Agent.DAL;
 public sealed class WorkspaceItem
 {
     public String ID { get; set; }
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public String Collection { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public EntityRef Package { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public EntityRef Source { get; set; }
 
     public String Name { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public ContentRef Icon { get; set; }
 
     public String Type { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public String AlternativeName { get; set; }
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public String Excerpt { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public String Description { get; set; }
 
     [JsonProperty(Ignore = IgnoreCondition.WhenWriting)]
@@ -70,18 +70,18 @@ public sealed class WorkspaceItem
 
     public Int32 LaunchCount { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public DateTime? LastLaunch { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public WorkspaceItemSnapshot Snapshot { get; set; }
     public WorkspaceItemIcons Icons { get; set; }
     public WorkspaceItemRating Rating { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.InAndOut)]
+    [JsonProperty(Ignore = IgnoreCondition.Always)]
     public List<Guid> Tags { get; private set; } = new(8);
 
-    [JsonProperty(Ignore = IgnoreCondition.InAndOut)]
+    [JsonProperty(Ignore = IgnoreCondition.Always)]
     public List<Guid> Categories { get; private set; } = new(8);
 
     [JsonObject]

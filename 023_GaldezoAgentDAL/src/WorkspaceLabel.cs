@@ -8,13 +8,13 @@ public class WorkspaceLabel
 {
     public Guid ID { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public ContentRef Icon { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public String Name { get; set; }
     public String Color { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public String Description { get; set; }
 }

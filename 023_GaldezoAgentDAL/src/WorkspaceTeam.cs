@@ -8,12 +8,12 @@ public sealed class WorkspaceTeam
 {
     public Guid ID { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public ContentRef Icon { get; set; }
 
     public String Name { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.Never)]
+    [JsonProperty(Ignore = IgnoreCondition.Default)]
     public String Description { get; set; }
 
     [JsonProperty(Ignore = IgnoreCondition.WhenWriting)]

@@ -20,22 +20,22 @@ public sealed class Zone : DataObject<Guid>
     public DateTime UpdatedAt { get; set; }
     public Boolean AgentAuthenticated { get; set; }
 
-    [JsonProperty(Ignore = IgnoreCondition.InAndOut)]
+    [JsonProperty(Ignore = IgnoreCondition.Always)]
     public List<Variable> Variables { get; private set; } = new(16);
 
-    [JsonProperty(Ignore = IgnoreCondition.InAndOut)]
+    [JsonProperty(Ignore = IgnoreCondition.Always)]
     public List<Context> Contexts { get; private set; } = new(16);
 
-    [JsonProperty(Ignore = IgnoreCondition.InAndOut)]
+    [JsonProperty(Ignore = IgnoreCondition.Always)]
     public List<Credential> Credentials { get; private set; } = new(16);
 
-    [JsonProperty(Ignore = IgnoreCondition.InAndOut)]
+    [JsonProperty(Ignore = IgnoreCondition.Always)]
     public List<Setting> Settings { get; private set; } = new(64);
 
-    [JsonProperty(Ignore = IgnoreCondition.InAndOut)]
+    [JsonProperty(Ignore = IgnoreCondition.Always)]
     public List<Trigger> Triggers { get; private set; } = new(16);
 
-    [JsonProperty(Ignore = IgnoreCondition.InAndOut)]
+    [JsonProperty(Ignore = IgnoreCondition.Always)]
     public JsonWebKeySet KeySet { get; set; } = new();
 }
 

@@ -26,7 +26,7 @@ namespace Galdezo.API.ServerAgent.V1
 		/// <summary>
 		/// The wire name is singular while the property is plural; keep the literal when renaming.
 		/// </summary>
-		[JsonProperty(Name="ignoreError", Ignore=IgnoreCondition.WhenDefault)]
+		[JsonProperty(Name="ignoreError", Ignore=IgnoreCondition.IfDefaultValue)]
 		public bool IgnoreErrors { get; set; }
 
 		[JsonProperty(Name="data", Ignore=IgnoreCondition.WhenEmpty)]

@@ -26,10 +26,10 @@ namespace Galdezo.API.ServerAgent.V1
 		[JsonProperty(Name="collection", Ignore=IgnoreCondition.WhenNull)]
 		public string Collection { get; set; }
 
-		[JsonProperty(Name="ignoreError", Ignore=IgnoreCondition.WhenDefault)]
+		[JsonProperty(Name="ignoreError", Ignore=IgnoreCondition.IfDefaultValue)]
 		public bool IgnoreErrors { get; set; }
 
-		[JsonProperty(Name="singleAction", Ignore=IgnoreCondition.WhenDefault)]
+		[JsonProperty(Name="singleAction", Ignore=IgnoreCondition.IfDefaultValue)]
 		public bool SingleAction { get; set; }
 
 		/// <summary>

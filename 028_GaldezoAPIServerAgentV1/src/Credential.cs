@@ -13,13 +13,13 @@ namespace Galdezo.API.ServerAgent.V1
 		[JsonProperty(Name="credentialId")]
 		public Guid ID { get; set; }
 
-		[JsonProperty(Name="type", Ignore=IgnoreCondition.WhenDefault)]
+		[JsonProperty(Name="type", Ignore=IgnoreCondition.IfDefaultValue)]
 		public int Type { get; set; }
 
 		[JsonProperty(Name="name", Ignore=IgnoreCondition.WhenNull)]
 		public string Name { get; set; }
 
-		[JsonProperty(Name="requireUsername", Ignore=IgnoreCondition.WhenDefault)]
+		[JsonProperty(Name="requireUsername", Ignore=IgnoreCondition.IfDefaultValue)]
 		public bool RequireUserName { get; set; }
 
 		[JsonProperty(Name="username", Ignore=IgnoreCondition.WhenNull)]

@@ -21,7 +21,7 @@ namespace Galdezo.API.ServerAgent.V1
 		/// <summary>
 		/// A stage of 0 is left out, so 0 and absent read the same.
 		/// </summary>
-		[JsonProperty(Name="stage", Ignore=IgnoreCondition.WhenDefault)]
+		[JsonProperty(Name="stage", Ignore=IgnoreCondition.IfDefaultValue)]
 		public int Stage { get; set; }
 	}
 }

@@ -23,7 +23,7 @@ namespace Galdezo.API.ServerAgent.V1
 		/// <summary>
 		/// An operator of 0 is left out, so 0 and absent mean the same.
 		/// </summary>
-		[JsonProperty(Name="operator", Ignore=IgnoreCondition.WhenDefault)]
+		[JsonProperty(Name="operator", Ignore=IgnoreCondition.IfDefaultValue)]
 		public int Operator { get; set; }
 
 		/// <summary>

@@ -15,7 +15,7 @@ namespace Galdezo.API.ServerAgent.V1
 		/// <summary>
 		/// Type 0 is omitted, so readers must treat a missing type as 0.
 		/// </summary>
-		[JsonProperty(Name="type", Ignore=IgnoreCondition.WhenDefault)]
+		[JsonProperty(Name="type", Ignore=IgnoreCondition.IfDefaultValue)]
 		public int Type { get; set; }
 
 		[JsonProperty(Name="name", Ignore=IgnoreCondition.WhenNull)]

@@ -37,7 +37,7 @@ namespace Galdezo.API.ServerAgent.V1
 			/// <summary>
 			/// A prefix length of 0 is left out, so it cannot be told apart from an unset value.
 			/// </summary>
-			[JsonProperty(Name="prefixLength", Ignore=IgnoreCondition.WhenDefault)]
+			[JsonProperty(Name="prefixLength", Ignore=IgnoreCondition.IfDefaultValue)]
 			public int PrefixLength { get; set; }
 
 			[JsonProperty(Name="dnsSuffix", Ignore=IgnoreCondition.WhenNull)]
@@ -76,7 +76,7 @@ namespace Galdezo.API.ServerAgent.V1
 			/// <summary>
 			/// Type 0 is omitted.
 			/// </summary>
-			[JsonProperty(Name="type", Ignore=IgnoreCondition.WhenDefault)]
+			[JsonProperty(Name="type", Ignore=IgnoreCondition.IfDefaultValue)]
 			public int Type { get; set; }
 
 			[JsonProperty(Name="name", Ignore=IgnoreCondition.WhenNull)]

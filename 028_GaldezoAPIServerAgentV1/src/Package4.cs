@@ -21,7 +21,7 @@ namespace Galdezo.API.ServerAgent.V1
         [JsonProperty(Name = "enabled")]
         public bool Enabled { get; set; } = true;
 
-        [JsonProperty(Name = "offline", Ignore = IgnoreCondition.WhenEmptyOrFalse)]
+        [JsonProperty(Name = "offline", Ignore = IgnoreCondition.WhenEmpty)]
         public bool Offline { get; set; }
 
         public Package4() { }

@@ -23,7 +23,7 @@ namespace Galdezo.API.ServerAgent.V1
         /// <summary>
         /// Defaults to Updated. A zero Flags value is left out of the JSON.
         /// </summary>
-        [JsonProperty(Name = "flags", Ignore = IgnoreCondition.WhenEmptyOrFalse)]
+        [JsonProperty(Name = "flags", Ignore = IgnoreCondition.WhenEmpty)]
         public PackageUpdateFlag Flags { get; set; } = PackageUpdateFlag.Updated;
 
         [JsonProperty(Name = "snapshots", Ignore = IgnoreCondition.WhenEmpty)]
@@ -41,7 +41,7 @@ namespace Galdezo.API.ServerAgent.V1
             /// <summary>
             /// Zero by default, so "flags" is omitted unless a flag is set.
             /// </summary>
-            [JsonProperty(Name = "flags", Ignore = IgnoreCondition.WhenEmptyOrFalse)]
+            [JsonProperty(Name = "flags", Ignore = IgnoreCondition.WhenEmpty)]
             public PackageSnapshotUpdateFlag Flags { get; set; }
 
             [JsonProperty(Name = "data4", Ignore = IgnoreCondition.WhenNull)]

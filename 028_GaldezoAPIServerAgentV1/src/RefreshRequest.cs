@@ -19,7 +19,7 @@ namespace Galdezo.API.ServerAgent.V1
         [JsonProperty(Name = "version")]
         public Version Version { get; set; }
 
-        [JsonProperty(Name = "flags", Ignore = IgnoreCondition.WhenEmptyOrFalse)]
+        [JsonProperty(Name = "flags", Ignore = IgnoreCondition.WhenEmpty)]
         public RefreshFlags Flags { get; set; }
 
         [JsonProperty(Name = "zone", Ignore = IgnoreCondition.WhenNull)]
@@ -48,7 +48,7 @@ namespace Galdezo.API.ServerAgent.V1
             /// <summary>
             /// A zero Type (User) is left out, so an absent "type" reads back as User.
             /// </summary>
-            [JsonProperty(Name = "type", Ignore = IgnoreCondition.WhenEmptyOrFalse)]
+            [JsonProperty(Name = "type", Ignore = IgnoreCondition.WhenEmpty)]
             public RegistrationType Type { get; set; }
 
             [JsonProperty(Name = "username", Ignore = IgnoreCondition.WhenNull)]

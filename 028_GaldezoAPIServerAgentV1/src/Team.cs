@@ -26,11 +26,11 @@ public class Team
 	public string Description { get; set; }
 
 	/// <summary>True if team can be updated</summary>
-	[JsonProperty("updatable", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("updatable", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Updatable { get; set; }
 
 	/// <summary>True if the team can be removed</summary>
-	[JsonProperty("removable", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("removable", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Removable { get; set; }
 
 	#endregion

@@ -14,10 +14,10 @@ namespace Galdezo.API.ServerAgent.V1
         /// EntityId, entityType, delay and order drop out of the JSON when they hold an empty Guid
         /// or zero, so an absent key reads back as that default.
         /// </summary>
-        [JsonProperty(Name = "entityId", Ignore = IgnoreCondition.WhenEmptyOrFalse)]
+        [JsonProperty(Name = "entityId", Ignore = IgnoreCondition.WhenEmpty)]
         public Guid Entity { get; set; }
 
-        [JsonProperty(Name = "entityType", Ignore = IgnoreCondition.WhenEmptyOrFalse)]
+        [JsonProperty(Name = "entityType", Ignore = IgnoreCondition.WhenEmpty)]
         public int EntityType { get; set; }
 
         [JsonProperty(Name = "data", Ignore = IgnoreCondition.WhenNull)]
@@ -26,10 +26,10 @@ namespace Galdezo.API.ServerAgent.V1
         [JsonProperty(Name = "settings", Ignore = IgnoreCondition.WhenNull)]
         public Dictionary<string, object> Settings { get; set; }
 
-        [JsonProperty(Name = "delay", Ignore = IgnoreCondition.WhenEmptyOrFalse)]
+        [JsonProperty(Name = "delay", Ignore = IgnoreCondition.WhenEmpty)]
         public int Delay { get; set; }
 
-        [JsonProperty(Name = "order", Ignore = IgnoreCondition.WhenEmptyOrFalse)]
+        [JsonProperty(Name = "order", Ignore = IgnoreCondition.WhenEmpty)]
         public int Order { get; set; }
     }
 }

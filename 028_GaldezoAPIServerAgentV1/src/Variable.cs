@@ -17,7 +17,7 @@ namespace Galdezo.API.ServerAgent.V1
         /// <summary>
         /// Written only when true.
         /// </summary>
-        [JsonProperty(Name = "sensitive", Ignore = IgnoreCondition.WhenEmptyOrFalse)]
+        [JsonProperty(Name = "sensitive", Ignore = IgnoreCondition.WhenEmpty)]
         public bool Sensitive { get; set; }
 
         [JsonProperty(Name = "path", Ignore = IgnoreCondition.WhenNull)]

@@ -51,11 +51,11 @@ public class WorkspaceItem
 	public ContentRef Icon { get; set; }
 
 	/// <summary>True if the workspace item will launch automatically</summary>
-	[JsonProperty("autoLaunch", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("autoLaunch", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool AutoLaunch { get; set; }
 
 	/// <summary>True if the workspace item is favorited by the user</summary>
-	[JsonProperty("favorite", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("favorite", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Favorite { get; set; }
 
 	/// <summary>Snapshot info for the workspace item</summary>
@@ -63,7 +63,7 @@ public class WorkspaceItem
 	public SnapshotInfo Snapshot { get; set; }
 
 	/// <summary>Flags indicating new state of item</summary>
-	[JsonProperty("new", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("new", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool New { get; set; }
 
 	/// <summary>State of the workspace item</summary>
@@ -75,27 +75,27 @@ public class WorkspaceItem
 	public int Position { get; set; }
 
 	/// <summary>True if the item is editable by the user</summary>
-	[JsonProperty("editable", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("editable", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Editable { get; set; }
 
 	/// <summary>True if the item can be favorited</summary>
-	[JsonProperty("favorable", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("favorable", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Favorable { get; set; }
 
 	/// <summary>True if the item can be auto launched</summary>
-	[JsonProperty("autoLaunchable", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("autoLaunchable", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool AutoLaunchable { get; set; }
 
 	/// <summary>True if item can be renamed</summary>
-	[JsonProperty("renamable", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("renamable", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Renamable { get; set; }
 
 	/// <summary>True if item can be updated</summary>
-	[JsonProperty("updatable", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("updatable", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Updatable { get; set; }
 
 	/// <summary>True if the item can be removed</summary>
-	[JsonProperty("removable", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("removable", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Removable { get; set; }
 
 	/// <summary>Rating info of the workspace item</summary>
@@ -103,11 +103,11 @@ public class WorkspaceItem
 	public RatingInfo Rating { get; set; }
 
 	/// <summary>True if the workspace item requries internet</summary>
-	[JsonProperty("web", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("web", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Web { get; set; }
 
 	/// <summary>True if the workspace item can run offline</summary>
-	[JsonProperty("offline", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("offline", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Offline { get; set; }
 
 	/// <summary>Tags for the item</summary>
@@ -123,7 +123,7 @@ public class WorkspaceItem
 	public IconsInfo Icons { get; set; }
 
 	/// <summary>Number of times item has been launched</summary>
-	[JsonProperty("launchCount", Ignore = IgnoreCondition.WhenFalse)]
+	[JsonProperty("launchCount", Ignore = IgnoreCondition.IfDefaultValue)]
 	public int LaunchCount { get; set; }
 
 	/// <summary>Time when the workspace item was last launched by the user</summary>
@@ -147,23 +147,23 @@ public class WorkspaceItem
 	public class IconsInfo
 	{
 		/// <summary>True if in workspace</summary>
-		[JsonProperty("workspace", Ignore = IgnoreCondition.WhenFalse)]
+		[JsonProperty("workspace", Ignore = IgnoreCondition.IfDefaultValue)]
 		public bool Workspace { get; set; }
 
 		/// <summary>True if on desktop</summary>
-		[JsonProperty("desktop", Ignore = IgnoreCondition.WhenFalse)]
+		[JsonProperty("desktop", Ignore = IgnoreCondition.IfDefaultValue)]
 		public bool Desktop { get; set; }
 
 		/// <summary>True if on taskbar</summary>
-		[JsonProperty("taskBar", Ignore = IgnoreCondition.WhenFalse)]
+		[JsonProperty("taskBar", Ignore = IgnoreCondition.IfDefaultValue)]
 		public bool Taskbar { get; set; }
 
 		/// <summary>True if in start menu</summary>
-		[JsonProperty("startMenu", Ignore = IgnoreCondition.WhenFalse)]
+		[JsonProperty("startMenu", Ignore = IgnoreCondition.IfDefaultValue)]
 		public bool StartMenu { get; set; }
 
 		/// <summary>True if on mac desktop</summary>
-		[JsonProperty("macDesktop", Ignore = IgnoreCondition.WhenFalse)]
+		[JsonProperty("macDesktop", Ignore = IgnoreCondition.IfDefaultValue)]
 		public bool MacDesktop { get; set; }
 	}
 
@@ -172,7 +172,7 @@ public class WorkspaceItem
 	public class RatingInfo
 	{
 		/// <summary>Total rating from 0-100.</summary>
-		[JsonProperty("total", Ignore = IgnoreCondition.WhenFalse)]
+		[JsonProperty("total", Ignore = IgnoreCondition.IfDefaultValue)]
 		public byte Total { get; set; }
 
 		/// <summary>Personal rating from 0-100.</summary>

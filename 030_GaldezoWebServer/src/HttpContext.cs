@@ -37,5 +37,6 @@ namespace Galdezo.WebServer
 
         protected internal abstract Task AcceptWebSocketAsync(string subProtocol);
         public abstract Task<bool> TemplateRequestAsync(string path, IDictionary<string, object> templateInput = null);
+        public bool TemplateRequest(string path, IDictionary<string, object> templateInput = null) => TemplateRequestAsync(path, templateInput).GetAwaiter().GetResult();
     }
 }

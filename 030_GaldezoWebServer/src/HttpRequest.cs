@@ -1,5 +1,5 @@
-using Galdezo.Common.AsyncEvents;
-using Galdezo.Common.MonitorStream;
+using static Galdezo.Common.AsyncEvents;
+using static Galdezo.Common.MonitorStream;
 using System;
 using System.Collections.Specialized;
 using System.IO;

@@ -153,7 +153,7 @@ protected override async Task HandleRequestAsync(HttpContext httpContext) {
 				"default-src 'self' data:; style-src 'self' 'unsafe-inline'; script-src 'self' 'unsafe-inline'; frame-ancestors 'self'";
 		response.Headers["Date"] = timestamp;
 
-		if(request.Method != "HEAD")
+		if(request.Method == "HEAD")
 			return;
 
 		try {
@@ -207,7 +207,7 @@ protected override async Task HandleRequestAsync(HttpContext httpContext) {
 		response.AddHeader("Content-Encoding", "gzip");
 	}
 
-	if(request.Method != "HEAD") {
+	if(request.Method == "HEAD") {
 		return;
 	}
 

@@ -34,7 +34,7 @@ internal static class StaticFileCache
     // Cache - Files
     internal static CachedFile GetFile(string path)
     {
-        return Files.GetOrAdd(path, CacheBehavior.LoadOnAccess);
+        return Files.GetOrAdd(path, CacheBehavior.Valid);
     }
 
 

@@ -147,7 +147,7 @@ namespace Galdezo.Jwt
 
             using (var stream = new MemoryStream(cipherText))
             {
-                if (this.header.KeyMode == EncryptionMode.AesCbc)
+                if (this.header.KeyMode == JweKeyMode.CbcHmac)
                 {
                     if (header.Encryption == JweEncryption.A128CBC_HS256)
                     {
@@ -179,7 +179,11 @@ namespace Galdezo.Jwt
                             throw new InvalidOperationException();
                         }
                     }
-                    else if (header.Algorithm == JweAlgorithm.RSA_1_5 || header.Algorithm == JweAlgorithm.RSA_OAEP)
+                    else if (header.Algorithm == JweAlgorithm.A128KW)
+                    {
+                        key = AesKeyWrap.Unwrap(key ?? throw new InvalidOperationException(), encryptedContentKey);
+                    }
+                    else if (header.Algorithm == JweAlgorithm.RSA1_5 || header.Algorithm == JweAlgorithm.RSA_OAEP)
                     {
                         if (algo is RSA rsa)
                         {
@@ -237,7 +241,7 @@ namespace Galdezo.Jwt
                             {
                                 deflator = new DeflateStream(crypto, CompressionMode.Decompress);
                             }
-                            else if (header.Compression == JweCompression.NONE)
+                            else if (header.Compression == JweCompression.None)
                             {
                                 deflator = null;
                             }
@@ -320,12 +324,20 @@ namespace Galdezo.Jwt
 
             var random = RandomNumberGenerator.Create();
 
+            // With A128KW the given key wraps a fresh content key.
+            byte[] keyEncryptionKey = null;
+            if (this.header.Algorithm == JweAlgorithm.A128KW)
+            {
+                keyEncryptionKey = key ?? throw new InvalidOperationException();
+                key = null;
+            }
+
             var header = this.header.SerializeHeader();
             byte[] challengeKey = null, integrityCheckValue = null, cipherText = null;
 
             using (var stream = new MemoryStream(1024))
             {
-                if (this.header.KeyMode == EncryptionMode.AesCbc)
+                if (this.header.KeyMode == JweKeyMode.CbcHmac)
                 {
                     int encryptionKeyBitSize;
                     int integrityKeyBitSize;
@@ -392,7 +404,7 @@ namespace Galdezo.Jwt
                             {
                                 deflator = new DeflateStream(crypto, CompressionMode.Compress);
                             }
-                            else if (this.header.Compression == JweCompression.NONE)
+                            else if (this.header.Compression == JweCompression.None)
                             {
                                 deflator = null;
                             }
@@ -426,7 +438,11 @@ namespace Galdezo.Jwt
             {
                 encryptedContentKey = null;
             }
-            else if (this.header.Algorithm == JweAlgorithm.RSA_1_5 || this.header.Algorithm == JweAlgorithm.RSA_OAEP)
+            else if (this.header.Algorithm == JweAlgorithm.A128KW)
+            {
+                encryptedContentKey = AesKeyWrap.Wrap(keyEncryptionKey, key);
+            }
+            else if (this.header.Algorithm == JweAlgorithm.RSA1_5 || this.header.Algorithm == JweAlgorithm.RSA_OAEP)
             {
                 if (encryptionAlgorithm is RSA rsa)
                 {

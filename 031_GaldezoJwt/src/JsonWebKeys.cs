@@ -15,7 +15,7 @@ namespace Galdezo.Jwt
         /// <summary>
         /// "kid" (Key ID) Parameter
         /// </summary>
-        [JsonProperty(Name = "kid", Ignore = IgnoreCondition.NullOrEmpty)]
+        [JsonProperty(Name = "kid", Ignore = IgnoreCondition.WhenEmpty)]
         public string Id { get; set; }
 
         /// <summary>
@@ -27,49 +27,49 @@ namespace Galdezo.Jwt
         /// <summary>
         /// Intended usage.
         /// </summary>
-        [JsonProperty(Name = "use", Ignore = IgnoreCondition.NullOrEmpty)]
+        [JsonProperty(Name = "use", Ignore = IgnoreCondition.WhenEmpty)]
         public string Usage { get; set; }
 
         /// <summary>
         /// "n" (Modulus) Paramete
         /// </summary>
-        [JsonProperty(Name = "n", Ignore = IgnoreCondition.NullOrEmpty)]
+        [JsonProperty(Name = "n", Ignore = IgnoreCondition.WhenEmpty)]
         public string Modulus { get; set; }
 
         /// <summary>
         /// "e" (Exponent) Parameter
         /// </summary>
-        [JsonProperty(Name = "e", Ignore = IgnoreCondition.NullOrEmpty)]
+        [JsonProperty(Name = "e", Ignore = IgnoreCondition.WhenEmpty)]
         public string PublicExponent { get; set; }
 
         /// <summary>
         /// "d" (Private exponent) Parameter
         /// </summary>
-        [JsonProperty(Name = "d", Ignore = IgnoreCondition.NullOrEmpty)]
+        [JsonProperty(Name = "d", Ignore = IgnoreCondition.WhenEmpty)]
         public string PrivateExponent { get; set; }
 
         /// <summary>
         /// "crv"
         /// </summary>
-        [JsonProperty(Name = "crv", Ignore = IgnoreCondition.NullOrEmpty)]
+        [JsonProperty(Name = "crv", Ignore = IgnoreCondition.WhenEmpty)]
         public string EllipticCurveType { get; set; }
 
         /// <summary>
         /// "x"
         /// </summary>
-        [JsonProperty(Name = "x", Ignore = IgnoreCondition.NullOrEmpty)]
+        [JsonProperty(Name = "x", Ignore = IgnoreCondition.WhenEmpty)]
         public string X { get; set; }
 
         /// <summary>
         /// "y"
         /// </summary>
-        [JsonProperty(Name = "y", Ignore = IgnoreCondition.NullOrEmpty)]
+        [JsonProperty(Name = "y", Ignore = IgnoreCondition.WhenEmpty)]
         public string Y { get; set; }
 
         /// <summary>
         /// "x5c" (X.509 Certificate Chain) Parameter.
         /// </summary>
-        [JsonProperty(Name = "x5c", Ignore = IgnoreCondition.NullOrEmpty)]
+        [JsonProperty(Name = "x5c", Ignore = IgnoreCondition.WhenEmpty)]
         public string[] Chain { get; set; }
 
         public bool Set(X509Certificate2 certificate, bool setPrivateKey)

@@ -62,9 +62,31 @@ namespace Galdezo.Jwt
             throw new InvalidDataException();
         }
 
+        /// <summary>
+        /// Parses a token and verifies (JWS) or decrypts (JWE) it with a shared key.
+        /// </summary>
+        public static JsonWebToken Parse(byte[] key, string token)
+        {
+            string[] components = token.Split('.');
+            if (components.Length == 3)
+            {
+                JsonWebSignature jws = new JsonWebSignature(components);
+                jws.VerifySignature(key);
+                return jws;
+            }
+            else if (components.Length == 5)
+            {
+                JsonWebEncryption jwe = new JsonWebEncryption(components);
+                jwe.Decrypt(key);
+                return jwe;
+            }
+
+            throw new InvalidDataException();
+        }
+
         internal class BaseHeader
         {
-            [JsonProperty(Name = "typ", Ignore = IgnoreCondition.AlwaysIfNull)]
+            [JsonProperty(Name = "typ", Ignore = IgnoreCondition.WhenNull)]
             internal string type;
         }
     }

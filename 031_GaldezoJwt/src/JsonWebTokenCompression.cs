@@ -3,7 +3,7 @@ namespace Galdezo.Jwt;
 /// <summary>
 /// Algorithms used to compress data.
 /// </summary>
-public enum JsonWebTokenCompression
+public enum JweCompression
 {
     /// <summary>
     /// No compression applied.

@@ -83,6 +83,9 @@ namespace Galdezo.Jwt
                 case "dir":
                     alg = JweAlgorithm.Direct;
                     break;
+                case "A128KW":
+                    alg = JweAlgorithm.A128KW;
+                    break;
                 default:
                     throw new InvalidDataException($"JsonWebSignature.Header doesn't support algorithm {header.algorithm}");
             }
@@ -147,6 +150,9 @@ namespace Galdezo.Jwt
                 case JweAlgorithm.Direct:
                     header.algorithm = "dir";
                     break;
+                case JweAlgorithm.A128KW:
+                    header.algorithm = "A128KW";
+                    break;
             }
 
             switch (Encryption)
@@ -180,11 +186,11 @@ namespace Galdezo.Jwt
         {
             [JsonProperty(Name = "alg", Required = true)]
             internal string algorithm;
-            [JsonProperty(Name = "kid", Ignore = IgnoreCondition.AlwaysIfNull)]
+            [JsonProperty(Name = "kid", Ignore = IgnoreCondition.WhenNull)]
             internal string keyId;
             [JsonProperty(Name = "enc", Required = true)]
             internal string encryption;
-            [JsonProperty(Name = "zip", Ignore = IgnoreCondition.AlwaysIfNull)]
+            [JsonProperty(Name = "zip", Ignore = IgnoreCondition.WhenNull)]
             internal string compression;
         }
     }

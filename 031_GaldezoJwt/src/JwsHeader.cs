@@ -135,13 +135,13 @@ namespace Galdezo.Jwt
 
         private sealed class JwsHeaderModel : JsonWebToken.BaseHeader
         {
-            [JsonProperty(Name = "kid", Ignore = IgnoreCondition.AlwaysIfNull)]
+            [JsonProperty(Name = "kid", Ignore = IgnoreCondition.WhenNull)]
             internal string keyId;
-            [JsonProperty(Name = "url", Ignore = IgnoreCondition.AlwaysIfNull)]
+            [JsonProperty(Name = "url", Ignore = IgnoreCondition.WhenNull)]
             internal string url;
-            [JsonProperty(Name = "nonce", Ignore = IgnoreCondition.AlwaysIfNull)]
+            [JsonProperty(Name = "nonce", Ignore = IgnoreCondition.WhenNull)]
             internal string nonce;
-            [JsonProperty(Name = "jwk", Ignore = IgnoreCondition.AlwaysIfNull)]
+            [JsonProperty(Name = "jwk", Ignore = IgnoreCondition.WhenNull)]
             internal JsonWebKey jwk;
             [JsonProperty(Name = "alg", Required = true)]
             internal string algorithm = "none";

@@ -526,7 +526,7 @@ namespace Galdezo.Acme
                 {
                     RSAParameters privateParameters = (AccountCertificate.PublicKey.Key as RSACryptoServiceProvider).ExportParameters(false);
 
-                    signature.Header.Jwk = new Jwk() { KeyType = "RSA", Exponent = Base64Url.Encode(privateParameters.Exponent), Modulus = Base64Url.Encode(privateParameters.Modulus) };
+                    signature.Header.Jwk = new JsonWebKey() { Type = "RSA", PublicExponent = Base64Url.Encode(privateParameters.Exponent), Modulus = Base64Url.Encode(privateParameters.Modulus) };
                 }
                 
                 signature.Sign((RSACryptoServiceProvider)AccountCertificate.PrivateKey);

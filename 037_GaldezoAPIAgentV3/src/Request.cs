@@ -22,7 +22,7 @@ using ATT = Galdezo.Json.JsonObjectAttribute;
 #pragma warning disable IDE1006 // Naming Styles
 namespace Galdezo.API.Agent.V3 {
   public static class Request {
-    static OC json = new OC() {CallConstructor = EmptyConstructor, DictionaryFormat = DictionaryFormat.Array, EnumFormat = Names, MemberSerialization = Default, NameConversion = StrictCamelBack};
+    static OC json = new OC() {CallConstructor = Always, DictionaryFormat = DictionaryFormat.Array, EnumFormat = EnumFormat.String, MemberSerialization = OptOut, NameConversion = StrictCamelBack};
 
     static string token;
     static Uri zone = new Uri("http://localhost");
@@ -242,7 +242,7 @@ namespace Galdezo.API.Agent.V3 {
       }
     }
 
-    [ATT(MemberSerialization = Default)]
+    [ATT(MemberSerialization = OptOut)]
     class ListResponse<T> {
       public List<T> Value = new List<T>();
     }

@@ -328,16 +328,16 @@ namespace Galdezo.API.Server.V2
             [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public Common.Content icon;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool autoLaunch;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool favorite;
 
             [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public RefreshWorkspaceItemSnapshotResponse snapshot;
 
-            [JsonProperty(Name = "new", Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Name = "new", Ignore = IgnoreCondition.IfDefaultValue)]
             public bool @new;
 
             [JsonProperty]
@@ -346,31 +346,31 @@ namespace Galdezo.API.Server.V2
             [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public int? position;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool editable;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool favorable;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool autoLaunchable;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool renamable;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool updatable;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool removable;
 
             [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public RefreshWorkspaceItemRatingResponse rating;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool web;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool offline;
 
             [JsonProperty]
@@ -442,10 +442,10 @@ namespace Galdezo.API.Server.V2
             [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public string description;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool updatable;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool removable;
         }
 
@@ -556,7 +556,7 @@ namespace Galdezo.API.Server.V2
             [JsonProperty]
             public string name;
 
-            [JsonProperty(Ignore = IgnoreCondition.IfFalse)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool requireUsername;
 
             [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]

@@ -46,18 +46,18 @@ internal class ServerZone
     {
         // Setup JSON options
         JsonObject = new JsonObjectContract {
-            DictionaryFormat = DictionaryFormat.SplitPairs,
+            DictionaryFormat = DictionaryFormat.Array,
             MemberSerialization = MemberSerialization.OptOut,
             NameConversion = JsonNameConverter.StrictCamelBack,
-            DateTimeFormat = DateTimeFormat.ISO8601
+            DateTimeFormat = DateTimeFormat.Iso8601
         };
 
         // Setup caching
         ClusterCache = new CacheProvider<string, ServerZone>(
-            fetchCallback: ClusterFetchCallback,
-            expiresAfterAccess: (int)TimeSpan.FromMinutes(5).TotalMilliseconds,
-            expiresAfterCreate: (int)TimeSpan.FromHours(8).TotalSeconds,
-            expiresEvery: (int)TimeSpan.FromMinutes(30).TotalMilliseconds);
+            null, ClusterFetchCallback,
+            timeout: (int)TimeSpan.FromMinutes(5).TotalMilliseconds,
+            cleaninterval: (int)TimeSpan.FromHours(8).TotalSeconds,
+            refreshIntervalInMs: (int)TimeSpan.FromMinutes(30).TotalMilliseconds);
 
         NetworkChange.NetworkAddressChanged += NetworkAddressChanged;
 
@@ -224,7 +224,7 @@ internal class ServerZone
 
     internal static ServerZone GetZoneByUri(string uri)
     {
-        return ClusterCache.GetOrAdd(uri, expiresAction: CacheBehavior.Reset);
+        return ClusterCache.GetOrAdd(uri, CacheBehavior.Valid);
     }
 
     private static void NetworkAddressChanged(object sender, EventArgs e)

@@ -15,6 +15,11 @@ namespace Galdezo.AzureStorage
             private set => code = value;
         }
 
+        /// <summary>
+        /// The HTTP status of the failed request.
+        /// </summary>
+        public HttpStatusCode HttpStatus { get; private set; }
+
         internal AzureStorageException( string code, string message, Exception innerException ) :
             base( message, innerException )
         {
@@ -86,6 +91,7 @@ namespace Galdezo.AzureStorage
 
             //construct the exception
             storageException = new AzureStorageException( code, message, webException );
+            storageException.HttpStatus = ( webException.Response as HttpWebResponse )?.StatusCode ?? 0;
             foreach( KeyValuePair<object, object> entry in XmlErrors )
             {
                 storageException.Data.Add( entry.Key, entry.Value );

@@ -96,7 +96,7 @@ namespace Galdezo.AzureStorage
             LeaseStatus = (BlobService.LeaseStatus)Enum.Parse( typeof( BlobService.LeaseStatus ), webResponse.Headers.Get( "x-ms-lease-status" ) ?? "unknown", true );
             LeaseState = (BlobService.LeaseState)Enum.Parse( typeof( BlobService.LeaseState ), webResponse.Headers.Get( "x-ms-lease-state" ) ?? "unknown", true );
             LeaseDuration = (BlobService.LeaseDuration)Enum.Parse( typeof( BlobService.LeaseDuration ), webResponse.Headers.Get( "x-ms-lease-duration" ) ?? "unknown", true );
-            BlobPublicAccess = (BlobService.BlobPublicAccess)Enum.Parse( typeof( BlobService.BlobPublicAccess ), webResponse.Headers.Get( AzureStorageService.HeaderNameBlobPublicAccess ) ?? "false", true );
+            BlobPublicAccess = (BlobService.BlobPublicAccess)Enum.Parse( typeof( BlobService.BlobPublicAccess ), webResponse.Headers.Get( AzureStorageService.HeaderNameBlobPublicAccess ) ?? "None", true );
             HasImmutabilityPolicy = Convert.ToBoolean( webResponse.Headers.Get( AzureStorageService.HeaderNameBlobVersionHasImmutabilityPolicy ) ?? "false" );
             HasLegalHold = Convert.ToBoolean( webResponse.Headers.Get( AzureStorageService.HeaderNameBlobLegalHold ) ?? "false" );
 

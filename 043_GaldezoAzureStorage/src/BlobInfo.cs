@@ -238,6 +238,16 @@ namespace Galdezo.AzureStorage
         public Dictionary<string, string> Metadata { get; internal set; } = new Dictionary<string, string>();
 
         /// <summary>
+        /// The virtual directory of the blob in a listing, ending with '/'.
+        /// </summary>
+        public string Prefix { get; internal set; }
+
+        /// <summary>
+        /// Container, prefix and name of the blob in a listing.
+        /// </summary>
+        public string Path { get; internal set; }
+
+        /// <summary>
         /// Initializes a new clean instance of the <see cref="BlobInfo"/> class.
         /// </summary>
         internal BlobInfo() { }

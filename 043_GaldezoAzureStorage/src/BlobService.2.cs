@@ -14,6 +14,7 @@ namespace Galdezo.AzureStorage
     {
         #region Instance methodss
 
+#if BLOBSERVICE_COPIES // also in BlobService.cs, whose copy is built (its callers pass a lease id, not a snapshot id)
         /// <summary>
         /// Get blob.
         /// </summary>
@@ -25,7 +26,9 @@ namespace Galdezo.AzureStorage
         {
             return await GetBlobAsync(containerName, blobName, null, ignoreCache).ConfigureAwait(false);
         }
+#endif
 
+#if BLOBSERVICE_COPIES // also in BlobService.cs, whose copy is built (its callers pass a lease id, not a snapshot id)
         /// <summary>
         /// Get blob.
         /// </summary>
@@ -69,7 +72,9 @@ namespace Galdezo.AzureStorage
                 }
             }
         }
+#endif
 
+#if BLOBSERVICE_COPIES // also in BlobService.cs, whose copy is built (its callers pass a lease id, not a snapshot id)
         /// <summary>
         /// Get blob information.
         /// </summary>
@@ -80,7 +85,9 @@ namespace Galdezo.AzureStorage
         {
             return await GetBlobInfoAsync(containerName, blobName, null).ConfigureAwait(false);
         }
+#endif
 
+#if BLOBSERVICE_COPIES // also in BlobService.cs, whose copy is built (its callers pass a lease id, not a snapshot id)
         /// <summary>
         /// Get blob information.
         /// </summary>
@@ -120,7 +127,9 @@ namespace Galdezo.AzureStorage
                 }
             }
         }
+#endif
 
+#if BLOBSERVICE_COPIES // also in BlobService.cs, whose copy is built (its callers pass a lease id, not a snapshot id)
         /// <summary>
         /// Get container information.
         /// </summary>
@@ -130,7 +139,9 @@ namespace Galdezo.AzureStorage
         {
             return await GetBlobContainerInfoAsync(containerName, null).ConfigureAwait(false);
         }
+#endif
 
+#if BLOBSERVICE_COPIES // also in BlobService.cs, whose copy is built (its callers pass a lease id, not a snapshot id)
         /// <summary>
         /// Get container information.
         /// </summary>
@@ -169,7 +180,9 @@ namespace Galdezo.AzureStorage
                 }
             }
         }
+#endif
 
+#if BLOBSERVICE_COPIES // also in BlobService.cs, whose copy is built (its callers pass a lease id, not a snapshot id)
         /// <summary>
         /// Delete blob.
         /// </summary>
@@ -180,7 +193,9 @@ namespace Galdezo.AzureStorage
         {
             return await DeleteBlobAsync(containerName, blobName, null).ConfigureAwait(false);
         }
+#endif
 
+#if BLOBSERVICE_COPIES // also in BlobService.cs, whose copy is built (its callers pass a lease id, not a snapshot id)
         /// <summary>
         /// Delete blob.
         /// </summary>
@@ -220,6 +235,7 @@ namespace Galdezo.AzureStorage
                 }
             }
         }
+#endif
         #endregion
 
         /// <summary>
@@ -331,7 +347,7 @@ namespace Galdezo.AzureStorage
 
                     try
                     {
-                        service.PutBlobAsync(containerName, blobName, buffer, size, options, blockId).GetAwaiter().GetResult();
+                        service.PutBlockAsync(containerName, blobName, buffer, size, options, blockId).GetAwaiter().GetResult();
                     }
                     catch
                     {

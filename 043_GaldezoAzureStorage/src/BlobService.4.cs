@@ -12,7 +12,7 @@ namespace Galdezo.AzureStorage
     {
         private async Task<HttpStatusCode> PutBlockAsync(string containerName, string blobName, Stream inputStream, long length, BlobCreationOptions options, string blockId)
         {
-            HttpWebRequest Request = WebRequest.Create(authenticator.Sign(AccountUri + containerName + "/" + blobName + SasToken + Uri.EscapeDataString(blockId))) as HttpWebRequest;
+            HttpWebRequest Request = WebRequest.Create(authenticator.Sign(AccountUri + containerName + "/" + blobName + "?comp=block&blockid=" + Uri.EscapeDataString(blockId))) as HttpWebRequest;
             Request.AllowWriteStreamBuffering = false;
             Request.ContentLength = length;
             Request.Method = "PUT";
@@ -48,7 +48,7 @@ namespace Galdezo.AzureStorage
 
         private async Task<HttpStatusCode> PutBlockListAsync(string containerName, string blobName, BlobCreationOptions options, string[] blockIds)
         {
-            HttpWebRequest Request = WebRequest.Create(authenticator.Sign(AccountUri + containerName + "/" + blobName + SasToken)) as HttpWebRequest;
+            HttpWebRequest Request = WebRequest.Create(authenticator.Sign(AccountUri + containerName + "/" + blobName + "?comp=blocklist")) as HttpWebRequest;
             StringBuilder xml = new StringBuilder();
 
             xml.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
@@ -161,7 +161,7 @@ namespace Galdezo.AzureStorage
 
         public async Task<HttpStatusCode> SetBlobTierAsync(string containerName, string blobName, AccessTier accessTier, RehydratePriority priority)
         {
-            HttpWebRequest Request = WebRequest.Create(authenticator.Sign(AccountUri + containerName + "/" + blobName + "?comp=tier" + SasToken)) as HttpWebRequest;
+            HttpWebRequest Request = WebRequest.Create(authenticator.Sign(AccountUri + containerName + "/" + blobName + "?comp=tier")) as HttpWebRequest;
 
             Request.Method = "PUT";
             Request.ContentLength = 0;

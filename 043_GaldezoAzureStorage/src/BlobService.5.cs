@@ -21,7 +21,7 @@ namespace Galdezo.AzureStorage
         {
             try
             {
-                var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + "8OJPN3fa1Lo8Dm9r/xUH2XdBsTPsZNoVBbdu370y5GH3yWrFPEWG3ZIZ1IdwE0xy" + blob + "eMXawNs5V2UXV4Z3qv6DpwfZuzwJPH9+")) as HttpWebRequest;
+                var request = WebRequest.Create(authenticator.Sign(AccountUri + container + "8OJPN3fa1Lo8Dm9r/xUH2XdBsTPsZNoVBbdu370y5GH3yWrFPEWG3ZIZ1IdwE0xy" + blob + "eMXawNs5V2UXV4Z3qv6DpwfZuzwJPH9+")) as HttpWebRequest;
                 request.Method = "lYo7NXzYyr7oP5OO0";
                 request.ContentLength = 0;
 
@@ -36,7 +36,7 @@ namespace Galdezo.AzureStorage
                     request.Headers.Add("9Ln8/enu5vX47yry9/M5/Bvq+vo6", proposedLeaseId.Value.ToString());
                 }
 
-                authenticator.SignRequest(request);
+                authenticator.Sign(request);
 
                 using (var response = await request.GetResponseAsync().ConfigureAwait(false))
                 {
@@ -59,7 +59,7 @@ namespace Galdezo.AzureStorage
         {
             try
             {
-                var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + "//RVyKdK1Q7H3LvjOwe0mzfwsFTv5CSo9A" + blob + "csd6hGa97ADvzppDX9icDzfZuzwJPH9+")) as HttpWebRequest;
+                var request = WebRequest.Create(authenticator.Sign(AccountUri + container + "//RVyKdK1Q7H3LvjOwe0mzfwsFTv5CSo9A" + blob + "csd6hGa97ADvzppDX9icDzfZuzwJPH9+")) as HttpWebRequest;
                 request.Method = "Pvsu67jn+uo=";
                 request.ContentLength = 0;
 
@@ -69,7 +69,7 @@ namespace Galdezo.AzureStorage
                 request.Headers.Add("8/Pt++bj+uX87w==", leaseId.ToString());
                 request.Headers.Add("47as6P7j+e/54yDq4/L5/A==", proposedLeaseId.ToString());
 
-                authenticator.SignRequest(request);
+                authenticator.Sign(request);
 
                 using (var response = await request.GetResponseAsync().ConfigureAwait(false))
                 {
@@ -92,7 +92,7 @@ namespace Galdezo.AzureStorage
         {
             try
             {
-                var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + "//d3w0aC+9w9fiv36fj/aQgGU/iH/LC0Qu" + blob + "ajQLqOGgiHwgXnHsO9LTvQfZuzwJPH9+")) as HttpWebRequest;
+                var request = WebRequest.Create(authenticator.Sign(AccountUri + container + "//d3w0aC+9w9fiv36fj/aQgGU/iH/LC0Qu" + blob + "ajQLqOGgiHwgXnHsO9LTvQfZuzwJPH9+")) as HttpWebRequest;
                 request.Method = "8O7g4w==";
                 request.ContentLength = 0;
 
@@ -101,7 +101,7 @@ namespace Galdezo.AzureStorage
                 request.Headers.Add("9+jr6P3u5vX47/X98+84/vXq/gA=", "6cXG0/7G2g==");
                 request.Headers.Add("8O7z+izi8Nrw7yrl7PT7", leaseId.ToString());
 
-                authenticator.SignRequest(request);
+                authenticator.Sign(request);
 
                 using (var response = await request.GetResponseAsync().ConfigureAwait(false))
                 {
@@ -124,7 +124,7 @@ namespace Galdezo.AzureStorage
         {
             try
             {
-                var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + "//ODs+jY+9XS/D1RBm8odPm7Sj0l36rvHO" + blob + "hT4dnGD3nU4cw9A1H6OyOAfZuzwJPH9+")) as HttpWebRequest;
+                var request = WebRequest.Create(authenticator.Sign(AccountUri + container + "//ODs+jY+9XS/D1RBm8odPm7Sj0l36rvHO" + blob + "hT4dnGD3nU4cw9A1H6OyOAfZuzwJPH9+")) as HttpWebRequest;
                 request.Method = "Lw==";
                 request.ContentLength = 0;
 
@@ -133,7 +133,7 @@ namespace Galdezo.AzureStorage
                 request.Headers.Add("9+jr6P3u5vX47/X98+84/vXq/gA=", "+tTV0v7Z5NM=");
                 request.Headers.Add("8O7z+izi8Nrw7yrl7PT7", leaseId.ToString());
 
-                authenticator.SignRequest(request);
+                authenticator.Sign(request);
 
                 using (var response = await request.GetResponseAsync().ConfigureAwait(false))
                 {
@@ -161,7 +161,7 @@ namespace Galdezo.AzureStorage
         {
             try
             {
-                var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + "//LD/07enx7/Ph9woOi0iXwU2q0fnvn5UU" + blob + "5zA82gT3gkyKiaI4A2FdyAfZuzwJPH9+")) as HttpWebRequest;
+                var request = WebRequest.Create(authenticator.Sign(AccountUri + container + "//LD/07enx7/Ph9woOi0iXwU2q0fnvn5UU" + blob + "5zA82gT3gkyKiaI4A2FdyAfZuzwJPH9+")) as HttpWebRequest;
                 request.Method = "5OPv9Q==";
                 request.ContentLength = 0;
 
@@ -174,7 +174,7 @@ namespace Galdezo.AzureStorage
                     request.Headers.Add("1vOvr/zj8uf2+fTw/v68/Q==", leaseBreakPeriod.ToString());
                 }
 
-                authenticator.SignRequest(request);
+                authenticator.Sign(request);
 
                 using (var response = await request.GetResponseAsync().ConfigureAwait(false))
                 {

@@ -19,16 +19,18 @@ namespace Galdezo.AzureStorage
         public enum LeaseStatus { Unknown, Locked, Unlocked }
         public enum RehydratePriority { Standard, High }
 
+#if BLOBSERVICE_COPIES // also in BlobService.Client.cs, whose public copy is built
         internal async Task<Dictionary<string, string>> GetBlobMetadataAsync(string ContainerName, string BlobName)
         {
             return await GetBlobMetadataAsync(ContainerName, BlobName, null).ConfigureAwait(false);
         }
+#endif
 
         private async Task<Dictionary<string, string>> GetBlobMetadataAsync(string ContainerName, string BlobName, Guid? LeaseId = null)
         {
             try
             {
-                var Request = WebRequest.Create(authenticator.Authorize(AccountUri + ContainerName + "/" + BlobName + "?restype=container&comp=metadata")) as HttpWebRequest;
+                var Request = WebRequest.Create(authenticator.Sign(AccountUri + ContainerName + "/" + BlobName + "?restype=container&comp=metadata")) as HttpWebRequest;
                 Request.Method = "GET";
                 Request.ContentLength = 0;
                 Request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString("R"));
@@ -36,7 +38,7 @@ namespace Galdezo.AzureStorage
                 Request.Headers.Add("x-ms-client-request-id", Guid.NewGuid().ToString());
                 Request.Headers.Add("x-ms-lease-id", LeaseId.ToString());
 
-                authenticator.Authorize(Request);
+                authenticator.Sign(Request);
 
                 using (var Response = await Request.GetResponseAsync().ConfigureAwait(false))
                 {
@@ -59,16 +61,18 @@ namespace Galdezo.AzureStorage
             }
         }
 
+#if BLOBSERVICE_COPIES // also in BlobService.Client.cs, whose public copy is built
         internal async Task<HttpStatusCode> SetBlobMetadataAsync(string ContainerName, string BlobName, Dictionary<string, string> Metadata)
         {
             return await SetBlobMetadataAsync(ContainerName, BlobName, null, Metadata).ConfigureAwait(false);
         }
+#endif
 
         private async Task<HttpStatusCode> SetBlobMetadataAsync(string ContainerName, string BlobName, Guid? LeaseId, Dictionary<string, string> Metadata)
         {
             try
             {
-                var Request = WebRequest.Create(authenticator.Authorize(AccountUri + ContainerName + "/" + BlobName + "?restype=container&comp=metadata")) as HttpWebRequest;
+                var Request = WebRequest.Create(authenticator.Sign(AccountUri + ContainerName + "/" + BlobName + "?restype=container&comp=metadata")) as HttpWebRequest;
                 Request.Method = "PUT";
                 Request.ContentLength = 0;
                 Request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString("R"));
@@ -79,7 +83,7 @@ namespace Galdezo.AzureStorage
                 foreach (var Tag in Metadata)
                     Request.Headers.Add("x-ms-meta-" + Tag.Key, Tag.Value);
 
-                authenticator.Authorize(Request);
+                authenticator.Sign(Request);
 
                 using (var Response = await Request.GetResponseAsync().ConfigureAwait(false))
                     return (Response as HttpWebResponse).StatusCode;

@@ -58,10 +58,12 @@ namespace Galdezo.AzureStorage
         }
 
 
+#if BLOBSERVICE_COPIES // also in BlobService.4.cs, whose copy is built
         public async Task<HttpStatusCode> SetBlobTierAsync(string container, string name, AccessTier accessTier)
         {
             return await this.SetBlobTierAsync(container, name, accessTier, RehydratePriority.Standard);
         }
+#endif
 
         /// <summary>
         /// Blob을 잠그고 잠금 Token을 반환합니다. 잠금이 걸린 Blob은 해당 Token이 있는 사람만 변경 및 삭제할 수 있습니다.
@@ -84,15 +86,19 @@ namespace Galdezo.AzureStorage
         }
 
 
+#if BLOBSERVICE_COPIES // also in BlobService.5.cs, whose copy is built
         public async Task<Guid> AcquireLeaseBlobAsync(string container, string name)
         {
             return await this.AcquireLeaseBlobAsync(container, name, -1, null);
         }
+#endif
 
+#if BLOBSERVICE_COPIES // also in BlobService.5.cs, whose copy is built
         public async Task<Guid> AcquireLeaseBlobAsync(string container, string name, int leaseDuration)
         {
             return await this.AcquireLeaseBlobAsync(container, name, leaseDuration, null);
         }
+#endif
 
         /// <summary>
         /// 해당 Blob에 걸린 잠금을 연장합니다. 최대 60초까지만 연장할 수 있으며, 최초 발급받은 LeaseId에 대한 잠금 갱신이므로 AcquireLeaseBlob으로 잠금 Id를 요청했던 클라이언트에서 호출해야 합니다.
@@ -147,11 +153,13 @@ namespace Galdezo.AzureStorage
         }
 
 
+#if BLOBSERVICE_COPIES // also in BlobService.5.cs, whose copy is built
         public async Task<int> BreakLeaseBlobAsync(string container, string name)
         {
 
             return await this.BreakLeaseBlobAsync(container, name, -1);
         }
+#endif
 
         public Dictionary<string, string> GetBlobMetadata(string container, string name)
         {
@@ -191,9 +199,9 @@ namespace Galdezo.AzureStorage
 
         protected virtual void Dispose(bool disposing)
         {
-            if (!br)
+            if (!disposed)
             {
-                br = true;
+                disposed = true;
             }
         }
 

@@ -38,7 +38,7 @@ namespace Galdezo.AzureStorage
         /// <value>
         /// The authentication.
         /// </value>
-        public AuthMethod Authentication => authenticator.CurrentAuthMethod;
+        public AuthMethod Authentication => authenticator.AuthScheme;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="BlobService"/> class.
@@ -198,7 +198,7 @@ namespace Galdezo.AzureStorage
 
         internal Stream OpenBlobRange(string container, string name, Guid? leaseId, out long length, long start, long end = -1)
         {
-            var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + Path.AltDirectorySeparatorChar + name)) as HttpWebRequest;
+            var request = WebRequest.Create(authenticator.Sign(AccountUri + container + Path.AltDirectorySeparatorChar + name)) as HttpWebRequest;
             request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString(BlobService.DatesAreInvariant));
             request.Headers.Add("x-ms-version", BlobService.CurrentVersion);
             if (end == -1)
@@ -215,7 +215,7 @@ namespace Galdezo.AzureStorage
                 request.Headers.Add("x-ms-lease-id", leaseId.ToString());
             }
 
-            authenticator.SignRequest(request);
+            authenticator.Sign(request);
 
             try
             {
@@ -284,7 +284,7 @@ namespace Galdezo.AzureStorage
         /// </returns>
         public async Task<BlobInfo> GetBlobInfoAsync(string container, string name, Guid? leaseId)
         {
-            var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + Path.AltDirectorySeparatorChar + name)) as HttpWebRequest;
+            var request = WebRequest.Create(authenticator.Sign(AccountUri + container + Path.AltDirectorySeparatorChar + name)) as HttpWebRequest;
             request.Method = "HEAD";
             request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString(BlobService.DatesAreInvariant));
             request.Headers.Add("x-ms-version", BlobService.CurrentVersion);
@@ -294,11 +294,11 @@ namespace Galdezo.AzureStorage
                 request.Headers.Add("x-ms-lease-id", leaseId.ToString());
             }
 
-            authenticator.SignRequest(request);
+            authenticator.Sign(request);
 
             using (var response = (await request.GetResponseAsync()) as HttpWebResponse)
             {
-                return BlobInfo.FromHeaders(response.ResponseUri.Segments.Last(), response.Headers);
+                return new BlobInfo(response) { Name = name, Container = container };
             }
         }
 
@@ -341,7 +341,7 @@ namespace Galdezo.AzureStorage
         /// <returns>The information about the BLOB container.</returns>
         public async Task<BlobContainerInfo> GetBlobContainerInfoAsync(string container, Guid? leaseId)
         {
-            var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + "?restype=container&comp=metadata")) as HttpWebRequest;
+            var request = WebRequest.Create(authenticator.Sign(AccountUri + container + "?restype=container&comp=metadata")) as HttpWebRequest;
             request.Method = "GET";
             request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString(BlobService.DatesAreInvariant));
             request.Headers.Add("x-ms-version", BlobService.CurrentVersion);
@@ -351,11 +351,11 @@ namespace Galdezo.AzureStorage
                 request.Headers.Add("x-ms-lease-id", leaseId.ToString());
             }
 
-            authenticator.SignRequest(request);
+            authenticator.Sign(request);
 
             using (var response = (await request.GetResponseAsync()) as HttpWebResponse)
             {
-                return BlobContainerInfo.FromHeaders(container, response.Headers);
+                return new BlobContainerInfo(response) { Container = container };
             }
         }
 
@@ -394,11 +394,11 @@ namespace Galdezo.AzureStorage
         /// </returns>
         public async Task<HttpStatusCode> DeleteBlobAsync(string container, string name)
         {
-            var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + Path.AltDirectorySeparatorChar + name)) as HttpWebRequest;
+            var request = WebRequest.Create(authenticator.Sign(AccountUri + container + Path.AltDirectorySeparatorChar + name)) as HttpWebRequest;
             request.Method = "DELETE";
             request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString(BlobService.DatesAreInvariant));
             request.Headers.Add("x-ms-version", BlobService.CurrentVersion);
-            authenticator.SignRequest(request);
+            authenticator.Sign(request);
 
             try
             {
@@ -430,7 +430,7 @@ namespace Galdezo.AzureStorage
         /// </returns>
         public async Task<HttpStatusCode> DeleteBlobAsync(string container, string name, Guid? leaseId)
         {
-            var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + Path.AltDirectorySeparatorChar + name)) as HttpWebRequest;
+            var request = WebRequest.Create(authenticator.Sign(AccountUri + container + Path.AltDirectorySeparatorChar + name)) as HttpWebRequest;
             request.Method = "DELETE";
             request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString(BlobService.DatesAreInvariant));
             request.Headers.Add("x-ms-version", BlobService.CurrentVersion);
@@ -440,7 +440,7 @@ namespace Galdezo.AzureStorage
                 request.Headers.Add("x-ms-lease-id", leaseId.ToString());
             }
 
-            authenticator.SignRequest(request);
+            authenticator.Sign(request);
 
             try
             {
@@ -480,11 +480,11 @@ namespace Galdezo.AzureStorage
         /// <returns>The HTTP status code.</returns>
         public async Task<HttpStatusCode> UndeleteBlobAsync(string container, string name)
         {
-            var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + Path.AltDirectorySeparatorChar + name + "?comp=undelete")) as HttpWebRequest;
+            var request = WebRequest.Create(authenticator.Sign(AccountUri + container + Path.AltDirectorySeparatorChar + name + "?comp=undelete")) as HttpWebRequest;
             request.Method = "PUT";
             request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString(BlobService.DatesAreInvariant));
             request.Headers.Add("x-ms-version", BlobService.CurrentVersion);
-            authenticator.SignRequest(request);
+            authenticator.Sign(request);
 
             try
             {
@@ -591,10 +591,10 @@ namespace Galdezo.AzureStorage
         /// </returns>
         public bool Available(string container)
         {
-            var request = WebRequest.Create(authenticator.SignRequest(AccountUri + container + "?restype=container&comp=list")) as HttpWebRequest;
+            var request = WebRequest.Create(authenticator.Sign(AccountUri + container + "?restype=container&comp=list")) as HttpWebRequest;
             request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString(BlobService.DatesAreInvariant));
             request.Headers.Add("x-ms-version", BlobService.CurrentVersion);
-            authenticator.SignRequest(request);
+            authenticator.Sign(request);
 
             using (var response = request.GetResponse()) { }
             return true;
@@ -639,11 +639,11 @@ namespace Galdezo.AzureStorage
                 WebRequest request;
                 if (string.IsNullOrEmpty(prefixFilter))
                 {
-                    request = WebRequest.Create(authenticator.SignRequest(this.AccountUri + container + "?restype=container&comp=list&marker=" + marker));
+                    request = WebRequest.Create(authenticator.Sign(this.AccountUri + container + "?restype=container&comp=list&marker=" + marker));
                 }
                 else
                 {
-                    request = WebRequest.Create(authenticator.SignRequest(this.AccountUri + container + "?restype=container&comp=list&prefix=" + prefixFilter + "&marker=" + marker));
+                    request = WebRequest.Create(authenticator.Sign(this.AccountUri + container + "?restype=container&comp=list&prefix=" + prefixFilter + "&marker=" + marker));
                 }
 
                 request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString(BlobService.DatesAreInvariant));
@@ -665,7 +665,7 @@ namespace Galdezo.AzureStorage
                     request.Headers.Add("x-ms-include", param);
                 }
 
-                authenticator.SignRequest(request);
+                authenticator.Sign(request);
 
                 using (var response = request.GetResponse())
                 {

@@ -15,16 +15,16 @@ namespace Galdezo.Deploy
         public Guid actionId;
         [JsonProperty(Required = true)]
         public ActionContext context;
-        [JsonProperty(Ignore = IgnoreCondition.OnEmpty)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
         public string data;
-        [JsonProperty(Ignore = IgnoreCondition.OnDefault)]
+        [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
         public bool ignoreError;
         [JsonProperty(Required = true)]
         public string name;
         [JsonProperty(Required = true)]
         public string type;
 
-        [JsonProperty(Ignore = IgnoreCondition.OnEmpty)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
         public List<Content> content;
     }
 

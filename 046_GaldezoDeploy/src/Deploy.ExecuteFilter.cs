@@ -10,14 +10,14 @@ namespace Galdezo.Deploy
     {
         [JsonProperty(Required = true)]
         public string type;
-        [JsonProperty(Ignore = IgnoreCondition.OnEmpty)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
         public string value;
-        [JsonProperty(Ignore = IgnoreCondition.OnEmpty)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
         public string data;
-        [JsonProperty(Ignore = IgnoreCondition.OnDefault)]
+        [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
         public FilterOperator @operator;
 
-        [JsonProperty(Ignore = IgnoreCondition.OnEmpty)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
         public System.Collections.Generic.List<Content> content;
     }
 

@@ -1,7 +1,7 @@
 /// <summary>
 /// Maps directory fields to the attribute names used on the server.
 /// </summary>
-internal class AttributeNameMap {
+internal partial class AttributeNameMap {
 
 	internal UserAttributeNames UserAttributes = new UserAttributeNames();
 
@@ -12,7 +12,7 @@ internal class AttributeNameMap {
 	/// <summary>
 	/// Attribute names for user objects.
 	/// </summary>
-	internal class UserAttributeNames {
+	internal partial class UserAttributeNames {
 
 		internal string ObjectClassAttribute { get; set; }
 
@@ -73,7 +73,7 @@ internal class AttributeNameMap {
 	/// <summary>
 	/// Attribute names for group objects.
 	/// </summary>
-	internal class GroupAttributeNames {
+	internal partial class GroupAttributeNames {
 
 		internal string GroupObjectGuidAttribute { get; set; }
 
@@ -100,7 +100,7 @@ internal class AttributeNameMap {
 	/// <summary>
 	/// Attribute names for container objects.
 	/// </summary>
-	internal class ExtraAttributeNames {
+	internal partial class ExtraAttributeNames {
 
 		internal string ContainerNameAttribute { get; set; }
 

@@ -17,7 +17,7 @@ internal class ZonedConnectorContext : Galdezo.Server.Connector.ConnectorContext
         get {
             if ( zone != null )
                 return zone;
-            return zone = Zones.Resolve( EnvironmentContext.System, ZoneID, CacheBehavior.AccessCache, CacheAccess.ReadWrite );
+            return zone = Zones.Resolve( EnvironmentContext.System, ZoneID, CacheBehavior.Valid, CacheAccess.ReadWrite );
         }
     }
 

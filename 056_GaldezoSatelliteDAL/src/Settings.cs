@@ -11,11 +11,11 @@ namespace Galdezo.Satellite.DAL
     [JsonObject(MemberSerialization = MemberSerialization.OptOut)]
     public class Setting : DataObject<String>
     {
-        [JsonProperty(Ignore = IgnoreCondition.Serialize)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenWriting)]
         public Guid? Parent { get; set; }
         public String Value { get; set; }
 
-        [JsonProperty(Ignore = IgnoreCondition.WhenFalse)]
+        [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
         public virtual bool ReadOnly { get; set; }
         public Setting() : base(DataObjectState.Created, null) { }
         public Setting(String id) : base(DataObjectState.Loaded, id) { }

@@ -121,7 +121,7 @@ namespace Galdezo.Server.Auth
                 HashSet<string> scopes = ParseScopes(request.scope); Session session = environment?.Session;
                 if (session != null)
                 {
-                    session = environment.Zone.Sessions.Get(session.ID, CacheBehavior.Refresh, CacheAccess.Memory);
+                    session = environment.Zone.Sessions.Get(session.ID, CacheBehavior.Fresh, CacheAccess.Read);
                 }
                 if (session == null)
                 {

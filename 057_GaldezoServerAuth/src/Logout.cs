@@ -39,7 +39,7 @@ namespace Galdezo.Server.Auth {
                throw new OAuth2InvalidRequestException( "POST request method expected" );
 
             Session session = context?.Session;
-            Zone    zone    = context?.Zone ?? Database.System.Zones.Resolve( request.Url.Host, CacheBehavior.Bypass, CacheAccess.ReadOnly );
+            Zone    zone    = context?.Zone ?? Database.System.Zones.Resolve( request.Url.Host, CacheBehavior.Bypass, CacheAccess.Read );
             if( zone == null )
                throw new OAuth2Exception( "Server Error", "Zone not found" );
 
@@ -65,7 +65,7 @@ namespace Galdezo.Server.Auth {
                   if( session.Environment == EnvironmentType.PERSISTENT ) {
                      if( session.Type != EntityType.GUEST ) {
                         Session writableSession = session.ObjectState == DataObjectState.ReadOnly
-                           ? zone.Sessions.Get( session.ID, CacheBehavior.Refresh, CacheAccess.ReadWrite ) // wykorzystuję get do true read, inaczej session bymo nadal ej postaci z cachea
+                           ? zone.Sessions.Get( session.ID, CacheBehavior.Fresh, CacheAccess.ReadWrite ) // wykorzystuję get do true read, inaczej session bymo nadal ej postaci z cachea
                            : session;
                         writableSession.Downgrade();
                         writableSession.Commit();

@@ -121,7 +121,7 @@ namespace Galdezo.Server.Auth
         public SLO() : base("/slo")
         {
             SessionCookie = true;
-            SessionCacheBehavior = CacheBehavior.Refresh;
+            SessionCacheBehavior = CacheBehavior.Fresh;
         }
 
         /// <summary>
@@ -168,7 +168,7 @@ namespace Galdezo.Server.Auth
                 if (session != null)
                 {
                     if (!session.IsWritable)
-                        session = context.Zone.Sessions.Get(session.ID, CacheBehavior.Default, CacheAccess.Write);
+                        session = context.Zone.Sessions.Get(session.ID, CacheBehavior.Default, CacheAccess.ReadWrite);
 
                     using (new BLL.EnvironmentScope(BLL.EnvironmentContext.System))
                     {
@@ -187,7 +187,7 @@ namespace Galdezo.Server.Auth
                             }
                         }
 
-                        BLL.IdentitySource idSource = context.User?.ID != null ? context.Zone?.IdentitySources?.Instance(context.User.ID, CacheBehavior.Cached) : null;
+                        BLL.IdentitySource idSource = context.User?.ID != null ? context.Zone?.IdentitySources?.Instance(context.User.ID, CacheBehavior.Valid) : null;
 
                         if (idSource is object)
                         {

@@ -138,7 +138,7 @@ namespace Galdezo.Server.Auth {
          if( session == null ) // Session could not detected by sessionId
             session = zone.Sessions.Create( zone, EnvironmentType.PERSISTENT ); // Create new session
          else if( session.ObjectState != DataObjectState.ReadWrite ) // Re-read session in readwrite state
-            session = zone.Sessions.Get( session.ID, CacheBehavior.Refresh, CacheAccess.ReadWrite );
+            session = zone.Sessions.Get( session.ID, CacheBehavior.Fresh, CacheAccess.ReadWrite );
          return session;
       }
 

@@ -56,7 +56,7 @@ namespace Galdezo.Server.Auth
                 settings = m_settingsCache.GetOrAdd(key.ToString(), new Func<BLL.Settings>(factory.Create));
             }
 
-            return settings.List(BLL.EnvironmentContext.System, CacheBehavior.Cached, CacheAccess.Read);
+            return settings.List(BLL.EnvironmentContext.System, CacheBehavior.Valid, CacheAccess.Read);
         }
 
         /// <summary>

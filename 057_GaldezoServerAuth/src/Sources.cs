@@ -47,7 +47,7 @@ namespace Galdezo.Server.Auth
                     if (context?.Zone is null)
                         throw new OAuth2Exception("invalid_request", "Zone not found");
 
-                    foreach (BLL.IdentitySource idSource in context.Zone.IdentitySources.List(CacheBehavior.Cached, CacheAccess.Read))
+                    foreach (BLL.IdentitySource idSource in context.Zone.IdentitySources.List(CacheBehavior.Valid, CacheAccess.Read))
                     {
                         if (!idSource.Enabled)
                             continue;

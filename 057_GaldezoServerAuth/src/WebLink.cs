@@ -41,7 +41,7 @@ namespace Galdezo.Server.Auth
                 throw new OAuth2InvalidRequestException("Weblink was not found");
             }
 
-            Galdezo.Server.BLL.Action action = Actions.GetById(context, linkId, Cache.CacheBehavior.ByRequest);
+            Galdezo.Server.BLL.Action action = Actions.GetById(context, linkId, Cache.CacheBehavior.Valid);
             object enabled = null;
             if (action == null ||
                 !action.Type.Equals("web-link", StringComparison.OrdinalIgnoreCase) ||

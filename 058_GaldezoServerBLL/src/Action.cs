@@ -70,7 +70,7 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public FilterCollectionEntity Filters
         {
-            get { return FilterCollections.GetForAction(data.ID, CacheBehavior.Default, CacheAccess.None); }
+            get { return FilterCollections.GetForAction(data.ID, CacheBehavior.Default, CacheAccess.Default); }
             set 
             { 
                 if (!value.OwnerID.Equals(Guid.Empty))
@@ -280,7 +280,7 @@ session.arguments={14}",
                     if (settings.TryGetValue("group", out var guidValue))
                     {
                         // lookup group
-                        var group = context.Environment.Zone.Groups.Get(context.Environment.Elevated, guidValue.ToString(), CacheBehavior.Cached | CacheBehavior.OnMiss, CacheAccess.Read);
+                        var group = context.Environment.Zone.Groups.Get(context.Environment.Elevated, guidValue.ToString(), CacheBehavior.Valid, CacheAccess.Read);
 
                         if (group == null)
                             throw new RestBadRequestException($"Modify Group action cannot be executed, Group not found or user does not have permission to view the group.");
@@ -292,7 +292,7 @@ session.arguments={14}",
 
                         using (new EnvironmentScope(context.Environment.Elevated))
                         {
-                            var session = Find<Zone>().Sessions.Get(context.Environment.Session.ID, CacheBehavior.Cached, CacheAccess.Write);
+                            var session = Find<Zone>().Sessions.Get(context.Environment.Session.ID, CacheBehavior.Valid, CacheAccess.ReadWrite);
                             session.RefreshMemberships();
                             session.Commit();
                         }

@@ -43,7 +43,7 @@ namespace Galdezo.Server.BLL
 
         #region Properties
 
-        protected override IEntity Parent => Entities.Get<ActionSet>(EnvironmentContext.Current?.Elevated, parentId, CacheBehavior.Default, CacheAccess.ReadOnly);
+        protected override IEntity Parent => Entities.Get<ActionSet>(EnvironmentContext.Current?.Elevated, parentId, CacheBehavior.Default, CacheAccess.Read);
 
         #endregion
 
@@ -99,7 +99,7 @@ namespace Galdezo.Server.BLL
             return action;
         }
 
-        public override IEnumerable<Action> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+        public override IEnumerable<Action> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach (var entity in Authorized(context, AccessType.List, Cache.List(Galdezo.Server.DAL.Actions.List(parentId, behavior, access))))
             {
@@ -110,7 +110,7 @@ namespace Galdezo.Server.BLL
         internal ActionResult Execute(PackageContext context, CacheBehavior behavior)
         {
             ActionResult result = null;
-            var actions = new List<Galdezo.Server.BLL.Action>(List(behavior, CacheAccess.ReadOnly));
+            var actions = new List<Galdezo.Server.BLL.Action>(List(behavior, CacheAccess.Read));
 
             // Sort the actions by the position.
             actions.Sort((action1, action2) => action1.Position.CompareTo(action2.Position));
@@ -168,7 +168,7 @@ namespace Galdezo.Server.BLL
 
         #region Properties
 
-        protected override IEntity Parent => Entities.Get<PackageSnapshot>(EnvironmentContext.Current?.Elevated, parentId, CacheBehavior.Default, CacheAccess.ReadOnly);
+        protected override IEntity Parent => Entities.Get<PackageSnapshot>(EnvironmentContext.Current?.Elevated, parentId, CacheBehavior.Default, CacheAccess.Read);
 
         #endregion
 
@@ -224,7 +224,7 @@ namespace Galdezo.Server.BLL
             return actionset;
         }
 
-        public override IEnumerable<ActionSet> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+        public override IEnumerable<ActionSet> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach (var entity in Authorized(context, AccessType.List, Cache.List(Galdezo.Server.DAL.ActionSets.List(parentId, behavior, access))))
             {
@@ -235,7 +235,7 @@ namespace Galdezo.Server.BLL
         internal ActionResult Execute(PackageContext context, ActionSetType type, String collection, CacheBehavior behavior)
         {
             ActionResult result = null;
-            var actionsets = new List<Galdezo.Server.BLL.ActionSet>(List(behavior, CacheAccess.ReadOnly));
+            var actionsets = new List<Galdezo.Server.BLL.ActionSet>(List(behavior, CacheAccess.Read));
 
             // Sort the actionsets by the position.
             actionsets.Sort((actionset1, actionset2) => actionset1.Position.CompareTo(actionset2.Position));
@@ -337,7 +337,7 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public FilterCollectionEntity Filters
         {
-            get { return FilterCollections.GetByContainer(ID, CacheBehavior.Default, CacheAccess.None); }
+            get { return FilterCollections.GetByContainer(ID, CacheBehavior.Default, CacheAccess.Default); }
             set
             {
                 var container = value.ContainerId;
@@ -352,7 +352,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        public override IEntity Parent => Entities.Get<PackageSnapshot>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.ReadOnly);
+        public override IEntity Parent => Entities.Get<PackageSnapshot>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.Read);
 
         internal Guid ParentId
         {

@@ -51,7 +51,7 @@ namespace Galdezo.Server.BLL
         }
         #endregion
         #region Entity
-        public override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.PreferCache, CacheAccess.Read);
+        public override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Valid, CacheAccess.Read);
         #endregion
 
         internal Guid ParentID
@@ -77,7 +77,7 @@ namespace Galdezo.Server.BLL
         {
             if (value.GetType() != typeof(string))
                 return value;
-            if (direction == JsonDirection.FROM)
+            if (direction == JsonDirection.Deserialize)
                 return Encryption.Decrypt(data.Parent, value as string);
             return Encryption.Encrypt(data.Parent, value as string, null, true);
         }

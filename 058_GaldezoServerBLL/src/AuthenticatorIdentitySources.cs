@@ -17,7 +17,7 @@ namespace Galdezo.Server.BLL
         protected internal override AuthorizationType Authorization => AuthorizationType.Parent;
 
         internal static AuthenticatorIdentitySources Instance(Guid authenticatorID) => Common.Singleton<Guid, AuthenticatorIdentitySources>.Instance(authenticatorID, (Guid id) => new AuthenticatorIdentitySources(id));
-        protected override IEntity Parent => Entities.Get<Authenticator>(EnvironmentContext.Current?.Elevated, authenticatorID, CacheBehavior.PreferCache, CacheAccess.Read);
+        protected override IEntity Parent => Entities.Get<Authenticator>(EnvironmentContext.Current?.Elevated, authenticatorID, CacheBehavior.Valid, CacheAccess.Read);
         #endregion
 
         private AuthenticatorIdentitySources(Guid authenticatorID) => this.authenticatorID = authenticatorID;
@@ -34,7 +34,7 @@ namespace Galdezo.Server.BLL
             return null;
         }
 
-        public static IdentitySourceAuthenticator Get2(Guid parent, CacheBehavior behavior = CacheBehavior.PreferCache, CacheAccess access = CacheAccess.None)
+        public static IdentitySourceAuthenticator Get2(Guid parent, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             if (cache.Get(DAL.IdentitySourceAuthenticators.GetByParent(parent, behavior, access)) is IdentitySourceAuthenticator cachedObject)
             {
@@ -45,7 +45,7 @@ namespace Galdezo.Server.BLL
             return null;
         }
 
-        public override IEnumerable<IdentitySourceAuthenticator> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.PreferCache, CacheAccess access = CacheAccess.None)
+        public override IEnumerable<IdentitySourceAuthenticator> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach (var identitySource in Authorized(context, "authenticator.identitysource.read", cache.List(DAL.IdentitySourceAuthenticators.List(authenticatorID, behavior, access))))
                 yield return identitySource;

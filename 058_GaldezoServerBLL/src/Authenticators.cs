@@ -16,7 +16,7 @@ namespace Galdezo.Server.BLL
 
         #region EntitySet
         internal static Authenticators Instance(Guid zoneID) => Common.Singleton<Guid, Authenticators>.Instance(zoneID, (Guid id) => new Authenticators(id));
-        protected override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, zoneID, CacheBehavior.PreferCache, CacheAccess.Read);
+        protected override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, zoneID, CacheBehavior.Valid, CacheAccess.Read);
         #endregion
 
         private Authenticators(Guid zoneID) => this.zoneID = zoneID;
@@ -80,7 +80,7 @@ namespace Galdezo.Server.BLL
             return null;
         }
 
-        public override IEnumerable<Authenticator> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.PreferCache, CacheAccess access = CacheAccess.None)
+        public override IEnumerable<Authenticator> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach (var authenticator in Authorized(context, "authenticator.read", cache.List(DAL.Authenticators.List(zoneID, behavior, access))))
                 yield return authenticator;

@@ -120,7 +120,7 @@ namespace Galdezo.Server.BLL
         {
             id = workspaceItem.ID.ToString();
             cachedEntity = package;
-            cachedSnapshot = cachedEntity.Snapshots.Select((PackageEntitlementStage)workspaceItem.Stage, Galdezo.Cache.CacheBehavior.CacheOnly, Galdezo.Cache.CacheAccess.All);
+            cachedSnapshot = cachedEntity.Snapshots.Select((PackageEntitlementStage)workspaceItem.Stage, Galdezo.Cache.CacheBehavior.Valid, Galdezo.Cache.CacheAccess.Default);
             if (cachedSnapshot != null)
                 Snapshot = new PackageSnapshotSummary(cachedSnapshot);
 
@@ -149,7 +149,7 @@ namespace Galdezo.Server.BLL
             if (!Authorized(context, "item:request"))
                 throw new RestAccessDeniedException();
 
-            var security = PackageEntitlements.Get(context.Elevated, this.data.ID, Galdezo.Cache.CacheBehavior.Refresh);
+            var security = PackageEntitlements.Get(context.Elevated, this.data.ID, Galdezo.Cache.CacheBehavior.Fresh);
 
             if ((security == null) || (security.Publish == PackagePublicationMode.Public) || (security.Publish == PackagePublicationMode.Open))
                 throw new RestAccessDeniedException();

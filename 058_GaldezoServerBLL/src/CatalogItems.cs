@@ -48,7 +48,7 @@ namespace Galdezo.Server.BLL
 
                 if (input == null) return null;
 
-                foreach (var item in WorkspaceItems.List(_tenant, context.User.ID, new[] { input }, CacheBehavior.IgnoreInput, access))
+                foreach (var item in WorkspaceItems.List(_tenant, context.User.ID, new[] { input }, CacheBehavior.Default, access))
                 {
                     var entitlement = input;
 
@@ -83,14 +83,14 @@ namespace Galdezo.Server.BLL
         {            
             var entitlements = new Dictionary<Guid, PackageEntitlements.ItemInput>(32);
             var names = new HashSet<string>();
-            foreach (var ent in PackageEntitlements.List(context, false, CacheBehavior.IgnoreInput, CacheAccess.ReadOnly))
+            foreach (var ent in PackageEntitlements.List(context, false, CacheBehavior.Default, CacheAccess.Read))
             {                
                 if (!ent.InWorkspace) continue;
                 
                 entitlements.Add(ent.ID, ent);
             }
 
-            foreach (var item in WorkspaceItems.List(_tenant, context.User.ID, entitlements.Values.ToArray(), CacheBehavior.IgnoreInput, access))
+            foreach (var item in WorkspaceItems.List(_tenant, context.User.ID, entitlements.Values.ToArray(), CacheBehavior.Default, access))
             {
                 var entitlement = entitlements[item.ID];
 

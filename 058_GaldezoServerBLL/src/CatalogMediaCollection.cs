@@ -69,7 +69,7 @@ namespace Galdezo.Server.BLL
             return result;
         }
 
-        public override IEnumerable<CatalogMedia> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Normal)
+        public override IEnumerable<CatalogMedia> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             var definition = parent as CatalogItemPackage;
             if (definition == null)

@@ -114,7 +114,7 @@ namespace Galdezo.Server.BLL
             // Check parent
             if (mItem is CatalogItemPackage item)
             {
-                foreach (var question in item.Package.Questions.List(context.Elevated, behavior == CacheBehavior.OnlyCached ? CacheBehavior.RemoteThenCache : behavior, access))
+                foreach (var question in item.Package.Questions.List(context.Elevated, behavior == CacheBehavior.Valid ? CacheBehavior.Fresh : behavior, access))
                 {
                     // Create wrapper
                     CatalogQuestion catalogQuestion = new CatalogQuestion(mItem, question);

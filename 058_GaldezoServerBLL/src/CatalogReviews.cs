@@ -113,7 +113,7 @@ namespace Galdezo.Server.BLL
 			Galdezo.DAL.CacheScope.Process(ref behavior);
 
 			if (parent is CatalogItemPackage p)
-				foreach (var message in p.message.Reviews.List(context.Elevated, behavior == CacheBehavior.Refresh ? CacheBehavior.Renew : behavior, access))
+				foreach (var message in p.message.Reviews.List(context.Elevated, behavior == CacheBehavior.Fresh ? CacheBehavior.Fresh : behavior, access))
 				{
 					var review = new CatalogReview(parent, message);
 

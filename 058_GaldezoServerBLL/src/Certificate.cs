@@ -377,7 +377,7 @@ namespace Galdezo.Server.BLL
 
 				chain.Add(
 				    zone.Certificates.GetByThumbprint(
-				            EnvironmentContext.Current, x.Thumbprint, CacheBehavior.Delayed | CacheBehavior.Default)
+				            EnvironmentContext.Current, x.Thumbprint, CacheBehavior.Valid)
 				        .First());
 			}
 
@@ -948,7 +948,7 @@ namespace Galdezo.Server.BLL
 		/// Gets a list of entities which are dependent on this certificate.
 		/// </summary>
 		[RestOperation(Type = RestOperationKind.Action)]
-		public IEnumerable<EntityDependency> GetDependents() => Dependents(CacheBehavior.Delayed | CacheBehavior.Default);
+		public IEnumerable<EntityDependency> GetDependents() => Dependents(CacheBehavior.Valid);
 
 		/// <summary>
 		/// <see cref="Entity{TKey, TDal}.Parent" />.

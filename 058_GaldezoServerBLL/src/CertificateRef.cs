@@ -58,7 +58,7 @@ namespace Galdezo.Server.BLL
 
         public static EntityRef Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default)
         {
-            var certificate = Entities.Get<Certificate>(context, id, behavior, CacheAccess.ReadOnly);
+            var certificate = Entities.Get<Certificate>(context, id, behavior, CacheAccess.Read);
             if (certificate == null)
                 return new CertificateRef(id);
 

@@ -295,7 +295,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        public override IEnumerable<Certificate> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Upsert)
+        public override IEnumerable<Certificate> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadWrite)
 		{
 			foreach (var c in Authorized(context, "List", _cache.List(DAL.Certificates.List(parent, behavior, access))))
 				yield return c;
@@ -359,7 +359,7 @@ namespace Galdezo.Server.BLL
 
 			if (certificate == null || !certificate.Thumbprint.Equals(kk.Thumbprint))
 			{
-				var existing = EnvironmentContext.Current.Zone.Certificates.GetByThumbprint(EnvironmentContext.Current, kk.Thumbprint, CacheBehavior.Refresh, CacheAccess.Read).FirstOrDefault();
+				var existing = EnvironmentContext.Current.Zone.Certificates.GetByThumbprint(EnvironmentContext.Current, kk.Thumbprint, CacheBehavior.Fresh, CacheAccess.Read).FirstOrDefault();
 				if(existing != null)
 					throw new RestBadRequestException("/Methods/CertExisting");
             }
@@ -379,7 +379,7 @@ namespace Galdezo.Server.BLL
 					collection.Import(data, password ?? "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
 					foreach (var remaining in collection)
 					{
-						if (!remaining.Thumbprint.Equals(kk.Thumbprint) && GetByThumbprint(EnvironmentContext.Current, remaining.Thumbprint, CacheBehavior.Refresh, CacheAccess.Read).FirstOrDefault() == null)
+						if (!remaining.Thumbprint.Equals(kk.Thumbprint) && GetByThumbprint(EnvironmentContext.Current, remaining.Thumbprint, CacheBehavior.Fresh, CacheAccess.Read).FirstOrDefault() == null)
 						{
 							var dalcert = new Certificate(new DAL.Certificate { Parent = parent, Description = "Chain Certificate: " + tmpcert.SubjectName });
 							dalcert.RawData = remaining.Export(X509ContentType.Cert);
@@ -430,7 +430,7 @@ namespace Galdezo.Server.BLL
 					collection.Import(rawData, "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable);
 					foreach (var remaining in collection)
 					{
-						if (!remaining.Thumbprint.Equals(dalcert.Thumbprint) && GetByThumbprint(EnvironmentContext.Current, remaining.Thumbprint, CacheBehavior.Refresh, CacheAccess.Read).FirstOrDefault() == null)
+						if (!remaining.Thumbprint.Equals(dalcert.Thumbprint) && GetByThumbprint(EnvironmentContext.Current, remaining.Thumbprint, CacheBehavior.Fresh, CacheAccess.Read).FirstOrDefault() == null)
 						{
 							var dalcert2 = new Certificate(new DAL.Certificate { Parent = parent, Description = "Chain Certificate: " + dalcert.SubjectName });
 							dalcert2.RawData = remaining.Export(X509ContentType.Cert);

@@ -105,7 +105,7 @@ namespace Galdezo.Server.BLL {
 		[RestProperty]
 		public ConnectorSyncProfileSettings SyncProfile => preferences.syncProfile;
 
-		public override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, data.Parent, Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess.Write);
+		public override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, data.Parent, Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess.ReadWrite);
 		internal Guid ZoneID { get => data.Parent; set => data.Parent = value; }
 		internal Guid? TargetID => data.Target;
 
@@ -242,7 +242,7 @@ namespace Galdezo.Server.BLL {
 			var package = context._Package;
 			var zone = context._Zone ?? Parent as Zone;
 
-			var template = zone.MailTemplates.Get(EnvironmentContext.System, type, "default", Galdezo.Cache.CacheBehavior.Static);
+			var template = zone.MailTemplates.Get(EnvironmentContext.System, type, "default", Galdezo.Cache.CacheBehavior.Valid);
 			if(template == null)
 				return;
 

@@ -91,7 +91,7 @@ namespace Galdezo.Server.BLL
                 // Check the linked object
                 if (attribute.Link.HasValue && attribute.Link.Value.Equals(id))
                 {
-                    return zone.Packages.Get(id, Galdezo.Cache.CacheBehavior.Cached, Galdezo.Cache.CacheAccess.Read);
+                    return zone.Packages.Get(id, Galdezo.Cache.CacheBehavior.Valid, Galdezo.Cache.CacheAccess.Read);
                 }    
             }
             return null;
@@ -106,7 +106,7 @@ namespace Galdezo.Server.BLL
         /// </summary>
         /// <param name="behavior">List to force access to the storage unit instead of relying on cached values</param>
         /// <returns>Return all packages linked to the connector</returns>
-        public override IEnumerable<Package> List(EnvironmentContext context, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Cached, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Read)
+        public override IEnumerable<Package> List(EnvironmentContext context, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Read)
         {
             // Get the parent zone
             Zone zone = this.Parent.Find<Zone>();

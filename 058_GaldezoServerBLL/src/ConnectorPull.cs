@@ -426,7 +426,7 @@ namespace Galdezo.Server.BLL
                 {
 					if (context.StorePackageStage != StorePackageStage.Create)
 					{
-						package = context.ResultThrow.Packages.Query(name, Cache.CacheBehavior.Default, Cache.CacheAccess.Write);
+						package = context.ResultThrow.Packages.Query(name, Cache.CacheBehavior.Default, Cache.CacheAccess.ReadWrite);
 						
 						package.Name = context.Merge(@"package.name", package.Name, name);
 						if (context.GetMergeBehavior(@"package.icon") == MergeBehavior.Synchronize) package.Icon = icon;
@@ -1184,7 +1184,7 @@ namespace Galdezo.Server.BLL
 			switch (context.StorePackageStage)
 			{
 				case StorePackageStage.Update:
-					snapshot = package.Snapshots.Get(PackageEntitlementStage.Development, Cache.CacheBehavior.Default, Cache.CacheAccess.Write);
+					snapshot = package.Snapshots.Get(PackageEntitlementStage.Development, Cache.CacheBehavior.Default, Cache.CacheAccess.ReadWrite);
 					break;
 			}
 
@@ -1314,12 +1314,12 @@ namespace Galdezo.Server.BLL
 					{
 						// Group entitlement.
 						case IdentityType.Group:
-							resource = context.ResultThrow.Contexts.Get(j.Identity.Name, Cache.CacheBehavior.All, Cache.CacheAccess.Shared);
+							resource = context.ResultThrow.Contexts.Get(j.Identity.Name, Cache.CacheBehavior.Valid, Cache.CacheAccess.Read);
 							break;
 
 						// Computer entitlement.
 						case IdentityType.Computer:
-							resource = context.ResultThrow.Collections.Get(j.Identity.Name, Cache.CacheBehavior.All, Cache.CacheAccess.Shared);
+							resource = context.ResultThrow.Collections.Get(j.Identity.Name, Cache.CacheBehavior.Valid, Cache.CacheAccess.Read);
 							break;
 					}
 
@@ -1383,7 +1383,7 @@ namespace Galdezo.Server.BLL
 				}
 			}
 
-			foreach (var j in entitlements.List(EnvironmentContext.System, Cache.CacheBehavior.None, Cache.CacheAccess.Write))
+			foreach (var j in entitlements.List(EnvironmentContext.System, Cache.CacheBehavior.Default, Cache.CacheAccess.ReadWrite))
 			{
 				if (!j.Managed || updates.Contains(j.ID))
 					continue;
@@ -1420,15 +1420,15 @@ namespace Galdezo.Server.BLL
 					switch (reference.Type)
 					{
 						case EntityType.Context:
-                            resource = context.ResultThrow.Contexts.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Shared);
+                            resource = context.ResultThrow.Contexts.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 
 						case EntityType.Package:
-							resource = context.ResultThrow.Packages.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Shared);
+							resource = context.ResultThrow.Packages.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 
 						case EntityType.Credential:
-							resource = context.ResultThrow.Credentials.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Shared);
+							resource = context.ResultThrow.Credentials.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 					}
 
@@ -1440,15 +1440,15 @@ namespace Galdezo.Server.BLL
 					switch (named.Type)
 					{
 						case EntityType.Context:
-							resource = context.ResultThrow.Contexts.Get(named.Name, Cache.CacheBehavior.Default, Cache.CacheAccess.Shared);
+							resource = context.ResultThrow.Contexts.Get(named.Name, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 
 						case EntityType.Package:
-							resource = context.ResultThrow.Packages.Query(ConvertPackageName(named.Name), Cache.CacheBehavior.Default, Cache.CacheAccess.Shared);
+							resource = context.ResultThrow.Packages.Query(ConvertPackageName(named.Name), Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 
 						case EntityType.Credential:
-							resource = context.ResultThrow.Credentials.Get(named.Name, Cache.CacheBehavior.Default, Cache.CacheAccess.Shared);
+							resource = context.ResultThrow.Credentials.Get(named.Name, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 					}
 

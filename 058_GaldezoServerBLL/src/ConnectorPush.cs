@@ -112,7 +112,7 @@ namespace Galdezo.Server.BLL
 				return;
 			}
 
-			foreach( EntityAttribute a in collection.List( CacheBehavior.AllowFallback ) )
+			foreach( EntityAttribute a in collection.List( CacheBehavior.Stale ) )
 			{
 				set.Add( CreateAttribute( c, a ) );
 			}
@@ -125,7 +125,7 @@ namespace Galdezo.Server.BLL
 				return;
 			}
 
-			foreach( Variable v in collection.List( CacheBehavior.AllowFallback ) )
+			foreach( Variable v in collection.List( CacheBehavior.Stale ) )
 			{
 				if( v.Type != VariableType.Static )
 				{
@@ -143,7 +143,7 @@ namespace Galdezo.Server.BLL
 				return;
 			}
 
-			foreach( Variable v in collection.List( CacheBehavior.AllowFallback ) )
+			foreach( Variable v in collection.List( CacheBehavior.Stale ) )
 			{
 				if( v.Type != VariableType.Static )
 				{
@@ -170,7 +170,7 @@ namespace Galdezo.Server.BLL
 				return;
 			}
 
-			foreach( Filter f in collection.List( CacheBehavior.AllowFallback ) )
+			foreach( Filter f in collection.List( CacheBehavior.Stale ) )
 			{
 				set.Add( CreateFilter( c, f ) );
 			}
@@ -194,7 +194,7 @@ namespace Galdezo.Server.BLL
 
 			list.Operator = filterCollection.Operator;
 
-			foreach( FilterSet s in filterCollection.Sets.List( CacheBehavior.Default | CacheBehavior.AllowFallback ) )
+			foreach( FilterSet s in filterCollection.Sets.List( CacheBehavior.Stale ) )
 			{
 				list.Sets.Add( CreateFilterSet( c, s ) );
 			}
@@ -217,7 +217,7 @@ namespace Galdezo.Server.BLL
 				return;
 			}
 
-			List<Action> data = collection.List( CacheBehavior.AllowFallback ).ToList();
+			List<Action> data = collection.List( CacheBehavior.Stale ).ToList();
 
 			data.Sort( ( x, y ) => x.Position.CompareTo( y.Position ) );
 
@@ -244,7 +244,7 @@ namespace Galdezo.Server.BLL
 				return;
 			}
 
-			foreach( ActionSet s in collection.List( CacheBehavior.AllowFallback ) )
+			foreach( ActionSet s in collection.List( CacheBehavior.Stale ) )
 			{
 				list.Add( CreateActionSet( c, s ) );
 			}
@@ -301,7 +301,7 @@ namespace Galdezo.Server.BLL
 			{
 				Galdezo.Server.Connector.Package connectorPackage = snapshot != null ? CreatePackage( context, report, package, snapshot ) : null;
 
-				EntityAttribute attribute = package.Attributes.Get( PackageSnapshot.AttributeIdentifier + ID.ToString(), CacheBehavior.Default, CacheAccess.Write );
+				EntityAttribute attribute = package.Attributes.Get( PackageSnapshot.AttributeIdentifier + ID.ToString(), CacheBehavior.Default, CacheAccess.ReadWrite );
 				SyncReport pull = GetProvider()?.Update( context, attribute?.Settings[ConnectorScopedPackage.AttributeProviderReference] as string, connectorPackage );
 
 				if( pull != null )
@@ -316,7 +316,7 @@ namespace Galdezo.Server.BLL
 						}
 						else
 						{
-							package.Attributes.Get( PackageSnapshot.AttributeIdentifier + ID.ToString(), CacheBehavior.Default, CacheAccess.Write )?.Delete();
+							package.Attributes.Get( PackageSnapshot.AttributeIdentifier + ID.ToString(), CacheBehavior.Default, CacheAccess.ReadWrite )?.Delete();
 						}
 					}
 				}

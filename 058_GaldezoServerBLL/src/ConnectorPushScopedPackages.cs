@@ -78,7 +78,7 @@ namespace Galdezo.Server.BLL
         }
 
         /// <inheritdoc />
-        public override IEnumerable<ConnectorPush.PackageScope> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Normal)
+        public override IEnumerable<ConnectorPush.PackageScope> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             Zone zone = Parent.Find<Zone>();
             if (zone == null)

@@ -19,7 +19,7 @@ namespace Galdezo.Server.BLL
 		public String[] Identities { set; get; } = new String[0];
 
 		[RestProperty]
-		[JsonProperty( Ignore = IgnoreCondition.Deserialize )]
+		[JsonProperty( Ignore = IgnoreCondition.WhenReading )]
 		public IdentityRef[] IdentityRefs
 		{
 			get
@@ -28,7 +28,7 @@ namespace Galdezo.Server.BLL
 
 				for( int i = 0; i < Identities.Length; i++ )
 				{
-					identityRefs[i] = IdentityRef.Get( EnvironmentContext.System, Identities[i], IdentityRefType.All, Cache.CacheBehavior.Default | Cache.CacheBehavior.AllowFallback );
+					identityRefs[i] = IdentityRef.Get( EnvironmentContext.System, Identities[i], IdentityRefType.All, Cache.CacheBehavior.Stale );
 				}
 
 				return identityRefs;

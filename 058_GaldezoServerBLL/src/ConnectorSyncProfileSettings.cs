@@ -44,7 +44,7 @@ namespace Galdezo.Server.BLL
         }
 
         /// <inheritdoc />
-        public override ConnectorSyncProfileSetting Get(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Normal)
+        public override ConnectorSyncProfileSetting Get(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             // Verify that this setting exists in the profile
             if (!definitions.TryGetValue(id, out SyncProfileSettingDefinition definition))
@@ -63,7 +63,7 @@ namespace Galdezo.Server.BLL
         }
 
         /// <inheritdoc />
-        public override IEnumerable<ConnectorSyncProfileSetting> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Normal)
+        public override IEnumerable<ConnectorSyncProfileSetting> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             Dictionary<string, ConnectorSyncProfileSetting> settings = new Dictionary<string, ConnectorSyncProfileSetting>();
 

@@ -40,7 +40,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				return Entities.Get<Zone>( (EnvironmentContext)EnvironmentContext.Current?.Elevated, zoneId, CacheBehavior.Default, CacheAccess.Shared );
+				return Entities.Get<Zone>( (EnvironmentContext)EnvironmentContext.Current?.Elevated, zoneId, CacheBehavior.Default, CacheAccess.Read );
 			}
 		}
 

@@ -264,7 +264,7 @@ namespace Galdezo.Server.BLL
 					User manager = user.Manager;
 					Contact contact;
 
-					if(manager != null && source.Get(manager.ID, out contact, CacheBehavior.Cache))
+					if(manager != null && source.Get(manager.ID, out contact, CacheBehavior.Valid))
 					{
 						return contact;
 					}

@@ -21,7 +21,7 @@ namespace Galdezo.Server.BLL
 
 		protected override IEntity Parent
 		{
-			get { return Entities.Get<Zone>( (EnvironmentContext)EnvironmentContext.Current?.Elevated, zone, CacheBehavior.Default, CacheAccess.Open ); }
+			get { return Entities.Get<Zone>( (EnvironmentContext)EnvironmentContext.Current?.Elevated, zone, CacheBehavior.Default, CacheAccess.Default ); }
 		}
 
 		private Contacts( Guid id )
@@ -42,23 +42,23 @@ namespace Galdezo.Server.BLL
 
 		public override Contact Get( EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read )
 		{
-			behavior = behavior == CacheBehavior.Default ? CacheBehavior.Never : behavior;
+			behavior = behavior == CacheBehavior.Default ? CacheBehavior.Bypass : behavior;
 
-			foreach( var source in sources.List( (EnvironmentContext)context.Elevated, behavior, CacheAccess.Open ) )
+			foreach( var source in sources.List( (EnvironmentContext)context.Elevated, behavior, CacheAccess.Default ) )
 				if( source.Enabled && id.StartsWith( source.Name + @":" ) )
-					return source.Contacts.Get( context, id, behavior, CacheAccess.Open );
+					return source.Contacts.Get( context, id, behavior, CacheAccess.Default );
 
 			return null;
 		}
 
 		public override IEnumerable<Contact> List( EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read )
 		{
-			behavior = behavior == CacheBehavior.Default ? CacheBehavior.Never : behavior;
+			behavior = behavior == CacheBehavior.Default ? CacheBehavior.Bypass : behavior;
 
-			foreach( var source in sources.List( (EnvironmentContext)context.Elevated, behavior, CacheAccess.Open ) )
+			foreach( var source in sources.List( (EnvironmentContext)context.Elevated, behavior, CacheAccess.Default ) )
 			{
 				if( source.Enabled )
-					foreach( var dir in source.Contacts.List( context, behavior, CacheAccess.Open ) )
+					foreach( var dir in source.Contacts.List( context, behavior, CacheAccess.Default ) )
 						yield return dir;
 			}
 		}

@@ -43,8 +43,8 @@ namespace Galdezo.Server.BLL
 			// Parse id
 			if (Guid.TryParse(param[0], out var id))
 			{
-				var zone = Database.System.Zones.Get(EnvironmentContext.System, this.zid, CacheBehavior.Refresh);
-				var item = zone?.Contents.Get(EnvironmentContext.System, id, CacheBehavior.Refresh);
+				var zone = Database.System.Zones.Get(EnvironmentContext.System, this.zid, CacheBehavior.Fresh);
+				var item = zone?.Contents.Get(EnvironmentContext.System, id, CacheBehavior.Fresh);
 				var stream = item?.Open();
 
 				if (stream != null)

@@ -32,7 +32,7 @@ namespace Galdezo.Server.BLL {
 		protected override IEntity Parent {
 			get {
 				var guid = Database.System.ID;
-				return guid.Equals(zone)?(IEntity)Database.System:Entities.Get<Zone>(EnvironmentContext.Current?.Elevated,zone,CacheBehavior.Ignore,CacheAccess.Read);
+				return guid.Equals(zone)?(IEntity)Database.System:Entities.Get<Zone>(EnvironmentContext.Current?.Elevated,zone,CacheBehavior.Default,CacheAccess.Read);
 			}
 		}
 		
@@ -328,14 +328,14 @@ namespace Galdezo.Server.BLL {
 
 		public override Content Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access) {
 			switch(behavior) {
-			case CacheBehavior.Ignore:
+			case CacheBehavior.Default:
 				{
 					var scope = CacheScope.Current;
 
 					if(scope != null && scope.Behavior == CacheBehavior.Bypass) {
 						behavior = CacheBehavior.Bypass;
 					} else {
-						behavior = CacheBehavior.Refresh;
+						behavior = CacheBehavior.Fresh;
 					}
 					break;
 				}
@@ -356,7 +356,7 @@ namespace Galdezo.Server.BLL {
 		}
 
 
-		public override IEnumerable<Content> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Ignore, CacheAccess access = CacheAccess.None) {
+		public override IEnumerable<Content> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default) {
 			if(!(context.Token is AccessTokenSystem)) {
 				throw new NotSupportedException();
 			}

@@ -113,7 +113,7 @@ namespace Galdezo.Server.BLL
 		/// <summary>
 		/// Parent Zone of the Context
 		/// </summary>
-		public override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.None, CacheAccess.Read);
+		public override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.Read);
 
 		internal Guid ParentId { get => data.Parent; set => data.Parent = value; }
 

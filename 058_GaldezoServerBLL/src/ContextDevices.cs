@@ -17,7 +17,7 @@ namespace Galdezo.Server.BLL
 
 		protected internal override AuthorizationType Authorization => AuthorizationType.Parent;
 
-		public override IEntity Parent => Entities.Get<Context>(contextId, CacheBehavior.Default, CacheAccess.ReadOnly);
+		public override IEntity Parent => Entities.Get<Context>(contextId, CacheBehavior.Default, CacheAccess.Read);
 
 		private ContextDevices(Guid contextId)
 		{

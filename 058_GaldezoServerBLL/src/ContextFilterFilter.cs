@@ -32,7 +32,7 @@ namespace Galdezo.Server.BLL {
 		/// Description is kept in the JSON even when it is null.
 		/// </summary>
 		[RestProperty]
-		[JsonProperty(Ignore = IgnoreCondition.Never)]
+		[JsonProperty(Ignore = IgnoreCondition.Default)]
 		public String Description { get; set; }
 
 		/// <summary>

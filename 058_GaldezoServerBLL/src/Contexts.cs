@@ -18,7 +18,7 @@ namespace Galdezo.Server.BLL
 
 		internal static Contexts GetInstance(Guid p) => Singleton<Guid, Contexts>.Instance(p, x => new Contexts(x));
 
-		protected override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, parent, CacheBehavior.None, CacheAccess.Read);
+		protected override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, parent, CacheBehavior.Default, CacheAccess.Read);
 
 
 		private Contexts(Guid parent) { this.parent = parent; }
@@ -194,7 +194,7 @@ namespace Galdezo.Server.BLL
 		/// <para>Modify: Intent is to read and/or modify object, and thus confirming a read lock is kept on object retrieved</para>
 		/// </param>
 		/// <returns>Enumerator with all cache unit objects that the calling process has access to; null if none is found</returns>
-		public override IEnumerable<Context> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.None)
+		public override IEnumerable<Context> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			foreach (var e in Authorized(context, Strings.elr("UqtnLxr1EKM2EvUaSbzzRg(("), cache.List(DAL.Contexts.List(parent, behavior, access))))
 				yield return e;
@@ -214,7 +214,7 @@ namespace Galdezo.Server.BLL
 		/// <para>ReadCache: Object will only be read from cache, and if not found return null</para>
 		/// </param>
 		/// <returns>An enumerator of scripts that the specified session matches the resolution statements of</returns>
-		public IEnumerable<Context> Resolve(RestEntry session, CacheBehavior behavior = CacheBehavior.ReadCache)
+		public IEnumerable<Context> Resolve(RestEntry session, CacheBehavior behavior = CacheBehavior.Default)
 		{
 			var l = new List<Context>(cache.List(DAL.Contexts.List(parent, behavior, CacheAccess.Read)));
 			l.Sort((x, y) => x.Priority.CompareTo(y.Priority));

@@ -81,7 +81,7 @@ namespace Galdezo.Server.BLL {
 
         [RestOperation( Type = RestOperationKind.Collection )]
         public IEnumerable<EntityDependency> GetDependents() {
-            return Dependents( CacheBehavior.Cached | CacheBehavior.Persist );
+            return Dependents( CacheBehavior.Valid );
         }
 
         public override IEnumerable<EntityDependency> Dependents( CacheBehavior behavior ) {

@@ -60,7 +60,7 @@ namespace Galdezo.Server.BLL
             {
                 try
                 {
-                    system = DAL.Systems.Get(Configuration.SystemID, CacheBehavior.Uncached);
+                    system = DAL.Systems.Get(Configuration.SystemID, CacheBehavior.Bypass);
                     break;
                 }
                 catch (Exception e2)
@@ -102,31 +102,31 @@ namespace Galdezo.Server.BLL
             ServerPrimary serverPrimary = Server as ServerPrimary;
             if (serverPrimary != null)
             {
-                using (new CacheScope(CacheBehavior.Uncached, CacheAccess.Read))
+                using (new CacheScope(CacheBehavior.Bypass, CacheAccess.Read))
                 {
                     // Create Microsoft Azure Storage
-                    if (serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_PROVIDER, CacheBehavior.Uncached).ToLower() == ConfigASShell.STORAGE_PROVIDER_AZURE)
+                    if (serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_PROVIDER, CacheBehavior.Bypass).ToLower() == ConfigASShell.STORAGE_PROVIDER_AZURE)
                     {
                         LogManager.Write(LogLevel.Info, "Database::InitializeStorage [Azure Direct Access Backup Disabled]");
                         
                         // Get Azure Variables
-                        DirectStorageAccess   backup       = serverPrimary.Settings.GetValue<DirectStorageAccess>(ConfigASShell.STORAGE_BACKUP, CacheBehavior.Uncached);
-                        string                key          = serverPrimary.Settings.GetValue<string>             (ConfigASShell.STORAGE_KEY,    CacheBehavior.Uncached);
-                        BlobService.AccessTier accessTier  = serverPrimary.Settings.GetValue<BlobService.AccessTier>(ConfigASShell.STORAGE_TIERACCESS,		CacheBehavior.Uncached);
+                        DirectStorageAccess   backup       = serverPrimary.Settings.GetValue<DirectStorageAccess>(ConfigASShell.STORAGE_BACKUP, CacheBehavior.Bypass);
+                        string                key          = serverPrimary.Settings.GetValue<string>             (ConfigASShell.STORAGE_KEY,    CacheBehavior.Bypass);
+                        BlobService.AccessTier accessTier  = serverPrimary.Settings.GetValue<BlobService.AccessTier>(ConfigASShell.STORAGE_TIERACCESS,		CacheBehavior.Bypass);
 
                         // Azure Account Setup
-                        string        accountMode   = serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_ACCOUNTMODE, CacheBehavior.Uncached);
-                        string        accountName   = serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_NAME,        CacheBehavior.Uncached);
-                        string        path          = serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_PATH,        CacheBehavior.Uncached);
+                        string        accountMode   = serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_ACCOUNTMODE, CacheBehavior.Bypass);
+                        string        accountName   = serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_NAME,        CacheBehavior.Bypass);
+                        string        path          = serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_PATH,        CacheBehavior.Bypass);
 
                         if (accountMode.Equals(Galdezo.Server.Config.Configuration.STORAGE_ACCOUNTMODE_PUBLIC, StringComparison.OrdinalIgnoreCase))
                         {
-                            storage = new AzureStorage(serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_PUBLICID, CacheBehavior.Uncached), key, accessTier, backup, accountName, path);
+                            storage = new AzureStorage(serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_PUBLICID, CacheBehavior.Bypass), key, accessTier, backup, accountName, path);
                         }
                         else if (accountMode.Equals(Galdezo.Server.Config.Configuration.STORAGE_ACCOUNTMODE_PRIVATE, StringComparison.OrdinalIgnoreCase))
                         {
-                            string   cid = serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_CUSTOMID, CacheBehavior.Uncached);
-                            string   aid = serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_APPID,    CacheBehavior.Uncached);
+                            string   cid = serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_CUSTOMID, CacheBehavior.Bypass);
+                            string   aid = serverPrimary.Settings.GetValue<string>(ConfigASShell.STORAGE_APPID,    CacheBehavior.Bypass);
                             storage = new AzureStorage(cid, aid, key, accessTier, backup, accountName, path);
                         }
                         else

@@ -162,7 +162,7 @@ namespace Galdezo.Server.BLL
 					this.actionSetType = ActionSetType.Launch;
 				else if (this.action.Type.Equals("uninstall", StringComparison.OrdinalIgnoreCase))
 					this.actionSetType = ActionSetType.Uninstall;
-				EntityAttribute attribute = this.action.Attributes.Get("package", CacheBehavior.Undefined, CacheAccess.Read);
+				EntityAttribute attribute = this.action.Attributes.Get("package", CacheBehavior.Default, CacheAccess.Read);
 				this.packageID = attribute?.LinkID ?? Guid.Empty;
 				this.package = attribute?.Link as Package;
 				this.initialized = true;

@@ -22,7 +22,7 @@ namespace Galdezo.Server.BLL
 			this.deployment = deployment;
 		}
 
-		private ActionSet InternalGetActionSet(CacheBehavior behavior = CacheBehavior.Undefined, CacheAccess access = CacheAccess.None)
+		private ActionSet InternalGetActionSet(CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			ActionSet actionSet = null;
 			PackageSnapshot snapshot = this.deployment.InternalPackage.Snapshots.Get(PackageEntitlementStage.Development, behavior, CacheAccess.Read);
@@ -35,13 +35,13 @@ namespace Galdezo.Server.BLL
 						break;
 					}
 			}
-			else if (behavior == CacheBehavior.Create)
+			else if (behavior == CacheBehavior.Bypass)
 				this.deployment.InternalPackage.Snapshots.Add(snapshot = new PackageSnapshot());
 			else
 				return null;
 
 			// Create predefined action sets where the structure requires it.
-			if (actionSet == null && behavior == CacheBehavior.Create)
+			if (actionSet == null && behavior == CacheBehavior.Bypass)
 				snapshot.ActionSets.Add(
 					actionSet = new ActionSet
 					{
@@ -65,7 +65,7 @@ namespace Galdezo.Server.BLL
 					throw new ArgumentException("The deployment action is already linked to this deployment.", nameof(entity));
 
 				entity.InternalDeployment = this.deployment;
-				installSet = this.InternalGetActionSet(CacheBehavior.Create, CacheAccess.Read);
+				installSet = this.InternalGetActionSet(CacheBehavior.Bypass, CacheAccess.Read);
 				if (installSet == null)
 					throw new RestBadRequestException();
 				entity.InternalDeploymentID = installSet.ID;
@@ -74,12 +74,12 @@ namespace Galdezo.Server.BLL
 			entity.Commit(context);
 		}
 
-		public override DeploymentAction Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Undefined, CacheAccess access = CacheAccess.None)
+		public override DeploymentAction Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			Action action;
 			using (new EnvironmentScope(context.Elevated))
 			{
-				ActionSet actionSet = this.InternalGetActionSet(CacheBehavior.Incremental, CacheAccess.Read);
+				ActionSet actionSet = this.InternalGetActionSet(CacheBehavior.Default, CacheAccess.Read);
 				if (actionSet == null)
 					return null;
 				action = actionSet.Actions.Get(id, behavior, access);
@@ -93,9 +93,9 @@ namespace Galdezo.Server.BLL
 			return deploymentAction;
 		}
 
-		public override IEnumerable<DeploymentAction> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Undefined, CacheAccess access = CacheAccess.None)
+		public override IEnumerable<DeploymentAction> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
-			ActionSet actionSet = this.InternalGetActionSet(CacheBehavior.Incremental, CacheAccess.Read);
+			ActionSet actionSet = this.InternalGetActionSet(CacheBehavior.Default, CacheAccess.Read);
 			if (actionSet == null)
 				yield break;
 			foreach (Action action in actionSet.Actions.List(behavior, access))

@@ -35,7 +35,7 @@ namespace Galdezo.Server.BLL
 			entity.Commit(context);
 		}
 
-		public override DeploymentAssignment Get(EnvironmentContext context, String id, CacheBehavior behavior = CacheBehavior.Undefined, CacheAccess access = CacheAccess.None)
+		public override DeploymentAssignment Get(EnvironmentContext context, String id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			PackageEntitlement entitlement = this.deployment.InternalPackage.Entitlements.Get(context.Elevated, id, behavior, access);
 			if (entitlement == null)
@@ -46,9 +46,9 @@ namespace Galdezo.Server.BLL
 			return assignment;
 		}
 
-		public override IEnumerable<DeploymentAssignment> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Undefined, CacheAccess access = CacheAccess.None)
+		public override IEnumerable<DeploymentAssignment> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
-			foreach (PackageEntitlement entitlement in this.deployment.InternalPackage.Entitlements.List(context.Elevated, CacheBehavior.Undefined, CacheAccess.None))
+			foreach (PackageEntitlement entitlement in this.deployment.InternalPackage.Entitlements.List(context.Elevated, CacheBehavior.Default, CacheAccess.Default))
 			{
 				DeploymentAssignment assignment = new DeploymentAssignment(this.deployment, entitlement);
 				if (!assignment.Authorized(context, "read"))

@@ -32,7 +32,7 @@ namespace Galdezo.Server.BLL {
         throw;
       }
     }
-    public override IEnumerable<Device> List( EnvironmentContext context, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Auto, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.None ) {
+    public override IEnumerable<Device> List( EnvironmentContext context, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Default ) {
       return Parent.Find<Zone>( ).Devices.InternalSelect( context, DAL.DeviceCollectionMembers.List( owner, behavior ), behavior, access );
     }
 

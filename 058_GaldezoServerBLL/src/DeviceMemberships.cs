@@ -35,7 +35,7 @@ namespace Galdezo.Server.BLL
 
         #region Properties
 
-        public override IEntity Parent => Entities.Get<Device>(device, CacheBehavior.Default, CacheAccess.ReadOnly);
+        public override IEntity Parent => Entities.Get<Device>(device, CacheBehavior.Default, CacheAccess.Read);
 
         #endregion
 

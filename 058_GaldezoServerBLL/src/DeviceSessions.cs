@@ -21,7 +21,7 @@ namespace Galdezo.Server.BLL
             {
                 using (new EnvironmentScope(EnvironmentContext.System))
                 {
-                    return (Entities.Get<Session>(EnvironmentContext.Current?.Elevated, data.Session, CacheBehavior.NoLoad, CacheAccess.Private)?.Entity as Workspace)?.User;
+                    return (Entities.Get<Session>(EnvironmentContext.Current?.Elevated, data.Session, CacheBehavior.Bypass, CacheAccess.ReadWrite)?.Entity as Workspace)?.User;
                 }
             }
         }
@@ -33,8 +33,8 @@ namespace Galdezo.Server.BLL
             {
                 using (new EnvironmentScope(EnvironmentContext.System))
                 {
-                    var session = Entities.Get<Session>(EnvironmentContext.Current?.Elevated, data.Session, CacheBehavior.NoLoad, CacheAccess.Private);
-                    return IdentityRef.Get(EnvironmentContext.System, (session?.Entity as Workspace)?.RealUser, IdentityRefType.Default, CacheBehavior.NoLoad);
+                    var session = Entities.Get<Session>(EnvironmentContext.Current?.Elevated, data.Session, CacheBehavior.Bypass, CacheAccess.ReadWrite);
+                    return IdentityRef.Get(EnvironmentContext.System, (session?.Entity as Workspace)?.RealUser, IdentityRefType.Default, CacheBehavior.Bypass);
                 }
             }
         }
@@ -140,7 +140,7 @@ namespace Galdezo.Server.BLL
             return bllSession;
         }
 
-        internal static DeviceSession GetBySession(EnvironmentContext context, Guid session, CacheBehavior behavior = CacheBehavior.Standard, CacheAccess access = CacheAccess.Public)
+        internal static DeviceSession GetBySession(EnvironmentContext context, Guid session, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             DAL.DeviceSession dalSession = global::Galdezo.Server.DAL.DeviceSessions.GetBySession(session, behavior, access);
 
@@ -158,7 +158,7 @@ namespace Galdezo.Server.BLL
             return bllSession;
         }
 
-        public override DeviceSession Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Standard, CacheAccess access = CacheAccess.Public)
+        public override DeviceSession Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             DAL.DeviceSession dalSession = global::Galdezo.Server.DAL.DeviceSessions.Get(id, behavior, access);
 
@@ -176,7 +176,7 @@ namespace Galdezo.Server.BLL
             return bllSession;
         }
 
-        public override System.Collections.Generic.IEnumerable<DeviceSession> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Standard, CacheAccess access = CacheAccess.Public)
+        public override System.Collections.Generic.IEnumerable<DeviceSession> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             foreach (var x in Authorized(context, "list", cache.List(global::Galdezo.Server.DAL.DeviceSessions.List(device, behavior, access))))
             {
@@ -184,7 +184,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        internal static System.Collections.Generic.IEnumerable<DeviceSession> LoggedOn(EnvironmentContext context, Guid user, CacheBehavior behavior = CacheBehavior.Standard, CacheAccess access = CacheAccess.Public)
+        internal static System.Collections.Generic.IEnumerable<DeviceSession> LoggedOn(EnvironmentContext context, Guid user, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             foreach (var x in cache.List(global::Galdezo.Server.DAL.DeviceSessions.LoggedOn(user, behavior, access)))
             {

@@ -33,7 +33,7 @@ namespace Galdezo.Server.BLL
 
         private readonly Guid zoneId;
 
-        protected override IEntity Parent { get { return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, zoneId, CacheBehavior.Default, CacheAccess.Write); } }
+        protected override IEntity Parent { get { return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, zoneId, CacheBehavior.Default, CacheAccess.ReadWrite); } }
 
         private Devices(Guid zoneId) { this.zoneId = zoneId; }
 
@@ -93,7 +93,7 @@ namespace Galdezo.Server.BLL
 
             Guid id = DAL.Devices.Register(device);
 
-            return this.Get(EnvironmentContext.System, id, CacheBehavior.Commit);
+            return this.Get(EnvironmentContext.System, id, CacheBehavior.Fresh);
         }
 
         private static readonly EntityCache<Guid, DAL.Device, Device> entityCache = new EntityCache<Guid, DAL.Device, Device>(14400, 256);

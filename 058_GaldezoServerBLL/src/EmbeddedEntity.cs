@@ -105,13 +105,13 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        public override TEmbeddedEntity Get(EnvironmentContext context, TID id, CacheBehavior behavior = CacheBehavior.Standard, CacheAccess access = CacheAccess.Public)
+        public override TEmbeddedEntity Get(EnvironmentContext context, TID id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             TEmbeddedEntity result;
             return dictionary.TryGetValue(id, out result) ? result : null;
         }
 
-        public override IEnumerable<TEmbeddedEntity> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Standard, CacheAccess access = CacheAccess.Public)
+        public override IEnumerable<TEmbeddedEntity> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             return dictionary.Values;
         }

@@ -107,12 +107,12 @@ namespace Galdezo.Server.BLL
             return EntityType.Unknown;
         }
 
-        internal static Entity<Guid> GetEntity(EntityType entity, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+        internal static Entity<Guid> GetEntity(EntityType entity, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             return GetEntity(EnvironmentContext.Current, entity, id, behavior, access);
         }
 
-        internal static Entity<Guid> GetEntity(EnvironmentContext context, EntityType type, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+        internal static Entity<Guid> GetEntity(EnvironmentContext context, EntityType type, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             if (type == EntityType.Unknown)
                 return null;
@@ -132,12 +132,12 @@ namespace Galdezo.Server.BLL
             return result;
         }
 
-        public static Entity<Guid> Get(Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+        public static Entity<Guid> Get(Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             return Get(EnvironmentContext.Current, id, behavior, access);
         }
 
-        public static Entity<Guid> Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+        public static Entity<Guid> Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             EntityCacheable entity = null;
 
@@ -164,12 +164,12 @@ namespace Galdezo.Server.BLL
             return result;
         }
 
-        public static T Get<T>(Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None) where T : class, IEntity
+        public static T Get<T>(Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default) where T : class, IEntity
         {
             return GetEntity(EnvironmentContext.Current, GetEntityType(typeof(T)), id, behavior, access) as T;
         }
 
-        public static T Get<T>(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None) where T : class, IEntity
+        public static T Get<T>(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default) where T : class, IEntity
         {
             return GetEntity(context, GetEntityType(typeof(T)), id, behavior, access) as T;
         }
@@ -377,7 +377,7 @@ namespace Galdezo.Server.BLL
                 if (!context.Zone.License.OnAuthorization(request, actionType))
                     return false;
 
-            foreach (var policy in Effective(context, AuthorizationDepth, CacheBehavior.BypassSoft))
+            foreach (var policy in Effective(context, AuthorizationDepth, CacheBehavior.Bypass))
             {
                 if (policy.Authorize(request, actionType))
                     return true;

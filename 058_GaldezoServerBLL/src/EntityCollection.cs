@@ -23,12 +23,12 @@ namespace Galdezo.Server.BLL {
         /// <summary>
         /// Get a single entity from this collection by ID.
         /// </summary>
-        public abstract TEntity Get(EnvironmentContext context, TID id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadOnly);
+        public abstract TEntity Get(EnvironmentContext context, TID id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read);
 
         /// <summary>
         /// Enumerates Entities in this collection.
         /// </summary>
-        public abstract IEnumerable<TEntity> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadOnly);
+        public abstract IEnumerable<TEntity> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read);
 
         /// <summary>
         /// Indicates the routing and privilege level for entities contained in this collection.
@@ -99,7 +99,7 @@ namespace Galdezo.Server.BLL {
                 var path    = action.ToString() + "@" + entry.NativeType.ToString();
 
                 if(IsAuthorized(context, action) && (context.Zone == null || (context.Zone.Enabled && context.Zone.License.OnAuthorization(payload, path)))) {
-                    foreach(var p in Effective(context, depth, CacheBehavior.Interfere | CacheBehavior.Default)) {
+                    foreach(var p in Effective(context, depth, CacheBehavior.Default)) {
                         if(p.Match(payload, path)) {
                             result = true;
                             break;
@@ -139,7 +139,7 @@ namespace Galdezo.Server.BLL {
         }
 
         /// <see cref="IEntityCollection.Get(TID,CacheBehavior,CacheAccess)"/>
-        public TEntity Get(TID id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadOnly) {
+        public TEntity Get(TID id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read) {
             return Get(EnvironmentContext.Current, id, behavior, access);
         }
 
@@ -166,7 +166,7 @@ namespace Galdezo.Server.BLL {
         }
 
         /// <seealso cref="IEntityCollection.List(CacheBehavior,CacheAccess)"/>
-        public IEnumerable<TEntity> List(CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadOnly) {
+        public IEnumerable<TEntity> List(CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read) {
             return List(EnvironmentContext.Current, behavior, access);
         }
 

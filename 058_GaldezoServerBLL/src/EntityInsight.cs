@@ -32,7 +32,7 @@ namespace Galdezo.Server.BLL
 
         /// <inheritdoc />
         public override IEntity Parent => Entities.Get(EnvironmentContext.Current?.Elevated, entityType, entity, global::Galdezo.Cache.CacheBehavior.Default,
-                                                       global::Galdezo.Cache.CacheAccess.ReadOnly);
+                                                       global::Galdezo.Cache.CacheAccess.Read);
 
         #endregion
 

@@ -23,7 +23,7 @@ namespace Galdezo.Server.BLL
         #region Properties
 
         /// <inheritdoc />
-        public override IEntity Parent => Entities.Get(EnvironmentContext.Current?.Elevated, entityType, parent, CacheBehavior.Default, CacheAccess.ReadOnly);
+        public override IEntity Parent => Entities.Get(EnvironmentContext.Current?.Elevated, entityType, parent, CacheBehavior.Default, CacheAccess.Read);
 
         /// <inheritdoc />
         protected internal override AuthorizationType Authorization => AuthorizationType.Parent;
@@ -125,7 +125,7 @@ namespace Galdezo.Server.BLL
             var context = request.Session as EnvironmentContext;
             var result = new List<EntityInsightMetric>(metrics.Length);
 
-            foreach (var insight in List(context, metrics, CacheBehavior.CacheOnly, CacheAccess.ReadOnly))
+            foreach (var insight in List(context, metrics, CacheBehavior.Valid, CacheAccess.Read))
                 result.Add(insight.GetMetric(range, sampleInterval, aggregation));
 
             return result;

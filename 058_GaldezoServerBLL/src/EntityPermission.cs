@@ -151,7 +151,7 @@ namespace Galdezo.Server.BLL
         {
             get
             {
-                return Entities.Get(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.Shared);
+                return Entities.Get(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.Read);
             }
         }
 

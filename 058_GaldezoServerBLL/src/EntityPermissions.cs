@@ -30,7 +30,7 @@ namespace Galdezo.Server.BLL
         }
 
         // ReSharper disable once ArrangeTypeMemberModifiers
-        protected override IEntity Parent => Entities.Get(EnvironmentContext.Current?.Elevated, entity_id, CacheBehavior.Default, CacheAccess.Shared);
+        protected override IEntity Parent => Entities.Get(EnvironmentContext.Current?.Elevated, entity_id, CacheBehavior.Default, CacheAccess.Read);
 
         public override void Add(EnvironmentContext context, EntityPermission entity)
         {
@@ -107,7 +107,7 @@ namespace Galdezo.Server.BLL
 
         public IEnumerable<EntityPermissionUsage> Usage(Policy policy, CacheBehavior behavior)
         {
-            var entities = Server.DAL.EntityPolicies.List(this.directoryScope, behavior, CacheAccess.Shared);
+            var entities = Server.DAL.EntityPolicies.List(this.directoryScope, behavior, CacheAccess.Read);
 
             foreach (var entity in this.cache.List(entities))
             {
@@ -123,7 +123,7 @@ namespace Galdezo.Server.BLL
             if (!context.Policies.TryGetValue(entity_id, out var effective))
             {
                 var rs = Server.DAL.EntityPolicies.Resolve(entity_id, context.Identities, behavior);
-                var policies = Policies.List(rs, behavior, CacheAccess.Shared);
+                var policies = Policies.List(rs, behavior, CacheAccess.Read);
 
                 effective = policies.ToList();
 

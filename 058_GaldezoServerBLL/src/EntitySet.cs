@@ -242,7 +242,7 @@ namespace Galdezo.Server.BLL {
 
 							entityPolicies = depth==0
 								? emptyPolicies
-								: parentEntity?.Effective( context,depth-1,CacheBehavior.DatabaseToLocal ).ToArray() ?? emptyPolicies;
+								: parentEntity?.Effective( context,depth-1,CacheBehavior.Valid ).ToArray() ?? emptyPolicies;
 							if( !et.Policies.ContainsKey( parentEntity ) ) {
 								et.Policies[parentEntity]=new Policy[256][]; // (one for each depth level)
 							}
@@ -250,7 +250,7 @@ namespace Galdezo.Server.BLL {
 							et.Policies[parentEntity][(int)depth]=entityPolicies;
 						}
 					} else {
-						entityPolicies=entity.Effective( context,depth,CacheBehavior.DatabaseToLocal ).ToArray();
+						entityPolicies=entity.Effective( context,depth,CacheBehavior.Valid ).ToArray();
 					}
 
 					// Add all policies

@@ -71,7 +71,7 @@ namespace Galdezo.Server.BLL {
 
 		[RestOperation(Type = RestOperationKind.Collection)]
 		public IEnumerable<Tag> GetAssignable() {
-			var assigned = new HashSet<Guid>(Dal.EntityTags.List(guid, CacheBehavior.BypassStale));
+			var assigned = new HashSet<Guid>(Dal.EntityTags.List(guid, CacheBehavior.Valid));
 
 			foreach(var i in Parent.Find<Zone>().Tags.List(EnvironmentContext.Current)) {
 				if(i.Managed)

@@ -387,7 +387,7 @@ namespace Galdezo.Server.BLL
             using (new EnvironmentScope(System))
             using (new Galdezo.DAL.CacheScope(true, CacheBehavior.Default, CacheAccess.Read))
             {
-                var zone = Database.System.Zones.Resolve(request.Url.Host, CacheBehavior.Memory);
+                var zone = Database.System.Zones.Resolve(request.Url.Host, CacheBehavior.Valid);
                 // Currently, if a session was specified, we want to ignore other sources of authentication.
                 // This is because we usually only specify a session when we know what user it belongs to.
                 if (token == null)
@@ -407,7 +407,7 @@ namespace Galdezo.Server.BLL
                         {
                             server = Database.System.Servers.Get(tokenServer.ServerID);
 
-                            if (tokenServer.ZoneID != null && (zone = Database.System.Zones.Get(tokenServer.ZoneID.Value, CacheBehavior.Memory)) == null)
+                            if (tokenServer.ZoneID != null && (zone = Database.System.Zones.Get(tokenServer.ZoneID.Value, CacheBehavior.Valid)) == null)
                                 return null;
                             
                             var localContext = new EnvironmentContextToken()
@@ -473,7 +473,7 @@ namespace Galdezo.Server.BLL
                     if (workspace == null)
                         return AccessDenied(zone, session, request);
 
-                    User user = workspace.User ?? zone.Users.Get(workspace.userid, CacheBehavior.Reload);
+                    User user = workspace.User ?? zone.Users.Get(workspace.userid, CacheBehavior.Fresh);
                     if (user == null)
                         return AccessDenied(zone, session, request);
 
@@ -535,7 +535,7 @@ namespace Galdezo.Server.BLL
                 {
                     User user = zone.Users.Get(tokenAuthentication.User);
                     if (user == null)
-                        user = zone.Users.Get(tokenAuthentication.User, CacheBehavior.Reload);
+                        user = zone.Users.Get(tokenAuthentication.User, CacheBehavior.Fresh);
 
                     if (user == null)
                         return AccessDenied(zone, session, request);
@@ -555,7 +555,7 @@ namespace Galdezo.Server.BLL
                 var tokenSatellite = token as AccessTokenSatellite;
                 if (tokenSatellite != null)
                 {
-                    var server = (zone.Servers.Get(tokenSatellite.ServerID) ?? zone.Servers.Get(tokenSatellite.ServerID, CacheBehavior.Reload));
+                    var server = (zone.Servers.Get(tokenSatellite.ServerID) ?? zone.Servers.Get(tokenSatellite.ServerID, CacheBehavior.Fresh));
                     if (!(server is ServerSatellite))
                         return AccessDenied(zone, session, request);
 
@@ -574,7 +574,7 @@ namespace Galdezo.Server.BLL
                 var tokenUser = token as AccessTokenUser;
                 if (tokenUser != null)
                 {
-                    User user = zone.Users.Get(tokenUser.UserID, CacheBehavior.Reload);
+                    User user = zone.Users.Get(tokenUser.UserID, CacheBehavior.Fresh);
                     if (user == null)
                         return AccessDenied(zone, session, request);
 
@@ -640,7 +640,7 @@ namespace Galdezo.Server.BLL
                 return result;
 
             var cacheBehavior = Galdezo.DAL.CacheScope.Current;
-            var policies = parent.Effective(this, depth, cacheBehavior == null || cacheBehavior.Behavior == CacheBehavior.Reload ? CacheBehavior.Reload : CacheBehavior.Default).ToList();
+            var policies = parent.Effective(this, depth, cacheBehavior == null || cacheBehavior.Behavior == CacheBehavior.Fresh ? CacheBehavior.Fresh : CacheBehavior.Default).ToList();
 
             var resource = Database.Model.CreateEntry(type);
             var accessResource = Database.Model.CreateEntry(new Dictionary<string, object> { { "resource", resource }, { "environment", cache } });

@@ -25,7 +25,7 @@ namespace Galdezo.Server.BLL
         internal static Events Filter(Guid parent, Guid? source, Guid? target, string identity)
             => Singleton<string, Events>.Instance($"{parent}{char.MaxValue}{(source.HasValue ? source.ToString() : "")}{char.MaxValue}{(target.HasValue ? target.ToString() : "")}{char.MaxValue}{(identity ?? "")}", key => new Events(parent, source, target, identity));
 
-        protected override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, _parent, CacheBehavior.Default, CacheAccess.ReadOnly);
+        protected override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, _parent, CacheBehavior.Default, CacheAccess.Read);
 
         protected internal override bool IsAuthorized(EnvironmentContext environment, string action)
         {
@@ -45,15 +45,15 @@ namespace Galdezo.Server.BLL
 
         public static void Initialize()
         {
-            using (new CacheScope(CacheBehavior.Skip, CacheAccess.ReadOnly, QueryOptions.None))
+            using (new CacheScope(CacheBehavior.Bypass, CacheAccess.Read, QueryOptions.None))
             {
-                var connection = Database.System.Settings.GetValue<string>("galdezo.events", CacheBehavior.Skip);
+                var connection = Database.System.Settings.GetValue<string>("galdezo.events", CacheBehavior.Bypass);
 
                 if (string.IsNullOrWhiteSpace(connection))
                     Galdezo.Server.DAL.Events.Connection = null;
                 else
                 {
-                    var replicaSupport = Database.System.Settings.GetValue<bool>("galdezo.events.replica.enable", CacheBehavior.Skip);
+                    var replicaSupport = Database.System.Settings.GetValue<bool>("galdezo.events.replica.enable", CacheBehavior.Bypass);
 
                     Galdezo.Server.DAL.Events.Connection = new DatabaseConnection(connection, Galdezo.DAL.Database.Credential) { ReadOnlyReplicaSupport = replicaSupport };
                 }
@@ -88,7 +88,7 @@ namespace Galdezo.Server.BLL
             });
         }
 
-        internal static Event GetInstance(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Normal)
+        internal static Event GetInstance(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default)
         {
             var result = EventCache.Get(DAL.Events.Get(id, behavior));
 
@@ -121,7 +121,7 @@ namespace Galdezo.Server.BLL
         {
             CacheScope.Process(ref behavior);
 
-            foreach (var result in Authorized(context, "list", EventCache.List(Galdezo.Server.DAL.Events.List(_parent, _source, _target, _identity, (behavior == CacheBehavior.Skip ? CacheBehavior.Refresh : behavior)))))
+            foreach (var result in Authorized(context, "list", EventCache.List(Galdezo.Server.DAL.Events.List(_parent, _source, _target, _identity, (behavior == CacheBehavior.Bypass ? CacheBehavior.Fresh : behavior)))))
                 yield return result;
         }
 
@@ -129,7 +129,7 @@ namespace Galdezo.Server.BLL
         {
             CacheScope.Process(ref behavior);
 
-            foreach (var result in Authorized(context, "list", EventCache.List(Galdezo.Server.DAL.Events.List(_parent, _source, _target, _identity, from, to, (behavior == CacheBehavior.Skip ? CacheBehavior.Refresh : behavior)))))
+            foreach (var result in Authorized(context, "list", EventCache.List(Galdezo.Server.DAL.Events.List(_parent, _source, _target, _identity, from, to, (behavior == CacheBehavior.Bypass ? CacheBehavior.Fresh : behavior)))))
                 yield return result;
         }
 

@@ -75,7 +75,7 @@ namespace Galdezo.Server.BLL
         }
 
 
-        internal static FilterCollectionEntity Get(Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadOnly)
+        internal static FilterCollectionEntity Get(Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             return (_cache.Get(Galdezo.Server.DAL.FilterCollections.GetEntity(id, behavior, access)) as FilterCollectionEntity);
         }
@@ -94,7 +94,7 @@ namespace Galdezo.Server.BLL
         }
 
 
-        public override IEnumerable<FilterCollection> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadOnly)
+        public override IEnumerable<FilterCollection> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             using (var enumerator = _cache.List(Galdezo.Server.DAL.FilterCollections.List(_parentId, behavior, access)).GetEnumerator())
             {

@@ -42,7 +42,7 @@ namespace Galdezo.Server.BLL {
   
         [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
         private class LicenseFeature {
-            [JsonProperty(Name = "expires", Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Name = "expires", Ignore = IgnoreCondition.IfDefaultValue)]
             public DateTime? expires;
             [JsonProperty(Name = "id", Required = true)]
             public Guid id = Guid.Empty;
@@ -50,19 +50,19 @@ namespace Galdezo.Server.BLL {
 
         [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
         private class LicenseData {
-            [JsonProperty(Name = "s", Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Name = "s", Ignore = IgnoreCondition.IfDefaultValue)]
             public Guid? systemId;
-            [JsonProperty(Name = "z", Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Name = "z", Ignore = IgnoreCondition.IfDefaultValue)]
             public Guid? zoneId;
-            [JsonProperty(Name = "t", Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Name = "t", Ignore = IgnoreCondition.IfDefaultValue)]
             public string title;
-            [JsonProperty(Name = "h", Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Name = "h", Ignore = IgnoreCondition.IfDefaultValue)]
             public string virtualHost;
-            [JsonProperty(Name = "r", Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Name = "r", Ignore = IgnoreCondition.IfDefaultValue)]
             public string secret;
-            [JsonProperty(Name = "y", Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Name = "y", Ignore = IgnoreCondition.IfDefaultValue)]
             public string type;
-            [JsonProperty(Name = "pt", Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Name = "pt", Ignore = IgnoreCondition.IfDefaultValue)]
             public string purchasedType;
             [JsonProperty(Name = "pc")]
             public int purchasedCount;
@@ -72,7 +72,7 @@ namespace Galdezo.Server.BLL {
             public int excludeLocalCount = 1;
             [JsonProperty(Name = "o")]
             public int overUsage;
-            [JsonProperty(Name = "e", Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Name = "e", Ignore = IgnoreCondition.IfDefaultValue)]
             public DateTime? expires;
             [JsonProperty(Name = "i", Required = true)]
             public Guid licenseId = Guid.Empty;
@@ -84,13 +84,13 @@ namespace Galdezo.Server.BLL {
 
         [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
         private class TokenRequest {
-            [JsonProperty(Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             internal string state;
             [JsonProperty(Required = true)]
             internal Guid licenseId;
             [JsonProperty(Required = true)]
             internal Guid resourceId;
-            [JsonProperty(Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             internal string response;
         }
 
@@ -106,11 +106,11 @@ namespace Galdezo.Server.BLL {
         private class TokenResponse {
             [JsonProperty]
             internal TokenResponseFault fault;
-            [JsonProperty(Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             internal string state;
-            [JsonProperty(Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             internal string challenge;
-            [JsonProperty(Ignore = IgnoreCondition.WhenWritingDefault)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             internal string token;
         }
 

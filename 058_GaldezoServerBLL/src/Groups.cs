@@ -24,7 +24,7 @@ namespace Galdezo.Server.BLL {
 		}
 
 		public override Group Get(EnvironmentContext context, string id, CacheBehavior behavior, CacheAccess access) {
-			foreach(var i in sources.List(context.Elevated, behavior == CacheBehavior.Default ? CacheBehavior.AllowStale : behavior, CacheAccess.Write)) {
+			foreach(var i in sources.List(context.Elevated, behavior == CacheBehavior.Default ? CacheBehavior.Stale : behavior, CacheAccess.ReadWrite)) {
 				if(!i.Enabled)
 					continue;
 				if(!id.StartsWith(i.Name + "@"))
@@ -37,7 +37,7 @@ namespace Galdezo.Server.BLL {
 		}
 
 		public override IEnumerable<Group> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read) {
-			foreach(var i in sources.List(context.Elevated, behavior == CacheBehavior.Default ? CacheBehavior.AllowStale : behavior, CacheAccess.Write)) {
+			foreach(var i in sources.List(context.Elevated, behavior == CacheBehavior.Default ? CacheBehavior.Stale : behavior, CacheAccess.ReadWrite)) {
 				if(!i.Enabled)
 					continue;
 

@@ -86,7 +86,7 @@ namespace Galdezo.Server.BLL
         public override Identity Get(EnvironmentContext context, string id, CacheBehavior behavior, CacheAccess access)
         {
             foreach (var source in _sources.List(context.Elevated,
-                behavior == CacheBehavior.Default ? CacheBehavior.NoCaching : behavior))
+                behavior == CacheBehavior.Default ? CacheBehavior.Stale : behavior))
                 if (source.Enabled)
                     if (id.StartsWith(source.Name + ":"))
                         return source.Identities.Get(context, id, behavior, access);
@@ -103,7 +103,7 @@ namespace Galdezo.Server.BLL
         /// <returns></returns>
         public override IEnumerable<Identity> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
-            foreach (var source in _sources.List(context.Elevated, behavior == CacheBehavior.Default ? CacheBehavior.NoCaching : behavior))
+            foreach (var source in _sources.List(context.Elevated, behavior == CacheBehavior.Default ? CacheBehavior.Stale : behavior))
                 if (source.Enabled)
                     foreach (var identity in source.Identities.List(context, behavior, access))
                         yield return identity;

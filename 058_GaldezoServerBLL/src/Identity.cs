@@ -36,7 +36,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.Collection)]
         public virtual IEnumerable<EffectivePackage> GetEffectivePackages(RestRequestContext request)
         {
-            return GetEffectivePackages(request.Session as EnvironmentContext, new[] { ID }, CacheBehavior.Cached);
+            return GetEffectivePackages(request.Session as EnvironmentContext, new[] { ID }, CacheBehavior.Valid);
         }
 
         protected IEnumerable<EffectivePackage> GetEffectivePackages(EnvironmentContext context, string[] identities, CacheBehavior behavior = CacheBehavior.Default)
@@ -57,7 +57,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.Collection)]
         public virtual IEnumerable<EffectiveDeployment> GetEffectiveDeployments(RestRequestContext request)
         {
-            return GetEffectiveDeployments(request.Session as EnvironmentContext, new[] { ID }, CacheBehavior.Cached);
+            return GetEffectiveDeployments(request.Session as EnvironmentContext, new[] { ID }, CacheBehavior.Valid);
         }
 
         protected IEnumerable<EffectiveDeployment> GetEffectiveDeployments(EnvironmentContext context, string[] identities, CacheBehavior behavior = CacheBehavior.Default)

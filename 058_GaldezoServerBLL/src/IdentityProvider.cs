@@ -45,7 +45,7 @@ namespace Galdezo.Server.BLL
 			contract.Transform = ( JsonDirection direction, global::System.Type type, ref string name, object value ) => {
 				String text = value.ToString();
 
-				if( direction == JsonDirection.Output )
+				if( direction == JsonDirection.Serialize )
 				{
 					return Encryption.IsEncrypted( text ) ? value : Encryption.Encrypt( data.Parent, text );
 				}

@@ -87,7 +87,7 @@ namespace Galdezo.Server.BLL
 			return e;
 		}
 
-		public override IEnumerable< IdentityProvider > List( EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Auto, CacheAccess access = default( CacheAccess ) )
+		public override IEnumerable< IdentityProvider > List( EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = default( CacheAccess ) )
 		{
 			foreach( IdentityProvider entity in Authorized( context, "list", cache.List( DAL.IdentityProviders.List( parent_id, behavior, access ) ) ) )
 				yield return entity;

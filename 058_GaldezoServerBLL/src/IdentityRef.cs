@@ -58,7 +58,7 @@ namespace Galdezo.Server.BLL
 			return new IdentityRef( id, type, name, displayName );
 		}
 
-		public static IdentityRef Get( EnvironmentContext context, string id, IdentityRefType refType = IdentityRefType.Minimal, CacheBehavior behavior = CacheBehavior.Auto )
+		public static IdentityRef Get( EnvironmentContext context, string id, IdentityRefType refType = IdentityRefType.Minimal, CacheBehavior behavior = CacheBehavior.Default )
 		{
 			if( id == null ) return null;
 

@@ -38,7 +38,7 @@ namespace Galdezo.Server.BLL
                     return null;
                 }
 
-                return Contents.GetById(EnvironmentContext.Current, this.data.Icon.Value, CacheBehavior.LongCached, CacheAccess.ReadOnly);
+                return Contents.GetById(EnvironmentContext.Current, this.data.Icon.Value, CacheBehavior.Stale, CacheAccess.Read);
             }
             set
             {
@@ -170,7 +170,7 @@ namespace Galdezo.Server.BLL
         {
             get
             {
-                return Entities.Get<Zone>((EnvironmentContext)EnvironmentContext.Current?.Elevated, this.data.Parent, CacheBehavior.Default, CacheAccess.ReadOnly);
+                return Entities.Get<Zone>((EnvironmentContext)EnvironmentContext.Current?.Elevated, this.data.Parent, CacheBehavior.Default, CacheAccess.Read);
             }
         }
 
@@ -408,7 +408,7 @@ namespace Galdezo.Server.BLL
             Galdezo.DAL.CacheScope.Process(ref behavior);
 
             Identity identity = null;
-            if (behavior == CacheBehavior.Disabled || access == CacheAccess.ReadWrite)
+            if (behavior == CacheBehavior.Bypass || access == CacheAccess.ReadWrite)
             {
                 identity = Get(type, id.Substring(id.IndexOf('\\') + 1));
             }
@@ -436,7 +436,7 @@ namespace Galdezo.Server.BLL
 
             Galdezo.DAL.CacheScope.Process(ref behavior);
 
-            if (behavior == CacheBehavior.Disabled)
+            if (behavior == CacheBehavior.Bypass)
             {
                 foreach (Identity identity in this.List(flags, behavior))
                 {
@@ -567,12 +567,12 @@ namespace Galdezo.Server.BLL
                 }
             }
 
-            internal IReadOnlyDictionary<string, Contact> Values(CacheBehavior behavior = CacheBehavior.SemiStaticAllowed)
+            internal IReadOnlyDictionary<string, Contact> Values(CacheBehavior behavior = CacheBehavior.Stale)
             {
                 return synchronizer.Value(behavior);
             }
 
-            internal bool TryGetValue(string id, out Contact value, CacheBehavior behavior = CacheBehavior.SemiStaticAllowed)
+            internal bool TryGetValue(string id, out Contact value, CacheBehavior behavior = CacheBehavior.Stale)
             {
                 Dictionary<string, Contact> values;
                 if (!synchronizer.TryGetValue(ref behavior, out values))
@@ -588,8 +588,8 @@ namespace Galdezo.Server.BLL
             {
                 try
                 {
-                    Zone parent = Zones.Get(EnvironmentContext.System, this.zone, CacheBehavior.SemiStaticAllowed, CacheAccess.ReadOnly);
-                    IdentitySource source = parent?.IdentitySources.Get(EnvironmentContext.System, this.id, CacheBehavior.StaticAllowed, CacheAccess.ReadOnly);
+                    Zone parent = Zones.Get(EnvironmentContext.System, this.zone, CacheBehavior.Stale, CacheAccess.Read);
+                    IdentitySource source = parent?.IdentitySources.Get(EnvironmentContext.System, this.id, CacheBehavior.Expired, CacheAccess.Read);
                     if (source == null)
                     {
                         return new Dictionary<string, Contact>();
@@ -612,7 +612,7 @@ namespace Galdezo.Server.BLL
                     // Hver gang vi synce'er, skal vi konstruere et øjeblikssbillede af alle kontakter:
 
                     HashSet<string> memberFilter = null;
-                    Group group = string.IsNullOrEmpty(config.RequireGroup) ? null : source.Get(EnvironmentContext.System, EntityType.Group, config.RequireGroup, CacheBehavior.LongCached, CacheAccess.ReadOnly) as Group;
+                    Group group = string.IsNullOrEmpty(config.RequireGroup) ? null : source.Get(EnvironmentContext.System, EntityType.Group, config.RequireGroup, CacheBehavior.Stale, CacheAccess.Read) as Group;
                     if (group != null)
                     {
                         memberFilter = new HashSet<string>(group.Users);
@@ -622,7 +622,7 @@ namespace Galdezo.Server.BLL
                         memberFilter = new HashSet<string>();
                     }
 
-                    foreach (Identity identity in source.List(EnvironmentContext.System, IdentityType.User, CacheBehavior.LongCached))
+                    foreach (Identity identity in source.List(EnvironmentContext.System, IdentityType.User, CacheBehavior.Stale))
                     {
                         User user = identity as User;
                         if (user != null)
@@ -749,12 +749,12 @@ namespace Galdezo.Server.BLL
                 }
             }
 
-            internal IReadOnlyDictionary<string, Identity> Value(CacheBehavior behavior = CacheBehavior.LongCached)
+            internal IReadOnlyDictionary<string, Identity> Value(CacheBehavior behavior = CacheBehavior.Stale)
             {
                 return synchronizer.Value(behavior);
             }
 
-            internal bool TryGetValue(string id, out Identity value, CacheBehavior behavior = CacheBehavior.LongCached)
+            internal bool TryGetValue(string id, out Identity value, CacheBehavior behavior = CacheBehavior.Stale)
             {
                 Dictionary<string, Identity> values;
                 if (!synchronizer.TryGetValue(ref behavior, out values))
@@ -791,8 +791,8 @@ namespace Galdezo.Server.BLL
             {
                 using (Galdezo.DAL.CacheScope scope = new Galdezo.DAL.CacheScope(CacheBehavior.Default, CacheAccess.Default, Galdezo.DAL.QueryOptions.NoLock))
                 {
-                    Zone parent = Zones.Get(EnvironmentContext.System, this.zone, CacheBehavior.SemiStaticAllowed, CacheAccess.ReadOnly);
-                    IdentitySource source = parent?.IdentitySources.Get(EnvironmentContext.System, this.id, CacheBehavior.StaticAllowed, CacheAccess.ReadOnly);
+                    Zone parent = Zones.Get(EnvironmentContext.System, this.zone, CacheBehavior.Stale, CacheAccess.Read);
+                    IdentitySource source = parent?.IdentitySources.Get(EnvironmentContext.System, this.id, CacheBehavior.Expired, CacheAccess.Read);
                     if (source == null)
                     {
                         return new Dictionary<string, Identity>();
@@ -869,7 +869,7 @@ namespace Galdezo.Server.BLL
                             }
                             else
                             {
-                                foreach (Identity identity in source.List(UserTypes, CacheBehavior.LongCached))
+                                foreach (Identity identity in source.List(UserTypes, CacheBehavior.Stale))
                                 {
                                     token.ThrowIfCancellationRequested();
                                     identities[identity.ID] = identity;
@@ -962,15 +962,15 @@ namespace Galdezo.Server.BLL
                 try
                 {
                     Galdezo.DAL.CacheScope.Process(ref behavior, ref access);
-                    if (behavior == CacheBehavior.StaticAllowed)
+                    if (behavior == CacheBehavior.Expired)
                     {
-                        behavior = CacheBehavior.LongCached;
+                        behavior = CacheBehavior.Stale;
                     }
 
                     T identity = this.source.Get(context, this.type, id, behavior, access) as T;
-                    if (this.local && identity == null && behavior != CacheBehavior.Disabled)
+                    if (this.local && identity == null && behavior != CacheBehavior.Bypass)
                     {
-                        identity = this.source.Get(context, this.type, id, CacheBehavior.Disabled, access) as T;
+                        identity = this.source.Get(context, this.type, id, CacheBehavior.Bypass, access) as T;
                     }
 
                     if (identity == null)
@@ -998,9 +998,9 @@ namespace Galdezo.Server.BLL
                     Galdezo.DAL.CacheScope.Process(ref behavior);
                     if (!local)
                     {
-                        if (behavior == CacheBehavior.StaticAllowed)
+                        if (behavior == CacheBehavior.Expired)
                         {
-                            behavior = CacheBehavior.SemiStaticAllowed;
+                            behavior = CacheBehavior.Stale;
                         }
                     }
                 }

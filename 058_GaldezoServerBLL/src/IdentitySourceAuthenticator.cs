@@ -12,18 +12,18 @@ namespace Galdezo.Server.BLL {
 
 		[RestProperty(Required = true, Nullable = false)]
 		public Authenticator Authenticator {
-			get { return Find<Zone>().Authenticators.Get(data.Authenticator, CacheBehavior.BypassStale); }
+			get { return Find<Zone>().Authenticators.Get(data.Authenticator, CacheBehavior.Valid); }
 			set { data.Authenticator = value.ID; }
 		}
 
 		[RestProperty]
-		public EntityRef AuthenticatorRef => EntityRef.Get(EnvironmentContext.Current.Elevated, EntityType.Authenticator, data.Authenticator, EntityRefType.Name, CacheBehavior.BypassStale);
+		public EntityRef AuthenticatorRef => EntityRef.Get(EnvironmentContext.Current.Elevated, EntityType.Authenticator, data.Authenticator, EntityRefType.Name, CacheBehavior.Valid);
 
 		[RestProperty]
-		public IdentitySource IdentitySource => Find<Zone>().IdentitySources.Get(data.Parent, CacheBehavior.BypassStale);
+		public IdentitySource IdentitySource => Find<Zone>().IdentitySources.Get(data.Parent, CacheBehavior.Valid);
 
 		[RestProperty]
-		public EntityRef IdentitySourceRef => EntityRef.Get(EnvironmentContext.Current.Elevated, EntityType.IdentitySource, data.Parent, EntityRefType.Name, CacheBehavior.BypassStale);
+		public EntityRef IdentitySourceRef => EntityRef.Get(EnvironmentContext.Current.Elevated, EntityType.IdentitySource, data.Parent, EntityRefType.Name, CacheBehavior.Valid);
 		
 		[RestProperty]
 		public string Prefix {

@@ -22,7 +22,7 @@ namespace Galdezo.Server.BLL
       internal int Failed;
       internal long LastAttempt;
     }
-    private static readonly CacheDictionary<string, BruteForceAttempt> _bruteforce = new CacheDictionary<string, BruteForceAttempt>(8 * 3600, isolated: true);
+    private static readonly CacheDictionary<string, BruteForceAttempt> _bruteforce = new CacheDictionary<string, BruteForceAttempt>(8 * 3600, extendLife: true);
     #endregion
 
     #region Static
@@ -166,7 +166,7 @@ namespace Galdezo.Server.BLL
       IdentitySource source = Instance(hint);
       if (source == null)
       {
-        foreach (IdentitySource ids in List(CacheBehavior.CacheForced))
+        foreach (IdentitySource ids in List(CacheBehavior.Valid))
         {
           if (ids.Enabled && ids.Methods.Contains(AuthenticationMethod.Federated))
           {
@@ -186,7 +186,7 @@ namespace Galdezo.Server.BLL
       IdentitySource source = Instance(hint);
       if (source == null)
       {
-        foreach (IdentitySource ids in List(CacheBehavior.CacheForced))
+        foreach (IdentitySource ids in List(CacheBehavior.Valid))
         {
           if (ids.Enabled && ids.Methods.Contains(AuthenticationMethod.TokenExchange))
           {
@@ -206,7 +206,7 @@ namespace Galdezo.Server.BLL
     private Guid ParentID { get; }
 
     #region Parent
-    protected override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, ParentID, CacheBehavior.Default, CacheAccess.Synchronous);
+    protected override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, ParentID, CacheBehavior.Default, CacheAccess.ReadWrite);
     #endregion
     #endregion
 
@@ -244,7 +244,7 @@ namespace Galdezo.Server.BLL
     #endregion
 
     #region Instance
-    public IdentitySource Instance(string identity, CacheBehavior behavior = CacheBehavior.CacheForced)
+    public IdentitySource Instance(string identity, CacheBehavior behavior = CacheBehavior.Default)
     {
       var offset = identity.IndexOf('\\');
       if (offset == -1) return null;
@@ -265,21 +265,21 @@ namespace Galdezo.Server.BLL
     #endregion
 
     #region Get
-    private DAL.IdentitySource Get(CacheBehavior behavior) => _cacheIdentitySource.GetOrAdd(ParentID, behavior).Instance<DAL.IdentitySource>(behavior == CacheBehavior.Cached || behavior == CacheBehavior.Default ? CacheAccess.Asynchronous : CacheAccess.Synchronous);
+    private DAL.IdentitySource Get(CacheBehavior behavior) => _cacheIdentitySource.GetOrAdd(ParentID, behavior).Instance<DAL.IdentitySource>(behavior == CacheBehavior.Valid || behavior == CacheBehavior.Default ? CacheAccess.Read : CacheAccess.ReadWrite);
     private readonly EntityCache<Guid, DAL.IdentitySource, IdentitySource> _parent = new EntityCache<Guid, DAL.IdentitySource, IdentitySource>(86400, 1, CreateEntity);
 
     private static DAL.IdentitySource Fetch(Guid key, DAL.IdentitySource old)
     {
-      using (new CacheScope(CacheBehavior.CacheForced, CacheAccess.Synchronous, QueryOptions.DisablePaging))
+      using (new CacheScope(CacheBehavior.Valid, CacheAccess.ReadWrite, QueryOptions.DisablePaging))
       {
-        Zone zone = Zones.Instance(EnvironmentContext.System, key, CacheBehavior.Default, CacheAccess.Synchronous);
+        Zone zone = Zones.Instance(EnvironmentContext.System, key, CacheBehavior.Default, CacheAccess.ReadWrite);
 
         bool hidden = false;
         string filters = null;
         string stLockout = null;
         string stPassPolicy = null;
 
-        foreach (Setting setting in zone.Settings.List(EnvironmentContext.System, new[] {DefaultConfig.Identity_Visible, DefaultConfig.Identity_Contact, DefaultConfig.Identity_AccountLockoutPolicy, DefaultConfig.Identity_PasswordPolicy},cacheBehavior: CacheBehavior.Refresh))
+        foreach (Setting setting in zone.Settings.List(EnvironmentContext.System, new[] {DefaultConfig.Identity_Visible, DefaultConfig.Identity_Contact, DefaultConfig.Identity_AccountLockoutPolicy, DefaultConfig.Identity_PasswordPolicy},cacheBehavior: CacheBehavior.Fresh))
         {
           switch (setting.ID)
           {
@@ -333,7 +333,7 @@ namespace Galdezo.Server.BLL
     #endregion
 
     #region Find
-    public Identity Find(string identity, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Synchronous)
+    public Identity Find(string identity, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadWrite)
     {
       Identity instance = null;
       // preserve integrity from changes, to prevent crash

@@ -49,7 +49,7 @@ namespace Galdezo.Server.BLL
         }
 
 
-        public override IEnumerable<Package> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadOnly)
+        public override IEnumerable<Package> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             return Parent.Find<Zone>().Packages.Authorized(context, Galdezo.Server.DAL.LicensePackages.ListPackages(_parentId, behavior), behavior, access);
         }

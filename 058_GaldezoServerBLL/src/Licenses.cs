@@ -69,13 +69,13 @@ namespace Galdezo.Server.BLL
             return null;
         }
 
-        public override IEnumerable<License> List(EnvironmentContext context, Cache.CacheBehavior behavior = Cache.CacheBehavior.All, Cache.CacheAccess access = Cache.CacheAccess.Read)
+        public override IEnumerable<License> List(EnvironmentContext context, Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Cache.CacheAccess access = Cache.CacheAccess.Read)
         {
             foreach (var l in Authorized(context, Resources.List, _cache.List(DAL.Licenses.List(_parent, behavior, access))))
                 yield return l;
         }
 
-        internal IEnumerable<License> GetAll(EnvironmentContext context, IEnumerable<Guid> ids, Cache.CacheBehavior behavior = Cache.CacheBehavior.All, Cache.CacheAccess access = Cache.CacheAccess.Read)
+        internal IEnumerable<License> GetAll(EnvironmentContext context, IEnumerable<Guid> ids, Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Cache.CacheAccess access = Cache.CacheAccess.Read)
         {
             var h = new HashSet<Guid>(ids);
 

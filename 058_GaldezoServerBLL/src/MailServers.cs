@@ -11,7 +11,7 @@ namespace Galdezo.Server.BLL {
 
     internal static MailServers GetInstance(Guid zone) { return Singleton<Guid,MailServers>.Instance(zone,new Func<Guid,MailServers>(z => new MailServers(z))); }
 
-    protected override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated,zone,Galdezo.Cache.CacheBehavior.Normal,Galdezo.Cache.CacheAccess.ReadOnly);
+    protected override IEntity Parent => Entities.Get<Zone>(EnvironmentContext.Current?.Elevated,zone,Galdezo.Cache.CacheBehavior.Default,Galdezo.Cache.CacheAccess.Read);
 
     private MailServers(Guid zone) { this.zone = zone; }
 
@@ -37,14 +37,14 @@ namespace Galdezo.Server.BLL {
       return result;
     }
 
-    public override IEnumerable<MailServer> List(EnvironmentContext context,Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Normal,Galdezo.Cache.CacheAccess access = default(Galdezo.Cache.CacheAccess)) {
+    public override IEnumerable<MailServer> List(EnvironmentContext context,Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default,Galdezo.Cache.CacheAccess access = default(Galdezo.Cache.CacheAccess)) {
       foreach (MailServer server in Authorized(context,"read",entities.List(DAL.MailServers.List(zone,behavior,access)))) yield return server;
     }
 
     public void Send(string[] to,string subject,string body,bool html = false,string from = null) { Send(string.Join(";",to),subject,body,html,from); }
 
     public void Send(string to,string subject,string body,bool html = false,string from = null) {
-      List<MailServer> servers = new List<MailServer>(List(Galdezo.Cache.CacheBehavior.BypassGet,Galdezo.Cache.CacheAccess.ReadOnly));
+      List<MailServer> servers = new List<MailServer>(List(Galdezo.Cache.CacheBehavior.Bypass,Galdezo.Cache.CacheAccess.Read));
       servers.Sort((a,b) => a.Priority.CompareTo(b.Priority));
       Exception exception = null;
       foreach (MailServer server in servers) {

@@ -27,7 +27,7 @@ namespace Galdezo.Server.BLL
             {
                 if (_zoneId.Equals(Database.System.ID)) return Database.System;
 
-                return Entities.Get(EnvironmentContext.Current?.Elevated, EntityType.Zone, _zoneId, CacheBehavior.Defer, CacheAccess.Read);
+                return Entities.Get(EnvironmentContext.Current?.Elevated, EntityType.Zone, _zoneId, CacheBehavior.Valid, CacheAccess.Read);
             }
         }
 
@@ -78,7 +78,7 @@ namespace Galdezo.Server.BLL
             return entity;
         }
 
-        public override IEnumerable<MailTemplate> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Defer, CacheAccess access = CacheAccess.ReadWrite)
+        public override IEnumerable<MailTemplate> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadWrite)
         {
             foreach (var e in Authorized(context, "Detail", _virtualI.List(Server.DAL.MailTemplates.List(_zoneIdCompareList, behavior, access))))
             {
@@ -86,7 +86,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        internal TemplaterReadMailTemplate GetReadyTemplate(EnvironmentContext environment, string type, string languageId, CacheBehavior behavior = CacheBehavior.CacheNoThrow | CacheBehavior.CacheInCore)
+        internal TemplaterReadMailTemplate GetReadyTemplate(EnvironmentContext environment, string type, string languageId, CacheBehavior behavior = CacheBehavior.Default)
         {
             var mt = new List<MailTemplate>(List(environment, behavior, CacheAccess.Read));
 

@@ -39,13 +39,13 @@ namespace Galdezo.Server.BLL
         public Identity CreatedBy =>
             data.CreatedBy == null
                 ? null
-                : Find<Zone>().Users.Get(data.CreatedBy, CacheBehavior.ReadAll, CacheAccess.Inherit);
+                : Find<Zone>().Users.Get(data.CreatedBy, CacheBehavior.Valid, CacheAccess.Default);
 
         [RestProperty()]
         public IdentityRef CreatedByRef =>
             data.CreatedBy == null
                 ? null
-                : IdentityRef.Get(EnvironmentContext.System, data.CreatedBy, CacheBehavior: CacheBehavior.ReadAll);
+                : IdentityRef.Get(EnvironmentContext.System, data.CreatedBy, CacheBehavior: CacheBehavior.Valid);
 
         [RestProperty()]
         public DateTime? ModifiedAt => data.ModifiedAt;
@@ -54,13 +54,13 @@ namespace Galdezo.Server.BLL
         public Identity ModifiedBy =>
             data.ModifiedBy == null
                 ? null
-                : Find<Zone>().Users.Get(data.ModifiedBy, CacheBehavior.ReadAll, CacheAccess.Inherit);
+                : Find<Zone>().Users.Get(data.ModifiedBy, CacheBehavior.Valid, CacheAccess.Default);
 
         [RestProperty]
         public IdentityRef ModifiedByRef =>
             data.ModifiedBy == null
                 ? null
-                : IdentityRef.Get(EnvironmentContext.System, data.ModifiedBy, CacheBehavior: CacheBehavior.ReadAll);
+                : IdentityRef.Get(EnvironmentContext.System, data.ModifiedBy, CacheBehavior: CacheBehavior.Valid);
 
         public override IEntity Parent => Entities.Get(EnvironmentContext.Current.Elevated, data.Parent);
 

@@ -110,7 +110,7 @@ namespace Galdezo.Server.BLL
 			entity.Commit( context );
 		}
 
-		public override IEnumerable<T> List( EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Inherit, CacheAccess access = CacheAccess.Inherit )
+		public override IEnumerable<T> List( EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default )
 		{
 			foreach ( var entry in _Cache.List( DAL.Messages.List( _parentId, behavior, access ) ) )
 			{

@@ -18,16 +18,16 @@ namespace Galdezo.Server.BLL
         protected NamedEntityRef(Guid id, EntityType type, string name) : base(id, type)
             => this.Name = name;
 
-        internal static NamedEntityRef Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.CachedAccess)
+        internal static NamedEntityRef Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default)
         {
-            var entity = Entities.Get(context, id, behavior, CacheAccess.ModelOnly);
+            var entity = Entities.Get(context, id, behavior, CacheAccess.Read);
 
             return entity == null ? new NamedEntityRef(id, EntityType.Unknown, id.ToString()) : Get(entity);
         }
 
-        internal static NamedEntityRef Get(EnvironmentContext context, EntityType type, Guid id, CacheBehavior behavior = CacheBehavior.CachedAccess)
+        internal static NamedEntityRef Get(EnvironmentContext context, EntityType type, Guid id, CacheBehavior behavior = CacheBehavior.Default)
         {
-            var entity = Entities.Get(context, type, id, behavior, CacheAccess.ModelOnly);
+            var entity = Entities.Get(context, type, id, behavior, CacheAccess.Read);
 
             return entity == null ? new NamedEntityRef(id, EntityType.Unknown, id.ToString()) : Get(entity);
         }

@@ -192,7 +192,7 @@ namespace Galdezo.Server.BLL
 			{
 				if (data.DeletedBy == null)
 					return null;
-				return Find<Zone>().Identities.Get(data.DeletedBy, CacheBehavior.Bypass, CacheAccess.None);
+				return Find<Zone>().Identities.Get(data.DeletedBy, CacheBehavior.Bypass, CacheAccess.Default);
 			}
 		}
 
@@ -275,7 +275,7 @@ namespace Galdezo.Server.BLL
 
 		public override IEntity Parent
 		{
-			get { return BLL.Entities.Get(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.None, CacheAccess.Read); }
+			get { return BLL.Entities.Get(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.Read); }
 		}
 
 		internal Guid parent { get { return data.Parent; } set { data.Parent = value; } }
@@ -340,22 +340,22 @@ namespace Galdezo.Server.BLL
 
 		public void Unmanage(EnvironmentContext context)
 		{
-			var attr = Attributes.Get(context, "galdezo.server/managed", CacheBehavior.None, CacheAccess.ReadWrite);
+			var attr = Attributes.Get(context, "galdezo.server/managed", CacheBehavior.Default, CacheAccess.ReadWrite);
 			if (attr != null)
 				attr.Delete(context);
 
 			var elevated = context.Elevated;
 
-			foreach (var entitlement in Entitlements.List(elevated, CacheBehavior.None, CacheAccess.ReadWrite))
+			foreach (var entitlement in Entitlements.List(elevated, CacheBehavior.Default, CacheAccess.ReadWrite))
 				if (entitlement.Managed)
 				{
 					entitlement.Managed = false;
 					entitlement.Commit(elevated);
 				}
 
-			foreach (var snapshot in Snapshots.List(elevated, CacheBehavior.None, CacheAccess.Read))
+			foreach (var snapshot in Snapshots.List(elevated, CacheBehavior.Default, CacheAccess.Read))
 				if (snapshot.Type == PackageSnapshotType.Development)
-					foreach (var shortcut in snapshot.Shortcuts.List(elevated, CacheBehavior.None, CacheAccess.ReadWrite))
+					foreach (var shortcut in snapshot.Shortcuts.List(elevated, CacheBehavior.Default, CacheAccess.ReadWrite))
 						if (shortcut.Managed)
 						{
 							shortcut.Managed = false;

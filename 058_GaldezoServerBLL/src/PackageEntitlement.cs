@@ -74,7 +74,7 @@ namespace Galdezo.Server.BLL
             get
             {
                 return this.Find<Zone>()
-                    .Identities.Get(data.ID, CacheBehavior.CacheNoValidate);
+                    .Identities.Get(data.ID, CacheBehavior.Valid);
             }
             set
             {
@@ -151,7 +151,7 @@ namespace Galdezo.Server.BLL
         /// <see cref="Entity{S}.Parent"/>
         public override IEntity Parent
         {
-            get { return Entities.Get<Package>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Cache); }
+            get { return Entities.Get<Package>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Valid); }
         }
 
         internal Guid ParentKey

@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL
 			return Singleton<Guid, PackageEntitlements>.Instance(key, k => new PackageEntitlements(k));
 		}
 
-		protected override IEntity Parent => Entities.Get<Package>(EnvironmentContext.Current?.Elevated, this.Package, CacheBehavior.Default, CacheAccess.Open);
+		protected override IEntity Parent => Entities.Get<Package>(EnvironmentContext.Current?.Elevated, this.Package, CacheBehavior.Default, CacheAccess.Default);
 		private readonly EntityCache<string, Galdezo.Server.DAL.PackageEntitlement, PackageEntitlement> cache = new EntityCache<string, Galdezo.Server.DAL.PackageEntitlement, PackageEntitlement>(14400, 8);
 		protected internal override AuthorizationType Authorization => AuthorizationType.Parent;
 
@@ -86,7 +86,7 @@ namespace Galdezo.Server.BLL
 			entitlement.Extend();
 		}
 
-		public override IEnumerable<PackageEntitlement> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+		public override IEnumerable<PackageEntitlement> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			var index = Galdezo.Server.DAL.PackageEntitlements.List(this.Package, behavior, access);
 			foreach (var entity in Authorized(context, Properties.Resources.ACTION_READ, this.cache.List(index)))
@@ -95,7 +95,7 @@ namespace Galdezo.Server.BLL
 			}
 		}
 
-		internal static IEnumerable<Summary> Summarize(EnvironmentContext c, CacheBehavior b = CacheBehavior.ResolveAmend)
+		internal static IEnumerable<Summary> Summarize(EnvironmentContext c, CacheBehavior b = CacheBehavior.Default)
 		{
 			var l = new List<Summary>();
 			var p = new Dictionary<Guid, Summary>(16);
@@ -157,7 +157,7 @@ namespace Galdezo.Server.BLL
 			return summary.Values;
 		}
 
-		internal static IEnumerable<Guid> GetApprovals(EnvironmentContext c, CacheBehavior b = CacheBehavior.ResolveAmend)
+		internal static IEnumerable<Guid> GetApprovals(EnvironmentContext c, CacheBehavior b = CacheBehavior.Default)
 		{
 			foreach (var e in Galdezo.Server.DAL.PackageEntitlements.Resolve(c.Zone.ID, c.Identities, b))
 			{
@@ -170,7 +170,7 @@ namespace Galdezo.Server.BLL
 			yield break;
 		}
 
-		internal static bool GetApprover(EnvironmentContext c, CacheBehavior b = CacheBehavior.ResolveAmend)
+		internal static bool GetApprover(EnvironmentContext c, CacheBehavior b = CacheBehavior.Default)
 		{
 			foreach (var e in Galdezo.Server.DAL.PackageEntitlements.Resolve(c.Zone.ID, c.Identities, b))
 			{
@@ -233,21 +233,21 @@ namespace Galdezo.Server.BLL
 			summary.Approval = (summary.Publish == (int)PackageEntitlementPublish.Pending)
 				? approvals.Contains(package)
 				: false;
-			summary.Entity = Entities.Get<Package>(context, package, behavior, CacheAccess.Open);
+			summary.Entity = Entities.Get<Package>(context, package, behavior, CacheAccess.Default);
 			return summary;
 		}
 
 		public static IEnumerable<Guid> Resolve(Guid zone, ICollection<string> identities)
 		{
 			var ps = new HashSet<Guid>();
-			foreach (var u in Galdezo.Server.DAL.PackageEntitlements.Resolve(zone, identities, CacheBehavior.ResolveAmend))
+			foreach (var u in Galdezo.Server.DAL.PackageEntitlements.Resolve(zone, identities, CacheBehavior.Default))
 			{
 				ps.Add(u.Parent);
 			}
 			return ps;
 		}
 
-		internal static Dictionary<Guid, Unlocken> GetUnlocked(Guid zone, string[] identities, CacheBehavior behavior = CacheBehavior.ResolveAmend)
+		internal static Dictionary<Guid, Unlocken> GetUnlocked(Guid zone, string[] identities, CacheBehavior behavior = CacheBehavior.Default)
 		{
 			var unlocked = new Dictionary<Guid, Unlocken>();
 			if (identities.Length == 0)
@@ -284,7 +284,7 @@ namespace Galdezo.Server.BLL
 			return unlocked;
 		}
 
-		internal static IEnumerable<Update> Summarize(EnvironmentContext c, bool shortcut, CacheBehavior b, CacheAccess access = CacheAccess.Open)
+		internal static IEnumerable<Update> Summarize(EnvironmentContext c, bool shortcut, CacheBehavior b, CacheAccess access = CacheAccess.Default)
 		{
 			var update = new Dictionary<Guid, Update>(16);
 			var zone = c.Zone;
@@ -345,7 +345,7 @@ namespace Galdezo.Server.BLL
 				update[solve.Key].Ladder = update[solve.Key].Entity.Snapshots.Select(
 					c.Elevated
 					, (PackageEntitlementStage)update[solve.Key].Stage
-					, CacheBehavior.ForceResolveUpdate
+					, CacheBehavior.Fresh
 					, access);
 				if (update[solve.Key].Ladder == null)
 				{

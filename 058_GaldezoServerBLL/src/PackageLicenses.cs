@@ -12,7 +12,7 @@ namespace Galdezo.Server.BLL {
 
     internal static PackageLicenses GetInstance(Guid package) { return Singleton<Guid,PackageLicenses>.Instance(package,p => new PackageLicenses(p)); }
 
-    public override IEntity Parent => Entities.Get<Package>(EnvironmentContext.Current?.Elevated,package,Galdezo.Cache.CacheBehavior.Normal,Galdezo.Cache.CacheAccess.ReadOnly);
+    public override IEntity Parent => Entities.Get<Package>(EnvironmentContext.Current?.Elevated,package,Galdezo.Cache.CacheBehavior.Default,Galdezo.Cache.CacheAccess.Read);
 
     private PackageLicenses(Guid package) { this.package = package; }
 
@@ -26,7 +26,7 @@ namespace Galdezo.Server.BLL {
       }
     }
 
-    public override IEnumerable<License> List(EnvironmentContext context,Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Normal,Galdezo.Cache.CacheAccess access = default(Galdezo.Cache.CacheAccess)) { return Parent.Find<Zone>().Licenses.Authorized(context,DAL.LicensePackages.ListLicenses(package,behavior),behavior,access); }
+    public override IEnumerable<License> List(EnvironmentContext context,Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default,Galdezo.Cache.CacheAccess access = default(Galdezo.Cache.CacheAccess)) { return Parent.Find<Zone>().Licenses.Authorized(context,DAL.LicensePackages.ListLicenses(package,behavior),behavior,access); }
 
     public override void Remove(EnvironmentContext context,License entity) {
       if (!Authorized(context,"unlink")) throw new RestAccessDeniedException();

@@ -27,7 +27,7 @@ namespace Galdezo.Server.BLL
 		#region Parent
 		protected override IEntity Parent
 		{
-			get { return Entities.Get<Package>(EnvironmentContext.Current?.Elevated, this.parentID, CacheBehavior.IfStale, CacheAccess.Read); }
+			get { return Entities.Get<Package>(EnvironmentContext.Current?.Elevated, this.parentID, CacheBehavior.Stale, CacheAccess.Read); }
 		}
 
 		protected internal override AuthorizationType Authorization
@@ -56,7 +56,7 @@ namespace Galdezo.Server.BLL
 			entity.Commit(context);
 		}
 
-		public override PackageMedia Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.IfStale, CacheAccess access = default(CacheAccess))
+		public override PackageMedia Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = default(CacheAccess))
 		{
 			EntityAttribute attribute;
 			if ((attribute = this.attributes.Get(context.Elevated, PackageMedia.abu + id.ToString(), behavior, access)) == null || !attribute.System)
@@ -69,7 +69,7 @@ namespace Galdezo.Server.BLL
 			return entity;
 		}
 
-		public override IEnumerable<PackageMedia> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.IfStale, CacheAccess access = default(CacheAccess))
+		public override IEnumerable<PackageMedia> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = default(CacheAccess))
 		{
 			foreach (EntityAttribute attribute in this.attributes.List(context.Elevated, behavior, access))
 			{

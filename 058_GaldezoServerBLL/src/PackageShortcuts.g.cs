@@ -27,7 +27,7 @@ namespace Galdezo.Server.BLL
 		#region Parent
 		protected override IEntity Parent
 		{
-			get { return Entities.Get<PackageSnapshot>(EnvironmentContext.Current?.Elevated, this.parentID, CacheBehavior.IfStale, CacheAccess.Read); }
+			get { return Entities.Get<PackageSnapshot>(EnvironmentContext.Current?.Elevated, this.parentID, CacheBehavior.Stale, CacheAccess.Read); }
 		}
 
 		protected internal override AuthorizationType Authorization
@@ -62,7 +62,7 @@ namespace Galdezo.Server.BLL
 			return new EntityAttribute(values.InstanceSelf<Server.DAL.EntityAttribute>(access));
 		}
 
-		public override PackageShortcut Get(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.IfStale, CacheAccess access = default(CacheAccess))
+		public override PackageShortcut Get(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = default(CacheAccess))
 		{
 			EntityAttribute attribute;
 			if ((((attribute = this.attributes.Get(context.Elevated, PackageShortcut.IDPrefix + id, behavior, access)) == null) && (id.Equals("Updates"))))
@@ -78,7 +78,7 @@ namespace Galdezo.Server.BLL
 			return entity;
 		}
 
-		public override IEnumerable<PackageShortcut> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.IfStale, CacheAccess access = default(CacheAccess))
+		public override IEnumerable<PackageShortcut> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = default(CacheAccess))
 		{
 			bool first = false;
 			PackageShortcut entity;

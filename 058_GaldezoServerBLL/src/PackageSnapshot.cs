@@ -41,7 +41,7 @@ namespace Galdezo.Server.BLL
             {
                 if (data.CreatedBy == null)
                     return null;
-                return Find<Zone>().Identities.Get(data.CreatedBy, CacheBehavior.Indirect, CacheAccess.Default);
+                return Find<Zone>().Identities.Get(data.CreatedBy, CacheBehavior.Valid, CacheAccess.Default);
             }
         }
         [RestProperty]
@@ -51,7 +51,7 @@ namespace Galdezo.Server.BLL
             {
                 if (data.CreatedBy == null)
                     return null;
-                return IdentityRef.Get(EnvironmentContext.System, data.CreatedBy, IdentityRefType.Unresolved, CacheBehavior.Indirect);
+                return IdentityRef.Get(EnvironmentContext.System, data.CreatedBy, IdentityRefType.Unresolved, CacheBehavior.Valid);
             }
         }
 
@@ -68,7 +68,7 @@ namespace Galdezo.Server.BLL
             {
                 if (data.ModifiedBy == null)
                     return null;
-                return Find<Zone>().Identities.Get(data.ModifiedBy, CacheBehavior.Indirect, CacheAccess.Default);
+                return Find<Zone>().Identities.Get(data.ModifiedBy, CacheBehavior.Valid, CacheAccess.Default);
             }
         }
         [RestProperty]
@@ -78,7 +78,7 @@ namespace Galdezo.Server.BLL
             {
                 if (data.ModifiedBy == null)
                     return null;
-                return IdentityRef.Get(EnvironmentContext.System, data.ModifiedBy, IdentityRefType.Unresolved, CacheBehavior.Indirect);
+                return IdentityRef.Get(EnvironmentContext.System, data.ModifiedBy, IdentityRefType.Unresolved, CacheBehavior.Valid);
             }
         }
 
@@ -154,7 +154,7 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public FilterCollectionEntity Filters
         {
-            get { return FilterCollections.FindByParent(data.ID, CacheBehavior.None, CacheAccess.Default); }
+            get { return FilterCollections.FindByParent(data.ID, CacheBehavior.Default, CacheAccess.Default); }
             set
             {
                 // Verify that we didn't belong to a different instance
@@ -194,7 +194,7 @@ namespace Galdezo.Server.BLL
         /// <param name="enabled">Ignore disabled actions during detection</param>
         /// <param name="behavior">Cache behavior</param>
         /// <returns></returns>
-        public IEnumerable<Package> GetPackageDependencies(bool enabled, CacheBehavior behavior = CacheBehavior.None)
+        public IEnumerable<Package> GetPackageDependencies(bool enabled, CacheBehavior behavior = CacheBehavior.Default)
         {
             // Run in system context
             using (new EnvironmentScope(EnvironmentContext.System))
@@ -292,7 +292,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.Collection)]
         public IEnumerable<Package> GetPackageDependencies(bool enabled = false)
         {
-            return GetPackageDependencies(enabled, CacheBehavior.Force | CacheBehavior.FetchDetails);
+            return GetPackageDependencies(enabled, CacheBehavior.Fresh);
         }
         
         #endregion
@@ -305,7 +305,7 @@ namespace Galdezo.Server.BLL
         /// <param name="enabled">Ignore disabled actions during detection</param>
         /// <param name="behavior">Cache behavior</param>
         /// <returns>List of dependencies</returns>
-        public IEnumerable<EntityDependency> GetDependencies(bool enabled, CacheBehavior behavior = CacheBehavior.None)
+        public IEnumerable<EntityDependency> GetDependencies(bool enabled, CacheBehavior behavior = CacheBehavior.Default)
         {
             // Run in system context
             using (new EnvironmentScope(EnvironmentContext.System))
@@ -392,7 +392,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.Collection)]
         public IEnumerable<EntityDependency> GetDependencies(bool enabled = false)
         {
-            return GetDependencies(enabled, CacheBehavior.Force | CacheBehavior.FetchDetails);
+            return GetDependencies(enabled, CacheBehavior.Fresh);
         }
         
         #endregion
@@ -551,7 +551,7 @@ namespace Galdezo.Server.BLL
 
             // Return resolved proxy
             var parent = Parent as Package;
-            return parent.Snapshots.Get(snapshot, CacheBehavior.Force);
+            return parent.Snapshots.Get(snapshot, CacheBehavior.Fresh);
         }
 
         #endregion
@@ -575,7 +575,7 @@ namespace Galdezo.Server.BLL
 
             // Return resolved proxy
             var parent = Parent as Package;
-            return parent.Snapshots.Get(data.ID, CacheBehavior.Force);
+            return parent.Snapshots.Get(data.ID, CacheBehavior.Fresh);
         }
         #endregion
 
@@ -590,7 +590,7 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException();
 
             // Create instance
-            var package = new Server.DAL.PackageSnapshot(data.ID).InstanceSelf<Server.DAL.PackageSnapshot>(CacheAccess.Private);
+            var package = new Server.DAL.PackageSnapshot(data.ID).InstanceSelf<Server.DAL.PackageSnapshot>(CacheAccess.ReadWrite);
 
             // Update name + description
             package.Name = name;
@@ -637,7 +637,7 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException();
 
             // Peform inside cache scope (once)...
-            using (new CacheScope(CacheBehavior.Force, CacheAccess.Private))
+            using (new CacheScope(CacheBehavior.Fresh, CacheAccess.ReadWrite))
             {
                 // Clone and acquire package container
                 var package = CloneAsPackage(name, PackageEntitlementStage.Development, zone.ID, context?.User?.ID);
@@ -649,7 +649,7 @@ namespace Galdezo.Server.BLL
                 if (publish != PackageEntitlementStage.Development)
                 {
                     // Acquire snapshot (no need to fetch-details as we're only using the ID)
-                    var snapshot = package.Snapshots.Get(context.Elevated, PackageEntitlementStage.Development, CacheBehavior.Force, CacheAccess.Private);
+                    var snapshot = package.Snapshots.Get(context.Elevated, PackageEntitlementStage.Development, CacheBehavior.Fresh, CacheAccess.ReadWrite);
 
                     // Publish as specified stage
                     snapshot?.Publish(context.Elevated, publish);
@@ -673,7 +673,7 @@ namespace Galdezo.Server.BLL
                         (byte) stage,
                         zone,
                         description),
-                    CacheBehavior.Force, CacheAccess.Default);
+                    CacheBehavior.Fresh, CacheAccess.Default);
             }
             catch (DalException ex)
             {
@@ -702,7 +702,7 @@ namespace Galdezo.Server.BLL
         /// <returns>Evaluation result</returns>
         public bool Match(EnvironmentContext context, CacheBehavior behavior)
         {
-            using (new CacheScope(true, behavior, CacheAccess.Public))
+            using (new CacheScope(true, behavior, CacheAccess.Read))
             {
                 // Acquire collection (if one exist)
                 var collection = Filters;

@@ -23,7 +23,7 @@ namespace Galdezo.Server.BLL
             return Singleton<Guid, PackageSnapshots>.Instance(id, i => new PackageSnapshots(i));
         }
 
-        protected override IEntity Parent => Entities.Get<Package>(EnvironmentContext.Current?.Elevated, package, CacheBehavior.DatabaseFirstLevelCache, CacheAccess.Read);
+        protected override IEntity Parent => Entities.Get<Package>(EnvironmentContext.Current?.Elevated, package, CacheBehavior.Valid, CacheAccess.Read);
 
         private PackageSnapshots(Guid id)
         {
@@ -85,13 +85,13 @@ namespace Galdezo.Server.BLL
             return null;
         }
 
-        public override IEnumerable<PackageSnapshot> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.DatabaseFirstLevelCache, CacheAccess access = CacheAccess.Write)
+        public override IEnumerable<PackageSnapshot> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadWrite)
         {
             foreach (var packageSnapshot in Authorized(context, "", cache.List(DAL.PackageSnapshots.List(package, behavior, access))))
                 yield return packageSnapshot;
         }
 
-        public PackageSnapshot Select(EnvironmentContext context, PackageEntitlementStage stage, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.Read)
+        public PackageSnapshot Select(EnvironmentContext context, PackageEntitlementStage stage, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             PackageSnapshot result = null;
 
@@ -107,7 +107,7 @@ namespace Galdezo.Server.BLL
             return result;
         }
 
-        public PackageSnapshot Select(PackageEntitlementStage stage, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.Read)
+        public PackageSnapshot Select(PackageEntitlementStage stage, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             return Select(EnvironmentContext.Current, stage, behavior, access);
         }

@@ -15,7 +15,7 @@ namespace Galdezo.Server.BLL
 
         protected override IEntity Parent
         {
-            get { return Entities.Get(EnvironmentContext.Current?.Elevated, _zoneId, default(CacheBehavior), CacheAccess.ReadReturnValid); }
+            get { return Entities.Get(EnvironmentContext.Current?.Elevated, _zoneId, default(CacheBehavior), CacheAccess.Read); }
         }
 
         internal static Packages Instance(Guid zoneId)

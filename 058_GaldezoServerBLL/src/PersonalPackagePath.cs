@@ -62,7 +62,7 @@ namespace Galdezo.Server.BLL
             using (new EnvironmentScope(EnvironmentContext.Current.Elevated))
             {
                 foreach (ActionSet set in package.Snapshots.Select(PackageEntitlementStage.Development,
-                                    CacheBehavior.Snapshot, CacheAccess.ListOnly).ActionSets.List(CacheBehavior.Snapshot))
+                                    CacheBehavior.Valid, CacheAccess.Read).ActionSets.List(CacheBehavior.Valid))
                 foreach (Action action in set.Actions.List(CacheBehavior.Default))
                 {
                     Dictionary<String, Object> actionsetting = action.Settings; Object temporaryobject;
@@ -82,7 +82,7 @@ namespace Galdezo.Server.BLL
                 if     (changed.Count == 0) return;
 
                 CacheBehavior                        b   = CacheBehavior.Bypass;
-                PackageSnapshot                      s   = package.Snapshots.Get(PackageEntitlementStage.Development, b, CacheAccess.Exclusive);
+                PackageSnapshot                      s   = package.Snapshots.Get(PackageEntitlementStage.Development, b, CacheAccess.ReadWrite);
                 ActionSet                            a   = null;
                 FilterCollectionEntity               x   = null;
                 if     (s == null) package.Snapshots.Add(s = new PackageSnapshot());

@@ -41,7 +41,7 @@ namespace Galdezo.Server.BLL
             using (new EnvironmentScope(EnvironmentContext.Current.Elevated))
             {
                 foreach (ActionSet set in package.Snapshots.Select(PackageEntitlementStage.Development,
-                                    CacheBehavior.Snapshot, CacheAccess.ListOnly).ActionSets.List(CacheBehavior.Snapshot))
+                                    CacheBehavior.Valid, CacheAccess.Read).ActionSets.List(CacheBehavior.Valid))
                     foreach (Action action in set.Actions.List(CacheBehavior.Default))
                     {
                         Dictionary<String, Object> actionsetting = action.Settings; Object temporaryobject;
@@ -61,7 +61,7 @@ namespace Galdezo.Server.BLL
 
                 CacheBehavior                     b   = CacheBehavior.Bypass;
                 ActionSet                         a   = null;
-                PackageSnapshot                   s   = package.Snapshots.Get(PackageEntitlementStage.Development, b, CacheAccess.Exclusive);
+                PackageSnapshot                   s   = package.Snapshots.Get(PackageEntitlementStage.Development, b, CacheAccess.ReadWrite);
                 Action                            l   = null;
                 if     (s == null) package.Snapshots.Add(s = new PackageSnapshot());
                 else                foreach (ActionSet     item in s.ActionSets.List(b))    if(item.Enabled && (item.Type == ActionSetType.Launch))   { a = item; break; }

@@ -19,7 +19,7 @@ namespace Galdezo.Server.BLL
         }
         internal static PersonalPackages ForOwner(EntityRef token)   => Singleton<Guid, PersonalPackages>.Instance(token.ID, id => new PersonalPackages(token));
         protected internal override EffectiveDepth AuthorizationDepth => (owner.Type == EntityType.Team) ? EffectiveDepth.Parent : base.AuthorizationDepth;
-        protected override IEntity Parent => Entities.Get(EnvironmentContext.Current?.Elevated, owner.ID, CacheBehavior.Default, CacheAccess.ListOnly);
+        protected override IEntity Parent => Entities.Get(EnvironmentContext.Current?.Elevated, owner.ID, CacheBehavior.Default, CacheAccess.Read);
 
         public override void Add(EnvironmentContext context, PersonalPackage entity)
         {

@@ -100,7 +100,7 @@ namespace Galdezo.Server.BLL
 
 			Zone z = Parent as Zone;
 
-			string token = enabled ? z.Settings.GetValue<string>(EnvironmentContext.System, ZoneSettings.ReportToken, CacheBehavior.NeverCache) : null;
+			string token = enabled ? z.Settings.GetValue<string>(EnvironmentContext.System, ZoneSettings.ReportToken, CacheBehavior.Bypass) : null;
 
 			if(string.IsNullOrWhiteSpace(token))
 				updateToken = true;

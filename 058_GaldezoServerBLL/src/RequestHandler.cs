@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL
             protected set => _sessionCookie = value;
         }
 
-        private CacheBehavior _sessionCacheBehavior = CacheBehavior.CacheNoThrow | CacheBehavior.CacheInCore;
+        private CacheBehavior _sessionCacheBehavior = CacheBehavior.Valid;
         public CacheBehavior SessionCacheBehavior
         {
             get => _sessionCacheBehavior;

@@ -39,7 +39,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.EntitySet)]
         public IEnumerable<ResourceUpdate> Updates(RestRequestContext request)
         {
-            return Updates(CacheBehavior.DestinationAndSource);
+            return Updates(CacheBehavior.Valid);
         }
 
         public IEnumerable<ResourceUpdate> Updates(CacheBehavior behavior)
@@ -48,24 +48,24 @@ namespace Galdezo.Server.BLL
             var sync = new List<PackageSync>();
             var zone = parent.Parent as Zone;
 
-            using (new CacheScope(behavior, CacheAccess.Backup))
+            using (new CacheScope(behavior, CacheAccess.ReadWrite))
             {
-                foreach (var ca in EntityAttributes.Linked(parent, behavior, CacheAccess.Backup))
+                foreach (var ca in EntityAttributes.Linked(parent, behavior, CacheAccess.ReadWrite))
                 {
                     if (ca.Settings != null && ca.Settings.ContainsKey("id"))
                     {
-                        var p = zone.Packages.Get(ca.ParentID, behavior, CacheAccess.Backup);
+                        var p = zone.Packages.Get(ca.ParentID, behavior, CacheAccess.ReadWrite);
                         if (p != null)
                         {
                             PackageSyncVersion packageVersion = null;
 
-                            foreach (var s in p.Snapshots.List(behavior, CacheAccess.Backup))
+                            foreach (var s in p.Snapshots.List(behavior, CacheAccess.ReadWrite))
                             {
                                 if (s.Type == PackageSnapshotType.Cancelled || s.Type == PackageSnapshotType.Deprecated) continue; //Skip cancelled and deprecated snapshots
 
                                 if ((int)parent.Snapshots.Staging.Destination != (int)s.Type && packageVersion != null && s.Type != PackageSnapshotType.Development) continue; //Select Release/Production, fallback to Development only
                                 
-                                var ea = s.Attributes.Get("version", behavior, CacheAccess.ReadOnly);
+                                var ea = s.Attributes.Get("version", behavior, CacheAccess.Read);
                                 if (ea == null || ea.Settings.TryGetValue("id", out var pid) == false || pid == null) continue;
 
                                 if (ea.Settings.TryGetValue("datecreated", out var c) == false || c == null)
@@ -106,7 +106,7 @@ namespace Galdezo.Server.BLL
                 yield return new Resource(parent, s);
         }
 
-        public override IEnumerable<Resource> List(EnvironmentContext context, CacheBehavior behavior = default(CacheBehavior), CacheAccess access = CacheAccess.ReadOnly)
+        public override IEnumerable<Resource> List(EnvironmentContext context, CacheBehavior behavior = default(CacheBehavior), CacheAccess access = CacheAccess.Read)
         {
             foreach (var p in Authorized(context, "show", List(parent?.List(new ConnectorContext(parent)))))
                 yield return p;

@@ -49,7 +49,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.Query)]
         public IEnumerable<ResourceUpdate> Updates(RestRequestContext request)
         {
-            return Updates(CacheBehavior.Live);
+            return Updates(CacheBehavior.Fresh);
         }
 
         public IEnumerable<ResourceUpdate> Updates(CacheBehavior behavior)
@@ -59,22 +59,22 @@ namespace Galdezo.Server.BLL
             var packages = new Dictionary<Guid, Package>(16);
             var criteria = new List<PackageSync>();
             var zone = parent.Parent as Zone;
-            foreach (var repository in EntityAttributes.Linked(parent, CacheBehavior.Live, CacheAccess.Read))
+            foreach (var repository in EntityAttributes.Linked(parent, CacheBehavior.Fresh, CacheAccess.Read))
             {
                 if (repository.Settings != null && repository.Settings.ContainsKey(PackageSnapshotAttributes.Source))
                 {
-                    var package = zone.Packages.Get(repository.AttributeOwner, CacheBehavior.Live, CacheAccess.None);
+                    var package = zone.Packages.Get(repository.AttributeOwner, CacheBehavior.Fresh, CacheAccess.Default);
                     if (package != null)
                     {
                         PackageSyncVersion version = null;
-                        var snapshots = package.Snapshots.List(behavior, CacheAccess.None);
+                        var snapshots = package.Snapshots.List(behavior, CacheAccess.Default);
                         foreach (var snapshot in snapshots)
                         {
                             if (snapshot.Type != PackageSnapshotType.Cancelled && snapshot.Type != PackageSnapshotType.Unknown)
                             {
                                 if (parent.Snapshots.Staging.Destination == snapshot.Type || version == null || snapshot.Type == PackageSnapshotType.Development)
                                 {
-                                    var source = snapshot.Attributes.Get(PackageSnapshotAttributes.Version, behavior, CacheAccess.None);
+                                    var source = snapshot.Attributes.Get(PackageSnapshotAttributes.Version, behavior, CacheAccess.Default);
                                     if (source != null && source.Settings.TryGetValue(PackageSnapshotAttributes.Source, out var loc) && loc != null)
                                     {
                                         if (!source.Settings.TryGetValue("SourceModified", out var smod) || smod == null) smod = snapshot.CreatedAt.ToString();
@@ -111,7 +111,7 @@ namespace Galdezo.Server.BLL
                 yield return new Resource(parent, resource);
         }
 
-        public override IEnumerable<Resource> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Cached, CacheAccess access = CacheAccess.None)
+        public override IEnumerable<Resource> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach (var resource in List(parent?.ResourcesQuery(new ConnectorContext(parent))))
                 if (resource.Authorized(context, CacheActions.List))

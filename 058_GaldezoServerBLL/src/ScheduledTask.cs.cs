@@ -180,7 +180,7 @@ namespace Galdezo.Server.BLL
                     return null;
                 }
 
-                return TaskRef.Get(EnvironmentContext.System, data.LastRunTask.Value, CacheBehavior.Force) as TaskRef;
+                return TaskRef.Get(EnvironmentContext.System, data.LastRunTask.Value, CacheBehavior.Fresh) as TaskRef;
             }
         }
 
@@ -245,7 +245,7 @@ namespace Galdezo.Server.BLL
         /// <inheritdoc />
         public override IEntity Parent
         {
-            get { return Entities.Get((EnvironmentContext)EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.Unrestricted); }
+            get { return Entities.Get((EnvironmentContext)EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.Default); }
         }
 
         /// <summary>
@@ -553,7 +553,7 @@ namespace Galdezo.Server.BLL
 
                     // Read back and return the created task
 
-                    task = Entities.Get<BLL.Task>(id.Value, CacheBehavior.Data, CacheAccess.Unrestricted);
+                    task = Entities.Get<BLL.Task>(id.Value, CacheBehavior.Valid, CacheAccess.Default);
                     break;
             }
             return task;

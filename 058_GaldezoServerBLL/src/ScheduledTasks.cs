@@ -124,7 +124,7 @@ namespace Galdezo.Server.BLL
     /// <param name="behavior"></param>
     /// <param name="access"></param>
     /// <returns></returns>
-    public ScheduledTask Find(EnvironmentContext context, string type, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+    public ScheduledTask Find(EnvironmentContext context, string type, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
       foreach (var e in List(context, behavior, access))
       {
@@ -142,7 +142,7 @@ namespace Galdezo.Server.BLL
     /// <param name="behavior"></param>
     /// <param name="access"></param>
     /// <returns></returns>
-    public override IEnumerable<ScheduledTask> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+    public override IEnumerable<ScheduledTask> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
       foreach (var e in Authorized(context, "Task.Read", _Cache.List(Galdezo.Server.DAL.ScheduledTasks.List(_ids, behavior, access))))
         yield return e;
@@ -189,7 +189,7 @@ namespace Galdezo.Server.BLL
     /// </summary>  
     internal static void FixScheduledTask()
     {
-      foreach (var task in Galdezo.Server.DAL.ScheduledTasks.List(Galdezo.Cache.CacheBehavior.BypassCache, Galdezo.Cache.CacheAccess.Update))
+      foreach (var task in Galdezo.Server.DAL.ScheduledTasks.List(Galdezo.Cache.CacheBehavior.Bypass, Galdezo.Cache.CacheAccess.ReadWrite))
       {
         if (task.Enabled is false)
           continue;
@@ -216,7 +216,7 @@ namespace Galdezo.Server.BLL
     /// </summary>  
     internal static void ServerStartupTrigger()
     {
-      foreach (var task in _Cache.List(Galdezo.Server.DAL.ScheduledTasks.List(CacheBehavior.Refresh, CacheAccess.Read)))
+      foreach (var task in _Cache.List(Galdezo.Server.DAL.ScheduledTasks.List(CacheBehavior.Fresh, CacheAccess.Read)))
       {
         if (task.Enabled is false)
           continue;

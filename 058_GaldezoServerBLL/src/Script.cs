@@ -321,7 +321,7 @@ namespace Galdezo.Server.BLL
 		public string Value { get; set; }
 
 		[RestProperty()]
-		[JsonProperty(Ignore=IgnoreCondition.Serialization)]
+		[JsonProperty(Ignore=IgnoreCondition.WhenWriting)]
 		public string Description { get; set; }
 
 		[RestProperty()]

@@ -42,7 +42,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.Read)]
         public override ServerContentSummary GetContentStatus(RestRequestContext request)
         {
-            return new ServerContentSummary(Settings.GetValue<ContentSyncStatus>(EnvironmentContext.System, GaldezoSettings.ContentSyncStatus, Galdezo.Cache.CacheBehavior.Global));
+            return new ServerContentSummary(Settings.GetValue<ContentSyncStatus>(EnvironmentContext.System, GaldezoSettings.ContentSyncStatus, Galdezo.Cache.CacheBehavior.Valid));
         }
 
         protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state)

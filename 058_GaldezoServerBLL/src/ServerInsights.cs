@@ -57,7 +57,7 @@ namespace Galdezo.Server.BLL
 	{
 		readonly Guid server;
 
-		public override IEntity Parent => Entities.Get<Server>(EnvironmentContext.Current?.Elevated, this.server, CacheBehavior.Default, CacheAccess.Database);
+		public override IEntity Parent => Entities.Get<Server>(EnvironmentContext.Current?.Elevated, this.server, CacheBehavior.Default, CacheAccess.ReadWrite);
 
 		private ServerTasks(Guid server)
 		{

@@ -31,7 +31,7 @@ namespace Galdezo.Server.BLL
                 if (this.parent.Equals(Database.System.ID))
                     return Database.System;
 
-                return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, this.parent, Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess.ReadOnly);
+                return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, this.parent, Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess.Read);
             }
         }
         
@@ -145,7 +145,7 @@ namespace Galdezo.Server.BLL
 
         internal Task[] ApplySoftwarePackages(EnvironmentContext context, bool createDelta = false, bool bootstrap = false)
         {
-            var servers = List(context, Cache.CacheBehavior.ForceLoad, Cache.CacheAccess.ReadOnly).ToArray();
+            var servers = List(context, Cache.CacheBehavior.Fresh, Cache.CacheAccess.Read).ToArray();
 
             var tasks = new Task[servers.Length];
 
@@ -159,7 +159,7 @@ namespace Galdezo.Server.BLL
         {
             Version minVersion = null;
 
-            foreach (var server in this.List(context, behavior, Cache.CacheAccess.ReadOnly))
+            foreach (var server in this.List(context, behavior, Cache.CacheAccess.Read))
                 if (minVersion == null || (server.Version != new Version(0,0,0,0) && minVersion > server.Version))
                     minVersion = server.Version;
 
@@ -170,7 +170,7 @@ namespace Galdezo.Server.BLL
         {
             Version maxVersion = null;
 
-            foreach (var server in this.List(context, behavior, Cache.CacheAccess.ReadOnly))
+            foreach (var server in this.List(context, behavior, Cache.CacheAccess.Read))
                 if (maxVersion == null || server.Version > maxVersion)
                     maxVersion = server.Version;
 
@@ -204,7 +204,7 @@ namespace Galdezo.Server.BLL
             }
             catch (RestDuplicateResourceException)
             {
-                if (!(this.Get(context.Elevated, server.Name, Cache.CacheBehavior.ForceLoad, Cache.CacheAccess.ReadWrite) is ServerSatellite server2) || !ArrayExtensions.FastEquals(server2.entity.Secret, server.entity.Secret))
+                if (!(this.Get(context.Elevated, server.Name, Cache.CacheBehavior.Fresh, Cache.CacheAccess.ReadWrite) is ServerSatellite server2) || !ArrayExtensions.FastEquals(server2.entity.Secret, server.entity.Secret))
                     throw;
                 
                 server2.FQDN = server.FQDN;

@@ -58,8 +58,8 @@ namespace Galdezo.Server.BLL
                 token.RequestCacheScopeInherit = request.Transaction == null && request.ReadOnly && token.RequestCacheScopeInherit && token.RequestCacheScope != null;
             }
 
-            request.SetData(RequestData.CacheScope, new CacheScope(inheritRequestCacheScope, request.Transaction == null ? Galdezo.Cache.CacheBehavior.Global : Galdezo.Cache.CacheBehavior.None,
-                request.ReadOnly ? Galdezo.Cache.CacheAccess.ReadStatic : Galdezo.Cache.CacheAccess.ReadWriteEssential));
+            request.SetData(RequestData.CacheScope, new CacheScope(inheritRequestCacheScope, request.Transaction == null ? Galdezo.Cache.CacheBehavior.Valid : Galdezo.Cache.CacheBehavior.Bypass,
+                request.ReadOnly ? Galdezo.Cache.CacheAccess.Read : Galdezo.Cache.CacheAccess.ReadWrite));
         }
 
         protected override void EndRequest(RestRequestContext request)

@@ -386,7 +386,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.Read)]
         public EntityRef GetServer()
         {
-            return EntityRef.Get(EnvironmentContext.System, EntityType.Server, Database.ServerID, EntityRefType.None, Galdezo.Cache.CacheBehavior.Any);
+            return EntityRef.Get(EnvironmentContext.System, EntityType.Server, Database.ServerID, EntityRefType.None, Galdezo.Cache.CacheBehavior.Default);
         }
 
         [RestOperation(Type = RestOperationKind.Execute)]

@@ -15,19 +15,19 @@ namespace Galdezo.Server.BLL
 			[JsonProperty]
 			public EnvironmentType environment        = default;
 
-			[JsonProperty(Ignore = IgnoreCondition.IfDefault)]
+			[JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
 			public string          identity           = default;
 
-			[JsonProperty(Ignore = IgnoreCondition.IfDefaultOrEmpty)]
+			[JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
 			public List<string>    groups             = default;
 
-			[JsonProperty(Ignore = IgnoreCondition.IfDefaultOrEmpty)]
+			[JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
 			public string          context            = default;
 
-			[JsonProperty(Ignore = IgnoreCondition.IfDefaultOrEmpty)]
+			[JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
 			public Dictionary<string, int>    assurance = new Dictionary<string, int>();
 
-			[JsonProperty(Ignore = IgnoreCondition.IfDefaultOrEmpty)]
+			[JsonProperty(Ignore = IgnoreCondition.WhenEmpty)]
 			public Dictionary<string, object> data      = new Dictionary<string, object>();
 
 			public SessionData()
@@ -61,7 +61,7 @@ namespace Galdezo.Server.BLL
 				if (data.Type == 0)
 					return null;
 
-				return Entities.Get((EntityType)data.Type, data.Entity, CacheBehavior.Preferred, CacheAccess.ReadOnly);
+				return Entities.Get((EntityType)data.Type, data.Entity, CacheBehavior.Valid, CacheAccess.Read);
 			}
 			set
 			{
@@ -146,7 +146,7 @@ namespace Galdezo.Server.BLL
 		/// </summary>
 		public override IEntity Parent
 		{
-			get { return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Normal, CacheAccess.ReadOnly); }
+			get { return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.Read); }
 		}
 
 		/// <summary>
@@ -278,7 +278,7 @@ namespace Galdezo.Server.BLL
 		internal Session InstanceInternal()
 		{
 			if (ObjectState == Galdezo.DAL.DataObjectState.Unmodified)
-				return new Session(((Galdezo.DAL.DataObject)data).Instance<DAL.Session>(CacheAccess.Writable));
+				return new Session(((Galdezo.DAL.DataObject)data).Instance<DAL.Session>(CacheAccess.ReadWrite));
 
 			return this;
 		}

@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL
 
 		protected override IEntity Parent
 		{
-			get { return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, parent, CacheBehavior.Normal, CacheAccess.ReadOnly); }
+			get { return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, parent, CacheBehavior.Default, CacheAccess.Read); }
 		}
 
 

@@ -890,17 +890,17 @@ namespace Galdezo.Server.BLL
 
         public void SetValue(EnvironmentContext context, string id, object value)
         {
-            var setting = Get(context, id, CacheBehavior.Bypass, CacheAccess.Write);
+            var setting = Get(context, id, CacheBehavior.Bypass, CacheAccess.ReadWrite);
             setting.Value = value;
             setting.Commit(context);
         }
 
-        public T GetValue<T>(string id, CacheBehavior behavior = CacheBehavior.CacheIfAbsent)
+        public T GetValue<T>(string id, CacheBehavior behavior = CacheBehavior.Default)
         {
             return GetValue<T>(EnvironmentContext.Current ?? EnvironmentContext.System, id, behavior);
         }
 
-        public T GetValue<T>(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.CacheIfAbsent)
+        public T GetValue<T>(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.Default)
         {
             // get our setting
             var setting = Get(context, id, behavior, CacheAccess.Read);

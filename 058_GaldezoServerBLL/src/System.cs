@@ -26,7 +26,7 @@ namespace Galdezo.Server.BLL
 			EnumFormat = EnumFormat.String,
 			NameConversion = JsonNameConverter.StrictCamelBack,
 			DateTimeFormat = DateTimeFormat.Iso8601,
-			DerivedTypes = true
+			DerivedTypes = DerivedTypes.ExactMatch
 		};
 
 		private readonly Policy definition;
@@ -210,7 +210,7 @@ namespace Galdezo.Server.BLL
 
 		#region Static methods
 
-		internal static System GetByID(EnvironmentContext context, Guid entity, CacheBehavior behavior = CacheBehavior.UseFresh, CacheAccess access = CacheAccess.Default)
+		internal static System GetByID(EnvironmentContext context, Guid entity, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			if (Database.System.ID.Equals(entity))
 				return Database.System;

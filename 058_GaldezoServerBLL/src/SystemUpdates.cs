@@ -72,7 +72,7 @@ namespace Galdezo.Server.BLL
             return systemUpdate;
         }
 
-        public override IEnumerable<SystemUpdate> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.ReadOnly)
+        public override IEnumerable<SystemUpdate> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             foreach (var systemUpdate in Authorized(context, "ListSystemUpdates", _LocalCache.List(DAL.SystemUpdates.List(_ParentId, _ParentIds, behavior, access))))
             {
@@ -90,7 +90,7 @@ namespace Galdezo.Server.BLL
                 .Find(
                     EnvironmentContext.System, 
                     "SynchronizeUpdates", 
-                    CacheBehavior.Force | CacheBehavior.Lock)
+                    CacheBehavior.Fresh)
                 ?.Start(request);
 
             if (task == null)
@@ -99,7 +99,7 @@ namespace Galdezo.Server.BLL
             return task;
         }
 
-        public SystemUpdate GetLatest(EnvironmentContext context, SystemUpdateType type, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.ReadOnly)
+        public SystemUpdate GetLatest(EnvironmentContext context, SystemUpdateType type, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             SystemUpdate latest = null;
             foreach(var item in List(context, behavior, access))
@@ -114,7 +114,7 @@ namespace Galdezo.Server.BLL
             return latest;
         }
         
-        public SystemUpdate GetLatest(EnvironmentContext context, SystemUpdateType type, Version lowest, string branch = null, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.ReadOnly)
+        public SystemUpdate GetLatest(EnvironmentContext context, SystemUpdateType type, Version lowest, string branch = null, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             SystemUpdate latest = null;
             foreach (var item in List(context, behavior, access))
@@ -147,7 +147,7 @@ namespace Galdezo.Server.BLL
                 .Find(
                     context.Elevated, 
                     "SynchronizeUpdates", 
-                    CacheBehavior.Force | CacheBehavior.Lock);
+                    CacheBehavior.Fresh);
 
             var settings = syncTask?.Settings;
             if (settings == null)
@@ -168,17 +168,17 @@ namespace Galdezo.Server.BLL
         {
             var context = request.Session as EnvironmentContext;
             var zone = context.Zone;
-            var task = Database.System.ScheduledTasks.Find(context.Elevated, "SynchronizeUpdates", CacheBehavior.Force | CacheBehavior.Lock);
+            var task = Database.System.ScheduledTasks.Find(context.Elevated, "SynchronizeUpdates", CacheBehavior.Fresh);
 
             var servers = zone?.Servers ?? Database.System.Servers;
 
-            var baseline = servers.GetBaselineVersion(context, CacheBehavior.Lock);
-            var currentVersion = servers.GetFullVersion(context, CacheBehavior.Lock);
+            var baseline = servers.GetBaselineVersion(context, CacheBehavior.Fresh);
+            var currentVersion = servers.GetFullVersion(context, CacheBehavior.Fresh);
 
             var branch = currentVersion.Major + "." + currentVersion.Minor;
-            var latest = GetLatest(context, SystemUpdateType.Server, currentVersion, null, CacheBehavior.Lock, CacheAccess.ReadWrite);
-            var latestInBranch = GetLatest(context, SystemUpdateType.Server, currentVersion, branch, CacheBehavior.Lock, CacheAccess.ReadWrite);
-            var latestGeneral = GetLatest(context, SystemUpdateType.Server, CacheBehavior.Lock, CacheAccess.ReadWrite);
+            var latest = GetLatest(context, SystemUpdateType.Server, currentVersion, null, CacheBehavior.Fresh, CacheAccess.ReadWrite);
+            var latestInBranch = GetLatest(context, SystemUpdateType.Server, currentVersion, branch, CacheBehavior.Fresh, CacheAccess.ReadWrite);
+            var latestGeneral = GetLatest(context, SystemUpdateType.Server, CacheBehavior.Fresh, CacheAccess.ReadWrite);
 
             var channel = task?.Settings != null && task.Settings.TryGetValue("channel", out var channelObj) && channelObj is string channelStr ? channelStr : "stable";
 
@@ -187,7 +187,7 @@ namespace Galdezo.Server.BLL
                 Baseline = baseline,
                 Current = currentVersion,
                 Channel = channel,
-                ScheduledTask = Database.System.ScheduledTasks.Find(context, "SynchronizeUpdates", CacheBehavior.Force | CacheBehavior.Lock),
+                ScheduledTask = Database.System.ScheduledTasks.Find(context, "SynchronizeUpdates", CacheBehavior.Fresh),
                 LatestFeature = latest != latestInBranch ? latest : null,
                 LatestQuality = latestInBranch,
                 Latest = latestGeneral,
@@ -196,7 +196,7 @@ namespace Galdezo.Server.BLL
             };
 
             var serverTasks = new Dictionary<Guid, ServerTask>(4);
-            foreach (var taskThing in zone.Tasks.Filter(context, "ServerManagement", CacheBehavior.Force, CacheAccess.ReadWrite))
+            foreach (var taskThing in zone.Tasks.Filter(context, "ServerManagement", CacheBehavior.Fresh, CacheAccess.ReadWrite))
             {
                 Guid serverId;
 
@@ -234,7 +234,7 @@ namespace Galdezo.Server.BLL
             }
 
             var requiredVersion = latestInBranch?.Version ?? baseline;
-            foreach (var server in zone.Servers.List(context, CacheBehavior.Force | CacheBehavior.Lock))
+            foreach (var server in zone.Servers.List(context, CacheBehavior.Fresh))
             {
                 var item = new SystemUpdateServer
                 {

@@ -25,7 +25,7 @@ namespace Galdezo.Server.BLL
 		[RestProperty]
 		public Content Icon
 		{
-			get { return data.Icon != null ? Contents.GetById(EnvironmentContext.Current, (Guid)data.Icon!, CacheBehavior.UpdateAndReturn, CacheAccess.ReadOnly) : null; }
+			get { return data.Icon != null ? Contents.GetById(EnvironmentContext.Current, (Guid)data.Icon!, CacheBehavior.Fresh, CacheAccess.Read) : null; }
 			set
 			{
 				if ((value != null) && !value!.Image) throw new RestBadRequestException("ERROR_TAG_ICON_NOT_IMAGE");

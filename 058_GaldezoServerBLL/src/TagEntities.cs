@@ -146,7 +146,7 @@ namespace Galdezo.Server.BLL
     /// <param name="behavior"></param>
     /// <param name="access"></param>
     /// <returns></returns>
-    public override IEnumerable<Entity<Guid>> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+    public override IEnumerable<Entity<Guid>> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
       foreach (var accessId in Galdezo.Server.DAL.EntityTags.Resolve(_tagId, behavior))
       {

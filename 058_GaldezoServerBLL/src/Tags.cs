@@ -52,11 +52,11 @@ namespace Galdezo.Server.BLL
 			return tag;
 		}
 
-		public override IEnumerable<Tag> List(EnvironmentContext? context, CacheBehavior behavior = CacheBehavior.DefaultOff, CacheAccess access = CacheAccess.ReadAndWrite)
+		public override IEnumerable<Tag> List(EnvironmentContext? context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadWrite)
 		{
 			foreach (var tag in Authorized(context, ACTION_LIST, cache.List(DAL.Tags.List(ids, behavior, access)))) yield return tag;
 		}
-		internal IEnumerable<Tag> List(EnvironmentContext? context, IEnumerable<Guid> ids, CacheBehavior behavior = CacheBehavior.DefaultOff, CacheAccess access = CacheAccess.ReadAndWrite)
+		internal IEnumerable<Tag> List(EnvironmentContext? context, IEnumerable<Guid> ids, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadWrite)
 		{
 			var list = new HashSet<Guid>(ids);
 			if (list.Count == 0) yield break;

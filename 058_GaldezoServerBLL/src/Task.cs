@@ -33,7 +33,7 @@ namespace Galdezo.Server.BLL
                 if (!_target.HasValue)
                     return null;
 
-                return Tasks.Get(EnvironmentContext.Current, _target.Value, CacheBehavior.Unset, CacheAccess.Default);
+                return Tasks.Get(EnvironmentContext.Current, _target.Value, CacheBehavior.Default, CacheAccess.Default);
             }
             set
             {
@@ -143,7 +143,7 @@ namespace Galdezo.Server.BLL
         [RestProperty()]
         public ScheduledTask ScheduledTask
         {
-            get { return Entities.Get<ScheduledTask>(data.Parent, CacheBehavior.Unset, CacheAccess.Default); }
+            get { return Entities.Get<ScheduledTask>(data.Parent, CacheBehavior.Default, CacheAccess.Default); }
         }
         [RestProperty()]
         public Task Dependent
@@ -152,7 +152,7 @@ namespace Galdezo.Server.BLL
             {
                 if (data.Dependent == null)
                     return null;
-                return Entities.Get<Task>(data.Dependent.Value, CacheBehavior.Unset, CacheAccess.Default);
+                return Entities.Get<Task>(data.Dependent.Value, CacheBehavior.Default, CacheAccess.Default);
             }
         }
         [RestProperty()]
@@ -187,7 +187,7 @@ namespace Galdezo.Server.BLL
         }
         public override IEntity Parent
         {
-            get { return Entities.Get(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Unset, CacheAccess.WriteOnly); }
+            get { return Entities.Get(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.ReadWrite); }
         }
         internal Guid app_parent
         {
@@ -242,7 +242,7 @@ namespace Galdezo.Server.BLL
 
         internal void app_run()
         {
-            using (new CacheScope(CacheBehavior.NoCache, CacheAccess.WriteOnly, QueryOptions.None))
+            using (new CacheScope(CacheBehavior.Bypass, CacheAccess.ReadWrite, QueryOptions.None))
             {
                 using (new EnvironmentScope(EnvironmentContext.System))
                 {
@@ -254,7 +254,7 @@ namespace Galdezo.Server.BLL
                         //if scheduled_task is system scheduled task, get primary zone, else, get scheduled_tasks parent to get zone
                         if (schedtask._id.Equals(Database.System.ID))
                         {
-                            zone = Zones.Primary(CacheBehavior.Default, CacheAccess.WriteOnly);
+                            zone = Zones.Primary(CacheBehavior.Default, CacheAccess.ReadWrite);
                         }
                         else
                         {
@@ -303,9 +303,9 @@ namespace Galdezo.Server.BLL
                             if (!notificationsettings.Always && (State == TaskState.Success && (result == null || result.Count == 0)))
                                 return;
 
-                            var template = (State == TaskState.Success && result != null && result.Count > 0) ? zone.MailTemplates.GetByName(EnvironmentContext.System, "notify_" + Type.ToLower(), "$all", CacheBehavior.NoCache) : null;
+                            var template = (State == TaskState.Success && result != null && result.Count > 0) ? zone.MailTemplates.GetByName(EnvironmentContext.System, "notify_" + Type.ToLower(), "$all", CacheBehavior.Bypass) : null;
                             if (template == null)
-                                template = zone.MailTemplates.GetByName(EnvironmentContext.System, "task", "$all", CacheBehavior.NoCache);
+                                template = zone.MailTemplates.GetByName(EnvironmentContext.System, "task", "$all", CacheBehavior.Bypass);
 
                             if (template == null)
                                 return;

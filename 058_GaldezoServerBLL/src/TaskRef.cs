@@ -35,7 +35,7 @@ namespace Galdezo.Server.BLL
             return new TaskRef(entity);
         }
 
-        internal static EntityRef Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.None)
+        internal static EntityRef Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default)
         {
             var task = Entities.Get<Task>(context, id, behavior);
             if (task != null)

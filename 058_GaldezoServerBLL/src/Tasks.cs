@@ -107,7 +107,7 @@ namespace Galdezo.Server.BLL
 			var rnd = new Random(DateTime.UtcNow.Millisecond);
 
 			Task task = null;
-			var running = TaskCache.List(Galdezo.Server.DAL.Tasks.List(default(Guid?), "", (Byte)TaskState.Running, Database.ServerID, CacheBehavior.Refresh, CacheAccess.Write)).ToList();
+			var running = TaskCache.List(Galdezo.Server.DAL.Tasks.List(default(Guid?), "", (Byte)TaskState.Running, Database.ServerID, CacheBehavior.Fresh, CacheAccess.ReadWrite)).ToList();
 			if (running.Count > 0)
 			{
 				running.Sort((a, b) => DateTime.Compare(a.CreatedAt, b.CreatedAt));
@@ -185,7 +185,7 @@ namespace Galdezo.Server.BLL
 			var task = Galdezo.Server.DAL.Tasks.Fetch(Database.ServerID, types, orderedSelf, Configuration.Tasks.Untargeted);
 			if (task == null) return null;
 
-			return FetchTask(EnvironmentContext.Current, task.Value, CacheBehavior.Refresh, CacheAccess.Write);
+			return FetchTask(EnvironmentContext.Current, task.Value, CacheBehavior.Fresh, CacheAccess.ReadWrite);
 		}
 
 		public T Create<T>(EnvironmentContext context, String name, Object settings, Guid? target = null, Task dependOn = null, Boolean createSuspended = false, DateTime? continueAt = null) where T : Task

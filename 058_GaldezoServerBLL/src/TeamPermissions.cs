@@ -18,7 +18,7 @@ namespace Galdezo.Server.BLL
         [RestProperty(Required = true, Nullable = false)]
         public Identity Identity
         {
-            get { return Find<Zone>().Identities.Get(ID, CacheBehavior.Always); }
+            get { return Find<Zone>().Identities.Get(ID, CacheBehavior.Bypass); }
             set
             {
                 if (value.Type != IdentityType.Group && value.Type != IdentityType.Custom)
@@ -135,7 +135,7 @@ namespace Galdezo.Server.BLL
             IEnumerable<Policy> policies;
             if (context.Policies.TryGetValue(teamID, out policies))
                 return policies;
-            policies = Policies.List(DAL.EntityPolicies.Resolve(teamID, context.Identities, behavior), behavior, CacheAccess.Long);
+            policies = Policies.List(DAL.EntityPolicies.Resolve(teamID, context.Identities, behavior), behavior, CacheAccess.Read);
             context.Policies[teamID] = new List<Policy>(policies);
             return policies;
         }

@@ -96,7 +96,7 @@ namespace Galdezo.Server.BLL
 
         public override IEnumerable<Theme> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
-			Dictionary<Guid, Dictionary<string, Theme>> dic = cache.Value(CacheBehavior.Synchronize);
+			Dictionary<Guid, Dictionary<string, Theme>> dic = cache.Value(CacheBehavior.Fresh);
 
 			foreach (Guid key in new Guid[] { parent, Guid.Empty })
 				if (dic.TryGetValue(key, out Dictionary<string, Theme> vals))

@@ -22,7 +22,7 @@ namespace Galdezo.Server.BLL
         private readonly TokenKeys server;
 
         public static AccessToken System => system;
-        internal IEntity Context => Entities.Get(Type, ID, CacheBehavior.All, CacheAccess.Read);
+        internal IEntity Context => Entities.Get(Type, ID, CacheBehavior.Valid, CacheAccess.Read);
 
         internal Tokens(EntityType type, Guid id, TokenKeys server)
         {
@@ -328,7 +328,7 @@ namespace Galdezo.Server.BLL
                         if (Type == EntityType.Zone)
                         {
                             Zone z = Context as Zone;
-                            ServerSatellite s = z.Servers.Get(ats.ServerID, CacheBehavior.Primary, CacheAccess.Read) as ServerSatellite ?? z.Servers.Get(ats.ServerID, CacheBehavior.Remote, CacheAccess.Read) as ServerSatellite;
+                            ServerSatellite s = z.Servers.Get(ats.ServerID, CacheBehavior.Valid, CacheAccess.Read) as ServerSatellite ?? z.Servers.Get(ats.ServerID, CacheBehavior.Bypass, CacheAccess.Read) as ServerSatellite;
                             if (s == null)
                             {
                                 return null;
@@ -385,11 +385,11 @@ namespace Galdezo.Server.BLL
                                 return null;
                             }
                             Zone z = Context as Zone;
-                            if (!z.Settings.GetValue<bool>(EnvironmentContext.System, Database.Constants.REPORTING_ENABLED, CacheBehavior.Primary))
+                            if (!z.Settings.GetValue<bool>(EnvironmentContext.System, Database.Constants.REPORTING_ENABLED, CacheBehavior.Valid))
                             {
                                 return null;
                             }
-                            if (!z.Settings.GetValue<string>(EnvironmentContext.System, Database.Constants.REPORTING_TOKEN, CacheBehavior.Primary).Equals(token))
+                            if (!z.Settings.GetValue<string>(EnvironmentContext.System, Database.Constants.REPORTING_TOKEN, CacheBehavior.Valid).Equals(token))
                             {
                                 return null;
                             }

@@ -173,13 +173,13 @@ namespace Galdezo.Server.BLL {
         public IEnumerable<Device> GetLoggedOn(RestRequestContext request) {
             var session = request.Session as EnvironmentContext;
             var zone = Find<Zone>();
-            var workspace = zone.Workspaces.Get(ID, CacheBehavior.Refresh, CacheAccess.Read);
+            var workspace = zone.Workspaces.Get(ID, CacheBehavior.Fresh, CacheAccess.Read);
             if (workspace == null)
                 yield break;
 
             var foundDevices = new HashSet<Guid>();
             
-            foreach (var deviceSession in DeviceSessions.GetByWorkspace(session, workspace.ID, CacheBehavior.Cached, CacheAccess.Read)) {
+            foreach (var deviceSession in DeviceSessions.GetByWorkspace(session, workspace.ID, CacheBehavior.Valid, CacheAccess.Read)) {
                 if (foundDevices.Add(deviceSession.DeviceID)) {
                     var device = deviceSession.Parent as Device;
                     if (device != null)
@@ -194,7 +194,7 @@ namespace Galdezo.Server.BLL {
             if (!Authorized(session, "identity/user/workspace/reset")) throw new RestAccessDeniedException();
 
             var zone = Find<Zone>();
-            zone.Workspaces.Get(ID, CacheBehavior.Bypass, CacheAccess.Write)?.ResetWorkspace(items, settings);
+            zone.Workspaces.Get(ID, CacheBehavior.Bypass, CacheAccess.ReadWrite)?.ResetWorkspace(items, settings);
         }
 
         /// <summary>
@@ -227,14 +227,14 @@ namespace Galdezo.Server.BLL {
             var session = request.Session as EnvironmentContext;
             if (!Authorized(session, "identity/user/remoteControl")) throw new RestAccessDeniedException();
 
-            var workspace = Find<Zone>().Workspaces.Get(ID, CacheBehavior.Refresh, CacheAccess.Read);
+            var workspace = Find<Zone>().Workspaces.Get(ID, CacheBehavior.Fresh, CacheAccess.Read);
             var info = new RemoteControlInfo();
             if (workspace == null)
                 return info;
 
             var foundDevices = new HashSet<Guid>();
 
-            foreach (var session2 in DeviceSessions.GetByWorkspace(session.Elevated, workspace.ID, CacheBehavior.Cached, CacheAccess.Read)) {
+            foreach (var session2 in DeviceSessions.GetByWorkspace(session.Elevated, workspace.ID, CacheBehavior.Valid, CacheAccess.Read)) {
                 var device = session2.Parent as Device;
                 if (device == null || !foundDevices.Add(device.ID)) continue;
 

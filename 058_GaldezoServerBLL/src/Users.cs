@@ -36,7 +36,7 @@ namespace Galdezo.Server.BLL
 
         public override User Get(EnvironmentContext context, string id, CacheBehavior behavior, CacheAccess access)
         {
-            foreach (IdentitySource source in sources.List(context.Elevated, behavior == CacheBehavior.Default ? CacheBehavior.AllowStale : behavior, CacheAccess.ReadOnly))
+            foreach (IdentitySource source in sources.List(context.Elevated, behavior == CacheBehavior.Default ? CacheBehavior.Stale : behavior, CacheAccess.Read))
                 if (source.Enabled && id.StartsWith(source.Name + "/"))
                     return source.Users.Get(context, id, behavior, access);
             return null;
@@ -44,7 +44,7 @@ namespace Galdezo.Server.BLL
 
         public override IEnumerable<User> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
-            foreach (IdentitySource source in sources.List(context.Elevated, behavior == CacheBehavior.Default ? CacheBehavior.AllowStale : behavior, CacheAccess.ReadOnly))
+            foreach (IdentitySource source in sources.List(context.Elevated, behavior == CacheBehavior.Default ? CacheBehavior.Stale : behavior, CacheAccess.Read))
                 if (source.Enabled)
                     foreach (User user in source.Users.List(context, behavior, access))
                         yield return user;

@@ -117,7 +117,7 @@ namespace Galdezo.Server.BLL
 
 		public override string GetValue(EnvironmentContext context)
 		{
-			var cacheScope = new CacheScope(CacheBehavior.EvaluateAlways, CacheAccess.ReadWrite, QueryOptions.None);
+			var cacheScope = new CacheScope(CacheBehavior.Fresh, CacheAccess.ReadWrite, QueryOptions.None);
 
 			using (cacheScope)
 			using (new EnvironmentScope(EnvironmentContext.System))
@@ -128,7 +128,7 @@ namespace Galdezo.Server.BLL
 				if (entity is CredentialTemplate)
 				{
 					// Return credential by reference.
-					var credential = (context.Workspace != null) ? context.Workspace.Credentials.Get(context, entity.ID, CacheBehavior.EvaluateAlways) : (WorkspaceCredential)null;
+					var credential = (context.Workspace != null) ? context.Workspace.Credentials.Get(context, entity.ID, CacheBehavior.Fresh) : (WorkspaceCredential)null;
 
 					if (credential == null)
 						return null;

@@ -79,7 +79,7 @@ namespace Galdezo.Server.BLL
         {
             get
             {
-                return Entities.Get(EnvironmentContext.Current?.Elevated, guids[0], CacheBehavior.Default, CacheAccess.Write);
+                return Entities.Get(EnvironmentContext.Current?.Elevated, guids[0], CacheBehavior.Default, CacheAccess.ReadWrite);
             }
         }
         protected internal override AuthorizationType Authorization

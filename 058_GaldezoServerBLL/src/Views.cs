@@ -57,7 +57,7 @@ namespace Galdezo.Server.BLL
 			return null;
 		}
 
-		public override IEnumerable<View> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+		public override IEnumerable<View> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			foreach (View entity in Authorized(context, Actions.View, cache.List(DAL.Views.List(agencyIds, behavior, access))))
 				yield return entity;

@@ -35,7 +35,7 @@ namespace Galdezo.Server.BLL
         /// User of this workspace.
         /// </summary>
         [RestProperty]
-        public User User => (Parent as Zone).Identities.Get(data.Identity, CacheBehavior.Sliding) as User;
+        public User User => (Parent as Zone).Identities.Get(data.Identity, CacheBehavior.Valid) as User;
 
         /// <summary>
         /// Parent entity of this instance.

@@ -27,7 +27,7 @@ namespace Galdezo.Server.BLL
             return base.IsAuthorized(environment, action);
         }
 
-        public override WorkspaceContext Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.DEFAULT, CacheAccess access = CacheAccess.DEFAULT)
+        public override WorkspaceContext Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             if (context.Workspace?.ID.Equals(_Workspace.ID) != true)
                 return null;
@@ -40,7 +40,7 @@ namespace Galdezo.Server.BLL
         }
 
         public override IEnumerable<WorkspaceContext>
-        List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.DEFAULT, CacheAccess access = CacheAccess.DEFAULT)
+        List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             if (context.Workspace?.ID.Equals(_Workspace.ID) == true)
                 foreach (DAL.Context item in context.Contexts)

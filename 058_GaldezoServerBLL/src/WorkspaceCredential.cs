@@ -35,7 +35,7 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public string Password { set => data.Password = value; }
 
-        public override IEntity Parent => Entities.Get<Workspace>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.DEFAULT, CacheAccess.IGNORE);
+        public override IEntity Parent => Entities.Get<Workspace>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Default, CacheAccess.Default);
         internal Guid WorkspaceID => data.Parent;
 
         internal WorkspaceCredential(DAL.WorkspaceCredential data) : base(data)
@@ -80,7 +80,7 @@ namespace Galdezo.Server.BLL
             if (!Authorized(context, state == DataObjectState.New ? "Create" : "Update"))
                 throw new RestAccessDeniedException();
 
-            if (context.Zone.Credentials.Get(context.Elevated, ID, CacheBehavior.DEFAULT, CacheAccess.IGNORE) is CredentialTemplate template && template.Verify == CredentialVerify.IdentitySource && !Verify(context))
+            if (context.Zone.Credentials.Get(context.Elevated, ID, CacheBehavior.Default, CacheAccess.Default) is CredentialTemplate template && template.Verify == CredentialVerify.IdentitySource && !Verify(context))
                 throw new RestBadRequestException("credential_authentication_fail");
             else if (!Encryption.IsEncrypted(data.Password))
                 data.Password = Encryption.Encrypt(data.Parent, data.Password);

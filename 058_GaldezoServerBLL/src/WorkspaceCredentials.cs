@@ -12,7 +12,7 @@ namespace Galdezo.Server.BLL {
 		private readonly Guid workspaceId;
 		internal static WorkspaceCredentials Instance( Guid workspaceId ) => Singleton<Guid, WorkspaceCredentials>.Instance( workspaceId, id => new WorkspaceCredentials( id ) );
 
-		protected override IEntity Parent => Entities.Get<Workspace>(EnvironmentContext.Current?.Elevated, workspaceId, CacheBehavior.Default, CacheAccess.Elevated); // parent workspace used for access control
+		protected override IEntity Parent => Entities.Get<Workspace>(EnvironmentContext.Current?.Elevated, workspaceId, CacheBehavior.Default, CacheAccess.Default); // parent workspace used for access control
 
 		readonly EntityCache<Guid, DAL.WorkspaceCredential, WorkspaceCredential> cache = new EntityCache<Guid, DAL.WorkspaceCredential, WorkspaceCredential>(14400);
 

@@ -55,7 +55,7 @@ namespace Galdezo.Server.BLL
 			if(zone == null)
 				zone = parent.Find<Zone>();
 
-			var dalTag = zone.Tags.Get(context.Elevated, id, behavior, CacheAccess.ReadOnly);
+			var dalTag = zone.Tags.Get(context.Elevated, id, behavior, CacheAccess.Read);
 
 			if (dalTag == null || dalTag.Type != TagType.Workspace)
 				return null;
@@ -74,9 +74,9 @@ namespace Galdezo.Server.BLL
 		public override IEnumerable<WorkspaceTag> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			var zone = context?.Zone ?? parent.Find<Zone>();
-            var tags = DAL.EntityTags.List(this.parent.message, CacheBehavior.Renew);
+            var tags = DAL.EntityTags.List(this.parent.message, CacheBehavior.Fresh);
 
-			foreach (var dalTag in zone.Tags.List(context.Elevated, tags, CacheBehavior.Renew, CacheAccess.ReadOnly))
+			foreach (var dalTag in zone.Tags.List(context.Elevated, tags, CacheBehavior.Fresh, CacheAccess.Read))
 			{
 				if (dalTag.Type != TagType.Workspace)
 					continue;

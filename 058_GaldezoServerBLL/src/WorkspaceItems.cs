@@ -16,7 +16,7 @@ namespace Galdezo.Server.BLL
         {
             get
             {
-                return Entities.Get<Workspace>((EnvironmentContext)EnvironmentContext.Current?.Elevated, workspaceId, CacheBehavior.Default, CacheAccess.ReadOnly);
+                return Entities.Get<Workspace>((EnvironmentContext)EnvironmentContext.Current?.Elevated, workspaceId, CacheBehavior.Default, CacheAccess.Read);
             }
         }
 
@@ -78,7 +78,7 @@ namespace Galdezo.Server.BLL
                 }
                 shortcutId = "";
             }
-            foreach (var entitlement in PackageEntitlements.ListItems(context, true, behavior, CacheAccess.ReadOnly))
+            foreach (var entitlement in PackageEntitlements.ListItems(context, true, behavior, CacheAccess.Read))
             {
                 Guid currentId = entitlement.ID;
                 if (currentId.Equals(packageId) && entitlement.ShortcutID.Equals(shortcutId))
@@ -86,7 +86,7 @@ namespace Galdezo.Server.BLL
                     return entitlement;
                 }
             }
-            foreach (PersonalPackage personal in context.Workspace.Packages.List(context, behavior, CacheAccess.ReadOnly))
+            foreach (PersonalPackage personal in context.Workspace.Packages.List(context, behavior, CacheAccess.Read))
             {
                 Guid currentId = personal.ID;
                 if (currentId.Equals(packageId))
@@ -109,7 +109,7 @@ namespace Galdezo.Server.BLL
                     };
                 }
             }
-            foreach (Team team in context.Zone.Teams.List((EnvironmentContext)context.Elevated, behavior, CacheAccess.ReadOnly))
+            foreach (Team team in context.Zone.Teams.List((EnvironmentContext)context.Elevated, behavior, CacheAccess.Read))
             {
                 bool[] rights = context.Authorized(team, typeof(PersonalPackage), EffectiveDepth.Self, new string[]
                 {
@@ -119,7 +119,7 @@ namespace Galdezo.Server.BLL
                 });
                 if (rights[0])
                 {
-                    foreach (PersonalPackage teamPackage in team.Packages.List(context, behavior, CacheAccess.ReadOnly))
+                    foreach (PersonalPackage teamPackage in team.Packages.List(context, behavior, CacheAccess.Read))
                     {
                         Guid currentId = teamPackage.ID;
                         if (currentId.Equals(packageId))
@@ -149,11 +149,11 @@ namespace Galdezo.Server.BLL
 
         private IEnumerable<ItemInput> ListItemInputs(EnvironmentContext context, CacheBehavior behavior)
         {
-            foreach (ItemInput entitlement in PackageEntitlements.ListItems(context, true, behavior, CacheAccess.ReadOnly))
+            foreach (ItemInput entitlement in PackageEntitlements.ListItems(context, true, behavior, CacheAccess.Read))
             {
                 yield return entitlement;
             }
-            foreach (PersonalPackage personalPackage in context.Workspace.Packages.List(context, behavior, CacheAccess.ReadOnly))
+            foreach (PersonalPackage personalPackage in context.Workspace.Packages.List(context, behavior, CacheAccess.Read))
             {
                 yield return new ItemInput
                 {
@@ -172,7 +172,7 @@ namespace Galdezo.Server.BLL
                     stage = 100
                 };
             }
-            foreach (Team team in context.Zone.Teams.List((EnvironmentContext)context.Elevated, behavior, CacheAccess.ReadOnly))
+            foreach (Team team in context.Zone.Teams.List((EnvironmentContext)context.Elevated, behavior, CacheAccess.Read))
             {
                 bool[] rights = context.Authorized(team, typeof(PersonalPackage), EffectiveDepth.Self, new string[]
                 {
@@ -184,7 +184,7 @@ namespace Galdezo.Server.BLL
                 {
                     continue;
                 }
-                foreach (PersonalPackage personalPackage in team.Packages.List(context, behavior, CacheAccess.ReadOnly))
+                foreach (PersonalPackage personalPackage in team.Packages.List(context, behavior, CacheAccess.Read))
                 {
                     yield return new ItemInput
                     {
@@ -304,15 +304,15 @@ namespace Galdezo.Server.BLL
                 {
                     if (package.ActionSetType == ActionSetType.Launch && type == package.Event)
                     {
-                        Package package2 = Entities.Get<Package>(EnvironmentContext.System, package.ID, CacheBehavior.Bypass, CacheAccess.ReadOnly);
-                        if (package2 != null && package2.Enabled && package2.Snapshots.Select(EnvironmentContext.System, package.Stage, CacheBehavior.Bypass, CacheAccess.ReadOnly) != null)
+                        Package package2 = Entities.Get<Package>(EnvironmentContext.System, package.ID, CacheBehavior.Bypass, CacheAccess.Read);
+                        if (package2 != null && package2.Enabled && package2.Snapshots.Select(EnvironmentContext.System, package.Stage, CacheBehavior.Bypass, CacheAccess.Read) != null)
                         {
                             hashSet.Add(package.ID);
                         }
                     }
                 }
             }
-            foreach (WorkspaceItem current in List(context, CacheBehavior.Bypass, CacheAccess.ReadOnly))
+            foreach (WorkspaceItem current in List(context, CacheBehavior.Bypass, CacheAccess.Read))
             {
                 if (current.Enabled && ((type == PackageEvent.LOGON && current.AutoLaunch) || hashSet.Contains(current.PackageID)))
                 {

@@ -24,7 +24,7 @@ public class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
 
     public override WorkspaceTag Get( EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access )
     {
-        Tag tag = context.Zone.Tags.Get( context.Elevated, id, CacheBehavior.Refresh );
+        Tag tag = context.Zone.Tags.Get( context.Elevated, id, CacheBehavior.Fresh );
 
         if( tag == null || tag.Type != TagType.Workspace ) return null;
 
@@ -34,11 +34,11 @@ public class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
         return t;
     }
 
-    public override IEnumerable<WorkspaceTag> List( EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None )
+    public override IEnumerable<WorkspaceTag> List( EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default )
     {
         var parent = Parent as Entity<Guid>;
 
-        foreach( Tag tag in context.Zone.Tags.List( context.Elevated, CacheBehavior.Refresh ) )
+        foreach( Tag tag in context.Zone.Tags.List( context.Elevated, CacheBehavior.Fresh ) )
         {
             if( tag.Type != TagType.Workspace ) continue;
             var t = new WorkspaceTag( parent, tag );

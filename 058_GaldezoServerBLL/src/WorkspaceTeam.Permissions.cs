@@ -114,7 +114,7 @@ public class WorkspaceTeamPermissions : EntitySet<string, WorkspaceTeamPermissio
         return p;
     }
 
-    public override IEnumerable<WorkspaceTeamPermission> List( EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None )
+    public override IEnumerable<WorkspaceTeamPermission> List( EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default )
     {
         Team team = this.team.Team;
         if( team == null ) yield break;

@@ -84,7 +84,7 @@ public class WorkspaceTeam : Entity<Guid>
 
             if( user != null )
             {
-                foreach( TeamPermission permission in team.Permissions.List( environment.Elevated, CacheScope.Current is null or { Behavior: CacheBehavior.Bypass } ? CacheBehavior.Bypass : CacheBehavior.Refresh ) )
+                foreach( TeamPermission permission in team.Permissions.List( environment.Elevated, CacheScope.Current is null or { Behavior: CacheBehavior.Bypass } ? CacheBehavior.Bypass : CacheBehavior.Fresh ) )
                 {
                     if( permission.ID.Equals( user.ID, StringComparison.OrdinalIgnoreCase ) ) return base.IsAuthorized( environment, action );
                 }
@@ -130,7 +130,7 @@ public class WorkspaceTeam : Entity<Guid>
 
         if( context.User == null ) throw new RestAccessDeniedException();
 
-        List<TeamPermission> permissions = team.Permissions.List( context.Elevated, CacheBehavior.Bypass, CacheAccess.Cached ).ToList();
+        List<TeamPermission> permissions = team.Permissions.List( context.Elevated, CacheBehavior.Bypass, CacheAccess.Read ).ToList();
            
         foreach( TeamPermission permission in permissions )
         {

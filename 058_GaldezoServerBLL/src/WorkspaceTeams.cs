@@ -16,7 +16,7 @@ namespace Galdezo.Server.BLL {
             context.CacheEntity(entity.ety);
         }
 
-        protected override IEntity Parent => Entities.Get<Workspace>(EnvironmentContext.Current?.Elevated, workspaceId, CacheBehavior.Default, CacheAccess.ReadOnly);
+        protected override IEntity Parent => Entities.Get<Workspace>(EnvironmentContext.Current?.Elevated, workspaceId, CacheBehavior.Default, CacheAccess.Read);
 
         public override WorkspaceTeam Get(EnvironmentContext context, System.Guid id,  CacheBehavior behavior,  CacheAccess access) {
             Team entity = context.Zone.Teams.Get(context.Elevated, id, behavior, access);

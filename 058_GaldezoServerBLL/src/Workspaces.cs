@@ -37,7 +37,7 @@ namespace Galdezo.Server.BLL
 		/// </summary>
 		protected override IEntity Parent
 		{
-			get { return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, this.parentGuid, CacheBehavior.Default, CacheAccess.ReadOnly); }
+			get { return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, this.parentGuid, CacheBehavior.Default, CacheAccess.Read); }
 		}
 
 		/// <summary>

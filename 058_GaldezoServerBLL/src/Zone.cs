@@ -432,7 +432,7 @@ namespace Galdezo.Server.BLL
         public MailTemplates MailTemplates { private set; get; }
 
         [RestProperty]
-        public DateTime? LastLogin => DAL.Zones.GetLastLogin(ID, CacheBehavior.NoCacheCheck);
+        public DateTime? LastLogin => DAL.Zones.GetLastLogin(ID, CacheBehavior.Fresh);
 
         [RestProperty]
         public ZoneInsights Insights { private set; get; }
@@ -796,7 +796,7 @@ namespace Galdezo.Server.BLL
                     report.Permissions.Add(new GaldezoLicenseReportPermission
                     {
                         Count = p.users,
-                        Identity = Server.BLL.IdentityRef.Get(container, p.identity.id, IdentityRefType.Any, CacheBehavior.NoCacheCheck)
+                        Identity = Server.BLL.IdentityRef.Get(container, p.identity.id, IdentityRefType.Any, CacheBehavior.Fresh)
                     });
                 }
             }
@@ -851,7 +851,7 @@ namespace Galdezo.Server.BLL
                 return null;
             }
 
-            var task = Server.BLL.Tasks.GetOne(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.ReadOnly);
+            var task = Server.BLL.Tasks.GetOne(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.Read);
             if (task == null || task.State == TaskState.Failed || task.State == TaskState.Cancelled || task.State == TaskState.Success)
             {
                 return null;
@@ -868,7 +868,7 @@ namespace Galdezo.Server.BLL
                 return null;
             }
 
-            return Server.BLL.Tasks.GetOne(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.ReadOnly);
+            return Server.BLL.Tasks.GetOne(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.Read);
         }
 
         internal IEnumerable<Acme.AcmeAuthorizationChallenge> AcmeAuthorizationChallenges(string mode)
@@ -967,7 +967,7 @@ namespace Galdezo.Server.BLL
                 throw new RestBadRequestException(LocalStrings.UserNotFound, username);
             }
 
-            var policy = Database.System.Policies.Get(Global.KEY_POLICY_ADMIN_GLOBAL, CacheBehavior.NoCacheCheck, CacheAccess.ReadOnly);
+            var policy = Database.System.Policies.Get(Global.KEY_POLICY_ADMIN_GLOBAL, CacheBehavior.Fresh, CacheAccess.Read);
             if (policy == null)
             {
                 throw new RestBadRequestException(LocalStrings.AdminPolicyNotFound, username);

@@ -92,7 +92,7 @@ namespace Galdezo.Server.BLL
             return zone;
         }
 
-        public override IEnumerable<Zone> List(EnvironmentContext context, CacheBehavior behavior = default(CacheBehavior), CacheAccess access = CacheAccess.None)
+        public override IEnumerable<Zone> List(EnvironmentContext context, CacheBehavior behavior = default(CacheBehavior), CacheAccess access = CacheAccess.Default)
         {
             foreach (Zone value in Authorized(context, nameof(List), Cache.List(DAL.Zones.List(_parent, behavior, access))))
             {

@@ -16,12 +16,12 @@ namespace Galdezo.Server.BLL.Service
             this.parent = parent;
         }
 
-        protected override PackageShortcut Get(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.None)
+        protected override PackageShortcut Get(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             return null;
         }
 
-        protected override IEnumerable<PackageShortcut> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.None)
+        protected override IEnumerable<PackageShortcut> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             // Listing runs under the elevated context, so the caller's own context does not filter
             // which shortcuts appear.

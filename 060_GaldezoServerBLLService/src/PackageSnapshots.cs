@@ -19,7 +19,7 @@ namespace Galdezo.Server.BLL.Service
             this.parent = parent;
         }
 
-        protected override PackageSnapshot Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.None)
+        protected override PackageSnapshot Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             // Lookup runs under the elevated context, so visibility rests on the type check below
             // rather than on the caller's context.
@@ -34,7 +34,7 @@ namespace Galdezo.Server.BLL.Service
             }
         }
 
-        protected override IEnumerable<PackageSnapshot> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.None)
+        protected override IEnumerable<PackageSnapshot> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach(Galdezo.Server.BLL.PackageSnapshot snapshot in parent.Snapshots.List(context.Elevated, behavior, access)){
                 // Same rule as lookup: non-revision snapshots are skipped so that listing and

@@ -16,12 +16,12 @@ namespace Galdezo.Server.BLL.Service
             this.parent = parent;
         }
 
-        protected override Variable Get(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.None)
+        protected override Variable Get(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             return null;
         }
 
-        protected override IEnumerable<Variable> List(EnvironmentContext context,  CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.None)
+        protected override IEnumerable<Variable> List(EnvironmentContext context,  CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             // The false argument and the elevated context are passed through unchanged to the
             // snapshot's own variable listing.

@@ -18,13 +18,13 @@ public sealed class Attribute
     /// <summary>
     /// Gets or sets the settings of the attribute
     /// </summary>
-    [JsonProperty(Ignore = IgnoreCondition.WhenWritingDefault)]
+    [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
     public Dictionary<string, object> Settings { get; set; }
 
     /// <summary>
     /// Gets the entity that the attribute belongs to
     /// </summary>
-    [JsonProperty(Ignore = IgnoreCondition.WhenWritingDefault)]
+    [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
     public Entity Entity { get; set; }
 
     /// <summary>

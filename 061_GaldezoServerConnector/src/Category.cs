@@ -17,7 +17,7 @@ public sealed class Category
     /// <summary>
     /// Gets or sets the icon of the category
     /// </summary>
-    [JsonProperty(Ignore = IgnoreCondition.WhenWritingNull)]
+    [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
     public byte[] Icon { get; set; }
     
     /// <summary>
@@ -29,13 +29,13 @@ public sealed class Category
     /// <summary>
     /// Gets or sets the color of the category
     /// </summary>
-    [JsonProperty(Ignore = IgnoreCondition.WhenWritingNull)]
+    [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
     public string Color { get; set; }
     
     /// <summary>
     /// Gets or sets the description of the category
     /// </summary>
-    [JsonProperty(Ignore = IgnoreCondition.WhenWritingNull)]
+    [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
     public string Description { get; set; }
     
     /// <summary>

@@ -12,7 +12,7 @@ namespace Galdezo.Server.Connector {
 		/// <summary>
 		/// Written to JSON but never read back, so a deserialized instance keeps Filename null.
 		/// </summary>
-		[JsonProperty(Ignore = IgnoreCondition.Deserialization)]
+		[JsonProperty(Ignore = IgnoreCondition.WhenReading)]
 		public override string Filename { get; protected set; }
 
 		public ContentChannel() { }

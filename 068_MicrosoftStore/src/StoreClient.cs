@@ -66,7 +66,7 @@ internal sealed class StoreClient
     {
         if (!string.IsNullOrWhiteSpace(url))
         {
-            return ficon_cache_provider.GetOrAdd(url, CacheBehavior.UpdateCacheExpirationDate);
+            return ficon_cache_provider.GetOrAdd(url, CacheBehavior.Valid);
         }
 
         return null;

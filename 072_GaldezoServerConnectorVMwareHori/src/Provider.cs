@@ -434,7 +434,7 @@ namespace Galdezo.Server.Connector.VMwareHorizon
 
         public override Resource Get(ConnectorContext context, string id)
         {
-            if (!resources.Value(CacheBehavior.None).TryGetValue(id, out Resource resource))
+            if (!resources.Value(CacheBehavior.Valid).TryGetValue(id, out Resource resource))
                 return null;
 
             return resource;
@@ -442,7 +442,7 @@ namespace Galdezo.Server.Connector.VMwareHorizon
 
         public override ResultSet List(ConnectorContext context)
         {
-            return (new ResultSet(resources.Value(CacheBehavior.None).Values));
+            return (new ResultSet(resources.Value(CacheBehavior.Valid).Values));
         }
     }
 }

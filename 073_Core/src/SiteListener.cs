@@ -64,7 +64,7 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 			metrics.Zone = token.Zone;
 			token.Scope = new global::Galdezo.Server.BLL.EnvironmentScope (token);
 			if (token.RequestCacheScope == null)
-				token.RequestCacheScope = new global::Galdezo.DAL.CacheScope (global::Galdezo.Cache.CacheBehavior.IfReturned, global::Galdezo.Cache.CacheAccess.Read, global::Galdezo.DAL.QueryOptions.Default);
+				token.RequestCacheScope = new global::Galdezo.DAL.CacheScope (global::Galdezo.Cache.CacheBehavior.Valid, global::Galdezo.Cache.CacheAccess.Read, global::Galdezo.DAL.QueryOptions.Default);
 		}
 		if (metrics.Zone != null) {
 			metrics.Zone.Insights.WebRequests.Increment ();
@@ -151,12 +151,12 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 		if (context.Request.Method.Equals ("", global::System.StringComparison.OrdinalIgnoreCase))
 			return null;
 		try {
-			var cacheScope = new global::Galdezo.DAL.CacheScope (global::Galdezo.Cache.CacheBehavior.IfReturned, global::Galdezo.Cache.CacheAccess.Read, global::Galdezo.DAL.QueryOptions.Default);
+			var cacheScope = new global::Galdezo.DAL.CacheScope (global::Galdezo.Cache.CacheBehavior.Valid, global::Galdezo.Cache.CacheAccess.Read, global::Galdezo.DAL.QueryOptions.Default);
 			global::Galdezo.Server.BLL.EnvironmentContextToken token;
 			if (handler is global::Galdezo.Server.BLL.RequestHandler serverHandler) {
 				token = global::Galdezo.Server.BLL.EnvironmentContextToken.Get (context, (global::Galdezo.Server.BLL.Session)null, serverHandler.SessionCookie, serverHandler.SessionCacheBehavior);
 			} else
-				token = global::Galdezo.Server.BLL.EnvironmentContextToken.Get (context, (global::Galdezo.Server.BLL.Session)null, false, global::Galdezo.Cache.CacheBehavior.IfReturned);
+				token = global::Galdezo.Server.BLL.EnvironmentContextToken.Get (context, (global::Galdezo.Server.BLL.Session)null, false, global::Galdezo.Cache.CacheBehavior.Valid);
 			if (token != null)
 				token.RequestCacheScope = cacheScope;
 			else

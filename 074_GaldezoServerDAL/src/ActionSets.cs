@@ -121,7 +121,7 @@ namespace Galdezo.Server.DAL
             //
             // Read the actionset from the database
             //
-            if (behavior == CacheBehavior.Reload)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using
                 (
@@ -153,7 +153,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(ref behavior, ref access, out options);
-            if (behavior == CacheBehavior.Reload)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using
                 (

@@ -50,7 +50,7 @@ namespace Galdezo.Server.DAL
 
         private static readonly string Sql_Modify =
            "UPDATE [Actions] " +
-           "SET ";
+           "SET {0} WHERE [ID] = @ID";
 
         private static readonly string Sql_Remove =
             "DELETE FROM [Actions] " +
@@ -110,7 +110,7 @@ namespace Galdezo.Server.DAL
         {
             CacheScope.Process(ref behavior, ref access, out QueryOptions options);
 
-            if (behavior != CacheBehavior.RequestSnapshot)
+            if (behavior != CacheBehavior.Bypass)
             {
                 var cacheItems = CacheItems(behavior);
 
@@ -133,7 +133,7 @@ namespace Galdezo.Server.DAL
         {
             CacheScope.Process(ref behavior, ref access, out QueryOptions options);
 
-            if (behavior != CacheBehavior.RequestSnapshot)
+            if (behavior != CacheBehavior.Bypass)
             {
                 var cacheItems = CacheItems(behavior);
 

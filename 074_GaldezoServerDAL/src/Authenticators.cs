@@ -140,11 +140,7 @@ namespace Galdezo.Server.DAL
         UPDATE
           [Authenticators]
         SET
-          [Name]           = ISNULL(@Name,            [Name]),
-          [Enabled]        = ISNULL(@Enabled,         [Enabled]),
-          [Identifier]     = ISNULL(@Identifier,      [Identifier]),
-          [Description]    = ISNULL(@Description,     [Description]),
-          [Settings]       = ISNULL(@Settings,        [Settings])
+          {0}
 
         WHERE
           ID = @ID";
@@ -239,7 +235,7 @@ namespace Galdezo.Server.DAL
 
       CacheScope.Process(ref behavior, ref access, out options);
 
-      while (behavior == CacheBehavior.None)
+      while (behavior == CacheBehavior.Bypass)
       {
         using (SqlDataReader reader = Database.Query(g_queryGet, QueryHint.Row, options | QueryOptions.Critical, new SqlParameter("@ID", id)))
         {
@@ -282,7 +278,7 @@ namespace Galdezo.Server.DAL
 
       CacheScope.Process(ref behavior, ref access, out options);
 
-      while (behavior == CacheBehavior.None)
+      while (behavior == CacheBehavior.Bypass)
       {
         using (SqlDataReader reader = Database.Query(g_queryList, QueryHint.Indexed, options | QueryOptions.Critical, new SqlParameter("@Parent", parent)))
         {

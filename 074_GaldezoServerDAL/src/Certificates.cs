@@ -200,7 +200,7 @@ ON
 	[certificates]
 SET
 	[certificates].[ID] = [certificates].[ID]
-{0}
+,{0}
 OUTPUT
 	INSERTED.[Version]
 WHERE

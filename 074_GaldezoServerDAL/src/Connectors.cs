@@ -153,7 +153,7 @@ namespace Galdezo.Server.DAL
             QueryOptions flags;
             CacheScope.Process(ref behavior, ref access, out flags);
 
-            if (behavior == CacheBehavior.EnforceDatabaseRead)
+            if (behavior == CacheBehavior.Bypass)
             {
                 // Search for the connector in the database:
                 using (var reader = Database.Query(ReadByIDCommand, QueryHint.RecompileAlways, flags | QueryOptions.DataIntegrity, new SqlParameter("@p0", id)))
@@ -180,7 +180,7 @@ namespace Galdezo.Server.DAL
             QueryOptions flags;
             CacheScope.Process(ref behavior, ref access, out flags);
 
-            if (behavior == CacheBehavior.EnforceDatabaseRead)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (var reader = Database.Query(ReadCommand, QueryHint.Default, flags | QueryOptions.DataIntegrity, new SqlParameter("@p0", parent)))
                 {

@@ -111,7 +111,7 @@ namespace Galdezo.Server.DAL
                     Entity = serverId,
                     Parent = rdr.GetGuid(0),
                     State = rdr.GetByte(1)
-                }.InstanceSelf(CacheAccess.CloneResult);
+                }.InstanceSelf(CacheAccess.ReadWrite);
             
             }
         }

@@ -59,7 +59,7 @@ namespace Galdezo.Server.DAL
         
             CacheScope.Process(ref behavior, ref access, out options);
 
-            if (behavior == CacheBehavior.ForceReload)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (var reader = Database.Query(selectSingle, QueryHint.SingleRow, options | QueryOptions.ReadOnly, new SqlParameter("@Context", id)))
                 {
@@ -85,7 +85,7 @@ namespace Galdezo.Server.DAL
         
             CacheScope.Process(ref behavior, ref access, out options);
             
-            if (behavior == CacheBehavior.ForceReload)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (var reader = Database.Query(selectByParent, QueryHint.SingleRow, options | QueryOptions.ReadOnly, new SqlParameter("@Parent", parent), new SqlParameter("@Name", name)))
                 {
@@ -114,7 +114,7 @@ namespace Galdezo.Server.DAL
         
             CacheScope.Process(ref behavior, ref access, out options);
 
-            if (behavior == CacheBehavior.ForceReload)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (var reader = Database.Query(selectList, QueryHint.ReadOnly, options | QueryOptions.ReadOnly, new SqlParameter("@Parent", parent)))
                 {
@@ -368,7 +368,7 @@ SET TRANSACTION ISOLATION LEVEL READ COMMITTED
 ";
             update = $@"
 UPDATE {Constants.Schema}.[Context] 
-SET " + @"
+SET " + @"{0}
 
 WHERE [Context] = @Context
 ";

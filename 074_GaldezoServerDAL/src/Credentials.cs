@@ -16,7 +16,7 @@ namespace Galdezo.Server.DAL
 			DetailByIDQuery = "SELECT [" + GaldezoMember.DataColumnID + "],[" + GaldezoMember.DataColumnParent + "],[" + GaldezoMember.DataColumnName + "],[" + GaldezoMember.DataColumnType + "],[" + GaldezoMember.DataColumnUsername + "],[" + GaldezoMember.DataColumnPassword + "],[" + GaldezoMember.DataColumnDescription + "],[" + GaldezoMember.DataColumnSettings + "]," + GaldezoMember.DataColumnObjectVersion + " FROM [" + GaldezoMember.DataTable + "] WHERE [" + GaldezoMember.DataColumnID + "]=@id";
 			DetailByParentAndNameQuery = "SELECT [" + GaldezoMember.DataColumnID + "],[" + GaldezoMember.DataColumnParent + "],[" + GaldezoMember.DataColumnName + "],[" + GaldezoMember.DataColumnType + "],[" + GaldezoMember.DataColumnUsername + "],[" + GaldezoMember.DataColumnPassword + "],[" + GaldezoMember.DataColumnDescription + "],[" + GaldezoMember.DataColumnSettings + "]," + GaldezoMember.DataColumnObjectVersion + " FROM [" + GaldezoMember.DataTable + "] WHERE [" + GaldezoMember.DataColumnParent + "]=@parent AND [" + GaldezoMember.DataColumnName + "]=@name";
 			SyncQuery = "SELECT CAST(@@DBTS AS bigint),CAST(0 AS bit); SELECT [" + GaldezoMember.DataColumnID + "],[Operation],[" + GaldezoMember.DataColumnParent + "],[" + GaldezoMember.DataColumnName + "],[" + GaldezoMember.DataColumnType + "],[" + GaldezoMember.DataColumnUsername + "],[" + GaldezoMember.DataColumnPassword + "],[" + GaldezoMember.DataColumnDescription + "],[" + GaldezoMember.DataColumnSettings + "]," + GaldezoMember.DataColumnObjectVersion + " FROM [" + GaldezoMember.DataChangeTable + "] WHERE [" + GaldezoMember.DataColumnObjectVersion + "]>@ts ORDER BY [" + GaldezoMember.DataColumnObjectVersion + "] ASC";
-			UpdateQuery = "UPDATE [" + GaldezoMember.DataTable + "] SET";
+			UpdateQuery = "UPDATE [" + GaldezoMember.DataTable + "] SET {0} WHERE [" + GaldezoMember.DataColumnID + "]=@id";
 			DeleteQuery = "DELETE FROM [" + GaldezoMember.DataTable + "] WHERE [" + GaldezoMember.DataColumnID + "]=@id";
 
 			_Data = new CacheSynchronizer<Dictionary<Guid, GaldezoMember>>(_syncData);
@@ -73,7 +73,7 @@ namespace Galdezo.Server.DAL
 
 			CacheScope.Process(ref behavior, ref access, out option);
 
-			if (behavior == CacheBehavior.Always)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				using (SqlDataReader reader = Database.Query(DetailByIDQuery, QueryHint.Id, option | QueryOptions.Sync, new SqlParameter("@id", id)))
 				{
@@ -97,7 +97,7 @@ namespace Galdezo.Server.DAL
 
 			CacheScope.Process(ref behavior, ref access, out option);
 
-			if (behavior == CacheBehavior.Always)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				using (SqlDataReader reader = Database.Query(DetailByParentAndNameQuery, QueryHint.Id, option | QueryOptions.Sync, new SqlParameter("@parent", parent), new SqlParameter("@name", name)))
 				{
@@ -126,7 +126,7 @@ namespace Galdezo.Server.DAL
 
 			CacheScope.Process(ref behavior, ref access, out option);
 
-			if (behavior == CacheBehavior.Always)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				using (SqlDataReader reader = Database.Query(ListQuery, QueryHint.Search, option | QueryOptions.Sync, new SqlParameter("@parent", parent)))
 				{

@@ -68,7 +68,7 @@ namespace Galdezo.Server.DAL
         public static IEnumerable<Guid> List(Guid parent, CacheBehavior behavior) {
             QueryOptions options;
             CacheScope.Process(ref behavior, out options);
-            if (behavior == CacheBehavior.Uncached)
+            if (behavior == CacheBehavior.Bypass)
                 using (var reader = Database.Query(
                     COMMAND_LIST,
                     QueryHint.Synchronous,
@@ -151,7 +151,7 @@ namespace Galdezo.Server.DAL
         public static IEnumerable<Guid> Resolve(Guid device, CacheBehavior behavior) {
             QueryOptions options;
             CacheScope.Process(ref behavior, out options);
-            if (behavior == CacheBehavior.Uncached)
+            if (behavior == CacheBehavior.Bypass)
                 using (var reader = Database.Query(
                     COMMAND_RESOLVE,
                     QueryHint.Synchronous,

@@ -91,7 +91,7 @@ namespace Galdezo.Server.DAL
                     [Action] IN ('I', 'U', 'D')
             ORDER BY [RowVersion] ASC;";
 
-		private static readonly string updateQuery = "UPDATE [dbo].[tblDeviceCollection] SET..WHERE [CollectionID] = @CollectionID";
+		private static readonly string updateQuery = "UPDATE [dbo].[tblDeviceCollection] SET {0} WHERE [CollectionID] = @CollectionID";
 		private static readonly string deleteQuery = "DELETE FROM [dbo].[tblDeviceCollection] WHERE [CollectionID] = @CollectionID";
 
 		private static Dictionary<Guid, DeviceCollection> GetCache(CacheBehavior behavior)
@@ -122,7 +122,7 @@ namespace Galdezo.Server.DAL
 		{
 			QueryOptions options;
 			CacheScope.Process(ref behavior, ref access, out options);
-			if (behavior == CacheBehavior.None)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				using (SqlDataReader reader = Database.Query(selectByIdQuery, QueryHint.Cache, options | QueryOptions.DistributedTransaction, new SqlParameter("CollectionID", id)))
 				{
@@ -139,7 +139,7 @@ namespace Galdezo.Server.DAL
 		{
 			QueryOptions options;
 			CacheScope.Process(ref behavior, ref access, out options);
-			if (behavior == CacheBehavior.None)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				using (SqlDataReader reader = Database.Query(selectByNameQuery, QueryHint.Cache, options | QueryOptions.DistributedTransaction, new SqlParameter("Parent", parent), new SqlParameter("Name", name)))
 				{
@@ -158,7 +158,7 @@ namespace Galdezo.Server.DAL
 		{
 			QueryOptions options;
 			CacheScope.Process(ref behavior, ref access, out options);
-			if (behavior == CacheBehavior.None)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				using (SqlDataReader reader = Database.Query(selectByParentQuery, QueryHint.Multiple, options | QueryOptions.DistributedTransaction, new SqlParameter("Parent", parent)))
 				{

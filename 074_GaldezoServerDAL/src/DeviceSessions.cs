@@ -15,13 +15,13 @@ namespace Galdezo.Server.DAL
 
 		private static long changedTimestamp;
 		private static readonly CacheSynchronizer<Dictionary<Guid, DeviceSession>> cache = new CacheSynchronizer<Dictionary<Guid, DeviceSession>>(Synchronize);
-		private static readonly string QueryById = "SELECT `Id`,`Parent`,`Session`,`SessionID`,`UserName`,`RemoteIP`,`Language`,`ParentSession`,`Timestamp` FROM `DeviceSessions` WHERE `Id` = ?Id";
-		private static readonly string QueryBySession = "SELECT `Id`,`Parent`,`Session`,`SessionID`,`UserName`,`RemoteIP`,`Language`,`ParentSession`,`Timestamp` FROM `DeviceSessions` WHERE `Session` = ?Session";
-		private static readonly string QueryByParent = "SELECT `Id`,`Parent`,`Session`,`SessionID`,`UserName`,`RemoteIP`,`Language`,`ParentSession`,`Timestamp` FROM `DeviceSessions` WHERE `Parent` = ?Parent ORDER BY COALESCE(`UserName`, `RemoteIP`, 'zzzz'), `RemoteIP` DESC";
-		private static readonly string QueryLoggedOn = "SELECT `Id`,`Parent`,`Session`,`SessionID`,`UserName`,`RemoteIP`,`Language`,`ParentSession`,`Timestamp` FROM `DeviceSessions` WHERE `Session` = ?Workspace ORDER BY COALESCE(`UserName`, `RemoteIP`, 'zzzz'), `RemoteIP` DESC";
-		private static readonly string QueryChanges = "SELECT 0 AS `TempTable`, `Timestamp`, `Complete` FROM `DeviceSessionsChanged` WHERE `Timestamp` > ?Timestamp ORDER BY `Timestamp` DESC LIMIT 1; SELECT `Timestamp`,`OperationType`,`Id`,`Parent`,`Session`,`SessionID`,`UserName`,`RemoteIP`,`Language`,`ParentSession` FROM `DeviceSessionsChanged` WHERE `Timestamp` > ?Timestamp ORDER BY `Timestamp` DESC";
-		private static readonly string QueryLogout = "DELETE FROM `DeviceSessions` WHERE `Parent` = ?Parent AND `Session` = ?Session";
-		private static readonly string QueryInsertOrUpdate = "INSERT INTO `DeviceSessions` (`Id`,`Parent`,`Session`,`SessionID`,`UserName`,`RemoteIP`,`Language`,`ParentSession`) VALUES (?Id, ?Parent, ?Session, ?SessionID, ?UserName, ?RemoteIP, ?Language, ?ParentSession) ON DUPLICATE KEY UPDATE `Parent` = ?Parent, `Session` = ?Session, `SessionID` = ?SessionID, `UserName` = ?UserName, `RemoteIP` = ?RemoteIP, `Language` = ?Language, `ParentSession` = ?ParentSession";
+		private static readonly string QueryById = "SELECT [Id],[Parent],[Session],[SessionID],[UserName],[RemoteIP],[Language],[ParentSession],[Timestamp] FROM [DeviceSessions] WHERE [Id] = @Id";
+		private static readonly string QueryBySession = "SELECT [Id],[Parent],[Session],[SessionID],[UserName],[RemoteIP],[Language],[ParentSession],[Timestamp] FROM [DeviceSessions] WHERE [Session] = @Session";
+		private static readonly string QueryByParent = "SELECT [Id],[Parent],[Session],[SessionID],[UserName],[RemoteIP],[Language],[ParentSession],[Timestamp] FROM [DeviceSessions] WHERE [Parent] = @Parent ORDER BY COALESCE([UserName], [RemoteIP], 'zzzz'), [RemoteIP] DESC";
+		private static readonly string QueryLoggedOn = "SELECT [Id],[Parent],[Session],[SessionID],[UserName],[RemoteIP],[Language],[ParentSession],[Timestamp] FROM [DeviceSessions] WHERE [Session] = @Workspace ORDER BY COALESCE([UserName], [RemoteIP], 'zzzz'), [RemoteIP] DESC";
+		private static readonly string QueryChanges = "SELECT COALESCE(MAX([Timestamp]), @Timestamp), CONVERT(bit, 1) FROM [DeviceSessionsChanged]; SELECT [Id],[OperationType],[Parent],[Session],[SessionID],[UserName],[RemoteIP],[Language],[ParentSession],[ObjectVersion] FROM [DeviceSessionsChanged] WHERE [Timestamp] > @Timestamp ORDER BY [Timestamp]";
+		private static readonly string QueryLogout = "DELETE FROM [DeviceSessions] WHERE [Parent] = @Parent AND [Session] = @Session";
+		private static readonly string QueryInsertOrUpdate = "UPDATE [DeviceSessions] SET [Parent] = @Parent, [Session] = @Session, [SessionID] = @SessionID, [UserName] = @UserName, [RemoteIP] = @RemoteIP, [Language] = @Language, [ParentSession] = @ParentSession WHERE [Id] = @Id; INSERT INTO [DeviceSessions] ([Id],[Parent],[Session],[SessionID],[UserName],[RemoteIP],[Language],[ParentSession]) SELECT @Id, @Parent, @Session, @SessionID, @UserName, @RemoteIP, @Language, @ParentSession WHERE NOT EXISTS (SELECT 1 FROM [DeviceSessions] WHERE [Id] = @Id); SELECT @Id";
 
 		#endregion variables
 
@@ -42,9 +42,9 @@ namespace Galdezo.Server.DAL
 		{
 			QueryOptions options;
 			CacheScope.Process(ref behavior, ref access, out options);
-			if (behavior == CacheBehavior.DbOnly)
+			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(QueryById, QueryHint.SingleTable, options | QueryOptions.NoUseCache, new SqlParameter("?Id", id)))
+				using (SqlDataReader reader = Database.Query(QueryById, QueryHint.SingleTable, options | QueryOptions.NoUseCache, new SqlParameter("@Id", id)))
 				{
 					DeviceSession session;
 					if (reader.Read() && (session = ReadSession(reader, access)) != null)
@@ -68,9 +68,9 @@ namespace Galdezo.Server.DAL
 		{
 			QueryOptions options;
 			CacheScope.Process(ref behavior, ref access, out options);
-			if (behavior == CacheBehavior.DbOnly)
+			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(QueryBySession, QueryHint.SingleTable, options | QueryOptions.NoUseCache, new SqlParameter("?Session", id)))
+				using (SqlDataReader reader = Database.Query(QueryBySession, QueryHint.SingleTable, options | QueryOptions.NoUseCache, new SqlParameter("@Session", id)))
 				{
 					if (reader.Read())
 					{
@@ -95,9 +95,9 @@ namespace Galdezo.Server.DAL
 		{
 			QueryOptions options;
 			CacheScope.Process(ref behavior, ref access, out options);
-			if (behavior == CacheBehavior.DbOnly)
+			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(QueryByParent, QueryHint.NoLock, options | QueryOptions.NoUseCache, new SqlParameter("?Parent", parent)))
+				using (SqlDataReader reader = Database.Query(QueryByParent, QueryHint.NoLock, options | QueryOptions.NoUseCache, new SqlParameter("@Parent", parent)))
 				{
 					while (reader.Read())
 					{
@@ -121,7 +121,7 @@ namespace Galdezo.Server.DAL
 		{
 			QueryOptions options;
 			CacheScope.Process(ref behavior, ref access, out options);
-			using (SqlDataReader reader = Database.Query(QueryLoggedOn, QueryHint.NoLock, options | QueryOptions.NoUseCache, new SqlParameter("?Workspace", workspace)))
+			using (SqlDataReader reader = Database.Query(QueryLoggedOn, QueryHint.NoLock, options | QueryOptions.NoUseCache, new SqlParameter("@Workspace", workspace)))
 			{
 				while (reader.Read())
 				{
@@ -151,7 +151,7 @@ namespace Galdezo.Server.DAL
 			QueryOptions options;
 			CacheScope.Process(out options);
 			Dictionary<Guid, DeviceSession> result = current;
-			using (SqlDataReader reader = Database.Query(QueryChanges, QueryHint.NONE, (options | QueryOptions.NoUseCache | QueryOptions.SuppressDataChangeReturn) & ~QueryOptions.IgnoreDatabaseChange, new SqlParameter("?Timestamp", (current != null) ? changedTimestamp : 0L)))
+			using (SqlDataReader reader = Database.Query(QueryChanges, QueryHint.NONE, (options | QueryOptions.NoUseCache | QueryOptions.SuppressDataChangeReturn) & ~QueryOptions.IgnoreDatabaseChange, new SqlParameter("@Timestamp", (current != null) ? changedTimestamp : 0L)))
 			{
 				if (!reader.Read())
 				{
@@ -207,14 +207,14 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(out options);
 			SqlParameter[] parameters = new SqlParameter[]
 			{
-				new SqlParameter("?Id", data.ID),
-				new SqlParameter("?Parent", data.Parent),
-				new SqlParameter("?Session", data.Session),
-				new SqlParameter("?SessionID", data.SessionID),
-				new SqlParameter("?UserName", (object)data.UserName ?? DBNull.Value),
-				new SqlParameter("?RemoteIP", (object)data.RemoteIP ?? DBNull.Value),
-				new SqlParameter("?Language", (object)data.Language ?? DBNull.Value),
-				new SqlParameter("?ParentSession", data.ParentSession.HasValue ? (object)data.ParentSession.Value : DBNull.Value)
+				new SqlParameter("@Id", data.ID),
+				new SqlParameter("@Parent", data.Parent),
+				new SqlParameter("@Session", data.Session),
+				new SqlParameter("@SessionID", data.SessionID),
+				new SqlParameter("@UserName", (object)data.UserName ?? DBNull.Value),
+				new SqlParameter("@RemoteIP", (object)data.RemoteIP ?? DBNull.Value),
+				new SqlParameter("@Language", (object)data.Language ?? DBNull.Value),
+				new SqlParameter("@ParentSession", data.ParentSession.HasValue ? (object)data.ParentSession.Value : DBNull.Value)
 			};
 			return Database.ExecuteScalar<Guid>(QueryInsertOrUpdate, options, parameters);
 		}
@@ -223,7 +223,7 @@ namespace Galdezo.Server.DAL
 		{
 			QueryOptions options;
 			CacheScope.Process(out options);
-			return Database.Execute(QueryLogout, options, new SqlParameter("?Parent", parent), new SqlParameter("?Session", session)) > 0;
+			return Database.Execute(QueryLogout, options, new SqlParameter("@Parent", parent), new SqlParameter("@Session", session)) > 0;
 		}
 
 		#endregion methods

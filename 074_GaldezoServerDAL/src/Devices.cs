@@ -126,7 +126,7 @@ namespace Galdezo.Server.DAL
 			{
 				CacheScope.Process(ref behavior, ref access, out QueryOptions qoptions);
 
-				if (behavior == CacheBehavior.Never)
+				if (behavior == CacheBehavior.Bypass)
 				{
 					using (SqlDataReader dreader = Database.Query(Devices.qGet, QueryHint.SingleResult, qoptions | QueryOptions.KeepNull, new SqlParameter("@ID", id)))
 					{
@@ -156,7 +156,7 @@ namespace Galdezo.Server.DAL
 			{
 				CacheScope.Process(ref behavior, ref access, out QueryOptions qoptions);
 
-				if (behavior == CacheBehavior.Never)
+				if (behavior == CacheBehavior.Bypass)
 				{
 					using (SqlDataReader dreader = Database.Query(Devices.qList, QueryHint.CacheableMultiResult, qoptions | QueryOptions.KeepNull, new SqlParameter("@Parent", parent)))
 					{

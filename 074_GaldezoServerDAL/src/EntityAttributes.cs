@@ -84,7 +84,7 @@ namespace Galdezo.Server.DAL
         
                 CacheScope.Process(ref behavior, ref access, out options);
 
-                if (behavior == CacheBehavior.CacheIgnore)
+                if (behavior == CacheBehavior.Bypass)
                 {
                     using (SqlDataReader reader = Database.Query(selectByNameSQL, QueryHint.ExpectSingleRow, options | QueryOptions.KeepOpen, new SqlParameter("Parent", parent), new SqlParameter("ID", name)))
                     {
@@ -115,7 +115,7 @@ namespace Galdezo.Server.DAL
                 
                 Guid parent = parents.First();
 
-                if (behavior == CacheBehavior.CacheIgnore)
+                if (behavior == CacheBehavior.Bypass)
                 {
                     using (SqlDataReader reader = Database.Query(selectByNameEitherSQL, QueryHint.ExpectSingleRow, options | QueryOptions.KeepOpen, new SqlParameter("ID", name), SqlParameterExtensions.AsTableValuedParameter("Parent", parents)))
                     {
@@ -155,7 +155,7 @@ namespace Galdezo.Server.DAL
         
                 CacheScope.Process(ref behavior, ref access, out options);
 
-                if (behavior == CacheBehavior.CacheIgnore)
+                if (behavior == CacheBehavior.Bypass)
                 {
                     using (SqlDataReader reader = Database.Query(selectByParentSQL, QueryHint.RetrieveAllResults, options | QueryOptions.KeepOpen, new SqlParameter("Parent", parent)))
                     {
@@ -193,7 +193,7 @@ namespace Galdezo.Server.DAL
 
                 Guid parent = parents.First();
 
-                if (behavior == CacheBehavior.CacheIgnore)
+                if (behavior == CacheBehavior.Bypass)
                 {
                     using (SqlDataReader reader = Database.Query(selectByParentEitherSQL, QueryHint.RetrieveAllResults, options | QueryOptions.KeepOpen, SqlParameterExtensions.AsTableValuedParameter("Parent", parents)))
                     {
@@ -252,7 +252,7 @@ namespace Galdezo.Server.DAL
 
                 CacheScope.Process(ref behavior, ref access, out options);
 
-                if (behavior == CacheBehavior.CacheIgnore)
+                if (behavior == CacheBehavior.Bypass)
                 {
                     using (SqlDataReader reader = Database.Query(selectByLinkSQL, QueryHint.RetrieveAllResults, options | QueryOptions.KeepOpen, new SqlParameter("Link", link)))
                     {
@@ -286,7 +286,7 @@ namespace Galdezo.Server.DAL
 
                 CacheScope.Process(ref behavior, out options);
 
-                if (behavior == CacheBehavior.CacheIgnore)
+                if (behavior == CacheBehavior.Bypass)
                 {
                     return Database.ExecuteScalar<int>(countByLinkSQL, options | QueryOptions.KeepOpen, new SqlParameter("Link", link)) > 0;
                 }

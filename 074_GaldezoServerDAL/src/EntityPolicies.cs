@@ -54,7 +54,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(ref behavior, ref access, out options);
 
-            if (behavior == CacheBehavior.ExcludeCacheSource)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (SqlDataReader reader = Database.Query(GetQuery, QueryHint.Indexed, options | QueryOptions.DataReaderHasAccessToFileStream, new SqlParameter("c7ff02b8-9938-4ed2-8240-b4bbbf6dd337", id), ParameterHelper.GuidList("fa13fb79D94880cb6105c71d98724049Chcdae", parents)))
                 {
@@ -89,7 +89,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(ref behavior, ref access, out options);
 
-            if (behavior == CacheBehavior.ExcludeCacheSource)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (SqlDataReader reader = Database.Query(ListQuery, QueryHint.ParallelDisabled, options | QueryOptions.DataReaderHasAccessToFileStream, ParameterHelper.GuidList("8EF5D028ED707895bc70f3c892709e1ed58eII", parents)))
                 {
@@ -233,7 +233,7 @@ namespace Galdezo.Server.DAL
 
             switch (behavior)
             {
-                case CacheBehavior.ExcludeCacheSource:
+                case CacheBehavior.Bypass:
                     using (SqlDataReader reader = Database.Query(ResolveQuery, QueryHint.ParallelDisabled, options | QueryOptions.DataReaderHasAccessToFileStream, new SqlParameter("45e5a92f-aedf-438f-a541-05176cdac2fc", entity), ParameterHelper.StringList("23E0F343DB413b90981B9CD72ed054fa3", identities)))
                     {
                         while (reader.Read())

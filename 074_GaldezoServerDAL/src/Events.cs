@@ -126,7 +126,7 @@ public static class Events
         (
             QueryGet,
             QueryHint.Single,
-            cb | QueryOptions.Cache | (behavior >= CacheBehavior.Force ? QueryOptions.OutOfDate : QueryOptions.None),
+            cb | QueryOptions.Cache | (behavior >= CacheBehavior.Stale ? QueryOptions.OutOfDate : QueryOptions.None),
             Connection,
             new SqlParameter("@ID", id)
         );
@@ -137,7 +137,7 @@ public static class Events
         return null;
     }
 
-    public static IEnumerable<Event> List(Guid parent, Guid? source, Guid? target, string? identity, CacheBehavior behavior = CacheBehavior.Prefer)
+    public static IEnumerable<Event> List(Guid parent, Guid? source, Guid? target, string? identity, CacheBehavior behavior = CacheBehavior.Default)
     {
         Galdezo.DAL.CacheScope.Process(ref behavior, out var cb);
 
@@ -145,7 +145,7 @@ public static class Events
         (
             QueryByChainWithIdentity,
             QueryHint.Linear,
-            cb | QueryOptions.Cache | (behavior >= CacheBehavior.Force ? QueryOptions.OutOfDate : QueryOptions.None),
+            cb | QueryOptions.Cache | (behavior >= CacheBehavior.Stale ? QueryOptions.OutOfDate : QueryOptions.None),
             Connection,
             new SqlParameter("@Parent", parent),
             new SqlParameter("@Source", (object?)source ?? DBNull.Value),
@@ -157,7 +157,7 @@ public static class Events
             yield return CreateEvent(reader);
     }
 
-    public static IEnumerable<Event> List(Guid parent, Guid? source, Guid? target, string? identity, DateTime? from, DateTime? to, CacheBehavior behavior = CacheBehavior.Prefer)
+    public static IEnumerable<Event> List(Guid parent, Guid? source, Guid? target, string? identity, DateTime? from, DateTime? to, CacheBehavior behavior = CacheBehavior.Default)
     {
         Galdezo.DAL.CacheScope.Process(ref behavior, out var cb);
 
@@ -165,7 +165,7 @@ public static class Events
         (
             QueryByChain,
             QueryHint.Linear,
-            cb | QueryOptions.Cache | (behavior >= CacheBehavior.Force ? QueryOptions.OutOfDate : QueryOptions.None),
+            cb | QueryOptions.Cache | (behavior >= CacheBehavior.Stale ? QueryOptions.OutOfDate : QueryOptions.None),
             Connection,
             new SqlParameter("@Parent", parent),
             new SqlParameter("@Source", (object?)source ?? DBNull.Value),

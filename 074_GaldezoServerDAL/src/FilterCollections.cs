@@ -24,7 +24,7 @@ namespace Galdezo.Server.DAL
 		private static readonly string SQLDynamicCache = @"SELECT [ID],[Parent],[Type],[Operator],[Name],[Description],[Version] FROM [FilterCollection]";
 		private static readonly string SQLSynchronize = @"EXECUTE [FilterCollection_Synchronize] @Timestamp";
 		private static readonly string SQLSave = @"EXECUTE [FilterCollection_Save] @ID,@Parent,@Operator";
-		private static readonly string SQLUpdate = @"UPDATE [FilterCollection] SET {UPDATE} WHERE [ID]=@ID";
+		private static readonly string SQLUpdate = @"UPDATE [FilterCollection] SET {0} WHERE [ID]=@ID";
 		private static readonly string SQLDelete = @"DELETE FROM [FilterCollection] WHERE [ID]=@ID";
 
 

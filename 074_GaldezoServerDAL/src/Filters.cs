@@ -115,7 +115,7 @@ INSERT INTO Filters([ID],[Parent],[Type],[FilterValue],[FilterOperator],[Setting
 		{
 			for(CacheScope.Process(ref behavior, ref access, out QueryOptions options); ;)
 			{
-				if(behavior == CacheBehavior.None)
+				if(behavior == CacheBehavior.Bypass)
 				{
 					using(SqlDataReader reader = Database.Query(_sqlObject, QueryHint.UniqueRow, options | QueryOptions.ReadOnly, new SqlParameter("@id", id)))
 					{
@@ -146,7 +146,7 @@ INSERT INTO Filters([ID],[Parent],[Type],[FilterValue],[FilterOperator],[Setting
 		{
 			for(CacheScope.Process(ref behavior, ref access, out QueryOptions options); ;)
 			{
-				if(behavior == CacheBehavior.None)
+				if(behavior == CacheBehavior.Bypass)
 				{
 					using(SqlDataReader reader = Database.Query(_sqlListByParent, QueryHint.Sequential, options | QueryOptions.ReadOnly, new SqlParameter("@id", parent)))
 					{

@@ -66,7 +66,7 @@ INSERT INTO IdentityProviders (
 		/// <summary>
 		/// SQL statement to update a row.
 		/// </summary>
-		private static readonly string updateStatement = "UPDATE IdentityProviders WITH ({0}) SET {{0}} WHERE ID=@ID";
+		private static readonly string updateStatement = "UPDATE IdentityProviders WITH (ROWLOCK) SET {0} WHERE ID=@ID";
 
 		/// <summary>
 		/// SQL statements that delete a row from the database.

@@ -169,7 +169,7 @@ RETURN;
 		{
 			CacheScope.Process( ref behavior, ref access, out QueryOptions options);
 
-			if (behavior == CacheBehavior.Exclusively)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				SqlDataReader dataReader = Database.Query( _getByParent, QueryHint.QuickSingleRow, options | QueryOptions.UpdateCacheFully, new SqlParameter( "@Parent", parent));
 

@@ -112,7 +112,7 @@ namespace Galdezo.Server.DAL {
 			}
 			return value;
 		}
-		private const string sqlUpdateBase = "UPDATE [Core].[AuthSource] SET";
+		private const string sqlUpdateBase = "UPDATE [Core].[AuthSource] SET {0} WHERE [ID]=@ID";
 
 		/// <summary>
 		/// Update the changed fields of an identity source.

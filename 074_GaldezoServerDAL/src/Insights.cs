@@ -133,7 +133,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(ref behavior, out options);
 
-            double value = Database.ExecuteScalar<double>(StoredProcedureNamesAggregatesDate[index], options | QueryOptions.ReadOnly | (behavior >= CacheBehavior.Refresh ? QueryOptions.Refresh : QueryOptions.None), Connection, new[]
+            double value = Database.ExecuteScalar<double>(StoredProcedureNamesAggregatesDate[index], options | QueryOptions.ReadOnly | (behavior >= CacheBehavior.Stale ? QueryOptions.Refresh : QueryOptions.None), Connection, new[]
             {
                 new SqlParameter("@Entity", metric.Entity),
                 new SqlParameter("@Type", metric.Type),
@@ -163,7 +163,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(ref behavior, out options);
 
-            using (SqlDataReader reader = Database.Query(fn_Data, QueryHint.Function, options | QueryOptions.ReadOnly | (behavior >= CacheBehavior.Refresh ? QueryOptions.Refresh : QueryOptions.None), Connection, new[]
+            using (SqlDataReader reader = Database.Query(fn_Data, QueryHint.Function, options | QueryOptions.ReadOnly | (behavior >= CacheBehavior.Stale ? QueryOptions.Refresh : QueryOptions.None), Connection, new[]
             {
                     new SqlParameter("@Entity", metric.Entity),
                     new SqlParameter("@Type", metric.Type),

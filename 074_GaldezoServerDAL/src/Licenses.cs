@@ -52,7 +52,7 @@ SELECT C.[ID], C.[TransactionType], C.[Parent], C.[Name], C.[Type], C.[Unit], C.
 
             CacheScope.Process(ref behavior, ref access, out options);
 
-            if (behavior == CacheBehavior.Database)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (SqlDataReader reader = Database.Query(SelectCommand, QueryHint.Record, options | QueryOptions.CloseConnection, new SqlParameter("@ID", id)))
                 {
@@ -83,7 +83,7 @@ SELECT C.[ID], C.[TransactionType], C.[Parent], C.[Name], C.[Type], C.[Unit], C.
 
             CacheScope.Process(ref behavior, ref access, out options);
 
-            if (behavior == CacheBehavior.Database)
+            if (behavior == CacheBehavior.Bypass)
             {
                 SqlDataReader reader = Database.Query(ListCommand, QueryHint.Records, options | QueryOptions.CloseConnection, new SqlParameter("@Parent", parent));
 

@@ -19,7 +19,7 @@ namespace Galdezo.Server.DAL
         private static readonly string getQuery = "SELECT [ID],[Parent],[Name],[Enabled],[Priority],[Server],[Port],[Secure],[Username],[Password],[From],[Description],[Version] FROM [dbo].[MailServer] WHERE ([ID]=@ID);";
         private static readonly string listQuery = "SELECT [ID],[Parent],[Name],[Enabled],[Priority],[Server],[Port],[Secure],[Username],[Password],[From],[Description],[Version] FROM [dbo].[MailServer] WHERE ([Parent]=@Parent);";
         private static readonly string synchQuery = "SELECT getdate(),@State WHERE @Version<getdate() AND (@State=0 OR @State=1);SELECT [ID],'I',[Parent],[Name],[Enabled],[Priority],[Server],[Port],[Secure],[Username],[Password],[From],[Description],[Version] FROM [dbo].[MailServer] WHERE (([Version]>@Version) AND ((getdate()>=[Version]) AND ([Version]>@Version))) OR ((@State=0) AND (@Version=0)) OR ((@State=1) AND (@Version=0));";
-        private static readonly string modifyQuery = "UPDATE [dbo].[MailServer] SET {0} [Version]=getdate() WHERE ([ID]=@ID) AND ([Version]=@Version);";
+        private static readonly string modifyQuery = "UPDATE [dbo].[MailServer] SET {0}, [Version]=getdate() WHERE ([ID]=@ID);";
         private static readonly string deleteQuery = "DELETE FROM [dbo].[MailServer] WHERE ([ID]=@ID);";
 
         private static Dictionary<Guid, MailServer> PrepareCacheScope(CacheBehavior behavior)
@@ -76,7 +76,7 @@ namespace Galdezo.Server.DAL
                 QueryOptions options;
                 CacheScope.Process(ref behavior, ref access, out options);
 
-                if (behavior == CacheBehavior.Passive)
+                if (behavior == CacheBehavior.Bypass)
                 {
                     string query = getQuery;
                     using (SqlDataReader r = Database.Query(query, QueryHint.Scalable, options | QueryOptions.Reliable, new System.Data.SqlClient.SqlParameter("@ID", id)))
@@ -108,7 +108,7 @@ namespace Galdezo.Server.DAL
                 QueryOptions options;
                 CacheScope.Process(ref behavior, ref access, out options);
 
-                if (behavior == CacheBehavior.Passive)
+                if (behavior == CacheBehavior.Bypass)
                 {
                     string query = listQuery;
                     using (SqlDataReader r = Database.Query(query, QueryHint.Cacheable, options | QueryOptions.Reliable, new System.Data.SqlClient.SqlParameter("@Parent", parent)))

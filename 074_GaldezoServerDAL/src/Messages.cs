@@ -27,10 +27,11 @@ SELECT [CreatedAt] FROM [dbo].[Messages] WHERE [ID] = @ID";
 
         static readonly string fragmentUpdate = @"UPDATE [dbo].[Messages] SET
 	[ID] = @ID, [Parent] = @Parent, [Type] = @Type, [CreatedBy] = @CreatedBy, [Subject] = @Subject, [Content] = @Content
-OUTPUT INSERTED.[ID], INSERTED.[CreatedAt], INSERTED.[ModifiedAt]";
+OUTPUT INSERTED.[ID], INSERTED.[CreatedAt], INSERTED.[ModifiedAt]
+WHERE [ID] = @ID";
 
         static readonly string fragmentPatch = @"UPDATE [dbo].[Messages] SET
-	[ModifiedAt] = GETUTCDATE(), [ModifiedBy] = @ModifiedBy";
+	[ModifiedAt] = GETUTCDATE(), {0}";
 
         static readonly string fragmentPatched = @"OUTPUT INSERTED.[ModifiedAt], INSERTED.[ModifiedBy]";
 
@@ -85,7 +86,7 @@ WHERE
 ORDER BY
 	1
 
-", QueryHint.Read, cache | QueryOptions.Prepare | (behavior >= CacheBehavior.Check ? QueryOptions.OptimisticTransaction : QueryOptions.NolockTransaction),
+", QueryHint.Read, cache | QueryOptions.Prepare | (behavior >= CacheBehavior.Stale ? QueryOptions.OptimisticTransaction : QueryOptions.NolockTransaction),
                 new SqlParameter("@ID", id));
 
             using (reader)
@@ -119,7 +120,7 @@ WHERE
 ORDER BY
 	[CreatedAt]
 
-", QueryHint.Sequential, cache | QueryOptions.Prepare | (behavior >= CacheBehavior.Check ? QueryOptions.OptimisticTransaction : QueryOptions.NolockTransaction),
+", QueryHint.Sequential, cache | QueryOptions.Prepare | (behavior >= CacheBehavior.Stale ? QueryOptions.OptimisticTransaction : QueryOptions.NolockTransaction),
                 new SqlParameter("@Parent", parent));
 
             using (reader)
@@ -228,10 +229,11 @@ ORDER BY
                 return;
 
             var builder = new QueryBuilder(fragmentPatch + @"
+" + fragmentPatched + @"
 WHERE
 	[ID] = @ID
 
-" + fragmentPatched, new SqlParameter("@ID", data.ID));
+", new SqlParameter("@ID", data.ID));
 
             builder.AddValue("@ModifiedBy", (object)data.ModifiedBy ?? DBNull.Value);
             if (mods.Contains("Subject"))

@@ -16,14 +16,14 @@ namespace Galdezo.Server.DAL
 
 		private static readonly CacheSynchronizer<Dictionary<Guid, ScheduledTask>> _instances = new CacheSynchronizer<Dictionary<Guid, ScheduledTask>>(Synchronize);
 		
-		private static readonly string SQL_INSERT = "sp_ScheduledTask_Add";
+		private static readonly string SQL_INSERT = "EXEC sp_ScheduledTask_Add @id, @parent, @name, @type, @enabled, @onDemand, @multiInstance, @target, @description, @settings, @notification, @trigger";
 		private static readonly string SQL_SELECT_BY_ID = "SELECT[id], [parent], [name], [type], [enabled], [onDemand], [multiInstance], [lastRun], [lastRunTask], [nextRun], [target], [description], [settings], [notification], [trigger], [obj_ver] FROM[vc] WHERE[id] = @id";
 		private static readonly string SQL_CACHE_QUERY = "sp_ScheduledTask_List @ver_lu = @version";
-		private static readonly string SQL_SELECT_BY_PARENT = "SELECT [id], [parent], [name], [type], [enabled], [onDemand], [multiInstance], [lastRun], [lastRunTask], [nextRun], [target], [description], [settings], [notification], [trigger], [obj_ver] FROM [vc] WHERE [parent] = @parent";
-		private static readonly string SQL_UPDATE = "UPDATE [ScheduledTask] SET [name] = COALESCE(@name, [name]), [enabled] = COALESCE(@enabled, [enabled]), [onDemand] = COALESCE(@onDemand, [onDemand]), [multiInstance] = COALESCE(@multiInstance, [multiInstance]), [nextRun] = COALESCE(@nextRun, [nextRun]), [target] = COALESCE(@target, [target]), [description] = COALESCE(@description, [description]), [settings] = COALESCE(@settings, [settings]), [notification] = COALESCE(@notification, [notification]), [trigger] = COALESCE(@trigger, [trigger]) WHERE [id] = @id";
-		private static readonly string SQL_DELETE = "sp_ScheduledTask_Remove";
-		private static readonly string SQL_SELECT_FOR_START = "sp_ScheduledTask_Start";
-		private static readonly string SQL_TIRGGER = "sp_ScheduledTask_Tirgger";
+		private static readonly string SQL_SELECT_BY_PARENT = "SELECT [id], [parent], [name], [type], [enabled], [onDemand], [multiInstance], [lastRun], [lastRunTask], [nextRun], [target], [description], [settings], [notification], [trigger], [obj_ver] FROM [vc] WHERE [parent] IN (SELECT [Value] FROM @parent)";
+		private static readonly string SQL_UPDATE = "UPDATE [ScheduledTask] SET {0} WHERE [id] = @id";
+		private static readonly string SQL_DELETE = "EXEC sp_ScheduledTask_Remove @id";
+		private static readonly string SQL_SELECT_FOR_START = "EXEC sp_ScheduledTask_Start @id, @serviceId, @server, @startedBy, @target";
+		private static readonly string SQL_TIRGGER = "EXEC sp_ScheduledTask_Tirgger @server, @serviceId";
 
 		public static void Add(ScheduledTask data)
 		{
@@ -58,7 +58,7 @@ namespace Galdezo.Server.DAL
 			QueryOptions cacheScope;
 			CacheScope.Process(ref behavior, ref access, out cacheScope);
 
-			if (behavior == CacheBehavior.Skip)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				using (var dataReader = Database.Query(SQL_SELECT_BY_ID, QueryHint.Connected, cacheScope | QueryOptions.ScopeReadCache, new SqlParameter("@id", id)))
 				{
@@ -89,7 +89,7 @@ namespace Galdezo.Server.DAL
 			QueryOptions cacheScope;
 			CacheScope.Process(ref behavior, ref access, out cacheScope);
 
-			if (behavior == CacheBehavior.Skip)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				using (var dataReader = Database.Query(SQL_SELECT_BY_PARENT, QueryHint.ConnectedBuffered, cacheScope | QueryOptions.ScopeReadCache, QueryParameters.GuidArray("@parent", parents)))
 				{
@@ -223,34 +223,34 @@ namespace Galdezo.Server.DAL
 			var query = new QueryBuilder(SQL_UPDATE,
 				new SqlParameter("@id", data.ID));
 
-			if (changed.Contains("name"))
+			if (changed.Contains("Name"))
 				query.AddValue("@name", data.Name);
 
-			if (changed.Contains("enabled"))
+			if (changed.Contains("Enabled"))
 				query.AddValue("@enabled", data.Enabled);
 
-			if (changed.Contains("onDemand"))
+			if (changed.Contains("OnDemand"))
 				query.AddValue("@onDemand", data.OnDemand);
 
-			if (changed.Contains("multiInstance"))
+			if (changed.Contains("MultiInstance"))
 				query.AddValue("@multiInstance", data.MultiInstance);
 
-			if (changed.Contains("nextRun"))
+			if (changed.Contains("NextRun"))
 				query.AddValue("@nextRun", (data.NextRun == null) ? DBNull.Value : (object)data.NextRun);
 
-			if (changed.Contains("target"))
+			if (changed.Contains("Target"))
 				query.AddValue("@target", (data.Target == null) ? DBNull.Value : (object)data.Target);
 
-			if (changed.Contains("description"))
+			if (changed.Contains("Description"))
 				query.AddValue("@description", (data.Description == null) ? DBNull.Value : (object)data.Description);
 
-			if (changed.Contains("settings"))
+			if (changed.Contains("Settings"))
 				query.AddValue("@settings", (data.Settings == null) ? DBNull.Value : (object)data.Settings);
 
-			if (changed.Contains("notification"))
+			if (changed.Contains("Notification"))
 				query.AddValue("@notification", (data.Notification == null) ? DBNull.Value : (object)data.Notification);
 
-			if (changed.Contains("trigger"))
+			if (changed.Contains("Triggers"))
 				query.AddValue("@trigger", (data.Triggers == null) ? DBNull.Value : (object)data.Triggers);
 
 			QueryOptions cacheScope;
@@ -294,7 +294,7 @@ namespace Galdezo.Server.DAL
 					{
 						LastRun = dataReader.GetDateTimeUtc(1),
 						Triggers = dataReader.IsDBNull(2) ? null : dataReader.GetString(2),
-					}.InstanceSelf<ScheduledTask>(CacheAccess.Write);
+					}.InstanceSelf<ScheduledTask>(CacheAccess.ReadWrite);
 				}
 			}
 

@@ -21,8 +21,8 @@ namespace Galdezo.Server.DAL
         private static readonly string _SqlInsert = @"INSERT INTO [Server] ([ID],[Parent],[Name],[Type],[FQDN],[IP],[Version],[URL],[Maintenance],[Description],[RPC],[Secret]) VALUES (@ID,@Parent,@Name,@Type,@FQDN,@IP,@Version,@URL,@Maintenance,@Description,@RPC,@Secret);";
         private static readonly string _SqlSelect = @"SELECT * FROM [Server] WHERE [ID]=@ID;";
         private static readonly string _SqlSelectNameOnParent = @"SELECT * FROM [Server] WHERE [Parent]=@Parent AND [Name]=@Name;";
-        private static readonly string _SqlSelectOnParent = @"SELECT * FROM [Server] WHERE [Parent]=@Parent;";
-        private static readonly string _SqlSelectCache = @"SELECT CHANGE_TRACKING_CURRENT_VERSION(), CHANGE_TRACKING_IS_COLUMN_IN_MASK(0,SYS_CHANGE_COLUMNS) FROM [Server] WHERE [ID] IS NULL AND [Parent] IS NULL AND [Name] IS NULL;SELECT [CT].[ID],[CT].[SYS_CHANGE_OPERATION],[O].* FROM CHANGETABLE(CHANGES [Server],@Version) AS [CT] LEFT JOIN [Server] AS [O] on CT.[ID]=[O].[ID];";
+        private static readonly string _SqlSelectOnParent = @"SELECT * FROM [Server] WHERE [Parent] IN (SELECT [Value] FROM @Parent);";
+        private static readonly string _SqlSelectCache = @"SELECT CHANGE_TRACKING_CURRENT_VERSION(), CAST(CASE WHEN CHANGE_TRACKING_MIN_VALID_VERSION(OBJECT_ID(N'[Server]')) <= @Version THEN 1 ELSE 0 END AS bit);SELECT [CT].[ID],[CT].[SYS_CHANGE_OPERATION],[O].* FROM CHANGETABLE(CHANGES [Server],@Version) AS [CT] LEFT JOIN [Server] AS [O] on CT.[ID]=[O].[ID];";
         private static readonly string _SqlUpdate = @"UPDATE [Server] SET {0} WHERE [ID]=@ID;";
         private static readonly string _SqlDelete = @"DELETE FROM [Server] WHERE [ID]=@ID;";
 
@@ -56,7 +56,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(ref behavior, ref access, out options);
-            if (behavior == CacheBehavior.Disable)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (var dr = Database.Query(_SqlSelect, QueryHint.SingleRow, options | QueryOptions.SequentialAccess, new SqlParameter("@ID", id)))
                 {
@@ -79,7 +79,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(ref behavior, ref access, out options);
-            if (behavior == CacheBehavior.Disable)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (var dr = Database.Query(_SqlSelectNameOnParent, QueryHint.SingleRow, options | QueryOptions.SequentialAccess, new SqlParameter("@Parent", parent), new SqlParameter("@Name", name)))
                 {
@@ -102,7 +102,7 @@ namespace Galdezo.Server.DAL
         {
             var options = QueryOptions.None;
             CacheScope.Process(ref behavior, ref access, out options);
-            if (behavior == CacheBehavior.Disable)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (var dr = Database.Query(_SqlSelectOnParent, QueryHint.CursorForwardOnly, options | QueryOptions.SequentialAccess, TableParameter.Create("@Parent", parents)))
                 {

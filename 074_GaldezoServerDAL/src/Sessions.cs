@@ -14,7 +14,7 @@ namespace Galdezo.Server.DAL
 		private static readonly string cFilterSingle = "SELECT [Session].[RefreshedAt], [Session].[Parent], [Session].[Type], [Session].[Entity], [Session].[Settings], [Session].[CreatedAt] FROM [Session] WHERE [Session].[ID]=@ID; SELECT [Device].[ID], [Device].[RefreshedAt], [Device].[Parent], [Device].[Type], [Device].[Entity], [Device].[Settings], [Device].[CreatedAt], [DeviceSession].[ID], [DeviceSession].[Parent], [DeviceSession].[SessionID], [DeviceSession].[UserName], [DeviceSession].[RemoteIP], [DeviceSession].[Language], [DeviceSession].[ParentSession], [DeviceSession].[RefreshedAt] FROM [Session] INNER JOIN [Device] ON [Session].[Parent]=[Device].[ID] LEFT OUTER JOIN [DeviceSession] ON [DeviceSession].[SessionID]=[Session].[ID] WHERE [Session].[ID]=@ID AND @SessionRefreshedAt=[Session].[RefreshedAt] AND [Session].[Type]!=6 AND @DeviceRefreshedAt=[Device].[RefreshedAt]" + System.Environment.NewLine;
 		private static readonly string cGetSingle = "SELECT [Parent], [Type], [Entity], [Settings], [CreatedAt], [RefreshedAt] FROM [Session] WHERE [ID]=@ID" + System.Environment.NewLine;
 		private static readonly string cRefresh = "UPDATE [Session] SET [RefreshedAt]=GETUTCDATE() WHERE [ID]=@ID" + System.Environment.NewLine;
-		private static readonly string cModify = "UPDATE [Session] SET" + System.Environment.NewLine;
+		private static readonly string cModify = "UPDATE [Session] SET {0} WHERE [ID]=@ID" + System.Environment.NewLine;
 		private static readonly string cRemove = "DELETE FROM [Session] WHERE [ID]=@ID" + System.Environment.NewLine;
 		private static readonly string cClean = "DELETE TOP (@Count) [Session] OUTPUT [deleted].[ID], [deleted].[Parent], [deleted].[Type] FROM [Session] INNER JOIN [Device] ON [Session].[Parent]=[Device].[ID] WHERE [Session].[RefreshedAt]<DATEADD(hour, -@Hours, GETUTCDATE()) AND (@Parent IS NULL OR [Device].[Parent]=@Parent)" + System.Environment.NewLine;
 
@@ -117,7 +117,7 @@ namespace Galdezo.Server.DAL
 
 			Galdezo.DAL.CacheScope.Process(ref behavior, ref access, out queryOptions);
 
-			if (behavior == Galdezo.Cache.CacheBehavior.None)
+			if (behavior == Galdezo.Cache.CacheBehavior.Bypass)
 			{
 				using (var reader = Galdezo.DAL.Database.Query(cGetSingle, Galdezo.DAL.QueryHint.NoCache, queryOptions | Galdezo.DAL.QueryOptions.MultipleResults, new System.Data.SqlClient.SqlParameter("@ID", id)))
 				{

@@ -22,13 +22,13 @@ namespace Galdezo.Server.DAL
         }
 
         // queries
-        static readonly string settingsGetEffectiveQuery = "SELECT [PR_Parent], [PR_Name], [PR_Value], [PR_Force], [PR_ObjectVersion] FROM [DAL].[Settings_Query_Parent] (@Parent, @Name, @CascadeParent)";
+        static readonly string settingsGetEffectiveQuery = "SELECT [PR_Parent], [PR_Name], [PR_Value], [PR_Force], [PR_ObjectVersion] FROM [DAL].[Settings_Query_Parent] (@Parent, @Name)";
         static readonly string settingsListQuery = "SELECT [PR_Parent], [PR_Name], [PR_Value], [PR_Force], [PR_ObjectVersion] FROM [DAL].[Settings_Query_List] (@Parents)";
         static readonly string settingsGetForParentsQuery = "SELECT [PR_Parent], [PR_Name], [PR_Value], [PR_Force], [PR_ObjectVersion] FROM [DAL].[Settings_Query_Parents] (@Parents, @CascadeParent)";
         static readonly string settingsSynchronizeQuery = "SELECT [PR_Version], [PR_FullSync] FROM [DAL].[Settings_Synchronized] (@Version); SELECT [PR_Name], [PR_Parent], [PR_Change], [PR_Value], [PR_Force], [PR_ObjectVersion] FROM [DAL].[Settings_Synchronized_Details] (@Version);";
-        static readonly string settingsSetCommand = "[DAL].[Settings_Set]";
-        static readonly string settingsUnsetCommand = "[DAL].[Settings_Unset]";
-        static readonly string settingsResetCommand = "[DAL].[Settings_Reset]";
+        static readonly string settingsSetCommand = "EXEC [DAL].[Settings_Set] @ID, @Parent, @Value, @Force";
+        static readonly string settingsUnsetCommand = "EXEC [DAL].[Settings_Unset] @Parent, @Name";
+        static readonly string settingsResetCommand = "EXEC [DAL].[Settings_Reset] @Parent";
 
         /// <summary>
         /// Stores the setting in the galdezo database.
@@ -65,7 +65,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out options);
 
             Guid primalParent = parents.First();
-            if (behavior == CacheBehavior.Default)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (SqlDataReader reader = Database.Query(settingsGetEffectiveQuery, QueryHint.Cached, options | QueryOptions.FetchOnly,
                   new SqlParameter("@Name", id),
@@ -115,7 +115,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out options);
 
             Guid primalParent = parents.First();
-            if (behavior == CacheBehavior.Default)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (SqlDataReader reader = Database.Query(settingsListQuery, QueryHint.Prepared, options | QueryOptions.FetchOnly,
                   TableParameter.FromGuids("@Parents", parents)))
@@ -171,7 +171,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out options);
 
             Guid primalParent = parents.First();
-            if (behavior == CacheBehavior.Default)
+            if (behavior == CacheBehavior.Bypass)
             {
                 using (SqlDataReader reader = Database.Query(settingsGetForParentsQuery, QueryHint.Prepared, options | QueryOptions.FetchOnly,
                   TableParameter.FromGuids("@Parents", parents),

@@ -17,9 +17,7 @@ namespace Galdezo.Server.DAL
 	dbo.[Team] 
 SET 
 	[_Date] = SYSUTCDATETIME(), 
-	[Icon] = @Icon,
-	[Name] = @Name,
-	[Description] = @Description
+	{0}
 WHERE 
 	[ID] = @ID";
 		private static readonly string sqlGet = $@"SELECT 
@@ -125,7 +123,7 @@ SELECT _Date FROM @O;";
 		public static Team Get(Guid id, CacheBehavior behavior, CacheAccess access)
 		{
 			CacheScope.Process(ref behavior, ref access, out QueryOptions queryOptions);
-			if (behavior == CacheBehavior.CacheBypass)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				using (SqlDataReader reader = Database.Query(sqlGet, QueryHint.OneRow, queryOptions | QueryOptions.WithTimestamp, new SqlParameter("ID", id)))
 				{
@@ -156,7 +154,7 @@ SELECT _Date FROM @O;";
 		public static IEnumerable<Team> List(Guid parent, CacheBehavior behavior, CacheAccess access)
 		{
 			CacheScope.Process(ref behavior, ref access, out QueryOptions queryOptions);
-			if (behavior == CacheBehavior.CacheBypass)
+			if (behavior == CacheBehavior.Bypass)
 			{
 				using (SqlDataReader reader = Database.Query(sqlList, QueryHint.MultipleRows, queryOptions | QueryOptions.WithTimestamp, new SqlParameter("Parent", parent)))
 				{

@@ -128,7 +128,7 @@ SELECT [ID],[Parent],[Username],[DisplayName],[Mail],[ResetPassword],[Timestamp]
 		}
 
 		private static readonly string UpdateCommand = @"
-UPDATE [dbo].[User] SET ";
+UPDATE [dbo].[User] SET {0} WHERE [ID] = @ID";
 
 		public static void Modify(User data)
 		{

@@ -27,7 +27,7 @@ namespace Galdezo.Server.DAL
 		{
 			CacheScope.Process(ref behavior, ref access);
 			var branch = parents.First();
-			if (behavior == CacheBehavior.Default)
+			if (behavior == CacheBehavior.Bypass)
             {
 				using (var sr = Database.Query(string.Format(QRY_SCHEMA_ID, QueryBuilder.FormatArray(parents)), QueryHint.OptimizeForMultipleQueries, new SqlParameter("@id", id)))
 				{
@@ -53,7 +53,7 @@ namespace Galdezo.Server.DAL
 		{
 			CacheScope.Process(ref behavior, ref access);
 			var branch = parents.First();
-			if (behavior == CacheBehavior.Default)
+			if (behavior == CacheBehavior.Bypass)
             {
 				using (var sr = Database.Query(string.Format(QRY_SCHEMA, QueryBuilder.FormatArray(parents)), QueryHint.OptimizeForMultipleMultiRowQueries))
 					while (sr.Read())

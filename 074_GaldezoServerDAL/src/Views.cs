@@ -53,7 +53,7 @@ namespace Galdezo.Server.DAL
             {
                 CacheScope.Process(ref behavior, ref access, out queryOptions);
 
-                if (behavior == CacheBehavior.RefreshOnly)
+                if (behavior == CacheBehavior.Bypass)
                 {
                     using (SqlDataReader reader = Database.Query(_queryGet, QueryHint.Recompile, queryOptions | QueryOptions.Cursor, new SqlParameter(@"ViewID", id)))
                     {
@@ -79,7 +79,7 @@ namespace Galdezo.Server.DAL
                 QueryOptions queryOptions;
                 CacheScope.Process(ref behavior, ref access, out queryOptions);
 
-                if (behavior == CacheBehavior.RefreshOnly)
+                if (behavior == CacheBehavior.Bypass)
                 {
                     using (var reader = Database.Query(_queryList, QueryHint.OptimizeForUnknown, queryOptions | QueryOptions.Cursor, new QueryArrayParameter(@"Parents", parents)))
                     {

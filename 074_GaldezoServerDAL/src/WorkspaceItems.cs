@@ -99,7 +99,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out query);
 
             var options = query | QueryOptions.ReadOnly
-                | (behavior >= CacheBehavior.Refresh ? QueryOptions.NoCache : default(QueryOptions));
+                | (behavior >= CacheBehavior.Stale ? QueryOptions.NoCache : default(QueryOptions));
 
             using (var reader = Database.Query(LIST, QueryHint.Default, options,
                 new SqlParameter("@Parent", parent)))

@@ -29,7 +29,7 @@ namespace Galdezo.Server.DAL {
 		/// <returns>The associated data.</returns>
 		public static Zone Get(Guid id, CacheBehavior behavior, CacheAccess access) {
 			CacheScope.Process(ref behavior, ref access, out var qoptions);
-			if (behavior == CacheBehavior.None) {
+			if (behavior == CacheBehavior.Bypass) {
 				using(var reader = Database.Query(_Get, QueryHint.SequentialOnly, qoptions|QueryOptions.AccessModify, new SqlParameter("ID",id))) {
 					if (reader.Read())
 						return _Read(reader, access);
@@ -49,7 +49,7 @@ namespace Galdezo.Server.DAL {
 		/// <returns>The instant of last login or <c>null</c> if never logged in or login times are not included.</returns>
 		public static DateTime? GetLastLogin(Guid id, CacheBehavior behavior) {
 			CacheScope.Process(ref behavior, out var qoptions);
-			if (behavior == CacheBehavior.None)
+			if (behavior == CacheBehavior.Bypass)
 				return Database.ExecuteScalar<DateTime?>(_GetLastLogin, qoptions|QueryOptions.AccessModify, new SqlParameter("ID", id));
 			else if (_SynchronizedLoginState(behavior).TryGetValue(id, out var login))
 				return login;
@@ -62,7 +62,7 @@ namespace Galdezo.Server.DAL {
 		/// <returns>The associated data.</returns>
 		public static Zone GetPrimary(CacheBehavior behavior, CacheAccess access) {
 			CacheScope.Process(ref behavior, ref access, out var qoptions);
-			if (behavior == CacheBehavior.None) {
+			if (behavior == CacheBehavior.Bypass) {
 				using(var reader = Database.Query(_GetPrimary, QueryHint.SequentialOnly, qoptions|QueryOptions.AccessModify)) {
 					if (reader.Read())
 						return _Read(reader, access);
@@ -83,7 +83,7 @@ namespace Galdezo.Server.DAL {
 		/// <returns>The associated data.</returns>
 		public static Zone Resolve(string virtualHost, CacheBehavior behavior, CacheAccess access) {
 			CacheScope.Process(ref behavior, ref access, out var qoptions);
-			if (behavior == CacheBehavior.None) {
+			if (behavior == CacheBehavior.Bypass) {
 				using(var reader = Database.Query(_Resolve, QueryHint.SequentialOnly, qoptions|QueryOptions.AccessModify, new SqlParameter("VirtualHost", virtualHost))) {
 					if (reader.Read())
 						return _Read(reader, access);
@@ -104,7 +104,7 @@ namespace Galdezo.Server.DAL {
 		/// <returns>The associated data.</returns>
 		public static IEnumerable<Zone> List(Guid parent, CacheBehavior behavior, CacheAccess access) {
 			CacheScope.Process(ref behavior, ref access, out var qoptions);
-			if (behavior == CacheBehavior.None) {
+			if (behavior == CacheBehavior.Bypass) {
 				using(var reader = Database.Query(_List, QueryHint.LoopEnums, qoptions|QueryOptions.AccessModify, new SqlParameter("Parent",parent))) {
 					while (reader.Read())
 						yield return _Read(reader, access);
@@ -326,7 +326,7 @@ VALUES
 		const string _SetPrimary = @"UPDATE [Zones] SET Kind = 128 WHERE ([ID] = @ID); UPDATE [Zones] SET Kind = 0 WHERE ([ID] != @ID) AND (Kind & 128 != 0);";
 
 		/// <summary>Query prefix to alter an existing record.</summary>
-		const string _Modify = @"UPDATE [Zones]";
+		const string _Modify = @"UPDATE [Zones] SET {0} WHERE ID = @ID;";
 
 		/// <summary>Query statement to remove an existing record.</summary>
 		const string _Remove = @"

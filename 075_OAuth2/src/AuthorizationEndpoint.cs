@@ -111,7 +111,7 @@ internal class AuthorizationEndpoint
         {
             if (session.ObjectState != DataObjectState.Modified)
             {
-                session = environment.Zone.Sessions.Get(session.ID, CacheBehavior.BypassCache);
+                session = environment.Zone.Sessions.Get(session.ID, CacheBehavior.Bypass);
             }
 
             ClientSession clientsession = session.GetDataObject<ClientSession>("Provider.Session." + provider.ID + "." + client.ID, true);

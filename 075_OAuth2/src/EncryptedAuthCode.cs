@@ -77,7 +77,7 @@ internal class EncryptedAuthCode
         if (now > Convert.ToInt64(jwe.Claims["exp"].ToString()))
             throw new Galdezo.OAuth2.OAuth2InvalidRequestException("Invalid authorization code, authorization code expired");
         
-        EncryptedAuthCode parameters = new EncryptedAuthCode() { ClientId = jwe.Claims["cid"].ToString(), Session = zone.Sessions.Get(Guid.Parse( jwe.Claims["sid"].ToString()))??zone.Sessions.Get(Guid.Parse(jwe.Claims["sid"].ToString()), Galdezo.Cache.CacheBehavior.OnlyGet) };
+        EncryptedAuthCode parameters = new EncryptedAuthCode() { ClientId = jwe.Claims["cid"].ToString(), Session = zone.Sessions.Get(Guid.Parse( jwe.Claims["sid"].ToString()))??zone.Sessions.Get(Guid.Parse(jwe.Claims["sid"].ToString()), Galdezo.Cache.CacheBehavior.Valid) };
 
         if (jwe.Claims.TryGetValue("nonce", out object value) && value is string)
             parameters.Nonce = value.ToString();

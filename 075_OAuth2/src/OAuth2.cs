@@ -97,7 +97,7 @@ class EncryptedGrant
 
 			if (grant.Session == null)
 			{
-				grant.Session = zone.Sessions.Get(Guid.Parse(jwe.Claims["session_id"].ToString()), CacheBehavior.Force, CacheAccess.Default);
+				grant.Session = zone.Sessions.Get(Guid.Parse(jwe.Claims["session_id"].ToString()), CacheBehavior.Fresh, CacheAccess.Default);
 			}
 
 			var scopes = new List<string>();
@@ -357,7 +357,7 @@ class SignedGrant
 
             if (grant.Session == null)
             {
-                grant.Session = zone.Sessions.Get(Guid.Parse(jws.Claims["session_id"].ToString()), CacheBehavior.Force, CacheAccess.Default);
+                grant.Session = zone.Sessions.Get(Guid.Parse(jws.Claims["session_id"].ToString()), CacheBehavior.Fresh, CacheAccess.Default);
             }
 
             var scopes = new List<string>();

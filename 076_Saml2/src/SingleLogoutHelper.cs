@@ -35,7 +35,7 @@ internal static class SingleLogoutHelper
 					{
 						continue;
 					}
-					Provider provider = zone.IdentityProviders.Get(Guid.Parse(datum.Key.Substring(19, 36)), CacheBehavior.ReadWrite, CacheAccess.ReadOnly) as Provider;
+					Provider provider = zone.IdentityProviders.Get(Guid.Parse(datum.Key.Substring(19, 36)), CacheBehavior.Fresh, CacheAccess.Read) as Provider;
 					if (provider == null)
 					{
 						continue;

@@ -53,7 +53,7 @@ internal class RequestContext : HttpContext
 	private readonly Listener m_Listener;
 
 	/// <inheritdoc />
-	protected override async Task AcceptWebSocketAsync(string p)
+	protected internal override async Task AcceptWebSocketAsync(string p)
 	{
 		var wsc = await m_Ctx.AcceptWebSocketAsync(p).ConfigureAwait(false);
 		WebSocket = wsc.WebSocket;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Galdezo.JSON;
+using Galdezo.Json;
 using Galdezo.API.Common;
 
 namespace Galdezo.API.Agent
@@ -39,7 +39,7 @@ namespace Galdezo.API.Agent
 			[JsonProperty()] public string type;
 			[JsonProperty()] public DateTime started;
 			[JsonProperty()] public DateTime? completed;
-			[JsonProperty( Ignore=IgnoreCondition.IfNull )] public Guid? contentId;
+			[JsonProperty( Ignore=IgnoreCondition.WhenNull )] public Guid? contentId;
 			[JsonProperty()] public int? progress;
 			[JsonProperty()] public ResponseFault result;
 		}

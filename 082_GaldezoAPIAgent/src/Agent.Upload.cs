@@ -1,5 +1,5 @@
 using System;
-using Galdezo.JSON;
+using Galdezo.Json;
 using Galdezo.API.Common;
 
 namespace Galdezo.API.Agent

@@ -1,7 +1,7 @@
 using System;
 using System.Net.Sockets;
 using Galdezo.API.Common;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Agent
 {

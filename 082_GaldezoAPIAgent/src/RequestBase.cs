@@ -1,5 +1,5 @@
 using System;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Agent
 {

@@ -1,6 +1,6 @@
 using System.IO;
 using Galdezo.API.Common;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Agent
 {

@@ -1,4 +1,4 @@
-using Galdezo.JSON;
+using Galdezo.Json;
 using System;
 
 namespace Galdezo.API.Common

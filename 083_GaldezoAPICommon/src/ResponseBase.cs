@@ -1,4 +1,4 @@
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Common
 {

@@ -1,6 +1,6 @@
 using Galdezo.API.Common;
 using System;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Server
 {

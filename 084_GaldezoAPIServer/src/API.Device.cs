@@ -6,47 +6,47 @@ namespace Galdezo.API.Server
 {
     public static class Device
     {
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class GetRequest : RequestBase
         {
-            [Galdezo.JSON.JsonProperty(Required = true)]
+            [Galdezo.Json.JsonProperty(Required = true)]
             public Guid deviceId = default(Guid);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class GetResponse : API.Common.ResponseBase
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String name = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String fqdn = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String ip = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String platform = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String platformName = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Int32? platformType = default(Int32?);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String platformVersion = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String model = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String manufacturer = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String agentVersion = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public DateTime? lastContact = default(DateTime?);
         }
 
@@ -55,53 +55,53 @@ namespace Galdezo.API.Server
             return context.call<GetResponse>("/api/device/get", request);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class ListRequest : List.Request
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public string text = default(string);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class ListResponseEntry
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid deviceId = default(Guid);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String name = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String fqdn = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String ip = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String version = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String platform = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String platformName = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Int32? platformType = default(Int32?);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String platformVersion = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public DateTime? lastContact = default(DateTime?);
         }
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class ListResponse : API.Common.ResponseBase
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Int32 count = default(Int32);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public List<ListResponseEntry> devices = new List<ListResponseEntry>();
         }
         public static ListResponse List(Common.ApiContext context, ListRequest request)
@@ -110,53 +110,53 @@ namespace Galdezo.API.Server
         }
 
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class RegisterRequest : RequestBase
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid? sessionId = default(Guid?);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String name = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String fqdn = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String ip = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String mac = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String agentVersion = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String platform = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String platformArch = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Int32? platformType = default(Int32?);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String platformVersion = default(String);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class RegisterResponse : API.Common.ResponseBase
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid? zoneId = default(Guid?);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid? locationId = default(Guid?);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String identity = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid? deviceId = default(Guid?);
         }
 
@@ -165,68 +165,68 @@ namespace Galdezo.API.Server
             return context.call<RegisterResponse>("/api/device/register", request);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class RemoteRequest : RequestBase
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String identity = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid? deviceId = default(Guid?);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class RemotePackageInfo
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid packageId = default(Guid);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid? icon = default(Guid?);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid version = default(Guid);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String name = default(String);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class RemotePlatform
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Int32 sessionId = default(Int32);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String username = default(String);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class RemoteDeviceInfo
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid deviceId = default(Guid);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public RemotePlatform platform = default(RemotePlatform);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String name = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String[] ip = default(String[]);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public String fqdn = default(String);
 
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public List<RemotePackageInfo> packages = new List<RemotePackageInfo>();
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class RemoteResponse : API.Common.ResponseBase
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public List<RemoteDeviceInfo> devices = new List<RemoteDeviceInfo>();
         }
 
@@ -235,10 +235,10 @@ namespace Galdezo.API.Server
             return context.call<RemoteResponse>("/api/device/remote", request);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class RemoveRequest : RequestBase
         {
-            [Galdezo.JSON.JsonProperty(Required = true)]
+            [Galdezo.Json.JsonProperty(Required = true)]
             public Guid deviceId = default(Guid);
 
         }
@@ -249,7 +249,7 @@ namespace Galdezo.API.Server
         }
 
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class UnregisterRequest : RequestBase
         {
         }
@@ -258,17 +258,17 @@ namespace Galdezo.API.Server
             context.call("/api/device/unregister", request);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class WakeRequest : RequestBase
         {
-            [Galdezo.JSON.JsonProperty(Required = true)]
+            [Galdezo.Json.JsonProperty(Required = true)]
             public Guid[] devices = default(Guid[]);
         }
 
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class WakeResponse : API.Common.ResponseBase
         {
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public Guid taskId = default(Guid);
         }
         public static WakeResponse Wake(Common.ApiContext context, WakeRequest request)
@@ -278,30 +278,30 @@ namespace Galdezo.API.Server
 
         public static class Session
         {
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ListRequest : RequestBase
             {
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public Guid? deviceId = default(Guid?);
             }
 
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ListResponseEntry
             {
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public Guid? sessionId = default(Guid?);
 
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public API.Common.JsonIdentityBase identity = default(API.Common.JsonIdentityBase);
 
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public Int32? deviceSessionId = default(Int32?);
             }
 
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ListResponse : API.Common.ResponseBase
             {
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public List<ListResponseEntry> sessions = new List<ListResponseEntry>();
             }
 

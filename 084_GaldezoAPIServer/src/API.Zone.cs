@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic; //Needed for List type.
 using Galdezo.API.Common; //Needed for ApiContext type.
-using Galdezo.JSON; //Needed for JSON object serialization attributes.
+using Galdezo.Json; //Needed for JSON object serialization attributes.
 
 namespace Galdezo.API.Server
 {

@@ -9,14 +9,14 @@ namespace Galdezo.API.Server
     {
         static readonly Version version = Assembly.GetAssembly(typeof(Agent)).GetName().Version;
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class LogoutRequest : RequestBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid? sessionId;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class LogoutResponse : Galdezo.API.Common.ResponseBase
         {
 
@@ -27,73 +27,73 @@ namespace Galdezo.API.Server
             return (LogoutResponse)context.Execute("", request, typeof(LogoutResponse));
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshCredentialRequest
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid credentialId;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public CredentialType type;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string name;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string username;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string password;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshUserRequest
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid sessionId;
 
-            [JSON.JsonProperty(Ignore=JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public int? platformSessionId;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public string platformUsername;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public string clientAddress;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public RefreshCredentialRequest[] credentials;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshRequestRegister
         {
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public int type;
             
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public string username;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public string password;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshMessageRequest
         {
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public string type;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public string identity;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public DateTime created;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public string data;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public List<Guid> entities;
         }
 
@@ -116,232 +116,232 @@ namespace Galdezo.API.Server
             AgentRegister = 0x00020000,
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshRequest : RequestBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Version version = Agent.version;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public RefreshFlags flags;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public RefreshUserRequest user;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public RefreshUserRequest[] sessions;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public RefreshRequestRegister register;
 
-            [JSON.JsonProperty(Ignore=JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public Galdezo.Inventory.Inventory inventory;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public List<Guid> packages;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public List<RefreshMessageRequest> messages;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshPackageIconsResponse
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public bool workspace;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public bool desktop;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public bool taskBar;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public bool startMenu;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshPackageStateResponse
         {
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public Guid packageId;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid? zoneId;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string name;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string altName;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid? icon;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public bool autoLaunch;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public bool favorite;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid? version;
             
-            [JSON.JsonProperty(Name="new")]
+            [Json.JsonProperty(Name="new")]
             public bool @new;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public int? status;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public int? position;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public bool editable;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public bool removable;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public int? rating;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public bool web;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public List<Guid> categories;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public RefreshPackageIconsResponse icons;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshEventResponse
         {
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public EventType type;
             
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public Guid entityId;
             
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public EntityType entityType;
             
-            [JSON.JsonProperty(Ignore=JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public string data;
 
-            [JSON.JsonProperty  ]
+            [Json.JsonProperty  ]
             public int delay;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshUserResponse
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string identity;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Galdezo.API.Common.JsonIdentityBase identityInfo;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public bool updated;
             
-            [JSON.JsonProperty(Ignore=JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public RefreshLocationResponse location;
             
-            [JSON.JsonProperty(Ignore=JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public Server.Common.VariableSet variableSet;
             
-            [JSON.JsonProperty(Ignore=JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public List<RefreshEventResponse> events;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public List<RefreshPackageStateResponse> packages;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public List<RefreshCredentialResponse> credentials;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshLocationResponse
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid locationId;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string name;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshDeploymentResponse
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid packageId;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string name;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string description;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshDeviceResponse
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid deviceId;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid zoneId;
             
-            [JSON.JsonProperty(Ignore=JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public RefreshLocationResponse location;
             
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public Server.Common.VariableSet variableSet;
             
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public List<RefreshEventResponse> events;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public List<RefreshDeploymentResponse> deployments;
 
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public List<RefreshCredentialResponse> credentials;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshCredentialResponse
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid credentialId;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public CredentialType type;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string name;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string username;
             
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string password;
         }
         
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RefreshResponse : Galdezo.API.Common.ResponseBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Version version = new Version(Common.Constants.VERSION_STRING);
 
-            [JSON.JsonProperty(Ignore=JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public RefreshUserResponse user;
             
-            [JSON.JsonProperty(Ignore=JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public RefreshDeviceResponse device;
             
-            [JSON.JsonProperty(Ignore = JSON.IgnoreCondition.OnNull)]
+            [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public List<Common.Package> packages;
         }
 
@@ -352,20 +352,20 @@ namespace Galdezo.API.Server
 
         public static class Action
         {
-            [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+            [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
             public class ExecuteRequest : RequestBase
             {
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public string identity;
 
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public Guid? sessionId;
 
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public Guid actionId;
             }
 
-            [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+            [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
             public class ExecuteResponse : Galdezo.API.Common.ResponseBase
             {
 
@@ -379,23 +379,23 @@ namespace Galdezo.API.Server
 
         public static class Package
         {
-            [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+            [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
             public class LaunchRequest : RequestBase
             {
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public Guid? sessionId;
 
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public string identity;
 
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public Guid packageId;
 
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public Guid version;
             }
 
-            [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+            [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
             public class LaunchResponse : Galdezo.API.Common.ResponseBase
             {
 
@@ -406,37 +406,37 @@ namespace Galdezo.API.Server
                 return (LaunchResponse)context.Execute("", request, typeof(LaunchResponse));
             }
 
-            [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+            [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
             public class ListRequest : RequestBase
             {
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public Guid? sessionId;
                 
             }            
 
-            [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+            [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
             public class ListResponseEntry
             {
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public Guid packageId;
 
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public Guid version;
 
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public bool autoLaunch;
 
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public bool autoInstall;
             }
 
-            [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+            [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
             public class ListResponse : Galdezo.API.Common.ResponseBase
             {
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public string identity;
 
-                [JSON.JsonProperty]
+                [Json.JsonProperty]
                 public List<ListResponseEntry> packages = new List<ListResponseEntry>();
                 
             }

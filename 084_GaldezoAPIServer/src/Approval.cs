@@ -6,50 +6,50 @@ namespace Galdezo.API.Server
 {
     public static class Approval
     {
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class ListRequest : List.Request
         {
             
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class ListResponseEntry
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid packageId;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string name;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Galdezo.API.Common.JsonIdentityBase identity;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public ApprovalStatus status;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public DateTime requestTime;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string requestDesc;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public DateTime? modifiedTime;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Galdezo.API.Common.JsonIdentityBase modifiedIdentity;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string modifiedDesc;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class ListResponse : Galdezo.API.Common.ResponseBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public int count;
 
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public List<ListResponseEntry> approvals = new List<ListResponseEntry>();
         }
 
@@ -58,35 +58,35 @@ namespace Galdezo.API.Server
             return (ListResponse)context.Execute("", request, typeof(ListResponse));
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class AcceptRequestItem
         {
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public Guid packageId;
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public string identity;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class AcceptRequest : RequestBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public List<AcceptRequestItem> requests = new List<AcceptRequestItem>();
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class AcceptResponseItem : Galdezo.API.Common.ResponseBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid packageId;
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string identity;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class AcceptResponse : Galdezo.API.Common.ResponseBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public List<AcceptResponseItem> requests = new List<AcceptResponseItem>();
         }
 
@@ -95,35 +95,35 @@ namespace Galdezo.API.Server
             return (AcceptResponse)context.Execute("", request, typeof(AcceptResponse));
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RemoveRequestItem
         {
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public Guid packageId;
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public string identity;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RemoveRequest : RequestBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public List<RemoveRequestItem> requests = new List<RemoveRequestItem>();
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RemoveResponseItem : Galdezo.API.Common.ResponseBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid packageId;
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string identity;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RemoveResponse : Galdezo.API.Common.ResponseBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public List<RemoveResponseItem> requests = new List<RemoveResponseItem>();
         }
 
@@ -132,37 +132,37 @@ namespace Galdezo.API.Server
             return (RemoveResponse)context.Execute("", request, typeof(RemoveResponse));
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RejectRequestItem
         {
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public Guid packageId;
-            [JSON.JsonProperty(Required = true)]
+            [Json.JsonProperty(Required = true)]
             public string identity;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RejectRequest : RequestBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string description;
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public List<RejectRequestItem> requests = new List<RejectRequestItem>();
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RejectResponseItem : Galdezo.API.Common.ResponseBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public Guid packageId;
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public string identity;
         }
 
-        [JSON.JsonObject(MemberSerialization = JSON.MemberSerialization.OptOut)]
+        [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class RejectResponse : Galdezo.API.Common.ResponseBase
         {
-            [JSON.JsonProperty]
+            [Json.JsonProperty]
             public List<RejectResponseItem> requests = new List<RejectResponseItem>();
         }
 

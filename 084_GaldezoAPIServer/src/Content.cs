@@ -1,4 +1,4 @@
-using Galdezo.JSON;
+using Galdezo.Json;
 using Galdezo.API.Client;
 using Galdezo.API.Common;
 using System;

@@ -1,5 +1,5 @@
 using Galdezo.API.Client;
-using Galdezo.JSON;
+using Galdezo.Json;
 using Galdezo.API.Common;
 using System;
 using System.Collections.Generic;

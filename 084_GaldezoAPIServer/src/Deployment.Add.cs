@@ -11,38 +11,38 @@ namespace Galdezo.API.Server
         /// <summary>
         /// API 'request'.
         /// </summary>
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class AddRequest : RequestBase
         {
             /// <summary>
             /// The deployment name. Must be unique on the server.
             /// </summary>
-            [Galdezo.JSON.JsonProperty(Required = true)]
+            [Galdezo.Json.JsonProperty(Required = true)]
             public string name;
 
             /// <summary>
             /// Optional deployment description.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public string description;
 
             /// <summary>
             /// If the deployment is enabled.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public bool enabled = true;
         }
 
         /// <summary>
         /// API 'response'.
         /// </summary>
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class AddResponse : ResponseBase
         {
             /// <summary>
             /// The id of the deployment.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public System.Guid deploymentId;
         }
 

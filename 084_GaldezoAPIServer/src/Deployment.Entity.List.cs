@@ -16,51 +16,51 @@ namespace Galdezo.API.Server
             /// <summary>
             /// API 'request'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ListRequest : RequestBase
             {
                 /// <summary>
                 /// The deployment id to list the entities of.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Required = true)]
+                [Galdezo.Json.JsonProperty(Required = true)]
                 public System.Guid deploymentId;
 
                 /// <summary>
                 /// Skip the first n entries in the list of result.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public int? skip;
 
                 /// <summary>
                 /// Limit the amount of returned entries in the list of result.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public int? take;
             }
 
             /// <summary>
             /// API 'response'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ListResponse : ResponseBase
             {
                 /// <summary>
                 /// Entries that matches the search filter.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<ListResponseEntry> entities = new System.Collections.Generic.List<ListResponseEntry>();
             }
 
             /// <summary>
             /// API 'response' specific entry.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ListResponseEntry
             {
                 /// <summary>
                 /// The entity identity (user or workstation ref).
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public JsonIdentityBase identity;
             }
 

@@ -16,19 +16,19 @@ namespace Galdezo.API.Server
             /// <summary>
             /// API 'request'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class RemoveRequest : RequestBase
             {
                 /// <summary>
                 /// The deployment id from where to remove the identity.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Required = true)]
+                [Galdezo.Json.JsonProperty(Required = true)]
                 public System.Guid deploymentId;
 
                 /// <summary>
                 /// Entity identity to remove from the deployment.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Required = true)]
+                [Galdezo.Json.JsonProperty(Required = true)]
                 public string identity;
             }
 

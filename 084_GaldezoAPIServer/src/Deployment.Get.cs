@@ -11,38 +11,38 @@ namespace Galdezo.API.Server
         /// <summary>
         /// API 'request'.
         /// </summary>
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class GetRequest : RequestBase
         {
             /// <summary>
             /// The deployment id.
             /// </summary>
-            [Galdezo.JSON.JsonProperty(Required = true)]
+            [Galdezo.Json.JsonProperty(Required = true)]
             public System.Guid deploymentId;
         }
 
         /// <summary>
         /// API 'response'.
         /// </summary>
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class GetResponse : ResponseBase
         {
             /// <summary>
             /// The deployment name.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public string name;
 
             /// <summary>
             /// The deployment description.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public string description;
 
             /// <summary>
             /// If the deployment is enabled.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public bool enabled;
         }
 

@@ -11,7 +11,7 @@ namespace Galdezo.API.Server
         /// <summary>
         /// API 'request'.
         /// </summary>
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class ListRequest : List.Request
         {
         }
@@ -19,44 +19,44 @@ namespace Galdezo.API.Server
         /// <summary>
         /// API 'response'.
         /// </summary>
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class ListResponse : ResponseBase
         {
             /// <summary>
             /// The total number of matching entries.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public int count;
 
             /// <summary>
             /// Entries that matches the search filter.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public System.Collections.Generic.List<ListResponseEntry> deployments = new System.Collections.Generic.List<ListResponseEntry>();
         }
 
         /// <summary>
         /// API 'response' specific entry.
         /// </summary>
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class ListResponseEntry
         {
             /// <summary>
             /// The deployment id.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public System.Guid deploymentId;
 
             /// <summary>
             /// The deployment name.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public string name;
 
             /// <summary>
             /// If the deployment is enabled.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public bool enabled;
         }
 

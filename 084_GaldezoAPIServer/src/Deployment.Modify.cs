@@ -11,31 +11,31 @@ namespace Galdezo.API.Server
         /// <summary>
         /// API 'request'.
         /// </summary>
-        [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+        [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
         public class ModifyRequest : RequestBase
         {
             /// <summary>
             /// The deployment id.
             /// </summary>
-            [Galdezo.JSON.JsonProperty(Required = true)]
+            [Galdezo.Json.JsonProperty(Required = true)]
             public System.Guid deploymentId;
 
             /// <summary>
             /// New deployment name, if set must be unique on the server.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public string name;
 
             /// <summary>
             /// New deployment description.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public string description;
 
             /// <summary>
             /// If the deployment is enabled.
             /// </summary>
-            [Galdezo.JSON.JsonProperty]
+            [Galdezo.Json.JsonProperty]
             public bool? enabled;
         }
 

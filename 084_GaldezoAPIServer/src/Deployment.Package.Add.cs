@@ -16,144 +16,144 @@ namespace Galdezo.API.Server
             /// <summary>
             /// API 'request'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class AddRequest : RequestBase
             {
                 /// <summary>
                 /// The deployment id to add the package to.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Required = true)]
+                [Galdezo.Json.JsonProperty(Required = true)]
                 public System.Guid deploymentId;
 
                 /// <summary>
                 /// The package id to add to the deployment.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Required = true)]
+                [Galdezo.Json.JsonProperty(Required = true)]
                 public System.Guid packageId;
 
                 /// <summary>
                 /// Ignore any error returned by execution.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public bool ignoreError = false;
 
                 /// <summary>
                 /// The mode the actionset will run in.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public ActionSetType actionSetType;
 
                 /// <summary>
                 /// Operator used on the list of filter sets.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public FilterSetOperator filterSetOperator;
 
                 /// <summary>
                 /// Array of filter sets.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<AddRequestFilterSet> filterSets;
 
                 /// <summary>
                 /// If the deployment package should be enabled on add.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public bool enabled = true;
             }
 
             /// <summary>
             /// A filter set.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class AddRequestFilterSet
             {
                 /// <summary>
                 /// List of filters in filter set.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<AddRequestFilter> filters = new System.Collections.Generic.List<AddRequestFilter>();
             }
 
             /// <summary>
             /// A filter.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class AddRequestFilter
             {
                 /// <summary>
                 /// Filter plugin type name.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string type;
 
                 /// <summary>
                 /// Value of filter, this is interpreted by the filter plugin.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string value;
 
                 /// <summary>
                 /// Extra filter data blob.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string data;
 
                 /// <summary>
                 /// Filter operator.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Name = "operator")]
+                [Galdezo.Json.JsonProperty(Name = "operator")]
                 public int filterOperator;
 
                 /// <summary>
                 /// List of attributes to pass down to the filter provider.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<AddRequestAttribute> attributes;
             }
 
             /// <summary>
             /// A filter provider attribute.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class AddRequestAttribute
             {
                 /// <summary>
                 /// The attribute name of the id in a link attribute.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string name;
 
                 /// <summary>
                 /// Attribute type.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string type;
 
                 /// <summary>
                 /// If this is a link attribute, this is the namespace id of the entity being linked.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid? link;
 
                 /// <summary>
                 /// Attribute data value.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.Dictionary<string, object> data;
             }
 
             /// <summary>
             /// API 'response'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class AddResponse : ResponseBase
             {
                 /// <summary>
                 /// The deployment package id. The same package id can be added multiple times to one or more deployments.
                 /// This means that the deployment package id for one deployment changes.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid? deploymentPackageId;
             }
 

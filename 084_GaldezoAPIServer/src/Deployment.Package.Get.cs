@@ -16,174 +16,174 @@ namespace Galdezo.API.Server
             /// <summary>
             /// API 'request'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class GetRequest : RequestBase
             {
                 /// <summary>
                 /// The package instance deployment id.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Required = true)]
+                [Galdezo.Json.JsonProperty(Required = true)]
                 public System.Guid deploymentPackageId;
             }
 
             /// <summary>
             /// API 'response'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class GetResponse : ResponseBase
             {
                 /// <summary>
                 /// The package instance deployment id.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid deploymentPackageId;
 
                 /// <summary>
                 /// The assigned deployment id.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid deploymentId;
 
                 /// <summary>
                 /// The deployed package id, this this a clone of the original package.
                 /// If the original package changes after a deployment, the deployed package isn't updated.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid packageId;
 
                 /// <summary>
                 /// The deployment package position within the deployment package set.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public int position;
 
                 /// <summary>
                 /// Ignore error from execution.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public bool ignoreError;
 
                 /// <summary>
                 /// Deployment package state.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public bool enabled;
 
                 /// <summary>
                 /// The type of action set, this decides when the action set will get executed.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public ActionSetType actionSetType;
 
                 /// <summary>
                 /// The deployed package name, this is the same value as the original package at the time of deployment.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string name;
 
                 /// <summary>
                 /// The deployed package icon, this is the same value as the original package at the time of deployment.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid? icon;
 
                 /// <summary>
                 /// Operator used on the list of filter sets.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public FilterSetOperator filterSetOperator;
 
                 /// <summary>
                 /// Array of filter sets.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<GetResponseFilterSet> filterSets = new System.Collections.Generic.List<GetResponseFilterSet>();
             }
 
             /// <summary>
             /// API 'response' filter set instance.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class GetResponseFilterSet
             {
                 /// <summary>
                 /// List of filters in filter set.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<GetResponseFilter> filters = new System.Collections.Generic.List<GetResponseFilter>();
             }
 
             /// <summary>
             /// API 'response' filter instance.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class GetResponseFilter
             {
                 /// <summary>
                 /// Filter plugin type name.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string type;
 
                 /// <summary>
                 /// Value of filter, this is interpreted by the filter plugin.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string value;
 
                 /// <summary>
                 /// Extra filter data blob.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string data;
 
                 /// <summary>
                 /// Filter operator.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Name = "operator")]
+                [Galdezo.Json.JsonProperty(Name = "operator")]
                 public int filterOperator;
 
                 /// <summary>
                 /// List of attributes to pass down to the filter provider.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<GetResponseAttribute> attributes = new System.Collections.Generic.List<GetResponseAttribute>();
             }
 
             /// <summary>
             /// API 'response' filter attribute instance.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class GetResponseAttribute
             {
                 /// <summary>
                 /// The attribute name of the id in a link attribute.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string name;
 
                 /// <summary>
                 /// Attribute type.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string type;
 
                 /// <summary>
                 /// If this is a link attribute, this is the namespace id of the entity being linked.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid? link;
 
                 /// <summary>
                 /// Attribute data value.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.Dictionary<string, object> data;
 
                 /// <summary>
                 /// Collection of retrieved entity properties.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.Dictionary<string, object> entity = null;
             }
 

@@ -16,88 +16,88 @@ namespace Galdezo.API.Server
             /// <summary>
             /// API 'request'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ListRequest : RequestBase
             {
                 /// <summary>
                 /// The deployment id to list packages of.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Required = true)]
+                [Galdezo.Json.JsonProperty(Required = true)]
                 public System.Guid deploymentId;
             }
 
             /// <summary>
             /// API 'response'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ListResponse : ResponseBase
             {
                 /// <summary>
                 /// List of packages in the deployment.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<ListResponseEntry> packages = new System.Collections.Generic.List<ListResponseEntry>();
             }
 
             /// <summary>
             /// API 'response' specific entry.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ListResponseEntry
             {
                 /// <summary>
                 /// The package instance deployment id.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid deploymentPackageId;
 
                 /// <summary>
                 /// The assigned deployment id.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid deploymentId;
 
                 /// <summary>
                 /// The deployed package id, this this a clone of the original package.
                 /// If the original package changes after a deployment, the deployed package isn't updated.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid packageId;
 
                 /// <summary>
                 /// The deployment package position within the deployment package set.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public int position;
 
                 /// <summary>
                 /// Ignore error from execution.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public bool ignoreError;
 
                 /// <summary>
                 /// Deployment package state.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public bool enabled;
 
                 /// <summary>
                 /// The type of action set, this decides when the action set will get executed.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public ActionSetType actionSetType;
 
                 /// <summary>
                 /// The deployed package name, this is the same value as the original package at the time of deployment.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string name;
 
                 /// <summary>
                 /// The deployed package icon, this is the same value as the original package at the time of deployment.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid? icon;
             }
 

@@ -16,31 +16,31 @@ namespace Galdezo.API.Server
             /// <summary>
             /// API 'request'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ModifyRequest : RequestBase
             {
                 /// <summary>
                 /// The package instance deployment id.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Required = true)]
+                [Galdezo.Json.JsonProperty(Required = true)]
                 public System.Guid deploymentPackageId;
 
                 /// <summary>
                 /// New deployment package enabled state.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public bool? enabled;
 
                 /// <summary>
                 /// New deployment package ignore error state.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public bool? ignoreError;
 
                 /// <summary>
                 /// New deployment package actionset type.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public ActionSetType? actionSetType;
 
                 // MARK: Filters.
@@ -48,94 +48,94 @@ namespace Galdezo.API.Server
                 /// <summary>
                 /// New deployment package filter set operator.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public FilterSetOperator? filterSetOperator;
 
                 /// <summary>
                 /// New deployment package filter set list.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<ModifyRequestFilterSet> filterSets;
             }
 
             /// <summary>
             /// A filter set.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ModifyRequestFilterSet
             {
                 /// <summary>
                 /// List of filters in filter set.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<ModifyRequestFilter> filters = new System.Collections.Generic.List<ModifyRequestFilter>();
             }
 
             /// <summary>
             /// A filter.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ModifyRequestFilter
             {
                 /// <summary>
                 /// Filter plugin type name.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string type;
 
                 /// <summary>
                 /// Value of filter, this is interpreted by the filter plugin.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string value;
 
                 /// <summary>
                 /// Extra filter data blob.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string data;
 
                 /// <summary>
                 /// Filter operator.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Name = "operator")]
+                [Galdezo.Json.JsonProperty(Name = "operator")]
                 public int filterOperator;
 
                 /// <summary>
                 /// List of attributes to pass down to the filter provider.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.List<ModifyRequestAttribute> attributes;
             }
 
             /// <summary>
             /// A filter provider attribute.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class ModifyRequestAttribute
             {
                 /// <summary>
                 /// The attribute name of the id in a link attribute.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string name;
 
                 /// <summary>
                 /// Attribute type.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public string type;
 
                 /// <summary>
                 /// If this is a link attribute, this is the namespace id of the entity being linked.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Guid? link;
 
                 /// <summary>
                 /// Attribute data value.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty]
+                [Galdezo.Json.JsonProperty]
                 public System.Collections.Generic.Dictionary<string, object> data;
             }
 

@@ -16,19 +16,19 @@ namespace Galdezo.API.Server
             /// <summary>
             /// API 'request'.
             /// </summary>
-            [Galdezo.JSON.JsonObject(MemberSerialization = Galdezo.JSON.MemberSerialization.OptIn)]
+            [Galdezo.Json.JsonObject(MemberSerialization = Galdezo.Json.MemberSerialization.OptIn)]
             public class MoveRequest : RequestBase
             {
                 /// <summary>
                 /// The package instance deployment id.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Required = true)]
+                [Galdezo.Json.JsonProperty(Required = true)]
                 public System.Guid deploymentPackageId;
 
                 /// <summary>
                 /// Move the package to a new position.
                 /// </summary>
-                [Galdezo.JSON.JsonProperty(Required = true)]
+                [Galdezo.Json.JsonProperty(Required = true)]
                 public int position;
             }
 

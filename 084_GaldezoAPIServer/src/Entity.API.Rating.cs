@@ -1,6 +1,6 @@
 using System;
 using Galdezo.API.Common;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Server
 {

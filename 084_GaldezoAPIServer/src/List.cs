@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Galdezo.API.Common;
 using Galdezo.API.Common.ListView;
-using Galdezo.JSON;
+using Galdezo.Json;
 namespace Galdezo.API.Server
 {
     [JsonObject(MemberSerialization.OptIn)]

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Galdezo.API.Common;
-using Galdezo.JSON;
+using Galdezo.Json;
 namespace Galdezo.API.Server
 {
     public static class MailServer

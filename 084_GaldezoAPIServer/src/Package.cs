@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Galdezo.API.Common;
 using Galdezo.API.Server.Common;
 using Galdezo.Inventory;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Server
 {

@@ -1,5 +1,5 @@
 using Galdezo.API.Common;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Server
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Galdezo.Cache;
-using Galdezo.JSON;
+using Galdezo.Json;
 using Galdezo.API.Common;
 
 namespace Galdezo.API.Server

@@ -7,7 +7,7 @@ namespace Galdezo.API.Server
 	using System.Net.Http;
 	using System.Collections.Generic;
 	using Galdezo.API.Common;
-	using Galdezo.JSON;
+	using Galdezo.Json;
 	using Galdezo.Cache;
 	using System.Collections.Concurrent;
 
@@ -106,7 +106,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Relevant for comboboxes - defines which values should be available to combobox
 			/// </summary>
-			[JsonProperty(Ignore = IgnoreCondition.IfDefault)]
+			[JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
 			public string[] items;
 
 			/// <summary>

@@ -4,7 +4,7 @@ namespace Galdezo.API.Server
 	using System.Net.Http;
 	using System.Collections.Generic;
 	using Galdezo.API.Common;
-	using Galdezo.JSON;
+	using Galdezo.Json;
 	using Galdezo.Cache;
 	using System.Collections.Concurrent;
 

@@ -4,7 +4,7 @@ namespace Galdezo.API.Server
 	using System.Net.Http;
 	using System.Collections.Generic;
 	using Galdezo.API.Common;
-	using Galdezo.JSON;
+	using Galdezo.Json;
 	using Galdezo.Cache;
 	using System.Collections.Concurrent;
 
@@ -70,13 +70,13 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Color of category if supported
 			/// </summary>
-			[JsonProperty(Ignore = IgnoreCondition.OnlyNull)]
+			[JsonProperty(Ignore = IgnoreCondition.WhenNull)]
 			public string color;
 
 			/// <summary>
 			/// Name of cateogry (optional to continue support backwards - use categoryId to get name)
 			/// </summary>
-			[JsonProperty(Ignore = IgnoreCondition.OnlyNull)]
+			[JsonProperty(Ignore = IgnoreCondition.WhenNull)]
 			public string name;
 		}
 

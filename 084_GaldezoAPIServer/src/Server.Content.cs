@@ -2,7 +2,7 @@ using System;
 
 using Galdezo.API.Common;
 using Galdezo.Cache;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Server
 {

@@ -6,7 +6,7 @@ using System.Net.Security;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography.X509Certificates;
-using Galdezo.JSON;
+using Galdezo.Json;
 using Galdezo.Inventory;
 using Galdezo.API.Common;
 using Galdezo.Logger;

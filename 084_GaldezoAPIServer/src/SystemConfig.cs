@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 using Galdezo.API.Common;
 using Galdezo.Inventory;

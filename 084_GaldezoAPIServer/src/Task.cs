@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 using Galdezo.API.Common;
 using Galdezo.Inventory;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Galdezo.API.Common;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Server
 {

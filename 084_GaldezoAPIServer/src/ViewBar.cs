@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Galdezo.API.Common;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Server
 {

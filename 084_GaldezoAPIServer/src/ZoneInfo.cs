@@ -8,7 +8,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography.X509Certificates;
 using Galdezo.API.Common;
-using Galdezo.JSON;
+using Galdezo.Json;
 using Galdezo.Inventory;
 using Galdezo.Logger;
 using Galdezo.Cache;
@@ -23,8 +23,8 @@ namespace Galdezo.API.Server
         {
             jsonContract = new JsonObjectContract()
             {
-                DictionaryFormat = DictionaryFormat.Dictionary,
-                MemberSerialization = MemberSerialization.FullSerialization,
+                DictionaryFormat = DictionaryFormat.Object,
+                MemberSerialization = MemberSerialization.OptOut,
                 NameConversion = JsonNameConverter.StrictCamelBack,
             };
 
@@ -178,18 +178,18 @@ namespace Galdezo.API.Server
             if (context == null)
                 throw new FaultException(FaultCode.NO_ACCESSIBLE_SERVER_FOUND);
 
-            return zoneInfoCache.GetOrAdd(context.ZoneURI, null, null);
+            return zoneInfoCache.GetOrAdd(context.ZoneURI, CacheBehavior.Stale);
         }
 
         private static void ZoneInfo_NetworkAddressChanged(object sender, EventArgs e)
         {
             LogManager.Write(LogLevel.Trace, "ZoneInfo.ZoneInfo_NetworkAddressChanged");
-            zoneInfoCache.Invalidate();
+            zoneInfoCache.Expire();
         }
 
         internal static void Refresh()
         {
-            zoneInfoCache.Invalidate();
+            zoneInfoCache.Expire();
         }
         #endregion
 

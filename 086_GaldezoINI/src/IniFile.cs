@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-namespace Galdezo.INI
+namespace Galdezo.Ini
 {
     /// <summary>
     /// A simple INI file manager.

@@ -308,7 +308,7 @@ namespace Galdezo.Rest.Model
             }
             if (setter == null || !setMethod.IsPublic)
             {
-                _access &= ~(RestPropertyAccessFlags.Create | RestPropertyAccessFlags.Update);
+                _access &= ~(RestPropertyAccessFlags.Create | RestPropertyAccessFlags.Modify);
             }
 
             var getMethod = property.GetGetMethod(true);

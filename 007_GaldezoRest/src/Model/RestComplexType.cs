@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Collections;
 using Galdezo.Rest.Annotations;
-using Galdezo.Rest.Util;
 
 namespace Galdezo.Rest.Model
 {
@@ -107,7 +106,7 @@ namespace Galdezo.Rest.Model
 
         internal override void ApplyResourceAttribute(RestResourceAttribute resourceAttribute)
         {
-            Type baseType = type.BaseType;
+            Type baseType = this.type.BaseType;
 
             // Attach base type.
             if (baseType != null)
@@ -314,7 +313,7 @@ namespace Galdezo.Rest.Model
                 ? type
                 : null;
         }
-        internal override bool IsFamiliarType(string fullName)
+        internal override bool MatchesTypeName(string fullName)
         {
             return familiarTypes.Contains(fullName.TrimStart('#'));
         }

@@ -2,7 +2,6 @@ namespace Galdezo.Rest.Model
 {
     using System;
     using System.Collections.Generic;
-    using System.Json;
     using System.Reflection;
 
     /// <summary>

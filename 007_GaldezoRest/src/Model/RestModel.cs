@@ -551,7 +551,7 @@ namespace Galdezo.Rest.Model
             using (var writer = XmlWriter.Create(output, settings))
             {
                 writer.WriteStartDocument();
-                writer.WriteStartElement("Edmx", "http://schemas.microsoft.com/ado/2007/06/edmx", "http://docs.oasis-open.org/odata/ns/edmx");
+                writer.WriteStartElement("Edmx", "Edmx", "http://docs.oasis-open.org/odata/ns/edmx");
                 writer.WriteAttributeString("Version", "4.0");
                 writer.WriteStartElement("Edmx", "DataServices", null);
 

@@ -142,7 +142,7 @@ namespace Galdezo.Rest.QueryParser
 		/// </summary>
 		private static ConvertType UnifyType(Type type)
 		{
-			switch (Type.GetTypeCode(type))
+			switch (System.Type.GetTypeCode(type))
 			{
 				case TypeCode.Boolean:
 					return ConvertType.Boolean;

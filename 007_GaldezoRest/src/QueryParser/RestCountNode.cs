@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using Galdezo.Rest.Model;
-using Galdezo.Rest.Model.Builder;
 
 namespace Galdezo.Rest.QueryParser {
   public sealed class RestCountNode : RestSingleValueNode {

@@ -148,19 +148,19 @@ namespace Galdezo.Rest.QueryParser
                 {
                     operatorStack.Push(StringLookup.tt("", 57775));
                 }
-                else if (tokenizer.TryConsumeWithValue(TokenKind.Literal, out value))
+                else if (tokenizer.TryConsumeWithValue(TokenKind.StringLiteral, out value))
                 {
                     operandStack.Push(new RestConstantNode(model, value as string));
                 }
-                else if (tokenizer.TryConsumeWithValue(TokenKind.IntegerLiteral, out value))
+                else if (tokenizer.TryConsumeWithValue(TokenKind.Int32, out value))
                 {
                     operandStack.Push(new RestConstantNode(model, ((long)value)));
                 }
-                else if (tokenizer.TryConsumeWithValue(TokenKind.BooleanLiteral, out value))
+                else if (tokenizer.TryConsumeWithValue(TokenKind.Boolean, out value))
                 {
                     operandStack.Push(new RestConstantNode(model, ((bool)value)));
                 }
-                else if (tokenizer.TryConsumeWithValue(TokenKind.NullLiteral, out value))
+                else if (tokenizer.TryConsumeWithValue(TokenKind.NullValue, out value))
                 {
                     operandStack.Push(new RestConstantNode(model, null));
                 }

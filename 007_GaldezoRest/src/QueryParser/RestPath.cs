@@ -126,14 +126,14 @@ namespace Galdezo.Rest.QueryParser
                 // Read optional parameter alias
                 string alias = null;
                 var kind = tokenizer.ReadWithValue(out var value);
-                if (kind == TokenKind.Name && tokenizer.TryConsume(TokenKind.Assignment))
+                if (kind == TokenKind.Identifier && tokenizer.TryConsume(TokenKind.Equal))
                 {
                     alias = Uri.UnescapeDataString(value.ToString());
                     kind = tokenizer.ReadWithValue(out value);
                 }
 
                 // Parse value (boolean, number, null)
-                if (kind == TokenKind.Name && value is string)
+                if (kind == TokenKind.Identifier && value is string)
                 {
                     var stringValue = value as string;
 
@@ -168,7 +168,7 @@ namespace Galdezo.Rest.QueryParser
                         // Read a collection item
                         kind = tokenizer.ReadWithValue(out value);
 
-                        if (kind == TokenKind.Name && value is string)
+                        if (kind == TokenKind.Identifier && value is string)
                         {
                             var stringValue = value as string;
 
@@ -478,11 +478,11 @@ namespace Galdezo.Rest.QueryParser
                 yield return segment;
 
                 // Stop when there is no next path segment
-                if (!tokenizer.TryConsume(TokenKind.PathSeparator) || tokenizer.AtEnd)
+                if (!tokenizer.TryConsume(TokenKind.Slash) || tokenizer.AtEnd)
                     yield break;
 
                 // Read the name of the path
-                if (!tokenizer.TryConsumeWithValue(TokenKind.Name, out var value))
+                if (!tokenizer.TryConsumeWithValue(TokenKind.Identifier, out var value))
                     throw new RestTokenizerException("Invalid path separator in OData path");
 
                 // Get the string version
@@ -500,13 +500,13 @@ namespace Galdezo.Rest.QueryParser
         internal static RestPath ParseFromTokenizer(RestComplexType type, QueryTokenizer tokenizer, RestPathOption options = RestPathOption.None)
         {
             // Skip the leading '/'
-            tokenizer.TryConsume(TokenKind.PathSeparator);
+            tokenizer.TryConsume(TokenKind.Slash);
 
             if (tokenizer.AtEnd)
                 return new RestPath();
             
             // Resolve the path from the text value
-            if (tokenizer.TryConsumeWithValue(TokenKind.Name, out var value))
+            if (tokenizer.TryConsumeWithValue(TokenKind.Identifier, out var value))
                 return CreatePath(type, tokenizer, Uri.UnescapeDataString(value.ToString()), options);
 
             throw new RestTokenizerException("Invalid URI path");
@@ -515,7 +515,7 @@ namespace Galdezo.Rest.QueryParser
         /// <summary>Parses the path of the URI and caches the path segments for later use.</summary>
         public static RestPath Parse(RestComplexType type, string path, RestPathOption options = RestPathOption.None)
         {
-            return ParseFromTokenizer(type, new QueryTokenizer(path, ParseMode.Path), options);
+            return ParseFromTokenizer(type, new QueryTokenizer(path, ParseMode.URI), options);
         }
     }
 }

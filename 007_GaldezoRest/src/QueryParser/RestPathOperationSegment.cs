@@ -31,7 +31,7 @@ namespace Galdezo.Rest.QueryParser
         /// <include file='../../../cooked-api-docs/doc-comments/RestPathOperationSegment.xml' path='RestPathOperationSegment/Parameters/Docs'/>
         public KeyValuePair<String, Object>[] Parameters { get { return this.parameters; } }
 
-        internal RestPathOperationSegment(Model.RestOperationType type, IEnumerable<KeyValuePair<String, Object>> parameters, String segment = null) : base(segment ?? type.Name)
+        internal RestPathOperationSegment(Model.RestOperationType type, IEnumerable<KeyValuePair<String, Object>> parameters = null, String segment = null) : base(segment ?? type.Name)
         {
             this.type = type;
             this.parameters = parameters == null ? Array.Empty<KeyValuePair<String, Object>>() : parameters.ToArray();

@@ -102,7 +102,7 @@ namespace Galdezo.Rest.QueryParser
             {
                 if (tokenizer.TryConsumeWithValue(TokenKind.String, out value))
                     filters.Add(value.ToString());
-                else if (tokenizer.TryConsumeWithValue(TokenKind.QuotedString, out value))
+                else if (tokenizer.TryConsumeWithValue(TokenKind.String, out value))
                     filters.Add(value.ToString());
                 else if (tokenizer.TryConsumeWithValue(TokenKind.Boolean, out value))
                     filters.Add(value.ToString());

@@ -97,7 +97,7 @@ namespace Galdezo.Rest.QueryParser
                                 expand.SelectAndExpand._selected.AddRange(ParseExpand(currentType as RestComplexType, tokenizer, RestPathOption.AllowCustomPath));
                             }
                         }
-                    } while (tokenizer.TryConsume(TokenKind.SemiColon));
+                    } while (tokenizer.TryConsume(TokenKind.Semicolon));
                     tokenizer.Expect(TokenKind.CloseParen);
                 }
 
@@ -112,13 +112,13 @@ namespace Galdezo.Rest.QueryParser
             {
                 foreach (var p in ParseSelect(contextType, select, option, out o.wildcard))
                     o._selected.Add(p);
-                select.Expect(TokenKind.Eof);
+                select.Expect(TokenKind.EndOfPath);
             }
             if (expand != null)
             {
                 foreach (var p in ParseExpand(contextType, expand, option))
                     o._selected.Add(p);
-                expand.Expect(TokenKind.Eof);
+                expand.Expect(TokenKind.EndOfPath);
             }
             return o;
         }

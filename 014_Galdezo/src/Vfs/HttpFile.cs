@@ -118,7 +118,7 @@ namespace Galdezo.Vfs
 
         public override void CopyTo(VfsEntry target, CopyPolicy policy)
         {
-            if (target is VfsFile && CopyTo((VfsFile)target, policy))
+            if (target is VfsFile && InternalCompare((VfsFile)target, policy))
             {
                 return;
             }

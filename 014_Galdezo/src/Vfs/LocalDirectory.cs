@@ -86,7 +86,7 @@ namespace Galdezo.Vfs
         public override VfsEntry Open(VfsEntry entry)
         {
             if (entry is VfsDirectory)
-                return new LocalDirectory(Combine(entry.Name + '\\'), Credential);
+                return new LocalDirectory(Combine(entry.Name + '/'), Credential);
             else if(entry is VfsFile)
                 return new LocalFile(Combine(entry.Name), Credential);
             else throw new System.NotSupportedException();

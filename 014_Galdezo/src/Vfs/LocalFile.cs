@@ -39,7 +39,7 @@ namespace Galdezo.Vfs
         }
         public override void CopyTo(VfsEntry target, CopyPolicy policy)
         {
-            if (target is VfsFile && base.cw((VfsFile)target, policy)) return;
+            if (target is VfsFile && InternalCompare((VfsFile)target, policy)) return;
 
             if (target is LocalFile)
             {

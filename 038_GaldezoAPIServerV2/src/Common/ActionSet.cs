@@ -7,15 +7,15 @@ namespace Galdezo.API.Server.V2.Common
     [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
     public class ActionSet
     {
-        [JsonProperty(Ignore = IgnoreCondition.Serialize)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenWriting)]
         public Guid id;
-        [JsonProperty(Ignore = IgnoreCondition.Serialize)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenWriting)]
         public ActionSetType type;
-        [JsonProperty(Ignore = IgnoreCondition.Deserialize)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenReading)]
         public string name;
-        [JsonProperty(Ignore = IgnoreCondition.Deserialize)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenReading)]
         public string collection;
-        [JsonProperty(Ignore = IgnoreCondition.Deserialize)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenReading)]
         public Filters filters;
         [JsonProperty]
         public bool ignoreError;

@@ -14,14 +14,14 @@ namespace Galdezo.API.SetupStore.V2.Types {
 		/// <summary>
 		/// Identifier
 		/// </summary>
-		[JsonProperty ( Ignore = IgnoreCondition.WhenDefault )]
+		[JsonProperty ( Ignore = IgnoreCondition.IfDefaultValue )]
 		public Guid id;
 
 
 		/// <summary>
 		/// Type
 		/// </summary>
-		[JsonProperty ( Ignore = IgnoreCondition.WhenDefault )]
+		[JsonProperty ( Ignore = IgnoreCondition.IfDefaultValue )]
 		public ActionSetType type;
 
 

@@ -116,7 +116,7 @@ namespace Galdezo.Server.Auth.OAuth2
 
 						if (authorizationToken.Claims["authorization_code"] != null && Guid.TryParse(authorizationToken.Claims["authorization_code"].ToString(), out Guid sessionId))
 						{
-							session = zone.Sessions.Get(sessionId, CacheBehavior.DATABASE_IF_NOT_CACHED, CacheAccess.READ_WRITE_NEW);
+							session = zone.Sessions.Get(sessionId, CacheBehavior.Valid, CacheAccess.ReadWrite);
 						}
 
 						if (session == null)
@@ -171,7 +171,7 @@ namespace Galdezo.Server.Auth.OAuth2
 						{
 							if (!string.IsNullOrEmpty(username))
 							{
-								user = zone.IdentitySources.Find(username, CacheBehavior.DATABASE_ONLY, CacheAccess.READ_ONLY) as User;
+								user = zone.IdentitySources.Find(username, CacheBehavior.Bypass, CacheAccess.Read) as User;
 							}
 
 							if (user != null)
@@ -184,7 +184,7 @@ namespace Galdezo.Server.Auth.OAuth2
 
 						Workspace workspace = zone.Workspaces.Create(user.ID);
 						Session session = zone.Sessions.Create(workspace, user, AuthorizationFlow.ParseEnvironmentType(scope));
-						var evironmentTokenContext = EnvironmentContextToken.Get(req, session, false, CacheBehavior.DATABASE_ONLY);
+						var evironmentTokenContext = EnvironmentContextToken.Get(req, session, false, CacheBehavior.Bypass);
 
 						if (!zone.Authorized(evironmentTokenContext))
 						{
@@ -241,7 +241,7 @@ namespace Galdezo.Server.Auth.OAuth2
 
 						if (refreshTokenObject.Claims["session_id"] != null && Guid.TryParse(refreshTokenObject.Claims["session_id"].ToString(), out Guid sessionId))
 						{
-							session = zone.Sessions.Get(sessionId, CacheBehavior.DATABASE_IF_NOT_CACHED, CacheAccess.READ_WRITE_NEW);
+							session = zone.Sessions.Get(sessionId, CacheBehavior.Valid, CacheAccess.ReadWrite);
 						}
 
 						if (session == null)
@@ -336,7 +336,7 @@ namespace Galdezo.Server.Auth.OAuth2
 						}
 
 						SessionHelper.SetCookie(authorizeResponse.sessionId, httpContext);
-						Session session = zone.Sessions.Get(authorizeResponse.sessionId, CacheBehavior.DATABASE_IF_NOT_CACHED, CacheAccess.READ_ONLY);
+						Session session = zone.Sessions.Get(authorizeResponse.sessionId, CacheBehavior.Valid, CacheAccess.Read);
 						if (session.Type == EntityType.WORKSPACE)
 						{
 							tokenResponse = new TokenResponse

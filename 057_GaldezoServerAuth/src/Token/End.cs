@@ -55,7 +55,7 @@ namespace Galdezo.Server.Auth.Token {
 						throw new OAuth2InvalidRequestException( "Method not supported." );
 					}
 
-					zone = Database.System.Zones.Resolve( request.Url.Host, CacheBehavior.RemoteFallback | CacheBehavior.LocalTemporary, CacheAccess.Read );
+					zone = Database.System.Zones.Resolve( request.Url.Host, CacheBehavior.Stale, CacheAccess.Read );
 					if ( zone == null ) {
 						throw new OAuth2Exception( OAuth2Exception.ERR_INVALID_GRANT, "Not a valid zone" );
 					}

@@ -95,7 +95,7 @@ namespace Galdezo.Server.BLL.Rpc
 		{
 			var s = value.ToString();
 
-			if (direction == JsonDirection.Encode)
+			if (direction == JsonDirection.Serialize)
 			{
 				if (Encryption.IsEncrypted(s))
 				{
@@ -149,7 +149,7 @@ namespace Galdezo.Server.BLL.Rpc
 
 			using (new EnvironmentScope(EnvironmentContext.System))
 			{
-				var server = Servers.Get(EnvironmentContext.System, this.sid, CacheBehavior.Reset, CacheAccess.Write);
+				var server = Servers.Get(EnvironmentContext.System, this.sid, CacheBehavior.Fresh, CacheAccess.ReadWrite);
 
 				if (server is ServerSatellite)
 				{
@@ -337,8 +337,8 @@ namespace Galdezo.Server.BLL.Rpc
 			base.PreExecute(method);
 
 			// Prepare local environment context
-			var zone = Zones.Get(EnvironmentContext.System, this.zid, CacheBehavior.Reset, CacheAccess.Write);
-			var server = Servers.Get(EnvironmentContext.System, this.sid, CacheBehavior.Reset, CacheAccess.Write);
+			var zone = Zones.Get(EnvironmentContext.System, this.zid, CacheBehavior.Fresh, CacheAccess.ReadWrite);
+			var server = Servers.Get(EnvironmentContext.System, this.sid, CacheBehavior.Fresh, CacheAccess.ReadWrite);
 			var context = EnvironmentContextToken.Create(zone, server, null);
 			
 			this.Env = new EnvironmentScope(context);

@@ -41,9 +41,9 @@ namespace Galdezo.Server.BLL.TaskHandlers
       
       List<Zone> zones;
       if (input.zoneId.HasValue)
-        zones = new List<Zone>(1) { Database.System.Zones.Get(input.zoneId.Value, CacheBehavior.Default, CacheAccess.SetMembersForce) };
+        zones = new List<Zone>(1) { Database.System.Zones.Get(input.zoneId.Value, CacheBehavior.Default, CacheAccess.ReadWrite) };
       else
-        zones = Database.System.Zones.List(CacheBehavior.Default, CacheAccess.SetMembersForce).ToList();
+        zones = Database.System.Zones.List(CacheBehavior.Default, CacheAccess.ReadWrite).ToList();
 
       DateTime now = DateTime.UtcNow;
 
@@ -92,7 +92,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
           Certificate csrReference = null;
 
           if (zone.Options.acme.certificate != null)
-            csrReference = Certificates.Lookup(EnvironmentContext.System, zone.Options.acme.certificate.Value, CacheBehavior.Default, CacheAccess.None);
+            csrReference = Certificates.Lookup(EnvironmentContext.System, zone.Options.acme.certificate.Value, CacheBehavior.Default, CacheAccess.Default);
 
           if (csrReference == null)
           {
@@ -182,7 +182,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
           try
           {
-            MailTemplate mail = zone.MailTemplates.Find(EnvironmentContext.System, "error", "acme", CacheBehavior.SetOrUpdate);
+            MailTemplate mail = zone.MailTemplates.Find(EnvironmentContext.System, "error", "acme", CacheBehavior.Fresh);
             zone.MailServers.Send(mail, new Dictionary<string, object> {
               {
                 "Task", new Dictionary<string, object> {
@@ -204,7 +204,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
         }
         finally
         {
-          zone = Zones.Load(EnvironmentContext.System, zone.ID, CacheBehavior.Default, CacheAccess.SetMembersForce);
+          zone = Zones.Load(EnvironmentContext.System, zone.ID, CacheBehavior.Default, CacheAccess.ReadWrite);
           zone.Options.acme.orderAuthorizations = null;
           if (reference != null)
             zone.Certificate = reference;

@@ -115,10 +115,10 @@ namespace Galdezo.Server.BLL.TaskHandlers
 					IgnoreMissingDependencies = _input.ignoreMissingDependencies ? ManagedPackageDependency.Ignore : ManagedPackageDependency.Enforce,
 				};
 				
-				_context.AddProfile(_connector.SyncProfile.List(Cache.CacheBehavior.Cached, Cache.CacheAccess.Read));
+				_context.AddProfile(_connector.SyncProfile.List(Cache.CacheBehavior.Valid, Cache.CacheAccess.Read));
 				if (_input.package != null)
 				{
-					_context.Package = _zone.Packages.Get(_input.package.Value, Cache.CacheBehavior.Cached, Cache.CacheAccess.Write);
+					_context.Package = _zone.Packages.Get(_input.package.Value, Cache.CacheBehavior.Valid, Cache.CacheAccess.ReadWrite);
 				}
 
 				var _package = _context.Package = _connector.Install(_context, _input.name);

@@ -53,7 +53,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 				throw new InvalidOperationException("could not lookup zone");
 			}
 
-			var _source = _zone.IdentitySources.Get(_input.identitySource, Cache.CacheBehavior.Temporary, Cache.CacheAccess.Read);
+			var _source = _zone.IdentitySources.Get(_input.identitySource, Cache.CacheBehavior.Valid, Cache.CacheAccess.Read);
 			if (_source == null)
 			{
 				throw new InvalidOperationException("could not retrieve identity source");
@@ -69,7 +69,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
 			Update(20);
 
-			var _cached = _zone.IdentitySources.Get(_input.identitySource, Cache.CacheBehavior.Cached, Cache.CacheAccess.Read);
+			var _cached = _zone.IdentitySources.Get(_input.identitySource, Cache.CacheBehavior.Valid, Cache.CacheAccess.Read);
 			if (_cached == null)
 			{
 				throw new InvalidOperationException("could not retrieve identity source");

@@ -27,7 +27,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
 
 
-        [JsonObject(MemberSerialization = MemberSerialization.Fields)]
+        [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
         private class Input
         {
             public Guid update;
@@ -72,7 +72,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
         internal static new InstallServerUpdate Spawn(EnvironmentContext context, Zone zone, SystemUpdate update, Guid[] servers, bool maintenance, int wait, bool acceptEula, SystemUpdateAction action)
         {
-            var server = (zone?.Servers ?? Database.System.Servers).Get(context, servers[0], Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess.Shared);
+            var server = (zone?.Servers ?? Database.System.Servers).Get(context, servers[0], Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess.Read);
             var remaining = new Guid[servers.Length - 1];
             for (var i = 0; i < remaining.Length; ++i)
             {
@@ -89,7 +89,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
         {
             var input = JsonSerializer.FromString<Input>(data.Settings);
             var zone = this.Parent as Zone;
-            var update = Database.System.SystemUpdates.Get(input.update, Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess.Shared);
+            var update = Database.System.SystemUpdates.Get(input.update, Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess.Read);
             if (update == null)
             {
                 throw new global::System.SystemException(string.Format("", input.update));
@@ -98,7 +98,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             {
                 if (input.serverId != null)
                 {
-                    var server = (zone?.Servers ?? Database.System.Servers).Get(input.serverId.Value, Galdezo.Cache.CacheBehavior.Skip, Galdezo.Cache.CacheAccess.Shared) as ServerSatellite;
+                    var server = (zone?.Servers ?? Database.System.Servers).Get(input.serverId.Value, Galdezo.Cache.CacheBehavior.Bypass, Galdezo.Cache.CacheAccess.Read) as ServerSatellite;
                     if (server == null || server.Version >= update.Version)
                     {
                         ChainInstallServerUpdate(zone, input, update);

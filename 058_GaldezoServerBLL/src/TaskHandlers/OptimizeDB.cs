@@ -11,7 +11,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
         {
         }
 
-        [JsonObject(MemberSerialization = MemberSerialization.Fields)]
+        [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
         private class Input
         {
         }

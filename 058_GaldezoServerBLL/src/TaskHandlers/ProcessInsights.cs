@@ -11,14 +11,14 @@ namespace Galdezo.Server.BLL.TaskHandlers
         {
         }
 
-        [JsonObject(MemberSerialization = MemberSerialization.Fields)]
+        [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
         public class SampleConfiguration
         {
             public int sampleSize;
             public int storedDuration;
         }
 
-        [JsonObject(MemberSerialization = MemberSerialization.Fields)]
+        [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
         private class Input
         {
         }

@@ -38,7 +38,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
 		protected override void Execute()
 		{
-			using (new CacheScope(CacheBehavior.Bypass, CacheAccess.Bypass, QueryOptions.None))
+			using (new CacheScope(CacheBehavior.Bypass, CacheAccess.ReadWrite, QueryOptions.None))
 			{
 				Input settings = JsonSerializer.FromString<Input>(data.Settings);
 

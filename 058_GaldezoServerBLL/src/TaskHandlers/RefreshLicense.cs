@@ -313,7 +313,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
          Update( 5 );
 
-         using( new CacheScope( Galdezo.Cache.CacheBehavior.Refresh, Galdezo.Cache.CacheAccess.Default ) )
+         using( new CacheScope( Galdezo.Cache.CacheBehavior.Fresh, Galdezo.Cache.CacheAccess.Default ) )
          {
             List<Zone> zones = new List<Zone>( 128 );
 
@@ -516,7 +516,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
                   Update( 10 + (int)( ( j * 7 + 5 ) / (float)( zones.Count * 7 ) * 90f ) );
 
-                  var zoneData = Database.System.Zones.Get( zone.ID, Galdezo.Cache.CacheBehavior.Refresh, Galdezo.Cache.CacheAccess.Write );
+                  var zoneData = Database.System.Zones.Get( zone.ID, Galdezo.Cache.CacheBehavior.Fresh, Galdezo.Cache.CacheAccess.ReadWrite );
 
                   zoneData.State = new Zone.BillableInfo { devices = r.i.t, users = r.u.e, localUsers = r.u.f, refreshedAt = DateTime.UtcNow, permissions = permissions };
                   zoneData.Commit( EnvironmentContext.System );
@@ -569,7 +569,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
                            zone.InstallLicenseResponse( resp.k );
 
-                           zone = Database.System.Zones.Get( zone.ID, Galdezo.Cache.CacheBehavior.Refresh, Galdezo.Cache.CacheAccess.Default );
+                           zone = Database.System.Zones.Get( zone.ID, Galdezo.Cache.CacheBehavior.Fresh, Galdezo.Cache.CacheAccess.Default );
 
                            endOfService = zone.License.Expires;
                            expiringDays = (int)( endOfService.Value - DateTime.UtcNow ).TotalDays;
@@ -601,7 +601,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                         else if ( resp.c == LicenseResponse.Command.Uninstall )
                         {
                            zone.RemoveLicense();
-                           zone = Database.System.Zones.Get( zone.ID, Galdezo.Cache.CacheBehavior.Refresh, Galdezo.Cache.CacheAccess.Default );
+                           zone = Database.System.Zones.Get( zone.ID, Galdezo.Cache.CacheBehavior.Fresh, Galdezo.Cache.CacheAccess.Default );
 
                            expired.Add( new Dictionary<string, object>()
                            {

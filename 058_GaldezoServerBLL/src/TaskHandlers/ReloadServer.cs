@@ -16,7 +16,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
     protected static bool Maintenance => true;
 
 
-    [JsonObject(MemberSerialization.Fields)]
+    [JsonObject(MemberSerialization.OptIn)]
     private class Input
     {
       public bool webServer;

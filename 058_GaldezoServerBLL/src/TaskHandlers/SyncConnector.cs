@@ -70,7 +70,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             var progress = new Galdezo.Common.Progress(100);
             progress.ProgressChanged += _progress;
 
-            using (new CacheScope(Cache.CacheBehavior.BypassCache, Cache.CacheAccess.Read, Galdezo.DAL.QueryOptions.None))
+            using (new CacheScope(Cache.CacheBehavior.Bypass, Cache.CacheAccess.Read, Galdezo.DAL.QueryOptions.None))
             {
                 var input = JsonSerializer.FromString<Input>(data.Settings);
                 
@@ -102,7 +102,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
         /// <param name="progress"></param>
         protected void SyncPull(Zone zone, ConnectorPull connector, Input input, SynchronizeFlags flags, Galdezo.Common.Progress progress)
         {
-            var cb = Cache.CacheBehavior.BypassCache;
+            var cb = Cache.CacheBehavior.Bypass;
 
             // Find all the tags we're using from the connector                
             var packages = new List<PackageSync>();
@@ -168,7 +168,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             {
                 foreach (var diff in diffs)
                 {
-                    var pkg = diff.Type != ResourceSyncType.PackageCreated ? zone.Packages.Get(diff.PackageID, Cache.CacheBehavior.Refresh, Cache.CacheAccess.Read) : null;
+                    var pkg = diff.Type != ResourceSyncType.PackageCreated ? zone.Packages.Get(diff.PackageID, Cache.CacheBehavior.Fresh, Cache.CacheAccess.Read) : null;
                     var res = diff.Resource;
 
                     if (diff.Type == ResourceSyncType.MetadataEnriched)
@@ -223,7 +223,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                 foreach (var diff in diffs)
                 {
                     var pkg = diff.Type != ResourceSyncType.PackageCreated ? 
-                        zone.Packages.Get(diff.PackageID, Cache.CacheBehavior.BypassCache, Cache.CacheAccess.ReadWrite) : 
+                        zone.Packages.Get(diff.PackageID, Cache.CacheBehavior.Bypass, Cache.CacheAccess.ReadWrite) : 
                         null;
 
                     var res = diff.Resource;

@@ -8,7 +8,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 {
   public class TestMailServer : Task
   {
-    [JsonObject(MemberSerialization.Fields)]
+    [JsonObject(MemberSerialization.OptIn)]
     private class Input
     {
       [JsonProperty(Required = true)]

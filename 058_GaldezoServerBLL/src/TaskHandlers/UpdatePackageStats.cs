@@ -27,7 +27,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
     static readonly TimeSpan RESOLUTION = new TimeSpan(00, 02, 00, 00); // data point precision
 
 
-    [JsonObject(MemberSerialization.Fields)]
+    [JsonObject(MemberSerialization.OptIn)]
     private class Input
     {
       [JsonProperty]
@@ -67,7 +67,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             // 1st pass: 
             //   - collect sums of windows
             //   - determine normalizing maximum's
-            foreach (var package in zone.Packages.List(EnvironmentContext.System, CacheBehavior.Prime))
+            foreach (var package in zone.Packages.List(EnvironmentContext.System, CacheBehavior.Valid))
             {
                 try
                 {
@@ -135,7 +135,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             // 2nd pass:
             //   - normalize 1st pass values
             //   - store results in respective packages
-            foreach (var package in zone.Packages.List(EnvironmentContext.System, CacheBehavior.OnlyPrime, CacheAccess.Write))
+            foreach (var package in zone.Packages.List(EnvironmentContext.System, CacheBehavior.Valid, CacheAccess.ReadWrite))
             {
               // normalize observations by elapsed time:
               if (statsTable.TryGetValue(package.ID, out var stats))

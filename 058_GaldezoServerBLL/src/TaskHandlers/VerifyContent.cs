@@ -15,7 +15,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
     protected static bool Maintenance => true;
 
 
-    [JsonObject(MemberSerialization.Fields)]
+    [JsonObject(MemberSerialization.OptIn)]
     private class Input
     {
       [JsonProperty]
@@ -23,7 +23,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
     }
 
 
-    [JsonObject(MemberSerialization.Fields)]
+    [JsonObject(MemberSerialization.OptIn)]
     private class Output
     {
       [JsonProperty] internal int staleTempFiles;

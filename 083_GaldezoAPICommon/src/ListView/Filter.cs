@@ -1,6 +1,6 @@
 using Galdezo.API.Common;
 using Galdezo.API.Common.ListView;
-using Galdezo.JSON;
+using Galdezo.Json;
 using System.Collections.Generic;
 
 namespace Galdezo.API.Common.ListView

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Galdezo.API.Common;
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.API.Server.Common
 {
@@ -45,11 +45,11 @@ namespace Galdezo.API.Server.Common
         public List<EntityAttribute> attributes;
 
         //The credential identifier used by the action.
-        [JsonProperty(Ignore = IgnoreCondition.Null)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public Guid? credentialId;
 
         //The credential used by the action.
-        [JsonProperty(Ignore = IgnoreCondition.Null)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public Credential credential;
 
         //Answer new Action.
@@ -181,7 +181,7 @@ namespace Galdezo.API.Server.Common
         /// <summary>
         /// The settings for the attribute data connector.
         /// </summary>
-        [JsonProperty(Ignore = IgnoreCondition.Null)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public List<AttributeDataConnectorSetting> settings;
 
         //Answer new AttributeDataConnector.
@@ -398,7 +398,7 @@ namespace Galdezo.API.Server.Common
         public string description;
 
         //The variables for this package version which are included in the actions using %name% definitions.
-        [JsonProperty(Ignore = IgnoreCondition.Null)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public VariableSet variables;
 
         //The conditional filter for the use of this package.
@@ -418,19 +418,19 @@ namespace Galdezo.API.Server.Common
         public List<PackageDependency> dependencies;
 
         //The distribute action set for the package version.
-        [JsonProperty(Ignore = IgnoreCondition.Null)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public ActionSet distribute;
 
         //The install action set for package version.
-        [JsonProperty(Ignore = IgnoreCondition.Null)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public ActionSet install;
 
         //The launch action set for package version.
-        [JsonProperty(Ignore = IgnoreCondition.Null)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public ActionSet launch;
 
         //The uninstall action set for package version.
-        [JsonProperty(Ignore = IgnoreCondition.Null)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public ActionSet uninstall;
 
         //Flags if this package is actively being provisioned.

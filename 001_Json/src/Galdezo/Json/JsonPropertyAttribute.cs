@@ -13,6 +13,7 @@ namespace Galdezo.Json
 		internal string propertyName;
 		internal bool useTransform;
 		internal bool useCustom;
+		internal DictionaryFormat? dictionaryFormat;
 
 
 		/// <summary>
@@ -63,11 +64,29 @@ namespace Galdezo.Json
 		}
 
 		/// <summary>
+		/// Specifies how a dictionary member is written; unset, the contract's format applies.
+		/// </summary>
+		public DictionaryFormat DictionaryFormat
+		{
+			get => this.dictionaryFormat ?? DictionaryFormat.Auto;
+			set => this.dictionaryFormat = value;
+		}
+
+		/// <summary>
 		/// Initializes a new instance of the <see cref="JsonPropertyAttribute"/> class.
 		/// </summary>
 		public JsonPropertyAttribute()
 		{
 
+		}
+
+		/// <summary>
+		/// Initializes a new instance of the <see cref="JsonPropertyAttribute"/> class.
+		/// </summary>
+		/// <param name="name">Name of the member in the JSON object.</param>
+		public JsonPropertyAttribute(string name)
+		{
+			this.propertyName = name;
 		}
 		/// <summary>
 		/// Initializes a new instance of the <see cref="JsonPropertyAttribute"/> class.

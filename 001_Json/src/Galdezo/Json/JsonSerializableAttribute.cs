@@ -318,7 +318,7 @@ namespace Galdezo.Json
     {
         internal JsonPropertyAttribute PropertyDefaults = new JsonPropertyAttribute()
         {
-            ignoreCondition = IgnoreCondition.Ignore,
+            ignoreCondition = IgnoreCondition.Always,
             isRequired = false,
             useTransform = false,
             propertyName = null
@@ -329,8 +329,17 @@ namespace Galdezo.Json
         /// </summary>
         public MemberSerialization MemberSerialization
         {
-            get { return PropertyDefaults.ignoreCondition != IgnoreCondition.Ignore ? MemberSerialization.OptOut : MemberSerialization.OptIn; }
-            set { PropertyDefaults.ignoreCondition = value == MemberSerialization.OptIn ? IgnoreCondition.Ignore : default(IgnoreCondition); }
+            get { return PropertyDefaults.ignoreCondition != IgnoreCondition.Always ? MemberSerialization.OptOut : MemberSerialization.OptIn; }
+            set { PropertyDefaults.ignoreCondition = value == MemberSerialization.OptIn ? IgnoreCondition.Always : default(IgnoreCondition); }
+        }
+
+        public JsonObjectAttribute()
+        {
+        }
+
+        public JsonObjectAttribute(MemberSerialization memberSerialization)
+        {
+            MemberSerialization = memberSerialization;
         }
 
         public bool Transform
@@ -348,6 +357,12 @@ namespace Galdezo.Json
         public JsonDerivedTypeAttribute(Type type)
         {
             DerivedType = type;
+        }
+
+        public JsonDerivedTypeAttribute(Type type, string name)
+        {
+            DerivedType = type;
+            Discriminator = name;
         }
 
         public string Name { get { return Discriminator; } set { Discriminator = value; } }

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Galdezo.Json.Db
 {
-    [JsonObject(MemberSerialization = MemberSerialization.Fields)]
+    [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
     internal sealed class JsonCollectionData
     {
         [JsonProperty(Name = "n", Required = true)]
@@ -203,7 +203,7 @@ internal sealed class JsonCollectionStore : JsonTransactionBase
 			this._database.EnqueueTransactionActions(
 				new JsonTransactionAction(JsonTransactionOperation.None, this._name)
 				{
-					Document = new Dictionary<string, object>() { { "v", value } }
+					Document = new Dictionary<string, object>() { { "_v", value } }
 				},
 				txa = new JsonTransactionAction(this._name)
 				{

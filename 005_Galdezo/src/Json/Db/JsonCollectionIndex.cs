@@ -52,6 +52,11 @@ namespace Galdezo.Json.Db
 				return new JsonCollectionIndexUnique(name, fields);
 			}
 
+			if (type == JsonCollectionIndexType.Hash)
+			{
+				return new JsonCollectionIndexHash(name, unique, fields);
+			}
+
 			return null;
 		}
 

@@ -1,4 +1,4 @@
-namespace Galdezo.JSON.DB
+namespace Galdezo.Json.Db
 {
     /// <summary>
     /// The types of collection indexes.

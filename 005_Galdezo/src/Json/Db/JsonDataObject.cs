@@ -1,8 +1,8 @@
-using Galdezo.JSON;
+using Galdezo.Json;
 using System;
 using System.Collections.Generic;
 
-namespace Galdezo.JSON.DB
+namespace Galdezo.Json.Db
 {
     /// <summary>
     /// A data object that is stored in a JSON database.
@@ -19,7 +19,7 @@ namespace Galdezo.JSON.DB
         /// <summary>
         /// Json field for data object document.
         /// </summary>
-        [JsonProperty(Name = "d", Ignore = IgnoreCondition.Null)]
+        [JsonProperty(Name = "d", Ignore = IgnoreCondition.WhenNull)]
         protected Dictionary<string, object> document;
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace Galdezo.JSON.DB
         {
             // If the serializer does not produce a dictionary for the data, for example for a
             // plain number or string, the "as" cast leaves the document null.
-            this.document = JsonSerializer.ToObject( JsonDatabase.bs, data ) as Dictionary<string, object>;
+            this.document = JsonSerializer.ToObject( data, JsonDatabase.ObjectContract ) as Dictionary<string, object>;
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace Galdezo.JSON.DB
         /// <param name="data">The data to convert.</param>
         internal static Dictionary<string, object> ToDocument<T>( T data )
         {
-            return JsonSerializer.ToObject( JsonDatabase.bs, data ) as Dictionary<string, object>;
+            return JsonSerializer.ToObject( data, JsonDatabase.ObjectContract ) as Dictionary<string, object>;
         }
 
         /// <summary>
@@ -104,8 +104,8 @@ namespace Galdezo.JSON.DB
         {
             // Both sides are serialized with the same settings and compared ordinally, so any
             // difference in the JSON text, including key order, counts as a change.
-            string value_is = JsonSerializer.ToString( document, JsonDatabase.bs );
-            string value_was = JsonSerializer.ToString( this.document, JsonDatabase.bs );
+            string value_is = JsonSerializer.ToString( document, JsonDatabase.ObjectContract );
+            string value_was = JsonSerializer.ToString( this.document, JsonDatabase.ObjectContract );
 
             return !string.Equals( value_is, value_was, StringComparison.Ordinal );
         }
@@ -114,9 +114,9 @@ namespace Galdezo.JSON.DB
         /// Gets the data object document as an instance of provided type.
         /// </summary>
         /// <typeparam name="T">The type to convert the document to.</typeparam>
-        internal T GetObject<T>()
+        internal T ToObject<T>()
         {
-            return JsonSerializer.FromJSON<T>( this.document, JsonDatabase.bs );
+            return JsonSerializer.FromJSON<T>( this.document, JsonDatabase.ObjectContract );
         }
 
         /// <summary>

@@ -5,7 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 
-namespace Galdezo.JSON.DB
+namespace Galdezo.Json.Db
 {
     /// <summary>
     /// A database that serializes it's data to a persistent backing store
@@ -33,7 +33,7 @@ namespace Galdezo.JSON.DB
         /// <summary>
         /// Gets access to the thread static transaction data, for internal management purposes.
         /// </summary>
-        internal JsonTransaction ActiveTransaction
+        internal JsonTransaction Transaction
         {
             get { return s_ActiveTransaction; }
             set { s_ActiveTransaction = value; }
@@ -59,7 +59,7 @@ namespace Galdezo.JSON.DB
         /// <summary>
         /// The known collections that this database contains.
         /// </summary>
-        private Dictionary<string, JsonCollection> m_Collections = new Dictionary<string, JsonCollection>(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, JsonCollectionStore> m_Collections = new Dictionary<string, JsonCollectionStore>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Gets the filename that this database serializes to on completion.
@@ -71,11 +71,42 @@ namespace Galdezo.JSON.DB
         /// </summary>
         public bool Exists { get { return File.Exists(m_Filename); } }
 
+        /// <summary>
+        /// Handles the creation of a file of the database, the data file or its journal.
+        /// </summary>
+        public delegate void FileCreatedEventHandler(object sender, FileCreatedEventArgs e);
+
+        /// <summary>
+        /// Occurs when a file of the database has been created, so its access can be set.
+        /// </summary>
+        public event FileCreatedEventHandler FileCreated;
+
+        /// <summary>
+        /// The arguments of <see cref="FileCreated"/>.
+        /// </summary>
+        public sealed class FileCreatedEventArgs : EventArgs
+        {
+            /// <summary>
+            /// Gets the path of the created file.
+            /// </summary>
+            public string Path { get; }
+
+            internal FileCreatedEventArgs(string path)
+            {
+                Path = path;
+            }
+        }
+
+        private void OnFileCreated(string path)
+        {
+            FileCreated?.Invoke(this, new FileCreatedEventArgs(path));
+        }
+
         internal static JsonObjectContract ObjectContract = new JsonObjectContract()
         {
-            DictionaryFormat = DictionaryFormat.Dictionary,
+            DictionaryFormat = DictionaryFormat.Object,
             MemberSerialization = MemberSerialization.OptOut,
-            CallConstructor = CallConstructor.ConstructorIfAvailable
+            CallConstructor = CallConstructor.IfAvailable
         };
 
         /// <summary>
@@ -93,7 +124,7 @@ namespace Galdezo.JSON.DB
 
             JsonSerializer.Optimize(typeof(JsonDatabaseData), true, ObjectContract);
 
-            this.m_Log = new JsonTransactionLog(filename + ".log", key);
+            this.m_Log = new JsonTransactionLog(filename + ".log", key, OnFileCreated);
         }
 
         /// <summary>
@@ -144,7 +175,7 @@ namespace Galdezo.JSON.DB
             m_Lock.ExitWriteLock();
         }
 
-        internal void Add(JsonTransactionAction action)
+        internal void EnqueueTransactionAction(JsonTransactionAction action)
         {
             JsonTransaction transaction = s_ActiveTransaction;
             if (transaction != null)
@@ -156,6 +187,64 @@ namespace Galdezo.JSON.DB
             using (JsonTransaction autocommit = BeginTransaction())
             {
                 autocommit.Add(action);
+            }
+        }
+
+        internal void EnqueueTransactionActions(params JsonTransactionAction[] actions)
+        {
+            JsonTransaction transaction = s_ActiveTransaction;
+            if (transaction != null)
+            {
+                foreach (JsonTransactionAction action in actions)
+                    transaction.Add(action);
+                return;
+            }
+
+            using (JsonTransaction autocommit = BeginTransaction())
+            {
+                foreach (JsonTransactionAction action in actions)
+                    autocommit.Add(action);
+            }
+        }
+
+        internal void DropCollection(string name)
+        {
+            m_Collections.Remove(name);
+        }
+
+        /// <summary>
+        /// Writes every collection to the database file and empties the journal of the
+        /// transactions that the file now holds.
+        /// </summary>
+        public void TruncateJournal()
+        {
+            m_Lock.EnterWriteLock();
+            try
+            {
+                Stream baseStream = new FileStream(m_Alternate, FileMode.Create, FileAccess.Write);
+                if (m_Compress)
+                    baseStream = new GZipStream(baseStream, CompressionMode.Compress, false);
+                using (Stream stream = baseStream)
+                {
+                    JsonDatabaseData data = new JsonDatabaseData()
+                    {
+                        version = FORMAT_VERSION
+                    };
+                    foreach (var pair in m_Collections)
+                    {
+                        data.collections.Add(pair.Value.ToData());
+                    }
+                    JsonSerializer.ToStream(data, stream, ObjectContract);
+                }
+                if (File.Exists(m_Filename))
+                    File.Delete(m_Filename);
+                m_Log.Clear();
+                File.Move(m_Alternate, m_Filename);
+                OnFileCreated(m_Filename);
+            }
+            finally
+            {
+                m_Lock.ExitWriteLock();
             }
         }
 
@@ -195,7 +284,7 @@ namespace Galdezo.JSON.DB
 
                             foreach (JsonCollectionData col in data.collections)
                             {
-                                m_Collections.Add(col.name, new JsonCollection(this, col));
+                                m_Collections.Add(col.name, new JsonCollectionStore(this, col));
                             }
                         }
                     }
@@ -210,7 +299,7 @@ namespace Galdezo.JSON.DB
                 {
                     foreach (JsonTransaction transaction in m_Log.Transactions())
                     {
-                        JsonCollection last = null;
+                        JsonCollectionStore last = null;
                         List<JsonTransactionAction> actions = new List<JsonTransactionAction>(4);
 
                         foreach (JsonTransactionAction action in transaction.Actions)
@@ -219,15 +308,15 @@ namespace Galdezo.JSON.DB
                             {
                                 last = Get(action.Collection);
                             }
-                            else if(!string.Equals(last.Name, action.Collection, StringComparison.OrdinalIgnoreCase))
+                            else if(!string.Equals(last.CollectionName, action.Collection, StringComparison.OrdinalIgnoreCase))
                             {
-                                last.Commit(actions.ToArray());
+                                last.Commit(actions.ToArray(), true);
                                 actions.Clear();
                                 last = Get(action.Collection);
                             }
                             actions.Add(action);
                         }
-                        last.Commit(actions.ToArray());
+                        last.Commit(actions.ToArray(), true);
                         ++recovered;
                     }
                 }
@@ -245,7 +334,7 @@ namespace Galdezo.JSON.DB
                         };
                         foreach (var pair in m_Collections)
                         {
-                            data.collections.Add(pair.Value.Data());
+                            data.collections.Add(pair.Value.ToData());
                         }
                         JsonSerializer.ToStream(data, stream, ObjectContract);
                     }
@@ -253,6 +342,7 @@ namespace Galdezo.JSON.DB
                         File.Delete(m_Filename);
                     m_Log.Clear();
                     File.Move(m_Alternate, m_Filename);
+                    OnFileCreated(m_Filename);
                 }
                 else
                 {
@@ -279,11 +369,11 @@ namespace Galdezo.JSON.DB
         /// </summary>
         /// <param name="name">The name of the collection to return.</param>
         /// <returns>The database collection having the specified name.</returns>
-        public JsonCollection Get(string name)
+        internal JsonCollectionStore Get(string name)
         {
-            JsonCollection collection;
+            JsonCollectionStore collection;
             if (!m_Collections.TryGetValue(name, out collection))
-                m_Collections.Add(name, collection = new JsonCollection(this, name));
+                m_Collections.Add(name, collection = new JsonCollectionStore(this, name));
             return collection;
         }
 
@@ -308,15 +398,16 @@ namespace Galdezo.JSON.DB
             Get(collectionName).Query(collectionName, result);
         }
 
-        internal override void Commit(params JsonTransactionAction[] actions)
+        internal override void Commit(IEnumerable<JsonTransactionAction> all, bool rowVersion = false)
         {
+            JsonTransactionAction[] actions = all.ToArray();
             if (actions.Length == 0)
                 return;
 
             m_Lock.EnterWriteLock();
             try
             {
-                JsonCollection last = null;
+                JsonCollectionStore last = null;
                 List<JsonTransactionAction> queue = new List<JsonTransactionAction>(4);
 
                 foreach (JsonTransactionAction action in actions)
@@ -325,16 +416,16 @@ namespace Galdezo.JSON.DB
                     {
                         last = Get(action.Collection);
                     }
-                    else if (!string.Equals(last.Name, action.Collection, StringComparison.OrdinalIgnoreCase))
+                    else if (!string.Equals(last.CollectionName, action.Collection, StringComparison.OrdinalIgnoreCase))
                     {
-                        last.Commit(queue.ToArray());
+                        last.Commit(queue.ToArray(), rowVersion);
                         queue.Clear();
                         last = Get(action.Collection);
                     }
                     queue.Add(action);
                 }
 
-                last.Commit(queue.ToArray());
+                last.Commit(queue.ToArray(), rowVersion);
                 m_Log.Write(new JsonTransaction(actions));
             }
             finally

@@ -3,7 +3,7 @@ using Galdezo.Json;
 
 namespace Galdezo.Json.Db
 {
-	[JsonObject(MemberSerialization = MemberSerialization.Fields)]
+	[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
 	internal sealed class JsonDatabaseData
 	{
 		[JsonProperty(Name = "v", Required = true)]

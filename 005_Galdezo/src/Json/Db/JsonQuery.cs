@@ -1,7 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 
-namespace Galdezo.JSON.DB
+namespace Galdezo.Json.Db
 {
     /// <summary>
     /// A query for a JSON database.
@@ -17,7 +17,7 @@ namespace Galdezo.JSON.DB
         /// Runs the query on the provided data objects.
         /// </summary>
         /// <param name="objects">The data objects to query.</param>
-        internal abstract IEnumerable<JsonDataObject> Execute( IEnumerable<JsonDataObject> objects );
+        internal abstract IEnumerable<JsonDataObject> Filter( IEnumerable<JsonDataObject> objects );
 
         /// <summary>
         /// Constructor for abstract JsonQuery class.
@@ -137,7 +137,7 @@ namespace Galdezo.JSON.DB
         {
             // By default the index is ignored and a full scan is run; subclasses override this to
             // use the index.
-            return this.Execute( objects );
+            return this.Filter( objects );
         }
     }
 }

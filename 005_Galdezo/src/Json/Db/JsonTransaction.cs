@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Galdezo.JSON.DB
+namespace Galdezo.Json.Db
 {
     /// <summary>
     /// A transaction for a JSON database.
@@ -79,7 +79,7 @@ namespace Galdezo.JSON.DB
             // Nests inside the database's current transaction when there is one, otherwise the
             // database itself is the parent, so queries and validation look through every
             // enclosing level.
-            this.parent = database.transaction ?? (JsonTransactionBase)database;
+            this.parent = database.Transaction ?? (JsonTransactionBase)database;
             this.autoCommit = autoCommit;
         }
 
@@ -91,8 +91,8 @@ namespace Galdezo.JSON.DB
         {
             switch ( action.Operation )
             {
-                case TransactionOperation.Insert:
-                case TransactionOperation.Replace:
+                case JsonTransactionOperation.Insert:
+                case JsonTransactionOperation.Update:
                     {
                         // Only inserts and replacements are validated; deletions are applied
                         // without checks. Validation runs before Apply, so a rejected action
@@ -113,12 +113,12 @@ namespace Galdezo.JSON.DB
         {
             switch ( action.Operation )
             {
-                case TransactionOperation.Insert:
+                case JsonTransactionOperation.Insert:
                     {
                         this.actions.Add( action );
                         break;
                     }
-                case TransactionOperation.Replace:
+                case JsonTransactionOperation.Update:
                     {
                         foreach ( var action_was in this.actions )
                         {
@@ -135,13 +135,13 @@ namespace Galdezo.JSON.DB
                         this.actions.Add( action );
                         break;
                     }
-                case TransactionOperation.Delete:
+                case JsonTransactionOperation.Delete:
                     {
                         foreach ( var action_was in this.actions )
                         {
                             if ( action_was.ID.Equals( action.ID ) && string.Equals( action_was.Collection, action.Collection, StringComparison.OrdinalIgnoreCase ) )
                             {
-                                if ( action_was.Operation == TransactionOperation.Insert )
+                                if ( action_was.Operation == JsonTransactionOperation.Insert )
                                 {
                                     // Deleting a record inserted in this same transaction just
                                     // removes the insert, so nothing is left to commit. Returning
@@ -150,11 +150,11 @@ namespace Galdezo.JSON.DB
                                     return;
                                 }
 
-                                if ( action_was.Operation == TransactionOperation.Replace )
+                                if ( action_was.Operation == JsonTransactionOperation.Update )
                                 {
                                     // A staged replace becomes a delete of the existing record,
                                     // and its document is dropped.
-                                    action_was.Operation = TransactionOperation.Delete;
+                                    action_was.Operation = JsonTransactionOperation.Delete;
                                     action_was.Document = null;
                                 }
 
@@ -164,6 +164,12 @@ namespace Galdezo.JSON.DB
                             }
                         }
 
+                        this.actions.Add( action );
+                        break;
+                    }
+                default:
+                    {
+                        // Clears, drops and row version marks are kept in order for the commit.
                         this.actions.Add( action );
                         break;
                     }
@@ -211,9 +217,20 @@ namespace Galdezo.JSON.DB
             {
                 if ( string.Equals( action.Collection, collection, StringComparison.OrdinalIgnoreCase ) )
                 {
-                    if ( action.Operation == TransactionOperation.Delete )
+                    if ( action.Operation == JsonTransactionOperation.Delete )
                     {
                         result.Remove( action.ID );
+                        continue;
+                    }
+
+                    if ( action.Operation == JsonTransactionOperation.Clear || action.Operation == JsonTransactionOperation.Drop )
+                    {
+                        result.Clear();
+                        continue;
+                    }
+
+                    if ( action.Operation == JsonTransactionOperation.None )
+                    {
                         continue;
                     }
 
@@ -234,7 +251,7 @@ namespace Galdezo.JSON.DB
                 throw new InvalidOperationException();
             }
 
-            this.database.Commit( this );
+            this.database.CommitTransaction( this );
             // Clearing the database marks the transaction as finished, so a second Commit or
             // Rollback throws and Dispose does nothing.
             this.database = null;
@@ -250,7 +267,7 @@ namespace Galdezo.JSON.DB
                 throw new InvalidOperationException();
             }
 
-            this.database.Rollback( this );
+            this.database.RollbackTransaction( this );
             this.database = null;
         }
 
@@ -258,7 +275,7 @@ namespace Galdezo.JSON.DB
         /// Commit the provided transaction actions.
         /// </summary>
         /// <param name="actions">The transaction actions to commit.</param>
-        internal override void Commit( params JsonTransactionAction[] actions )
+        internal override void Commit( IEnumerable<JsonTransactionAction> actions, bool rowVersion = false )
         {
             foreach ( var action in actions )
             {

@@ -1,7 +1,7 @@
-using Galdezo.JSON;
+using Galdezo.Json;
 using System;
 
-namespace Galdezo.JSON.DB
+namespace Galdezo.Json.Db
 {
     /// <summary>
     /// A transaction action for a transaction.
@@ -19,7 +19,7 @@ namespace Galdezo.JSON.DB
         /// Json field for transaction operation.
         /// </summary>
         [JsonProperty( Name = "o", Required = true )]
-        private TransactionOperation operation;
+        private JsonTransactionOperation operation;
 
         /// <summary>
         /// Gets the collection of this transaction action.
@@ -35,7 +35,7 @@ namespace Galdezo.JSON.DB
         /// <summary>
         /// Gets or sets the operation of this transaction action.
         /// </summary>
-        internal TransactionOperation Operation
+        internal JsonTransactionOperation Operation
         {
             get
             {
@@ -59,7 +59,7 @@ namespace Galdezo.JSON.DB
         {
             // A new id is generated for each insert, so two inserts never share an id.
             this.collection = collection;
-            this.operation = TransactionOperation.Insert;
+            this.operation = JsonTransactionOperation.Insert;
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace Galdezo.JSON.DB
             // The copy constructor takes only the id, so the replace starts without a document
             // until one is assigned.
             this.collection = collection;
-            this.operation = TransactionOperation.Replace;
+            this.operation = JsonTransactionOperation.Update;
         }
 
         /// <summary>
@@ -82,11 +82,23 @@ namespace Galdezo.JSON.DB
         /// <param name="collection">The collection of the data object.</param>
         /// <param name="id">The id of the data object.</param>
         /// <param name="operation">The operation of the transaction action.</param>
-        internal JsonTransactionAction( string collection, Guid id, TransactionOperation operation = TransactionOperation.Delete )
+        internal JsonTransactionAction( string collection, Guid id, JsonTransactionOperation operation = JsonTransactionOperation.Delete )
             : base( id )
         {
             this.collection = collection;
             // Defaults to Delete, which needs only the id and collection.
+            this.operation = operation;
+        }
+
+        /// <summary>
+        /// Constructor for Json transaction action that initializes a collection-wide operation, such as a clear or a row version mark.
+        /// </summary>
+        /// <param name="operation">The operation of the transaction action.</param>
+        /// <param name="collection">The collection the operation applies to.</param>
+        internal JsonTransactionAction( JsonTransactionOperation operation, string collection )
+            : base( Guid.NewGuid() )
+        {
+            this.collection = collection;
             this.operation = operation;
         }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Galdezo.JSON.DB
+namespace Galdezo.Json.Db
 {
     /// <summary>
     /// A transaction for a JSON database.
@@ -26,7 +26,7 @@ namespace Galdezo.JSON.DB
         /// Commit the provided transaction actions.
         /// </summary>
         /// <param name="actions">The transaction actions to commit.</param>
-        internal abstract void Commit( params JsonTransactionAction[] actions );
+        internal abstract void Commit( IEnumerable<JsonTransactionAction> actions, bool rowVersion = false );
 
         /// <summary>
         /// Finalizer for transaction.

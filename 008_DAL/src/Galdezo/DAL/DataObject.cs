@@ -91,13 +91,13 @@ namespace Galdezo.DAL
 		}
 
 		public T Instance<T>(CacheAccess access) where T : DataObject
-			=> (access == CacheAccess.ReadOnly) ? this as T : Instance<T>();
+			=> (access == CacheAccess.Read) ? this as T : Instance<T>();
 
 		////
 
 		public T InstanceSelf<T>(CacheAccess access) where T : DataObject
 		{
-			if (access == CacheAccess.ReadOnly)
+			if (access == CacheAccess.Read)
 			{
 				ObjectState = DataObjectState.ReadOnly;
 				return this as T;

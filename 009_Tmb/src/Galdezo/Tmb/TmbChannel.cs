@@ -9,6 +9,11 @@ namespace Galdezo.Tmb {
     /// </summary>
     public sealed class TmbChannel : IDisposable {
         /// <summary>
+        /// Weight of a channel that carries the answer to a request.
+        /// </summary>
+        public const byte ChannelDefaultResponse = 100;
+
+        /// <summary>
         /// Continuations run asynchronously so that setting State does not run awaiters' code
         /// inline on the thread changing it.
         /// </summary>

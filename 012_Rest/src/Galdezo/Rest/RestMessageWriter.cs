@@ -90,7 +90,7 @@ namespace Galdezo.Rest {
 			DictionaryFormat = DictionaryFormat.Array,
 			EnumFormat = EnumFormat.String,
 			CallConstructor = CallConstructor.IfAvailable,
-			MemberSerialization = MemberSerialization.Default,
+			MemberSerialization = MemberSerialization.OptOut,
 			DateTimeFormat = DateTimeFormat.UnixTimeMilliseconds
 		};
 	}

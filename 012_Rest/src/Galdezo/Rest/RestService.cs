@@ -446,7 +446,7 @@ namespace Galdezo.Rest
                 RestEntry[] values = new RestEntry[1024];
                 foreach (RestEntry entry in resultSet.Entries)
                 {
-                    if (!filter.Match(entry, RestFilterFlags.None))
+                    if (!filter.Match(entry, RestFilterFlags.Default))
                         continue;
 
                     if (!search.Match(entry))
@@ -481,7 +481,7 @@ namespace Galdezo.Rest
 
                 foreach (RestEntry entry in resultSet.Entries)
                 {
-                    if (!filter.Match(entry, RestFilterFlags.None))
+                    if (!filter.Match(entry, RestFilterFlags.Default))
                         continue;
 
                     if (!search.Match(entry))
@@ -557,7 +557,7 @@ namespace Galdezo.Rest
                     return;
                 }
 
-                if (targetType.Type == RestValueType.Value)
+                if (targetType.Type == RestValueType.Simple)
                 {
                     if (!(writer is ResponseStreamTarget))
                         writer.Headers.Add(noCacheHeaders);
@@ -572,7 +572,7 @@ namespace Galdezo.Rest
                     else
                         writer.StatusCode = HttpStatusCode.NoContent;
                 }
-                else if (targetType.Type == RestValueType.Stream)
+                else if (targetType.Type == RestValueType.Entity)
                 {
                     object resource = (target as RestEntry).Resource;
 
@@ -603,7 +603,7 @@ namespace Galdezo.Rest
 
                     writer.ContentType = provider.ContentType ?? (!string.IsNullOrEmpty(fileName) ? MimeTypes.GetMime(fileName).Type : "application/octet-stream");
 
-                    if (context.Method == RestMethodType.Get || context.Method == RestMethodType.Head)
+                    if (context.Method == RestMethodType.GET || context.Method == RestMethodType.HEAD)
                         writer.Headers["Content-Disposition"] = (provider.IsInline(context) ? "inline" : "attachment") + (fileName != null ? "; filename=\"" + fileName + "\"" : "");
 
                     Stream content;
@@ -672,7 +672,7 @@ namespace Galdezo.Rest
                                 writer.Headers.Add(string.Format("Content-Range: bytes {0}-{1}/{2}", startAt, endAt, provider.Length));
                                 writer.ContentLength = rangeLength;
 
-                                if (context.Method != RestMethodType.Get)
+                                if (context.Method != RestMethodType.GET)
                                     return;
 
                                 using (Stream inp = content)
@@ -739,7 +739,7 @@ namespace Galdezo.Rest
                 writer.ContentType = "application/json";
 
                 Stream outputStream = writer.OutputStream;
-                if (targetType == null || targetType.Type == RestValueType.Value || target == null)
+                if (targetType == null || targetType.Type == RestValueType.Simple || target == null)
                 {
                     RestMessageWriter mw = new RestMessageWriter(outputStream);
                     await mw.WriteValueAsync(target).ConfigureAwait(false);
@@ -823,7 +823,7 @@ namespace Galdezo.Rest
 
         private async Task WriteEntriesAsync(HttpRestRequestContext context, RestMappedEntry entry, AnnotationWriter writer, RestEntrySelector selector, RestProperty property)
         {
-            RestResponse result = await this.ExecuteOperationAsync(context, RestMethodType.Get, selector.Path, entry.Resource, null).ConfigureAwait(false);
+            RestResponse result = await this.ExecuteOperationAsync(context, RestMethodType.GET, selector.Path, entry.Resource, null).ConfigureAwait(false);
 
             if (result.Body is AnnotationSet)
             {

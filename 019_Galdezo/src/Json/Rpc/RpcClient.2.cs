@@ -48,8 +48,8 @@ namespace Galdezo.JSON.RPC
         internal static readonly JsonObjectContract _requestContract =
                 new JsonObjectContract
                 {
-                    CallConstructor      = CallConstructor.ParameterizedConstructor, 
-                    DictionaryFormat     = DictionaryFormat.None,
+                    CallConstructor      = CallConstructor.Always, 
+                    DictionaryFormat     = DictionaryFormat.Auto,
                     MemberSerialization  = MemberSerialization.OptOut
                 };
 

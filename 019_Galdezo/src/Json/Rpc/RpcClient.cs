@@ -10,7 +10,7 @@ namespace Galdezo.Json.Rpc
 	/// <summary>Represents a JSON-RPC client.</summary>
 	public abstract class RpcClient	{
 
-		internal static JsonObjectContract _rpcRequestContract = new JsonObjectContract() { PrivateConstructor = true, CallConstructor = CallConstructor.Always, DictionaryFormat = DictionaryFormat.Default, MemberSerialization = MemberSerialization.PublicMembers, DerivedTypes = DerivedTypes.ExactMatch, DateTimeFormat = DateTimeFormat.ISO8601 };
+		internal static JsonObjectContract JsonSerializerOptions = new JsonObjectContract() { PrivateConstructor = true, CallConstructor = CallConstructor.Always, DictionaryFormat = DictionaryFormat.Auto, MemberSerialization = MemberSerialization.OptOut, DerivedTypes = DerivedTypes.ExactMatch, DateTimeFormat = DateTimeFormat.Iso8601 };
 
 		private volatile int _id = 0;
 
@@ -89,7 +89,7 @@ namespace Galdezo.Json.Rpc
 
 		protected async Task HandleMethodAsync(Dictionary<string, object> input)
 		{
-			var request = JsonSerializer.FromJSON<RpcRequest>(input, _rpcRequestContract);
+			var request = JsonSerializer.FromJSON<RpcRequest>(input, JsonSerializerOptions);
 			object result = null;
 			try
 			{
@@ -97,7 +97,7 @@ namespace Galdezo.Json.Rpc
 				if( _service == null)
 					throw new RpcMethodNotFoundException(request.Method);
 
-				result = await _service._execute(this, request).ConfigureAwait(false);
+				result = await _service.Invoker(this, request).ConfigureAwait(false);
 
 				if (request.ID != null)
 				{
@@ -263,8 +263,8 @@ namespace Galdezo.Json.Rpc
 
 		internal RpcClientOptions(RpcListener listener)
 		{
-			this.exceptions = listener.exceptions;
-			this.CancellationToken = listener.cancellationToken;
+			this.exceptions = listener.ErrorTypes;
+			this.CancellationToken = listener.FinishToken;
 		}
 	}
 }

@@ -56,7 +56,7 @@ namespace Galdezo.Json.Rpc
 		/// <summary>
 		/// Constructs a new <see cref="RpcClientStream"/> for a connection instantiated by a <see cref="RpcListener"/>.
 		/// </summary>
-		protected RpcClientStream(int connectionId, RpcListener listener) : base(listener.Service, new RpcClientOptions(listener))
+		protected RpcClientStream(int connectionId, RpcListener listener) : base(listener.Invoker, new RpcClientOptions(listener))
 		{
 			state = (int) RpcConnectionState.Connecting;
 			this.id = connectionId;
@@ -94,7 +94,7 @@ namespace Galdezo.Json.Rpc
 						continue;
                     }
 
-					RpcResponse response = JsonSerializer.FromJSON<RpcResponse>(data, serializerOptions);
+					RpcResponse response = JsonSerializer.FromJSON<RpcResponse>(data, JsonSerializerOptions);
 					TaskCompletionSource<RpcResponse> tcs;
 					lock (this.requests)
 					{
@@ -102,9 +102,9 @@ namespace Galdezo.Json.Rpc
 					}
 
 					if (tcs == null)
-						return;
+						continue;
 
-					tcs.SetResult(response);
+					tcs.TrySetResult(response);
                 }
 			}
 			catch (Exception)
@@ -175,7 +175,7 @@ namespace Galdezo.Json.Rpc
 			this.writer = null;
 			this.semaphore.Release();
 
-			this.listener?.OnDisconnected(this);
+			this.listener?.Disconnect(this);
 
 			List<TaskCompletionSource<RpcResponse>> tcs;
 			lock (this.requests)
@@ -194,12 +194,12 @@ namespace Galdezo.Json.Rpc
 			this.OnDisconnected(EventArgs.Empty);
 		}
 
-		internal override T CallMethod<T>(RpcRequest request, int timeout)
+		internal override T __impl__SendRequest<T>(RpcRequest request, int timeout)
 		{
-			return this.CallMethodAsync<T>(request, timeout).GetAwaiter().GetResult();
+			return this.__impl__SendRequestAsync<T>(request, timeout).GetAwaiter().GetResult();
 		}
 
-		internal override async Task<T> CallMethodAsync<T>(RpcRequest request, int timeout)
+		internal override async Task<T> __impl__SendRequestAsync<T>(RpcRequest request, int timeout)
 		{
 			TaskCompletionSource<RpcResponse> task = null;
 			if (request.ID.HasValue)
@@ -221,7 +221,7 @@ namespace Galdezo.Json.Rpc
 						if (this.writer == null)
 							throw new RpcDisconnectedException();
 
-						await JsonSerializer.ToStreamAsync(request, this.writer, serializerOptions).ConfigureAwait(false);
+						await JsonSerializer.ToStreamAsync(request, this.writer, JsonSerializerOptions).ConfigureAwait(false);
 					}
 					finally
 					{
@@ -281,7 +281,7 @@ namespace Galdezo.Json.Rpc
 					{
 						return JsonSerializer.FromJSON<T>(
 							response.Result,
-							serializerOptions
+							JsonSerializerOptions
 						);
 					}
 					catch (JsonException e)
@@ -302,7 +302,7 @@ namespace Galdezo.Json.Rpc
 			return default;
 		}
 
-		internal override async Task CallNotificationAsync(RpcResponse response)
+		internal override async Task __impl__SendResponseAsync(RpcResponse response)
 		{
 			try
 			{
@@ -312,7 +312,7 @@ namespace Galdezo.Json.Rpc
 					if (writer == null)
 						return;
 
-					await JsonSerializer.ToStreamAsync(response, this.writer, serializerOptions)
+					await JsonSerializer.ToStreamAsync(response, this.writer, JsonSerializerOptions)
 						.ConfigureAwait(false);
 				}
 				finally

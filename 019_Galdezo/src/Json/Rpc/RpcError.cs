@@ -21,7 +21,7 @@ namespace Galdezo.Json.Rpc
 		/// <summary>
 		/// Additional information that contains more details about the error.
 		/// </summary>
-		[JsonProperty(Name = "data", Ignore = IgnoreCondition.WhenDefault)]
+		[JsonProperty(Name = "data", Ignore = IgnoreCondition.IfDefaultValue)]
 		public Dictionary<string, object> Data { get; private set; }
 
 		public RpcError()

@@ -1,4 +1,4 @@
-namespace Galdezo.JSON.RPC
+namespace Galdezo.Json.Rpc
 {
 	/// <summary>
 	/// List of RPC error codes

@@ -25,6 +25,10 @@ namespace Galdezo.Json.Rpc
 
 		private int code;
 
+		private readonly Dictionary<string, object> data = new Dictionary<string, object>();
+
+		public override System.Collections.IDictionary Data => this.data;
+
 		public int Code
 		{
 			get => this.code;

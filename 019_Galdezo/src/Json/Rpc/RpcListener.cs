@@ -17,12 +17,12 @@ namespace Galdezo.Json.Rpc
         internal readonly Dictionary<int, Type> ErrorTypes = new Dictionary<int, Type>(4);
         private readonly CancellationTokenSource Finish = new CancellationTokenSource();
         internal readonly CancellationToken FinishToken;
-        internal readonly RpcInvoker Invoker;
+        internal readonly RpcServiceHandler Invoker;
         private int timeout = 60000;
 
         internal RpcListener(RpcService service)
         {
-            Invoker = new RpcInvoker(service);
+            Invoker = new RpcServiceHandler(service);
             FinishToken = Finish.Token;
         }
 

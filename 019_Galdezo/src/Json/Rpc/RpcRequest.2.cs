@@ -9,9 +9,9 @@ namespace Galdezo.JSON.RPC
     {
         [JsonProperty(Name = "jsonrpc", Required = true)]                   public String Version                { get { return "2.0"; } } 
         [JsonProperty(Name = "method", Required = true)]                    public String Method                 { get; private set; }
-        [JsonProperty(Name = "params", Ignore = IgnoreCondition.OnlyNull)]
+        [JsonProperty(Name = "params", Ignore = IgnoreCondition.WhenNull)]
                                                                             public Object Parameters             { get; private set; }
-        [JsonProperty(Name = "id", Ignore = IgnoreCondition.OnlyNull)]      public Nullable<Int32> ID            { get; private set; }
+        [JsonProperty(Name = "id", Ignore = IgnoreCondition.WhenNull)]      public Nullable<Int32> ID            { get; private set; }
 
         public RpcRequest() { }
 

@@ -19,13 +19,13 @@ namespace Galdezo.Json.Rpc
         /// <summary>
         /// Optional. Array or Map of parameters to give to Method.
         /// </summary>
-        [JsonProperty("params", Ignore = IgnoreCondition.WhenNotSet)]
+        [JsonProperty("params", Ignore = IgnoreCondition.WhenNull)]
         public object Parameters { get; private set; }
 
         /// <summary>
         /// Optional. ID of the request and response.
         /// </summary>
-        [JsonProperty("id", Ignore = IgnoreCondition.WhenNotSet)]
+        [JsonProperty("id", Ignore = IgnoreCondition.WhenNull)]
         public int? ID { get; private set; }
 
         /// <summary>

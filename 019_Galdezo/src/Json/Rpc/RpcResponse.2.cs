@@ -6,9 +6,9 @@ namespace Galdezo.JSON.RPC
     class RpcResponse
     {
         [JsonProperty(Name = "jsonrpc", Required = true)]                   public String Version                { get { return "2.0"; } } 
-        [JsonProperty(Name = "result", Ignore = IgnoreCondition.OnlyNull)] 
+        [JsonProperty(Name = "result", Ignore = IgnoreCondition.WhenNull)] 
                                                                             public Object Result                 { get; private set; }
-        [JsonProperty(Name = "error", Ignore = IgnoreCondition.OnlyNull)]   public RpcError Error                { get; private set; }
+        [JsonProperty(Name = "error", Ignore = IgnoreCondition.WhenNull)]   public RpcError Error                { get; private set; }
         [JsonProperty(Name = "id", Required = true)]                        public Int32 ID                      { get; private set; }
 
         public RpcResponse() { }

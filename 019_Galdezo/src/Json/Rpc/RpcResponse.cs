@@ -13,14 +13,14 @@ namespace Galdezo.Json.Rpc
         /// Optional. this is the result of the called method.
         /// Must be null, if <see cref="Error"/> is set.
         /// </summary>
-        [JsonProperty("result", Ignore = IgnoreCondition.WhenNotSet)]
+        [JsonProperty("result", Ignore = IgnoreCondition.WhenNull)]
         public object Result { get; private set; }
 
         /// <summary>
         /// Optional. If the method has no return value, this should be set to null.
         /// Must be null, if <see cref="Result"/> is set.
         /// </summary>
-        [JsonProperty("error", Ignore = IgnoreCondition.WhenNotSet)]
+        [JsonProperty("error", Ignore = IgnoreCondition.WhenNull)]
         public RpcError Error { get; private set; }
 
         /// <summary>

@@ -80,7 +80,7 @@ namespace Galdezo.Cache
 			}
 		}
 
-		private volatile uint _lastRefreshTicks;
+		private long _lastRefreshTicks;
 		private HashSet<T> _cacheContainer = new HashSet<T>();
 		private readonly ReaderWriterLockSlim _cacheLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
 		private Task _updateTask;
@@ -102,7 +102,7 @@ namespace Galdezo.Cache
 		/// </summary>
 		public bool Refresh { get { return Cache.CacheTicker.HasElapsed(_lastRefreshTicks, _refreshInterval); } }
 
-		internal override bool Stale { get { return Expired; } }
+		protected internal override bool Dirty { get { return Expired; } }
 
 		/// <summary>
 		/// The cached items after synchronizing when needed
@@ -158,14 +158,13 @@ namespace Galdezo.Cache
 			_refreshInterval = refreshIntervalInMs;
 			_expirationInterval = expiresAfter * 1000;
 			_staleTimeout = refreshIntervalInMs + staleTimeInMs;
-			_lastRefreshTicks = CacheTicker.Current - (uint)_staleTimeout - 1;
-			CacheInstance.Register(this);
+			_lastRefreshTicks = CacheTicker.Current - _staleTimeout - 1;
 		}
 
 		/// <summary>
 		/// If the cache has expired remove it from memory
 		/// </summary>
-		internal override void Cleanup()
+		protected internal override void Maintenance()
 		{
 			lock (_cacheLock)
 			{

@@ -52,6 +52,40 @@ namespace Galdezo.Cache {
         }
 
         /// <summary>
+        /// Constructs a new cache provider on a synchronous fetch callback, with the default options.
+        /// </summary>
+        public CacheProvider(FetchCallback fetch) : this(fetch, (Options)null) {
+        }
+
+        /// <summary>
+        /// Constructs a new cache provider on a synchronous fetch callback; expiry is in seconds, the other intervals in milliseconds.
+        /// </summary>
+        public CacheProvider(object context, FetchCallback fetch, int refreshIntervalInMs, int cleaninterval)
+            : this(context, fetch, refreshIntervalInMs, cleaninterval, 1000) {
+        }
+
+        /// <summary>
+        /// Constructs a new cache provider on a synchronous fetch callback; expiry is in seconds, the other intervals in milliseconds.
+        /// </summary>
+        public CacheProvider(object context, FetchCallback fetch, int refreshIntervalInMs, int cleaninterval, int timeout)
+            : this(fetch, new Options { Context = context, RefreshInterval = TimeSpan.FromMilliseconds(refreshIntervalInMs), Expires = TimeSpan.FromSeconds(cleaninterval), StaleTime = TimeSpan.FromMilliseconds(timeout) }) {
+        }
+
+        /// <summary>
+        /// Constructs a new cache provider on a synchronous fetch callback, timed by a <see cref="CachePolicy"/>.
+        /// </summary>
+        public CacheProvider(FetchCallback fetch, CachePolicy policy)
+            : this(fetch, new Options { RefreshInterval = policy.Refresh, StaleTime = policy.Stale, Expires = policy.Expires }) {
+        }
+
+        /// <summary>
+        /// Constructs a new cache provider on a synchronous fetch callback.
+        /// </summary>
+        public CacheProvider(FetchCallback fetch, Options options)
+            : this((context, key, value) => Task.FromResult(fetch(key, value)), options) {
+        }
+
+        /// <summary>
         /// Options for constructing a new <see cref="CacheProvider{TKey, TValue}"/>.
         /// </summary>
         /// <seealso cref="CacheProvider{TKey, TValue}.CacheProvider(FetchCallbackAsync, Options)"/>

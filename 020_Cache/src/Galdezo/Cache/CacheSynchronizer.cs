@@ -188,6 +188,11 @@ namespace Galdezo.Cache
             /* overload */
         }
 
+        public CacheSynchronizer(SynchronizeCallback sync, Options options) : this(new CallbackInvoker { callback = sync }.InvokeAsync, options)
+        {
+            /* overload */
+        }
+
         public CacheSynchronizer(SynchronizeCallbackAsync sync) : this(sync, new Options())
         {
             /* overloaded constructor */

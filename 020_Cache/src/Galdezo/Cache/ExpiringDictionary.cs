@@ -14,7 +14,7 @@ namespace Galdezo.Cache
 	{
 		private class CachedValue
 		{
-			internal uint AccessTick;
+			internal long AccessTick;
 			internal TValue Value;
 
 			internal CachedValue(TValue value)
@@ -35,13 +35,12 @@ namespace Galdezo.Cache
 		public ExpiringDictionary(int retentionTime)
 		{
 			_ticksTillExpired = retentionTime * 1000;
-			CacheInstance.Register(this);
 		}
 
 		/// <summary>
 		/// Delete all the cached values that have reached their retention time
 		/// </summary>
-		internal override void Cleanup()
+		protected internal override void Maintenance()
 		{
 			int cacheSize;
 

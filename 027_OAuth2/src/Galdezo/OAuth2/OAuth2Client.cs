@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace Galdezo.OAuth2
 {
-    public sealed class OAuth2Client
+    public sealed partial class OAuth2Client
     {
         private readonly String clientId;
         private readonly String clientSecret;

@@ -12,7 +12,7 @@ namespace Galdezo.OAuth2
         [JsonProperty(Name = "error_description")]
         public String description;
 
-        [JsonProperty(Name="error_trace", Ignore = IgnoreCondition.Serialization)]
+        [JsonProperty(Name="error_trace", Ignore = IgnoreCondition.WhenWriting)]
         public String trace;
 
         internal OAuth2Error()

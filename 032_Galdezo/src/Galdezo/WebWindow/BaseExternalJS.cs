@@ -53,7 +53,7 @@ namespace Galdezo.WebWindow
 		protected readonly JsonObjectContract contract = new JsonObjectContract
 		{
 			CallConstructor = CallConstructor.Always,
-			MemberSerialization = MemberSerialization.Public,
+			MemberSerialization = MemberSerialization.OptOut,
 			NameConversion = JsonNameConverter.StrictCamelBack
 		};
 	}

@@ -581,7 +581,7 @@ namespace Galdezo.Citrix
 			http.CookieContainer.Add(Cookies);
 
 			// Send request
-			var poststream = Encoding.UTF8.GetBytes("{\"getRequest\":" + details.ToString());
+			var poststream = Encoding.UTF8.GetBytes("{\"getRequest\":\"" + details.ToString() + "\"}");
 			http.ContentLength = poststream.Length;
 
 			using (var writer = http.GetRequestStream())

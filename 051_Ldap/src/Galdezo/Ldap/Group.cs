@@ -10,10 +10,10 @@ namespace Galdezo.Ldap {
 		}
 
 		internal Group(SearchResultEntry entry, AttributeNameMap names) : base(entry.DistinguishedName, DirectoryObjectType.Group) {
-			this.ID = entry.Attributes[names.GroupAttributes.ObjectGUID]?.Count > 0 ? (entry.Attributes[names.GroupAttributes.ObjectGUID][0].GetType() == typeof(byte[]) ? new Guid((byte[]) entry.Attributes[names.GroupAttributes.ObjectGUID][0]) : Guid.Parse(entry.Attributes[names.GroupAttributes.ObjectGUID][0].ToString())) : Guid.Empty;
-			this.Name = entry.Attributes[names.GroupAttributes.Name]?.Count > 0 ? entry.Attributes[names.GroupAttributes.Name][0].ToString() : null;
-			this.DisplayName = entry.Attributes[names.GroupAttributes.DisplayName]?.Count > 0 ? entry.Attributes[names.GroupAttributes.DisplayName][0].ToString() : null;
-			this.Description = names.GroupAttributes.Description != null && entry.Attributes[names.GroupAttributes.Description]?.Count > 0 ? entry.Attributes[names.GroupAttributes.Description][0].ToString() : null;
+			this.ID = entry.Attributes[names.GroupAttributes.GroupObjectGuidAttribute]?.Count > 0 ? (entry.Attributes[names.GroupAttributes.GroupObjectGuidAttribute][0].GetType() == typeof(byte[]) ? new Guid((byte[]) entry.Attributes[names.GroupAttributes.GroupObjectGuidAttribute][0]) : Guid.Parse(entry.Attributes[names.GroupAttributes.GroupObjectGuidAttribute][0].ToString())) : Guid.Empty;
+			this.Name = entry.Attributes[names.GroupAttributes.GroupNameAttribute]?.Count > 0 ? entry.Attributes[names.GroupAttributes.GroupNameAttribute][0].ToString() : null;
+			this.DisplayName = entry.Attributes[names.GroupAttributes.GroupDisplayNameAttribute]?.Count > 0 ? entry.Attributes[names.GroupAttributes.GroupDisplayNameAttribute][0].ToString() : null;
+			this.Description = names.GroupAttributes.GroupDescriptionAttribute != null && entry.Attributes[names.GroupAttributes.GroupDescriptionAttribute]?.Count > 0 ? entry.Attributes[names.GroupAttributes.GroupDescriptionAttribute][0].ToString() : null;
 		}
 
 		public string Description {

@@ -13,11 +13,11 @@ namespace Galdezo.Ldap {
 			if (id == null) {
 				throw new ArgumentNullException(@"id");
 			}
-			return this.client.GetObject(DirectoryObjectType.Group, id, Array.Empty<string>()) as Group;
+			return this.client.Get(DirectoryObjectType.Group, id, Array.Empty<string>()) as Group;
 		}
 
 		public IEnumerable<Group> List() {
-			foreach (DirectoryObject directoryObject in this.client.GetObjects(DirectoryObjectType.Group, Array.Empty<string>())) {
+			foreach (DirectoryObject directoryObject in this.client.List(DirectoryObjectType.Group, Array.Empty<string>())) {
 				yield return (Group) directoryObject;
 			}
 		}
@@ -45,7 +45,7 @@ namespace Galdezo.Ldap {
 			if (id == null) {
 				throw new ArgumentNullException(@"id");
 			}
-			return this.client.GetMemberships(DirectoryObjectType.Group, id, recursive);
+			return this.client.Memberships(DirectoryObjectType.Group, id, recursive);
 		}
 	}
 }

@@ -20,7 +20,7 @@ namespace Galdezo.Ldap {
 		internal User(
 			System.DirectoryServices.Protocols.SearchResultEntry result,
 			AttributeNameMap attributes
-		) : base(result.DistinguishedName, DirectoryObjectType.Group) {
+		) : base(result.DistinguishedName, DirectoryObjectType.User) {
 			ID = result.Attributes[attributes.UserAttributes.ObjectGuidAttribute]?.Count > 0 ?
 				result.Attributes[attributes.UserAttributes.ObjectGuidAttribute][0].GetType() == typeof(byte[]) ?
 					new Guid((byte[])result.Attributes[attributes.UserAttributes.ObjectGuidAttribute][0]) :

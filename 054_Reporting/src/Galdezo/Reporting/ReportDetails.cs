@@ -2,7 +2,7 @@ using System;
 
 namespace Galdezo.Reporting {
 
-	[Galdezo.Rest.RestResource(Type = Galdezo.Rest.RestResourceType.Model)]
+	[Galdezo.Rest.RestResource(Type = Galdezo.Rest.RestResourceType.Complex)]
 	public class ReportDetails {
 
 		[Galdezo.Rest.RestProperty]

@@ -33,7 +33,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 					return;
 				}
 
-				var zone = Database.System.Zones.Resolve(httpRequest.Url.Host, Cache.CacheBehavior.MediumTerm);
+				var zone = Database.System.Zones.Resolve(httpRequest.Url.Host, Cache.CacheBehavior.Valid);
 				if (zone == null || !Guid.TryParse(httpRequest.Url.AbsolutePath.Substring(path.Length), out Guid agentId))
 				{
 					ShowError(HttpStatusCode.NotFound, httpResponse);
@@ -41,7 +41,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 				}
 				using (new EnvironmentScope(EnvironmentContextToken.Create(zone, Database.Server, null)))
 				{
-					var agent = zone.Agents.Get(agentId, Cache.CacheBehavior.MemoryOnly);
+					var agent = zone.Agents.Get(agentId, Cache.CacheBehavior.Valid);
 					if (agent == null)
 					{
 						ShowError(HttpStatusCode.NotFound, httpResponse);

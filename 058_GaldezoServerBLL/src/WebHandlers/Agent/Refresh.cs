@@ -55,8 +55,8 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 			var package3Cache = package3Caches.GetOrAdd(package.ID, () => new Package3CacheSet()).caches[index];
 			if (package3Cache.packageDependencies != null && package3Cache.versionOne != null && package.ObjectVersion == package3Cache.packageVersion && snapshot.ObjectVersion == package3Cache.snapshotVersion && snapshot.ID.Equals(package3Cache.versionOne.version.id)) { dependencies = package3Cache.packageDependencies; return package3Cache.Get(refresh.clientVersion); }
 			lock (package3Cache._lock) { if (package3Cache.packageDependencies != null && package3Cache.versionOne != null && package.ObjectVersion == package3Cache.packageVersion && snapshot.ObjectVersion == package3Cache.snapshotVersion && snapshot.ID.Equals(package3Cache.versionOne.version.id)) { dependencies = package3Cache.packageDependencies; return package3Cache.Get(refresh.clientVersion); }
-				HashSet<Guid> dependenciesSet = new HashSet<Guid>(); foreach (Package d in snapshot.GetPackageDependencies(true, CacheBehavior.None)) { dependenciesSet.Add(d.ID); }
-				package3Cache.packageVersion = package.ObjectVersion; package3Cache.snapshotVersion = snapshot.ObjectVersion; package3Cache.versionOne = CreatePackage3(new RefreshHelper(minimumVersionInsight), package, snapshot, stage, CacheBehavior.None); package3Cache.versionTwo = CreatePackage3(new RefreshHelper(minimumVersionPackageEvent), package, snapshot, stage, CacheBehavior.None); package3Cache.packageDependencies = dependencies = dependenciesSet.Count == 0 ? emptyGuid : dependenciesSet.ToArray(); return package3Cache.Get(refresh.clientVersion);
+				HashSet<Guid> dependenciesSet = new HashSet<Guid>(); foreach (Package d in snapshot.GetPackageDependencies(true, CacheBehavior.Default)) { dependenciesSet.Add(d.ID); }
+				package3Cache.packageVersion = package.ObjectVersion; package3Cache.snapshotVersion = snapshot.ObjectVersion; package3Cache.versionOne = CreatePackage3(new RefreshHelper(minimumVersionInsight), package, snapshot, stage, CacheBehavior.Default); package3Cache.versionTwo = CreatePackage3(new RefreshHelper(minimumVersionPackageEvent), package, snapshot, stage, CacheBehavior.Default); package3Cache.packageDependencies = dependencies = dependenciesSet.Count == 0 ? emptyGuid : dependenciesSet.ToArray(); return package3Cache.Get(refresh.clientVersion);
             }
         }
 
@@ -179,13 +179,13 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 
 			if (filterCollection == null) { return f; }
 
-			foreach (Galdezo.Server.BLL.FilterSet set in filterCollection.Sets.List(behavior, CacheAccess.None))
+			foreach (Galdezo.Server.BLL.FilterSet set in filterCollection.Sets.List(behavior, CacheAccess.Default))
 			{
 				Galdezo.API.Server.V2.Common.FilterSet cf = new Galdezo.API.Server.V2.Common.FilterSet
 				{
 					filters = new List<Galdezo.API.Server.V2.Common.Filter>()
 				};
-				foreach (Galdezo.Server.BLL.Filter filter in set.Filters.List(behavior, CacheAccess.None)) { cf.filters.Add(GetFilter(refresh, filter, behavior)); }
+				foreach (Galdezo.Server.BLL.Filter filter in set.Filters.List(behavior, CacheAccess.Default)) { cf.filters.Add(GetFilter(refresh, filter, behavior)); }
 				if (cf.filters.Count > 0) { f.filterSets.Add(cf); }
 			}
 
@@ -412,12 +412,12 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 				offline = package.Offline,
 				type = package.Type,
 				attributes = new List<Galdezo.API.Server.V2.Common.EntityAttribute>(),
-				variables = GetVariableSet(refresh, snapshot.Variables.List(false, behavior, CacheAccess.None)),
+				variables = GetVariableSet(refresh, snapshot.Variables.List(false, behavior, CacheAccess.Default)),
 				filters = GetFilters(refresh, snapshot.Filters, behavior),
 				actionSets = new List<Galdezo.API.Server.V2.Common.ActionSet>(),
 			};
 
-			foreach (var actionSet in GetActionSets(snapshot.ActionSets.List(behavior, CacheAccess.None)))
+			foreach (var actionSet in GetActionSets(snapshot.ActionSets.List(behavior, CacheAccess.Default)))
             {
 				if (!actionSet.Enabled) { continue; }
 				Galdezo.API.Server.V2.Common.ActionSet apiSet = new Galdezo.API.Server.V2.Common.ActionSet
@@ -430,10 +430,10 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 					frequency = actionSet.Frequency,
 					ignoreError = (actionSet.Process & ActionSetProcess.IgnoreError) > 0,
 					singleAction = (actionSet.Process & ActionSetProcess.SingleAction) > 0,
-					attributes = GetAttributes(refresh, actionSet.Attributes.List(behavior, CacheAccess.None)),
+					attributes = GetAttributes(refresh, actionSet.Attributes.List(behavior, CacheAccess.Default)),
 					filters = GetFilters(refresh, actionSet.Filters, behavior)
 				};
-				foreach (var action in GetActions(actionSet.Actions.List(behavior, CacheAccess.None)))
+				foreach (var action in GetActions(actionSet.Actions.List(behavior, CacheAccess.Default)))
 				{
 					if (!action.Enabled) { continue; }
 					Galdezo.API.Server.V2.Common.Action acts = new Galdezo.API.Server.V2.Common.Action
@@ -444,7 +444,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 						data = JsonSerializer.ToString(action.Settings),
 						ignoreError = action.IgnoreErrors,
 						context = action.Context,
-						attributes = GetAttributes(refresh, action.Attributes.List(behavior, CacheAccess.None)),
+						attributes = GetAttributes(refresh, action.Attributes.List(behavior, CacheAccess.Default)),
 						filters = GetFilters(refresh, action.Filters, behavior)
 					};
 					apiSet.actions.Add(acts);
@@ -543,7 +543,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 			var inventoryDevice = (Device)null;
             EnvironmentContextToken token = environment as EnvironmentContextToken;
 
-            using (new CacheScope(CacheBehavior.None, CacheAccess.Read, QueryOptions.None)) { HashSet<string> newlyLaunched = new HashSet<string>();
+            using (new CacheScope(CacheBehavior.Default, CacheAccess.Read, QueryOptions.None)) { HashSet<string> newlyLaunched = new HashSet<string>();
 				try
 				{
 					var req = JsonSerializer.FromStream<RefreshRequest>(request.InputStream);
@@ -589,7 +589,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 						else if (req.user != null)
 						{
 							if (userSession == null || !zone.ID.Equals(((Zone)userSession.Parent).ID)) { throw new FaultException(FaultCode.AccessDenied, "Invalid user session."); }
-							if (!EnvironmentContextToken.Get(request, userSession, false, CacheBehavior.BypassWrite).Authorized(zone, typeof(Device), "Register")) { throw new FaultException(FaultCode.AccessDenied, "Not authorized to register devices."); }
+							if (!EnvironmentContextToken.Get(request, userSession, false, CacheBehavior.Bypass).Authorized(zone, typeof(Device), "Register")) { throw new FaultException(FaultCode.AccessDenied, "Not authorized to register devices."); }
 						}
 						else { throw new FaultException(FaultCode.DeviceRequired); }
 
@@ -642,7 +642,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 						if (req.flags.HasFlag(RefreshFlags.Settings_Device))
 						{
 							res.device.settings = new List<RefreshSetting>();
-							foreach (Galdezo.Server.BLL.Setting setting in inventoryDevice.Settings.List(CacheBehavior.None, CacheAccess.Read))
+							foreach (Galdezo.Server.BLL.Setting setting in inventoryDevice.Settings.List(CacheBehavior.Default, CacheAccess.Read))
 							{
 								res.device.settings.Add(new RefreshSetting { id = setting.ID, value = setting.Value });
 							}
@@ -651,7 +651,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 						if (req.flags.HasFlag(RefreshFlags.Deployments))
                         {
 							res.device.deployments = new List<RefreshDeploymentResponse>();
-							foreach (DeploymentItem deploy in DeploymentAssignments.GetDeployments(token, CacheBehavior.BypassWrite))
+							foreach (DeploymentItem deploy in DeploymentAssignments.GetDeployments(token, CacheBehavior.Bypass))
 							{
 								res.device.deployments.Add(new RefreshDeploymentResponse { name = deploy.Deployment.Name, description = deploy.Deployment.Description, packageId = deploy.Deployment.ID, stage = deploy.Stage });
 								dep.Add(deploy.Package.ID + "@" + (int)deploy.Stage, deploy.Package);
@@ -663,14 +663,14 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 						if (req.flags.HasFlag(RefreshFlags.Events))
 						{
 							res.device.events = new List<RefreshEventResponse>();
-							foreach (PackageEntitlement p in PackageEntitlements.Get(token, CacheBehavior.BypassWrite))
+							foreach (PackageEntitlement p in PackageEntitlements.Get(token, CacheBehavior.Bypass))
 							{
 								if (p.Publish == 1) { continue; }
 
 								if (PackageEventNotSupported(refresh, p.Event)) { continue; }
-								var package = Entities.Get<Package>(token.Elevated, p.ID, CacheBehavior.None, CacheAccess.Read);
+								var package = Entities.Get<Package>(token.Elevated, p.ID, CacheBehavior.Default, CacheAccess.Read);
 								if (package == null || !package.Enabled) { continue; }
-								var packageSnapshot = package.Snapshots.Select(token.Elevated, p.Stage, CacheBehavior.None, CacheAccess.Read);
+								var packageSnapshot = package.Snapshots.Select(token.Elevated, p.Stage, CacheBehavior.Default, CacheAccess.Read);
 								if (packageSnapshot == null) { continue; }
 								res.device.events.Add(new RefreshEventResponse { entityId = p.ID, entityType = EntityType.PackageEntitlement, delay = 0, type = p.Event, order = package.Priority, data = JsonSerializer.ToString(new Dictionary<string, object> { { "action", (int)GetActionSetType(refresh, p.Action) }, { "type", (int)packageSnapshot.Type }, { "path", string.Equals(p.ShortcutID, "00000000-0000-0000-0000-000000000000", StringComparison.OrdinalIgnoreCase) ? null : p.ShortcutID } }) });
 
@@ -684,7 +684,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 						if (req.flags.HasFlag(RefreshFlags.Credentials))
 						{
 							res.device.credentials = new List<RefreshCredentialResponse>();
-							foreach (Credential credential in zone.Credentials.List(token.Elevated, CacheBehavior.BypassWrite, CacheAccess.None))
+							foreach (Credential credential in zone.Credentials.List(token.Elevated, CacheBehavior.Bypass, CacheAccess.Default))
 							{
 								if (credential.Type == Galdezo.Server.BLL.CredentialType.Static)
 								{
@@ -815,7 +815,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 							if (req.flags.HasFlag(RefreshFlags.Settings_User))
 							{
 								res.user.settings = new List<RefreshSetting>();
-								foreach (Galdezo.Server.BLL.Setting setting in userEnvironment.Workspace.Settings.List(CacheBehavior.None, CacheAccess.Read))
+								foreach (Galdezo.Server.BLL.Setting setting in userEnvironment.Workspace.Settings.List(CacheBehavior.Default, CacheAccess.Read))
 								{
 									res.user.settings.Add(new RefreshSetting { id = setting.ID, value = setting.Value });
 								}
@@ -824,7 +824,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 							if (req.flags.HasFlag(RefreshFlags.Teams))
 							{
 								res.user.teams = new List<ResponseUserTeam>();
-								foreach (var team in userEnvironment.Workspace.Teams.List(CacheBehavior.BypassWrite, CacheAccess.Read))
+								foreach (var team in userEnvironment.Workspace.Teams.List(CacheBehavior.Bypass, CacheAccess.Read))
 								{
 									res.user.teams.Add(new ResponseUserTeam
 									{
@@ -846,7 +846,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 									{
 										try
 										{
-											var credential = userEnvironment.Workspace.Credentials.Get(credentialRequest.credentialId, CacheBehavior.Bypass, CacheAccess.Write);
+											var credential = userEnvironment.Workspace.Credentials.Get(credentialRequest.credentialId, CacheBehavior.Bypass, CacheAccess.ReadWrite);
 											if (credentialRequest.password == null)
 											{
 												if (credential.IsConfigured) { credential.Delete(userEnvironment); }
@@ -871,7 +871,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 								{
 									if (workspaceCredential.IsConfigured)
 									{
-										var cred = zone.Credentials.Get(userEnvironment.Elevated, workspaceCredential.ID, CacheBehavior.BypassWrite, CacheAccess.Read) as CredentialTemplate;
+										var cred = zone.Credentials.Get(userEnvironment.Elevated, workspaceCredential.ID, CacheBehavior.Bypass, CacheAccess.Read) as CredentialTemplate;
 										if (cred != null && cred.Verify == CredentialVerify.IdentitySource && !workspaceCredential.Verify(userEnvironment))
 										{
 											try { workspaceCredential.Delete(userEnvironment.Elevated); continue; }
@@ -895,7 +895,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 							Dictionary<Guid, Package> itemPackages = new Dictionary<Guid, Package>(32);
 							if (req.flags.HasFlag(RefreshFlags.Events_Package | RefreshFlags.Items))
 							{
-								foreach (var item in userEnvironment.Workspace.Items.List(userEnvironment, req.version >= minimumVersionPackage3, CacheBehavior.BypassWrite, CacheAccess.Read))
+								foreach (var item in userEnvironment.Workspace.Items.List(userEnvironment, req.version >= minimumVersionPackage3, CacheBehavior.Bypass, CacheAccess.Read))
 								{
 									items.Add(item.ID, item);
 									itemPackages[item.PackageID] = item.Entity;
@@ -905,14 +905,14 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 							if (req.flags.HasFlag(RefreshFlags.Events_Package))
 							{
 								res.user.events = new List<RefreshEventResponse>();
-								foreach (PackageEntitlement p in PackageEntitlements.Get(userEnvironment, CacheBehavior.BypassWrite))
+								foreach (PackageEntitlement p in PackageEntitlements.Get(userEnvironment, CacheBehavior.Bypass))
 								{
 									if (PackageEventNotSupported(refresh, p.Event)) { continue; }
 
 									Package package = null; if (itemPackages.TryGetValue(p.ID, out Package itemPackage)) { package = itemPackage; }
-									else if (p.Publish == 3 || p.Publish == 0) { package = zone.Packages.Get(token.Elevated, p.ID, CacheBehavior.None, CacheAccess.Read); }
+									else if (p.Publish == 3 || p.Publish == 0) { package = zone.Packages.Get(token.Elevated, p.ID, CacheBehavior.Default, CacheAccess.Read); }
 									if (package == null || !package.Enabled) { continue; }
-									PackageSnapshot packageSnapshot = package.Snapshots.Select(token.Elevated, p.Stage, CacheBehavior.None, CacheAccess.Read);
+									PackageSnapshot packageSnapshot = package.Snapshots.Select(token.Elevated, p.Stage, CacheBehavior.Default, CacheAccess.Read);
 									
 									if (packageSnapshot == null) { continue; }
 									
@@ -929,7 +929,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 
 							if (req.flags.HasFlag(RefreshFlags.Items))
 							{
-								PackageEvent pkgEvent = userEnvironment.Workspace.Settings.GetValue<PackageEvent>("WorkspaceItemPackageEvent", CacheBehavior.None);
+								PackageEvent pkgEvent = userEnvironment.Workspace.Settings.GetValue<PackageEvent>("WorkspaceItemPackageEvent", CacheBehavior.Default);
 								if (PackageEventNotSupported(refresh, pkgEvent)) { pkgEvent = PackageEvent.GaldezoLogon; }
 
 								res.user.items = new List<RefreshWorkspaceItemResponse>();
@@ -1000,7 +1000,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 
 									if (r.@new && newlyLaunched.Count > 0 && newlyLaunched.Contains(string.Format("WorkspaceItemNew:{0}:{1}{2}", userEnvironment.Workspace.ID, item.PackageID, item.Snapshot))) { r.@new = false; }
 
-									foreach (var tag in item.Tags.List(CacheBehavior.BypassWrite, CacheAccess.Read))
+									foreach (var tag in item.Tags.List(CacheBehavior.Bypass, CacheAccess.Read))
 									{
 										r.tags.Add(new RefreshTagResponse { id = tag.ID, color = tag.Color, description = tag.Description, name = tag.Name, icon = GetContent(refresh, tag.Icon) });
 									}
@@ -1013,7 +1013,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 
 					using (var scope = new EnvironmentScope(token.Elevated))
 					{
-						res.packages3 = GetPackages(refresh, token.Elevated, dep, CacheBehavior.None);
+						res.packages3 = GetPackages(refresh, token.Elevated, dep, CacheBehavior.Default);
 					}
 
 					response.ContentType = "application/json";

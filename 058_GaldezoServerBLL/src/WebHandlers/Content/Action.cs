@@ -45,7 +45,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
                 if (Guid.TryParse(Path, out actionID) == false || actionID == Guid.Empty) throw new FaultException(FaultCode.INVALID_REQUEST_METHOD);
 
                 var action = Entities.Get<BLL.Action>((EnvironmentContext)EnvironmentContext.Current.Elevated, actionID,
-                    CacheBehavior.Default | CacheBehavior.DependencyForce, CacheAccess.Read);
+                    CacheBehavior.Fresh, CacheAccess.Read);
 
                 // ID is not a Content ID
                 if (action == null) throw new FaultException(FaultCode.ENTITY_NOT_FOUND);

@@ -64,7 +64,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
                 }
 
                 // Process request
-                var content = zone.Contents.Get(id, CacheBehavior.Default | CacheBehavior.DependencyForce, CacheAccess.Read);
+                var content = zone.Contents.Get(id, CacheBehavior.Fresh, CacheAccess.Read);
                 if (content == null)
                 {
                     ShowError(HttpStatusCode.NotFound, response);

@@ -52,7 +52,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Server
                 try
                 {
                     // Request server information (to be shure the dtabase is available
-                    Server = Database.System.Servers.Get(Database.ServerID, CacheBehavior.Default, CacheAccess.None);
+                    Server = Database.System.Servers.Get(Database.ServerID, CacheBehavior.Default, CacheAccess.Default);
                     if (Server == null) throw new InvalidOperationException("Unknown server communication error");
                 }
                 catch (Exception)

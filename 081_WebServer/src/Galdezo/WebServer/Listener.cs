@@ -127,7 +127,8 @@ namespace Galdezo.WebServer
                 LogManager.Write(LogLevel.Warning, "Failed to set ConnectionTimeout property");
             }
 
-            _httpListener.TimeoutManager.RequestQueue = RequestQueue.RequestTimeout;
+            if (OperatingSystem.IsWindows())
+                _httpListener.TimeoutManager.RequestQueue = RequestQueue.RequestTimeout;
         }
 
         public async Task Start(bool authentication = false)
@@ -291,7 +292,7 @@ namespace Galdezo.WebServer
                 var handler = FindHandler(absolutePath);
                 if (handler.SupportAuthentication)
                 {
-                    return handler.AuthenticationSelector(new HttpRequestListener(request));
+                    return handler.AuthenticationSelector(new HttpRequestListener(request, false));
                 }
             }
             catch

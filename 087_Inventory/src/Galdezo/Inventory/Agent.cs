@@ -1,6 +1,6 @@
 using System.Reflection;
 
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.Inventory {
 	[JsonObject(MemberSerialization = MemberSerialization.OptIn)]

@@ -1,7 +1,7 @@
 using System;
 using System.Management;
 
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.Inventory {
 	[JsonObject(MemberSerialization = MemberSerialization.OptIn)]

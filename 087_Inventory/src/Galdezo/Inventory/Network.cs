@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
 
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.Inventory {
 

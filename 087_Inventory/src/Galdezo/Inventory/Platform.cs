@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 using Microsoft.Win32;
 
-using Galdezo.JSON;
+using Galdezo.Json;
 
 namespace Galdezo.Inventory {
 	[JsonObject(MemberSerialization = MemberSerialization.OptIn)]

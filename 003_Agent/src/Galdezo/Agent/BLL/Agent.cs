@@ -83,7 +83,7 @@ namespace Galdezo.Agent.BLL
         private long accessedAt;
         private bool verified;
         protected override AuthorizationType Authorization => AuthorizationType.Parent;
-        public override Entity Parent => Zones.FindById(EnvironmentContextToken.Current, this.data.Parent, CacheBehavior.UseFast, CacheAccess.Read);
+        public override Entity Parent => Zones.FindById(EnvironmentContextToken.Current, this.data.Parent, CacheBehavior.Valid, CacheAccess.Read);
         [RestProperty]
         public ContentState State => (ContentState)data.State;
         [RestProperty]

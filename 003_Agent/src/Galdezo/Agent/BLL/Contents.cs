@@ -118,7 +118,7 @@ public sealed class Contents : EntitySet<Guid, Content>
         {
             if (Guid.TryParse(Path.GetFileName(zoneDiretory), out var zoneId))
             {
-                var zone = Zones.FindById(context, zoneId, CacheBehavior.Default, CacheAccess.LocalFirst);
+                var zone = Zones.FindById(context, zoneId, CacheBehavior.Default, CacheAccess.Default);
 
                 foreach (var contentFile in Directory.EnumerateFiles(Path.Combine(zoneDiretory, "Cache"), "*.part"))
                 {
@@ -302,7 +302,7 @@ public sealed class Contents : EntitySet<Guid, Content>
         return content;
     }
 
-    public override Content? Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.LocalFirst)
+    public override Content? Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 	{
 		if (!sets.TryGetValue(id, out var content))
 		{
@@ -315,7 +315,7 @@ public sealed class Contents : EntitySet<Guid, Content>
 		return content;
     }
 
-    public override IEnumerable<Content> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.LocalFirst)
+    public override IEnumerable<Content> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
         foreach (var set in sets.Values)
         {

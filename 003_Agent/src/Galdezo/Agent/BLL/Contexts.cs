@@ -119,7 +119,7 @@ namespace Galdezo.Agent.BLL
             }
         }
 
-        public override Context Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Auto, CacheAccess access = CacheAccess.None)
+        public override Context Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             Context context2;
             if (!this._storage.TryGetValue(id, out context2))
@@ -133,7 +133,7 @@ namespace Galdezo.Agent.BLL
             return context2;
         }
 
-        public override IEnumerable<Context> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Auto, CacheAccess access = CacheAccess.None)
+        public override IEnumerable<Context> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach (Context context2 in this._storage.Values)
             {

@@ -117,7 +117,7 @@ namespace Galdezo.Agent.BLL
             }
         }
 
-        public override Credential Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Auto, CacheAccess access = CacheAccess.None)
+        public override Credential Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             Credential credential;
             if (!this._storage.TryGetValue(id, out credential))
@@ -131,7 +131,7 @@ namespace Galdezo.Agent.BLL
             return credential;
         }
 
-        public override IEnumerable<Credential> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Auto, CacheAccess access = CacheAccess.None)
+        public override IEnumerable<Credential> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach (Credential credential in this._storage.Values)
             {

@@ -12,13 +12,13 @@ namespace Galdezo.Agent.BLL
 
     #region Get
 
-    public abstract TEntity Get(EnvironmentContextToken context, TID id, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.RefreshAndUseDirty, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.RandomAccess);
+    public abstract TEntity Get(EnvironmentContextToken context, TID id, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Default);
 
     #endregion
 
     #region List
 
-    public abstract IEnumerable<TEntity> List(EnvironmentContextToken context, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.RefreshAndUseDirty, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.RandomAccess);
+    public abstract IEnumerable<TEntity> List(EnvironmentContextToken context, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Default);
 
     #endregion
 
@@ -107,7 +107,7 @@ namespace Galdezo.Agent.BLL
 
     #region Get
 
-    public TEntity Get(TID id, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.RefreshAndUseDirty, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.RandomAccess)
+    public TEntity Get(TID id, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Default)
     {
       return Get(EnvironmentContextToken.Current, id, behavior, access);
     }
@@ -137,7 +137,7 @@ namespace Galdezo.Agent.BLL
 
     #region List
 
-    public IEnumerable<TEntity> List(Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.RefreshAndUseDirty, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.RandomAccess)
+    public IEnumerable<TEntity> List(Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Default)
     {
       return List(EnvironmentContextToken.Current, behavior, access);
     }

@@ -25,7 +25,7 @@ namespace Galdezo.Agent.BLL
       return base.IsAuthorized(environment, action);
     }
 
-    public override WorkspaceTag Get(EnvironmentContextToken context, System.Guid id, CacheBehavior behavior = CacheBehavior.RefreshAndUseDirty, CacheAccess access = CacheAccess.RandomAccess)
+    public override WorkspaceTag Get(EnvironmentContextToken context, System.Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
       if (exception.Contains(id))
         return null;
@@ -33,7 +33,7 @@ namespace Galdezo.Agent.BLL
       return parent.Tags.Get(context, id, behavior, access);
     }
 
-    public override IEnumerable<WorkspaceTag> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.RefreshAndUseDirty, CacheAccess access = CacheAccess.RandomAccess)
+    public override IEnumerable<WorkspaceTag> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
       return parent.Tags.List(context, exception, behavior, access);
     }

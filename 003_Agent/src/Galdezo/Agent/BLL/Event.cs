@@ -55,7 +55,7 @@ namespace Galdezo.Agent.BLL
 			set => data.Parent = value;
 		}
 
-		public override Entity Parent => Zones.FindById(EnvironmentContextToken.Current, data.Parent, CacheBehavior.Default, CacheAccess.Internal);
+		public override Entity Parent => Zones.FindById(EnvironmentContextToken.Current, data.Parent, CacheBehavior.Default, CacheAccess.Default);
 
 		internal Event() : base(new DAL.Event { CreatedAt = DateTime.UtcNow })
 		{

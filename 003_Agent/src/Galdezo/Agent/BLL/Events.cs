@@ -56,7 +56,7 @@ namespace Galdezo.Agent.BLL
 			entity.Commit(context);
 		}
 
-		public override Event Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Normal)
+		public override Event Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			Event entity = cache.Get(DAL.Events.Get(zone.ID, id, behavior, access));
 
@@ -69,7 +69,7 @@ namespace Galdezo.Agent.BLL
 			return entity;
 		}
 
-		public override IEnumerable<Event> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Normal)
+		public override IEnumerable<Event> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			foreach (Event entity in cache.GetMany(DAL.Events.List(zone.ID, behavior, access)))
 				if (entity.Authorized(context, StringDecoder.DecodeString("", 61358)))

@@ -473,7 +473,7 @@ public static class Inventory
 
 
 
-	public static API.ServerAgent.V1.Inventory Get( CacheBehavior behavior = CacheBehavior.UseAndUpdate )
+	public static API.ServerAgent.V1.Inventory Get( CacheBehavior behavior = CacheBehavior.Valid )
 	{
 		return inventoryCache.Value(behavior);
 	}

@@ -157,7 +157,7 @@ public static class NetworkObserver
 
     private static void refreshInventory()
     {
-        NetworkInfo netInfo = Inventory.Get(CacheBehavior.ForceUpdate).Network;
+        NetworkInfo netInfo = Inventory.Get(CacheBehavior.Fresh).Network;
 
         Variables.Update(new Dictionary<string, string>
         {

@@ -473,7 +473,7 @@ namespace Galdezo.Agent.BLL
         {
             Zone zone = Find<Zone>();
 
-            foreach (Task task in zone.Tasks.List(context, CacheBehavior.DefaultBehavior, CacheAccess.DefaultAccess))
+            foreach (Task task in zone.Tasks.List(context, CacheBehavior.Default, CacheAccess.Default))
             {
                 if (!includeHidden && task.IsDone)
                     continue;
@@ -536,7 +536,7 @@ namespace Galdezo.Agent.BLL
         {
             ExecuteContext ectx = new ExecuteContext(EnvironmentContextToken.Get(_zone));
 
-            foreach (DAL.Package data in DAL.Packages.List(_zone.ID, CacheBehavior.Bypass, CacheAccess.Write))
+            foreach (DAL.Package data in DAL.Packages.List(_zone.ID, CacheBehavior.Bypass, CacheAccess.ReadWrite))
             {
                 _packages[data.ID] = new Package(_zone, data);
             }

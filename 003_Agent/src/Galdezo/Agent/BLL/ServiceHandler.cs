@@ -25,7 +25,7 @@ namespace Galdezo.Agent.BLL
 
     protected override void BeginRequest(RestRequestContext request)
     {
-      request.SetData("cacheScope", new CacheScope(request.Transaction == null ? CacheBehavior.Nested : CacheBehavior.Read, request.ReadOnly ? CacheAccess.Read : CacheAccess.Write));
+      request.SetData("cacheScope", new CacheScope(request.Transaction == null ? CacheBehavior.Valid : CacheBehavior.Bypass, request.ReadOnly ? CacheAccess.Read : CacheAccess.ReadWrite));
     }
 
     protected override void EndRequest(RestRequestContext request)

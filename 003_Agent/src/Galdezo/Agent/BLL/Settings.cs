@@ -490,7 +490,7 @@ public partial class Settings : EntitySet<string, BLL.Setting>
     /// <param name="behavior">The cache behavior to use</param>
     /// <param name="access">The cache access to use</param>
     /// <returns>The setting, or <c>null</c> if the setting does not exist</returns>
-    public override BLL.Setting Get(EnvironmentContextToken context, string id, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.None)
+    public override BLL.Setting Get(EnvironmentContextToken context, string id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
         if (_cache.TryGetValue(id, out BLL.Setting setting) == false)
         {
@@ -512,7 +512,7 @@ public partial class Settings : EntitySet<string, BLL.Setting>
     /// <param name="behavior">The cache behavior to use</param>
     /// <param name="access">The cache access to use</param>
     /// <returns>The collection of settings</returns>
-    public override IEnumerable<BLL.Setting> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.None, CacheAccess access = CacheAccess.None)
+    public override IEnumerable<BLL.Setting> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
         foreach (BLL.Setting setting in _cache.Values)
         {

@@ -244,7 +244,7 @@ namespace Galdezo.Agent.BLL
             }
             return session;
         }
-        public override UserSession Get(EnvironmentContextToken context, int id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Retrieve)
+        public override UserSession Get(EnvironmentContextToken context, int id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             var session = Get(id);
             if(session is null) return null;
@@ -263,7 +263,7 @@ namespace Galdezo.Agent.BLL
                 sessionsLock.ExitReadLock();
             }
         }
-        public override IEnumerable<UserSession> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Retrieve)
+        public override IEnumerable<UserSession> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             var sessions = List();
             foreach (var session in sessions)

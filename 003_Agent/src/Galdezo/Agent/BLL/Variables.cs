@@ -78,7 +78,7 @@ public sealed class Variables : EntitySet<string, Variable>
                 tenant[StringDecoder.DecodeString("", 58120)] = Path.GetTempPath();
             }
 
-            Galdezo.API.ServerAgent.V1.Inventory device = Inventory.Get(CacheBehavior.Refresh);
+            Galdezo.API.ServerAgent.V1.Inventory device = Inventory.Get(CacheBehavior.Fresh);
 
             tenant[StringDecoder.DecodeString("", 57575)] = device.Name;
             tenant[StringDecoder.DecodeString("", 60116)] = device.Network?.FQDN;

@@ -74,7 +74,7 @@ public sealed class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
         }
     }
 
-    public override WorkspaceTag? Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.DefaultChain)
+    public override WorkspaceTag? Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
         if (!Tags.TryGetValue(id, out WorkspaceTag? tag))
             return null;
@@ -85,7 +85,7 @@ public sealed class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
         return tag;
     }
 
-    public override IEnumerable<WorkspaceTag> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.DefaultChain)
+    public override IEnumerable<WorkspaceTag> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
         foreach (var tag in Tags.Values)
         {
@@ -96,7 +96,7 @@ public sealed class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
         }
     }
 
-    public IEnumerable<WorkspaceTag> List(EnvironmentContextToken context, ICollection<Guid> tags, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.DefaultChain)
+    public IEnumerable<WorkspaceTag> List(EnvironmentContextToken context, ICollection<Guid> tags, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
         foreach (var tag in List(context, behavior, access))
         {

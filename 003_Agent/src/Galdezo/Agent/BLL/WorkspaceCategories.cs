@@ -73,7 +73,7 @@ namespace Galdezo.Agent.BLL
             }
         }
 
-        public override WorkspaceCategory? Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.AllowCacheNetworkFetch)
+        public override WorkspaceCategory? Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             if (!m_Entities.TryGetValue(id, out WorkspaceCategory? found))
                 return null;
@@ -84,7 +84,7 @@ namespace Galdezo.Agent.BLL
             return found;
         }
 
-        public override IEnumerable<WorkspaceCategory> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.AllowCacheNetworkFetch)
+        public override IEnumerable<WorkspaceCategory> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach (WorkspaceCategory found in m_Entities.Values)
             {
@@ -94,7 +94,7 @@ namespace Galdezo.Agent.BLL
             }
         }
 
-        public IEnumerable<WorkspaceCategory> List(EnvironmentContextToken context, ICollection<Guid> categories, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.AllowCacheNetworkFetch)
+        public IEnumerable<WorkspaceCategory> List(EnvironmentContextToken context, ICollection<Guid> categories, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach (WorkspaceCategory category in List(context, behavior, access))
             {

@@ -134,12 +134,12 @@ public sealed class Workspaces : EntitySet<Guid, Workspace>
         }
     }
 
-    public override Workspace Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.DefaultChain)
+    public override Workspace Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
         throw new RestAccessDeniedException();
     }
 
-    public Workspace? GetByUserName(EnvironmentContextToken context, string username, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.DefaultChain)
+    public Workspace? GetByUserName(EnvironmentContextToken context, string username, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
         if (!workspacesByUserName.TryGetValue(username, out Workspace? result) || result is null)
             return null;
@@ -150,7 +150,7 @@ public sealed class Workspaces : EntitySet<Guid, Workspace>
         return result;
     }
 
-    public override IEnumerable<Workspace> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.DefaultChain)
+    public override IEnumerable<Workspace> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
     {
         foreach (var item in workspacesByUserName.Values)
         {

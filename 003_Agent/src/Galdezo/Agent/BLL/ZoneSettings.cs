@@ -17,7 +17,7 @@ public sealed class ZoneSettings : Settings
 
     private void FillIfHasValue(EnvironmentContextToken token, ref Dictionary<string, object> dict, string seatingProperty, string settingsName)
     {
-        if (TryGetValue<object>(token, settingsName, out var o, CacheBehavior.UseCache))
+        if (TryGetValue<object>(token, settingsName, out var o, CacheBehavior.Valid))
         {
             dict.SetValueByPath(seatingProperty, o);
         }

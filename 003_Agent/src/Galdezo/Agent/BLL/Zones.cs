@@ -54,7 +54,7 @@ namespace Galdezo.Agent.BLL
       lock (sync)
       {
         // Read all zones from the database.
-        foreach (var dal in DAL.Zones.List(CacheBehavior.Refresh, CacheAccess.Exclusive))
+        foreach (var dal in DAL.Zones.List(CacheBehavior.Fresh, CacheAccess.ReadWrite))
         {
           // Add the zone in the buffer.
           zones[dal.ID] = new Zone(dal);

@@ -1,4 +1,3 @@
-using Galdezo.Json.Rpc.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -165,12 +164,12 @@ namespace Galdezo.Json.Rpc.Clients
             DisconnectAsync().GetAwaiter().GetResult();
         }
 
-        internal override T SendRequest<T>(RpcRequest request, int timeout)
+        internal override T __impl__SendRequest<T>(RpcRequest request, int timeout)
         {
-            return SendRequestAsync<T>(request, timeout).GetAwaiter().GetResult();
+            return __impl__SendRequestAsync<T>(request, timeout).GetAwaiter().GetResult();
         }
 
-        internal override async Task<T> SendRequestAsync<T>(RpcRequest request, int timeout)
+        internal override async Task<T> __impl__SendRequestAsync<T>(RpcRequest request, int timeout)
         {
             TaskCompletionSource<RpcResponse> taskCompletionSource = null;
 
@@ -268,7 +267,7 @@ namespace Galdezo.Json.Rpc.Clients
             }
         }
 
-        internal override Task SendResponseAsync(RpcResponse response)
+        internal override Task __impl__SendResponseAsync(RpcResponse response)
         {
             try
             {

@@ -31,7 +31,7 @@ namespace Galdezo.Json.Rpc.Clients
         /// <inheritdoc/>
         public override void Connect(int timeout = -1)
         {
-            if (!TryConnect())
+            if (!StartConnecting())
                 return;
             var pipe = new NamedPipeClientStream(".", Name, PipeDirection.InOut, PipeOptions.Asynchronous);
             try
@@ -40,12 +40,12 @@ namespace Galdezo.Json.Rpc.Clients
             }
             catch
             {
-                SkipConnect(null);
+                OnConnected(null);
                 return;
             }
-            SkipConnect(pipe);
+            OnConnected(pipe);
         }
 
-        internal override void Connect(Stream stream) => SkipConnect(stream);
+        internal override void Connect(Stream stream) => OnConnected(stream);
     }
 }

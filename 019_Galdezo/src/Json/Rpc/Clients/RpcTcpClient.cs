@@ -45,13 +45,13 @@ namespace Galdezo.Json.Rpc.Clients
         /// <inheritdoc/>
         public override void Connect(int timeout = -1)
         {
-            if (!TryConnect())
+            if (!StartConnecting())
                 return;
             TcpClient client = new TcpClient(Address.AddressFamily);
             client.BeginConnect(Address, Port, ACON, client);
         }
 
-        internal override void Connect(Stream stream) => SkipConnect(stream);
+        internal override void Connect(Stream stream) => OnConnected(stream);
 
         private void ACON(IAsyncResult ar)
         {
@@ -62,10 +62,10 @@ namespace Galdezo.Json.Rpc.Clients
             }
             catch
             {
-                SkipConnect(null);
+                OnConnected(null);
                 return;
             }
-            SkipConnect(client.Connected ? client.GetStream() : null);
+            OnConnected(client.Connected ? client.GetStream() : null);
         }
     }
 }

@@ -4,7 +4,7 @@ using Galdezo.Json;
 
 namespace Galdezo.Agent.Shared
 {
-	[JsonObject(MemberSerialization = MemberSerialization.Private)]
+	[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
 	public class Action
 	{
 		[JsonProperty]
@@ -19,7 +19,7 @@ namespace Galdezo.Agent.Shared
 		[JsonProperty]
 		public virtual ActionContext Context { get; protected set; }
 
-		[JsonProperty(Ignore = IgnoreCondition.WhenNullOrDefault)]
+		[JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
 		public virtual bool IgnoreErrors { get; protected set; }
 
 		[JsonProperty(Ignore = IgnoreCondition.WhenNull)]

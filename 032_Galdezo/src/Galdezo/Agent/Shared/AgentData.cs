@@ -6,7 +6,7 @@ namespace Galdezo.Agent.Shared
     [JsonObject(MemberSerialization = MemberSerialization.OptOut)]
     public sealed class AgentData
     {
-		[JsonProperty(Ignore = IgnoreCondition.Never)]
+		[JsonProperty(Ignore = IgnoreCondition.Default)]
 		public ConfigZone Configuration { get; set; } = new ConfigZone();
 	}
 }

@@ -4,13 +4,13 @@ using System.Collections.Generic;
 
 namespace Galdezo.Agent.Shared
 {
-	[JsonObject(MemberSerialization = MemberSerialization.Private)]
+	[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
 	public class Attribute
 	{
 		[JsonProperty]
 		public virtual string ID { get; protected set; }
 		
-		[JsonProperty(Ignore = IgnoreCondition.WhenDefaultValue)]
+		[JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
 		public virtual EntityRef Link { get; protected set; }
 		
 		[JsonProperty(Ignore = IgnoreCondition.WhenNull)]

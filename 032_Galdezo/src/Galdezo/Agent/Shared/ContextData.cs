@@ -8,9 +8,9 @@ namespace Galdezo.Agent.Shared
     {
         internal static readonly JsonObjectContract contract = new JsonObjectContract
         {
-            CallConstructor = CallConstructor.DefaultConstructor,
+            CallConstructor = CallConstructor.Always,
             DateTimeFormat = DateTimeFormat.Iso8601,
-            DictionaryFormat = DictionaryFormat.Mapping,
+            DictionaryFormat = DictionaryFormat.Object,
             EnumFormat = EnumFormat.String,
             MemberSerialization = MemberSerialization.OptOut,
             PrivateConstructor = true,

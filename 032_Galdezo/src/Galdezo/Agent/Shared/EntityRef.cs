@@ -10,6 +10,6 @@ public class EntityRef
 
 	[JsonProperty] public EntityType Type { get; set; }
 
-	[JsonProperty(Ignore = IgnoreCondition.IfNull)]
+	[JsonProperty(Ignore = IgnoreCondition.WhenNull)]
 	public string Name { get; set; }
 }

@@ -5,7 +5,7 @@ namespace Galdezo.Agent.Shared
     [JsonObject(MemberSerialization.OptOut)]
     public class ExecuteResult
     {
-        [JsonProperty(Ignore = IgnoreCondition.IfNull)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public ContextState State { get; set; }
     }
 }

@@ -16,16 +16,16 @@ public sealed class PackageIcon
 	[JsonProperty(Name = "icon", Ignore = IgnoreCondition.WhenNull)]
 	public string? Icon { get; set; }
 
-	[JsonProperty(Name = "desktop", Ignore = IgnoreCondition.WhenDefault)]
+	[JsonProperty(Name = "desktop", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool Desktop { get; set; }
 
-	[JsonProperty(Name = "startMenu", Ignore = IgnoreCondition.WhenDefault)]
+	[JsonProperty(Name = "startMenu", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool StartMenu { get; set; }
 
-	[JsonProperty(Name = "taskBar", Ignore = IgnoreCondition.WhenDefault)]
+	[JsonProperty(Name = "taskBar", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool TaskBar { get; set; }
 
-	[JsonProperty(Name = "macDesktop", Ignore = IgnoreCondition.WhenDefault)]
+	[JsonProperty(Name = "macDesktop", Ignore = IgnoreCondition.IfDefaultValue)]
 	public bool MacDesktop { get; set; }
 
 	public bool PinTo(PinTarget target)

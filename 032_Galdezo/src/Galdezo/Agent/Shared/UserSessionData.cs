@@ -7,7 +7,7 @@ namespace Galdezo.Agent.Shared
     public sealed class UserSessionData
     {
         public UserSessionContext? Context { get; set; }
-        [JsonProperty(Ignore = IgnoreCondition.Never)]
+        [JsonProperty(Ignore = IgnoreCondition.Default)]
         public WebSessionContext? WebSession { get; set; }
         public VariableSet? Variables { get; set; }
     }

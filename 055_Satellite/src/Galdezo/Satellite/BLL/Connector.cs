@@ -41,7 +41,7 @@ namespace Galdezo.Satellite.BLL {
         }
 
         protected Connector( DAL.Connector data ) : base( data ) {
-            contract = new JsonObjectContract( Database.Contract ) { EnumFormat = EnumFormat.Underlying, Transform = new JsonObjectContract.TransformFunc( TransformHandler ) };
+            contract = new JsonObjectContract( Database.Contract ) { EnumFormat = EnumFormat.Numeric, Transform = new JsonObjectContract.TransformFunc( TransformHandler ) };
             if ( data.ObjectState != DataObjectState.New )
                 ParseSettings();
         }
@@ -74,7 +74,7 @@ namespace Galdezo.Satellite.BLL {
 
         private object TransformHandler( JsonDirection direction, Type type, ref string path, object id ) {
             Zone parent = Parent as Zone;
-            if ( direction == JsonDirection.Deserialization && id != null )
+            if ( direction == JsonDirection.Deserialize && id != null )
                 return ReferenceFormatter.Resolve( parent.Scope, parent.Key, id.ToString() );
 
             return id;

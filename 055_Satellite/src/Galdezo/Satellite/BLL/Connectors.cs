@@ -24,7 +24,7 @@ namespace Galdezo.Satellite.BLL
 
 		private readonly EntityCache<Guid, DAL.Connector, Connector> _instances;
 
-		public override Entity Parent => Zones.Instance(EnvironmentContext.Current, _account, CacheBehavior.Default, CacheAccess.ReadOnly);
+		public override Entity Parent => Zones.Instance(EnvironmentContext.Current, _account, CacheBehavior.Default, CacheAccess.Read);
 
 		internal static Connectors ForOwner(Guid account) => InstanceCache<Guid, Connectors>.GetInstance(account, (id) => { return new Connectors(id); });
 

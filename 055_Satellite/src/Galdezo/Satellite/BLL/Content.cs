@@ -37,7 +37,7 @@ namespace Galdezo.Satellite.BLL
 			{
 				lock (_stateSynchronization)
 				{
-					var instance = data.Instance<DAL.Content>(Galdezo.Cache.CacheAccess.DataAccess);
+					var instance = data.Instance<DAL.Content>(Galdezo.Cache.CacheAccess.Default);
 					instance.State = (byte) value;
 					DAL.Contents.Modify(instance);
 				}

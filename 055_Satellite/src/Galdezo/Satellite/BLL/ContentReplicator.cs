@@ -58,7 +58,7 @@ namespace Galdezo.Satellite.BLL
 
 				if ((start - timestamp).TotalMinutes >= cacheInterval)
 				{
-					foreach (Zone zone in Database.Zones.List(CacheBehavior.Reload, CacheAccess.Read))
+					foreach (Zone zone in Database.Zones.List(CacheBehavior.Fresh, CacheAccess.Read))
 					{
 						// Update the zone for the latest information.
 						zone.Update(true);
@@ -67,13 +67,13 @@ namespace Galdezo.Satellite.BLL
 						int missed = 0;
 						if (zone.ContentSupport)
 						{
-							var conmode = zone.Settings.GetValue<ContentMode>(Setting.CONTENTMODE, CacheBehavior.Refresh);
+							var conmode = zone.Settings.GetValue<ContentMode>(Setting.CONTENTMODE, CacheBehavior.Fresh);
 
 							// If the zone is configured for synchronized content replication, that check against the remote zone.
 							if (Config.Configuration.Contents.Replication && conmode == ContentMode.Synchronized)
 							{
 								// Check status regularly and reattempt failures.
-								if ((counter % (zone.Settings.GetValue<int>(Setting.CONTENTRECHECKINTERVAL, CacheBehavior.Refresh) / cacheInterval)) == 0)
+								if ((counter % (zone.Settings.GetValue<int>(Setting.CONTENTRECHECKINTERVAL, CacheBehavior.Fresh) / cacheInterval)) == 0)
 								{
 									Logger.LogManager.Write(Logger.LogLevel.Info, "Checking {0} for missing or failed content replication", zone.Name);
 									try

@@ -95,7 +95,7 @@ namespace Galdezo.Satellite.BLL {
     private static readonly Users users = new Users();
 
     private static readonly JsonObjectContract contract = new JsonObjectContract {
-      CallConstructor = CallConstructor.ConstructorOnly,
+      CallConstructor = CallConstructor.Always,
       DictionaryFormat = DictionaryFormat.Array,
       EnumFormat = EnumFormat.String,
       NameConversion = JsonNameConverter.StrictCamelBack
@@ -110,7 +110,7 @@ namespace Galdezo.Satellite.BLL {
 
       do {
         Dal::Database.Initialize(db, z);
-        Dal::System key = Dal::Systems.Get(CacheBehavior.None, CacheAccess.Direct);
+        Dal::System key = Dal::Systems.Get(CacheBehavior.Default, CacheAccess.Default);
 
         if (key == null || key.Secret == null) {
           key = new Dal::System { Secret = new RsaKeyHolder().PrivateKeyBlob };

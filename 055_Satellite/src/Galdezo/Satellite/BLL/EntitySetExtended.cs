@@ -21,9 +21,9 @@ namespace Galdezo.Satellite.BLL {
       return entity;
     }
 
-    public abstract TEntity Get(EnvironmentContext context, TID id, Cache.CacheBehavior behavior = Cache.CacheBehavior.Internal, Cache.CacheAccess access = Cache.CacheAccess.Cached);
+    public abstract TEntity Get(EnvironmentContext context, TID id, Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Cache.CacheAccess access = Cache.CacheAccess.Read);
 
-    public TEntity Get(TID id, Cache.CacheBehavior behavior = Cache.CacheBehavior.Internal, Cache.CacheAccess access = Cache.CacheAccess.Cached) {
+    public TEntity Get(TID id, Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Cache.CacheAccess access = Cache.CacheAccess.Read) {
       return Get(EnvironmentContext.Current, id, behavior, access);
     }
 
@@ -42,9 +42,9 @@ namespace Galdezo.Satellite.BLL {
       return (IRestEntity)Get(env, itm);
     }
 
-    public abstract IEnumerable<TEntity> List(EnvironmentContext context, Cache.CacheBehavior behavior = Cache.CacheBehavior.Internal, Cache.CacheAccess access = Cache.CacheAccess.Cached);
+    public abstract IEnumerable<TEntity> List(EnvironmentContext context, Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Cache.CacheAccess access = Cache.CacheAccess.Read);
 
-    public IEnumerable<TEntity> List(Cache.CacheBehavior behavior = Cache.CacheBehavior.Internal, Cache.CacheAccess access = Cache.CacheAccess.Cached) {
+    public IEnumerable<TEntity> List(Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Cache.CacheAccess access = Cache.CacheAccess.Read) {
       return List(EnvironmentContext.Current, behavior, access);
     }
 

@@ -105,7 +105,7 @@ namespace Galdezo.Satellite.BLL
       if (token.Claims.TryGetValue("zid", out key) && Guid.TryParse(key != null ? key.ToString() : null, out var zid))
       {
         // Find the zone and ensure that it is enabled.
-        zone = Zones.Resolve(System, zid, CacheBehavior.Refresh, CacheAccess.Read);
+        zone = Zones.Resolve(System, zid, CacheBehavior.Fresh, CacheAccess.Read);
         if (zone == null)
         {
           throw new RestForbiddenException("Enterprise gerätung konnte nicht gefunden werden.", "Die angegebene Enterprise Gerätung konnte nicht gefunden werden sicher dass die angegebene ID zu einem existierenden Objekt gehört.");

@@ -124,7 +124,7 @@ namespace Galdezo.Satellite.BLL
 		internal void ApplyInformation(RPC.ServerInformation stat)
 		{
 			// Check if we have a server registered with the current ID.
-			Server server = Get(stat.ID, CacheBehavior.Refresh, CacheAccess.Write);
+			Server server = Get(stat.ID, CacheBehavior.Fresh, CacheAccess.ReadWrite);
 			if (server == null)
 			{
 				server = new Server(stat.ID, parentId, null)
@@ -165,7 +165,7 @@ namespace Galdezo.Satellite.BLL
 			}
 		}
 
-		public override Server Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+		public override Server Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			// Return filtered value.
 			var e = cache.GetOrAdd(Satellite.DAL.Servers.Get(parentId, id, behavior, access));
@@ -175,7 +175,7 @@ namespace Galdezo.Satellite.BLL
 				throw new RestAccessDeniedException();
 		}
 
-		public override IEnumerable<Server> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.None)
+		public override IEnumerable<Server> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			foreach (var e in cache.GetOrAddRange(Satellite.DAL.Servers.List(parentId, behavior, access)))
 				if (e.Authorized(context, Strings.TextServerList))

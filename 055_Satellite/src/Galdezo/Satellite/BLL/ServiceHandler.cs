@@ -39,7 +39,7 @@ namespace Galdezo.Satellite.BLL
     /// <param name="request">The request being sent.</param>
     protected override void BeginRequest(RestRequestContext request)
     {
-      request.SetData("cache-scope", new CacheScope(request.Transaction == null ? CacheBehavior.EnsurePresent : CacheBehavior.AllowCaching, request.ReadOnly ? CacheAccess.Read : CacheAccess.Write, QueryOptions.None));
+      request.SetData("cache-scope", new CacheScope(request.Transaction == null ? CacheBehavior.Valid : CacheBehavior.Bypass, request.ReadOnly ? CacheAccess.Read : CacheAccess.ReadWrite, QueryOptions.None));
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent.Action
     {
       HttpRequest request = httpContext.Request;
       HttpResponse response = httpContext.Response;
-      using (new CacheScope(CacheBehavior.SetOrUpdate, CacheAccess.None, QueryOptions.NoData))
+      using (new CacheScope(CacheBehavior.Fresh, CacheAccess.Default, QueryOptions.NoData))
       {
         try
         {
@@ -50,19 +50,19 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent.Action
 
           ExecuteResponse executeResponse = new ExecuteResponse();
 
-          global::Galdezo.Server.BLL.Action action = Entities.Get<global::Galdezo.Server.BLL.Action>(EnvironmentContext.Current.Elevated, executeRequest.actionId, CacheBehavior.SetOrUpdate, CacheAccess.None);
+          global::Galdezo.Server.BLL.Action action = Entities.Get<global::Galdezo.Server.BLL.Action>(EnvironmentContext.Current.Elevated, executeRequest.actionId, CacheBehavior.Fresh, CacheAccess.Default);
 
           if (action == null)
             throw new FaultException(FaultCode.ActionNotFound);
 
-          Session workspace = executeRequest.sessionId.HasValue ? deviceZone.Sessions.Get(executeRequest.sessionId.Value, CacheBehavior.SetOrUpdate, CacheAccess.None) : null;
+          Session workspace = executeRequest.sessionId.HasValue ? deviceZone.Sessions.Get(executeRequest.sessionId.Value, CacheBehavior.Fresh, CacheAccess.Default) : null;
 
           if (workspace == null || workspace.Type != EntityType.Workspace)
             throw new FaultException(FaultCode.AccessDenied);
 
           EnvironmentContextToken token = (deviceContext as EnvironmentContextToken).Create(workspace);
 
-          action.Execute(new PackageContext(token), CacheBehavior.SetOrUpdate);
+          action.Execute(new PackageContext(token), CacheBehavior.Fresh);
 
           response.ContentType = "application/json; charset=utf-8";
           response.StatusCode = HttpStatusCode.OK;

@@ -357,10 +357,10 @@ namespace Galdezo.Server.Core
 			{
 				Certificates.Synchronize();
 				// Synchronize identity sources of the primary zone
-				var zone = BLL.Zones.Primary(CacheBehavior.NoLoadNoStore, CacheAccess.Normal);
+				var zone = BLL.Zones.Primary(CacheBehavior.Bypass, CacheAccess.Default);
 				if (zone != null)
 				{
-					foreach (var idSource in zone.IdentitySources.List(CacheBehavior.NoLoadNoStore, CacheAccess.Normal))
+					foreach (var idSource in zone.IdentitySources.List(CacheBehavior.Bypass, CacheAccess.Default))
 						idSource.Synchronize();
 				}
 			}, TaskCreationOptions.LongRunning);

@@ -46,9 +46,9 @@ namespace Galdezo.Server.Core
                 Dictionary<string, CertificateBindingName> bindings = new Dictionary<string, CertificateBindingName>();
                 using (new EnvironmentScope(EnvironmentContext.System))
                 {
-                    using (new DAL.CacheScope(Cache.CacheBehavior.ReadOnly, Cache.CacheAccess.Database, DAL.QueryOptions.None))
+                    using (new DAL.CacheScope(Cache.CacheBehavior.Valid, Cache.CacheAccess.ReadWrite, DAL.QueryOptions.None))
                     {
-                        foreach (Zone zone in Database.System.Zones.List(EnvironmentContext.System, Cache.CacheBehavior.BypassOnRead, Cache.CacheAccess.None))
+                        foreach (Zone zone in Database.System.Zones.List(EnvironmentContext.System, Cache.CacheBehavior.Bypass, Cache.CacheAccess.Default))
                         {
                             Certificate certificate = zone.Certificate;
                             if (certificate != null && certificate.HasPrivateKey)

@@ -10,7 +10,7 @@ namespace Galdezo.Agent.BLL.Filters
         {
             // Reads the version from the in-memory inventory cache, so it reflects the last cached
             // inventory.
-            yield return new FilterContextHandler(default(FilterContext), _ => Inventory.Get(CacheBehavior.Memory).Agent.Version);
+            yield return new FilterContextHandler(default(FilterContext), _ => Inventory.Get(CacheBehavior.Valid).Agent.Version);
         }
     }
 }

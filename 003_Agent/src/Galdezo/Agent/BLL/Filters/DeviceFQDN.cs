@@ -9,7 +9,7 @@ namespace Galdezo.Agent.BLL.Filters
 		{
 			yield return new Galdezo.Agent.Shared.FilterHandler<Galdezo.Agent.Shared.ContextData, Galdezo.Agent.Shared.ContextState>.FilterContextHandler(
 				default,
-				(Galdezo.Agent.Shared.FilterHandler<Galdezo.Agent.Shared.ContextData, Galdezo.Agent.Shared.ContextState>.FilterExecuteContext _) => Inventory.Get(Galdezo.Cache.CacheBehavior.PreferCache).Network?.FQDN
+				(Galdezo.Agent.Shared.FilterHandler<Galdezo.Agent.Shared.ContextData, Galdezo.Agent.Shared.ContextState>.FilterExecuteContext _) => Inventory.Get(Galdezo.Cache.CacheBehavior.Valid).Network?.FQDN
 			);
 		}
 	}

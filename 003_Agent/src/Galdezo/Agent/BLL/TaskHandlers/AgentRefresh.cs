@@ -296,7 +296,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 				request.Flags |= RefreshFlags.DeploymentState;
 			}
 			request.Flags |= RefreshFlags.Failures | RefreshFlags.FailuresHistory;
-			request.Inventory = Galdezo.Agent.BLL.Inventory.Get(CacheBehavior.Refresh);
+			request.Inventory = Galdezo.Agent.BLL.Inventory.Get(CacheBehavior.Fresh);
 			if (zone.ContactedAt == DateTime.MinValue || zone.ServerPool.Token is null || flags == RefreshPhase.Reregister)
 			{
 				request.Registration = AgentCredentials.BuildRegistrationInfo(zone, flags == RefreshPhase.Fallback);

@@ -43,7 +43,7 @@ public sealed class OfflineUIFetch : Task
 			progress.Action = "Checking for OfflineUI file changes";
 			val = null;
 			DateTime? localWriteTime = File.Exists(filePath) ? File.GetLastWriteTimeUtc(filePath) : null;
-			ContentRef contentRef = this._zone.Settings.GetValue<ContentRef>("OfflineUI", CacheBehavior.Preferable);
+			ContentRef contentRef = this._zone.Settings.GetValue<ContentRef>("OfflineUI", CacheBehavior.Valid);
 
 			if ( contentRef != null )
 			{

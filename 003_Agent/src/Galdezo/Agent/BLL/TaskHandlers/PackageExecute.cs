@@ -168,7 +168,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
             public string Nuon { get; init; }
         }
 
-        [JsonObject(MemberSerialization = MemberSerialization.Ignore)]
+        [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
         private class TaskSettings
         {
             [JsonProperty(Name = "package")]

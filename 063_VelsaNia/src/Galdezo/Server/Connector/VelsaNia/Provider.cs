@@ -62,7 +62,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 
 		private readonly CacheDictionary<Guid, Resource> _cacheFetch = new CacheDictionary<Guid, Resource>(300);
 
-		private static readonly CacheDictionary<Guid, byte[]> _cacheImage = new CacheDictionary<Guid, byte[]>(14400, compress: true);
+		private static readonly CacheDictionary<Guid, byte[]> _cacheImage = new CacheDictionary<Guid, byte[]>(14400, extendLife: true);
 
 		private static readonly Dictionary<QueryFilterOperator, string> _operators = new Dictionary<QueryFilterOperator, string>
 		{

@@ -108,7 +108,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
                     {
                         continue;
                     }
-                    var ServiceProvider = this.ServiceProviders.Get(serviceProviderId, Cache.CacheBehavior.Default, Cache.CacheAccess.ReadOnly);
+                    var ServiceProvider = this.ServiceProviders.Get(serviceProviderId, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
                     if (ServiceProvider?.signingCertificateId == null)
                     {
                         attribute.Delete();

@@ -19,7 +19,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
 		public Router() : base( "saml2" )
 		{
 			SessionCookie = true;
-			SessionCacheBehavior = Cache.CacheBehavior.Full;
+			SessionCacheBehavior = Cache.CacheBehavior.Valid;
 			SLO.RegisterLogoutHandler( SingleLogoutHelper.GetLogoutActions );
 		}
 
@@ -65,7 +65,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
 
 				using ( EnvironmentScope scope = new EnvironmentScope( context.Elevated ) )
 				{
-					Provider provider = zone.IdentityProviders.Get( idpId, Cache.CacheBehavior.All, Cache.CacheAccess.ReadWrite ) as Provider;
+					Provider provider = zone.IdentityProviders.Get( idpId, Cache.CacheBehavior.Valid, Cache.CacheAccess.ReadWrite ) as Provider;
 					if ( provider is null )
 					{
 						throw new RestException( HttpStatusCode.BadRequest, "Bad Request", "Missing zone" );

@@ -75,7 +75,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
                     return null;
                 }
 
-                return EnvironmentContext.Current.Zone.Certificates.Get( EnvironmentContext.System, signingCertificateId.Value, Cache.CacheBehavior.None, Cache.CacheAccess.Read );
+                return EnvironmentContext.Current.Zone.Certificates.Get( EnvironmentContext.System, signingCertificateId.Value, Cache.CacheBehavior.Default, Cache.CacheAccess.Read );
             }
             set
             {
@@ -98,7 +98,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
                     return null;
                 }
 
-                return provider.Profiles.Get( profileId.Value, CacheBehavior.None, CacheAccess.Read );
+                return provider.Profiles.Get( profileId.Value, CacheBehavior.Default, CacheAccess.Read );
             }
             set
             {

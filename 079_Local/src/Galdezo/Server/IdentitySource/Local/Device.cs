@@ -70,7 +70,7 @@ namespace Galdezo.Server.IdentitySource.Local
 				identities.Add(string.Intern(d.be("", 58256) + collection.ToString()));
 			}
 
-			return base.GetEffectivePackages(request.Session as EnvironmentContext, identities.ToArray(), CacheBehavior.Refresh);
+			return base.GetEffectivePackages(request.Session as EnvironmentContext, identities.ToArray(), CacheBehavior.Fresh);
 		}
 
 		public override IEnumerable<EffectiveDeployment> GetEffectiveDeployments(RestRequestContext request)
@@ -82,7 +82,7 @@ namespace Galdezo.Server.IdentitySource.Local
 				identities.Add(string.Intern(d.be("", 58166) + collection.ToString()));
 			}
 
-			return base.GetEffectiveDeployments(request.Session as EnvironmentContext, identities.ToArray(), CacheBehavior.Refresh);
+			return base.GetEffectiveDeployments(request.Session as EnvironmentContext, identities.ToArray(), CacheBehavior.Fresh);
 		}
 	}
 }

@@ -58,23 +58,23 @@ namespace Galdezo.Server.IdentitySource.Local
 			{
 				if (type == EntityType.User || type == EntityType.Unknown)
 				{
-					var user = global::Galdezo.Server.DAL.Users.Get(guid, CacheBehavior.Bypass, CacheAccess.Get);
+					var user = global::Galdezo.Server.DAL.Users.Get(guid, CacheBehavior.Bypass, CacheAccess.Read);
 					if (user != null && user.Parent.Equals(this.data.Parent)) return new User(this, user);
 				}
 				if (type == EntityType.Device || type == EntityType.Unknown)
 				{
-					var device = global::Galdezo.Server.DAL.Devices.Get(guid, CacheBehavior.NoInvalidation, CacheAccess.Update);
+					var device = global::Galdezo.Server.DAL.Devices.Get(guid, CacheBehavior.Stale, CacheAccess.ReadWrite);
 					if (device != null && device.Parent.Equals(this.data.Parent)) return new Device(this, device);
 				}
 				if (type == EntityType.DeviceCollection || type == EntityType.Unknown)
 				{
 					if (guid.Equals(Provider.DefaultCollectionId)) return DefaultDeviceCollection;
-					var collection = global::Galdezo.Server.DAL.DeviceCollections.Get(guid, CacheBehavior.NoInvalidation, CacheAccess.Update);
+					var collection = global::Galdezo.Server.DAL.DeviceCollections.Get(guid, CacheBehavior.Stale, CacheAccess.ReadWrite);
 					if (collection != null && collection.Parent.Equals(this.data.Parent)) return new DeviceCollection(this, collection);
 				}
 				if (type == EntityType.Context || type == EntityType.Unknown)
 				{
-					var context = global::Galdezo.Server.DAL.Contexts.Get(guid, CacheBehavior.NoInvalidation, CacheAccess.Update);
+					var context = global::Galdezo.Server.DAL.Contexts.Get(guid, CacheBehavior.Stale, CacheAccess.ReadWrite);
 					if (context != null && context.Parent.Equals(this.data.Parent)) return new Context(this, context);
 				}
 			}
@@ -94,21 +94,21 @@ namespace Galdezo.Server.IdentitySource.Local
 		{
 			if (flags.HasFlag(IdentityType.User))
 			{
-				foreach (var user in Galdezo.Server.DAL.Users.List(this.data.Parent, behavior, CacheAccess.Update)) yield return new User(this, user);
+				foreach (var user in Galdezo.Server.DAL.Users.List(this.data.Parent, behavior, CacheAccess.ReadWrite)) yield return new User(this, user);
 			}
 			if (flags.HasFlag(IdentityType.Group)) yield return this.DefaultGroup;
 			if (flags.HasFlag(IdentityType.DeviceCollection))
 			{
 				yield return this.DefaultDeviceCollection;
-				foreach (var collection in Galdezo.Server.DAL.DeviceCollections.List(this.data.Parent, CacheBehavior.NoInvalidation, CacheAccess.Update)) yield return new DeviceCollection(this, collection);
+				foreach (var collection in Galdezo.Server.DAL.DeviceCollections.List(this.data.Parent, CacheBehavior.Stale, CacheAccess.ReadWrite)) yield return new DeviceCollection(this, collection);
 			}
 			if (flags.HasFlag(IdentityType.Device))
 			{
-				foreach (var device in Galdezo.Server.DAL.Devices.List(this.data.Parent, CacheBehavior.NoInvalidation, CacheAccess.Update)) yield return new Device(this, device);
+				foreach (var device in Galdezo.Server.DAL.Devices.List(this.data.Parent, CacheBehavior.Stale, CacheAccess.ReadWrite)) yield return new Device(this, device);
 			}
 			if (flags.HasFlag(IdentityType.Context))
 			{
-				foreach (var context in Galdezo.Server.DAL.Contexts.List(this.data.Parent, CacheBehavior.NoInvalidation, CacheAccess.Update)) yield return new Context(this, context);
+				foreach (var context in Galdezo.Server.DAL.Contexts.List(this.data.Parent, CacheBehavior.Stale, CacheAccess.ReadWrite)) yield return new Context(this, context);
 			}
 
 			yield break;

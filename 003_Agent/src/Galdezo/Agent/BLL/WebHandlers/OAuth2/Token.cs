@@ -234,13 +234,13 @@ public sealed class Token : RequestHandlerAsync
 
     internal sealed class TokenResponse
     {
-        [JsonProperty(Ignore = IgnoreCondition.WhenUnassigned)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public string access_token;
-        [JsonProperty(Ignore = IgnoreCondition.WhenUnassigned)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public string token_type;
-        [JsonProperty(Ignore = IgnoreCondition.WhenUnassigned)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public string refresh_token;
-        [JsonProperty(Ignore = IgnoreCondition.WhenUnassigned)]
+        [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
         public int? expires_in;
     }
 }

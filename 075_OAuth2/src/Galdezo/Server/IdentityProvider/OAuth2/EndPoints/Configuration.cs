@@ -62,85 +62,85 @@ namespace Galdezo.Server.IdentityProvider.OAuth2.EndPoints {
             public string issuer;
             [JsonProperty(Required = true)]
             public string authorization_endpoint;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string token_endpoint;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] scopes_supported;
             [JsonProperty(Required = true)]
             public string[] response_types_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] response_modes_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] grant_types_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] token_endpoint_auth_methods_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] token_endpoint_auth_signing_alg_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string service_documentation;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] ui_locales_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string op_policy_uri;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string op_tos_uri;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string revocation_endpoint;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] revocation_endpoint_auth_methods_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] revocation_endpoint_auth_signing_alg_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] introspection_endpoint;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] introspection_endpoint_auth_methods_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] introspection_endpoint_auth_signing_alg_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] code_challenge_methods_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string jwks_uri;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string registration_endpoint;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] acr_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] subject_types_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] id_token_signing_alg_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] id_token_encryption_alg_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] id_token_encryption_enc_values_supported;
             [JsonProperty(Required = false)]
             public string userinfo_endpoint;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] userinfo_signing_alg_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] userinfo_encryption_alg_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] userinfo_encryption_enc_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] request_object_signing_alg_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] request_object_encryption_alg_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] request_object_encryption_enc_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] display_values_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] claim_types_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] claims_supported;
-            [JsonProperty(Ignore = IgnoreCondition.DefaultValue)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool claims_parameter_supported;
-            [JsonProperty(Ignore = IgnoreCondition.ValueNull)]
+            [JsonProperty(Ignore = IgnoreCondition.WhenNull)]
             public string[] claims_locales_supported;
-            [JsonProperty(Ignore = IgnoreCondition.DefaultValue)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool request_parameter_supported;
-            [JsonProperty(Ignore = IgnoreCondition.DefaultValue)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool request_uri_parameter_supported;
-            [JsonProperty(Ignore = IgnoreCondition.DefaultValue)]
+            [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public bool require_request_uri_registration;
         }
 

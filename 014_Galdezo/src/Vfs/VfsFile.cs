@@ -1,7 +1,7 @@
 using System;
 using System.Net;
 
-namespace Galdezo.VFS
+namespace Galdezo.Vfs
 {
 	public enum CopyPolicy
 	{
@@ -12,17 +12,17 @@ namespace Galdezo.VFS
 		DoesNotExist
 	}
 
-	public abstract class VFile : VEntry
+	public abstract class VfsFile : VfsEntry
 	{
 		public abstract long Size { get; }
 		public abstract System.DateTime LastModified { get; }
 
-        internal abstract System.IO.Stream GetStream();
-        internal abstract void SetStream(System.IO.Stream s);
+        public abstract System.IO.Stream Read();
+        public abstract void Write(System.IO.Stream s);
 
-        internal VFile(NetworkCredential credentials) : base(credentials) { }
+        protected VfsFile(NetworkCredential credentials) : base(credentials) { }
 
-		internal bool InternalCompare(VFile target, CopyPolicy policy)
+		internal bool InternalCompare(VfsFile target, CopyPolicy policy)
 		{
 			switch(policy)
 			{
@@ -41,7 +41,7 @@ namespace Galdezo.VFS
         }
         public string ReadText(ref System.Text.Encoding encoding)
         {
-            using (System.IO.StreamReader reader = new System.IO.StreamReader(GetStream(), encoding, true))
+            using (System.IO.StreamReader reader = new System.IO.StreamReader(Read(), encoding, true))
             {
                 var text = reader.ReadToEnd();
                 encoding = reader.CurrentEncoding;
@@ -57,23 +57,25 @@ namespace Galdezo.VFS
                 writer.Flush();
                 writer.BaseStream.Position = 0;
 
-                SetStream(writer.BaseStream);
+                Write(writer.BaseStream);
             }
         }
 
-        public static VFile Open(string path, System.Net.NetworkCredential credentials = null)
+        public static VfsFile Open(string path, System.Net.NetworkCredential credentials = null)
         {
-            Uri uri = PreprocessUri(path);
+            Uri uri = ParseUri(path);
 
             if (credentials == null)
-                credentials = GetCredentials(uri);
+                credentials = ExtractCredential(uri);
 
             if (uri.Scheme == Uri.UriSchemeFile)
-                return new VLocalFile(uri.LocalPath, credentials);
+                return new LocalFile(uri.LocalPath, credentials);
             else if (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps)
-                return new VHttpFile(uri, credentials);
+                return new HttpFile(uri, credentials);
 
             throw new NotSupportedException();
         }
+
+        public static Uri ParseUri(string path) => VfsEntry.ParseUri(path, false);
     }
 }

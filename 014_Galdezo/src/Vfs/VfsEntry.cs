@@ -1,30 +1,33 @@
 using System;
 using System.Net;
 
-namespace Galdezo.VFS
+namespace Galdezo.Vfs
 {
-	public abstract class VEntry
+	public abstract class VfsEntry : IDisposable
 	{
 		public abstract string Name { get; }
-		public abstract VDirectory Parent { get; }
+		public abstract VfsDirectory Parent { get; }
 		public abstract string FullName { get; }
 		public abstract bool Exists { get; }
 		public abstract void Delete();
 		public abstract bool Native { get; }
+		public abstract Uri Path { get; }
 
-		public abstract void MoveTo(VEntry target, bool overwrite = false);
-		public abstract void CopyTo(VEntry target, CopyPolicy policy = CopyPolicy.Always);
+		public abstract void MoveTo(VfsEntry target, bool overwrite = false);
+		public abstract void CopyTo(VfsEntry target, CopyPolicy policy = CopyPolicy.Always);
 
         public abstract void Refresh();
 
-        internal VEntry(NetworkCredential credentials)
+        protected bool disposed;
+
+        protected VfsEntry(NetworkCredential credentials)
         {
-            this.Credentials = credentials;
+            this.Credential = credentials;
         }
 
-        internal NetworkCredential Credentials { get; private set; }
+        protected internal NetworkCredential Credential { get; private set; }
 
-        internal static System.Net.NetworkCredential GetCredentials(System.Uri uri)
+        public static System.Net.NetworkCredential ExtractCredential(System.Uri uri)
         {
             if (uri.UserInfo == null || uri.UserInfo.Length == 0)
                 return null;
@@ -47,7 +50,7 @@ namespace Galdezo.VFS
         }
 
         internal static System.Text.RegularExpressions.Regex UNC_PATH_EXPRESSION = new System.Text.RegularExpressions.Regex(@"^\\\\[^\\]+\\(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
-        internal static Uri PreprocessUri(string path, bool directory = false)
+        public static Uri ParseUri(string path, bool directory = false)
         {
             // Preprocess the path to formulate a proper uri
             if(Environment.OSVersion.Platform == PlatformID.Win32NT)
@@ -99,12 +102,16 @@ namespace Galdezo.VFS
         {
             return System.IO.Path.GetDirectoryName(name);
         }
+        public static string GetFileNameWithoutExtension(string name)
+        {
+            return System.IO.Path.GetFileNameWithoutExtension(name);
+        }
 
         public static bool IsNative(string path)
         {
             try
             {
-                return PreprocessUri(path).Scheme == Uri.UriSchemeFile;
+                return ParseUri(path).Scheme == Uri.UriSchemeFile;
             }
             catch
             {
@@ -113,20 +120,31 @@ namespace Galdezo.VFS
             return true;
         }
 
-        public static VEntry Open(string path, System.Net.NetworkCredential credentials = null)
+        public static VfsEntry Open(string path, System.Net.NetworkCredential credentials = null)
         {
-            VFile file = VFile.Open(path, credentials);
+            VfsFile file = VfsFile.Open(path, credentials);
             if (file.Exists) return file;
 
-            VEntry entry = VDirectory.Open(path, credentials);
+            VfsEntry entry = VfsDirectory.Open(path, credentials);
             if (entry.Exists) return entry;
 
             throw new System.IO.FileNotFoundException();
         }
 
-		internal static bool WildcardCompare(string name, string pattern)
+		public static bool IsMatch(string name, string pattern)
 		{
             return pattern == "*" || System.Text.RegularExpressions.Regex.IsMatch(name, "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$");
 		}
+
+        protected virtual void Dispose(bool disposing)
+        {
+            disposed = true;
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
     }
 }

@@ -5,12 +5,12 @@ using System.Threading.Tasks;
 
 namespace Galdezo.Json.Rpc
 {
-    internal sealed class RpcInvoker
+    internal sealed class RpcServiceHandler
     {
         private readonly RpcService Target;
         private readonly Dictionary<string, InvokeInfo> Services = new Dictionary<string, InvokeInfo>();
 
-        internal RpcInvoker(RpcService service)
+        internal RpcServiceHandler(RpcService service)
         {
             Target = service;
             ParseMethods();
@@ -55,7 +55,7 @@ namespace Galdezo.Json.Rpc
                 {
                     var parameter = parameters[i];
                     if (list.Count > i)
-                        arguments[i] = JsonSerializer.FromJSON(parameter.ParameterType, list[i], RpcClient.Default);
+                        arguments[i] = JsonSerializer.FromJSON(parameter.ParameterType, list[i], RpcClient.JsonSerializerOptions);
                     else if (parameter.HasDefaultValue)
                         arguments[i] = parameter.DefaultValue;
                     else
@@ -70,7 +70,7 @@ namespace Galdezo.Json.Rpc
                 {
                     var parameter = parameters[i];
                     if (dict.TryGetValue(parameter.Name, out object arg))
-                        arguments[i] = JsonSerializer.FromJSON(parameter.ParameterType, arg, RpcClient.Default);
+                        arguments[i] = JsonSerializer.FromJSON(parameter.ParameterType, arg, RpcClient.JsonSerializerOptions);
                     else if (parameter.HasDefaultValue)
                         arguments[i] = parameter.DefaultValue;
                     else

@@ -1,0 +1,9 @@
+namespace Galdezo.Jwt
+{
+    public enum JsonWebTokenType
+    {
+        JWT,
+        JWS,
+        JWE
+    }
+}

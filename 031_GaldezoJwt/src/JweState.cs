@@ -1,0 +1,9 @@
+namespace Galdezo.Jwt
+{
+    public enum JweState
+    {
+        Unencrypted,
+        Encrypted,
+        Decrypted
+    }
+}

@@ -1,0 +1,17 @@
+namespace Galdezo.Ldap {
+
+	/// <summary>
+	/// Texts of the LDAP errors.
+	/// </summary>
+	internal static class Lang {
+		internal const string Usage = @"Usage";
+		internal const string SuccessfulResult = @"SuccessfulResult";
+		internal const string OperationsError = @"OperationsError";
+		internal const string ConnectionFailed = @"ConnectionFailed";
+		internal const string ProtocolError = @"ProtocolError";
+		internal const string UnknownLdapError = @"UnknownLdapError";
+		internal const string LdapErrorCode = @"LDAP error code ";
+		internal const string Dot = @".";
+	}
+
+}

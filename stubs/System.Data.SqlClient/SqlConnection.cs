@@ -1,0 +1,189 @@
+// Stand-in for System.Data.SqlClient.SqlConnection and SqlTransaction. There is no SQL Server
+// here: a connection opens a SQLite file through Microsoft.Data.Sqlite. The file is the
+// connection string's AttachDbFilename, else "<Initial Catalog>.db"; a relative path is taken
+// from the program's own directory (|DataDirectory| is that directory too). Every open
+// registers the T-SQL functions SQLite lacks, turns foreign keys on, attaches one file per
+// schema made with CREATE SCHEMA ("<file>.<schema>") and loads the stored procedures and
+// functions (see TSqlBatch).
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.Data.Sqlite;
+
+namespace System.Data.SqlClient
+{
+    public sealed class SqlConnection : IDisposable
+    {
+        private SqliteConnection inner;
+
+        public string ConnectionString { get; }
+
+        public SqlCredential Credential { get; }
+
+        internal SqliteConnection Inner => inner ?? throw new InvalidOperationException("The connection is not open.");
+
+        internal SqlTransaction Transaction;
+
+        /// <summary>Stored procedures and functions by name (CREATE PROCEDURE/FUNCTION).</summary>
+        internal readonly Dictionary<string, TSqlRoutine> Routines = new Dictionary<string, TSqlRoutine>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Table types by name (CREATE TYPE ... AS TABLE), for empty table-valued parameters.</summary>
+        internal readonly Dictionary<string, string[]> TableTypes = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+
+        public SqlConnection(string connectionString)
+            : this(connectionString, null) { }
+
+        public SqlConnection(string connectionString, SqlCredential credential)
+        {
+            ConnectionString = connectionString;
+            Credential = credential;
+        }
+
+        public ConnectionState State => inner == null ? ConnectionState.Closed : ConnectionState.Open;
+
+        public string Database => new SqlConnectionStringBuilder(ConnectionString).InitialCatalog;
+
+        internal string File => DatabaseFile(ConnectionString);
+
+        internal static string DatabaseFile(string connectionString)
+        {
+            var builder = new SqlConnectionStringBuilder(connectionString ?? "");
+            var file = builder.AttachDBFilename;
+            if (string.IsNullOrEmpty(file))
+            {
+                var catalog = string.IsNullOrEmpty(builder.InitialCatalog) ? "master" : builder.InitialCatalog;
+                file = catalog.IndexOfAny(new[] { '/', '\\' }) >= 0 || catalog.EndsWith(".db", StringComparison.OrdinalIgnoreCase) ? catalog : catalog + ".db";
+            }
+            file = file.Replace("|DataDirectory|", AppContext.BaseDirectory.TrimEnd('/', '\\') + Path.DirectorySeparatorChar);
+            return Path.GetFullPath(file, AppContext.BaseDirectory);
+        }
+
+        public void Open()
+        {
+            if (inner != null)
+                throw new InvalidOperationException("The connection was not closed.");
+            if (string.IsNullOrEmpty(ConnectionString))
+                throw new InvalidOperationException("The ConnectionString property has not been initialized.");
+
+            var file = File;
+            var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false, DefaultTimeout = 30 }.ToString());
+            try
+            {
+                connection.Open();
+                TSqlFunctions.Register(connection);
+                Run(connection, "PRAGMA foreign_keys = ON; PRAGMA journal_mode = WAL; " + TSqlBatch.CatalogSchema);
+                foreach (var schema in Read(connection, "SELECT [Name] FROM [__Schemas]"))
+                    Attach(connection, file, (string)schema[0]);
+                foreach (var row in Read(connection, "SELECT [Name], [Kind], [Parameters], [Body] FROM [__Routines]"))
+                    Routines[(string)row[0]] = new TSqlRoutine((string)row[0], (string)row[1], (string)row[2], (string)row[3]);
+                foreach (var row in Read(connection, "SELECT [Name], [Columns] FROM [__Types]"))
+                    TableTypes[(string)row[0]] = ((string)row[1]).Split(',');
+            }
+            catch (SqliteException ex)
+            {
+                connection.Dispose();
+                throw SqlException.From(ex);
+            }
+            inner = connection;
+        }
+
+        internal static void Attach(SqliteConnection connection, string file, string schema)
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = "ATTACH DATABASE @file AS [" + schema.Replace("]", "]]") + "]; PRAGMA [" + schema.Replace("]", "]]") + "].journal_mode = WAL;";
+            command.Parameters.AddWithValue("@file", file + "." + schema);
+            command.ExecuteNonQuery();
+        }
+
+        private static void Run(SqliteConnection connection, string sql)
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            command.ExecuteNonQuery();
+        }
+
+        private static List<object[]> Read(SqliteConnection connection, string sql)
+        {
+            var rows = new List<object[]>();
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            using var reader = command.ExecuteReader();
+            while (reader.Read())
+            {
+                var row = new object[reader.FieldCount];
+                reader.GetValues(row);
+                rows.Add(row);
+            }
+            return rows;
+        }
+
+        public SqlTransaction BeginTransaction() => BeginTransaction(IsolationLevel.ReadCommitted);
+
+        public SqlTransaction BeginTransaction(IsolationLevel iso)
+        {
+            if (Transaction != null)
+                throw new InvalidOperationException("SqlConnection does not support parallel transactions.");
+            // SQLite has one writer at a time: the transaction takes the write lock at once
+            // (BEGIN IMMEDIATE), so two transactions wait for each other instead of failing
+            // when both try to write.
+            return Transaction = new SqlTransaction(this, Inner.BeginTransaction(IsolationLevel.Serializable, deferred: false), iso);
+        }
+
+        public void Close()
+        {
+            Transaction?.Dispose();
+            inner?.Dispose();
+            inner = null;
+        }
+
+        public void Dispose() => Close();
+    }
+
+    public sealed class SqlTransaction : IDisposable
+    {
+        private SqliteTransaction inner;
+
+        public SqlConnection Connection { get; private set; }
+
+        public IsolationLevel IsolationLevel { get; }
+
+        internal SqliteTransaction Inner => inner;
+
+        internal SqlTransaction(SqlConnection connection, SqliteTransaction inner, IsolationLevel iso)
+        {
+            Connection = connection;
+            this.inner = inner;
+            IsolationLevel = iso;
+        }
+
+        private SqliteTransaction Active => inner ?? throw new InvalidOperationException("This SqlTransaction has completed; it is no longer usable.");
+
+        public void Commit()
+        {
+            try { Active.Commit(); }
+            catch (SqliteException ex) { throw SqlException.From(ex); }
+            Done();
+        }
+
+        public void Rollback()
+        {
+            Active.Rollback();
+            Done();
+        }
+
+        private void Done()
+        {
+            inner.Dispose();
+            inner = null;
+            if (Connection != null)
+                Connection.Transaction = null;
+            Connection = null;
+        }
+
+        public void Dispose()
+        {
+            // As in SqlClient, disposing a transaction that was not committed rolls it back.
+            if (inner != null)
+                Rollback();
+        }
+    }
+}

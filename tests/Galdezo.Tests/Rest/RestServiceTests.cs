@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Galdezo.Rest;
+using Galdezo.Rest.Model;
+using Galdezo.Rest.QueryParser;
+using Galdezo.WebServer;
+using Xunit;
+
+namespace Galdezo.Tests.Rest
+{
+    [RestResource]
+    public class Item : IRestEntity
+    {
+        [RestProperty(Key = true)]
+        public string Id { get; set; }
+        [RestProperty(Required = true)]
+        public string Name { get; set; }
+        [RestProperty]
+        public int Rank { get; set; }
+        [RestProperty]
+        public DateTime Created { get; private set; } = DateTime.UtcNow;
+
+        string IRestEntity.ID => Id;
+        IRestEntity IRestEntity.Patch(RestRequestContext request, RestEntry input) { input.Update(this); return this; }
+        void IRestEntity.Set(RestRequestContext request, string segment, IRestEntity input) => throw new NotImplementedException();
+        void IRestEntity.Delete(RestRequestContext request) => throw new NotImplementedException();
+        IEnumerable<IRestAnnotation> IRestEntity.GetAnnotations(RestRequestContext request) => Array.Empty<IRestAnnotation>();
+    }
+
+    [RestResource]
+    public class Items : IRestEntitySet<string, Item>
+    {
+        public readonly Dictionary<string, Item> All = new Dictionary<string, Item>();
+        public IRestEntity Get(RestRequestContext request, string id) => All.TryGetValue(id, out var item) ? item : null;
+        public IEnumerable<IRestEntity> List(RestRequestContext request) => All.Values;
+        public IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request, Type type) => Array.Empty<IRestAnnotation>();
+        public IRestEntity Add(RestRequestContext request, IRestEntity entity) => All[((Item)entity).Id] = (Item)entity;
+        public IRestEntity Create(RestRequestContext request, Stream stream) => throw new NotSupportedException();
+    }
+
+    [RestResource]
+    public class Root
+    {
+        [RestProperty]
+        public Items Items { get; } = new Items();
+    }
+
+    /// <summary>The tiny service: its root holds the item set.</summary>
+    public class ItemService : RestService
+    {
+        public readonly Root Root = new Root();
+        public ItemService() : base("/api/") { }
+        protected override Task<object> RootAsync(object session) => Task.FromResult<object>(Root);
+    }
+
+    /// <summary>An item as the REST client reads it back.</summary>
+    [RestResource]
+    public class ClientItem : IRestClientEntity
+    {
+        [RestProperty]
+        public string Id { get; set; }
+        [RestProperty]
+        public string Name { get; set; }
+        string IRestClientEntity.ID => Id;
+        public string Path { get; set; }
+        public object Context { get; set; }
+    }
+
+    public class RestServiceTests
+    {
+        private sealed class TestListener : Listener
+        {
+            public TestListener(ushort port) : base("127.0.0.1", port) { }
+        }
+
+        /// <summary>Answers GET /api/items/a with an item and anything else with a fault written as the service writes it.</summary>
+        private sealed class FixedItemHandler : RequestHandlerAsync
+        {
+            public FixedItemHandler() : base("/api/") { }
+            public override bool Dynamic => true;
+            public override bool Match(string path) => path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase);
+            protected override async Task HandleRequestAsync(HttpContext httpContext)
+            {
+                HttpResponse response = httpContext.Response;
+                using Stream output = response.OutputStream;
+                if (httpContext.Request.RawUrl == "/api/items/a")
+                {
+                    await output.WriteAsync(System.Text.Encoding.UTF8.GetBytes("{\"id\":\"a\",\"name\":\"alpha\"}"));
+                    return;
+                }
+                response.StatusCode = HttpStatusCode.BadRequest;
+                await new RestMessageWriter(output).WriteErrorAsync(new RestBadRequestException("no such item"));
+            }
+        }
+
+        private static async Task<(TestListener, HttpClient)> StartAsync(RequestHandlerAsync handler)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            ushort port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new TestListener(port);
+            listener.RegisterHandler(handler);
+            _ = listener.Start();
+            while (!listener.IsListening)
+                await Task.Delay(10);
+            return (listener, new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") });
+        }
+
+        private static ItemService CreateService()
+        {
+            var service = new ItemService();
+            foreach (var (id, name, rank) in new[] { ("a", "alpha", 3), ("b", "beta", 1), ("c", "gamma", 2) })
+                service.Root.Items.All[id] = new Item { Id = id, Name = name, Rank = rank };
+            return service;
+        }
+
+        [Fact]
+        public async Task RequestRefusedBySecurityHandlerIsForbidden()
+        {
+            var service = CreateService();
+            string seen = null;
+            service.SecurityHandler = (context, session, path) => { seen = path; return false; };
+            var (listener, client) = await StartAsync(service);
+            try
+            {
+                Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("api/items/a")).StatusCode);
+                Assert.Equal("/items/a", seen);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void PathResolvesSetThenKey()
+        {
+            var service = CreateService();
+            var rootType = (RestComplexType)service.Model.Get(typeof(Root));
+
+            RestPath path = RestPath.Parse(rootType, "/items/b");
+
+            Assert.IsType<RestPathNavigationSegment>(path[0]);
+            Assert.IsType<RestEntitySetType>(path[0].TypeReference);
+            var key = Assert.IsType<RestPathKeySegment>(path[1]);
+            Assert.Equal("b", key.Name);
+            Assert.Equal(typeof(Item), key.TypeReference.NativeType);
+            Assert.Throws<RestTokenizerException>(() => RestPath.Parse(rootType, "/missing"));
+        }
+
+        [Fact]
+        public void OrderByAndTopApplyToEntries()
+        {
+            var service = CreateService();
+            var itemType = (RestEntityType)service.Model.Get(typeof(Item));
+            var query = new RestQueryParser(itemType, "?$orderby=rank&$top=2");
+
+            var sorter = new RestEntrySorter(query.ParseOrderBy());
+            var ordered = service.Root.Items.All.Values.Select(i => (RestEntry)service.Model.ToEntry(i)).OrderBy(e => e, sorter.Comparer);
+
+            Assert.Equal(new[] { "b", "c", "a" }, ordered.Select(e => ((Item)e.Resource).Id));
+            Assert.Equal(2, query.ParseTop());
+            Assert.Throws<RestTokenizerException>(() => new RestQueryParser(itemType, "?$top=two").ParseTop());
+        }
+
+        [Fact]
+        public void EntryCreatesAndPatchesOnlyWritableProperties()
+        {
+            var service = CreateService();
+            var itemType = service.Model.Get(typeof(Item));
+
+            var created = (Item)itemType.Create(service.Model.CreateEntry(new Dictionary<string, object> { ["id"] = "d", ["name"] = "delta", ["rank"] = 4L }));
+            Assert.Equal(("d", "delta", 4), (created.Id, created.Name, created.Rank));
+
+            var missing = Assert.Throws<RestBadRequestException>(() => itemType.Create(service.Model.CreateEntry(new Dictionary<string, object> { ["id"] = "e" })));
+            Assert.Equal("name", missing.Target);
+
+            service.Model.CreateEntry(new Dictionary<string, object> { ["name"] = "renamed" }).Update(created);
+            Assert.Equal("renamed", created.Name);
+            var readOnly = Assert.Throws<RestBadRequestException>(() => service.Model.CreateEntry(new Dictionary<string, object> { ["created"] = DateTime.MinValue }).Update(created));
+            Assert.Equal("created", readOnly.Target);
+        }
+
+        [Fact]
+        public void MetadataListsEntityTypeWithKey()
+        {
+            var model = new RestModel(typeof(Item).Assembly);
+            using var output = new MemoryStream();
+
+            model.Export(output);
+
+            string xml = System.Text.Encoding.UTF8.GetString(output.ToArray());
+            Assert.Contains("<EntityType ", xml);
+            Assert.Contains("<Key><PropertyRef Name=\"id\" /></Key>", xml);
+        }
+
+        [Fact]
+        public async Task ClientReadsEntityAndFault()
+        {
+            var (listener, http) = await StartAsync(new FixedItemHandler());
+            try
+            {
+                var client = new RestClient(new Uri(http.BaseAddress, "api"));
+
+                ClientItem item = client.Get<ClientItem>("/items/a");
+                Assert.Equal(("a", "alpha", "/items/a"), (item.Id, item.Name, item.Path));
+                Assert.Same(client, item.Context);
+
+                var fault = Assert.Throws<RestException>(() => client.Get<ClientItem>("/items/x"));
+                Assert.Equal((HttpStatusCode.BadRequest, "bad_request", "no such item"), (fault.StatusCode, fault.Code, fault.Message));
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+    }
+}
