@@ -251,7 +251,7 @@ internal sealed class FieldMember : MemberBase
                 var setValueMethod = typeof(FieldInfo).GetMethod("SetValue", new[] { typeof(object), typeof(object) });
                 var source = Expression.Parameter(typeof(object), "source");
                 var value = Expression.Parameter(typeof(object), "value");
-                var lambda = Expression.Lambda<Action<object, object>>(Expression.Call(Expression.Constant(field), setValueMethod, Expression.Convert(source, declaringType), Expression.Convert(value, field.FieldType)), source, value);
+                var lambda = Expression.Lambda<Action<object, object>>(Expression.Call(Expression.Constant(field), setValueMethod, source, value), source, value);
                 setter = lambda.Compile();
             }
             catch

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Galdezo.Rest.QueryParser;
 
 namespace Galdezo.Rest
 {
@@ -42,5 +43,15 @@ namespace Galdezo.Rest
 
     public interface IRestEntityCollection<TID, TEntity> : IRestEntityCollection
     {
+    }
+
+    /// <summary>
+    /// A collection that applies the query options itself (when <see cref="UseQuery"/>) and tells the full count.
+    /// </summary>
+    public interface IRestQueryable
+    {
+        bool UseQuery { get; }
+
+        IEnumerable<IRestEntity> List(RestRequestContext request, RestQuery query, out int count);
     }
 }

@@ -592,6 +592,11 @@ namespace Galdezo.Rest
             }
         }
 
+        /// <summary>
+        /// Turns a failed response (and the REST fault in its body) into a <see cref="RestException"/>.
+        /// </summary>
+        public static Exception CreateError(HttpWebResponse httpWebResponse) => CreateException(httpWebResponse);
+
         private static Exception CreateException(HttpWebResponse httpWebResponse)
         {
             RestErrorResponse errorResponse = null;

@@ -6,6 +6,12 @@ using System.Collections.Generic;
 namespace Galdezo.Rest {
   public abstract class RestEntry {
 
+    /// <summary>Property names of the requests policies and filters are tested with.</summary>
+    public const string PROPERTY_CONTEXT = "context";
+    public const string PROPERTY_OPERATION = "action";
+    public const string PROPERTY_TYPE = "type";
+    public const string PROPERTY_INPUT = "input";
+
     private RestType type;
     private readonly object resource;
 

@@ -1,5 +1,4 @@
 using Galdezo.Common;
-using Galdezo.Common.Loggers;
 
 namespace Galdezo.Agent.Config
 {

@@ -213,7 +213,7 @@ namespace Galdezo.Agent.Config
                 jm = JsonMerger.Create("Policy", zoneSettings);
                 jm.MergeWith("Config", rawConfig);
             }
-            else if (config.AgentSettings == AgentSettings.PreferPolicy)
+            else if (config.AgentSettings == AgentSettings.PreferZone)
             {
                 jm = JsonMerger.Create("Config", rawConfig);
                 jm.MergeWith("Policy", zoneSettings);

@@ -310,7 +310,7 @@ namespace Galdezo.Server.BLL
             get { return (ActionSetFrequency)data.Frequency; }
             set
             {
-                if (this.data.ObjectState != DataObjectState.Create)
+                if (this.data.ObjectState != DataObjectState.New)
                 {
                     if ((Type == ActionSetType.PushBackup) || (Type == ActionSetType.PullRestore) ||
                         (Type == ActionSetType.PushInventory))
@@ -422,12 +422,12 @@ namespace Galdezo.Server.BLL
         protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state)
         {
             // Make sure the principal has access.
-            if (!Authorized(context, (state == DataObjectState.Create) ? AccessType.Create : AccessType.Write))
+            if (!Authorized(context, (state == DataObjectState.New) ? AccessType.Create : AccessType.Write))
             {
                 throw new RestAccessDeniedException();
             }
 
-            if (state == DataObjectState.Create)
+            if (state == DataObjectState.New)
             {
                 if ((data.Type == (Byte)ActionSetType.PushBackup) || (data.Type == (Byte)ActionSetType.PullRestore))
                 {

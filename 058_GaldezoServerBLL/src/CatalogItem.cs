@@ -248,7 +248,7 @@ namespace Galdezo.Server.BLL
         {
             var env = context.Session as EnvironmentContext;
 
-            if (data.ObjectState == DataObjectState.Deleted)
+            if (data.ObjectState == DataObjectState.ReadOnly)
                 throw new InvalidOperationException(Tools.doaJ(13833));
 
             if (!Authorized(env, Tools.doaJ(15148)))
@@ -269,7 +269,7 @@ namespace Galdezo.Server.BLL
         /// <inherits />
         protected sealed override void InternalCommit(EnvironmentContext context)
         {
-            if (data.ObjectState == DataObjectState.Deleted)
+            if (data.ObjectState == DataObjectState.ReadOnly)
                 throw new InvalidOperationException(Tools.doaJ(13803));
 
             InternalCommit(context, data.ObjectState);

@@ -155,7 +155,7 @@ namespace Galdezo.Server.BLL
 		{
 			switch (message.ObjectState)
 			{
-				case Galdezo.DAL.DataObjectState.Modified:
+				case Galdezo.DAL.DataObjectState.Writable:
 					throw new RestAccessDeniedException();
 
 				default:

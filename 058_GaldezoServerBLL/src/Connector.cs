@@ -126,7 +126,7 @@ namespace Galdezo.Server.BLL {
 				Transform = Transform
 			};
 
-			if(data.ObjectState != Galdezo.DAL.DataObjectState.Inserted) {
+			if(data.ObjectState != Galdezo.DAL.DataObjectState.New) {
 				Initialize();
 				return;
 			}
@@ -304,7 +304,7 @@ namespace Galdezo.Server.BLL {
 		}
 
 		protected internal sealed override void InternalCommit(EnvironmentContext context, Galdezo.DAL.DataObjectState state) {
-			if(!Authorized(context, state == Galdezo.DAL.DataObjectState.Inserted ? "create" : "modify"))
+			if(!Authorized(context, state == Galdezo.DAL.DataObjectState.New ? "create" : "modify"))
 				throw new Galdezo.Rest.RestAccessDeniedException();
 
 			if(_connector == null)
@@ -321,7 +321,7 @@ namespace Galdezo.Server.BLL {
 
 			Flush();
 			try {
-				if(state == Galdezo.DAL.DataObjectState.Inserted) {
+				if(state == Galdezo.DAL.DataObjectState.New) {
 					DAL.Connectors.Add(data);
 					Initialize();
 				} else {

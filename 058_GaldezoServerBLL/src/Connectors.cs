@@ -173,7 +173,7 @@ namespace Galdezo.Server.BLL
 			}
 
 			// This connector instance seems out of date?
-			if(connector.ObjectState == DB.DataObjectState.Cached)
+			if(connector.ObjectState == DB.DataObjectState.ReadOnly)
 			{
 				// Request a refreshed copy of this connector configuration.
 				Connector refreshed = dataSetCache.Get(id);

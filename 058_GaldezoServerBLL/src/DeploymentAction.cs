@@ -171,10 +171,10 @@ namespace Galdezo.Server.BLL
 
 		protected override void InternalCommit(EnvironmentContext context)
 		{
-			if (!this.Authorized(context, this.action.ObjectState == DataObjectState.Added ? "create" : "update"))
+			if (!this.Authorized(context, this.action.ObjectState == DataObjectState.New ? "create" : "update"))
 				throw new RestAccessDeniedException();
 
-			Boolean created = this.action.ObjectState == DataObjectState.Added;
+			Boolean created = this.action.ObjectState == DataObjectState.New;
 			using (new EnvironmentScope(EnvironmentContext.Current.Elevated))
 			{
 				if (created)

@@ -206,7 +206,7 @@ namespace Galdezo.Server.BLL
 
         protected sealed override void InternalCommit(EnvironmentContext context)
         {
-            if (data.ObjectState == Galdezo.DAL.DataObjectState.Removed)
+            if (data.ObjectState == Galdezo.DAL.DataObjectState.ReadOnly)
                 throw new InvalidOperationException("Cannot commit non-virtual entities");
 
             InternalCommit(context, data.ObjectState);
@@ -216,7 +216,7 @@ namespace Galdezo.Server.BLL
         {
             var context = request.Session as EnvironmentContext;
 
-            if (data.ObjectState == Galdezo.DAL.DataObjectState.Removed)
+            if (data.ObjectState == Galdezo.DAL.DataObjectState.ReadOnly)
                 throw new InvalidOperationException("Cannot update non-virtual entities");
 
             if (!Authorized(context, "UPDATE"))

@@ -30,7 +30,7 @@ namespace Galdezo.Server.BLL
             get => data.ID;
             set
             {
-                if (data.ObjectState != Galdezo.DAL.DataObjectState.Created)
+                if (data.ObjectState != Galdezo.DAL.DataObjectState.New)
                     throw new ArgumentException("", "ID");
 
                 data.ID = value;
@@ -113,7 +113,7 @@ namespace Galdezo.Server.BLL
 
         public EntityAttribute(Galdezo.Server.DAL.EntityAttribute data) : base(data)
         {
-            if (data.ObjectState != Galdezo.DAL.DataObjectState.Created)
+            if (data.ObjectState != Galdezo.DAL.DataObjectState.New)
                 Initialize();
         }
 
@@ -129,7 +129,7 @@ namespace Galdezo.Server.BLL
         {
             data.Settings = (settings != null) ? JsonSerializer.ToString(settings) : null;
 
-            if (!Authorized(context, (state == Galdezo.DAL.DataObjectState.Created) ? "CREATE" : "UPDATE"))
+            if (!Authorized(context, (state == Galdezo.DAL.DataObjectState.New) ? "CREATE" : "UPDATE"))
                 throw new RestAccessDeniedException();
 
             Galdezo.Server.DAL.EntityAttributes.Set(data);

@@ -91,7 +91,7 @@ namespace Galdezo.Server.BLL {
             if(item == null)
                 return default(TEntity);
 
-            if(item.ObjectState != DataObjectState.Unchanged)
+            if(item.ObjectState != DataObjectState.ReadOnly)
                 return create( item );
 
             @lock.EnterReadLock();
@@ -141,7 +141,7 @@ namespace Galdezo.Server.BLL {
                 Int64 stamp = CacheTicker.Current;
 
                 foreach(TDataObject i in data) {
-                    if(i.ObjectState != DataObjectState.Unchanged) {//Don't place in read cache.
+                    if(i.ObjectState != DataObjectState.ReadOnly) {//Don't place in read cache.
                         result.Add( this.create( i ) );
                         continue;
                     }

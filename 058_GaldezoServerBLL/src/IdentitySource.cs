@@ -789,7 +789,7 @@ namespace Galdezo.Server.BLL
 
             private Dictionary<string, Identity> SynchronizeCallback(object context, Dictionary<string, Identity> values)
             {
-                using (Galdezo.DAL.CacheScope scope = new Galdezo.DAL.CacheScope(CacheBehavior.Default, CacheAccess.Default, Galdezo.DAL.QueryOptions.NoLock))
+                using (Galdezo.DAL.CacheScope scope = new Galdezo.DAL.CacheScope(CacheBehavior.Default, CacheAccess.Default, Galdezo.DAL.QueryOptions.ReadOnly))
                 {
                     Zone parent = Zones.Get(EnvironmentContext.System, this.zone, CacheBehavior.Stale, CacheAccess.Read);
                     IdentitySource source = parent?.IdentitySources.Get(EnvironmentContext.System, this.id, CacheBehavior.Expired, CacheAccess.Read);

@@ -51,7 +51,7 @@ namespace Galdezo.Server.BLL {
 		}
 
 		protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state) {
-			if(!Authorized(context, state == DataObjectState.Added ? "" : ""))
+			if(!Authorized(context, state == DataObjectState.New ? "" : ""))
 				throw new RestAccessDeniedException();
 			
 			Dal.IdentitySourceAuthenticators.Set(data);

@@ -270,7 +270,7 @@ namespace Galdezo.Server.BLL
 
     private static DAL.IdentitySource Fetch(Guid key, DAL.IdentitySource old)
     {
-      using (new CacheScope(CacheBehavior.Valid, CacheAccess.ReadWrite, QueryOptions.DisablePaging))
+      using (new CacheScope(CacheBehavior.Valid, CacheAccess.ReadWrite, QueryOptions.None))
       {
         Zone zone = Zones.Instance(EnvironmentContext.System, key, CacheBehavior.Default, CacheAccess.ReadWrite);
 
@@ -320,7 +320,7 @@ namespace Galdezo.Server.BLL
             !string.Equals(stLockout, old.AccountLockoutPolicy) ||
             !string.Equals(stPassPolicy, old.PasswordPolicy))
         {
-          old = old.Clone<DAL.IdentitySource>(DataObjectState.Modified);
+          old = old.Clone<DAL.IdentitySource>(DataObjectState.Writable);
           old.Hidden = hidden;
           old.Filters = filters;
           old.AccountLockoutPolicy = stLockout;

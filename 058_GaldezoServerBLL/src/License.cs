@@ -87,11 +87,11 @@ namespace Galdezo.Server.BLL {
 		}
 
 		protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state) {
-			if(!Authorized(context, state == DataObjectState.Added ? "" : ""))
+			if(!Authorized(context, state == DataObjectState.New ? "" : ""))
 				throw new RestAccessDeniedException();
 			
 			try {
-				if(state == DataObjectState.Added)
+				if(state == DataObjectState.New)
 					Dal.Licenses.Add(data);
 				else
 					Dal.Licenses.Modify(data);

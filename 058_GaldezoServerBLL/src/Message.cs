@@ -95,7 +95,7 @@ namespace Galdezo.Server.BLL
         protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state)
         {
             if (!Authorized(context,
-                state == DataObjectState.Created
+                state == DataObjectState.New
                     ? Resources.Properties.Resources.Access_cc_Api_cc_Messages
                     : Resources.Properties.Resources.Access_cc_Api_cc_Messages))
                 throw new RestAccessDeniedException();
@@ -104,7 +104,7 @@ namespace Galdezo.Server.BLL
             {
                 var usr = context.User;
 
-                if (state == DataObjectState.Created)
+                if (state == DataObjectState.New)
                 {
                     data.CreatedBy = usr?.ID;
                     if (Type == MessageType.Review)

@@ -28,7 +28,7 @@ namespace Galdezo.Server.BLL
 
             this.attribute = eav;
 
-            if (eav.ObjectState != DataObjectState.NewObject)
+            if (eav.ObjectState != DataObjectState.New)
                 Initialize();
         }
         protected void Initialize()
@@ -158,7 +158,7 @@ namespace Galdezo.Server.BLL
 
         protected override void InternalCommit(EnvironmentContext context)
         {
-            if (!Authorized(context, attribute.ObjectState == DataObjectState.NewObject ? PackageRight.RIGHT_CREATE : PackageRight.RIGHT_MODIFY))
+            if (!Authorized(context, attribute.ObjectState == DataObjectState.New ? PackageRight.RIGHT_CREATE : PackageRight.RIGHT_MODIFY))
                 throw new RestAccessDeniedException();
 
             switch (Type)

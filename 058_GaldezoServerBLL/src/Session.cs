@@ -162,7 +162,7 @@ namespace Galdezo.Server.BLL
 		/// </summary>
 		public bool IsWritable
 		{
-			get { return ((Galdezo.DAL.DataObject)data).ObjectState != Galdezo.DAL.DataObjectState.Unmodified; }
+			get { return ((Galdezo.DAL.DataObject)data).ObjectState != Galdezo.DAL.DataObjectState.ReadOnly; }
 		}
 
 
@@ -251,7 +251,7 @@ namespace Galdezo.Server.BLL
 			{
 				if (!string.IsNullOrEmpty(dataEx.context))
 				{
-					if (((Galdezo.DAL.DataObject)data).ObjectState != Galdezo.DAL.DataObjectState.Unmodified)
+					if (((Galdezo.DAL.DataObject)data).ObjectState != Galdezo.DAL.DataObjectState.ReadOnly)
 						dataEx.context = null;
 
 					return true;
@@ -259,7 +259,7 @@ namespace Galdezo.Server.BLL
 			}
 			else if(!s.Equals(dataEx.context))
 			{
-				if (((Galdezo.DAL.DataObject)data).ObjectState != Galdezo.DAL.DataObjectState.Unmodified)
+				if (((Galdezo.DAL.DataObject)data).ObjectState != Galdezo.DAL.DataObjectState.ReadOnly)
 					dataEx.context = s;
 
 				return true;
@@ -277,7 +277,7 @@ namespace Galdezo.Server.BLL
 		/// <returns>Writable data object.</returns>
 		internal Session InstanceInternal()
 		{
-			if (ObjectState == Galdezo.DAL.DataObjectState.Unmodified)
+			if (ObjectState == Galdezo.DAL.DataObjectState.ReadOnly)
 				return new Session(((Galdezo.DAL.DataObject)data).Instance<DAL.Session>(CacheAccess.ReadWrite));
 
 			return this;

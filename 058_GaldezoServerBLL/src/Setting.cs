@@ -198,7 +198,7 @@ namespace Galdezo.Server.BLL
         {
             if (!Authorized(context, "Edit"))
                 throw new RestAccessDeniedException();
-            if (state == DataObjectState.Unknown)
+            if (state == DataObjectState.ReadOnly)
                 throw new InvalidOperationException();
             Server.DAL.Settings.Set(data);
         }

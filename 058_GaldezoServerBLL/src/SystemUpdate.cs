@@ -220,7 +220,7 @@ namespace Galdezo.Server.BLL
     protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state)
     {
       // not permitted
-      if (state == DataObjectState.Created) throw new InvalidOperationException();
+      if (state == DataObjectState.New) throw new InvalidOperationException();
 
       // check if we're allowed to modify the update
       if (!Authorized(context, "Modify")) throw new RestAccessDeniedException();

@@ -98,7 +98,7 @@ namespace Galdezo.Server.BLL
         protected Variable(EntityAttribute attribute)
         {
             this.attribute = attribute;
-            if (attribute.ObjectState != DataObjectState.None)
+            if (attribute.ObjectState != DataObjectState.New)
             {
                 Initialize();
             }
@@ -158,7 +158,7 @@ namespace Galdezo.Server.BLL
 
         protected override void InternalCommit(EnvironmentContext context)
         {
-            if (!Authorized(context, attribute.ObjectState == DataObjectState.None ? kv.elr("", 57773) : kv.elr("", 60818)))
+            if (!Authorized(context, attribute.ObjectState == DataObjectState.New ? kv.elr("", 57773) : kv.elr("", 60818)))
             {
                 throw new RestAccessDeniedException();
             }

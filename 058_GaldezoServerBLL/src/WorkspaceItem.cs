@@ -297,7 +297,7 @@ namespace Galdezo.Server.BLL
 
         protected internal void InternalCommit (EnvironmentContext context, DataObjectState state)
         {
-            if (!this.Authorized (context, state == DataObjectState.Created ? "modify" : "new"))
+            if (!this.Authorized (context, state == DataObjectState.New ? "modify" : "new"))
                 throw new RestAccessDeniedException ();
 
             DAL.WorkspaceItems.Modify (this.data);
@@ -305,7 +305,7 @@ namespace Galdezo.Server.BLL
 
         protected sealed override void InternalCommit (EnvironmentContext context)
         {
-            if (this.data.ObjectState == DataObjectState.Deleted)
+            if (this.data.ObjectState == DataObjectState.ReadOnly)
                 throw new InvalidOperationException ("Data source items cannot be deleted with the Commit method.");
 
             this.InternalCommit (context, this.data.ObjectState);
@@ -315,7 +315,7 @@ namespace Galdezo.Server.BLL
         {
             var context = c.Session as EnvironmentContext;
 
-            if (this.data.ObjectState == DataObjectState.Deleted)
+            if (this.data.ObjectState == DataObjectState.ReadOnly)
                 throw new InvalidOperationException ("Delition requests are not supported through REST on the data source items. Use revoke instead.");
 
             if (!this.Authorized (context, "patch"))

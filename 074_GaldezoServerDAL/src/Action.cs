@@ -19,7 +19,7 @@ public Action()
 /// The Id to load
 /// </param>
 public Action(global::System.Guid id)
-	: base(DataObjectState.Unchanged, id)
+	: base(DataObjectState.ReadOnly, id)
 { }
 #endregion
 

@@ -137,7 +137,7 @@ namespace Galdezo.Server.DAL
         /// Use this for a record read back from storage: it keeps the given identifier and starts
         /// Unchanged, so it is not treated as new.
         /// </summary>
-        public ActionSet(Guid id) : base(DataObjectState.Unchanged, id)
+        public ActionSet(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
     }

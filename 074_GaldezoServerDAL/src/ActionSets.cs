@@ -76,7 +76,7 @@ namespace Galdezo.Server.DAL
                     var reader = Database.Query
                     (
                         insert,
-                        QueryHint.Singleton,
+                        QueryHint.SingleRow,
                         options,
                         new SqlParameter(SqlName.Id, data.ID),
                         new SqlParameter(SqlName.Parent, data.Parent),
@@ -128,8 +128,8 @@ namespace Galdezo.Server.DAL
                     var reader = Database.Query
                     (
                         selectFirst,
-                        QueryHint.Singleton,
-                        options | QueryOptions.NoCache,
+                        QueryHint.SingleRow,
+                        options | QueryOptions.None,
                         new SqlParameter(SqlName.Id, id)
                     )
                 )
@@ -160,8 +160,8 @@ namespace Galdezo.Server.DAL
                     var reader = Database.Query
                     (
                         selectList,
-                        QueryHint.Read,
-                        options | QueryOptions.NoCache,
+                        QueryHint.Default,
+                        options | QueryOptions.None,
                         new SqlParameter(SqlName.Parent, parent)
                     )
                 )
@@ -207,7 +207,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(out options);
-            using (var reader = Database.Query(selectDfltIn, default(QueryHint), (options | QueryOptions.NoCache | QueryOptions.NoLock) & ~QueryOptions.Transaction, new SqlParameter(SqlName.Key, (cached != null) ? stateKey : 0L)))
+            using (var reader = Database.Query(selectDfltIn, default(QueryHint), (options | QueryOptions.None | QueryOptions.ReadOnly) & ~QueryOptions.None, new SqlParameter(SqlName.Key, (cached != null) ? stateKey : 0L)))
             {
                 if (!reader.Read()) throw new DalUnexpectedException(@"No results when querying state");
                 stateKey = reader.GetInt64(0);

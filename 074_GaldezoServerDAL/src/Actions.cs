@@ -83,7 +83,7 @@ namespace Galdezo.Server.DAL
 
             try
             {
-                using (var reader = Database.Query(Sql_Insert, QueryHint.Recompile, options, new SqlParameter("@ID", data.ID),
+                using (var reader = Database.Query(Sql_Insert, QueryHint.Default, options, new SqlParameter("@ID", data.ID),
                     new SqlParameter("@Parent", data.Parent), new SqlParameter("@Name", data.Name), new SqlParameter("@Type", data.Type), new SqlParameter("@Enabled", data.Enabled),
                     new SqlParameter("@Position", data.Position), new SqlParameter("@IgnoreErrors", data.IgnoreErrors), new SqlParameter("@Context", data.Context), new SqlParameter("@Settings", data.Settings ?? (object)DBNull.Value)))
                 {
@@ -115,10 +115,10 @@ namespace Galdezo.Server.DAL
                 var cacheItems = CacheItems(behavior);
 
                 if (cacheItems.TryGetValue(id, out Action value))
-                    return value.Instance(access);
+                    return value.Instance<Action>(access);
             }
             else
-                using (var reader = Database.Query(Sql_GetByID, QueryHint.Recompile, options | QueryOptions.Snapshot, new SqlParameter("@ID", id)))
+                using (var reader = Database.Query(Sql_GetByID, QueryHint.Default, options | QueryOptions.ReadOnly, new SqlParameter("@ID", id)))
                     if (reader.Read())
                         return ReadObject(reader, access);
 
@@ -139,10 +139,10 @@ namespace Galdezo.Server.DAL
 
                 foreach (Action value in cacheItems.Values)
                     if (parent.Equals(value.Parent))
-                        yield return value.Instance(access);
+                        yield return value.Instance<Action>(access);
             }
             else
-                using (var reader = Database.Query(Sql_List, QueryHint.OptimizeForUnknown, options | QueryOptions.Snapshot, new SqlParameter("@Parent", parent)))
+                using (var reader = Database.Query(Sql_List, QueryHint.Default, options | QueryOptions.ReadOnly, new SqlParameter("@Parent", parent)))
                     while (reader.Read())
                         yield return ReadObject(reader, access);
         }
@@ -162,7 +162,7 @@ namespace Galdezo.Server.DAL
                 ObjectVersion = reader.GetTimestamp(9)
             };
 
-            return row.InstanceSelf(access);
+            return row.InstanceSelf<Action>(access);
         }
 
         #endregion
@@ -173,7 +173,7 @@ namespace Galdezo.Server.DAL
         {
             CacheScope.Process(out QueryOptions options);
 
-            using (var reader = Database.Query(Sql_SynchronizeList, QueryHint.None, (options | QueryOptions.Snapshot | QueryOptions.MinTimestamp) & ~QueryOptions.NoLock, new SqlParameter("@TS", data != null ? LastRevision : 0)))
+            using (var reader = Database.Query(Sql_SynchronizeList, QueryHint.Default, (options | QueryOptions.ReadOnly | QueryOptions.None) & ~QueryOptions.ReadOnly, new SqlParameter("@TS", data != null ? LastRevision : 0)))
             {
                 if (!reader.Read())
                     throw new DalUnexpectedException("Unable to read the synchronization revision.");
@@ -249,7 +249,7 @@ namespace Galdezo.Server.DAL
         {
             CacheScope.Process(out QueryOptions options);
 
-            using (var reader = Database.Query(Sql_Copy, QueryHint.Recompile, options, new SqlParameter("@ID", data.ID), new SqlParameter("@Position", position), new SqlParameter("@Parent", parentId), new SqlParameter("@Name", !string.IsNullOrEmpty(newName) ? newName : (object)DBNull.Value)))
+            using (var reader = Database.Query(Sql_Copy, QueryHint.Default, options, new SqlParameter("@ID", data.ID), new SqlParameter("@Position", position), new SqlParameter("@Parent", parentId), new SqlParameter("@Name", !string.IsNullOrEmpty(newName) ? newName : (object)DBNull.Value)))
             {
                 if (!reader.Read())
                     throw new DalUnexpectedException();

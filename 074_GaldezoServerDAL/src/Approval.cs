@@ -64,7 +64,7 @@ namespace Galdezo.Server.DAL {
         /// <param name="id">
         /// The globally unique id of the data-object.
         /// </param>
-        public Approval (Guid id) : base (DataObjectState.Instance, id) { }
+        public Approval (Guid id) : base (DataObjectState.ReadOnly, id) { }
         #endregion
     }
 }

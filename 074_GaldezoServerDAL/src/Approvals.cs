@@ -34,7 +34,7 @@ namespace Galdezo.Server.DAL {
             QueryOptions options;
             CacheScope.Process (ref behavior, ref access, out options);
 
-            using (var reader = Database.Query (Approvals.getQuery, QueryHint.SingleResult, options | QueryOptions.ForceOptimizedRead, new [] { new System.Data.SqlClient.SqlParameter ("id", id) }))
+            using (var reader = Database.Query (Approvals.getQuery, QueryHint.SingleResultSet, options | QueryOptions.ReadOnly, new [] { new global::System.Data.SqlClient.SqlParameter ("id", id) }))
                 if (reader.Read ())
                     return Approvals.Load (reader, access);
 
@@ -63,11 +63,11 @@ namespace Galdezo.Server.DAL {
             QueryOptions options;
             CacheScope.Process (ref behavior, ref access, out options);
 
-            using (var reader = Database.Query (Approvals.listQuery, QueryHint.SmallResult, options | QueryOptions.ForceOptimizedRead, new [] { SqlParameterFactory.CreateGuids ("packages", set) }))
+            using (var reader = Database.Query (Approvals.listQuery, QueryHint.Default, options | QueryOptions.ReadOnly, new [] { TableTypeParameters.List("packages", set) }))
                 while (reader.Read ()) yield return Approvals.Load (reader, access);
         }
 
-        private static Approval Load (System.Data.SqlClient.SqlDataReader reader, CacheAccess access) {
+        private static Approval Load (global::System.Data.SqlClient.SqlDataReader reader, CacheAccess access) {
             return new Approval (reader.GetGuid (0)) { Parent = reader.GetGuid (1), Package = reader.GetGuid (2), State = reader.GetByte (3), RequestedAt = reader.GetDateTimeUtc (4), Description = !reader.IsDBNull(5) ? reader.GetString (5) : null, ModifiedAt = reader.IsDBNull (6) ? default (DateTime?) : reader.GetDateTimeUtc (6), ModifiedBy = !reader.IsDBNull (7) ? reader.GetString (7) : null, ModifiedReason = !reader.IsDBNull (8) ? reader.GetString (8) : null, ObjectVersion = reader.GetTimestamp (9) }.InstanceSelf<Approval> (access);
         }
 
@@ -93,7 +93,7 @@ namespace Galdezo.Server.DAL {
             QueryOptions options;
             CacheScope.Process (out options);
 
-            return Database.Execute (Approvals.modifyQuery, options, new [] { new System.Data.SqlClient.SqlParameter ("id", id), new System.Data.SqlClient.SqlParameter ("state", state), new System.Data.SqlClient.SqlParameter ("modified_by", (object)modifiedBy ?? DBNull.Value), new System.Data.SqlClient.SqlParameter ("reason", (object)reason ?? DBNull.Value) }) > 0;
+            return Database.Execute (Approvals.modifyQuery, options, new [] { new global::System.Data.SqlClient.SqlParameter ("id", id), new global::System.Data.SqlClient.SqlParameter ("state", state), new global::System.Data.SqlClient.SqlParameter ("modified_by", (object)modifiedBy ?? DBNull.Value), new global::System.Data.SqlClient.SqlParameter ("reason", (object)reason ?? DBNull.Value) }) > 0;
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace Galdezo.Server.DAL {
             QueryOptions options;
             CacheScope.Process (out options);
 
-            return Database.Execute (Approvals.removeQuery, options, new [] { new System.Data.SqlClient.SqlParameter ("id", id) }) > 0;
+            return Database.Execute (Approvals.removeQuery, options, new [] { new global::System.Data.SqlClient.SqlParameter ("id", id) }) > 0;
         }
 
         static Approvals () {

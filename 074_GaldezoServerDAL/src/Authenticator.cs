@@ -63,7 +63,7 @@ namespace Galdezo.Server.DAL {
         /// <param name="id">
         /// The globally unique id of the data-object.
         /// </param>
-        public Authenticator (Guid id) : base (DataObjectState.Instance, id) { }
+        public Authenticator (Guid id) : base (DataObjectState.ReadOnly, id) { }
         #endregion
     }
 }

@@ -237,7 +237,7 @@ namespace Galdezo.Server.DAL
 
       while (behavior == CacheBehavior.Bypass)
       {
-        using (SqlDataReader reader = Database.Query(g_queryGet, QueryHint.Row, options | QueryOptions.Critical, new SqlParameter("@ID", id)))
+        using (SqlDataReader reader = Database.Query(g_queryGet, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter("@ID", id)))
         {
           if (reader.Read() == true)
           {
@@ -280,7 +280,7 @@ namespace Galdezo.Server.DAL
 
       while (behavior == CacheBehavior.Bypass)
       {
-        using (SqlDataReader reader = Database.Query(g_queryList, QueryHint.Indexed, options | QueryOptions.Critical, new SqlParameter("@Parent", parent)))
+        using (SqlDataReader reader = Database.Query(g_queryList, QueryHint.Default, options | QueryOptions.None, new SqlParameter("@Parent", parent)))
         {
           while (reader.Read() == true)
           {
@@ -331,7 +331,7 @@ namespace Galdezo.Server.DAL
 
       CacheScope.Process(out options);
 
-      using (SqlDataReader reader = Database.Query(g_querySync, default(QueryHint), (options | QueryOptions.Critical | QueryOptions.Quick) & ~QueryOptions.Timeout, new SqlParameter("@Vs", map != null ? g_sync : 0)))
+      using (SqlDataReader reader = Database.Query(g_querySync, default(QueryHint), (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@Vs", map != null ? g_sync : 0)))
       {
         if (reader.Read() == false)
         {

@@ -61,6 +61,6 @@ namespace Galdezo.Server.DAL {
         /// An existing record keeps the supplied identifier and starts in the Exists state, so the
         /// caller must pass the key of a stored row.
         /// </summary>
-        public Certificate(Guid id) : base(DataObjectState.Exists, id) { }
+        public Certificate(Guid id) : base(DataObjectState.ReadOnly, id) { }
     }
 }

@@ -2,11 +2,11 @@
 
 namespace Galdezo.Server.DAL
 {
-	using System;
-	using System.Collections.Generic;
-	using System.Data;
-	using System.Data.SqlClient;
-	using System.Linq;
+	using global::System;
+	using global::System.Collections.Generic;
+	using global::System.Data;
+	using global::System.Data.SqlClient;
+	using global::System.Linq;
 	using Galdezo.Cache;
 	using Galdezo.DAL;
 
@@ -288,7 +288,7 @@ WHERE
 				if (behavior == CacheBehavior.Bypass)
 				{
 					#region Query: _queryQuerySingle
-					using (var reader = Database.Query(_queryQuerySingle, QueryHint.Top1, options | QueryOptions.Reuse, parameters0))
+					using (var reader = Database.Query(_queryQuerySingle, QueryHint.SingleRow, options | QueryOptions.None, parameters0))
 					if (reader.Read())
 					return LoadSelf(reader, access);
 					#endregion
@@ -315,7 +315,7 @@ WHERE
                 #endregion
 				#endregion
 
-				using (var reader = Database.Query(_queryQueryByThumbprint, QueryHint.Default, options | QueryOptions.Reuse, parameters0))
+				using (var reader = Database.Query(_queryQueryByThumbprint, QueryHint.Default, options | QueryOptions.None, parameters0))
 				while (reader.Read())
 				yield return LoadSelf(reader, access);
 				#endregion
@@ -339,7 +339,7 @@ WHERE
                 #endregion
 				#endregion
 
-				using (var reader = Database.Query(_queryQueryBySubject, QueryHint.Default, options | QueryOptions.Reuse, parameters0))
+				using (var reader = Database.Query(_queryQueryBySubject, QueryHint.Default, options | QueryOptions.None, parameters0))
 				while (reader.Read())
 				yield return LoadSelf(reader, access);
 				#endregion
@@ -366,7 +366,7 @@ WHERE
 					};
                     #endregion
 
-					using (var reader = Database.Query(_queryQueryList, QueryHint.Default, options | QueryOptions.Reuse, parameters0))
+					using (var reader = Database.Query(_queryQueryList, QueryHint.Default, options | QueryOptions.None, parameters0))
 					while (reader.Read())
 					yield return LoadSelf(reader, access);
 					#endregion
@@ -407,7 +407,7 @@ WHERE
 			QueryOptions options;
 			CacheScope.Process(out options);
 			#region Query: _querySynchronize
-			var reader = Database.Query(_querySynchronize, QueryHint.None, (options | QueryOptions.Reuse | QueryOptions.NoLock) & ~QueryOptions.Transparent, new SqlParameter("change_id", (data != null ? _synchronizerChangeID : 0L)));
+			var reader = Database.Query(_querySynchronize, QueryHint.Default, (options | QueryOptions.None | QueryOptions.ReadOnly) & ~QueryOptions.None, new SqlParameter("change_id", (data != null ? _synchronizerChangeID : 0L)));
 			try
 			{
 				#region Change Tracking

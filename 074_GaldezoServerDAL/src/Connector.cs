@@ -260,7 +260,7 @@ namespace Galdezo.Server.DAL
         /// <summary>
         /// Rebuilds a connector from storage under its existing id, marked Persisted.
         /// </summary>
-        public Connector(Guid id) : base(DataObjectState.Persisted, id)
+        public Connector(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
     }

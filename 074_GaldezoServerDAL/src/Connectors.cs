@@ -69,7 +69,7 @@ namespace Galdezo.Server.DAL
 
             CacheScope.Process(out flags);
 
-            using (var reader = Database.Query(MonitorCommand, QueryHint.None, (flags | QueryOptions.DataIntegrity | QueryOptions.SuppressTransaction) & ~QueryOptions.PreventCaching, new SqlParameter("@p0", data == null ? 0L : VersionCursor)))
+            using (var reader = Database.Query(MonitorCommand, QueryHint.Default, (flags | QueryOptions.None | QueryOptions.BypassTransaction) & ~QueryOptions.None, new SqlParameter("@p0", data == null ? 0L : VersionCursor)))
             {
                 if (!reader.Read()) throw new DalUnexpectedException("The synchronization version could not be read.");
 
@@ -156,7 +156,7 @@ namespace Galdezo.Server.DAL
             if (behavior == CacheBehavior.Bypass)
             {
                 // Search for the connector in the database:
-                using (var reader = Database.Query(ReadByIDCommand, QueryHint.RecompileAlways, flags | QueryOptions.DataIntegrity, new SqlParameter("@p0", id)))
+                using (var reader = Database.Query(ReadByIDCommand, QueryHint.Default, flags | QueryOptions.None, new SqlParameter("@p0", id)))
                 {
                     if (reader.Read())
                     {
@@ -182,7 +182,7 @@ namespace Galdezo.Server.DAL
 
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var reader = Database.Query(ReadCommand, QueryHint.Default, flags | QueryOptions.DataIntegrity, new SqlParameter("@p0", parent)))
+                using (var reader = Database.Query(ReadCommand, QueryHint.Default, flags | QueryOptions.None, new SqlParameter("@p0", parent)))
                 {
                     while (reader.Read()) yield return Create(reader, access);
                 }

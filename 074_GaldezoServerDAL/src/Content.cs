@@ -78,7 +78,7 @@ namespace Galdezo.Server.DAL
         /// <summary>
         /// Loaded content keeps its stored id and is marked Persisted.
         /// </summary>
-        public Content(Guid id) : base(DataObjectState.Persisted, id)
+        public Content(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
     }

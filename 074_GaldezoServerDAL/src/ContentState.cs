@@ -18,7 +18,7 @@ namespace Galdezo.Server.DAL
         /// There is no identifier and no New constructor, so even a newly built record starts
         /// Clean, unlike Context and Credential.
         /// </summary>
-        public ContentState() : base(DataObjectState.Clean)
+        public ContentState() : base(DataObjectState.ReadOnly)
         {
         }
     }

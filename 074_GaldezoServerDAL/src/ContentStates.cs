@@ -26,7 +26,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(out options);
-            using (var rdr = Database.Query(selectStatus, QueryHint.SingleResult, options | QueryOptions.IgnoreNull, new SqlParameter("@serverId", serverId)))
+            using (var rdr = Database.Query(selectStatus, QueryHint.SingleResultSet, options | QueryOptions.None, new SqlParameter("@serverId", serverId)))
             {
                 if (rdr.Read() == false)
                     throw new Galdezo.DAL.DalException("failed to get site state");
@@ -52,7 +52,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(out options);
-            using (var rdr = Database.Query(selectSource, QueryHint.PartialResults, options | QueryOptions.IgnoreNull, new SqlParameter("@parentId", id), new SqlParameter("@serverId", serverId)))
+            using (var rdr = Database.Query(selectSource, QueryHint.Default, options | QueryOptions.None, new SqlParameter("@parentId", id), new SqlParameter("@serverId", serverId)))
                 while (rdr.Read())
                     yield return new Uri(rdr.GetString(0));
         }
@@ -101,7 +101,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(out options);
-            using (var rdr = Database.Query( selectItemState, QueryHint.SingleResult, options, new SqlParameter("@serverId", serverId)))
+            using (var rdr = Database.Query( selectItemState, QueryHint.SingleResultSet, options, new SqlParameter("@serverId", serverId)))
             {
                 if (rdr.Read() == false)
                     return null;
@@ -111,7 +111,7 @@ namespace Galdezo.Server.DAL
                     Entity = serverId,
                     Parent = rdr.GetGuid(0),
                     State = rdr.GetByte(1)
-                }.InstanceSelf(CacheAccess.ReadWrite);
+                }.InstanceSelf<ContentState>(CacheAccess.ReadWrite);
             
             }
         }

@@ -87,7 +87,7 @@ namespace Galdezo.Server.DAL
             if (behavior != CacheBehavior.Bypass)
                 return idCache.GetOrAdd(id, behavior);
 
-            reader = Database.Query(sqlSelectById, QueryHint.SingleRow, options | QueryOptions.NoCache, new SqlParameter("ID", id));
+            reader = Database.Query(sqlSelectById, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter("ID", id));
 
             using (reader)
                 if (reader.Read())
@@ -103,7 +103,7 @@ namespace Galdezo.Server.DAL
         {
             SqlDataReader reader;
             CacheScope.Process(out var options);
-            reader = Database.Query(sqlResolveHash, QueryHint.SingleRow, options | QueryOptions.NoCache,
+            reader = Database.Query(sqlResolveHash, QueryHint.SingleRow, options | QueryOptions.None,
                 new SqlParameter("Parent", parent), new SqlParameter("Hash", hash), new SqlParameter("Size", size));
 
             using (reader)
@@ -121,7 +121,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(out options);
-            using (var reader = Database.Query(sqlSelectByParent, QueryHint.Sequential, options | QueryOptions.NoCache,
+            using (var reader = Database.Query(sqlSelectByParent, QueryHint.Default, options | QueryOptions.None,
                 new SqlParameter("ID", parent)))
             while (reader.Read())
                 yield return new Content(reader.GetGuid(0))
@@ -135,7 +135,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(out options);
-            using (var reader = Database.Query(sqlSelectByServer, QueryHint.Sequential, options | QueryOptions.NoCache, new SqlParameter("Server", server),
+            using (var reader = Database.Query(sqlSelectByServer, QueryHint.Default, options | QueryOptions.None, new SqlParameter("Server", server),
                 new SqlParameter("State", state == null ? DBNull.Value : (object) state)))
             while (reader.Read())
                 yield return new Content(reader.GetGuid(0))
@@ -153,7 +153,7 @@ namespace Galdezo.Server.DAL
         {
             SqlDataReader reader;
             CacheScope.Process(out var options);
-            reader = Database.Query(sqlSummary, QueryHint.SingleRow, options | QueryOptions.NoCache, new SqlParameter("Content", parent));
+            reader = Database.Query(sqlSummary, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter("Content", parent));
 
             using (reader)
             {

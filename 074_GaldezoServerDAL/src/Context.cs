@@ -36,7 +36,7 @@ namespace Galdezo.Server.DAL
         /// Use when loading from storage. The caller passes the stored id and the record starts
         /// Clean rather than New, matching data already persisted.
         /// </summary>
-        public Context(Guid id) : base(DataObjectState.Clean, id)
+        public Context(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
     }

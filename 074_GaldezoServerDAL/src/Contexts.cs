@@ -116,7 +116,7 @@ namespace Galdezo.Server.DAL
 
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var reader = Database.Query(selectList, QueryHint.ReadOnly, options | QueryOptions.ReadOnly, new SqlParameter("@Parent", parent)))
+                using (var reader = Database.Query(selectList, QueryHint.Default, options | QueryOptions.ReadOnly, new SqlParameter("@Parent", parent)))
                 {
                     while (reader.Read())
                     {
@@ -157,7 +157,7 @@ namespace Galdezo.Server.DAL
             
             result = register;
             
-            using (var reader = Database.Query(synchronize, QueryHint.None, (options | QueryOptions.ReadOnly | QueryOptions.Retry) & ~QueryOptions.Transaction, new SqlParameter("@Version", register != null ? sver : 0)))
+            using (var reader = Database.Query(synchronize, QueryHint.Default, (options | QueryOptions.ReadOnly | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@Version", register != null ? sver : 0)))
             {
                 if (!reader.Read())
                 {

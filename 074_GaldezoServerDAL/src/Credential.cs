@@ -34,7 +34,7 @@ namespace Galdezo.Server.DAL
         /// Use when loading from storage. The stored id is passed in and the record starts Clean,
         /// so it begins unchanged.
         /// </summary>
-        public Credential(Guid id) : base(DataObjectState.Clean, id)
+        public Credential(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
     }

@@ -75,7 +75,7 @@ namespace Galdezo.Server.DAL
 
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(DetailByIDQuery, QueryHint.Id, option | QueryOptions.Sync, new SqlParameter("@id", id)))
+				using (SqlDataReader reader = Database.Query(DetailByIDQuery, QueryHint.Default, option | QueryOptions.None, new SqlParameter("@id", id)))
 				{
 					if (reader.Read())
 					{
@@ -99,7 +99,7 @@ namespace Galdezo.Server.DAL
 
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(DetailByParentAndNameQuery, QueryHint.Id, option | QueryOptions.Sync, new SqlParameter("@parent", parent), new SqlParameter("@name", name)))
+				using (SqlDataReader reader = Database.Query(DetailByParentAndNameQuery, QueryHint.Default, option | QueryOptions.None, new SqlParameter("@parent", parent), new SqlParameter("@name", name)))
 				{
 					if (reader.Read())
 					{
@@ -128,7 +128,7 @@ namespace Galdezo.Server.DAL
 
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(ListQuery, QueryHint.Search, option | QueryOptions.Sync, new SqlParameter("@parent", parent)))
+				using (SqlDataReader reader = Database.Query(ListQuery, QueryHint.Default, option | QueryOptions.None, new SqlParameter("@parent", parent)))
 				{
 					while (reader.Read())
 					{
@@ -174,7 +174,7 @@ namespace Galdezo.Server.DAL
 
 			CacheScope.Process(out option);
 
-			using (SqlDataReader reader = Database.Query(SyncQuery, QueryHint.None, (option | QueryOptions.Sync | QueryOptions.Async) & ~QueryOptions.Info, new SqlParameter("@ts", data != null ? _SyncTime : 0)))
+			using (SqlDataReader reader = Database.Query(SyncQuery, QueryHint.Default, (option | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@ts", data != null ? _SyncTime : 0)))
 			{
 				if (!reader.Read())
 				{

@@ -218,7 +218,7 @@ namespace Galdezo.Server.DAL
         /// stored row.
         /// </summary>
         public Device(Guid id)
-            : base(DataObjectState.Loaded, id)
+            : base(DataObjectState.ReadOnly, id)
         {
         }
 

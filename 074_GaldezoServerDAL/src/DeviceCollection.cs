@@ -60,7 +60,7 @@ namespace Galdezo.Server.DAL
         /// <summary>
         /// Used when loading: keeps the stored id and marks the record Persisted.
         /// </summary>
-        public DeviceCollection(Guid id) : base(DataObjectState.Persisted, id)
+        public DeviceCollection(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
     }

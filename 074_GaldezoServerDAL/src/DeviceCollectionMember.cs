@@ -40,7 +40,7 @@ namespace Galdezo.Server.DAL
         /// Always starts Persisted, even when built in code, since no constructor marks a member
         /// New.
         /// </summary>
-        public DeviceCollectionMember() : base(DataObjectState.Persisted)
+        public DeviceCollectionMember() : base(DataObjectState.ReadOnly)
         {
         }
     }

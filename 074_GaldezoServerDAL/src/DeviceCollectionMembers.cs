@@ -71,7 +71,7 @@ namespace Galdezo.Server.DAL
             if (behavior == CacheBehavior.Bypass)
                 using (var reader = Database.Query(
                     COMMAND_LIST,
-                    QueryHint.Synchronous,
+                    QueryHint.Default,
                     options | QueryOptions.ReadOnly,
                     new SqlParameter(Resources.DatabaseLegacy.Parameter_COMMON_DEVICECOLLECTIONMEMBERS_PARENT, parent)))
                     while (reader.Read())
@@ -95,7 +95,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(out options);
-            using (var reader = Database.Query(COMMAND_SYNCHRONIZE, QueryHint.Default, (options | QueryOptions.ReadOnly | QueryOptions.NoCache) & ~QueryOptions.Synchronous, 
+            using (var reader = Database.Query(COMMAND_SYNCHRONIZE, QueryHint.Default, (options | QueryOptions.ReadOnly | QueryOptions.None) & ~QueryOptions.None, 
                 new SqlParameter(Resources.DatabaseLegacy.Parameter_COMMON_DEVICECOLLECTIONMEMBERS_WORKERVAR, current == null ? 0 : topchange)))
             {
                 if (!reader.Read())
@@ -154,7 +154,7 @@ namespace Galdezo.Server.DAL
             if (behavior == CacheBehavior.Bypass)
                 using (var reader = Database.Query(
                     COMMAND_RESOLVE,
-                    QueryHint.Synchronous,
+                    QueryHint.Default,
                     options | QueryOptions.ReadOnly,
                     new SqlParameter(Resources.DatabaseLegacy.Parameter_COMMON_DEVICECOLLECTIONMEMBERS_DEVICE, device)))
                     while (reader.Read())

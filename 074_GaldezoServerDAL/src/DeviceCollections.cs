@@ -124,7 +124,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, ref access, out options);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(selectByIdQuery, QueryHint.Cache, options | QueryOptions.DistributedTransaction, new SqlParameter("CollectionID", id)))
+				using (SqlDataReader reader = Database.Query(selectByIdQuery, QueryHint.Default, options | QueryOptions.None, new SqlParameter("CollectionID", id)))
 				{
 					if (reader.Read()) return Read(reader, access);
 				}
@@ -141,7 +141,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, ref access, out options);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(selectByNameQuery, QueryHint.Cache, options | QueryOptions.DistributedTransaction, new SqlParameter("Parent", parent), new SqlParameter("Name", name)))
+				using (SqlDataReader reader = Database.Query(selectByNameQuery, QueryHint.Default, options | QueryOptions.None, new SqlParameter("Parent", parent), new SqlParameter("Name", name)))
 				{
 					if (reader.Read()) return Read(reader, access);
 				}
@@ -160,7 +160,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, ref access, out options);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(selectByParentQuery, QueryHint.Multiple, options | QueryOptions.DistributedTransaction, new SqlParameter("Parent", parent)))
+				using (SqlDataReader reader = Database.Query(selectByParentQuery, QueryHint.Default, options | QueryOptions.None, new SqlParameter("Parent", parent)))
 				{
 					while (reader.Read())
 					{
@@ -195,7 +195,7 @@ namespace Galdezo.Server.DAL
 			QueryOptions options;
 			CacheScope.Process(out options);
 			Dictionary<Guid, DeviceCollection> result = current;
-			SqlDataReader reader = Database.Query(synchronizeQuery, QueryHint.Default, (options | QueryOptions.DistributedTransaction | QueryOptions.Snapshot) & ~QueryOptions.Cache, new SqlParameter("RowVersion", current != null ? rowVersion : 0L));
+			SqlDataReader reader = Database.Query(synchronizeQuery, QueryHint.Default, (options | QueryOptions.None | QueryOptions.ReadOnly) & ~QueryOptions.None, new SqlParameter("RowVersion", current != null ? rowVersion : 0L));
 			try
 			{
 				if (!reader.Read()) throw new DalUnexpectedException("Illegal result from stored procedure..");

@@ -115,7 +115,7 @@ namespace Galdezo.Server.DAL
 		/// already stored.
 		/// </summary>
 		public DeviceSession(Guid id)
-			: base(DataObjectState.Clean, id)
+			: base(DataObjectState.ReadOnly, id)
 		{
 		}
 	}

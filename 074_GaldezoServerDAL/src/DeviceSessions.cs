@@ -44,7 +44,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, ref access, out options);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(QueryById, QueryHint.SingleTable, options | QueryOptions.NoUseCache, new SqlParameter("@Id", id)))
+				using (SqlDataReader reader = Database.Query(QueryById, QueryHint.SingleResultSet, options | QueryOptions.None, new SqlParameter("@Id", id)))
 				{
 					DeviceSession session;
 					if (reader.Read() && (session = ReadSession(reader, access)) != null)
@@ -70,7 +70,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, ref access, out options);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(QueryBySession, QueryHint.SingleTable, options | QueryOptions.NoUseCache, new SqlParameter("@Session", id)))
+				using (SqlDataReader reader = Database.Query(QueryBySession, QueryHint.SingleResultSet, options | QueryOptions.None, new SqlParameter("@Session", id)))
 				{
 					if (reader.Read())
 					{
@@ -97,7 +97,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, ref access, out options);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(QueryByParent, QueryHint.NoLock, options | QueryOptions.NoUseCache, new SqlParameter("@Parent", parent)))
+				using (SqlDataReader reader = Database.Query(QueryByParent, QueryHint.Default, options | QueryOptions.None, new SqlParameter("@Parent", parent)))
 				{
 					while (reader.Read())
 					{
@@ -121,7 +121,7 @@ namespace Galdezo.Server.DAL
 		{
 			QueryOptions options;
 			CacheScope.Process(ref behavior, ref access, out options);
-			using (SqlDataReader reader = Database.Query(QueryLoggedOn, QueryHint.NoLock, options | QueryOptions.NoUseCache, new SqlParameter("@Workspace", workspace)))
+			using (SqlDataReader reader = Database.Query(QueryLoggedOn, QueryHint.Default, options | QueryOptions.None, new SqlParameter("@Workspace", workspace)))
 			{
 				while (reader.Read())
 				{
@@ -151,7 +151,7 @@ namespace Galdezo.Server.DAL
 			QueryOptions options;
 			CacheScope.Process(out options);
 			Dictionary<Guid, DeviceSession> result = current;
-			using (SqlDataReader reader = Database.Query(QueryChanges, QueryHint.NONE, (options | QueryOptions.NoUseCache | QueryOptions.SuppressDataChangeReturn) & ~QueryOptions.IgnoreDatabaseChange, new SqlParameter("@Timestamp", (current != null) ? changedTimestamp : 0L)))
+			using (SqlDataReader reader = Database.Query(QueryChanges, QueryHint.Default, (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@Timestamp", (current != null) ? changedTimestamp : 0L)))
 			{
 				if (!reader.Read())
 				{

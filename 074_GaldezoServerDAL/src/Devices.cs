@@ -128,7 +128,7 @@ namespace Galdezo.Server.DAL
 
 				if (behavior == CacheBehavior.Bypass)
 				{
-					using (SqlDataReader dreader = Database.Query(Devices.qGet, QueryHint.SingleResult, qoptions | QueryOptions.KeepNull, new SqlParameter("@ID", id)))
+					using (SqlDataReader dreader = Database.Query(Devices.qGet, QueryHint.SingleResultSet, qoptions | QueryOptions.None, new SqlParameter("@ID", id)))
 					{
 						if (dreader.Read())
 						{
@@ -158,7 +158,7 @@ namespace Galdezo.Server.DAL
 
 				if (behavior == CacheBehavior.Bypass)
 				{
-					using (SqlDataReader dreader = Database.Query(Devices.qList, QueryHint.CacheableMultiResult, qoptions | QueryOptions.KeepNull, new SqlParameter("@Parent", parent)))
+					using (SqlDataReader dreader = Database.Query(Devices.qList, QueryHint.Default, qoptions | QueryOptions.None, new SqlParameter("@Parent", parent)))
 					{
 						while (dreader.Read())
 						{
@@ -216,7 +216,7 @@ namespace Galdezo.Server.DAL
 
 				Dictionary<Guid, Device> mergeddata = other;
 
-				using (SqlDataReader dreader = Database.Query(Devices.qSynchronize, QueryHint.None, (qoptions | QueryOptions.KeepNull | QueryOptions.ReadRemovedItems) & ~QueryOptions.Cacheable, new SqlParameter("@Timestamp", other != null ? Devices.synctstamp : 0L)))
+				using (SqlDataReader dreader = Database.Query(Devices.qSynchronize, QueryHint.Default, (qoptions | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@Timestamp", other != null ? Devices.synctstamp : 0L)))
 				{
 					if (!dreader.Read())
 					{

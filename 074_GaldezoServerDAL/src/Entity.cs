@@ -14,6 +14,6 @@ namespace Galdezo.Server.DAL {
 		public byte Type { get { return type; } set { type = value; } }
 
 		// Entity Constructor...
-		public Entity(Guid id) : base(DataObjectState.Read, id) { }
+		public Entity(Guid id) : base(DataObjectState.ReadOnly, id) { }
 	}
 }

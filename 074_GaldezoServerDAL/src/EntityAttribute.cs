@@ -30,7 +30,7 @@ namespace Galdezo.Server.DAL {
 		public virtual bool Inherited { get { return inherited; } set { inherited = value; } }
 
 		// EntityAttribute Constructors...
-		public EntityAttribute() : base(DataObjectState.Default, null) { }
-		public EntityAttribute(string id) : base(DataObjectState.Read, id) { }
+		public EntityAttribute() : base(DataObjectState.New, null) { }
+		public EntityAttribute(string id) : base(DataObjectState.ReadOnly, id) { }
 	}
 }

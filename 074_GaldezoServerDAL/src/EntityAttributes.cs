@@ -86,7 +86,7 @@ namespace Galdezo.Server.DAL
 
                 if (behavior == CacheBehavior.Bypass)
                 {
-                    using (SqlDataReader reader = Database.Query(selectByNameSQL, QueryHint.ExpectSingleRow, options | QueryOptions.KeepOpen, new SqlParameter("Parent", parent), new SqlParameter("ID", name)))
+                    using (SqlDataReader reader = Database.Query(selectByNameSQL, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter("Parent", parent), new SqlParameter("ID", name)))
                     {
                         if (reader.Read()) return Synchronize(reader, access);
                         return null;
@@ -117,7 +117,7 @@ namespace Galdezo.Server.DAL
 
                 if (behavior == CacheBehavior.Bypass)
                 {
-                    using (SqlDataReader reader = Database.Query(selectByNameEitherSQL, QueryHint.ExpectSingleRow, options | QueryOptions.KeepOpen, new SqlParameter("ID", name), SqlParameterExtensions.AsTableValuedParameter("Parent", parents)))
+                    using (SqlDataReader reader = Database.Query(selectByNameEitherSQL, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter("ID", name), TableTypeParameters.List("Parent", parents)))
                     {
                         if (reader.Read()) return Synchronize(reader, parent, access);
                         return null;
@@ -157,7 +157,7 @@ namespace Galdezo.Server.DAL
 
                 if (behavior == CacheBehavior.Bypass)
                 {
-                    using (SqlDataReader reader = Database.Query(selectByParentSQL, QueryHint.RetrieveAllResults, options | QueryOptions.KeepOpen, new SqlParameter("Parent", parent)))
+                    using (SqlDataReader reader = Database.Query(selectByParentSQL, QueryHint.Default, options | QueryOptions.None, new SqlParameter("Parent", parent)))
                     {
                         while (reader.Read())
                         {
@@ -195,7 +195,7 @@ namespace Galdezo.Server.DAL
 
                 if (behavior == CacheBehavior.Bypass)
                 {
-                    using (SqlDataReader reader = Database.Query(selectByParentEitherSQL, QueryHint.RetrieveAllResults, options | QueryOptions.KeepOpen, SqlParameterExtensions.AsTableValuedParameter("Parent", parents)))
+                    using (SqlDataReader reader = Database.Query(selectByParentEitherSQL, QueryHint.Default, options | QueryOptions.None, TableTypeParameters.List("Parent", parents)))
                     {
                         while (reader.Read())
                         {
@@ -254,7 +254,7 @@ namespace Galdezo.Server.DAL
 
                 if (behavior == CacheBehavior.Bypass)
                 {
-                    using (SqlDataReader reader = Database.Query(selectByLinkSQL, QueryHint.RetrieveAllResults, options | QueryOptions.KeepOpen, new SqlParameter("Link", link)))
+                    using (SqlDataReader reader = Database.Query(selectByLinkSQL, QueryHint.Default, options | QueryOptions.None, new SqlParameter("Link", link)))
                     {
                         while (reader.Read())
                         {
@@ -288,7 +288,7 @@ namespace Galdezo.Server.DAL
 
                 if (behavior == CacheBehavior.Bypass)
                 {
-                    return Database.ExecuteScalar<int>(countByLinkSQL, options | QueryOptions.KeepOpen, new SqlParameter("Link", link)) > 0;
+                    return Database.ExecuteScalar<int>(countByLinkSQL, options | QueryOptions.None, new SqlParameter("Link", link)) > 0;
                 }
                 else
                 {
@@ -345,8 +345,8 @@ namespace Galdezo.Server.DAL
 
             using (SqlDataReader reader = Database.Query(
                 synchronizeSQL,
-                QueryHint.None,
-                (options | QueryOptions.KeepOpen | QueryOptions.TaskPriority) & ~QueryOptions.BackgroundQuery,
+                QueryHint.Default,
+                (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None,
                 new SqlParameter("Counter", (currentResult == null) ? 0 : counter)
             ))
             {

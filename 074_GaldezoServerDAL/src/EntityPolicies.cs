@@ -56,7 +56,7 @@ namespace Galdezo.Server.DAL
 
             if (behavior == CacheBehavior.Bypass)
             {
-                using (SqlDataReader reader = Database.Query(GetQuery, QueryHint.Indexed, options | QueryOptions.DataReaderHasAccessToFileStream, new SqlParameter("c7ff02b8-9938-4ed2-8240-b4bbbf6dd337", id), ParameterHelper.GuidList("fa13fb79D94880cb6105c71d98724049Chcdae", parents)))
+                using (SqlDataReader reader = Database.Query(GetQuery, QueryHint.Default, options | QueryOptions.None, new SqlParameter("c7ff02b8-9938-4ed2-8240-b4bbbf6dd337", id), TableTypeParameters.List("fa13fb79D94880cb6105c71d98724049Chcdae", parents)))
                 {
                     if (reader.Read())
                     {
@@ -91,7 +91,7 @@ namespace Galdezo.Server.DAL
 
             if (behavior == CacheBehavior.Bypass)
             {
-                using (SqlDataReader reader = Database.Query(ListQuery, QueryHint.ParallelDisabled, options | QueryOptions.DataReaderHasAccessToFileStream, ParameterHelper.GuidList("8EF5D028ED707895bc70f3c892709e1ed58eII", parents)))
+                using (SqlDataReader reader = Database.Query(ListQuery, QueryHint.Default, options | QueryOptions.None, TableTypeParameters.List("8EF5D028ED707895bc70f3c892709e1ed58eII", parents)))
                 {
                     while (reader.Read())
                     {
@@ -143,7 +143,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(out options);
             Dictionary<global::System.Guid, Dictionary<string, EntityPolicy>> result = current;
-            SqlDataReader reader = Database.Query(SynchronizeQuery, QueryHint.None, (options | QueryOptions.DataReaderHasAccessToFileStream | QueryOptions.NextResultAvailable) & (~QueryOptions.NextReadAvailable), new SqlParameter("719355c5-6dab-4261-b13f-7aad13ad63e0", current != null ? version : 0L));
+            SqlDataReader reader = Database.Query(SynchronizeQuery, QueryHint.Default, (options | QueryOptions.None | QueryOptions.None) & (~QueryOptions.None), new SqlParameter("719355c5-6dab-4261-b13f-7aad13ad63e0", current != null ? version : 0L));
             try
             {
                 if (!reader.Read())
@@ -234,7 +234,7 @@ namespace Galdezo.Server.DAL
             switch (behavior)
             {
                 case CacheBehavior.Bypass:
-                    using (SqlDataReader reader = Database.Query(ResolveQuery, QueryHint.ParallelDisabled, options | QueryOptions.DataReaderHasAccessToFileStream, new SqlParameter("45e5a92f-aedf-438f-a541-05176cdac2fc", entity), ParameterHelper.StringList("23E0F343DB413b90981B9CD72ed054fa3", identities)))
+                    using (SqlDataReader reader = Database.Query(ResolveQuery, QueryHint.Default, options | QueryOptions.None, new SqlParameter("45e5a92f-aedf-438f-a541-05176cdac2fc", entity), TableTypeParameters.List("23E0F343DB413b90981B9CD72ed054fa3", identities)))
                     {
                         while (reader.Read())
                         {

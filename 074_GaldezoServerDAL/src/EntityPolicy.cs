@@ -11,10 +11,10 @@ namespace Galdezo.Server.DAL
     /// A new policy link starts in Create state with a null key; the store is expected to assign
     /// it.
     /// </summary>
-    public EntityPolicy() : base(DataObjectState.Create, null) { }
+    public EntityPolicy() : base(DataObjectState.New, null) { }
     /// <summary>
     /// Loading by key marks the record for update.
     /// </summary>
-    public EntityPolicy(string id) : base(DataObjectState.Update, id) { }
+    public EntityPolicy(string id) : base(DataObjectState.Writable, id) { }
   }
 }

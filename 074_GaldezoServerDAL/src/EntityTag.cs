@@ -10,6 +10,6 @@ namespace Galdezo.Server.DAL
   {
     public global::System.Guid Parent { get; set; }
     public global::System.Guid Tag { get; set; }
-    public EntityTag() : base(DataObjectState.Create) { }
+    public EntityTag() : base(DataObjectState.New) { }
   }
 }

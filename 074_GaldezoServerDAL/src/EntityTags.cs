@@ -40,7 +40,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, out options);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader sqlDataReader = Database.Query(EntityTags.ListTagQuery, QueryHint.NoLock, options | QueryOptions.ReadOnly, new SqlParameter("@Target", parent)))
+				using (SqlDataReader sqlDataReader = Database.Query(EntityTags.ListTagQuery, QueryHint.Default, options | QueryOptions.ReadOnly, new SqlParameter("@Target", parent)))
 				{
 					while (sqlDataReader.Read())
 					{
@@ -67,7 +67,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, out options);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader sqlDataReader = Database.Query(EntityTags.ListFullQuery, QueryHint.NoLock, options | QueryOptions.ReadOnly))
+				using (SqlDataReader sqlDataReader = Database.Query(EntityTags.ListFullQuery, QueryHint.Default, options | QueryOptions.ReadOnly))
 				{
 					while (sqlDataReader.Read())
 					{
@@ -103,7 +103,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, out options);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader sqlDataReader = Database.Query(EntityTags.ResolveQuery, QueryHint.NoLock, options | QueryOptions.ReadOnly, new SqlParameter("@Target", tag)))
+				using (SqlDataReader sqlDataReader = Database.Query(EntityTags.ResolveQuery, QueryHint.Default, options | QueryOptions.ReadOnly, new SqlParameter("@Target", tag)))
 				{
 					while (sqlDataReader.Read())
 					{
@@ -128,7 +128,7 @@ namespace Galdezo.Server.DAL
 			QueryOptions options;
 			CacheScope.Process(out options);
 			Dictionary<Guid, List<Guid>> dict = interlocked;
-			SqlDataReader sqlDataReader = Database.Query(EntityTags.SynchronizeQuery, QueryHint.None, (options | QueryOptions.ReadOnly | QueryOptions.TrackChanges) & ~QueryOptions.UseTransaction, new SqlParameter("@Since", interlocked == null ? 0L : lastModification));
+			SqlDataReader sqlDataReader = Database.Query(EntityTags.SynchronizeQuery, QueryHint.Default, (options | QueryOptions.ReadOnly | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@Since", interlocked == null ? 0L : lastModification));
 			try
 			{
 				if (!sqlDataReader.Read())

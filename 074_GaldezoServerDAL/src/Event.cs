@@ -43,7 +43,7 @@ namespace Galdezo.Server.DAL
         /// <summary>
         /// A loaded record keeps the stored id and starts in the Existing state.
         /// </summary>
-        public Event(Guid id) : base(DataObjectState.Existing, id)
+        public Event(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
     }

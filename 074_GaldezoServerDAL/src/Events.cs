@@ -91,7 +91,7 @@ public static class Events
             if (i != 0) // Sleep between batches if we split the set up
                 Thread.Sleep(1000);
 
-            Database.Execute(QueryAddBulk, QueryOptions.Invalidate | cb, Connection, CreateEventList("@List", events, i, 100));
+            Database.Execute(QueryAddBulk, QueryOptions.None | cb, Connection, CreateEventList("@List", events, i, 100));
             i += 100;
         }
     }
@@ -110,7 +110,7 @@ public static class Events
                         if (i != 0)
                             Thread.Sleep(1000);
 
-                        Database.Execute(QueryAddBulk, QueryOptions.Invalidate | cb, Connection, CreateEventList("@List", events, i, 100));
+                        Database.Execute(QueryAddBulk, QueryOptions.None | cb, Connection, CreateEventList("@List", events, i, 100));
                     }
                 }
                 catch (Exception) { }
@@ -125,8 +125,8 @@ public static class Events
         using var reader = Database.Query
         (
             QueryGet,
-            QueryHint.Single,
-            cb | QueryOptions.Cache | (behavior >= CacheBehavior.Stale ? QueryOptions.OutOfDate : QueryOptions.None),
+            QueryHint.SingleRow,
+            cb | QueryOptions.None | (behavior >= CacheBehavior.Stale ? QueryOptions.None : QueryOptions.None),
             Connection,
             new SqlParameter("@ID", id)
         );
@@ -144,8 +144,8 @@ public static class Events
         using var reader = Database.Query
         (
             QueryByChainWithIdentity,
-            QueryHint.Linear,
-            cb | QueryOptions.Cache | (behavior >= CacheBehavior.Stale ? QueryOptions.OutOfDate : QueryOptions.None),
+            QueryHint.Default,
+            cb | QueryOptions.None | (behavior >= CacheBehavior.Stale ? QueryOptions.None : QueryOptions.None),
             Connection,
             new SqlParameter("@Parent", parent),
             new SqlParameter("@Source", (object?)source ?? DBNull.Value),
@@ -164,8 +164,8 @@ public static class Events
         using var reader = Database.Query
         (
             QueryByChain,
-            QueryHint.Linear,
-            cb | QueryOptions.Cache | (behavior >= CacheBehavior.Stale ? QueryOptions.OutOfDate : QueryOptions.None),
+            QueryHint.Default,
+            cb | QueryOptions.None | (behavior >= CacheBehavior.Stale ? QueryOptions.None : QueryOptions.None),
             Connection,
             new SqlParameter("@Parent", parent),
             new SqlParameter("@Source", (object?)source ?? DBNull.Value),
@@ -203,7 +203,7 @@ public static class Events
         Database.Execute
         (
             QueryClear,
-            cb | QueryOptions.Invalidate,
+            cb | QueryOptions.None,
             1800,
             Connection,
             new SqlParameter("@Parent", parent)
@@ -217,7 +217,7 @@ public static class Events
         return Database.Execute
         (
             QueryClean,
-            cb | QueryOptions.Invalidate,
+            cb | QueryOptions.None,
             1800,
             Connection,
             new SqlParameter("@Days", days),
@@ -232,7 +232,7 @@ public static class Events
         return Database.Execute
         (
             QueryCleanUnparented,
-            cb | QueryOptions.Invalidate,
+            cb | QueryOptions.None,
             1800,
             Connection
         ) > 0;

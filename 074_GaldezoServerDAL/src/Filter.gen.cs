@@ -80,7 +80,7 @@ namespace Galdezo.Server.DAL
         /// </summary>
         /// <param name="id">The unique identifier for this item</param>
         public Filter(Guid id)
-            : base(DataObjectState.Normal, id)
+            : base(DataObjectState.ReadOnly, id)
         {
         }
 

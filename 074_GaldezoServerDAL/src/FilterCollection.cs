@@ -57,7 +57,7 @@ namespace Galdezo.Server.DAL
         /// Clean.
         /// </summary>
         public FilterCollection(Guid id)
-            : base(DataObjectState.Clean, id)
+            : base(DataObjectState.ReadOnly, id)
         {
 
         }

@@ -35,7 +35,7 @@ namespace Galdezo.Server.DAL
 		{
 			CacheScope.Process(out var scope);
 			QueryOptions options = scope;
-			SqlParameter[] parameters = { new SqlParameter("@ID",data.ID), new SqlParameter("@Parent",data.Parent), new SqlParameter("@Type",data.Type), new SqlParameter("@Operator",data.Operator), new SqlParameter("@Name",data.Name as object ?? System.DBNull.Value), new SqlParameter("@Description",data.Description as object ?? System.DBNull.Value) };
+			SqlParameter[] parameters = { new SqlParameter("@ID",data.ID), new SqlParameter("@Parent",data.Parent), new SqlParameter("@Type",data.Type), new SqlParameter("@Operator",data.Operator), new SqlParameter("@Name",data.Name as object ?? global::System.DBNull.Value), new SqlParameter("@Description",data.Description as object ?? global::System.DBNull.Value) };
 			Database.Execute(SQLInsert,options,parameters);
 			data.ObjectVersion = 0;
 			data.Commit();
@@ -46,7 +46,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, ref access, out var scope);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (var reader = Database.Query(SQLDynamicQuery, QueryHint.Cached, scope | QueryOptions.AutoSync, new SqlParameter("@ID",id)))
+				using (var reader = Database.Query(SQLDynamicQuery, QueryHint.Default, scope | QueryOptions.None, new SqlParameter("@ID",id)))
 					if (reader.Read())
 						return ExecuteMap(reader,access);
 			}
@@ -60,7 +60,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, ref access, out var scope);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (var reader = Database.Query(SQLDynamicEntity, QueryHint.Cached, scope | QueryOptions.AutoSync, new SqlParameter("@Parent",parent)))
+				using (var reader = Database.Query(SQLDynamicEntity, QueryHint.Default, scope | QueryOptions.None, new SqlParameter("@Parent",parent)))
 					if (reader.Read())
 						return ExecuteMap(reader,access);
 			}
@@ -75,7 +75,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, ref access, out var scope);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (var records = Database.Query(SQLDynamicCache, QueryHint.Dynamic, scope | QueryOptions.AutoSync, new SqlParameter("@Parent",parent)))
+				using (var records = Database.Query(SQLDynamicCache, QueryHint.Default, scope | QueryOptions.None, new SqlParameter("@Parent",parent)))
 					while (records.Read())
 						yield return ExecuteMap(records, access);
 			}
@@ -110,7 +110,7 @@ Description = !reader.IsDBNull(5) ? reader.GetString(5) : default,
 		private static Dictionary<Guid, FilterCollection> ExecuteCache(object _, Dictionary<Guid, FilterCollection> cache)
 		{
 			CacheScope.Process(out var scope);
-			using (var reader = Database.Query(SQLSynchronize, QueryHint.Synchronize, (scope | QueryOptions.AutoSync | QueryOptions.Cachable) & ~QueryOptions.LowPriority, new SqlParameter("@Timestamp", (cache != null ? Timestamp : 0))))
+			using (var reader = Database.Query(SQLSynchronize, QueryHint.Default, (scope | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@Timestamp", (cache != null ? Timestamp : 0))))
 			{
 				if (!reader.Read())
 					throw new DalUnexpectedException("Synchronization returned no timestamp.");
@@ -174,7 +174,7 @@ Description = !reader.IsDBNull(5) ? reader.GetString(5) : default,
 			if (changed.Contains("Name"))
 				builder.AddValue("Name", data.Name);
 			if (changed.Contains("Description"))
-				builder.AddValue("Description", data.Description as object ?? System.DBNull.Value);
+				builder.AddValue("Description", data.Description as object ?? global::System.DBNull.Value);
 			CacheScope.Process(out var scope);
 			if (Database.Execute(builder.ToString(), scope, builder.Parameters) == 0)
 				return;

@@ -28,7 +28,7 @@ namespace Galdezo.Server.DAL {
         /// <param name="id">Unique key of the FilterSet.</param>
         public FilterSet(Guid id)
             :
-            base(DataObjectState.Live, id) {
+            base(DataObjectState.ReadOnly, id) {
         }
     }
 }

@@ -124,7 +124,7 @@ delete from [{Table.FilterSet}] where [{Table.FilterSet.ID}] = @id;
             Database.Execute(qPost, options, new SqlParameter("id", data.ID),
                              new SqlParameter("parent", data.Parent));
 
-            ((DataObjectVersioned<Guid>)data).ObjectVersion = 0;
+            ((DataObjectVersioned)data).ObjectVersion = 0;
 
             data.Commit();
         }
@@ -134,13 +134,13 @@ delete from [{Table.FilterSet}] where [{Table.FilterSet.ID}] = @id;
 
             if (behavior == CacheBehavior.Bypass)
                 using (var rsp =
-                    Database.Query(qGet, QueryHint.MigrateToPrimary, options | QueryOptions.ForbidSerialize, (new SqlParameter("id", id)))) {
+                    Database.Query(qGet, QueryHint.Default, options | QueryOptions.None, (new SqlParameter("id", id)))) {
                     if (rsp.Read())
                         return read(rsp, access);
                 }
             else
                 if (Cache(behavior).TryGetValue(id, out var data))
-                return data.Instance(access);
+                return data.Instance<FilterSet>(access);
 
             return null;
         }
@@ -150,13 +150,13 @@ delete from [{Table.FilterSet}] where [{Table.FilterSet.ID}] = @id;
 
             if (behavior == CacheBehavior.Bypass)
                 using (var rsp =
-                    Database.Query(qList, QueryHint.LoadBalance, options | QueryOptions.ForbidSerialize, (new SqlParameter("parent", parent)))) {
+                    Database.Query(qList, QueryHint.Default, options | QueryOptions.None, (new SqlParameter("parent", parent)))) {
                     while (rsp.Read())
                         yield return read(rsp, access);
                 }
             else
                 foreach (var data in Cache(behavior).Values.Where(j => parent.Equals(j.Parent)))
-                    yield return data.Instance(access);
+                    yield return data.Instance<FilterSet>(access);
         }
 
         static FilterSet read(SqlDataReader rsp, CacheAccess access) {
@@ -165,16 +165,16 @@ delete from [{Table.FilterSet}] where [{Table.FilterSet.ID}] = @id;
                     Parent = rsp.GetGuid(1)
                 };
 
-            ((DataObjectVersioned<Guid>)result).ObjectVersion = rsp.GetTimestamp(2);
-            return result.InstanceSelf(access);
+            ((DataObjectVersioned)result).ObjectVersion = rsp.GetTimestamp(2);
+            return result.InstanceSelf<FilterSet>(access);
         }
 
         static Dictionary<Guid, FilterSet> Synchronize(object _, Dictionary<Guid, FilterSet> curr) {
             CacheScope.Process(out var options);
 
             QueryOptions
-            opts = (options | QueryOptions.ForbidSerialize | QueryOptions.ForbidLog) & ~QueryOptions.ForceSerialize;
-            QueryHint hint = QueryHint.None;
+            opts = (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None;
+            QueryHint hint = QueryHint.Default;
             Dictionary<Guid, FilterSet> result = curr;
 
             using (var rsp = Database.Query(qFetch, hint, opts, new SqlParameter("login", curr != null ? _Timestamp : 0L))) {
@@ -203,7 +203,7 @@ delete from [{Table.FilterSet}] where [{Table.FilterSet.ID}] = @id;
                         result[id] = new FilterSet(id) {
                             Parent = rsp.GetGuid(2)
                         };
-                        ((DataObjectVersioned<Guid>)result[id]).ObjectVersion = rsp.GetTimestamp(3);
+                        ((DataObjectVersioned)result[id]).ObjectVersion = rsp.GetTimestamp(3);
                         break;
                     case 'D':
                     default:

@@ -34,7 +34,7 @@ INSERT INTO Filters([ID],[Parent],[Type],[FilterValue],[FilterOperator],[Setting
 			CacheScope.Process(out QueryOptions options);
 
 			// Request version tag
-			using(SqlDataReader reader = Database.Query(_sqlCacheSynchronize, QueryHint.None, (options | QueryOptions.ReadOnly | QueryOptions.Scope) & ~QueryOptions.Commit, new SqlParameter("@VT", version != null ? _versionTag : 0L)))
+			using(SqlDataReader reader = Database.Query(_sqlCacheSynchronize, QueryHint.Default, (options | QueryOptions.ReadOnly | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@VT", version != null ? _versionTag : 0L)))
 			{
 				// Read version tag
 				if(reader.Read() == false) throw new DalUnexpectedException("Execution of version tag query returns no version tag");
@@ -117,7 +117,7 @@ INSERT INTO Filters([ID],[Parent],[Type],[FilterValue],[FilterOperator],[Setting
 			{
 				if(behavior == CacheBehavior.Bypass)
 				{
-					using(SqlDataReader reader = Database.Query(_sqlObject, QueryHint.UniqueRow, options | QueryOptions.ReadOnly, new SqlParameter("@id", id)))
+					using(SqlDataReader reader = Database.Query(_sqlObject, QueryHint.SingleRow, options | QueryOptions.ReadOnly, new SqlParameter("@id", id)))
 					{
 						// Get first record
 						if(reader.Read())
@@ -148,7 +148,7 @@ INSERT INTO Filters([ID],[Parent],[Type],[FilterValue],[FilterOperator],[Setting
 			{
 				if(behavior == CacheBehavior.Bypass)
 				{
-					using(SqlDataReader reader = Database.Query(_sqlListByParent, QueryHint.Sequential, options | QueryOptions.ReadOnly, new SqlParameter("@id", parent)))
+					using(SqlDataReader reader = Database.Query(_sqlListByParent, QueryHint.Default, options | QueryOptions.ReadOnly, new SqlParameter("@id", parent)))
 					{
 						while(reader.Read())
 						{

@@ -68,14 +68,14 @@ namespace Galdezo.Server.DAL
 		/// <summary>
 		/// Constructs a new IdentityProvider and sets the current <see cref="Galdezo.DAL.DataObjectState" /> to Insert
 		/// </summary>
-		public IdentityProvider() : base(DataObjectState.Insert, SequentialGuid.NewGuid())
+		public IdentityProvider() : base(DataObjectState.New, SequentialGuid.NewGuid())
 		{
 		}
 		
 		/// <summary>
 		/// Constructs a new IdentityProvider and sets the current <see cref="Galdezo.DAL.DataObjectState" /> and the new id
 		/// </summary>
-		public IdentityProvider(Guid id) : base(DataObjectState.Default, id)
+		public IdentityProvider(Guid id) : base(DataObjectState.ReadOnly, id)
 		{
 		}
 		#endregion

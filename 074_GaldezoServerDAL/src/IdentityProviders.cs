@@ -98,7 +98,7 @@ INSERT INTO IdentityProviders (
 			QueryOptions options;
 			CacheScope.Process(ref behavior, ref access, out options);
 			if (behavior == CacheBehavior.Bypass) {
-				using (var r = Database.Query(selectStatement, QueryHint.NoRecovery, options | QueryOptions.CachePer, new SqlParameter("ID", id))) {
+				using (var r = Database.Query(selectStatement, QueryHint.Default, options | QueryOptions.None, new SqlParameter("ID", id))) {
 					if (r.Read()) return ReadItem(r,access);
 				}
 				return null;
@@ -120,7 +120,7 @@ INSERT INTO IdentityProviders (
 			QueryOptions options;
 			CacheScope.Process(ref behavior, ref access, out options);
 			if (behavior == CacheBehavior.Bypass) {
-				using (var r = Database.Query(listStatement, QueryHint.OptionRecompile, options | QueryOptions.CachePer, new SqlParameter("Parent", parent))) {
+				using (var r = Database.Query(listStatement, QueryHint.Default, options | QueryOptions.None, new SqlParameter("Parent", parent))) {
 					while (r.Read()) {
 						var item = ReadItem(r, access);
 						if (!parent.Equals(item.Parent)) continue;
@@ -184,7 +184,7 @@ INSERT INTO IdentityProviders (
 			QueryOptions options;
 			CacheScope.Process(out options);
 			var result = current;
-			var reader = Database.Query(synchronizeStatement, QueryHint.None, (options | QueryOptions.CachePer | QueryOptions.CacheGlobal) & ~QueryOptions.CacheLocal, new SqlParameter("DBV", current != null ? databaseVersion : 0));
+			var reader = Database.Query(synchronizeStatement, QueryHint.Default, (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("DBV", current != null ? databaseVersion : 0));
 			try {
 				if (!reader.Read()) throw new DalUnexpectedException("No result set.");
 				databaseVersion = reader.GetInt64(0);

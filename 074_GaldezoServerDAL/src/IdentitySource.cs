@@ -149,7 +149,7 @@ namespace Galdezo.Server.DAL
         /// Instantiates a new IdentitySource object.
         /// </summary>
 
-        public IdentitySource(Guid id) : base(Galdezo.DAL.DataObjectState.Clean, id)
+        public IdentitySource(Guid id) : base(Galdezo.DAL.DataObjectState.ReadOnly, id)
         {
         }
     }

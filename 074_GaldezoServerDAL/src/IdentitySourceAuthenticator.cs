@@ -57,7 +57,7 @@ namespace Galdezo.Server.DAL
         /// Starts in the Selected state under the given identifier; fields stay at their defaults
         /// until assigned.
         /// </summary>
-        public IdentitySourceAuthenticator(Guid id) : base(DataObjectState.Selected, id)
+        public IdentitySourceAuthenticator(Guid id) : base(DataObjectState.ReadOnly, id)
         {
 
         }

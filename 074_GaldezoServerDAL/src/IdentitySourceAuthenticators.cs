@@ -83,7 +83,7 @@ RETURN;
 
 			CacheScope.Process( out QueryOptions queryOptions);
 
-			using (SqlDataReader dataReader = Database.Query( _list, QueryHint.Quick, queryOptions | QueryOptions.UpdateCacheFully | QueryOptions.UpdateDataExclusively))
+			using (SqlDataReader dataReader = Database.Query( _list, QueryHint.Default, queryOptions | QueryOptions.None | QueryOptions.None))
 			{
 				retVal = new Dictionary<Guid, IdentitySourceAuthenticator>( objValue?.Count ?? 0);
 
@@ -152,7 +152,7 @@ RETURN;
 		{
 			CacheScope.Process( ref behavior, ref access, out QueryOptions options);
 
-			SqlDataReader dataReader = Database.Query( _getByID, QueryHint.QuickSingleRow, options | QueryOptions.UpdateCacheFully, new SqlParameter( "@ID", id));
+			SqlDataReader dataReader = Database.Query( _getByID, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter( "@ID", id));
 
 			using ( dataReader)
 			{
@@ -171,7 +171,7 @@ RETURN;
 
 			if (behavior == CacheBehavior.Bypass)
 			{
-				SqlDataReader dataReader = Database.Query( _getByParent, QueryHint.QuickSingleRow, options | QueryOptions.UpdateCacheFully, new SqlParameter( "@Parent", parent));
+				SqlDataReader dataReader = Database.Query( _getByParent, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter( "@Parent", parent));
 
 				using ( dataReader)
 				{
@@ -200,7 +200,7 @@ RETURN;
 
 			CacheScope.Process( ref behavior, ref access, out QueryOptions options);
 
-			dataReader = Database.Query( _listByParent, QueryHint.QuickDataReader, options | QueryOptions.UpdateCacheFully, new SqlParameter( "@ID", id));
+			dataReader = Database.Query( _listByParent, QueryHint.Default, options | QueryOptions.None, new SqlParameter( "@ID", id));
 
 			using ( dataReader)
 			{

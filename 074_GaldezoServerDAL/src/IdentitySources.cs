@@ -34,7 +34,7 @@ namespace Galdezo.Server.DAL {
 		public static IdentitySource? Get (Guid id, CacheBehavior behavior, CacheAccess access) {
 			CacheScope.Process(ref behavior, ref access, out var opts);
 			if (behavior == CacheBehavior.Bypass) {
-				using var rows = Database.Query(sqlGet, QueryHint.SingleRow, opts | QueryOptions.ForceTransaction, new SqlParameter("@ID", id));
+				using var rows = Database.Query(sqlGet, QueryHint.SingleRow, opts | QueryOptions.None, new SqlParameter("@ID", id));
 				if (rows.Read())
 					return deserialize(rows, access);
 				return null;
@@ -46,7 +46,7 @@ namespace Galdezo.Server.DAL {
         public static IEnumerable<IdentitySource> List (Guid parent, CacheBehavior behavior, CacheAccess access) {
 			CacheScope.Process(ref behavior, ref access, out var opts);
 			if (behavior == CacheBehavior.Bypass) {
-				using var rows = Database.Query(sqlList, QueryHint.SequentialAccess, opts | QueryOptions.ForceTransaction, new SqlParameter("@Parent", parent));
+				using var rows = Database.Query(sqlList, QueryHint.Default, opts | QueryOptions.None, new SqlParameter("@Parent", parent));
 				while (rows.Read())
 					yield return deserialize(rows, access);
 			}
@@ -74,7 +74,7 @@ namespace Galdezo.Server.DAL {
 		private const string sqlSync = "SELECT CURRENT_TRANSACTION_ID(), [in_sync] FROM sys.dm_tran_version_store; SELECT [ID], [ObjectAction], [Parent], [Icon], [Name], [Type], [Enabled], [DisplayName], [Hidden], [Description], [Settings], [Filters], [ObjectVersion] FROM [Core].[AuthSource] WHERE [ObjectVersion] >= @ObjectVersion AND (([ObjectAction] = 'D' AND CHANGE_TRACKING_IS_COLUMN_IN_MASK(1, [SYS_CHANGE_COLUMNS]) = 0) OR ([ObjectAction] <> 'D' AND CHANGE_TRACKING_IS_COLUMN_IN_MASK(23, [SYS_CHANGE_COLUMNS]) = 1)) ORDER BY [ObjectVersion] ASC";
 		private static Dictionary<Guid, IdentitySource>? synchronize (object? ver, Dictionary<Guid, IdentitySource>? value) {
 			CacheScope.Process(out var opts);
-			using (var rows = Database.Query(sqlSync, QueryHint.Default, (opts | QueryOptions.ForceTransaction | QueryOptions.CommitOnError) & ~QueryOptions.BatchStatements, new SqlParameter("@ObjectVersion", value == null ? 0L : syncTimestamp))) {
+			using (var rows = Database.Query(sqlSync, QueryHint.Default, (opts | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@ObjectVersion", value == null ? 0L : syncTimestamp))) {
                 if (!rows.Read())
                     throw new DalUnexpectedException("Unexpected end of result");
 				syncTimestamp = rows.GetInt64(0);

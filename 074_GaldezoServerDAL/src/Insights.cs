@@ -115,7 +115,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(out options);
 
-            Database.Execute(sp_AddData, options | QueryOptions.Write, Connection, new[]
+            Database.Execute(sp_AddData, options | QueryOptions.None, Connection, new[]
             {
                 new SqlParameter("@End", end),
                 InsightsDataTVP("@Data", data)
@@ -133,7 +133,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(ref behavior, out options);
 
-            double value = Database.ExecuteScalar<double>(StoredProcedureNamesAggregatesDate[index], options | QueryOptions.ReadOnly | (behavior >= CacheBehavior.Stale ? QueryOptions.Refresh : QueryOptions.None), Connection, new[]
+            double value = Database.ExecuteScalar<double>(StoredProcedureNamesAggregatesDate[index], options | QueryOptions.ReadOnly | (behavior >= CacheBehavior.Stale ? QueryOptions.None : QueryOptions.None), Connection, new[]
             {
                 new SqlParameter("@Entity", metric.Entity),
                 new SqlParameter("@Type", metric.Type),
@@ -163,7 +163,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(ref behavior, out options);
 
-            using (SqlDataReader reader = Database.Query(fn_Data, QueryHint.Function, options | QueryOptions.ReadOnly | (behavior >= CacheBehavior.Stale ? QueryOptions.Refresh : QueryOptions.None), Connection, new[]
+            using (SqlDataReader reader = Database.Query(fn_Data, QueryHint.Default, options | QueryOptions.ReadOnly | (behavior >= CacheBehavior.Stale ? QueryOptions.None : QueryOptions.None), Connection, new[]
             {
                     new SqlParameter("@Entity", metric.Entity),
                     new SqlParameter("@Type", metric.Type),
@@ -215,7 +215,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(out options);
 
-            int rows = Database.Execute(StoredProcedureNamesRollup[table - 1], options | QueryOptions.Write, 1800, Connection, new[]
+            int rows = Database.Execute(StoredProcedureNamesRollup[table - 1], options | QueryOptions.None, 1800, Connection, new[]
             {
                 new SqlParameter("@SampleSize", sampleSizes[table - 1]),
                 new SqlParameter("@SampleSizeFactor", sampleSizesFactors[table - 1]),
@@ -232,7 +232,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(out options);
 
-            int rows = Database.Execute(StoredProcedureNamesClean[table - 1], options | QueryOptions.Write, 1800, Connection, new[]
+            int rows = Database.Execute(StoredProcedureNamesClean[table - 1], options | QueryOptions.None, 1800, Connection, new[]
             {
                 new SqlParameter("@SampleSize", sampleSizes[table - 1]),
                 new SqlParameter("@Age", hours),
@@ -246,7 +246,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(out options);
 
-            int rows = Database.Execute(sp_CleanMetrics, options | QueryOptions.Write, 1800, Connection, new SqlParameter[0]);
+            int rows = Database.Execute(sp_CleanMetrics, options | QueryOptions.None, 1800, Connection, new SqlParameter[0]);
 
             return rows;
         }

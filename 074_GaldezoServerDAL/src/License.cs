@@ -9,9 +9,9 @@ namespace Galdezo.Server.DAL
 	/// A licence record keyed by Guid. The parameterless constructor makes a new record, and the
 	/// Guid constructor loads an existing one for modification.
 	/// </summary>
-	public class License : Galdezo.DAL.DataObject<System.Guid>
+	public class License : Galdezo.DAL.DataObject<global::System.Guid>
 	{
-		public System.Guid Parent
+		public global::System.Guid Parent
 		{
 			get { return _parent; }
 			set { _parent = value; }
@@ -61,15 +61,15 @@ namespace Galdezo.Server.DAL
 		/// A new record gets a sequential Guid at construction, so its key is known before it is
 		/// ever saved.
 		/// </summary>
-		public License() : base(Galdezo.DAL.DataObjectState.Created, Galdezo.DAL.SequentialGuid.NewGuid()) { }
+		public License() : base(Galdezo.DAL.DataObjectState.New, Galdezo.DAL.SequentialGuid.NewGuid()) { }
 
 		/// <summary>
 		/// The caller must supply the key of a stored licence, because the record starts in the
 		/// Modified state and not as a new insert.
 		/// </summary>
-		public License(System.Guid id) : base(Galdezo.DAL.DataObjectState.Modified, id) { }
+		public License(global::System.Guid id) : base(Galdezo.DAL.DataObjectState.Writable, id) { }
 
-		private System.Guid _parent;
+		private global::System.Guid _parent;
 		private string _name;
 		private byte _type;
 		private byte _unit;

@@ -54,7 +54,7 @@ SELECT C.[ID], C.[TransactionType], C.[Parent], C.[Name], C.[Type], C.[Unit], C.
 
             if (behavior == CacheBehavior.Bypass)
             {
-                using (SqlDataReader reader = Database.Query(SelectCommand, QueryHint.Record, options | QueryOptions.CloseConnection, new SqlParameter("@ID", id)))
+                using (SqlDataReader reader = Database.Query(SelectCommand, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter("@ID", id)))
                 {
                     if (reader.Read())
                         return InstanceInternal(reader, access);
@@ -85,7 +85,7 @@ SELECT C.[ID], C.[TransactionType], C.[Parent], C.[Name], C.[Type], C.[Unit], C.
 
             if (behavior == CacheBehavior.Bypass)
             {
-                SqlDataReader reader = Database.Query(ListCommand, QueryHint.Records, options | QueryOptions.CloseConnection, new SqlParameter("@Parent", parent));
+                SqlDataReader reader = Database.Query(ListCommand, QueryHint.Default, options | QueryOptions.None, new SqlParameter("@Parent", parent));
 
                 try
                 {
@@ -132,7 +132,7 @@ SELECT C.[ID], C.[TransactionType], C.[Parent], C.[Name], C.[Type], C.[Unit], C.
 
             CacheScope.Process(out options);
 
-            SqlDataReader reader = Database.Query(SynchronizeCommand, QueryHint.None, (options | QueryOptions.CloseConnection | QueryOptions.Arithmetic) & ~QueryOptions.Transformed, new SqlParameter("@ObjectVersion", cachedRecords != null ? ObjectVersion : 0));
+            SqlDataReader reader = Database.Query(SynchronizeCommand, QueryHint.Default, (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@ObjectVersion", cachedRecords != null ? ObjectVersion : 0));
 
             try
             {

@@ -9,9 +9,9 @@ namespace Galdezo.Server.DAL
 	/// An outgoing mail server record keyed by Guid. Priority is a plain int, and the code places
 	/// no range or ordering rule on it.
 	/// </summary>
-	public class MailServer : Galdezo.DAL.DataObject<System.Guid>
+	public class MailServer : Galdezo.DAL.DataObject<global::System.Guid>
 	{
-		public System.Guid Parent
+		public global::System.Guid Parent
 		{
 			get { return _parent; }
 			set { _parent = value; }
@@ -74,14 +74,14 @@ namespace Galdezo.Server.DAL
 		/// <summary>
 		/// A new mail server gets a sequential Guid and starts in the Created state.
 		/// </summary>
-		public MailServer() : base(Galdezo.DAL.DataObjectState.Created, Galdezo.DAL.SequentialGuid.NewGuid()) { }
+		public MailServer() : base(Galdezo.DAL.DataObjectState.New, Galdezo.DAL.SequentialGuid.NewGuid()) { }
 
 		/// <summary>
 		/// The given id must identify a stored mail server, since the object starts as Modified.
 		/// </summary>
-		public MailServer(System.Guid id) : base(Galdezo.DAL.DataObjectState.Modified, id) { }
+		public MailServer(global::System.Guid id) : base(Galdezo.DAL.DataObjectState.Writable, id) { }
 
-		private System.Guid _parent;
+		private global::System.Guid _parent;
 		private string _name;
 		private bool _enabled;
 		private int _priority;

@@ -42,18 +42,18 @@ namespace Galdezo.Server.DAL
                 CacheScope.Process(out options);
 
                 Database.Execute(query, options,
-                    new System.Data.SqlClient.SqlParameter("@ID", data.ID),
-                    new System.Data.SqlClient.SqlParameter("@Parent", data.Parent),
-                    new System.Data.SqlClient.SqlParameter("@Name", data.Name),
-                    new System.Data.SqlClient.SqlParameter("@Enabled", data.Enabled),
-                    new System.Data.SqlClient.SqlParameter("@Priority", data.Priority),
-                    new System.Data.SqlClient.SqlParameter("@Server", data.Server),
-                    new System.Data.SqlClient.SqlParameter("@Port", (int)data.Port),
-                    new System.Data.SqlClient.SqlParameter("@Secure", data.Secure),
-                    new System.Data.SqlClient.SqlParameter("@Username", data.Username ?? (object)DBNull.Value),
-                    new System.Data.SqlClient.SqlParameter("@Password", data.Password ?? (object)DBNull.Value),
-                    new System.Data.SqlClient.SqlParameter("@From", data.From),
-                    new System.Data.SqlClient.SqlParameter("@Description", data.Description ?? (object)DBNull.Value));
+                    new global::System.Data.SqlClient.SqlParameter("@ID", data.ID),
+                    new global::System.Data.SqlClient.SqlParameter("@Parent", data.Parent),
+                    new global::System.Data.SqlClient.SqlParameter("@Name", data.Name),
+                    new global::System.Data.SqlClient.SqlParameter("@Enabled", data.Enabled),
+                    new global::System.Data.SqlClient.SqlParameter("@Priority", data.Priority),
+                    new global::System.Data.SqlClient.SqlParameter("@Server", data.Server),
+                    new global::System.Data.SqlClient.SqlParameter("@Port", (int)data.Port),
+                    new global::System.Data.SqlClient.SqlParameter("@Secure", data.Secure),
+                    new global::System.Data.SqlClient.SqlParameter("@Username", data.Username ?? (object)DBNull.Value),
+                    new global::System.Data.SqlClient.SqlParameter("@Password", data.Password ?? (object)DBNull.Value),
+                    new global::System.Data.SqlClient.SqlParameter("@From", data.From),
+                    new global::System.Data.SqlClient.SqlParameter("@Description", data.Description ?? (object)DBNull.Value));
 
                 data.ObjectVersion = 0;
                 break;
@@ -79,7 +79,7 @@ namespace Galdezo.Server.DAL
                 if (behavior == CacheBehavior.Bypass)
                 {
                     string query = getQuery;
-                    using (SqlDataReader r = Database.Query(query, QueryHint.Scalable, options | QueryOptions.Reliable, new System.Data.SqlClient.SqlParameter("@ID", id)))
+                    using (SqlDataReader r = Database.Query(query, QueryHint.Default, options | QueryOptions.None, new global::System.Data.SqlClient.SqlParameter("@ID", id)))
                     {
                         if (r.Read()) return CreateFrom(r, access);
                     }
@@ -111,7 +111,7 @@ namespace Galdezo.Server.DAL
                 if (behavior == CacheBehavior.Bypass)
                 {
                     string query = listQuery;
-                    using (SqlDataReader r = Database.Query(query, QueryHint.Cacheable, options | QueryOptions.Reliable, new System.Data.SqlClient.SqlParameter("@Parent", parent)))
+                    using (SqlDataReader r = Database.Query(query, QueryHint.Default, options | QueryOptions.None, new global::System.Data.SqlClient.SqlParameter("@Parent", parent)))
                     {
                         while (r.Read()) yield return CreateFrom(r, access);
                     }
@@ -148,7 +148,7 @@ namespace Galdezo.Server.DAL
                 CacheScope.Process(out options);
 
                 string query = synchQuery;
-                SqlDataReader r = Database.Query(query, QueryHint.None, (options | QueryOptions.Reliable | QueryOptions.MultipleChanges) & ~QueryOptions.Transactional, new System.Data.SqlClient.SqlParameter("@Version", (current != null) ? synchTag : 0L));
+                SqlDataReader r = Database.Query(query, QueryHint.Default, (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new global::System.Data.SqlClient.SqlParameter("@Version", (current != null) ? synchTag : 0L));
                 try
                 {
                     if (!r.Read()) throw new DalUnexpectedException("Missing state marker.");
@@ -218,7 +218,7 @@ namespace Galdezo.Server.DAL
                 ICollection<string> changed = data.Changed();
                 if (changed.Count == 0) return;
 
-                QueryBuilder builder = new QueryBuilder(modifyQuery, new System.Data.SqlClient.SqlParameter("@ID", data.ID));
+                QueryBuilder builder = new QueryBuilder(modifyQuery, new global::System.Data.SqlClient.SqlParameter("@ID", data.ID));
                 if (changed.Contains("Name")) builder.AddValue("Name", data.Name);
                 if (changed.Contains("Enabled")) builder.AddValue("Enabled", data.Enabled);
                 if (changed.Contains("Priority")) builder.AddValue("Priority", data.Priority);
@@ -250,7 +250,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(out options);
 
             return Database.Execute(deleteQuery, options,
-                new System.Data.SqlClient.SqlParameter("@ID", id)) > 0;
+                new global::System.Data.SqlClient.SqlParameter("@ID", id)) > 0;
         }
     }
 }

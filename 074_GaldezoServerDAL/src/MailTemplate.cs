@@ -62,6 +62,6 @@ namespace Galdezo.Server.DAL
         /// <summary>
         /// Existing record: the caller supplies the stored id and the state starts as Loaded.
         /// </summary>
-        public MailTemplate(Guid id) : base(DataObjectState.Loaded, id) { }
+        public MailTemplate(Guid id) : base(DataObjectState.ReadOnly, id) { }
     }
 }

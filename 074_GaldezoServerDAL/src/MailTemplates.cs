@@ -59,7 +59,7 @@ namespace Galdezo.Server.DAL {
             CacheScope.Process(ref behavior, ref access, out QueryOptions options);
 
             if (behavior == CacheBehavior.Bypass) {
-                using (SqlDataReader reader = Database.Query(selectSingle, QueryHint.DisjunctUpdate, options | QueryOptions.IntegralConsistency, new SqlParameter(nameof(id), id))) {
+                using (SqlDataReader reader = Database.Query(selectSingle, QueryHint.Default, options | QueryOptions.None, new SqlParameter(nameof(id), id))) {
                     if (reader.Read()) {
                         return read(reader, access);
                     }
@@ -81,7 +81,7 @@ namespace Galdezo.Server.DAL {
             CacheScope.Process(ref behavior, ref access, out QueryOptions options);
 
             if (behavior == CacheBehavior.Bypass) {
-                using (SqlDataReader reader = Database.Query(selectMulti, QueryHint.IntegralRead, options | QueryOptions.IntegralConsistency, new SqlParameter(nameof(parents), parents.ToPrimitive()))) {
+                using (SqlDataReader reader = Database.Query(selectMulti, QueryHint.Default, options | QueryOptions.None, TableTypeParameters.List(nameof(parents), parents))) {
                     while (reader.Read()) {
                         yield return read(reader, access);
                     }
@@ -117,7 +117,7 @@ namespace Galdezo.Server.DAL {
         /// </summary>
         private static Dictionary<Guid, MailTemplate> synchronize(object _, Dictionary<Guid, MailTemplate> cache) {
             CacheScope.Process(out QueryOptions options);
-            using (SqlDataReader reader = Database.Query(sync, QueryHint.None, (options | QueryOptions.IntegralConsistency | QueryOptions.RetainResult) & ~QueryOptions.RequestWrite, new SqlParameter(nameof(revision), cache != null ? revision : 0U))) {
+            using (SqlDataReader reader = Database.Query(sync, QueryHint.Default, (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter(nameof(revision), cache != null ? revision : 0U))) {
                 if (!reader.Read()) {
                     throw new DalUnexpectedException("Query did not return result.");
                 }

@@ -72,7 +72,7 @@ namespace Galdezo.Server.DAL
     /// treated as not yet stored.
     /// </summary>
     public Message() 
-      : base(DataObjectState.Created, SequentialGuid.NewGuid())
+      : base(DataObjectState.New, SequentialGuid.NewGuid())
     {
     }
 
@@ -80,7 +80,7 @@ namespace Galdezo.Server.DAL
     /// A message read from the store keeps the given identifier and starts in the Loaded state.
     /// </summary>
     public Message(Guid id)
-      : base(DataObjectState.Loaded, id)
+      : base(DataObjectState.ReadOnly, id)
     {
     }
   }

@@ -86,7 +86,7 @@ WHERE
 ORDER BY
 	1
 
-", QueryHint.Read, cache | QueryOptions.Prepare | (behavior >= CacheBehavior.Stale ? QueryOptions.OptimisticTransaction : QueryOptions.NolockTransaction),
+", QueryHint.Default, cache | QueryOptions.None | (behavior >= CacheBehavior.Stale ? QueryOptions.None : QueryOptions.ReadOnly),
                 new SqlParameter("@ID", id));
 
             using (reader)
@@ -120,7 +120,7 @@ WHERE
 ORDER BY
 	[CreatedAt]
 
-", QueryHint.Sequential, cache | QueryOptions.Prepare | (behavior >= CacheBehavior.Stale ? QueryOptions.OptimisticTransaction : QueryOptions.NolockTransaction),
+", QueryHint.Default, cache | QueryOptions.None | (behavior >= CacheBehavior.Stale ? QueryOptions.None : QueryOptions.ReadOnly),
                 new SqlParameter("@Parent", parent));
 
             using (reader)
@@ -148,7 +148,7 @@ ORDER BY
 
             try
             {
-                using (var reader = Database.Query(fragmentInsert, QueryHint.Read, cache,
+                using (var reader = Database.Query(fragmentInsert, QueryHint.Default, cache,
                         new SqlParameter("@ID", data.ID),
                         new SqlParameter("@Parent", data.Parent),
                         new SqlParameter("@Type", data.Type),
@@ -189,7 +189,7 @@ ORDER BY
             CacheScope.Process(out var cache);
 
 
-            using (var reader = Database.Query(fragmentUpdate, QueryHint.Read, cache,
+            using (var reader = Database.Query(fragmentUpdate, QueryHint.Default, cache,
                         new SqlParameter("@ID", data.ID),
                         new SqlParameter("@Parent", data.Parent),
                         new SqlParameter("@Type", data.Type),
@@ -243,7 +243,7 @@ WHERE
 
             CacheScope.Process(out var cache);
 
-            using (var reader = Database.Query(builder.ToString(), QueryHint.Read, cache, builder.Parameters))
+            using (var reader = Database.Query(builder.ToString(), QueryHint.Default, cache, builder.Parameters))
             {
                 if (!reader.Read())
                     throw new DalUnexpectedException();

@@ -9,9 +9,9 @@ namespace Galdezo.Server.DAL
 	/// A published package record keyed by Guid. Deletion is tracked with DeletedAt and DeletedBy
 	/// rather than by removing the record.
 	/// </summary>
-	public class Package : Galdezo.DAL.DataObject<System.Guid>
+	public class Package : Galdezo.DAL.DataObject<global::System.Guid>
 	{
-		public System.Guid Parent
+		public global::System.Guid Parent
 		{
 			get { return _parent; }
 			set { _parent = value; }
@@ -19,7 +19,7 @@ namespace Galdezo.Server.DAL
 		/// <summary>
 		/// Icon is nullable, so a package can exist with no icon at all.
 		/// </summary>
-		public System.Guid? Icon
+		public global::System.Guid? Icon
 		{
 			get { return _icon; }
 			set { _icon = value; }
@@ -122,15 +122,15 @@ namespace Galdezo.Server.DAL
 		/// A new package gets a sequential Guid at construction, so its key exists before the first
 		/// save.
 		/// </summary>
-		public Package() : base(Galdezo.DAL.DataObjectState.Created, Galdezo.DAL.SequentialGuid.NewGuid()) { }
+		public Package() : base(Galdezo.DAL.DataObjectState.New, Galdezo.DAL.SequentialGuid.NewGuid()) { }
 
 		/// <summary>
 		/// The given id must identify a stored package, since the object starts as Modified.
 		/// </summary>
-		public Package(System.Guid id) : base(Galdezo.DAL.DataObjectState.Modified, id) { }
+		public Package(global::System.Guid id) : base(Galdezo.DAL.DataObjectState.Writable, id) { }
 
-		private System.Guid _parent;
-		private System.Guid? _icon;
+		private global::System.Guid _parent;
+		private global::System.Guid? _icon;
 		private string _name;
 		private string _type;
 		private bool _enabled;

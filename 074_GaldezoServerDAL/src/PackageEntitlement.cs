@@ -10,7 +10,7 @@ namespace Galdezo.Server.DAL
 	/// </summary>
 	public class PackageEntitlement : Galdezo.DAL.DataObject<string>
 	{
-		public System.Guid Parent
+		public global::System.Guid Parent
 		{
 			get { return _parent; }
 			set { _parent = value; }
@@ -60,14 +60,14 @@ namespace Galdezo.Server.DAL
 		/// A new entitlement starts in the Created state with a null key, so unlike the Guid-keyed
 		/// records it has no identifier until one is assigned elsewhere.
 		/// </summary>
-		public PackageEntitlement() : base(Galdezo.DAL.DataObjectState.Created, null) { }
+		public PackageEntitlement() : base(Galdezo.DAL.DataObjectState.New, null) { }
 
 		/// <summary>
 		/// The given key must identify a stored entitlement, since the object starts as Modified.
 		/// </summary>
-		public PackageEntitlement(string id) : base(Galdezo.DAL.DataObjectState.Modified, id) { }
+		public PackageEntitlement(string id) : base(Galdezo.DAL.DataObjectState.Writable, id) { }
 
-		private System.Guid _parent;
+		private global::System.Guid _parent;
 		private byte _publish;
 		private byte _stage;
 		private bool _managed;

@@ -108,7 +108,7 @@ namespace Galdezo.Server.DAL
 
       CacheScope.Process(out var options);
 
-      using var reader = Database.Query(_SynchronizeSql, QueryHint.None, (options | QueryOptions.Reliability | QueryOptions.NoCache) & ~QueryOptions.Transaction, new SqlParameter(nameof(_CacheVersion), from is not null ? _CacheVersion : 0));
+      using var reader = Database.Query(_SynchronizeSql, QueryHint.Default, (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter(nameof(_CacheVersion), from is not null ? _CacheVersion : 0));
 
       if (!reader.Read())
         throw new DalUnexpectedException(nameof(_CacheVersion));
@@ -443,7 +443,7 @@ namespace Galdezo.Server.DAL
 
       if (behavior == CacheBehavior.Bypass)
       {
-        using var reader = Database.Query(_GetSql, QueryHint.SingleRow, options | QueryOptions.Reliability, new SqlParameter(nameof(parent), parent), new SqlParameter(nameof(id), id));
+        using var reader = Database.Query(_GetSql, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter(nameof(parent), parent), new SqlParameter(nameof(id), id));
 
         if (reader.Read())
           return Create(reader, parent, access);
@@ -470,7 +470,7 @@ namespace Galdezo.Server.DAL
 
       if (behavior == CacheBehavior.Bypass)
       {
-        using var reader = Database.Query(_ListSql, QueryHint.Sequential, options | QueryOptions.Reliability, new SqlParameter(nameof(parent), parent));
+        using var reader = Database.Query(_ListSql, QueryHint.Default, options | QueryOptions.None, new SqlParameter(nameof(parent), parent));
 
         while (reader.Read())
           yield return Create(reader, parent, access);

@@ -7,7 +7,7 @@ namespace Galdezo.Server.DAL {
         
         private string pIdentity;
         
-        private System.Guid pParent;
+        private global::System.Guid pParent;
         
         /// <summary>
         /// A byte holds 0 to 255 and no other range is enforced here.
@@ -29,7 +29,7 @@ namespace Galdezo.Server.DAL {
         /// <summary>
         /// Parent
         /// </summary>
-        public System.Guid Parent {
+        public global::System.Guid Parent {
             get {
                 return pParent;
             }
@@ -56,7 +56,7 @@ namespace Galdezo.Server.DAL {
         /// state.
         /// </summary>
         public PackageRating() :
-                base(Galdezo.DAL.DataObjectState.Unmodified) {
+                base(Galdezo.DAL.DataObjectState.ReadOnly) {
         }
     }
 }

@@ -66,7 +66,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(ref behavior, ref access, out options);
 
-            using (var rows = Database.Query(sqlText, QueryHint.Sequence, options | QueryOptions.Populated | (behavior >= CacheBehavior.Stale ? QueryOptions.Replicated : 0), new SqlParameter("Parent", parent)))
+            using (var rows = Database.Query(sqlText, QueryHint.Default, options | QueryOptions.None | (behavior >= CacheBehavior.Stale ? QueryOptions.PreferSecondaryReplica : 0), new SqlParameter("Parent", parent)))
             {
                 while (rows.Read())
                     yield return new PackageRating()

@@ -81,7 +81,7 @@ namespace Galdezo.Server.DAL
 		/// Use this for a record read back from storage; the given id is kept and the state is
 		/// Loaded rather than New.
 		/// </summary>
-		public PackageSnapshot(Guid id) : base(DataObjectState.Loaded, id)
+		public PackageSnapshot(Guid id) : base(DataObjectState.ReadOnly, id)
 		{
 		}
 	}

@@ -19,7 +19,7 @@ namespace Galdezo.Server.DAL
 			CacheScope.Process(ref behavior, ref access, out options);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(SelectByParentQuery, QueryHint.ReadOnly, options | QueryOptions.ForwardOnly, new SqlParameter(dm.cbd("€", 60262), parent)))
+				using (SqlDataReader reader = Database.Query(SelectByParentQuery, QueryHint.Default, options | QueryOptions.None, new SqlParameter(dm.cbd("€", 60262), parent)))
 				{
 					while (reader.Read())
 					{

@@ -53,7 +53,7 @@ namespace Galdezo.Server.DAL
                 {
                     Process(out QueryOptions options);
 
-                    using (SqlDataReader reader = Database.Query(SQL_QUERY_GET_ALL_CHECKSUM, QueryHint.RetrievePartialData, options))
+                    using (SqlDataReader reader = Database.Query(SQL_QUERY_GET_ALL_CHECKSUM, QueryHint.Default, options))
                     {
                         if (!reader.Read())
                             throw new DalUnexpectedException();
@@ -77,7 +77,7 @@ namespace Galdezo.Server.DAL
             {
                 using (SqlDataReader reader = Database.Query(
                     SQL_QUERY_INSERT,
-                    QueryHint.ReturnRefreshData,
+                    QueryHint.Default,
                     options,
                     new SqlParameter("@id"        , data.ID),
                     new SqlParameter("@parent"    , data.Parent),
@@ -116,8 +116,8 @@ namespace Galdezo.Server.DAL
             {
                 using (SqlDataReader reader = Database.Query(
                     SQL_QUERY_GET,
-                    QueryHint.ReturnRefreshData,
-                    options | QueryOptions.UseCharacterSensitiveMatching,
+                    QueryHint.Default,
+                    options | QueryOptions.None,
                     new SqlParameter("@id", id)
                     ))
                 {
@@ -183,8 +183,8 @@ namespace Galdezo.Server.DAL
 
             using (SqlDataReader reader = Database.Query(
                 SQL_QUERY_GET_ALL_CHANGES,
-                QueryHint.RetrieveAllData,
-                (options | QueryOptions.UseCharacterSensitiveMatching | QueryOptions.UseModificationTimestamps) & ~QueryOptions.DisableModificationTimestamps,
+                QueryHint.Default,
+                (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None,
                 new SqlParameter("@checksum", (object)data == null ? 0 : checksum)
                 ))
             {
@@ -359,7 +359,7 @@ namespace Galdezo.Server.DAL
 
             return Database.ExecuteScalar<Byte>(
                 SQL_QUERY_VERIFY,
-                options | QueryOptions.UseCharacterSensitiveMatching,
+                options | QueryOptions.None,
                 new SqlParameter("@id", id)
                 );
         }

@@ -36,7 +36,7 @@ namespace Galdezo.Server.DAL
 
             try
             {
-                var reader = Database.Query(InsertQuery, QueryHint.Recompile, queryOptions,
+                var reader = Database.Query(InsertQuery, QueryHint.Default, queryOptions,
                     new SqlParameter("@ID", data.ID),
                     new SqlParameter("@Parent", data.Parent),
                     new SqlParameter("@Icon", data.Icon ?? (object)DBNull.Value),
@@ -79,7 +79,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out var queryOptions);
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var reader = Database.Query(GetByIdQuery, QueryHint.Recompile, queryOptions | QueryOptions.Normal, new SqlParameter("@ID", id)))
+                using (var reader = Database.Query(GetByIdQuery, QueryHint.Default, queryOptions | QueryOptions.None, new SqlParameter("@ID", id)))
                 {
                     if (reader.Read())
                     {
@@ -103,7 +103,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out var queryOptions);
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var reader = Database.Query(GetByNameQuery, QueryHint.Recompile, queryOptions | QueryOptions.Normal, new SqlParameter("@Parent", parent), new SqlParameter("@Name", name)))
+                using (var reader = Database.Query(GetByNameQuery, QueryHint.Default, queryOptions | QueryOptions.None, new SqlParameter("@Parent", parent), new SqlParameter("@Name", name)))
                 {
                     if (reader.Read())
                     {
@@ -135,7 +135,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out var queryOptions);
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var reader = Database.Query(ListQuery, QueryHint.NoWait, queryOptions | QueryOptions.Normal, new SqlParameter("@Parent", parent)))
+                using (var reader = Database.Query(ListQuery, QueryHint.Default, queryOptions | QueryOptions.None, new SqlParameter("@Parent", parent)))
                 {
                     while (reader.Read())
                     {
@@ -191,7 +191,7 @@ namespace Galdezo.Server.DAL
 
             CacheScope.Process(out var queryOptions);
 
-            using (reader = Database.Query(SynchronizeQuery, QueryHint.None, (queryOptions | QueryOptions.Normal | QueryOptions.InconsistentRead) & ~QueryOptions.Tracing,
+            using (reader = Database.Query(SynchronizeQuery, QueryHint.Default, (queryOptions | QueryOptions.None | QueryOptions.ReadOnly) & ~QueryOptions.None,
                 new SqlParameter("@SynchronizeMarker", value != null ? SynchronizerVersion : 0)))
             {
                 if (!reader.Read())

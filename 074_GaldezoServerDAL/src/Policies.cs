@@ -57,7 +57,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out options);
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var data = Database.Query(getQuery, QueryHint.OptimizeForReadAccess, options | QueryOptions.AllowConcurrentTransactions, new SqlParameter(dm.cbd("", 63329), id)))
+                using (var data = Database.Query(getQuery, QueryHint.Default, options | QueryOptions.None, new SqlParameter(dm.cbd("", 63329), id)))
                 {
                     if (data.Read())
                     {
@@ -83,7 +83,7 @@ namespace Galdezo.Server.DAL
             }
             if (!cached.Parent.Equals(parent))
             {
-                cached = cached.Clone<Policy>(DataObjectState.Unknown);
+                cached = cached.Clone<Policy>(DataObjectState.ReadOnly);
                 cached.Parent = parent;
             }
             return cached.Instance<Policy>(access);
@@ -99,7 +99,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out options);
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var data = Database.Query(getByIdsQuery, QueryHint.OptimizeForSequentialAccess, options | QueryOptions.AllowConcurrentTransactions, bm.arl(dm.cbd("", 58734), ids)))
+                using (var data = Database.Query(getByIdsQuery, QueryHint.Default, options | QueryOptions.None, TableTypeParameters.List(dm.cbd("", 58734), ids)))
                 {
                     while (data.Read())
                     {
@@ -123,7 +123,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out options);
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var data = Database.Query(listQuery, QueryHint.OptimizeForSequentialAccess, options | QueryOptions.AllowConcurrentTransactions, new SqlParameter(dm.cbd("", 59807), parent), bm.arl(dm.cbd("", 58068), parents)))
+                using (var data = Database.Query(listQuery, QueryHint.Default, options | QueryOptions.None, new SqlParameter(dm.cbd("", 59807), parent), TableTypeParameters.List(dm.cbd("", 58068), parents)))
                 {
                     while (data.Read())
                     {
@@ -143,7 +143,7 @@ namespace Galdezo.Server.DAL
                     yield return item.Instance<Policy>(access);
                     continue;
                 }
-                var copy = item.Clone<Policy>(DataObjectState.Unknown);
+                var copy = item.Clone<Policy>(DataObjectState.ReadOnly);
                 copy.Parent = parent;
                 yield return copy.InstanceSelf<Policy>(access);
             }
@@ -165,7 +165,7 @@ namespace Galdezo.Server.DAL
             QueryOptions options;
             CacheScope.Process(out options);
             var element = current;
-            using (var data = Database.Query(synchronizeQuery, QueryHint.None, (options | QueryOptions.AllowConcurrentTransactions | QueryOptions.UseWithinClause) & ~QueryOptions.UseTransaction, new SqlParameter(dm.cbd("", 62294), current != null ? lastVersion : 0L)))
+            using (var data = Database.Query(synchronizeQuery, QueryHint.Default, (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter(dm.cbd("", 62294), current != null ? lastVersion : 0L)))
             {
                 if (!data.Read())
                 {

@@ -60,7 +60,7 @@ namespace Galdezo.Server.DAL
 		/// Use this constructor for rows loaded from the database; it marks the record Existent and
 		/// keeps the stored identifier.
 		/// </summary>
-		public Policy(Guid id) : base(DataObjectState.Existent, id)
+		public Policy(Guid id) : base(DataObjectState.ReadOnly, id)
 		{
 		}
 	}

@@ -120,7 +120,7 @@ namespace Galdezo.Server.DAL
 		/// Use this constructor when loading a stored task; it marks the record Existent under its
 		/// saved identifier.
 		/// </summary>
-		public ScheduledTask(Guid id) : base(DataObjectState.Existent, id)
+		public ScheduledTask(Guid id) : base(DataObjectState.ReadOnly, id)
 		{
 		}
 	}

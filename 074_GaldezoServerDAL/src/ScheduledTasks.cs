@@ -60,7 +60,7 @@ namespace Galdezo.Server.DAL
 
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (var dataReader = Database.Query(SQL_SELECT_BY_ID, QueryHint.Connected, cacheScope | QueryOptions.ScopeReadCache, new SqlParameter("@id", id)))
+				using (var dataReader = Database.Query(SQL_SELECT_BY_ID, QueryHint.Default, cacheScope | QueryOptions.None, new SqlParameter("@id", id)))
 				{
 					if (dataReader.Read())
 						return LoadObject(dataReader, access);
@@ -91,7 +91,7 @@ namespace Galdezo.Server.DAL
 
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (var dataReader = Database.Query(SQL_SELECT_BY_PARENT, QueryHint.ConnectedBuffered, cacheScope | QueryOptions.ScopeReadCache, QueryParameters.GuidArray("@parent", parents)))
+				using (var dataReader = Database.Query(SQL_SELECT_BY_PARENT, QueryHint.Default, cacheScope | QueryOptions.None, TableTypeParameters.List("@parent", parents)))
 				{
 					while (dataReader.Read())
 						yield return LoadObject(dataReader, access);
@@ -146,7 +146,7 @@ namespace Galdezo.Server.DAL
 			var parameters = new SqlParameter[] { new SqlParameter("@version", (cache == null) ? 0 : _syncVersion) };
 
 			Dictionary<Guid, ScheduledTask> instances = cache;
-			using (var dataReader = Database.Query(SQL_CACHE_QUERY, QueryHint.Default, (options | QueryOptions.ScopeReadCache | QueryOptions.DirtyRead) & ~QueryOptions.ScopeWriteCache, parameters))
+			using (var dataReader = Database.Query(SQL_CACHE_QUERY, QueryHint.Default, (options | QueryOptions.None | QueryOptions.ReadOnly) & ~QueryOptions.None, parameters))
 			{
 				if (!dataReader.Read())
 					throw new DalUnexpectedException("Unable to fetch cache summary data for ScheduledTask");
@@ -284,7 +284,7 @@ namespace Galdezo.Server.DAL
 			QueryOptions cacheScope;
 			CacheScope.Process(out cacheScope);
 
-			using (var dataReader = Database.Query(SQL_TIRGGER, QueryHint.Connected, cacheScope,
+			using (var dataReader = Database.Query(SQL_TIRGGER, QueryHint.Default, cacheScope,
 				new SqlParameter("@server", serverId),
 				new SqlParameter("@serviceId", SequentialGuid.NewGuid())))
 			{

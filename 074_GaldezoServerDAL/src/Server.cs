@@ -97,7 +97,7 @@ namespace Galdezo.Server.DAL
 		/// <summary>
 		/// Use this constructor for nodes read from the database; it marks the record Existent.
 		/// </summary>
-		public Server(Guid id) : base(DataObjectState.Existent, id)
+		public Server(Guid id) : base(DataObjectState.ReadOnly, id)
 		{
 		}
 	}

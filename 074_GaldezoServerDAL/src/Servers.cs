@@ -58,7 +58,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out options);
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var dr = Database.Query(_SqlSelect, QueryHint.SingleRow, options | QueryOptions.SequentialAccess, new SqlParameter("@ID", id)))
+                using (var dr = Database.Query(_SqlSelect, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter("@ID", id)))
                 {
                     return dr.Read() ? SqlReadRow(dr, access) : null;
                 }
@@ -81,7 +81,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out options);
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var dr = Database.Query(_SqlSelectNameOnParent, QueryHint.SingleRow, options | QueryOptions.SequentialAccess, new SqlParameter("@Parent", parent), new SqlParameter("@Name", name)))
+                using (var dr = Database.Query(_SqlSelectNameOnParent, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter("@Parent", parent), new SqlParameter("@Name", name)))
                 {
                     return dr.Read() ? SqlReadRow(dr, access) : null;
                 }
@@ -104,7 +104,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out options);
             if (behavior == CacheBehavior.Bypass)
             {
-                using (var dr = Database.Query(_SqlSelectOnParent, QueryHint.CursorForwardOnly, options | QueryOptions.SequentialAccess, TableParameter.Create("@Parent", parents)))
+                using (var dr = Database.Query(_SqlSelectOnParent, QueryHint.Default, options | QueryOptions.None, TableTypeParameters.List("@Parent", parents)))
                 {
                     while (dr.Read()) yield return SqlReadRow(dr, access);
                 }
@@ -140,7 +140,7 @@ namespace Galdezo.Server.DAL
         {
             QueryOptions options;
             CacheScope.Process(out options);
-            using (var dr = Database.Query(_SqlSelectCache, QueryHint.None, (options | QueryOptions.SequentialAccess | QueryOptions.StickyParameters) & ~QueryOptions.Prepare, new SqlParameter("@Version", cache != null ? _version : 0)))
+            using (var dr = Database.Query(_SqlSelectCache, QueryHint.Default, (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@Version", cache != null ? _version : 0)))
             {
                 if (!dr.Read()) throw new DalUnexpectedException(Resources.ExceptionUnexpectedReturnValue);
                 _version = dr.GetInt64(0);

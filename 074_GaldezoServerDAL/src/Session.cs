@@ -28,7 +28,7 @@ namespace Galdezo.Server.DAL
         /// Used for a record that already has an id; it starts in the Initialized state instead of
         /// New.
         /// </summary>
-        public Session(Guid id) : base(DataObjectState.Initialized, id)
+        public Session(Guid id) : base(DataObjectState.ReadOnly, id)
         { 
         }
         

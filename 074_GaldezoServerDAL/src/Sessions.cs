@@ -6,32 +6,32 @@ namespace Galdezo.Server.DAL
 
 	public static class Sessions
 	{
-		private static readonly Galdezo.Cache.CacheProvider<System.Guid, CombinedSession> mCacheProvider = new Galdezo.Cache.CacheProvider<System.Guid, CombinedSession>(FetchSession);
+		private static readonly Galdezo.Cache.CacheProvider<global::System.Guid, CombinedSession> mCacheProvider = new Galdezo.Cache.CacheProvider<global::System.Guid, CombinedSession>(FetchSession);
 
 		#region Constants
 
-		private static readonly string cAdd = "INSERT INTO [Session] ([ID], [Parent], [Type], [Entity], [Settings]) VALUES (@ID, @Parent, @Type, @Entity, @Settings); SELECT [CreatedAt], [RefreshedAt] FROM [Session] WHERE [ID]=@ID" + System.Environment.NewLine;
-		private static readonly string cFilterSingle = "SELECT [Session].[RefreshedAt], [Session].[Parent], [Session].[Type], [Session].[Entity], [Session].[Settings], [Session].[CreatedAt] FROM [Session] WHERE [Session].[ID]=@ID; SELECT [Device].[ID], [Device].[RefreshedAt], [Device].[Parent], [Device].[Type], [Device].[Entity], [Device].[Settings], [Device].[CreatedAt], [DeviceSession].[ID], [DeviceSession].[Parent], [DeviceSession].[SessionID], [DeviceSession].[UserName], [DeviceSession].[RemoteIP], [DeviceSession].[Language], [DeviceSession].[ParentSession], [DeviceSession].[RefreshedAt] FROM [Session] INNER JOIN [Device] ON [Session].[Parent]=[Device].[ID] LEFT OUTER JOIN [DeviceSession] ON [DeviceSession].[SessionID]=[Session].[ID] WHERE [Session].[ID]=@ID AND @SessionRefreshedAt=[Session].[RefreshedAt] AND [Session].[Type]!=6 AND @DeviceRefreshedAt=[Device].[RefreshedAt]" + System.Environment.NewLine;
-		private static readonly string cGetSingle = "SELECT [Parent], [Type], [Entity], [Settings], [CreatedAt], [RefreshedAt] FROM [Session] WHERE [ID]=@ID" + System.Environment.NewLine;
-		private static readonly string cRefresh = "UPDATE [Session] SET [RefreshedAt]=GETUTCDATE() WHERE [ID]=@ID" + System.Environment.NewLine;
-		private static readonly string cModify = "UPDATE [Session] SET {0} WHERE [ID]=@ID" + System.Environment.NewLine;
-		private static readonly string cRemove = "DELETE FROM [Session] WHERE [ID]=@ID" + System.Environment.NewLine;
-		private static readonly string cClean = "DELETE TOP (@Count) [Session] OUTPUT [deleted].[ID], [deleted].[Parent], [deleted].[Type] FROM [Session] INNER JOIN [Device] ON [Session].[Parent]=[Device].[ID] WHERE [Session].[RefreshedAt]<DATEADD(hour, -@Hours, GETUTCDATE()) AND (@Parent IS NULL OR [Device].[Parent]=@Parent)" + System.Environment.NewLine;
+		private static readonly string cAdd = "INSERT INTO [Session] ([ID], [Parent], [Type], [Entity], [Settings]) VALUES (@ID, @Parent, @Type, @Entity, @Settings); SELECT [CreatedAt], [RefreshedAt] FROM [Session] WHERE [ID]=@ID" + global::System.Environment.NewLine;
+		private static readonly string cFilterSingle = "SELECT [Session].[RefreshedAt], [Session].[Parent], [Session].[Type], [Session].[Entity], [Session].[Settings], [Session].[CreatedAt] FROM [Session] WHERE [Session].[ID]=@ID; SELECT [Device].[ID], [Device].[RefreshedAt], [Device].[Parent], [Device].[Type], [Device].[Entity], [Device].[Settings], [Device].[CreatedAt], [DeviceSession].[ID], [DeviceSession].[Parent], [DeviceSession].[SessionID], [DeviceSession].[UserName], [DeviceSession].[RemoteIP], [DeviceSession].[Language], [DeviceSession].[ParentSession], [DeviceSession].[RefreshedAt] FROM [Session] INNER JOIN [Device] ON [Session].[Parent]=[Device].[ID] LEFT OUTER JOIN [DeviceSession] ON [DeviceSession].[SessionID]=[Session].[ID] WHERE [Session].[ID]=@ID AND @SessionRefreshedAt=[Session].[RefreshedAt] AND [Session].[Type]!=6 AND @DeviceRefreshedAt=[Device].[RefreshedAt]" + global::System.Environment.NewLine;
+		private static readonly string cGetSingle = "SELECT [Parent], [Type], [Entity], [Settings], [CreatedAt], [RefreshedAt] FROM [Session] WHERE [ID]=@ID" + global::System.Environment.NewLine;
+		private static readonly string cRefresh = "UPDATE [Session] SET [RefreshedAt]=GETUTCDATE() WHERE [ID]=@ID" + global::System.Environment.NewLine;
+		private static readonly string cModify = "UPDATE [Session] SET {0} WHERE [ID]=@ID" + global::System.Environment.NewLine;
+		private static readonly string cRemove = "DELETE FROM [Session] WHERE [ID]=@ID" + global::System.Environment.NewLine;
+		private static readonly string cClean = "DELETE TOP (@Count) [Session] OUTPUT [deleted].[ID], [deleted].[Parent], [deleted].[Type] FROM [Session] INNER JOIN [Device] ON [Session].[Parent]=[Device].[ID] WHERE [Session].[RefreshedAt]<DATEADD(hour, -@Hours, GETUTCDATE()) AND (@Parent IS NULL OR [Device].[Parent]=@Parent)" + global::System.Environment.NewLine;
 
 		#endregion
 		#region Helper Methods
 
-		private static CombinedSession FetchSession(System.Guid pID, CombinedSession pData)
+		private static CombinedSession FetchSession(global::System.Guid pID, CombinedSession pData)
 		{
 			var queryOptions = Galdezo.DAL.QueryOptions.None;
 
 			if (pData == null)
 				Galdezo.DAL.CacheScope.Process(out queryOptions);
 
-			using (var reader = Galdezo.DAL.Database.Query(cFilterSingle, Galdezo.DAL.QueryHint.NoCache, queryOptions | Galdezo.DAL.QueryOptions.MultipleResults,
-				new System.Data.SqlClient.SqlParameter("@ID", pID),
-				new System.Data.SqlClient.SqlParameter("@SessionRefreshedAt", (object)pData?.Session?.RefreshedAt ?? System.DBNull.Value),
-				new System.Data.SqlClient.SqlParameter("@DeviceRefreshedAt", (object)pData?.Device?.RefreshedAt ?? System.DBNull.Value)))
+			using (var reader = Galdezo.DAL.Database.Query(cFilterSingle, Galdezo.DAL.QueryHint.Default, queryOptions | Galdezo.DAL.QueryOptions.None,
+				new global::System.Data.SqlClient.SqlParameter("@ID", pID),
+				new global::System.Data.SqlClient.SqlParameter("@SessionRefreshedAt", (object)pData?.Session?.RefreshedAt ?? global::System.DBNull.Value),
+				new global::System.Data.SqlClient.SqlParameter("@DeviceRefreshedAt", (object)pData?.Device?.RefreshedAt ?? global::System.DBNull.Value)))
 			{
 				if (reader.Read())
 				{
@@ -53,7 +53,7 @@ namespace Galdezo.Server.DAL
 						if (pData?.Device == null || !pData.Device.ID.Equals(deviceID) || pData.Device.RefreshedAt != deviceRefreshedAt)
 							pData.Device = new Session(deviceID) { Parent = reader.GetGuid(2), Type = reader.GetByte(3), Entity = reader.GetGuid(4), Settings = reader.GetString(5), CreatedAt = reader.GetDateTimeUtc(6), RefreshedAt = deviceRefreshedAt, ObjectVersion = (ulong)deviceRefreshedAt.Ticks };
 
-						pData.Local = new DeviceSession(reader.GetGuid(7)) { Parent = reader.GetGuid(8), Session = pID, SessionID = reader.GetInt32(9), UserName = reader.IsDBNull(10) ? null : reader.GetString(10), RemoteIP = reader.IsDBNull(11) ? null : reader.GetString(11), Language = reader.IsDBNull(12) ? null : reader.GetString(12), ParentSession = reader.IsDBNull(13) ? (System.Guid?)null : reader.GetGuid(13), ObjectVersion = reader.GetTimestamp(14) };
+						pData.Local = new DeviceSession(reader.GetGuid(7)) { Parent = reader.GetGuid(8), Session = pID, SessionID = reader.GetInt32(9), UserName = reader.IsDBNull(10) ? null : reader.GetString(10), RemoteIP = reader.IsDBNull(11) ? null : reader.GetString(11), Language = reader.IsDBNull(12) ? null : reader.GetString(12), ParentSession = reader.IsDBNull(13) ? (global::System.Guid?)null : reader.GetGuid(13), ObjectVersion = reader.GetTimestamp(14) };
 					}
 					else
 					{
@@ -80,11 +80,11 @@ namespace Galdezo.Server.DAL
 			try
 			{
 				using (var reader = Galdezo.DAL.Database.Query(cAdd, Galdezo.DAL.QueryHint.Default, queryOptions, 
-					new System.Data.SqlClient.SqlParameter("@ID", data.ID),
-					new System.Data.SqlClient.SqlParameter("@Parent", data.Parent),
-					new System.Data.SqlClient.SqlParameter("@Type", data.Type),
-					new System.Data.SqlClient.SqlParameter("@Entity", data.Entity),
-					new System.Data.SqlClient.SqlParameter("@Settings", data.Settings)))
+					new global::System.Data.SqlClient.SqlParameter("@ID", data.ID),
+					new global::System.Data.SqlClient.SqlParameter("@Parent", data.Parent),
+					new global::System.Data.SqlClient.SqlParameter("@Type", data.Type),
+					new global::System.Data.SqlClient.SqlParameter("@Entity", data.Entity),
+					new global::System.Data.SqlClient.SqlParameter("@Settings", data.Settings)))
 				{
 					if (!reader.Read())
 						throw new Galdezo.DAL.DalDuplicateException();
@@ -93,7 +93,7 @@ namespace Galdezo.Server.DAL
 					data.RefreshedAt = reader.GetDateTimeUtc(1);
 				}
 			}
-			catch (System.Data.SqlClient.SqlException ex)
+			catch (global::System.Data.SqlClient.SqlException ex)
 			{
 				throw Galdezo.DAL.Database.RaiseException(ex);
 			}
@@ -109,9 +109,9 @@ namespace Galdezo.Server.DAL
 		/// </summary>
 		/// <param name="id">ID of the data object.</param>
 		/// <param name="behavior">Cache behavior.</param>
-		public static CombinedSession Get(System.Guid id, Galdezo.Cache.CacheBehavior behavior) => mCacheProvider.GetOrAdd(id, behavior);
+		public static CombinedSession Get(global::System.Guid id, Galdezo.Cache.CacheBehavior behavior) => mCacheProvider.GetOrAdd(id, behavior);
 
-		public static Session Get(System.Guid id, Galdezo.Cache.CacheBehavior behavior, Galdezo.Cache.CacheAccess access)
+		public static Session Get(global::System.Guid id, Galdezo.Cache.CacheBehavior behavior, Galdezo.Cache.CacheAccess access)
 		{
 			Galdezo.DAL.QueryOptions queryOptions;
 
@@ -119,7 +119,7 @@ namespace Galdezo.Server.DAL
 
 			if (behavior == Galdezo.Cache.CacheBehavior.Bypass)
 			{
-				using (var reader = Galdezo.DAL.Database.Query(cGetSingle, Galdezo.DAL.QueryHint.NoCache, queryOptions | Galdezo.DAL.QueryOptions.MultipleResults, new System.Data.SqlClient.SqlParameter("@ID", id)))
+				using (var reader = Galdezo.DAL.Database.Query(cGetSingle, Galdezo.DAL.QueryHint.Default, queryOptions | Galdezo.DAL.QueryOptions.None, new global::System.Data.SqlClient.SqlParameter("@ID", id)))
 				{
 					if (reader.Read())
 					{
@@ -141,20 +141,20 @@ namespace Galdezo.Server.DAL
 		#endregion
 		#region Refresh
 
-		public static void Refresh(System.Guid id)
+		public static void Refresh(global::System.Guid id)
 		{
 			Galdezo.DAL.QueryOptions queryOptions;
 
 			Galdezo.DAL.CacheScope.Process(out queryOptions);
-			Galdezo.DAL.Database.Execute(cRefresh, queryOptions, new System.Data.SqlClient.SqlParameter("@ID", id));
+			Galdezo.DAL.Database.Execute(cRefresh, queryOptions, new global::System.Data.SqlClient.SqlParameter("@ID", id));
 		}
 
-		public static void DeferRefresh(System.Guid id)
+		public static void DeferRefresh(global::System.Guid id)
 		{
 			Galdezo.DAL.QueryOptions queryOptions;
 
 			Galdezo.DAL.CacheScope.Process(out queryOptions);
-			Galdezo.DAL.Database.DeferExecute(cRefresh, queryOptions, new System.Data.SqlClient.SqlParameter("@ID", id));
+			Galdezo.DAL.Database.DeferExecute(cRefresh, queryOptions, new global::System.Data.SqlClient.SqlParameter("@ID", id));
 		}
 
 		#endregion
@@ -172,7 +172,7 @@ namespace Galdezo.Server.DAL
 				return;
 			}
 
-			var queryBuilder = new Galdezo.DAL.QueryBuilder(cModify, new System.Data.SqlClient.SqlParameter("@ID", data.ID));
+			var queryBuilder = new Galdezo.DAL.QueryBuilder(cModify, new global::System.Data.SqlClient.SqlParameter("@ID", data.ID));
 
 			if (fieldNames.Contains("Settings"))
 				queryBuilder.AddValue("Settings", data.Settings);
@@ -199,13 +199,13 @@ namespace Galdezo.Server.DAL
 		#endregion
 		#region Remove
 
-		public static bool Remove(System.Guid id)
+		public static bool Remove(global::System.Guid id)
 		{
 			Galdezo.DAL.QueryOptions queryOptions;
 
 			Galdezo.DAL.CacheScope.Process(out queryOptions);
 
-			if (Galdezo.DAL.Database.Execute(cRemove, queryOptions, new System.Data.SqlClient.SqlParameter("@ID", id)) > 0)
+			if (Galdezo.DAL.Database.Execute(cRemove, queryOptions, new global::System.Data.SqlClient.SqlParameter("@ID", id)) > 0)
 			{
 				mCacheProvider.Expire(id);
 
@@ -223,13 +223,13 @@ namespace Galdezo.Server.DAL
 		/// </summary>
 		/// <param name="hours">Remove all sessions where the RefreshedAt field is older than the specified amount.</param>
 		/// <param name="parent">The parent device associated with the session.</param>
-		public static bool Clean(int hours, System.Guid? parent = null)
+		public static bool Clean(int hours, global::System.Guid? parent = null)
 		{
 			Galdezo.DAL.QueryOptions queryOptions;
 
 			Galdezo.DAL.CacheScope.Process(out queryOptions);
 
-			return (Galdezo.DAL.Database.Execute(cClean, queryOptions | Galdezo.DAL.QueryOptions.OmitVersion, 1800, new System.Data.SqlClient.SqlParameter("@Hours", hours), new System.Data.SqlClient.SqlParameter("@Parent", (object)parent ?? System.DBNull.Value)) > 0);
+			return (Galdezo.DAL.Database.Execute(cClean, queryOptions | Galdezo.DAL.QueryOptions.None, 1800, new global::System.Data.SqlClient.SqlParameter("@Hours", hours), new global::System.Data.SqlClient.SqlParameter("@Parent", (object)parent ?? global::System.DBNull.Value)) > 0);
 		}
 
 		#endregion

@@ -1,7 +1,5 @@
 using System;
 using Galdezo.DAL;
-using Galdezo.DAL.QueryConstraints;
-using Galdezo.DAL.QueryConstraints.Projections;
 
 namespace Galdezo.Server.DAL
 {
@@ -63,7 +61,7 @@ namespace Galdezo.Server.DAL
         /// </summary>
         /// <param name="id"></param>
         public Setting(string id)
-            : base(DataObjectState.Existing, id)
+            : base(DataObjectState.ReadOnly, id)
         {
         }
         #endregion

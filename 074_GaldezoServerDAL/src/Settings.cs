@@ -67,9 +67,9 @@ namespace Galdezo.Server.DAL
             Guid primalParent = parents.First();
             if (behavior == CacheBehavior.Bypass)
             {
-                using (SqlDataReader reader = Database.Query(settingsGetEffectiveQuery, QueryHint.Cached, options | QueryOptions.FetchOnly,
+                using (SqlDataReader reader = Database.Query(settingsGetEffectiveQuery, QueryHint.Default, options | QueryOptions.ReadOnly,
                   new SqlParameter("@Name", id),
-                  TableParameter.FromGuids("@Parent", parents)))
+                  TableTypeParameters.List("@Parent", parents)))
                 {
                     if (reader.Read())
                         return ParseSettingPublic(reader, primalParent, access);
@@ -117,8 +117,8 @@ namespace Galdezo.Server.DAL
             Guid primalParent = parents.First();
             if (behavior == CacheBehavior.Bypass)
             {
-                using (SqlDataReader reader = Database.Query(settingsListQuery, QueryHint.Prepared, options | QueryOptions.FetchOnly,
-                  TableParameter.FromGuids("@Parents", parents)))
+                using (SqlDataReader reader = Database.Query(settingsListQuery, QueryHint.Default, options | QueryOptions.ReadOnly,
+                  TableTypeParameters.List("@Parents", parents)))
                 {
                     while (reader.Read())
                         yield return ParseSettingPublic(reader, primalParent, access);
@@ -173,9 +173,9 @@ namespace Galdezo.Server.DAL
             Guid primalParent = parents.First();
             if (behavior == CacheBehavior.Bypass)
             {
-                using (SqlDataReader reader = Database.Query(settingsGetForParentsQuery, QueryHint.Prepared, options | QueryOptions.FetchOnly,
-                  TableParameter.FromGuids("@Parents", parents),
-                  TableParameter.FromStrings("@CascadeParent", names)))
+                using (SqlDataReader reader = Database.Query(settingsGetForParentsQuery, QueryHint.Default, options | QueryOptions.ReadOnly,
+                  TableTypeParameters.List("@Parents", parents),
+                  TableTypeParameters.List("@CascadeParent", names)))
                 {
                     while (reader.Read())
                         yield return ParseSettingPublic(reader, primalParent, access);
@@ -260,7 +260,7 @@ namespace Galdezo.Server.DAL
 
             CacheScope.Process(out options);
 
-            using (SqlDataReader reader = Database.Query(settingsSynchronizeQuery, QueryHint.NoCache, (options | QueryOptions.FetchOnly | QueryOptions.PreserveTimestamp) & ~QueryOptions.Transaction, new SqlParameter("@Version", settings != null ? version : 0)))
+            using (SqlDataReader reader = Database.Query(settingsSynchronizeQuery, QueryHint.Default, (options | QueryOptions.ReadOnly | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@Version", settings != null ? version : 0)))
             {
                 if (!reader.Read())
                     throw new DalUnexpectedException("synchronize settings: missing version column");

@@ -17,7 +17,7 @@ namespace Galdezo.Server.DAL
         #region Public Constructors
 
         public System(Guid id)
-            : base(DataObjectState.NotAdded, id)
+            : base(DataObjectState.ReadOnly, id)
         {
         }
 

@@ -122,11 +122,11 @@ namespace Galdezo.Server.DAL
 		}
 
 		// Constructors, Create
-		public SystemUpdate() : base(DataObjectState.Create, SequentialGuid.NewGuid())
+		public SystemUpdate() : base(DataObjectState.New, SequentialGuid.NewGuid())
 		{ }
 
 		// Constructors, Sync
-		public SystemUpdate(Guid id) : base(DataObjectState.Sync, id)
+		public SystemUpdate(Guid id) : base(DataObjectState.ReadOnly, id)
 		{ }
 	}
 }

@@ -141,7 +141,7 @@ namespace Galdezo.Server.DAL
 
                     CacheScope.Process(out options);
 
-                    using (var reader = Database.Query(_selectOne, QueryHint.SingleRow, options | QueryOptions.Chunked, new SqlParameter("@ID", id)))
+                    using (var reader = Database.Query(_selectOne, QueryHint.SingleRow, options | QueryOptions.None, new SqlParameter("@ID", id)))
                     {
                         if (reader.Read() == false) return null;
 						var item = ReadSystemUpdate(reader, access);
@@ -156,7 +156,7 @@ namespace Galdezo.Server.DAL
 
                     CacheScope.Process(out options);
 
-                    using (var reader = Database.Query(_selectForParent, QueryHint.Sequential, options | QueryOptions.Chunked, new SqlParameter("@ParentID", parent), Database.AsIdsTable("@Values", parents)))
+                    using (var reader = Database.Query(_selectForParent, QueryHint.Default, options | QueryOptions.None, new SqlParameter("@ParentID", parent), TableTypeParameters.List("@Values", parents)))
                     {
                         while (reader.Read())
                             yield return ReadSystemUpdate(reader, access);

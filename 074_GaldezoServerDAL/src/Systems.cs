@@ -23,7 +23,7 @@ namespace Galdezo.Server.DAL
 				new SqlParameter("@Id", id)
 			};
 
-			using (SqlDataReader reader = Database.Query(sqlGet, QueryHint.SingleRow, options | QueryOptions.Peek, parameters))
+			using (SqlDataReader reader = Database.Query(sqlGet, QueryHint.SingleRow, options | QueryOptions.ReadOnly, parameters))
 			{
 				if (reader.Read() == true)
 				{

@@ -80,7 +80,7 @@ namespace Galdezo.Server.DAL
             {
                 case CacheBehavior.Bypass:
                 {
-                    using (var reader = Database.Query(_GetCommand, QueryHint.Read, options | QueryOptions.FailFast, new SqlParameter("@id", id))) 
+                    using (var reader = Database.Query(_GetCommand, QueryHint.Default, options | QueryOptions.None, new SqlParameter("@id", id))) 
                     {
                         if (reader.Read())
                             return _Instance(reader, access);
@@ -118,8 +118,8 @@ namespace Galdezo.Server.DAL
             {
                 case CacheBehavior.Bypass:
                 {
-                    using (var reader = Database.Query(_ListCommand, QueryHint.Index, options | QueryOptions.FailFast,
-                                                       parents.CreateSetParameter("@parents")))
+                    using (var reader = Database.Query(_ListCommand, QueryHint.Default, options | QueryOptions.None,
+                                                       TableTypeParameters.List("@parents", parents)))
                         while (reader.Read())
                             yield return _Instance(reader, access);
                 }
@@ -189,7 +189,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(out options);
 
             using (var reader = Database.Query(_SynchronizeCommand, default(QueryHint),
-                                               (options | QueryOptions.FailFast | QueryOptions.ReadRepeatable) & ~QueryOptions.ReadUncommited, 
+                                               (options | QueryOptions.None | QueryOptions.ReadOnly) & ~QueryOptions.ReadOnly, 
                                                new SqlParameter("@objectVersion", cache != null ? _cacheObjectVersion : 0)))
             {
                 if (!reader.Read())

@@ -40,7 +40,7 @@ namespace Galdezo.Server.DAL
         }
 
         public Tag(Guid id)
-            : base(DataObjectState.NotAdded, id)
+            : base(DataObjectState.ReadOnly, id)
         {
         }
 

@@ -59,7 +59,7 @@ namespace Galdezo.Server.DAL
 
 			try
 			{
-				var result = Database.Query(insertTasks, QueryHint.Write, options, new SqlParameter(dm.cbd("", 57828), data.ID), new SqlParameter(dm.cbd("", 58036), data.Parent), new SqlParameter(dm.cbd("", 57948), data.Type), new SqlParameter(dm.cbd("", 58044), data.Name ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 61420), data.CreatedBy ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 62337), data.State), new SqlParameter(dm.cbd("", 58558), data.Source), new SqlParameter(dm.cbd("", 59149), data.Target ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 60128), data.ContinueAt ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 61053), data.Dependent ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 60760), data.Settings ?? (object) DBNull.Value));
+				var result = Database.Query(insertTasks, QueryHint.Default, options, new SqlParameter(dm.cbd("", 57828), data.ID), new SqlParameter(dm.cbd("", 58036), data.Parent), new SqlParameter(dm.cbd("", 57948), data.Type), new SqlParameter(dm.cbd("", 58044), data.Name ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 61420), data.CreatedBy ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 62337), data.State), new SqlParameter(dm.cbd("", 58558), data.Source), new SqlParameter(dm.cbd("", 59149), data.Target ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 60128), data.ContinueAt ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 61053), data.Dependent ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 60760), data.Settings ?? (object) DBNull.Value));
 				using (result)
 				{
 					if (!result.Read()) throw new DalUnexpectedException();
@@ -86,7 +86,7 @@ namespace Galdezo.Server.DAL
 
 			try
 			{
-				var result = Database.Query(insertTaskDependency, QueryHint.Write, options, new SqlParameter(dm.cbd("", 61851), data.ID), new SqlParameter(dm.cbd("", 58743), data.Parent), new SqlParameter(dm.cbd("", 58956), data.Type), new SqlParameter(dm.cbd("", 60032), data.Name ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 60289), data.CreatedBy ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 63664), data.Source), new SqlParameter(dm.cbd("", 61631), data.Target ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 58456), data.ContinueAt ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 60207), data.Dependent ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 60631), data.Settings ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 58256), dependOn));
+				var result = Database.Query(insertTaskDependency, QueryHint.Default, options, new SqlParameter(dm.cbd("", 61851), data.ID), new SqlParameter(dm.cbd("", 58743), data.Parent), new SqlParameter(dm.cbd("", 58956), data.Type), new SqlParameter(dm.cbd("", 60032), data.Name ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 60289), data.CreatedBy ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 63664), data.Source), new SqlParameter(dm.cbd("", 61631), data.Target ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 58456), data.ContinueAt ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 60207), data.Dependent ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 60631), data.Settings ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 58256), dependOn));
 				using (result)
 				{
 					if (!result.Read()) throw new DalUnexpectedException();
@@ -114,7 +114,7 @@ namespace Galdezo.Server.DAL
 		{
 			CacheScope.Process(out var options);
 
-			using (var result = Database.Query(fetchTask, QueryHint.Write, options, new SqlParameter(dm.cbd("", 59985), serverId), new SqlParameter(dm.cbd("", 60499), untargeted), CacheParameter.Create(dm.cbd("", 59866), types), CacheParameter.Create(dm.cbd("", 63342), maintenanceTypes)))
+			using (var result = Database.Query(fetchTask, QueryHint.Default, options, new SqlParameter(dm.cbd("", 59985), serverId), new SqlParameter(dm.cbd("", 60499), untargeted), TableTypeParameters.List(dm.cbd("", 59866), types), TableTypeParameters.List(dm.cbd("", 63342), maintenanceTypes)))
 			{
 				if (!result.Read()) return null;
 
@@ -129,7 +129,7 @@ namespace Galdezo.Server.DAL
 		{
 			CacheScope.Process(ref behavior, ref access, out var options);
 
-			using var result = Database.Query(selectTask, QueryHint.Write, options | QueryOptions.SkipCacheLocking, new SqlParameter(dm.cbd("", 57532), id));
+			using var result = Database.Query(selectTask, QueryHint.Default, options | QueryOptions.None, new SqlParameter(dm.cbd("", 57532), id));
 			if (result.Read()) return GetTask(result, access);
 
 			return null;
@@ -145,7 +145,7 @@ namespace Galdezo.Server.DAL
 		{
 			CacheScope.Process(ref behavior, ref access, out var options);
 
-			using var result = Database.Query(selectTasksByParentsList, QueryHint.Read, options | QueryOptions.SkipCacheLocking, CacheParameter.Create(dm.cbd("", 60987), parents), new SqlParameter(dm.cbd("", 63358), type ?? (object) DBNull.Value));
+			using var result = Database.Query(selectTasksByParentsList, QueryHint.Default, options | QueryOptions.None, TableTypeParameters.List(dm.cbd("", 60987), parents), new SqlParameter(dm.cbd("", 63358), type ?? (object) DBNull.Value));
 			while (result.Read()) yield return GetTask(result, access);
 		}
 
@@ -153,7 +153,7 @@ namespace Galdezo.Server.DAL
 		{
 			CacheScope.Process(ref behavior, ref access, out var options);
 
-			using var result = Database.Query(selectTasksByServer, QueryHint.Read, options | QueryOptions.SkipCacheLocking, new SqlParameter(dm.cbd("", 58776), server));
+			using var result = Database.Query(selectTasksByServer, QueryHint.Default, options | QueryOptions.None, new SqlParameter(dm.cbd("", 58776), server));
 			while (result.Read()) yield return GetTask(result, access);
 		}
 
@@ -161,7 +161,7 @@ namespace Galdezo.Server.DAL
 		{
 			CacheScope.Process(ref behavior, ref access, out var options);
 
-			using var result = Database.Query(selectTasks, QueryHint.Read, options | QueryOptions.SkipCacheLocking, new SqlParameter(dm.cbd("", 57535), parent ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 58011), (object) type), new SqlParameter(dm.cbd("", 62309), state), new SqlParameter(dm.cbd("", 61484), target ?? (object) DBNull.Value));
+			using var result = Database.Query(selectTasks, QueryHint.Default, options | QueryOptions.None, new SqlParameter(dm.cbd("", 57535), parent ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 58011), (object) type), new SqlParameter(dm.cbd("", 62309), state), new SqlParameter(dm.cbd("", 61484), target ?? (object) DBNull.Value));
 			while (result.Read()) yield return GetTask(result, access);
 		}
 
@@ -212,7 +212,7 @@ namespace Galdezo.Server.DAL
 		{
 			CacheScope.Process(out var options);
 
-			return Database.ExecuteScalar<bool>(suspendTaskDependency, options, new SqlParameter(dm.cbd("", 57942), id), new SqlParameter(dm.cbd("", 60373), continueAt ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 57724), result ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 62965), target ?? (object) DBNull.Value), CacheParameter.Create(dm.cbd("", 61423), waitFor));
+			return Database.ExecuteScalar<bool>(suspendTaskDependency, options, new SqlParameter(dm.cbd("", 57942), id), new SqlParameter(dm.cbd("", 60373), continueAt ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 57724), result ?? (object) DBNull.Value), new SqlParameter(dm.cbd("", 62965), target ?? (object) DBNull.Value), TableTypeParameters.List(dm.cbd("", 61423), waitFor));
 		}
 
 		#endregion
@@ -252,14 +252,14 @@ namespace Galdezo.Server.DAL
 		{
 			CacheScope.Process(out var options);
 
-			Database.Execute(clearTasks, options | QueryOptions.UpdateCache, 900, new SqlParameter(dm.cbd("", 58195), parent));
+			Database.Execute(clearTasks, options | QueryOptions.None, 900, new SqlParameter(dm.cbd("", 58195), parent));
 		}
 
 		public static bool Clean(int days, Guid? parent = null)
 		{
 			CacheScope.Process(out var options);
 
-			return Database.Execute(cleanTasks, options | QueryOptions.UpdateCache, 900, new SqlParameter(dm.cbd("", 59690), days), new SqlParameter(dm.cbd("", 59271), parent ?? (object) DBNull.Value)) > 0;
+			return Database.Execute(cleanTasks, options | QueryOptions.None, 900, new SqlParameter(dm.cbd("", 59690), days), new SqlParameter(dm.cbd("", 59271), parent ?? (object) DBNull.Value)) > 0;
 		}
 
 		#endregion

@@ -5,18 +5,18 @@ namespace Galdezo.Server.DAL
 {
 	public class Team : DataObject<Guid>
 	{
-		private System.Guid parent;
+		private global::System.Guid parent;
 
 		/// <summary>
 		/// Null means the team has no icon.
 		/// </summary>
-		private Nullable<System.Guid> icon;
+		private Nullable<global::System.Guid> icon;
 
 		private string name;
 
 		private string description;
 
-		public System.Guid Parent
+		public global::System.Guid Parent
 		{
 			get
 			{
@@ -28,7 +28,7 @@ namespace Galdezo.Server.DAL
 			}
 		}
 
-		public Nullable<System.Guid> Icon
+		public Nullable<global::System.Guid> Icon
 		{
 			get
 			{
@@ -77,8 +77,8 @@ namespace Galdezo.Server.DAL
 		/// Rebuilds a team already stored under the given id; it starts Unchanged, so nothing is
 		/// written until a property is changed.
 		/// </summary>
-		public Team(System.Guid id)
-			: base(DataObjectState.Unchanged, id)
+		public Team(global::System.Guid id)
+			: base(DataObjectState.ReadOnly, id)
 		{
 		}
 	}

@@ -125,7 +125,7 @@ SELECT _Date FROM @O;";
 			CacheScope.Process(ref behavior, ref access, out QueryOptions queryOptions);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(sqlGet, QueryHint.OneRow, queryOptions | QueryOptions.WithTimestamp, new SqlParameter("ID", id)))
+				using (SqlDataReader reader = Database.Query(sqlGet, QueryHint.SingleRow, queryOptions | QueryOptions.None, new SqlParameter("ID", id)))
 				{
 					if (reader.Read())
 						return CreateTeam(reader, access);
@@ -156,7 +156,7 @@ SELECT _Date FROM @O;";
 			CacheScope.Process(ref behavior, ref access, out QueryOptions queryOptions);
 			if (behavior == CacheBehavior.Bypass)
 			{
-				using (SqlDataReader reader = Database.Query(sqlList, QueryHint.MultipleRows, queryOptions | QueryOptions.WithTimestamp, new SqlParameter("Parent", parent)))
+				using (SqlDataReader reader = Database.Query(sqlList, QueryHint.Default, queryOptions | QueryOptions.None, new SqlParameter("Parent", parent)))
 				{
 					while (reader.Read())
 						yield return CreateTeam(reader, access);
@@ -185,7 +185,7 @@ SELECT _Date FROM @O;";
 		private static Dictionary<Guid, Team> UpdateCache(object arg, Dictionary<Guid, Team> old)
 		{
 			CacheScope.Process(out QueryOptions queryOptions);
-			SqlDataReader reader = Database.Query(sqlSynchronize, QueryHint.MultipleResults, (queryOptions | QueryOptions.WithTimestamp | QueryOptions.WithPrimaryKeyIndex) & ~QueryOptions.UseTransaction, new SqlParameter("Version", old != null ? versionCache : 0));
+			SqlDataReader reader = Database.Query(sqlSynchronize, QueryHint.Default, (queryOptions | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("Version", old != null ? versionCache : 0));
 			Dictionary<Guid, Team> newCache = old;
 			using (reader)
 			{

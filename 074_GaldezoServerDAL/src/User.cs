@@ -5,7 +5,7 @@ namespace Galdezo.Server.DAL
 {
 	public class User : DataObject<Guid>
 	{
-		private System.Guid parent;
+		private global::System.Guid parent;
 		private string username;
 		/// <summary>
 		/// Holds stored password bytes, not text; the setter keeps the caller's array as given.
@@ -14,7 +14,7 @@ namespace Galdezo.Server.DAL
 		private string displayName;
 		private string mail;
 		private bool resetPassword;
-		public System.Guid Parent
+		public global::System.Guid Parent
 		{
 			get
 			{
@@ -101,8 +101,8 @@ namespace Galdezo.Server.DAL
 		/// <summary>
 		/// Rebuilds a stored user under the given id, starting Unchanged.
 		/// </summary>
-		public User(System.Guid id)
-			: base(DataObjectState.Unchanged, id)
+		public User(global::System.Guid id)
+			: base(DataObjectState.ReadOnly, id)
 		{
 		}
 	}

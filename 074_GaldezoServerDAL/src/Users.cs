@@ -58,7 +58,7 @@ SELECT [ID],[Parent],[Username],[DisplayName],[Mail],[ResetPassword],[Timestamp]
 		{
 			CacheScope.Process(out var options);
 
-			using (var reader = Database.Query(AuthenticateCommand, QueryHint.Unlimited, options,
+			using (var reader = Database.Query(AuthenticateCommand, QueryHint.Default, options,
 				new SqlParameter("@Parent", parent),
 				new SqlParameter("@Username", username),
 				new SqlParameter("@Password", hash)))
@@ -75,7 +75,7 @@ SELECT [ID],[Parent],[Username],[DisplayName],[Mail],[ResetPassword],[Timestamp]
 		{
 			CacheScope.Process(ref behavior, ref access, out var options);
 
-			using (var reader = Database.Query(GetCommand, QueryHint.Unlimited, options | QueryOptions.Read,
+			using (var reader = Database.Query(GetCommand, QueryHint.Default, options | QueryOptions.ReadOnly,
 				new SqlParameter("@ID", id)))
 				if (reader.Read())
 					return Load(reader, access);
@@ -91,7 +91,7 @@ SELECT [ID],[Parent],[Username],[DisplayName],[Mail],[ResetPassword],[Timestamp]
 		{
 			CacheScope.Process(ref behavior, ref access, out var options);
 
-			using (var reader = Database.Query(GetByUsernameCommand, QueryHint.Unlimited, options | QueryOptions.Read,
+			using (var reader = Database.Query(GetByUsernameCommand, QueryHint.Default, options | QueryOptions.ReadOnly,
 				new SqlParameter("@Parent", parent),
 				new SqlParameter("@Username", username)))
 				if (reader.Read())
@@ -107,7 +107,7 @@ SELECT [ID],[Parent],[Username],[DisplayName],[Mail],[ResetPassword],[Timestamp]
 		{
 			CacheScope.Process(ref behavior, ref access, out var options);
 
-			using (var reader = Database.Query(ListCommand, QueryHint.Limited, options | QueryOptions.Read,
+			using (var reader = Database.Query(ListCommand, QueryHint.Default, options | QueryOptions.ReadOnly,
 				new SqlParameter("@Parent", parent)))
 				while (reader.Read())
 					yield return Load(reader, access);
@@ -124,7 +124,7 @@ SELECT [ID],[Parent],[Username],[DisplayName],[Mail],[ResetPassword],[Timestamp]
 			data.ResetPassword = reader.GetBoolean(5);
 			data.ObjectVersion = reader.GetTimestamp(6);
 
-			return data.InstanceSelf(access);
+			return data.InstanceSelf<User>(access);
 		}
 
 		private static readonly string UpdateCommand = @"

@@ -12,7 +12,7 @@ namespace Galdezo.Server.DAL
         /// <summary>
         /// Given an id, the record is treated as already stored and marked Persisted.
         /// </summary>
-        public Variable(string id) : base(DataObjectState.Persisted, id)
+        public Variable(string id) : base(DataObjectState.ReadOnly, id)
         {}
 
         private global::System.Guid parent;

@@ -29,7 +29,7 @@ namespace Galdezo.Server.DAL
 			var branch = parents.First();
 			if (behavior == CacheBehavior.Bypass)
             {
-				using (var sr = Database.Query(string.Format(QRY_SCHEMA_ID, QueryBuilder.FormatArray(parents)), QueryHint.OptimizeForMultipleQueries, new SqlParameter("@id", id)))
+				using (var sr = Database.Query(string.Format(QRY_SCHEMA_ID, QueryBuilder.FormatArray(parents)), QueryHint.Default, new SqlParameter("@id", id)))
 				{
 					if (sr.Read())
 						return Get(sr, branch, access);
@@ -55,7 +55,7 @@ namespace Galdezo.Server.DAL
 			var branch = parents.First();
 			if (behavior == CacheBehavior.Bypass)
             {
-				using (var sr = Database.Query(string.Format(QRY_SCHEMA, QueryBuilder.FormatArray(parents)), QueryHint.OptimizeForMultipleMultiRowQueries))
+				using (var sr = Database.Query(string.Format(QRY_SCHEMA, QueryBuilder.FormatArray(parents)), QueryHint.Default))
 					while (sr.Read())
 						yield return Get(sr, branch, access);
 				yield break;
@@ -83,7 +83,7 @@ namespace Galdezo.Server.DAL
 			var r = new Variable(reader.GetString(0)) { Parent = branch, Inherited = reader.GetGuid(1)!=branch };
 			r.Value =  reader.IsDBNull(2) ? null : reader.GetString(2);
 			r.ObjectVersion = reader.GetTimestamp(3);
-			return r.Instance<Variable>(access, true);
+			return r.InstanceSelf<Variable>(access);
 		}
 		private static Dictionary<Guid, Dictionary<string, Variable>> Copy(Dictionary<Guid, Dictionary<string, Variable>> data)
 		{
@@ -94,7 +94,7 @@ namespace Galdezo.Server.DAL
 		}
 		private static Dictionary<Guid, Dictionary<string, Variable>> Synchronize(object state, Dictionary<Guid, Dictionary<string, Variable>> data)
 		{
-			using (var reader = Database.Query(UPD_SCHEMA, default(QueryHint), QueryOptions.NoTimeout, new SqlParameter("@sync", data!=null ? vesion : 0L)))
+			using (var reader = Database.Query(UPD_SCHEMA, default(QueryHint), QueryOptions.None, new SqlParameter("@sync", data!=null ? vesion : 0L)))
 			{
 				if (!reader.Read())
 					throw new DalUnexpectedException("Missing synchronization header.");

@@ -21,6 +21,6 @@ _revision.ToString() +
 		internal static int _build = 2923;
 		internal static int _revision = 5397;
 		internal static string _build_branch = "bGlxdWl0LzMuMTU";
-		internal static string _additionalinfo = (string.IsNullOrWhiteSpace(_build_branch) || _build_branch.Equals("", System.StringComparison.OrdinalIgnoreCase) || _build_branch.Equals("", System.StringComparison.OrdinalIgnoreCase) || _build_branch.StartsWith("g=3%", System.StringComparison.OrdinalIgnoreCase)) ? "U3RhYmxl" : _build_branch;
+		internal static string _additionalinfo = (string.IsNullOrWhiteSpace(_build_branch) || _build_branch.Equals("", global::System.StringComparison.OrdinalIgnoreCase) || _build_branch.Equals("", global::System.StringComparison.OrdinalIgnoreCase) || _build_branch.StartsWith("g=3%", global::System.StringComparison.OrdinalIgnoreCase)) ? "U3RhYmxl" : _build_branch;
 	}
 }

@@ -77,7 +77,7 @@ namespace Galdezo.Server.DAL
         /// fields stay unset until the data layer fills them.
         /// </summary>
         public View(Guid id)
-            : base(DataObjectState.Read, id)
+            : base(DataObjectState.ReadOnly, id)
         {}
     }
 }

@@ -55,7 +55,7 @@ namespace Galdezo.Server.DAL
 
                 if (behavior == CacheBehavior.Bypass)
                 {
-                    using (SqlDataReader reader = Database.Query(_queryGet, QueryHint.Recompile, queryOptions | QueryOptions.Cursor, new SqlParameter(@"ViewID", id)))
+                    using (SqlDataReader reader = Database.Query(_queryGet, QueryHint.Default, queryOptions | QueryOptions.None, new SqlParameter(@"ViewID", id)))
                     {
                         if (reader.Read())
                             return _instance(reader, access);
@@ -81,7 +81,7 @@ namespace Galdezo.Server.DAL
 
                 if (behavior == CacheBehavior.Bypass)
                 {
-                    using (var reader = Database.Query(_queryList, QueryHint.OptimizeForUnknown, queryOptions | QueryOptions.Cursor, new QueryArrayParameter(@"Parents", parents)))
+                    using (var reader = Database.Query(_queryList, QueryHint.Default, queryOptions | QueryOptions.None, TableTypeParameters.List(@"Parents", parents)))
                     {
                         while (reader.Read())
                             yield return _instance(reader, access);
@@ -118,7 +118,7 @@ namespace Galdezo.Server.DAL
                 QueryOptions queryOptions;
                 CacheScope.Process(out queryOptions);
 
-                using (SqlDataReader reader = Database.Query(_listViews, QueryHint.None, (queryOptions | QueryOptions.Cursor | QueryOptions.TransactionRequired) & ~(QueryOptions.TransactionNew), new SqlParameter(@"ObjectVersion", origin != null ? _viewsVersion : 0)))
+                using (SqlDataReader reader = Database.Query(_listViews, QueryHint.Default, (queryOptions | QueryOptions.None | QueryOptions.None) & ~(QueryOptions.None), new SqlParameter(@"ObjectVersion", origin != null ? _viewsVersion : 0)))
                 {
                     if (!reader.Read())
                         throw new DalUnexpectedException("Hm? No state information? That can't be right!");

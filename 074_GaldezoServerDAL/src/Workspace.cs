@@ -15,10 +15,10 @@ namespace Galdezo.Server.DAL {
 		private DateTime lastAccessed;
 		public DateTime LastAccessed { get { return this.lastAccessed; } set { this.lastAccessed = value; } }
 
-		public Workspace () : base (DataObjectState.Empty, SequentialGuid.NewGuid ()) {
+		public Workspace () : base (DataObjectState.New, SequentialGuid.NewGuid ()) {
 		}
 
-		public Workspace (Guid id) : base (DataObjectState.Committed, id) {
+		public Workspace (Guid id) : base (DataObjectState.ReadOnly, id) {
 		}
 	}
 }

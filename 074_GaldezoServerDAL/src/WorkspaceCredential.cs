@@ -22,10 +22,10 @@ namespace Galdezo.Server.DAL {
 		private string passwordNative;
 		public string Password { get { return this.passwordNative; } set { this.passwordNative = value; } }
 
-		public WorkspaceCredential () : base (DataObjectState.Empty, SequentialGuid.NewGuid ()) {
+		public WorkspaceCredential () : base (DataObjectState.New, SequentialGuid.NewGuid ()) {
 		}
 
-		public WorkspaceCredential (Guid id) : base (DataObjectState.Committed, id) {
+		public WorkspaceCredential (Guid id) : base (DataObjectState.ReadOnly, id) {
 		}
 
 	}
@@ -53,7 +53,7 @@ namespace Galdezo.Server.DAL {
 			
 			QueryOptions options;
 			CacheScope.Process (ref behavior, ref access, out options);
-			using (SqlDataReader reader = Database.Query (SqlGET, QueryHint.Next, options | QueryOptions.DefaultRead,
+			using (SqlDataReader reader = Database.Query (SqlGET, QueryHint.Default, options | QueryOptions.ReadOnly,
 				new SqlParameter (Variables.Parent, parent),
 				new SqlParameter (Variables.ID, id)))
 				if (reader.Read ())
@@ -67,7 +67,7 @@ namespace Galdezo.Server.DAL {
 			
 			QueryOptions options;
 			CacheScope.Process (ref behavior, ref access, out options);
-			using (SqlDataReader reader = Database.Query (SqlGET_LIST, QueryHint.Core, options | QueryOptions.DefaultRead,
+			using (SqlDataReader reader = Database.Query (SqlGET_LIST, QueryHint.Default, options | QueryOptions.ReadOnly,
 				new SqlParameter (Variables.Parent, parent)))
 				while (reader.Read ())
 					yield return Materialize (reader, parent, access);

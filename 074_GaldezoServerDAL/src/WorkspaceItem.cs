@@ -12,14 +12,14 @@ namespace Galdezo.Server.DAL
     /// One workspace entry, keyed by a Guid through DataObject&lt;Guid&gt;. No property setter
     /// validates or raises change notification; each value is stored exactly as given.
     /// </summary>
-    public class WorkspaceItem : DataObject<System.Guid>
+    public class WorkspaceItem : DataObject<global::System.Guid>
     {
         
         #region Data Objectz
 
         private string shortcut;
 
-        private System.Guid parent;
+        private global::System.Guid parent;
 
         private byte stage;
 
@@ -37,11 +37,11 @@ namespace Galdezo.Server.DAL
 
         private bool startMenu;
 
-        private System.Nullable<System.Guid> snapshot;
+        private global::System.Nullable<global::System.Guid> snapshot;
 
         private string altName;
 
-        private System.Nullable<int> position;
+        private global::System.Nullable<int> position;
 
         private bool favorite;
 
@@ -49,13 +49,13 @@ namespace Galdezo.Server.DAL
 
         private byte rating;
 
-        private System.Nullable<byte> personalRating;
+        private global::System.Nullable<byte> personalRating;
 
         private byte state;
 
         private int launchCount;
 
-        private System.Nullable<System.DateTime> lastLaunch;
+        private global::System.Nullable<global::System.DateTime> lastLaunch;
         #endregion
         #region Properties
 
@@ -72,7 +72,7 @@ namespace Galdezo.Server.DAL
             }
         }
 
-        public System.Guid Parent
+        public global::System.Guid Parent
         {
             
             get
@@ -201,7 +201,7 @@ namespace Galdezo.Server.DAL
         /// Snapshot, Position, PersonalRating and LastLaunch are nullable, so null means no value
         /// at all and is different from zero or the default.
         /// </summary>
-        public System.Nullable<System.Guid> Snapshot
+        public global::System.Nullable<global::System.Guid> Snapshot
         {
             
             get
@@ -230,7 +230,7 @@ namespace Galdezo.Server.DAL
             }
         }
 
-        public System.Nullable<int> Position
+        public global::System.Nullable<int> Position
         {
             
             get
@@ -286,7 +286,7 @@ namespace Galdezo.Server.DAL
             }
         }
 
-        public System.Nullable<byte> PersonalRating
+        public global::System.Nullable<byte> PersonalRating
         {
             
             get
@@ -333,7 +333,7 @@ namespace Galdezo.Server.DAL
             }
         }
 
-        public System.Nullable<System.DateTime> LastLaunch
+        public global::System.Nullable<global::System.DateTime> LastLaunch
         {
             
             get
@@ -353,7 +353,7 @@ namespace Galdezo.Server.DAL
         /// belongs to an existing item, so code loading stored rows must set any other state
         /// itself.
         /// </summary>
-        public WorkspaceItem(System.Guid id) : 
+        public WorkspaceItem(global::System.Guid id) : 
                 base(DataObjectState.New, id)
         {
         }

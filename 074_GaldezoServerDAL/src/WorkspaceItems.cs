@@ -41,7 +41,7 @@ namespace Galdezo.Server.DAL
                 new SqlParameter("@ID", item.ID),
                 new SqlParameter("@Publish", item.Publish),
                 new SqlParameter("@Approval", item.Approval),
-                new SqlParameter("@Reason", reason ?? (object)System.DBNull.Value),
+                new SqlParameter("@Reason", reason ?? (object)global::System.DBNull.Value),
             };
 
             return Database.ExecuteScalar<byte>(sql, opts, pars);
@@ -99,7 +99,7 @@ namespace Galdezo.Server.DAL
             CacheScope.Process(ref behavior, ref access, out query);
 
             var options = query | QueryOptions.ReadOnly
-                | (behavior >= CacheBehavior.Stale ? QueryOptions.NoCache : default(QueryOptions));
+                | (behavior >= CacheBehavior.Stale ? QueryOptions.None : default(QueryOptions));
 
             using (var reader = Database.Query(LIST, QueryHint.Default, options,
                 new SqlParameter("@Parent", parent)))
@@ -230,7 +230,7 @@ namespace Galdezo.Server.DAL
                 new SqlParameter("@Shortcut", data.Shortcut),
                 new SqlParameter("@Parent", data.Parent));
 
-            query.AddValue(nameof(data.AltName), string.IsNullOrWhiteSpace(name) ? System.DBNull.Value : (object)name);
+            query.AddValue(nameof(data.AltName), string.IsNullOrWhiteSpace(name) ? global::System.DBNull.Value : (object)name);
 
             QueryOptions options;
             CacheScope.Process(out options);
@@ -247,7 +247,7 @@ namespace Galdezo.Server.DAL
                 new SqlParameter("@ID", id),
                 new SqlParameter("@Parent", parent),
                 new SqlParameter("@Snapshot", snapshot),
-                new SqlParameter("@LastLaunch", lastLaunch ?? (object)System.DBNull.Value)) > 0;
+                new SqlParameter("@LastLaunch", lastLaunch ?? (object)global::System.DBNull.Value)) > 0;
         }
 
         public static void DeferLaunched(Guid parent, Guid id, Guid snapshot, DateTime? lastLaunch = null)
@@ -259,7 +259,7 @@ namespace Galdezo.Server.DAL
                 new SqlParameter("@ID", id),
                 new SqlParameter("@Parent", parent),
                 new SqlParameter("@Snapshot", snapshot),
-                new SqlParameter("@LastLaunch", lastLaunch ?? (object)System.DBNull.Value));
+                new SqlParameter("@LastLaunch", lastLaunch ?? (object)global::System.DBNull.Value));
         }
 
         public static bool Launched(WorkspaceItem data, Guid snapshot, DateTime? lastLaunch = null)

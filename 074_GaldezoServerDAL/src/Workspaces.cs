@@ -102,7 +102,7 @@ END";
             switch (behavior)
             {
                 case CacheBehavior.Bypass:
-                    using (var reader = Database.Query(_get, QueryHint.ReadUncommitted, options | QueryOptions.Fresh, new SqlParameter(_id, id)))
+                    using (var reader = Database.Query(_get, QueryHint.Default, options | QueryOptions.None, new SqlParameter(_id, id)))
                     {
                         if (reader.Read())
                             return _Read(reader, access);
@@ -129,7 +129,7 @@ END";
                         return workspace.Value.Instance<Workspace>(access);
                 }
             else
-                using (var reader = Database.Query(_getIdentity, QueryHint.ReadUncommitted, options | QueryOptions.Fresh, new SqlParameter(_identity, identity), new SqlParameter(_parent, parent)))
+                using (var reader = Database.Query(_getIdentity, QueryHint.Default, options | QueryOptions.None, new SqlParameter(_identity, identity), new SqlParameter(_parent, parent)))
                 {
                     if (reader.Read())
                         return _Read(reader, access);
@@ -144,7 +144,7 @@ END";
                 CacheScope.Process(ref behavior, ref access, out var options);
                 if (behavior == CacheBehavior.Bypass)
                 {
-                    using (var reader = Database.Query(_list, QueryHint.Read, options | QueryOptions.Fresh, new SqlParameter(_parent, parent)))
+                    using (var reader = Database.Query(_list, QueryHint.Default, options | QueryOptions.None, new SqlParameter(_parent, parent)))
                     {
                         while (reader.Read())
                             yield return _Read(reader, access);
@@ -179,7 +179,7 @@ END";
             while (true)
             {
                 CacheScope.Process(out options);
-                var reader = Database.Query(_versions, QueryHint.None, (options | QueryOptions.Fresh | QueryOptions.SingleResult) & ~QueryOptions.TrimResult, new SqlParameter(_version, cache != null ? _currentVersion : 0L));
+                var reader = Database.Query(_versions, QueryHint.Default, (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None, new SqlParameter(_version, cache != null ? _currentVersion : 0L));
 
                 var result = cache;
                 try

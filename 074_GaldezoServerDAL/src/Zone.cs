@@ -121,7 +121,7 @@ namespace Galdezo.Server.DAL {
 		/// state starts as Loaded, not New, so a new ID must come from the parameterless
 		/// constructor.
 		/// </summary>
-		public Zone(Guid id) : base(DataObjectState.Loaded, id){
+		public Zone(Guid id) : base(DataObjectState.ReadOnly, id){
 		}
 	}
 }

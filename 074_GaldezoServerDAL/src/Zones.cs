@@ -30,7 +30,7 @@ namespace Galdezo.Server.DAL {
 		public static Zone Get(Guid id, CacheBehavior behavior, CacheAccess access) {
 			CacheScope.Process(ref behavior, ref access, out var qoptions);
 			if (behavior == CacheBehavior.Bypass) {
-				using(var reader = Database.Query(_Get, QueryHint.SequentialOnly, qoptions|QueryOptions.AccessModify, new SqlParameter("ID",id))) {
+				using(var reader = Database.Query(_Get, QueryHint.Default, qoptions|QueryOptions.None, new SqlParameter("ID",id))) {
 					if (reader.Read())
 						return _Read(reader, access);
 				}   //u
@@ -50,7 +50,7 @@ namespace Galdezo.Server.DAL {
 		public static DateTime? GetLastLogin(Guid id, CacheBehavior behavior) {
 			CacheScope.Process(ref behavior, out var qoptions);
 			if (behavior == CacheBehavior.Bypass)
-				return Database.ExecuteScalar<DateTime?>(_GetLastLogin, qoptions|QueryOptions.AccessModify, new SqlParameter("ID", id));
+				return Database.ExecuteScalar<DateTime?>(_GetLastLogin, qoptions|QueryOptions.None, new SqlParameter("ID", id));
 			else if (_SynchronizedLoginState(behavior).TryGetValue(id, out var login))
 				return login;
 			return null;
@@ -63,7 +63,7 @@ namespace Galdezo.Server.DAL {
 		public static Zone GetPrimary(CacheBehavior behavior, CacheAccess access) {
 			CacheScope.Process(ref behavior, ref access, out var qoptions);
 			if (behavior == CacheBehavior.Bypass) {
-				using(var reader = Database.Query(_GetPrimary, QueryHint.SequentialOnly, qoptions|QueryOptions.AccessModify)) {
+				using(var reader = Database.Query(_GetPrimary, QueryHint.Default, qoptions|QueryOptions.None)) {
 					if (reader.Read())
 						return _Read(reader, access);
 				}   //u
@@ -84,7 +84,7 @@ namespace Galdezo.Server.DAL {
 		public static Zone Resolve(string virtualHost, CacheBehavior behavior, CacheAccess access) {
 			CacheScope.Process(ref behavior, ref access, out var qoptions);
 			if (behavior == CacheBehavior.Bypass) {
-				using(var reader = Database.Query(_Resolve, QueryHint.SequentialOnly, qoptions|QueryOptions.AccessModify, new SqlParameter("VirtualHost", virtualHost))) {
+				using(var reader = Database.Query(_Resolve, QueryHint.Default, qoptions|QueryOptions.None, new SqlParameter("VirtualHost", virtualHost))) {
 					if (reader.Read())
 						return _Read(reader, access);
 				}   //u
@@ -105,7 +105,7 @@ namespace Galdezo.Server.DAL {
 		public static IEnumerable<Zone> List(Guid parent, CacheBehavior behavior, CacheAccess access) {
 			CacheScope.Process(ref behavior, ref access, out var qoptions);
 			if (behavior == CacheBehavior.Bypass) {
-				using(var reader = Database.Query(_List, QueryHint.LoopEnums, qoptions|QueryOptions.AccessModify, new SqlParameter("Parent",parent))) {
+				using(var reader = Database.Query(_List, QueryHint.Default, qoptions|QueryOptions.None, new SqlParameter("Parent",parent))) {
 					while (reader.Read())
 						yield return _Read(reader, access);
 				}   //u
@@ -159,7 +159,7 @@ namespace Galdezo.Server.DAL {
 			
 			_SynchronizedState result = carrier;
 
-			using(var reader = Database.Query(_SynchronLoad, QueryHint.None, (qoptions|QueryOptions.AccessModify|QueryOptions.ForceMaster)&~QueryOptions.Transaction, new SqlParameter("Revision", carrier!=null?_SynchronizationRevision:0L))) {
+			using(var reader = Database.Query(_SynchronLoad, QueryHint.Default, (qoptions|QueryOptions.None|QueryOptions.None)&~QueryOptions.None, new SqlParameter("Revision", carrier!=null?_SynchronizationRevision:0L))) {
 				if (!reader.Read())
 					throw new DalUnexpectedException("Expected synchronization result containing the global revision.");
 				_SynchronizationRevision = reader.GetInt64(0);
@@ -229,7 +229,7 @@ namespace Galdezo.Server.DAL {
 		private static Dictionary<Guid, DateTime?> _SynchronizeLogins(object state, Dictionary<Guid, DateTime?> carrier) {
 			CacheScope.Process(out var qoptions);
 			var reval = new Dictionary<Guid, DateTime?>();
-			using(var reader = Database.Query(_LoginLoad, QueryHint.LoopEnums, qoptions|QueryOptions.AccessModify|QueryOptions.ForceMaster, new SqlParameter[] { })) {
+			using(var reader = Database.Query(_LoginLoad, QueryHint.Default, qoptions|QueryOptions.None|QueryOptions.None, new SqlParameter[] { })) {
 				while (reader.Read())
 					reval[reader.GetGuid(0)] = reader.GetDateTimeUtc(1);
 			}   //u

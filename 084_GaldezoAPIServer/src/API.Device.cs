@@ -50,7 +50,7 @@ namespace Galdezo.API.Server
             public DateTime? lastContact = default(DateTime?);
         }
 
-        public static GetResponse Get(Common.ApiContext context, GetRequest request)
+        public static GetResponse Get(API.Common.ApiContext context, GetRequest request)
         {
             return context.call<GetResponse>("/api/device/get", request);
         }
@@ -104,7 +104,7 @@ namespace Galdezo.API.Server
             [Galdezo.Json.JsonProperty]
             public List<ListResponseEntry> devices = new List<ListResponseEntry>();
         }
-        public static ListResponse List(Common.ApiContext context, ListRequest request)
+        public static ListResponse List(API.Common.ApiContext context, ListRequest request)
         {
             return context.call<ListResponse>("/api/device/list", request);
         }
@@ -160,7 +160,7 @@ namespace Galdezo.API.Server
             public Guid? deviceId = default(Guid?);
         }
 
-        public static RegisterResponse Get(Common.ApiContext context, RegisterRequest request)
+        public static RegisterResponse Get(API.Common.ApiContext context, RegisterRequest request)
         {
             return context.call<RegisterResponse>("/api/device/register", request);
         }
@@ -230,7 +230,7 @@ namespace Galdezo.API.Server
             public List<RemoteDeviceInfo> devices = new List<RemoteDeviceInfo>();
         }
 
-        public static RemoteResponse Get(Common.ApiContext context, RemoteRequest request)
+        public static RemoteResponse Get(API.Common.ApiContext context, RemoteRequest request)
         {
             return context.call<RemoteResponse>("/api/device/remote", request);
         }
@@ -243,7 +243,7 @@ namespace Galdezo.API.Server
 
         }
 
-        public static void Remove(Common.ApiContext context, RemoveRequest request)
+        public static void Remove(API.Common.ApiContext context, RemoveRequest request)
         {
             context.call("/api/device/remove", request);
         }
@@ -253,7 +253,7 @@ namespace Galdezo.API.Server
         public class UnregisterRequest : RequestBase
         {
         }
-        public static void Unregister(Common.ApiContext context, UnregisterRequest request)
+        public static void Unregister(API.Common.ApiContext context, UnregisterRequest request)
         {
             context.call("/api/device/unregister", request);
         }
@@ -271,7 +271,7 @@ namespace Galdezo.API.Server
             [Galdezo.Json.JsonProperty]
             public Guid taskId = default(Guid);
         }
-        public static WakeResponse Wake(Common.ApiContext context, WakeRequest request)
+        public static WakeResponse Wake(API.Common.ApiContext context, WakeRequest request)
         {
             return context.call<WakeResponse>("/api/device/wake", request);
         }
@@ -305,7 +305,7 @@ namespace Galdezo.API.Server
                 public List<ListResponseEntry> sessions = new List<ListResponseEntry>();
             }
 
-            public static ListResponse List(Common.ApiContext context, ListRequest request)
+            public static ListResponse List(API.Common.ApiContext context, ListRequest request)
             {
                 return context.call<ListResponse>("/api/device/session/list", request);
             }

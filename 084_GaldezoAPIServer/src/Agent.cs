@@ -7,7 +7,7 @@ namespace Galdezo.API.Server
 {
     public static class Agent
     {
-        static readonly Version version = Assembly.GetAssembly(typeof(Agent)).GetName().Version;
+        static readonly System.Version version = Assembly.GetAssembly(typeof(Agent)).GetName().Version;
 
         [Json.JsonObject(MemberSerialization = Json.MemberSerialization.OptOut)]
         public class LogoutRequest : RequestBase
@@ -120,7 +120,7 @@ namespace Galdezo.API.Server
         public class RefreshRequest : RequestBase
         {
             [Json.JsonProperty]
-            public Version version = Agent.version;
+            public System.Version version = Agent.version;
 
             [Json.JsonProperty]
             public RefreshFlags flags;
@@ -250,7 +250,7 @@ namespace Galdezo.API.Server
             public RefreshLocationResponse location;
             
             [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
-            public Server.Common.VariableSet variableSet;
+            public Common.VariableSet variableSet;
             
             [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public List<RefreshEventResponse> events;
@@ -298,7 +298,7 @@ namespace Galdezo.API.Server
             public RefreshLocationResponse location;
             
             [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
-            public Server.Common.VariableSet variableSet;
+            public Common.VariableSet variableSet;
             
             [Json.JsonProperty(Ignore = Json.IgnoreCondition.WhenNull)]
             public List<RefreshEventResponse> events;
@@ -333,7 +333,7 @@ namespace Galdezo.API.Server
         public class RefreshResponse : Galdezo.API.Common.ResponseBase
         {
             [Json.JsonProperty]
-            public Version version = new Version(Common.Constants.VERSION_STRING);
+            public System.Version version = new System.Version(Common.Constants.VERSION_STRING);
 
             [Json.JsonProperty(Ignore=Json.IgnoreCondition.WhenNull)]
             public RefreshUserResponse user;

@@ -1,4 +1,3 @@
-using Galdezo.API.Client;
 using Galdezo.Json;
 using Galdezo.API.Common;
 using System;
@@ -12,7 +11,7 @@ namespace Galdezo.API.Server
 		{
 			#region ListRequest
 			[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-			public class ListRequest : Galdezo.API.Client.List.Request
+			public class ListRequest : List.Request
 			{
 				[JsonProperty(Required = true)]
 				public Guid connectorId;

@@ -1,5 +1,4 @@
 using Galdezo.Json;
-using Galdezo.API.Client;
 using Galdezo.API.Common;
 using System;
 using System.Collections.Generic;

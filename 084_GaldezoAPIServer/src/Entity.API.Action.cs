@@ -15,7 +15,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Get entity actions 
 			/// </summary>
-			public static Action.GetResponse Get(Common.ApiContext context, Action.GetRequest request)
+			public static Action.GetResponse Get(API.Common.ApiContext context, Action.GetRequest request)
 			{
 				return (Action.GetResponse)APIRequest(context, "Entity/Action/Get", request, typeof(Action.GetResponse));
 			}
@@ -68,7 +68,7 @@ namespace Galdezo.API.Server
 			/// Response object for Action.Get()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class GetResponse : Common.ResponseBase
+			public class GetResponse : API.Common.ResponseBase
 			{
 				[JsonProperty()]
 				public Guid? actionSetId;

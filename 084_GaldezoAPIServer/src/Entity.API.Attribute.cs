@@ -14,7 +14,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Unsets an attribute value for Entity
 			/// </summary>
-			public static void Unset(Common.ApiContext context, Attribute.UnsetRequest request)
+			public static void Unset(API.Common.ApiContext context, Attribute.UnsetRequest request)
 			{
 				APIRequest(context, "Entity/Attribute/Unset", request);
 			}

@@ -15,7 +15,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Get entity filters 
 			/// </summary>
-			public static Filter.GetResponse Get(Common.ApiContext context, Filter.GetRequest request)
+			public static Filter.GetResponse Get(API.Common.ApiContext context, Filter.GetRequest request)
 			{
 				return (Filter.GetResponse)APIRequest(context, "Entity/Filter/Get", request, typeof(Filter.GetResponse));
 			}
@@ -23,7 +23,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Modify filterset operator for entity 
 			/// </summary>
-			public static void Modify(Common.ApiContext context, Filter.ModifyRequest request)
+			public static void Modify(API.Common.ApiContext context, Filter.ModifyRequest request)
 			{
 				APIRequest(context, "Entity/Filter/Modify", request);
 			}
@@ -80,7 +80,7 @@ namespace Galdezo.API.Server
 			/// Response object for Filter.Get()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class GetResponse : Common.ResponseBase
+			public class GetResponse : API.Common.ResponseBase
 			{
 				[JsonProperty(Name = "operator")]
 				public FilterSetOperator filterSetOperator;

@@ -15,7 +15,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Lists entity licenses
 			/// </summary>
-			public static License.ListResponse List(Common.ApiContext context, License.ListRequest request)
+			public static License.ListResponse List(API.Common.ApiContext context, License.ListRequest request)
 			{
 				return (License.ListResponse)APIRequest(context, "Entity/License/List", request, typeof(License.ListResponse));
 			}
@@ -59,7 +59,7 @@ namespace Galdezo.API.Server
 			/// Response object for License.List()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class ListResponse : Common.ResponseBase
+			public class ListResponse : API.Common.ResponseBase
 			{
 				[JsonProperty()]
 				public List<ListResponseEntry> licenses = new List<ListResponseEntry>();

@@ -15,7 +15,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Get entity privileges 
 			/// </summary>
-			public static Privilege.ListResponse List(Common.ApiContext context, Privilege.ListRequest request)
+			public static Privilege.ListResponse List(API.Common.ApiContext context, Privilege.ListRequest request)
 			{
 				return (Privilege.ListResponse)APIRequest(context, "Entity/Privilege/List", request, typeof(Privilege.ListResponse));
 			}
@@ -23,7 +23,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Add entity privileges 
 			/// </summary>
-			public static void Set(Common.ApiContext context, Privilege.SetRequest request)
+			public static void Set(API.Common.ApiContext context, Privilege.SetRequest request)
 			{
 				APIRequest(context, "Entity/Privilege/Set", request);
 			}
@@ -31,7 +31,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Remove all entity privileges 
 			/// </summary>
-			public static void Unset(Common.ApiContext context, Privilege.UnsetRequest request)
+			public static void Unset(API.Common.ApiContext context, Privilege.UnsetRequest request)
 			{
 				APIRequest(context, "Entity/Privilege/Unset", request);
 			}
@@ -66,7 +66,7 @@ namespace Galdezo.API.Server
 			/// Response object for Privilege.List()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class ListResponse : Common.ResponseBase
+			public class ListResponse : API.Common.ResponseBase
 			{
 				[JsonProperty()]
 				public List<ListResponseEntry> privileges = new List<ListResponseEntry>();

@@ -14,7 +14,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Get entity rating 
 			/// </summary>
-			public static Rating.SetResponse Get(Common.ApiContext context, Rating.SetRequest request)
+			public static Rating.SetResponse Get(API.Common.ApiContext context, Rating.SetRequest request)
 			{
 				return (Rating.SetResponse)APIRequest(context, "Entity/Rating/Get", request, typeof(Rating.SetResponse));
 			}
@@ -42,7 +42,7 @@ namespace Galdezo.API.Server
 			/// Response object for Rating.Get()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class SetResponse : Common.ResponseBase
+			public class SetResponse : API.Common.ResponseBase
 			{
 				[JsonProperty()]
 				public int? rating;

@@ -15,7 +15,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Gets a single entity role 
 			/// </summary>
-			public static Role.GetResponse Get(Common.ApiContext context, Role.GetRequest request)
+			public static Role.GetResponse Get(API.Common.ApiContext context, Role.GetRequest request)
 			{
 				return (Role.GetResponse)APIRequest(context, "Entity/Role/Get", request, typeof(Role.GetResponse));
 			}
@@ -23,7 +23,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Gets all or some entity roles 
 			/// </summary>
-			public static Role.ListResponse List(Common.ApiContext context, Role.ListRequest request)
+			public static Role.ListResponse List(API.Common.ApiContext context, Role.ListRequest request)
 			{
 				return (Role.ListResponse)APIRequest(context, "Entity/Role/List", request, typeof(Role.ListResponse));
 			}
@@ -31,7 +31,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Add/Set an entity role 
 			/// </summary>
-			public static void Set(Common.ApiContext context, Role.SetRequest request)
+			public static void Set(API.Common.ApiContext context, Role.SetRequest request)
 			{
 				APIRequest(context, "Entity/Role/Set", request);
 			}
@@ -39,7 +39,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Removes an entity role 
 			/// </summary>
-			public static void Unset(Common.ApiContext context, Role.UnsetRequest request)
+			public static void Unset(API.Common.ApiContext context, Role.UnsetRequest request)
 			{
 				APIRequest(context, "Entity/Role/Unset", request);
 			}
@@ -67,7 +67,7 @@ namespace Galdezo.API.Server
 			/// Response object for Role.Get()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class GetResponse : Common.ResponseBase
+			public class GetResponse : API.Common.ResponseBase
 			{
 				[JsonProperty()]
 				public Guid? roleId;
@@ -130,7 +130,7 @@ namespace Galdezo.API.Server
 			/// Response object for Role.List()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class ListResponse : Common.ResponseBase
+			public class ListResponse : API.Common.ResponseBase
 			{
 				[JsonProperty()]
 				public int count;

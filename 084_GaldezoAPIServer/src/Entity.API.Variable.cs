@@ -15,7 +15,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Lists all variables for Entity 
 			/// </summary>
-			public static Variable.ListResponse List(Common.ApiContext context, Variable.ListRequest request)
+			public static Variable.ListResponse List(API.Common.ApiContext context, Variable.ListRequest request)
 			{
 				return (Variable.ListResponse)APIRequest(context, "Entity/Variable/List", request, typeof(Variable.ListResponse));
 			}
@@ -23,7 +23,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Adds or modifies variable(s) for entity 
 			/// </summary>
-			public static void Set(Common.ApiContext context, Variable.SetRequest request)
+			public static void Set(API.Common.ApiContext context, Variable.SetRequest request)
 			{
 				APIRequest(context, "Entity/Variable/Set", request);
 			}
@@ -31,7 +31,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Removes an entity variable by name 
 			/// </summary>
-			public static Variable.UnsetResponse Unset(Common.ApiContext context, Variable.UnsetRequest request)
+			public static Variable.UnsetResponse Unset(API.Common.ApiContext context, Variable.UnsetRequest request)
 			{
 				return (Variable.UnsetResponse)APIRequest(context, "Entity/Variable/Unset", request, typeof(Variable.UnsetResponse));
 			}
@@ -75,7 +75,7 @@ namespace Galdezo.API.Server
 			/// Response object for Variable.List()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class ListResponse : Common.ResponseBase
+			public class ListResponse : API.Common.ResponseBase
 			{
 				[JsonProperty()]
 				public int count;
@@ -145,7 +145,7 @@ namespace Galdezo.API.Server
 			/// Response object for Variable.Unset()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class UnsetResponse : Common.ResponseBase
+			public class UnsetResponse : API.Common.ResponseBase
 			{
 				[JsonProperty()]
 				public string value;

@@ -15,7 +15,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Creates a new entity view 
 			/// </summary>
-			public static View.AddResponse Add(Common.ApiContext context, View.AddRequest request)
+			public static View.AddResponse Add(API.Common.ApiContext context, View.AddRequest request)
 			{
 				return (View.AddResponse)APIRequest(context, "Entity/View/Add", request, typeof(View.AddResponse));
 			}
@@ -23,7 +23,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Performs a deep copy of supplied view 
 			/// </summary>
-			public static View.CopyResponse Copy(Common.ApiContext context, View.CopyRequest request)
+			public static View.CopyResponse Copy(API.Common.ApiContext context, View.CopyRequest request)
 			{
 				return (View.CopyResponse)APIRequest(context, "Entity/View/Copy", request, typeof(View.CopyResponse));
 			}
@@ -31,7 +31,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Get details about an entity view 
 			/// </summary>
-			public static View.GetResponse Get(Common.ApiContext context, View.GetRequest request)
+			public static View.GetResponse Get(API.Common.ApiContext context, View.GetRequest request)
 			{
 				return (View.GetResponse)APIRequest(context, "Entity/View/Get", request, typeof(View.GetResponse));
 			}
@@ -39,7 +39,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// List entity views matching conditions 
 			/// </summary>
-			public static View.ListResponse List(Common.ApiContext context, View.ListRequest request)
+			public static View.ListResponse List(API.Common.ApiContext context, View.ListRequest request)
 			{
 				return (View.ListResponse)APIRequest(context, "Entity/View/List", request, typeof(View.ListResponse));
 			}
@@ -47,7 +47,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Modify an entity view. 
 			/// </summary>
-			public static View.ModifyResponse Modify(Common.ApiContext context, View.ModifyRequest request)
+			public static View.ModifyResponse Modify(API.Common.ApiContext context, View.ModifyRequest request)
 			{
 				return (View.ModifyResponse)APIRequest(context, "Entity/View/Modify", request, typeof(View.ModifyResponse));
 			}
@@ -55,7 +55,7 @@ namespace Galdezo.API.Server
 			/// <summary>
 			/// Removes a view 
 			/// </summary>
-			public static View.RemoveResponse Remove(Common.ApiContext context, View.RemoveRequest request)
+			public static View.RemoveResponse Remove(API.Common.ApiContext context, View.RemoveRequest request)
 			{
 				return (View.RemoveResponse)APIRequest(context, "Entity/View/Remove", request, typeof(View.RemoveResponse));
 			}
@@ -100,20 +100,20 @@ namespace Galdezo.API.Server
 				/// Filters JsonListViewFilters
 				/// </summary>
 				[JsonProperty()]
-				public ListView.Filters filter;
+				public API.Common.ListView.Filters filter;
 
 				/// <summary>
 				/// Sort JsonListViewFilters
 				/// </summary>
 				[JsonProperty()]
-				public ListView.Sort sort;
+				public API.Common.ListView.Sort sort;
 			}
 
 			/// <summary>
 			/// Response object for View.Add()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class AddResponse : Common.ResponseBase
+			public class AddResponse : API.Common.ResponseBase
 			{
 				/// <summary>
 				/// EntityViewId of created view 
@@ -151,7 +151,7 @@ namespace Galdezo.API.Server
 			/// Response object for View.Copy()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class CopyResponse : Common.ResponseBase
+			public class CopyResponse : API.Common.ResponseBase
 			{
 				/// <summary>
 				/// EntityViewId of copy
@@ -177,7 +177,7 @@ namespace Galdezo.API.Server
 			/// Response object for View.Get()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class GetResponse : Common.ResponseBase
+			public class GetResponse : API.Common.ResponseBase
 			{
 				/// <summary>
 				/// Name
@@ -213,13 +213,13 @@ namespace Galdezo.API.Server
 				/// Filters JsonListViewFilters
 				/// </summary>
 				[JsonProperty()]
-				public ListView.Filters filter;
+				public API.Common.ListView.Filters filter;
 
 				/// <summary>
 				/// Sort JsonListViewFilters
 				/// </summary>
 				[JsonProperty()]
-				public ListView.Sort sort;
+				public API.Common.ListView.Sort sort;
 			}
 
 			/// <summary>
@@ -253,7 +253,7 @@ namespace Galdezo.API.Server
 			/// Response object for View.List()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class ListResponse : Common.ResponseBase
+			public class ListResponse : API.Common.ResponseBase
 			{
 				[JsonProperty()]
 				public int count;
@@ -296,20 +296,20 @@ namespace Galdezo.API.Server
 				/// Filters JsonListViewFilters
 				/// </summary>
 				[JsonProperty()]
-				public ListView.Filters filter;
+				public API.Common.ListView.Filters filter;
 
 				/// <summary>
 				/// Sort JsonListViewFilters
 				/// </summary>
 				[JsonProperty()]
-				public ListView.Sort sort;
+				public API.Common.ListView.Sort sort;
 			}
 
 			/// <summary>
 			/// Response object for View.Modify()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class ModifyResponse : Common.ResponseBase
+			public class ModifyResponse : API.Common.ResponseBase
 			{
 			}
 
@@ -330,7 +330,7 @@ namespace Galdezo.API.Server
 			/// Response object for View.Remove()
 			/// </summary>
 			[JsonObject(MemberSerialization = MemberSerialization.OptOut)]
-			public class RemoveResponse : Common.ResponseBase
+			public class RemoveResponse : API.Common.ResponseBase
 			{
 			}
 		}

@@ -30,9 +30,9 @@ namespace Galdezo.API.Server
 				[JsonProperty]
 				public List<List.Column> columns;
 				[JsonProperty]
-				public ListView.Filters filter;
+				public API.Common.ListView.Filters filter;
 				[JsonProperty]
-				public ListView.Sort sort;
+				public API.Common.ListView.Sort sort;
 			}
 			[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
 			public class ViewsResponse : ResponseBase

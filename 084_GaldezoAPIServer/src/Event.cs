@@ -24,7 +24,7 @@ namespace Galdezo.API.Server
     }
 
     [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-    public class AddResponse : Common.ResponseBase
+    public class AddResponse : API.Common.ResponseBase
     {
       [JsonProperty]
       public Guid?          eventId;
@@ -36,7 +36,7 @@ namespace Galdezo.API.Server
     }
 
     [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-    public class GetResponse : Common.ResponseBase
+    public class GetResponse : API.Common.ResponseBase
     {
       [JsonProperty]
       public string                 type;
@@ -98,7 +98,7 @@ namespace Galdezo.API.Server
     }
 
     [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-    public class ListResponse : Common.ResponseBase
+    public class ListResponse : API.Common.ResponseBase
     {
       [JsonProperty]
       public List<ListResponseEntry> events = new List<ListResponseEntry>();

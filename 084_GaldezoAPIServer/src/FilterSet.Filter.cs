@@ -48,7 +48,7 @@ namespace Galdezo.API.Server
       }
 
       [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-      public class AddResponse : Common.ResponseBase
+      public class AddResponse : API.Common.ResponseBase
       {
         [JsonProperty]
         public Guid                     filterId;
@@ -79,7 +79,7 @@ namespace Galdezo.API.Server
       }
 
       [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-      public class GetResponse : Common.ResponseBase
+      public class GetResponse : API.Common.ResponseBase
       {
         [JsonProperty]
         public String                 type;
@@ -151,7 +151,7 @@ namespace Galdezo.API.Server
       }
 
       [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-      public class ListResponse : Common.ResponseBase
+      public class ListResponse : API.Common.ResponseBase
       {
         [JsonProperty]
         public List<ListResponseEntry> filters = new List<ListResponseEntry>();

@@ -15,7 +15,7 @@ namespace Galdezo.API.Server
     }
 
     [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-    public class AddResponse : Common.ResponseBase
+    public class AddResponse : API.Common.ResponseBase
     {
       [JsonProperty]
       public Guid                   filterSetId;
@@ -27,7 +27,7 @@ namespace Galdezo.API.Server
     }
 
     [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
-    public class ListResponse : Common.ResponseBase
+    public class ListResponse : API.Common.ResponseBase
     {
       [JsonProperty]
       public List<Guid>             filterSets = new List<Guid>();

@@ -23,9 +23,9 @@ namespace Galdezo.API.Server
             [JsonProperty]
             public Guid? viewId;
             [JsonProperty]
-            public Common.ListView.Sort sort;
+            public API.Common.ListView.Sort sort;
             [JsonProperty(Name = "filter")]
-            public Common.ListView.Filters filters;
+            public API.Common.ListView.Filters filters;
         }
 
         [JsonObject(MemberSerialization.OptIn)]

@@ -16,7 +16,7 @@ namespace Galdezo.API.Server
         /// <summary>
         /// Gets the Privileges visible for this Session.
         /// </summary>
-        public static ListResponse List(Common.ApiContext context)
+        public static ListResponse List(API.Common.ApiContext context)
         {
             return (ListResponse)ServerClient.SendRequest(context, "<privilege list path>", null, typeof(ListResponse), null);
         }

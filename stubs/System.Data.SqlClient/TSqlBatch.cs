@@ -66,12 +66,15 @@ namespace System.Data.SqlClient
         internal readonly string Kind;
         internal readonly List<(string Name, string Type, string Default, bool Output)> Parameters = new();
         internal readonly string Body;
+        /// <summary>A scalar function's RETURNS type (kept in Kind as "SF:type").</summary>
+        internal readonly string ReturnType;
         private List<Tok> bodyTokens;
 
         internal TSqlRoutine(string name, string kind, string parameters, string body)
         {
             Name = name;
-            Kind = kind;
+            Kind = kind.Split(':')[0];
+            ReturnType = kind.Contains(':') ? kind.Substring(kind.IndexOf(':') + 1) : null;
             Body = body;
             foreach (var line in parameters.Split('\n', StringSplitOptions.RemoveEmptyEntries))
             {
@@ -591,7 +594,7 @@ namespace System.Data.SqlClient
         {
             if (!vars.TryGetValue(name, out var variable))
                 throw new SqlException(137, "Must declare the scalar variable \"" + name + "\".");
-            variable.Value = value ?? DBNull.Value;
+            variable.Value = TSqlFunctions.ToSqlite(value);
         }
 
         /// <summary>SELECT @a = x, @b = y FROM ...: the last row sets the variables.</summary>
@@ -618,7 +621,7 @@ namespace System.Data.SqlClient
             if (result == null || result.Rows.Count == 0) return;
             var last = result.Rows[result.Rows.Count - 1];
             for (var i = 0; i < names.Count; i++)
-                Set(names[i], TSqlFunctions.ToSqlite(last[i]));
+                Set(names[i], last[i]);
         }
 
         private static SqlException Unsupported(List<Tok> toks) =>
@@ -660,7 +663,7 @@ namespace System.Data.SqlClient
                 {
                     if (parameter.Default == null)
                         throw new SqlException(201, "Procedure or function '" + name + "' expects parameter '" + parameter.Name + "', which was not supplied.");
-                    variable = new Variable { Value = Eval(Tokenize(parameter.Default)) };
+                    variable = new Variable { Value = TSqlFunctions.ToSqlite(Eval(Tokenize(parameter.Default))) };
                 }
                 else if (arg.Count == 1 && arg[0].Kind == TokKind.Param && vars.TryGetValue(arg[0].Text, out var given))
                 {
@@ -668,7 +671,7 @@ namespace System.Data.SqlClient
                     if (parameter.Output) outputs.Add((parameter.Name, arg[0].Text));
                 }
                 else
-                    variable = new Variable { Value = Eval(arg) };
+                    variable = new Variable { Value = TSqlFunctions.ToSqlite(Eval(arg)) };
                 variable.Type = parameter.Type;
                 scope[parameter.Name] = variable;
             }
@@ -719,7 +722,7 @@ namespace System.Data.SqlClient
             }
             if (what == "SCHEMA")
             {
-                if (Scalar(Tokenize("SELECT COUNT(*) FROM [__Schemas] WHERE [Name] = '" + name.Replace("'", "''") + "'")) is long count && count == 0)
+                if (TSqlFunctions.ToLong(Scalar(Tokenize("SELECT COUNT(*) FROM [__Schemas] WHERE [Name] = '" + name.Replace("'", "''") + "'"))) == 0)
                 {
                     SqlConnection.Attach(connection.Inner, connection.File, name);
                     Write("INSERT INTO [__Schemas] ([Name]) VALUES (@name)", ("@name", name));
@@ -775,8 +778,8 @@ namespace System.Data.SqlClient
                 body = body.GetRange(1, body.Count - 1);
                 kind = TSqlFunctions.BaseType(returnsType) == "TABLE" ? "TF" : "SF";
                 if (body[0].IsP("(") && Close(body, 0) == body.Count - 1) body = body.GetRange(1, body.Count - 2);
-                if (kind == "SF") routine.Parameters.Add(("", returnsType, null, false));
             }
+            if (kind == "SF") kind += ":" + returnsType;
             var stored = new TSqlRoutine(name, kind, routine.ParametersText, Emit(body));
             connection.Routines[name] = stored;
             Write("INSERT OR REPLACE INTO [__Routines] ([Name], [Kind], [Parameters], [Body]) VALUES (@name, @kind, @parameters, @body)",
@@ -804,6 +807,7 @@ namespace System.Data.SqlClient
             command.Transaction = transaction;
             command.CommandText = sql;
             command.CommandTimeout = timeout;
+            if (Environment.GetEnvironmentVariable("SQLSTANDIN_TRACE") == "1") Console.Error.WriteLine("[sql] " + sql);
             foreach (var name in used)
             {
                 if (name == "@__rowcount") { command.Parameters.AddWithValue(name, rowCount); continue; }
@@ -896,7 +900,7 @@ namespace System.Data.SqlClient
                         t[i] = new Tok(TokKind.Word, "IFNULL");
                     else if (x.Is("SCOPE_IDENTITY"))
                         t[i] = new Tok(TokKind.Word, "last_insert_rowid");
-                    else if (t[i + 2].Is("MAX") && i + 3 < t.Count && t[i + 3].IsP(")") && x.Kind == TokKind.Word && x.Name.Contains("CHAR") || x.Name.Contains("BINARY") && t[i + 2].Is("MAX"))
+                    else if (x.Kind == TokKind.Word && (x.Name.Contains("CHAR") || x.Name.Contains("BINARY")) && t[i + 2].Is("MAX") && i + 3 < t.Count && t[i + 3].IsP(")"))
                         t.RemoveRange(i + 1, 3);
                     else if (x.Is("IDENTITY") && i > 0)
                     {
@@ -904,7 +908,6 @@ namespace System.Data.SqlClient
                         t[i - 1] = new Tok(TokKind.Word, "INTEGER");
                         i--;
                     }
-                    else if (x.Is("DEFAULT") && next.IsP("(") == false) { }
                     else if (x.Is("INCLUDE") && t.Count > 0 && t[0].Is("CREATE"))
                     {
                         t.RemoveRange(i, Close(t, i + 1) - i + 1);
@@ -982,11 +985,20 @@ namespace System.Data.SqlClient
                     else { body.Add(new Tok(TokKind.Punct, "(")); body.AddRange(arg); body.Add(new Tok(TokKind.Punct, ")")); }
                 }
                 Inline(body, depth + 1);
+                body.Insert(0, new Tok(TokKind.Punct, "("));
+                body.Add(new Tok(TokKind.Punct, ")"));
+                if (routine.ReturnType != null)
+                {
+                    // CAST to the RETURNS type, so the value comes back typed as in SQL Server.
+                    body.Insert(0, new Tok(TokKind.Word, "CAST"));
+                    body.Insert(1, new Tok(TokKind.Punct, "("));
+                    body.Add(new Tok(TokKind.Word, "AS"));
+                    body.AddRange(Tokenize(routine.ReturnType));
+                    body.Add(new Tok(TokKind.Punct, ")"));
+                }
                 t.RemoveRange(i, close - i + 1);
-                t.Insert(i, new Tok(TokKind.Punct, "("));
-                t.InsertRange(i + 1, body);
-                t.Insert(i + 1 + body.Count, new Tok(TokKind.Punct, ")"));
-                i += body.Count + 1;
+                t.InsertRange(i, body);
+                i += body.Count - 1;
             }
         }
 
@@ -995,7 +1007,6 @@ namespace System.Data.SqlClient
         {
             for (var s = t.Count - 1; s >= 0; s--)
             {
-                if (!t[s].Is("SELECT") && !(t[s].Is("DELETE") || t[s].Is("UPDATE")) || s + 1 >= t.Count) continue;
                 if (!t[s].Is("SELECT")) continue;
                 var at = s + 1;
                 if (at < t.Count && (t[at].Is("DISTINCT") || t[at].Is("ALL"))) at++;
@@ -1083,11 +1094,11 @@ namespace System.Data.SqlClient
                     // DELETE x FROM t AS x JOIN ...: the table behind the alias
                     for (var j = 0; j < source.Count && target.Count == 1; j++)
                     {
+                        if (j > 0 && !source[j - 1].Is("JOIN") && !source[j - 1].IsP(",")) continue;
                         var e = ChainEnd(source, j);
                         if (e == j) continue;
                         var alias = e < source.Count && source[e].Is("AS") ? e + 1 : e;
                         if (alias < source.Count && source[alias].IsIdent && source[alias].Name == target[0].Name && !(e - j == 1 && source[j].Name == target[0].Name)) { table = source.GetRange(j, e - j); break; }
-                        j = e - 1;
                     }
                     rewritten.AddRange(table);
                     rewritten.AddRange(Tokenize("WHERE rowid IN ( SELECT"));
@@ -1120,7 +1131,7 @@ namespace System.Data.SqlClient
                         else
                         {
                             rebuilt.Add(new Tok(TokKind.Punct, "("));
-                            rebuilt.AddRange(string.Join(",", keep.Select(n => Emit(columns[n]))).Length > 0 ? Tokenize(string.Join(" , ", keep.Select(n => Emit(columns[n])))) : new List<Tok>());
+                            rebuilt.AddRange(Tokenize(string.Join(" , ", keep.Select(n => Emit(columns[n])))));
                             rebuilt.AddRange(Tokenize(") VALUES ("));
                             foreach (var n in keep)
                             {
@@ -1157,14 +1168,15 @@ namespace System.Data.SqlClient
             foreach (var item in SplitCommas(t, start, end))
             {
                 var e = item;
+                if (e.Count > 2 && e[e.Count - 2].Is("AS")) e = e.GetRange(0, e.Count - 2);
+                else if (e.Count > 1 && e[e.Count - 1].IsIdent && (e[e.Count - 2].IsP(")") || e[e.Count - 2].Kind is TokKind.Word or TokKind.QIdent or TokKind.Num or TokKind.Str or TokKind.Param)) e = e.GetRange(0, e.Count - 1);
+                var cast = e.Count > 2 && e[0].Is("CAST") && e[1].IsP("(") && Close(e, 1) == e.Count - 1;
                 var asAt = e.FindLastIndex(x => x.Is("AS"));
-                if (asAt > 0 && asAt == e.Count - 2 && !(e[0].Is("CAST") && Close(e, 1) == e.Count - 1)) e = e.GetRange(0, asAt);
-                else if (e.Count > 1 && e[e.Count - 1].IsIdent && !e[e.Count - 2].IsP(".") && e[e.Count - 2].Kind != TokKind.Punct || e.Count > 1 && e[e.Count - 1].IsIdent && e[e.Count - 2].IsP(")")) e = e.GetRange(0, e.Count - 1);
                 string type = null;
                 if (e.Count == 0) { }
                 else if (e.Count == 1 && e[0].Kind == TokKind.Param && vars.TryGetValue(e[0].Text, out var v)) type = v.Type;
                 else if (e.Count == 1 && e[0].Kind == TokKind.Num && !e[0].Text.Contains('.')) type = "INT";
-                else if (e[0].Is("CAST") && e.Count > 3 && Close(e, 1) == e.Count - 1) type = Emit(e.Skip(e.FindLastIndex(x => x.Is("AS")) + 1).Take(e.Count - 2 - e.FindLastIndex(x => x.Is("AS"))));
+                else if (cast && asAt > 1) type = Emit(e.GetRange(asAt + 1, e.Count - 2 - asAt));
                 else if (e[0].Is("CONVERT") && e.Count > 3 && e[2].Kind == TokKind.Str && Close(e, 1) == e.Count - 1) type = e[2].Text;
                 else if (e.Count > 2 && e[1].IsP("(") && Close(e, 1) == e.Count - 1)
                     type = e[0].Name switch

@@ -23,7 +23,7 @@ namespace System.Data.SqlClient
             connection.CreateFunction("NEWID", () => Guid.NewGuid().ToString("D").ToUpperInvariant());
             connection.CreateFunction("DATEADD", (string part, object number, object date) => DateAdd(part, number, date));
             connection.CreateFunction("DATEDIFF", (string part, object start, object end) => DateDiff(part, start, end));
-            connection.CreateFunction("LEN", (object value) => value is string s ? s.TrimEnd(' ').Length : value is byte[] b ? b.Length : value == null || value is DBNull ? null : (object)Convert.ToString(value, CultureInfo.InvariantCulture).Length);
+            connection.CreateFunction("LEN", (object value) => value is string s ? s.TrimEnd(' ').Length : value is byte[] b ? b.Length : value == null || value is DBNull ? null : (object)System.Convert.ToString(value, CultureInfo.InvariantCulture).Length);
             connection.CreateFunction("CONVERT", (object[] args) => args.Length < 2 ? null : Convert((string)args[0], args[1]));
         }
 

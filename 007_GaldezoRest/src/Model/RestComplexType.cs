@@ -196,6 +196,11 @@ namespace Galdezo.Rest.Model
             {
                 extends?.Extend(this);
             }
+
+            foreach (Type descendant in this.type.GetCustomAttribute<RestResourceDescendantsAttribute>(false)?.Types ?? System.Type.EmptyTypes)
+            {
+                model.Get(descendant, true);
+            }
         }
 
         void OrderProperties()

@@ -53,6 +53,14 @@ namespace Galdezo.Rest.Model
             Load(assembly);
         }
 
+        // The server's built-in identities: its callers read them through a model instance (Database.Model.MODEL_...).
+        public string MODEL_BLL_USER_SYSTEM => "System";
+        public string MODEL_BLL_USER_ANONYMOUS => "Anonymous";
+        public string MODEL_BLL_USER_IMPORT => "Import";
+        public string MODEL_BLL_USER_STATUS => "Status";
+        public string MODEL_BLL_CONTEXT_PREFIX => "Context\\";
+        public string MODEL_XML_GROUP_EVERYONE => "Everyone";
+
         public RestMappedEntry ToEntry(object resource)
         {
             if (resource == null || resource is RestMappedEntry)

@@ -93,7 +93,7 @@ namespace Galdezo.Tests.Json
         }
 
         [Fact]
-        public void DictionaryArrayFormatAndMalformedText()
+        public void DictionaryArrayFormatNumbersAndMalformedText()
         {
             var map = new Dictionary<int, string> { [1] = "a" };
             var contract = new JsonObjectContract { DictionaryFormat = DictionaryFormat.Array };
@@ -101,6 +101,7 @@ namespace Galdezo.Tests.Json
             Assert.Equal("[{\"key\":1,\"value\":\"a\"}]", json);
             Assert.Equal("a", JsonSerializer.FromString<Dictionary<int, string>>(json)[1]);
             Assert.Equal("a", JsonSerializer.FromString<Dictionary<int, string>>("{\"1\":\"a\"}")[1]);
+            Assert.Equal(new[] { 1e-5, -2.5e20 }, JsonSerializer.FromString<double[]>(JsonSerializer.ToString(new[] { 1e-5, -2.5e20 })));
 
             Assert.Throws<JsonParserException>(() => JsonSerializer.FromString("{\"a\" 1}"));
             Assert.Throws<JsonEndOfStreamException>(() => JsonSerializer.FromString("[\"abc"));

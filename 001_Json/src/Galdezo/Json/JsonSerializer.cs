@@ -258,10 +258,10 @@ namespace Galdezo.Json
 					}
 					return;
 				case double real:
-					WriteLiteral(writer, double.IsFinite(real) ? real.ToString("R", NumberFormat) : JsonKeyword.Null, quoted && double.IsFinite(real));
+					WriteLiteral(writer, double.IsFinite(real) ? RealText(real.ToString("R", NumberFormat)) : JsonKeyword.Null, quoted && double.IsFinite(real));
 					return;
 				case float single:
-					WriteLiteral(writer, float.IsFinite(single) ? single.ToString("R", NumberFormat) : JsonKeyword.Null, quoted && float.IsFinite(single));
+					WriteLiteral(writer, float.IsFinite(single) ? RealText(single.ToString("R", NumberFormat)) : JsonKeyword.Null, quoted && float.IsFinite(single));
 					return;
 				case DateTime dateTime:
 					WriteDateTime(contract, writer, dateTime, quoted);
@@ -454,6 +454,13 @@ namespace Galdezo.Json
 		}
 
 		private static DateTime ToUniversal(DateTime value) => value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc);
+
+		/// <summary>The reader takes an exponent only after a decimal point: "1E+20" is written "1.0E+20".</summary>
+		private static string RealText(string text)
+		{
+			int exponent = text.IndexOf('E');
+			return exponent > 0 && text.IndexOf('.') < 0 ? text.Insert(exponent, ".0") : text;
+		}
 
 		private static void WriteDateTime(JsonObjectContract contract, TextWriter writer, DateTime value, bool quoted)
 		{

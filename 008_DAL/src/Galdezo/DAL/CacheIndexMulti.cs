@@ -25,7 +25,7 @@ namespace Galdezo.DAL
 
 		////
 
-		internal override void __n5af0acca57065538ce20fc86(TKey key, TValue value)
+		internal override void Update(TKey key, TValue value)
 			=> cache.Add(key, value);
 
 		internal override void Replace22(TValue replace, TValue value)
@@ -69,10 +69,10 @@ namespace Galdezo.DAL
 
 		////
 
-		internal override Boolean __n8b9794607bbcacfe485db95b(TKey key)
+		internal override Boolean Remove(TKey key)
 			=> cache.Remove(key);
 
-		internal override Boolean __n8b9794607bbcacfe485db95b(TKey key, out TValue value)
+		internal override Boolean Remove(TKey key, out TValue value)
 		{
 			if (cache.Remove(key, out var lst))
 			{
@@ -83,13 +83,13 @@ namespace Galdezo.DAL
 			return false;
 		}
 
-		internal override Boolean __n8b9794607bbcacfe485db95b(TKey key, out IList<TValue> value)
+		internal override Boolean Remove(TKey key, out IList<TValue> value)
 			=> cache.Remove(key, out value);
 
-		internal override Boolean __n8b9794607bbcacfe485db95b(TValue value)
+		internal override Boolean Remove(TValue value)
 			=> cache.Remove(key(value), value);
 
-		internal override Boolean __n8b9794607bbcacfe485db95b(TKey key, TValue value)
+		internal override Boolean Remove(TKey key, TValue value)
 			=> cache.Remove(key, value);
 
 		////

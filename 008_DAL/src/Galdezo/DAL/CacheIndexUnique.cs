@@ -25,7 +25,7 @@ namespace Galdezo.DAL
 
 		////
 
-		internal override void __n5af0acca57065538ce20fc86(TKey key, TValue value)
+		internal override void Update(TKey key, TValue value)
 			=> cache[key] = value;
 
 		internal override void Replace22(TValue replace, TValue value)
@@ -34,7 +34,7 @@ namespace Galdezo.DAL
 
 			if (!comparerKey.Equals(key, this.key(value)) && cache.TryGetValue(key, out var current) && comparerValue.Equals(current, replace))
 				cache.Remove(key);
-			__n5af0acca57065538ce20fc86(this.key(value), value);
+			Update(this.key(value), value);
 		}
 
 		////
@@ -55,13 +55,13 @@ namespace Galdezo.DAL
 
 		////
 
-		internal override Boolean __n8b9794607bbcacfe485db95b(TValue value)
-			=> __n8b9794607bbcacfe485db95b(key(value), value);
+		internal override Boolean Remove(TValue value)
+			=> Remove(key(value), value);
 
-		internal override Boolean __n8b9794607bbcacfe485db95b(TKey key, out TValue value)
+		internal override Boolean Remove(TKey key, out TValue value)
 			=> cache.Remove(key, out value);
 
-		internal override Boolean __n8b9794607bbcacfe485db95b(TKey key, out IList<TValue> value)
+		internal override Boolean Remove(TKey key, out IList<TValue> value)
 		{
 			if (cache.Remove(key, out var result))
 			{
@@ -72,7 +72,7 @@ namespace Galdezo.DAL
 			return false;
 		}
 
-		internal override Boolean __n8b9794607bbcacfe485db95b(TKey key, TValue value)
+		internal override Boolean Remove(TKey key, TValue value)
 			=> (cache.TryGetValue(key, out var current) && comparerValue.Equals(current, value)) ? cache.Remove(key) : false;
 
 		////

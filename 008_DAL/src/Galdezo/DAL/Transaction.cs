@@ -1,4 +1,6 @@
 using System;
+using System.Data;
+using System.Data.SqlClient;
 
 namespace Galdezo.DAL
 {
@@ -7,7 +9,7 @@ namespace Galdezo.DAL
     /// <para>Bij het verwijderen van de transactie wordt deze gecommit indien <see cref="Transaction.AutoCommit"/> op "true" staat.
     /// In het andere geval wordt deze terug gerold. Op die manier kan er voorzien worden dat bij een foutmelding, de transactie in elk geval terug gerold wordt.</para>
     /// </summary>
-    public abstract class Transaction : IDisposable
+    public class Transaction : IDisposable
     {
         // boolean die bijhoudt dat commit of rollback reeds uitgevoerd werden.
         private bool _isFinalized = false;
@@ -25,15 +27,65 @@ namespace Galdezo.DAL
         }
         private readonly bool _autoCommit;
 
+        private readonly SqlConnection _sqlConnection;
+        private readonly SqlTransaction _sqlTransaction;
+
+        /// <summary>
+        /// De verbinding waarop de transactie loopt; de transactie is er eigenaar van.
+        /// </summary>
+        public SqlConnection SqlConnection => this._sqlConnection;
+
+        /// <summary>
+        /// De transactie op de databank.
+        /// </summary>
+        public SqlTransaction SqlTransaction => this._sqlTransaction;
+
         /// <summary>
         /// Deze methode zorgt ervoor dat eventuele wijzigingen doorgevoerd worden in data acces laag.
         /// </summary>
-        public abstract void Commit();
+        public virtual void Commit()
+        {
+            try
+            {
+                this._sqlTransaction.Commit();
+            }
+            catch (SqlException ex)
+            {
+                throw Database.RaiseException(ex);
+            }
+            finally
+            {
+                this.End();
+            }
+        }
 
         /// <summary>
         /// Deze methode zorgt ervoor dat eventuele wijzigingen niet doorgevoerd worden in data acces laag.
         /// </summary>
-        public abstract void Rollback();
+        public virtual void Rollback()
+        {
+            try
+            {
+                this._sqlTransaction.Rollback();
+            }
+            finally
+            {
+                this.End();
+            }
+        }
+
+        /// <summary>
+        /// Na commit of rollback: de verbinding wordt gesloten en de stroom heeft geen open transactie meer.
+        /// </summary>
+        private void End()
+        {
+            this._isFinalized = true;
+            this._sqlConnection.Dispose();
+            if (Database.TransactionState == this)
+            {
+                Database.TransactionState = null;
+            }
+        }
 
         /// <summary>
         /// Constructor.
@@ -42,6 +94,28 @@ namespace Galdezo.DAL
         protected Transaction(bool autoCommit)
         {
             this._autoCommit = autoCommit;
+        }
+
+        /// <summary>
+        /// Constructor: opent de verbinding en begint er de transactie op.
+        /// </summary>
+        /// <param name="connection">De verbinding; de transactie sluit ze na commit of rollback.</param>
+        /// <param name="autoCommit">Geeft aan of AutoCommit bij het dispose van dit object actief is.</param>
+        /// <param name="isolationLevel">Het isolatieniveau van de transactie.</param>
+        public Transaction(SqlConnection connection, bool autoCommit, IsolationLevel isolationLevel)
+            : this(autoCommit)
+        {
+            this._sqlConnection = connection;
+            try
+            {
+                connection.Open();
+                this._sqlTransaction = connection.BeginTransaction(isolationLevel);
+            }
+            catch (SqlException ex)
+            {
+                connection.Dispose();
+                throw Database.RaiseException(ex);
+            }
         }
 
         /// <summary>

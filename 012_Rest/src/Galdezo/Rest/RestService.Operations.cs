@@ -220,7 +220,13 @@ namespace Galdezo.Rest
                     AnnotationSet set = new AnnotationSet();
                     RestQueryParser query = new RestQueryParser(itemType, context.Query);
 
-                    if (query.ParseTop() == 0 && (query.ParseSkip() ?? 0) == 0 && !query.ParseCount())
+                    if (collection is IRestQueryable queryable && queryable.UseQuery)
+                    {
+                        set.Entries = new List<RestEntry>(this.MapEntities(itemType, queryable.List(context, query, out int count)));
+                        set.Depth = count;
+                        set.IsEnabled = true;
+                    }
+                    else if (query.ParseTop() == 0 && (query.ParseSkip() ?? 0) == 0 && !query.ParseCount())
                         set.Entries = Array.Empty<RestEntry>();
                     else
                         set.Entries = this.MapEntities(itemType, collection.List(context));

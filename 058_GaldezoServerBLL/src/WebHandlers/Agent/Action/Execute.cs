@@ -23,7 +23,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent.Action
     {
       HttpRequest request = httpContext.Request;
       HttpResponse response = httpContext.Response;
-      using (new CacheScope(CacheBehavior.Fresh, CacheAccess.Default, QueryOptions.NoData))
+      using (new CacheScope(CacheBehavior.Fresh, CacheAccess.Default, QueryOptions.None))
       {
         try
         {
