@@ -22,7 +22,7 @@ namespace Galdezo.Satellite.RPC {
         public Dictionary<string, object> Settings { get; set; }
     }
 
-    [Json.JsonObject( MemberSerialization=Json.MemberSerialization.OptIn )]
+    [Json.JsonObject( MemberSerialization=Json.MemberSerialization.OptOut )]
     public class ContentSync : Content {
         public ContentOperation Operation { get; set; }
 
@@ -32,7 +32,7 @@ namespace Galdezo.Satellite.RPC {
         public string DirectAccessUri { get; set; }
     }
 
-    [Json.JsonObject( MemberSerialization=Json.MemberSerialization.OptIn )]
+    [Json.JsonObject( MemberSerialization=Json.MemberSerialization.OptOut )]
     public class Content {
         /// <summary>
         /// Represents the unique identifier of the resource on the client side.
