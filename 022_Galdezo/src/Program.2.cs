@@ -135,7 +135,7 @@ class AgentProgram
                         continue;
                     }
 
-                    if (Configuration.Agent.PromptZone == PromptZoneSetting.Force || Configuration.Agent.PromptZone == PromptZoneSetting.Auto)
+                    if (Configuration.Agent.PromptZone == PromptZoneSetting.Force || Configuration.Agent.PromptZone == PromptZoneSetting.Show)
                     {
                         if (string.IsNullOrEmpty(Configuration.Agent?.Zone?.AbsoluteUri))
                         {
@@ -143,7 +143,7 @@ class AgentProgram
                             {
                                 try
                                 {
-                                    Configuration.Load(ConfigurationType.System);
+                                    Configuration.Load(ConfigurationType.Device);
                                     Configuration.Load(ConfigurationType.User);
                                 }
                                 catch { }
@@ -165,7 +165,7 @@ class AgentProgram
                     }
 
                     // Wait for zone
-                    if (Configuration.Zone.Launcher.Start == Configuration.LauncherStartMode.WaitForAgent || (Configuration.Zone.Launcher.Start == Configuration.LauncherStartMode.WaitForAgentIfOnline && !Agent.Instance.IsOfflineSupported()))
+                    if (Configuration.Zone.Launcher.Start == Configuration.LauncherStartMode.Connected || (Configuration.Zone.Launcher.Start == Configuration.LauncherStartMode.Auto && !Agent.Instance.IsOfflineSupported()))
                     {
                         if ((ping = Agent.Instance.Ping(true)) != PingResult.Ok)
                         {
@@ -175,7 +175,7 @@ class AgentProgram
                     }
 
                     // Check ping
-                    if ((Configuration.Zone.Launcher.Enabled && (Configuration.Zone.Launcher.Start != Configuration.LauncherStartMode.Unattended || LauncherWindow.IsOpen))
+                    if ((Configuration.Zone.Launcher.Enabled && (Configuration.Zone.Launcher.Start != Configuration.LauncherStartMode.Disabled || LauncherWindow.IsOpen))
                         || Configuration.Zone.Login.Enabled)
                     {
                         bool pingFailed = false;
@@ -194,7 +194,7 @@ class AgentProgram
 
                         AgentClient.IsEnabled = pingFailed;
                         if (newOperatingMode == OperatingMode.Client && LauncherWindow.IsManagedLauncher
-                            && (Configuration.Zone.Launcher.Start != Configuration.LauncherStartMode.Unattended || LauncherWindow.IsOpen))
+                            && (Configuration.Zone.Launcher.Start != Configuration.LauncherStartMode.Disabled || LauncherWindow.IsOpen))
                         {
                             LauncherWindow.ShowLauncher();
                         }
@@ -327,7 +327,7 @@ class AgentProgram
 
                 try
                 {
-                    Configuration.Load(ConfigurationType.System);
+                    Configuration.Load(ConfigurationType.Device);
                 }
                 catch (Exception ex)
                 {

@@ -14,7 +14,7 @@ namespace Galdezo.Agent.DAL
 	    {
 	    }
 
-        public Content(Guid id) : base(DataObjectState.Unknown, id)
+        public Content(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
 

@@ -35,32 +35,32 @@ namespace Galdezo.Agent.DAL
             Database.Zones = Database.Connection.Get<Zone>("Zones");
             Database.Zones.RowVersion("RowVersion");
 
-            Database.Zones.EnsureIndex(JsonCollectionIndex.Create("SX_Zones_ID", true, JsonCollectionIndexType.BTree, nameof(Zone.ID)));
+            Database.Zones.EnsureIndex(JsonCollectionIndex.Create("SX_Zones_ID", true, JsonCollectionIndexType.Hash, nameof(Zone.ID)));
 
             Database.Contents = Database.Connection.Get<Content>("Agent_Contents");
             Database.Contents.RowVersion("RowVersion");
 
-            Database.Contents.EnsureIndex(JsonCollectionIndex.Create("SX_Agent_Contents_Parent_ID", true, JsonCollectionIndexType.BTree, nameof(Content.Parent), nameof(Content.ID)));
+            Database.Contents.EnsureIndex(JsonCollectionIndex.Create("SX_Agent_Contents_Parent_ID", true, JsonCollectionIndexType.Hash, nameof(Content.Parent), nameof(Content.ID)));
 
             Database.Workspaces = Database.Connection.Get<Workspace>("Workspaces");
             Database.Workspaces.RowVersion("RowVersion");
 
-            Database.Workspaces.EnsureIndex(JsonCollectionIndex.Create("SX_Workspaces_Collection_Name", true, JsonCollectionIndexType.BTree, nameof(Workspace.Collection), nameof(Workspace.Name)));
+            Database.Workspaces.EnsureIndex(JsonCollectionIndex.Create("SX_Workspaces_Collection_Name", true, JsonCollectionIndexType.Hash, nameof(Workspace.Parent), nameof(Workspace.UserName)));
 
             Database.PackageStates = Database.Connection.Get<PackageState>("Package_States");
             Database.PackageStates.RowVersion("RowVersion");
 
-            Database.PackageStates.EnsureIndex(JsonCollectionIndex.Create("SX_Package_States_Collection_Name_Platform", true, JsonCollectionIndexType.BTree, nameof(PackageState.Collection), nameof(PackageState.Name), nameof(PackageState.Platform)));
+            Database.PackageStates.EnsureIndex(JsonCollectionIndex.Create("SX_Package_States_Collection_Name_Platform", true, JsonCollectionIndexType.Hash, nameof(PackageState.Parent), nameof(PackageState.ID), nameof(PackageState.UserName)));
 
             Database.Packages = Database.Connection.Get<Package>("Packages");
             Database.Packages.RowVersion("RowVersion");
 
-            Database.Packages.EnsureIndex(JsonCollectionIndex.Create("SX_Packages_Collection_Name", true, JsonCollectionIndexType.BTree, nameof(Package.Collection), nameof(Package.Name)));
+            Database.Packages.EnsureIndex(JsonCollectionIndex.Create("SX_Packages_Collection_Name", true, JsonCollectionIndexType.Hash, nameof(Package.Parent), nameof(Package.ID)));
 
             Database.Events = Database.Connection.Get<Event>("Agent_Events");
             Database.Events.RowVersion("RowVersion");
 
-            Database.Events.EnsureIndex(JsonCollectionIndex.Create("SX_Agent_Events_Parent_ID", true, JsonCollectionIndexType.BTree, nameof(Content.Parent), nameof(Content.ID)));
+            Database.Events.EnsureIndex(JsonCollectionIndex.Create("SX_Agent_Events_Parent_ID", true, JsonCollectionIndexType.Hash, nameof(Content.Parent), nameof(Content.ID)));
         }
 
         public static void TruncateJournal()

@@ -14,7 +14,7 @@ namespace Galdezo.Agent.DAL
 	    {
 	    }
 
-        public Event(Guid id) : base(DataObjectState.Unknown, id)
+        public Event(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
 

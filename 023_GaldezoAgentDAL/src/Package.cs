@@ -34,7 +34,7 @@ namespace Galdezo.Agent.DAL
         [JsonProperty(Ignore = IgnoreCondition.WhenNull, Name = "ETag")]
         public string ETag { get; set; }
 
-        public Package() : base(DataObjectState.Default, SequentialGuid.NewGuid()) { }
-        public Package(Guid id) : base(DataObjectState.CommitAndDirty, id) { }
+        public Package() : base(DataObjectState.New, SequentialGuid.NewGuid()) { }
+        public Package(Guid id) : base(DataObjectState.ReadOnly, id) { }
     }
 }

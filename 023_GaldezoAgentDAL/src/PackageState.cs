@@ -38,7 +38,7 @@ namespace Galdezo.Agent.DAL
 		[JsonProperty( Ignore = IgnoreCondition.WhenEmpty, Name = "ActionSets" )]
 		public PackageStateActionSet[] ActionSets { get => this._actionSets; set => this._actionSets = value; }
 
-		public PackageState() : base( DataObjectState.Default, SequentialGuid.NewGuid() ) { }
-		public PackageState( Guid id ) : base( DataObjectState.CommitAndDirty, id ) { }
+		public PackageState() : base( DataObjectState.New, SequentialGuid.NewGuid() ) { }
+		public PackageState( Guid id ) : base( DataObjectState.ReadOnly, id ) { }
 	}
 }

@@ -10,7 +10,7 @@ namespace Galdezo.Agent.DAL
     {
         public static void AddOrUpdate(PackageState data)
         {
-            Database.dt.Upsert(data, JsonQuery.And(
+            Database.PackageStates.Upsert(data, JsonQuery.And(
                 JsonQuery.Equal(nameof(PackageState.Parent), data.Parent),
                 JsonQuery.Equal(nameof(PackageState.ID), data.ID),
                 JsonQuery.Equal(nameof(PackageState.UserName), data.UserName)
@@ -21,7 +21,7 @@ namespace Galdezo.Agent.DAL
         public static PackageState Get(Guid parent, Guid id, string identity, CacheBehavior behavior, CacheAccess access)
         {
             CacheScope.Process(ref behavior, ref access);
-            return Database.dt.FirstOrDefault(JsonQuery.And(
+            return Database.PackageStates.FirstOrDefault(JsonQuery.And(
                         JsonQuery.Equal(nameof(PackageState.Parent), parent),
                         JsonQuery.Equal(nameof(PackageState.ID), id),
                         JsonQuery.Equal(nameof(PackageState.UserName), identity)
@@ -30,7 +30,7 @@ namespace Galdezo.Agent.DAL
 
         public static void Remove(Guid parent, Guid id, string username)
         {
-            Database.dt.Remove(JsonQuery.And(
+            Database.PackageStates.Remove(JsonQuery.And(
                 JsonQuery.Equal(nameof(PackageState.Parent), parent),
                 JsonQuery.Equal(nameof(PackageState.ID), id),
                 JsonQuery.Equal(nameof(PackageState.UserName), username)
@@ -40,7 +40,7 @@ namespace Galdezo.Agent.DAL
         public static IEnumerable<PackageState> List(Guid parent, Guid id, CacheBehavior behavior, CacheAccess access)
         {
             CacheScope.Process(ref behavior, ref access);
-            foreach (PackageState data in Database.dt.Query(JsonQuery.And(
+            foreach (PackageState data in Database.PackageStates.Query(JsonQuery.And(
                         JsonQuery.Equal(nameof(PackageState.Parent), parent),
                         JsonQuery.Equal(nameof(PackageState.ID), id)
                     )))

@@ -11,14 +11,14 @@ namespace Galdezo.Agent.DAL
     {
         public static void Add(Package data)
         {
-            Database.ds.Insert(data);
+            Database.Packages.Insert(data);
             data.Commit();
         }
 
         public static Package Get(Guid parent, Guid id, CacheBehavior behavior, CacheAccess access)
         {
             CacheScope.Process(ref behavior, ref access);
-            return Database.ds.FirstOrDefault(JsonQuery.And(
+            return Database.Packages.FirstOrDefault(JsonQuery.And(
                         JsonQuery.Equal(nameof(Package.Parent), parent),
                         JsonQuery.Equal(nameof(Package.ID), id)
                     ))?.InstanceSelf<Package>(access);
@@ -27,13 +27,13 @@ namespace Galdezo.Agent.DAL
         public static IEnumerable<Package> List(Guid parent, CacheBehavior behavior, CacheAccess access)
         {
             CacheScope.Process(ref behavior, ref access);
-            foreach (Package data in Database.ds.Query(JsonQuery.Equal(nameof(Package.Parent), parent)))
+            foreach (Package data in Database.Packages.Query(JsonQuery.Equal(nameof(Package.Parent), parent)))
                 yield return data.InstanceSelf<Package>(access);
         }
 
         public static void Modify(Package data)
         {
-            Database.ds.Update(data, JsonQuery.And(
+            Database.Packages.Update(data, JsonQuery.And(
                 JsonQuery.Equal(nameof(Package.Parent), data.Parent),
                 JsonQuery.Equal(nameof(Package.ID), data.ID)
             ));
@@ -41,7 +41,7 @@ namespace Galdezo.Agent.DAL
         }
 
         public static bool Remove(Guid parent, Guid id) =>
-            Database.ds.Remove(JsonQuery.And(
+            Database.Packages.Remove(JsonQuery.And(
                 JsonQuery.Equal(nameof(Package.Parent), parent),
                 JsonQuery.Equal(nameof(Package.ID), id)
             )) > 0;

@@ -52,8 +52,8 @@ namespace Galdezo.Agent.DAL
 		[JsonProperty( Ignore = IgnoreCondition.Default, Name = "UpdatedAt" )]
 		public DateTime UpdatedAt { get; set; }
 
-		public Workspace() : base( DataObjectState.Default, SequentialGuid.NewGuid() ) { }
-		public Workspace( Guid id ) : base( DataObjectState.CommitAndDirty, id ) { }
+		public Workspace() : base( DataObjectState.New, SequentialGuid.NewGuid() ) { }
+		public Workspace( Guid id ) : base( DataObjectState.ReadOnly, id ) { }
 	}
 
 	[JsonObject( MemberSerialization = MemberSerialization.OptIn )]

@@ -10,22 +10,22 @@ public static class Workspaces
 {
     public static void Add(Workspace data)
     {
-        Database.dq.Insert(data);
+        Database.Workspaces.Insert(data);
         data.Commit();
     }
     public static IEnumerable<Workspace> List(Guid parent, CacheBehavior behavior, CacheAccess access)
     {
         CacheScope.Process(ref behavior, ref access);
-        foreach (Workspace item in Database.dq.Query(JsonQuery.Equal(StringTable.Get("", 57485), parent)))
+        foreach (Workspace item in Database.Workspaces.Query(JsonQuery.Equal(StringTable.Get("", 57485), parent)))
             yield return item.InstanceSelf<Workspace>(access);
     }
     public static void Modify(Workspace data)
     {
-        Database.dq.Update(data, JsonQuery.And(JsonQuery.Equal(StringTable.Get("", 58478), data.Parent), JsonQuery.Equal(StringTable.Get("", 57784), data.UserName)));
+        Database.Workspaces.Update(data, JsonQuery.And(JsonQuery.Equal(StringTable.Get("", 58478), data.Parent), JsonQuery.Equal(StringTable.Get("", 57784), data.UserName)));
         data.Commit();
     }
     public static Boolean Remove(Guid parent, String username)
     {
-        return Database.dq.Remove(JsonQuery.And(JsonQuery.Equal(StringTable.Get("", 61574), parent), JsonQuery.Equal(StringTable.Get("", 59923), username))) > 0;
+        return Database.Workspaces.Remove(JsonQuery.And(JsonQuery.Equal(StringTable.Get("", 61574), parent), JsonQuery.Equal(StringTable.Get("", 59923), username))) > 0;
     }
 }

@@ -12,7 +12,7 @@ namespace Galdezo.Agent.DAL;
 public sealed class Zone : DataObject<Guid>
 {
     public Zone() : base(DataObjectState.New, SequentialGuid.NewGuid()) { }
-    public Zone(Guid id) : base(DataObjectState.Unchanged, id) { }
+    public Zone(Guid id) : base(DataObjectState.ReadOnly, id) { }
 
     public String Uri { get; set; }
     public Guid Device { get; set; }
@@ -43,22 +43,22 @@ public static class Zones
 {
     public static void Add(Zone data)
     {
-        Database.dp.Insert(data);
+        Database.Zones.Insert(data);
         data.Commit();
     }
     public static IEnumerable<Zone> List(CacheBehavior behavior, CacheAccess access)
     {
         CacheScope.Process(ref behavior, ref access);
-        foreach (Zone item in Database.dp.Query())
+        foreach (Zone item in Database.Zones.Query())
             yield return item.InstanceSelf<Zone>(access);
     }
     public static void Modify(Zone data)
     {
-        Database.dp.Update(data, JsonQuery.Equal(StringTable.Get("", 60245), data.ID));
+        Database.Zones.Update(data, JsonQuery.Equal(StringTable.Get("", 60245), data.ID));
         data.Commit();
     }
     public static Boolean Remove(Guid id)
     {
-        return Database.dp.Remove(JsonQuery.Equal(StringTable.Get("", 60938), id)) > 0;
+        return Database.Zones.Remove(JsonQuery.Equal(StringTable.Get("", 60938), id)) > 0;
     }
 }

@@ -188,7 +188,7 @@ namespace Galdezo.API.Server.V2
         public class RefreshRequest : RequestBase
         {
             [JsonProperty]
-            public Version version;
+            public System.Version version;
 
             [JsonProperty]
             public RefreshFlags flags;
@@ -573,7 +573,7 @@ namespace Galdezo.API.Server.V2
         public class RefreshResponse : ResponseBase
         {
             [JsonProperty]
-            public Version version;
+            public System.Version version;
 
             [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
             public RefreshUserResponse user;

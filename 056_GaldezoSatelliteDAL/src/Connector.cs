@@ -19,11 +19,11 @@ namespace Galdezo.Satellite.DAL
 
         public String Settings { get; set; }
 
-        public Connector() : base(DataObjectState.Add, SequentialGuid.NewGuid())
+        public Connector() : base(DataObjectState.New, SequentialGuid.NewGuid())
         {
         }
 
-        public Connector(Guid id) : base(DataObjectState.Unchanged, id)
+        public Connector(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
     }

@@ -15,11 +15,11 @@ namespace Galdezo.Satellite.DAL
 
         public DateTime Modified { get; set; }
 
-        public Content() : base(DataObjectState.Add, SequentialGuid.NewGuid())
+        public Content() : base(DataObjectState.New, SequentialGuid.NewGuid())
         {
         }
 
-        public Content(Guid id) : base(DataObjectState.Unchanged, id)
+        public Content(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
     }

@@ -14,7 +14,7 @@ namespace Galdezo.Satellite.DAL
                 JsonQuery.Equal("Hash", data.Hash)
             ));
 
-            duplicate = (result.ObjectState != DataObjectState.Add);
+            duplicate = (result.ObjectState != DataObjectState.New);
 
             return result.InstanceSelf<Content>(CacheAccess.ReadWrite);
         }

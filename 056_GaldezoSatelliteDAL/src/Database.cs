@@ -30,9 +30,9 @@ namespace Galdezo.Satellite.DAL
 
             ZoneTable = Connection.Get<Zone>("zone");
             ZoneTable.RowVersion("version");
-            ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "ID"));
-            ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_name", true, JsonCollectionIndexType.String, "Name"));
-            ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_path", true, JsonCollectionIndexType.String, "Path"));
+            ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "ID"));
+            ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_name", true, JsonCollectionIndexType.Hash, "Name"));
+            ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_path", true, JsonCollectionIndexType.Hash, "Path"));
 
             #endregion
 
@@ -40,7 +40,7 @@ namespace Galdezo.Satellite.DAL
 
             ConnectorTable = Connection.Get<Connector>("connector");
             ConnectorTable.RowVersion("version");
-            ConnectorTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "Parent",
+            ConnectorTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "Parent",
                 "ID"));
 
             #endregion
@@ -49,8 +49,8 @@ namespace Galdezo.Satellite.DAL
 
             ContentTable = Connection.Get<Content>("content");
             ContentTable.RowVersion("version");
-            ContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "ID"));
-            ContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_content", true, JsonCollectionIndexType.String, "Size",
+            ContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "ID"));
+            ContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_content", true, JsonCollectionIndexType.Hash, "Size",
                 "Hash"));
 
             #endregion
@@ -59,7 +59,7 @@ namespace Galdezo.Satellite.DAL
 
             ZoneContentTable = Connection.Get<ZoneContent>("zonecontent");
             ZoneContentTable.RowVersion("version");
-            ZoneContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "Parent",
+            ZoneContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "Parent",
                 "ID"));
 
             #endregion
@@ -68,7 +68,7 @@ namespace Galdezo.Satellite.DAL
 
             ServerTable = Connection.Get<Server>("server");
             ServerTable.RowVersion("version");
-            ServerTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "Parent",
+            ServerTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "Parent",
                 "ID"));
 
             #endregion
@@ -77,7 +77,7 @@ namespace Galdezo.Satellite.DAL
 
             SettingTable = Connection.Get<Setting>("setting");
             SettingTable.RowVersion("version");
-            SettingTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "Parent",
+            SettingTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "Parent",
                 "ID"));
 
             #endregion
@@ -86,8 +86,8 @@ namespace Galdezo.Satellite.DAL
 
             UserTable = Connection.Get<User>("user");
             UserTable.RowVersion("version");
-            UserTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "ID"));
-            UserTable.EnsureIndex(JsonCollectionIndex.Create("idx_username", true, JsonCollectionIndexType.String,
+            UserTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "ID"));
+            UserTable.EnsureIndex(JsonCollectionIndex.Create("idx_username", true, JsonCollectionIndexType.Hash,
                 "Username"));
 
             #endregion
@@ -96,7 +96,7 @@ namespace Galdezo.Satellite.DAL
 
             SystemTable = Connection.Get<System>("system");
             SystemTable.RowVersion("version");
-            SystemTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.String, "ID"));
+            SystemTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "ID"));
 
             #endregion
 

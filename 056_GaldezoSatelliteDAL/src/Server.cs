@@ -19,11 +19,11 @@ namespace Galdezo.Satellite.DAL
 
         public DateTime ContactedAt { get; set; }
 
-        public Server() : base(DataObjectState.Add, SequentialGuid.NewGuid())
+        public Server() : base(DataObjectState.New, SequentialGuid.NewGuid())
         {
         }
 
-        public Server(Guid id) : base(DataObjectState.Unchanged, id)
+        public Server(Guid id) : base(DataObjectState.ReadOnly, id)
         {
         }
     }

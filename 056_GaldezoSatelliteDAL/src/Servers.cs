@@ -11,7 +11,7 @@ namespace Galdezo.Satellite.DAL
     {
         public static void Add(Server data)
         {
-            if (!Database.ServerCollection.Insert(data))
+            if (!Database.ServerTable.Insert(data))
                 throw new DalDuplicateException();
 
             data.Commit();
@@ -19,7 +19,7 @@ namespace Galdezo.Satellite.DAL
         public static Server Get(Guid parent, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             CacheScope.Process(ref behavior, ref access);
-            var result = Database.ServerCollection.FirstOrDefault(JsonQuery.And(JsonQuery.Equal("Parent", parent), JsonQuery.Equal("ID", id)));
+            var result = Database.ServerTable.FirstOrDefault(JsonQuery.And(JsonQuery.Equal("Parent", parent), JsonQuery.Equal("ID", id)));
             if (result == null)
             {
                 return null;
@@ -30,28 +30,28 @@ namespace Galdezo.Satellite.DAL
         {
             CacheScope.Process(ref behavior, ref access);
 
-            foreach (var o in Database.ServerCollection.Query(JsonQuery.Equal("Parent", parent)))
+            foreach (var o in Database.ServerTable.Query(JsonQuery.Equal("Parent", parent)))
             {
                 yield return o.InstanceSelf<Server>(access);
             }
         }
         public static void Modify(Server data)
         {
-            Database.ServerCollection.Update(data, JsonQuery.And(JsonQuery.Equal("Parent", data.Parent), JsonQuery.Equal("ID", data.ID)));
+            Database.ServerTable.Update(data, JsonQuery.And(JsonQuery.Equal("Parent", data.Parent), JsonQuery.Equal("ID", data.ID)));
 
             data.Commit();
         }
         public static void Set(Server data)
         {
-            Database.ServerCollection.Upsert(data, JsonQuery.And(JsonQuery.Equal("Parent", data.Parent), JsonQuery.Equal("ID", data.ID)));
+            Database.ServerTable.Upsert(data, JsonQuery.And(JsonQuery.Equal("Parent", data.Parent), JsonQuery.Equal("ID", data.ID)));
         }
         public static bool Clean(Guid parent)
         {
-            return Database.ServerCollection.Remove(JsonQuery.Equal("Parent", parent)) > 0;
+            return Database.ServerTable.Remove(JsonQuery.Equal("Parent", parent)) > 0;
         }
         public static bool Remove(Guid parent, Guid id)
         {
-            return Database.ServerCollection.Remove(JsonQuery.And(JsonQuery.Equal("Parent", parent), JsonQuery.Equal("ID", id))) > 0;
+            return Database.ServerTable.Remove(JsonQuery.And(JsonQuery.Equal("Parent", parent), JsonQuery.Equal("ID", id))) > 0;
         }
     }
 }

@@ -17,8 +17,8 @@ namespace Galdezo.Satellite.DAL
 
         [JsonProperty(Ignore = IgnoreCondition.IfDefaultValue)]
         public virtual bool ReadOnly { get; set; }
-        public Setting() : base(DataObjectState.Created, null) { }
-        public Setting(String id) : base(DataObjectState.Loaded, id) { }
+        public Setting() : base(DataObjectState.New, null) { }
+        public Setting(String id) : base(DataObjectState.ReadOnly, id) { }
     }
 
     public static class Settings
@@ -26,7 +26,7 @@ namespace Galdezo.Satellite.DAL
         public static Setting Get(Guid? parent, String id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             CacheScope.Process(ref behavior, ref access);
-            var result = Database.SettingCollection.FirstOrDefault(JsonQuery.And(JsonQuery.Equal("Parent", parent), JsonQuery.Equal("ID", id)));
+            var result = Database.SettingTable.FirstOrDefault(JsonQuery.And(JsonQuery.Equal("Parent", parent), JsonQuery.Equal("ID", id)));
             if (result == null)
             {
                 return null;
@@ -37,22 +37,22 @@ namespace Galdezo.Satellite.DAL
         {
             CacheScope.Process(ref behavior, ref access);
 
-            foreach (var o in Database.SettingCollection.Query(JsonQuery.Equal("Parent", parent)))
+            foreach (var o in Database.SettingTable.Query(JsonQuery.Equal("Parent", parent)))
             {
                 yield return o.InstanceSelf<Setting>(access);
             }
         }
         public static void Set(Setting data)
         {
-            Database.SettingCollection.Upsert(data, JsonQuery.And(JsonQuery.Equal("Parent", data.Parent), JsonQuery.Equal("ID", data.ID)));
+            Database.SettingTable.Upsert(data, JsonQuery.And(JsonQuery.Equal("Parent", data.Parent), JsonQuery.Equal("ID", data.ID)));
         }
         public static bool Clean(Guid parent)
         {
-            return Database.SettingCollection.Remove(JsonQuery.Equal("Parent", parent)) > 0;
+            return Database.SettingTable.Remove(JsonQuery.Equal("Parent", parent)) > 0;
         }
         public static bool Remove(Guid? parent, String id)
         {
-            return Database.SettingCollection.Remove(JsonQuery.And(JsonQuery.Equal("Parent", parent), JsonQuery.Equal("ID", id))) > 0;
+            return Database.SettingTable.Remove(JsonQuery.And(JsonQuery.Equal("Parent", parent), JsonQuery.Equal("ID", id))) > 0;
         }
     }
 }

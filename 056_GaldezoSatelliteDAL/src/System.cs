@@ -11,15 +11,15 @@ namespace Galdezo.Satellite.DAL
     public class System : DataObject<Guid>
     {
         public byte[] Secret { get; set; }
-        public System() : base(DataObjectState.Created, SequentialGuid.NewGuid()) { }
-        public System(Guid id) : base(DataObjectState.Loaded, id) { }
+        public System() : base(DataObjectState.New, SequentialGuid.NewGuid()) { }
+        public System(Guid id) : base(DataObjectState.ReadOnly, id) { }
     }
 
     public class Systems
     {
         public static void Add(System data)
         {
-            if (!Database.SystemCollection.Insert(data))
+            if (!Database.SystemTable.Insert(data))
                 throw new DalDuplicateException();
 
             data.Commit();
@@ -27,7 +27,7 @@ namespace Galdezo.Satellite.DAL
         public static System Get(CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             CacheScope.Process(ref behavior, ref access);
-            var result = Database.SystemCollection.FirstOrDefault();
+            var result = Database.SystemTable.FirstOrDefault();
             if (result == null)
             {
                 return null;
@@ -36,7 +36,7 @@ namespace Galdezo.Satellite.DAL
         }
         public static void Modify(System data)
         {
-            Database.SystemCollection.Update(data, JsonQuery.Equal("ID", data.ID));
+            Database.SystemTable.Update(data, JsonQuery.Equal("ID", data.ID));
 
             data.Commit();
         }

@@ -15,27 +15,27 @@ namespace Galdezo.Satellite.DAL
         public bool Enabled { get; set; }
         public String DisplayName { get; set; }
         public byte[] Password { get; set; }
-        public User() : base(DataObjectState.Created, SequentialGuid.NewGuid()) { }
-        public User(Guid id) : base(DataObjectState.Loaded, id) { }
+        public User() : base(DataObjectState.New, SequentialGuid.NewGuid()) { }
+        public User(Guid id) : base(DataObjectState.ReadOnly, id) { }
     }
 
     public static class Users
     {
         public static void Add(User data)
         {
-            if (!Database.UserCollection.Insert(data))
+            if (!Database.UserTable.Insert(data))
                 throw new DalDuplicateException();
 
             data.Commit();
         }
         public static User Authenticate(String username, byte[] hash, CacheAccess access = CacheAccess.Default)
         {
-            return Database.UserCollection.FirstOrDefault(JsonQuery.And(JsonQuery.Equal("Username", username), JsonQuery.Equal("Password", hash)))?.InstanceSelf<User>(access);
+            return Database.UserTable.FirstOrDefault(JsonQuery.And(JsonQuery.Equal("Username", username), JsonQuery.Equal("Password", hash)))?.InstanceSelf<User>(access);
         }
         public static User Get(Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             CacheScope.Process(ref behavior, ref access);
-            var result = Database.UserCollection.FirstOrDefault(JsonQuery.Equal("ID", id));
+            var result = Database.UserTable.FirstOrDefault(JsonQuery.Equal("ID", id));
             if (result == null)
             {
                 return null;
@@ -45,7 +45,7 @@ namespace Galdezo.Satellite.DAL
         public static User Get(String username, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             CacheScope.Process(ref behavior, ref access);
-            var result = Database.UserCollection.FirstOrDefault(JsonQuery.Equal("Username", username));
+            var result = Database.UserTable.FirstOrDefault(JsonQuery.Equal("Username", username));
             if (result == null)
             {
                 return null;
@@ -56,20 +56,20 @@ namespace Galdezo.Satellite.DAL
         {
             CacheScope.Process(ref behavior, ref access);
 
-            foreach (var o in Database.UserCollection.Query())
+            foreach (var o in Database.UserTable.Query())
             {
                 yield return o.InstanceSelf<User>(access);
             }
         }
         public static void Modify(User data)
         {
-            Database.UserCollection.Update(data, JsonQuery.Equal("ID", data.ID));
+            Database.UserTable.Update(data, JsonQuery.Equal("ID", data.ID));
 
             data.Commit();
         }
         public static bool Remove(Guid id)
         {
-            return Database.UserCollection.Remove(JsonQuery.Equal("ID", id)) > 0;
+            return Database.UserTable.Remove(JsonQuery.Equal("ID", id)) > 0;
         }
     }
 }

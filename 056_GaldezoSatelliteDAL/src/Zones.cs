@@ -16,8 +16,8 @@ namespace Galdezo.Satellite.DAL
         public bool ContentSupport { get; set; }
         public String URL { get; set; }
         public byte[] Secret { get; set; }
-        public Zone() : base(DataObjectState.Created, SequentialGuid.NewGuid()) { }
-        public Zone(Guid id) : base(DataObjectState.Loaded, id) { }
+        public Zone() : base(DataObjectState.New, SequentialGuid.NewGuid()) { }
+        public Zone(Guid id) : base(DataObjectState.ReadOnly, id) { }
     }
     [JsonObject(MemberSerialization = MemberSerialization.OptOut)]
 
@@ -28,7 +28,7 @@ namespace Galdezo.Satellite.DAL
         public String Filename { get; set; }
         public DateTime? Modified { get; set; }
         public DateTime? AccessedAt { get; set; }
-        public ZoneContent() : base(DataObjectState.Created, SequentialGuid.NewGuid()) { }
-        public ZoneContent(Guid id) : base(DataObjectState.Loaded, id) { }
+        public ZoneContent() : base(DataObjectState.New, SequentialGuid.NewGuid()) { }
+        public ZoneContent(Guid id) : base(DataObjectState.ReadOnly, id) { }
     }
 }

@@ -5,42 +5,6 @@ using System.Collections.Generic;
 
 namespace Galdezo.Server.BLL
 {
-	/// <summary>
-	/// Members without explicit values number from 0 in declaration order. Reordering or inserting
-	/// members changes their numeric values.
-	/// </summary>
-	public enum ActionContext
-	{
-		Device,
-		User,
-		ElevatedUser,
-		Server
-	}
-
-	public enum ActionSetFrequency
-	{
-		Always,
-		OncePerUser,
-		OncePerDevice
-	}
-
-	public enum ActionSetProcess
-	{
-		Sequential,
-		SequentialIgnoreError,
-		StopAtFirstEffectiveAction,
-		StopAtFirstSuccessfulAction
-	}
-
-	public enum ActionSetType
-	{
-		Distribute,
-		Install,
-		Launch,
-		Uninstall,
-		Repair
-	}
-
 	public enum AgentContentServerAuth
 	{
 		None,
@@ -145,12 +109,6 @@ namespace Galdezo.Server.BLL
 		Available,
 		Approval,
 		Active
-	}
-
-	public enum ConnectorDirection
-	{
-		Pull,
-		Push
 	}
 
 	public enum ConnectorMethod
@@ -295,73 +253,6 @@ namespace Galdezo.Server.BLL
 		Full = ushort.MaxValue
 	}
 
-	public enum EntityType
-	{
-		Unknown,
-		System,
-		Server,
-		Zone,
-		Tag,
-		IdentitySource,
-		Device,
-		User,
-		Group,
-		DeviceCollection,
-		Package,
-		PackageSnapshot,
-		ActionSet,
-		Action,
-		FilterSet,
-		Filter,
-		Workspace,
-		Policy,
-		Context,
-		View,
-		MailServer,
-		License,
-		Team,
-		Authenticator,
-		Connector,
-		Credential,
-		ScheduledTask,
-		FilterCollection,
-		Deployment,
-		Content,
-		IdentityProvider,
-		Certificate,
-		SystemUpdate,
-		MailTemplate,
-		AuthContract,
-		PersonalPackage,
-		/// <summary>
-		/// Explicit starts keep these blocks fixed: SetupStore members are 80 to 96, and Session to
-		/// Approval are 200 to 205. Core types up to PersonalPackage run from 0 to 35.
-		/// </summary>
-		SetupStore_Product = 80,
-		SetupStore_Branch,
-		SetupStore_Manufacturer,
-		SetupStore_Version,
-		SetupStore_Category,
-		SetupStore_Cve,
-		SetupStore_Language,
-		SetupStore_File,
-		SetupStore_Launch,
-		SetupStore_Action,
-		SetupStore_DetectionRule,
-		SetupStore_VersionFile,
-		SetupStore_KbArticle,
-		SetupStore_ConfigurationWizard,
-		SetupStore_Account,
-		SetupStore_VersionStep,
-		SetupStore_Application,
-		Session = 200,
-		Variable,
-		Permission,
-		Resource,
-		Task,
-		Approval
-	}
-
 	public enum EnvironmentType
 	{
 		Web,
@@ -392,28 +283,6 @@ namespace Galdezo.Server.BLL
 		UninstallPackage,
 		UserLogoff,
 		RepairPackage = 8
-	}
-
-	public enum FilterOperator
-	{
-		Equal,
-		NotEqual,
-		Contains,
-		NotContains,
-		StartsWith,
-		EndsWith,
-		GreaterThan,
-		LessThan
-	}
-
-	[Flags]
-	public enum FilterSetOperator
-	{
-		/// <summary>
-		/// And is 0, so HasFlag(And) is always true; test for Or instead.
-		/// </summary>
-		And = 0,
-		Or = 1
 	}
 
 	public interface IEntity
@@ -465,20 +334,6 @@ namespace Galdezo.Server.BLL
 		/// Full sets every bit, covering Name and DisplayName.
 		/// </summary>
 		Full = ushort.MaxValue
-	}
-
-	[Flags]
-	public enum IdentityType
-	{
-		Unknown = 0,
-		User = 1,
-		Group = 2,
-		Device = 4,
-		DeviceCollection = 8,
-		/// <summary>
-		/// Context is 16. Members combine, for example User | Group = 3.
-		/// </summary>
-		Context = 0x10
 	}
 
 	public enum LicenseType

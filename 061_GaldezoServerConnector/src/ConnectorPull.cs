@@ -47,7 +47,7 @@ namespace Galdezo.Server.Connector
         /// <exception cref="ConnectorException">Error occured when synchronizing.</exception>
         public virtual Package Create(ConnectorContext context, string id, IEnumerable<Setting> settings)
         {
-            return null;
+            return Get(context, id)?.Create(context, settings);
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace Galdezo.Server.Connector
                 {
                     if (pkg.Version == null
                         || !value.Version.ID.Equals(pkg.Version.ID)
-                        || (value.Version.ConnectorVersion != null && !value.Version.ConnectorVersion.Equals(pkg.Version.ConnectorID)))
+                        || (value.Version.ConnectorId != null && !value.Version.ConnectorId.Equals(pkg.Version.ConnectorID)))
                     {
                         // Version has changed
                         if (flags.HasFlag(SynchronizeFlags.Updated))

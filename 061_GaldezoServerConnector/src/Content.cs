@@ -18,7 +18,7 @@ namespace Galdezo.Server.Connector
         /// Gets the filename of the content.
         /// </summary>
         [JsonProperty(Ignore = Galdezo.Json.IgnoreCondition.WhenWriting)]
-        public string Filename { get; protected set; }
+        public virtual string Filename { get; protected set; }
         /// <summary>
         /// Gets the hash of the content.
         /// </summary>

@@ -27,7 +27,7 @@ namespace Galdezo.Server.Connector
     public sealed class EntitlementEvent
     {
         [RestProperty(Required = true)]
-        public EntitlementEventType Type { get; set; }
+        public PackageEvent Type { get; set; }
 
         [RestProperty]
         public string Collection { get; set; }

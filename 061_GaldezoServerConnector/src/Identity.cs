@@ -6,7 +6,7 @@ namespace Galdezo.Server.Connector
     /// <summary>
     /// Represents a user, group, or a device.
     /// </summary>
-    [RestResource(Type = RestResourceType.Class)]
+    [RestResource(Type = RestResourceType.Complex)]
     [JsonObject(MemberSerialization.OptIn)]
     public sealed class Identity
     {

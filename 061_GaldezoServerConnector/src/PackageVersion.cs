@@ -76,7 +76,7 @@ namespace Galdezo.Server.Connector
 		/// <summary>
 		/// Initializes a new instance of this class with the specified arguments.
 		/// </summary>
-		public PackageVersion(string id, string connectorId)
+		public PackageVersion(string id, string connectorId = null)
 		{
 			ID = id ?? throw new ArgumentNullException(nameof(id));
 			ConnectorID = connectorId;

@@ -105,13 +105,13 @@ namespace Galdezo.Server.Connector
 					case QueryFilterOperator.GreaterThan:
 						return y > x;
 
-					case QueryFilterOperator.EqualGreaterThan:
+					case QueryFilterOperator.GreaterThanOrEqual:
 						return y >= x;
 
 					case QueryFilterOperator.LessThan:
 						return y < x;
 
-					case QueryFilterOperator.EqualLessThan:
+					case QueryFilterOperator.LessThanOrEqual:
 						return y <= x;
 
 					default: return false;
@@ -137,7 +137,7 @@ namespace Galdezo.Server.Connector
 				case QueryFilterOperator.Contains:
 					return s.IndexOf(UnescapedValue, StringComparison.OrdinalIgnoreCase) != -1;
 
-				case QueryFilterOperator.DoesNotContain:
+				case QueryFilterOperator.NotContains:
 					return s.IndexOf(UnescapedValue, StringComparison.OrdinalIgnoreCase) == -1;
 
 				default: return false;

@@ -32,7 +32,7 @@ namespace Galdezo.Server.Connector
 			foreach(QuerySort s in sort)
 			{
 				string property = s.Property;
-				bool asc = s.Direction == QuerySortDirection.Asc;
+				bool asc = s.Direction == QuerySortDirection.Ascending;
 
 				object xv = resolver.Resolve(asc ? x : y, property, overrides), yv = resolver.Resolve(asc ? y : x, property, overrides);
 

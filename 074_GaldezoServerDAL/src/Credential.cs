@@ -6,6 +6,19 @@ namespace Galdezo.Server.DAL
 {
     public class Credential : DataObject<Guid>
     {
+        /// <summary>Table, change view and columns; each column is named as its property.</summary>
+        internal const string DataTable = "Credentials";
+        internal const string DataChangeTable = "CredentialChanges";
+        internal const string DataColumnID = nameof(ID);
+        internal const string DataColumnParent = nameof(Parent);
+        internal const string DataColumnName = nameof(Name);
+        internal const string DataColumnType = nameof(Type);
+        internal const string DataColumnUsername = nameof(Username);
+        internal const string DataColumnPassword = nameof(Password);
+        internal const string DataColumnDescription = nameof(Description);
+        internal const string DataColumnSettings = nameof(Settings);
+        internal const string DataColumnObjectVersion = nameof(ObjectVersion);
+
         private Guid _parent;
         private string _name;
         private byte _type;

@@ -183,5 +183,20 @@ namespace Galdezo.Server.DAL
                 new SqlParameter(Resources.DatabaseLegacy.Parameter_COMMON_DEVICECOLLECTIONMEMBERS_DEVICE, data.Device)
             ) > 0;
         }
+
+        /// <summary>Cache scope keys.</summary>
+        private static class Cache
+        {
+            internal static class Assembly
+            {
+                internal static class Keys
+                {
+                    internal static class Compliance
+                    {
+                        internal const string DEVICE_COLLECTION_MEMBERS_LIST = Constants.CachePrefix + ".DeviceCollectionMembers.List";
+                    }
+                }
+            }
+        }
     }
 }

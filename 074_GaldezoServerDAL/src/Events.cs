@@ -101,7 +101,7 @@ public static class Events
     {
         Galdezo.DAL.CacheScope.Process(out var cb);
 
-        _ = Task.Factory.StartNew(() =>
+        _ = global::System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
                 try
                 {

@@ -5,7 +5,6 @@ using System.Linq;
 using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.DAL;
-using Galdezo.DAL.Properties;
 using static Galdezo.DAL.CacheScope;
 
 #pragma warning restore 1591
@@ -49,7 +48,7 @@ namespace Galdezo.Server.DAL
         private static Dictionary<Guid, PackageSnapshot> All(CacheBehavior behavior)
         {
             return CacheScope.Current?.Get(
-                $"{typeof(Server.DAL.PackageSnapshots).FullName}:all", ref behavior, () =>
+                $"{typeof(Galdezo.Server.DAL.PackageSnapshots).FullName}:all", ref behavior, () =>
                 {
                     Process(out QueryOptions options);
 
@@ -430,6 +429,12 @@ namespace Galdezo.Server.DAL
             {
                 return null;
             }
+        }
+
+        /// <summary>The member id that stands for no real entity.</summary>
+        private static class GaldezoMember
+        {
+            internal static readonly Guid UnknownUniqueId = Guid.Empty;
         }
     }
 }

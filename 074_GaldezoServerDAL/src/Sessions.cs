@@ -1,5 +1,7 @@
 #pragma warning disable 1591
 
+using Galdezo.DAL;
+
 namespace Galdezo.Server.DAL
 {
 	#region Session

@@ -8,6 +8,16 @@ namespace Galdezo.Server.DAL
     /// </summary>
     public class View : DataObject<Guid>
     {
+        /// <summary>The view of operators and the devices they reach, as the filter set statements name it.</summary>
+        internal static readonly OperatorInDeviceView OperatorInDevice = new OperatorInDeviceView();
+
+        internal sealed class OperatorInDeviceView
+        {
+            internal string Operator => "Operator";
+            internal string Device => "Device";
+            public override string ToString() => "OperatorInDevice";
+        }
+
         private Guid _parent;
 
         public Guid Parent

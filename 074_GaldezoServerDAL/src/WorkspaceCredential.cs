@@ -120,5 +120,13 @@ namespace Galdezo.Server.DAL {
 ";
 
 		}
+
+		/// <summary>Parameter names of the workspace credential procedures.</summary>
+		private static class Variables {
+			internal const string ID = "@WorkspaceCredentialID";
+			internal const string Parent = "@WorkspaceID";
+			internal const string TemplateUsername = "@Username";
+			internal const string Password = "@Password";
+		}
 	}
 }

@@ -127,7 +127,7 @@ namespace Galdezo.Server.DAL
             return new SqlParameter(name, SqlDbType.Structured)
             {
                 Value = items.Count > 0 ? GetData(items) : null,
-                TypeName = $"{nameof(Galdezo)}.{nameof(Server)}.{nameof(ServerItem)}"
+                TypeName = $"{nameof(Galdezo)}.{nameof(Server)}.ServerItem"
             };
         }
 

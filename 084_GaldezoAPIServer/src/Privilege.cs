@@ -18,7 +18,7 @@ namespace Galdezo.API.Server
         /// </summary>
         public static ListResponse List(API.Common.ApiContext context)
         {
-            return (ListResponse)ServerClient.SendRequest(context, "<privilege list path>", null, typeof(ListResponse), null);
+            return (ListResponse)ZoneInfo.SendRequest(context, "<privilege list path>", null, typeof(ListResponse), null);
         }
 
         /// <summary>

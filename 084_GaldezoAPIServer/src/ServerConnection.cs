@@ -50,7 +50,7 @@ namespace Galdezo.API.Server
 		/// Creates a new HTTP web requests and builds the response with an object in content.
 		/// </summary>
 
-		internal RequestResult Request(ServerClient client, Galdezo.API.Common.ApiContext context, string request, out Stream content, out string packetID, out long ContentLength, bool disregard = false)
+		internal RequestResult Request(ZoneInfo client, Galdezo.API.Common.ApiContext context, string request, out Stream content, out string packetID, out long ContentLength, bool disregard = false)
 		{
 			content = null;
 			packetID = null;
@@ -134,7 +134,7 @@ namespace Galdezo.API.Server
 		/// <summary>
 		/// Creates a new HTTP web requests and builds the response with an object in content.
 		/// </summary>
-		internal RequestResult Request(ServerClient client, Galdezo.API.Common.ApiContext context, string request, Stream input, out Stream output, bool disregard = false, string boundaryContentType = null, int? timeout = null)
+		internal RequestResult Request(ZoneInfo client, Galdezo.API.Common.ApiContext context, string request, Stream input, out Stream output, bool disregard = false, string boundaryContentType = null, int? timeout = null)
 		{
 			output = null;
 
@@ -266,8 +266,8 @@ namespace Galdezo.API.Server
 					{
 						if (failedResponse.StatusCode == HttpStatusCode.Unauthorized || failedResponse.StatusCode == HttpStatusCode.Forbidden)
 						{
-							//we (intentionally) throw an exception that always has code AuthenticationChallenged
-							throw new FaultException(FaultCode.AuthenticationChallenged);
+							//we (intentionally) throw an exception that always has code ChallengeRequired
+							throw new FaultException(FaultCode.ChallengeRequired);
 						}
 					}
 					LogManager.Write(LogLevel.Error, "Web request failed for {0}: {1}", failedResponse.ResponseUri, E.ToString());

@@ -23,7 +23,7 @@ namespace Galdezo.API.Server
                 if ( loadBalancing != value )
                 {
                     loadBalancing = value;
-                    Cache.Cache.ServerInvalidate();
+                    ZoneInfo.Refresh();
                 }
             }
         }
@@ -46,12 +46,12 @@ namespace Galdezo.API.Server
 
         public static Guid? Get( ApiContext context )
         {
-            return context.GetSession();
+            return ZoneInfo.GetGlobalSession(context);
         }
 
         public static void Set(ApiContext context, Guid sessionId )
         {
-            context.SetSession( sessionId );
+            ZoneInfo.SetGlobalSession(context, sessionId);
         }
 
         #endregion

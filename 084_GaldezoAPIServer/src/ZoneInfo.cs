@@ -43,7 +43,7 @@ namespace Galdezo.API.Server
         }
 
         #region Instance members
-        private List<Remote> remotes = new List<Remote>();
+        private List<ServerConnection> remotes = new List<ServerConnection>();
         private CookieCollection cookies = new CookieCollection();
 
         internal ZoneInfo()
@@ -79,11 +79,11 @@ namespace Galdezo.API.Server
             {
                 Uri uri = new Uri(fqdn);
                 LoadBalanceMode loadBalanceMode = Session.LoadBalancing;
-                List<Remote> newEntries = new List<Remote>();
+                List<ServerConnection> newEntries = new List<ServerConnection>();
 
                 switch (loadBalanceMode)
                 {
-                    case LoadBalanceMode.RoundRobin:
+                    case LoadBalanceMode.DNS:
                         LogManager.Write(LogLevel.Trace, "ZoneInfo.FetchZoneInfo lookup host '{0}'", fqdn);
 
                         IPAddress[] addrv;
@@ -103,7 +103,7 @@ namespace Galdezo.API.Server
                             }
 
                             LogManager.Write(LogLevel.Error, "ZoneInfo.FetchZoneInfo unable to resolv server");
-                            throw new FaultException(FaultCode.NO_ACCESSIBLE_SERVER_FOUND);
+                            throw new FaultException(FaultCode.ZoneUnavailable);
                         }
 
                         foreach (IPAddress addr in addrv)
@@ -116,9 +116,9 @@ namespace Galdezo.API.Server
                             // Create an remote entry for the resolved endpoint
                             bool cached = false;
                             if (oldInfo != null)
-                                foreach (Remote remote in oldInfo.remotes)
+                                foreach (ServerConnection remote in oldInfo.remotes)
                                 {
-                                    if (remote.endpoint == nameURI)
+                                    if (remote.URI == nameURI)
                                     {
                                         newEntries.Add(remote);
                                         cached = true;
@@ -128,15 +128,15 @@ namespace Galdezo.API.Server
 
                             if (!cached)
                             {
-                                newEntries.Add(new Remote(nameURI));
+                                newEntries.Add(new ServerConnection(nameURI));
                                 LogManager.Write(LogLevel.Trace, "ZoneInfo.FetchZoneInfo create new cache entry '{0}' for '{1}'", uri, nameURI);
                             }
                         }
                         break;
 
                     // Just use provided URI, let system (dns cache) perform load balancing
-                    case LoadBalanceMode.Plain:
-                        newEntries.Add(new Remote(uri));
+                    case LoadBalanceMode.None:
+                        newEntries.Add(new ServerConnection(uri));
                         break;
                 }
 
@@ -146,7 +146,7 @@ namespace Galdezo.API.Server
                     if (oldInfo == null)
                     {
                         LogManager.Write(LogLevel.Error, "ZoneInfo.FetchZoneInfo: unable to resolv '{0}' to useable address", uri);
-                        throw new FaultException(FaultCode.NO_ACCESSIBLE_SERVER_FOUND);
+                        throw new FaultException(FaultCode.ZoneUnavailable);
                     }
 
                     LogManager.Write(LogLevel.Trace, "ZoneInfo.FetchZoneInfo: unable to refresh cached entry '{0}' (use {1} cached entries)", uri, oldInfo.remotes.Count);
@@ -176,7 +176,7 @@ namespace Galdezo.API.Server
         private static ZoneInfo GetZoneInfo(ApiContext context)
         {
             if (context == null)
-                throw new FaultException(FaultCode.NO_ACCESSIBLE_SERVER_FOUND);
+                throw new FaultException(FaultCode.ZoneUnavailable);
 
             return zoneInfoCache.GetOrAdd(context.ZoneURI, CacheBehavior.Stale);
         }
@@ -219,25 +219,25 @@ namespace Galdezo.API.Server
             ZoneInfo info = GetZoneInfo(context);
             for (bool queryFallback = false; ; queryFallback = true)
             {
-                foreach (Remote entry in info.remotes)
+                foreach (ServerConnection entry in info.remotes)
                 {
                     RequestResult result = RequestResult.Failed;
-                    LogManager.Write(LogLevel.Trace, "ZoneInfo.SendRequest : try entry '{0}' for function '{1}' ", entry.endpoint.DnsSafeHost, functionName);
+                    LogManager.Write(LogLevel.Trace, "ZoneInfo.SendRequest : try entry '{0}' for function '{1}' ", entry.URI.DnsSafeHost, functionName);
 
                     Stream stream;
                     try
                     {
-                        result = entry.DoRequest(info, context, functionName, out stream, out mime, out length, queryFallback);
+                        result = entry.Request(info, context, functionName, out stream, out mime, out length, queryFallback);
                     }
                     finally
                     {
-                        LogManager.Write(LogLevel.Trace, "ZoneInfo.SendRequest endpoint '{0}' function '{1}' result '{2}'", entry.endpoint.DnsSafeHost, functionName, result);
+                        LogManager.Write(LogLevel.Trace, "ZoneInfo.SendRequest endpoint '{0}' function '{1}' result '{2}'", entry.URI.DnsSafeHost, functionName, result);
                     }
 
                     if (result != RequestResult.Blocked)
                         requestFailed = true;
 
-                    if (result == RequestResult.Success)
+                    if (result == RequestResult.OK)
                         return stream;
                 }
 
@@ -248,7 +248,7 @@ namespace Galdezo.API.Server
                 }
                 break;
             }
-            throw new FaultException(FaultCode.NO_ACCESSIBLE_SERVER_FOUND);
+            throw new FaultException(FaultCode.ZoneUnavailable);
         }
         #endregion
 
@@ -289,25 +289,25 @@ namespace Galdezo.API.Server
             ZoneInfo info = GetZoneInfo(context);
             for (bool queryFallback = false; ; queryFallback = true)
             {
-                foreach (Remote entry in info.remotes)
+                foreach (ServerConnection entry in info.remotes)
                 {
                     RequestResult result = RequestResult.Failed;
-                    LogManager.Write(LogLevel.Trace, "ZoneInfo.SendRequest : try entry '{0}' for function '{1}' ", entry.endpoint.DnsSafeHost, functionName);
+                    LogManager.Write(LogLevel.Trace, "ZoneInfo.SendRequest : try entry '{0}' for function '{1}' ", entry.URI.DnsSafeHost, functionName);
 
                     Stream stream;
                     try
                     {
-                        result = entry.DoRequest(info, context, functionName, body, out stream, queryFallback, contentType, flags: flags);
+                        result = entry.Request(info, context, functionName, body, out stream, queryFallback, contentType, timeout: flags);
                     }
                     finally
                     {
-                        LogManager.Write(LogLevel.Trace, "ZoneInfo.SendRequest endpoint '{0}' function '{1}' result '{2}'", entry.endpoint.DnsSafeHost, functionName, result);
+                        LogManager.Write(LogLevel.Trace, "ZoneInfo.SendRequest endpoint '{0}' function '{1}' result '{2}'", entry.URI.DnsSafeHost, functionName, result);
                     }
 
                     if (result != RequestResult.Blocked)
                         requestFailed = true;
 
-                    if (result == RequestResult.Success)
+                    if (result == RequestResult.OK)
                         return stream;
                 }
 
@@ -318,7 +318,7 @@ namespace Galdezo.API.Server
                 }
                 break;
             }
-            throw new FaultException(FaultCode.NO_ACCESSIBLE_SERVER_FOUND);
+            throw new FaultException(FaultCode.ZoneUnavailable);
         }
         #endregion
     }

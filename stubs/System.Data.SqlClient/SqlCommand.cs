@@ -18,8 +18,6 @@ namespace System.Data.SqlClient
 
         public SqlParameterCollection Parameters { get; } = new SqlParameterCollection();
 
-        public SqlCommand() { }
-
         public SqlCommand(string cmdText, SqlConnection connection)
         {
             CommandText = cmdText;
@@ -57,8 +55,6 @@ namespace System.Data.SqlClient
             }
             return batch;
         }
-
-        public SqlDataReader ExecuteReader() => ExecuteReader(CommandBehavior.Default);
 
         public SqlDataReader ExecuteReader(CommandBehavior behavior)
         {

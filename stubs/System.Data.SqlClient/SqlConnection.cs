@@ -17,8 +17,6 @@ namespace System.Data.SqlClient
 
         public string ConnectionString { get; }
 
-        public SqlCredential Credential { get; }
-
         internal SqliteConnection Inner => inner ?? throw new InvalidOperationException("The connection is not open.");
 
         internal SqlTransaction Transaction;
@@ -29,18 +27,13 @@ namespace System.Data.SqlClient
         /// <summary>Table types by name (CREATE TYPE ... AS TABLE), for empty table-valued parameters.</summary>
         internal readonly Dictionary<string, string[]> TableTypes = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
 
-        public SqlConnection(string connectionString)
-            : this(connectionString, null) { }
-
+        /// <summary>SQLite has no sign-in: the credential is not used.</summary>
         public SqlConnection(string connectionString, SqlCredential credential)
         {
             ConnectionString = connectionString;
-            Credential = credential;
         }
 
         public ConnectionState State => inner == null ? ConnectionState.Closed : ConnectionState.Open;
-
-        public string Database => new SqlConnectionStringBuilder(ConnectionString).InitialCatalog;
 
         internal string File => DatabaseFile(ConnectionString);
 
@@ -116,8 +109,6 @@ namespace System.Data.SqlClient
             return rows;
         }
 
-        public SqlTransaction BeginTransaction() => BeginTransaction(IsolationLevel.ReadCommitted);
-
         public SqlTransaction BeginTransaction(IsolationLevel iso)
         {
             if (Transaction != null)
@@ -125,7 +116,7 @@ namespace System.Data.SqlClient
             // SQLite has one writer at a time: the transaction takes the write lock at once
             // (BEGIN IMMEDIATE), so two transactions wait for each other instead of failing
             // when both try to write.
-            return Transaction = new SqlTransaction(this, Inner.BeginTransaction(IsolationLevel.Serializable, deferred: false), iso);
+            return Transaction = new SqlTransaction(this, Inner.BeginTransaction(IsolationLevel.Serializable, deferred: false));
         }
 
         public void Close()
@@ -142,17 +133,14 @@ namespace System.Data.SqlClient
     {
         private SqliteTransaction inner;
 
-        public SqlConnection Connection { get; private set; }
-
-        public IsolationLevel IsolationLevel { get; }
+        private SqlConnection connection;
 
         internal SqliteTransaction Inner => inner;
 
-        internal SqlTransaction(SqlConnection connection, SqliteTransaction inner, IsolationLevel iso)
+        internal SqlTransaction(SqlConnection connection, SqliteTransaction inner)
         {
-            Connection = connection;
+            this.connection = connection;
             this.inner = inner;
-            IsolationLevel = iso;
         }
 
         private SqliteTransaction Active => inner ?? throw new InvalidOperationException("This SqlTransaction has completed; it is no longer usable.");
@@ -174,9 +162,9 @@ namespace System.Data.SqlClient
         {
             inner.Dispose();
             inner = null;
-            if (Connection != null)
-                Connection.Transaction = null;
-            Connection = null;
+            if (connection != null)
+                connection.Transaction = null;
+            connection = null;
         }
 
         public void Dispose()

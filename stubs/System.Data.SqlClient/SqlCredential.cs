@@ -28,8 +28,6 @@ namespace System.Data.SqlClient
 
     public sealed class SqlConnectionStringBuilder : DbConnectionStringBuilder
     {
-        public SqlConnectionStringBuilder() { }
-
         public SqlConnectionStringBuilder(string connectionString)
         {
             ConnectionString = connectionString ?? "";
@@ -50,24 +48,10 @@ namespace System.Data.SqlClient
             this[keys[0]] = value;
         }
 
-        public string InitialCatalog
-        {
-            get => Get("Initial Catalog", "Database");
-            set => Set(value, "Initial Catalog", "Database");
-        }
-
-        public string DataSource
-        {
-            get => Get("Data Source", "Server", "Address", "Addr");
-            set => Set(value, "Data Source", "Server", "Address", "Addr");
-        }
+        public string InitialCatalog => Get("Initial Catalog", "Database");
 
         /// <summary>The SQLite file the stand-in opens (see SqlConnection.DatabaseFile).</summary>
-        public string AttachDBFilename
-        {
-            get => Get("AttachDbFilename", "Extended Properties", "Initial File Name");
-            set => Set(value, "AttachDbFilename", "Extended Properties", "Initial File Name");
-        }
+        public string AttachDBFilename => Get("AttachDbFilename", "Extended Properties", "Initial File Name");
 
         public ApplicationIntent ApplicationIntent
         {

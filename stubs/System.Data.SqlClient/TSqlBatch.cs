@@ -807,7 +807,6 @@ namespace System.Data.SqlClient
             command.Transaction = transaction;
             command.CommandText = sql;
             command.CommandTimeout = timeout;
-            if (Environment.GetEnvironmentVariable("SQLSTANDIN_TRACE") == "1") Console.Error.WriteLine("[sql] " + sql);
             foreach (var name in used)
             {
                 if (name == "@__rowcount") { command.Parameters.AddWithValue(name, rowCount); continue; }

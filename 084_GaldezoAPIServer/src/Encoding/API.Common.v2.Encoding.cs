@@ -2,7 +2,7 @@ using Galdezo.API.Common;
 using System.IO;
 using System.Reflection;
 using System.Text;
-namespace Encoding
+namespace Galdezo.API.Server.Encoding
 {
     internal sealed class StrDecrypt
     {

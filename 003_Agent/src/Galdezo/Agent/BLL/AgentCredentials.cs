@@ -159,10 +159,10 @@ internal static class AgentCredentials
                 try
                 {
                     var deployed = new X509Certificate2(deployedPath);
-                    if (!IsValid(deployed, registrationType == RegistrationType.UnprotectedCertificate))
+                    if (!IsValid(deployed, registrationType == RegistrationType.CertificateEnrollment))
                         throw new Exception("The deployed certificate is not valid.");
 
-                    if (registrationType == RegistrationType.ProtectedCertificate && deployed.HasPrivateKey)
+                    if (registrationType == RegistrationType.Certificate && deployed.HasPrivateKey)
                         throw new Exception("The deployed certificate has a private key.");
 
                     if (!string.IsNullOrWhiteSpace(thumbprint))
@@ -195,7 +195,7 @@ internal static class AgentCredentials
             {
                 foreach (var certificate in CertificateStore.Find(CertificateStore.StoreType.CurrentUser, X509FindType.FindByThumbprint, thumbprint, false))
                 {
-                    if (!IsValid(certificate, registrationType == RegistrationType.UnprotectedCertificate))
+                    if (!IsValid(certificate, registrationType == RegistrationType.CertificateEnrollment))
                     {
                         LogManager.Write(LogLevel.Info, "Invalid certificate with thumbprint \"" + certificate.Thumbprint + "\" found.");
                         continue;
@@ -211,7 +211,7 @@ internal static class AgentCredentials
             {
                 foreach (var certificate in CertificateStore.Find(CertificateStore.StoreType.CurrentUser, X509FindType.FindByIssuerName, issuer, false))
                 {
-                    if (!IsValid(certificate, registrationType == RegistrationType.UnprotectedCertificate))
+                    if (!IsValid(certificate, registrationType == RegistrationType.CertificateEnrollment))
                     {
                         LogManager.Write(LogLevel.Info, "Invalid certificate with thumbprint \"" + certificate.Thumbprint + "\" found.");
                         continue;
@@ -233,7 +233,7 @@ internal static class AgentCredentials
     }
     private static string CreateProtectedCertificateToken()
     {
-        var certificate = FindRegistrationCertificate(RegistrationType.ProtectedCertificate);
+        var certificate = FindRegistrationCertificate(RegistrationType.Certificate);
         if (certificate == null)
             return null;
 
@@ -255,7 +255,7 @@ internal static class AgentCredentials
     }
     private static string? CreateUnprotectedCertificateToken()
     {
-        var certificate = FindRegistrationCertificate(RegistrationType.UnprotectedCertificate);
+        var certificate = FindRegistrationCertificate(RegistrationType.CertificateEnrollment);
         if (certificate == null)
             return null;
 
@@ -320,7 +320,7 @@ internal static class AgentCredentials
                     AgentAuthRegistration = GetAgentPublicKey()
                 };
         }
-        else if (Configuration.Agent.Registration.Type == RegistrationType.ProtectedCertificate)
+        else if (Configuration.Agent.Registration.Type == RegistrationType.Certificate)
         {
             var protectedCertificate = CreateProtectedCertificateToken();
             if (protectedCertificate != null)
@@ -331,7 +331,7 @@ internal static class AgentCredentials
                     AgentAuthRegistration = GetAgentPublicKey()
                 };
         }
-        else if (Configuration.Agent.Registration.Type == RegistrationType.UnprotectedCertificate)
+        else if (Configuration.Agent.Registration.Type == RegistrationType.CertificateEnrollment)
         {
             var unprotectedCertificate = CreateUnprotectedCertificateToken();
             if (unprotectedCertificate != null)

@@ -242,7 +242,7 @@ namespace Galdezo.Agent.BLL
         [RpcMethod]
         public bool SetPromptZoneSetting(PromptZoneSetting setting)
         {
-            Configuration.Patch(ConfigurationType.Zone, delegate (Dictionary<string, object> el)
+            Configuration.Patch(ConfigurationType.Device, delegate (Dictionary<string, object> el)
             {
                 el["PromptZoneSetting"] = setting;
             });

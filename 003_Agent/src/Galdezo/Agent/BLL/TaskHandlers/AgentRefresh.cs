@@ -237,7 +237,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 			bool agentSystemLogin = (context.WebSession?.Token is AccessTokenWorkspace) && context.WebSession?.Token is not DefaultWorkspaceToken;
 			if ((!zone.AgentAuthenticated) && !agentSystemLogin)
 			{
-				if (Config.Configuration.Agent.Registration.Type == Config.RegistrationType.Standard || flags == RefreshPhase.Fallback)
+				if (Config.Configuration.Agent.Registration.Type == Config.RegistrationType.User || flags == RefreshPhase.Fallback)
 				{
 					LogManager.Write(LogLevel.Warning, Config.Locale.AgentRefreshAgentNotAuthenticatedStdRegistration);
 					this.RefreshFromCache(context);

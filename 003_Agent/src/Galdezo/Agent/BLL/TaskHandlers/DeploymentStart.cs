@@ -103,7 +103,7 @@ public sealed class DeploymentStart : Task
 
         try
         {
-            Configuration.Patch( ConfigurationType.UserLocal,
+            Configuration.Patch( ConfigurationType.User,
                                  dict =>
                                  {
                                      if ( !dict.TryGetValue("package", out var packageVal) ||
@@ -118,7 +118,7 @@ public sealed class DeploymentStart : Task
 
             snapshot.ExecuteActionSet( this.Context, ActionSetType.Install, null );
 
-            Configuration.Patch( ConfigurationType.UserLocal,
+            Configuration.Patch( ConfigurationType.User,
                                  dict =>
                                  {
                                      Agent.DeploymentMode = Shared.DeploymentMode.Regular;
@@ -140,7 +140,7 @@ public sealed class DeploymentStart : Task
             {
                 if (exception.ResumeAction != ResumeAction.Retry)
                 {
-                    Configuration.Patch( ConfigurationType.UserLocal,
+                    Configuration.Patch( ConfigurationType.User,
                                          dict =>
                                          {
                                              Agent.DeploymentMode = Shared.DeploymentMode.Regular;

@@ -1,4 +1,4 @@
-namespace Galdezo.Server.BLL
+namespace Galdezo.Server.Connector
 {
     /// <summary>
     /// Zero is Hidden, so an unset publish mode shows nothing.

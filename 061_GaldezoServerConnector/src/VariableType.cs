@@ -1,4 +1,4 @@
-namespace Galdezo.Server.BLL
+namespace Galdezo.Server.Connector
 {
     public enum VariableType
     {

@@ -1,4 +1,4 @@
-namespace Galdezo.Server.BLL
+namespace Galdezo.Server.Connector
 {
     /// <summary>
     /// Zero is Unknown, so an unset media type is never taken for a screenshot.

@@ -1,0 +1,9 @@
+namespace Galdezo.Server.Connector
+{
+	public enum ActionSetFrequency
+	{
+		Always,
+		OncePerUser,
+		OncePerDevice
+	}
+}

@@ -1,0 +1,10 @@
+namespace Galdezo.Server.Connector
+{
+	public enum ActionSetProcess
+	{
+		Sequential,
+		SequentialIgnoreError,
+		StopAtFirstEffectiveAction,
+		StopAtFirstSuccessfulAction
+	}
+}

@@ -1,0 +1,11 @@
+namespace Galdezo.Server.Connector
+{
+	public enum ActionSetType
+	{
+		Distribute,
+		Install,
+		Launch,
+		Uninstall,
+		Repair
+	}
+}

@@ -1,0 +1,8 @@
+namespace Galdezo.Server.Connector
+{
+	public enum ConnectorDirection
+	{
+		Pull,
+		Push
+	}
+}

@@ -1,0 +1,14 @@
+namespace Galdezo.Server.Connector
+{
+	public enum FilterOperator
+	{
+		Equal,
+		NotEqual,
+		Contains,
+		NotContains,
+		StartsWith,
+		EndsWith,
+		GreaterThan,
+		LessThan
+	}
+}
