@@ -62,5 +62,12 @@ namespace Galdezo.Common {
 
             return false;
         }
+
+        /// <summary>
+        /// Compares the given components of two <see cref="Uri"/>s.
+        /// </summary>
+        public static bool Equals(this Uri input, Uri other, UriComponents components, StringComparison comparison) {
+            return Uri.Compare(input, other, components, UriFormat.SafeUnescaped, comparison) == 0;
+        }
     }
 }

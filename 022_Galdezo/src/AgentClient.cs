@@ -48,7 +48,7 @@ internal sealed class AgentClient : IAgent
     static AgentClient()
     {
         Agent.Instance = new AgentClient();
-        Agent.Context = ActionContext.UserSession;
+        Agent.Context = ActionContext.User;
 
         string sid = Environment.UserName;
 
@@ -270,7 +270,7 @@ internal sealed class AgentClient : IAgent
         catch (Exception e)
         {
             LogManager.Write(LogLevel.Error, "Failed to ping", e);
-            return PingResult.Unreachable;
+            return PingResult.Unavailable;
         }
     }
 

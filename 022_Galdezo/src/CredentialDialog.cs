@@ -126,7 +126,7 @@ internal sealed class CredentialDialog
              true,
              false);
 
-        _window.Activate(ActivationMode.ForceActivateWindow);
+        _window.Activate(ActivationMode.Dialog);
 
         _winAuthHandler = new(_window);
 

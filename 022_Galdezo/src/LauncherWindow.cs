@@ -119,16 +119,16 @@ internal sealed class LauncherWindow
       LauncherWindow.webWindow.Invoke((Action) (() =>
       {
         LoginWindow.CloseLoginWindow();
-        ActivationMode mode = ((Configuration.ConfigZone) Configuration.Agent).Launcher.State == Configuration.LauncherState.Maximized ? ActivationMode.Maximize : (((Configuration.ConfigZone) Configuration.Agent).Launcher.State == Configuration.LauncherState.Minimized ? ActivationMode.Minimize : ActivationMode.BringFront);
+        ActivationMode mode = ((Configuration.ConfigZone) Configuration.Agent).Launcher.State == Configuration.LauncherState.Maximized ? ActivationMode.Maximized : (((Configuration.ConfigZone) Configuration.Agent).Launcher.State == Configuration.LauncherState.Minimized ? ActivationMode.Minimized : ActivationMode.Normal);
         string url = LauncherWindow.webWindow.GetURL();
         if (!LauncherWindow.webWindow.IsClosed && LauncherWindow.LocationEquals(url))
         {
           LogManager.Write(LogLevel.Debug, Resources.WebWindowAlreadyReferencingAuthenticationUri);
           if (activate)
             LauncherWindow.webWindow.Activate(mode);
-          if (!RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || mode == ActivationMode.Hide)
+          if (!RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || mode == ActivationMode.Hidden)
             return;
-          WebWindow.SetAppUsageMode(UsageMode.Accessory);
+          WebWindow.SetAppUsageMode(UsageMode.Background);
         }
         else
         {
@@ -136,9 +136,9 @@ internal sealed class LauncherWindow
             LauncherWindow.webWindow.Activate(mode);
           LauncherWindow.webWindow.SetLoadScreenContent(LauncherWindow.loadScreenContent);
           LauncherWindow.webWindow.NavigateToUrl((LauncherWindow.zoneUri = LauncherWindow.GetZoneUri(AgentClient.IsEnabled)));
-          if (!RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || mode == ActivationMode.Hide)
+          if (!RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || mode == ActivationMode.Hidden)
             return;
-          WebWindow.SetAppUsageMode(UsageMode.Accessory);
+          WebWindow.SetAppUsageMode(UsageMode.Background);
         }
       }));
     }

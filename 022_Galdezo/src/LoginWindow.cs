@@ -30,14 +30,14 @@ internal static class LoginWindow
 
 	private static void CreateWindow()
 	{
-		window = new WebWindow(ResourceStrings.lw("", 58955), null, urlInTitle: true, sandboxed: true);
+		window = new WebWindow(ResourceStrings.lw("", 58955), null, autoClose: true, autoReload: true);
 		externalJS = new LoginExternalJS(window, login: true);
 		window.SetDefaultIcon();
 		window.Size = new Size(498, 525);
-		window.Activate(ActivationMode.Focused);
+		window.Activate(ActivationMode.Normal);
 		window.OnOpenURLRequested += delegate(object? sender, string url)
 		{
-			Browsers.OpenURL((EnvironmentContext)null, url, BrowserType.DefaultOS, BrowserDisplayType.Normal);
+			Browsers.OpenURL((EnvironmentContext)null, url, BrowserType.Default, BrowserDisplayType.Normal);
 		};
 		window.OnClosed += delegate
 		{
@@ -61,7 +61,7 @@ internal static class LoginWindow
 		});
 		if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 		{
-			WebWindow.SetAppUsageMode(UsageMode.Regular);
+			WebWindow.SetAppUsageMode(UsageMode.Normal);
 		}
 	}
 
@@ -82,7 +82,7 @@ internal static class LoginWindow
 						window.Activate(ActivationMode.Normal);
 						if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 						{
-							WebWindow.SetAppUsageMode(UsageMode.Regular);
+							WebWindow.SetAppUsageMode(UsageMode.Normal);
 						}
 					}
 					window.NavigateToUrl(BuildLoginUri(AgentClient.IsEnabled));

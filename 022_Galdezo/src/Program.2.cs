@@ -95,7 +95,7 @@ class AgentProgram
         {
             try
             {
-                PingResult ping = PingResult.Ok;
+                PingResult ping = PingResult.Success;
                 OperatingMode newOperatingMode = CurrentMode;
 
                 if (!AgentClient.ConnectedSignal.WaitOne(0))
@@ -167,7 +167,7 @@ class AgentProgram
                     // Wait for zone
                     if (Configuration.Zone.Launcher.Start == Configuration.LauncherStartMode.Connected || (Configuration.Zone.Launcher.Start == Configuration.LauncherStartMode.Auto && !Agent.Instance.IsOfflineSupported()))
                     {
-                        if ((ping = Agent.Instance.Ping(true)) != PingResult.Ok)
+                        if ((ping = Agent.Instance.Ping(true)) != PingResult.Success)
                         {
                             sleep = ping == PingResult.PunchFailedNetwork || ping == PingResult.PunchFailedSslError ? 60000 : 5000;
                             continue;
@@ -180,7 +180,7 @@ class AgentProgram
                     {
                         bool pingFailed = false;
 
-                        if ((ping = Agent.Instance.Ping(pingRetry == 2)) != PingResult.Ok)
+                        if ((ping = Agent.Instance.Ping(pingRetry == 2)) != PingResult.Success)
                         {
                             if (ping != PingResult.PunchFailedNetwork && ping != PingResult.PunchFailedSslError && ++pingRetry < 3)
                             {
@@ -430,12 +430,12 @@ class AgentProgram
 
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
-                    WebWindow.SetAppUsageMode(UsageMode.Application);
+                    WebWindow.SetAppUsageMode(UsageMode.Normal);
                 }
 
-                _window!.Activate(ActivationMode.FromPosition);
+                _window!.Activate(ActivationMode.Hidden);
                 _window.OnOpenFileRequested += (s, file) => LauncherWindow.ShowLauncher();
-                _window.OnOpenURLRequested += (s, url) => Browsers.OpenURL(null, url, BrowserType.Default, BrowserDisplayType.Default, false, 0, null);
+                _window.OnOpenURLRequested += (s, url) => Browsers.OpenURL(null, url, BrowserType.Default, BrowserDisplayType.Normal, false, 0, null);
                 WindowManager.OnClose += OnWindowManagerClose;
 
                 _window.SetDefaultIcon();

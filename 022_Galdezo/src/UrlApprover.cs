@@ -16,11 +16,11 @@ internal sealed class UrlApprover
 
         if (zoneuri.IsMatch(Configuration.UserHost.TrustedZones))
         {
-            return ApprovalState.APPROVED;
+            return ApprovalState.Accepted;
         }
         else if (AgentProgram.CurrentMode == OperatingMode.HIDDEN)
         {
-            return ApprovalState.DENIED;
+            return ApprovalState.Denied;
         }
 
         lock (controllock)
@@ -31,7 +31,7 @@ internal sealed class UrlApprover
             }
             else
             {
-                requestedtrustedzones[zoneuri] = ApprovalState.WAITING;
+                requestedtrustedzones[zoneuri] = ApprovalState.Pending;
             }
         }
 
@@ -54,7 +54,7 @@ internal sealed class UrlApprover
             {
                 requestedtrustedzones.Remove(zoneuri);
             }
-            return ApprovalState.DENIED;
+            return ApprovalState.Denied;
         }
 
         if (result == DialogPrompt.DialogResult.YES)
@@ -76,18 +76,18 @@ internal sealed class UrlApprover
 
                 lock (controllock)
                 {
-                    requestedtrustedzones[zoneuri] = ApprovalState.APPROVED;
+                    requestedtrustedzones[zoneuri] = ApprovalState.Accepted;
                 }
             }
-            return ApprovalState.APPROVED;
+            return ApprovalState.Accepted;
         }
         else
         {
             lock (controllock)
             {
-                requestedtrustedzones[zoneuri] = ApprovalState.DENIED;
+                requestedtrustedzones[zoneuri] = ApprovalState.Denied;
             }
-            return ApprovalState.DENIED;
+            return ApprovalState.Denied;
         }
     }
 }

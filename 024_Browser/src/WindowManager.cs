@@ -112,7 +112,7 @@ internal static class WindowManager
             {
                 windowInfo.Window.SetNavigationRequestHandler(windowInfo.HandleNavigation);
 
-                windowInfo.Window.Activate(hidden ? ActivationMode.Hidden : ActivationMode.Visible);
+                windowInfo.Window.Activate(hidden ? ActivationMode.Hidden : ActivationMode.Normal);
 
                 windowInfo.Window.OnOpenURLRequested += static (_, requestedUrl) =>
                 {
@@ -158,8 +158,8 @@ internal static class WindowManager
             WindowName  = target;
             IsIsolated  = active;
             m_webWindow = new WebWindow("Browser",
-                                       embeddedMode: true,
-                                       enableAutoResize: false);
+                                       embedded: true,
+                                       autoReload: false);
 
             m_externalJS = new WindowCloseBridge(this);
         }

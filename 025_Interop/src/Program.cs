@@ -24,7 +24,7 @@ class ShellRunner
 		{
 			if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 			{
-				WebWindow.SetAppUsageMode(UsageMode.Agent);
+				WebWindow.SetAppUsageMode(UsageMode.Background);
 			}
 
 			arguments = CmdLine.ParseArguments(false);
@@ -57,7 +57,7 @@ class ShellRunner
 			{
 				WebWindow window = new WebWindow("Galdezo", onWindowCreating: null, autoClose: true, autoReload: true);
 				MainForm.Form = window;
-				window.Activate(ActivationMode.Auto);
+				window.Activate(ActivationMode.Hidden);
 				var runer = Task.Run(() => _Execute());
 				window.WaitForExit();
 				runer.Wait();
@@ -397,7 +397,7 @@ class ShellRunner
 				progress = Shell.UploadContent(arg);
 				if (autoclose)
 				{
-					while (progress != null && progress.State != TaskProgressState.Faulted && progress.State != TaskProgressState.WaitingForUser && progress.State != TaskProgressState.Completed)
+					while (progress != null && progress.State != TaskProgressState.Failed && progress.State != TaskProgressState.Suspended && progress.State != TaskProgressState.Success)
 					{
 						Thread.Sleep(250);
 						progress = Shell.GetTaskProgress(progress.ID);
@@ -434,7 +434,7 @@ class ShellRunner
 				{
 					if (Shell.InteractionMode == InteractionMode.UI)
 					{
-						if (ProgressDialog.AwaitProgress(progress, false, commandline ? 500 : 0).State == TaskProgressState.Faulted)
+						if (ProgressDialog.AwaitProgress(progress, false, commandline ? 500 : 0).State == TaskProgressState.Failed)
 						{
 							return 1;
 						}
@@ -447,7 +447,7 @@ class ShellRunner
 						output = _output;
 						LogMessage(_output);
 
-						while (progress.State != TaskProgressState.Faulted && progress.State != TaskProgressState.WaitingForUser && progress.State != TaskProgressState.Completed)
+						while (progress.State != TaskProgressState.Failed && progress.State != TaskProgressState.Suspended && progress.State != TaskProgressState.Success)
 						{
 							Thread.Sleep(250);
 
@@ -464,12 +464,12 @@ class ShellRunner
 								LogMessage(output = _output);
 							}
 						}
-						if (progress != null && progress.State == TaskProgressState.Faulted)
+						if (progress != null && progress.State == TaskProgressState.Failed)
 						{
 							LogMessage("Process failed, " + progress.ErrorMessage);
 							throw new Exception(progress.ErrorMessage);
 						}
-						else if (progress != null && progress.State == TaskProgressState.Completed)
+						else if (progress != null && progress.State == TaskProgressState.Success)
 						{
 							LogMessage("Process complete");
 						}
@@ -477,7 +477,7 @@ class ShellRunner
 				}
 				else
 				{
-					if (progress.State == TaskProgressState.Faulted)
+					if (progress.State == TaskProgressState.Failed)
 					{
 						ShowDialog($"\"{progress.Name}\" failed with error message:\n\n{progress.ErrorMessage}", progress.Name, DialogPrompt.PromptIcon.Error);
 						throw new Exception(progress.ErrorMessage);

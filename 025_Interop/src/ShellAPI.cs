@@ -83,7 +83,7 @@ internal sealed class DeploymentWindow
 	}
 	private void Show()
 	{
-		_window.Activate(ActivationMode.BringToFront);
+		_window.Activate(ActivationMode.Normal);
 		_window.NavigateToUrl(new Uri("Resources/ShellAPI.html"));
 		_window.SetLocationCenter();
 

@@ -5,7 +5,7 @@ namespace Galdezo.API.ServerAgent.V1
 {
 /// <summary>Flags indicating refresh states.</summary>
 [Flags]
-public enum RefreshFlags
+public enum RefreshFlags : long
 {
 	/// <summary>No flags set.</summary>
 	None = 0,
@@ -68,6 +68,33 @@ public enum RefreshFlags
 	DeviceToken = 1 << 20,
 
 	/// <summary>True if a tasks should be sampled on the device.</summary>
-	DeviceTasks = 1 << 21
+	DeviceTasks = 1 << 21,
+
+	/// <summary>The parts of a zone refresh the agent asks for; each is one bit above the device and user flags.</summary>
+	Static = 1L << 22,
+	DynamicInfo = 1L << 23,
+	VolatileInfo = 1L << 24,
+	Registration = 1L << 25,
+	Workspace = 1L << 26,
+	WorkspaceState = 1L << 27,
+	WorkspaceResources = 1L << 28,
+	WorkspacePackages = 1L << 29,
+	Resources = 1L << 30,
+	ResourcesExtended = 1L << 31,
+	Packages = 1L << 32,
+	PackagesExtended = 1L << 33,
+	Policies = 1L << 34,
+	Events = 1L << 35,
+	Variables = 1L << 36,
+	Credentials = 1L << 37,
+	Triggers = 1L << 38,
+	Settings = 1L << 39,
+	Deployments = 1L << 40,
+	DeploymentState = 1L << 41,
+	ExecutionRestrictions = 1L << 42,
+	Failures = 1L << 43,
+	FailuresHistory = 1L << 44,
+	ItemReferences = 1L << 45,
+	TeamReferences = 1L << 46
 }
 }

@@ -17,7 +17,7 @@ namespace Galdezo.API.ServerAgent.V1
         public AgentType Type { get; set; } = AgentType.Windows;
 
         [JsonProperty(Name = "version")]
-        public Version Version { get; set; }
+        public System.Version Version { get; set; }
 
         [JsonProperty(Name = "flags", Ignore = IgnoreCondition.WhenEmpty)]
         public RefreshFlags Flags { get; set; }

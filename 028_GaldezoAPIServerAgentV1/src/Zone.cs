@@ -11,7 +11,7 @@ namespace Galdezo.API.ServerAgent.V1
         public Guid ID { get; set; }
         
         [JsonProperty(Name = "version")]
-        public Version Version { get; set; }
+        public System.Version Version { get; set; }
 
         /// <summary>
         /// The Workspace is sent under the key "user".

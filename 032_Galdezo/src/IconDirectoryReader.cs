@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System;
 using System.IO;
 using System.Linq;
-using Galdezo.Agent.Shared.IconExtractor;
+using static Galdezo.Agent.Shared.IconExtractor;
 using Galdezo.Common;
 using Galdezo.Logger;
 

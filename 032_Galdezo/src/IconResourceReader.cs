@@ -4,7 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
-using Galdezo.Agent.Shared.IconExtractor;
+using static Galdezo.Agent.Shared.IconExtractor;
 using Galdezo.Logger;
 
 [SupportedOSPlatform("windows")]

@@ -52,7 +52,7 @@ namespace Galdezo.API.Agent.V3 {
 
       try {
         using var res = (HttpWebResponse)call.GetResponse();
-        return res.StatusCode == Created ? FromStream<T>(res.GetResponseStream(), json) : null;
+        return res.StatusCode == Created ? JsonSerializer.FromStream<T>(res.GetResponseStream(), json) : null;
       } catch (WebException exp) {
         using var res = (HttpWebResponse)exp.Response;
         if (res is not null)
@@ -76,7 +76,7 @@ namespace Galdezo.API.Agent.V3 {
 
       try {
         using var res = (HttpWebResponse)call.GetResponse();
-        return res.StatusCode == Created ? FromStream<T>(res.GetResponseStream(), json) : null;
+        return res.StatusCode == Created ? JsonSerializer.FromStream<T>(res.GetResponseStream(), json) : null;
       } catch (WebException exp) {
         using var res = (HttpWebResponse)exp.Response;
         if (res is not null)
@@ -104,7 +104,7 @@ namespace Galdezo.API.Agent.V3 {
 
       try {
         using var res = (HttpWebResponse)call.GetResponse();
-        return res.StatusCode == OK ? FromStream<T>(res.GetResponseStream(), json) : null;
+        return res.StatusCode == OK ? JsonSerializer.FromStream<T>(res.GetResponseStream(), json) : null;
       } catch (WebException exp) {
         using var res = (HttpWebResponse)exp.Response;
         if (res is not null)
@@ -151,7 +151,7 @@ namespace Galdezo.API.Agent.V3 {
 
       try {
         using var res = (HttpWebResponse)call.GetResponse();
-        return res.StatusCode == OK ? FromStream<T>(res.GetResponseStream(), json) : null;
+        return res.StatusCode == OK ? JsonSerializer.FromStream<T>(res.GetResponseStream(), json) : null;
       } catch (WebException exp) {
         using var res = (HttpWebResponse)exp.Response;
         if (res is not null)
@@ -194,7 +194,7 @@ namespace Galdezo.API.Agent.V3 {
 
       try {
         using var res = (HttpWebResponse)call.GetResponse();
-        return res.StatusCode == OK ? FromStream<T>(res.GetResponseStream(), json) : null;
+        return res.StatusCode == OK ? JsonSerializer.FromStream<T>(res.GetResponseStream(), json) : null;
       } catch (WebException exp) {
         using var res = (HttpWebResponse)exp.Response;
         if (res is not null)
@@ -214,7 +214,7 @@ namespace Galdezo.API.Agent.V3 {
 
       try {
         using var res = (HttpWebResponse)call.GetResponse();
-        return res.StatusCode == OK ? FromStream<ListResponse<T>>(res.GetResponseStream(), json).Value : null;
+        return res.StatusCode == OK ? JsonSerializer.FromStream<ListResponse<T>>(res.GetResponseStream(), json).Value : null;
       } catch (WebException exp) {
         using var res = (HttpWebResponse)exp.Response;
         if (res is not null)

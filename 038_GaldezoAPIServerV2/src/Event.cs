@@ -54,16 +54,16 @@ namespace Galdezo.API.Server.V2
                 public DateTime creationTime;
 
                 [JsonProperty()]
-                public Identity identity;
+                public Common.Identity identity;
 
                 [JsonProperty()]
-                public Entity device;
+                public Common.Entity device;
 
                 [JsonProperty()]
                 public Guid? serverId;
 
                 [JsonProperty()]
-                public Entity package;
+                public Common.Entity package;
 
                 [JsonProperty()]
                 public String data;
@@ -99,16 +99,16 @@ namespace Galdezo.API.Server.V2
                 public DateTime creationTime;
 
                 [JsonProperty()]
-                public Identity identity;
+                public Common.Identity identity;
 
                 [JsonProperty()]
-                public Entity device;
+                public Common.Entity device;
 
                 [JsonProperty()]
                 public Guid? serverId;
 
                 [JsonProperty()]
-                public Entity package;
+                public Common.Entity package;
         }
 
         [JsonObject(MemberSerialization = MemberSerialization.OptIn)]

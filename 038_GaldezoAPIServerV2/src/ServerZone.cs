@@ -298,7 +298,7 @@ internal class ServerZone
 
                 switch (response.Result)
                 {
-                    case RequestResult.Success:
+                    case RequestResult.OK:
                         {
                             return response;
                         }
@@ -381,7 +381,7 @@ internal class ServerZone
 
                 switch (result)
                 {
-                    case RequestResult.Success:
+                    case RequestResult.OK:
                         {
                             return responseStream;
                         }

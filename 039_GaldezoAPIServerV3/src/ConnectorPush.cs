@@ -3,7 +3,7 @@ using System;
 
 namespace Galdezo.API.Server.V3
 {
-	[RestResource(Type = RestResourceType.Object, Name = "Galdezo.Server.BLL.ConnectorPush")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.ConnectorPush")]
 	public class ConnectorPush : Connector
 	{
 		public ConnectorPush() { }

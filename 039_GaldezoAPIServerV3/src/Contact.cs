@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Type = RestResourceType.Persistent, Name = "Galdezo.Server.BLL.Contact")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Contact")]
     public class Contact : Entity<string>
     {
         [RestProperty]

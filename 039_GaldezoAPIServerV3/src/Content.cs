@@ -4,7 +4,7 @@ using System.IO;
 
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Type = RestResourceType.Persistent, Name = "Galdezo.Server.BLL.Content")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Content")]
     public class Content : Entity<Guid>
     {
         [RestProperty]

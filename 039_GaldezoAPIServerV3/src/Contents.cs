@@ -14,12 +14,12 @@ namespace Galdezo.API.Server.V3
             this.path = path + "/contents";
         }
 
-        public Content Create(System.IO.Stream input, string filename = null)
+        public Content Create(global::System.IO.Stream input, string filename = null)
         {
             return Create(input, 0, filename);
         }
 
-        public Content Create(System.IO.Stream input, int size, string filename = null)
+        public Content Create(global::System.IO.Stream input, int size, string filename = null)
         {
             return context.Create<Content>(path + (size != 0 ? "?size=" + size.ToString() : ""), input, filename);
         }

@@ -5,7 +5,7 @@ using Galdezo.Rest;
 
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Type = RestResourceType.Full, Name = "Galdezo.Server.BLL.Credential")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Credential")]
     public class Credential : Entity<Guid>
     {
         [RestProperty]

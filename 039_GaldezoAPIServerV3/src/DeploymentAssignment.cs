@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Galdezo.API.Server.V3
 {
-	[RestResource(Type = RestResourceType.Object, Name = "Galdezo.Server.BLL.DeploymentAssignment")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.DeploymentAssignment")]
 	public class DeploymentAssignment : Entity<string>
 	{
 		[RestProperty]

@@ -3,7 +3,7 @@ using System;
 
 namespace Galdezo.API.Server.V3
 {
-	[RestResource(Type = RestResourceType.Object, Name = "Galdezo.Server.BLL.DeviceCollectionStatic")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.DeviceCollectionStatic")]
 	public class DeviceCollectionStatic : DeviceCollection
 	{
 		public DeviceCollectionStatic() { }

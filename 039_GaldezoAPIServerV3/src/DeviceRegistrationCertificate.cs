@@ -3,7 +3,7 @@ using System;
 
 namespace Galdezo.API.Server.V3
 {
-	[RestResource(Type = RestResourceType.Object, Name = "Galdezo.Server.BLL.DeviceRegistrationCertificate")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.DeviceRegistrationCertificate")]
 	public class DeviceRegistrationCertificate : DeviceRegistration
 	{
 		[RestProperty]

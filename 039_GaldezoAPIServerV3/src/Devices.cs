@@ -30,7 +30,7 @@ namespace Galdezo.API.Server.V3
         /// <summary>
         /// The platform version.
         /// </summary>
-        [RestProperty] public System.Version Version { get; protected set; }
+        [RestProperty] public global::System.Version Version { get; protected set; }
         /// <summary>
         /// The platform architecture.
         /// </summary>
@@ -66,14 +66,14 @@ namespace Galdezo.API.Server.V3
     [RestResource]
     public class DeviceAgent
     {
-        [RestProperty] public System.Version Version { get; protected set; }
-        [RestProperty] public System.DateTime LastContact { get; protected set; }
+        [RestProperty] public global::System.Version Version { get; protected set; }
+        [RestProperty] public global::System.DateTime LastContact { get; protected set; }
 
         internal DeviceAgent() { }
     }
 
-    [RestResource(Type = RestResourceType.Full, Name = "Galdezo.Server.BLL.Device")]
-    public class Device : Entity<System.Guid>
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Device")]
+    public class Device : Entity<global::System.Guid>
     {
         [RestProperty] public DeviceAgent Agent { get; protected set; }
         [RestProperty] public string Name { get; set; }
@@ -92,7 +92,7 @@ namespace Galdezo.API.Server.V3
 
         internal Device() { }
 
-        public Device(System.Guid id) : base(id) { }
+        public Device(global::System.Guid id) : base(id) { }
 
         public void Delete()
         {
@@ -100,7 +100,7 @@ namespace Galdezo.API.Server.V3
         }
     }
 
-    [RestResource(Type = RestResourceType.Full, Name = "Galdezo.Server.BLL.DeviceCollection")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.DeviceCollection")]
     public class DeviceCollection : IdentityCollection
     {
         #region Children
@@ -111,16 +111,16 @@ namespace Galdezo.API.Server.V3
 
         public DeviceCollection() { }
 
-        public DeviceCollection(System.Guid id) : base(id) { }
+        public DeviceCollection(global::System.Guid id) : base(id) { }
 
         #region Patch
 
-        public new DeviceCollection Patch(System.Collections.Generic.HashSet<string> changes)
+        public new DeviceCollection Patch(global::System.Collections.Generic.HashSet<string> changes)
         {
             return Patch(this, changes);
         }
 
-        public new DeviceCollection Patch(DeviceCollection data, System.Collections.Generic.HashSet<string> changes)
+        public new DeviceCollection Patch(DeviceCollection data, global::System.Collections.Generic.HashSet<string> changes)
         {
             return client.Patch<DeviceCollection>(path, data, changes.ToArray());
         }
@@ -144,17 +144,17 @@ namespace Galdezo.API.Server.V3
             context.Add<Device>(path + "", device);
         }
 
-        public Device Get(System.Guid id)
+        public Device Get(global::System.Guid id)
         {
             return context.Get<Device>(path + "" + id.ToString());
         }
 
-        public System.Collections.Generic.IEnumerable<Device> List()
+        public global::System.Collections.Generic.IEnumerable<Device> List()
         {
             return context.List<Device>(path);
         }
 
-        public System.Collections.Generic.IEnumerable<Device> List(System.Collections.Generic.IDictionary<string, object> parameters)
+        public global::System.Collections.Generic.IEnumerable<Device> List(global::System.Collections.Generic.IDictionary<string, object> parameters)
         {
             return context.List<Device>(context.ConstructPath(path, parameters));
         }
@@ -181,37 +181,37 @@ namespace Galdezo.API.Server.V3
             return context.Create<DeviceCollection>(path, data);
         }
 
-        public DeviceCollection Get(System.Guid id)
+        public DeviceCollection Get(global::System.Guid id)
         {
             return context.Get<DeviceCollection>(path + "/" + id.ToString());
         }
 
-        public System.Collections.Generic.IEnumerable<DeviceCollection> List()
+        public global::System.Collections.Generic.IEnumerable<DeviceCollection> List()
         {
             return context.List<DeviceCollection>(path);
         }
 
-        public System.Collections.Generic.IEnumerable<DeviceCollection> List(System.Collections.Generic.IDictionary<string, object> parameters)
+        public global::System.Collections.Generic.IEnumerable<DeviceCollection> List(global::System.Collections.Generic.IDictionary<string, object> parameters)
         {
             return context.List<DeviceCollection>(context.ConstructPath(path, parameters));
         }
 
-        public DeviceCollection Patch(DeviceCollection data, System.Collections.Generic.HashSet<string> changes)
+        public DeviceCollection Patch(DeviceCollection data, global::System.Collections.Generic.HashSet<string> changes)
         {
             return Patch(data.ID, data, changes);
         }
 
-        public DeviceCollection Patch(System.Guid id, DeviceCollection data, System.Collections.Generic.HashSet<string> changes)
+        public DeviceCollection Patch(global::System.Guid id, DeviceCollection data, global::System.Collections.Generic.HashSet<string> changes)
         {
             return context.Patch<DeviceCollection>(path + "/" + id.ToString(), data, changes.ToArray());
         }
 
-        public void Delete(System.Guid id)
+        public void Delete(global::System.Guid id)
         {
             context.Delete(path + "/" + id.ToString());
         }
 
-        public Task Wake(System.Guid id)
+        public Task Wake(global::System.Guid id)
         {
             return context.Action<Task>(path + "/" + id.ToString() + "/wake");
         }
@@ -228,27 +228,27 @@ namespace Galdezo.API.Server.V3
             this.path = path + "/devices";
         }
 
-        public Device Get(System.Guid id)
+        public Device Get(global::System.Guid id)
         {
             return context.Get<Device>(path + "/" + id.ToString());
         }
 
-        public System.Collections.Generic.IEnumerable<Device> List()
+        public global::System.Collections.Generic.IEnumerable<Device> List()
         {
             return context.List<Device>(path + "/all");
         }
 
-        public System.Collections.Generic.IEnumerable<Device> List(System.Collections.Generic.IDictionary<string, object> parameters)
+        public global::System.Collections.Generic.IEnumerable<Device> List(global::System.Collections.Generic.IDictionary<string, object> parameters)
         {
             return context.List<Device>(context.ConstructPath(path + "/all/filter", parameters));
         }
 
-        public void Delete(System.Guid id)
+        public void Delete(global::System.Guid id)
         {
             context.Delete(path + "/" + id.ToString());
         }
 
-		public Task Wake(params System.Guid[] ids)
+		public Task Wake(params global::System.Guid[] ids)
 		{
 			return context.Action<Task>(path + "/wake", new System.Collections.Generic.Dictionary<string, object>{ 
 				{ "ids", ids }

@@ -3,7 +3,7 @@ using Galdezo.Rest;
 
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Type = RestResourceType.Full, Name = "Galdezo.Server.BLL.Entity")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Entity")]
     public abstract class Entity : IRestClientEntity
     {
         string IRestClientEntity.ID => null;
@@ -24,7 +24,7 @@ namespace Galdezo.API.Server.V3
         protected string path;
     }
 
-    [RestResource(Type = RestResourceType.Full, Name = "Galdezo.Server.BLL.Entity")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Entity")]
     public abstract class Entity<TID> : Entity, IRestClientEntity<TID>
     {
         [RestProperty]

@@ -5,10 +5,10 @@ using System.Linq;
 
 namespace Galdezo.API.Server.V3
 {
-	[RestResource(Type = RestResourceType.Object, Name = "Galdezo.Server.BLL.EntityAttribute")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.EntityAttribute")]
 	public class EntityAttribute : Entity<string>
 	{
-		[RestProperty(Access = RestPropertyAccessFlags.Public | RestPropertyAccessFlags.Get)]
+		[RestProperty(Access = RestPropertyAccessFlags.Read)]
 		public new string ID
 		{
 			get { return base.ID; }

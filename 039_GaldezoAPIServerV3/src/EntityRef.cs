@@ -2,7 +2,7 @@ using System;
 using Galdezo.Rest;
 
 namespace Galdezo.API.Server.V3 {
-    [RestResource(Type = RestResourceType.ValueType, Name = "Galdezo.Server.BLL.EntityRef")]
+    [RestResource(Type = RestResourceType.Complex, Name = "Galdezo.Server.BLL.EntityRef")]
     public class EntityRef {
         [RestProperty] public Guid       ID   { get; protected set; }
         [RestProperty] public EntityType Type { get; protected set; }

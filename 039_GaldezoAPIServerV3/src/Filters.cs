@@ -5,7 +5,7 @@ using Galdezo.Rest;
 
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Type = RestResourceType.Full, Name = "Galdezo.Server.BLL.Filter")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Filter")]
     public class Filter : Entity<Guid>
     {
         [RestProperty] public Dictionary<string, object> Settings { get; set; }

@@ -24,11 +24,11 @@ namespace Galdezo.API.Server.V3 {
             return client.Get<Group>(path + "/" + Uri.EscapeDataString(id));
         }
 
-        public System.Collections.Generic.IEnumerable<Group> List() {
+        public global::System.Collections.Generic.IEnumerable<Group> List() {
             return client.List<Group>(path);
         }
 
-        public System.Collections.Generic.IEnumerable<Group> List(System.Collections.Generic.IDictionary<string, object> parameters) {
+        public global::System.Collections.Generic.IEnumerable<Group> List(global::System.Collections.Generic.IDictionary<string, object> parameters) {
             return client.List<Group>(client.ConstructPath(path, parameters));
         }
     }

@@ -1,11 +1,10 @@
-using Galdezo.Rest.Client;
 using Galdezo.Rest;
 using System;
 using System.Collections.Generic;
 using System.Web;
 
 namespace Galdezo.API.Server.V3 {
-	[RestResource(Type = RestResourceType.Main, Name = "Galdezo.Server.BLL.Identity")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Identity")]
 	public class Identity : Entity<string> {
 		[RestProperty]
 		public string Name { get; protected set; }

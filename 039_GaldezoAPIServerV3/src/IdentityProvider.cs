@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Type = RestResourceType.Persistent, Name = "Galdezo.Server.BLL.IdentityProvider")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.IdentityProvider")]
     public class IdentityProvider : Entity<Guid>
     {
         [RestProperty]

@@ -3,7 +3,7 @@ using System;
 
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Type = RestResourceType.Volatile, Name = "Galdezo.Server.BLL.IdentityRef")]
+    [RestResource(Type = RestResourceType.Complex, Name = "Galdezo.Server.BLL.IdentityRef")]
     public class IdentityRef
     {
         [RestProperty]

@@ -33,7 +33,7 @@ namespace Galdezo.API.Server.V3
         [RestProperty]
         public int MinimalSpecialChars { get; set; }
     }
-    [RestResource(Type = RestResourceType.Persistent, Name = "Galdezo.Server.BLL.IdentitySource")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.IdentitySource")]
     public class IdentitySource : Entity<Guid>
     {
         [RestProperty]
@@ -137,7 +137,7 @@ namespace Galdezo.API.Server.V3
         public string ClaimAttribute { get; set; }
     }
 
-    [RestResource(Type = RestResourceType.Persistent, Name = "Galdezo.Server.IdentitySource.AzureAD.Provider")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.IdentitySource.AzureAD.Provider")]
     public class IdentitySourceAzureAD : IdentitySource
     {
         [RestProperty]

@@ -90,7 +90,7 @@ namespace Galdezo.API.Server.V3
         public IdentitySourceLdapTokenType TokenType { get; set; }
     }
 
-    [RestResource(Type = RestResourceType.Persistent, Name = "Galdezo.Server.IdentitySource.Ldap.Provider")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.IdentitySource.Ldap.Provider")]
     public class IdentitySourceLdap : IdentitySource
     {
         [RestProperty]

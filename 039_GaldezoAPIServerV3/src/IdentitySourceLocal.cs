@@ -5,13 +5,13 @@ using System.Linq;
 
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Type = RestResourceType.Persistent, Name = "Galdezo.Server.IdentitySource.Local.Provider")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.IdentitySource.Local.Provider")]
     public class IdentitySourceLocal : IdentitySource
     {
         public IdentitySourceLocal() : this(Guid.Empty) { }
         public IdentitySourceLocal(Guid id) : base(id) { }
 
-        [RestResource(Type = RestResourceType.Persistent, Name = "Galdezo.Server.IdentitySource.Local.User")]
+        [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.IdentitySource.Local.User")]
         public class User : API.Server.V3.User
         {
             [RestProperty]

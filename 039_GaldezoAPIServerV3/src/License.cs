@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Type = RestResourceType.Persistent, Name = "Galdezo.Server.BLL.License")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.License")]
     public class License : Entity<Guid>
     {
         [RestProperty]

@@ -8,7 +8,7 @@ using Galdezo.Rest;
 
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Name = "Galdezo.Server.BLL.Action", Type = RestResourceType.Resource)]
+    [RestResource(Name = "Galdezo.Server.BLL.Action", Type = RestResourceType.Entity)]
     public class Action : Entity<Guid>
     {
         [RestProperty]
@@ -80,7 +80,7 @@ namespace Galdezo.API.Server.V3
 }
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Name = "Galdezo.Server.BLL.ActionSet", Type = RestResourceType.Resource)]
+    [RestResource(Name = "Galdezo.Server.BLL.ActionSet", Type = RestResourceType.Entity)]
     public class ActionSet : Entity<Guid>
     {
         [RestProperty]
@@ -154,7 +154,7 @@ namespace Galdezo.API.Server.V3
 }
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Name = "Galdezo.Server.BLL.Agent", Type = RestResourceType.Resource)]
+    [RestResource(Name = "Galdezo.Server.BLL.Agent", Type = RestResourceType.Entity)]
     public class Agent : Entity<Guid>
     {
         [RestProperty]
@@ -273,7 +273,7 @@ namespace Galdezo.API.Server.V3
 }
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Name = "Galdezo.Server.BLL.Authenticator", Type = RestResourceType.Resource)]
+    [RestResource(Name = "Galdezo.Server.BLL.Authenticator", Type = RestResourceType.Entity)]
     public class Authenticator : Entity<Guid>
     {
         [RestProperty]
@@ -302,7 +302,7 @@ namespace Galdezo.API.Server.V3
 }
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Type = RestResourceType.Resource, Name = "Galdezo.Server.EventCollector.Database.Provider")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.EventCollector.Database.Provider")]
     public class EventCollectorDatabase : EventCollector
     {
         public EventCollectorDatabase() : this(Guid.Empty) { }
@@ -311,7 +311,7 @@ namespace Galdezo.API.Server.V3
 }
 namespace Galdezo.API.Server.V3
 {
-    [RestResource(Name = "Galdezo.Server.BLL.IdentitySourceAuthenticator", Type = RestResourceType.Resource)]
+    [RestResource(Name = "Galdezo.Server.BLL.IdentitySourceAuthenticator", Type = RestResourceType.Entity)]
     public class IdentitySourceAuthenticator : Entity<Guid>
     {
         [RestProperty]
@@ -381,7 +381,7 @@ namespace Galdezo.API.Server.V3
         [RestProperty]
         public int Timeout { get; set; } = 5;
     }
-    [RestResource(Name = "Galdezo.Server.Authenticator.Radius.Provider", Type = RestResourceType.Resource)]
+    [RestResource(Name = "Galdezo.Server.Authenticator.Radius.Provider", Type = RestResourceType.Entity)]
     public class AuthenticatorRadius : Authenticator
     {
         [RestProperty]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 
 namespace Galdezo.API.Server.V3 {
 	public class PackageCategories {

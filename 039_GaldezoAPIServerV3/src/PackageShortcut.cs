@@ -1,14 +1,13 @@
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 
 namespace Galdezo.API.Server.V3 {
-	[RestResource( Type = RestResourceType.Main, Name = "Galdezo.Server.BLL.PackageShortcut" )]
+	[RestResource( Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.PackageShortcut" )]
 	public class PackageShortcut : Entity<string> {
-		[RestProperty( Access = RestPropertyAccessFlags.Read | RestPropertyAccessFlags.Initialize )]
+		[RestProperty( Access = RestPropertyAccessFlags.Read | RestPropertyAccessFlags.Create )]
 		public new string ID { get { return base.ID; } set { base.ID = value; } }
 
 		[RestProperty]

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 
 namespace Galdezo.API.Server.V3 {
 	public class Packages {

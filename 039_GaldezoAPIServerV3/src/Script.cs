@@ -4,7 +4,7 @@ namespace Galdezo.API.Server.V3
 	using global::System;
 	using global::System.Collections.Generic;
 
-	[RestResource(Name = "Galdezo.Server.BLL.Script", Type = RestResourceType.Property)]
+	[RestResource(Name = "Galdezo.Server.BLL.Script", Type = RestResourceType.Complex)]
 	public abstract class Script
 	{
 		protected Script()

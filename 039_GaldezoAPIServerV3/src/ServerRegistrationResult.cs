@@ -4,7 +4,7 @@ namespace Galdezo.API.Server.V3
 	using global::System;
 	using global::System.Collections.Generic;
 
-	[RestResource(Name = "Galdezo.Server.BLL.ServerRegistrationResult", Type = RestResourceType.Property)]
+	[RestResource(Name = "Galdezo.Server.BLL.ServerRegistrationResult", Type = RestResourceType.Complex)]
 	public class ServerRegistrationResult
 	{
 		[RestProperty()]

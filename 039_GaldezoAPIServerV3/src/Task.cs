@@ -13,7 +13,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a task.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.Task")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Task")]
 	public class Task : Entity<Guid>
 	{
 		/// <summary>

@@ -13,7 +13,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a team.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.Team")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Team")]
 	public class Team : Entity<Guid>
 	{
 		[RestProperty]

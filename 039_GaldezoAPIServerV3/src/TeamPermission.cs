@@ -13,7 +13,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a team permission.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.TeamPermission")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.TeamPermission")]
 	public class TeamPermission : Entity<string>
 	{
 		[RestProperty]

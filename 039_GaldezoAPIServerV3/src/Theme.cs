@@ -10,7 +10,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a theme.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.Theme")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Theme")]
 	public class Theme : Entity<string>
 	{
 		/// <summary>

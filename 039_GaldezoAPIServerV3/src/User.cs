@@ -12,7 +12,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a user.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.User")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.User")]
 	public class User : Identity
 	{
 		/// <summary>

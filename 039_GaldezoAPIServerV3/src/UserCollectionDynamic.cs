@@ -6,7 +6,6 @@ using Galdezo.Rest;
 
 using SPath = System.Linq.Expressions.Expression<System.Func<Galdezo.API.Server.V3.UserCollectionStatic, object>>;
 using LPath = System.Linq.Expressions.Expression<System.Func<Galdezo.API.Server.V3.Device, object>>;
-using RPath = System.Linq.Expressions.Expression<System.Func<Galdezo.API.Server.V3.Installation, object>>;
 using PPath = System.Linq.Expressions.Expression<System.Func<Galdezo.API.Server.V3.Package, object>>;
 
 namespace Galdezo.API.Server.V3
@@ -14,7 +13,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a dynamic user collection.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.UserCollectionDynamic")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.UserCollectionDynamic")]
 	public class UserCollectionDynamic : UserCollection
 	{
 		/// <summary>

@@ -11,7 +11,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a static user collection.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.UserCollectionStatic")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.UserCollectionStatic")]
 	public class UserCollectionStatic : UserCollection
 	{
         #region Constructor(s)

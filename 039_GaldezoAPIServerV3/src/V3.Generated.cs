@@ -13,7 +13,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// The EntityRef provides a basic reference to an entity.
 	/// </summary>
-	[RestResource( Type = RestResourceType.Enumerable, Name="Galdezo.Server.BLL.NamedEntityRef" )]
+	[RestResource( Type = RestResourceType.Complex, Name="Galdezo.Server.BLL.NamedEntityRef" )]
 	public class NamedEntityRef : EntityRef
 	{
 		/// <summary>
@@ -38,7 +38,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// The IdentityRef provides a basic reference to an identity.
 	/// </summary>
-	[RestResource( Type = RestResourceType.Enumerable, Name="Galdezo.Server.BLL.NamedIdentityRef" )]
+	[RestResource( Type = RestResourceType.Complex, Name="Galdezo.Server.BLL.NamedIdentityRef" )]
 	public class NamedIdentityRef : IdentityRef
 	{
 		/// <summary>

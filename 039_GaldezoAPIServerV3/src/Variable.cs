@@ -15,7 +15,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a variable.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.Variable")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Variable")]
 	public class Variable : Entity<string>
 	{
 		[RestProperty(Access = RestPropertyAccessFlags.Read | RestPropertyAccessFlags.Create)]

@@ -14,7 +14,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a dynamic variable.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.VariableDynamic")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.VariableDynamic")]
 	public class VariableDynamic : Variable
 	{
 		/// <summary>

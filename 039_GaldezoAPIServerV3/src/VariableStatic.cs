@@ -14,7 +14,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a static variable.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.VariableStatic")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.VariableStatic")]
 	public class VariableStatic : Variable
 	{
 		/// <summary>

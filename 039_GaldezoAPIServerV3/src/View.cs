@@ -13,7 +13,7 @@ namespace Galdezo.API.Server.V3
 	/// <summary>
 	/// Represents a view.
 	/// </summary>
-	[RestResource(Type = RestResourceType.Instance, Name = "Galdezo.Server.BLL.View")]
+	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.View")]
 	public class View : Entity<Guid>
 	{
 		[RestProperty]

@@ -46,7 +46,7 @@ namespace Galdezo.API.Server.V3 {
         public GaldezoLicenseState State { get; protected set; }
 
         [RestProperty]
-        public System.Collections.Generic.List<GaldezoLicenseFeature> Features { get; protected set; }
+        public global::System.Collections.Generic.List<GaldezoLicenseFeature> Features { get; protected set; }
 
         internal GaldezoLicense() { }
     }

@@ -1,12 +1,11 @@
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 
 namespace Galdezo.API.Server.V3 {
-	[RestResource( Type = RestResourceType.Main, Name = "Galdezo.Server.BLL.MailServer" )]
+	[RestResource( Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.MailServer" )]
 	public class MailServer : Entity<Guid> {
 		[RestProperty]
 		public string Name { get; set; }

@@ -1,12 +1,11 @@
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 
 namespace Galdezo.API.Server.V3 {
-	[RestResource( Type = RestResourceType.Main, Name = "Galdezo.Server.BLL.EffectivePackage" )]
+	[RestResource( Type = RestResourceType.Complex, Name = "Galdezo.Server.BLL.EffectivePackage" )]
 	public class EffectivePackage {
 		[RestProperty]
 		public Package Package { get; private set; }
@@ -21,7 +20,7 @@ namespace Galdezo.API.Server.V3 {
 		public bool Managed { get; private set; }
 	}
 
-	[RestResource( Type = RestResourceType.Main, Name = "Galdezo.Server.BLL.Package" )]
+	[RestResource( Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Package" )]
 	public class Package : Entity<Guid> {
 
 		[RestProperty]

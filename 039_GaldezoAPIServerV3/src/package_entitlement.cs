@@ -35,7 +35,7 @@ namespace Galdezo.API.Server.V3 {
 		public string Collection { get; set; }
 	}
 
-	[RestResource( Type = RestResourceType.Main, Name = "Galdezo.Server.BLL.PackageEntitlement" )]
+	[RestResource( Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.PackageEntitlement" )]
 	public class PackageEntitlement : Entity<string> {
 		[RestProperty]
 		public PackageEntitlementPublish Publish { get; set; }

@@ -4,7 +4,7 @@ using Galdezo.Rest;
 
 namespace Galdezo.API.Service.V3
 {
-    [RestResource(Type = RestResourceType.Collection, Name = "Galdezo.Server.BLL.Service.EntityFilters")]
+    [RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Service.EntityFilters")]
     public class EntityFilters : Entity<Guid>
     {
         /// <summary>

@@ -39,7 +39,7 @@ internal static class Galdezo_API_Service_V3_Aspect {
 }
 
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.Action")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.Action")]
     public class Action : Entity<Guid> {
 
         // [rest:property]
@@ -103,7 +103,7 @@ namespace Galdezo.API.Service.V3 {
     }
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.ActionSet")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.ActionSet")]
     public class ActionSet : Entity<Guid> {
 
         // [rest:property]
@@ -246,7 +246,7 @@ namespace Galdezo.API.Service.V3 {
     }
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.Attribute")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.Attribute")]
     public class Attribute : Entity<String> {
 
         // [rest:property]
@@ -300,7 +300,7 @@ namespace Galdezo.API.Service.V3 {
     }
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.Category")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.Category")]
     public class Category : Entity<Guid> {
 
         // [rest:property]
@@ -336,7 +336,7 @@ namespace Galdezo.API.Service.V3 {
     }
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.Content")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.Content")]
     public class Content : Entity<Guid> {
 
         // [rest:property]
@@ -385,7 +385,7 @@ namespace Galdezo.API.Service.V3 {
     }
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object)]
+    [RestResource(Type = RestResourceType.Entity)]
     public abstract class Entity<TKey> : IRestClientEntity<TKey>, IRestClientEntity {
         /// <summary>
         /// Gets the client this entity is part of
@@ -429,7 +429,7 @@ namespace Galdezo.API.Service.V3 {
     }
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.Filter")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.Filter")]
     public class Filter : Entity<Guid> {
 
         // [rest:property]
@@ -479,7 +479,7 @@ namespace Galdezo.API.Service.V3 {
     }
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.EntityFilter")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.EntityFilter")]
     public class EntityFilter : Entity<Guid> {
 
         // [rest:property]
@@ -501,7 +501,7 @@ namespace Galdezo.API.Service.V3 {
     }
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.FilterSet")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.FilterSet")]
     public class FilterSet : Entity<Guid> {
 
         // [rest:property]
@@ -540,7 +540,7 @@ namespace Galdezo.API.Service.V3 {
     }
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.Package")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.Package")]
     public class Package : Entity<Guid> {
 
         // [rest:property]
@@ -718,7 +718,7 @@ namespace Galdezo.API.Service.V3 {
 	}
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.PackageEntitlement")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.PackageEntitlement")]
     public class PackageEntitlement : Entity<String> {
 
         // [rest:property]
@@ -769,7 +769,7 @@ namespace Galdezo.API.Service.V3 {
     }
 }
 namespace Galdezo.API.Service.V3 {
-    [RestResource(Type = RestResourceType.Object, Name = @"Galdezo.Server.BLL.Service.PackageMedia")]
+    [RestResource(Type = RestResourceType.Entity, Name = @"Galdezo.Server.BLL.Service.PackageMedia")]
     public class PackageMedia : Entity<Guid> {
 
         // [rest:property]

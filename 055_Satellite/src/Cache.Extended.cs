@@ -90,7 +90,7 @@ internal class EntityCache<TKey, TSource, TValue> : CacheBase where TSource : Da
       return null;
     }
 
-    if (data.ObjectState != DataObjectState.Committed) {
+    if (data.ObjectState != DataObjectState.ReadOnly) {
       return callback(data);
     }
 
@@ -134,7 +134,7 @@ internal class EntityCache<TKey, TSource, TValue> : CacheBase where TSource : Da
       long ticks = CacheTicker.Current;
 
       foreach (TSource data in lst) {
-        if (data.ObjectState != DataObjectState.Committed) {
+        if (data.ObjectState != DataObjectState.ReadOnly) {
           ret.Add(callback(data));
           continue;
         }

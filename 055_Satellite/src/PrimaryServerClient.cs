@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-internal class PrimaryServerClient : RpcEndpoint, IPrimaryServerConnectors, IPrimaryServerContent, IPrimaryServer
+internal class PrimaryServerClient : RpcServer, IPrimaryServerConnectors, IPrimaryServerContent, IPrimaryServer
 {
     private readonly Guid m_ZoneID;
 
@@ -18,8 +18,8 @@ internal class PrimaryServerClient : RpcEndpoint, IPrimaryServerConnectors, IPri
 
     ConnectorConfiguration IPrimaryServerConnectors.GetConfiguration(ConnectorContext context)
     {
-        return Remote.Request<ConnectorConfiguration>("getConfiguration",
-            new
+        return Remote.Request<ConnectorConfiguration>("Connector_GetConfiguration",
+            new object[]
             {
                 context
             }
@@ -30,8 +30,8 @@ internal class PrimaryServerClient : RpcEndpoint, IPrimaryServerConnectors, IPri
 
     string IPrimaryServerConnectors.CreateAccessToken(ConnectorContext context, Guid uniqueID, int maxAge)
     {
-        return Remote.Request<string>("createAccessToken",
-            new
+        return Remote.Request<string>("Connector_CreateAccessToken",
+            new object[]
             {
                 context,
                 uniqueID,
@@ -44,10 +44,10 @@ internal class PrimaryServerClient : RpcEndpoint, IPrimaryServerConnectors, IPri
 
     #region Content
 
-    Content IPrimaryServerContent.Get(Guid contentID)
+    Galdezo.Satellite.RPC.Content IPrimaryServerContent.Get(Guid contentID)
     {
-        return Remote.Request<Content>("content.get",
-            new
+        return Remote.Request<Galdezo.Satellite.RPC.Content>("Content_Get",
+            new object[]
             {
                 contentID
             }
@@ -56,8 +56,8 @@ internal class PrimaryServerClient : RpcEndpoint, IPrimaryServerConnectors, IPri
 
     IEnumerable<ContentSync> IPrimaryServerContent.Sync(ICollection<Guid> contentIDs)
     {
-        return Remote.Request<IEnumerable<ContentSync>>("content.sync",
-            new
+        return Remote.Request<IEnumerable<ContentSync>>("Content_Sync",
+            new object[]
             {
                 contentIDs
             }
@@ -81,7 +81,7 @@ internal class PrimaryServerClient : RpcEndpoint, IPrimaryServerConnectors, IPri
 
     internal Zone Zone
     {
-        get { return Zones.Get(EnvironmentContext.System, m_ZoneID); }
+        get { return Database.Zones.Get(EnvironmentContext.System, m_ZoneID); }
     }
 
     internal IPrimaryServerConnectors Connectors
@@ -112,8 +112,8 @@ internal class PrimaryServerClient : RpcEndpoint, IPrimaryServerConnectors, IPri
 
     public string Ping(string message)
     {
-        return Remote.Request<string>("ping",
-            new
+        return Remote.Request<string>("Ping",
+            new object[]
             {
                 message
             }
@@ -122,8 +122,8 @@ internal class PrimaryServerClient : RpcEndpoint, IPrimaryServerConnectors, IPri
 
     public ServerInformation UpdateInfo(ServerInformation info)
     {
-        ServerInformation remoteInfo = Remote.Request<ServerInformation>("registration.update",
-            new
+        ServerInformation remoteInfo = Remote.Request<ServerInformation>("UpdateInfo",
+            new object[]
             {
                 info
             }

@@ -2,7 +2,6 @@ using System;
 using System.Net.NetworkInformation;
 using Galdezo.Json;
 using Galdezo.Json.Rpc;
-using Galdezo.WebServer.Http;
 using Galdezo.Satellite.BLL;
 using Galdezo.Satellite.BLL.Rpc;
 using Galdezo.Satellite.RPC;
@@ -39,7 +38,7 @@ internal partial class SatelliteServer : RpcEndpoint, ISatelliteServer
     {
         var zone = ZoneInstance;
 
-        zone.Servers.Update(info);
+        zone.Servers.ApplyInformation(info);
 
         return ServerInfoBuilder.GenerateInfomation(zone, true);
     }

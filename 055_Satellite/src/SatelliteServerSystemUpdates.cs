@@ -1,4 +1,3 @@
-using Galdezo.API.Server.V3;
 using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.Json.Db;
@@ -8,7 +7,6 @@ using Galdezo.Satellite.RPC;
 using Galdezo.Satellite.Config;
 using Galdezo.Server.Connector;
 using Galdezo.Tmb;
-using Galdezo.WebServer.Http;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

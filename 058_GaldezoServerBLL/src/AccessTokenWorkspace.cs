@@ -4,10 +4,6 @@ using System.Security.Cryptography.X509Certificates;
 using Galdezo.Jwt;
 using Galdezo.Logger;
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
-using Galdezo.Rest.Service;
-using Galdezo.Rest.Service.Binding;
-using Galdezo.Rest.Service.Http;
 using Galdezo.Server.DAL;
 
 namespace Galdezo.Server.BLL

@@ -23,7 +23,7 @@ namespace Galdezo.Server.BLL
             set { data.Name = value; }
         }
 
-        [RestProperty(Required = true, Nullable = false, Access = RestPropertyAccessFlags.Set | RestPropertyAccessFlags.Initial)]
+        [RestProperty(Required = true, Nullable = false, Access = RestPropertyAccessFlags.Read | RestPropertyAccessFlags.Create)]
         public string Type
         {
             get { return data.Type; }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using Galdezo.Logger;
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
-using Galdezo.Rest.Service;
 using Galdezo.Server.DAL;
 
 namespace Galdezo.Server.BLL

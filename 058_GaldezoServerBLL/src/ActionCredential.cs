@@ -1,7 +1,6 @@
 using System;
 using Galdezo.Logger;
 using Galdezo.Rest;
-using Galdezo.Rest.Service;
 using Galdezo.Server.DAL;
 
 namespace Galdezo.Server.BLL

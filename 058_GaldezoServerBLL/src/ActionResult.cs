@@ -1,6 +1,5 @@
 using Galdezo.Logger;
 using Galdezo.Rest;
-using Galdezo.Rest.Service;
 
 namespace Galdezo.Server.BLL
 {

@@ -470,7 +470,7 @@ namespace Galdezo.Server.BLL
             Move(EnvironmentContext.Current, position);
         }
 
-        [RestOperation(Type = RestOperationKind.Instance)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public void Move(RestRequestContext request, int position)
         {
             Move(request.Session as EnvironmentContext, position);

@@ -141,7 +141,7 @@ namespace Galdezo.Server.BLL
             return base.IsAuthorized(environment, action);
         }
 
-        [RestOperation(Type = RestOperationKind.AnyCreate)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public override CatalogItemState Request(RestRequestContext request, string reason = null)
         {
             EnvironmentContext context = request.Session as EnvironmentContext;
@@ -157,7 +157,7 @@ namespace Galdezo.Server.BLL
             return (CatalogItemState)Galdezo.Server.DAL.WorkspaceItems.Request(this.data.Parent, (ItemInput)security, reason);
         }
         
-        [RestOperation(Type = RestOperationKind.AnyCreate)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public override void Cancel(RestRequestContext request)
         {
             EnvironmentContext context = request.Session as EnvironmentContext;

@@ -1,13 +1,13 @@
 namespace Galdezo.Server.BLL
 {
-	using System;
-	using System.Collections.Generic;
-	using System.IO;
-	using System.Linq;
-	using System.Security.Cryptography;
-	using System.Security.Cryptography.X509Certificates;
-	using System.Text;
-	using System.Text.RegularExpressions;
+	using global::System;
+	using global::System.Collections.Generic;
+	using global::System.IO;
+	using global::System.Linq;
+	using global::System.Security.Cryptography;
+	using global::System.Security.Cryptography.X509Certificates;
+	using global::System.Text;
+	using global::System.Text.RegularExpressions;
 	using Galdezo.AzureStorage;
 	using Galdezo.Cache;
 	using Galdezo.Rest;
@@ -640,7 +640,7 @@ namespace Galdezo.Server.BLL
 		/// <summary>
 		/// Gets a value indicating whether the certificate has a private key stored with it.
 		/// </summary>
-		[RestProperty(Required = false, Nullable = false, Access = RestPropertyAccessFlags.Get)]
+		[RestProperty(Required = false, Nullable = false, Access = RestPropertyAccessFlags.Read)]
 		public bool HasPrivateKey => data.HasPrivateKey;
 
 		private X509Certificate2 x509;
@@ -713,7 +713,7 @@ namespace Galdezo.Server.BLL
         /// <param name="description">Description</param>
         /// <param name="password">Password</param>
         /// <param name="includeChain">True to include the certificate authorities in the certificate chain (if present), otherwise false</param>
-        [RestOperation(Type = RestOperationKind.Add)]
+        [RestOperation(Type = RestOperationKind.Action)]
 		public Certificate Import(MultipartDecoder stream, string description = null, string password = null, bool includeChain = false)
 		{
 			return this.Find<Zone>().Certificates.Import(stream, description, password, includeChain, this);
@@ -726,7 +726,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="description">Description to assign to certificate</param>
 		/// <param name="daysValid">Days that the certificate remains valid, maximum of 1 year, default 1 year</param>
 		/// <param name="keySize">Requested RSA key size, 512 to 16384, default 2048</param>
-		[RestOperation(Type = RestOperationKind.Add)]
+		[RestOperation(Type = RestOperationKind.Action)]
 		public Certificate CreateSelfSigned(string commonName, string description = "", uint daysValid = 365, int keySize = 2048)
 		{
 			var zone = this.Find<Zone>();
@@ -749,7 +749,7 @@ namespace Galdezo.Server.BLL
 		/// <summary>
 		/// Performs the operation "download".
 		/// </summary>
-		[RestOperation(Type = RestOperationKind.Add, Format = RestOutputFormat.Json | RestOutputFormat.Raw)]
+		[RestOperation(Type = RestOperationKind.Action, Format = RestOutputFormat.Raw)]
 		public CertificateStreamProvider Export(ExportFormat exportType, bool includeChain = false, string password = null)
 		{
 			if (!Authorized(EnvironmentContext.Current, "DownloadCertificate"))

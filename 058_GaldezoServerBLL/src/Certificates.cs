@@ -1,10 +1,8 @@
 using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.Json;
-using Galdezo.Reporting.APNS;
 using Galdezo.Rest;
 using Galdezo.Server.DAL;
-using Galdezo.Server.DAL.Extensions;
 using Galdezo.WebServer;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 namespace Galdezo.Server.BLL {
 	using global::System;
-	using System.Collections.Generic;
+	using global::System.Collections.Generic;
 	using static Galdezo.Json.JsonSerializer;
 	using Galdezo.Server.Connector;
 
@@ -279,7 +279,7 @@ namespace Galdezo.Server.BLL {
 			zone.MailServers.SendMessage(template, ps, to);
 		}
 
-		[RestOperation(Type = RestOperationKind.Create)]
+		[RestOperation(Type = RestOperationKind.Action)]
 		public Task Synchronize(RestRequestContext request, ConnectorScheduleType type = ConnectorScheduleType.CheckForUpdates) {
 			var ctx = request.Session as EnvironmentContext;
 			return TaskHandlers.SyncConnector.Create(ctx, this, type);

@@ -6,7 +6,7 @@ namespace Galdezo.Server.BLL {
 	/// <summary>
 	///   Describes the Context of <see cref="Connector"/> operations.
 	/// </summary>
-	public class ConnectorContext : Server.Connector.ConnectorContext {
+	public class ConnectorContext : Galdezo.Server.Connector.ConnectorContext {
 
 		/// <summary>
 		///   The originating <see cref="Zone"/>.

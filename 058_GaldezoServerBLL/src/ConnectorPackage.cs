@@ -1,4 +1,3 @@
-using Galdezo.Server.Common;
 
 using System;
 using System.Collections.Generic;
@@ -37,7 +36,7 @@ namespace Galdezo.Server.BLL {
 		/// <summary>
 		///   The <see cref="Connector"/>.
 		/// </summary>
-		internal Server.Connector.Resource Connector { get; set; }
+		internal Galdezo.Server.Connector.Resource Connector { get; set; }
 
 		/// <summary>
 		///   The stage that the <see cref="Package"/> destination entitlement is assigned.

@@ -1,7 +1,6 @@
 using System;
 using Galdezo.Rest;
 using Galdezo.Logger;
-using Galdezo.Rest.Service;
 using Galdezo.Json;
 using System.Collections.Generic;
 using System.Security.Cryptography;
@@ -40,7 +39,7 @@ namespace Galdezo.Server.BLL
 			new SyncProfileSettingDefinition<bool>(@"publish.entitlement.start.menu", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll)
 		};
 
-		protected class ResolvedEntity : Server.Connector.Entity
+		protected class ResolvedEntity : Galdezo.Server.Connector.Entity
 		{
 			private readonly Entity<Guid> _entity;
 
@@ -191,7 +190,7 @@ namespace Galdezo.Server.BLL
 		/// Gets the connector instance.
 		/// </summary>
 		/// <returns>The connector instance.</returns>
-		protected Server.Connector.ConnectorPull GetProvider() => GetProviderInternal() as Server.Connector.ConnectorPull;
+		protected Galdezo.Server.Connector.ConnectorPull GetProvider() => GetProviderInternal() as Galdezo.Server.Connector.ConnectorPull;
 
 		/// <summary>
 		/// Gets the options.
@@ -207,7 +206,7 @@ namespace Galdezo.Server.BLL
 		/// <returns>The package.</returns>
 		/// <param name="context">Context.</param>
 		/// <param name="id">The package identifier to query.</param>
-		internal Server.Connector.Resource GetResource(ConnectorContext context, string id) => GetProvider()?.Get(context, id);
+		internal Galdezo.Server.Connector.Resource GetResource(ConnectorContext context, string id) => GetProvider()?.Get(context, id);
 
 		/// <summary>
 		/// Gets the packages.
@@ -241,7 +240,7 @@ namespace Galdezo.Server.BLL
         /// Calculates a amount used based on an <see cref="Server.Connector.Filters"/> object.
         /// </summary>
         /// <param name="filters">The <see cref="Server.Connector.Filters"/> object.</param>
-        private static long CalculateSize(Server.Connector.Filters filters)
+        private static long CalculateSize(Galdezo.Server.Connector.Filters filters)
 		{
 			var result = 0L;
 
@@ -259,7 +258,7 @@ namespace Galdezo.Server.BLL
 					{
 						result += SIZEMULTIPLIER;
 
-						if (k.Entity is Server.Connector.Content b) result += b.Size != -1 ? b.Size : SIZEMULTIPLIER;
+						if (k.Entity is Galdezo.Server.Connector.Content b) result += b.Size != -1 ? b.Size : SIZEMULTIPLIER;
 					}
 				}
 			}
@@ -271,7 +270,7 @@ namespace Galdezo.Server.BLL
         /// Calculates a amount used based on an <see cref="Server.Connector.Package"/> object.
         /// </summary>
         /// <param name="package">The <see cref="Server.Connector.Package"/> object.</param>
-        private static long CalculateSize(Server.Connector.Package package)
+        private static long CalculateSize(Galdezo.Server.Connector.Package package)
 		{
 			var result = SIZEMULTIPLIER;
 
@@ -299,7 +298,7 @@ namespace Galdezo.Server.BLL
 					{
 						result += SIZEMULTIPLIER;
 
-						if (k.Entity is Server.Connector.Content b) result += b.Size != -1 ? b.Size : SIZEMULTIPLIER;
+						if (k.Entity is Galdezo.Server.Connector.Content b) result += b.Size != -1 ? b.Size : SIZEMULTIPLIER;
 					}
 
 					result += CalculateSize(j.Filters);
@@ -323,7 +322,7 @@ namespace Galdezo.Server.BLL
 		/// </summary>
 		/// <param name="context">The context which this transaction  occurs in.</param>
 		/// <param name="packageName">The package  name to  query.</param>
-		internal Server.BLL.Package GetPackage(ConnectorPackageContext context, string packageName = null)
+		internal Galdezo.Server.BLL.Package GetPackage(ConnectorPackageContext context, string packageName = null)
         {
 			var package = context.Package;
 
@@ -400,7 +399,7 @@ namespace Galdezo.Server.BLL
 
                 try
                 {
-					package = new Server.BLL.Package
+					package = new Galdezo.Server.BLL.Package
 					{
 						Icon = icon,
 						Name = name,
@@ -545,7 +544,7 @@ namespace Galdezo.Server.BLL
 		/// <returns>The content.</returns>
 		/// <param name="context">Context.</param>
 		/// <param name="content">Content.</param>
-		protected Content StoreContent(ConnectorPackageContext context, Server.Connector.Content content)
+		protected Content StoreContent(ConnectorPackageContext context, Galdezo.Server.Connector.Content content)
 		{
 			if (content == null)
 				return null;
@@ -596,7 +595,7 @@ namespace Galdezo.Server.BLL
 			return contents;
 		}
 
-		internal void PurgeSnapshots(Server.BLL.Package package)
+		internal void PurgeSnapshots(Galdezo.Server.BLL.Package package)
 		{
 			var retention = Snapshots.Retention;
 
@@ -634,7 +633,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="context">The context.</param>
 		/// <param name="attributes">A sequence of attributes.</param>
 		/// <param name="target">A container for attributes to be massaged.</param>
-		private void SetPackageAttributes(ConnectorPackageContext context, IEnumerable<Server.Connector.Attribute> attributes, EntityAttributes target)
+		private void SetPackageAttributes(ConnectorPackageContext context, IEnumerable<Galdezo.Server.Connector.Attribute> attributes, EntityAttributes target)
 		{
 			foreach (var i in attributes)
 			{
@@ -650,7 +649,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="shortcuts">A sequence of shortcuts to add.</param>
 		/// <param name="target">A container for shortcuts to be massaged.</param>
 		/// <param name="existing">A container for previous shortcuts.</param>
-		private void SetPackageShortcuts(ConnectorPackageContext context, Dictionary<string, Server.Connector.PackageShortcut> shortcuts, PackageShortcuts target, PackageShortcuts existing)
+		private void SetPackageShortcuts(ConnectorPackageContext context, Dictionary<string, Galdezo.Server.Connector.PackageShortcut> shortcuts, PackageShortcuts target, PackageShortcuts existing)
 		{
 			var previous = new Dictionary<string, PackageShortcut>();
 
@@ -739,7 +738,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="context">The context.</param>
 		/// <param name="filters">The filters.</param>
 		/// <param name="target">A container for matching filters.</param>
-		private void SetPackageFilters(ConnectorPackageContext context, Server.Connector.Filters filters, FilterCollectionEntity target)
+		private void SetPackageFilters(ConnectorPackageContext context, Galdezo.Server.Connector.Filters filters, FilterCollectionEntity target)
 		{
 			foreach (var i in filters.Sets)
 			{
@@ -760,7 +759,7 @@ namespace Galdezo.Server.BLL
 						Type = j.Type
 					};
 
-					List<Server.Connector.Attribute> attributes = null;
+					List<Galdezo.Server.Connector.Attribute> attributes = null;
 
 					try
 					{
@@ -814,7 +813,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="context">The context.</param>
 		/// <param name="actionSet">The action set.</param>
 		/// <param name="target">A container for matching action sets.</param>
-		private void SetPackageActionSets(ConnectorPackageContext context, Server.Connector.ActionSet actionSet, ActionSet target)
+		private void SetPackageActionSets(ConnectorPackageContext context, Galdezo.Server.Connector.ActionSet actionSet, ActionSet target)
 		{
 			foreach (var i in actionSet.Actions)
 			{
@@ -830,7 +829,7 @@ namespace Galdezo.Server.BLL
 					Type = i.Type,
 				};
 
-				List<Server.Connector.Attribute> attributes = null;
+				List<Galdezo.Server.Connector.Attribute> attributes = null;
 
 				try
 				{
@@ -886,7 +885,7 @@ namespace Galdezo.Server.BLL
 				// filters each time.
 				h.Filters = new FilterCollectionEntity
 				{
-					Operator = i.Filters.Operator == Server.Connector.FilterSetOperator.And ? FilterSetOperator.And : FilterSetOperator.Or,
+					Operator = i.Filters.Operator == Galdezo.Server.Connector.FilterSetOperator.And ? FilterSetOperator.And : FilterSetOperator.Or,
 				};
 
 				SetPackageFilters(context, i.Filters, h.Filters);
@@ -900,7 +899,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="actionSets">The action sets.</param>
 		/// <param name="target">A container for matching action sets.</param>
 		/// <param name="existing">A container for previous action sets.</param>
-		private void SetPackageActionSets(ConnectorPackageContext context, IList<Server.Connector.ActionSet> actionSets, ActionSets target, ActionSets existing)
+		private void SetPackageActionSets(ConnectorPackageContext context, IList<Galdezo.Server.Connector.ActionSet> actionSets, ActionSets target, ActionSets existing)
 		{
 			List<object>  sort;
 
@@ -972,9 +971,9 @@ namespace Galdezo.Server.BLL
 					continue;
 				}
 
-				if ((item as Server.Connector.ActionSet) != null)
+				if ((item as Galdezo.Server.Connector.ActionSet) != null)
 				{
-					var action = (item as Server.Connector.ActionSet);
+					var action = (item as Galdezo.Server.Connector.ActionSet);
 
 					var name = action.Name != null && action.Name.Length > 100 ? action.Name.Substring(0, 100) : action.Name;
 
@@ -1004,7 +1003,7 @@ namespace Galdezo.Server.BLL
 					{
 						a.Filters = new FilterCollectionEntity
 						{
-							Operator = action.Filters.Operator == Server.Connector.FilterSetOperator.And
+							Operator = action.Filters.Operator == Galdezo.Server.Connector.FilterSetOperator.And
 								? FilterSetOperator.And
 								: FilterSetOperator.Or,
 						};
@@ -1048,7 +1047,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="context">Context.</param>
 		/// <param name="media">Data.</param>
 		/// <param name="target">Media.</param>
-		private void StoreMedia(ConnectorPackageContext context, IReadOnlyList<Server.Connector.PackageMedia> media, PackageMediaCollection target)
+		private void StoreMedia(ConnectorPackageContext context, IReadOnlyList<Galdezo.Server.Connector.PackageMedia> media, PackageMediaCollection target)
 		{
 			var previous = new Dictionary<string, PackageMedia>();
 
@@ -1117,7 +1116,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="variables">The variables.</param>
 		/// <param name="target">A container for variables to be massaged.</param>
 		/// <param name="existing">A container for previous variables.</param>
-		private void SetPackageVariables(ConnectorPackageContext context, Dictionary<string, Server.Connector.Variable> variables, Variables target, Variables existing = null)
+		private void SetPackageVariables(ConnectorPackageContext context, Dictionary<string, Galdezo.Server.Connector.Variable> variables, Variables target, Variables existing = null)
 		{
 			if (existing != null)
 			{
@@ -1130,7 +1129,7 @@ namespace Galdezo.Server.BLL
 
 			foreach (var i in variables)
 			{
-				if (i.Value.Type != Server.Connector.VariableType.Static) continue;
+				if (i.Value.Type != Galdezo.Server.Connector.VariableType.Static) continue;
 				target.Set(i.Key, i.Value.Value, i.Value.Sensitive);
 			}
 		}
@@ -1142,7 +1141,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="version">The package version.</param>
 		/// <param name="target">A container for the package version to be massaged.</param>
 		/// <param name="existing">A container for the previous package version.</param>
-		private void SetPackageVersion(ConnectorPackageContext context, Server.Connector.PackageVersion version, PackageSnapshot target, PackageSnapshot existing)
+		private void SetPackageVersion(ConnectorPackageContext context, Galdezo.Server.Connector.PackageVersion version, PackageSnapshot target, PackageSnapshot existing)
 		{
 			// Version Properties
 			var versionProperties = target.Attributes.Set(AttributeCategory.PackageInstance, this, new Dictionary<string, object>
@@ -1164,7 +1163,7 @@ namespace Galdezo.Server.BLL
 			// Filters.
 			target.Filters = new FilterCollectionEntity
 			{
-				Operator = version.Filters?.Operator == Server.Connector.FilterSetOperator.And || existing?.Filters?.Operator == FilterSetOperator.And ? FilterSetOperator.And : FilterSetOperator.Or,
+				Operator = version.Filters?.Operator == Galdezo.Server.Connector.FilterSetOperator.And || existing?.Filters?.Operator == FilterSetOperator.And ? FilterSetOperator.And : FilterSetOperator.Or,
 			};
 
 			// Shortcuts.
@@ -1177,7 +1176,7 @@ namespace Galdezo.Server.BLL
 			SetPackageActionSets(context, version.ActionSets, target.ActionSets, existing?.ActionSets);
 		}
 
-		private PackageSnapshot CreatePackageSnapshot(ConnectorPackageContext context, Package package, Server.Connector.Package profile)
+		private PackageSnapshot CreatePackageSnapshot(ConnectorPackageContext context, Package package, Galdezo.Server.Connector.Package profile)
 		{
 			PackageSnapshot snapshot = null;
 
@@ -1226,7 +1225,7 @@ namespace Galdezo.Server.BLL
 			};
 		}
 
-		private PackageEntitlement CreateEntitlement(ConnectorPackageContext context, Server.Connector.Entitlement input, string override_ = null)
+		private PackageEntitlement CreateEntitlement(ConnectorPackageContext context, Galdezo.Server.Connector.Entitlement input, string override_ = null)
 		{
 			var result = new PackageEntitlement(override_ ?? input.Identity.ID)
 			{
@@ -1256,7 +1255,7 @@ namespace Galdezo.Server.BLL
 			return result;
 		}
 
-		private PackageEntitlement CreateEntitlement(ConnectorPackageContext context, ConnectorEntitlementTransform transform, Server.Connector.Entitlement input)
+		private PackageEntitlement CreateEntitlement(ConnectorPackageContext context, ConnectorEntitlementTransform transform, Galdezo.Server.Connector.Entitlement input)
 		{
 			var match = Regex.Match(input.Identity.ID, transform.Regex);
 			var set = new VariableSet();
@@ -1289,7 +1288,7 @@ namespace Galdezo.Server.BLL
 			return result;
 		}
 
-		internal void UpdateEntitlements(ConnectorPackageContext context, Server.Connector.Package profile)
+		internal void UpdateEntitlements(ConnectorPackageContext context, Galdezo.Server.Connector.Package profile)
 		{
 			if (!Entitlements.Enabled) return;
 
@@ -1401,16 +1400,16 @@ namespace Galdezo.Server.BLL
 		/// <returns></returns>
 		/// <param name="context">The connector context.</param>
 		/// <param name="attributes">The attributes to process.</param>
-		protected List<Server.Connector.Attribute> ProcessAttributes(ConnectorPackageContext context, IEnumerable<Attribute> attributes)
+		protected List<Galdezo.Server.Connector.Attribute> ProcessAttributes(ConnectorPackageContext context, IEnumerable<Attribute> attributes)
 		{
-			var result = new List<Server.Connector.Attribute>();
+			var result = new List<Galdezo.Server.Connector.Attribute>();
 
 			foreach (var i in attributes)
 			{
 				Entity<Guid> resource = null;
 
 				// Content nodes are loaded into the content manager first.
-				if (i.Entity is Server.Connector.Content content)
+				if (i.Entity is Galdezo.Server.Connector.Content content)
 				{
 					resource = StoreContent(context, content);
 				}
@@ -1458,7 +1457,7 @@ namespace Galdezo.Server.BLL
 				// Generate the standard attribute.
 				if (resource != null)
 				{
-					result.Add(new Server.Connector.Attribute(i.Name)
+					result.Add(new Galdezo.Server.Connector.Attribute(i.Name)
 					{
 						Entity = new ResolvedEntity(i.Entity.Type, resource),
 						Settings = i.Settings,

@@ -1,7 +1,6 @@
 using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.DAL;
-using Galdezo.Server.Common;
 using Galdezo.Server.DAL;
 
 using System;

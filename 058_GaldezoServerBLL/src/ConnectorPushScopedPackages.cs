@@ -5,8 +5,6 @@ using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.Rest;
 using Galdezo.Rest.Annotations;
-using Galdezo.Rest.Auth;
-using Galdezo.Rest.Service;
 using Galdezo.Server.BLL.TaskHandlers;
 using Galdezo.Server.Connector;
 
@@ -261,7 +259,7 @@ namespace Galdezo.Server.BLL
         /// <summary>
         /// Updates the snapshot.
         /// </summary>
-        [Rest.RestOperation(Type = RestOperationKind.Update)]
+        [Rest.RestOperation(Type = RestOperationKind.Action)]
         public Task Update(RestRequestContext request, Guid id)
         {
             return Update(request.Session as EnvironmentContext, id);

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Galdezo.Cache;
 using Galdezo.Rest;
 using Galdezo.Rest.Annotations;
-using Galdezo.Rest.Service;
 using Galdezo.Server.Connector;
 
 namespace Galdezo.Server.BLL

@@ -5,7 +5,6 @@ using System.Reflection;
 using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.Rest;
-using Galdezo.Rest.Session;
 
 using Galdezo.Server.DAL;
 using Galdezo.Server.Connector;
@@ -66,13 +65,13 @@ namespace Galdezo.Server.BLL
 			pushMap = new Dictionary<string, Type>(16);
 
 			// Fill pull connector map.
-			foreach(Type type in PluginSystem.GetClasses(typeof(Server.Connector.ConnectorPull), true))
+			foreach(Type type in PluginSystem.GetClasses(typeof(Galdezo.Server.Connector.ConnectorPull), true))
 			{
 				pullMap.Add(type.Namespace.Substring(type.Namespace.LastIndexOf('.') + 1).ToLower(), type);
 			}
 
 			// Fill push connector type map.
-			foreach(Type type in PluginSystem.GetClasses(typeof(Server.Connector.ConnectorPush), true))
+			foreach(Type type in PluginSystem.GetClasses(typeof(Galdezo.Server.Connector.ConnectorPush), true))
 			{
 				pushMap.Add(type.Namespace.Substring(type.Namespace.LastIndexOf('.') + 1).ToLower(), type);
 			}
@@ -80,7 +79,7 @@ namespace Galdezo.Server.BLL
 			#endregion
 		}
 
-		internal static Server.Connector.Connector Connect(ConnectorDirection direction, string connector)
+		internal static Galdezo.Server.Connector.Connector Connect(ConnectorDirection direction, string connector)
 		{
 			Type type = null;
 
@@ -106,7 +105,7 @@ namespace Galdezo.Server.BLL
 					if(constructor != null)
 					{
 						// Create instance.
-						return (Server.Connector.Connector)constructor.Invoke(null);
+						return (Galdezo.Server.Connector.Connector)constructor.Invoke(null);
 					}
 				}
 				catch(TargetInvocationException e)

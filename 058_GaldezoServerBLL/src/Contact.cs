@@ -13,7 +13,7 @@ namespace Galdezo.Server.BLL
 	{
 		private readonly User user;
 		private readonly IdentitySource.Scope source;
-		private readonly Server.BLL.ContactPhoto photo;
+		private readonly Galdezo.Server.BLL.ContactPhoto photo;
 
 		[RestProperty]
 		public override string ID

@@ -5,7 +5,6 @@ using Galdezo.Server.Config;
 using Galdezo.Logger;
 using Galdezo.DAL;
 using System.IO;
-using Galdezo.Server.BLL.Exceptions;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
 

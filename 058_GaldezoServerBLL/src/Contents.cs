@@ -308,7 +308,7 @@ namespace Galdezo.Server.BLL {
 			DAL.Contents.Clean();
 		}
 
-		[RestOperation(Type = RestOperationKind.Read, Format = RestOutputFormat.Native)]
+		[RestOperation(Type = RestOperationKind.Function, Format = RestOutputFormat.Raw)]
 		public ActionContent GetAction(RestRequestContext request, Guid id) {			
 			return (Entities.Get<Action>(EnvironmentContext.Current.Elevated, id, CacheBehavior.Default, CacheAccess.Read)?.ToContent(request));
 		}

@@ -85,7 +85,7 @@ namespace Galdezo.Server.BLL
 		/// <summary>
 		/// Script, a string representing the DSL script used to filter on
 		/// </summary>
-		[RestProperty(Access = RestPropertyAccessFlags.Out)]
+		[RestProperty(Access = RestPropertyAccessFlags.Read)]
 		public virtual string Script
 		{
 			get => script.GetValue();
@@ -146,7 +146,7 @@ namespace Galdezo.Server.BLL
 				throw new RestAccessDeniedException();
 			try
 			{
-				Server.DAL.Contexts.Remove(ID);
+				Galdezo.Server.DAL.Contexts.Remove(ID);
 			}
 			catch (DalException e)
 			{
@@ -214,7 +214,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="forwarded">Forwarded address of the session</param>
 		/// <param name="flags">Filter flags</param>
 		/// <returns>Boolean indicating wether the session matches the context's filter</returns>
-		[RestOperation(Type = RestOperationKind.Get)]
+		[RestOperation(Type = RestOperationKind.Function)]
 		public bool Match(User user = null, Device device = null, string source = null, string forwarded = null, RestFilterFlags flags = RestFilterFlags.Default)
 		{
 			var zone = Parent as Zone;

@@ -1,15 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using Galdezo.Functional;
 using Galdezo.Json;
-using Galdezo.Linq;
 using Galdezo.Logger;
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 using Galdezo.Server.Config;
 using Galdezo.Template;
-using Galdezo.XML;
 
 namespace Galdezo.Server.BLL {
 	/// <summary>

@@ -8,7 +8,7 @@ namespace Galdezo.Server.BLL
 	{
 		private readonly ScriptValue<EnvironmentContext> scriptValue;
 
-		[RestProperty( Required = true, Nullable = false, Access = RestPropertyAccessFlags.ReadWrite )]
+		[RestProperty( Required = true, Nullable = false, Access = RestPropertyAccessFlags.Default )]
 		public override string Script
 		{
 			get

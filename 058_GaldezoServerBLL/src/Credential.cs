@@ -7,8 +7,8 @@ namespace Galdezo.Server.BLL {
     using Galdezo.Rest;
     using Galdezo.Server.DAL;
 
-    using System;
-    using System.Collections.Generic;
+    using global::System;
+    using global::System.Collections.Generic;
 
     public class Credential : Entity<Guid, LQ>, IEntity, IEntityName {
 
@@ -79,7 +79,7 @@ namespace Galdezo.Server.BLL {
             }
         }
 
-        [RestOperation( Type = RestOperationKind.Collection )]
+        [RestOperation( Type = RestOperationKind.Function )]
         public IEnumerable<EntityDependency> GetDependents() {
             return Dependents( CacheBehavior.Valid );
         }

@@ -7,7 +7,7 @@ namespace Galdezo.Server.BLL {
     using Galdezo.Rest;
     using Galdezo.Server.DAL;
 
-    using System;
+    using global::System;
 
     public class CredentialTemplate : Credential {
 

@@ -8,11 +8,11 @@ namespace Galdezo.Server.BLL {
     using Galdezo.Rest;
     using Galdezo.Server.DAL;
 
-    using System;
-    using System.Collections.Generic;
-    using System.Linq;
-    using System.Linq.Expressions;
-    using System.Reflection;
+    using global::System;
+    using global::System.Collections.Generic;
+    using global::System.Linq;
+    using global::System.Linq.Expressions;
+    using global::System.Reflection;
 
     public class Credentials : EntitySet<Guid, Credential> {
 

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Threading;
 using Galdezo.DAL;
-using Galdezo.Server.BLL.Config;
 using Galdezo.Server.Config;
 using Galdezo.Server.DAL;
 using Galdezo.Cache;
@@ -10,7 +9,6 @@ using Galdezo.AzureStorage;
 using Galdezo.Logger;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
-using Galdezo.Common.Cryptography;
 using Galdezo.Json;
 using Galdezo.Rest;
 using Galdezo.Rest.Model;
@@ -141,7 +139,7 @@ namespace Galdezo.Server.BLL
             if (storage == null)
             {
                 LogManager.Write(LogLevel.Info, "Database::InitializeStorage [System Disk Storage Enabled]");
-                storage = new SystemStorage();
+                storage = new LocalStorage();
             }
 
             // Direct Storage Access

@@ -21,7 +21,7 @@ namespace Galdezo.Server.BLL
 			get { return this.action.ID; }
 		}
 
-		[RestProperty(Access = RestPropertyAccessFlags.ReadOnly | RestPropertyAccessFlags.WriteOnly)]
+		[RestProperty(Access = RestPropertyAccessFlags.Default)]
 		public DeploymentActionType Type
 		{
 			get { return DeploymentActionType.Package; }
@@ -40,7 +40,7 @@ namespace Galdezo.Server.BLL
 			}
 		}
 
-		[RestProperty(Required = true, Nullable = false, Access = RestPropertyAccessFlags.ReadOnly | RestPropertyAccessFlags.WriteOnly)]
+		[RestProperty(Required = true, Nullable = false, Access = RestPropertyAccessFlags.Default)]
 		public Package Package
 		{
 			get
@@ -200,7 +200,7 @@ namespace Galdezo.Server.BLL
 			}
 		}
 
-		[RestOperation(Type = RestOperationKind.Synchronous)]
+		[RestOperation(Type = RestOperationKind.Action)]
 		public void Move(RestRequestContext request, Int32 position)
 		{
 			EnvironmentContext context = request.Session as EnvironmentContext;

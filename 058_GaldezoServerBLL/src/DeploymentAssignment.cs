@@ -12,7 +12,7 @@ namespace Galdezo.Server.BLL
 
         private Deployment parent;
 
-        [RestProperty(Required=true, Nullable=false, Access = RestPropertyAccessFlags.Read | RestPropertyAccessFlags.Write)]
+        [RestProperty(Required=true, Nullable=false, Access = RestPropertyAccessFlags.Default)]
         public Identity Identity
         {
             get { return dal.Identity; }

@@ -6,16 +6,16 @@ namespace Galdezo.Server.BLL
 {
 	public class DeploymentItem
 	{
-		private Server.BLL.Deployment deployment;
-		private Server.BLL.Package package;
+		private Galdezo.Server.BLL.Deployment deployment;
+		private Galdezo.Server.BLL.Package package;
 
-		public Server.BLL.Deployment Deployment
+		public Galdezo.Server.BLL.Deployment Deployment
 		{
 			get { return this.deployment; }
 			internal set { this.deployment = value; }
 		}
 
-		public Server.BLL.Package Package
+		public Galdezo.Server.BLL.Package Package
 		{
 			get { return this.package; }
 			internal set { this.package = value; }

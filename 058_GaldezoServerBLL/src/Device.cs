@@ -1,12 +1,11 @@
 namespace Galdezo.Server.BLL {
-	using System;
-	using System.Collections.Generic;
+	using global::System;
+	using global::System.Collections.Generic;
 	using Galdezo;
 	using Galdezo.Cache;
 	using Galdezo.DAL;
 	using Galdezo.Rest;
 	using Galdezo.Rest.Annotations;
-	using Galdezo.Rest.Service;
 	using Galdezo.Server.DAL;
 	using Galdezo.Server.BLL.TaskHandlers;
 	using DB = Galdezo.Server.DAL;

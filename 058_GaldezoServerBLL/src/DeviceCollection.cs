@@ -52,7 +52,7 @@ namespace Galdezo.Server.BLL {
     }
 
     [Galdezo.Rest.RestOperation( Type = Galdezo.Rest.RestOperationKind.Action )]
-    public System.Threading.Tasks.Task Wake( Galdezo.Rest.RestRequestContext request ) {
+    public global::System.Threading.Tasks.Task Wake( Galdezo.Rest.RestRequestContext request ) {
       var context = request.Session as EnvironmentContext;
 
       if( !Authorized( context, "wake" ) )

@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL
         /// <summary>
         /// The universal device collection of this zone.
         /// </summary>
-        private readonly Server.DAL.DeviceCollection universalDeviceCollection;
+        private readonly Galdezo.Server.DAL.DeviceCollection universalDeviceCollection;
 
         /// <inheritdoc />
         /// <summary>
@@ -32,13 +32,13 @@ namespace Galdezo.Server.BLL
         /// <summary>
         /// The device collections cache for the universal device collection.
         /// </summary>
-        private readonly EntityCache<Guid, Server.DAL.DeviceCollection, DeviceCollection> deviceCollections = new EntityCache<Guid, Server.DAL.DeviceCollection, DeviceCollection>(14400, 4);
+        private readonly EntityCache<Guid, Galdezo.Server.DAL.DeviceCollection, DeviceCollection> deviceCollections = new EntityCache<Guid, Galdezo.Server.DAL.DeviceCollection, DeviceCollection>(14400, 4);
 
 
         /// <summary>
         /// The cache for the device collections.
         /// </summary>
-        private static readonly EntityCache<Guid, Server.DAL.DeviceCollection, DeviceCollection> cache = new EntityCache<Guid, Server.DAL.DeviceCollection, DeviceCollection>(14400, 256);
+        private static readonly EntityCache<Guid, Galdezo.Server.DAL.DeviceCollection, DeviceCollection> cache = new EntityCache<Guid, Galdezo.Server.DAL.DeviceCollection, DeviceCollection>(14400, 256);
 
         /// <summary>
         /// The ID of the universal device collection.
@@ -55,7 +55,7 @@ namespace Galdezo.Server.BLL
         private DeviceCollections(Guid zone)
         {
             this.zone = zone;
-            universalDeviceCollection = new Server.DAL.DeviceCollection(UniversalDeviceCollection)
+            universalDeviceCollection = new Galdezo.Server.DAL.DeviceCollection(UniversalDeviceCollection)
             {
                 Name = "Universal Device Collection",
                 Parent = zone
@@ -95,7 +95,7 @@ namespace Galdezo.Server.BLL
         /// <exception cref="RestAccessDeniedException">The specified user is not allowed to access the device collection.</exception>
         internal static DeviceCollection GetAny(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
         {
-            var owner = cache.Get(Server.DAL.DeviceCollections.Get(id, behavior, access));
+            var owner = cache.Get(Galdezo.Server.DAL.DeviceCollections.Get(id, behavior, access));
             if (owner == null) return null;
             if (!owner.Authorized(context, "Admin.Read")) throw new RestAccessDeniedException();
             return owner;
@@ -114,7 +114,7 @@ namespace Galdezo.Server.BLL
             DeviceCollection group;
             if (id.Equals(universalDeviceCollection.ID))
                 group = deviceCollections.Get(universalDeviceCollection);
-            else group = cache.Get(Server.DAL.DeviceCollections.Get(id, behavior, access));
+            else group = cache.Get(Galdezo.Server.DAL.DeviceCollections.Get(id, behavior, access));
             if (group == null || !group.Parent.Equals(zone)) return null;
             if (!group.Authorized(context, "Admin.Read")) throw new RestAccessDeniedException();
             return group;
@@ -147,7 +147,7 @@ namespace Galdezo.Server.BLL
             DeviceCollection group;
             if (name.Equals(universalDeviceCollection.Name, StringComparison.OrdinalIgnoreCase))
                 group = deviceCollections.Get(universalDeviceCollection);
-            else group = cache.Get(Server.DAL.DeviceCollections.Get(zone, name, behavior, access));
+            else group = cache.Get(Galdezo.Server.DAL.DeviceCollections.Get(zone, name, behavior, access));
             if (group == null) return null;
             if (!group.Authorized(context, "Admin.Read")) throw new RestAccessDeniedException();
             return group;
@@ -163,7 +163,7 @@ namespace Galdezo.Server.BLL
         /// <returns>Enumerable object providing access to the device collections.</returns>
         public override IEnumerable<DeviceCollection> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
-            var collection = Server.DAL.DeviceCollections.List(zone, behavior, access);
+            var collection = Galdezo.Server.DAL.DeviceCollections.List(zone, behavior, access);
             foreach (var collect in Authorized(context, "Admin.Read", cache.List(collection)))
                 yield return collect;
             var result = deviceCollections.Get(universalDeviceCollection);
@@ -197,7 +197,7 @@ namespace Galdezo.Server.BLL
         /// <returns>Enumerable collection containing the device ids for all devices which are a member of this group.</returns>
         public static IEnumerable<Guid> Resolve(Guid id, CacheBehavior behavior = CacheBehavior.Default)
         {
-            foreach (var dev in Server.DAL.DeviceCollectionMembers.Resolve(id, behavior)) yield return dev;
+            foreach (var dev in Galdezo.Server.DAL.DeviceCollectionMembers.Resolve(id, behavior)) yield return dev;
             yield return UniversalDeviceCollection;
         }
     }

@@ -176,7 +176,7 @@ namespace Galdezo.Server.BLL
             return bllSession;
         }
 
-        public override System.Collections.Generic.IEnumerable<DeviceSession> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
+        public override global::System.Collections.Generic.IEnumerable<DeviceSession> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             foreach (var x in Authorized(context, "list", cache.List(global::Galdezo.Server.DAL.DeviceSessions.List(device, behavior, access))))
             {
@@ -184,7 +184,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        internal static System.Collections.Generic.IEnumerable<DeviceSession> LoggedOn(EnvironmentContext context, Guid user, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
+        internal static global::System.Collections.Generic.IEnumerable<DeviceSession> LoggedOn(EnvironmentContext context, Guid user, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             foreach (var x in cache.List(global::Galdezo.Server.DAL.DeviceSessions.LoggedOn(user, behavior, access)))
             {

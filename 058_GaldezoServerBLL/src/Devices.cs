@@ -46,7 +46,7 @@ namespace Galdezo.Server.BLL
             return base.IsAuthorized(environment, action);
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task Wake(RestRequestContext request, Guid[] devices)
         {
             EnvironmentContext environment = request.Session as EnvironmentContext;

@@ -24,7 +24,7 @@ namespace Galdezo.Server.BLL
 
     public class EntityAttribute : Entity<string, Galdezo.Server.DAL.EntityAttribute>, IEntity
     {
-        [RestProperty(Required = true, Access = RestPropertyAccessFlags.Read | RestPropertyAccessFlags.Write, Nullable = false)]
+        [RestProperty(Required = true, Access = RestPropertyAccessFlags.Default, Nullable = false)]
         public new string ID
         {
             get => data.ID;

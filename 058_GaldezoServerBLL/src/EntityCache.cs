@@ -6,10 +6,10 @@ namespace Galdezo.Server.BLL {
     using Galdezo.Common;
     using Galdezo.DAL;
 
-    using System;
-    using System.Collections.Generic;
-    using System.Reflection;
-    using System.Threading;
+    using global::System;
+    using global::System.Collections.Generic;
+    using global::System.Reflection;
+    using global::System.Threading;
 
     public class EntityCache<TID, TDataObject, TEntity> : CacheBase where TDataObject : DataObject<TID> where TEntity : Entity<TID, TDataObject> {
 

@@ -5,8 +5,6 @@ using System.Linq;
 using Galdezo.Cache;
 using Galdezo.Rest;
 using Galdezo.Rest.Annotations;
-using Galdezo.Server.DAL.Entities;
-using Galdezo.Server.DAL.Policies;
 
 namespace Galdezo.Server.BLL {
     /// <summary>

@@ -58,7 +58,7 @@ namespace Galdezo.Server.BLL
             return base.IsAuthorized(environment, action);
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public EntityInsightMetric GetMetric(TimeSpan range, int sampleInterval = 1, MetricAggregation aggregation = MetricAggregation.Sum)
         {
             var counter = metric as MetricCounter;

@@ -119,7 +119,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<EntityInsightMetric> GetMetrics(RestRequestContext request, string[] metrics, TimeSpan range, int sampleInterval = 1, MetricAggregation aggregation = MetricAggregation.Sum)
         {
             var context = request.Session as EnvironmentContext;

@@ -71,7 +71,7 @@ namespace Galdezo.Server.BLL
                 parents.Add(entity_id);
             }
 
-            var data = Server.DAL.EntityPolicies.Get(parents, id, behavior, access);
+            var data = Galdezo.Server.DAL.EntityPolicies.Get(parents, id, behavior, access);
 
             if (data == null)
             {
@@ -92,7 +92,7 @@ namespace Galdezo.Server.BLL
         {
             var directory_scope = inherited ? this.directoryScope : new HashSet<Guid>(new[] { entity_id });
 
-            var entities = Server.DAL.EntityPolicies.List(directory_scope, behavior, access);
+            var entities = Galdezo.Server.DAL.EntityPolicies.List(directory_scope, behavior, access);
 
             foreach (var entity in Authorized(context, Common.AccessType.Read, this.cache.List(entities)))
             {
@@ -107,7 +107,7 @@ namespace Galdezo.Server.BLL
 
         public IEnumerable<EntityPermissionUsage> Usage(Policy policy, CacheBehavior behavior)
         {
-            var entities = Server.DAL.EntityPolicies.List(this.directoryScope, behavior, CacheAccess.Read);
+            var entities = Galdezo.Server.DAL.EntityPolicies.List(this.directoryScope, behavior, CacheAccess.Read);
 
             foreach (var entity in this.cache.List(entities))
             {
@@ -122,7 +122,7 @@ namespace Galdezo.Server.BLL
         {
             if (!context.Policies.TryGetValue(entity_id, out var effective))
             {
-                var rs = Server.DAL.EntityPolicies.Resolve(entity_id, context.Identities, behavior);
+                var rs = Galdezo.Server.DAL.EntityPolicies.Resolve(entity_id, context.Identities, behavior);
                 var policies = Policies.List(rs, behavior, CacheAccess.Read);
 
                 effective = policies.ToList();

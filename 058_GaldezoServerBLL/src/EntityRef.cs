@@ -2,7 +2,6 @@ using System;
 using Galdezo.Cache;
 using Galdezo.Rest;
 using Galdezo.Server.DAL;
-using Galdezo.Server.DAL.Entities;
 
 namespace Galdezo.Server.BLL {
     [RestResource]

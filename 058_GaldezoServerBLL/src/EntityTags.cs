@@ -69,7 +69,7 @@ namespace Galdezo.Server.BLL {
 			return Parent.Find<Zone>().Tags.VerifyRead(context, Dal.EntityTags.List(guid, behavior), behavior, access);
 		}
 
-		[RestOperation(Type = RestOperationKind.Collection)]
+		[RestOperation(Type = RestOperationKind.Function)]
 		public IEnumerable<Tag> GetAssignable() {
 			var assigned = new HashSet<Guid>(Dal.EntityTags.List(guid, CacheBehavior.Valid));
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Galdezo.Cache;
 using Galdezo.DAL;
 using Galdezo.Rest;
-using Galdezo.Rest.Service;
 using Jwt = Galdezo.Jwt;
 
 namespace Galdezo.Server.BLL

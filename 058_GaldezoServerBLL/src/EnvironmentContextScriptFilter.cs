@@ -1,4 +1,3 @@
-using Database.Model;
 using Galdezo.Rest;
 using System;
 using System.Collections.Generic;
@@ -349,7 +348,7 @@ namespace Galdezo.Server.BLL {
         /// <param name="data"> Environment context. </param>
         /// <returns> TRUE if the environment context satisfies the filter. </returns>
         public override bool Match(EnvironmentContext data) {
-            return base.Match((data as EnvironmentContextToken)?.ToEntry() ?? Database.Model.ToEntry(data), RestFilterFlags.None);
+            return base.Match((data as EnvironmentContextToken)?.ToEntry() ?? Database.Model.ToEntry(data), RestFilterFlags.Default);
         }
         #endregion
 
@@ -363,8 +362,8 @@ namespace Galdezo.Server.BLL {
         /// <param name="source"> IP address. </param>
         /// <param name="forwarded"> Forwarded IP address. </param>
         /// <returns> TRUE if the request satisfies the filter. </returns>
-        [RestOperation(Type = RestOperationKind.Local)]
-        public bool Match(Zone zone, User user = null, Device device = null, string source = null, string forwarded = null, RestFilterFlags flags = RestFilterFlags.None) {
+        [RestOperation(Type = RestOperationKind.Function)]
+        public bool Match(Zone zone, User user = null, Device device = null, string source = null, string forwarded = null, RestFilterFlags flags = RestFilterFlags.Default) {
             IPAddress address = (source == null) ? device?.Network?.IP : IPAddress.Parse(source);
             EnvironmentContextToken token = EnvironmentContextToken.Create(zone, user, device, address, (forwarded == null) ? null : IPAddress.Parse(forwarded), null, null, null);
             return base.Match(token.ToEntry(), flags);

@@ -7,7 +7,6 @@ using Galdezo.DAL;
 using Galdezo.Cache;
 using Galdezo.WebServer;
 using Galdezo.Rest;
-using Galdezo.Rest.Service;
 
 namespace Galdezo.Server.BLL
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Galdezo.API;
 using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Json;
@@ -17,7 +16,7 @@ namespace Galdezo.Server.BLL
 
         protected internal override AuthorizationType Authorization => AuthorizationType.Parent;
 
-        [RestProperty(Required = true, Nullable = false, Access = RestPropertyAccessFlags.Admin | RestPropertyAccessFlags.Create)]
+        [RestProperty(Required = true, Nullable = false, Access = RestPropertyAccessFlags.Read | RestPropertyAccessFlags.Create)]
         public String Type
         {
             get => data.Type;

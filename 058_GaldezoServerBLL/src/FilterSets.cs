@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Galdezo.API;
 using Galdezo.DAL;
 using Galdezo.Rest;
 using DFilterSets = Galdezo.Server.DAL.FilterSets;

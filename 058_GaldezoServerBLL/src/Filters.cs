@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Galdezo.API;
 using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.DAL;

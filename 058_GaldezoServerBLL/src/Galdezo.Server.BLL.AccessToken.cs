@@ -7,8 +7,8 @@ namespace Galdezo.Server.BLL
 {
   using Galdezo.Jwt;
   using Galdezo.Rest;
-  using System.Collections;
-  using System.Globalization;
+  using global::System.Collections;
+  using global::System.Globalization;
 
   [JsonObject]
   public class AccessTokenPermission

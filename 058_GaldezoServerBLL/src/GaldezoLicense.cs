@@ -732,11 +732,11 @@ namespace Galdezo.Server.BLL {
 
             var requestType = (weakType as RestEntry).NativeType;
 
-            return this.Match(request, RestFilterFlags.None, $"{verb}.{requestType}");
+            return this.Match(request, RestFilterFlags.Default, $"{verb}.{requestType}");
         }
 
         internal bool OnAuthorization(RestCustomEntry request, string requestTypeId) {
-            return this.Match(request, RestFilterFlags.None, requestTypeId);
+            return this.Match(request, RestFilterFlags.Default, requestTypeId);
         }
 
         internal bool Test(RestCustomEntry request) {

@@ -5,14 +5,11 @@ using Database = Galdezo.Server.DAL.Database;
 using Tenant = Galdezo.Server.DAL.Tenant;
 using Galdezo.DAL;
 using Galdezo.Json.Rpc;
-using Galdezo.OAuth2.Common;
 using Galdezo.Rest;
-using Galdezo.Rest.Service;
-using Galdezo.WebServer.WebApplication;
 
 namespace Galdezo.Server.BLL
 {
-    [RestResource(Type = RestResourceType.Report)]
+    [RestResource(Type = RestResourceType.Complex)]
     public class GaldezoLicenseReport
     {
         [RestProperty]
@@ -38,7 +35,7 @@ namespace Galdezo.Server.BLL
 
         }
     }
-    [RestResource(Type = RestResourceType.Report)]
+    [RestResource(Type = RestResourceType.Complex)]
     public class GaldezoLicenseReportPermission
     {
         [RestProperty]

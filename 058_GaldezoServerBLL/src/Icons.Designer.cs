@@ -46,14 +46,14 @@ namespace Galdezo.Server.BLL {
             }
         }
         
-        internal static System.Drawing.Bitmap GaldeZo {
+        internal static global::System.Drawing.Bitmap GaldeZo {
             get {
                 object obj = ResourceManager.GetObject("GaldeZo", resourceCulture);
                 return ((System.Drawing.Bitmap)(obj));
             }
         }
         
-        internal static System.Drawing.Bitmap GaldeZo__HQ {
+        internal static global::System.Drawing.Bitmap GaldeZo__HQ {
             get {
                 object obj = ResourceManager.GetObject("GaldeZo-HQ", resourceCulture);
                 return ((System.Drawing.Bitmap)(obj));

@@ -33,7 +33,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Collection)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public virtual IEnumerable<EffectivePackage> GetEffectivePackages(RestRequestContext request)
         {
             return GetEffectivePackages(request.Session as EnvironmentContext, new[] { ID }, CacheBehavior.Valid);
@@ -54,7 +54,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Collection)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public virtual IEnumerable<EffectiveDeployment> GetEffectiveDeployments(RestRequestContext request)
         {
             return GetEffectiveDeployments(request.Session as EnvironmentContext, new[] { ID }, CacheBehavior.Valid);

@@ -26,7 +26,7 @@ namespace Galdezo.Server.BLL
 		public String Description
 		{ get => data.Description; set => data.Description = value; }
 		
-		[ RestProperty( Access = RestPropertyAccessFlags.ReadOnly ) ]
+		[ RestProperty( Access = RestPropertyAccessFlags.Read ) ]
 		public virtual string RelativeBaseUrl => "~/wellknown/oauth2/" + ID.ToString() + "/";
 
 		[ RestProperty ]

@@ -15,7 +15,7 @@ using Galdezo.Server.Config;
 
 namespace Galdezo.Server.BLL
 {
-    public class IdentitySource : Entity<Guid, Server.DAL.IdentitySource>
+    public class IdentitySource : Entity<Guid, Galdezo.Server.DAL.IdentitySource>
     {
         private readonly IdentitySource.SynchronizerContext synchronizer;
         private readonly ContactSynchronizer contactSynchronizer;
@@ -238,7 +238,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        protected internal IdentitySource(Server.DAL.IdentitySource data) : base(data)
+        protected internal IdentitySource(Galdezo.Server.DAL.IdentitySource data) : base(data)
         {
             this.synchronizer = SynchronizerContext.Instance(data.ID, data.Parent);
             this.contactSynchronizer = ContactSynchronizer.Instance(data.ID, data.Parent);
@@ -505,7 +505,7 @@ namespace Galdezo.Server.BLL
             return null;
         }
 
-        [RestOperation(Type = RestOperationKind.Custom)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task Synchronize(RestRequestContext request)
         {
             return TaskHandlers.IdentitySourceSync.Schedule(request.Session as EnvironmentContext, this);

@@ -373,7 +373,7 @@ namespace Galdezo.Server.BLL
     #endregion
 
     #region OAuth2
-    [RestOperation(Type = RestOperationKind.Default)]
+    [RestOperation(Type = RestOperationKind.Function)]
     public OAuth2Metadata GetOAuth2Metadata(string url)
     {
       return OAuth2Metadata.CreateFromUrl(url);

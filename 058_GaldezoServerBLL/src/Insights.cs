@@ -1,12 +1,8 @@
 using Galdezo.Common;
-using Galdezo.Common.Data.Json;
 using Galdezo.DAL;
 using Galdezo.Logger;
 using Galdezo.Rest;
 using Galdezo.Server.DAL;
-using Galdezo.Server.DAL.Messaging;
-using Galdezo.Server.DAL.Primary;
-using Galdezo.Server.DAL.Tracking;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,7 +4,7 @@ using Galdezo.Server.DAL;
 
 namespace Galdezo.Server.BLL
 {
-    internal class InternalEntity : Entity<Guid, Server.DAL.Entity>
+    internal class InternalEntity : Entity<Guid, Galdezo.Server.DAL.Entity>
     {
         internal EntityType Type {  get { return (EntityType)data.Type; } }
 
@@ -13,7 +13,7 @@ namespace Galdezo.Server.BLL
             get { return null; }
         }
 
-        internal InternalEntity(Server.DAL.Entity data) :
+        internal InternalEntity(Galdezo.Server.DAL.Entity data) :
             base(data)
         {
         }

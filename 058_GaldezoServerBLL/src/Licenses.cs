@@ -1,9 +1,9 @@
 namespace Galdezo.Server.BLL
 {
-    using System;
-    using System.Collections.Generic;
+    using global::System;
+    using global::System.Collections.Generic;
     using Galdezo.Common;
-    using DAL = Server.DAL;
+    using DAL = Galdezo.Server.DAL;
 
     public class Licenses : EntitySet<Guid, License>
     {

@@ -1,10 +1,10 @@
 namespace Galdezo.Server.BLL
 {
-    using System;
-    using System.Net.Mail;
-    using System.Text;
+    using global::System;
+    using global::System.Net.Mail;
+    using global::System.Text;
     using Rest;
-    using DAL = Server.DAL;
+    using DAL = Galdezo.Server.DAL;
 
     public class MailServer : Entity<Guid, DAL.MailServer>, IEntity, IEntityName
     {
@@ -99,7 +99,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Execute)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task Test(RestRequestContext request, string to) => TaskHandlers.TestMailServer.Execute(request.Session as EnvironmentContext, Parent as Zone, data.Server, data.Port, data.Secure, data.From, data.Username, data.Password, to);
         #endregion
 

@@ -42,7 +42,7 @@ namespace Galdezo.Server.BLL
 		[ RestProperty ]
 		public bool Builtin => data.Builtin;
 
-		[ RestProperty( Nullable= false, Required = true, Access=RestPropertyAccessFlags.Add|RestPropertyAccessFlags.Modify ) ]
+		[ RestProperty( Nullable= false, Required = true, Access=RestPropertyAccessFlags.Default ) ]
 		public string Type { get { return data.Type; } set { data.Type = value; } }
 
 		[ RestProperty ]

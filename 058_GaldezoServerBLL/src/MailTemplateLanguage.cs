@@ -11,7 +11,7 @@ namespace Galdezo.Server.BLL
 		private readonly object      templaterLock = new object();
 		
 		[ JsonProperty ]
-		[ RestProperty( Nullable=false, Required=true, Access=RestPropertyAccessFlags.Add|RestPropertyAccessFlags.Modify ) ]
+		[ RestProperty( Nullable=false, Required=true, Access=RestPropertyAccessFlags.Default ) ]
 		public string ID { get => id; set => id = value; }
 
 		private string subject;

@@ -1,6 +1,5 @@
 using Galdezo.DAL;
 using Galdezo.Rest;
-using Galdezo.Server.DAL.Messaging;
 using System;
 using BootstrapCache = Galdezo.DAL.BootstrapCache;
 using CacheBehavior = Galdezo.Cache.CacheBehavior;

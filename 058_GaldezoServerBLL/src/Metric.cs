@@ -1,7 +1,6 @@
 using Galdezo.Common;
 using Galdezo.Rest;
 using Galdezo.Server.DAL;
-using Galdezo.Server.DAL.Tracking;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,7 +39,7 @@ namespace Galdezo.Server.BLL
             this.End = timestamp;
             this.Value = value;
         }
-        internal MetricDataPoint(Server.DAL.Insights.InsightsDataPoint point) : this(point.End, point.Value)
+        internal MetricDataPoint(Galdezo.Server.DAL.Insights.InsightsDataPoint point) : this(point.End, point.Value)
         {
         }
     }
@@ -86,7 +85,7 @@ namespace Galdezo.Server.BLL
         }
         public double Aggregate(MetricAggregation aggregation, DateTime start, DateTime end)
         {
-            return Server.DAL.Insights.Aggregate(data, aggregation, start, end);
+            return Galdezo.Server.DAL.Insights.Aggregate(data, aggregation, start, end);
         }
         public IEnumerable<MetricDataPoint> Range(TimeSpan range, int sampleInterval, MetricAggregation aggregation)
         {
@@ -94,7 +93,7 @@ namespace Galdezo.Server.BLL
         }
         public IEnumerable<MetricDataPoint> Range(DateTime start, DateTime end, int sampleInterval, MetricAggregation aggregation)
         {
-            foreach (var point in Server.DAL.Insights.Range(data, start, end, sampleInterval, aggregation))
+            foreach (var point in Galdezo.Server.DAL.Insights.Range(data, start, end, sampleInterval, aggregation))
                 yield return new MetricDataPoint(point);
         }
         #endregion

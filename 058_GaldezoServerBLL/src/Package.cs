@@ -392,7 +392,7 @@ namespace Galdezo.Server.BLL
 		/// Determine list of all entities that depend on this entity
 		/// </summary>
 		/// <returns></returns>
-		[RestOperation(Type = RestOperationKind.List)]
+		[RestOperation(Type = RestOperationKind.Function)]
 		public IEnumerable<EntityDependency> GetDependents()
 		{
 			return EntityAttributes.Dependents(this, CacheBehavior.Default);
@@ -402,7 +402,7 @@ namespace Galdezo.Server.BLL
 		/// Determine list of all dependencies of the package
 		/// </summary>
 		/// <returns></returns>
-		[RestOperation(Type = RestOperationKind.List)]
+		[RestOperation(Type = RestOperationKind.Function)]
 		public IEnumerable<EntityDependency> GetDependencies()
 		{
 			using (new EnvironmentScope(EnvironmentContext.System))

@@ -68,7 +68,7 @@ namespace Galdezo.Server.BLL
 
 
         /// <summary>Gets or sets the identity.</summary>
-        [RestProperty(Required = true, Nullable = false, Access = RestPropertyAccessFlags.Read | RestPropertyAccessFlags.Write)]
+        [RestProperty(Required = true, Nullable = false, Access = RestPropertyAccessFlags.Default)]
         public Identity Identity
         {
             get

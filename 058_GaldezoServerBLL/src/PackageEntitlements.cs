@@ -2,7 +2,6 @@ using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.Json;
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 using Galdezo.Server.Connector;
 using Galdezo.Server.DAL;
 using Galdezo.Template;
@@ -58,7 +57,7 @@ namespace Galdezo.Server.BLL
 			return entity;
 		}
 
-		[RestOperation(Type = RestOperationKind.PUT)]
+		[RestOperation(Type = RestOperationKind.Action)]
 		public void Set(RestRequestContext request, Entitlement[] entitlements)
 		{
 			var context = request.Session as EnvironmentContext;

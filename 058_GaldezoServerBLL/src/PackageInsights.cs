@@ -1,7 +1,5 @@
 using Galdezo.Rest;
 using Galdezo.Server.DAL;
-using Galdezo.Server.DAL.Messaging;
-using Galdezo.Server.DAL.Tracking;
 using System;
 
 namespace Galdezo.Server.BLL

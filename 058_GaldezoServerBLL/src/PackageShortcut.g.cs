@@ -10,7 +10,7 @@ using Galdezo.Common;
 namespace Galdezo.Server.BLL
 {
 	#region Entities
-	using Server.DAL;
+	using Galdezo.Server.DAL;
 
 	#pragma warning disable 1591
 	#pragma warning disable 0612
@@ -25,7 +25,7 @@ namespace Galdezo.Server.BLL
 		private string xmlFile;
 		#endregion
 		#region Properties
-		[RestProperty(Required=true, Access=RestPropertyAccessFlags.ReadWrite | RestPropertyAccessFlags.List, Nullable=false)]
+		[RestProperty(Required=true, Access=RestPropertyAccessFlags.Default, Nullable=false)]
 		public string ID
 		{
 			get { return this.id; }
@@ -104,7 +104,7 @@ namespace Galdezo.Server.BLL
 		}
 		#endregion
 
-		public PackageShortcut() : base(new EntityAttribute(new Server.DAL.EntityAttribute() { System = true }))
+		public PackageShortcut() : base(new EntityAttribute(new Galdezo.Server.DAL.EntityAttribute() { System = true }))
 		{
 		}
 

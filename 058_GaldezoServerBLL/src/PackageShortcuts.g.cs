@@ -9,7 +9,7 @@ using Galdezo.Common;
 namespace Galdezo.Server.BLL
 {
 	#region Entities
-	using Server.DAL;
+	using Galdezo.Server.DAL;
 
 	#pragma warning disable 1591
 	#pragma warning disable 0612
@@ -58,8 +58,8 @@ namespace Galdezo.Server.BLL
 
 		private EntityAttribute EmptyAttribute(CacheAccess access)
 		{
-			var values = new Server.DAL.EntityAttribute(PackageShortcut.IDPrefix + "<empty>") {Link = null, System = true, Parent = this.parentID, Type = 0};
-			return new EntityAttribute(values.InstanceSelf<Server.DAL.EntityAttribute>(access));
+			var values = new Galdezo.Server.DAL.EntityAttribute(PackageShortcut.IDPrefix + "<empty>") {Link = null, System = true, Parent = this.parentID, Type = 0};
+			return new EntityAttribute(values.InstanceSelf<Galdezo.Server.DAL.EntityAttribute>(access));
 		}
 
 		public override PackageShortcut Get(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = default(CacheAccess))

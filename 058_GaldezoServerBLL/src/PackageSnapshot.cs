@@ -1,18 +1,16 @@
 using Galdezo.Cache;
 using Galdezo.Rest;
 using Galdezo.Server.BLL;
-using Galdezo.Server.Common;
 using Galdezo.Server.Connector;
 using Galdezo.Server.DAL;
 using Galdezo.DAL;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Galdezo.Rest.MetaData;
 
 namespace Galdezo.Server.BLL
 {
-    public class PackageSnapshot : Entity<Guid, Server.DAL.PackageSnapshot>, IEntity, IRestEntity, IEntityName
+    public class PackageSnapshot : Entity<Guid, Galdezo.Server.DAL.PackageSnapshot>, IEntity, IRestEntity, IEntityName
     {
         protected internal override AuthorizationType Authorization
         {
@@ -172,7 +170,7 @@ namespace Galdezo.Server.BLL
 
         #region Constructors
 
-        public PackageSnapshot() : base(new Server.DAL.PackageSnapshot
+        public PackageSnapshot() : base(new Galdezo.Server.DAL.PackageSnapshot
             {
                 // Set type since default (0) will be a project
                 Type = (byte) PackageSnapshotType.Backup
@@ -180,7 +178,7 @@ namespace Galdezo.Server.BLL
         {
         }
 
-        internal PackageSnapshot(Server.DAL.PackageSnapshot packageSnapshot) : base(packageSnapshot)
+        internal PackageSnapshot(Galdezo.Server.DAL.PackageSnapshot packageSnapshot) : base(packageSnapshot)
         {
         }
 
@@ -289,7 +287,7 @@ namespace Galdezo.Server.BLL
         /// </summary>
         /// <param name="enabled">Ignore disabled actions during detection</param>
         /// <returns>Stream of packages</returns>
-        [RestOperation(Type = RestOperationKind.Collection)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<Package> GetPackageDependencies(bool enabled = false)
         {
             return GetPackageDependencies(enabled, CacheBehavior.Fresh);
@@ -389,7 +387,7 @@ namespace Galdezo.Server.BLL
         /// </summary>
         /// <param name="enabled">Ignore disabled actions during detection</param>
         /// <returns>List of dependencies</returns>
-        [RestOperation(Type = RestOperationKind.Collection)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<EntityDependency> GetDependencies(bool enabled = false)
         {
             return GetDependencies(enabled, CacheBehavior.Fresh);
@@ -449,7 +447,7 @@ namespace Galdezo.Server.BLL
             try
             {
                 // Commit changes
-                Server.DAL.PackageSnapshots.Remove(ID);
+                Galdezo.Server.DAL.PackageSnapshots.Remove(ID);
             }
             catch (DalException ex)
             {
@@ -478,16 +476,16 @@ namespace Galdezo.Server.BLL
                     data.CreatedBy = context?.User?.ID;
 
                     // Add to database
-                    Server.DAL.PackageSnapshots.Add(data);
+                    Galdezo.Server.DAL.PackageSnapshots.Add(data);
                     break;
 
                 default:
 
                     // Update time-stamp
-                    data.ModifiedAt = Server.DAL.PackageSnapshots.Touch(ID, context?.User?.ID) ?? data.ModifiedAt;
+                    data.ModifiedAt = Galdezo.Server.DAL.PackageSnapshots.Touch(ID, context?.User?.ID) ?? data.ModifiedAt;
 
                     // Update in database
-                    Server.DAL.PackageSnapshots.Modify(data);
+                    Galdezo.Server.DAL.PackageSnapshots.Modify(data);
                     break;
             }
         }
@@ -495,13 +493,13 @@ namespace Galdezo.Server.BLL
         protected override void ChildCommit(EnvironmentContext context, Entity child)
         {
             // Update time-stamp
-            data.ModifiedAt = Server.DAL.PackageSnapshots.Touch(ID, context?.User?.ID) ?? data.ModifiedAt;
+            data.ModifiedAt = Galdezo.Server.DAL.PackageSnapshots.Touch(ID, context?.User?.ID) ?? data.ModifiedAt;
         }
 
         protected override void ChildDelete(EnvironmentContext context, Entity child)
         {
             // Update time-stamp
-            data.ModifiedAt = Server.DAL.PackageSnapshots.Touch(ID, context?.User?.ID) ?? data.ModifiedAt;
+            data.ModifiedAt = Galdezo.Server.DAL.PackageSnapshots.Touch(ID, context?.User?.ID) ?? data.ModifiedAt;
         }
 
         #endregion
@@ -537,10 +535,10 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException();
 
             // Publish package snapshot and return ID
-            return Server.DAL.PackageSnapshots.Publish(data.ID, (byte) stage, context?.User?.ID, name, description);
+            return Galdezo.Server.DAL.PackageSnapshots.Publish(data.ID, (byte) stage, context?.User?.ID, name, description);
         }
 
-        [RestOperation(Type = RestOperationKind.Execute)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public PackageSnapshot Publish(RestRequestContext request, PackageEntitlementStage stage, string name = null, string description = null)
         {
             // Extract Galdezo Environment context from request context (or null)
@@ -558,7 +556,7 @@ namespace Galdezo.Server.BLL
 
         #region Archive
 
-        [RestOperation(Type = RestOperationKind.Execute)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public PackageSnapshot Archive(RestRequestContext request)
         {
             // Extract Galdezo Environment context from request context (or null)
@@ -570,7 +568,7 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException();
 
             // Archive package
-            if (!Server.DAL.PackageSnapshots.Archive(data.ID))
+            if (!Galdezo.Server.DAL.PackageSnapshots.Archive(data.ID))
                 throw new RestBadRequestException(kv.elr("", 59396));
 
             // Return resolved proxy
@@ -579,7 +577,7 @@ namespace Galdezo.Server.BLL
         }
         #endregion
 
-        [RestOperation(Type = RestOperationKind.Execute)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public void Update(RestRequestContext request, string name, string description)
         {
             // Extract Galdezo Environment context from request context (or null)
@@ -590,14 +588,14 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException();
 
             // Create instance
-            var package = new Server.DAL.PackageSnapshot(data.ID).InstanceSelf<Server.DAL.PackageSnapshot>(CacheAccess.ReadWrite);
+            var package = new Galdezo.Server.DAL.PackageSnapshot(data.ID).InstanceSelf<Galdezo.Server.DAL.PackageSnapshot>(CacheAccess.ReadWrite);
 
             // Update name + description
             package.Name = name;
             package.Description = description;
 
             // Update package
-            Server.DAL.PackageSnapshots.Modify(package);
+            Galdezo.Server.DAL.PackageSnapshots.Modify(package);
         }
 
 
@@ -610,7 +608,7 @@ namespace Galdezo.Server.BLL
         /// <param name="name">Name of package</param>
         /// <param name="publish">Create and publish a snapshot</param>
         /// <returns>Package</returns>
-        [RestOperation(Type = RestOperationKind.Execute)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Package Clone(RestRequestContext request, string name, PackageEntitlementStage publish = PackageEntitlementStage.Development)
         {
             // Check if we're publishing to a higher state than development, but doesn't have the right license
@@ -666,7 +664,7 @@ namespace Galdezo.Server.BLL
             try
             {
                 return Entities.Get<Package>(
-                    Server.DAL.PackageSnapshots.Clone(data.ID,
+                    Galdezo.Server.DAL.PackageSnapshots.Clone(data.ID,
                         data.Parent,
                         name,
                         createdby,

@@ -10,8 +10,8 @@ namespace Galdezo.Server.BLL
     {
         private readonly Guid _zoneId;
 
-        private static readonly EntityCache<Guid, Server.DAL.Package, BLL.Package> _cache =
-            new EntityCache<Guid, Server.DAL.Package, BLL.Package>(14400, 256);
+        private static readonly EntityCache<Guid, Galdezo.Server.DAL.Package, BLL.Package> _cache =
+            new EntityCache<Guid, Galdezo.Server.DAL.Package, BLL.Package>(14400, 256);
 
         protected override IEntity Parent
         {
@@ -23,7 +23,7 @@ namespace Galdezo.Server.BLL
             return Singleton<Guid, Packages>.Instance(zoneId, z => new Packages(z));
         }
 
-        [RestOperation(Type = RestOperationKind.Get)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<Tag> GetAvailableTags()
         {
             return Find<Zone>().Tags.List(EnvironmentContext.Current, default(CacheBehavior), default(CacheAccess));
@@ -46,7 +46,7 @@ namespace Galdezo.Server.BLL
         internal static Package Get(EnvironmentContext context, HashSet<string> types, Guid id, CacheBehavior behavior,
             CacheAccess access)
         {
-            var package = _cache.Get(Server.DAL.Packages.Get(id, behavior, access));
+            var package = _cache.Get(Galdezo.Server.DAL.Packages.Get(id, behavior, access));
             if (package == null)
                 return null;
 
@@ -62,7 +62,7 @@ namespace Galdezo.Server.BLL
         internal static Package Get(EnvironmentContext context, Guid id, CacheBehavior behavior,
             CacheAccess access)
         {
-            var package = _cache.Get(Server.DAL.Packages.Get(id, behavior, access));
+            var package = _cache.Get(Galdezo.Server.DAL.Packages.Get(id, behavior, access));
             if (package == null)
                 return null;
             if (package.Archived)
@@ -76,7 +76,7 @@ namespace Galdezo.Server.BLL
         protected internal Package Get(EnvironmentContext context, HashSet<string> types, Guid id, bool archived,
             CacheBehavior behavior, CacheAccess access)
         {
-            var p = _cache.Get(Server.DAL.Packages.Get(id, behavior, access));
+            var p = _cache.Get(Galdezo.Server.DAL.Packages.Get(id, behavior, access));
             if (p == null || archived != p.Archived || !p.ZoneId.Equals(_zoneId))
                 return null;
 
@@ -92,7 +92,7 @@ namespace Galdezo.Server.BLL
         public override Package Get(EnvironmentContext context, Guid id, bool archived, CacheBehavior behavior,
             CacheAccess access)
         {
-            var p = _cache.Get(Server.DAL.Packages.Get(id, behavior, access));
+            var p = _cache.Get(Galdezo.Server.DAL.Packages.Get(id, behavior, access));
             if (p == null || p.Archived != archived || !p.ZoneId.Equals(_zoneId))
                 return null;
 
@@ -112,7 +112,7 @@ namespace Galdezo.Server.BLL
 
         internal Package Get(EnvironmentContext context, string name, CacheBehavior behavior, CacheAccess access)
         {
-            var package = _cache.Get(Server.DAL.Packages.Get(_zoneId, name, behavior, access));
+            var package = _cache.Get(Galdezo.Server.DAL.Packages.Get(_zoneId, name, behavior, access));
             if (package == null)
                 return null;
             if (package.Type.StartsWith("Software.Galdezo.Template."))
@@ -127,7 +127,7 @@ namespace Galdezo.Server.BLL
         protected internal IEnumerable<Package> List(EnvironmentContext context, HashSet<string> types, bool archived,
             CacheBehavior behavior = default(CacheBehavior), CacheAccess access = default(CacheAccess))
         {
-            foreach (var i in _cache.List(Server.DAL.Packages.List(_zoneId, behavior, access)))
+            foreach (var i in _cache.List(Galdezo.Server.DAL.Packages.List(_zoneId, behavior, access)))
                 if (i.Archived == archived && types.Contains(i.Type) && i.Authorized(context, Resources.ReadPackage))
                     yield return i;
         }
@@ -135,7 +135,7 @@ namespace Galdezo.Server.BLL
         public override IEnumerable<Package> List(EnvironmentContext context, bool archived,
             CacheBehavior behavior = default(CacheBehavior), CacheAccess access = default(CacheAccess))
         {
-            foreach (var i in _cache.List(Server.DAL.Packages.List(_zoneId, behavior, access)))
+            foreach (var i in _cache.List(Galdezo.Server.DAL.Packages.List(_zoneId, behavior, access)))
                 if (i.Archived == archived && !i.Type.StartsWith("Software.Galdezo.Template.") &&
                     i.Authorized(context, Resources.ReadPackage))
                     yield return i;
@@ -158,17 +158,17 @@ namespace Galdezo.Server.BLL
 
         internal static int CleanPersonal()
         {
-            return Server.DAL.Packages.CleanPersonal();
+            return Galdezo.Server.DAL.Packages.CleanPersonal();
         }
 
         internal static void CleanAll(int hours)
         {
-            Server.DAL.Packages.Clean(hours, null);
+            Galdezo.Server.DAL.Packages.Clean(hours, null);
         }
 
         public void Clean(int hours)
         {
-            Server.DAL.Packages.Clean(hours, _zoneId);
+            Galdezo.Server.DAL.Packages.Clean(hours, _zoneId);
         }
     }
 }

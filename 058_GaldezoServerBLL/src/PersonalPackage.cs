@@ -38,7 +38,7 @@ namespace Galdezo.Server.BLL {
 
     protected PersonalPackage(Package package) { this.package = package; }
 
-    [RestOperation(Type = RestOperationKind.Update)]
+    [RestOperation(Type = RestOperationKind.Action)]
     public Package Clone(RestRequestContext request,string name)
     {
       EnvironmentContext context = request.Session as EnvironmentContext;
@@ -51,7 +51,7 @@ namespace Galdezo.Server.BLL {
       return snapshot.Clone(name,PackageEntitlementStage.Development,zone.ID,context?.User.ID,package.Type == "package" ? "package-package-snapshot" : "variant-package-snapshot");
     }
 
-    [RestOperation(Type = RestOperationKind.Update)]
+    [RestOperation(Type = RestOperationKind.Action)]
     public void Move(RestRequestContext context,WorkspaceTeam team)
     {
       if (team == null) throw new RestBadRequestException("team-not-found");

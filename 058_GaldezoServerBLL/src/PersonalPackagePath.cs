@@ -15,7 +15,7 @@ namespace Galdezo.Server.BLL
         private              string                parameters;
         private              ProcessDisplayType    display;
         private readonly     HashSet<string>       changed = new HashSet<string>();
-        public PersonalPackagePath() : base(new Package(new Server.DAL.Package // @formatter:off
+        public PersonalPackagePath() : base(new Package(new Galdezo.Server.DAL.Package // @formatter:off
                            {
                                Type    =                                        PackageTypes.Path,
                                Web     =                                                     false,

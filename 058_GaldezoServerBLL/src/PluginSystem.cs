@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text;
 using Galdezo.DAL;
 using Galdezo.Rest;
-using Galdezo.Rest.SSR;
 using Galdezo.Server.Connector;
 
 namespace Galdezo.Server.BLL

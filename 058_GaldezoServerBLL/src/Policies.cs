@@ -1,7 +1,5 @@
 using Galdezo.Common;
 using Galdezo.Json.Rpc;
-using Galdezo.Jwt.Exceptions;
-using Galdezo.Jwt.Objects;
 using Galdezo.Rest;
 using Galdezo.Server.Config;
 using Galdezo.Server.Connector;
@@ -255,7 +253,7 @@ namespace Galdezo.Server.BLL {
 
         public Policy Get(String name, Galdezo.Cache.CacheBehavior behavior, Galdezo.Cache.CacheAccess access) {
             foreach (var entity in this.entities.List(Galdezo.Server.DAL.Policies.List(this.environment, this.policies, behavior, access))) {
-                if (entity.Type == Server.DAL.PolicyType.Role || entity.Type == Server.DAL.PolicyType.Script) {
+                if (entity.Type == Galdezo.Server.DAL.PolicyType.Role || entity.Type == Galdezo.Server.DAL.PolicyType.Script) {
                     if (name.Equals(entity.Name))
                         return entity;
                 }
@@ -266,7 +264,7 @@ namespace Galdezo.Server.BLL {
         public override Policy Get(EnvironmentContext context, Guid id, Galdezo.Cache.CacheBehavior behavior, Galdezo.Cache.CacheAccess access) {
             var entity = this.entities.Get(Galdezo.Server.DAL.Policies.Get(environment, this.policies, id, behavior, access));
             if (entity != null) {
-                if (entity.Type == Server.DAL.PolicyType.Role || entity.Type == Server.DAL.PolicyType.Script) {
+                if (entity.Type == Galdezo.Server.DAL.PolicyType.Role || entity.Type == Galdezo.Server.DAL.PolicyType.Script) {
                     if (entity.Authorized(context, "read"))
                         return entity;
                     else
@@ -282,14 +280,14 @@ namespace Galdezo.Server.BLL {
 
         public override IEnumerable<Policy> List(EnvironmentContext context, Galdezo.Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Cache.CacheAccess access = Cache.CacheAccess.Default) {
             foreach (var entity in this.entities.List(Galdezo.Server.DAL.Policies.List(this.environment, this.policies, behavior, access))) {
-                if (entity.Type == Server.DAL.PolicyType.Role || entity.Type == Server.DAL.PolicyType.Script) {
+                if (entity.Type == Galdezo.Server.DAL.PolicyType.Role || entity.Type == Galdezo.Server.DAL.PolicyType.Script) {
                     if (entity.Authorized(context, "read"))
                         yield return entity;
                 }
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Query)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<String> GetRolePrivileges() {
             return privileges.Keys;
         }

@@ -33,7 +33,7 @@ namespace Galdezo.Server.BLL
             get { return data.Description; }
             set { data.Description = value; }
         }
-        [RestProperty(Access = RestPropertyAccessFlags.Import)]
+        [RestProperty(Access = RestPropertyAccessFlags.Read)]
         public virtual string Script {
             get { 
                 try {
@@ -134,7 +134,7 @@ namespace Galdezo.Server.BLL
         /// Enumerates all entities that are affected by this object's removal.
         /// </summary>
         /// <returns>The affected entities.</returns>
-        [RestOperation(Type = RestOperationKind.List)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<EntityPermissionUsage> GetDependents()
         {
             // Find dependencies for respective human interface.
@@ -149,7 +149,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Create)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Policy Clone(string name, PolicyType? type = null) {
             if( ((type ?? Type) == PolicyType.Role && Type != PolicyType.Role) || (type ?? Type) == PolicyType.Team)
                 throw new ArgumentException(string.Format(Resources.PolicyConvertMessage, type ?? Type), nameof(type));
@@ -201,12 +201,12 @@ namespace Galdezo.Server.BLL
             request.TryGetValue(RestEntry.PROPERTY_CONTEXT, out object ctx);
             var model = (ctx as RestEntry).NativeType;
 
-            return Filter(request, RestFilterFlags.None, $"{operation}#{model}");
+            return Filter(request, RestFilterFlags.Default, $"{operation}#{model}");
         }
 
         internal bool Match(RestEntry request, string nativeType)
         {
-            return Filter(request, RestFilterFlags.None, nativeType);
+            return Filter(request, RestFilterFlags.Default, nativeType);
         }
         
         private bool Filter(RestEntry request, RestFilterFlags flags, string nativeType)

@@ -7,7 +7,7 @@ namespace Galdezo.Server.BLL
                        public PolicyScript() : base(new DAL.Policy { Builtin = false, Type = 0 }) { }
         public PolicyScript(DAL.Policy data) : base(data) {}
 
-        [RestProperty(Required = true, Nullable = false, Access = RestPropertyAccessFlags.REST_PROPERTY_ACCESS_ALL_QPASC)]
+        [RestProperty(Required = true, Nullable = false, Access = RestPropertyAccessFlags.Default)]
         public override string Script { get => base.Script; set => base.Script = value; }
     }
 }

@@ -7,7 +7,7 @@ using Galdezo.Cache;
 namespace Galdezo.Server.BLL
 {
 	#region Entities
-	using Server.DAL;
+	using Galdezo.Server.DAL;
 
 	#pragma warning disable 1591
 	#pragma warning disable 0612

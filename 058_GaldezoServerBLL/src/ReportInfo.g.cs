@@ -7,7 +7,7 @@ namespace Galdezo.Server.BLL
 {
 	#region Models
 	#pragma warning disable 1591
-	[RestResource(Type=RestResourceType.Model)]
+	[RestResource(Type=RestResourceType.Complex)]
 	public class ReportInfo
 	{
 		#region Properties

@@ -6,7 +6,7 @@ using Galdezo.Reporting;
 
 namespace Galdezo.Server.BLL
 {
-	[RestResource(Type = RestResourceType.Inline)]
+	[RestResource(Type = RestResourceType.Complex)]
 	public class ReportDetails
 	{
 		[RestProperty()]
@@ -62,7 +62,7 @@ namespace Galdezo.Server.BLL
 			return false;
 		}
 
-		[RestOperation(Type = RestOperationKind.Write)]
+		[RestOperation(Type = RestOperationKind.Function)]
 		public ReportInfo Status(RestRequestContext request)
 		{
 			var context = request.Session as EnvironmentContext;

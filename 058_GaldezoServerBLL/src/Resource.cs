@@ -13,7 +13,7 @@ namespace Galdezo.Server.BLL
 	{
 		private readonly ConnectorPull parent;
 		private readonly ResourceIcon icon;
-		private readonly Server.Connector.Resource data;
+		private readonly Galdezo.Server.Connector.Resource data;
 
 		[RestProperty]
 		public override string ID => data.ID;
@@ -36,10 +36,10 @@ namespace Galdezo.Server.BLL
 		[RestProperty]
 		public ResourceCatalog Catalog { get; }
 
-		internal Server.Connector.Resource Data => data;
+		internal Galdezo.Server.Connector.Resource Data => data;
 		public override IEntity Parent => parent;
 
-		public Resource( ConnectorPull parent, Server.Connector.Resource resource )
+		public Resource( ConnectorPull parent, Galdezo.Server.Connector.Resource resource )
 		{
 			this.data = resource;
 			this.icon = new ResourceIcon( parent, resource );
@@ -56,13 +56,13 @@ namespace Galdezo.Server.BLL
 			return base.IsAuthorized( environment, action );
 		}
 
-		[RestOperation( Type = RestOperationKind.POST )]
-		public Server.Connector.OptionSet Options()
+		[RestOperation( Type = RestOperationKind.Function )]
+		public Galdezo.Server.Connector.OptionSet Options()
 		{
 			return this.parent?.LoadPackageOptions( new ConnectorContext( this.parent ), this.data.ID );
 		}
 
-		[RestOperation( Type = RestOperationKind.GET )]
+		[RestOperation( Type = RestOperationKind.Action )]
 		public Task Create(
 				RestRequestContext request,
 				ConnectorPackageType type = ConnectorPackageType.Default,
@@ -70,8 +70,8 @@ namespace Galdezo.Server.BLL
 				PackageEntitlementStage source = PackageEntitlementStage.Production, // does not matter, this is ignored and system always imports IN PRODUCTION
 				bool update = false,
 				string name = null,
-				Server.Connector.Setting[] settings = null,
-				Server.Connector.Entitlement[] entitlements = null,
+				Galdezo.Server.Connector.Setting[] settings = null,
+				Galdezo.Server.Connector.Entitlement[] entitlements = null,
 				Guid? package = null,
 				bool ignoreMissingDependencies = false // This allows importing a package that has unimportable dependencies (not recommended)
 		)

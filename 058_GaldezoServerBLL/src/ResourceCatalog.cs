@@ -5,7 +5,7 @@ namespace Galdezo.Server.BLL
 	[RestResource]
 	public class ResourceCatalog
 	{
-		private readonly Server.Connector.ResourceCatalog data;
+		private readonly Galdezo.Server.Connector.ResourceCatalog data;
 
 		[RestProperty]
 		public string Description => data.Description;
@@ -22,9 +22,9 @@ namespace Galdezo.Server.BLL
 		[RestProperty]
 		public bool Featured => data.Featured;
 
-		internal ResourceCatalog( Server.Connector.ResourceCatalog data )
+		internal ResourceCatalog( Galdezo.Server.Connector.ResourceCatalog data )
 		{
-			this.data = data ?? new Server.Connector.ResourceCatalog();
+			this.data = data ?? new Galdezo.Server.Connector.ResourceCatalog();
 		}
 	}
 }

@@ -13,7 +13,7 @@ namespace Galdezo.Server.BLL
 		private readonly string connectorId;
 		private static readonly byte[] defaultIcon;
 		private byte[] icon;
-		private readonly Server.Connector.Resource data;
+		private readonly Galdezo.Server.Connector.Resource data;
 
 		public string ID => throw new NotImplementedException();
 
@@ -42,7 +42,7 @@ namespace Galdezo.Server.BLL
 			}
 		}
 
-		public ResourceIcon( ConnectorPull connector, Server.Connector.Resource data )
+		public ResourceIcon( ConnectorPull connector, Galdezo.Server.Connector.Resource data )
 		{
 			this.connectorId = connector.ID.ToString();
 			this.data = data;

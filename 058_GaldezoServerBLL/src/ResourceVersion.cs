@@ -6,7 +6,7 @@ namespace Galdezo.Server.BLL
 	[RestResource]
 	public class ResourceVersion
 	{
-		private readonly Server.Connector.ResourceVersion data;
+		private readonly Galdezo.Server.Connector.ResourceVersion data;
 
 		[RestProperty]
 		public string ID => data.ID;
@@ -17,7 +17,7 @@ namespace Galdezo.Server.BLL
 		[RestProperty]
 		public DateTime? Created => data.Created;
 
-		internal ResourceVersion( Server.Connector.ResourceVersion data )
+		internal ResourceVersion( Galdezo.Server.Connector.ResourceVersion data )
 		{
 			this.data = data;
 		}

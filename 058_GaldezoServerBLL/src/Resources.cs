@@ -36,7 +36,7 @@ namespace Galdezo.Server.BLL
             return s;
         }
 
-        [RestOperation(Type = RestOperationKind.EntitySet)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<ResourceUpdate> Updates(RestRequestContext request)
         {
             return Updates(CacheBehavior.Valid);

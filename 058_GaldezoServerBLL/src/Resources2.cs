@@ -46,7 +46,7 @@ namespace Galdezo.Server.BLL
             return result;
         }
 
-        [RestOperation(Type = RestOperationKind.Query)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<ResourceUpdate> Updates(RestRequestContext request)
         {
             return Updates(CacheBehavior.Fresh);

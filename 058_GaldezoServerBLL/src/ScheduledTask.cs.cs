@@ -559,7 +559,7 @@ namespace Galdezo.Server.BLL
             return task;
         }
 
-        [RestOperation(Type = RestOperationKind.Call)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public BLL.Task Start(RestRequestContext request)
         {
             // Start execution

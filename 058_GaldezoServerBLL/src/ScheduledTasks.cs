@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Galdezo.Common;
 using Galdezo.Cache;
-using Galdezo.Rest.Service;
 
 using Galdezo.Logger;
 using Galdezo.Rest;

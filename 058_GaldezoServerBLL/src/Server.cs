@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Galdezo.DAL;
 using Galdezo.Rest;
 using Galdezo.Common;
-using Galdezo.Rest.BLL;
 using Galdezo.Server.BLL.TaskHandlers;
 
 namespace Galdezo.Server.BLL
@@ -82,13 +81,13 @@ namespace Galdezo.Server.BLL
             get { return data.Maintenance; }
             set { data.Maintenance = value; }
         }
-        [RestProperty(Searchable = true, Access = RestPropertyAccessFlags.Import)]
+        [RestProperty(Searchable = true, Access = RestPropertyAccessFlags.Read)]
         public string FQDN
         {
             get { return data.FQDN; }
             set { data.FQDN = value; }
         }
-        [RestProperty(Access = RestPropertyAccessFlags.Import)]
+        [RestProperty(Access = RestPropertyAccessFlags.Read)]
         public IPAddress IP
         {
             get
@@ -101,7 +100,7 @@ namespace Galdezo.Server.BLL
                 data.IP = value.ToString();
             }
         }
-        [RestProperty(Searchable = true, Access=RestPropertyAccessFlags.Import)]
+        [RestProperty(Searchable = true, Access=RestPropertyAccessFlags.Read)]
         public Version Version
         {
             get
@@ -114,13 +113,13 @@ namespace Galdezo.Server.BLL
                 data.Version = value.ToString();
             }
         }
-        [RestProperty(Access = RestPropertyAccessFlags.Import)]
+        [RestProperty(Access = RestPropertyAccessFlags.Read)]
         public string URL
         {
             get { return data.URL; }
             set { data.URL = value; }
         }
-        [RestProperty(Access = RestPropertyAccessFlags.Import)]
+        [RestProperty(Access = RestPropertyAccessFlags.Read)]
         public string RPC
         {
             get {
@@ -196,7 +195,7 @@ namespace Galdezo.Server.BLL
             this.Insights = EntityInsights.Instance<ServerInsights>(ID);
         }
 
-        [RestOperation(Type = RestOperationKind.Create)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task VerifyContent(RestRequestContext request, VerifyContentFlags flags = VerifyContentFlags.None)
         {
             var env = request.Session as EnvironmentContext;
@@ -207,7 +206,7 @@ namespace Galdezo.Server.BLL
             throw new RestAccessDeniedException();
         }
 
-        [RestOperation(Type = RestOperationKind.Create)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task Reload(RestRequestContext request, bool webServer = false, bool storage = false)
         {
             return VerifyContentImpl(request.Session as EnvironmentContext, webServer, storage);
@@ -257,7 +256,7 @@ namespace Galdezo.Server.BLL
         }
     }
 
-    [RestResource(Type = RestResourceType.Container)]
+    [RestResource(Type = RestResourceType.Complex)]
     public class ServerRegistrationResult
     {
         internal ServerRegistrationResult() {

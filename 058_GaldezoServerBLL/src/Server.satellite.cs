@@ -5,7 +5,6 @@ using System.Net;
 using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 using Galdezo.Server.BLL.Rpc;
 using Galdezo.Server.Connector;
 using System.IO;
@@ -39,7 +38,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public override ServerContentSummary GetContentStatus(RestRequestContext request)
         {
             return new ServerContentSummary(Settings.GetValue<ContentSyncStatus>(EnvironmentContext.System, GaldezoSettings.ContentSyncStatus, Galdezo.Cache.CacheBehavior.Valid));

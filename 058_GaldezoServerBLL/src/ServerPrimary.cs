@@ -17,7 +17,7 @@ namespace Galdezo.Server.BLL
         public ServerPrimary(DAL.Server data) : base(data)
         {}
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public override ServerContentSummary GetContentStatus(RestRequestContext request)
         {
             return new ServerContentSummary(ContentStates.Status(data.ID));

@@ -5,7 +5,6 @@ using System.Reflection;
 using Galdezo.Common;
 using Galdezo.Json.Rpc;
 using Galdezo.Rest;
-using Galdezo.Server.DAL.Json;
 
 namespace Galdezo.Server.BLL
 {
@@ -177,7 +176,7 @@ namespace Galdezo.Server.BLL
             return maxVersion ?? Database.ServerVersion;
         }
 
-        [Galdezo.Rest.RestOperation(Type=RestOperationKind.Post)]
+        [Galdezo.Rest.RestOperation(Type=RestOperationKind.Action)]
         public ServerRegistrationResult RegisterSatellite(Galdezo.Rest.RestRequestContext requestContext, Uri url, string name, byte[] secret)
         {
             var context = requestContext.Session as EnvironmentContext;

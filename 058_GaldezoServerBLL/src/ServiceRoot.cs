@@ -377,49 +377,49 @@ namespace Galdezo.Server.BLL
             get;
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public string GetVersion()
         {
             return version;
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public EntityRef GetServer()
         {
             return EntityRef.Get(EnvironmentContext.System, EntityType.Server, Database.ServerID, EntityRefType.None, Galdezo.Cache.CacheBehavior.Default);
         }
 
-        [RestOperation(Type = RestOperationKind.Execute)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public string CreateLicenseRequest(RestRequestContext request)
         {
             return zone.CreateLicenseRequest(request);
         }
 
-        [RestOperation(Type = RestOperationKind.Execute)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public void InstallLicenseResponse(RestRequestContext request, string response)
         {
             zone.InstallLicenseResponse(request, response);
         }
 
-        [RestOperation(Type = RestOperationKind.Execute)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task InstallLicense(RestRequestContext request, string key)
         {
             return zone.InstallLicense(request, key);
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public GaldezoLicenseReport GetLicenseReport(RestRequestContext request)
         {
             return zone.GetLicenseReport(request);
         }
 
-        [RestOperation(Type = RestOperationKind.Execute)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task RefreshLicense(RestRequestContext request)
         {
             return zone.RefreshLicense(request);
         }
 
-        [RestOperation(Type = RestOperationKind.Execute)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public void RemoveLicense(RestRequestContext request)
         {
             zone.RemoveLicense(request);

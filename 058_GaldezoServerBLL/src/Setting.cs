@@ -4,11 +4,7 @@ using Galdezo.Json;
 using Galdezo.Json.Rpc;
 using Galdezo.Logger;
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
-using Galdezo.Rest.Service;
 using Galdezo.Server.DAL;
-using Galdezo.Server.DAL.Reporting;
-using Galdezo.Template.Galdezo;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,7 +13,7 @@ using System.Linq;
 
 namespace Galdezo.Server.BLL
 {
-    public class Setting : Entity<string, Server.DAL.Setting>
+    public class Setting : Entity<string, Galdezo.Server.DAL.Setting>
     {
         protected internal override AuthorizationType Authorization => AuthorizationType.Parent;
 
@@ -146,7 +142,7 @@ namespace Galdezo.Server.BLL
 
         public object Default => Settings.GetDefinition(ID).Default;
 
-        internal Setting(Server.DAL.Setting ina) : base(ina)
+        internal Setting(Galdezo.Server.DAL.Setting ina) : base(ina)
         {
 
         }
@@ -184,10 +180,10 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException();
             if (data.ReadOnly)
                 throw new InvalidOperationException();
-            Server.DAL.Settings.Unset(data.Parent, ID);
+            Galdezo.Server.DAL.Settings.Unset(data.Parent, ID);
         }
 
-        protected internal override int CompareTo(Server.DAL.Setting data)
+        protected internal override int CompareTo(Galdezo.Server.DAL.Setting data)
         {
             if (data.Parent != this.data.Parent)
                 return 1;
@@ -200,7 +196,7 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException();
             if (state == DataObjectState.ReadOnly)
                 throw new InvalidOperationException();
-            Server.DAL.Settings.Set(data);
+            Galdezo.Server.DAL.Settings.Set(data);
         }
     }
 }

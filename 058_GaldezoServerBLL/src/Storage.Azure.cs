@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using Galdezo.AzureStorage;
 using System.IO;
-using Galdezo.Server.DAL.Models;
 using Galdezo.Json;
 using Galdezo.Jwt;
-using Galdezo.Server.BLL.Common;
 using Galdezo.Logger;
 using System.Threading;
 

@@ -236,7 +236,7 @@ namespace Galdezo.Server.BLL
     /// <returns>
     /// The schema summary for this update.
     /// </returns>
-    [RestOperation(Type = RestOperationKind.Read)]
+    [RestOperation(Type = RestOperationKind.Function)]
     public SystemUpdateSchemaSummary GetSchemaSummary()
     {
       // create schema summary
@@ -252,7 +252,7 @@ namespace Galdezo.Server.BLL
     /// <returns>
     /// The EULA for this system update.
     /// </returns>
-    [RestOperation(Type = RestOperationKind.Read, Format = RestOutputFormat.Stream)]
+    [RestOperation(Type = RestOperationKind.Function, Format = RestOutputFormat.Raw)]
     public SystemUpdateEulaProvider GetEula()
     {
       // retrieve to data
@@ -301,7 +301,7 @@ namespace Galdezo.Server.BLL
     /// <returns>
     /// A list of compatible servers for this update.
     /// </returns>
-    [RestOperation(Type = RestOperationKind.Read)]
+    [RestOperation(Type = RestOperationKind.Function)]
     public IEnumerable<SystemUpdateServer> GetCompatibleServers(RestRequestContext request)
     {
       var summary = ((EnvironmentContext) request.Session).Zone.SystemUpdates.GetSummary( request );
@@ -335,7 +335,7 @@ namespace Galdezo.Server.BLL
     /// <returns>
     /// A task object tracking progress.
     /// </returns>
-    [RestOperation( Type = RestOperationKind.Invoke )]
+    [RestOperation( Type = RestOperationKind.Action )]
     public Task Install( RestRequestContext request, Guid[] servers, bool maintenance = false, int wait = 0, bool acceptEula = false, SystemUpdateAction action = SystemUpdateAction.Install )
     {
       // get context

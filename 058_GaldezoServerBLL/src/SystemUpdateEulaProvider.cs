@@ -1,8 +1,8 @@
 namespace Galdezo.Server.BLL
 {
-    using System;
-    using System.Collections.Generic;
-    using System.IO;
+    using global::System;
+    using global::System.Collections.Generic;
+    using global::System.IO;
     using Galdezo.Rest;
 
     [RestResource]

@@ -6,7 +6,6 @@ using Galdezo.Json;
 using Galdezo.Jwt;
 using Galdezo.Json.Feed;
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 using Galdezo.Server.Connector;
 using Galdezo.Server.DAL;
 using Galdezo.Tmb;
@@ -80,7 +79,7 @@ namespace Galdezo.Server.BLL
             }
         }
         
-        [RestOperation(Type = RestOperationKind.Write)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task Synchronize(RestRequestContext request)
         {
             if (!(request.Session as EnvironmentContext).Authorized(Parent, typeof(SystemUpdate), "Synchronize"))
@@ -138,7 +137,7 @@ namespace Galdezo.Server.BLL
             return latest;
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public Dictionary<string, object> GetSettings(RestRequestContext request)
         {
             var context = request.Session as EnvironmentContext;        
@@ -156,14 +155,14 @@ namespace Galdezo.Server.BLL
             return settings;
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<SystemUpdateChannel> GetChannels()
         {
             foreach (var channel in _Channels)
                 yield return channel;
         }
         
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public SystemUpdateSummary GetSummary(RestRequestContext request)
         {
             var context = request.Session as EnvironmentContext;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using Galdezo.Cache;
 using Galdezo.Json.Rpc;
-using Galdezo.Rest.Service;
 using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Logger;

@@ -1,21 +1,12 @@
 using Galdezo.Json;
 using Galdezo.Rest;
 using Galdezo.Rest.Annotations;
-using Galdezo.Rest.Feed;
-using Galdezo.Rest.Service;
 using Galdezo.Server.DAL;
-using Galdezo.Server.DAL.Packaging;
-using Galdezo.Server.Models.Reporting;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
-using Galdezo.Server.Models.Packaging;
 using Galdezo.Cache;
-using Galdezo.Server.DAL.Deployment;
-using Galdezo.Server.DAL.Zones;
-using Galdezo.Server.DAL.Inventory;
-using Galdezo.Server.DAL.Mail;
 
 namespace Galdezo.Server.BLL {
     public abstract class User : Identity {
@@ -133,7 +124,7 @@ namespace Galdezo.Server.BLL {
 
         #region Operations
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public PasswordPolicy GetPasswordPolicy() {
             var source = Find<IdentitySource>();
             return source?.PasswordPolicy;
@@ -169,7 +160,7 @@ namespace Galdezo.Server.BLL {
             return GetEffectivePackages(request.Session as EnvironmentContext, memberships.ToArray(), CacheBehavior.Bypass);
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<Device> GetLoggedOn(RestRequestContext request) {
             var session = request.Session as EnvironmentContext;
             var zone = Find<Zone>();
@@ -188,7 +179,7 @@ namespace Galdezo.Server.BLL {
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Invoke)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public void ResetWorkspace(RestRequestContext request, bool items = false, bool settings = false) {
             var session = request.Session as EnvironmentContext;
             if (!Authorized(session, "identity/user/workspace/reset")) throw new RestAccessDeniedException();
@@ -214,7 +205,7 @@ namespace Galdezo.Server.BLL {
         protected virtual void ChangePassword (string current, string password) {
             throw new NotSupportedException();
         }
-        [RestOperation(Type = RestOperationKind.Invoke)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public void ChangePassword(RestRequestContext request, string current, string password) {
             var session = request.Session as EnvironmentContext;
             if (!Authorized(session, "identity/user/credentials")) throw new RestAccessDeniedException();
@@ -222,7 +213,7 @@ namespace Galdezo.Server.BLL {
             ChangePassword(current, password);
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public RemoteControlInfo RemoteControl(RestRequestContext request) {
             var session = request.Session as EnvironmentContext;
             if (!Authorized(session, "identity/user/remoteControl")) throw new RestAccessDeniedException();

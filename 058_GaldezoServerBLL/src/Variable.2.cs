@@ -2,7 +2,6 @@ using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Rest;
-using Galdezo.Server.Connector.BLL;
 using Galdezo.Server.DAL;
 using System;
 using System.Collections.Generic;

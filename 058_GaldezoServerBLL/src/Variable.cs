@@ -26,7 +26,7 @@ namespace Galdezo.Server.BLL
 	{
 		private string _path;
 
-		[RestProperty(Required = true, Access = RestPropertyAccessFlags.ReadWrite, Nullable = false, Searchable = true)]
+		[RestProperty(Required = true, Access = RestPropertyAccessFlags.Default, Nullable = false, Searchable = true)]
 		public string ID
 		{
 			get { return name; }
@@ -194,7 +194,7 @@ namespace Galdezo.Server.BLL
 	{
 		private string _value;
 
-		[RestProperty(Required = true, Access = RestPropertyAccessFlags.ReadWrite, Nullable = false, Searchable = true)]
+		[RestProperty(Required = true, Access = RestPropertyAccessFlags.Default, Nullable = false, Searchable = true)]
 		public string ID
 		{
 			get { return name; }

@@ -2,7 +2,6 @@ using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.Server.DAL;
 using Galdezo.Rest;
-using Galdezo.Server.Connector.BLL;
 using System;
 using System.Collections.Generic;
 

@@ -29,10 +29,10 @@ namespace Galdezo.Server.BLL
 		[RestProperty()]
 		public bool Builtin { get { return data.Builtin; } }
 
-		[RestProperty(Required = true, Access = RestPropertyAccessFlags.Filterable | RestPropertyAccessFlags.Sortable)]
+		[RestProperty(Required = true, Access = RestPropertyAccessFlags.Default)]
 		public EntityType Entity { get { return (EntityType)data.EntityType; } set { data.EntityType = (byte)value; } }
 
-		[RestProperty(Access = RestPropertyAccessFlags.Filterable | RestPropertyAccessFlags.Sortable)]
+		[RestProperty(Access = RestPropertyAccessFlags.Default)]
 		public string Type { get { return data.SubType; } set { data.SubType = value; } }
 
 		[RestProperty(Searchable = true)]

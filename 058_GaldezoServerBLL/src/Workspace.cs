@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Galdezo.Cache;
 using Galdezo.Rest;
 using Galdezo.Rest.Annotations;
-using Galdezo.Security;
 using Galdezo.Server.DAL;
 using Galdezo.Template;
 

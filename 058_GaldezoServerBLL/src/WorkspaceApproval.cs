@@ -141,7 +141,7 @@ namespace Galdezo.Server.BLL
 			}
 		}
 
-		[RestOperation(Type = RestOperationKind.Custom)]
+		[RestOperation(Type = RestOperationKind.Action)]
 		public void Accept(RestRequestContext request)
 		{
 			var current = request.Session as EnvironmentContext;
@@ -155,7 +155,7 @@ namespace Galdezo.Server.BLL
 			SendMail($"Dear GALDEZO customer, \n\r\n\rYour Resource request for package \"{Package?.Name}\" has been accepted by {user?.DisplayName ?? user?.Name}");
 		}
 
-		[RestOperation(Type = RestOperationKind.Custom)]
+		[RestOperation(Type = RestOperationKind.Action)]
 		public void Reject(RestRequestContext request, String reason = null)
 		{
 			var current = request.Session as EnvironmentContext;

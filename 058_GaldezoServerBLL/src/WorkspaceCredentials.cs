@@ -1,6 +1,6 @@
 namespace Galdezo.Server.BLL {
-	using System;
-	using System.Collections.Generic;
+	using global::System;
+	using global::System.Collections.Generic;
 	using Galdezo.Common;
 	using Galdezo.Rest;
 	using Galdezo.Reporting;

@@ -1,5 +1,5 @@
 namespace Galdezo.Server.BLL {
-	using System;
+	using global::System;
 	using Galdezo.Rest;
 	using Galdezo.Json;
 	using DAL = global::Galdezo.Server.DAL;

@@ -293,7 +293,7 @@ namespace Galdezo.Server.BLL
             return List(context, false, behavior, access);
         }
 
-        [RestOperation(Type = RestOperationKind.Collection)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public IEnumerable<Guid> GetByEvent(RestRequestContext request, PackageEvent type)
         {
             EnvironmentContext context = request.Session as EnvironmentContext;

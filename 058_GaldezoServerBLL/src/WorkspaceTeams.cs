@@ -4,8 +4,8 @@ using Galdezo.Common;
 using Galdezo.Rest;
 
 namespace Galdezo.Server.BLL {
-    public class WorkspaceTeams : EntitySet<System.Guid,WorkspaceTeam>, IRestEntitySet, IRestReadOnlyEntityCollection {
-        private readonly System.Guid workspaceId;
+    public class WorkspaceTeams : EntitySet<global::System.Guid,WorkspaceTeam>, IRestEntitySet, IRestReadOnlyEntityCollection {
+        private readonly global::System.Guid workspaceId;
         public override void Add( EnvironmentContext context,  WorkspaceTeam entity) {
             System.Guid id = entity.etw;
             if (!id.Equals(System.Guid.Empty))
@@ -18,7 +18,7 @@ namespace Galdezo.Server.BLL {
 
         protected override IEntity Parent => Entities.Get<Workspace>(EnvironmentContext.Current?.Elevated, workspaceId, CacheBehavior.Default, CacheAccess.Read);
 
-        public override WorkspaceTeam Get(EnvironmentContext context, System.Guid id,  CacheBehavior behavior,  CacheAccess access) {
+        public override WorkspaceTeam Get(EnvironmentContext context, global::System.Guid id,  CacheBehavior behavior,  CacheAccess access) {
             Team entity = context.Zone.Teams.Get(context.Elevated, id, behavior, access);
             if (entity == null || !context.Authorized(entity, typeof(PersonalPackage), EffectiveDepth.Self, kv.elr("", 61926)))
                 return null;
@@ -40,11 +40,11 @@ namespace Galdezo.Server.BLL {
         }
 
         private WorkspaceTeams(
-          System.Guid workspaceId) {
+          global::System.Guid workspaceId) {
             this.workspaceId = workspaceId;
         }
 
-        internal static WorkspaceTeams ForWorkspace(System.Guid workspaceId) {
+        internal static WorkspaceTeams ForWorkspace(global::System.Guid workspaceId) {
             return Singleton<System.Guid,WorkspaceTeams>.Instance(workspaceId, id => new WorkspaceTeams(id));
         }
     }

@@ -172,7 +172,7 @@ namespace Galdezo.Server.BLL
         }
 
         [RestProperty]
-        public EntityRef CertificateRef => data.Certificate == null ? null : Server.BLL.CertificateRef.Get(EnvironmentContext.System, data.Certificate.Value, CacheBehavior.Default);
+        public EntityRef CertificateRef => data.Certificate == null ? null : Galdezo.Server.BLL.CertificateRef.Get(EnvironmentContext.System, data.Certificate.Value, CacheBehavior.Default);
 
         [RestProperty]
         public bool HstsEnabled
@@ -508,43 +508,43 @@ namespace Galdezo.Server.BLL
 
         private void Initialize()
         {
-            var agents = Server.BLL.Agents.GetAll(ID);
+            var agents = Galdezo.Server.BLL.Agents.GetAll(ID);
             Agents = agents;
-            Contents = Server.BLL.Contents.GetAll(ID);
-            Tags = Server.BLL.Tags.GetAll(new Guid[] { ID, Database.System.ID });
-            IdentitySources = Server.BLL.IdentitySources.GetAll(ID);
-            IdentityProviders = Server.BLL.IdentityProviders.GetAll(ID);
-            Identities = Server.BLL.Identities.GetAll(ID);
-            Contacts = Server.BLL.Contacts.GetAll(ID);
-            Users = Server.BLL.Users.GetAll(ID);
-            Groups = Server.BLL.Groups.GetAll(ID);
-            Packages = Server.BLL.Packages.GetAll(ID);
-            Deployments = Server.BLL.Deployments.GetAll(ID);
-            Workspaces = Server.BLL.Workspaces.GetAll(ID);
-            Sessions = Server.BLL.Sessions.GetAll(ID);
-            Policies = Server.BLL.Policies.GetAll(new Guid[] { ID, Database.System.ID });
+            Contents = Galdezo.Server.BLL.Contents.GetAll(ID);
+            Tags = Galdezo.Server.BLL.Tags.GetAll(new Guid[] { ID, Database.System.ID });
+            IdentitySources = Galdezo.Server.BLL.IdentitySources.GetAll(ID);
+            IdentityProviders = Galdezo.Server.BLL.IdentityProviders.GetAll(ID);
+            Identities = Galdezo.Server.BLL.Identities.GetAll(ID);
+            Contacts = Galdezo.Server.BLL.Contacts.GetAll(ID);
+            Users = Galdezo.Server.BLL.Users.GetAll(ID);
+            Groups = Galdezo.Server.BLL.Groups.GetAll(ID);
+            Packages = Galdezo.Server.BLL.Packages.GetAll(ID);
+            Deployments = Galdezo.Server.BLL.Deployments.GetAll(ID);
+            Workspaces = Galdezo.Server.BLL.Workspaces.GetAll(ID);
+            Sessions = Galdezo.Server.BLL.Sessions.GetAll(ID);
+            Policies = Galdezo.Server.BLL.Policies.GetAll(new Guid[] { ID, Database.System.ID });
             Permissions = EntityPermissions.GetAll(new Guid[] { ID, Database.System.ID });
-            Contexts = Server.BLL.Contexts.GetAll(ID);
-            Settings = Server.BLL.Settings.GetAll(new Guid[] { ID, Database.System.ID }, SettingPlacement.Zone);
-            Views = Server.BLL.Views.GetAll(new Guid[] { ID, Database.System.ID });
-            Variables = Server.BLL.Variables.GetAll(new Guid[] { ID });
-            MailServers = Server.BLL.MailServers.GetAll(ID);
+            Contexts = Galdezo.Server.BLL.Contexts.GetAll(ID);
+            Settings = Galdezo.Server.BLL.Settings.GetAll(new Guid[] { ID, Database.System.ID }, SettingPlacement.Zone);
+            Views = Galdezo.Server.BLL.Views.GetAll(new Guid[] { ID, Database.System.ID });
+            Variables = Galdezo.Server.BLL.Variables.GetAll(new Guid[] { ID });
+            MailServers = Galdezo.Server.BLL.MailServers.GetAll(ID);
             Collections = DeviceCollections.GetAll(ID);
-            Devices = Server.BLL.Devices.GetAll(ID);
-            Licenses = Server.BLL.Licenses.GetAll(ID);
-            Teams = Server.BLL.Teams.GetAll(ID);
-            Authenticators = Server.BLL.Authenticators.GetAll(ID);
-            Connectors = Server.BLL.Connectors.GetAll(ID);
-            Credentials = Server.BLL.Credentials.GetAll(ID);
-            Tasks = Server.BLL.Tasks.GetAll(new Guid[] { ID, Database.System.ID });
-            ScheduledTasks = Server.BLL.ScheduledTasks.GetAll(new Guid[] { ID, Database.System.ID });
+            Devices = Galdezo.Server.BLL.Devices.GetAll(ID);
+            Licenses = Galdezo.Server.BLL.Licenses.GetAll(ID);
+            Teams = Galdezo.Server.BLL.Teams.GetAll(ID);
+            Authenticators = Galdezo.Server.BLL.Authenticators.GetAll(ID);
+            Connectors = Galdezo.Server.BLL.Connectors.GetAll(ID);
+            Credentials = Galdezo.Server.BLL.Credentials.GetAll(ID);
+            Tasks = Galdezo.Server.BLL.Tasks.GetAll(new Guid[] { ID, Database.System.ID });
+            ScheduledTasks = Galdezo.Server.BLL.ScheduledTasks.GetAll(new Guid[] { ID, Database.System.ID });
             Themes = Themes.Instance(ID);
-            Events = Server.BLL.Events.GetAll(ID);
-            Certificates = Server.BLL.Certificates.GetAll(ID);
-            MailTemplates = Server.BLL.MailTemplates.GetAll(new Guid[] { ID, Database.System.ID });
-            Servers = Server.BLL.Servers.GetAll(new Guid[] { ID, Database.System.ID });
-            SystemUpdates = Server.BLL.SystemUpdates.GetAll(new Guid[] { ID, Database.System.ID });
-            Insights = Server.BLL.EntityInsights.Instance<ZoneInsights>(ID);
+            Events = Galdezo.Server.BLL.Events.GetAll(ID);
+            Certificates = Galdezo.Server.BLL.Certificates.GetAll(ID);
+            MailTemplates = Galdezo.Server.BLL.MailTemplates.GetAll(new Guid[] { ID, Database.System.ID });
+            Servers = Galdezo.Server.BLL.Servers.GetAll(new Guid[] { ID, Database.System.ID });
+            SystemUpdates = Galdezo.Server.BLL.SystemUpdates.GetAll(new Guid[] { ID, Database.System.ID });
+            Insights = Galdezo.Server.BLL.EntityInsights.Instance<ZoneInsights>(ID);
 
 
 
@@ -702,7 +702,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Update)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public string CreateLicenseRequest(RestRequestContext request)
         {
             var container = request.Session as EnvironmentContext;
@@ -727,7 +727,7 @@ namespace Galdezo.Server.BLL
             DAL.Zones.SetLicense(ID, update);
         }
 
-        [RestOperation(Type = RestOperationKind.Update)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public void InstallLicenseResponse(RestRequestContext request, string response)
         {
             var container = request.Session as EnvironmentContext;
@@ -739,7 +739,7 @@ namespace Galdezo.Server.BLL
             InstallLicenseResponse(response);
         }
 
-        [RestOperation(Type = RestOperationKind.Update)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task InstallLicense(RestRequestContext request, string key)
         {
             var container = request.Session as EnvironmentContext;
@@ -751,7 +751,7 @@ namespace Galdezo.Server.BLL
             return TaskHandlers.RefreshLicense.ScheduleNow(container, this, key ?? throw new ArgumentNullException(nameof(key)));
         }
 
-        [RestOperation(Type = RestOperationKind.Update)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task RefreshLicense(RestRequestContext request)
         {
             var container = request.Session as EnvironmentContext;
@@ -763,7 +763,7 @@ namespace Galdezo.Server.BLL
             return TaskHandlers.RefreshLicense.ScheduleNow(container, this, null);
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public GaldezoLicenseReport GetLicenseReport(RestRequestContext request)
         {
             var container = request.Session as EnvironmentContext;
@@ -796,7 +796,7 @@ namespace Galdezo.Server.BLL
                     report.Permissions.Add(new GaldezoLicenseReportPermission
                     {
                         Count = p.users,
-                        Identity = Server.BLL.IdentityRef.Get(container, p.identity.id, IdentityRefType.Any, CacheBehavior.Fresh)
+                        Identity = Galdezo.Server.BLL.IdentityRef.Get(container, p.identity.id, IdentityRefType.Any, CacheBehavior.Fresh)
                     });
                 }
             }
@@ -809,7 +809,7 @@ namespace Galdezo.Server.BLL
             DAL.Zones.SetLicense(ID, null);
         }
 
-        [RestOperation(Type = RestOperationKind.Update)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public void RemoveLicense(RestRequestContext request)
         {
             var container = request.Session as EnvironmentContext;
@@ -822,7 +822,7 @@ namespace Galdezo.Server.BLL
         }
 
 
-        [RestOperation(Type = RestOperationKind.Update)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task AcmeNewOrder()
         {
             if (!IsAuthorized(EnvironmentContext.Current, Global.KEY_PERMISSION_ACTION_ACME_ORDER_NEW))
@@ -843,7 +843,7 @@ namespace Galdezo.Server.BLL
             return task;
         }
 
-        [RestOperation(Type = RestOperationKind.Update)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task AcmeCurrentOrder()
         {
             if (!config.acme.enabled || !config.acme.orderTaskId.HasValue)
@@ -851,7 +851,7 @@ namespace Galdezo.Server.BLL
                 return null;
             }
 
-            var task = Server.BLL.Tasks.GetOne(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.Read);
+            var task = Galdezo.Server.BLL.Tasks.GetOne(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.Read);
             if (task == null || task.State == TaskState.Failed || task.State == TaskState.Cancelled || task.State == TaskState.Success)
             {
                 return null;
@@ -860,7 +860,7 @@ namespace Galdezo.Server.BLL
             return task;
         }
 
-        [RestOperation(Type = RestOperationKind.Update)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public Task AcmeOrder()
         {
             if (!config.acme.orderTaskId.HasValue)
@@ -868,7 +868,7 @@ namespace Galdezo.Server.BLL
                 return null;
             }
 
-            return Server.BLL.Tasks.GetOne(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.Read);
+            return Galdezo.Server.BLL.Tasks.GetOne(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.Read);
         }
 
         internal IEnumerable<Acme.AcmeAuthorizationChallenge> AcmeAuthorizationChallenges(string mode)
@@ -910,13 +910,13 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Read)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public ZoneContentSummary GetContentInfo(RestRequestContext request)
         {
             return new ZoneContentSummary(DAL.Contents.Summary(ID));
         }
 
-        [RestOperation(Type = RestOperationKind.Update)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public void SetPrimary(RestRequestContext request)
         {
             var container = request.Session as EnvironmentContext;
@@ -928,7 +928,7 @@ namespace Galdezo.Server.BLL
             DAL.Zones.SetPrimary(ID);
         }
 
-        [RestOperation(Type = RestOperationKind.Update)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public void RecoverAdminUser(RestRequestContext request, string username, string password, bool create = true, bool update = true)
         {
             var container = request.Session as EnvironmentContext;

@@ -4,6 +4,7 @@ namespace Galdezo.Server.Connector
 	{
 		Always,
 		OncePerUser,
-		OncePerDevice
+		OncePerDevice,
+		None
 	}
 }

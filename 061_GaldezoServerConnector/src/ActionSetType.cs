@@ -6,6 +6,13 @@ namespace Galdezo.Server.Connector
 		Install,
 		Launch,
 		Uninstall,
-		Repair
+		Repair,
+		Pull,
+		PullRestore,
+		PushBackup,
+		PushInventory,
+		Startup,
+		Reboot,
+		ConfigurationMoment
 	}
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace Galdezo.Server.Connector
 {
@@ -38,5 +40,63 @@ namespace Galdezo.Server.Connector
         {
             return null;
         }
+
+        #region snippets
+
+        /// <summary>
+        /// Creates a version for a package.
+        /// </summary>
+        /// <param name="input">The input.</param>
+        /// <returns>The version.</returns>
+        public string CreateVersion(string input)
+        {
+            using (var sha = SHA256.Create())
+            {
+                var result = new StringBuilder();
+                var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(input));
+                foreach (var b in hash)
+                {
+                    result.Append(b.ToString("x2"));
+                }
+                return result.ToString();
+            }
+        }
+
+        /// <summary>
+        /// Creates a version for a package.
+        /// </summary>
+        /// <param name="inputs">The input values to base the version on.</param>
+        /// <returns>The version.</returns>
+        public string CreateVersion(params object[] inputs)
+        {
+            if (inputs.Length == 0) return string.Empty;
+            using (var sha = SHA256.Create())
+            {
+                var result = new byte[32];
+                byte[] inputData;
+
+                // Hash the blocks
+                for (int i = 0; i < inputs.Length - 1; ++i)
+                {
+                    inputData = Encoding.UTF8.GetBytes(inputs[i]?.ToString() ?? string.Empty);
+                    sha.TransformBlock(inputData, 0, inputData.Length, null, 0);
+                }
+
+                // Hash the final block
+                inputData = Encoding.UTF8.GetBytes(inputs[inputs.Length - 1]?.ToString() ?? string.Empty);
+                sha.TransformFinalBlock(inputData, 0, inputData.Length);
+                result = sha.Hash;
+
+                // Create the hash
+                var version = new StringBuilder(64);
+                for (int i = 0; i < result.Length; ++i)
+                {
+                    version.Append(result[i].ToString("x2"));
+                }
+                return version.ToString();
+            }
+        }
+
+        #endregion
     }
 }

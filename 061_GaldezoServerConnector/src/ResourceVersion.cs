@@ -41,6 +41,12 @@ namespace Galdezo.Server.Connector
         [JsonProperty]
         public List<Entity> Dependencies { get; private set; } = new List<Entity>();
 
+        /// <summary>
+        /// Gets the values the connector keeps with the version to make a package from it later.
+        /// </summary>
+        [JsonProperty]
+        public Dictionary<string, object> Data { get; private set; } = new Dictionary<string, object>();
+
         protected ResourceVersion()
         {
         }

@@ -1,6 +1,9 @@
--- Schema of the server database, as Galdezo.Server.DAL (074) reads and writes it.
--- Plain T-SQL: one batch per statement group, separated by GO. Version columns are rowversion;
--- tables whose cache synchronize batches read CHANGETABLE have change tracking enabled.
+-- Schema of the server database, as Galdezo.Server.DAL (074) reads and writes it: every table
+-- and column its readable queries name, the keys and unique constraints they rely on, and the
+-- procedures and functions they call, written from their callers. Plain T-SQL, batches split by
+-- GO lines. Version columns are rowversion. Change tracking, which the CHANGETABLE queries of
+-- the cache synchronize batches read, is switched on by change-tracking.sql; first-run.sql adds
+-- the rows the server start needs. Apply the three in that order to a new, empty database.
 -- Tables, views, functions and procedures that only hidden SQL names (blank or encoded strings,
 -- resource tables not in the repo) are not here: their layout is not known.
 
@@ -40,10 +43,9 @@ CREATE TABLE [Server] (
 	[Description] nvarchar(max) NULL,
 	[RPC] nvarchar(1024) NULL,
 	[Secret] varbinary(max) NULL,
-	[Timestamp] rowversion NOT NULL,
+	[Timestamp] rowversion,
 	CONSTRAINT [UQ_Server_Name] UNIQUE ([Parent], [Name])
 );
-ALTER TABLE [Server] ENABLE CHANGE_TRACKING;
 
 CREATE TABLE [Zones] (
 	[ID] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -58,11 +60,10 @@ CREATE TABLE [Zones] (
 	[Type] tinyint NOT NULL DEFAULT 0,
 	[Certificate] uniqueidentifier NULL,
 	[Settings] nvarchar(max) NULL,
-	[Modified] rowversion NOT NULL,
+	[Modified] rowversion,
 	CONSTRAINT [UQ_Zones_Name] UNIQUE ([Parent], [Name]),
 	CONSTRAINT [UQ_Zones_VirtualHost] UNIQUE ([VirtualHost])
 );
-ALTER TABLE [Zones] ENABLE CHANGE_TRACKING;
 
 CREATE TABLE [Events].[ZoneLogins] (
 	[Zone] uniqueidentifier NOT NULL,
@@ -71,15 +72,22 @@ CREATE TABLE [Events].[ZoneLogins] (
 
 -- Settings, users and identities ---------------------------------------------------------------
 
+-- Settings are written by the [DAL].[Settings_*] procedures only; each change is logged in
+-- [DAL].[SettingsLog], whose number is the setting's version and what the settings cache reads.
 CREATE TABLE [DAL].[Settings] (
 	[Parent] uniqueidentifier NOT NULL,
 	[Name] varchar(255) NOT NULL,
 	[Value] nvarchar(max) NULL,
 	[Force] bit NOT NULL DEFAULT 0,
-	[ObjectVersion] rowversion NOT NULL,
+	[ObjectVersion] binary(8) NOT NULL,
 	PRIMARY KEY ([Parent], [Name])
 );
-ALTER TABLE [DAL].[Settings] ENABLE CHANGE_TRACKING;
+
+CREATE TABLE [DAL].[SettingsLog] (
+	[Version] bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	[Parent] uniqueidentifier NOT NULL,
+	[Name] varchar(255) NOT NULL
+);
 
 CREATE TABLE [dbo].[User] (
 	[ID] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -89,7 +97,7 @@ CREATE TABLE [dbo].[User] (
 	[DisplayName] nvarchar(255) NULL,
 	[Mail] nvarchar(255) NULL,
 	[ResetPassword] bit NOT NULL DEFAULT 0,
-	[Timestamp] rowversion NOT NULL,
+	[Timestamp] rowversion,
 	CONSTRAINT [UQ_User_Username] UNIQUE ([Parent], [Username])
 );
 
@@ -106,7 +114,7 @@ CREATE TABLE [Core].[AuthSource] (
 	[Settings] nvarchar(max) NULL,
 	[Filters] nvarchar(max) NULL,
 	[ObjectAction] char(1) NOT NULL DEFAULT 'I',
-	[ObjectVersion] rowversion NOT NULL
+	[ObjectVersion] rowversion
 );
 
 CREATE TABLE [IdentityProviders] (
@@ -118,7 +126,7 @@ CREATE TABLE [IdentityProviders] (
 	[Description] nvarchar(max) NULL,
 	[Settings] nvarchar(max) NULL,
 	[Modification] char(1) NOT NULL DEFAULT 'I',
-	[rv] rowversion NOT NULL,
+	[rv] rowversion,
 	CONSTRAINT [UQ_IdentityProviders_Name] UNIQUE ([Parent], [Name])
 );
 
@@ -131,9 +139,8 @@ CREATE TABLE [Authenticators] (
 	[Identifier] nvarchar(255) NOT NULL,
 	[Description] nvarchar(max) NULL,
 	[Settings] nvarchar(max) NULL,
-	[ObjectVersion] rowversion NOT NULL
+	[ObjectVersion] rowversion
 );
-ALTER TABLE [Authenticators] ENABLE CHANGE_TRACKING;
 
 CREATE TABLE [dbo].[Context] (
 	[Context] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -145,10 +152,9 @@ CREATE TABLE [dbo].[Context] (
 	[Authenticator] bit NOT NULL,
 	[Description] nvarchar(max) NULL,
 	[Filter] nvarchar(max) NULL,
-	[ObjectVersion] rowversion NOT NULL,
+	[ObjectVersion] rowversion,
 	CONSTRAINT [UQ_Context_Name] UNIQUE ([Parent], [Name])
 );
-ALTER TABLE [dbo].[Context] ENABLE CHANGE_TRACKING;
 
 CREATE TABLE [Credentials] (
 	[ID] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -159,7 +165,7 @@ CREATE TABLE [Credentials] (
 	[Password] nvarchar(max) NULL,
 	[Description] nvarchar(max) NULL,
 	[Settings] nvarchar(max) NULL,
-	[ObjectVersion] rowversion NOT NULL,
+	[ObjectVersion] rowversion,
 	CONSTRAINT [UQ_Credentials_Name] UNIQUE ([Parent], [Name])
 );
 
@@ -170,10 +176,9 @@ CREATE TABLE [dbo].[Team] (
 	[Name] nvarchar(64) NOT NULL,
 	[Description] nvarchar(128) NULL,
 	[_Date] datetime2 NOT NULL DEFAULT SYSUTCDATETIME(),
-	[_Version] rowversion NOT NULL,
+	[_Version] rowversion,
 	CONSTRAINT [UQ_Team_Name] UNIQUE ([Parent], [Name])
 );
-ALTER TABLE [dbo].[Team] ENABLE CHANGE_TRACKING;
 
 CREATE TABLE [certificates] (
 	[ID] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -190,9 +195,8 @@ CREATE TABLE [certificates] (
 	[Thumbprint] nvarchar(128) NOT NULL,
 	[RawData] varbinary(max) NOT NULL,
 	[Description] nvarchar(max) NULL,
-	[Version] rowversion NOT NULL
+	[Version] rowversion
 );
-ALTER TABLE [certificates] ENABLE CHANGE_TRACKING;
 
 -- Packages and contents ------------------------------------------------------------------------
 
@@ -218,8 +222,8 @@ CREATE TABLE [Packages] (
 	[DeletedAt] datetime2 NULL,
 	[DeletedBy] nvarchar(255) NULL,
 	[Operation] char(1) NOT NULL DEFAULT 'I',
-	[Timestamp] rowversion NOT NULL,
-	[SynchronizeMarker] AS CONVERT(bigint, [Timestamp])
+	[Timestamp] rowversion,
+	[SynchronizeMarker] AS (CAST([Timestamp] AS bigint))
 );
 
 CREATE TABLE [dbo].[Contents] (
@@ -264,9 +268,14 @@ CREATE TABLE [dbo].[Licenses] (
 	[Enforce] bit NOT NULL,
 	[LicenseKey] nvarchar(max) NULL,
 	[Description] nvarchar(max) NULL,
-	[ObjectVersion] rowversion NOT NULL
+	[ObjectVersion] rowversion
 );
-ALTER TABLE [dbo].[Licenses] ENABLE CHANGE_TRACKING;
+
+CREATE TABLE [dbo].[LicensePackages] (
+	[Parent] uniqueidentifier NOT NULL REFERENCES [dbo].[Licenses] ([ID]) ON DELETE CASCADE,
+	[Package] uniqueidentifier NOT NULL REFERENCES [Packages] ([ID]) ON DELETE CASCADE,
+	PRIMARY KEY ([Parent], [Package])
+);
 
 CREATE TABLE [galdezo].[updates] (
 	[ID] uniqueidentifier NOT NULL PRIMARY KEY,
@@ -288,7 +297,7 @@ CREATE TABLE [galdezo].[updates] (
 	[Data] nvarchar(max) NULL,
 	[Description] nvarchar(max) NULL,
 	[InfoUrl] nvarchar(1024) NULL,
-	[Timestamp] rowversion NOT NULL
+	[Timestamp] rowversion
 );
 
 -- Tasks ----------------------------------------------------------------------------------------
@@ -313,7 +322,7 @@ CREATE TABLE [Tasks] (
 	[Dependent] uniqueidentifier NULL,
 	[Settings] nvarchar(max) NULL,
 	[Result] nvarchar(max) NULL,
-	[ObjectVersion] rowversion NOT NULL
+	[ObjectVersion] rowversion
 );
 
 CREATE TABLE [ScheduledTask] (
@@ -332,10 +341,9 @@ CREATE TABLE [ScheduledTask] (
 	[settings] nvarchar(max) NULL,
 	[notification] nvarchar(max) NULL,
 	[trigger] nvarchar(max) NULL,
-	[obj_ver] rowversion NOT NULL,
+	[obj_ver] rowversion,
 	CONSTRAINT [UQ_ScheduledTask_Name] UNIQUE ([parent], [name])
 );
-ALTER TABLE [ScheduledTask] ENABLE CHANGE_TRACKING;
 
 -- Connectors, actions, filters, views, mail, messages, tags ------------------------------------
 
@@ -360,7 +368,6 @@ CREATE TABLE [Connector] (
 	[ObjectVersion] datetime2 NOT NULL DEFAULT SYSDATETIME(),
 	CONSTRAINT [UQ_Connector_Name] UNIQUE ([Parent], [Name])
 );
-ALTER TABLE [Connector] ENABLE CHANGE_TRACKING;
 
 CREATE TABLE [Types] (
 	[ID] int NOT NULL PRIMARY KEY,
@@ -379,7 +386,7 @@ CREATE TABLE [Actions] (
 	[Settings] nvarchar(max) NULL,
 	[User] nvarchar(255) NULL,
 	[KnowledgeItemID] uniqueidentifier NULL,
-	[TS] rowversion NOT NULL
+	[TS] rowversion
 );
 
 CREATE TABLE [Filters] (
@@ -389,7 +396,7 @@ CREATE TABLE [Filters] (
 	[FilterValue] nvarchar(max) NULL,
 	[FilterOperator] tinyint NOT NULL,
 	[Settings] nvarchar(max) NULL,
-	[Changed] rowversion NOT NULL
+	[Changed] rowversion
 );
 
 CREATE TABLE [Registry] (
@@ -404,13 +411,13 @@ CREATE TABLE [FilterCollection] (
 	[Operator] tinyint NOT NULL,
 	[Name] nvarchar(128) NULL,
 	[Description] nvarchar(max) NULL,
-	[Version] rowversion NOT NULL
+	[Version] rowversion
 );
 
 CREATE TABLE [FilterSet] (
 	[ID] uniqueidentifier NOT NULL PRIMARY KEY,
 	[Parent] uniqueidentifier NOT NULL,
-	[ObjectVersion] rowversion NOT NULL
+	[ObjectVersion] rowversion
 );
 
 CREATE TABLE [FilterSetAudit] (
@@ -428,7 +435,7 @@ CREATE TABLE [Galdezo].[View] (
 	[SubType] nvarchar(64) NULL,
 	[Description] nvarchar(max) NULL,
 	[Settings] nvarchar(max) NULL,
-	[ObjectVersion] rowversion NOT NULL
+	[ObjectVersion] rowversion
 );
 
 CREATE TABLE [Galdezo].[ViewState] (
@@ -467,14 +474,14 @@ CREATE TABLE [dbo].[Messages] (
 	[ModifiedBy] nvarchar(255) NULL,
 	[Subject] nvarchar(255) NULL,
 	[Content] nvarchar(max) NULL,
-	[ObjectVersion] rowversion NOT NULL
+	[ObjectVersion] rowversion
 );
 
 CREATE TABLE [EntityPolicies] (
 	[ID] varchar(255) NOT NULL,
 	[Parent] uniqueidentifier NOT NULL,
 	[Policy] uniqueidentifier NOT NULL,
-	[ObjectVersion] rowversion NOT NULL,
+	[ObjectVersion] rowversion,
 	PRIMARY KEY ([Parent], [ID])
 );
 
@@ -493,7 +500,7 @@ CREATE TABLE [syst_variables] (
 	[sysvar_sysbranch_id] uniqueidentifier NOT NULL,
 	[sysvar_value] nvarchar(max) NULL,
 	[sysvar_deleted] bit NOT NULL DEFAULT 0,
-	[sysvar_timestamp] rowversion NOT NULL,
+	[sysvar_timestamp] rowversion,
 	PRIMARY KEY ([sysvar_sysbranch_id], [sysvar_id])
 );
 
@@ -519,7 +526,7 @@ CREATE TABLE [Devices] (
 	[LastContact] datetime2 NULL,
 	[LastIdentity] nvarchar(255) NULL,
 	[LWT] bigint NOT NULL DEFAULT 0,
-	[tstamp] rowversion NOT NULL,
+	[tstamp] rowversion,
 	CONSTRAINT [UQ_Devices_Name] UNIQUE ([Parent], [Name])
 );
 
@@ -536,7 +543,7 @@ CREATE TABLE [Changes] (
 	[Modeltype] uniqueidentifier NOT NULL,
 	[Subtype] char(1) NOT NULL,
 	[disposed] datetime2 NULL,
-	[tstamp] rowversion NOT NULL
+	[tstamp] rowversion
 );
 
 CREATE TABLE [Changes_Devices] (
@@ -549,7 +556,7 @@ CREATE TABLE [dbo].[tblDeviceCollection] (
 	[Parent] uniqueidentifier NOT NULL,
 	[Name] nvarchar(128) NOT NULL,
 	[Description] nvarchar(max) NULL,
-	[RowVersion] rowversion NOT NULL
+	[RowVersion] rowversion
 );
 
 CREATE TABLE [dbo].[tblSyncLog] (
@@ -602,33 +609,25 @@ CREATE TABLE [DeviceSessions] (
 	[RemoteIP] nvarchar(64) NULL,
 	[Language] nvarchar(32) NULL,
 	[ParentSession] uniqueidentifier NULL,
-	[Timestamp] rowversion NOT NULL
+	[Timestamp] rowversion
 );
-ALTER TABLE [DeviceSessions] ENABLE CHANGE_TRACKING;
 
 CREATE TABLE [Workspaces] (
 	[ID] uniqueidentifier NOT NULL PRIMARY KEY,
 	[Parent] uniqueidentifier NOT NULL,
 	[Identity] varchar(128) NOT NULL,
 	[LastAccessed] datetimeoffset NOT NULL,
-	[xmin] rowversion NOT NULL
+	[xmin] rowversion
 );
-ALTER TABLE [Workspaces] ENABLE CHANGE_TRACKING;
 GO
 
 -- Views ----------------------------------------------------------------------------------------
 
--- Zone changes for the zone cache: one row per changed zone, numbered by its change version.
-CREATE VIEW [Sync].[Login] AS
-	SELECT CT.[SYS_CHANGE_VERSION] AS [Value], CONVERT(bit, 1) AS [IsFull], CT.[ID] AS [Target], CT.[SYS_CHANGE_OPERATION] AS [Operation]
-	FROM CHANGETABLE(CHANGES [Zones], 0) AS CT;
-GO
 
--- Device session changes for the device session cache.
-CREATE VIEW [DeviceSessionsChanged] AS
-	SELECT CT.[SYS_CHANGE_VERSION] AS [Timestamp], CONVERT(bit, 1) AS [Complete], CT.[SYS_CHANGE_OPERATION] AS [OperationType],
-		CT.[Id], S.[Parent], S.[Session], S.[SessionID], S.[UserName], S.[RemoteIP], S.[Language], S.[ParentSession], S.[Timestamp] AS [ObjectVersion]
-	FROM CHANGETABLE(CHANGES [DeviceSessions], 0) AS CT LEFT JOIN [DeviceSessions] AS S ON S.[Id] = CT.[Id];
+-- Credentials as the credential cache reads them: every current row, re-read in full.
+CREATE VIEW [CredentialChanges] AS
+	SELECT [ID], 'U' AS [Operation], [Parent], [Name], [Type], [Username], [Password], [Description], [Settings], [ObjectVersion]
+	FROM [Credentials];
 GO
 
 -- Scheduled tasks as ScheduledTasks.cs reads them.
@@ -642,8 +641,14 @@ GO
 -- Version of this schema.
 CREATE FUNCTION [dbo].[Schema]() RETURNS int AS
 BEGIN
-	RETURN 1;
-END;
+	RETURN 1
+END
+GO
+
+-- The ids of a guid list.
+CREATE FUNCTION [galdezo].[iter_guidlist] (@Values [dbo].[GuidTableType] READONLY) RETURNS TABLE AS RETURN (
+	SELECT [Value] FROM @Values
+);
 GO
 
 -- The setting @Name as the first parent of @Parent that holds it sees it; a forced value wins.
@@ -671,19 +676,20 @@ CREATE FUNCTION [DAL].[Settings_Query_Parents] (@Parents [dbo].[GuidTableType] R
 );
 GO
 
--- Current change version, and whether changes since @Version can still be read from it.
+
+-- The last settings change, and that changes since any earlier one can be read.
 CREATE FUNCTION [DAL].[Settings_Synchronized] (@Version bigint) RETURNS TABLE AS RETURN (
-	SELECT CONVERT(bigint, COALESCE(CHANGE_TRACKING_CURRENT_VERSION(), 0)) AS [PR_Version],
-		CONVERT(bit, CASE WHEN CHANGE_TRACKING_MIN_VALID_VERSION(OBJECT_ID(N'[DAL].[Settings]')) <= @Version THEN 1 ELSE 0 END) AS [PR_FullSync]
+	SELECT CONVERT(bigint, COALESCE(MAX(L.[Version]), 0)) AS [PR_Version], CONVERT(bit, 1) AS [PR_FullSync]
+	FROM [DAL].[SettingsLog] AS L
 );
 GO
 
--- Settings changed since @Version.
+-- Settings changed since @Version: updated (U) when the setting is there, else removed (D).
 CREATE FUNCTION [DAL].[Settings_Synchronized_Details] (@Version bigint) RETURNS TABLE AS RETURN (
-	SELECT CT.[Name] AS [PR_Name], CT.[Parent] AS [PR_Parent], CT.[SYS_CHANGE_OPERATION] AS [PR_Change],
+	SELECT L.[Name] AS [PR_Name], L.[Parent] AS [PR_Parent], CASE WHEN S.[Name] IS NULL THEN 'D' ELSE 'U' END AS [PR_Change],
 		S.[Value] AS [PR_Value], S.[Force] AS [PR_Force], S.[ObjectVersion] AS [PR_ObjectVersion]
-	FROM CHANGETABLE(CHANGES [DAL].[Settings], @Version) AS CT
-	LEFT JOIN [DAL].[Settings] AS S ON S.[Parent] = CT.[Parent] AND S.[Name] = CT.[Name]
+	FROM (SELECT DISTINCT [Parent], [Name] FROM [DAL].[SettingsLog] WHERE [Version] > @Version) AS L
+	LEFT JOIN [DAL].[Settings] AS S ON S.[Parent] = L.[Parent] AND S.[Name] = L.[Name]
 );
 GO
 
@@ -691,19 +697,23 @@ GO
 
 CREATE PROCEDURE [DAL].[Settings_Set] @ID varchar(255), @Parent uniqueidentifier, @Value nvarchar(max), @Force bit AS
 BEGIN
+	INSERT INTO [DAL].[SettingsLog] ([Parent], [Name]) VALUES (@Parent, @ID);
 	DELETE FROM [DAL].[Settings] WHERE [Parent] = @Parent AND [Name] = @ID;
-	INSERT INTO [DAL].[Settings] ([Parent], [Name], [Value], [Force]) VALUES (@Parent, @ID, @Value, @Force);
+	INSERT INTO [DAL].[Settings] ([Parent], [Name], [Value], [Force], [ObjectVersion])
+	VALUES (@Parent, @ID, @Value, @Force, CONVERT(binary(8), CONVERT(bigint, SCOPE_IDENTITY())));
 END;
 GO
 
 CREATE PROCEDURE [DAL].[Settings_Unset] @Parent uniqueidentifier, @Name varchar(255) AS
 BEGIN
+	INSERT INTO [DAL].[SettingsLog] ([Parent], [Name]) SELECT [Parent], [Name] FROM [DAL].[Settings] WHERE [Parent] = @Parent AND [Name] = @Name;
 	DELETE FROM [DAL].[Settings] WHERE [Parent] = @Parent AND [Name] = @Name;
 END;
 GO
 
 CREATE PROCEDURE [DAL].[Settings_Reset] @Parent uniqueidentifier AS
 BEGIN
+	INSERT INTO [DAL].[SettingsLog] ([Parent], [Name]) SELECT [Parent], [Name] FROM [DAL].[Settings] WHERE [Parent] = @Parent;
 	DELETE FROM [DAL].[Settings] WHERE [Parent] = @Parent;
 END;
 GO
@@ -716,18 +726,6 @@ BEGIN
 END;
 GO
 
--- The current change version and whether changes since @ver_lu can still be read; then the
--- scheduled tasks changed since @ver_lu.
-CREATE PROCEDURE [sp_ScheduledTask_List] @ver_lu bigint AS
-BEGIN
-	SELECT CONVERT(bigint, COALESCE(CHANGE_TRACKING_CURRENT_VERSION(), 0)),
-		CONVERT(bit, CASE WHEN CHANGE_TRACKING_MIN_VALID_VERSION(OBJECT_ID(N'[ScheduledTask]')) <= @ver_lu THEN 1 ELSE 0 END);
-	SELECT CT.[id], CT.[SYS_CHANGE_OPERATION], T.[parent], T.[name], T.[type], T.[enabled], T.[onDemand], T.[multiInstance], T.[lastRun], T.[lastRunTask],
-		T.[nextRun], T.[target], T.[description], T.[settings], T.[notification], T.[trigger], T.[obj_ver]
-	FROM CHANGETABLE(CHANGES [ScheduledTask], @ver_lu) AS CT LEFT JOIN [ScheduledTask] AS T ON T.[id] = CT.[id]
-	ORDER BY CT.[SYS_CHANGE_VERSION];
-END;
-GO
 
 CREATE PROCEDURE [sp_ScheduledTask_Remove] @id uniqueidentifier AS
 BEGIN

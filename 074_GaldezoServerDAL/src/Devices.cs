@@ -450,7 +450,7 @@ INSERT INTO Devices (ID, Parent,
 	) VALUES (@ID, @Parent,
 	@Name, @FQDN, @IP, @Subnet, @MAC, @AgentVersion, @Platform, @PlatformType,
 	@PlatformName, @PlatformVersion, @PlatformArch, @PlatformLanguage, @Manufacturer, @Model,
-	@LastContact, @LastIdentity
+	NULL, @LastIdentity
 );";
 			Devices.qGet = @"
 SELECT dev.ID, dev.Parent,
@@ -497,7 +497,7 @@ INSERT INTO Devices (ID, Parent,
 	) VALUES (@ID, @Parent,
 	@Name, @FQDN, @IP, @Subnet, @MAC, @AgentVersion, @Platform, @PlatformType,
 	@PlatformName, @PlatformVersion, @PlatformArch, @PlatformLanguage, @Manufacturer, @Model,
-	@LastContact, @LastIdentity
+	NULL, @LastIdentity
 );
 
 SELECT @ID;";

@@ -7,6 +7,9 @@ internal static partial class VERSION
     internal static int BUILD = 3735;
     internal static int REVISION = 5913;
 
+    internal const string VERSION_DEVELOP_TAG = "develop";
+    internal const string VERSION_STABLE_TAG = "stable";
+
     internal static string VERSION_SUFFIX = "";
     internal static string VERSION_TAG = VERSION_DEVELOP_TAG;
 

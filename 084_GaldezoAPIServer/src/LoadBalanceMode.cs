@@ -15,7 +15,9 @@ namespace Galdezo.API.Server
         /// <summary>None</summary>
         None,
         /// <summary>DNS</summary>
-        DNS
+        DNS,
+        /// <summary>LocalOnly</summary>
+        LocalOnly
     }
     #endregion
 }

@@ -18,6 +18,8 @@ namespace Galdezo.API.Server
         Unavailable,
         /// <summary>Failed</summary>
         Failed,
+        /// <summary>Unauthorized</summary>
+        Unauthorized,
     }
     #endregion
 }

@@ -135,7 +135,7 @@ namespace Galdezo.API.Server
                         break;
 
                     // Just use provided URI, let system (dns cache) perform load balancing
-                    case LoadBalanceMode.None:
+                    case LoadBalanceMode.LocalOnly:
                         newEntries.Add(new ServerConnection(uri));
                         break;
                 }

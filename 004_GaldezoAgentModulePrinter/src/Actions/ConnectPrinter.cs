@@ -26,12 +26,12 @@ public sealed class ConnectPrinter: ActionHandler<ConnectPrinter.Data, ConnectPr
         public Printers.PrinterDescriptor Printer { get; set; }
     }
 
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Wait;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
     public override string ConcurrencyScope => "PrintersChange";
 
     public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
-        yield return new ActionContextHandler(RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? ActionContext.Execute : context.Action.Context, actionContext =>
+        yield return new ActionContextHandler(RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? ActionContext.Device : context.Action.Context, actionContext =>
         {
             Credential credential = null;
 
@@ -57,7 +57,7 @@ public sealed class ConnectPrinter: ActionHandler<ConnectPrinter.Data, ConnectPr
 
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
         {
-            yield return new ActionContextHandler(ActionContext.Cleanup, actionContext =>
+            yield return new ActionContextHandler(ActionContext.Device, actionContext =>
             {
                 if (actionContext.Data.Default)
                     Printers.RemovePrinter(actionContext.State.Printer);

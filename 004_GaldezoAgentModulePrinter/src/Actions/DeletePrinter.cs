@@ -15,12 +15,12 @@ public sealed class DeletePrinter: ActionHandler<DeletePrinter.Data>
         public string Printer { get; init; }
     }
     
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Wait;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
     public override string ConcurrencyScope => "PrintersChange";
 
     public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
-        yield return new ActionContextHandler(RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? ActionContext.Execute : context.Action.Context, actionContext =>
+        yield return new ActionContextHandler(RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? ActionContext.Device : context.Action.Context, actionContext =>
         {
             Printers.PrinterDescriptor printer = Printers.FindPrinter(actionContext.Variables.Parse(actionContext.Environment, actionContext.Data.Printer));
             

@@ -17,7 +17,7 @@ public sealed class PrinterExists: FilterHandler<PrinterExists.Data>
     public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
     {
         yield return new FilterContextHandler
-            (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? FilterContext.Execute : context.Filter.Context,
+            (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? FilterContext.Device : context.Filter.Context,
              filterContext => (Printers.FindPrinter(filterContext.Variables.Parse(filterContext.Environment, filterContext.Data.Printer)) != null).ToString());
     }
 }

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Galdezo.Json;
 using Galdezo.Rest;
-using Galdezo.Rest.Linq;
-using Galdezo.Rest.TypeConvert;
 
 namespace Galdezo.Server.BLL.IdpAttributes
 {

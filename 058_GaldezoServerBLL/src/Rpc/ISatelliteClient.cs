@@ -13,9 +13,9 @@ namespace Galdezo.Server.BLL.Rpc
 
 		ServerInformation UpdateInfo(ServerInformation info);
 
-		ConnectorConfiguration Connector_GetConfiguration(Server.Connector.ConnectorContext context);
+		ConnectorConfiguration Connector_GetConfiguration(Galdezo.Server.Connector.ConnectorContext context);
 
-		string Connector_CreateAccessToken(Server.Connector.ConnectorContext context, Guid cacheInfoID, int secondsValid);
+		string Connector_CreateAccessToken(Galdezo.Server.Connector.ConnectorContext context, Guid cacheInfoID, int secondsValid);
 
 		Content Content_Get(Guid contentInfoID);
 

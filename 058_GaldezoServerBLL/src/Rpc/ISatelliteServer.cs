@@ -28,7 +28,7 @@ namespace Galdezo.Server.BLL.Rpc
 
 		#region Connector
 
-		ResultSet Connector_List(ConnectorContext context, Int32 skip, Int32 top, Server.Connector.QueryFilters filters, IList<QuerySort> sorting, IEnumerable<String> search = null);
+		ResultSet Connector_List(ConnectorContext context, Int32 skip, Int32 top, Galdezo.Server.Connector.QueryFilters filters, IList<QuerySort> sorting, IEnumerable<String> search = null);
 
 		Package Connector_Create(ConnectorContext context, String id, IEnumerable<Setting> settings);
 

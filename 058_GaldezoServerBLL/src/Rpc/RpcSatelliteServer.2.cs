@@ -56,47 +56,47 @@ namespace Galdezo.Server.BLL.Rpc
 
 		public string SystemUpdate_Stage(Guid id, string version, string streamName, string hash = null)
 		{
-			return Remote.Request<string>("SystemUpdate_Stage", new Dictionary<string, object> { { "id", id }, { "version", version }, { "streamName", streamName }, { "hash", hash } });
+			return Remote.Request<string>("SystemUpdate.Stage", new Dictionary<string, object> { { "id", id }, { "version", version }, { "streamName", streamName }, { "hash", hash } });
 		}
 
 		public string SystemUpdate_Validate(Guid id, string version, string hash = null)
 		{
-			return Remote.Request<string>("SystemUpdate_Validate", new Dictionary<string, object> { { "id", id }, { "version", version }, { "hash", hash } });
+			return Remote.Request<string>("SystemUpdate.Validate", new Dictionary<string, object> { { "id", id }, { "version", version }, { "hash", hash } });
 		}
 
 		public string SystemUpdate_Install(Guid id, string version, string hash = null)
 		{
-			return Remote.Request<string>("SystemUpdate_Install", new Dictionary<string, object> { { "id", id }, { "version", version }, { "hash", hash } });
+			return Remote.Request<string>("SystemUpdate.Install", new Dictionary<string, object> { { "id", id }, { "version", version }, { "hash", hash } });
 		}
 
-		public ResultSet Connector_List(ConnectorContext context, int skip, int top, Server.Connector.QueryFilters filters, IList<QuerySort> sorting, IEnumerable<string> search = null)
+		public ResultSet Connector_List(ConnectorContext context, int skip, int top, Galdezo.Server.Connector.QueryFilters filters, IList<QuerySort> sorting, IEnumerable<string> search = null)
 		{
-			return Remote.Request<ResultSet>("Connector_List", new Dictionary<string, object> { { "context", context }, { "skip", skip }, { "top", top }, { "filters", filters }, { "search", search }, { "sorting", sorting } });
+			return Remote.Request<ResultSet>("Connector.List", new Dictionary<string, object> { { "context", context }, { "skip", skip }, { "top", top }, { "filters", filters }, { "search", search }, { "sorting", sorting } });
 		}
 
 		public Package Connector_Create(ConnectorContext context, string id, IEnumerable<Setting> settings)
 		{
-			return Remote.Request<Package>("Connector_Create", new Dictionary<string, object> { { "context", context }, { "id", id }, { "settings", settings } });
+			return Remote.Request<Package>("Connector.Create", new Dictionary<string, object> { { "context", context }, { "id", id }, { "settings", settings } });
 		}
 
 		public OptionSet Connector_Options(ConnectorContext context, string id)
 		{
-			return Remote.Request<OptionSet>("Connector_Options", new Dictionary<string, object> { { "context", context }, { "id", id } });
+			return Remote.Request<OptionSet>("Connector.Options", new Dictionary<string, object> { { "context", context }, { "id", id } });
 		}
 
 		public Resource Connector_Get(ConnectorContext context, string id)
 		{
-			return Remote.Request<Resource>("Connector_Get", new Dictionary<string, object> { { "context", context }, { "id", id } });
+			return Remote.Request<Resource>("Connector.Get", new Dictionary<string, object> { { "context", context }, { "id", id } });
 		}
 
 		public IEnumerable<ResourceSync> Connector_Updates(ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.None)
 		{
-			return Remote.Request<IEnumerable<ResourceSync>>("Connector_Updates", new Dictionary<string, object> { { "context", context }, { "packages", packages }, { "flags", flags } });
+			return Remote.Request<IEnumerable<ResourceSync>>("Connector.Updates", new Dictionary<string, object> { { "context", context }, { "packages", packages }, { "flags", flags } });
 		}
 
 		public SyncReport ConnectorPush_Update(ConnectorContext context, string id, Package package)
 		{
-			return Remote.Request<SyncReport>("ConnectorPush_Update", new Dictionary<string, object> { { "context", context }, { "id", id }, { "package", package } });
+			return Remote.Request<SyncReport>("ConnectorPush.Update", new Dictionary<string, object> { { "context", context }, { "id", id }, { "package", package } });
 		}
 		#endregion
 	}

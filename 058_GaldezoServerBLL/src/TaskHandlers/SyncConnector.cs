@@ -37,7 +37,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             });
         }
 
-        private static Dictionary<string, object> GetData(Server.Connector.Resource res, Package pkg)
+        private static Dictionary<string, object> GetData(Galdezo.Server.Connector.Resource res, Package pkg)
         {
             var data = new Dictionary<string, object>();
 
@@ -315,7 +315,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                         {
                                             LogManager.Write(LogLevel.Info, "creating resource: {0}, {1} ({2})", connector.ID, res.Name, res.ID);
                                             pkg = zone.Packages.First(connector.ConvertImportName(res.Name), cb, Cache.CacheAccess.ReadWrite);
-                                            ctx.settings = new Server.Connector.Setting[0];
+                                            ctx.settings = new Galdezo.Server.Connector.Setting[0];
                                             ctx.action = pkg?.Type?.Equals(Rest.Api.V2.Package.TYPE_CONNECTOR) == true ? SynchronizeAction.Upload : SynchronizeAction.Create;
                                             ctx.target = SynchronizeTarget.Package;
                                             ctx.package = (ctx.action == SynchronizeAction.Upload) ? pkg : null;

@@ -26,7 +26,7 @@ namespace Galdezo.Server.PowerShell.Commands
             set => _package = value;
         }
 
-        protected override void ProcessRecord(API.Server.V3.GaldezoContext context)
+        protected override void ProcessRecord(GaldezoContext context)
         {
             // Each pipeline record may carry several packages, and each is confirmed separately.
             foreach (var item in Package)

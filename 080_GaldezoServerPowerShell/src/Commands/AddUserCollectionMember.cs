@@ -26,7 +26,7 @@ namespace Galdezo.Server.PowerShell.Commands
             set => _member = value;
         }
 
-        protected override void ProcessRecord(API.Server.V3.GaldezoContext context)
+        protected override void ProcessRecord(GaldezoContext context)
         {
             foreach (var item in User)
             {

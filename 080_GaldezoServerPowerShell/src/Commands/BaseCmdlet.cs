@@ -38,6 +38,11 @@ namespace Galdezo.Server.PowerShell.Commands
             catch ( Exception exception ) { ThrowTerminatingError( exception ); }
         }
 
+        private void ThrowTerminatingError( Exception exception )
+        {
+            ThrowTerminatingError( new ErrorRecord( exception, exception.GetType( ).Name, ErrorCategory.NotSpecified, null ) );
+        }
+
         protected virtual void Preprocess( GaldezoContext context )
         {
         }

@@ -58,7 +58,7 @@ namespace Galdezo.Server.PowerShell.Commands
             }
             else if ( ID != null )
             {
-                Settings settings = context.Client.Settings;
+                Settings settings = context.Root.Settings;
 
                 if ( Context != null )
                     settings = Context.Entity.Settings;

@@ -75,7 +75,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 foreach (var name in names)
                 {
-                            context.Context.Variables.Delete(name);
+                            context.Root.Variables.Delete(name);
                 }
             }
         }

@@ -6,7 +6,7 @@ using Galdezo.Server.PowerShell;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
-    [Cmdlet(VerbsCommunications.Connect, "WeldeVan")]
+    [Cmdlet(VerbsCommunications.Connect, "Galdezo")]
     [OutputType(typeof(GaldezoContext))]
     public class ConnectWorkspace: Cmdlet
     {
@@ -46,16 +46,16 @@ namespace Galdezo.Server.PowerShell.Commands
                 var context = new GaldezoContext(URI, Credential?.GetNetworkCredential());
                 if (true != (bool)NotDefault)
                 {
-                    GaldezoContext.DefaultContext = context;
+                    GaldezoContext.Current = context;
                 }
-                context.Context.Authenticate();
+                context.Root.Authenticate();
                 WriteObject(context);
             } 
             catch
             {
                 if (true != (bool)NotDefault)
                 {
-                    GaldezoContext.DefaultContext = null;
+                    GaldezoContext.Current = null;
                 }
                 throw;
             }

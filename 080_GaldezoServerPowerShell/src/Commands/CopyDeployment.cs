@@ -31,7 +31,7 @@ namespace Galdezo.Server.PowerShell.Commands
             set => _name = value;
         }
 
-        protected override void ProcessRecord(API.Server.V3.GaldezoContext context)
+        protected override void ProcessRecord(GaldezoContext context)
         {
             // When the copy is declined, nothing is written to the output.
             if (!ShouldProcess(Deployment.Name))

@@ -3,6 +3,8 @@ using System.Management.Automation;
 using System.Security.Cryptography.X509Certificates;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using Package = Galdezo.Server.PowerShell.Types.Package;
+using PackageSnapshot = Galdezo.Server.PowerShell.Types.PackageSnapshot;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

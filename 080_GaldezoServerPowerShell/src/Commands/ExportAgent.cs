@@ -2,6 +2,7 @@ using System.Management.Automation;
 using System.Security.Cryptography.X509Certificates;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using Agent = Galdezo.Server.PowerShell.Types.Agent;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -19,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Commands
             if (ShouldProcess(Path, "Export"))
             {
                 var ag = Agent?.Raw;
-                context.Context.Agents.Download(ag, Path);
+                context.Root.Agents.Download(ag, Path);
             }
         }
     }

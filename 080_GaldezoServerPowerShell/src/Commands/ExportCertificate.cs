@@ -5,6 +5,7 @@ using System.Management.Automation;
 using System.Security.Cryptography.X509Certificates;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using Certificate = Galdezo.Server.PowerShell.Types.Certificate;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -35,7 +36,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if (ShouldProcess(cert.SubjectName))
                 {
-                using (var stream = context.Context.Certificates.Export(cert.ID, eco)) 
+                using (var stream = context.Root.Certificates.Export(cert.ID, eco)) 
                 using (var file = System.IO.File.Create(Path))
                 {
                     stream.CopyTo(file);

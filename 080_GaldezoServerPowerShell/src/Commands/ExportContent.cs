@@ -3,6 +3,7 @@ using System.Management.Automation;
 using System.Security.Cryptography.X509Certificates;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using Content = Galdezo.Server.PowerShell.Types.Content;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -23,7 +24,7 @@ namespace Galdezo.Server.PowerShell.Commands
             if (ShouldProcess(Path, "Export"))
             {
                 var cont = Content?.Raw;
-                context.Context.Contents.Download(cont, Path, Extract);
+                context.Root.Contents.Download(cont, Path, Extract);
                 WriteObject(new FileInfo(Path));
             }
         }

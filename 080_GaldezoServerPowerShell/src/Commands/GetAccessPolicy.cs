@@ -5,6 +5,8 @@ using System.Management.Automation;
 using System.Security.Cryptography.X509Certificates;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using AccessPolicy = Galdezo.Server.PowerShell.Types.AccessPolicy;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -55,12 +57,12 @@ namespace Galdezo.Server.PowerShell.Commands
             switch (entIds.Count)
             {
                 case 1:
-                    res.Add(context.Context.AccessPolicies.Get(entIds.First()));
+                    res.Add(context.Root.AccessPolicies.Get(entIds.First()));
                     break;
                 default:
                     if (entIds.Count > 1)
                     {
-                        foreach (var e in context.Context.AccessPolicies.List())
+                        foreach (var e in context.Root.AccessPolicies.List())
                         {
                             if (entIds.Contains(e.ID))
                             {
@@ -72,7 +74,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     if (Type.Length > 0  )
                     {
                         var types = new HashSet<AccessPolicyType>(Type);
-                        foreach (var e in context.Context.AccessPolicies.List())
+                        foreach (var e in context.Root.AccessPolicies.List())
                         {
                             if (types.Contains(e.Type))
                             {
@@ -83,17 +85,17 @@ namespace Galdezo.Server.PowerShell.Commands
                     }
                     if (Search != null)
                     {
-                        res.AddRange(context.Context.AccessPolicies.List(new Dictionary<string, object> {
+                        res.AddRange(context.Root.AccessPolicies.List(new Dictionary<string, object> {
                         { "search", Search } }));
                     }
                     else if (Name != null)
                     {
-                        res.AddRange(context.Context.AccessPolicies.List(new Dictionary<string, object> {
+                        res.AddRange(context.Root.AccessPolicies.List(new Dictionary<string, object> {
                         { "name", "^" + WildcardToRegex(Name.ToLower()) + "$" } }));
                     }
                     else
                     {
-                        res.AddRange(context.Context.AccessPolicies.List());
+                        res.AddRange(context.Root.AccessPolicies.List());
                     }
                     break;
             }

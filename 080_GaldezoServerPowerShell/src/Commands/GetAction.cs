@@ -1,5 +1,4 @@
 using Galdezo.API.Server.V3;
-using Galdezo.Server.PowerShell.Core;
 using Galdezo.Server.PowerShell.Internal;
 using Galdezo.Server.PowerShell.Types;
 using System;
@@ -8,6 +7,7 @@ using System.Linq;
 using System.Management.Automation;
 using Action = Galdezo.API.Server.V3.Action;
 using ActionSet = Galdezo.Server.PowerShell.Types.ActionSet;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands {
 

@@ -5,6 +5,7 @@ using System.Management.Automation;
 using System.Security.Cryptography.X509Certificates;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using Agent = Galdezo.Server.PowerShell.Types.Agent;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -41,17 +42,17 @@ namespace Galdezo.Server.PowerShell.Commands
                 case 0:
                     if (Format.Length == 0 && Platform.Length == 0)
                     {
-                    res.AddRange(context.Context.Agents.List());
+                    res.AddRange(context.Root.Agents.List());
                     break;
                     }
                     goto default;
                 case 1:
-                    res.Add(context.Context.Agents.Get(entIds.First()));
+                    res.Add(context.Root.Agents.Get(entIds.First()));
                     break;
                 default:
                     if(entIds.Count > 1)
                     {
-                        foreach (var e in context.Context.Agents.List())
+                        foreach (var e in context.Root.Agents.List())
                         {
                             if (entIds.Contains(e.ID))
                             {
@@ -64,7 +65,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     {
                         var plat = new HashSet<AgentPlatform>(Platform);
                         var form = new HashSet<AgentFormat>(Format);
-                        foreach (var ag in context.Context.Agents.List())
+                        foreach (var ag in context.Root.Agents.List())
                         {
                             if (plat.Count == 0 || plat.Contains(ag.Platform))
                             {

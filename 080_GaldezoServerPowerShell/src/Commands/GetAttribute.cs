@@ -1,5 +1,4 @@
 using Galdezo.API.Server.V3;
-using Galdezo.Server.PowerShell.Core;
 using Galdezo.Server.PowerShell.Internal;
 using Galdezo.Server.PowerShell.Types;
 using System;
@@ -7,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 using Attribute = Galdezo.Server.PowerShell.Types.Attribute;
+using Entity = Galdezo.Server.PowerShell.Types.Entity;
 
 namespace Galdezo.Server.PowerShell.Commands {
 

@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Management.Automation;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -72,7 +73,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				case 1:
 					{
-						_authenticators.Add(context.API.Authenticators.Get(lookupTable.First()));
+						_authenticators.Add(context.Root.Authenticators.Get(lookupTable.First()));
 						break;
 					}
 
@@ -80,7 +81,7 @@ namespace Galdezo.Server.PowerShell.Commands
 					{
 						if (lookupTable.Count > 1)
 						{
-							foreach (API.Server.V3.Authenticator _authenticator in context.API.Authenticators.List())
+							foreach (API.Server.V3.Authenticator _authenticator in context.Root.Authenticators.List())
 							{
 								if (lookupTable.Contains(_authenticator.ID))
 								{
@@ -93,7 +94,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
 						if (Search != null)
 						{
-							_authenticators.AddRange(context.API.Authenticators.List(new Dictionary<string, object>()
+							_authenticators.AddRange(context.Root.Authenticators.List(new Dictionary<string, object>()
 							{
 								{ AuthenticatorFilter.Search, Search }
 							}));
@@ -103,7 +104,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
 						if (Name != null)
 						{
-							_authenticators.AddRange(context.API.Authenticators.List(new Dictionary<string, object>()
+							_authenticators.AddRange(context.Root.Authenticators.List(new Dictionary<string, object>()
 							{
 								{ AuthenticatorFilter.Name, NameFilter.Prefix + WildcardToRegex(Name.ToLower()) + "$" }
 							}));
@@ -111,7 +112,7 @@ namespace Galdezo.Server.PowerShell.Commands
 							break;
 						}
 
-						_authenticators.AddRange(context.API.Authenticators.List());
+						_authenticators.AddRange(context.Root.Authenticators.List());
 						break;
 					}
 			}

@@ -83,10 +83,10 @@ namespace Galdezo.Server.PowerShell.Commands
             switch (filter.Count)
             {
                 case 1:
-                    collectedObjects.Add(context.amt.Categories.Get(filter.First()));
+                    collectedObjects.Add(context.Root.Categories.Get(filter.First()));
                     break;
                 case var _ when filter.Count > 1:
-                    foreach (API.Server.V3.Category response in context.amt.Categories.List())
+                    foreach (API.Server.V3.Category response in context.Root.Categories.List())
                         if (filter.Contains(response.ID))
                             collectedObjects.Add(response);
                     break;
@@ -94,7 +94,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     if (Search != null)
                     {
                         collectedObjects.AddRange(
-                            context.amt.Categories.List(new Dictionary<string, object>()
+                            context.Root.Categories.List(new Dictionary<string, object>()
                             {
                                 { API.Server.V3.Category.API_SUMMARY_SORTORDER, Search }
                             })
@@ -103,14 +103,14 @@ namespace Galdezo.Server.PowerShell.Commands
                     else if (Name != null)
                     {
                         collectedObjects.AddRange(
-                            context.amt.Categories.List(new Dictionary<string, object>()
+                            context.Root.Categories.List(new Dictionary<string, object>()
                             {
                                 { API.Server.V3.Category.API_SUMMARY_NAME, $"(?i)^{WildcardToRegex(Name.ToLower())}$" }
                             })
                         );
                     }
                     else
-                        collectedObjects.AddRange(context.amt.Categories.List());
+                        collectedObjects.AddRange(context.Root.Categories.List());
                     break;
             }
 

@@ -83,10 +83,10 @@ namespace Galdezo.Server.PowerShell.Commands
             switch (filter.Count)
             {
                 case 1:
-                    collectedObjects.Add(context.amt.ConditionSets.Get(filter.First()));
+                    collectedObjects.Add(context.Root.ConditionSets.Get(filter.First()));
                     break;
                 case var _ when filter.Count > 1:
-                    foreach (API.Server.V3.ConditionSet response in context.amt.ConditionSets.List())
+                    foreach (API.Server.V3.ConditionSet response in context.Root.ConditionSets.List())
                         if (filter.Contains(response.ID))
                             collectedObjects.Add(response);
                     break;
@@ -94,7 +94,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     if (Search != null)
                     {
                         collectedObjects.AddRange(
-                            context.amt.ConditionSets.List(new Dictionary<string, object>()
+                            context.Root.ConditionSets.List(new Dictionary<string, object>()
                             {
                                 { API.Server.V3.ConditionSet.API_SUMMARY_COMMENT, Search }
                             })
@@ -103,14 +103,14 @@ namespace Galdezo.Server.PowerShell.Commands
                     else if (Name != null)
                     {
                         collectedObjects.AddRange(
-                            context.amt.ConditionSets.List(new Dictionary<string, object>()
+                            context.Root.ConditionSets.List(new Dictionary<string, object>()
                             {
                                 { API.Server.V3.ConditionSet.API_INFO_NAME, $"(?i)^{WildcardToRegex(Name.ToLower())}$" }
                             })
                         );
                     }
                     else
-                        collectedObjects.AddRange(context.amt.ConditionSets.List());
+                        collectedObjects.AddRange(context.Root.ConditionSets.List());
                     break;
             }
 

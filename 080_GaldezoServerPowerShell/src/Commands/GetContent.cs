@@ -1,10 +1,10 @@
 using Galdezo.API.Server.V3;
-using Galdezo.Server.PowerShell.Core;
 using Galdezo.Server.PowerShell.Internal;
 using Galdezo.Server.PowerShell.Types;
 using System;
 using System.Collections.Generic;
 using System.Management.Automation;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands {
     [Cmdlet(VerbsCommon.Get, "GaldezoContent", DefaultParameterSetName = "ID")] [OutputType(new string[] { "Content" })]
@@ -17,7 +17,7 @@ namespace Galdezo.Server.PowerShell.Commands {
             HashSet<Guid> ids = new HashSet<Guid>();
             if (ID != null) foreach (Guid id in ID) ids.Add(id);
             if (EntityRef != null) foreach (EntityRef cr in EntityRef) if (cr.Type == EntityType.Content) ids.Add(cr.ID);
-            foreach (Guid id in ids) WriteObject(context.Local.Contents.Get(id));
+            foreach (Guid id in ids) WriteObject(context.Root.Contents.Get(id));
         }
     }   
 } 

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using IdentityRef = Galdezo.Server.PowerShell.Types.IdentityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -55,12 +56,12 @@ namespace Galdezo.Server.PowerShell.Commands
 			switch (objectIDs.Count)
 			{
 				case 1:
-					output.Add(context.amt.Contexts.Get(objectIDs.First()));
+					output.Add(context.Root.Contexts.Get(objectIDs.First()));
 					break;
 				default:
 					if (objectIDs.Count > 1)
 					{
-						foreach (var item in context.amt.Contexts.List())
+						foreach (var item in context.Root.Contexts.List())
 						{
 							if (objectIDs.Contains(item.ID))
 								output.Add(item);
@@ -71,7 +72,7 @@ namespace Galdezo.Server.PowerShell.Commands
 						if (Type.Length > 0)
 						{
 							var types = new HashSet<ContextType>(Type);
-							foreach (var item in context.amt.Contexts.List())
+							foreach (var item in context.Root.Contexts.List())
 							{
 								if (types.Contains(item.Type))
 									output.Add(item);
@@ -79,11 +80,11 @@ namespace Galdezo.Server.PowerShell.Commands
 							break;
 						}
 						if (Search != null)
-							output.AddRange(context.amt.Contexts.List(new Dictionary<string, object> { ["search"] = Search }));
+							output.AddRange(context.Root.Contexts.List(new Dictionary<string, object> { ["search"] = Search }));
 						else if (Name != null)
-							output.AddRange(context.amt.Contexts.List(new Dictionary<string, object> { ["name"] = $"^{WildcardToRegex(Name.ToLower())}$" }));
+							output.AddRange(context.Root.Contexts.List(new Dictionary<string, object> { ["name"] = $"^{WildcardToRegex(Name.ToLower())}$" }));
 						else
-							output.AddRange(context.amt.Contexts.List());
+							output.AddRange(context.Root.Contexts.List());
 					}
 					break;
 			}

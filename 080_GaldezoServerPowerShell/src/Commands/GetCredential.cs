@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -55,12 +56,12 @@ namespace Galdezo.Server.PowerShell.Commands
 			switch (objectIDs.Count)
 			{
 				case 1:
-					output.Add(context.amt.Credentials.Get(objectIDs.First()));
+					output.Add(context.Root.Credentials.Get(objectIDs.First()));
 					break;
 				default:
 					if (objectIDs.Count > 1)
 					{
-						foreach (var item in context.amt.Credentials.List())
+						foreach (var item in context.Root.Credentials.List())
 						{
 							if (objectIDs.Contains(item.ID))
 								output.Add(item);
@@ -71,7 +72,7 @@ namespace Galdezo.Server.PowerShell.Commands
 						if (Type.Length > 0)
 						{
 							var types = new HashSet<CredentialType>(Type);
-							foreach (var item in context.amt.Credentials.List())
+							foreach (var item in context.Root.Credentials.List())
 							{
 								if (types.Contains(item.Type))
 									output.Add(item);
@@ -79,11 +80,11 @@ namespace Galdezo.Server.PowerShell.Commands
 							break;
 						}
 						if (Search != null)
-							output.AddRange(context.amt.Credentials.List(new Dictionary<string, object> { ["search"] = Search }));
+							output.AddRange(context.Root.Credentials.List(new Dictionary<string, object> { ["search"] = Search }));
 						else if (Name != null)
-							output.AddRange(context.amt.Credentials.List(new Dictionary<string, object> { ["name"] = $"^{WildcardToRegex(Name.ToLower())}$" }));
+							output.AddRange(context.Root.Credentials.List(new Dictionary<string, object> { ["name"] = $"^{WildcardToRegex(Name.ToLower())}$" }));
 						else
-							output.AddRange(context.amt.Credentials.List());
+							output.AddRange(context.Root.Credentials.List());
 					}
 					break;
 			}

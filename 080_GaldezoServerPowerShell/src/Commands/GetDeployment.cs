@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -51,23 +52,23 @@ namespace Galdezo.Server.PowerShell.Commands
 			switch (objectIDs.Count)
 			{
 				case 1:
-					output.Add(context.amt.Deployments.Get(objectIDs.First()));
+					output.Add(context.Root.Deployments.Get(objectIDs.First()));
 					break;
 				default:
 					if (objectIDs.Count > 1)
 					{
-						foreach (var item in context.amt.Deployments.List())
+						foreach (var item in context.Root.Deployments.List())
 						{
 							if (objectIDs.Contains(item.ID))
 								output.Add(item);
 						}
 					}
 					else if (Search != null)
-						output.AddRange(context.amt.Deployments.List(new Dictionary<string, object> { ["search"] = Search }));
+						output.AddRange(context.Root.Deployments.List(new Dictionary<string, object> { ["search"] = Search }));
 					else if (Name != null)
-						output.AddRange(context.amt.Deployments.List(new Dictionary<string, object> { ["name"] = $".*{WildcardToRegex(Name.ToLower())}.*" }));
+						output.AddRange(context.Root.Deployments.List(new Dictionary<string, object> { ["name"] = $".*{WildcardToRegex(Name.ToLower())}.*" }));
 					else
-						output.AddRange(context.amt.Deployments.List());
+						output.AddRange(context.Root.Deployments.List());
 					break;
 			}
 			this.WriteObject(output, true);

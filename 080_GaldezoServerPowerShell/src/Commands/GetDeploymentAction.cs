@@ -7,7 +7,7 @@ using PS = System.Management.Automation;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
-    [PS::Cmdlet(PS::VerbsCommon.Get, noun: "GaldezoDeploymentAction", DefaultParameterSetName = "None")]
+    [PS::Cmdlet(PS::VerbsCommon.Get, nounName: "GaldezoDeploymentAction", DefaultParameterSetName = "None")]
     [PS::OutputType("DeploymentAction")]
     public class GetDeploymentAction : BaseCmdlet
     {

@@ -7,7 +7,7 @@ using PS = System.Management.Automation;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
-    [PS::Cmdlet(PS::VerbsCommon.Get, noun: "GaldezoDeploymentAssignment", DefaultParameterSetName = "None")]
+    [PS::Cmdlet(PS::VerbsCommon.Get, nounName: "GaldezoDeploymentAssignment", DefaultParameterSetName = "None")]
     [PS::OutputType("DeploymentAssignment")]
     public class GetDeploymentAssignment : BaseCmdlet
     {

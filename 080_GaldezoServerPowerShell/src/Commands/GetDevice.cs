@@ -7,7 +7,7 @@ using PS = System.Management.Automation;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
-    [PS::Cmdlet(PS::VerbsCommon.Get, noun: "GaldezoDevice", DefaultParameterSetName = "None")]
+    [PS::Cmdlet(PS::VerbsCommon.Get, nounName: "GaldezoDevice", DefaultParameterSetName = "None")]
     [PS::OutputType("Device")]
     public class GetDevice : BaseCmdlet
     {
@@ -57,11 +57,11 @@ namespace Galdezo.Server.PowerShell.Commands
 
             if (mIDs.Count == 1)
             {
-                result.Add(context.Connection.Devices.Get(mIDs.First()));
+                result.Add(context.Root.Devices.Get(mIDs.First()));
             }
             else if (mIDs.Count > 1)
             {
-                foreach (var device in context.Connection.Devices.List())
+                foreach (var device in context.Root.Devices.List())
                 {
                     if (mIDs.Contains(device.ID))
                     {
@@ -71,21 +71,21 @@ namespace Galdezo.Server.PowerShell.Commands
             }
             else if (Search != null)
             {
-                result.AddRange(context.Connection.Devices.List(new Dictionary<String, Object>()
+                result.AddRange(context.Root.Devices.List(new Dictionary<String, Object>()
                 {
                     ["search"] = Search
                 }));
             }
             else if (Name != null)
             {
-                result.AddRange(context.Connection.Devices.List(new Dictionary<String, Object>()
+                result.AddRange(context.Root.Devices.List(new Dictionary<String, Object>()
                 {
                     ["name:$regex"] = $@"^{WildcardToRegex(Name.ToLower())}$"
                 }));
             }
             else
             {
-                result.AddRange(context.Connection.Devices.List());
+                result.AddRange(context.Root.Devices.List());
             }
 
             WriteObject(result, true);

@@ -7,7 +7,7 @@ using PS = System.Management.Automation;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
-    [PS::Cmdlet(PS::VerbsCommon.Get, noun: "GaldezoDeviceCollection", DefaultParameterSetName = "None")]
+    [PS::Cmdlet(PS::VerbsCommon.Get, nounName: "GaldezoDeviceCollection", DefaultParameterSetName = "None")]
     [PS::OutputType("DeviceCollection")]
     public class GetDeviceCollection : BaseCmdlet
     {
@@ -57,11 +57,11 @@ namespace Galdezo.Server.PowerShell.Commands
 
             if (mIDs.Count == 1)
             {
-                result.Add(context.Connection.DeviceCollections.Get(mIDs.First()));
+                result.Add(context.Root.DeviceCollections.Get(mIDs.First()));
             }
             else if (mIDs.Count > 1)
             {
-                foreach (var device in context.Connection.DeviceCollections.List())
+                foreach (var device in context.Root.DeviceCollections.List())
                 {
                     if (mIDs.Contains(device.ID))
                     {
@@ -71,21 +71,21 @@ namespace Galdezo.Server.PowerShell.Commands
             }
             else if (Search != null)
             {
-                result.AddRange(context.Connection.DeviceCollections.List(new Dictionary<String, Object>()
+                result.AddRange(context.Root.DeviceCollections.List(new Dictionary<String, Object>()
                 {
                     ["search"] = Search
                 }));
             }
             else if (Name != null)
             {
-                result.AddRange(context.Connection.DeviceCollections.List(new Dictionary<String, Object>()
+                result.AddRange(context.Root.DeviceCollections.List(new Dictionary<String, Object>()
                 {
                     ["name:$regex"] = $@"^{WildcardToRegex(Name.ToLower())}$"
                 }));
             }
             else
             {
-                result.AddRange(context.Connection.DeviceCollections.List());
+                result.AddRange(context.Root.DeviceCollections.List());
             }
 
             WriteObject(result, true);

@@ -5,7 +5,7 @@ using PS = System.Management.Automation;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
-    [PS::Cmdlet(PS::VerbsCommon.Get, noun: "GaldezoDeviceCollectionMember")]
+    [PS::Cmdlet(PS::VerbsCommon.Get, nounName: "GaldezoDeviceCollectionMember")]
     [PS::OutputType("Device")]
     public class GetDeviceCollectionMember : BaseCmdlet
     {

@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Management.Automation;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -92,7 +93,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				case 1:
 					{
-						_deviceRegistrations.Add(context.API.DeviceRegistrations.Get(lookupTable.First()));
+						_deviceRegistrations.Add(context.Root.DeviceRegistrations.Get(lookupTable.First()));
 						break;
 					}
 
@@ -100,7 +101,7 @@ namespace Galdezo.Server.PowerShell.Commands
 					{
 						if (lookupTable.Count > 1)
 						{
-							foreach (DeviceRegistration _deviceRegistration in context.API.DeviceRegistrations.List())
+							foreach (DeviceRegistration _deviceRegistration in context.Root.DeviceRegistrations.List())
 							{
 								if (lookupTable.Contains(_deviceRegistration.ID))
 								{
@@ -114,7 +115,7 @@ namespace Galdezo.Server.PowerShell.Commands
 						if (Type.Length > 0)
 						{
 							HashSet<string> _types = new HashSet<string>(Type);
-							foreach (DeviceRegistration _deviceRegistration in context.API.DeviceRegistrations.List())
+							foreach (DeviceRegistration _deviceRegistration in context.Root.DeviceRegistrations.List())
 							{
 								if (_types.Contains(_deviceRegistration.Type))
 								{
@@ -127,7 +128,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
 						if (Search != null)
 						{
-							_deviceRegistrations.AddRange(context.API.DeviceRegistrations.List(new Dictionary<string, object>()
+							_deviceRegistrations.AddRange(context.Root.DeviceRegistrations.List(new Dictionary<string, object>()
 							{
 								{ DeviceRegistrationFilter.Search , Search }
 							}));
@@ -137,7 +138,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
 						if (Name != null)
 						{
-							_deviceRegistrations.AddRange(context.API.DeviceRegistrations.List(new Dictionary<string, object>()
+							_deviceRegistrations.AddRange(context.Root.DeviceRegistrations.List(new Dictionary<string, object>()
 							{
 								{ DeviceRegistrationFilter.Name , NameFilter.Prefix + WildcardToRegex(Name.ToLower()) + "$" }
 							}));
@@ -145,7 +146,7 @@ namespace Galdezo.Server.PowerShell.Commands
 							break;
 						}
 
-						_deviceRegistrations.AddRange(context.API.DeviceRegistrations.List());
+						_deviceRegistrations.AddRange(context.Root.DeviceRegistrations.List());
 						break;
 					}
 			}

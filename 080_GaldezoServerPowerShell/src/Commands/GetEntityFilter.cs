@@ -1,9 +1,9 @@
 using Galdezo.API.Server.V3;
-using Galdezo.Server.PowerShell.Core;
 using Galdezo.Server.PowerShell.Internal;
 using Galdezo.Server.PowerShell.Types;
 using System.Management.Automation;
 using EntityFilter = Galdezo.Server.PowerShell.Types.EntityFilter;
+using Entity = Galdezo.Server.PowerShell.Types.Entity;
 
 namespace Galdezo.Server.PowerShell.Commands {
     [Cmdlet(VerbsCommon.Get, "GaldezoEntityFilter")] [OutputType(new string[] { "EntityFilter" })]

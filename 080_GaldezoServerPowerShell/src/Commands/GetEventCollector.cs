@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Management.Automation;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -79,7 +80,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				case 1:
 					{
-						_eventCollectors.Add(context.API.EventCollectors.Get(lookupTable.First()));
+						_eventCollectors.Add(context.Root.EventCollectors.Get(lookupTable.First()));
 						break;
 					}
 
@@ -87,7 +88,7 @@ namespace Galdezo.Server.PowerShell.Commands
 					{
 						if (lookupTable.Count > 1)
 						{
-							foreach (EventCollector _eventCollector in context.API.EventCollectors.List())
+							foreach (EventCollector _eventCollector in context.Root.EventCollectors.List())
 							{
 								if (lookupTable.Contains(_eventCollector.ID))
 								{
@@ -101,7 +102,7 @@ namespace Galdezo.Server.PowerShell.Commands
 						if (Type.Length > 0)
 						{
 							HashSet<string> _types = new HashSet<string>(Type);
-							foreach (EventCollector _eventCollector in context.API.EventCollectors.List())
+							foreach (EventCollector _eventCollector in context.Root.EventCollectors.List())
 							{
 								if (_types.Contains(_eventCollector.Type))
 								{
@@ -114,7 +115,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
 						if (Search != null)
 						{
-							_eventCollectors.AddRange(context.API.EventCollectors.List(new Dictionary<string, object>()
+							_eventCollectors.AddRange(context.Root.EventCollectors.List(new Dictionary<string, object>()
 							{
 								{ EventCollectorFilter.Search , Search }
 							}));
@@ -124,7 +125,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
 						if (Name != null)
 						{
-							_eventCollectors.AddRange(context.API.EventCollectors.List(new Dictionary<string, object>()
+							_eventCollectors.AddRange(context.Root.EventCollectors.List(new Dictionary<string, object>()
 							{
 								{ EventCollectorFilter.Name , NameFilter.Prefix + WildcardToRegex(Name.ToLower()) + "$" }
 							}));
@@ -132,7 +133,7 @@ namespace Galdezo.Server.PowerShell.Commands
 							break;
 						}
 
-						_eventCollectors.AddRange(context.API.EventCollectors.List());
+						_eventCollectors.AddRange(context.Root.EventCollectors.List());
 						break;
 					}
 			}

@@ -7,7 +7,7 @@ using PS = System.Management.Automation;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
-    [PS::Cmdlet(PS::VerbsCommon.Get, noun: "GaldezoFilter", DefaultParameterSetName = "None")]
+    [PS::Cmdlet(PS::VerbsCommon.Get, nounName: "GaldezoFilter", DefaultParameterSetName = "None")]
     [PS::OutputType("Filter")]
     public class GetFilter : BaseCmdlet
     {

@@ -7,7 +7,7 @@ using PS = System.Management.Automation;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
-    [PS::Cmdlet(PS::VerbsCommon.Get, noun: "GaldezoFilterSet")]
+    [PS::Cmdlet(PS::VerbsCommon.Get, nounName: "GaldezoFilterSet")]
     [PS::OutputType("FilterSet")]
     public class GetFilterSet : BaseCmdlet
     {

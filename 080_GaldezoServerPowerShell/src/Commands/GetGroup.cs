@@ -1,10 +1,12 @@
 using Galdezo.API.Server.V3;
-using Galdezo.Server.PowerShell.Core;
 using Galdezo.Server.PowerShell.Internal;
 using Galdezo.Server.PowerShell.Types;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using IdentityRef = Galdezo.Server.PowerShell.Types.IdentityRef;
+using IdentitySource = Galdezo.Server.PowerShell.Types.IdentitySource;
+using Group = Galdezo.API.Server.V3.Group;
 
 namespace Galdezo.Server.PowerShell.Commands {
 
@@ -26,7 +28,7 @@ namespace Galdezo.Server.PowerShell.Commands {
 
         protected override void Postprocess(GaldezoContext context) {
             List<dynamic> wl = new List<dynamic>(ids.Count);
-            Groups groups = Source?.Resolve()?.Groups ?? context.Local.Groups;
+            Groups groups = Source?.Resolve()?.Groups ?? context.Root.Groups;
             if (ids.Count == 1) wl.Add(groups.Get(ids.First()));
             else if (ids.Count > 1) { foreach (Group x in groups.List()) if (ids.Contains(x.ID)) wl.Add(x); }
             else if (Search != null) wl.AddRange(groups.List(new Dictionary<string, object> { [StringTable.Get("", 62984)] = Search }));

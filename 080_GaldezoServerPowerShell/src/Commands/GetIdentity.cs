@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using IdentityRef = Galdezo.Server.PowerShell.Types.IdentityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -61,7 +62,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
             Identities ents = Source?.Simulate()?.Identities;
             if (ents is null)
-                ents = context.API.Identities;
+                ents = context.Root.Identities;
 
             if (hasSpecificFilter)
             {

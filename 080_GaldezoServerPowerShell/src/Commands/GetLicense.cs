@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -59,7 +60,7 @@ namespace Galdezo.Server.PowerShell.Commands
             bool hasFilter = Type.Length != 0 || Search != null || Name != null;
             bool hasSpecificFilter = _ids.Count > 0;
 
-            var ents = context.API.Licenses;
+            var ents = context.Root.Licenses;
             if (hasSpecificFilter)
             {
                 if (_ids.Count == 1)

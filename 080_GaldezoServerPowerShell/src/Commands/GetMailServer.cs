@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -50,7 +51,7 @@ namespace Galdezo.Server.PowerShell.Commands
             bool hasFilter = Search != null || Name != null;
             bool hasSpecificFilter = _ids.Count > 0;
 
-            var ents = context.API.MailServers;
+            var ents = context.Root.MailServers;
             if (hasSpecificFilter)
             {
                 if (_ids.Count == 1)

@@ -5,6 +5,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
+using User = Galdezo.Server.PowerShell.Types.User;
+using Group = Galdezo.Server.PowerShell.Types.Group;
+using Package = Galdezo.API.Server.V3.Package;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -121,7 +125,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             List<object> results = new List<object>(_ids.Count); // The results
 
-            Packages packages = context.Connection.Packages;
+            Packages packages = context.Root.Packages;
             Dictionary<string, object> filter = new Dictionary<string, object>();
 
             if (Search != null)

@@ -1,6 +1,4 @@
 using Galdezo.API.Server.V3;
-using Galdezo.API.Server.V3.Clients;
-using Galdezo.API.Server.V3.Lookup;
 using Galdezo.Server.PowerShell.Types;
 using System.Management.Automation;
 

@@ -1,10 +1,10 @@
 using Galdezo.API.Server.V3;
-using Galdezo.Server.PowerShell.Exceptions;
 using Galdezo.Server.PowerShell.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using IdentityRef = Galdezo.Server.PowerShell.Types.IdentityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -61,11 +61,11 @@ namespace Galdezo.Server.PowerShell.Commands
             List<object> results = new List<object>(_ids.Count);
 
             if (_ids.Count == 0)
-                results.AddRange(context.Connection.Permissions.List());
+                results.AddRange(context.Root.Permissions.List());
             else if (_ids.Count == 1)
-                results.Add(context.Connection.Permissions.Get(_ids.First()));
+                results.Add(context.Root.Permissions.Get(_ids.First()));
             else if (_ids.Count > 1)
-                foreach (EntityPermission result in context.Connection.Permissions.List())
+                foreach (EntityPermission result in context.Root.Permissions.List())
                     if (_ids.Contains(result.ID))
                         results.Add(result);
 

@@ -1,11 +1,12 @@
 using Galdezo.API.Server.V3;
 using Galdezo.Rest;
-using Galdezo.Server.PowerShell.Exceptions;
 using Galdezo.Server.PowerShell.Types;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using ConnectorPull = Galdezo.Server.PowerShell.Types.ConnectorPull;
+using Resource = Galdezo.API.Server.V3.Resource;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

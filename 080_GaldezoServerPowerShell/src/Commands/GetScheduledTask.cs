@@ -55,13 +55,13 @@ namespace Galdezo.Server.PowerShell.Commands
             switch (_ids.Count)
             {
                 case 1:
-                    output.Add(context.amt.ScheduledTasks.Get(_ids.First()));
+                    output.Add(context.Root.ScheduledTasks.Get(_ids.First()));
                     break;
 
                 default:
                     if (_ids.Count > 1)
                     {
-                        foreach (var scheduledTask in context.amt.ScheduledTasks.List())
+                        foreach (var scheduledTask in context.Root.ScheduledTasks.List())
                         {
                             if (_ids.Contains(scheduledTask.ID))
                                 output.Add(scheduledTask);
@@ -70,7 +70,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     else if (Type.Length > 0)
                     {
                         var types = new HashSet<string>(Type);
-                        foreach (var scheduledTask in context.amt.ScheduledTasks.List())
+                        foreach (var scheduledTask in context.Root.ScheduledTasks.List())
                         {
                             if (types.Contains(scheduledTask.Type))
                                 output.Add(scheduledTask);
@@ -78,21 +78,21 @@ namespace Galdezo.Server.PowerShell.Commands
                     }
                     else if (Search != null)
                     {
-                        output.AddRange(context.amt.ScheduledTasks.List(new Dictionary<string, object>()
+                        output.AddRange(context.Root.ScheduledTasks.List(new Dictionary<string, object>()
                         {
                             { "q", Search },
                         }));
                     }
                     else if (Name != null)
                     {
-                        output.AddRange(context.amt.ScheduledTasks.List(new Dictionary<string, object>()
+                        output.AddRange(context.Root.ScheduledTasks.List(new Dictionary<string, object>()
                         {
                             { "name", @"^" + WildcardToRegex(Name.ToLower()) + @"$" },
                         }));
                     }
                     else
                     {
-                        output.AddRange(context.amt.ScheduledTasks.List());
+                        output.AddRange(context.Root.ScheduledTasks.List());
                     }
                     break;
             }

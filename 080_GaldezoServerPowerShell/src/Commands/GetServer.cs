@@ -51,13 +51,13 @@ namespace Galdezo.Server.PowerShell.Commands
             switch (_ids.Count)
             {
                 case 1:
-                    output.Add(context.amt.Servers.Get(_ids.First()));
+                    output.Add(context.Root.Servers.Get(_ids.First()));
                     break;
 
                 default:
                     if (_ids.Count > 1)
                     {
-                        foreach (var server in context.amt.Servers.List())
+                        foreach (var server in context.Root.Servers.List())
                         {
                             if (_ids.Contains(server.ID))
                                 output.Add(server);
@@ -65,21 +65,21 @@ namespace Galdezo.Server.PowerShell.Commands
                     }
                     else if (Search != null)
                     {
-                        output.AddRange(context.amt.Servers.List(new Dictionary<string, object>()
+                        output.AddRange(context.Root.Servers.List(new Dictionary<string, object>()
                         {
                             { "q", Search },
                         }));
                     }
                     else if (Name != null)
                     {
-                        output.AddRange(context.amt.Servers.List(new Dictionary<string, object>()
+                        output.AddRange(context.Root.Servers.List(new Dictionary<string, object>()
                         {
                             { "name", @"^" + WildcardToRegex(Name.ToLower()) + @"$" },
                         }));
                     }
                     else
                     {
-                        output.AddRange(context.amt.Servers.List());
+                        output.AddRange(context.Root.Servers.List());
                     }
                     break;
             }

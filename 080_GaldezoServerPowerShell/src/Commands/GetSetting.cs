@@ -45,7 +45,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             var output = new List<object>(_names.Count);
 
-            Galdezo.API.Server.V3.Settings settings = context.amt.Settings;
+            Galdezo.API.Server.V3.Settings settings = context.Root.Settings;
 
             if (Context != null)
                 settings = Context.bv().Settings;

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -55,13 +56,13 @@ namespace Galdezo.Server.PowerShell.Commands
             switch (_ids.Count)
             {
                 case 1:
-                    output.Add(context.amt.Tags.Get(_ids.First()));
+                    output.Add(context.Root.Tags.Get(_ids.First()));
                     break;
 
                 default:
                     if (_ids.Count > 1)
                     {
-                        foreach (var tag in context.amt.Tags.List())
+                        foreach (var tag in context.Root.Tags.List())
                         {
                             if (_ids.Contains(tag.ID))
                                 output.Add(tag);
@@ -70,7 +71,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     else if (Type.Length > 0)
                     {
                         var types = new HashSet<TagType>(Type);
-                        foreach (var tag in context.amt.Tags.List())
+                        foreach (var tag in context.Root.Tags.List())
                         {
                             if (types.Contains(tag.Type))
                                 output.Add(tag);
@@ -78,21 +79,21 @@ namespace Galdezo.Server.PowerShell.Commands
                     }
                     else if (Search != null)
                     {
-                        output.AddRange(context.amt.Tags.List(new Dictionary<string, object>()
+                        output.AddRange(context.Root.Tags.List(new Dictionary<string, object>()
                         {
                             { "q", Search },
                         }));
                     }
                     else if (Name != null)
                     {
-                        output.AddRange(context.amt.Tags.List(new Dictionary<string, object>()
+                        output.AddRange(context.Root.Tags.List(new Dictionary<string, object>()
                         {
                             { "name", @"^" + WildcardToRegex(Name.ToLower()) + @"$" },
                         }));
                     }
                     else
                     {
-                        output.AddRange(context.amt.Tags.List());
+                        output.AddRange(context.Root.Tags.List());
                     }
                     break;
             }

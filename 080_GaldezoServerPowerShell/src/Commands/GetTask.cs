@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using ServerPrimary = Galdezo.Server.PowerShell.Types.ServerPrimary;
+using ScheduledTask = Galdezo.Server.PowerShell.Types.ScheduledTask;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -12,6 +14,9 @@ namespace Galdezo.Server.PowerShell.Commands
 	public class GetTask
 		: BaseCmdlet
 	{
+		private const string DefaultParameterSetName = "None";
+		private const string ServerParameterSetName = "Server";
+		private const string ScheduledTaskParameterSetName = "ScheduledTask";
 		[Parameter( Position = 0, Mandatory = true, ParameterSetName = ServerParameterSetName, ValueFromPipeline = true )]
 		[ValidateNotNullOrEmpty()]
 		public ServerPrimary Server { get; set; }
@@ -36,7 +41,7 @@ namespace Galdezo.Server.PowerShell.Commands
 				foreach ( var id in ID )
 					ids.Add( id );
 			var results = new List<Object>( ids.Count );
-			var tasks = Server?.Client?.Tasks ?? ScheduledTask?.Server?.Tasks ?? context.Client.Tasks;
+			var tasks = Server?.Client?.Tasks ?? ScheduledTask?.Server?.Tasks ?? context.Root.Tasks;
 			var query = new Dictionary<string, Object>();
 			if ( State != null && State.Length > 0 )
 				query[ "filters" ] = "state eq in (" + string.Join( ",", State ) + ")";

@@ -51,13 +51,13 @@ namespace Galdezo.Server.PowerShell.Commands
             switch (_ids.Count)
             {
                 case 1:
-                    output.Add(context.amt.Teams.Get(_ids.First()));
+                    output.Add(context.Root.Teams.Get(_ids.First()));
                     break;
 
                 default:
                     if (_ids.Count > 1)
                     {
-                        foreach (var team in context.amt.Teams.List())
+                        foreach (var team in context.Root.Teams.List())
                         {
                             if (_ids.Contains(team.ID))
                                 output.Add(team);
@@ -65,21 +65,21 @@ namespace Galdezo.Server.PowerShell.Commands
                     }
                     else if (Search != null)
                     {
-                        output.AddRange(context.amt.Teams.List(new Dictionary<string, object>()
+                        output.AddRange(context.Root.Teams.List(new Dictionary<string, object>()
                         {
                             { "q", Search },
                         }));
                     }
                     else if (Name != null)
                     {
-                        output.AddRange(context.amt.Teams.List(new Dictionary<string, object>()
+                        output.AddRange(context.Root.Teams.List(new Dictionary<string, object>()
                         {
                             { "name", @"^" + WildcardToRegex(Name.ToLower()) + @"$" },
                         }));
                     }
                     else
                     {
-                        output.AddRange(context.amt.Teams.List());
+                        output.AddRange(context.Root.Teams.List());
                     }
                     break;
             }

@@ -64,23 +64,23 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             List<object> result = new List<object>(onlyIDs.Count);
             if (onlyIDs.Count == 1)
-                result.Add(context.Server.Zones.Get(onlyIDs.First()));
+                result.Add(context.System.Zones.Get(onlyIDs.First()));
             else if (onlyIDs.Count > 1)
             {
-                foreach (API.Server.V3.Zone item in context.Server.Zones.List())
+                foreach (API.Server.V3.Zone item in context.System.Zones.List())
                 {
                     if (onlyIDs.Contains(item.ID))
                         result.Add(item);
                 }
             }
             else if (Primary)
-                result.AddRange(context.Server.Zones.List(new Dictionary<string, dynamic>() { { "Name", "primary" } }));
+                result.AddRange(context.System.Zones.List(new Dictionary<string, dynamic>() { { "Name", "primary" } }));
             else if (Search != null)
-                result.AddRange(context.Server.Zones.List(new Dictionary<string, dynamic>() { { "Name", Search } }));
+                result.AddRange(context.System.Zones.List(new Dictionary<string, dynamic>() { { "Name", Search } }));
             else if (Name != null)
-                result.AddRange(context.Server.Zones.List(new Dictionary<string, dynamic>() { { "Name", (@"^" + WildcardToRegex(Name.ToLower()) + @"$") } }));
+                result.AddRange(context.System.Zones.List(new Dictionary<string, dynamic>() { { "Name", (@"^" + WildcardToRegex(Name.ToLower()) + @"$") } }));
             else
-                result.AddRange(context.Server.Zones.List());
+                result.AddRange(context.System.Zones.List());
             WriteObject(result, true);
         }
 

@@ -42,7 +42,7 @@ namespace Galdezo.Server.PowerShell.Commands
                         Privileges = new HashSet<string>(Privileges)
                     };
                 if (apiObject != null)
-                    WriteObject(context.GaldezoObject.AccessPolicies.Create(apiObject));
+                    WriteObject(context.Root.AccessPolicies.Create(apiObject));
             }
         }
     }

@@ -62,7 +62,7 @@ namespace Galdezo.Server.PowerShell.Commands
 				};
 			}
 
-			WriteObject(context.Context.Authenticators.Create(authenticator));
+			WriteObject(context.Root.Authenticators.Create(authenticator));
 		}
 	}
 }

@@ -1,6 +1,8 @@
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using IdentitySourceAuthenticator = Galdezo.API.Server.V3.IdentitySourceAuthenticator;
+using Entity = Galdezo.Server.PowerShell.Types.Entity;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

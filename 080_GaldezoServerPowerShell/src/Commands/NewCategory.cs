@@ -2,6 +2,8 @@ using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
 using System;
 using System.Management.Automation;
+using Content = Galdezo.Server.PowerShell.Types.Content;
+using Category = Galdezo.API.Server.V3.Category;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -23,7 +25,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		protected override void ProcessRecord( GaldezoContext context )
 		{
 			if ( ShouldProcess( category.Name ) )
-				WriteObject( context.Client.Categories.Create( category ) );
+				WriteObject( context.Root.Categories.Create( category ) );
 		}
 		private readonly Category category = new Category();
 	}

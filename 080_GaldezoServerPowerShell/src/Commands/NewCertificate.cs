@@ -46,7 +46,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 { "DaysValid", DaysValid },
                 { "KeySize", KeySize },
             };
-                WriteObject(context.Server.Certificates.CreateSelfSigned(jsnRequest));
+                WriteObject(context.Root.Certificates.CreateSelfSigned(jsnRequest));
             }
         }
     }

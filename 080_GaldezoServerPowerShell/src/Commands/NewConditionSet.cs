@@ -17,7 +17,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		protected override void ProcessRecord( GaldezoContext context )
 		{
 			if ( ShouldProcess( category.Name ) )
-				WriteObject( context.Client.ConditionSets.Create( category ) );
+				WriteObject( context.Root.ConditionSets.Create( category ) );
 		}
 		private readonly ConditionSet category = new ConditionSet();
 	}

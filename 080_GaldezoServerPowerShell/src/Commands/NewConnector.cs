@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using Entity = Galdezo.Server.PowerShell.Types.Entity;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -91,7 +92,7 @@ namespace Galdezo.Server.PowerShell.Commands
         protected override void ProcessRecord( GaldezoContext context )
         {           
             if( ShouldProcess(connector.Name) )
-                WriteObject( context.Connection.Connectors.Create(connector) );
+                WriteObject( context.Root.Connectors.Create(connector) );
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		protected override void ProcessRecord(GaldezoContext context)
 		{
 			if (ShouldProcess(Path, "Create content"))
-				WriteObject(context.API.Contents.Create(Path, Resize ? ContentCreateFlags.Resize : 0, FileName));
+				WriteObject(context.Root.Contents.Create(Path, Resize ? ContentCreateFlags.Resize : 0, FileName));
 		}
 	}
 }

@@ -75,7 +75,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
                 if (ctx != null)
                 {
-                    WriteObject(context.Client.Contexts.Create(ctx));
+                    WriteObject(context.Root.Contexts.Create(ctx));
                 }
             }
         }

@@ -60,7 +60,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
                 if (cred != null)
                 {
-                    WriteObject(context.Client.Credentials.Create(cred));
+                    WriteObject(context.Root.Credentials.Create(cred));
                 }
             }
         }

@@ -39,7 +39,7 @@ namespace Galdezo.Server.PowerShell.Commands
         protected override void ProcessRecord( GaldezoContext context )
         {           
             if( ShouldProcess( deployment.Name ) )
-                WriteObject( context.Connection.Deployments.Create(deployment) );
+                WriteObject( context.Root.Deployments.Create(deployment) );
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
-using Galdezo.API.Server.V3.Filters;
 using Galdezo.Server.PowerShell.Types;
 using Deployment = Galdezo.Server.PowerShell.Types.Deployment;
 using Package = Galdezo.Server.PowerShell.Types.Package;

@@ -72,9 +72,9 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             if( ShouldProcess( Deployment.Name ) )
             {
-                if( Device != null   ) assignment.Identity = context.Connection.Identities.Get( "id://" + Device.ID.ToString()  );
-                if( DeviceCollection != null ) assignment.Identity = context.Connection.Identities.Get( "id://" + DeviceCollection.ID.ToString());
-                if( Context != null    ) assignment.Identity = context.Connection.Identities.Get( "id://" + Context.ID.ToString()   );
+                if( Device != null   ) assignment.Identity = context.Root.Identities.Get( "id://" + Device.ID.ToString()  );
+                if( DeviceCollection != null ) assignment.Identity = context.Root.Identities.Get( "id://" + DeviceCollection.ID.ToString());
+                if( Context != null    ) assignment.Identity = context.Root.Identities.Get( "id://" + Context.ID.ToString()   );
 
                 WriteObject( Deployment.GetConnection().Assignments.Create(assignment) );
             }

@@ -69,7 +69,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     };
                 }
 
-                WriteObject(context.Client.DeviceCollections.Create(deviceCollection));
+                WriteObject(context.Root.DeviceCollections.Create(deviceCollection));
             }
         }
     }

@@ -1,5 +1,4 @@
 using Galdezo.API.Server.V3;
-using Galdezo.Rest.Serializers;
 using System;
 using System.Management.Automation;
 
@@ -75,7 +74,7 @@ namespace Galdezo.Server.PowerShell.Commands
                         break;
                 }
 
-                WriteObject(context.GaldezoAPI.DeviceRegistrations.Create(deviceRegistration));
+                WriteObject(context.Root.DeviceRegistrations.Create(deviceRegistration));
             }
         }
     }

@@ -172,7 +172,7 @@ namespace Galdezo.Server.PowerShell.Commands
 						}
 				}
 
-				WriteObject(context.Api.EventCollectors.Create(serverObject));
+				WriteObject(context.Root.EventCollectors.Create(serverObject));
 			}
 		}
 	}

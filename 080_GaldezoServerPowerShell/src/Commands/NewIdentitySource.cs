@@ -1,5 +1,4 @@
 using Galdezo.API.Server.V3;
-using Galdezo.Rest.Serializers;
 using System;
 using System.Collections.Generic;
 using System.Management.Automation;
@@ -234,7 +233,7 @@ namespace Galdezo.Server.PowerShell.Commands
                         break;
                 }
 
-                WriteObject(context.GaldezoAPI.IdentitySources.Create(identitySource));
+                WriteObject(context.Root.IdentitySources.Create(identitySource));
             }
         }
     }

@@ -62,7 +62,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		protected override void ProcessRecord(GaldezoContext context)
 		{
 			if (ShouldProcess(license.Name))
-				WriteObject(context.API.Licenses.Create(license));
+				WriteObject(context.Root.Licenses.Create(license));
 		}
 	}
 }

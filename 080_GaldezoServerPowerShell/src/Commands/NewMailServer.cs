@@ -84,7 +84,7 @@ namespace Galdezo.Server.PowerShell.Commands
 				if (server.Port == 0)
 					server.Port = server.Secure ? 587 : 25;
 
-				WriteObject(context.API.MailServers.Create(server));
+				WriteObject(context.Root.MailServers.Create(server));
 			}
 		}
 	}

@@ -120,7 +120,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		{
 			if (ShouldProcess(package.Name))
 			{
-				var pack = context.API.Packages.Create(package);
+				var pack = context.Root.Packages.Create(package);
 
 				if (WithSnapshot)
 					pack.Snapshots.Create(new PackageSnapshot(PackageSnapshotType.V));

@@ -1,6 +1,12 @@
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using PackageEntitlement = Galdezo.API.Server.V3.PackageEntitlement;
+using Package = Galdezo.Server.PowerShell.Types.Package;
+using Identity = Galdezo.Server.PowerShell.Types.Identity;
+using Device = Galdezo.Server.PowerShell.Types.Device;
+using DeviceCollection = Galdezo.Server.PowerShell.Types.DeviceCollection;
+using Context = Galdezo.Server.PowerShell.Types.Context;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -44,9 +50,9 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             if (ShouldProcess(Package.Name))
             {
-                if (Device != null) internalObject.Identity = context.API.Identities.Get("DEVICE/" + Device.ID.ToString());
-                if (DeviceCollection != null) internalObject.Identity = context.API.Identities.Get("DEVICECOLLECTION/" + DeviceCollection.ID.ToString());
-                if (Context != null) internalObject.Identity = context.API.Identities.Get("CONTEXT/" + Context.ID.ToString());
+                if (Device != null) internalObject.Identity = context.Root.Identities.Get("DEVICE/" + Device.ID.ToString());
+                if (DeviceCollection != null) internalObject.Identity = context.Root.Identities.Get("DEVICECOLLECTION/" + DeviceCollection.ID.ToString());
+                if (Context != null) internalObject.Identity = context.Root.Identities.Get("CONTEXT/" + Context.ID.ToString());
                 WriteObject(Package.ToInternal().Entitlements.Create(internalObject));
             }
         }

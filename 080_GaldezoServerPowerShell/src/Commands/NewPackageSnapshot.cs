@@ -1,6 +1,8 @@
 using Galdezo.API.Server.V3;
 using System.Management.Automation;
 using Galdezo.Server.PowerShell.Types;
+using PackageSnapshot = Galdezo.API.Server.V3.PackageSnapshot;
+using Package = Galdezo.Server.PowerShell.Types.Package;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

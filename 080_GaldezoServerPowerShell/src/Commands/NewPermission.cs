@@ -1,6 +1,8 @@
 using Galdezo.API.Server.V3;
 using System.Management.Automation;
 using Galdezo.Server.PowerShell.Types;
+using Identity = Galdezo.Server.PowerShell.Types.Identity;
+using AccessPolicy = Galdezo.Server.PowerShell.Types.AccessPolicy;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -17,7 +19,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
         protected override void ProcessRecord(GaldezoContext context)
         {
-            if (ShouldProcess(internalObject.Identity?.Name ?? internalObject.Identity.ID)) WriteObject(context.API.Permissions.Create(internalObject));
+            if (ShouldProcess(internalObject.Identity?.Name ?? internalObject.Identity.ID)) WriteObject(context.Root.Permissions.Create(internalObject));
         }
     }
 }

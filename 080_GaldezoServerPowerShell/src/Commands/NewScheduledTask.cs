@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using ScheduledTask = Galdezo.API.Server.V3.ScheduledTask;
+using Entity = Galdezo.Server.PowerShell.Types.Entity;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -40,7 +42,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
         protected override void ProcessRecord(GaldezoContext context)
         {
-            if (ShouldProcess(internalObject.Name)) WriteObject(context.API.ScheduledTasks.Create(internalObject));
+            if (ShouldProcess(internalObject.Name)) WriteObject(context.Root.ScheduledTasks.Create(internalObject));
         }
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using Tag = Galdezo.API.Server.V3.Tag;
+using Content = Galdezo.Server.PowerShell.Types.Content;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -27,7 +29,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
         protected override void ProcessRecord(GaldezoContext context)
         {
-            if (ShouldProcess(internalObject.Name)) WriteObject(context.API.Tags.Create(internalObject));
+            if (ShouldProcess(internalObject.Name)) WriteObject(context.Root.Tags.Create(internalObject));
         }
     }
 }

@@ -1,6 +1,8 @@
 using Galdezo.API.Server.V3;
 using System.Management.Automation;
 using Galdezo.Server.PowerShell.Types;
+using Team = Galdezo.API.Server.V3.Team;
+using Content = Galdezo.Server.PowerShell.Types.Content;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -20,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
         protected override void ProcessRecord(GaldezoContext context)
         {
-            if (ShouldProcess(internalObject.Name)) WriteObject(context.API.Teams.Create(internalObject));
+            if (ShouldProcess(internalObject.Name)) WriteObject(context.Root.Teams.Create(internalObject));
         }
     }
 }

@@ -1,6 +1,9 @@
 using Galdezo.API.Server.V3;
 using System.Management.Automation;
 using Galdezo.Server.PowerShell.Types;
+using TeamPermission = Galdezo.API.Server.V3.TeamPermission;
+using Team = Galdezo.Server.PowerShell.Types.Team;
+using Identity = Galdezo.Server.PowerShell.Types.Identity;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

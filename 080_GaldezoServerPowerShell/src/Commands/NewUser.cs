@@ -2,7 +2,6 @@ using System.Management.Automation;
 using System.Net;
 using System.Security;
 using Galdezo.API.Server.V3;
-using Galdezo.API.Server.V3.IdentitySourceLocal;
 using Galdezo.Server.PowerShell.Types;
 
 namespace Galdezo.Server.PowerShell.Commands

@@ -35,7 +35,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             if (ShouldProcess(internalObject.Name))
             {
-                Zone zone = context.ServerAPI.Zones.Create(internalObject);
+                Zone zone = context.System.Zones.Create(internalObject);
                 zone.RecoverAdminUser(UserName, Password, true, false);
                 WriteObject(zone);
             }

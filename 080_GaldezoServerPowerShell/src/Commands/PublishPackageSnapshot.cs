@@ -2,6 +2,7 @@ using System;
 using Galdezo.API.Server.V3;
 using System.Management.Automation;
 using Galdezo.Server.PowerShell.Types;
+using PackageSnapshot = Galdezo.Server.PowerShell.Types.PackageSnapshot;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

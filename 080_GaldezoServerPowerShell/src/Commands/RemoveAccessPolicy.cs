@@ -14,7 +14,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (AccessPolicy accessPolicy in AccessPolicy)
             {
-                if (ShouldProcess(accessPolicy.Name)) context.API.AccessPolicies.Delete(accessPolicy.ID);
+                if (ShouldProcess(accessPolicy.Name)) context.Root.AccessPolicies.Delete(accessPolicy.ID);
             }
         }
     }

@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Commands
             foreach ( Authenticator current in Authenticator )
             {
                 if ( ShouldProcess( current.Name ) )
-                    context.Client.Authenticators.Delete( current.ID );
+                    context.Root.Authenticators.Delete( current.ID );
             }
         }
     }

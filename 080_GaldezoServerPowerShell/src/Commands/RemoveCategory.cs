@@ -15,7 +15,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			foreach (var item in Category)
 			{
 				if (ShouldProcess(item.Name))
-					context.Context.Categories.Delete(item.ID);
+					context.Root.Categories.Delete(item.ID);
 			}
 		}
 	}

@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach( var c in Certificate )
                 if( ShouldProcess( c.SubjectName ) )
-                    context.Connection.Certificates.Delete(c.ID);
+                    context.Root.Certificates.Delete(c.ID);
         }
     }
 }

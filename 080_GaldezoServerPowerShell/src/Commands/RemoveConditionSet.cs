@@ -15,7 +15,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			foreach (var item in ConditionSet)
 			{
 				if (ShouldProcess(item.Name))
-					context.Context.ConditionSets.Delete(item.ID);
+					context.Root.ConditionSets.Delete(item.ID);
 			}
 		}
 	}

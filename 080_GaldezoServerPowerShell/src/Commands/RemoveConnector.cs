@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach( var c in Connector )
                 if( ShouldProcess( c.Name ) )
-                    context.Connection.Connectors.Delete(c.ID);
+                    context.Root.Connectors.Delete(c.ID);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (Context ctx in Context)
             {
-                if (ShouldProcess(ctx.Name)) context.API.Contexts.Delete(ctx.ID);
+                if (ShouldProcess(ctx.Name)) context.Root.Contexts.Delete(ctx.ID);
             }
         }
     }

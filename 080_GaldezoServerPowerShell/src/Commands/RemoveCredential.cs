@@ -14,7 +14,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (Credential credential in Credential)
             {
-                if (ShouldProcess(credential.Name)) context.API.Credentials.Delete(credential.ID);
+                if (ShouldProcess(credential.Name)) context.Root.Credentials.Delete(credential.ID);
             }
         }
     }

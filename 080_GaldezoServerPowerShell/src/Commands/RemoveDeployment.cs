@@ -21,7 +21,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach( var d in Deployment )
                 if( ShouldProcess( d.Name ) )
-                    context.Connection.Deployments.Delete(d.ID);
+                    context.Root.Deployments.Delete(d.ID);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (Device device in Device)
             {
-                if (ShouldProcess(device.Name)) context.API.Devices.Delete(device.ID);
+                if (ShouldProcess(device.Name)) context.Root.Devices.Delete(device.ID);
             }
         }
     }

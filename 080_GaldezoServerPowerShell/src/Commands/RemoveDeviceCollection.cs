@@ -24,7 +24,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if( this.ShouldProcess( deviceCollection.Name ) )
                 {
-                    context.AdminServer.DeviceCollections.Delete( deviceCollection.ID );
+                    context.Root.DeviceCollections.Delete( deviceCollection.ID );
                 }
             }
         }

@@ -15,7 +15,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			foreach (var item in DeviceRegistration)
 			{
 				if (ShouldProcess(item.Name))
-					context.Context.DeviceRegistrations.Delete(item.ID);
+					context.Root.DeviceRegistrations.Delete(item.ID);
 			}
 		}
 	}

@@ -15,7 +15,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			foreach (var item in EventCollector)
 			{
 				if (ShouldProcess(item.Name))
-					context.Context.EventCollectors.Delete(item.ID);
+					context.Root.EventCollectors.Delete(item.ID);
 			}
 		}
 	}

@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Commands
 					throw new Exception("The IdentitySourceLocal is a internal system object for Galdezo and can not be removed");
 
 				if (ShouldProcess(item.Name))
-					context.Context.IdentitySources.Delete(item.ID);
+					context.Root.IdentitySources.Delete(item.ID);
 			}
 		}
 	}

@@ -19,7 +19,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if( this.ShouldProcess( license.Name ) )
                 {
-                    context.AdminServer.Licenses.Delete( license.ID );
+                    context.Root.Licenses.Delete( license.ID );
                 }
             }
         }

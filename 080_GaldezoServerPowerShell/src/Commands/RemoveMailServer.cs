@@ -19,7 +19,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if( this.ShouldProcess( mailServer.Name ) )
                 {
-                    context.AdminServer.MailServers.Delete( mailServer.ID );
+                    context.Root.MailServers.Delete( mailServer.ID );
                 }
             }
         }

@@ -19,7 +19,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if( this.ShouldProcess( package.Name ) )
                 {
-                    context.AdminServer.Packages.Delete( package.ID );
+                    context.Root.Packages.Delete( package.ID );
                 }
             }
         }

@@ -31,7 +31,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if( this.ShouldProcess( identity.Name ) )
                     {
-                        context.AdminServer.Permissions.Delete( identity.ID );
+                        context.Root.Permissions.Delete( identity.ID );
                     }
                 }
             }

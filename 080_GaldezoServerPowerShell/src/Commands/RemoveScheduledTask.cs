@@ -19,7 +19,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if( this.ShouldProcess( scheduledTask.Name ) )
                 {
-                    context.AdminServer.ScheduledTasks.Delete( scheduledTask.ID );
+                    context.Root.ScheduledTasks.Delete( scheduledTask.ID );
                 }
             }
         }

@@ -18,7 +18,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if( this.ShouldProcess( server.Name ) )
                 {
-                    context.AdminServer.Servers.Delete( server.ID );
+                    context.Root.Servers.Delete( server.ID );
                 }
             }
         }

@@ -19,7 +19,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if( this.ShouldProcess( tag.Name ) )
                 {
-                    context.AdminServer.Tags.Delete( tag.ID );
+                    context.Root.Tags.Delete( tag.ID );
                 }
             }
         }

@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				if (ShouldProcess(team.Name))
 				{
-					context.Client.Teams.Delete(team.ID);
+					context.Root.Teams.Delete(team.ID);
 				}
 			}
 		}

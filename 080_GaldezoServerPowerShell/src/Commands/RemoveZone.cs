@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				if (ShouldProcess(zone.Name))
 				{
-					context.ManagementClient.Zones.Delete(zone.ID);
+					context.System.Zones.Delete(zone.ID);
 				}
 			}
 		}

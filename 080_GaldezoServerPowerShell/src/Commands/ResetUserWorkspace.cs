@@ -79,7 +79,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach( var id in identities )
             {
-                context.Connection.Users.ResetWorkspace(Items,Settings,id);
+                context.Root.Users.ResetWorkspace(Items,Settings,id);
             }
         }
     }

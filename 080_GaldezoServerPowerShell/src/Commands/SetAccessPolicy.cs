@@ -81,7 +81,7 @@ namespace Galdezo.Server.PowerShell.Commands
 						};
 					}
 
-					this.WriteObject(context.Client.AccessPolicies.Patch(policy.ID,patch,this._propertiesToSend));
+					this.WriteObject(context.Root.AccessPolicies.Patch(policy.ID,patch,this._propertiesToSend));
 				}
 			}
 		}

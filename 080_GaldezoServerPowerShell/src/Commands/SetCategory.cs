@@ -73,7 +73,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach( var c in Category )
                 if( ShouldProcess( c.Name ) )
-                    WriteObject( context.Connection.Categories.Patch(c.ID,request,names) );
+                    WriteObject( context.Root.Categories.Patch(c.ID,request,names) );
         }
     }
 }

@@ -9,7 +9,6 @@ using System.Management.Automation;
 using Galdezo.API.Server.V3;
 
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -40,7 +39,7 @@ namespace Galdezo.Server.PowerShell.Commands
       {
         if (this.ShouldProcess(entity.SubjectName))
         {
-          this.WriteObject(context.GaldezoClient.Certificates.Patch(entity.ID, this.patch, this.parameters));
+          this.WriteObject(context.Root.Certificates.Patch(entity.ID, this.patch, this.parameters));
         }
       }
     }

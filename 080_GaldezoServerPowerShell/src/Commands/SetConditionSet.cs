@@ -8,7 +8,6 @@ using System.Management.Automation;
 using Galdezo.API.Server.V3;
 
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -50,7 +49,7 @@ namespace Galdezo.Server.PowerShell.Commands
       {
         if (this.ShouldProcess(entity.Name))
         {
-          this.WriteObject(context.GaldezoClient.ConditionSets.Patch(entity.ID, this.patch, this.parameters));
+          this.WriteObject(context.Root.ConditionSets.Patch(entity.ID, this.patch, this.parameters));
         }
       }
     }

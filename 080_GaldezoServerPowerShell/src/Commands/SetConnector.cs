@@ -10,7 +10,6 @@ using System.Management.Automation;
 using Galdezo.API.Server.V3;
 
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

@@ -110,7 +110,7 @@ namespace Galdezo.Server.PowerShell.Commands
 						};
 					}
 
-					this.WriteObject(context.Client.Contexts.Patch(entity.ID,patch,this._propertiesToSend));
+					this.WriteObject(context.Root.Contexts.Patch(entity.ID,patch,this._propertiesToSend));
 				}
 			}
 		}

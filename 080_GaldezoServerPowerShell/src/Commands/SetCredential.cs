@@ -90,7 +90,7 @@ namespace Galdezo.Server.PowerShell.Commands
 						};
 					}
 
-					this.WriteObject(context.Client.Credentials.Patch(credential.ID,patch,this._propertiesToSend));
+					this.WriteObject(context.Root.Credentials.Patch(credential.ID,patch,this._propertiesToSend));
 				}
 			}
 		}

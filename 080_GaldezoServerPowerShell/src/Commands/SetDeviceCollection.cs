@@ -97,7 +97,7 @@ namespace Galdezo.Server.PowerShell.Commands
                             Script = _Script
                         };
                     }
-                    WriteObject(context.Client.DeviceCollections.Patch(dc.ID, collection, _DirtyFields));
+                    WriteObject(context.Root.DeviceCollections.Patch(dc.ID, collection, _DirtyFields));
                 }
             }
         }

@@ -8,7 +8,6 @@ using System.Management.Automation;
 using Galdezo.API.Server.V3;
 
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -103,7 +102,7 @@ namespace Galdezo.Server.PowerShell.Commands
             _DeviceRegistrationCertificateEnrollmentPatch.Certificate = this.m_certificate?.ToBase();
             patch = _DeviceRegistrationCertificateEnrollmentPatch;
           }
-          this.WriteObject(context.GaldezoClient.DeviceRegistrations.Patch(entity.ID, patch, this.parameters));
+          this.WriteObject(context.Root.DeviceRegistrations.Patch(entity.ID, patch, this.parameters));
         }
       }
     }

@@ -11,7 +11,6 @@ using System.Management.Automation;
 using Galdezo.API.Server.V3;
 
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -180,7 +179,7 @@ namespace Galdezo.Server.PowerShell.Commands
           {
             throw new Exception("Failed to determine EventCollector type");
           }
-          this.WriteObject(context.GaldezoClient.EventCollectors.Patch(entity.ID, patch, this.parameters));
+          this.WriteObject(context.Root.EventCollectors.Patch(entity.ID, patch, this.parameters));
         }
       }
     }

@@ -5,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using Galdezo.Rest;
 using Galdezo.API.Server.V3;
-using Galdezo.Rest.Client;
-using Galdezo.Rest.Client.Filters;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -434,7 +432,7 @@ namespace Galdezo.Server.PowerShell.Commands
                             };
                             break;
                     }
-                    this.WriteObject(context.API.IdentitySources.Patch(target.ID, source, this.ShouldSet));
+                    this.WriteObject(context.Root.IdentitySources.Patch(target.ID, source, this.ShouldSet));
                 }
             }
         }

@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Galdezo.Rest;
 using Galdezo.API.Server.V3;
-using Galdezo.Rest.Client;
-using Galdezo.Rest.Client.Filters;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -146,7 +144,7 @@ namespace Galdezo.Server.PowerShell.Commands
                         source.AccountLockoutPolicy.Duration = target.AccountLockoutPolicy.Duration;
                     }
                     
-                    this.WriteObject(context.API.IdentitySources.Patch(target.ID, source, this._PatchSet));
+                    this.WriteObject(context.Root.IdentitySources.Patch(target.ID, source, this._PatchSet));
                 }
             }
         }

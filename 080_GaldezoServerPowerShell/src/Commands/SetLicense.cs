@@ -100,7 +100,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if (ShouldProcess(license.Name))
                 {
-                    WriteObject(context.Client.Licenses.Patch(license.ID, this._License, _DirtyFields));
+                    WriteObject(context.Root.Licenses.Patch(license.ID, this._License, _DirtyFields));
                 }
             }
         }

@@ -127,7 +127,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if (ShouldProcess(mailServer.Name))
                 {
-                    WriteObject(context.Client.MailServers.Patch(mailServer.ID, this._MailServer, _DirtyFields));
+                    WriteObject(context.Root.MailServers.Patch(mailServer.ID, this._MailServer, _DirtyFields));
                 }
             }
         }

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
-using Galdezo.Rest.Client;
-using Galdezo.Rest.Communication.HttpVerb;
 using Galdezo.Server.PowerShell.Types;
 
 namespace Galdezo.Server.PowerShell.Commands
@@ -19,7 +17,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     continue;
 
                 // Request API
-                WriteObject(context.Client.Packages.Patch(package.ID, patch, propertiesToUpdate));
+                WriteObject(context.Root.Packages.Patch(package.ID, patch, propertiesToUpdate));
             }
         }
 

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
-using Galdezo.Rest.Client;
-using Galdezo.Rest.Communication.HttpVerb;
 using Galdezo.Server.PowerShell.Types;
 
 namespace Galdezo.Server.PowerShell.Commands

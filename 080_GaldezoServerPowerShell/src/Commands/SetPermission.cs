@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
-using Galdezo.Rest.Client;
-using Galdezo.Rest.Communication.HttpVerb;
 using Galdezo.Server.PowerShell.Types;
 
 namespace Galdezo.Server.PowerShell.Commands
@@ -17,13 +15,13 @@ namespace Galdezo.Server.PowerShell.Commands
             if (Identity != null)
                 foreach (Types.Identity identity in Identity)
                     if (ShouldProcess(identity.Name))
-                        WriteObject(context.Client.Permissions.Patch(identity.ID, patch, propertiesToUpdate));
+                        WriteObject(context.Root.Permissions.Patch(identity.ID, patch, propertiesToUpdate));
 
             // Update permissions
             if (Permission != null)
                 foreach (Types.Permission permission in Permission)
                     if (ShouldProcess(permission.Identity.Name))
-                        WriteObject(context.Client.Permissions.Patch(permission.ID, patch, propertiesToUpdate));
+                        WriteObject(context.Root.Permissions.Patch(permission.ID, patch, propertiesToUpdate));
         }
 
         // Gets or sets the identities to update

@@ -60,7 +60,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (var poObject in Server)
                 if (ShouldProcess(poObject.Name))
-                    WriteObject(context.GaldezoObject.Servers.Patch(poObject.ID, apiObject, _patchProperties));
+                    WriteObject(context.Root.Servers.Patch(poObject.ID, apiObject, _patchProperties));
         }
     }
 
@@ -187,7 +187,7 @@ namespace Galdezo.Server.PowerShell.Commands
                             Servers = apiServers
                         };
                     }
-                    WriteObject(context.GaldezoObject.Authenticators.Patch(poObject.ID, apiObject, _patchProperties));
+                    WriteObject(context.Root.Authenticators.Patch(poObject.ID, apiObject, _patchProperties));
                 }
         }
     }

@@ -114,7 +114,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			}
 			else if (ID != null)
 			{
-				var settingsClient = context.API.Settings;
+				var settingsClient = context.Root.Settings;
 
 				if (Context != null)
 				{

@@ -102,7 +102,7 @@ namespace Galdezo.Server.PowerShell.Commands
 				{
 					if (ShouldProcess(tag.Name))
 					{
-						WriteObject(context.API.Tags.Patch(tag.ID, _source, _patch));
+						WriteObject(context.Root.Tags.Patch(tag.ID, _source, _patch));
 					}
 				}
 			}

@@ -72,7 +72,7 @@ namespace Galdezo.Server.PowerShell.Commands
 				{
 					if (ShouldProcess(team.Name))
 					{
-						WriteObject(context.API.Teams.Patch(team.ID, _source, _patch));
+						WriteObject(context.Root.Teams.Patch(team.ID, _source, _patch));
 					}
 				}
 			}

@@ -138,7 +138,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				foreach (var id in ids)
 				{
-					var source = context.API.Variables;
+					var source = context.Root.Variables;
 					var sourceVariable = new VariableStatic(id)
 					{
 						Value = Value,

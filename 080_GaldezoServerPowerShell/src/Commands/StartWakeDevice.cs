@@ -31,7 +31,7 @@ namespace Galdezo.Server.PowerShell.Commands
         protected override void Postprocess(GaldezoContext context)
         {
             if (wakeDeviceObjects.Count > 0)
-                WriteObject(context.GaldezoObject.Devices.Wake(wakeDeviceObjects.ToArray()));
+                WriteObject(context.Root.Devices.Wake(wakeDeviceObjects.ToArray()));
         }
     }
 }

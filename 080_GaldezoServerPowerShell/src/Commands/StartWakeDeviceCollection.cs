@@ -30,7 +30,7 @@ namespace Galdezo.Server.PowerShell.Commands
         protected override void Postprocess(GaldezoContext context)
         {
             foreach (var objectId in wakeDeviceCollectionObjects)
-                WriteObject(context.GaldezoObject.DeviceCollections.Wake(objectId));
+                WriteObject(context.Root.DeviceCollections.Wake(objectId));
         }
     }
 }

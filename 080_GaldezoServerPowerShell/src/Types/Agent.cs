@@ -3,7 +3,7 @@ using System;
 namespace Galdezo.Server.PowerShell.Types
 {
     using API = Galdezo.API.Server.V3;
-
+    
     public class Agent : Entity<Guid>
     {
         private readonly API.Agent agent;

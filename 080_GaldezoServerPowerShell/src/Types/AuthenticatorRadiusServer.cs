@@ -1,7 +1,7 @@
 namespace Galdezo.Server.PowerShell.Types
 {
     using API = Galdezo.API.Server.V3;
-
+    
     public class AuthenticatorRadiusServer : Entity<string>
     {
         private readonly API.AuthenticatorRadiusServer authenticatorRadiusServer;

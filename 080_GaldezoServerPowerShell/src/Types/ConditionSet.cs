@@ -3,7 +3,7 @@ using System;
 namespace Galdezo.Server.PowerShell.Types
 {
     using API = Galdezo.API.Server.V3;
-
+    
     public class ConditionSet : Entity<Guid>
     {
         private readonly API.ConditionSet conditionSet;

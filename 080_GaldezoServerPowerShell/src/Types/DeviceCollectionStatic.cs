@@ -1,6 +1,5 @@
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
-using Galdezo.Rest.Client;
 
 namespace Galdezo.Server.PowerShell.Types
 {

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
-using Galdezo.Rest.Client;
 
 namespace Galdezo.Server.PowerShell.Types
 {

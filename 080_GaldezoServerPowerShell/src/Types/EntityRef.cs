@@ -1,7 +1,7 @@
-using API = Galdezo.API.Server.V3;
 
 namespace Galdezo.Server.PowerShell.Types
 {
+	using API = Galdezo.API.Server.V3;
 	public class EntityRef
 	{
 		private readonly API.EntityRef _EntityRef;

@@ -5,7 +5,7 @@ using Galdezo.Rest;
 namespace Galdezo.Server.PowerShell.Types
 {
     using API = Galdezo.API.Server.V3;
-
+    
     public class Event : Entity<Guid>
     {
         private readonly API.Event eventItem;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using API = Galdezo.API.Server.V3;
 
 namespace Galdezo.Server.PowerShell.Types
 {
+	using API = Galdezo.API.Server.V3;
 	public class EventCollector : Entity<Guid>
 	{
 		private readonly API.EventCollector _EventCollector;

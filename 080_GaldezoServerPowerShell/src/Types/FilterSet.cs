@@ -1,8 +1,8 @@
 using System;
-using API = Galdezo.API.Server.V3;
 
 namespace Galdezo.Server.PowerShell.Types
 {
+	using API = Galdezo.API.Server.V3;
 	public class FilterSet : Entity<System.Guid>
 	{
 		private readonly API.FilterSet _FilterSet;

@@ -1,7 +1,7 @@
-using API = Galdezo.API.Server.V3;
 
 namespace Galdezo.Server.PowerShell.Types
 {
+	using API = Galdezo.API.Server.V3;
 	public class Group : Identity
 	{
 		private readonly API.Group _Group;

@@ -1,8 +1,8 @@
 using System;
-using API = Galdezo.API.Server.V3;
 
 namespace Galdezo.Server.PowerShell.Types
 {
+	using API = Galdezo.API.Server.V3;
 	public class Identity : Entity<System.String>
 	{
 		private readonly API.Identity _Identity;

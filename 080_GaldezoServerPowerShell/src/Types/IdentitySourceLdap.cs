@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
-using Galdezo.Rest.Client;
 
 namespace Galdezo.Server.PowerShell.Types
 {

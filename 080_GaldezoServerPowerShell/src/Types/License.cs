@@ -1,8 +1,8 @@
 using System;
-using API = Galdezo.API.Server.V3;
 
 namespace Galdezo.Server.PowerShell.Types
 {
+	using API = Galdezo.API.Server.V3;
 	public class License : Entity<Guid>
 	{
 		private readonly API.License _License;

@@ -25,7 +25,7 @@ namespace Galdezo.Json.Rpc
 
 		private int code;
 
-		private readonly Dictionary<string, object> data = new Dictionary<string, object>();
+		protected readonly Dictionary<string, object> data = new Dictionary<string, object>();
 
 		public override System.Collections.IDictionary Data => this.data;
 

@@ -30,7 +30,7 @@ namespace Galdezo.WebWindow
         /// </summary>
         /// <param name="monitor">The monitor area.</param>
         /// <param name="work">The work area.</param>
-        internal Monitor(Bounds monitor, Bounds work) : this(new(monitor.Left, monitor.Top, monitor.Right, monitor.Bottom), new(work.Left, work.Top, work.Right, work.Bottom)) { }
+        internal Monitor(Bounds monitor, Bounds work) : this(new Rectangle(monitor.Left, monitor.Top, monitor.Right, monitor.Bottom), new Rectangle(work.Left, work.Top, work.Right, work.Bottom)) { }
         /// <summary>
         /// The constructor used internally.
         /// </summary>

@@ -28,9 +28,9 @@ namespace Galdezo.WebWindow
     /// </summary>
     public enum MenuAction : byte
     {
-        Open,
-        Refresh,
-        Quit,
-        Hide,
+        SHOW,
+        REFRESH,
+        EXIT,
+        WORKSPACE,
     }
 }

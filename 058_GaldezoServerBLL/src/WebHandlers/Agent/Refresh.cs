@@ -1,10 +1,10 @@
 namespace Galdezo.Server.BLL.WebHandlers.Agent
 {
-    using System;
-    using System.Net;
+    using global::System;
+    using global::System.Net;
     using Galdezo.Json;
     using Galdezo.WebServer;
-    using System.Collections.Generic;
+    using global::System.Collections.Generic;
     using Galdezo.Common;
     using Galdezo.DAL;
     using Galdezo.Server.DAL;
@@ -12,10 +12,10 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
     using Galdezo.API.Server.V2;
     using Galdezo.API.Server.V2.Common;
     using Galdezo.Cache;
-    using System.Linq;
+    using global::System.Linq;
     using Galdezo.Logger;
-    using System.IO;
-    using System.IO.Compression;
+    using global::System.IO;
+    using global::System.IO.Compression;
 
 	public class Refresh : RequestHandler
     {

@@ -119,11 +119,11 @@ namespace Galdezo.Agent.BLL
             {
                 return PackageSnapshotExecuteMode.PerDevice;
             }
-            if (actionHandlerBase.ConcurrencyMode == ActionConcurrencyMode.PerUserPerDevice)
+            if (actionHandlerBase.ConcurrencyMode == ActionConcurrencyMode.PerUser)
             {
                 return PackageSnapshotExecuteMode.PerUserPerDevice;
             }
-            if (Context == ActionContext.DeviceContext)
+            if (Context == ActionContext.Device)
             {
                 return PackageSnapshotExecuteMode.PerDevice;
             }
@@ -135,13 +135,13 @@ namespace Galdezo.Agent.BLL
         private static Object GetConcurrencyLock(ActionExecuteContext context, ActionHandlerBase handler)
         {
             ActionConcurrencyMode concurrencyMode = handler.ConcurrencyMode;
-            if (concurrencyMode == ActionConcurrencyMode.None || concurrencyMode == ActionConcurrencyMode.Always)
+            if (concurrencyMode == ActionConcurrencyMode.Always || concurrencyMode == ActionConcurrencyMode.Always)
             {
                 return null;
             }
             String concurrencyScope = handler.ConcurrencyScope;
             String text;
-            if (concurrencyMode != ActionConcurrencyMode.PerUserPerDevice || context.Environment.UserSession == null)
+            if (concurrencyMode != ActionConcurrencyMode.PerUser || context.Environment.UserSession == null)
             {
                 text = "$";
             }
@@ -164,7 +164,7 @@ namespace Galdezo.Agent.BLL
         {
             LogManager.Write(LogLevel.Debug, $"# Starting execute of {this.Name} at {this.ID} for type {this.Type} and context {this.Context}");
             EnvironmentContextToken environmentContextToken = EnvironmentContextToken.Get(context);
-            if (this.Context == ActionContext.UninstallerActionContext)
+            if (this.Context == ActionContext.Server)
             {
                 environmentContextToken.Zone.ServerPool.ExecuteAction(context, this, 0);
             }
@@ -188,7 +188,7 @@ namespace Galdezo.Agent.BLL
                     {
                         try
                         {
-                            if (item.Context == ActionContext.UserContext || item.Context == ActionContext.ElevatedUserContext)
+                            if (item.Context == ActionContext.User || item.Context == ActionContext.ElevatedUser)
                             {
                                 if (context.Environment.UserSession != null)
                                 {
@@ -200,7 +200,7 @@ namespace Galdezo.Agent.BLL
                                     item.Execute(actionExecuteContext);
                                 }
                             }
-                            else if (item.Context == ActionContext.UninstallerActionContext)
+                            else if (item.Context == ActionContext.Server)
                             {
                                 environmentContextToken.Zone.ServerPool.ExecuteActionPart(actionExecuteContext, num);
                             }

@@ -137,7 +137,7 @@ namespace Galdezo.Agent.BLL
                 {
                     Directory.CreateDirectory(text);
                 }
-                new DirectoryInfo(text).Secure(FileSystemPermissions.AllowReadWrite, FileSystemPermissions.AllowReadWrite, FileSystemPermissions.None, userSessionContext);
+                new DirectoryInfo(text).Secure(FileSystemPermissions.ReadWrite, FileSystemPermissions.ReadWrite, FileSystemPermissions.None, userSessionContext);
             }
             return Path.Combine(text, (extension != null) ? Path.ChangeExtension(Path.GetRandomFileName(), extension) : Path.GetRandomFileName());
         }
@@ -148,7 +148,7 @@ namespace Galdezo.Agent.BLL
             Zone zone = Zones.Primary;
             if (zone == null)
             {
-                return PingResult.AccessDenied;
+                return PingResult.Unavailable;
             }
             return zone.Ping(force);
         }

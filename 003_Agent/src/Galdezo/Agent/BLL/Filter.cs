@@ -135,7 +135,7 @@ namespace Galdezo.Agent.BLL
                 var id = 0;
                 foreach (var handler in filter.Create(executeContext))
                 {
-                    if (handler.Context == FilterContext.Computer && context.Environment.UserHost != null)
+                    if (handler.Context == FilterContext.User && context.Environment.UserHost != null)
                     {
                         result = context.Environment.UserHost.ExecuteFilter(executeContext, id).Result;
                     }
@@ -176,7 +176,7 @@ namespace Galdezo.Agent.BLL
                 var id = 0;
                 foreach (var handler in filter.Create(executeContext))
                 {
-                    if (handler.Context == FilterContext.Computer && context.Environment.UserHost != null)
+                    if (handler.Context == FilterContext.User && context.Environment.UserHost != null)
                     {
                         result = (await (context.Environment.UserHost as UserHost)!.ExecuteFilterAsync(executeContext, id)).Result;
                     }

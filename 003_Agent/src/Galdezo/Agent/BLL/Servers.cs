@@ -363,7 +363,7 @@ public sealed class Servers
             if (_zone.ZoneServer.Available && payload.Equals(((IPrimaryServer) _zone.ZoneServer).Ping(payload)))
             {
                 LogManager.Write(LogLevel.Debug, "Ping result from RPC connection success.");
-                return PingResult.OnLine;
+                return PingResult.Success;
             }
         }
         catch (WebException ex) when (ex.Status == WebExceptionStatus.RequestCanceled)
@@ -371,7 +371,7 @@ public sealed class Servers
         }
         catch (WebSocketException ex) when (ex.WebSocketErrorCode == WebSocketError.Faulted)
         {
-            return PingResult.Offline;
+            return PingResult.Unavailable;
         }
         catch (Exception ex)
         {
@@ -387,11 +387,11 @@ public sealed class Servers
             var pingResponse = Send<PingResponse>("v1/ping", pingRequest, TokenType.None, true, timeout + 200);
             if (payload.Equals(pingResponse.Data))
             {
-                return PingResult.OnLine;
+                return PingResult.Success;
             }
 
             LogManager.Write(LogLevel.Debug, "Sent ping: " + pingRequest.Data + ", received: " + pingResponse.Data);
-            return PingResult.Error;
+            return PingResult.Unidentified;
         }
         catch (Exception ex)
         {
@@ -403,15 +403,15 @@ public sealed class Servers
                 if (httpStatusCode == HttpStatusCode.NotFound)
                 {
                     LogManager.Write(LogLevel.Debug, $"Ping on [{_baseUri}] no valid Galdezo server.");
-                    return PingResult.NoValidServer;
+                    return PingResult.Incompatible;
                 }
 
                 LogManager.Write(LogLevel.Debug, "Error trying to ping the server.", ex);
-                return IsServerError(httpStatusCode) ? PingResult.Error : PingResult.Offline;
+                return IsServerError(httpStatusCode) ? PingResult.Unidentified : PingResult.Unavailable;
             }
 
             LogManager.Write(LogLevel.Debug, "Error trying to ping the server.", ex);
-            return PingResult.Offline;
+            return PingResult.Unavailable;
         }
     }
 

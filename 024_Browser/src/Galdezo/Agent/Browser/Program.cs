@@ -115,7 +115,7 @@ public sealed class Program
             {
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
-                    Galdezo.WebWindow.WebWindow.SetAppUsageMode(UsageMode.Utility);
+                    Galdezo.WebWindow.WebWindow.SetAppUsageMode(UsageMode.Background);
                 }
             }
 

@@ -1,4 +1,4 @@
-using Galdezo.Agent.Config.Configuration;
+using static Galdezo.Agent.Config.Configuration;
 using Galdezo.Json;
 
 namespace Galdezo.Agent.Shared

@@ -75,7 +75,7 @@ public sealed class DialogPrompt
 	{
 		DialogPrompt prompt = null;
 		if (MainForm.Form != null)
-			MainForm.Form.Invoke(new Action(() => { prompt = new DialogPrompt(data); }));
+			MainForm.Form.Invoke(new System.Action(() => { prompt = new DialogPrompt(data); }));
 		else
 			prompt = new DialogPrompt(data);
 		return prompt.WaitForExit(out inputs, MainForm.Form == null);
@@ -86,7 +86,7 @@ public sealed class DialogPrompt
 		webWindow = new WebWindow.WebWindow(data.title, options =>
 		{
 			options.Parent = data.parent;
-		}, disposeOnFirstClose: true, checkAutoStart: false);
+		}, autoClose: true, autoReload: false);
 		externalJS = new DialogExternalJS(webWindow);
 		externalJS.OnSubmit += (sender, args) => { CloseDialog(args.Result, args.Inputs); };
 		externalJS.OnCancel += (sender, args) => { CloseDialog(); };
@@ -101,7 +101,7 @@ public sealed class DialogPrompt
 
 	private void SendMessage(Data data)
 	{
-		webWindow.Activate(ActivationMode.ActivateAndCenter);
+		webWindow.Activate(ActivationMode.Dialog);
 		webWindow.SetLocationCenter();
 
 		var icon = data.icon;
@@ -115,7 +115,7 @@ public sealed class DialogPrompt
 				icon = PromptIcon.Question;
 		}
 
-		var dict = JsonSerializer.ToObject(data, new JsonObjectContract
+		var dict = (Dictionary<string, object>)JsonSerializer.ToObject(data, new JsonObjectContract
 		{
 			MemberSerialization = MemberSerialization.OptOut,
 			NameConversion = JsonNameConverter.StrictCamelBack
@@ -156,7 +156,7 @@ public sealed class DialogPrompt
 	{
 		if (MainForm.Form != null)
 		{
-			MainForm.Form.Invoke(new Action(() => { webWindow.InnerSize = size; }));
+			MainForm.Form.Invoke(new System.Action(() => { webWindow.InnerSize = size; }));
 		}
 		else
 		{
@@ -182,7 +182,7 @@ public sealed class DialogPrompt
 		// When dialog is disposed finish the waiting code
 		if (!webWindow.IsClosed)
 		{
-			webWindow.Close(force: true);
+			webWindow.Close(wait: true);
 			LogManager.Write(LogLevel.Debug, "Closed");
 		}
 	}

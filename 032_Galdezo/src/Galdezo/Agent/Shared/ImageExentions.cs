@@ -82,12 +82,6 @@ namespace Galdezo.Agent.Shared
 
         public bool SkipMetadata {get; init;} = true;
 
-        bool IImageEncoder.SkipMetadata
-        {
-            get => _interfaceSkipMetadata;
-            init => _interfaceSkipMetadata = value;
-        }
-
         Task IImageEncoder.EncodeAsync<TPixel>(Image<TPixel> image, Stream stream, CancellationToken cancellationToken)
         {
             ((IImageEncoder)this).Encode(image, stream);
@@ -102,11 +96,6 @@ namespace Galdezo.Agent.Shared
 
         public bool SkipMetadata {get; init;} = true;
 
-        bool IImageEncoder.SkipMetadata
-        {
-            get => _interfaceSkipMetadata;
-            init => _interfaceSkipMetadata = value;
-        }
         
         Task IImageEncoder.EncodeAsync<TPixel>(Image<TPixel> image, Stream stream, CancellationToken cancellationToken)
         {

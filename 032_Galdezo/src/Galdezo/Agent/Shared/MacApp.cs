@@ -96,7 +96,7 @@ public static class MacApp
 
 		Dictionary<string, object?> plist;
 		using (var stream = file.Read())
-			plist = PList.Parse(stream);
+			plist = PList.PList.Parse(stream);
 		return plist;
 	}
 

@@ -35,7 +35,7 @@ public sealed class ShortcutMac : IShortcut
         }
 
         using var fileStream = File.OpenRead(infoFilename);
-        var infoPList = PList.Parse(fileStream);
+        var infoPList = PList.PList.Parse(fileStream);
         var packageType = infoPList.ContainsKey("CFBundlePackageType") ? infoPList["CFBundlePackageType"] as string : null;
         if (packageType == null || !packageType.Equals("APPL"))
         {
@@ -87,7 +87,7 @@ public sealed class ShortcutMac : IShortcut
         }
 
         using var fileStream = File.OpenRead(infoFilename);
-        var infoPList = PList.Parse(fileStream);
+        var infoPList = PList.PList.Parse(fileStream);
         var packageType = infoPList.ContainsKey("CFBundlePackageType") ? infoPList["CFBundlePackageType"] as string : null;
         return packageType != null && packageType.Equals("APPL");
     }
@@ -132,7 +132,7 @@ public sealed class ShortcutMac : IShortcut
         Directory.CreateDirectory(macOsPath);
         var executableFilename = System.IO.Path.Combine(macOsPath, "machook");
         var infoFilename = System.IO.Path.Combine(contentPath, "Info.plist");
-        var infoPList = new PList
+        var infoPList = new PList.PList
         {
             { "CFBundleDevelopmentRegion", System.IO.Path.GetFileNameWithoutExtension(filename) },
             { "CFBundleExecutable", "machook" },

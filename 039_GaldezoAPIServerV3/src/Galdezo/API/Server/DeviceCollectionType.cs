@@ -6,7 +6,6 @@
  * >> REGENERATE CODE FOR UPDATES <<
  * ********************************************************************************/
 using Galdezo.Rest;
-using Galdezo.Rest.Converters;
 using System.Runtime.CompilerServices;
 namespace Galdezo.API.Server
 {

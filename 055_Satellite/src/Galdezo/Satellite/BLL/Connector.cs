@@ -9,7 +9,7 @@ using System.Collections.Generic;
 namespace Galdezo.Satellite.BLL {
     public class Connector : Entity<Guid, DAL.Connector> {
         private bool initialized;
-        private Server.Connector.Connector _instance;
+        private global::Galdezo.Server.Connector.Connector _instance;
         private readonly JsonObjectContract contract;
 
         protected override AuthorizationType Authorization {
@@ -46,11 +46,11 @@ namespace Galdezo.Satellite.BLL {
                 ParseSettings();
         }
 
-        internal Server.Connector.Connector EnsureConnector() {
+        internal global::Galdezo.Server.Connector.Connector EnsureConnector() {
             if ( initialized )
                 return _instance;
 
-            if ( _instance == default( Server.Connector.Connector ) )
+            if ( _instance == default( global::Galdezo.Server.Connector.Connector ) )
                 _instance = Connectors.CreateConnector( Direction, Type );
 
             object config = null;
@@ -82,7 +82,7 @@ namespace Galdezo.Satellite.BLL {
 
         #region Connector Validation
 
-        internal virtual void Default( ZonedConnectorContext context, List<Server.Connector.Attribute> attributes ) {
+        internal virtual void Default( ZonedConnectorContext context, List<global::Galdezo.Server.Connector.Attribute> attributes ) {
         }
 
         private void VisitAttributes( ZonedConnectorContext context, Filters filters ) {
@@ -94,7 +94,7 @@ namespace Galdezo.Satellite.BLL {
         }
 
         private void VisitAttributes( ZonedConnectorContext context, ActionSet set ) {
-            foreach ( Server.Connector.Action action in set.Actions ) {
+            foreach ( global::Galdezo.Server.Connector.Action action in set.Actions ) {
                 Default( context, action.Attributes );
                 VisitAttributes( context, action.Filters );
             }
@@ -112,7 +112,7 @@ namespace Galdezo.Satellite.BLL {
 
         #region Connector Methods
 
-        internal object ExecuteWith( ZonedConnectorContext context, string method, Dictionary<string, object> parameters, ICollection<Server.Connector.Content> contents ) {
+        internal object ExecuteWith( ZonedConnectorContext context, string method, Dictionary<string, object> parameters, ICollection<global::Galdezo.Server.Connector.Content> contents ) {
             return EnsureConnector().Execute( context, method, parameters, contents );
         }
         #endregion

@@ -12,23 +12,23 @@ namespace Galdezo.Satellite.BLL
 		{
 		}
 
-		internal override void V3_ReplacePackageHashWithContentGUID(ZonedConnectorContext context, List<Server.Connector.Attribute> attributes)
+		internal override void Default(ZonedConnectorContext context, List<global::Galdezo.Server.Connector.Attribute> attributes)
 		{
 			for (int i =0; i < attributes.Count; i++)
 			{
-				if (!(attributes[i].Entity is Server.Connector.Content content)) continue;
+				if (!(attributes[i].Entity is global::Galdezo.Server.Connector.Content content)) continue;
 				var contentHash = new ContentRequest(context, content);
-				var hash = context.Issuer.State.Add(contentHash);
-				attributes[i].Entity = new Server.Connector.Content(hash.ToString(), content.Filename, content.Size, content.Hash);
+				var hash = context.Issuer.State.Register(contentHash);
+				attributes[i].Entity = new global::Galdezo.Server.Connector.Content(hash.ToString(), content.Filename, content.Size, content.Hash);
 			}
 		}
 
-		protected Server.Connector.ConnectorPull GetProvider()
+		protected global::Galdezo.Server.Connector.ConnectorPull GetProvider()
 		{
-			return EnsureConnector() as Server.Connector.ConnectorPull;
+			return EnsureConnector() as global::Galdezo.Server.Connector.ConnectorPull;
 		}
 
-		internal Server.Connector.Package CreatePackage(ZonedConnectorContext context, String id, IEnumerable<Server.Connector.Setting> settings)
+		internal global::Galdezo.Server.Connector.Package CreatePackage(ZonedConnectorContext context, String id, IEnumerable<global::Galdezo.Server.Connector.Setting> settings)
 		{
 			var package = GetProvider().Create(context, id, settings);
 

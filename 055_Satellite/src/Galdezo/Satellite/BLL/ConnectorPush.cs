@@ -14,27 +14,27 @@ namespace Galdezo.Satellite.BLL
 		{
 		}
 
-		protected Server.Connector.ConnectorPush GetProvider()
+		protected global::Galdezo.Server.Connector.ConnectorPush GetProvider()
 		{
-			return EnsureConnector() as Server.Connector.ConnectorPush;
+			return EnsureConnector() as global::Galdezo.Server.Connector.ConnectorPush;
 		}
 		
-		internal override void V3_ReplacePackageHashWithContentGUID(ZonedConnectorContext context, List<Server.Connector.Attribute> attributes)
+		internal override void Default(ZonedConnectorContext context, List<global::Galdezo.Server.Connector.Attribute> attributes)
 		{
 			for (var i=0; i<attributes.Count; i++)
 			{
-				if (!(attributes[i].Entity is Server.Connector.Content content)) continue;
+				if (!(attributes[i].Entity is global::Galdezo.Server.Connector.Content content)) continue;
 				attributes[i].Entity = new PushedContent(content.ID.ToString(), content.Filename);
 			}
 		}
 		
-		internal SyncReport UpdatePackage(ZonedConnectorContext context, String state, Server.Connector.Package package)
+		internal SyncReport UpdatePackage(ZonedConnectorContext context, String state, global::Galdezo.Server.Connector.Package package)
 		{
 			if (package != null) ProcessPackage(context, package);
 			return (GetProvider()?.Update(context, state, package));
 		}
 
-		internal class PushedContent : Server.Connector.Content
+		internal class PushedContent : global::Galdezo.Server.Connector.Content
 		{
 			internal PushedContent(String id, String filename)
 			{

@@ -16,6 +16,14 @@ namespace Galdezo.Satellite.BLL
 {
 	public class Connectors : EntitySet<Guid, Connector>
 	{
+		// The action names of the access checks on connectors.
+		internal static class Permission
+		{
+			internal const string Add = "DAL.CONNECTOR.ADD";
+			internal const string Modify = "DAL.CONNECTOR.MODIFY";
+			internal const string Remove = "DAL.CONNECTOR.DELETE";
+		}
+
 		private readonly Guid _account;
 
 
@@ -38,18 +46,18 @@ namespace Galdezo.Satellite.BLL
 
 		static Connectors()
 		{
-			foreach (var t in PluginSystem.GetClasses(typeof(Server.Connector.ConnectorPull), true))
+			foreach (var t in PluginSystem.GetClasses(typeof(global::Galdezo.Server.Connector.ConnectorPull), true))
 			{
 				_pulls.Add(t.Namespace.Substring(t.Namespace.LastIndexOf('.') + 1).ToLower(), t);
 			}
 
-			foreach (var t in PluginSystem.GetClasses(typeof(Server.Connector.ConnectorPush), true))
+			foreach (var t in PluginSystem.GetClasses(typeof(global::Galdezo.Server.Connector.ConnectorPush), true))
 			{
 				_pushes.Add(t.Namespace.Substring(t.Namespace.LastIndexOf('.') + 1).ToLower(), t);
 			}
 		}
 
-		internal static Server.Connector.Connector CreateConnector(ConnectorDirection direction, String type)
+		internal static global::Galdezo.Server.Connector.Connector CreateConnector(ConnectorDirection direction, String type)
 		{
 			Type connectorClass = null;
 			switch (direction)
@@ -67,7 +75,7 @@ namespace Galdezo.Satellite.BLL
 				try
 				{
 					if (cInfo != null)
-						return (Server.Connector.Connector) cInfo.Invoke(null);
+						return (global::Galdezo.Server.Connector.Connector) cInfo.Invoke(null);
 				}
 				catch (TargetInvocationException e)
 				{
@@ -94,7 +102,7 @@ namespace Galdezo.Satellite.BLL
 		public override void Add(EnvironmentContext context, Connector entity)
 		{
 			if (entity.ObjectState != Galdezo.DAL.DataObjectState.New) throw new ArgumentException("Invalid state", "entity");
-			entity.Commit();
+			entity.Commit(context, Galdezo.DAL.DataObjectState.New);
 		}
 
 		public override Connector Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)

@@ -1,11 +1,6 @@
-using Galdezo.Cache.BLL;
 using Galdezo.Common;
-using Galdezo.Connect;
 using Galdezo.Server.Connector;
 using Galdezo.Logger;
-using Galdezo.Tmb.BLL.Application;
-using Galdezo.Tmb.DAL.Application;
-using Galdezo.Tmb.FileType;
 using System;
 using System.Collections.Generic;
 using System.IO;

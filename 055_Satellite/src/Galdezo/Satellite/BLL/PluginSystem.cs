@@ -45,7 +45,7 @@ namespace Galdezo.Satellite.BLL
           LogManager.Write(LogLevel.Debug, "Installiere Schema für '{0}'...", plugin.Key);
           try
           {
-            Galdezo.Satellite.DAL.Database.Model.Load(plugin.Value.LoadedAssembly);
+            Galdezo.Satellite.BLL.Database.Model.Load(plugin.Value.LoadedAssembly);
           }
           catch (ReflectionTypeLoadException ex)
           {

@@ -25,7 +25,7 @@ namespace Galdezo.Satellite.BLL
     /// </summary>
     public RequestTransaction()
     {
-      transaction = Database.BeginTransaction();
+      transaction = DAL.Database.BeginTransaction();
     }
 
     /// <summary>

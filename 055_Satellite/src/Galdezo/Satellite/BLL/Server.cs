@@ -49,7 +49,7 @@ namespace Galdezo.Satellite.BLL
 		}
 
 		[RestProperty]
-		public ServerStatus Status => Connection?.State == RpcConnectionState.Connected ? ServerStatus.Connected : ServerStatus.Registered;
+		public ServerStatus Status => Connection?.ConnectionState == RpcConnectionState.Connected ? ServerStatus.Connected : ServerStatus.Registered;
 
 		internal PrimaryServerClient Connection => (Parent as Zone).RpcConnection.EnsureIncoming(this, false);
 
@@ -58,6 +58,8 @@ namespace Galdezo.Satellite.BLL
 		internal Guid ZoneId => data.Parent;
 
 		protected Server(Satellite.DAL.Server data) : base(data) { }
+
+		internal Server(Guid id, Guid parentId, string name) : base(new Satellite.DAL.Server { ID = id, Parent = parentId, Name = name }) { }
 
 		public override void Commit(EnvironmentContext context, DataObjectState state)
 		{
@@ -97,7 +99,7 @@ namespace Galdezo.Satellite.BLL
 	{
 		internal static Servers ForZone(Guid parentId)
 		{
-			return InstanceCache<Guid, Servers>.Get(parentId, guid => new Servers(guid));
+			return InstanceCache<Guid, Servers>.GetInstance(parentId, guid => new Servers(guid));
 		}
 
 		private readonly Guid parentId;
@@ -114,7 +116,7 @@ namespace Galdezo.Satellite.BLL
 				throw new ArgumentException(ExceptionStrings.EntityNotNew, nameof(entity));
 
 			// Commit the change down to the server.
-			entity.Commit();
+			entity.Commit(context, DataObjectState.New);
 		}
 
 		/// <summary>

@@ -7,7 +7,7 @@ namespace Galdezo.Satellite.BLL
 	/// <summary>
 	/// The root of the hierarchy.
 	/// </summary>
-	[RestResource(Type = RestResourceType.RootObject)]
+	[RestResource(Type = RestResourceType.Entity)]
 	public abstract class ServiceRoot : IRestEntity<Guid>, IRestEntity
 	{
 		private static readonly IRestAnnotation[] restAnnotations;
@@ -28,7 +28,7 @@ namespace Galdezo.Satellite.BLL
 		}
 
 		#region Version
-		[RestOperation(Type = RestOperationKind.OverrideGetter)]
+		[RestOperation(Type = RestOperationKind.Function)]
 		public string GetVersion()
 		{
 			return version;

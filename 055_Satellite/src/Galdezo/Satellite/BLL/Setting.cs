@@ -8,6 +8,12 @@ namespace Galdezo.Satellite.BLL
 {
 	public class Setting : Entity<string, Satellite.DAL.Setting>
 	{
+		// The zone settings the satellite reads; the content mode is the primary server's caching setting.
+		public const string CONTENTMODE = "server/networking/caching";
+		public const string CONTENTINTERVAL = "content/interval";
+		public const string CONTENTLINKSCHECKINTERVAL = "content/linkscheckinterval";
+		public const string CONTENTRECHECKINTERVAL = "content/recheckinterval";
+
 		protected override AuthorizationType Authorization => AuthorizationType.Self;
 
 		[RestProperty]

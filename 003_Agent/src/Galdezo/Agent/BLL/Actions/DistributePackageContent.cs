@@ -10,7 +10,7 @@ namespace Galdezo.Agent.BLL.Actions;
 public sealed class DistributePackageContent : ActionHandler<DistributePackageContent.Data> {
     /// <inheritdoc/>
     public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context) {
-        yield return new ActionContextHandler(ActionContext.Environment, static ctx => {
+        yield return new ActionContextHandler(ActionContext.Device, static ctx => {
             var package = EnvironmentContextToken.Get(ctx).Zone?.PackageSet.Get(ctx.Data.Package) ?? throw new AgentException($@"Package {ctx.Data.Package} not found.");
             package.Snapshots.Get(ctx.Data.Snapshot)?.DistributeContentAsync(ctx, true);
         });

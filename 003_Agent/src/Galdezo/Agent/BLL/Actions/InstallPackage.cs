@@ -8,10 +8,10 @@ namespace Galdezo.Agent.BLL.Actions;
 /// </summary>
 public sealed class InstallPackage : ActionHandler<InstallPackage.Data> {
     /// <inheritdoc/>
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Parallel;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Always;
     /// <inheritdoc/>
     public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context) {
-        yield return new ActionContextHandler(ActionContext.Environment, static ctx => {
+        yield return new ActionContextHandler(ActionContext.Device, static ctx => {
             var package = EnvironmentContextToken.Get(ctx).Zone?.PackageSet.Get(ctx.Data.Value) ?? throw new AgentException($@"Package {ctx.Data.Value} not found.");
 
             if (EnvironmentContextToken.TryEnterExecute(ctx, ctx.Data.Value)) {

@@ -9,7 +9,7 @@ namespace Galdezo.Agent.BLL.Actions
     {
         public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
         {
-            yield return new ActionContextHandler(ActionContext.Default, ApplyRefresh);
+            yield return new ActionContextHandler(ActionContext.Device, ApplyRefresh);
         }
 
         private static void ApplyRefresh(ActionExecuteContext context)

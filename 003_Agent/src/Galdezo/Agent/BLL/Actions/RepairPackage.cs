@@ -6,11 +6,11 @@ namespace Galdezo.Agent.BLL.Actions
 {
     public sealed class RepairPackage : ActionHandler<RepairPackage.Data>
     {
-        public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Concurrent;
+        public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Always;
 
         public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
         {
-            yield return new ActionContextHandler(ActionContext.Default, ApplyRepair);
+            yield return new ActionContextHandler(ActionContext.Device, ApplyRepair);
         }
 
         private static void ApplyRepair(ActionExecuteContext context)

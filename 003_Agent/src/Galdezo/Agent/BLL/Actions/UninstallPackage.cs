@@ -6,11 +6,11 @@ namespace Galdezo.Agent.BLL.Actions
 {
     public sealed class UninstallPackage : ActionHandler<UninstallPackage.Data>
     {
-        public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Concurrent;
+        public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Always;
 
         public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
         {
-            yield return new ActionContextHandler(ActionContext.Default, ApplyUninstall);
+            yield return new ActionContextHandler(ActionContext.Device, ApplyUninstall);
         }
 
         private static void ApplyUninstall(ActionExecuteContext context)

@@ -95,7 +95,7 @@ namespace Galdezo.Agent.BLL.Filters
 
 		public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
 		{
-			yield return new FilterContextHandler(FilterContext.Environment, _ => GetResult(_, false, out var _));
+			yield return new FilterContextHandler(FilterContext.Device, _ => GetResult(_, false, out var _));
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace Galdezo.Agent.BLL.Filters
 	{
 		public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
 		{
-			yield return new FilterContextHandler(FilterContext.Environment, _ =>
+			yield return new FilterContextHandler(FilterContext.Device, _ =>
 			{
 				var package = (_.Environment as EnvironmentContextToken).Zone.PackageSet.Get(_.Data.Value);
 				if (package == null)

@@ -11,7 +11,7 @@ namespace Galdezo.Agent.BLL.Filters
 
 		public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
 		{
-			yield return new FilterContextHandler(FilterContext.Environment, _ => Inventory.Get().Platform.ID);
+			yield return new FilterContextHandler(FilterContext.Device, _ => Inventory.Get().Platform.ID);
 		}
 	}
 }

@@ -66,7 +66,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 
                 file = result.FileName;
 
-                mime = result.Type == PrepareUploadResult.FileType.FILE ? MediaTypeNames.Application.Octet : MimeTypes.GetMimeByExtension( System.IO.Path.GetExtension( path ) ).Type;
+                mime = result.Type == PrepareUploadResult.FileType.File ? MediaTypeNames.Application.Octet : MimeTypes.GetMimeByExtension( System.IO.Path.GetExtension( path ) ).Type;
 
                 using var stream = File.Open( path, FileMode.Open, FileAccess.Read, FileShare.Read );
 

@@ -21,7 +21,7 @@ public sealed class ContentRdp: ActionHandler<ContentRdp.Data, ContentRdp.State>
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
         {
-            yield return new(ActionContext.Before, _ =>
+            yield return new(ActionContext.Device, _ =>
             {
                 Uri uri = null;
                 
@@ -39,7 +39,7 @@ public sealed class ContentRdp: ActionHandler<ContentRdp.Data, ContentRdp.State>
             });
         }
 
-        yield return new (ActionContext.Execute, _ =>
+        yield return new (ActionContext.Device, _ =>
         {
             Uri uri = null;
             if (_.State.Path != null)

@@ -33,7 +33,7 @@ namespace Galdezo.Agent.Module.Process.Actions
 
         public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
         {
-            yield return new ActionContextHandler(ActionContext.Delayed, CapturePolicies);
+            yield return new ActionContextHandler(ActionContext.Device, CapturePolicies);
 
             yield return new ActionContextHandler(context.Action.Context, delegate (ActionExecuteContext context)
             {
@@ -93,7 +93,7 @@ namespace Galdezo.Agent.Module.Process.Actions
                     if (process == null)
                         return;
 
-                    if (context.Data.Wait || context.Action.Context == ActionContext.Start)
+                    if (context.Data.Wait || context.Action.Context == ActionContext.ElevatedUser)
                     {
                         if (context.Data.Wait)
                         {
@@ -132,20 +132,20 @@ namespace Galdezo.Agent.Module.Process.Actions
                 }
             });
 
-            yield return new ActionContextHandler(ActionContext.Delayed, RestorePolicies);
+            yield return new ActionContextHandler(ActionContext.Device, RestorePolicies);
         }
 
         private static void CapturePolicies(ActionExecuteContext context)
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-                if (context.Action.Context == ActionContext.Start)
+                if (context.Action.Context == ActionContext.ElevatedUser)
                     context.State.OriginalPolicies = RegistryPolicyBackup.CaptureRegistryState(context.Environment.UserSession?.UserID);
         }
 
         private static void RestorePolicies(ActionExecuteContext context)
         {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-                if (context.Action.Context == ActionContext.Start)
+                if (context.Action.Context == ActionContext.ElevatedUser)
                     if (context.State.OriginalPolicies != null)
                         RegistryPolicyBackup.RestoreRegistryState(context.State.OriginalPolicies, context.Environment.UserSession?.UserID);
         }

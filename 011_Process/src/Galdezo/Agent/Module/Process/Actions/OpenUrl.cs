@@ -25,13 +25,13 @@ namespace Galdezo.Agent.Module.Process.Actions
 
         public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
         {
-            yield return new ActionContextHandler(ActionContext.Execute, delegate (ActionExecuteContext context)
+            yield return new ActionContextHandler(ActionContext.Device, delegate (ActionExecuteContext context)
             {
                 //If the WebActions (WebView WebAction extension) is supported, execute the action there.
                 if ((context.WebActions?.IsSupported("OpenUrl") ?? false) && context.Data.ForcePrivate == false)
                 {
                     //Only perform OpenURL, fallback otherwise
-                    if (context.Data.Display == BrowserDisplayType.Default) //Only perform when displayed normal.
+                    if (context.Data.Display == BrowserDisplayType.Normal) //Only perform when displayed normal.
                         if ((context.Data.Browser == BrowserType.Default) || //BrowserType default - Open in the current browser.
                             (context.Data.Browser == Browsers.GetCurrentBrowser(context.Environment)))
                         {

@@ -18,9 +18,9 @@ public sealed class ProcessStart : ActionHandler<ProcessStart.Data, ProcessStart
 {
     public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
     {
-        yield return new ActionContextHandler(ActionContext.System, PrepareTarget);
+        yield return new ActionContextHandler(ActionContext.Device, PrepareTarget);
         yield return new ActionContextHandler(context.Action.Context, RunProcess);
-        yield return new ActionContextHandler(ActionContext.System, Cleanup);
+        yield return new ActionContextHandler(ActionContext.Device, Cleanup);
     }
 
     private static void PrepareTarget(ActionExecuteContext context)
@@ -43,7 +43,7 @@ public sealed class ProcessStart : ActionHandler<ProcessStart.Data, ProcessStart
                 context.State.Path = tempFile.FullName;
                 context.State.Clean = true;
             }
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && context.Action.Context == ActionContext.FileCommander)
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && context.Action.Context == ActionContext.ElevatedUser)
             {
                 context.State.OriginalPolicies = RegistryPolicyBackup.CaptureRegistryState(context.Environment.UserSession?.UserID);
             }
@@ -110,7 +110,7 @@ public sealed class ProcessStart : ActionHandler<ProcessStart.Data, ProcessStart
         {
             return;
         }
-        if (context.State.Clean || context.Data.Wait || context.Action.Context == ActionContext.FileCommander)
+        if (context.State.Clean || context.Data.Wait || context.Action.Context == ActionContext.ElevatedUser)
         {
             if (redirect)
             {
@@ -148,7 +148,7 @@ public sealed class ProcessStart : ActionHandler<ProcessStart.Data, ProcessStart
 
     private static void Cleanup(ActionExecuteContext context)
     {
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && context.Action.Context == ActionContext.FileCommander && context.State.OriginalPolicies != null)
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && context.Action.Context == ActionContext.ElevatedUser && context.State.OriginalPolicies != null)
         {
             RegistryPolicyBackup.RestoreRegistryState(context.State.OriginalPolicies, context.Environment.UserSession?.UserID);
         }

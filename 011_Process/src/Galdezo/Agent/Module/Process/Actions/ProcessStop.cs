@@ -31,7 +31,7 @@ public sealed class ProcessStop : ActionHandler<ProcessStop.Data>
             {
                 foreach (System.Diagnostics.Process process2 in System.Diagnostics.Process.GetProcesses())
                 {
-                    if ((context.Action.Context != ActionContext.FileUser && context.Action.Context != ActionContext.FileCommander) || context.Environment.UserSession == null || ProcessExtensions.GetSessionId(process2) == context.Environment.UserSession.ID)
+                    if ((context.Action.Context != ActionContext.User && context.Action.Context != ActionContext.ElevatedUser) || context.Environment.UserSession == null || ProcessExtensions.GetSessionId(process2) == context.Environment.UserSession.ID)
                     {
                         _ = process2.ProcessName;
                         if (string.Equals(text, process2.ProcessName, StringComparison.OrdinalIgnoreCase))

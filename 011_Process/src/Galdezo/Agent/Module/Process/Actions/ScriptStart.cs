@@ -80,7 +80,7 @@ public sealed class ScriptStart : ActionHandler<ScriptStart.Data, ScriptStart.St
     public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
     {
         // Create script path
-        yield return new ActionContextHandler(ActionContext.System, c =>
+        yield return new ActionContextHandler(ActionContext.Device, c =>
         {
             try
             {
@@ -156,7 +156,7 @@ public sealed class ScriptStart : ActionHandler<ScriptStart.Data, ScriptStart.St
         });
 
         //Clean path
-        yield return new ActionContextHandler(ActionContext.System, c =>
+        yield return new ActionContextHandler(ActionContext.Device, c =>
         {
             // Nothing to do if no temp file was created
                         if (c.State.Clean == false) return;

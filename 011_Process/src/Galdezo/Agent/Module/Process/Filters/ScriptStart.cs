@@ -25,7 +25,7 @@ public sealed class ScriptStart : FilterHandler<ScriptStart.Data>
 
     public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
     {
-        yield return new FilterContextHandler(FilterContext.None, filterContext =>
+        yield return new FilterContextHandler(FilterContext.Device, filterContext =>
             {
                 VfsFile? tempFile = null;
                 Credential? credential = null;

@@ -28,7 +28,7 @@ public sealed class BrowserExists : FilterHandler<BrowserExists.Data>
     /// <param name="context">Filter execution context.</param>
     public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
     {
-        yield return new FilterContextHandler(FilterContext.Filter, (i) => Browsers.GetLaunchInfo(i.Data.Browser, false, false) != null);
+        yield return new FilterContextHandler(FilterContext.Device, (i) => Browsers.GetLaunchInfo(i.Data.Browser, false, false) != null);
     }
 }
 

@@ -21,7 +21,7 @@ public sealed class ContentFont : ActionHandler<ContentFont.Data, ContentFont.St
 
 	public override IEnumerable<ActionContextHandler> Create( Shared.ActionExecuteContext context )
 	{
-		yield return new ActionContextHandler( RuntimeInformation.IsOSPlatform( OSPlatform.Windows ) ? ActionContext.OnActivate : context.Action.Context, ctx =>
+		yield return new ActionContextHandler( RuntimeInformation.IsOSPlatform( OSPlatform.Windows ) ? ActionContext.Device : context.Action.Context, ctx =>
 		{
 			Uri source = null;
 			string name = null;
@@ -35,7 +35,7 @@ public sealed class ContentFont : ActionHandler<ContentFont.Data, ContentFont.St
 			if( source == null )
 				throw new SystemException( "Invalid Source attribute." );
 
-			ctx.State.Path = FontInstaller.CopyFont( VfsFile.Open( source ), ctx.Data.Policy, name, ctx.Action.Context == ActionContext.OnActivate ? FontContext.System : FontContext.User );
+			ctx.State.Path = FontInstaller.CopyFont( VfsFile.Open( source ), ctx.Data.Policy, name, ctx.Action.Context == ActionContext.Device ? FontContext.System : FontContext.User );
 		} );
 
 		if( !RuntimeInformation.IsOSPlatform( OSPlatform.Windows ) )

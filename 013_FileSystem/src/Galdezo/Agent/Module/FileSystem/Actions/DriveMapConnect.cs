@@ -14,7 +14,7 @@ namespace Galdezo.Agent.Module.FileSystem.Actions {
             public bool Persistent { get; init; }
         }
 
-        public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Blocking;
+        public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
         public override string ConcurrencyScope => "Drive";
 
         public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context) {

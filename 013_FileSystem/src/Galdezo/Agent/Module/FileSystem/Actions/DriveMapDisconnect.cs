@@ -18,7 +18,7 @@ public sealed class DriveMapDisconnect : ActionHandler<DriveMapDisconnect.Data>
         public bool Force { get; init; }
     }
 
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.ExecuteAction;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
 
     public override string ConcurrencyScope => "";
 

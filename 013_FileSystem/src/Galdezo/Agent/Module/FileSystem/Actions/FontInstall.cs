@@ -25,14 +25,14 @@ public sealed class FontInstall : ActionHandler<FontInstall.Data, FontInstall.St
             });
 
         if (context.Action.Context == ActionContext.User)
-            yield return new(ActionContext.Default, context =>
+            yield return new(ActionContext.Device, context =>
             {
                 var file = VfsFile.Open(context.State.Path, null);
                 FontInstaller.CopyFont(file, context.Data.Policy, context.State.FileName, FontContext.User);
                 file.Delete();
             });
         else
-            yield return new(ActionContext.Default, context =>
+            yield return new(ActionContext.Device, context =>
             {
                 var source = context.Variables.Parse(context, context.Data.Path);
                 Credential? credential = null;

@@ -31,7 +31,7 @@ public sealed class ServiceStartup : ActionHandler<ServiceStartup.Data>
 		 * Action
 		 */
 
-		yield return new(ActionContext.System, (@as) =>
+		yield return new(ActionContext.Device, (@as) =>
 		{
 			var name = @as.Variables.Parse(@as, @as.Data.Name);
 
@@ -51,7 +51,7 @@ public sealed class ServiceStartup : ActionHandler<ServiceStartup.Data>
 				{
 					ServiceStartupType.Disabled => @"disable",
 					ServiceStartupType.Automatic => @"enable",
-					ServiceStartupType.System or ServiceStartupType.Boot when @as.Action.Context == ActionContext.System => @"enable",
+					ServiceStartupType.System or ServiceStartupType.Boot when @as.Action.Context == ActionContext.Device => @"enable",
 					_ => throw new ArgumentException($@"Cannot associate service startup type '{@as.Data.Value}'")
 				};
 

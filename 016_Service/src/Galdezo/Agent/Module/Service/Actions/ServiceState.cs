@@ -48,7 +48,7 @@ namespace Galdezo.Agent.Module.Service.Actions
         }
         public override IEnumerable<ActionHandler<Data>.ActionContextHandler> Create(ActionExecuteContext context)
         {
-            yield return new ActionContextHandler(ActionContext.System, c =>
+            yield return new ActionContextHandler(ActionContext.Device, c =>
             {
                 var name = c.Variables.Parse(c, c.Data.Name);
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
@@ -164,7 +164,7 @@ namespace Galdezo.Agent.Module.Service.Actions
                 else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                 {
                     var session = string.Empty;
-                    if (c.Action.Context == ActionContext.Interactive && c.Environment.UserSession != null)
+                    if (c.Action.Context == ActionContext.User && c.Environment.UserSession != null)
                     {
                         session = "gui/" + c.Environment.UserSession.UserID + "/";
                     }

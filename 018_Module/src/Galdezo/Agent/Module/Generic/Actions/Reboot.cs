@@ -10,7 +10,7 @@ namespace Galdezo.Agent.Module.Generic.Actions;
 public sealed class Reboot : ActionHandler<Reboot.Data>
 {
     public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context) {
-        yield return new ActionContextHandler(ActionContext.Agent, ctx => {
+        yield return new ActionContextHandler(ActionContext.Device, ctx => {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 using (Process current = Process.GetCurrentProcess()) {
                     IntPtr hToken = IntPtr.Zero;

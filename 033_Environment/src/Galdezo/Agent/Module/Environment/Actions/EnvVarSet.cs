@@ -16,7 +16,7 @@ public sealed class EnvVarSet : ActionHandler<EnvVarSet.Data> {
                 System.Environment.SetEnvironmentVariable(
                     /* Variable name  */ vName,
                     /* Variable value */ vValue,
-                    /* Target         */ (ctx.Action.Context == ActionContext.Agent ? EnvironmentVariableTarget.Machine : EnvironmentVariableTarget.User)
+                    /* Target         */ (ctx.Action.Context == ActionContext.Device ? EnvironmentVariableTarget.Machine : EnvironmentVariableTarget.User)
                 );
             }
             else if (OperatingSystem.IsMacOS()) {

@@ -18,7 +18,7 @@ public sealed class EnvVarUnset : ActionHandler<EnvVarSet.Data>
             {
                 System.Environment.SetEnvironmentVariable(envVar, null, c.Action.Context switch
                 {
-                    ActionContext.Machine => EnvironmentVariableTarget.Machine,
+                    ActionContext.Device => EnvironmentVariableTarget.Machine,
                     _ => EnvironmentVariableTarget.User,
                 });
             }

@@ -11,7 +11,7 @@ namespace Galdezo.Agent.Module.App.Win.Actions;
 public sealed class ContentMSI : ActionHandler<ContentMSI.Data, ContentMSI.State>
 {
     public override string ConcurrencyScope => "";
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Execute;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
 
     public sealed class State : ContextState
     {
@@ -65,7 +65,7 @@ public sealed class ContentMSI : ActionHandler<ContentMSI.Data, ContentMSI.State
         //Apply MSI policies before installation
         yield return new ActionContextHandler(default(ActionContext), (context) =>
         {
-            if (context.Action.Context == ActionContext.Install)
+            if (context.Action.Context == ActionContext.ElevatedUser)
             {
                 context.State.OriginalPolicies = MsiElevation.ApplyInstallPolicies(context.Environment.UserSession?.UserID);
             }
@@ -166,7 +166,7 @@ public sealed class ContentMSI : ActionHandler<ContentMSI.Data, ContentMSI.State
         //Restore original MSI policies after installation
         yield return new ActionContextHandler(default(ActionContext), (context) =>
         {
-            if (context.Action.Context == ActionContext.Install)
+            if (context.Action.Context == ActionContext.ElevatedUser)
             {
                 if (context.State.OriginalPolicies != null)
                 {

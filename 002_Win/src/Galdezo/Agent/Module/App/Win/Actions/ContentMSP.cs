@@ -11,7 +11,7 @@ namespace Galdezo.Agent.Module.App.Win.Actions;
 public sealed class ContentMSP : ActionHandler<ContentMSP.Data, ContentMSP.State>
 {
     public override string ConcurrencyScope => "";
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Execute;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
 
     public sealed class State : ContextState
     {
@@ -37,7 +37,7 @@ public sealed class ContentMSP : ActionHandler<ContentMSP.Data, ContentMSP.State
         //Apply MSI policies before installation
         yield return new ActionContextHandler(default(ActionContext), (context) =>
         {
-            if (context.Action.Context == ActionContext.Install)
+            if (context.Action.Context == ActionContext.ElevatedUser)
             {
                 context.State.OriginalPolicies = MsiElevation.ApplyInstallPolicies(context.Environment.UserSession?.UserID);
             }
@@ -108,7 +108,7 @@ public sealed class ContentMSP : ActionHandler<ContentMSP.Data, ContentMSP.State
         //Restore original MSI policies after installation
         yield return new ActionContextHandler(default(ActionContext), (context) =>
         {
-            if (context.Action.Context == ActionContext.Install)
+            if (context.Action.Context == ActionContext.ElevatedUser)
             {
                 if (context.State.OriginalPolicies != null)
                 {

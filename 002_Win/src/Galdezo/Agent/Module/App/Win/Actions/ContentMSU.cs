@@ -32,9 +32,9 @@ public sealed class ContentMSU : ActionHandler<ContentMSU.Data,ContentMSU.State>
 
     public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context) {
         // Handlers must be ordered by execution order first and then registration context 
-        yield return new ActionContextHandler(ActionContext.Initialize, // Apply install policies for package installation
+        yield return new ActionContextHandler(ActionContext.Device, // Apply install policies for package installation
         static (context) => {
-            if(context.Action.Context==ActionContext.Install) {
+            if(context.Action.Context==ActionContext.ElevatedUser) {
                 context.State.OriginalPolicies=MsiElevation.ApplyInstallPolicies(context.Environment.UserSession?.UserID);
             }
         });
@@ -95,9 +95,9 @@ public sealed class ContentMSU : ActionHandler<ContentMSU.Data,ContentMSU.State>
             }
         });
 
-        yield return new ActionContextHandler(ActionContext.Initialize, // Restore original installer policies
+        yield return new ActionContextHandler(ActionContext.Device, // Restore original installer policies
         static (context) => {
-            if(context.Action.Context==ActionContext.Install) {
+            if(context.Action.Context==ActionContext.ElevatedUser) {
                 if(context.State.OriginalPolicies!=null) {
                     MsiElevation.RestoreInstallPolicies(context.State.OriginalPolicies,context.Environment.UserSession?.UserID);
                 }

@@ -18,7 +18,7 @@ public sealed class ContentWinAppInstall:ActionHandler<ContentWinAppInstall.Data
 
     public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context) {
         // Handlers must be ordered by execution order first and then registration context 
-        yield return new ActionContextHandler(ActionContext.Initialize,static (context) => {
+        yield return new ActionContextHandler(ActionContext.Device,static (context) => {
             // Content for app installation
             Uri? uri = null;
             string? fileName = null;
@@ -41,7 +41,7 @@ public sealed class ContentWinAppInstall:ActionHandler<ContentWinAppInstall.Data
             using(WindowsApp.WindowsApp app = WindowsApp.WindowsApp.Load(tempUri)) {
                 Identity identity = app.IsBundle ? new Identity(app.Identity.ToFamilyName()) : app.Identity;
 
-                if(context.Action.Context==ActionContext.Initialize) {
+                if(context.Action.Context==ActionContext.Device) {
                     if(context.Data.Stage>=1) {
                         PackageDeployer.StagePackage(tempUri,false);
                     }

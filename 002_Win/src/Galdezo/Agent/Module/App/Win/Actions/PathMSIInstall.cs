@@ -15,11 +15,11 @@ namespace Galdezo.Agent.Module.App.Win.Actions;
 public sealed class PathMSIInstall : ActionHandler<PathMSIInstall.Data, PathMSIInstall.State>
 {
     public override string ConcurrencyScope { get; } = "";
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Parallel;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Always;
 
     public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
-        yield return new ActionContextHandler(ActionContext.System, static ctx =>
+        yield return new ActionContextHandler(ActionContext.Device, static ctx =>
         {
             // This is the hack we use to get the credential if required.
             Credential? credential = null;
@@ -177,7 +177,7 @@ public sealed class PathMSIInstall : ActionHandler<PathMSIInstall.Data, PathMSII
         });
 
         // Restore and cleanup.
-        yield return new ActionContextHandler(ActionContext.System, static ctx =>
+        yield return new ActionContextHandler(ActionContext.Device, static ctx =>
         {
             // Restore the original Windows Installer policies applied for the user session run.
             if (ctx.Action.Context == ActionContext.User && ctx.State.OriginalPolicies != null)

@@ -32,11 +32,11 @@ public sealed class PathMSIUninstall : ActionHandler<PathMSIUninstall.Data, Path
 
     public override string ConcurrencyScope => "";
 
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.ReadOnly;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
 
     public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
     {
-        yield return new ActionContextHandler(ActionContext.Agent, context =>
+        yield return new ActionContextHandler(ActionContext.Device, context =>
         {
             string parsedPath = context.Variables.Parse(context, context.Data.Path);
             if (Guid.TryParse(parsedPath, out Guid productCode))
@@ -147,7 +147,7 @@ public sealed class PathMSIUninstall : ActionHandler<PathMSIUninstall.Data, Path
             }
         });
 
-        yield return new ActionContextHandler(ActionContext.Agent, context =>
+        yield return new ActionContextHandler(ActionContext.Device, context =>
         {
             // Restore MSI install policies that were applied earlier
             if (context.Action.Context == ActionContext.User && context.State.OriginalPolicies != null)

@@ -14,7 +14,7 @@ namespace Galdezo.Agent.Module.App.Win.Actions;
 public sealed class PathMSPInstall : ActionHandler<PathMSPInstall.Data, PathMSPInstall.State>
 {
     public override string ConcurrencyScope => "";
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Block;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
 
     public sealed class State : ContextState
     {
@@ -32,17 +32,17 @@ public sealed class PathMSPInstall : ActionHandler<PathMSPInstall.Data, PathMSPI
 
     public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
     {
-        yield return new ActionContextHandler(ActionContext.None, c =>
+        yield return new ActionContextHandler(ActionContext.Device, c =>
         {
             ParsePath(c.Data.Path, c);
-            if (c.Action.Context == ActionContext.Deploy)
+            if (c.Action.Context == ActionContext.ElevatedUser)
                 c.State.OriginalPolicies =
                     MsiElevation.ApplyInstallPolicies(c.Environment.UserSession?.UserID);
         });
         yield return new ActionContextHandler(context.Action.Context, ExecuteInstall);
-        yield return new ActionContextHandler(ActionContext.None, c =>
+        yield return new ActionContextHandler(ActionContext.Device, c =>
         {
-            if (c.Action.Context == ActionContext.Deploy && c.State.OriginalPolicies != null)
+            if (c.Action.Context == ActionContext.ElevatedUser && c.State.OriginalPolicies != null)
                 MsiElevation.RestoreInstallPolicies(c.State.OriginalPolicies, c.Environment.UserSession?.UserID);
             if (c.State.CleanPath)
                 VfsFile.Open(c.State.Path).Delete();

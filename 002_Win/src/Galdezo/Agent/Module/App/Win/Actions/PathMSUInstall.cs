@@ -23,7 +23,7 @@ namespace Galdezo.Agent.Module.App.Win.Actions
 
         public override String ConcurrencyScope { get { return @"package://{azure-181b5a06}"; } }
 
-        public override ActionConcurrencyMode ConcurrencyMode { get { return ActionConcurrencyMode.Multiple; } }
+        public override ActionConcurrencyMode ConcurrencyMode { get { return ActionConcurrencyMode.Always; } }
 
         public sealed class Data : ContextData
         {
@@ -86,7 +86,7 @@ namespace Galdezo.Agent.Module.App.Win.Actions
                 }
             }
             
-            if(context.Action.Context == ActionContext.Service)
+            if(context.Action.Context == ActionContext.ElevatedUser)
             {
                 context.State.OriginalPolicies = MsiElevation.ApplyInstallPolicies(context.Environment.UserSession?.UserID);
             }
@@ -151,7 +151,7 @@ namespace Galdezo.Agent.Module.App.Win.Actions
         {
 
             // Cleanup
-            if(context.Action.Context == ActionContext.Service && context.State.OriginalPolicies != null)
+            if(context.Action.Context == ActionContext.ElevatedUser && context.State.OriginalPolicies != null)
             {
                 MsiElevation.RestoreInstallPolicies(context.State.OriginalPolicies, context.Environment.UserSession?.UserID);
             }

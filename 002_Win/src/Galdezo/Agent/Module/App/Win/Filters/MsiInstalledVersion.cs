@@ -21,7 +21,7 @@ public sealed class MsiInstalledVersion : FilterHandler<MsiInstalledVersion.Data
                 return null;
             }
 
-            var hive = executeContext.Filter.Context == Shared.FilterContext.System ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+            var hive = executeContext.Filter.Context == Shared.FilterContext.Device ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
             try
             {
                 using var subKey = hive.OpenSubKey($@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{productCodeGuid:B}");

@@ -9,7 +9,7 @@ public sealed class RegContent : ActionHandler<RegContent.Data>
     public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
     {
         yield return new ActionContextHandler(
-            context.Action.Context == ActionContext.User ? ActionContext.System : context.Action.Context,
+            context.Action.Context == ActionContext.User ? ActionContext.Device : context.Action.Context,
             context =>
             {
                 Uri? uri = null;

@@ -10,14 +10,14 @@ public sealed class RegImport : ActionHandler<RegImport.Data, RegImport.State>
     {
         if (context.Action.Context == ActionContext.User)
         {
-            yield return new ActionContextHandler(ActionContext.Elevated, context =>
+            yield return new ActionContextHandler(ActionContext.ElevatedUser, context =>
             {
                 var file = Vfs.VfsFile.Open(context.Variables.Parse(context, context.Data.Path));
                 context.State.Content = file.ReadText();
             });
         }
 
-        yield return new ActionContextHandler(context.Action.Context == ActionContext.User ? ActionContext.System : context.Action.Context, context =>
+        yield return new ActionContextHandler(context.Action.Context == ActionContext.User ? ActionContext.Device : context.Action.Context, context =>
         {
             var text = context.State.Content ?? Vfs.VfsFile.Open(context.Variables.Parse(context, context.Data.Path)).ReadText();
             

@@ -33,7 +33,7 @@ public sealed class RegKeyCreate : ActionHandler<RegKeyCreate.Data>
         // The key is then mapped onto that user's hive, not the hive of the account running the
         // agent.
         if (context.Action.Context == ActionContext.User)
-            yield return new ActionContextHandler(ActionContext.System, static c =>
+            yield return new ActionContextHandler(ActionContext.Device, static c =>
             {
                 // Variables are expanded before the hive is replaced. The handle is disposed
                 // straight away, because only the call's effect on the registry matters. UserID is

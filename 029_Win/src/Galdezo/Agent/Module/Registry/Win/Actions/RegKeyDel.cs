@@ -33,7 +33,7 @@ public sealed class RegKeyDel : ActionHandler<RegKeyDel.Data>
         // path is expanded first and then mapped to that user's ID, which may be null without a
         // session.
         if (context.Action.Context == ActionContext.User)
-            yield return new ActionContextHandler(ActionContext.System, static c => RegistryHelper.DeleteKey(RegistryHelper.ReplaceUserHive(c.Variables.Parse(c, c.Data.Key), c.Environment.UserSession?.UserID), c.Data.Architecture));
+            yield return new ActionContextHandler(ActionContext.Device, static c => RegistryHelper.DeleteKey(RegistryHelper.ReplaceUserHive(c.Variables.Parse(c, c.Data.Key), c.Environment.UserSession?.UserID), c.Data.Architecture));
         else
             yield return new ActionContextHandler(context.Action.Context, static c => RegistryHelper.DeleteKey(c.Variables.Parse(c, c.Data.Key), c.Data.Architecture));
     }

@@ -38,7 +38,7 @@ public sealed class RegValueDel : ActionHandler<RegValueDel.Data>
         // unchanged. In the system branch, both the key and the name are expanded with the
         // execution context before the value is deleted under the chosen architecture.
         if (context.Action.Context == ActionContext.User)
-            yield return new ActionContextHandler(ActionContext.System, static c => RegistryHelper.DeleteValue(RegistryHelper.ReplaceUserHive(c.Variables.Parse(c, c.Data.Key), c.Environment.UserSession?.UserID), c.Variables.Parse(c.Data.Name), c.Data.Architecture));
+            yield return new ActionContextHandler(ActionContext.Device, static c => RegistryHelper.DeleteValue(RegistryHelper.ReplaceUserHive(c.Variables.Parse(c, c.Data.Key), c.Environment.UserSession?.UserID), c.Variables.Parse(c.Data.Name), c.Data.Architecture));
         else
             yield return new ActionContextHandler(context.Action.Context, static c => RegistryHelper.DeleteValue(c.Variables.Parse(c, c.Data.Key), c.Variables.Parse(c, c.Data.Name), c.Data.Architecture));
     }

@@ -16,9 +16,9 @@ public sealed class RegValueSet : ActionHandler<RegValueSet.Data>
         {
             // For another user, the write is scheduled at PreCommit and not in the action's own
             // context.
-            case ActionContext.ForeignUser:
+            case ActionContext.User:
 
-                yield return new ActionContextHandler(ActionContext.PreCommit, static context =>
+                yield return new ActionContextHandler(ActionContext.Device, static context =>
                 {
                     // The key is expanded first, then its current-user hive is swapped for the
                     // session user's hive. With no session, a null user ID is passed on.

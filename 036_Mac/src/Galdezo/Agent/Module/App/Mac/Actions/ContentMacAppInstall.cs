@@ -18,7 +18,7 @@ public sealed class ContentMacAppInstall : ActionHandler<ContentMacAppInstall.Da
 
 
     public override string? ConcurrencyScope => "mac-app-install";
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.AnyPrimaryContent;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
 
 
     public override IEnumerable<ActionHandler<Data>.ActionContextHandler> Create(ActionExecuteContext context)
@@ -46,7 +46,7 @@ public sealed class ContentMacAppInstall : ActionHandler<ContentMacAppInstall.Da
                 throw new AgentException("No file URL specified.");
             }
 
-            string? installPath = context.Action.Context == ActionContext.Import || context.Action.Context == ActionContext.Sync ? context.Variables.Get(".InstallPath", false) : null;
+            string? installPath = context.Action.Context == ActionContext.User || context.Action.Context == ActionContext.ElevatedUser ? context.Variables.Get(".InstallPath", false) : null;
 
             bool installed;
 

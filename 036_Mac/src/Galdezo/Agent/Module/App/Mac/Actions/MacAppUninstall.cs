@@ -26,7 +26,7 @@ public sealed class MacAppUninstall : ActionHandler<MacAppUninstall.Data>
     public override string ConcurrencyScope => "mac-app-scope";
 
     /// <inheritdoc />
-    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Exclusive;
+    public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
 
     private static string CombineWithin(string baseDirectory, string name)
     {
@@ -166,7 +166,7 @@ public sealed class MacAppUninstall : ActionHandler<MacAppUninstall.Data>
     /// <inheritdoc />
     public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
     {
-        yield return new ActionContextHandler(context.Action.Context == ActionContext.Both ? ActionContext.System : context.Action.Context, ctx =>
+        yield return new ActionContextHandler(context.Action.Context == ActionContext.ElevatedUser ? ActionContext.Device : context.Action.Context, ctx =>
         {
             var bundleName = ctx.Variables.Parse(ctx, ctx.Data.BundleName);
             var bundleNames = new HashSet<string>(ctx.Data.AdditionalBundleNames.Length + 1);
@@ -183,7 +183,7 @@ public sealed class MacAppUninstall : ActionHandler<MacAppUninstall.Data>
 
             var discoveredFiles = new HashSet<string>();
 
-            var userProfileDirectory = (ctx.Action.Context == ActionContext.Both || ctx.Action.Context == ActionContext.User) ? ctx.Variables.Get(Variables.USER_PROFILE_DIR) : null;
+            var userProfileDirectory = (ctx.Action.Context == ActionContext.ElevatedUser || ctx.Action.Context == ActionContext.User) ? ctx.Variables.Get(Variables.USER_PROFILE_DIR) : null;
 
             foreach (var appName in bundleNames)
             {
@@ -217,7 +217,7 @@ public sealed class MacAppUninstall : ActionHandler<MacAppUninstall.Data>
                 }
             }
 
-            if (ctx.Action.Context == ActionContext.System)
+            if (ctx.Action.Context == ActionContext.Device)
             {
                 foreach (var bundleId in bundleIds)
                 {

@@ -14,7 +14,7 @@ public sealed class PathMacAppInstall : ActionHandler<PathMacAppInstall.Data>
 	public override String ConcurrencyScope => "DiskIO";
 
 	/// <inheritdoc />
-	public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.ImplicitAndExplicit;
+	public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
 	
 	/// <inheritdoc />
 	public override IEnumerable<ActionHandler<Data>.ActionContextHandler> Create(ActionExecuteContext context)
@@ -39,7 +39,7 @@ public sealed class PathMacAppInstall : ActionHandler<PathMacAppInstall.Data>
 					throw new AgentException("The specified choice changes XML path does not exist");
 			}
 
-			String? environment = executeContext.Action.Context == ActionContext.Execute || executeContext.Action.Context == ActionContext.Update ? executeContext.Variables.Get("Environment", false) : null;
+			String? environment = executeContext.Action.Context == ActionContext.User || executeContext.Action.Context == ActionContext.ElevatedUser ? executeContext.Variables.Get("Environment", false) : null;
 			Boolean success = PackageTools.IsPackageExtension(IOPath.GetExtension(vfsFile.FullName))
 				? PackageTools.ConvertToPackage(vfsFile.FullName, "quiet", "noverify", vfsChoice?.FullName)
 				: ArchiveExtractor.Extract(vfsFile.FullName, MacApp.GetInstallPath(environment), null);

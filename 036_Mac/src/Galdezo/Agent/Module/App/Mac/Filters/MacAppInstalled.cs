@@ -23,7 +23,7 @@ namespace Galdezo.Agent.Module.App.Mac.Filters
 
         private static bool IsInstalled(FilterExecuteContext context)
         {
-            string? deviceRoot = (context.Filter.Context == FilterContext.PreDeploymentInstall || context.Filter.Context == FilterContext.PreDeploymentUpdate)
+            string? deviceRoot = (context.Filter.Context == FilterContext.Device || context.Filter.Context == FilterContext.Device)
                 ? context.Variables.Get(StringDecoder.Decode("", 60699), false)
                 : null;
 

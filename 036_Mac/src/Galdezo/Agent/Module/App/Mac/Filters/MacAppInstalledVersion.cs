@@ -29,7 +29,7 @@ public sealed class MacAppInstalledVersion : FilterHandler<MacAppInstalledVersio
     {
         yield return new FilterContextHandler(context.Filter.Context, _ =>
         {
-            string? installPath = context.Filter.Context == FilterContext.Import || context.Filter.Context == FilterContext.Sync ? context.Variables.Get(".InstallPath", false) : null;
+            string? installPath = context.Filter.Context == FilterContext.User || context.Filter.Context == FilterContext.ElevatedUser ? context.Variables.Get(".InstallPath", false) : null;
 
             return context.Data.UseShortVersion switch
             {

@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Galdezo.Agent.Config;
+using Xunit;
+
+namespace Galdezo.Tests.Agent
+{
+    public class AgentConfigTests
+    {
+        private static readonly string home = Path.Combine(Path.GetTempPath(), "agentcfg-" + Guid.NewGuid().ToString("N"));
+
+        static AgentConfigTests()
+        {
+            // The user host configuration lives under the user's configuration folder.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+            Configuration.Load(ConfigurationType.Device);
+        }
+
+        [Fact]
+        public void UserHostSettingsAreSavedAndReadBack()
+        {
+            Configuration.UserHost.Launcher.X = 40;
+            Configuration.UserHost.Launcher.Width = 800;
+            Configuration.UserHost.AddTrustedZone("https://127.0.0.1");
+            Configuration.Save(ConfigurationType.User);
+            Assert.StartsWith(home, Configuration.UserHostConfigPath);
+
+            Configuration.UserHost.Launcher.X = 1;
+            Configuration.Load(ConfigurationType.User);
+
+            Assert.Equal(40, Configuration.UserHost.Launcher.X);
+            Assert.Equal(800, Configuration.UserHost.Launcher.Width);
+            Assert.Equal(new[] { "https://127.0.0.1" }, Configuration.UserHost.TrustedZones);
+            Configuration.UserHost.AddTrustedZone("https://localhost");
+            Assert.Equal(2, Configuration.UserHost.TrustedZones.Count());
+        }
+
+        [Fact]
+        public void ZoneSettingsFromTheServerApplyOverTheDefaults()
+        {
+            Configuration.Update(new Dictionary<string, object>
+            {
+                ["refresh"] = new Dictionary<string, object> { ["interval"] = 60 },
+                ["events"] = new Dictionary<string, object> { ["enabled"] = false }
+            });
+
+            Assert.Equal(60, Configuration.Zone.Refresh.Interval);
+            Assert.False(Configuration.Zone.Events.Enabled);
+            Assert.True(Configuration.Zone.Refresh.Manual);
+        }
+    }
+}
