@@ -7,7 +7,7 @@ using Galdezo.Json.Db;
 
 namespace Galdezo.Agent.DAL
 {
-    [JsonObject(MemberSerialization = MemberSerialization.OptIn)]
+    [JsonObject(MemberSerialization = MemberSerialization.OptOut)]
     public sealed class Package : DataObject<Guid>
     {
         [JsonProperty(Ignore = IgnoreCondition.WhenEmpty, Name = "Snapshots")]

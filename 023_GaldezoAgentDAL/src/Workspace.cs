@@ -10,7 +10,7 @@ namespace Galdezo.Agent.DAL
 	/// <summary>
 	/// Workspace
 	/// </summary>
-	[JsonObject( MemberSerialization = MemberSerialization.OptIn )]
+	[JsonObject( MemberSerialization = MemberSerialization.OptOut )]
 	public sealed class Workspace : DataObject<Guid>
 	{
 		[JsonProperty( Ignore = IgnoreCondition.WhenEmpty, Name = "Variables" )]
@@ -56,6 +56,6 @@ namespace Galdezo.Agent.DAL
 		public Workspace( Guid id ) : base( DataObjectState.ReadOnly, id ) { }
 	}
 
-	[JsonObject( MemberSerialization = MemberSerialization.OptIn )]
+	[JsonObject( MemberSerialization = MemberSerialization.OptOut )]
 	public sealed class WorkspaceCategory : WorkspaceLabel { }
 }

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Agent.DAL;
 
-[JsonObject]
+[JsonObject(MemberSerialization.OptOut)]
 public sealed class WorkspaceItem
 {
     public String ID { get; set; }
@@ -84,20 +84,20 @@ public sealed class WorkspaceItem
     [JsonProperty(Ignore = IgnoreCondition.Always)]
     public List<Guid> Categories { get; private set; } = new(8);
 
-    [JsonObject]
+    [JsonObject(MemberSerialization.OptOut)]
     public sealed class WorkspaceItemSnapshot
     {
         public Guid ID { get; set; }
         public Int32 Stage { get; set; }
     }
 
-    [JsonObject]
+    [JsonObject(MemberSerialization.OptOut)]
     public sealed class WorkspaceItemRating
     {
         public Byte Total { get; set; }
     }
 
-    [JsonObject]
+    [JsonObject(MemberSerialization.OptOut)]
     public sealed class WorkspaceItemIcons
     {
         [JsonProperty(Ignore = IgnoreCondition.WhenWriting)]

@@ -3,7 +3,7 @@ using System;
 
 namespace Galdezo.Agent.DAL;
 
-[JsonObject]
+[JsonObject(MemberSerialization.OptOut)]
 public class WorkspaceLabel
 {
     public Guid ID { get; set; }

@@ -2,5 +2,5 @@ using Galdezo.Json;
 
 namespace Galdezo.Agent.DAL;
 
-[JsonObject]
+[JsonObject(MemberSerialization.OptOut)]
 public sealed class WorkspaceTag : WorkspaceLabel { }

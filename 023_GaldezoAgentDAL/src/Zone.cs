@@ -8,7 +8,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Agent.DAL;
 
-[JsonObject]
+[JsonObject(MemberSerialization.OptOut)]
 public sealed class Zone : DataObject<Guid>
 {
     public Zone() : base(DataObjectState.New, SequentialGuid.NewGuid()) { }

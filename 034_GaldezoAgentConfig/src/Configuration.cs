@@ -257,6 +257,7 @@ namespace Galdezo.Agent.Config
                 finally
                 {
                     config ??= new ConfigAgent();
+                    rawConfig ??= new Dictionary<string, object?>();
                     if (configZone == null || config.AgentSettings == AgentSettings.Disabled)
                         configZone = config;
 

@@ -31,30 +31,30 @@ namespace Galdezo.API.Server.V3
 
         public Content Create(string path, int size, string filename = null)
         {
-            if (System.IO.Directory.Exists(path))
+            if (global::System.IO.Directory.Exists(path))
             {
-                var tempFile = System.IO.Path.GetTempPath();
+                var tempFile = global::System.IO.Path.GetTempPath();
                 tempFile = tempFile + Guid.NewGuid().ToString() + ".galdezo";
                 try
                 {
-                    System.IO.Compression.ZipFile.CreateFromDirectory(path, tempFile, System.IO.Compression.CompressionLevel.Optimal, false);
+                    global::System.IO.Compression.ZipFile.CreateFromDirectory(path, tempFile, global::System.IO.Compression.CompressionLevel.Optimal, false);
 
-                    using (var input = System.IO.File.Open(tempFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                    using (var input = global::System.IO.File.Open(tempFile, global::System.IO.FileMode.Open, global::System.IO.FileAccess.Read, global::System.IO.FileShare.Read))
                         return Create(input, size, filename ?? ".zip");
                 }
                 finally
                 {
-                    if (System.IO.File.Exists(tempFile))
-                        System.IO.File.Delete(tempFile);
+                    if (global::System.IO.File.Exists(tempFile))
+                        global::System.IO.File.Delete(tempFile);
                 }
             }
 
-            var stream = System.IO.File.Exists(path) ? System.IO.File.Open(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read) : null;
+            var stream = global::System.IO.File.Exists(path) ? global::System.IO.File.Open(path, global::System.IO.FileMode.Open, global::System.IO.FileAccess.Read, global::System.IO.FileShare.Read) : null;
             if (stream == null)
-                throw new System.IO.FileNotFoundException();
+                throw new global::System.IO.FileNotFoundException();
 
             using (stream)
-                return Create(stream, size, filename ?? System.IO.Path.GetFileName(path));
+                return Create(stream, size, filename ?? global::System.IO.Path.GetFileName(path));
         }
 
         public Content Get(Guid id)
@@ -84,32 +84,32 @@ namespace Galdezo.API.Server.V3
             //check if extract .galdezo folder
             if (extract && content.FileName.EndsWith(".galdezo", StringComparison.OrdinalIgnoreCase))
             {
-                if (!System.IO.Directory.Exists(path))
-                    System.IO.Directory.CreateDirectory(path);
+                if (!global::System.IO.Directory.Exists(path))
+                    global::System.IO.Directory.CreateDirectory(path);
 
-                var filename = System.IO.Path.GetTempFileName();
-                System.IO.File.Delete(filename);
+                var filename = global::System.IO.Path.GetTempFileName();
+                global::System.IO.File.Delete(filename);
 
-                using (var s = System.IO.File.Open(filename, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None))
+                using (var s = global::System.IO.File.Open(filename, global::System.IO.FileMode.Create, global::System.IO.FileAccess.ReadWrite, global::System.IO.FileShare.None))
                     input.CopyTo(s);
 
-                var basePath = System.IO.Path.GetFullPath(path);
-                if (!basePath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
-                    basePath += System.IO.Path.DirectorySeparatorChar;
+                var basePath = global::System.IO.Path.GetFullPath(path);
+                if (!basePath.EndsWith(global::System.IO.Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
+                    basePath += global::System.IO.Path.DirectorySeparatorChar;
 
-                using (var archive = System.IO.Compression.ZipFile.OpenRead(filename))
+                using (var archive = global::System.IO.Compression.ZipFile.OpenRead(filename))
                 {
                     foreach (var entry in archive.Entries)
                     {
-                        System.IO.FileInfo info = new System.IO.FileInfo(System.IO.Path.Combine(basePath, entry.FullName));
+                        global::System.IO.FileInfo info = new global::System.IO.FileInfo(global::System.IO.Path.Combine(basePath, entry.FullName));
                         if (!info.FullName.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
-                            throw new System.IO.InvalidDataException("Archive entry '" + entry.FullName + "' is outside the target directory.");
+                            throw new global::System.IO.InvalidDataException("Archive entry '" + entry.FullName + "' is outside the target directory.");
 
-                        System.IO.Directory.CreateDirectory(info.DirectoryName);
+                        global::System.IO.Directory.CreateDirectory(info.DirectoryName);
                         if (!String.IsNullOrEmpty(entry.Name))
                         {
-                            if (info.Exists && info.Attributes.HasFlag(System.IO.FileAttributes.ReadOnly))
-                                System.IO.File.SetAttributes(info.FullName, System.IO.FileAttributes.Normal);
+                            if (info.Exists && info.Attributes.HasFlag(global::System.IO.FileAttributes.ReadOnly))
+                                global::System.IO.File.SetAttributes(info.FullName, global::System.IO.FileAttributes.Normal);
 
                             entry.ExtractToFile(info.FullName, true);
                         }
@@ -119,9 +119,9 @@ namespace Galdezo.API.Server.V3
                 return;
             }
 
-            var outFilePath = System.IO.Directory.Exists(path) ? System.IO.Path.Combine(path, System.IO.Path.GetFileName(content.FileName) ?? (content.ID.ToString() + ".liquitdata")) : path;
+            var outFilePath = global::System.IO.Directory.Exists(path) ? global::System.IO.Path.Combine(path, global::System.IO.Path.GetFileName(content.FileName) ?? (content.ID.ToString() + ".liquitdata")) : path;
 
-            using (var output = System.IO.File.Open(outFilePath, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None))
+            using (var output = global::System.IO.File.Open(outFilePath, global::System.IO.FileMode.Create, global::System.IO.FileAccess.ReadWrite, global::System.IO.FileShare.None))
                 input.CopyTo(output);
         }
     }

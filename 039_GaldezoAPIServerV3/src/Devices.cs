@@ -250,7 +250,7 @@ namespace Galdezo.API.Server.V3
 
 		public Task Wake(params global::System.Guid[] ids)
 		{
-			return context.Action<Task>(path + "/wake", new System.Collections.Generic.Dictionary<string, object>{ 
+			return context.Action<Task>(path + "/wake", new global::System.Collections.Generic.Dictionary<string, object>{ 
 				{ "ids", ids }
 			}, "application/json");
 		}

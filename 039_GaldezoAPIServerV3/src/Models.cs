@@ -202,7 +202,7 @@ namespace Galdezo.API.Server.V3
             {
                 case AgentFormat.Preconfigured:
                     return "GaldezoPreconfiguredAgent.zip";
-                case AgentFormat.Default:
+                case AgentFormat.WindowsInstaller:
                     return "GaldezoAgent.msi";
                 default:
                     return "GaldezoAgent.exe";

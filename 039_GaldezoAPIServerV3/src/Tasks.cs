@@ -71,7 +71,7 @@ namespace Galdezo.API.Server.V3
 		{
 			Task task = Get(id);
 
-			while (task != null && (task.State == TaskState.Pending || task.State == TaskState.InProgress))
+			while (task != null && (task.State == TaskState.Queued || task.State == TaskState.InProgress))
 			{
 				Thread.Sleep(2000);
 

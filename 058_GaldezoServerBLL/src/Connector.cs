@@ -3,6 +3,7 @@ namespace Galdezo.Server.BLL {
 	using global::System.Collections.Generic;
 	using static Galdezo.Json.JsonSerializer;
 	using Galdezo.Server.Connector;
+	using Galdezo.Rest;
 
 	public class Connector: Entity<Guid, DAL.Connector>, IEntityName {
 		private static readonly SyncProfileSettingDefinition[] _syncProfileDefinition = new SyncProfileSettingDefinition[0];

@@ -22,21 +22,21 @@ namespace Galdezo.Server.BLL
 
 		private static readonly SyncProfileSettingDefinition[] SyncProfileSettings =
 		{
-			new SyncProfileSettingDefinition<string>(@"publish.snapshot.name", SyncProfileSettingTypeFlags.SyncUpdate, SyncProfileSettingTypeFlags.SyncQuery | SyncProfileSettingTypeFlags.SyncUpdate),
-			new SyncProfileSettingDefinition<string>(@"publish.snapshot.description", SyncProfileSettingTypeFlags.SyncUpdate, SyncProfileSettingTypeFlags.SyncQuery | SyncProfileSettingTypeFlags.SyncUpdate),
-			new SyncProfileSettingDefinition<Guid>(@"publish.reviewer", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncQuery | SyncProfileSettingTypeFlags.SyncUpdate),
-			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.identity", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll),
-			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.icons.desktop", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll),
-			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.icons.start-menu", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll),
-			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.event.status", SyncProfileSettingTypeFlags.SyncUpdate, SyncProfileSettingTypeFlags.SyncAll),
-			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.event.action", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncQuery | SyncProfileSettingTypeFlags.SyncUpdate),
-			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.event.collection", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll),
-			new SyncProfileSettingDefinition<bool>(@"source.entitlement.synchronize", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll),
-			new SyncProfileSettingDefinition<bool>(@"source.entitlement.transform", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll),
-			new SyncProfileSettingDefinition<bool>(@"source.entitlement.static", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll),
-			new SyncProfileSettingDefinition<bool>(@"publish.entitlement.desktop.enabled", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll),
-			new SyncProfileSettingDefinition<bool>(@"publish.entitlement.desktop.menu", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll),
-			new SyncProfileSettingDefinition<bool>(@"publish.entitlement.start.menu", SyncProfileSettingTypeFlags.SyncQuery, SyncProfileSettingTypeFlags.SyncAll)
+			new SyncProfileSettingDefinition<string>(@"publish.snapshot.name", SyncProfileSettingTypeFlags.Source, SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Source),
+			new SyncProfileSettingDefinition<string>(@"publish.snapshot.description", SyncProfileSettingTypeFlags.Source, SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Source),
+			new SyncProfileSettingDefinition<Guid>(@"publish.reviewer", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Source),
+			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.identity", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed),
+			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.icons.desktop", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed),
+			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.icons.start-menu", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed),
+			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.event.status", SyncProfileSettingTypeFlags.Source, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed),
+			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.event.action", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Source),
+			new SyncProfileSettingDefinition<string>(@"publish.entitlement.static.event.collection", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed),
+			new SyncProfileSettingDefinition<bool>(@"source.entitlement.synchronize", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed),
+			new SyncProfileSettingDefinition<bool>(@"source.entitlement.transform", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed),
+			new SyncProfileSettingDefinition<bool>(@"source.entitlement.static", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed),
+			new SyncProfileSettingDefinition<bool>(@"publish.entitlement.desktop.enabled", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed),
+			new SyncProfileSettingDefinition<bool>(@"publish.entitlement.desktop.menu", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed),
+			new SyncProfileSettingDefinition<bool>(@"publish.entitlement.start.menu", SyncProfileSettingTypeFlags.Target, SyncProfileSettingTypeFlags.Source | SyncProfileSettingTypeFlags.Target | SyncProfileSettingTypeFlags.Fixed)
 		};
 
 		protected class ResolvedEntity : Galdezo.Server.Connector.Entity

@@ -342,4 +342,156 @@ namespace Galdezo.Server.BLL
 		SubscriptionMonthly,
 		SubscriptionAnnual
 	}
+
+	[Flags]
+	public enum IdentityType
+	{
+		Unknown = 0,
+		User = 1,
+		Group = 2,
+		Device = 4,
+		DeviceCollection = 8,
+		Context = 0x10
+	}
+
+	/// <summary>
+	/// The kinds of entity, as the entity tables store them; the values are those of the connector
+	/// model's EntityType, which the synchronization maps one to one.
+	/// </summary>
+	public enum EntityType
+	{
+		Unknown,
+		System,
+		Server,
+		Zone,
+		Tag,
+		IdentitySource,
+		Device,
+		User,
+		Group,
+		DeviceCollection,
+		Package,
+		PackageSnapshot,
+		ActionSet,
+		Action,
+		FilterSet,
+		Filter,
+		Workspace,
+		Policy,
+		Context,
+		View,
+		MailServer,
+		License,
+		Team,
+		Authenticator,
+		Connector,
+		Credential,
+		ScheduledTask,
+		FilterCollection,
+		Deployment,
+		Content,
+		IdentityProvider,
+		Certificate,
+		SystemUpdate,
+		MailTemplate,
+		AuthContract,
+		PersonalPackage,
+		Session = 200,
+		Variable,
+		Permission,
+		Resource,
+		Task,
+		Approval
+	}
+
+	public enum ActionSetType
+	{
+		Distribute,
+		Install,
+		Launch,
+		Uninstall,
+		Repair,
+		Pull,
+		PullRestore,
+		PushBackup,
+		PushInventory,
+		Startup,
+		Reboot,
+		ConfigurationMoment
+	}
+
+	public enum ActionSetProcess
+	{
+		Sequential,
+		SequentialIgnoreError,
+		StopAtFirstEffectiveAction,
+		StopAtFirstSuccessfulAction
+	}
+
+	public enum ActionSetFrequency
+	{
+		Always,
+		OncePerUser,
+		OncePerDevice,
+		None
+	}
+
+	public enum PackageEvent
+	{
+		GaldezoLogon = 0,
+		DeviceStartup = 1,
+		Refresh = 2,
+		SessionConnect = 4,
+		SessionDisconnect = 5,
+		SessionLock = 6,
+		SessionUnlock = 7,
+		AgentStartup = 8,
+		DeviceShutdown = 9,
+		UserLogin = 10,
+		UserLogout = 11,
+		NetworkChange = 12
+	}
+
+	[Flags]
+	public enum FilterSetOperator
+	{
+		And = 0,
+		Or = 1
+	}
+
+	public enum FilterOperator
+	{
+		Equal,
+		NotEqual,
+		Contains,
+		NotContains,
+		StartsWith,
+		EndsWith,
+		GreaterThan,
+		LessThan
+	}
+
+	public enum VariableType
+	{
+		Unknown = 0,
+		Static = 1,
+		Dynamic = 2
+	}
+
+	public enum PackageMediaType
+	{
+		Unknown = 0,
+		Screenshot = 1,
+		Video = 2,
+		YouTube = 3,
+		Banner = 4
+	}
+
+	public enum PackageEntitlementPublish
+	{
+		Hidden = 0,
+		Catalog = 1,
+		Workspace = 2,
+		Forced = 3
+	}
 }

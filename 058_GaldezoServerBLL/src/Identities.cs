@@ -49,7 +49,7 @@ namespace Galdezo.Server.BLL
         /// <param name="behavior"></param>
         /// <param name="access"></param>
         /// <returns></returns>
-        internal static Identity Get(EnvironmentContext context, string id, CacheBehavior behavior, CacheAccess access)
+        internal static Identity Lookup(EnvironmentContext context, string id, CacheBehavior behavior, CacheAccess access = CacheAccess.Default)
         {
             // 1st find out the zone, the identity belongs to
             var pos = id.IndexOf(':');

@@ -62,7 +62,7 @@ namespace Galdezo.Server.BLL
 		{
 			if( id == null ) return null;
 
-			Identity identity = Identities.Get( context, id, behavior );
+			Identity identity = Identities.Lookup( context, id, behavior );
 
 			if( identity == null )
 				return new IdentityRef( id, refType );

@@ -7,7 +7,7 @@ namespace Galdezo.Server.BLL
     /// represents an entitled package (effective packages include those packages, the package has
     /// access to)
     /// </summary>
-    [RestResource(Type = RestResourceType.Object)]
+    [RestResource(Type = RestResourceType.Complex)]
     public class EffectivePackage
     {
         /// <summary>
@@ -54,7 +54,7 @@ namespace Galdezo.Server.BLL
     /// represents an entitled package (effective packages include those packages, the package has
     /// access to)
     /// </summary>
-    [RestResource(Type = RestResourceType.Object)]
+    [RestResource(Type = RestResourceType.Complex)]
     public class EffectiveDeployment
     {
         /// <summary>

@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using Galdezo.Cache;
+using Galdezo.DAL;
+using Galdezo.Rest;
 namespace Galdezo.Server.BLL;
 
 public class WorkspaceTeam : Entity<Guid>

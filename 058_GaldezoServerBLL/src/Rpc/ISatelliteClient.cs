@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using Galdezo.Json.Rpc;
 using Galdezo.Satellite.RPC;
 
-namespace Galdezo.Server.BLL.Rpc
+namespace Galdezo.Server.BLL.Rpc.Contracts
 {
-	interface ISatelliteClient
+	/// <summary>
+	/// What a server serves over RPC to the server at the other end of a channel.
+	/// </summary>
+	public interface IRpcLocalService
 	{
 		#region Methods
 

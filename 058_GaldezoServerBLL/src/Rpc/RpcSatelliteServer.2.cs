@@ -8,7 +8,7 @@ using Galdezo.Tmb;
 
 namespace Galdezo.Server.BLL.Rpc
 {
-	public class RpcSatelliteServer : RpcServer, ISatelliteServer
+	public partial class RpcSatelliteServer : RpcServer, ISatelliteServer
 	{
 		#region Proprieties
 

@@ -17,8 +17,11 @@ namespace Galdezo.Server.BLL.Rpc
 	/// <summary>
 	/// Represents a satellite service.
 	/// </summary>
-	public class RpcSatelliteServer : RpcServer, IRpcSatelliteService
+	public partial class RpcSatelliteServer : RpcServer, IRpcSatelliteService
 	{
+#if RPCSATELLITESERVER_COPIES
+		// The TMB connection, the constructor, Ping and UpdateInfo are built from RpcSatelliteServer.2.cs,
+		// which calls the satellite for them; this file adds the local service members and Open.
 		/// <summary>
 		/// The associated TMB instance.
 		/// </summary>
@@ -57,6 +60,7 @@ namespace Galdezo.Server.BLL.Rpc
 		{
 			return null;
 		}
+#endif
 
 		ConnectorConfiguration IRpcLocalService.Connector_GetConfiguration(ConnectorContext context)
 		{

@@ -29,7 +29,7 @@ namespace Galdezo.Server.PowerShell.Commands
             foreach ( Device current in Device )
             {
                 if ( ShouldProcess( current.Name ) )
-                    DeviceCollection.Entity.Members.Add( current.Entity );
+                    DeviceCollection.ReleaseSerializationObject().Members.Add( current.ReleaseSerializationObject() );
             }
         }
     }

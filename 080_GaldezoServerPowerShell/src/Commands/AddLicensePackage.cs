@@ -29,7 +29,7 @@ namespace Galdezo.Server.PowerShell.Commands
             foreach ( Package current in Package )
             {
                 if ( ShouldProcess( current.Name ) )
-                    License.Entity.Packages.Add( current.Entity );
+                    License.GetLicense().Packages.Add( current.GetData() );
             }
         }
     }

@@ -31,7 +31,7 @@ namespace Galdezo.Server.PowerShell.Commands
             foreach ( Entity current in Entity )
             {
                 if ( ShouldProcess( current is Types.Entity<Guid> ? ( ( Types.Entity<Guid> ) current ).ID.ToString( ) : null ) )
-                    Tag.Entity.Entities.Add( Types.Entity.Unwrap( current ) as API.Server.V3.Entity<Guid> );
+                    Tag.GetData().Entities.Add( Types.Entity.GetID( current ) as API.Server.V3.Entity<Guid> );
             }
         }
     }

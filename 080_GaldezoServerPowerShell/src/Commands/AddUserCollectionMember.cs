@@ -33,7 +33,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 // A null element throws here; the array itself is validated, but its elements are
                 // not.
                 if (ShouldProcess(item.Name))
-                    UserCollection.GetData().Members.Add(item.GetData() as API.Server.V3.User);
+                    UserCollection.GetData().Members.Add(item.GetIdentity() as API.Server.V3.User);
             }
         }
     }

@@ -57,7 +57,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
         private object Unwrap( object pobj )
         {
-            return Types.Entity.Unwrap( pobj );
+            return Types.Entity.NewEntity( pobj );
         }
 
         /// <summary>

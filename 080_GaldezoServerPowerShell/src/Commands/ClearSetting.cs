@@ -54,20 +54,20 @@ namespace Galdezo.Server.PowerShell.Commands
             if ( Setting != null )
             {
                 foreach ( Types.Setting setting in Setting )
-                    resolved.Add( setting.Entity );
+                    resolved.Add( setting.GetData() );
             }
             else if ( ID != null )
             {
                 Settings settings = context.Root.Settings;
 
                 if ( Context != null )
-                    settings = Context.Entity.Settings;
+                    settings = Context.GetData().Settings;
 
                 else if ( Server != null )
-                    settings = Server.Entity.Settings;
+                    settings = Server.GetData().Settings;
 
                 else if ( Device != null )
-                    settings = Device.Entity.Settings;
+                    settings = Device.ReleaseSerializationObject().Settings;
 
                 foreach ( string id in ID )
                     resolved.Add( settings.Get( id ) );

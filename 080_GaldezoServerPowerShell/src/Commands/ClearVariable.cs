@@ -29,7 +29,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if (ShouldProcess(v.ID))
                     {
-                        var vv = v.Item;
+                        var vv = v.GetData();
                         {
                             vv.Delete();
                         }
@@ -53,7 +53,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     {
                         foreach (var name in names)
                         {
-                            snap.Raw.Variables.Delete(name);
+                            snap.GetData().Variables.Delete(name);
                         }
                     }
                 }
@@ -66,7 +66,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     {
                         foreach (var name in names)
                         {
-                                con.Raw.Variables.Delete(name);
+                                con.GetData().Variables.Delete(name);
                         }
                     }
                 }

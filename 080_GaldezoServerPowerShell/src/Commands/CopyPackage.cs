@@ -24,7 +24,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             if (ShouldProcess(!string.IsNullOrWhiteSpace(Snapshot.Name)? Snapshot.Name : Snapshot.Type.ToString()))
             {
-                WriteObject(Snapshot.Raw.Clone(Name, Publish));
+                WriteObject(Snapshot.GetData().Clone(Name, Publish));
             }
         }
     }

@@ -19,7 +19,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             if (ShouldProcess(Path, "Export"))
             {
-                var ag = Agent?.Raw;
+                var ag = Agent?.GetData();
                 context.Root.Agents.Download(ag, Path);
             }
         }

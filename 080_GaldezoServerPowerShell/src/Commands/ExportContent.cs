@@ -23,7 +23,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             if (ShouldProcess(Path, "Export"))
             {
-                var cont = Content?.Raw;
+                var cont = Content?.GetData();
                 context.Root.Contents.Download(cont, Path, Extract);
                 WriteObject(new FileInfo(Path));
             }

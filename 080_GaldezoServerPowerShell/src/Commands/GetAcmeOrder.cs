@@ -25,7 +25,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if ( ShouldProcess( current.Name ) )
                 {
-                    API.Server.V3.Task task = current.Entity.GetAcmeOrder( );
+                    API.Server.V3.Task task = current.GetData().GetAcmeOrder( );
                     WriteObject( task.ID == Guid.Empty ? null : task );
                 }
             }

@@ -26,7 +26,7 @@ namespace Galdezo.Server.PowerShell.Commands {
             if (ID != null) foreach (Guid id in ID) ids.Add(id);
             if (EntityRef != null) foreach (EntityRef cr in EntityRef) if (cr.Type == EntityType.ActionSet) ids.Add(cr.ID);
             List<dynamic> wl = new List<dynamic>(ids.Count);
-            Galdezo.API.Server.V3.PackageSnapshot s = Snapshot.Resolve();
+            Galdezo.API.Server.V3.PackageSnapshot s = Snapshot.GetData();
             if (ids.Count == 1) wl.Add(s.ActionSets.Get(ids.First()));
             else if (ids.Count > 1) { foreach (ActionSet x in s.ActionSets.List()) if (ids.Contains(x.ID)) wl.Add(x); }
             else if (Type.Length > 0) {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Management.Automation;
 using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
+using IdentitySourceAuthenticator = Galdezo.API.Server.V3.IdentitySourceAuthenticator;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -52,7 +53,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		protected override void ProcessRecord(GaldezoContext context)
 		{
 			List<object> _identitySourceAuthenticators = new List<object>(lookupTable.Count);
-			API.Server.V3.Authenticator _authenticator = Authenticator.Resolve();
+			API.Server.V3.Authenticator _authenticator = Authenticator.GetData();
 
 			switch (lookupTable.Count)
 			{

@@ -32,7 +32,7 @@ namespace Galdezo.Server.PowerShell.Commands
             // Get all for each category
             foreach (Types.Category entry in Category)
             {
-                WriteObject(entry.GetEntityPackage().Entities.List(), true);
+                WriteObject(entry.GetData().Entities.List(), true);
             }
         }
     }

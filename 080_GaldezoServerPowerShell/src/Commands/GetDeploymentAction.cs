@@ -32,7 +32,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
             var result = new List<Object>(ids.Count);
 
-            var deployment = Deployment.Get();
+            var deployment = Deployment.GetData();
 
             if (ids.Count == 0)
             {

@@ -17,7 +17,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (var dc in DeviceCollection)
             {
-                WriteObject(dc.Get().Members.List(), true);
+                WriteObject(dc.ReleaseSerializationObject().Members.List(), true);
             }
         }
     }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Management.Automation;
 using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
+using DeviceRegistration = Galdezo.API.Server.V3.DeviceRegistration;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

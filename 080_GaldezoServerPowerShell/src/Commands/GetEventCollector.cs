@@ -5,6 +5,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Management.Automation;
 using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
+using EventCollector = Galdezo.API.Server.V3.EventCollector;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

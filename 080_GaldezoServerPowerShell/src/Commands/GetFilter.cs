@@ -51,7 +51,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
             var result = new List<Object>(ids.Count);
 
-            var filterset = FilterSet.Get();
+            var filterset = FilterSet.GetFilterSet();
 
             if (ids.Count == 0 && Type.Length == 0)
             {

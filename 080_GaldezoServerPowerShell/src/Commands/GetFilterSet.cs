@@ -69,10 +69,10 @@ namespace Galdezo.Server.PowerShell.Commands
 
             if (EntityFilter == null)
             {
-                EntityFilter = (Snapshot ?? (Entity)ActionSet ?? Action ?? Deployment ?? DeploymentAction).EntityFilter.Get() as EntityFilter;
+                EntityFilter = Entity.NewEntity(EntityFilter.GetFilter(Snapshot ?? (Entity)ActionSet ?? (Entity)Action ?? (Entity)Deployment ?? DeploymentAction)) as EntityFilter;
             }
 
-            var filterset = EntityFilter?.FilterSets;
+            var filterset = EntityFilter?.GetEntityFilter().FilterSets;
 
             if (filterset != null)
             {

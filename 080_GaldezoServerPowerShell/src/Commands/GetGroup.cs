@@ -28,7 +28,7 @@ namespace Galdezo.Server.PowerShell.Commands {
 
         protected override void Postprocess(GaldezoContext context) {
             List<dynamic> wl = new List<dynamic>(ids.Count);
-            Groups groups = Source?.Resolve()?.Groups ?? context.Root.Groups;
+            Groups groups = Source?.GetIdentitySource()?.Groups ?? context.Root.Groups;
             if (ids.Count == 1) wl.Add(groups.Get(ids.First()));
             else if (ids.Count > 1) { foreach (Group x in groups.List()) if (ids.Contains(x.ID)) wl.Add(x); }
             else if (Search != null) wl.AddRange(groups.List(new Dictionary<string, object> { [StringTable.Get("", 62984)] = Search }));

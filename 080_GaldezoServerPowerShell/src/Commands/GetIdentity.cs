@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 using IdentityRef = Galdezo.Server.PowerShell.Types.IdentityRef;
+using Identity = Galdezo.API.Server.V3.Identity;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -60,7 +61,7 @@ namespace Galdezo.Server.PowerShell.Commands
             bool hasFilter = Type.Length != 0 || Search != null || Name != null;
             bool hasSpecificFilter = _ids.Count > 0;
 
-            Identities ents = Source?.Simulate()?.Identities;
+            Identities ents = Source?.GetIdentitySource()?.Identities;
             if (ents is null)
                 ents = context.Root.Identities;
 

@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (Types.License license in License)
             {
-                WriteObject(license.Simulate().Packages.List(), true);
+                WriteObject(license.GetLicense().Packages.List(), true);
             }
         }
     }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 using EntityRef = Galdezo.Server.PowerShell.Types.EntityRef;
+using MailServer = Galdezo.API.Server.V3.MailServer;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

@@ -111,9 +111,9 @@ namespace Galdezo.Server.PowerShell.Commands
 
         protected override void ProcessRecord(GaldezoContext context)
         {
-            _ids = Pull(ID, _ids);
-            _users = Pull(User, _users);
-            _groups = Pull(Group, _groups);
+            _ids = AddToList(ID, _ids);
+            _users = AddToList(User, _users);
+            _groups = AddToList(Group, _groups);
 
             if (EntityRef != null)
                 foreach (EntityRef entity in EntityRef)
@@ -133,7 +133,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 filter["Search"] = Search;
             }
 
-            filter = FilterWildcard(_dict, filter, Name);
+            filter = GetQuery(_dict, filter, Name);
 
             if (_ids.Count > 0)
             {
@@ -146,7 +146,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 // Get effective packages for each user
                 foreach (User user in _users)
                 {
-                    IEnumerable<Package> results2 = user.Connection.GetEffectivePackages(
+                    IEnumerable<Package> results2 = user.GetIdentity().GetEffectivePackages(
                         filter
                     );
 
@@ -162,7 +162,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 // Get effective packages for each group
                 foreach (Group group in _groups)
                 {
-                    IEnumerable<Package> results2 = group.Connection.GetEffectivePackages(
+                    IEnumerable<Package> results2 = group.GetIdentity().GetEffectivePackages(
                         filter
                     );
 

@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		{
 			foreach (Types.Package package in Package)
 			{
-				WriteObject(package.Resolve().Categories.List(), true);
+				WriteObject(package.GetData().Categories.List(), true);
 			}
 		}
 	}

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
+using PackageEntitlement = Galdezo.API.Server.V3.PackageEntitlement;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -49,7 +50,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     IDs.Add(id);
 
             List<object> results = new List<object>(IDs.Count);
-            API.Server.V3.Package package = Package.Connection;
+            API.Server.V3.Package package = Package.GetData();
 
             if (IDs.Count == 0)
                 results.AddRange(package.Entitlements.List());

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management.Automation;
 using PackageSnapshot = Galdezo.Server.PowerShell.Types.PackageSnapshot;
+using PackageShortcut = Galdezo.API.Server.V3.PackageShortcut;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -72,7 +73,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     IDs.Add(id);
 
             List<object> results = new List<object>(IDs.Count);
-            API.Server.V3.PackageSnapshot snapshot = Snapshot.Connection;
+            API.Server.V3.PackageSnapshot snapshot = Snapshot.GetData();
 
             if (IDs.Count == 1)
                 results.Add(snapshot.Shortcuts.Get(IDs.First()));

@@ -50,7 +50,7 @@ namespace Galdezo.Server.PowerShell.Commands
             var result = new List<object>(parsedID.Count);
 
             // Request snapshots
-            var data = Package.ToBase();
+            var data = Package.GetData();
             if (parsedID.Count == 1)
                 result.Add(data.Snapshots.Get(parsedID.First()));
             else if (parsedID.Count > 1)

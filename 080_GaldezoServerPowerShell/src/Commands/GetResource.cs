@@ -85,7 +85,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     IDs.Add(id);
 
             List<object> results = new List<object>(IDs.Count);
-            API.Server.V3.ConnectorPull pull = Connector.Connection;
+            API.Server.V3.ConnectorPull pull = Connector.GetData();
 
             if (IDs.Count == 1)
                 results.Add(pull.Resources.Get(IDs.First()));

@@ -48,11 +48,11 @@ namespace Galdezo.Server.PowerShell.Commands
             Galdezo.API.Server.V3.Settings settings = context.Root.Settings;
 
             if (Context != null)
-                settings = Context.bv().Settings;
+                settings = Context.GetData().Settings;
             else if (Server != null)
-                settings = Server.gq().Settings;
+                settings = Server.GetData().Settings;
             else if (Device != null)
-                settings = Device.cz().Settings;
+                settings = Device.ReleaseSerializationObject().Settings;
 
             switch (_names.Count)
             {

@@ -15,7 +15,7 @@ namespace Galdezo.Server.PowerShell.Commands
         protected override void ProcessRecord(GaldezoContext context)
         {
             foreach (var tag in Tag)
-                WriteObject(tag.hb().Entities.List(), true);
+                WriteObject(tag.GetData().Entities.List(), true);
         }
     }
 }

@@ -41,7 +41,7 @@ namespace Galdezo.Server.PowerShell.Commands
 				foreach ( var id in ID )
 					ids.Add( id );
 			var results = new List<Object>( ids.Count );
-			var tasks = Server?.Client?.Tasks ?? ScheduledTask?.Server?.Tasks ?? context.Root.Tasks;
+			var tasks = Server?.GetData()?.Tasks ?? ScheduledTask?.GetData()?.Tasks ?? context.Root.Tasks;
 			var query = new Dictionary<string, Object>();
 			if ( State != null && State.Length > 0 )
 				query[ "filters" ] = "state eq in (" + string.Join( ",", State ) + ")";

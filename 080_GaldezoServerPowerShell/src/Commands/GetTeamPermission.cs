@@ -32,7 +32,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     onlyIDs.Add(id);
             }
             System.Collections.Generic.List<object> result = new System.Collections.Generic.List<object>(onlyIDs.Count);
-            API.Server.V3.Team team = Team.GetTeam();
+            API.Server.V3.Team team = Team.GetData();
             if (onlyIDs.Count == 0)
                 result.AddRange(team.Permissions.List());
             else if (onlyIDs.Count == 1)

@@ -62,7 +62,7 @@ namespace Galdezo.Server.PowerShell.Commands
         protected override void Postprocess(GaldezoContext context)
         {
             System.Collections.Generic.List<object> result = new System.Collections.Generic.List<object>(onlyIDs.Count);
-            API.Server.V3.Users users = Source?.GetSource()?.Users ?? context.Root.Users;
+            API.Server.V3.Users users = Source?.GetIdentitySource()?.Users ?? context.Root.Users;
             if (onlyIDs.Count == 1)
                 result.Add(users.Get(onlyIDs.First()));
             else if (onlyIDs.Count > 1)

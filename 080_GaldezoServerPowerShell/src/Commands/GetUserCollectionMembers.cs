@@ -32,7 +32,7 @@ namespace Galdezo.Server.PowerShell.Commands
             // Get all for each user collection
             foreach (Types.UserCollection entry in UserCollection)
             {
-                WriteObject(entry.GetUserCollection().Members.List(), true);
+                WriteObject(entry.GetData().Members.List(), true);
             }
         }
     }

@@ -44,7 +44,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     idFilter.Add(id);
             }
             System.Collections.Generic.List<object> result = new System.Collections.Generic.List<object>(idFilter.Count);
-            API.Server.V3.Variables variables = (Snapshot?.GetSnapshot()?.Variables ?? Context?.GetVariables()?.Variables) ?? context.Root.Variables;
+            API.Server.V3.Variables variables = (Snapshot?.GetData()?.Variables ?? Context?.GetData()?.Variables) ?? context.Root.Variables;
             if (idFilter.Count == 0)
             {
                 foreach (API.Server.V3.Variable item in variables.List())

@@ -39,7 +39,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		protected override void Postprocess(GaldezoContext context)
 		{
 			var result = new List<object>(mIDFilter.Count);
-			var localContext = Zone.GetGaldezoContext();
+			var localContext = Zone.GetData();
 
 			if (mIDFilter.Count == 1)
 				result.Add(localContext.Domains.Get(mIDFilter.First()));

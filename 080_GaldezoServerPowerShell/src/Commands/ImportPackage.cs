@@ -50,7 +50,7 @@ namespace Galdezo.Server.PowerShell.Commands
         protected override void ProcessRecord(GaldezoContext context)
         {
             if (ShouldProcess(Resource.Name))
-                WriteObject(Resource.GetResource().Create(Name, Update, Type, Publish, IgnoreMissingDependencies));
+                WriteObject(Resource.GetData().Create(Name, Update, Type, Publish, IgnoreMissingDependencies));
         }
     }
 }

@@ -27,7 +27,7 @@ namespace Galdezo.Server.PowerShell.Commands
             foreach (Types.Zone item in Zone)
             {
                 if (ShouldProcess(item.Name))
-                    WriteObject(item.GetZone().InstallLicense(Key));
+                    WriteObject(item.GetData().InstallLicense(Key));
             }
         }
     }

@@ -16,7 +16,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (var poObject in Action)
                 if (ShouldProcess(poObject.Name))
-                    poObject.BuildApiObject().Move(Position);
+                    poObject.GetData().Move(Position);
         }
     }
 }

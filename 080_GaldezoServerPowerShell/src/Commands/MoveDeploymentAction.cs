@@ -27,7 +27,7 @@ namespace Galdezo.Server.PowerShell.Commands
             foreach (Types.DeploymentAction action in Action)
             {
                 if (ShouldProcess(action.Package?.Name ?? action.ID.ToString()))
-                    action.GetAction().Move(Position);
+                    action.GetData().Move(Position);
             }
         }
     }

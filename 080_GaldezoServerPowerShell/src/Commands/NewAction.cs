@@ -85,7 +85,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if (ShouldProcess(actionSet.Name))
                 {
-                    API.Server.V3.ActionSet set = actionSet.ToActionSet();
+                    API.Server.V3.ActionSet set = actionSet.GetData();
 
                     API.Server.V3.Action action = set.Actions.Create(this.action);
 

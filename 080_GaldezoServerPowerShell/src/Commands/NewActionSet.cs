@@ -97,7 +97,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     }
                 }
 
-                API.Server.V3.PackageSnapshot s = Snapshot.ToPackageSnapshot();
+                API.Server.V3.PackageSnapshot s = Snapshot.GetData();
 
                 API.Server.V3.ActionSet set = s.ActionSets.Create(actionSet);
 

@@ -29,9 +29,9 @@ namespace Galdezo.Server.PowerShell.Commands
         [Parameter]
         public Types.Entity Link
         {
-            get => Types.Entity.ToObject(attribute.Link) as Types.Entity;
+            get => Types.Entity.NewEntity(attribute.Link) as Types.Entity;
 
-            set => attribute.Link = Types.Entity.ToObject(value) as API.Server.V3.Entity<Guid>;
+            set => attribute.Link = Types.Entity.GetID(value) as API.Server.V3.Entity<Guid>;
         }
 
         [Parameter]
@@ -48,7 +48,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if (ShouldProcess(attribute.ID))
                 {
-                    API.Server.V3.EntityAttributes attributes = entity.ToEntityAttributes();
+                    API.Server.V3.EntityAttributes attributes = Types.Attribute.GetAttributes(entity);
 
                     if (attributes == null)
                     {

@@ -49,7 +49,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
 				// Create array for radius servers
 				for (int i = 0; i < Servers.Length; i++)
-					servers[i] = Servers[i].ToServer();
+					servers[i] = Servers[i].GetData();
 
 				authenticator = new Galdezo.API.Server.V3.AuthenticatorRadius
 				{

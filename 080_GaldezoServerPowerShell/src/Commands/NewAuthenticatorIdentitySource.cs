@@ -16,8 +16,8 @@ namespace Galdezo.Server.PowerShell.Commands
 		[ValidateNotNull]
 		public Types.Authenticator Authenticator
 		{
-			get { return Entity.UnproxyEntity(iAuthenticator.Authenticator) as Types.Authenticator; }
-			set { iAuthenticator.Authenticator = value.ToBaseEntity(); }
+			get { return Entity.NewEntity(iAuthenticator.Authenticator) as Types.Authenticator; }
+			set { iAuthenticator.Authenticator = value.GetData(); }
 		}
 
 		[Parameter(Mandatory = true)]
@@ -43,7 +43,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			if (ShouldProcess(iAuthenticator.Authenticator.Name) == false)
 				return;
 
-			WriteObject(IdentitySource.ToProxy().AuthenticatorIdentitySources.Create(iAuthenticator));
+			WriteObject(IdentitySource.GetIdentitySource().AuthenticatorIdentitySources.Create(iAuthenticator));
 		}
 	}
 }

@@ -21,7 +21,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		[Parameter]
 		public String Description { get => category.Description; set => category.Description = value; }
 		[Parameter]
-		public Content Icon { get => Content.AsContent( category.Icon ); set => category.Icon = value?.Source; }
+		public Content Icon { get => Content.fromApi( category.Icon ); set => category.Icon = value?.GetData(); }
 		protected override void ProcessRecord( GaldezoContext context )
 		{
 			if ( ShouldProcess( category.Name ) )

@@ -48,8 +48,8 @@ namespace Galdezo.Server.PowerShell.Commands
         [Parameter()]
         public Entity Target
         {
-            get => Entity.CreateFromBackend(connector.Target) as Entity;
-            set => connector.Target = Entity.ToBackend(value) as Galdezo.API.Server.V3.Entity<Guid>;
+            get => Entity.NewEntity(connector.Target) as Entity;
+            set => connector.Target = Entity.GetID(value) as Galdezo.API.Server.V3.Entity<Guid>;
         }
 
         [Parameter()]
@@ -84,8 +84,8 @@ namespace Galdezo.Server.PowerShell.Commands
         [ValidateNotNull()]
         public Hashtable Settings
         {
-            get => Entity.CreateFromBackend((Dictionary<string,object>)connector.Settings);
-            set => connector.Settings = Entity.ToBackendSettings(value);
+            get => Entity.ToHashtable((Dictionary<string,object>)connector.Settings);
+            set => connector.Settings = Entity.ToDictionary(value);
         }
         #endregion
 

@@ -4,6 +4,7 @@ using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
 using Deployment = Galdezo.Server.PowerShell.Types.Deployment;
 using Package = Galdezo.Server.PowerShell.Types.Package;
+using Entity = Galdezo.Server.PowerShell.Types.Entity;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -28,8 +29,8 @@ namespace Galdezo.Server.PowerShell.Commands
         [ValidateNotNullOrEmpty()]
         public Package Package
         {
-            get => Entity.CreateFromBackend( action.Package ) as Package;
-            set => action.Package = value.ToBackend();
+            get => Entity.NewEntity( action.Package ) as Package;
+            set => action.Package = value.GetData();
 
         }
 
@@ -58,7 +59,7 @@ namespace Galdezo.Server.PowerShell.Commands
         protected override void ProcessRecord( GaldezoContext context )
         {
             if( ShouldProcess( Deployment.Name ) )
-                WriteObject( Deployment.GetConnection().Actions.Create(action) );
+                WriteObject( Deployment.GetData().Actions.Create(action) );
         }
     }
 }

@@ -29,8 +29,8 @@ namespace Galdezo.Server.PowerShell.Commands
         [ValidateNotNullOrEmpty()]
         public Identity Identity
         {
-            get => Galdezo.Server.PowerShell.Types.Identity.CreateFromBackend( assignment.Identity ) as Identity;
-            set => assignment.Identity = value.ToBackend();
+            get => Galdezo.Server.PowerShell.Types.Identity.NewEntity( assignment.Identity ) as Identity;
+            set => assignment.Identity = value.GetIdentity();
         }
 
         private Device device;
@@ -76,7 +76,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 if( DeviceCollection != null ) assignment.Identity = context.Root.Identities.Get( "id://" + DeviceCollection.ID.ToString());
                 if( Context != null    ) assignment.Identity = context.Root.Identities.Get( "id://" + Context.ID.ToString()   );
 
-                WriteObject( Deployment.GetConnection().Assignments.Create(assignment) );
+                WriteObject( Deployment.GetData().Assignments.Create(assignment) );
             }
         }
     }

@@ -57,7 +57,7 @@ namespace Galdezo.Server.PowerShell.Commands
                             Name = Name,
                             Description = Description,
                             Enabled = Enabled,
-                            Certificate = Certificate?.Base64,
+                            Certificate = Certificate?.GetData(),
                         };
 
                         break;
@@ -68,7 +68,7 @@ namespace Galdezo.Server.PowerShell.Commands
                             Description = Description,
                             Enabled = Enabled,
                             EnhancedKeyUsage = EnhancedKeyUsage,
-                            Certificate = Certificate?.Base64,
+                            Certificate = Certificate?.GetData(),
                         };
 
                         break;

@@ -49,32 +49,32 @@ namespace Galdezo.Server.PowerShell.Commands
 			if (Snapshot != null)
 				foreach (var snapshot in Snapshot)
 					if (ShouldProcess(snapshot.ID.ToString()))
-						snapshot.GetAPI().Filters = filter;
+						snapshot.GetData().Filters = filter;
 
 			if (Action != null)
 				foreach (var action in Action)
 					if (ShouldProcess(action.ID.ToString()))
-						action.GetAPI().Filters = filter;
+						action.GetData().Filters = filter;
 
 			if (ActionSet != null)
 				foreach (var actionset in ActionSet)
 					if (ShouldProcess(actionset.ID.ToString()))
-						actionset.GetAPI().Filters = filter;
+						actionset.GetData().Filters = filter;
 
 			if (ConditionSet != null)
 				foreach (var conditionset in ConditionSet)
 					if (ShouldProcess(conditionset.ID.ToString()))
-						conditionset.GetAPI().Filters = filter;
+						conditionset.GetData().Filters = filter;
 
 			if (Deployment != null)
 				foreach (var deployment in Deployment)
 					if (ShouldProcess(deployment.ID.ToString()))
-						deployment.GetAPI().Filters = filter;
+						deployment.GetData().Filters = filter;
 
 			if (DeploymentAction != null)
 				foreach (var deploymentaction in DeploymentAction)
 					if (ShouldProcess(deploymentaction.ID.ToString()))
-						deploymentaction.GetAPI().Filters = filter;
+						deploymentaction.GetData().Filters = filter;
 		}
 	}
 }

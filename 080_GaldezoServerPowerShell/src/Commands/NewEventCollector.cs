@@ -72,8 +72,8 @@ namespace Galdezo.Server.PowerShell.Commands
 		[Parameter(Mandatory = false, ParameterSetName = SPLUNK)]
 		public Hashtable EventTags
 		{
-			get => Entity.Hashtable(EventTagsDictionary);
-			set => EventTagsDictionary = Entity.Dictionary<string>(value);
+			get => Entity.ToHashtable(EventTagsDictionary);
+			set => EventTagsDictionary = Entity.ToDictionary<string>(value);
 		}
 
 		/// <summary>
@@ -164,7 +164,7 @@ namespace Galdezo.Server.PowerShell.Commands
 								Filters = Filters,
 								AccessToken = AccessToken,
 								Uri = Uri,
-								ClientCertificate = ClientCertificate?.ToCertificateData(),
+								ClientCertificate = ClientCertificate?.GetData(),
 								EventTags = EventTagsDictionary,
 								AuditingFilters = AuditingFilters
 							};

@@ -62,7 +62,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if (ShouldProcess(filterSet.ID.ToString()))
                 {
-                    WriteObject(filterSet.ToContextFilter().Filters.Create(filter));
+                    WriteObject(filterSet.GetFilterSet().Filters.Create(filter));
                 }
             }
         }

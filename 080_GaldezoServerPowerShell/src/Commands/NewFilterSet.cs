@@ -43,16 +43,16 @@ namespace Galdezo.Server.PowerShell.Commands
 			if (EntityFilter != null)
 				foreach (var filter in EntityFilter)
 					if (ShouldProcess(filter.ID.ToString()))
-						WriteObject(filter.GetAPI().Sets.Create(filterset));
+						WriteObject(filter.GetEntityFilter().Sets.Create(filterset));
 
 			if (Snapshot != null)
 				foreach (var snapshot in Snapshot)
 					if (ShouldProcess(snapshot.ID.ToString()))
 					{
-						var filter = snapshot.GetAPI().Filters;
+						var filter = snapshot.GetData().Filters;
 
 						if (filter == null)
-							filter = snapshot.GetAPI().Set(new Galdezo.API.Server.V3.EntityFilter(), new HashSet<string> { "V" }, true);
+							filter = snapshot.GetData().Set(new Galdezo.API.Server.V3.EntityFilter(), new HashSet<string> { "V" }, true);
 
 						WriteObject(filter.Sets.Create(filterset));
 					}
@@ -61,10 +61,10 @@ namespace Galdezo.Server.PowerShell.Commands
 				foreach (var action in Action)
 					if (ShouldProcess(action.ID.ToString()))
 					{
-						var filter = action.GetAPI().Filters;
+						var filter = action.GetData().Filters;
 
 						if (filter == null)
-							filter = action.GetAPI().Set(new Galdezo.API.Server.V3.EntityFilter(), new HashSet<string> { "V" }, true);
+							filter = action.GetData().Set(new Galdezo.API.Server.V3.EntityFilter(), new HashSet<string> { "V" }, true);
 
 						WriteObject(filter.Sets.Create(filterset));
 					}
@@ -73,10 +73,10 @@ namespace Galdezo.Server.PowerShell.Commands
 				foreach (var actionset in ActionSet)
 					if (ShouldProcess(actionset.ID.ToString()))
 					{
-						var filter = actionset.GetAPI().Filters;
+						var filter = actionset.GetData().Filters;
 
 						if (filter == null)
-							filter = actionset.GetAPI().Set(new Galdezo.API.Server.V3.EntityFilter(), new HashSet<string> { "V" }, true);
+							filter = actionset.GetData().Set(new Galdezo.API.Server.V3.EntityFilter(), new HashSet<string> { "V" }, true);
 
 						WriteObject(filter.Sets.Create(filterset));
 					}
@@ -85,10 +85,10 @@ namespace Galdezo.Server.PowerShell.Commands
 				foreach (var deployment in Deployment)
 					if (ShouldProcess(deployment.ID.ToString()))
 					{
-						var filter = deployment.GetAPI().Filters;
+						var filter = deployment.GetData().Filters;
 
 						if (filter == null)
-							filter = deployment.GetAPI().Set(new Galdezo.API.Server.V3.EntityFilter(), new HashSet<string> { "V" }, true);
+							filter = deployment.GetData().Set(new Galdezo.API.Server.V3.EntityFilter(), new HashSet<string> { "V" }, true);
 
 						WriteObject(filter.Sets.Create(filterset));
 					}
@@ -97,10 +97,10 @@ namespace Galdezo.Server.PowerShell.Commands
 				foreach (var deploymentaction in DeploymentAction)
 					if (ShouldProcess(deploymentaction.ID.ToString()))
 					{
-						var filter = deploymentaction.GetAPI().Filters;
+						var filter = deploymentaction.GetData().Filters;
 
 						if (filter == null)
-							filter = deploymentaction.GetAPI().Set(new Galdezo.API.Server.V3.EntityFilter(), new HashSet<string> { "V" }, true);
+							filter = deploymentaction.GetData().Set(new Galdezo.API.Server.V3.EntityFilter(), new HashSet<string> { "V" }, true);
 
 						WriteObject(filter.Sets.Create(filterset));
 					}

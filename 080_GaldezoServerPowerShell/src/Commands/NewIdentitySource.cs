@@ -57,7 +57,7 @@ namespace Galdezo.Server.PowerShell.Commands
         public IdentitySourceLdapWriteMode LDAPWriteMode { get; set; } = IdentitySourceLdapWriteMode.None;
 
         [Parameter(ParameterSetName = "LDAP", Mandatory = false)]
-        public IdentitySourceLdapSchemaType Schema { get; set; } = IdentitySourceLdapSchemaType.rfc2307;
+        public IdentitySourceLdapSchemaType Schema { get; set; } = IdentitySourceLdapSchemaType.ActiveDirectory;
 
         [Parameter(ParameterSetName = "LDAP", Mandatory = true)]
         [ValidateNotNullOrEmpty()]
@@ -161,7 +161,7 @@ namespace Galdezo.Server.PowerShell.Commands
                         IdentitySourceAzureADOAuth2Config config = null;
                         if (AzureADFederation != null)
                         {
-                            config = AzureADFederation.Config();
+                            config = AzureADFederation.ReleaseSerializationObject();
                         }
 
                         identitySource = new IdentitySourceAzureAD()
@@ -192,19 +192,19 @@ namespace Galdezo.Server.PowerShell.Commands
                         IdentitySourceLdapServer[] servers = new IdentitySourceLdapServer[Servers.Length];
                         for(int i = 0; i < Servers.Length; i++)
                         {
-                            servers[i] = Servers[i].Server();
+                            servers[i] = Servers[i].ReleaseSerializationObject();
                         }
 
-                        IdentitySourceLdapContext[] contexts = new IdentitySourceLdapContext[Contexts.Length];
+                        Galdezo.API.Server.V3.IdentitySourceLdapContext[] contexts = new Galdezo.API.Server.V3.IdentitySourceLdapContext[Contexts.Length];
                         for(int i = 0; i < Contexts.Length; i++)
                         {
-                            contexts[i] = Contexts[i].Context();
+                            contexts[i] = Contexts[i].ReleaseSerializationObject();
                         }
 
                         IdentitySourceLdapOAuth2Config Config = null;
                         if(LDAPFederation != null)
                         {
-                            Config = LDAPFederation.Config();
+                            Config = LDAPFederation.ReleaseSerializationObject();
                         }
 
                         identitySource = new IdentitySourceLdap()

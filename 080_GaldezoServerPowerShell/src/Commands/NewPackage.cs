@@ -109,8 +109,8 @@ namespace Galdezo.Server.PowerShell.Commands
 		[Parameter]
 		public Content Icon
 		{
-			get => Content.Create(package.Icon);
-			set => package.Icon = value?.GetContentID();
+			get => Content.fromApi(package.Icon);
+			set => package.Icon = value?.GetData();
 		}
 
 		[Parameter]

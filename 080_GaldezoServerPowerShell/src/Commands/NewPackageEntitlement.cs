@@ -23,7 +23,7 @@ namespace Galdezo.Server.PowerShell.Commands
         public Package Package { get; set; }
 
         [Parameter(Position = 1, Mandatory = true, ParameterSetName = "Identity"), ValidateNotNullOrEmpty]
-        public Identity Identity { get { return (Identity.FromInternal(internalObject.Identity) as Identity); } set { internalObject.Identity = value.ToInternal(); } }
+        public Identity Identity { get { return (Identity.NewEntity(internalObject.Identity) as Identity); } set { internalObject.Identity = value.GetIdentity(); } }
 
         [Parameter(Position = 1, Mandatory = true, ParameterSetName = "Device"), ValidateNotNullOrEmpty]
         public Device Device { get; set; }
@@ -53,7 +53,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 if (Device != null) internalObject.Identity = context.Root.Identities.Get("DEVICE/" + Device.ID.ToString());
                 if (DeviceCollection != null) internalObject.Identity = context.Root.Identities.Get("DEVICECOLLECTION/" + DeviceCollection.ID.ToString());
                 if (Context != null) internalObject.Identity = context.Root.Identities.Get("CONTEXT/" + Context.ID.ToString());
-                WriteObject(Package.ToInternal().Entitlements.Create(internalObject));
+                WriteObject(Package.GetData().Entitlements.Create(internalObject));
             }
         }
     }

@@ -56,7 +56,7 @@ namespace Galdezo.Server.PowerShell.Commands
         protected override void ProcessRecord( GaldezoContext context )
         {
             if( ShouldProcess(shortcut.Name ?? shortcut.ID) )
-                WriteObject( Snapshot.GetConnection().Shortcuts.Create(shortcut) );
+                WriteObject( Snapshot.GetData().Shortcuts.Create(shortcut) );
         }
     }
 }

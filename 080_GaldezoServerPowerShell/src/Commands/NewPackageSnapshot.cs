@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Commands
 
         protected override void ProcessRecord(GaldezoContext context)
         {
-            if (ShouldProcess(Package.Name)) WriteObject(Package.ToInternal().Snapshots.Create(internalObject));
+            if (ShouldProcess(Package.Name)) WriteObject(Package.GetData().Snapshots.Create(internalObject));
         }
     }
 }

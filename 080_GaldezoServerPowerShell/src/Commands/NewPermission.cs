@@ -3,6 +3,7 @@ using System.Management.Automation;
 using Galdezo.Server.PowerShell.Types;
 using Identity = Galdezo.Server.PowerShell.Types.Identity;
 using AccessPolicy = Galdezo.Server.PowerShell.Types.AccessPolicy;
+using Entity = Galdezo.Server.PowerShell.Types.Entity;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -12,10 +13,10 @@ namespace Galdezo.Server.PowerShell.Commands
         private readonly EntityPermission internalObject = new EntityPermission();
         
         [Parameter(Mandatory = true), ValidateNotNull]
-        public Identity Identity { get { return (Identity.FromInternal(internalObject.Identity) as Identity); } set { internalObject.Identity = value?.ToInternal(); } }
+        public Identity Identity { get { return (Identity.NewEntity(internalObject.Identity) as Identity); } set { internalObject.Identity = value?.GetIdentity(); } }
 
         [Parameter(Mandatory = true), ValidateNotNull]
-        public AccessPolicy AccessPolicy { get { return (Entity.FromInternal(internalObject.Identity) as AccessPolicy); } set { internalObject.Policy = value?.ToInternal(); } }
+        public AccessPolicy AccessPolicy { get { return (Entity.NewEntity(internalObject.Policy) as AccessPolicy); } set { internalObject.Policy = value?.GetData(); } }
 
         protected override void ProcessRecord(GaldezoContext context)
         {

@@ -25,7 +25,7 @@ namespace Galdezo.Server.PowerShell.Commands
         public string Description { get { return internalObject.Description; } set { internalObject.Description = value; } }
 
         [Parameter]
-        public Content Icon { get { return Content.FromInternal(internalObject.Icon); } set { internalObject.Icon = value?.ToInternal(); } }
+        public Content Icon { get { return Content.fromApi(internalObject.Icon); } set { internalObject.Icon = value?.GetData(); } }
 
         protected override void ProcessRecord(GaldezoContext context)
         {

@@ -15,7 +15,7 @@ namespace Galdezo.Server.PowerShell.Commands
         public string Name { get { return internalObject.Name; } set { internalObject.Name = value; } }
 
         [Parameter]
-        public Content Icon { get { return Content.FromInternal(internalObject.Icon); } set { internalObject.Icon = value?.ToInternal(); } }
+        public Content Icon { get { return Content.fromApi(internalObject.Icon); } set { internalObject.Icon = value?.GetData(); } }
 
         [Parameter]
         public string Description { get { return internalObject.Description; } set { internalObject.Description = value; } }

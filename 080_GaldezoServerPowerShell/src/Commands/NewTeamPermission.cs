@@ -19,14 +19,14 @@ namespace Galdezo.Server.PowerShell.Commands
         public Team Team { get; set; }
 
         [Parameter(Position = 1, Mandatory = true), ValidateNotNullOrEmpty]
-        public Identity Identity { get { return (Identity.FromInternal(internalObject.Identity) as Identity); } set { internalObject.Identity = value.ToInternal(); } }
+        public Identity Identity { get { return (Identity.NewEntity(internalObject.Identity) as Identity); } set { internalObject.Identity = value.GetIdentity(); } }
 
         [Parameter]
         public TeamPrivilege Privilege { get { return internalObject.Privilege; } set { internalObject.Privilege = value; } }
 
         protected override void ProcessRecord(GaldezoContext context)
         {
-            if (ShouldProcess(Team.Name)) WriteObject(Team.ToInternal().Permissions.Create(internalObject));
+            if (ShouldProcess(Team.Name)) WriteObject(Team.GetData().Permissions.Create(internalObject));
         }
     }
 }

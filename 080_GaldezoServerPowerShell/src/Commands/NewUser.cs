@@ -56,7 +56,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			if (ShouldProcess(iUser.Name) == false)
 				return;
 
-			WriteObject(Source.ToProxy().Users.Create(iUser));
+			WriteObject(Source.GetIdentitySource().Users.Create(iUser));
 		}
 	}
 }

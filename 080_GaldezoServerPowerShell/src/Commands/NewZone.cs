@@ -2,6 +2,7 @@ using System;
 using Galdezo.API.Server.V3;
 using System.Management.Automation;
 using Galdezo.Server.PowerShell.Types;
+using Zone = Galdezo.API.Server.V3.Zone;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

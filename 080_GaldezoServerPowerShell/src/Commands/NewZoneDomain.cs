@@ -1,6 +1,7 @@
 using System.Management.Automation;
 using Galdezo.API.Server.V3;
 using Galdezo.Server.PowerShell.Types;
+using ZoneDomain = Galdezo.API.Server.V3.ZoneDomain;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -55,8 +56,8 @@ namespace Galdezo.Server.PowerShell.Commands
 		[Parameter()]
 		public Types.Certificate Certificate
 		{
-			get => Types.Certificate.FromBase(iDomain.Certificate);
-			set => iDomain.Certificate = value?.ToBase();
+			get => Types.Certificate.fromApi(iDomain.Certificate);
+			set => iDomain.Certificate = value?.GetData();
 		}
 
 		[Parameter()]
@@ -85,7 +86,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			if (ShouldProcess(iDomain.Name) == false)
 				return;
 
-			WriteObject(Zone.GetGaldezoContext().Domains.Create(iDomain));
+			WriteObject(Zone.GetData().Domains.Create(iDomain));
 		}
 	}
 }

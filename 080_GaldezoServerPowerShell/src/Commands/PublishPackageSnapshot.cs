@@ -27,7 +27,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if (ShouldProcess(!string.IsNullOrWhiteSpace(snapshot.Name) ? snapshot.Name : snapshot.Type.ToString()))
                 {
-                    WriteObject(snapshot.ToInternal().Publish(Stage, Name, Description));
+                    WriteObject(snapshot.GetData().Publish(Stage, Name, Description));
                 }
             }
         }

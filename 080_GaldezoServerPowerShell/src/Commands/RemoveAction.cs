@@ -15,7 +15,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (Types.Action action in Action)
             {
-                if (ShouldProcess(!string.IsNullOrWhiteSpace(action.Name) ? action.Name : action.Type.ToString())) action.ToInternal().Delete();
+                if (ShouldProcess(!string.IsNullOrWhiteSpace(action.Name) ? action.Name : action.Type.ToString())) action.GetData().Delete();
             }
         }
     }

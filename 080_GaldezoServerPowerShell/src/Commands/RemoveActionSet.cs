@@ -17,7 +17,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if (ShouldProcess(!string.IsNullOrWhiteSpace(actionSet.Name) ? actionSet.Name : actionSet.Type.ToString()))
                 {
-                    actionSet.ToInternal().Delete();
+                    actionSet.GetData().Delete();
                 }
             }
         }

@@ -16,7 +16,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (Types.Attribute attribute in Attribute)
             {
-                if (ShouldProcess(attribute.ID)) attribute.ToInternal().Delete();
+                if (ShouldProcess(attribute.ID)) attribute.GetData().Delete();
             }
         }
     }

@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Commands
             foreach ( IdentitySourceAuthenticator current in IdentitySourceAuthenticator )
             {
                 if ( ShouldProcess( current.IdentitySourceRef.ToString( ) ) )
-                    current.Entity.Delete( );
+                    current.GetData().Delete( );
             }
         }
     }

@@ -19,7 +19,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			foreach (var item in Package)
 			{
 				if (ShouldProcess(item?.Name))
-					Category.ToProxy().Entities.Remove(item.ToBaseEntity());
+					Category.GetData().Entities.Remove(item.GetData());
 			}
 		}
 	}

@@ -21,7 +21,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach( var a in Action )
                 if( ShouldProcess( a.Package?.Name ?? a.ID.ToString() ) )
-                    a.GetConnection().Delete();
+                    a.GetData().Delete();
         }
     }
 }

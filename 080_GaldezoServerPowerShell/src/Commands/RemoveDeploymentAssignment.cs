@@ -21,7 +21,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach( var a in Assignment )
                 if( ShouldProcess( a.Identity?.DisplayName ?? a.ID ) )
-                    a.GetConnection().Delete();
+                    a.GetData().Delete();
         }
     }
 }

@@ -29,7 +29,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     // Removal goes through the collection's member list rather than a server
                     // delete call, so only the membership changes.
-                    this.DeviceCollection.GetApiObject().Members.Remove( deviceCollectionMember.GetApiObject() );
+                    this.DeviceCollection.ReleaseSerializationObject().Members.Remove( deviceCollectionMember.ReleaseSerializationObject() );
                 }
             }
         }

@@ -52,7 +52,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if( this.ShouldProcess( entityFilter.ID.ToString() ) )
                     {
-                        entityFilter.GetApiObject().Delete();
+                        entityFilter.GetEntityFilter().Delete();
                     }
                 }
 
@@ -63,7 +63,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     {
                         // Setting Filters to null detaches the filter from the snapshot and leaves
                         // the snapshot itself in place.
-                        entityFilter.GetApiObject().Filters = null;
+                        entityFilter.GetData().Filters = null;
                     }
                 }
 
@@ -74,7 +74,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     {
                         // Same detach as for snapshots: the action keeps existing and loses its
                         // filters.
-                        entityFilter.GetApiObject().Filters = null;
+                        entityFilter.GetData().Filters = null;
                     }
                 }
 
@@ -83,7 +83,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if( this.ShouldProcess( entityFilter.ID.ToString() ) )
                     {
-                        entityFilter.GetApiObject().Filters = null;
+                        entityFilter.GetData().Filters = null;
                     }
                 }
 
@@ -92,7 +92,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if( this.ShouldProcess( entityFilter.ID.ToString() ) )
                     {
-                        entityFilter.GetApiObject().Filters = null;
+                        entityFilter.GetData().Filters = null;
                     }
                 }
 
@@ -101,7 +101,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if( this.ShouldProcess( entityFilter.ID.ToString() ) )
                     {
-                        entityFilter.GetApiObject().Filters = null;
+                        entityFilter.GetData().Filters = null;
                     }
                 }
 
@@ -112,7 +112,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     {
                         // The prompt target is the owner's ID, not a filter ID, because the owner
                         // is what gets changed.
-                        entityFilter.GetApiObject().Filters = null;
+                        entityFilter.GetData().Filters = null;
                     }
                 }
         }

@@ -16,7 +16,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			foreach (var item in Event)
 			{
 				if (ShouldProcess(item.ID.ToString()))
-					item.ToProxy().Delete();
+					item.GetData().Delete();
 			}
 		}
 	}

@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if( this.ShouldProcess( filter.ID.ToString() ) )
                 {
-                    filter.GetApiObject().Delete();
+                    filter.GetFilter().Delete();
                 }
             }
         }

@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if( this.ShouldProcess( filterSet.ID.ToString() ) )
                 {
-                    filterSet.GetApiObject().Delete();
+                    filterSet.GetFilterSet().Delete();
                 }
             }
         }

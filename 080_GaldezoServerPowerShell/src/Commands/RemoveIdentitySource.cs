@@ -2,6 +2,7 @@ using System;
 using System.Management.Automation;
 using Galdezo.Server.PowerShell.Types;
 using Galdezo.API.Server.V3;
+using IdentitySourceLocal = Galdezo.Server.PowerShell.Types.IdentitySourceLocal;
 
 namespace Galdezo.Server.PowerShell.Commands
 {

@@ -28,7 +28,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if( this.ShouldProcess( licensePackage.Name ) )
                 {
-                    this.License.GetApiObject().Packages.Remove( licensePackage.GetApiObject() );
+                    this.License.GetLicense().Packages.Remove( licensePackage.GetData() );
                 }
             }
         }

@@ -21,7 +21,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 // so the prompt always has a target.
                 if( this.ShouldProcess( packageEntitlement.Identity?.DisplayName ?? packageEntitlement.ID ) )
                 {
-                    packageEntitlement.GetApiObject().Delete();
+                    packageEntitlement.GetData().Delete();
                 }
             }
         }

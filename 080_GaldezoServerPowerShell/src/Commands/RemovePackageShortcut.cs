@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach( var s in Shortcut )
                 if( ShouldProcess( !String.IsNullOrWhiteSpace(s.Name) ? s.Name : s.ID.ToString() ) )
-                    s.GetConnection().Delete();
+                    s.GetData().Delete();
         }
     }
 }

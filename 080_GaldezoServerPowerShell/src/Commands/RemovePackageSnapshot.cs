@@ -21,7 +21,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 // snapshot type so the prompt still says what is removed.
                 if( this.ShouldProcess( !string.IsNullOrWhiteSpace(snapshot.Name) ? snapshot.Name : snapshot.Type.ToString() ) )
                 {
-                    snapshot.GetApiObject().Delete( );
+                    snapshot.GetData().Delete( );
                 }
             }
         }

@@ -43,7 +43,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     // permission ID when either is null.
                     if( this.ShouldProcess( permission.Identity?.DisplayName ?? permission.ID ) )
                     {
-                        permission.GetApiObject().Delete();
+                        permission.GetData().Delete();
                     }
                 }
             }

@@ -26,7 +26,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				if (ShouldProcess((entity as Types.Entity<Guid>)?.ID.ToString()))
 				{
-					this.Tag.GetResource().Entities.Remove(Types.Entity.ToApiEntity(entity) as API.Server.V3.Entity<Guid>);
+					this.Tag.GetData().Entities.Remove(Types.Entity.GetID(entity) as API.Server.V3.Entity<Guid>);
 				}
 			}
 		}

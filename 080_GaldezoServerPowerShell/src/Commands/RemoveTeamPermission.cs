@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				if (ShouldProcess(permission.Identity?.DisplayName ?? permission.ID))
 				{
-					permission.GetResource().Delete();
+					permission.GetData().Delete();
 				}
 			}
 		}

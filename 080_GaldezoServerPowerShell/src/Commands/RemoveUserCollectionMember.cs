@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			foreach (var item in User)
 			{
 				if (ShouldProcess(item.Name))
-					UserCollection.ToBaseEntity().Members.Remove(item.ToBaseEntity() as Galdezo.API.Server.V3.User);
+					UserCollection.GetData().Members.Remove(item.GetIdentity() as Galdezo.API.Server.V3.User);
 			}
 		}
 	}

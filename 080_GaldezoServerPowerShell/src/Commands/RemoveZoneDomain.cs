@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Commands
             foreach ( ZoneDomain current in Domain )
             {
                 if ( ShouldProcess( current.Name ) )
-                    current.Entity.Delete( );
+                    current.GetData().Delete( );
             }
         }
     }

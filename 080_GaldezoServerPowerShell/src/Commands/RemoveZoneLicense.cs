@@ -23,7 +23,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				if (ShouldProcess(zone.Name))
 				{
-					zone.GetResource().RemoveLicense();
+					zone.GetData().RemoveLicense();
 				}
 			}
 		}

@@ -23,7 +23,7 @@ namespace Galdezo.Server.PowerShell.Commands
             foreach ( ZoneDomain current in Domain )
             {
                 if ( ShouldProcess( current.Name ) )
-                    WriteObject( current.Entity.RequestAcmeOrder( ) );
+                    WriteObject( current.GetData().RequestAcmeOrder( ) );
             }
         }
     }

@@ -65,7 +65,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				if (ShouldProcess(action.Name))
 				{
-					this.WriteObject(action.GetResource().Patch(this._actionToSend,this._propertiesToSend));
+					this.WriteObject(action.GetData().Patch(this._actionToSend,this._propertiesToSend));
 				}
 			}
 		}

@@ -65,7 +65,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				if (ShouldProcess(actionSet.Name))
 				{
-					this.WriteObject(actionSet.GetResource().Patch(this._actionSetToSend,this._propertiesToSend));
+					this.WriteObject(actionSet.GetData().Patch(this._actionSetToSend,this._propertiesToSend));
 				}
 			}
 		}

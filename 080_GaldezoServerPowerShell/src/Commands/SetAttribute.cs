@@ -25,8 +25,8 @@ namespace Galdezo.Server.PowerShell.Commands
 		[Parameter()]
 		public Types.Entity Link
 		{
-			get { return Types.Entity.FromApiEntity(this._attributeToSend.Link) as Types.Entity; }
-			set { this._attributeToSend.Link = Types.Entity.ToApiEntity(value) as API.Server.V3.Entity<Guid>; this._propertiesToSend.Add(nameof(_attributeToSend.Link)); }
+			get { return Types.Entity.NewEntity(this._attributeToSend.Link) as Types.Entity; }
+			set { this._attributeToSend.Link = Types.Entity.GetID(value) as API.Server.V3.Entity<Guid>; this._propertiesToSend.Add(nameof(_attributeToSend.Link)); }
 		}
 
 		[Parameter()]
@@ -44,7 +44,7 @@ namespace Galdezo.Server.PowerShell.Commands
 			{
 				if (ShouldProcess(attribute.ID))
 				{
-					this.WriteObject(attribute.GetResource().Patch(this._attributeToSend,this._propertiesToSend));
+					this.WriteObject(attribute.GetData().Patch(this._attributeToSend,this._propertiesToSend));
 				}
 			}
 		}

@@ -60,10 +60,10 @@ namespace Galdezo.Server.PowerShell.Commands
         [Parameter()]
         public Content Icon
         {
-            get => Content.FromBackend( request.Icon );
+            get => Content.fromApi( request.Icon );
             set 
             {
-                request.Icon = value?.ToBackend();
+                request.Icon = value?.GetData();
                 names.Add(nameof(Icon));
             }
         }

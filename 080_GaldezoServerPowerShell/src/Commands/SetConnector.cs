@@ -54,8 +54,8 @@ namespace Galdezo.Server.PowerShell.Commands
     [Parameter]
     public Types.Entity Target
     {
-      get => Types.Entity.ConvertFromBase(this.patch.Target) as Types.Entity;
-      set => this.patch.Target = Types.Entity.ConvertAsBase(value) as Entity<Guid>;
+      get => Types.Entity.NewEntity(this.patch.Target) as Types.Entity;
+      set => this.patch.Target = Types.Entity.GetID(value) as Entity<Guid>;
     }
     [Parameter]
     public string Prefix
@@ -94,7 +94,7 @@ namespace Galdezo.Server.PowerShell.Commands
       get => Types.Entity.ToHashtable((Dictionary<string, object>)this.patch.Settings);
       set
       {
-        this.patch.Settings = Types.Entity.ToDictionaryObject(value);
+        this.patch.Settings = Types.Entity.ToDictionary(value);
         this.parameters.Add(nameof(Settings));
       }
     }
@@ -104,7 +104,7 @@ namespace Galdezo.Server.PowerShell.Commands
       {
         if (this.ShouldProcess(entity.Name))
         {
-          this.WriteObject(entity.Client.Patch(this.patch, this.parameters));
+          this.WriteObject(entity.GetData().Patch(this.patch, this.parameters));
         }
       }
     }

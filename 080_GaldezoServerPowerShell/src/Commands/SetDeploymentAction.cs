@@ -58,7 +58,7 @@ namespace Galdezo.Server.PowerShell.Commands
       {
         if (this.ShouldProcess(entity.Package?.Name ?? entity.ID.ToString()))
         {
-          this.WriteObject(entity.Client.Patch(this.patch, this.parameters));
+          this.WriteObject(entity.GetData().Patch(this.patch, this.parameters));
         }
       }
     }

@@ -38,7 +38,7 @@ namespace Galdezo.Server.PowerShell.Commands
       {
         if (this.ShouldProcess(entity.Identity?.DisplayName ?? entity.ID))
         {
-          this.WriteObject(entity.Client.Patch(this.patch, this.parameters));
+          this.WriteObject(entity.GetData().Patch(this.patch, this.parameters));
         }
       }
     }

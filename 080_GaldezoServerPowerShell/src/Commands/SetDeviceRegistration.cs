@@ -89,7 +89,7 @@ namespace Galdezo.Server.PowerShell.Commands
             _DeviceRegistrationCertificatePatch.Name = this.m_name;
             _DeviceRegistrationCertificatePatch.Description = this.m_description;
             _DeviceRegistrationCertificatePatch.Enabled = this.m_enabled;
-            _DeviceRegistrationCertificatePatch.Certificate = this.m_certificate?.ToBase();
+            _DeviceRegistrationCertificatePatch.Certificate = this.m_certificate?.GetData();
             patch = _DeviceRegistrationCertificatePatch;
           }
           else if (entity is Types.DeviceRegistrationCertificateEnrollment _DeviceRegistrationCertificateEnrollment)
@@ -99,7 +99,7 @@ namespace Galdezo.Server.PowerShell.Commands
             _DeviceRegistrationCertificateEnrollmentPatch.Description = this.m_description;
             _DeviceRegistrationCertificateEnrollmentPatch.Enabled = this.m_enabled;
             _DeviceRegistrationCertificateEnrollmentPatch.EnhancedKeyUsage = this.m_enhancedKeyUsage;
-            _DeviceRegistrationCertificateEnrollmentPatch.Certificate = this.m_certificate?.ToBase();
+            _DeviceRegistrationCertificateEnrollmentPatch.Certificate = this.m_certificate?.GetData();
             patch = _DeviceRegistrationCertificateEnrollmentPatch;
           }
           this.WriteObject(context.Root.DeviceRegistrations.Patch(entity.ID, patch, this.parameters));

@@ -63,7 +63,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if (ShouldProcess(entityFilter.ID.ToString()))
                     {
-                        WriteObject(entityFilter.GetData().Patch(_EntityFilter, _DirtyFields));
+                        WriteObject(entityFilter.GetEntityFilter().Patch(_EntityFilter, _DirtyFields));
                     }
                 }
             }
@@ -73,7 +73,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if (ShouldProcess(snapshot.ID.ToString()))
                     {
-                        WriteObject(Types.EntityFilter.CreateEntityFilter(snapshot, Operator));
+                        WriteObject(Types.EntityFilter.SetFilter(snapshot, Operator));
                     }
                 }
             }
@@ -83,7 +83,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if (ShouldProcess(action.ID.ToString()))
                     {
-                        WriteObject(Types.EntityFilter.CreateEntityFilter(action, Operator));
+                        WriteObject(Types.EntityFilter.SetFilter(action, Operator));
                     }
                 }
             }
@@ -93,7 +93,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if (ShouldProcess(actionSet.ID.ToString()))
                     {
-                        WriteObject(Types.EntityFilter.CreateEntityFilter(actionSet, Operator));
+                        WriteObject(Types.EntityFilter.SetFilter(actionSet, Operator));
                     }
                 }
             }
@@ -103,7 +103,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if (ShouldProcess(conditionSet.ID.ToString()))
                     {
-                        WriteObject(Types.EntityFilter.CreateEntityFilter(conditionSet, Operator));
+                        WriteObject(Types.EntityFilter.SetFilter(conditionSet, Operator));
                     }
                 }
             }
@@ -113,7 +113,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if (ShouldProcess(deployment.ID.ToString()))
                     {
-                        WriteObject(Types.EntityFilter.CreateEntityFilter(deployment, Operator));
+                        WriteObject(Types.EntityFilter.SetFilter(deployment, Operator));
                     }
                 }
             }
@@ -123,7 +123,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if (ShouldProcess(deploymentAction.ID.ToString()))
                     {
-                        WriteObject(Types.EntityFilter.CreateEntityFilter(deploymentAction, Operator));
+                        WriteObject(Types.EntityFilter.SetFilter(deploymentAction, Operator));
                     }
                 }
             }

@@ -165,7 +165,7 @@ namespace Galdezo.Server.PowerShell.Commands
           {
             var _EventCollectorSplunkPatch = new Galdezo.API.Server.V3.EventCollectorSplunk();
             _EventCollectorSplunkPatch.AccessToken = this.m_accessToken;
-            _EventCollectorSplunkPatch.ClientCertificate = this.m_clientCertificate?.ToBase();
+            _EventCollectorSplunkPatch.ClientCertificate = this.m_clientCertificate?.GetData();
             _EventCollectorSplunkPatch.Description = this.m_description;
             _EventCollectorSplunkPatch.Enabled = this.m_enabled;
             _EventCollectorSplunkPatch.Filters = this.m_filters;

@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Management.Automation;
 using Filter = Galdezo.Server.PowerShell.Types.Filter;
+using Entity = Galdezo.Server.PowerShell.Types.Entity;
 
 namespace Galdezo.Server.PowerShell.Commands
 {
@@ -56,7 +57,7 @@ namespace Galdezo.Server.PowerShell.Commands
             get { return Entity.ToHashtable(this._Filter.Settings); }
             set
             {
-                this._Filter.Settings = Entity.HashtableToDictionary(value);
+                this._Filter.Settings = Entity.ToDictionary(value);
                 _DirtyFields.Add("settings");
             }
         }
@@ -67,7 +68,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if (ShouldProcess(filter.ID.ToString()))
                 {
-                    WriteObject(filter.GetData().Patch(_Filter, _DirtyFields));
+                    WriteObject(filter.GetFilter().Patch(_Filter, _DirtyFields));
                 }
             }
         }

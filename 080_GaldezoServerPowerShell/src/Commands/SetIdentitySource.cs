@@ -393,7 +393,7 @@ namespace Galdezo.Server.PowerShell.Commands
                                 Delta = this._Delta,
                                 IncludeNonSecurityGroups=this._IncludeNonSecurityGroups,
                                 RedirectUriMethod=this.redirectUriMethod,
-                                Federation = this._AzureADFederation?.ToAPI(),
+                                Federation = this._AzureADFederation?.ReleaseSerializationObject(),
                             };
                             break;
                         case Types.IdentitySourceLdap _:
@@ -401,14 +401,14 @@ namespace Galdezo.Server.PowerShell.Commands
                             var servert = new API.Server.V3.IdentitySourceLdapServer[servers];
                             for (int i = 0; i < servers; i++)
                             {
-                                servert[i] = this._Servers[i].DoLdapToAPI();
+                                servert[i] = this._Servers[i].ReleaseSerializationObject();
                             }
                             var contexts = this._Contexts != null ? this._Contexts.Length : 0;
                             var contextt = new API.Server.V3.IdentitySourceLdapContext[contexts];
 
                             for (int i = 0; i < contexts; i++)
                             {
-                                contextt[i] = this._Contexts[i].DoLdapToAPI();
+                                contextt[i] = this._Contexts[i].ReleaseSerializationObject();
                             }
                             source = new API.Server.V3.IdentitySourceLdap()
                             {
@@ -422,7 +422,7 @@ namespace Galdezo.Server.PowerShell.Commands
                                 WriteMode = this._LDAPWriteMode,
                                 Username = this._Username,
                                 Password = this._Password,
-                                Federation = this._LDAPFederation?.ToAPI(),
+                                Federation = this._LDAPFederation?.ReleaseSerializationObject(),
                                 Servers = servert,
                                 Contexts = contextt,
                                 ServerDiscovery = this._ServerDiscovery,

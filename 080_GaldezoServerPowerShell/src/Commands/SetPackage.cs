@@ -188,10 +188,10 @@ namespace Galdezo.Server.PowerShell.Commands
         [Parameter]
         public Types.Content Icon
         {
-            get { return Types.Content.FromReference(patch.Icon); }
+            get { return Types.Content.fromApi(patch.Icon); }
             set
             {
-                patch.Icon = value?.ToReference();
+                patch.Icon = value?.GetData();
                 propertiesToUpdate.Add("Icon");
             }
         }

@@ -17,7 +17,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     continue;
 
                 // Request API
-                WriteObject(entitlement.ToBase().Patch(patch, propertiesToUpdate));    
+                WriteObject(entitlement.GetData().Patch(patch, propertiesToUpdate));    
             }
         }
 

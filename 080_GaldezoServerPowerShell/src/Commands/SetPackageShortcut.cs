@@ -59,10 +59,10 @@ namespace Galdezo.Server.PowerShell.Commands
         [Parameter()]
         public Content Icon
         {
-            get => Content.FromBase64(this.Source.Icon);
+            get => Content.fromApi(this.Source.Icon);
             set
             {
-                this.Source.Icon = value?.ToBase64();
+                this.Source.Icon = value?.GetData();
                 this.ShouldSet.Add(nameof(this.Icon));
             }
         }
@@ -87,7 +87,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 if (this.ShouldProcess(target.Name ?? target.ID))
                 {
-                    this.WriteObject(target.GetRoute().Patch(this.Source, this.ShouldSet));
+                    this.WriteObject(target.GetData().Patch(this.Source, this.ShouldSet));
                 }
             }
         }

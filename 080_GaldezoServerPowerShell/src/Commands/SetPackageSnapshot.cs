@@ -17,7 +17,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     continue;
 
                 // Request API
-                WriteObject(snapshot.ToBase().Patch(patch, propertiesToUpdate));
+                WriteObject(snapshot.GetData().Patch(patch, propertiesToUpdate));
             }
         }
 

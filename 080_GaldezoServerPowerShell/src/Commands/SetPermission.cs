@@ -39,10 +39,10 @@ namespace Galdezo.Server.PowerShell.Commands
         [ValidateNotNull]
         public Types.AccessPolicy AccessPolicy
         {
-            get { return Types.Entity.FromBase(patch.Policy) as Types.AccessPolicy; }
+            get { return Types.Entity.NewEntity(patch.Policy) as Types.AccessPolicy; }
             set
             {
-                patch.Policy = value?.ToBase();
+                patch.Policy = value?.GetData();
                 propertiesToUpdate.Add("Policy");
             }
         }

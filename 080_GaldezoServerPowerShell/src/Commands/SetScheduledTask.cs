@@ -15,7 +15,7 @@ namespace Galdezo.Server.PowerShell.Commands
             // Update scheduled tasks
             foreach (Types.ScheduledTask task in ScheduledTask)
                 if (ShouldProcess(task.Name))
-                    WriteObject(task.ToBase().Patch(patch, propertiesToUpdate));
+                    WriteObject(task.GetData().Patch(patch, propertiesToUpdate));
         }
 
         // Scheduled tasks to update
@@ -90,10 +90,10 @@ namespace Galdezo.Server.PowerShell.Commands
         [Parameter]
         public Hashtable Settings
         {
-            get { return Types.Entity.ToKeyValue((Dictionary<string, object>)patch.Settings); }
+            get { return Types.Entity.ToHashtable((Dictionary<string, object>)patch.Settings); }
             set
             {
-                patch.Settings = Types.Entity.FromKeyValue(value);
+                patch.Settings = Types.Entity.ToDictionary(value);
                 propertiesToUpdate.Add("Settings");
             }
         }

@@ -175,7 +175,7 @@ namespace Galdezo.Server.PowerShell.Commands
                         {
                             apiServers = new API.Server.V3.AuthenticatorRadiusServer[_servers.Length];
                             for (int i = 0; i < _servers.Length; i++)
-                                apiServers[i] = _servers[i].BuildApiObject();
+                                apiServers[i] = _servers[i].GetData();
                         }
                         apiObject = new API.Server.V3.AuthenticatorRadius()
                         {
@@ -235,7 +235,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (var poObject in IdentitySourceAuthenticator)
                 if (ShouldProcess(poObject.IdentitySourceRef.ToString()))
-                    WriteObject(poObject.BuildApiObject().Patch(apiObject, _patchProperties));
+                    WriteObject(poObject.GetData().Patch(apiObject, _patchProperties));
         }
     }
 
@@ -305,11 +305,11 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             get
             {
-                return Types.Certificate.CreateFromApiObject(apiObject.Certificate);
+                return Types.Certificate.fromApi(apiObject.Certificate);
             }
             set
             {
-                apiObject.Certificate = value?.BuildApiObject();
+                apiObject.Certificate = value?.GetData();
                 _patchProperties.Add(nameof(API.Server.V3.ZoneDomain.Certificate));
             }
         }
@@ -360,7 +360,7 @@ namespace Galdezo.Server.PowerShell.Commands
         {
             foreach (var poObject in Domain)
                 if (ShouldProcess(poObject.Name))
-                    WriteObject(poObject.BuildApiObject().Patch(apiObject, _patchProperties));
+                    WriteObject(poObject.GetData().Patch(apiObject, _patchProperties));
         }
     }
 }

@@ -102,14 +102,14 @@ namespace Galdezo.Server.PowerShell.Commands
 
 			if (_source.Value is Types.Entity<Guid> entity)
 			{
-				_source.Value = entity.ToEntity();
+				_source.Value = Types.Entity.GetID(entity);
 			}
 
 			if (Setting != null)
 			{
 				foreach (var setting in Setting)
 				{
-					settings.Add(setting.GetSource());
+					settings.Add(setting.GetData());
 				}
 			}
 			else if (ID != null)
@@ -118,15 +118,15 @@ namespace Galdezo.Server.PowerShell.Commands
 
 				if (Context != null)
 				{
-					settingsClient = Context.GetSource().Settings;
+					settingsClient = Context.GetData().Settings;
 				}
 				else if (Server != null)
 				{
-					settingsClient = Server.GetSource().Settings;
+					settingsClient = Server.GetData().Settings;
 				}
 				else if (Device != null)
 				{
-					settingsClient = Device.GetSource().Settings;
+					settingsClient = Device.ReleaseSerializationObject().Settings;
 				}
 
 				foreach (var id in ID)

@@ -75,10 +75,10 @@ namespace Galdezo.Server.PowerShell.Commands
 		[Parameter]
 		public Types.Content Icon
 		{
-			get => Types.Content.FromSource(_source.Icon);
+			get => Types.Content.fromApi(_source.Icon);
 			set
 			{
-				_source.Icon = value?.GetSource();
+				_source.Icon = value?.GetData();
 				_patch.Add(nameof(API.Server.V3.Tag.Icon));
 			}
 		}

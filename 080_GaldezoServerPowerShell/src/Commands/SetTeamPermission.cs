@@ -43,7 +43,7 @@ namespace Galdezo.Server.PowerShell.Commands
 				{
 					if (ShouldProcess(permission.Identity?.DisplayName ?? permission.ID))
 					{
-						WriteObject(permission.GetSource().Patch(_source, _patch));
+						WriteObject(permission.GetData().Patch(_source, _patch));
 					}
 				}
 			}

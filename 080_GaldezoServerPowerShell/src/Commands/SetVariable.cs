@@ -69,7 +69,7 @@ namespace Galdezo.Server.PowerShell.Commands
 				{
 					if (ShouldProcess(variable.ID))
 					{
-						var source = variable.GetSource();
+						var source = variable.GetData();
 						var patch = new VariableStatic()
 						{
 							Value = Value, 
@@ -99,7 +99,7 @@ namespace Galdezo.Server.PowerShell.Commands
 					{
 						foreach (var id in ids)
 						{
-							var source = snapshot.GetSource().Variables;
+							var source = snapshot.GetData().Variables;
 							var sourceVariable = new VariableStatic(id)
 							{
 								Value = Value, 
@@ -121,7 +121,7 @@ namespace Galdezo.Server.PowerShell.Commands
 					{
 						foreach (var id in ids)
 						{
-							var source = contextItem.GetSource().Variables;
+							var source = contextItem.GetData().Variables;
 							var sourceVariable = new VariableStatic(id)
 							{
 								Value = Value, 

@@ -235,10 +235,10 @@ namespace Galdezo.Server.PowerShell.Commands
 					{
 						if (Primary)
 						{
-							zone.GetSource().SetPrimary();
+							zone.GetData().SetPrimary();
 						}
 
-						WriteObject(zone.GetSource().Patch(_source, _patch));
+						WriteObject(zone.GetData().Patch(_source, _patch));
 					}
 				}
 			}

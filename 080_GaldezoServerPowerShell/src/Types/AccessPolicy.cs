@@ -25,7 +25,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.AccessPolicy accessPolicy0() => accessPolicy;
+        internal API.Server.V3.AccessPolicy GetData() => accessPolicy;
 
         #endregion Methods
     }

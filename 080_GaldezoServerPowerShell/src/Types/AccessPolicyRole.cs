@@ -21,7 +21,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.AccessPolicyRole accessPolicyRole0() => accessPolicyRole;
+        internal API.Server.V3.AccessPolicyRole GetData() => accessPolicyRole;
 
         #endregion Methods
     }

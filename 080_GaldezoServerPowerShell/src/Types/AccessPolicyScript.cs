@@ -14,7 +14,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.AccessPolicyScript accessPolicyScript0() => accessPolicyScript;
+        internal API.Server.V3.AccessPolicyScript GetData() => accessPolicyScript;
 
         #endregion Methods
     }

@@ -15,7 +15,7 @@ namespace Galdezo.Server.PowerShell.Types
         public int Position => action.Position;
         public bool IgnoreErrors => action.IgnoreErrors;
         public API.Server.V3.ActionContext Context => action.Context;
-        public Hashtable Settings => Entity.toHashtable(action.Settings);
+        public Hashtable Settings => Entity.ToHashtable(action.Settings);
 
         #endregion Properties
 
@@ -27,7 +27,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.Action action0() => action;
+        internal API.Server.V3.Action GetData() => action;
 
         #endregion Methods
     }

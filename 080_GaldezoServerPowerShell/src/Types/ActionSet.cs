@@ -27,7 +27,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.ActionSet actionSet0() => actionSet;
+        internal API.Server.V3.ActionSet GetData() => actionSet;
 
         #endregion Methods
     }

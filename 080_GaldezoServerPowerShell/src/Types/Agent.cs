@@ -24,7 +24,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Agent agent0() => agent;
+        internal API.Agent GetData() => agent;
 
         #endregion Methods
     }

@@ -12,7 +12,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         public API.Server.V3.EntityType Type => attribute.Type;
         public Entity<Guid> Link => link;
-        public Hashtable Settings => Entity.toHashtable(attribute.Settings);
+        public Hashtable Settings => Entity.ToHashtable(attribute.Settings);
 
         #endregion Properties
 
@@ -22,24 +22,24 @@ namespace Galdezo.Server.PowerShell.Types
         {
             this.attribute = value;
 
-            this.link = Entity.fromApi(value.Link) as Entity<Guid>;
+            this.link = Entity.NewEntity(value.Link) as Entity<Guid>;
         }
 
         #endregion Constructors
 
         #region Methods
 
-        internal API.Server.V3.EntityAttribute attribute0() => attribute;
+        internal API.Server.V3.EntityAttribute GetData() => attribute;
 
-        internal static API.Server.V3.EntityAttributes attribute0(Entity item)
+        internal static API.Server.V3.EntityAttributes GetAttributes(Entity item)
         {
             switch (item)
             {
-                case Package: return ((Package)item).package0().Attributes;
-                case PackageSnapshot: return ((PackageSnapshot)item).packageSnapshot0().Attributes;
-                case ActionSet: return((ActionSet)item).actionSet0().Attributes;
-                case Action: return((Action)item).action0().Attributes;
-                case Filter: return((Filter)item).filter0().Attributes;
+                case Package: return ((Package)item).GetData().Attributes;
+                case PackageSnapshot: return ((PackageSnapshot)item).GetData().Attributes;
+                case ActionSet: return((ActionSet)item).GetData().Attributes;
+                case Action: return((Action)item).GetData().Attributes;
+                case Filter: return((Filter)item).GetFilter().Attributes;
                 default: return null;
             }
         }

@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.AuthenticatorRadius authenticatorRadius0() => authenticatorRadius;
+        internal API.Server.V3.AuthenticatorRadius GetData() => authenticatorRadius;
 
         #endregion Methods
     }

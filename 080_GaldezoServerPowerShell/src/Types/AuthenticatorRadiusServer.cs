@@ -27,7 +27,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.AuthenticatorRadiusServer authenticatorRadiusServer0() => authenticatorRadiusServer;
+        internal API.AuthenticatorRadiusServer GetData() => authenticatorRadiusServer;
 
         #endregion Methods
     }

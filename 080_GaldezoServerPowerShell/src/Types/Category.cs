@@ -30,7 +30,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.Category category0() => category;
+        internal API.Server.V3.Category GetData() => category;
 
         #endregion Methods
     }

@@ -31,7 +31,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.Certificate certificate0() => certificate;
+        internal API.Server.V3.Certificate GetData() => certificate;
 
         internal static Certificate fromApi(API.Server.V3.Certificate value) => value != null ? new Certificate(value) : null;
 

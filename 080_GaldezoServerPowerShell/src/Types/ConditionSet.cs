@@ -23,7 +23,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.ConditionSet conditionSet0() => conditionSet;
+        internal API.ConditionSet GetData() => conditionSet;
 
         #endregion Methods
     }

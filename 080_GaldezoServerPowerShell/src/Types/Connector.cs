@@ -17,7 +17,7 @@ namespace Galdezo.Server.PowerShell.Types
         public ConnectorPackageType PackageType => connector.PackageType;
         public string Prefix => connector.Prefix;
         public DateTime? LastRun => connector.LastRun;
-        public Hashtable Settings => Entity.toHashtable(connector.Settings);
+        public Hashtable Settings => Entity.ToHashtable(connector.Settings);
         public string Description => connector.Description;
         public bool Enabled => connector.Enabled;
 
@@ -31,7 +31,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.Connector connector0() => connector;
+        internal API.Server.V3.Connector GetData() => connector;
 
         #endregion Methods
     }

@@ -14,7 +14,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.ConnectorPull connectorPull0() => connectorPull;
+        internal API.Server.V3.ConnectorPull GetData() => connectorPull;
 
         #endregion Methods
     }

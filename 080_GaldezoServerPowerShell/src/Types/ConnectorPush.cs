@@ -14,7 +14,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.ConnectorPush connectorPush0() => connectorPush;
+        internal API.Server.V3.ConnectorPush GetData() => connectorPush;
 
         #endregion Methods
     }

@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.Content content0() => content;
+        internal API.Server.V3.Content GetData() => content;
 
         internal static Content fromApi(API.Server.V3.Content value) => value != null ? new Content(value) : null;
 

@@ -28,7 +28,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Context context0() => context;
+        internal API.Context GetData() => context;
 
         #endregion Methods
     }

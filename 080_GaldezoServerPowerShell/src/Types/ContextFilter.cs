@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.ContextFilter contextFilter0() => contextFilter;
+        internal API.ContextFilter GetData() => contextFilter;
 
         #endregion Methods
     }

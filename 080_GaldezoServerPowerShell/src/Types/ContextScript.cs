@@ -14,7 +14,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.ContextScript contextScript0() => contextScript;
+        internal API.ContextScript GetData() => contextScript;
 
         #endregion Methods
     }

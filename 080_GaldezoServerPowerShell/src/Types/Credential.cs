@@ -25,7 +25,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Credential credential0() => credential;
+        internal API.Credential GetData() => credential;
 
         #endregion Methods
     }

@@ -14,7 +14,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.CredentialStatic credentialStatic0() => credentialStatic;
+        internal API.CredentialStatic GetData() => credentialStatic;
 
         #endregion Methods
     }

@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.CredentialTemplate credentialTemplate0() => credentialTemplate;
+        internal API.CredentialTemplate GetData() => credentialTemplate;
 
         #endregion Methods
     }

@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.Deployment deployment0() => deployment;
+        internal API.Server.V3.Deployment GetData() => deployment;
 
         #endregion Methods
     }

@@ -26,14 +26,14 @@ namespace Galdezo.Server.PowerShell.Types
         {
             this.deploymentAction = value;
 
-            this.package = Entity.fromApi(value.Package) as Package;
+            this.package = Entity.NewEntity(value.Package) as Package;
         }
 
         #endregion Constructors
 
         #region Methods
 
-        internal API.DeploymentAction deploymentAction0() => deploymentAction;
+        internal API.DeploymentAction GetData() => deploymentAction;
 
         #endregion Methods
     }

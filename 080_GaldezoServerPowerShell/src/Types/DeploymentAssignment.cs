@@ -20,14 +20,14 @@ namespace Galdezo.Server.PowerShell.Types
         {
             deploymentAssignment = value;
 
-            identity = Types.Identity.fromApi(value.Identity) as Identity;
+            identity = Types.Identity.NewEntity(value.Identity) as Identity;
         }
 
         #endregion Constructors
 
         #region Methods
 
-        internal API.DeploymentAssignment deploymentAssignment0() => deploymentAssignment;
+        internal API.DeploymentAssignment GetData() => deploymentAssignment;
 
         #endregion Methods
     }

@@ -89,7 +89,7 @@ namespace Galdezo.Server.PowerShell.Types
         {
             get
             {
-                return _Data.CertificateRef;
+                return EntityRef.FromEntityRef(_Data.CertificateRef);
             }
         }
 
@@ -126,7 +126,7 @@ namespace Galdezo.Server.PowerShell.Types
         {
             get
             {
-                return _Data.CertificateRef;
+                return EntityRef.FromEntityRef(_Data.CertificateRef);
             }
         }
         public string EnhancedKeyUsage

@@ -37,17 +37,17 @@ namespace Galdezo.Server.PowerShell.Types
 				case null:
 					break;
 				case Package package:
-					return package.GetPackage();
+					return package.GetData();
 				case ConditionSet conditionSet:
-					return conditionSet.GetConditionSet();
+					return conditionSet.GetData();
 				case PackageSnapshot packageSnapshot:
-					return packageSnapshot.GetSnapshot();
+					return packageSnapshot.GetData();
 				case PackageShortcut packageShortcut:
-					return packageShortcut.GetShortcut();
+					return packageShortcut.GetData();
 				case ActionSet actionSet:
-					return actionSet.GetActionSet();
+					return actionSet.GetData();
 				case Action action:
-					return action.GetAction();
+					return action.GetData();
 				case FilterSet filterSet:
 					return filterSet.GetFilterSet();
 				case Filter filter:
@@ -57,21 +57,21 @@ namespace Galdezo.Server.PowerShell.Types
 				case IdentitySource identitySource:
 					return identitySource.GetIdentitySource();
 				case Category category:
-					return category.GetCategory();
+					return category.GetData();
 				case Tag tag:
-					return tag.GetTag();
+					return tag.GetData();
 				case Context context:
-					return context.GetContext();
+					return context.GetData();
 				case Credential credential:
-					return credential.GetCredential();
+					return credential.GetData();
 				case License license:
 					return license.GetLicense();
 				case Certificate certificate:
-					return certificate.GetCertificate();
+					return certificate.GetData();
 				case Server server:
-					return server.GetServer();
+					return server.GetData();
 				case Content content:
-					return content.GetContent();
+					return content.GetData();
 				default:
 					return null;
 			}

@@ -30,7 +30,7 @@ namespace Galdezo.Server.PowerShell.Types
 		internal EntityRef(API.EntityRef entityRef)
 		{
 			_EntityRef = entityRef;
-			_Icon = Content.FromIcon(entityRef.Icon);
+			_Icon = Content.fromApi(entityRef.Icon);
 		}
 
 		internal static EntityRef FromEntityRef(API.EntityRef entityRef)

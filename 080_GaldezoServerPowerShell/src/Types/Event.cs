@@ -29,55 +29,55 @@ namespace Galdezo.Server.PowerShell.Types
         {
             eventItem = value;
 
-            Identity = value.Identity != null ? IdentityRef.fromApi(value.Identity) : null;
-            Source = value.Source != null ? EntityRef.fromApi(value.Source) : null;
-            Target = value.Target != null ? EntityRef.fromApi(value.Target) : null;
+            Identity = value.Identity != null ? IdentityRef.FromIdentityRef(value.Identity) : null;
+            Source = value.Source != null ? EntityRef.FromEntityRef(value.Source) : null;
+            Target = value.Target != null ? EntityRef.FromEntityRef(value.Target) : null;
         }
 
         #endregion Constructors
 
         #region Methods
 
-        internal API.Event eventItem0() => eventItem;
+        internal API.Event GetData() => eventItem;
 
-        internal static API.Events eventItemCollectionOwner0(Entity item)
+        internal static API.Events GetEvents(Entity item)
         {
-            return item is Package ? ((Package)item).package0().Events
-                : item is Device ? ((Device)item).device0().Events
-                : item is Deployment ? ((Deployment)item).deployment0().Events
-                : item is Identity ? ((Identity)item).identity0().Events
-                : item is Zone ? ((Zone)item).zone0().Events
+            return item is Package ? ((Package)item).GetData().Events
+                : item is Device ? ((Device)item).ReleaseSerializationObject().Events
+                : item is Deployment ? ((Deployment)item).GetData().Events
+                : item is Identity ? ((Identity)item).GetIdentity().Events
+                : item is Zone ? ((Zone)item).GetData().Events
                 : null;
         }
 
-        internal static API.Events eventItemCollectionApplication0(Entity item)
+        internal static API.Events GetAuditingEvents(Entity item)
         {
-            return item is Authenticator ? ((Authenticator)item).authenticator0().AuditingEvents
-                : item is AccessPolicy ? ((AccessPolicy)item).accessPolicy0().AuditingEvents
-                : item is Category ? ((Category)item).category0().AuditingEvents
-                : item is Certificate ? ((Certificate)item).certificate0().AuditingEvents
-                : item is ConditionSet ? ((ConditionSet)item).conditionSet0().AuditingEvents
-                : item is Connector ? ((Connector)item).connector0().AuditingEvents
-                : item is Context ? ((Context)item).context0().AuditingEvents
-                : item is Credential ? ((Credential)item).credential0().AuditingEvents
-                : item is Device ? ((Device)item).device0().AuditingEvents
-                : item is Deployment ? ((Deployment)item).deployment0().AuditingEvents
-                : item is DeviceRegistration ? ((DeviceRegistration)item).deviceRegistration0().AuditingEvents
-                : item is EventCollector ? ((EventCollector)item).eventCollector0().AuditingEvents
-                : item is UserCollection ? ((UserCollection)item).userCollection0().AuditingEvents
-                : item is DeviceCollection ? ((DeviceCollection)item).deviceCollection0().AuditingEvents
-                : item is IdentitySourceAzureAD ? ((IdentitySourceAzureAD)item).identitySourceAzureAD0().AuditingEvents
-                : item is IdentitySourceLdap ? ((IdentitySourceLdap)item).identitySourceLdap0().AuditingEvents
-                : item is IdentitySourceLocal ? ((IdentitySourceLocal)item).identitySourceLocal0().AuditingEvents
-                : item is License ? ((License)item).license0().AuditingEvents
-                : item is MailServer ? ((MailServer)item).mailServer0().AuditingEvents
-                : item is Package ? ((Package)item).package0().AuditingEvents
-                : item is ScheduledTask ? ((ScheduledTask)item).scheduledTask0().AuditingEvents
-                : item is Server ? ((Server)item).server0().AuditingEvents
-                : item is Tag ? ((Tag)item).tag0().AuditingEvents
-                : item is Team ? ((Team)item).team0().AuditingEvents
-                : item is Zone ? ((Zone)item).zone0().AuditingEvents
-                : item is ZoneDomain ? ((ZoneDomain)item).zoneDomain0().AuditingEvents
+            return item is Authenticator ? ((Authenticator)item).GetData().AuditingEvents
+                : item is AccessPolicy ? ((AccessPolicy)item).GetData().AuditingEvents
+                : item is Category ? ((Category)item).GetData().AuditingEvents
+                : item is Certificate ? ((Certificate)item).GetData().AuditingEvents
+                : item is ConditionSet ? ((ConditionSet)item).GetData().AuditingEvents
+                : item is Connector ? ((Connector)item).GetData().AuditingEvents
+                : item is Context ? ((Context)item).GetData().AuditingEvents
+                : item is Credential ? ((Credential)item).GetData().AuditingEvents
+                : item is Device ? ((Device)item).ReleaseSerializationObject().AuditingEvents
+                : item is Deployment ? ((Deployment)item).GetData().AuditingEvents
+                : item is DeviceRegistration ? ((DeviceRegistration)item).ReleaseSerializationObject().AuditingEvents
+                : item is EventCollector ? ((EventCollector)item).GetCollector().AuditingEvents
+                : item is UserCollection ? ((UserCollection)item).GetData().AuditingEvents
+                : item is DeviceCollection ? ((DeviceCollection)item).ReleaseSerializationObject().AuditingEvents
+                : item is IdentitySourceAzureAD ? ((IdentitySourceAzureAD)item).ReleaseSerializationObject().AuditingEvents
+                : item is IdentitySourceLdap ? ((IdentitySourceLdap)item).ReleaseSerializationObject().AuditingEvents
+                : item is IdentitySourceLocal ? ((IdentitySourceLocal)item).ReleaseSerializationObject().AuditingEvents
+                : item is License ? ((License)item).GetLicense().AuditingEvents
+                : item is MailServer ? ((MailServer)item).GetServer().AuditingEvents
+                : item is Package ? ((Package)item).GetData().AuditingEvents
+                : item is ScheduledTask ? ((ScheduledTask)item).GetData().AuditingEvents
+                : item is Server ? ((Server)item).GetData().AuditingEvents
+                : item is Tag ? ((Tag)item).GetData().AuditingEvents
+                : item is Team ? ((Team)item).GetData().AuditingEvents
+                : item is Zone ? ((Zone)item).GetData().AuditingEvents
+                : item is ZoneDomain ? ((ZoneDomain)item).GetData().AuditingEvents
                 : null;
         }
 

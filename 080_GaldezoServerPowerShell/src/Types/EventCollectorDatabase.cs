@@ -14,7 +14,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.EventCollector eventCollectorDatabase0() => eventCollectorDatabase;
+        internal API.Server.V3.EventCollector GetData() => eventCollectorDatabase;
 
         #endregion Methods
     }

@@ -62,17 +62,17 @@ namespace Galdezo.Server.PowerShell.Types
 			switch (entity)
 			{
 				case Types.Action action:
-					return action.GetAction().Filters;
+					return action.GetData().Filters;
 				case Types.ActionSet actionSet:
-					return actionSet.GetActionSet().Filters;
+					return actionSet.GetData().Filters;
 				case Types.PackageSnapshot packageSnapshot:
-					return packageSnapshot.GetSnapshot().Filters;
+					return packageSnapshot.GetData().Filters;
 				case Types.ConditionSet conditionSet:
-					return conditionSet.GetConditionSet().Filters;
+					return conditionSet.GetData().Filters;
 				case Types.Deployment deployment:
-					return deployment.GetDeployment().Filters;
+					return deployment.GetData().Filters;
 				case Types.DeploymentAction deploymentAction:
-					return deploymentAction.GetAction().Filters;
+					return deploymentAction.GetData().Filters;
 			}
 			return null;
 		}
@@ -84,17 +84,17 @@ namespace Galdezo.Server.PowerShell.Types
 			switch (entity)
 			{
 				case Types.Action action:
-					return action.GetAction().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
+					return action.GetData().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
 				case Types.ActionSet actionSet:
-					return actionSet.GetActionSet().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
+					return actionSet.GetData().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
 				case Types.PackageSnapshot packageSnapshot:
-					return packageSnapshot.GetSnapshot().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
+					return packageSnapshot.GetData().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
 				case Types.ConditionSet conditionSet:
-					return conditionSet.GetConditionSet().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
+					return conditionSet.GetData().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
 				case Types.Deployment deployment:
-					return deployment.GetDeployment().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
+					return deployment.GetData().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
 				case Types.DeploymentAction deploymentAction:
-					return deploymentAction.GetAction().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
+					return deploymentAction.GetData().Set(filter, new System.Collections.Generic.HashSet<string> { "Execute For User" }, false);
 			}
 			return null;
 		}

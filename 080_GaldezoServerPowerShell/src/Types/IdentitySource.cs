@@ -72,7 +72,7 @@ namespace Galdezo.Server.PowerShell.Types
 		internal IdentitySource(API.IdentitySource identitySource) : base(identitySource.ID)
 		{
 			_IdentitySource = identitySource;
-			_Icon = Content.FromIcon(identitySource.Icon);
+			_Icon = Content.fromApi(identitySource.Icon);
 		}
 
 		internal API.IdentitySource GetIdentitySource()

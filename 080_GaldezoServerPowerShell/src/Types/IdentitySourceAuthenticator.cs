@@ -25,7 +25,7 @@ namespace Galdezo.Server.PowerShell.Types
 
         #region Methods
 
-        internal API.Server.V3.IdentitySourceAuthenticator identitySourceAuthenticator0() => identitySourceAuthenticator;
+        internal API.Server.V3.IdentitySourceAuthenticator GetData() => identitySourceAuthenticator;
 
         #endregion Methods
     }

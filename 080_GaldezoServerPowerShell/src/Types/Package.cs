@@ -46,7 +46,7 @@ namespace Galdezo.Server.PowerShell.Types
             _data = data;
             // The icon is wrapped once at construction, so later changes to the record's icon are
             // not reflected in Icon.
-            _icon = Content.FromData(data.Icon);
+            _icon = Content.fromApi(data.Icon);
         }
 
         internal APIPackage GetData()

@@ -30,7 +30,7 @@ namespace Galdezo.Server.PowerShell.Types
             _data = data;
             // The "as" cast yields null instead of throwing when the converted identity is not an
             // Identity.
-            _identity = Identity.IdentityFromData(data.Identity) as Identity;
+            _identity = Identity.NewEntity(data.Identity) as Identity;
         }
 
         internal APIPackageEntitlement GetData()

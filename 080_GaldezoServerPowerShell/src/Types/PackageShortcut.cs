@@ -28,7 +28,7 @@ namespace Galdezo.Server.PowerShell.Types
             _data = data;
             // Icon is captured once here, unlike the other properties, which read the record on
             // each access.
-            _icon = Content.FromData(data.Icon);
+            _icon = Content.fromApi(data.Icon);
         }
 
         internal APIPackageShortcut GetData()

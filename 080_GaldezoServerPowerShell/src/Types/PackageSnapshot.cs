@@ -33,10 +33,10 @@ namespace Galdezo.Server.PowerShell.Types
         internal PackageSnapshot(APIPackageSnapshot data) : base(data.ID)
         {
             _data = data;
-            _createdBy = Types.IdentityRef.FromData(data.CreatedByRef);
+            _createdBy = Types.IdentityRef.FromIdentityRef(data.CreatedByRef);
             // ModifiedAt is nullable, so the modifier reference may also be absent and FromData is
             // given whatever the record holds.
-            _modifiedBy = Types.IdentityRef.FromData(data.ModifiedByRef);
+            _modifiedBy = Types.IdentityRef.FromIdentityRef(data.ModifiedByRef);
         }
 
         internal APIPackageSnapshot GetData()

@@ -20,10 +20,10 @@ namespace Galdezo.Server.PowerShell.Types
         internal Permission(API.Server.V3.EntityPermission data) : base(data.ID)
         {
             _data = data;
-            _identity = Identity.IdentityFromData(data.Identity) as Identity;
+            _identity = Identity.NewEntity(data.Identity) as Identity;
             // The policy is converted through the generic entity factory; a result that is not an
             // AccessPolicy becomes null.
-            _policy = Entity.EntityFromData(data.Policy) as AccessPolicy;
+            _policy = Entity.NewEntity(data.Policy) as AccessPolicy;
         }
 
         internal API.Server.V3.EntityPermission GetData()

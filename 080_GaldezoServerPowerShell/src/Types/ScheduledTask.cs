@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Types
         /// Settings is converted on every read, so each access returns a new Hashtable and edits to
         /// it never reach the task.
         /// </summary>
-        public System.Collections.Hashtable Settings => DictionaryDictionaryToHashtable(_data.Settings);
+        public System.Collections.Hashtable Settings => ToHashtable(_data.Settings);
 
         public API.Server.V3.ScheduledTaskNotifications Notifications => _data.Notifications;
 

@@ -30,7 +30,7 @@ namespace Galdezo.Server.PowerShell.Types
         {
             _data = data;
             // The icon is captured at construction, so it reflects the record at that time.
-            _icon = Content.FromData(data.Icon);
+            _icon = Content.fromApi(data.Icon);
         }
 
         internal APITag GetData()

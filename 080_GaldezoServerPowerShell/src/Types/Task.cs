@@ -28,7 +28,7 @@ namespace Galdezo.Server.PowerShell.Types
         /// <summary>
         /// Settings is rebuilt as a new Hashtable on each access.
         /// </summary>
-        public System.Collections.Hashtable Settings => DictionaryDictionaryToHashtable(_data.Settings);
+        public System.Collections.Hashtable Settings => ToHashtable(_data.Settings);
 
         public DateTime CreatedAt => _data.CreatedAt;
 

@@ -22,7 +22,7 @@ namespace Galdezo.Server.PowerShell.Types
         {
             _data = data;
             // Later changes to data.Icon are not reflected in Icon.
-            _icon = Content.FromData(data.Icon);
+            _icon = Content.fromApi(data.Icon);
         }
 
         internal APITeam GetData()

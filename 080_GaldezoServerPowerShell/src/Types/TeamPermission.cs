@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Types
         {
             _data = data;
             // The identity is null when the converted value is not an Identity.
-            _identity = Identity.IdentityFromData(data.Identity) as Identity;
+            _identity = Identity.NewEntity(data.Identity) as Identity;
         }
 
         internal APITeamPermission GetData()

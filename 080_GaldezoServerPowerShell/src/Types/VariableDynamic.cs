@@ -20,7 +20,7 @@ namespace Galdezo.Server.PowerShell.Types
         {
             _data = data;
             // The link is null when the factory result is not an Entity<Guid>.
-            _link = Entity.EntityFromData(data.Link) as Entity<Guid>;
+            _link = Entity.NewEntity(data.Link) as Entity<Guid>;
         }
 
         internal new API.Server.V3.VariableDynamic GetData()

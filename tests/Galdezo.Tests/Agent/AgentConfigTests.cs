@@ -14,8 +14,10 @@ namespace Galdezo.Tests.Agent
         static AgentConfigTests()
         {
             // The user host configuration lives under the user's configuration folder.
+            Directory.CreateDirectory(home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
             Configuration.Load(ConfigurationType.Device);
+            Configuration.Load(ConfigurationType.User);
         }
 
         [Fact]

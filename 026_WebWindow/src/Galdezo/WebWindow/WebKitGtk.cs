@@ -20,15 +20,18 @@ namespace Galdezo.WebWindow
         private const int LoadFinished = 3;
         private const int NavigationAction = 0;
         private const int NewWindowAction = 1;
+        private const uint KeyF5 = 0xffc2;
 
         private delegate void LoadChangedHandler(IntPtr view, int loadEvent, IntPtr data);
         private delegate int DecidePolicyHandler(IntPtr view, IntPtr decision, int type, IntPtr data);
         private delegate void TerminatedHandler(IntPtr view, int reason, IntPtr data);
+        private delegate int KeyPressHandler(IntPtr widget, IntPtr keyEvent, IntPtr view);
         private delegate void AsyncReadyHandler(IntPtr source, IntPtr result, IntPtr data);
 
         private static readonly LoadChangedHandler loadChanged = OnLoadChanged;
         private static readonly DecidePolicyHandler decidePolicy = OnDecidePolicy;
         private static readonly TerminatedHandler terminated = OnTerminated;
+        private static readonly KeyPressHandler keyPressed = OnKeyPressed;
         private static readonly AsyncReadyHandler scriptFinished = OnScriptFinished;
         private static readonly Dictionary<IntPtr, WebWindow> windows = new Dictionary<IntPtr, WebWindow>();
         private static readonly Dictionary<IntPtr, Action<string>> scripts = new Dictionary<IntPtr, Action<string>>();
@@ -51,6 +54,7 @@ namespace Galdezo.WebWindow
                         Connect(view, "load-changed", loadChanged);
                         Connect(view, "decide-policy", decidePolicy);
                         Connect(view, "web-process-terminated", terminated);
+                        g_signal_connect_data(view, "key-press-event", Marshal.GetFunctionPointerForDelegate(keyPressed), view, IntPtr.Zero, 0);
                         return view;
                     }
                 }
@@ -152,7 +156,7 @@ namespace Galdezo.WebWindow
                 }
                 else
                 {
-                    ignore = window.IsHandledElsewhere(url);
+                    ignore = !window.IsOwnNavigation(url) && window.IsHandledElsewhere(url, true);
                 }
             });
             if (!ignore)
@@ -169,6 +173,19 @@ namespace Galdezo.WebWindow
             {
                 Guard(window.ContentProcessEnded);
             }
+        }
+
+        /// <summary>
+        /// F5 in the view asks the window's owner to refresh (GdkEventKey.keyval lies at byte 28 on 64-bit).
+        /// </summary>
+        private static int OnKeyPressed(IntPtr widget, IntPtr keyEvent, IntPtr view)
+        {
+            bool handled = false;
+            if ((uint)Marshal.ReadInt32(keyEvent, 28) == KeyF5 && windows.TryGetValue(view, out WebWindow window))
+            {
+                Guard(() => handled = window.RefreshRequested());
+            }
+            return handled ? 1 : 0;
         }
 
         private static void OnScriptFinished(IntPtr source, IntPtr asyncResult, IntPtr data)

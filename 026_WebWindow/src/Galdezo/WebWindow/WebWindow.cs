@@ -12,9 +12,9 @@ namespace Galdezo.WebWindow
 {
     /// <summary>
     /// A window holding a native web view (Photino: WebView2 on Windows, WKWebView on macOS, WebKitGTK on
-    /// Linux). All windows share one message loop: it runs in WaitForExit of the first window, on the thread
-    /// that created the first window; Invoke runs work on that thread. A window's native view is created when
-    /// it is first activated or navigated while the loop runs, or by WaitForExit that starts the loop.
+    /// Linux). All windows share one message loop: WaitForExit of a window runs it when none runs, until that
+    /// window closes; Invoke runs work on the loop's thread. While a loop runs, a window's native view is
+    /// created when the window is first activated or navigated.
     /// </summary>
     public partial class WebWindow
     {
@@ -23,17 +23,18 @@ namespace Galdezo.WebWindow
         private static int uiThreadId;
         private static bool loopEnded;
         private static WebWindow loopOwner;
+        private static bool warned;
 
         private readonly bool autoClose;
         private readonly bool autoReload;
         private readonly WebWindowOptions options = new WebWindowOptions();
         private readonly ManualResetEventSlim closedEvent = new ManualResetEventSlim(false);
         private readonly List<string> pendingMessages = new List<string>();
-        private static bool warned;
         private PhotinoWindow photino;
         private ActivationMode activationMode = ActivationMode.Normal;
         private Func<string, bool> navigationHandler;
         private string currentUrl;
+        private string requestedUrl;
         private string loadScreenContent;
         private Uri pendingUrl;
         private Size size;
@@ -106,8 +107,8 @@ namespace Galdezo.WebWindow
                 List<Monitor> monitors = new List<Monitor>();
                 Invoke(() =>
                 {
-                    PhotinoWindow window = created ? photino : loopOwner?.photino;
-                    if (window != null && (created || loopOwner.created))
+                    PhotinoWindow window = Live ? photino : loopOwner != null && loopOwner.Live ? loopOwner.photino : null;
+                    if (window != null)
                     {
                         foreach (Photino.NET.Monitor monitor in window.Monitors)
                         {
@@ -225,7 +226,7 @@ namespace Galdezo.WebWindow
 
         public void NavigateToUrl(Uri url)
         {
-            if (url == null || closed || IsHandledElsewhere(url.AbsoluteUri))
+            if (url == null || closed || IsHandledElsewhere(url.AbsoluteUri, false))
             {
                 return;
             }
@@ -244,6 +245,7 @@ namespace Galdezo.WebWindow
                 }
                 else
                 {
+                    requestedUrl = url.AbsoluteUri;
                     photino.Load(url);
                 }
                 CreateNow();
@@ -483,6 +485,7 @@ namespace Galdezo.WebWindow
             {
                 Uri url = pendingUrl;
                 pendingUrl = null;
+                requestedUrl = url.AbsoluteUri;
                 photino.Load(url);
                 return;
             }
@@ -509,11 +512,40 @@ namespace Galdezo.WebWindow
         }
 
         /// <summary>
-        /// Whether the navigation handler takes a URL whose scheme the web view doesn't load itself.
+        /// Whether the view navigates to the URL NavigateToUrl asked for (once).
         /// </summary>
-        internal bool IsHandledElsewhere(string url)
+        internal bool IsOwnNavigation(string url)
         {
-            if (navigationHandler == null || !Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
+            if (url != requestedUrl)
+            {
+                return false;
+            }
+            requestedUrl = null;
+            return true;
+        }
+
+        internal bool RefreshRequested()
+        {
+            OnRefreshRequested?.Invoke(this, EventArgs.Empty);
+            return OnRefreshRequested != null;
+        }
+
+        /// <summary>
+        /// Whether a navigation goes elsewhere instead of into the view: a file the user dropped on the view
+        /// (userAction) to OnOpenFileRequested, a URL whose scheme the view doesn't load to the navigation handler.
+        /// </summary>
+        internal bool IsHandledElsewhere(string url, bool userAction)
+        {
+            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
+            {
+                return false;
+            }
+            if (userAction && uri.IsFile && OnOpenFileRequested != null)
+            {
+                OnOpenFileRequested(this, uri.LocalPath);
+                return true;
+            }
+            if (navigationHandler == null)
             {
                 return false;
             }

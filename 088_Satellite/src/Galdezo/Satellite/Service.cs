@@ -4,7 +4,7 @@ using Galdezo.Logger;
 using Galdezo.Satellite.BLL;
 using Galdezo.Satellite.Config;
 using Galdezo.WebServer;
-using Galdezo.WebServer.RequestSecurity;
+using static Galdezo.WebServer.RequestSecurity;
 using System;
 using System.Net;
 using System.ComponentModel;

@@ -11,7 +11,7 @@ namespace Galdezo.API.Server
 {
 	namespace V3
 	{
-		public enum DeviceCollectionType 
+		public enum IdentityCollectionType
 		{
 			// Unknown
 			Unknown, 

@@ -78,7 +78,9 @@ namespace Galdezo.Satellite.BLL
         {
           if (!plugins.ContainsKey(filename))
           {
-            plugins[filename] = new PluginAssembly(Assembly.LoadFile(filename), initialize);
+            // LoadFrom, not LoadFile: on .NET LoadFile gives each file its own load context, so a plugin that the
+            // program already references (Galdezo.Satellite.BLL) would stand twice, with two sets of statics.
+            plugins[filename] = new PluginAssembly(Assembly.LoadFrom(filename), initialize);
             LogManager.Write(LogLevel.Verbose, "Aktiviere Plugin von {0}", filename);
           }
         }
@@ -108,7 +110,7 @@ namespace Galdezo.Satellite.BLL
             {
               if (!plugins.ContainsKey(d))
               {
-                plugins[d] = new PluginAssembly(Assembly.LoadFile(d), register);
+                plugins[d] = new PluginAssembly(Assembly.LoadFrom(d), register);
                 LogManager.Write(LogLevel.Verbose, "Aktiviere Plugin von {0}", d);
               }
             }
