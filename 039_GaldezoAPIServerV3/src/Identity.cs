@@ -21,7 +21,7 @@ namespace Galdezo.API.Server.V3 {
 		protected Identity( string id ) : base( id ) { }
 
 		public IEnumerable<Package> GetEffectivePackages( Dictionary<string, object> parameters ) {
-			foreach ( var package in client.Function<List<EffectivePackage>>( path + "/package", parameters ) )
+			foreach ( var package in client.Get<List<EffectivePackage>>( client.ConstructPath( path + "/package", parameters ) ) )
 				yield return package.Package;
 		}
 	}

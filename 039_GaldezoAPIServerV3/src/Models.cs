@@ -263,7 +263,7 @@ namespace Galdezo.API.Server.V3
             }
 
             if (token != null)
-                headers[HttpRequestHeader.Authorization.ToString()] = token.Authorization;
+                headers[HttpRequestHeader.Authorization.ToString()] = token.TokenType + " " + token.AccessToken;
             else
                 headers.Remove(HttpRequestHeader.Authorization.ToString());
 

@@ -29,7 +29,7 @@ namespace Galdezo.Satellite.DAL
             #region Zone's
 
             ZoneTable = Connection.Get<Zone>("zone");
-            ZoneTable.RowVersion("version");
+            ZoneTable.RowVersion("ObjectVersion");
             ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "ID"));
             ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_name", true, JsonCollectionIndexType.Hash, "Name"));
             ZoneTable.EnsureIndex(JsonCollectionIndex.Create("idx_path", true, JsonCollectionIndexType.Hash, "Path"));
@@ -39,7 +39,7 @@ namespace Galdezo.Satellite.DAL
             #region Connector's
 
             ConnectorTable = Connection.Get<Connector>("connector");
-            ConnectorTable.RowVersion("version");
+            ConnectorTable.RowVersion("ObjectVersion");
             ConnectorTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "Parent",
                 "ID"));
 
@@ -48,7 +48,7 @@ namespace Galdezo.Satellite.DAL
             #region Content's
 
             ContentTable = Connection.Get<Content>("content");
-            ContentTable.RowVersion("version");
+            ContentTable.RowVersion("ObjectVersion");
             ContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "ID"));
             ContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_content", true, JsonCollectionIndexType.Hash, "Size",
                 "Hash"));
@@ -58,7 +58,7 @@ namespace Galdezo.Satellite.DAL
             #region ZoneContent's
 
             ZoneContentTable = Connection.Get<ZoneContent>("zonecontent");
-            ZoneContentTable.RowVersion("version");
+            ZoneContentTable.RowVersion("ObjectVersion");
             ZoneContentTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "Parent",
                 "ID"));
 
@@ -67,7 +67,7 @@ namespace Galdezo.Satellite.DAL
             #region Server's
 
             ServerTable = Connection.Get<Server>("server");
-            ServerTable.RowVersion("version");
+            ServerTable.RowVersion("ObjectVersion");
             ServerTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "Parent",
                 "ID"));
 
@@ -76,7 +76,7 @@ namespace Galdezo.Satellite.DAL
             #region Setting's
 
             SettingTable = Connection.Get<Setting>("setting");
-            SettingTable.RowVersion("version");
+            SettingTable.RowVersion("ObjectVersion");
             SettingTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "Parent",
                 "ID"));
 
@@ -85,7 +85,7 @@ namespace Galdezo.Satellite.DAL
             #region User's
 
             UserTable = Connection.Get<User>("user");
-            UserTable.RowVersion("version");
+            UserTable.RowVersion("ObjectVersion");
             UserTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "ID"));
             UserTable.EnsureIndex(JsonCollectionIndex.Create("idx_username", true, JsonCollectionIndexType.Hash,
                 "Username"));
@@ -95,7 +95,7 @@ namespace Galdezo.Satellite.DAL
             #region System's
 
             SystemTable = Connection.Get<System>("system");
-            SystemTable.RowVersion("version");
+            SystemTable.RowVersion("ObjectVersion");
             SystemTable.EnsureIndex(JsonCollectionIndex.Create("idx_id", true, JsonCollectionIndexType.Hash, "ID"));
 
             #endregion

@@ -14,7 +14,7 @@ using Galdezo.Logger;
 using Galdezo.Server.DAL;
 using Galdezo.Json.Rpc;
 using Galdezo.Rest;
-using Database = Galdezo.Server.DAL.Database;
+using Database = Galdezo.Server.BLL.Database;
 using Galdezo.Tmb;
 using Galdezo.WebServer;
 
@@ -77,7 +77,7 @@ namespace Galdezo.Server.BLL {
 		}
 		
 		internal static Stream Download(Guid id) {
-			return Galdezo.Server.DAL.Database.Storage.ReadFile(id);
+			return Galdezo.Server.BLL.Database.Storage.ReadFile(id);
 		}
 
 		public static Image ResizeImage(Image srcImage, int dstWidth, int dstHeight) {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Json;

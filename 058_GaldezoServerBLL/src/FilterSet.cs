@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Galdezo.Cache;
 using Galdezo.DAL;
 using Galdezo.Rest;
 using DFilterSet = Galdezo.Server.DAL.FilterSet;

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Galdezo.Server.DAL;
-using Database = Galdezo.Server.DAL.Database;
-using Tenant = Galdezo.Server.DAL.Tenant;
+using Database = Galdezo.Server.BLL.Database;
 using Galdezo.DAL;
 using Galdezo.Json.Rpc;
 using Galdezo.Rest;

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using CacheBehavior = Galdezo.Cache.CacheBehavior;
-using Database = Galdezo.Server.DAL.Database;
+using Database = Galdezo.Server.BLL.Database;
 
 namespace Galdezo.Server.BLL
 {

@@ -1,7 +1,6 @@
 using Galdezo.DAL;
 using Galdezo.Rest;
 using System;
-using BootstrapCache = Galdezo.DAL.BootstrapCache;
 using CacheBehavior = Galdezo.Cache.CacheBehavior;
 using MessageData = Galdezo.Server.DAL.Message;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Database = Galdezo.Server.DAL.Database;
+using Database = Galdezo.Server.BLL.Database;
 using Galdezo.DAL;
 using Galdezo.Common;
 using Galdezo.Rest;

@@ -13,7 +13,7 @@ using System.Xml.Serialization;
 using Galdezo.Cache;
 
 namespace Galdezo.Server.BLL {
-    public class Policies : Galdezo.Common.EntitySet<Guid, Policy> {
+    public class Policies : EntitySet<Guid, Policy> {
 
         internal static IDictionary<String, Pc[]> Privileges {
             get {

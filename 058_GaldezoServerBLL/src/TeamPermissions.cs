@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Galdezo.Cache;
 using Galdezo.Common;
+using Galdezo.DAL;
 using Galdezo.Rest;
 using Galdezo.Server.DAL;
 

@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL.Rpc.Contracts
 
 		string Connector_CreateAccessToken(Galdezo.Server.Connector.ConnectorContext context, Guid cacheInfoID, int secondsValid);
 
-		Content Content_Get(Guid contentInfoID);
+		Satellite.RPC.Content Content_Get(Guid contentInfoID);
 
 		IEnumerable<ContentSync> Content_Sync(ICollection<Guid> currentContents);
 		

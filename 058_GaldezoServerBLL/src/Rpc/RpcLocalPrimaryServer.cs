@@ -259,7 +259,7 @@ namespace Galdezo.Server.BLL.Rpc
 		/// <param name="id">The content ID.</param>
 		/// <returns>Returns the content.</returns>
 		[RpcMethod]
-		public Content Content_Get(Guid id)
+		public Satellite.RPC.Content Content_Get(Guid id)
 		{
 			var zone = this.Zone;
 
@@ -270,7 +270,7 @@ namespace Galdezo.Server.BLL.Rpc
 				return null;
 			}
 
-			return new Content
+			return new Satellite.RPC.Content
 			{
 				ID = item.ID,
 				Hash = item.Hash,

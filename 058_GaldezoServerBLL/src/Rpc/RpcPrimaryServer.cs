@@ -86,7 +86,7 @@ namespace Galdezo.Server.BLL.Rpc
 		/// </summary>
 		/// <param name="id">The identifier to receive.</param>
 		/// <returns>Returns a content object.</returns>
-		public Content Content_Get(Guid id)
+		public Satellite.RPC.Content Content_Get(Guid id)
 		{
 			return null;
 		}

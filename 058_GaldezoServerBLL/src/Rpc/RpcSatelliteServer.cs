@@ -72,7 +72,7 @@ namespace Galdezo.Server.BLL.Rpc
 			return null;
 		}
 
-		Content IRpcLocalService.Content_Get(Guid id)
+		Satellite.RPC.Content IRpcLocalService.Content_Get(Guid id)
 		{
 			return null;
 		}

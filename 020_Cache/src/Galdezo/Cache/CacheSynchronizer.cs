@@ -675,6 +675,15 @@ namespace Galdezo.Cache
             return _objectRef;
         }
 
+        /// <summary>
+        ///     Get the current value with the default behavior, and Refresh if necessary.
+        /// </summary>
+        public TValue Value()
+        {
+            var behavior = CacheBehavior.Default;
+            return Value(ref behavior);
+        }
+
         public async Task<(TValue value, CacheBehavior behavior)> ValueWithCacheBehaviorAsync(CacheBehavior behavior)
         {
             behavior = await InternalSynchronizeAsync(behavior).ConfigureAwait(false);

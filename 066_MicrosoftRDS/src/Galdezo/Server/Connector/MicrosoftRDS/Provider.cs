@@ -22,7 +22,7 @@ namespace Galdezo.Server.Connector.MicrosoftRDS
         // properties
         public override bool UseQuery => false;
 
-        public override FeatureFlags Features => FeatureFlags.Resource | FeatureFlags.Create | FeatureFlags.Package;
+        public override FeatureFlags Features => FeatureFlags.IsPull | FeatureFlags.NotifySync;
 
         // construct
         public Provider()
@@ -252,10 +252,10 @@ namespace Galdezo.Server.Connector.MicrosoftRDS
                                 Identity = new Identity()
                                 {
                                     ID = securityIdentifier["SID"].ToString(),
-                                    Type = IdentityType.None
+                                    Type = IdentityType.Unknown
                                 },
                                 Approver = false,
-                                Publish = PackageEntitlementPublish.Execute
+                                Publish = PackageEntitlementPublish.Workspace
                             });
                         }
                     }
@@ -266,10 +266,10 @@ namespace Galdezo.Server.Connector.MicrosoftRDS
                             Identity = new Identity()
                             {
                                 ID = "AUTHENTICATED USERS",
-                                Type = IdentityType.Everyone
+                                Type = IdentityType.Group
                             },
                             Approver = false,
-                            Publish = PackageEntitlementPublish.Execute
+                            Publish = PackageEntitlementPublish.Workspace
                         });
                     }
                 }
@@ -295,16 +295,16 @@ namespace Galdezo.Server.Connector.MicrosoftRDS
                 var applicationIdAS = new ActionSet("resource.install")
                 {
                     // always execute the automation
-                    Frequency = ActionSetFrequency.EveryTime,
+                    Frequency = ActionSetFrequency.Always,
 
                     /// always enabled
                     Enabled = true,
 
                     // always first
-                    Process = ActionSetProcess.First | ActionSetProcess.Await,
+                    Process = ActionSetProcess.Sequential,
 
                     // overwrite existing settings
-                    Type = ActionSetType.Both
+                    Type = ActionSetType.Install
                 };
 
                 // add to automation
@@ -315,7 +315,7 @@ namespace Galdezo.Server.Connector.MicrosoftRDS
                 {
                     Enabled = true,
                     IgnoreError = false,
-                    Context = ActionContext.End,
+                    Context = ActionContext.Device,
                     Settings = {
                         {  "condition", "install" },
                         { "resource", m_config.installDependencyId.Value }
@@ -339,15 +339,15 @@ namespace Galdezo.Server.Connector.MicrosoftRDS
             var installationAS = new ActionSet("install")
             {
                 // always execute the automation
-                Frequency = ActionSetFrequency.EveryTime,
+                Frequency = ActionSetFrequency.Always,
 
                 /// always enabled
                 Enabled = true,
 
-                Process = ActionSetProcess.None,
+                Process = ActionSetProcess.Sequential,
 
                 // use when disabled
-                Type = ActionSetType.Disabled
+                Type = ActionSetType.Launch
             };
 
             // add to automation
@@ -362,7 +362,7 @@ namespace Galdezo.Server.Connector.MicrosoftRDS
                 {
                     Enabled = true,
                     IgnoreError = false,
-                    Context = ActionContext.Launch,
+                    Context = ActionContext.User,
                     Settings = {
                         { "hostname", m_config.hostname },
                         { "port", 3389 },
@@ -379,7 +379,7 @@ namespace Galdezo.Server.Connector.MicrosoftRDS
                 {
                     Enabled = true,
                     IgnoreError = false,
-                    Context = ActionContext.Launch,
+                    Context = ActionContext.User,
                     Settings = {
                         { "file", "file.rdp" },
                     }
