@@ -11,6 +11,7 @@ using PackageSnapshot = Galdezo.Agent.BLL.PackageSnapshot;
 using PackageState = Galdezo.Agent.DAL.PackageState;
 using PackageStateActionSet = Galdezo.Agent.DAL.PackageStateActionSet;
 using PackageStates = Galdezo.Agent.DAL.PackageStates;
+using Package = Galdezo.Agent.BLL.Package;
 
 /// <summary>
 /// Package state interface.

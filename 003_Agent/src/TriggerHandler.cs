@@ -1,6 +1,7 @@
 using Galdezo.Agent.BLL;
 using Galdezo.Agent.Shared;
 using Trigger = Galdezo.Agent.DAL.Trigger;
+using EntityRef = Galdezo.Agent.BLL.EntityRef;
 
 internal abstract class TriggerHandler(Trigger trigger)
 {

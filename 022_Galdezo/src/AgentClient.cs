@@ -13,7 +13,6 @@ using Galdezo.Agent.Shared;
 using Galdezo.Json.Rpc;
 using Galdezo.Json.Rpc.Clients;
 using Galdezo.Logger;
-using Galdezo.Shell;
 using Galdezo.UserHost.Properties;
 
 internal sealed class AgentClient : IAgent

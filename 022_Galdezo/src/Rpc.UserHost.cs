@@ -6,7 +6,7 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Png;
 using Galdezo.Agent.Config;
 using Galdezo.Agent.Shared;
-using Galdezo.Agent.Shared.Win.Interop.Msi;
+using static Galdezo.Agent.Shared.Win.Interop.Msi;
 using Galdezo.Json.Rpc;
 using Galdezo.Logger;
 using Galdezo.UserHost;

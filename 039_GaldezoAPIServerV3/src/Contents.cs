@@ -1,4 +1,5 @@
 using System;
+using System.IO.Compression;
 using Galdezo.Rest;
 
 namespace Galdezo.API.Server.V3

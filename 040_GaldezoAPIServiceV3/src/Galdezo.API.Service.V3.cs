@@ -1,6 +1,5 @@
 using Galdezo.OAuth2;
 using Galdezo.Rest;
-using Galdezo.Rest.Client;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -240,7 +239,7 @@ namespace Galdezo.API.Service.V3 {
                 }
             }
 
-            this.headers[Headers.Authorization] = token?.Authorization;
+            this.headers[HttpRequestHeader.Authorization.ToString()] = token == null ? null : token.TokenType + " " + token.AccessToken;
             this.expires = token?.Expires ?? DateTime.UtcNow;
         }
     }
@@ -458,7 +457,7 @@ namespace Galdezo.API.Service.V3 {
         /// Gets the context of the filter
         /// </summary>
         [RestProperty]
-        public FilterContext Context { get; protected set; } = FilterContext.Unknown;
+        public FilterContext Context { get; protected set; } = FilterContext.Device;
 
         // [rest:property]
         /// <summary>

@@ -36,6 +36,13 @@ namespace Galdezo.Server.BLL {
       return Parent.Find<Zone>( ).Devices.InternalSelect( context, DAL.DeviceCollectionMembers.List( owner, behavior ), behavior, access );
     }
 
+    public override Device Get( EnvironmentContext context, Guid id, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Read ) {
+      foreach( var device in List( context, behavior, access ) )
+        if( device.ID.Equals( id ) )
+          return device;
+      return null;
+    }
+
     public override void Remove( EnvironmentContext context, Device entity ) {
 
       if( !Authorized( context, "remove" ) )

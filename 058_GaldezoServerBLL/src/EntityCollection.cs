@@ -118,6 +118,22 @@ namespace Galdezo.Server.BLL {
             return result;
         }
 
+        /// <summary>
+        /// Adds an entity to this collection.
+        /// </summary>
+        /// <exception cref="NotImplementedException">if this collection does not allow modifications</exception>
+        public virtual void Add(EnvironmentContext context, TEntity entity) {
+            throw new NotImplementedException();
+        }
+
+        /// <summary>
+        /// Removes an entity from this collection.
+        /// </summary>
+        /// <exception cref="NotImplementedException">if this collection does not allow modifications</exception>
+        public virtual void Remove(EnvironmentContext context, TEntity entity) {
+            throw new NotImplementedException();
+        }
+
         /// <see cref="IEntityCollection.Add(IEntity)"/>
         public void Add(TEntity entity) {
             Add(EnvironmentContext.Current, entity);

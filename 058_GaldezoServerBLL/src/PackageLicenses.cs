@@ -28,6 +28,11 @@ namespace Galdezo.Server.BLL {
 
     public override IEnumerable<License> List(EnvironmentContext context,Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default,Galdezo.Cache.CacheAccess access = default(Galdezo.Cache.CacheAccess)) { return Parent.Find<Zone>().Licenses.Authorized(context,DAL.LicensePackages.ListLicenses(package,behavior),behavior,access); }
 
+    public override License Get(EnvironmentContext context,Guid id,Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default,Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Read) {
+      foreach (var license in List(context,behavior,access)) if (license.ID.Equals(id)) return license;
+      return null;
+    }
+
     public override void Remove(EnvironmentContext context,License entity) {
       if (!Authorized(context,"unlink")) throw new RestAccessDeniedException();
       DAL.LicensePackages.Remove(new DAL.LicensePackage { Parent = entity.ID,Package = package });

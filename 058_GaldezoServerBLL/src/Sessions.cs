@@ -69,6 +69,14 @@ namespace Galdezo.Server.BLL
 
 
 
+		/// <summary>
+		/// Sessions are looked up by their id only; the data layer keeps no list of them.
+		/// </summary>
+		public override System.Collections.Generic.IEnumerable<Session> List(EnvironmentContext context, CacheBehavior behavior, CacheAccess access)
+		{
+			throw new NotImplementedException();
+		}
+
 		internal static Session GetAny(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
 		{
 			return sessionCache.Get(DAL.Sessions.Get(id, behavior, access));

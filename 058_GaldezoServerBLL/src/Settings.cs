@@ -874,7 +874,7 @@ namespace Galdezo.Server.BLL
         /// </summary>
         /// <param name="id">The ID of the setting to find</param>
         /// <returns>Returns the settings default configuration</returns>
-        internal static SettingDefaultsType getDefaults(string id)
+        internal static SettingDefaultsType GetDefinition(string id)
         {
             SettingDefaultsType result;
 

@@ -104,6 +104,14 @@ namespace Galdezo.Server.BLL
         }
 
 		/// <summary>
+		/// Lists the workspaces of the zone that the context may read.
+		/// </summary>
+		public override System.Collections.Generic.IEnumerable<Workspace> List(EnvironmentContext context, CacheBehavior behavior, CacheAccess access)
+		{
+			return Authorized(context, Galdezo.ProfileAction.Read, Cache.List(DAL.Workspaces.List(this.parentGuid, behavior, access)));
+		}
+
+		/// <summary>
 		/// Cleans all workspaces.
 		/// </summary>
 		public static void Clean(int days)

@@ -19,7 +19,7 @@ namespace Galdezo.Server.PowerShell.Commands
         [ValidateNotNullOrEmpty]
         public string Name { get; set; }
         [Parameter]
-        public PackageEntitlementStage Publish { get; set; } = PackageEntitlementStage.All;
+        public PackageEntitlementStage Publish { get; set; } = PackageEntitlementStage.Development;
         protected override void ProcessRecord(GaldezoContext context)
         {
             if (ShouldProcess(!string.IsNullOrWhiteSpace(Snapshot.Name)? Snapshot.Name : Snapshot.Type.ToString()))

@@ -43,7 +43,7 @@ namespace Galdezo.Server.PowerShell.Commands
             {
                 foreach (var r in Reference)
                 {
-                if (r.Type == EntityType.AccessPolicy)
+                if (r.Type == EntityType.Policy)
                 {
                         entIds.Add(r.ID);
                 }

@@ -69,7 +69,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     this.filter.Add(id);
             if (IdentityRef != null)
                 foreach (Types.IdentityRef identityRef in IdentityRef)
-                    if (identityRef.Type == API.Server.V3.IdentityType.Policy && identityRef.ID.StartsWith("guid:", StringComparison.OrdinalIgnoreCase) && Guid.TryParse(identityRef.ID.Substring(6), out Guid partnerid))
+                    if (identityRef.Type == API.Server.V3.IdentityType.Device && identityRef.ID.StartsWith("guid:", StringComparison.OrdinalIgnoreCase) && Guid.TryParse(identityRef.ID.Substring(6), out Guid partnerid))
                         this.filter.Add(partnerid);
             if (SourceRef != null)
                 foreach (Types.EntityRef sourceRef in SourceRef)

@@ -66,7 +66,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     filter.Add(id);
             if (EntityRef != null)
                 foreach (Types.EntityRef entityRef in EntityRef)
-                    if (entityRef.Type == Galdezo.API.Server.V3.EntityType.ConditionSet)
+                    if (entityRef.Type == Galdezo.API.Server.V3.EntityType.FilterCollection)
                         filter.Add(entityRef.ID);
         }
 

@@ -72,7 +72,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 EntityFilter = Entity.NewEntity(EntityFilter.GetFilter(Snapshot ?? (Entity)ActionSet ?? (Entity)Action ?? (Entity)Deployment ?? DeploymentAction)) as EntityFilter;
             }
 
-            var filterset = EntityFilter?.GetEntityFilter().FilterSets;
+            var filterset = EntityFilter?.GetEntityFilter();
 
             if (filterset != null)
             {

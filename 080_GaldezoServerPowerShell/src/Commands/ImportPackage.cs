@@ -32,7 +32,7 @@ namespace Galdezo.Server.PowerShell.Commands
         /// Specifies the publish stage for the package.
         /// </summary>
         [Parameter]
-        public API.Server.V3.PackageEntitlementStage Publish { get; set; } = API.Server.V3.PackageEntitlementStage.All;
+        public API.Server.V3.PackageEntitlementStage Publish { get; set; } = API.Server.V3.PackageEntitlementStage.Development;
 
         /// <summary>
         /// Specifies the type of package to create if no package definition is included in the zeroconnect package.

@@ -11,9 +11,9 @@ namespace Galdezo.Server.PowerShell.Commands
         private readonly API.Server.V3.ActionSet actionSet = new API.Server.V3.ActionSet()
         {
             Enabled = true,
-            Type = ActionSetType.Custom,
-            Frequency = ActionSetFrequency.Once,
-            Process = ActionSetProcess.Send
+            Type = ActionSetType.Distribute,
+            Frequency = ActionSetFrequency.OncePerDevice,
+            Process = ActionSetProcess.Sequential
         };
 
         private bool frequencyAssigned;
@@ -93,7 +93,7 @@ namespace Galdezo.Server.PowerShell.Commands
                 {
                     if (actionSet.Type == ActionSetType.Launch || actionSet.Type == ActionSetType.Install)
                     {
-                        actionSet.Frequency = ActionSetFrequency.Maintain;
+                        actionSet.Frequency = ActionSetFrequency.Always;
                     }
                 }
 

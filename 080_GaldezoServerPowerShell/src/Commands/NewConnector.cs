@@ -12,7 +12,7 @@ namespace Galdezo.Server.PowerShell.Commands
     [OutputType(new[] {"Connector"})]
     public class NewConnector : BaseCmdlet
     {
-        private readonly global::Galdezo.API.Server.V3.Connector connector = new global::Galdezo.API.Server.V3.Connector(){ Enabled = true, Settings = new Dictionary<string,object>(),PackageType = ConnectorPackageType.NeverDelete };
+        private readonly global::Galdezo.API.Server.V3.Connector connector = new global::Galdezo.API.Server.V3.Connector(){ Enabled = true, Settings = new Dictionary<string,object>(),PackageType = ConnectorPackageType.Unmanaged };
 
         #region PowerShell Properties
         [Parameter(Position = 0, Mandatory = true)]

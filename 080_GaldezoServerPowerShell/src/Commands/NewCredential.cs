@@ -42,7 +42,7 @@ namespace Galdezo.Server.PowerShell.Commands
                     cred = new CredentialTemplate
                     {
                         Name = Name,
-                        Verify = Verify ? CredentialVerify.Authentication : CredentialVerify.None,
+                        Verify = Verify ? CredentialVerify.IdentitySource : CredentialVerify.Disabled,
                         Description = Description,
                         Username = UserName
                     };

@@ -13,7 +13,7 @@ namespace Galdezo.Server.PowerShell.Commands
     public class NewDeploymentAction : BaseCmdlet
     {
         private readonly global::Galdezo.API.Server.V3.DeploymentAction action = new global::Galdezo.API.Server.V3.DeploymentAction()
-            { Enabled = true, Type = DeploymentActionType.Install };
+            { Enabled = true, Type = DeploymentActionType.Package };
 
         #region PowerShell Properties
         private Galdezo.Server.PowerShell.Types.Deployment deployment;

@@ -47,14 +47,14 @@ namespace Galdezo.Server.PowerShell.Commands
 
         [Parameter(ParameterSetName = "LDAP", Mandatory = false)]
         [Alias("IdAttribute")]
-        public IdentitySourceLdapIDProperty IdFormat { get; set; } = IdentitySourceLdapIDProperty.ObjectGUID;
+        public IdentitySourceLdapIDProperty IdFormat { get; set; } = IdentitySourceLdapIDProperty.ID;
 
         [Parameter(ParameterSetName = "LDAP", Mandatory = false)]
-        public IdentitySourceLdapUserPhoto LDAPPhotos { get; set; } = IdentitySourceLdapUserPhoto.None;
+        public IdentitySourceLdapUserPhoto LDAPPhotos { get; set; } = IdentitySourceLdapUserPhoto.Disabled;
 
         [Parameter(ParameterSetName = "LDAP", Mandatory = false)]
         [Alias("LDAPModifications")]
-        public IdentitySourceLdapWriteMode LDAPWriteMode { get; set; } = IdentitySourceLdapWriteMode.None;
+        public IdentitySourceLdapWriteMode LDAPWriteMode { get; set; } = IdentitySourceLdapWriteMode.Disabled;
 
         [Parameter(ParameterSetName = "LDAP", Mandatory = false)]
         public IdentitySourceLdapSchemaType Schema { get; set; } = IdentitySourceLdapSchemaType.ActiveDirectory;
@@ -113,12 +113,12 @@ namespace Galdezo.Server.PowerShell.Commands
 
         [Parameter(ParameterSetName = "AzureAD", Mandatory = false)]
         [ValidateNotNullOrEmpty()]
-        public IdentitySourceAzureADUserPhoto AzurePhotos { get; set; } = IdentitySourceAzureADUserPhoto.None;
+        public IdentitySourceAzureADUserPhoto AzurePhotos { get; set; } = IdentitySourceAzureADUserPhoto.Disabled;
 
         [Parameter(ParameterSetName = "AzureAD", Mandatory = false)]
         [Alias("AzureModifications")]
         [ValidateNotNullOrEmpty()]
-        public IdentitySourceAzureADWriteMode AzureWriteMode { get; set; } = IdentitySourceAzureADWriteMode.None;
+        public IdentitySourceAzureADWriteMode AzureWriteMode { get; set; } = IdentitySourceAzureADWriteMode.Disabled;
 
         [Parameter(ParameterSetName = "AzureAD", Mandatory = false)]
         [Alias("ApplicationIdAsResource")]

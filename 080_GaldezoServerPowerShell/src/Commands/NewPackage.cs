@@ -123,7 +123,7 @@ namespace Galdezo.Server.PowerShell.Commands
 				var pack = context.Root.Packages.Create(package);
 
 				if (WithSnapshot)
-					pack.Snapshots.Create(new PackageSnapshot(PackageSnapshotType.V));
+					pack.Snapshots.Create(new PackageSnapshot(PackageSnapshotType.Development));
 
 				WriteObject(pack);
 			}

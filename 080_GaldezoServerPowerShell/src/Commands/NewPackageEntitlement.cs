@@ -15,8 +15,8 @@ namespace Galdezo.Server.PowerShell.Commands
     {
         private readonly PackageEntitlement internalObject = new PackageEntitlement
         {
-            Stage = PackageEntitlementStage.Stage,
-            Publish = PackageEntitlementPublish.Publish
+            Stage = PackageEntitlementStage.Production,
+            Publish = PackageEntitlementPublish.Workspace
         };
         
         [Parameter(Position = 0, ValueFromPipeline = true, Mandatory = true), ValidateNotNull]

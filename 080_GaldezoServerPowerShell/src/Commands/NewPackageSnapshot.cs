@@ -9,7 +9,7 @@ namespace Galdezo.Server.PowerShell.Commands
     [Cmdlet(VerbsCommon.New, "GaldezoPackageSnapshot", SupportsShouldProcess = true), OutputType("PackageSnapshot")]
     public class NewPackageSnapshot : BaseCmdlet
     {
-        private readonly PackageSnapshot internalObject = new PackageSnapshot(PackageSnapshotType.Package);
+        private readonly PackageSnapshot internalObject = new PackageSnapshot(PackageSnapshotType.Development);
         
         [Parameter(Position = 0, ValueFromPipeline = true, Mandatory = true), ValidateNotNull]
         public Package Package { get; set; }

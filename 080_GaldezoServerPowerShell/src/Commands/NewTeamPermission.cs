@@ -12,7 +12,7 @@ namespace Galdezo.Server.PowerShell.Commands
     {
         private readonly TeamPermission internalObject = new TeamPermission
         {
-            Privilege = TeamPrivilege.Installer
+            Privilege = TeamPrivilege.User
         };
         
         [Parameter(Position = 0, ValueFromPipeline = true, Mandatory = true), ValidateNotNull]

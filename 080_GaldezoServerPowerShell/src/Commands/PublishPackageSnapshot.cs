@@ -13,7 +13,7 @@ namespace Galdezo.Server.PowerShell.Commands
         public PackageSnapshot[] Snapshot { get; set; }
 
         [Parameter(Position = 1)]
-        public PackageEntitlementStage Stage { get; set; } = PackageEntitlementStage.Stage;
+        public PackageEntitlementStage Stage { get; set; } = PackageEntitlementStage.Production;
 
         [Parameter]
         public string Name { get; set; }

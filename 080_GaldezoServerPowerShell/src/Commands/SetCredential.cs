@@ -86,7 +86,7 @@ namespace Galdezo.Server.PowerShell.Commands
 							Name = this._name,
 							Description = this._description,
 							Username = this._userName,
-							Verify = this._verify ? CredentialVerify.Enabled : CredentialVerify.Disabled
+							Verify = this._verify ? CredentialVerify.IdentitySource : CredentialVerify.Disabled
 						};
 					}
 

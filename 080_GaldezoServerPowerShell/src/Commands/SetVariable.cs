@@ -76,7 +76,7 @@ namespace Galdezo.Server.PowerShell.Commands
 							Sensitive = Sensitive,
 						};
 
-						WriteObject(source.Patch(patch, new HashSet<string> {nameof(API.Server.V3.Variable.Value), nameof(API.Server.V3.Variable.Sensitive)}));
+						WriteObject(source.Patch(patch, new HashSet<string> {nameof(API.Server.V3.VariableStatic.Value), nameof(API.Server.V3.Variable.Sensitive)}));
 					}
 				}
 			}

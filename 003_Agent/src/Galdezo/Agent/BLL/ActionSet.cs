@@ -3,6 +3,7 @@ using Galdezo.Agent.Shared;
 using Galdezo.Common;
 using Galdezo.Logger;
 using System.Collections.Generic;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL
 {

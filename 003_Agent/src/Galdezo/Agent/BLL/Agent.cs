@@ -55,9 +55,9 @@ namespace Galdezo.Agent.BLL
     public sealed class Attribute : Shared.Attribute
     {
         private readonly DAL.Attribute attribute;
-        private readonly EntityRef link;
+        private readonly Shared.EntityRef link;
         public override string ID => attribute.ID;
-        public override EntityRef Link => link;
+        public override Shared.EntityRef Link => link;
         public override Dictionary<string, object> Settings => attribute.Settings;
         internal Attribute(DAL.Attribute attribute)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Galdezo.Agent.Cnst;
 using Galdezo.Cache;
 using Galdezo.Rest;
 

@@ -1,12 +1,11 @@
 using System.Collections.Generic;
 using Galdezo.Agent.DAL;
 using Galdezo.Agent.Shared;
-using Galdezo.Agent.Shared.Filters;
-using Galdezo.Agent.Shared.Roks;
 using Galdezo.API.ServerAgent.V1;
 using Galdezo.Tmb;
 
 using API = Galdezo.API;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL;
 

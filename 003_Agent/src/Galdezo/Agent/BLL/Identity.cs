@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 
 using Galdezo.Agent.DAL;
 using Galdezo.Agent.Shared;
-using Galdezo.Agent.Shared.Roks;
 using Galdezo.Rest;
 
 namespace Galdezo.Agent.BLL;

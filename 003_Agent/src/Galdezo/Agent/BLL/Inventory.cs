@@ -3,7 +3,7 @@ using System.Runtime.Versioning;
 using System.Text.RegularExpressions;
 
 using Galdezo.API.ServerAgent.V1;
-using Galdezo.API.ServerAgent.V1.Inventory;
+using static Galdezo.API.ServerAgent.V1.Inventory;
 using Galdezo.Cache;
 
 using Microsoft.Win32;

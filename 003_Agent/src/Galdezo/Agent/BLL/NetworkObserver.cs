@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
-using Galdezo.API.ServerAgent.V1.Inventory;
+using static Galdezo.API.ServerAgent.V1.Inventory;
 using Galdezo.Agent.Shared;
 using Galdezo.Cache;
 using Galdezo.Common;

@@ -1,3 +1,4 @@
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 namespace Galdezo.Agent.BLL;
 
 using System.Collections.Generic;

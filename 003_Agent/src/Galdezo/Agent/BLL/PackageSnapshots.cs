@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Galdezo.Agent.Shared;
 using Galdezo.API.ServerAgent.V1;
 using PackageSnapshotDAL = Galdezo.Agent.DAL.PackageSnapshot;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL
 {

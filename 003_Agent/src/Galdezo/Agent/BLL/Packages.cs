@@ -9,6 +9,7 @@ using Galdezo.Cache;
 using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Json.Db;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL
 {

@@ -4,16 +4,14 @@ using System.IO;
 using System.Threading;
 using Galdezo.Agent.Config;
 using Galdezo.Agent.DAL;
-using Galdezo.Agent.LogCollector;
 using Galdezo.Cache;
 using Galdezo.DAL;
 using Galdezo.Logger;
 using Galdezo.OAuth2;
 using Galdezo.Rest;
-using Galdezo.Rest.Service;
 using Galdezo.WebServer;
 using Microsoft.Win32;
-using Entity = Galdezo.DAL.Entity;
+using Entity = Galdezo.Agent.BLL.Entity;
 
 namespace Galdezo.Agent.BLL;
 

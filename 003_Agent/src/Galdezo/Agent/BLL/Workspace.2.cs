@@ -4,6 +4,7 @@ using Galdezo.API.ServerAgent.V1;
 using Galdezo.Cache;
 using Galdezo.Rest;
 using Content = Galdezo.Agent.BLL.Content;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL;
 

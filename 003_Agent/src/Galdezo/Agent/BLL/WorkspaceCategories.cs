@@ -5,6 +5,7 @@ using Galdezo.Cache;
 using Galdezo.Rest;
 using System;
 using System.Collections.Generic;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL
 {

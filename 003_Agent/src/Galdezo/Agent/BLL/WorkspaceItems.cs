@@ -7,6 +7,7 @@ using Galdezo.Agent.Shared;
 using Galdezo.Common;
 using Galdezo.Rest;
 using WorkspaceItem = Galdezo.Agent.BLL.WorkspaceItem;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL
 {

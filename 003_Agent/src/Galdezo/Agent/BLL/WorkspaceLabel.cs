@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Galdezo.Agent.DAL;
 using Galdezo.Agent.Shared;
 using Galdezo.Rest;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL
 {

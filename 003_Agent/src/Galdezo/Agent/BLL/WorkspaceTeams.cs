@@ -2,6 +2,7 @@ using Galdezo.Agent.DAL;
 using Galdezo.Agent.Shared;
 using Galdezo.Cache;
 using Galdezo.Rest;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL;
 

@@ -4,6 +4,7 @@ using Galdezo.Cache;
 using Galdezo.DAL;
 using Galdezo.Rest;
 using System.Collections.Concurrent;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL;
 

@@ -12,6 +12,7 @@ using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Logger;
 using Galdezo.Rest;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL
 {

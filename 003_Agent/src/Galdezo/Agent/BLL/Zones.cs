@@ -7,8 +7,6 @@ namespace Galdezo.Agent.BLL
   using Galdezo.Cache;
   using Galdezo.Rest;
   using Database = Galdezo.Agent.BLL.Database;
-  using Device = Galdezo.Agent.BLL.Device;
-  using Zone = Galdezo.Agent.BLL.Zone;
 
   /// <summary>
   /// Zone instance manager.

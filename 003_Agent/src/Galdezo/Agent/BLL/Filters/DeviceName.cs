@@ -1,4 +1,3 @@
-using Galdezo.Agent.BLL.Filters.Shared;
 using Galdezo.Agent.Shared;
 
 namespace Galdezo.Agent.BLL.Filters

@@ -1,4 +1,3 @@
-using Galdezo.Agent.BLL.Filters.Shared;
 using Galdezo.Agent.Shared;
 using Galdezo.Cache;
 using Galdezo.Json;

@@ -6,6 +6,7 @@ using Galdezo.Agent.Shared;
 using Galdezo.API.ServerAgent.V1;
 using Galdezo.Json;
 using Galdezo.Logger;
+using VariableSet = Galdezo.Agent.Shared.VariableSet;
 
 namespace Galdezo.Agent.BLL.TaskHandlers
 {

@@ -11,12 +11,16 @@ using System.Threading.Tasks;
 using Galdezo.Json;
 using Galdezo.API.SetupStore.V2;
 using FaultException = Galdezo.API.SetupStore.V2.FaultException;
+using Types = Galdezo.API.SetupStore.V2.Types;
+using EntityAttributeType = Galdezo.API.SetupStore.V2.Types.EntityAttributeType;
 using Galdezo.Cache;
 using Galdezo.Logger;
 using Galdezo.WebServer;
 
 namespace Galdezo.Server.Connector.VelsaNia
 {
+	using Package = Galdezo.API.SetupStore.V2.Package;
+
 	public class Provider : ConnectorPull<Provider.Config>
 	{
 		[JsonObject(MemberSerialization.OptIn)]
@@ -87,7 +91,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 				"greater"
 			},
 			{
-				QueryFilterOperator.GreaterEqual,
+				QueryFilterOperator.GreaterThanOrEqual,
 				"greater-eq"
 			},
 			{
@@ -95,7 +99,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 				"less"
 			},
 			{
-				QueryFilterOperator.LessEqual,
+				QueryFilterOperator.LessThanOrEqual,
 				"less-eq"
 			},
 			{
@@ -120,7 +124,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 
 		public override bool UseQuery => true;
 
-		public override FeatureFlags Features => FeatureFlags.Filters;
+		public override FeatureFlags Features => FeatureFlags.IsPull | FeatureFlags.NotifySync;
 
 		internal Uri StoreUri => storeUri;
 
@@ -353,7 +357,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 
 		private void ProcessFilters(Filters collection, Types.Filters filters)
 		{
-			collection.Operator = filters != null && filters.@operator != Types.FilterSetOperator.Sum ? FilterSetOperator.Intersection : FilterSetOperator.Sum;
+			collection.Operator = filters != null && filters.@operator != Types.FilterSetOperator.Sum ? FilterSetOperator.And : FilterSetOperator.Or;
 			if (filters?.filterSets != null)
 			{
 				foreach (var fs in filters.filterSets)
@@ -411,16 +415,16 @@ namespace Galdezo.Server.Connector.VelsaNia
 					t2 = ActionSetType.Install;
 					break;
 				case Types.ActionSetType.CustomReinstall:
-					t2 = ActionSetType.CustomReinstall;
+					t2 = ActionSetType.Repair;
 					break;
 				case Types.ActionSetType.CustomUpdate:
-					t2 = ActionSetType.CustomUpdate;
+					t2 = ActionSetType.Install;
 					break;
 				case Types.ActionSetType.UpdateOnly:
-					t2 = ActionSetType.UpdateOnly;
+					t2 = ActionSetType.Install;
 					break;
 				case Types.ActionSetType.Custom:
-					t2 = ActionSetType.Custom;
+					t2 = ActionSetType.ConfigurationMoment;
 					break;
 				default:
 					return null;
@@ -437,7 +441,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 				Type = type,
 				Name = actionSet.name,
 				Collection = actionSet.collection,
-				Process = (actionSet.ignoreError ? ActionSetProcess.IgnoreError : ActionSetProcess.Normal) | (actionSet.singleAction ? ActionSetProcess.SingleAction : ActionSetProcess.Normal),
+				Process = (actionSet.ignoreError ? ActionSetProcess.SequentialIgnoreError : ActionSetProcess.Sequential) | (actionSet.singleAction ? ActionSetProcess.StopAtFirstEffectiveAction : ActionSetProcess.Sequential),
 			};
 
 			ProcessFilters(item.Filters, actionSet.filters);
@@ -465,7 +469,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 				foreach (var v in package.variables.variables)
 				{
 					item.Variables.Add(v.Key, v.Value);
-					item.Variables2.Add(v.Key, new Galdezo.Server.Connector.Variable(v.Key, VariableType.String)
+					item.Variables2.Add(v.Key, new Galdezo.Server.Connector.Variable(v.Key, VariableType.Static)
 					{
 						Sensitive = false,
 						Value = v.Value
@@ -535,7 +539,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 				Type = details.type
 			};
 
-			result.State = details.enabled ? ResourceState.Current : ResourceState.Disabled;
+			result.State = details.enabled ? ResourceState.Enabled : ResourceState.Disabled;
 			result.Version = new ResourceVersion(details.version.ToString())
 			{
 				Created = details.released,
@@ -643,7 +647,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 			{
 				return null;
 			}
-			var os = new OptionSet();
+			var os = new OptionSet(0);
 			foreach (var o in response.settings)
 			{
 				if (Enum.TryParse(o.type, true, out OptionType type))
@@ -744,7 +748,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 			{
 				f = new List.Filters
 				{
-					logic = filters.Logic == QueryFilterLogic.Set ? "set" : "aggregate"
+					logic = filters.Logic == QueryFilterLogic.And ? "set" : "aggregate"
 				};
 				foreach (var filter in filters.Filters)
 				{
@@ -786,7 +790,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 			return new ResultSet(response.count, ProcessResourceList(context, response.entries));
 		}
 
-		public override IEnumerable<ResourceSync> Updates(ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.Updates)
+		public override IEnumerable<ResourceSync> Updates(ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.Updated)
 		{
 			var req = new Package.UpdatesRequest
 			{
@@ -836,7 +840,7 @@ namespace Galdezo.Server.Connector.VelsaNia
 				{
 					continue;
 				}
-				yield return new ResourceSync(ss.ID, ResourceSyncType.Update, o);
+				yield return new ResourceSync(ss.ID, ResourceSyncType.Updated, o);
 			}
 		}
 

@@ -5,7 +5,6 @@ using Galdezo.Jwt;
 using Galdezo.Json;
 using Galdezo.Logger;
 using Galdezo.OAuth2;
-using Galdezo.Rest.Service;
 using Galdezo.WebServer;
 using System;
 using System.Collections.Generic;
