@@ -302,7 +302,7 @@ internal sealed class AgentClient : IAgent
         }
     }
 
-    public bool Refresh(ZoneRefreshType type = ZoneRefreshType.Override, TriggerEvent triggerEvent = TriggerEvent.Logon, bool force = false)
+    public bool Refresh(ZoneRefreshType type = ZoneRefreshType.FullRefresh, TriggerEvent triggerEvent = TriggerEvent.GaldezoLogon, bool force = false)
     {
         try
         {

@@ -5,6 +5,8 @@ using Galdezo.Ini;
 using Galdezo.Json;
 using Galdezo.Logger;
 using Galdezo.UserHost;
+using Galdezo.UserHost.Properties;
+using Action = System.Action;
 using Galdezo.WebWindow;
 using System.Diagnostics;
 using System.Drawing;
@@ -22,7 +24,7 @@ internal sealed class LauncherWindow
   {
     get
     {
-      if (LauncherWindow.visible && Configuration.Zone.Launcher.Enabled && !(Configuration.Agent.Zone == (Uri) null) && (AgentProgram.CurrentMode == OperatingMode.Kiosk || AgentProgram.CurrentMode == OperatingMode.Secure))
+      if (LauncherWindow.visible && Configuration.Zone.Launcher.Enabled && !(Configuration.Agent.Zone == (Uri) null) && (AgentProgram.CurrentMode == OperatingMode.Normal || AgentProgram.CurrentMode == OperatingMode.Background))
         return !Configuration.Agent.Deployment.Enabled;
       return false;
     }
@@ -60,7 +62,7 @@ internal sealed class LauncherWindow
     else
       LauncherWindow.webWindow.SetLocationCenter();
     LauncherWindow.webWindow.OnRefreshRequested += (EventHandler) ((sender, e) => Task.Run((Action) (() => LauncherWindow.RefreshZoneState())));
-    LauncherWindow.webWindow.OnOpenURLRequested += (EventHandler<string>) ((sender, url) => Browsers.OpenURL((EnvironmentContext) null, url));
+    LauncherWindow.webWindow.OnOpenURLRequested += (EventHandler<string>) ((sender, url) => Browsers.OpenURL((EnvironmentContext) null, url, BrowserType.Default, BrowserDisplayType.Normal));
     LauncherWindow.webWindow.OnOpenFileRequested += (EventHandler<string>) ((sender, name) => LauncherWindow.OpenFast(name));
     LauncherWindow.webWindow.OnClosed += (EventHandler) ((sender, e) => LauncherWindow.SaveLocation());
   }
@@ -86,7 +88,7 @@ internal sealed class LauncherWindow
     Configuration.UserHost.Launcher.Height = new int?(LauncherWindow.webWindow.Size.Height);
     try
     {
-      Configuration.Save();
+      Configuration.Save(ConfigurationType.User);
     }
     catch (Exception ex)
     {
@@ -163,8 +165,8 @@ internal sealed class LauncherWindow
   }
 
   internal static bool RefreshZoneState(
-    ZoneRefreshType refreshType = ZoneRefreshType.Full,
-    TriggerEvent triggerEvent = TriggerEvent.RefreshButton,
+    ZoneRefreshType refreshType = ZoneRefreshType.FullRefresh,
+    TriggerEvent triggerEvent = TriggerEvent.Refresh,
     bool forced = false)
   {
     try

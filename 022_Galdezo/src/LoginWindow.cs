@@ -7,6 +7,7 @@ using Galdezo.UserHost;
 using System;
 using System.Drawing;
 using System.Text;
+using Action = System.Action;
 
 internal static class LoginWindow
 {
@@ -22,7 +23,7 @@ internal static class LoginWindow
 		{
 			if (Configuration.Zone.Login.Enabled)
 			{
-				return Configuration.Agent.Zone != null && (AgentProgram.CurrentMode == OperatingMode.OnlineAttached || AgentProgram.CurrentMode == OperatingMode.OnlineDetached);
+				return Configuration.Agent.Zone != null && (AgentProgram.CurrentMode == OperatingMode.Normal || AgentProgram.CurrentMode == OperatingMode.Background);
 			}
 			return false;
 		}

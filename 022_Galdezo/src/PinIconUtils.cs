@@ -43,14 +43,14 @@ internal static class PinIconUtils
 		string location;
 		switch (target)
 		{
-		case PinTarget.All:
+		case PinTarget.Custom:
 			location = null;
 			break;
-		case PinTarget.UserPrograms:
-		case PinTarget.DesktopOmnis:
+		case PinTarget.Desktop:
+		case PinTarget.MacDesktop:
 			location = ResourceStrings.lw("", 59600);
 			break;
-		case PinTarget.DesktopPublic:
+		case PinTarget.Taskbar:
 			if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 			{
 				location = ResourceStrings.lw("", 60510);
@@ -64,7 +64,7 @@ internal static class PinIconUtils
 				location = (string.IsNullOrEmpty(Configuration.Zone.NativeIcons.StartMenuPath) ? ResourceStrings.lw("", 61235) : Configuration.Zone.NativeIcons.StartMenuPath);
 			}
 			break;
-		case PinTarget.StartMenu:
+		case PinTarget.Start:
 			location = ResourceStrings.lw("", 60606);
 			break;
 		default:
@@ -98,13 +98,13 @@ internal static class PinIconUtils
 			}
 			if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
 			{
-				ShortcutPinner.SyncPinnedShortcuts(PinTarget.UserPrograms, dictionary);
-				ShortcutPinner.SyncPinnedShortcuts(PinTarget.StartMenu, dictionary);
-				ShortcutPinner.SyncPinnedShortcuts(PinTarget.DesktopPublic, dictionary);
+				ShortcutPinner.SyncPinnedShortcuts(PinTarget.Desktop, dictionary);
+				ShortcutPinner.SyncPinnedShortcuts(PinTarget.Start, dictionary);
+				ShortcutPinner.SyncPinnedShortcuts(PinTarget.Taskbar, dictionary);
 			}
 			else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 			{
-				MacShortcutSync.SyncMacShortcuts(PinTarget.DesktopOmnis, dictionary);
+				MacShortcutSync.SyncMacShortcuts(PinTarget.MacDesktop, dictionary);
 			}
 			currentIcons = icons.ToArray();
 			hadIcons = dictionary.Count > 0;
@@ -118,7 +118,7 @@ internal static class MacShortcutSync
 
 	internal static void SyncMacShortcuts(PinTarget target, Dictionary<string, PackageIcon> icons)
 	{
-		if (target != PinTarget.DesktopOmnis)
+		if (target != PinTarget.MacDesktop)
 		{
 			return;
 		}

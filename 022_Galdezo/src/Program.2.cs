@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Galdezo.Agent.Shell;
 using Galdezo.UserHost;
+using UserHost;
 
 class AgentProgram
 {
@@ -20,7 +21,7 @@ class AgentProgram
     private static readonly ManualResetEvent _stopWaitHandle = new ManualResetEvent(false);
 
     private static WebWindow? _window = null;
-    private static OperatingMode _lastOperatingMode = OperatingMode.Emergency;
+    private static OperatingMode _lastOperatingMode = OperatingMode.Unknown;
 
     private static readonly Thread _pingThread = new Thread(StartPingLoop);
 
@@ -28,9 +29,9 @@ class AgentProgram
 
     internal static bool IsShutdownSignaled => _stopWaitHandle.WaitOne(0);
 
-    internal static OperatingMode CurrentMode { get; set; } = OperatingMode.Client;
+    internal static OperatingMode CurrentMode { get; set; } = OperatingMode.Normal;
 
-    internal static DeploymentMode DeploymentState { get; set; } = DeploymentMode.None;
+    internal static DeploymentMode DeploymentState { get; set; } = DeploymentMode.Disabled;
 
     internal static WebWindow MainWindow
     {
@@ -50,11 +51,11 @@ class AgentProgram
 
     #endregion PropertyInitializers
 
-    internal static void QueueZoneRefresh(ZoneRefreshType type = ZoneRefreshType.Group | ZoneRefreshType.Customizing | ZoneRefreshType.Apps, TriggerEvent trigger = TriggerEvent.CustomEvent, bool force = false)
+    internal static void QueueZoneRefresh(ZoneRefreshType type = ZoneRefreshType.FullRefresh, TriggerEvent trigger = TriggerEvent.Refresh, bool force = false)
     {
         _ = Task.Run(() =>
         {
-            if (CurrentMode == OperatingMode.Emergency || !LauncherWindow.RefreshZoneState(type, trigger, force))
+            if (CurrentMode == OperatingMode.Unknown || !LauncherWindow.RefreshZoneState(type, trigger, force))
             {
                 try
                 {
@@ -104,9 +105,9 @@ class AgentProgram
                     continue;
                 }
 
-                if (_lastOperatingMode == OperatingMode.Emergency || (_lastOperatingMode == OperatingMode.Offline && newOperatingMode == OperatingMode.Client))
+                if (_lastOperatingMode == OperatingMode.Unknown || (_lastOperatingMode == OperatingMode.Hidden && newOperatingMode == OperatingMode.Normal))
                 {
-                    if (newOperatingMode == OperatingMode.Emergency)
+                    if (newOperatingMode == OperatingMode.Unknown)
                     {
                         sleep = 500;
                         continue;
@@ -114,7 +115,7 @@ class AgentProgram
 
                     if (Configuration.Agent.Deployment.Enabled)
                     {
-                        if (DeploymentState == DeploymentMode.None)
+                        if (DeploymentState == DeploymentMode.Disabled)
                         {
                             DeploymentState = Configuration.Agent.Deployment.Context == Configuration.DeploymentContext.Device ? DeploymentMode.Device : DeploymentMode.User;
                             LogManager.Write(LogLevel.Info, @"Starting deployment agent.");
@@ -193,7 +194,7 @@ class AgentProgram
                         }
 
                         AgentClient.IsEnabled = pingFailed;
-                        if (newOperatingMode == OperatingMode.Client && LauncherWindow.IsManagedLauncher
+                        if (newOperatingMode == OperatingMode.Normal && LauncherWindow.IsManagedLauncher
                             && (Configuration.Zone.Launcher.Start != Configuration.LauncherStartMode.Disabled || LauncherWindow.IsOpen))
                         {
                             LauncherWindow.ShowLauncher();
@@ -206,7 +207,7 @@ class AgentProgram
 
                     _lastOperatingMode = newOperatingMode;
 
-                    if (newOperatingMode == OperatingMode.Offline)
+                    if (newOperatingMode == OperatingMode.Hidden)
                     {
                         LogManager.Write(LogLevel.Debug, "Session state changed to 'Logged Out'.");
                     }
@@ -215,7 +216,7 @@ class AgentProgram
                         LogManager.Write(LogLevel.Debug, "Session state changed to 'Logged In'.");
                     }
                 }
-                else if (_lastOperatingMode == OperatingMode.Client)
+                else if (_lastOperatingMode == OperatingMode.Normal)
                 {
                     if (Configuration.Zone.Refresh.Interval > 0)
                     {
@@ -233,7 +234,7 @@ class AgentProgram
                         Agent.Instance.AgentPing(string.Empty);
                     }
                 }
-                else if (_lastOperatingMode == OperatingMode.Offline)
+                else if (_lastOperatingMode == OperatingMode.Hidden)
                 {
                     if (++offlineLoopCounter % 10 == 0)
                     {
@@ -241,7 +242,7 @@ class AgentProgram
                     }
                 }
 
-                sleep = _lastOperatingMode == OperatingMode.Client ? 5000 : 500;
+                sleep = _lastOperatingMode == OperatingMode.Normal ? 5000 : 500;
             }
             catch (Exception ex)
             {
@@ -259,9 +260,9 @@ class AgentProgram
         if (args.TryGetValue(@"operatingMode", out string? newOperatingMode))
         {
             if (string.Equals(newOperatingMode, @"emergency", StringComparison.OrdinalIgnoreCase))
-                CurrentMode = OperatingMode.Emergency;
+                CurrentMode = OperatingMode.Unknown;
             else
-                CurrentMode = OperatingMode.Offline;
+                CurrentMode = OperatingMode.Hidden;
         }
 
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
@@ -292,7 +293,7 @@ class AgentProgram
                 {
                     if (!mutex.WaitOne(0, true))
                     {
-                        if (CurrentMode == OperatingMode.Client)
+                        if (CurrentMode == OperatingMode.Normal)
                         {
                             LogManager.Write(LogLevel.Info, @"userHost is already running.");
                             try

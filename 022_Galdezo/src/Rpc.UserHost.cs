@@ -29,7 +29,7 @@ sealed class UserHostService : RpcService, IUserHost {
 
 	[RpcMethod]
 	public Credential PromptCredential(ProcessContext processContext, Credential template) {
-		if (AgentProgram.CurrentMode == OperatingMode.Optional) {
+		if (AgentProgram.CurrentMode == OperatingMode.Hidden) {
 			return null;
 		}
 
@@ -136,11 +136,11 @@ sealed class UserHostService : RpcService, IUserHost {
 			AgentClient.IsEnabled = offline;
 			LogManager.Write(LogLevel.Info, "Offline mode " + (offline ? "enabled" : "disabled") + ".");
 
-			if (AgentProgram.AppliedMode == OperatingMode.Optional) {
+			if (AgentProgram.AppliedMode == OperatingMode.Hidden) {
 				return;
 			}
 
-			if (AgentProgram.CurrentMode == OperatingMode.Mandatory && Galdezo.Agent.Config.Configuration.Zone.Launcher.Enabled) {
+			if (AgentProgram.CurrentMode == OperatingMode.Normal && Galdezo.Agent.Config.Configuration.Zone.Launcher.Enabled) {
 				LauncherWindow.NavigateToZone();
 			} else if (Galdezo.Agent.Config.Configuration.Zone.Login.Enabled) {
 				AgentProgram.StartZoneLauncher();
@@ -152,12 +152,12 @@ sealed class UserHostService : RpcService, IUserHost {
 	[RpcMethod]
 	public void ToggleLauncher(bool show, bool startup) {
 		if (show) {
-			if (AgentProgram.CurrentMode != OperatingMode.Mandatory) {
-				LogManager.Write(LogLevel.Info, $"Manual operating mode change from {AgentProgram.CurrentMode} to {OperatingMode.Mandatory}");
-				AgentProgram.CurrentMode = OperatingMode.Mandatory;
+			if (AgentProgram.CurrentMode != OperatingMode.Normal) {
+				LogManager.Write(LogLevel.Info, $"Manual operating mode change from {AgentProgram.CurrentMode} to {OperatingMode.Normal}");
+				AgentProgram.CurrentMode = OperatingMode.Normal;
 			}
 
-			if (AgentProgram.AppliedMode == OperatingMode.Mandatory && !startup) {
+			if (AgentProgram.AppliedMode == OperatingMode.Normal && !startup) {
 				LauncherWindow.ShowLauncher();
 			}
 		}
@@ -171,7 +171,7 @@ sealed class UserHostService : RpcService, IUserHost {
 
 		LogManager.Write(LogLevel.Debug, "Relog");
 
-		if (AgentProgram.CurrentMode == OperatingMode.Optional) {
+		if (AgentProgram.CurrentMode == OperatingMode.Hidden) {
 			return;
 		}
 

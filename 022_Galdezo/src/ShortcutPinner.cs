@@ -27,7 +27,7 @@ internal static class ShortcutPinner
 
 			string precenedForDesktop = AppIcons.GameExplorer.Tag ==null ? AppIcons.GameExplorer.Name : AppIcons.GameExplorer.Tag.ToString();
 
-			foreach (string file in Directory.EnumerateFiles(basePath, "*.lnk", target == PinTarget.StartMenu ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
+			foreach (string file in Directory.EnumerateFiles(basePath, "*.lnk", target == PinTarget.Start ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
 			{
 				string pinPath = Path.GetRelativePath(basePath, Path.GetDirectoryName(file)) + Path.DirectorySeparatorChar;
 

@@ -11,9 +11,9 @@ internal static class TrayMenu
         switch (action)
         {
             case Galdezo.WebWindow.MenuAction.SHOW:
-                if (OperatingSystem.IsMacOS() && AgentProgram.CurrentMode == OperatingMode.KIOSK)
+                if (OperatingSystem.IsMacOS() && AgentProgram.CurrentMode == OperatingMode.Background)
                 {
-                    AgentProgram.CurrentMode = OperatingMode.NORMAL;
+                    AgentProgram.CurrentMode = OperatingMode.Normal;
                 }
                 else if (LauncherWindow.IsManagedLauncher)
                 {
@@ -26,7 +26,7 @@ internal static class TrayMenu
                 break;
 
             case Galdezo.WebWindow.MenuAction.REFRESH:
-                AgentProgram.QueueZoneRefresh(ZoneRefreshType.Manual, TriggerEvent.Manual, false);
+                AgentProgram.QueueZoneRefresh(ZoneRefreshType.FullRefresh, TriggerEvent.Refresh, false);
                 break;
 
             case Galdezo.WebWindow.MenuAction.EXIT:
@@ -44,7 +44,7 @@ internal static class TrayMenu
     /// </summary>
     internal static void InitializeMenu()
     {
-        if (AgentProgram.CurrentMode == OperatingMode.HIDDEN || !Configuration.Zone.Icon.Enabled)
+        if (AgentProgram.CurrentMode == OperatingMode.Hidden || !Configuration.Zone.Icon.Enabled)
         {
             return;
         }

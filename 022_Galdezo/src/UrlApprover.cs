@@ -18,7 +18,7 @@ internal sealed class UrlApprover
         {
             return ApprovalState.Accepted;
         }
-        else if (AgentProgram.CurrentMode == OperatingMode.HIDDEN)
+        else if (AgentProgram.CurrentMode == OperatingMode.Hidden)
         {
             return ApprovalState.Denied;
         }
@@ -41,8 +41,8 @@ internal sealed class UrlApprover
         {
             result = DialogPrompt.Show(new DialogPrompt.Data
             {
-                icon = DialogPrompt.PromptIcon.QUESTION,
-                buttons = DialogPrompt.PromptButtons.YES_NO,
+                icon = DialogPrompt.PromptIcon.Question,
+                buttons = DialogPrompt.PromptButtons.YesNo,
                 title = Strings.Warning,
                 message = $"{Strings.TrustThisSourceAlt1}\n{zoneuri}{Strings.TrustThisSourceAlt2}",
                 parent = context?.WindowHandle
@@ -57,13 +57,13 @@ internal sealed class UrlApprover
             return ApprovalState.Denied;
         }
 
-        if (result == DialogPrompt.DialogResult.YES)
+        if (result == DialogPrompt.DialogResult.Yes)
         {
             Configuration.UserHost.AddTrustedZone(url);
 
             try
             {
-                Configuration.Save();
+                Configuration.Save(ConfigurationType.User);
 
                 lock (controllock)
                 {

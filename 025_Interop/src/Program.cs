@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Galdezo.Agent.Config.Configuration;
+using static Galdezo.Agent.Config.Configuration;
 using Galdezo.Agent.Shared;
 using Galdezo.Agent.Shell;
 using Galdezo.Common;
@@ -389,7 +389,7 @@ class ShellRunner
 					text.AppendLine("No enabled deployments");
 				}
 
-				ShowDialog(text.ToString(), "List Of Enabled Deployments", DialogPrompt.PromptIcon.Information);
+				ShowDialog(text.ToString(), "List Of Enabled Deployments", DialogPrompt.PromptIcon.Info);
 				return 0;
 			}
 			else if (TryGetArgument("upload", "content", out arg))
@@ -486,11 +486,11 @@ class ShellRunner
 					{
 						if (autoclose)
 						{
-							ShowDialog($"Task started ... {progress.Name}", progress.Name, DialogPrompt.PromptIcon.Information);
+							ShowDialog($"Task started ... {progress.Name}", progress.Name, DialogPrompt.PromptIcon.Info);
 						}
 						else
 						{
-							ShowDialog($"Task started {progress.Name}", progress.Name, DialogPrompt.PromptIcon.Information);
+							ShowDialog($"Task started {progress.Name}", progress.Name, DialogPrompt.PromptIcon.Info);
 						}
 					}
 				}
@@ -521,7 +521,7 @@ class ShellRunner
 		ShowDialog(err.Message, "Error", DialogPrompt.PromptIcon.Error);
 	}
 
-	static void ShowDialog(string message, string caption = null, DialogPrompt.PromptIcon icon = DialogPrompt.PromptIcon.Information)
+	static void ShowDialog(string message, string caption = null, DialogPrompt.PromptIcon icon = DialogPrompt.PromptIcon.Info)
 	{
 		if (Shell.InteractionMode == InteractionMode.Api)
 		{

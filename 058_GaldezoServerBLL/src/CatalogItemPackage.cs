@@ -151,7 +151,7 @@ namespace Galdezo.Server.BLL
 
             var security = PackageEntitlements.Get(context.Elevated, this.data.ID, Galdezo.Cache.CacheBehavior.Fresh);
 
-            if ((security == null) || (security.Publish == PackagePublicationMode.Public) || (security.Publish == PackagePublicationMode.Open))
+            if ((security == null) || (security.Publish == (byte)PackageEntitlementPublish.Workspace) || (security.Publish == (byte)PackageEntitlementPublish.Forced))
                 throw new RestAccessDeniedException();
 
             return (CatalogItemState)Galdezo.Server.DAL.WorkspaceItems.Request(this.data.Parent, (ItemInput)security, reason);

@@ -37,7 +37,7 @@ namespace Galdezo.Server.BLL
             if (id.Length == 36 && Guid.TryParse(id, out var packageEntitlementId))
             {
                 PackageEntitlements.ItemInput input = null;
-                foreach (var entitlement in PackageEntitlements.List(context, false, behavior, access))
+                foreach (var entitlement in PackageEntitlements.Summarize(context, false, behavior, access))
                 {
                     if (entitlement.ID.Equals(packageEntitlementId))
                     {
@@ -52,7 +52,7 @@ namespace Galdezo.Server.BLL
                 {
                     var entitlement = input;
 
-                    if (!entitlement.Entitlement.Enabled) continue;
+                    if (!entitlement.Entity.Enabled) continue;
 
                     item.Stage = entitlement.Stage;
                     item.Editable = entitlement.Editable;
@@ -64,7 +64,7 @@ namespace Galdezo.Server.BLL
                     item.StartMenu = entitlement.StartMenu;
                     item.Source = 3; // 3: Specified as PackageEntitlement (explicitly pushed by administrator in portal)
 
-                    var catalogItem = new CatalogItemPackage(item, entitlement.Entitlement);
+                    var catalogItem = new CatalogItemPackage(item, entitlement.Entity);
 
                     if (catalogItem.Snapshot == null) continue;
 
@@ -83,7 +83,7 @@ namespace Galdezo.Server.BLL
         {            
             var entitlements = new Dictionary<Guid, PackageEntitlements.ItemInput>(32);
             var names = new HashSet<string>();
-            foreach (var ent in PackageEntitlements.List(context, false, CacheBehavior.Default, CacheAccess.Read))
+            foreach (var ent in PackageEntitlements.Summarize(context, false, CacheBehavior.Default, CacheAccess.Read))
             {                
                 if (!ent.InWorkspace) continue;
                 
@@ -94,7 +94,7 @@ namespace Galdezo.Server.BLL
             {
                 var entitlement = entitlements[item.ID];
 
-                if (!entitlement.Entitlement.Enabled) continue;
+                if (!entitlement.Entity.Enabled) continue;
 
                 item.Stage = entitlement.Stage;
                 item.Editable = entitlement.Editable;
@@ -106,7 +106,7 @@ namespace Galdezo.Server.BLL
                 item.StartMenu = entitlement.StartMenu;
                 item.Source = 3; // 3: Specified as PackageEntitlement (explicitly pushed by administrator in portal)
 
-                var catalogItem = new CatalogItemPackage(item, entitlement.Entitlement);
+                var catalogItem = new CatalogItemPackage(item, entitlement.Entity);
 
                 if (catalogItem.Snapshot == null) continue;
                 

@@ -12,7 +12,7 @@ namespace Galdezo.Server.BLL
         /// <summary>
         /// Authorization is taken from the parent connector
         /// </summary>
-        protected override AuthorizationType Authorization
+        protected internal override AuthorizationType Authorization
         {
             get
             {

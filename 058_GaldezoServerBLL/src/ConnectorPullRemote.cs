@@ -5,16 +5,16 @@ using System.IO;
 
 namespace Galdezo.Server.BLL
 {
-    public class ConnectorPullRemote: ConnectorPull
+    public class ConnectorPullRemote: Galdezo.Server.Connector.ConnectorPull
     {
         readonly Rpc.RpcSatelliteServer m_satellite;
-        readonly ConnectorPull m_connector;
+        readonly Galdezo.Server.Connector.ConnectorPull m_connector;
 
         public override Type ConfigType => m_connector.ConfigType;
         public override FeatureFlags Features => m_connector.Features;
         public override bool UseQuery => m_connector.UseQuery;
 
-        public ConnectorPullRemote(Rpc.RpcSatelliteServer server, ConnectorPull provider) 
+        public ConnectorPullRemote(Rpc.RpcSatelliteServer server, Galdezo.Server.Connector.ConnectorPull provider) 
         {
             m_satellite = server;
             m_connector = provider;

@@ -335,7 +335,7 @@ namespace Galdezo.Server.BLL
 		{
 			private readonly Content content;
 
-			public override Stream GetStream( ConnectorContext context )
+			public override Stream GetStream( Galdezo.Server.Connector.ConnectorContext context )
 			{
 				return content.Open();
 			}

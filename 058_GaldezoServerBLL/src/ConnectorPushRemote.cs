@@ -6,15 +6,15 @@ using Galdezo.Server.DAL;
 
 namespace Galdezo.Server.BLL
 {
-	public class ConnectorPushRemote : ConnectorPush
+	public class ConnectorPushRemote : Galdezo.Server.Connector.ConnectorPush
 	{
 		readonly RpcSatelliteServer satellite;
-		readonly ConnectorPush push;
+		readonly Galdezo.Server.Connector.ConnectorPush push;
 
 		public override Type ConfigType => push.ConfigType;
 		public override FeatureFlags Features => push.Features;
 
-		public ConnectorPushRemote(RpcSatelliteServer server, ConnectorPush provider)
+		public ConnectorPushRemote(RpcSatelliteServer server, Galdezo.Server.Connector.ConnectorPush provider)
 		{
 			this.satellite = server;
 			this.push = provider;

@@ -12,7 +12,7 @@ namespace Galdezo.Server.BLL
 	public class Contact : Identity
 	{
 		private readonly User user;
-		private readonly IdentitySource.Scope source;
+		private readonly IdentitySource.ContactSynchronizer source;
 		private readonly Galdezo.Server.BLL.ContactPhoto photo;
 
 		[RestProperty]
@@ -82,7 +82,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.Description"))
+				if(!source.Disabled("User.Description"))
 				{
 					return user.Description;
 				}
@@ -96,7 +96,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.JobTitle"))
+				if(!source.Disabled("User.JobTitle"))
 				{
 					return user.JobTitle;
 				}
@@ -110,7 +110,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.Department"))
+				if(!source.Disabled("User.Department"))
 				{
 					return user.Department;
 				}
@@ -124,7 +124,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.Company"))
+				if(!source.Disabled("User.Company"))
 				{
 					return user.Company;
 				}
@@ -138,7 +138,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.Street"))
+				if(!source.Disabled("User.Street"))
 				{
 					return user.Street;
 				}
@@ -152,7 +152,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.PostalCode"))
+				if(!source.Disabled("User.PostalCode"))
 				{
 					return user.PostalCode;
 				}
@@ -166,7 +166,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.City"))
+				if(!source.Disabled("User.City"))
 				{
 					return user.City;
 				}
@@ -180,7 +180,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.Country"))
+				if(!source.Disabled("User.Country"))
 				{
 					return user.Country;
 				}
@@ -194,7 +194,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.Mail"))
+				if(!source.Disabled("User.Mail"))
 				{
 					return user.Mail;
 				}
@@ -208,7 +208,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.Telephone"))
+				if(!source.Disabled("User.Telephone"))
 				{
 					return user.Telephone;
 				}
@@ -222,7 +222,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.Mobile"))
+				if(!source.Disabled("User.Mobile"))
 				{
 					return user.Mobile;
 				}
@@ -236,7 +236,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.Fax"))
+				if(!source.Disabled("User.Fax"))
 				{
 					return user.Fax;
 				}
@@ -259,7 +259,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				if(!source.IsHidden("User.Manager"))
+				if(!source.Disabled("User.Manager"))
 				{
 					User manager = user.Manager;
 					Contact contact;
@@ -273,7 +273,7 @@ namespace Galdezo.Server.BLL
 			}
 		}
 
-		internal Contact(IdentitySource.Scope source, User user)
+		internal Contact(IdentitySource.ContactSynchronizer source, User user)
 		{
 			this.source = source;
 			this.user = user;

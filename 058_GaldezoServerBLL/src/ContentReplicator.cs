@@ -14,7 +14,7 @@ namespace Galdezo.Server.BLL
 		private static DateTime contentServerExpiryTime;
 		private static readonly Thread contentServerThread;
 		private static readonly EventWaitHandle contentServerQuit;
-		private static readonly List<ContentDownload> contentServerDownloads;
+		private static readonly List<ContentReplicationWorker> contentServerDownloads;
 		private static string contentServer;
 		private static Uri contentMirror;
 		internal static Uri Mirror { get => contentMirror; set => contentMirror = value; }
@@ -26,7 +26,7 @@ namespace Galdezo.Server.BLL
 			contentServerExpiryTime = DateTime.MinValue;
 			contentServerThread = new Thread( ContentServerThreadProc );
 			contentServerQuit = new EventWaitHandle( false, EventResetMode.ManualReset );
-			contentServerDownloads = new List<ContentDownload>( 8 );
+			contentServerDownloads = new List<ContentReplicationWorker>( 8 );
 			contentServer = null;
 		}
 
@@ -57,11 +57,11 @@ namespace Galdezo.Server.BLL
 			}
 		}
 
-		private static ContentDownload NextContent()
+		private static ContentReplicationWorker NextContent()
 		{
 			ContentState content = ContentStates.Fetch( Database.ServerID );
 
-			return content != null ? new ContentDownload( content ) : null;
+			return content != null ? new ContentReplicationWorker( content ) : null;
 		}
 
 		private static void ContentServerThreadProc()
@@ -80,7 +80,7 @@ namespace Galdezo.Server.BLL
 						ContentStates.Reset( Database.ServerID );
 					}
 
-					ContentDownload download;
+					ContentReplicationWorker download;
 					bool busy = contentServerDownloads.Count >= Configuration.Contents.Concurrent;
 
 					if( busy || ( download = NextContent() ) == null )
@@ -92,7 +92,7 @@ namespace Galdezo.Server.BLL
 						{
 							download = contentServerDownloads[ i ];
 
-							if( download.Completed )
+							if( download.IsFinished )
 								contentServerDownloads.RemoveAt( i );
 						}
 
@@ -100,7 +100,7 @@ namespace Galdezo.Server.BLL
 					}
 
 					contentServerDownloads.Add( download );
-					download.Download();
+					download.start();
 				}
 				catch( Exception e )
 				{

@@ -367,7 +367,7 @@ namespace Galdezo.Server.BLL {
 		}
 
 
-		internal static int[] SyncFiles(ESyncAction action, Action<int> progress) {
+		internal static int[] Verify(VerifyContentFlags action, Action<int> progress) {
 			var storage = Database.Storage;
 
 			int[] result = new int[8];
@@ -396,7 +396,7 @@ namespace Galdezo.Server.BLL {
 					
 					result[4]++;
 					LogManager.Write(LogLevel.Error, "Content {0} found on database but not on storage", content.ID);
-					if(action.HasFlag(ESyncAction.SetPendingIfMissing)) {
+					if(action.HasFlag(VerifyContentFlags.DownloadMissing)) {
 						ContentStates.Redownload(Database.ServerID, content.ID);
 					}
 					continue;
@@ -409,7 +409,7 @@ namespace Galdezo.Server.BLL {
 				if(content.Hash == null || !dHash.SequenceEqual(content.Hash) && dSize == content.Size) {
 					result[6]++;
 					LogManager.Write(LogLevel.Error, "Content {0} has damages", content.ID);
-					if(action.HasFlag(ESyncAction.FixHash)) {
+					if(action.HasFlag(VerifyContentFlags.UpdateHash)) {
 						DAL.Contents.Modify(content.ID, dHash);
 					}
 					continue;
@@ -417,7 +417,7 @@ namespace Galdezo.Server.BLL {
 				if(content.Size != dSize || (content.Hash != null && !dHash.SequenceEqual(content.Hash))) {
 					result[7]++;
 					LogManager.Write(LogLevel.Error, "Content {0} has wrong size or hash and will be resynced", content.ID);
-					if(action.HasFlag(ESyncAction.ResyncOnWrongSize)) {
+					if(action.HasFlag(VerifyContentFlags.RemoveCorrupt)) {
 						if(storage.FileExists(content.ID)) {
 							storage.RemoveFile(content.ID);
 						}
@@ -440,7 +440,7 @@ namespace Galdezo.Server.BLL {
 				if((now-info.LastWriteTime).TotalHours > 4) {
 					result[0]++;
 					LogManager.Write(LogLevel.Error, "Uploaded TemporaryFile {0} is too old and will be deleted", info.Id);
-					if(action.HasFlag(ESyncAction.RemoveUnknown)) {
+					if(action.HasFlag(VerifyContentFlags.RemoveUnknown)) {
 						storage.RemoveTempFile(info.Id);
 					}
 				}
@@ -457,7 +457,7 @@ namespace Galdezo.Server.BLL {
 				if((now-info.LastWriteTime).TotalHours > 4 && !found.Contains(info.Id)) {
 					result[1]++;
 					LogManager.Write(LogLevel.Error, "Uploaded File {0} has no entry on database", info.Id);
-					if(action.HasFlag(ESyncAction.RemoveUnknown)) {
+					if(action.HasFlag(VerifyContentFlags.RemoveUnknown)) {
 						storage.RemoveFile(info.Id);
 					}
 				}

@@ -10,6 +10,12 @@ namespace Galdezo.Server.BLL
 	[RestResource]
 	public abstract class EnvironmentContext
 	{
+		/// <summary>The context as a REST entry, as policy and licence filters read it.</summary>
+		internal virtual RestEntry ToEntry()
+		{
+			return Database.Model.ToEntry(this);
+		}
+
 		private readonly Dictionary<Guid, Entity<Guid>> entities = new Dictionary<Guid, Entity<Guid>>(8);
 		internal Dictionary<Guid, IEnumerable<Policy>> Policies { get; } = new Dictionary<Guid, IEnumerable<Policy>>(8);
 		[RestProperty]

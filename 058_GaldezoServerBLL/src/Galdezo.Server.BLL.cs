@@ -494,4 +494,27 @@ namespace Galdezo.Server.BLL
 		Workspace = 2,
 		Forced = 3
 	}
+
+	/// <summary>
+	/// Which snapshot a connector synchronization updates.
+	/// </summary>
+	internal enum SnapshotOption
+	{
+		Previous
+	}
+
+	/// <summary>
+	/// How a connector synchronization takes the values of a snapshot; the default one takes them from the source.
+	/// </summary>
+	internal enum SnapshotStrategy
+	{
+	}
+
+	/// <summary>
+	/// How a connector synchronizes the catalog.
+	/// </summary>
+	internal enum ConnectorCatalogSync
+	{
+		Full
+	}
 }

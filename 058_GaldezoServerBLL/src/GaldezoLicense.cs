@@ -209,7 +209,7 @@ namespace Galdezo.Server.BLL {
 
             this.features = featureTable;
 
-            if (zone.Usage != null) {
+            if (zone.BillableInfo_ != null) {
 
                 if (this.overUsage == GaldezoLicenseOverUsage.Disabled) {
                     this.BillableCount = 0;
@@ -218,29 +218,29 @@ namespace Galdezo.Server.BLL {
 
                     if (license != null) {
 
-                        var excludeLocalCount = Math.Min(zone.Usage.localUsers, license.excludeLocalCount);
+                        var excludeLocalCount = Math.Min(zone.BillableInfo_.localUsers, license.excludeLocalCount);
 
-                        this.ExcludedCount = license == null ? 0 : Math.Min(zone.Usage.users - excludeLocalCount, license.excludeCount) + excludeLocalCount;
+                        this.ExcludedCount = license == null ? 0 : Math.Min(zone.BillableInfo_.users - excludeLocalCount, license.excludeCount) + excludeLocalCount;
                     }
 
-                    this.BillableCount = zone.Usage.users - this.ExcludedCount;
+                    this.BillableCount = zone.BillableInfo_.users - this.ExcludedCount;
                 }
                 else if (string.Equals(license.purchasedType, dm.esg("AQEBAVNBTUxfVVNFUnwC"), StringComparison.OrdinalIgnoreCase) || string.Equals(license.purchasedType, dm.esg("AQEBAVNEQSv2dOOpb1HBcOcX"), StringComparison.OrdinalIgnoreCase)) {
 
-                    var excludeLocalCount = Math.Min(zone.Usage.localUsers, license.excludeLocalCount);
+                    var excludeLocalCount = Math.Min(zone.BillableInfo_.localUsers, license.excludeLocalCount);
 
-                    this.ExcludedCount = Math.Min(zone.Usage.users - excludeLocalCount, license.excludeCount) + excludeLocalCount;
-                    this.BillableCount = zone.Usage.users - this.ExcludedCount;
+                    this.ExcludedCount = Math.Min(zone.BillableInfo_.users - excludeLocalCount, license.excludeCount) + excludeLocalCount;
+                    this.BillableCount = zone.BillableInfo_.users - this.ExcludedCount;
                 }
                 else if (string.Equals(license.purchasedType, dm.esg("AQEBAVNERVZJQ0VTAv5q"), StringComparison.OrdinalIgnoreCase)) {
-                    this.ExcludedCount = Math.Min(zone.Usage.devices, license.excludeCount);
-                    this.BillableCount = zone.Usage.devices - this.ExcludedCount;
+                    this.ExcludedCount = Math.Min(zone.BillableInfo_.devices, license.excludeCount);
+                    this.BillableCount = zone.BillableInfo_.devices - this.ExcludedCount;
                 }
                 else {
                     this.BillableCount = 0;
                 }
 
-                this.BillableRefreshedAt = zone.Usage.refreshedAt;
+                this.BillableRefreshedAt = zone.BillableInfo_.refreshedAt;
 
                 if (this.license?.overUsage >= 100 && this.BillableCount > this.PurchasedCount) {
                     this.state = GaldezoLicenseState.OverUsage;

@@ -86,7 +86,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        internal TemplaterReadMailTemplate GetReadyTemplate(EnvironmentContext environment, string type, string languageId, CacheBehavior behavior = CacheBehavior.Default)
+        internal MailTemplateGenerator GetReadyTemplate(EnvironmentContext environment, string type, string languageId, CacheBehavior behavior = CacheBehavior.Default)
         {
             var mt = new List<MailTemplate>(List(environment, behavior, CacheAccess.Read));
 
@@ -147,7 +147,7 @@ namespace Galdezo.Server.BLL
                 baseType = selectedTemplate.Base;
             }
 
-            return new TemplaterReadMailTemplate(subject, contentHTML, contentText);
+            return new MailTemplateGenerator(subject, contentHTML, contentText);
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Galdezo.Server.BLL
     public class PackageEntitlement : Entity<String,DAL.PackageEntitlement>, IEntity
     {
         /// <summary>Initializes a new instance of the <see cref="PackageEntitlement"/> class.</summary>
-        public PackageEntitlement() : base(new DAL.PackageEntitlement() { Stage = (Byte)PackageEntitlementStage.Finalized, Publish = (Byte)PackageEntitlementPublish.Allow })
+        public PackageEntitlement() : base(new DAL.PackageEntitlement() { Stage = (Byte)PackageEntitlementStage.Production, Publish = (Byte)PackageEntitlementPublish.Workspace })
         {
         }
 

@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace Galdezo.Server.BLL
 {
-	public class PackageEntitlements : EntitySet<string, PackageEntitlement>
+	public partial class PackageEntitlements : EntitySet<string, PackageEntitlement>
 	{
 		private readonly Guid Package;
 		internal static PackageEntitlements Instance(Guid key)
@@ -182,9 +182,9 @@ namespace Galdezo.Server.BLL
 			return false;
 		}
 
-		internal static Update Get(EnvironmentContext context, Guid package, CacheBehavior behavior)
+		internal static ItemInput Get(EnvironmentContext context, Guid package, CacheBehavior behavior)
 		{
-			Update summary = null;
+			ItemInput summary = null;
 			var zone = context.Zone.ID;
 			foreach (var e in PackageEntitlements.Instance(package).cache.List(Galdezo.Server.DAL.PackageEntitlements.Resolve(zone, context.Identities, behavior)))
 			{
@@ -192,7 +192,7 @@ namespace Galdezo.Server.BLL
 				{
 					if (summary == null)
 					{
-						summary = new Update()
+						summary = new ItemInput()
 						{
 							ID = package,
 							Stage = (byte)e.Stage,
@@ -206,7 +206,7 @@ namespace Galdezo.Server.BLL
 					{
 						summary.Stage = (byte)e.Stage;
 					}
-					if (e.Publish != PackageEntitlementPublish.Disabled)
+					if (e.Publish != PackageEntitlementPublish.Hidden)
 					{
 						summary.Enabled = true;
 					}
@@ -229,7 +229,7 @@ namespace Galdezo.Server.BLL
 				return null;
 			}
 			var approvals = new HashSet<Guid>(Galdezo.Server.DAL.PackageEntitlements.Approvals(new Guid[] { package }, behavior));
-			summary.Approval = (summary.Publish == (int)PackageEntitlementPublish.Pending)
+			summary.Approval = (summary.Publish == (int)PackageEntitlementPublish.Catalog)
 				? approvals.Contains(package)
 				: false;
 			summary.Entity = Entities.Get<Package>(context, package, behavior, CacheAccess.Default);
@@ -283,17 +283,17 @@ namespace Galdezo.Server.BLL
 			return unlocked;
 		}
 
-		internal static IEnumerable<Update> Summarize(EnvironmentContext c, bool shortcut, CacheBehavior b, CacheAccess access = CacheAccess.Default)
+		internal static IEnumerable<ItemInput> Summarize(EnvironmentContext c, bool shortcut, CacheBehavior b, CacheAccess access = CacheAccess.Default)
 		{
-			var update = new Dictionary<Guid, Update>(16);
+			var update = new Dictionary<Guid, ItemInput>(16);
 			var zone = c.Zone;
 			foreach (var u in Galdezo.Server.DAL.PackageEntitlements.Resolve(zone.ID, c.Identities, b))
 			{
 				var e = PackageEntitlements.Instance(u.Parent).cache.Get(u);
 
-				if (!update.TryGetValue(e.Package, out Update package))
+				if (!update.TryGetValue(e.Package, out ItemInput package))
 				{
-					update.Add(e.Package, package = new Update()
+					update.Add(e.Package, package = new ItemInput()
 					{
 						ID = e.Package,
 						Stage = (byte)e.Stage,
@@ -307,7 +307,7 @@ namespace Galdezo.Server.BLL
 				{
 					package.Stage = (byte)e.Stage;
 				}
-				if (e.Publish != PackageEntitlementPublish.Disabled)
+				if (e.Publish != PackageEntitlementPublish.Hidden)
 				{
 					package.Enabled = true;
 				}
@@ -325,10 +325,10 @@ namespace Galdezo.Server.BLL
 				}
 			}
 			var approvals = new HashSet<Guid>(Galdezo.Server.DAL.PackageEntitlements.Approvals(update.Keys, b));
-			var result = new Dictionary<string, Update>(16);
+			var result = new Dictionary<string, ItemInput>(16);
 			foreach (var solve in update)
 			{
-				update[solve.Key].Approval = update[solve.Key].Publish == (int)PackageEntitlementPublish.Pending && approvals.Contains(solve.Key);
+				update[solve.Key].Approval = update[solve.Key].Publish == (int)PackageEntitlementPublish.Catalog && approvals.Contains(solve.Key);
 				update[solve.Key].Sequence = update[solve.Key].Publish != (int)PackageEntitlementPublish.Catalog;
 				update[solve.Key].Internal = false;
 				update[solve.Key].Type = Galdezo.Server.BLL.EntityType.Zone;

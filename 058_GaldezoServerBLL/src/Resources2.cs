@@ -24,7 +24,7 @@ namespace Galdezo.Server.BLL
             this.parent = parent;
         }
 
-        protected override bool IsAuthorized(EnvironmentContext environment, string action)
+        protected internal override bool IsAuthorized(EnvironmentContext environment, string action)
         {
             if (action.Equals(CacheActions.Synchronize))
                 return false;

@@ -202,14 +202,21 @@ namespace Galdezo.Server.BLL
             return TaskHandlers.VerifyContent.Add(env, env.Zone, this, flags);
         }
 
-        internal virtual Task VerifyContentImpl(EnvironmentContext env, bool webServer = false, bool storage = false) {
+        internal virtual Task TriggerTaskReload(EnvironmentContext env, bool webServer = false, bool storage = false) {
             throw new RestAccessDeniedException();
+        }
+
+        /// <summary>
+        /// The state of the content replicated to this server; only primary servers and satellites keep one.
+        /// </summary>
+        public virtual ServerContentSummary GetContentStatus(RestRequestContext request) {
+            throw new RestMethodNotSupportedException();
         }
 
         [RestOperation(Type = RestOperationKind.Action)]
         public Task Reload(RestRequestContext request, bool webServer = false, bool storage = false)
         {
-            return VerifyContentImpl(request.Session as EnvironmentContext, webServer, storage);
+            return TriggerTaskReload(request.Session as EnvironmentContext, webServer, storage);
         }
 
         /// <summary>

@@ -13,9 +13,9 @@ namespace Galdezo.Server.BLL
 {
     public class ServerSatellite : Server
     {
-        private readonly ClusterOptions options;
+        private readonly Keychain options;
 
-        internal ClusterOptions ClusterOptions
+        internal Keychain ClusterOptions
         {
             get
             {
@@ -25,16 +25,16 @@ namespace Galdezo.Server.BLL
 
         internal ServerSatellite(byte[] c) : base(new DAL.Server() { Type = 2 })
         {
-            options = new ClusterOptions(c);
+            options = new Keychain(c);
         }
 
         public ServerSatellite(Galdezo.Server.DAL.Server data) : base(data)
         {
             if (data.Secret == null)
-                options = new ClusterOptions();
+                options = new Keychain();
             else
             {
-                options = new ClusterOptions(Convert.FromBase64String(Encryption.Decrypt(data.Parent, Encoding.ASCII.GetString(data.Secret), Database.System.ID)));
+                options = new Keychain(Convert.FromBase64String(Encryption.Decrypt(data.Parent, Encoding.ASCII.GetString(data.Secret), Database.System.ID)));
             }
         }
 

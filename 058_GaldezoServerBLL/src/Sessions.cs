@@ -72,7 +72,7 @@ namespace Galdezo.Server.BLL
 		/// <summary>
 		/// Sessions are looked up by their id only; the data layer keeps no list of them.
 		/// </summary>
-		public override System.Collections.Generic.IEnumerable<Session> List(EnvironmentContext context, CacheBehavior behavior, CacheAccess access)
+		public override global::System.Collections.Generic.IEnumerable<Session> List(EnvironmentContext context, CacheBehavior behavior, CacheAccess access)
 		{
 			throw new NotImplementedException();
 		}

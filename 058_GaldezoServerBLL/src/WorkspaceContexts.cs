@@ -47,7 +47,7 @@ namespace Galdezo.Server.BLL
                     yield return new WorkspaceContext(_Workspace, item, (object)item == (object)context.PrimaryContext);
         }
 
-        [RestOperation(Type = RestOperationKind.GET)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public Dictionary<string, object> GetEnvironment(RestRequestContext request)
         {
             EnvironmentContext context = request.Session as EnvironmentContext;

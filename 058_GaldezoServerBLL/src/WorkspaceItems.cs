@@ -5,6 +5,7 @@ using Galdezo.Common;
 using Galdezo.Rest;
 using Galdezo.Server.DAL;
 using Galdezo.Cache;
+using ItemInput = Galdezo.Server.BLL.PackageEntitlements.ItemInput;
 
 namespace Galdezo.Server.BLL
 {
@@ -78,7 +79,7 @@ namespace Galdezo.Server.BLL
                 }
                 shortcutId = "";
             }
-            foreach (var entitlement in PackageEntitlements.ListItems(context, true, behavior, CacheAccess.Read))
+            foreach (var entitlement in PackageEntitlements.Summarize(context, true, behavior, CacheAccess.Read))
             {
                 Guid currentId = entitlement.ID;
                 if (currentId.Equals(packageId) && entitlement.ShortcutID.Equals(shortcutId))

@@ -15,7 +15,7 @@ public class WorkspaceTeamPermission : Entity<string>
     [ RestProperty ]
     public override string ID => permission.ID;
 
-    [ RestProperty( Required = true, Nullable = false, Access = RestPropertyAccessFlags.InsertUpdate ) ]
+    [ RestProperty( Required = true, Nullable = false, Access = RestPropertyAccessFlags.Create | RestPropertyAccessFlags.Modify ) ]
     public Contact Identity
     {
         set => permission.IdentityID = value.ID;

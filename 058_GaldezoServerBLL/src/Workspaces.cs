@@ -106,7 +106,7 @@ namespace Galdezo.Server.BLL
 		/// <summary>
 		/// Lists the workspaces of the zone that the context may read.
 		/// </summary>
-		public override System.Collections.Generic.IEnumerable<Workspace> List(EnvironmentContext context, CacheBehavior behavior, CacheAccess access)
+		public override global::System.Collections.Generic.IEnumerable<Workspace> List(EnvironmentContext context, CacheBehavior behavior, CacheAccess access)
 		{
 			return Authorized(context, Galdezo.ProfileAction.Read, Cache.List(DAL.Workspaces.List(this.parentGuid, behavior, access)));
 		}

@@ -80,6 +80,7 @@ namespace Galdezo.Server.BLL
             public List<string> corsAuthSites = new List<string>();
             public AcmeConfig acme = new AcmeConfig();
             public BillableInfo billable = new BillableInfo();
+            public string keyPair;
         }
         // ReSharper restore InconsistentNaming
 
@@ -372,6 +373,23 @@ namespace Galdezo.Server.BLL
         {
             set => data.Parent = value;
             get => data.Parent;
+        }
+
+        internal Config Options => config;
+
+        private ZoneKeyPair keyPair;
+
+        internal ZoneKeyPair KeyPair
+        {
+            get
+            {
+                if (config.keyPair == null)
+                {
+                    config.keyPair = Convert.ToBase64String(ZoneKeyPair.NewPrivateKey());
+                    Flush();
+                }
+                return keyPair ??= new ZoneKeyPair(Convert.FromBase64String(config.keyPair));
+            }
         }
 
         internal BillableInfo BillableInfo_

@@ -18,7 +18,7 @@ namespace Galdezo.Server.Connector.CitrixStoreFront
       get { return resource.ID; }
     }
 
-    public override Stream Icon
+    public override byte[] Icon
     {
       get
       {
@@ -45,7 +45,7 @@ namespace Galdezo.Server.Connector.CitrixStoreFront
 
     public override Server.Connector.ResourceState State
     {
-      get { return Server.Connector.ResourceState.Running; }
+      get { return Server.Connector.ResourceState.Enabled; }
     }
 
     public Resource(Provider provider, Citrix.Resource data)

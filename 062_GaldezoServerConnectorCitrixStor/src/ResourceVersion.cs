@@ -48,10 +48,10 @@ namespace Galdezo.Server.Connector.CitrixStoreFront
 
       // Define action and fill with settings
       var actionSet = new ActionSet("Launch") {
-        Frequency = ActionSetFrequency.OSReboot,
+        Frequency = ActionSetFrequency.Always,
         Enabled = true,
         Process = ActionSetProcess.Sequential,
-        Type = ActionSetType.AtEnd,
+        Type = ActionSetType.Launch,
       };
       ret.ActionSets.Add(actionSet);
 
@@ -66,7 +66,7 @@ namespace Galdezo.Server.Connector.CitrixStoreFront
       actionSet.Actions.Add(new Server.Connector.Action("Launch", "browser", "Launch Browser") {
         Enabled = true,
         IgnoreError = false,
-        Context = ActionContext.System,
+        Context = ActionContext.Device,
         Settings = actionData,
       });
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using Galdezo.Cache;
 using Galdezo.Json;
-using Galdezo.Json.Linq;
 using Galdezo.Logger;
 
 using Galdezo.Server.Connector;
@@ -59,7 +58,7 @@ namespace Galdezo.Server.Connector.VMwareHorizon
         {
             get
             {
-                return FeatureFlags.Package | FeatureFlags.Resource | FeatureFlags.Icon;
+                return FeatureFlags.IsPull | FeatureFlags.NotifySync;
             }
         }
 
@@ -292,8 +291,8 @@ namespace Galdezo.Server.Connector.VMwareHorizon
                         Source = source,
                         Type = sidInfo.Group ? IdentityType.Group : IdentityType.User,
                     },
-                    Publish = PackageEntitlementPublish.Installed,
-                    Stage = PackageStageType.Startup
+                    Publish = PackageEntitlementPublish.Workspace,
+                    Stage = PackageStageType.Production
                 };
             }
         }
@@ -313,8 +312,8 @@ namespace Galdezo.Server.Connector.VMwareHorizon
                 {
                     Frequency = ActionSetFrequency.None,
                     Enabled = true,
-                    Process = ActionSetProcess.Parallel,
-                    Type = ActionSetType.Dependency
+                    Process = ActionSetProcess.Sequential,
+                    Type = ActionSetType.Install
                 };
 
                 version.ActionSets.Add(dependenciesActionSet);
@@ -346,8 +345,8 @@ namespace Galdezo.Server.Connector.VMwareHorizon
             {
                 Frequency = ActionSetFrequency.None,
                 Enabled = true,
-                Process = ActionSetProcess.Parallel,
-                Type = ActionSetType.Operation
+                Process = ActionSetProcess.Sequential,
+                Type = ActionSetType.Launch
             };
 
             version.ActionSets.Add(mainActionSet);
@@ -361,7 +360,7 @@ namespace Galdezo.Server.Connector.VMwareHorizon
                 {
                     Enabled = true,
                     IgnoreError = false,
-                    Context = ActionContext.Operator,
+                    Context = ActionContext.User,
                     Settings = new Dictionary<string, object>()
                     {
                         ["uri"] = rootResource.Version.Data["nativeUrl"],
@@ -385,7 +384,7 @@ namespace Galdezo.Server.Connector.VMwareHorizon
                             //
                             new Filter("fallback-to-web-client", "fallback-to-web-client")
                             {
-                                Context = FilterContext.Operator,
+                                Context = FilterContext.User,
                                 Operator = FilterOperator.Equal,
                                 Settings = new Dictionary<string, object>()
                                 {
@@ -406,7 +405,7 @@ namespace Galdezo.Server.Connector.VMwareHorizon
                 {
                     Enabled = true,
                     IgnoreError = false,
-                    Context = ActionContext.Operator,
+                    Context = ActionContext.User,
                     Settings = new Dictionary<string, object>()
                     {
                         ["uri"] = rootResource.Version.Data["webUrl"],

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Threading;
+using Action = System.Action;
 
 namespace UserHost
 {

@@ -61,7 +61,7 @@ namespace Galdezo.Agent.BLL
             {
                 EnvironmentContextToken token = UserSessions.Get(UserHost.ProcessContext.SessionId).CreateEnvironmentContextToken(UserHost.ProcessContext, false);
                 LogManager.Write(LogLevel.Info, $"Active WebSession[{data.WebSession.ID}]");
-                token?.Zone?.Refresh(token, ZoneRefreshType.Content, TriggerEvent.Web, false, false);
+                token?.Zone?.Refresh(token, ZoneRefreshType.FullRefresh, TriggerEvent.GaldezoLogon, false, false);
             }
             return new AgentData
             {
@@ -185,7 +185,7 @@ namespace Galdezo.Agent.BLL
         }
 
         [RpcMethod]
-        public bool Refresh(ZoneRefreshType type = ZoneRefreshType.Content, TriggerEvent trigger = TriggerEvent.Manual, bool wait = false)
+        public bool Refresh(ZoneRefreshType type = ZoneRefreshType.FullRefresh, TriggerEvent trigger = TriggerEvent.Refresh, bool wait = false)
         {
             EnvironmentContextToken current = EnvironmentContextToken.Current;
             Zone zone = current?.Zone ?? Zones.Primary;

@@ -47,7 +47,7 @@ namespace Galdezo.Agent.BLL
         /// <summary>
         /// シェルからのUserSession取得
         /// </summary>
-        private UserSession GetUserSession(bool startHost, OperatingMode mode = OperatingMode.Agent)
+        private UserSession GetUserSession(bool startHost, OperatingMode mode = OperatingMode.Normal)
         {
             UserSession userSession;
             if (startHost)
@@ -81,7 +81,7 @@ namespace Galdezo.Agent.BLL
             base.PostExecute(method);
         }
 
-        private EnvironmentContextToken GetContext(bool startHost = false, bool fallbackToPrimary = false, OperatingMode mode = OperatingMode.Agent)
+        private EnvironmentContextToken GetContext(bool startHost = false, bool fallbackToPrimary = false, OperatingMode mode = OperatingMode.Normal)
         {
             EnvironmentContextToken environmentContextToken = EnvironmentContextToken.Current;
             bool? nullable = environmentContextToken?.UserSession?.HasAnyWebSession;
@@ -121,7 +121,7 @@ namespace Galdezo.Agent.BLL
         {
             EnvironmentContextToken ctx = GetContext(false, true);
             LogManager.Write(LogLevel.Debug, StringDecoder.DecodeString("RPC: Refresh", 58689));
-            return ctx.Zone?.Refresh(ctx, ZoneRefreshType.Background, TriggerEvent.IpAddressChanged, wait, false)?.AsTaskProgress();
+            return ctx.Zone?.Refresh(ctx, ZoneRefreshType.TryFullRefresh, TriggerEvent.NetworkChange, wait, false)?.AsTaskProgress();
         }
 
         [RpcMethod]
@@ -137,7 +137,7 @@ namespace Galdezo.Agent.BLL
             switch (result)
             {
                 case TriggerEvent.Refresh:
-                case TriggerEvent.IpAddressChanged:
+                case TriggerEvent.NetworkChange:
                     environmentContextToken = GetContext(false, true);
                     break;
 
@@ -145,7 +145,7 @@ namespace Galdezo.Agent.BLL
                     environmentContextToken = GetContext(true);
                     break;
 
-                case TriggerEvent.UserActive:
+                case TriggerEvent.SessionUnlock:
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                     {
                         throw new PlatformNotSupportedException(StringDecoder.DecodeString("RPC: Trigger: ", 61417) + result + StringDecoder.DecodeString(" / unsupported platform", 58438));
@@ -153,12 +153,12 @@ namespace Galdezo.Agent.BLL
                     environmentContextToken = GetContext(false, true);
                     break;
 
-                case TriggerEvent.UserUnidle:
+                case TriggerEvent.SessionConnect:
                     if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
                     {
                         throw new PlatformNotSupportedException(StringDecoder.DecodeString("RPC: Trigger: ", 61417) + result + StringDecoder.DecodeString(" / unsupported platform", 58438));
                     }
-                    environmentContextToken = GetContext(true, false, OperatingMode.Tray);
+                    environmentContextToken = GetContext(true, false, OperatingMode.Background);
                     break;
 
                 default:

@@ -327,7 +327,7 @@ public sealed class Contents : EntitySet<Guid, Content>
         }
     }
 
-    [RestOperation(Type = RestOperationKind.Command)]
+    [RestOperation(Type = RestOperationKind.Action)]
     public Content UploadIcon(RestRequestContext request, String path, int? size = 128)
     {
         EnvironmentContextToken environmentContext = (request.Session as EnvironmentContextToken)!;
@@ -356,7 +356,7 @@ public sealed class Contents : EntitySet<Guid, Content>
         }
     }
 
-    [RestOperation(Type = RestOperationKind.Command)]
+    [RestOperation(Type = RestOperationKind.Action)]
     public Task UploadPath(RestRequestContext request, String path)
 	{
 		EnvironmentContextToken context = (request.Session as EnvironmentContextToken)!;

@@ -158,7 +158,7 @@ namespace Galdezo.Agent.BLL
         /// wenn die des Zone-Agents verwendet werden sollen.
         /// </param>
         /// <param name="resume">Soll eine Fortsetzung einer abgebrochenen Aufgabe anhand ihrer Id versucht werden?</param>
-        [RestOperation(Type = RestOperationKind.Create)]
+        [RestOperation(Type = RestOperationKind.Action)]
         public DeploymentStart Install(RestRequestContext request, Dictionary<string, string?>? variables = null, bool resume = false)
         {
             var session2 = request.Session as EnvironmentContextToken;

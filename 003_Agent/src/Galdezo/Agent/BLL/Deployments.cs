@@ -183,7 +183,7 @@ namespace Galdezo.Agent.BLL
 
                 LogManager.Write(LogLevel.Info, "Lade Anwendungsverteilungen nach");
 
-                context!.Zone!.Refresh(context, ZoneRefreshType.Plan);
+                context!.Zone!.Refresh(context, ZoneRefreshType.FullRefresh);
             }
         }
 

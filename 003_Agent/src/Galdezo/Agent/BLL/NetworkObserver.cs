@@ -124,17 +124,17 @@ public static class NetworkObserver
                 bool shouldResetNetworkStack = primaryZone.WaitUntilOnline(5);
 
                 primaryZone.Refresh(EnvironmentContextToken.Get(primaryZone),
-                    shouldResetNetworkStack ? ZoneRefreshType.ResetNetwork : ZoneRefreshType.Reload, TriggerEvent.NetworkChange, false, false);
+                    shouldResetNetworkStack ? ZoneRefreshType.ForceFullRefresh : ZoneRefreshType.FullRefresh, TriggerEvent.NetworkChange, false, false);
 
                 primaryZone.ContentLocations.ResetAvailability(f("fgCTiighi0CjbUGWmLgiEA"));
 
-                Triggers.Trigger(EnvironmentContextToken.Get(primaryZone), TriggerEvent.OnNetworkChange, false, true);
+                Triggers.Trigger(EnvironmentContextToken.Get(primaryZone), TriggerEvent.NetworkChange, false, true);
 
                 WebSession[] webSessions = primaryZone.Sessions.List();
 
                 for (int i = 0; i < webSessions.Length; i++)
                 {
-                    Triggers.Trigger(webSessions[i].Context, TriggerEvent.OnNetworkChange, false, false);
+                    Triggers.Trigger(webSessions[i].Context, TriggerEvent.NetworkChange, false, false);
                 }
 
                 UserSession[] userSessions = UserSessions.List();
@@ -143,7 +143,7 @@ public static class NetworkObserver
                 {
                     try
                     {
-                        userSessions[i].UserHost?.Refresh(shouldResetNetworkStack ? ZoneRefreshType.ResetNetworkAndTunnel : ZoneRefreshType.Reload, TriggerEvent.NetworkChange, true);
+                        userSessions[i].UserHost?.Refresh(shouldResetNetworkStack ? ZoneRefreshType.ForceFullRefresh : ZoneRefreshType.FullRefresh, TriggerEvent.NetworkChange, true);
                     }
                     catch { }
                 }

@@ -1,4 +1,3 @@
-using ContentRef = Galdezo.Agent.Shared.ContentRef;
 namespace Galdezo.Agent.BLL;
 
 using System.Collections.Generic;
@@ -7,6 +6,7 @@ using Galdezo.Agent.DAL;
 using Galdezo.Agent.Shared;
 using Galdezo.API.ServerAgent.V1;
 using Galdezo.Logger;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 
 public sealed class PackageSnapshot : Entity<System.Guid>

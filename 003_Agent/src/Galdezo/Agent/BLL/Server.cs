@@ -208,16 +208,16 @@ namespace Galdezo.Agent.BLL
             {
                 ["inv"] = inv,
             });
-        int IPrimaryServerEvents.Push(Event[] events) => Request<int>(IPrimaryServerMethods.Push, new Dictionary<string, object>
+        int IPrimaryServerEvents.Push(API.ServerAgent.V1.Event[] events) => Request<int>(IPrimaryServerMethods.Push, new Dictionary<string, object>
             {
                 [nameof(events)] = events,
             });
         int IPrimaryServerTasks.Reset() => Request<int>(IPrimaryServerMethods.Reset);
-        Task IPrimaryServerTasks.Get(Guid task) => Request<Task>(IPrimaryServerMethods.TaskGet, new Dictionary<string, object>
+        API.ServerAgent.V1.Task IPrimaryServerTasks.Get(Guid task) => Request<API.ServerAgent.V1.Task>(IPrimaryServerMethods.TaskGet, new Dictionary<string, object>
             {
                 [nameof(task)] = task,
             });
-        Task IPrimaryServerTasks.Query(ICollection<string> classes) => Request<Task>(IPrimaryServerMethods.TaskQuery, new Dictionary<string, object>
+        API.ServerAgent.V1.Task IPrimaryServerTasks.Query(ICollection<string> classes) => Request<API.ServerAgent.V1.Task>(IPrimaryServerMethods.TaskQuery, new Dictionary<string, object>
         {
             [nameof(classes)] = classes,
         });

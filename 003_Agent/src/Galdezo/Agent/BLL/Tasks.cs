@@ -120,7 +120,7 @@ public sealed class Tasks : EntitySet<Guid, Task>
 		}
 	}
 
-	[RestOperation(Type = RestOperationKind.Read)]
+	[RestOperation(Type = RestOperationKind.Function)]
 	public IEnumerable<Task> GetByIds(RestRequestContext request, params Guid[] ids)
 	{
 		EnvironmentContextToken environmentContextToken = request.Session as EnvironmentContextToken;

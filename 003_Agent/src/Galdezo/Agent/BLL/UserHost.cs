@@ -73,11 +73,11 @@ public sealed class UserHost : IUserHost
         });
     }
 
-    public Credential? PromptCredential(ProcessContext processContext, Credential template)
+    public Shared.Credential? PromptCredential(ProcessContext processContext, Shared.Credential template)
     {
         this.RefreshWindowHandle(processContext);
 
-        return this.rpcClient.Request<Credential?>("prompt", -1, new Dictionary<string, object?>
+        return this.rpcClient.Request<Shared.Credential?>("prompt", -1, new Dictionary<string, object?>
         {
             { "processContext", processContext },
             { "template", template }
@@ -335,7 +335,7 @@ public sealed class UserHost : IUserHost
             {
                 arguments.Append(" -mode=");
 
-                if (mode == OperatingMode.Silent)
+                if (mode == OperatingMode.Hidden)
                 {
                     arguments.Append("silent");
                 }

@@ -204,7 +204,7 @@ namespace Galdezo.Agent.BLL
             return null;
         }
 
-        internal static UserSession GetOrStartUserHost(int id, TimeSpan hibernate, bool foreground = false, OperatingMode operating = OperatingMode.Consumer, ShellClient agent = null)
+        internal static UserSession GetOrStartUserHost(int id, TimeSpan hibernate, bool foreground = false, OperatingMode operating = OperatingMode.Normal, ShellClient agent = null)
         {
             var session = Get(id);
             if (foreground ? session?.HasAnyWebSession == true : session?.UserHost != null)

@@ -249,7 +249,7 @@ public sealed class Variables : EntitySet<string, Variable>
             }
         }
 
-        [RestOperation(Type = RestOperationKind.Query)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public string Resolve(RestRequestContext request, string path)
         {
             // Get context.

@@ -10,7 +10,7 @@ namespace Galdezo.Agent.BLL;
 
 public sealed class WorkspaceTag : WorkspaceLabel
 {
-    internal WorkspaceTag(Workspace workspace, Agent.DAL.WorkspaceTag tag)
+    internal WorkspaceTag(Workspace workspace, DAL.WorkspaceTag tag)
         : base(workspace, tag)
     {
     }
@@ -19,14 +19,14 @@ public sealed class WorkspaceTag : WorkspaceLabel
 public sealed class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
 {
     readonly Workspace myWorkspace;
-    readonly ICollection<Agent.DAL.WorkspaceTag> myTags;
+    readonly ICollection<DAL.WorkspaceTag> myTags;
 
     public override Entity Parent => myWorkspace;
 
     readonly object save = new object();
     volatile Dictionary<Guid, WorkspaceTag> Tags = new Dictionary<Guid, WorkspaceTag>();
 
-    internal WorkspaceTags(Workspace workspace, ICollection<Agent.DAL.WorkspaceTag> tags)
+    internal WorkspaceTags(Workspace workspace, ICollection<DAL.WorkspaceTag> tags)
     {
         myWorkspace = workspace;
         myTags = tags;
@@ -42,7 +42,7 @@ public sealed class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
         return base.IsAuthorized(environment, action);
     }
 
-    void Intialize(ICollection<Agent.DAL.WorkspaceTag> tags)
+    void Intialize(ICollection<DAL.WorkspaceTag> tags)
     {
         var Tags = new Dictionary<Guid, WorkspaceTag>(tags.Count);
 
@@ -59,7 +59,7 @@ public sealed class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
             myTags.Clear();
             foreach (var me in tags)
             {
-                var tag = new Agent.DAL.WorkspaceTag
+                var tag = new DAL.WorkspaceTag
                 {
                     ID = me.ID,
                     Name = me.Name,
@@ -118,7 +118,7 @@ public sealed class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
 
 public sealed class WorkspaceTeam : Entity<Guid>
 {
-    readonly Agent.DAL.WorkspaceTeam data;
+    readonly DAL.WorkspaceTeam data;
     readonly Workspace myWorkspace;
 
     readonly ContentRef? icon;
@@ -138,7 +138,7 @@ public sealed class WorkspaceTeam : Entity<Guid>
 
     public override Entity? Parent => myWorkspace;
 
-    internal WorkspaceTeam(Workspace workspace, Agent.DAL.WorkspaceTeam data)
+    internal WorkspaceTeam(Workspace workspace, DAL.WorkspaceTeam data)
     {
         myWorkspace = workspace;
         this.data = data;

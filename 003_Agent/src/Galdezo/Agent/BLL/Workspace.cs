@@ -177,7 +177,7 @@ namespace Galdezo.Agent.BLL
         if (environment.Workspace.LastRefreshedAt == DateTime.MinValue)
         {
           LogManager.Write(LogLevel.Warning, "");
-          environment.Zone.Refresh(environment, Shared.ZoneRefreshType.Soft, (Shared.TriggerEvent)(~0), true, true);
+          environment.Zone.Refresh(environment, Shared.ZoneRefreshType.TryFullRefresh, (Shared.TriggerEvent)(~0), true, true);
         }
       }
     }

@@ -292,31 +292,31 @@ public sealed class WorkspaceItem : Entity<string>
         }
     }
 
-    [RestOperation(Type = RestOperationKind.Async)]
+    [RestOperation(Type = RestOperationKind.Action)]
     public Task Distribute(RestRequestContext request, Dictionary<string, object>? variables = null, string[]? webActions = null)
     {
         return RunAction((request.Session as EnvironmentContextToken)!, ActionSetType.Distribute, variables, webActions);
     }
 
-    [RestOperation(Type = RestOperationKind.Async)]
+    [RestOperation(Type = RestOperationKind.Action)]
     public Task Install(RestRequestContext request, Dictionary<string, object>? variables = null, string[]? webActions = null)
     {
         return RunAction((request.Session as EnvironmentContextToken)!, ActionSetType.Install, variables, webActions);
     }
 
-    [RestOperation(Type = RestOperationKind.Async)]
+    [RestOperation(Type = RestOperationKind.Action)]
     public Task Launch(RestRequestContext request, Dictionary<string, object>? variables = null, string[]? webActions = null)
     {
         return RunAction((request.Session as EnvironmentContextToken)!, ActionSetType.Launch, variables, webActions);
     }
 
-    [RestOperation(Type = RestOperationKind.Async)]
+    [RestOperation(Type = RestOperationKind.Action)]
     public Task Repair(RestRequestContext request, Dictionary<string, object>? variables = null, string[]? webActions = null)
     {
         return RunAction((request.Session as EnvironmentContextToken)!, ActionSetType.Repair, variables, webActions);
     }
 
-    [RestOperation(Type = RestOperationKind.Async)]
+    [RestOperation(Type = RestOperationKind.Action)]
     public Task Uninstall(RestRequestContext request, Dictionary<string, object>? variables = null, string[]? webActions = null)
     {
         return RunAction((request.Session as EnvironmentContextToken)!, ActionSetType.Uninstall, variables, webActions);

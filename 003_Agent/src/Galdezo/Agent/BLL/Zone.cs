@@ -257,8 +257,8 @@ namespace Galdezo.Agent.BLL
         /// <param name="event">The triggering event for this activity.</param>
         /// <param name="wait">Whether to wait for the zone to refresh.</param>
         /// <returns>An agent refresh task.</returns>
-        [RestOperation(Type = RestOperationKind.State)]
-        public Task Refresh(RestRequestContext request, ZoneRefreshType type = ZoneRefreshType.Default, TriggerEvent @event = TriggerEvent.Online, bool wait = true)
+        [RestOperation(Type = RestOperationKind.Action)]
+        public Task Refresh(RestRequestContext request, ZoneRefreshType type = ZoneRefreshType.FullRefresh, TriggerEvent @event = TriggerEvent.Refresh, bool wait = true)
         {
             if (!(request?.Session is EnvironmentContextToken context))
             {
@@ -268,7 +268,7 @@ namespace Galdezo.Agent.BLL
             return Refresh(context, type, @event, wait);
         }
         
-        public AgentRefresh Refresh(EnvironmentContextToken context, ZoneRefreshType type, TriggerEvent @event = TriggerEvent.Online, bool waitForRefresh = false, bool waitForEvent = false)
+        public AgentRefresh Refresh(EnvironmentContextToken context, ZoneRefreshType type, TriggerEvent @event = TriggerEvent.Refresh, bool waitForRefresh = false, bool waitForEvent = false)
         {
             return (context.Workspace?.Tracker ?? _availability).RequestRefresh(context, type, @event, waitForRefresh, waitForEvent);
         }

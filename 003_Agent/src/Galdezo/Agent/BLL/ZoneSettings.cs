@@ -73,7 +73,7 @@ public sealed class ZoneSettings : Settings
         return dict;
     }
 
-    protected override void Initialize(ICollection<Setting> data)
+    protected override void Initialize(ICollection<DAL.Setting> data)
     {
         base.Initialize(data);
 

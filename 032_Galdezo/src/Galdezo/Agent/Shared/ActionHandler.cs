@@ -59,6 +59,10 @@ namespace Galdezo.Agent.Shared
 			readonly Action<ActionExecuteContext> _Action;
 		}
 
+		public abstract IEnumerable<ActionContextHandler> Create(ActionExecuteContext context);
+
+		public sealed override IEnumerable<Shared.ActionContextHandler> Create(Shared.ActionExecuteContext context) => Create((ActionExecuteContext)context);
+
 		public override Shared.ActionExecuteContext Create(ExecuteContext context, Action action, Progress progress = null)
 		{
 			return new ActionExecuteContext(context, action, progress, JsonSerializer.FromJSON<TData>(action.Settings, ContextData.contract), new TState());

@@ -92,6 +92,10 @@ namespace Galdezo.Agent.Shared
         {
         }
 
+        public abstract IEnumerable<FilterContextHandler> Create(FilterExecuteContext context);
+
+        public sealed override IEnumerable<Galdezo.Agent.Shared.FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context) => Create((FilterExecuteContext)context);
+
         public override Galdezo.Agent.Shared.FilterExecuteContext Create(ExecuteContext context, Filter filter)
         {
             return new FilterExecuteContext(context, filter, JsonSerializer.FromJSON<TData>(filter.Settings, ContextData.contract), new TState());

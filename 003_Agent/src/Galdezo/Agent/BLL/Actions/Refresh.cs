@@ -7,7 +7,7 @@ namespace Galdezo.Agent.BLL.Actions
 {
     public sealed class Refresh : ActionHandler<Refresh.Data>
     {
-        public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+        public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
         {
             yield return new ActionContextHandler(ActionContext.Device, ApplyRefresh);
         }
@@ -16,7 +16,7 @@ namespace Galdezo.Agent.BLL.Actions
         {
             var force = context.Data.Event;
 
-            if(context.Event == TriggerEvent.Start && force == true)
+            if(context.Event == TriggerEvent.AgentStartup && force == true)
             {
                 LogManager.Write(LogLevel.Warning, "This action is a runtime action, and cannot be executed on an service scope, this action will be executed passively.");
                 force = false;
@@ -35,14 +35,14 @@ namespace Galdezo.Agent.BLL.Actions
             else
             {
                 var ctx = EnvironmentContextToken.Get(context);
-                ctx.Zone.Refresh(ctx, context.Data.Type, force == true ? TriggerEvent.Start : TriggerEvent.Undefined);
+                ctx.Zone.Refresh(ctx, context.Data.Type, force == true ? TriggerEvent.AgentStartup : TriggerEvent.None);
             }
 #pragma warning restore CS0618
         }
 
         public sealed class Data : ContextData
         {
-            public ZoneRefreshType Type { get; init; } = ZoneRefreshType.Optimized;
+            public ZoneRefreshType Type { get; init; } = ZoneRefreshType.TryFullRefresh;
 
             public bool Event { get; init; } = false;
         }

@@ -8,7 +8,7 @@ namespace Galdezo.Agent.BLL.Actions
     {
         public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.Always;
 
-        public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+        public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
         {
             yield return new ActionContextHandler(ActionContext.Device, ApplyUninstall);
         }

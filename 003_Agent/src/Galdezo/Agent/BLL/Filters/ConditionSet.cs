@@ -75,7 +75,7 @@ public sealed class ConditionSet : Galdezo.Agent.Shared.FilterHandler<ConditionS
 		return new Galdezo.Agent.Shared.FilterPredictResult(predictable, value);
 	}
 
-	public override System.Collections.Generic.IEnumerable<Galdezo.Agent.Shared.FilterHandler<ConditionSet.Data, Galdezo.Agent.Shared.ContextState>.FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+	public override System.Collections.Generic.IEnumerable<Galdezo.Agent.Shared.FilterHandler<ConditionSet.Data, Galdezo.Agent.Shared.ContextState>.FilterContextHandler> Create(FilterExecuteContext context)
 	{
 		yield return new Galdezo.Agent.Shared.FilterHandler<ConditionSet.Data, Galdezo.Agent.Shared.ContextState>.FilterContextHandler(
 			default,

@@ -4,7 +4,7 @@ namespace Galdezo.Agent.BLL.Filters
 {
 	public sealed class DeviceName : Galdezo.Agent.Shared.FilterHandler
 	{
-		public override System.Collections.Generic.IEnumerable<Galdezo.Agent.Shared.FilterHandler<Galdezo.Agent.Shared.ContextData, Galdezo.Agent.Shared.ContextState>.FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+		public override System.Collections.Generic.IEnumerable<Galdezo.Agent.Shared.FilterHandler<Galdezo.Agent.Shared.ContextData, Galdezo.Agent.Shared.ContextState>.FilterContextHandler> Create(FilterExecuteContext context)
 		{
 			yield return new Galdezo.Agent.Shared.FilterHandler<Galdezo.Agent.Shared.ContextData, Galdezo.Agent.Shared.ContextState>.FilterContextHandler(
 				default,

@@ -55,7 +55,7 @@ public sealed class Location : Galdezo.Agent.Shared.FilterHandler<Location.Data>
 		return ids;
 	}
 
-	public override System.Collections.Generic.IEnumerable<Galdezo.Agent.Shared.FilterHandler<Location.Data, Galdezo.Agent.Shared.ContextState>.FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+	public override System.Collections.Generic.IEnumerable<Galdezo.Agent.Shared.FilterHandler<Location.Data, Galdezo.Agent.Shared.ContextState>.FilterContextHandler> Create(FilterExecuteContext context)
 	{
 		yield return new Galdezo.Agent.Shared.FilterHandler<Location.Data, Galdezo.Agent.Shared.ContextState>.FilterContextHandler(
 			default,

@@ -93,7 +93,7 @@ namespace Galdezo.Agent.BLL.Filters
 			public Guid Value { get; set; }
 		}
 
-		public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+		public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
 		{
 			yield return new FilterContextHandler(FilterContext.Device, _ => GetResult(_, false, out var _));
 		}

@@ -7,7 +7,7 @@ namespace Galdezo.Agent.BLL.Filters
 {
 	public sealed class PackageInstalled : FilterHandler<PackageInstalled.Data>
 	{
-		public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+		public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
 		{
 			yield return new FilterContextHandler(FilterContext.Device, _ =>
 			{

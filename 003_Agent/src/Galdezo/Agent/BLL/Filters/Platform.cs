@@ -9,7 +9,7 @@ namespace Galdezo.Agent.BLL.Filters
 	{
 		public override bool Predictable => true;
 
-		public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+		public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
 		{
 			yield return new FilterContextHandler(FilterContext.Device, _ => Inventory.Get().Platform.ID);
 		}

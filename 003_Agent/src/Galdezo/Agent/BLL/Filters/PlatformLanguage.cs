@@ -10,7 +10,7 @@ public sealed class PlatformLanguage : FilterHandler
 {
     public override bool Predictable => true;
 
-    public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+    public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
     {
         yield return new FilterContextHandler(default(FilterContext), executeContext => Inventory.Get(CacheBehavior.Default).Platform.Language);
     }

@@ -12,7 +12,7 @@ public sealed class PlatformVersion : FilterHandler<PlatformVersion.Data>
 {
     public override bool Predictable => true;
 
-    public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+    public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
     {
         yield return new FilterContextHandler(default(FilterContext), executeContext =>
         {

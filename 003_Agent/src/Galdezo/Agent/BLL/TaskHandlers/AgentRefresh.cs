@@ -20,9 +20,9 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 		class TaskSettings
 		{
 			[JsonProperty(Name = "type")]
-			public string Type { get; private set; } = ZoneRefreshType.Heartbeat.ToString();
+			public string Type { get; private set; } = ZoneRefreshType.FullRefresh.ToString();
 			[JsonProperty(Name = "event")]
-			public string Event { get; private set; } = TriggerEvent.AgentHeartbeat.ToString();
+			public string Event { get; private set; } = TriggerEvent.Refresh.ToString();
 		}
 
 		internal static AgentRefresh FromTask(ExecuteContext context, API.ServerAgent.V1.Task task)
@@ -36,7 +36,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 				type = ZoneRefreshType.FullRefresh;
 
 			if (!Enum.TryParse(settings.Event, true, out TriggerEvent @event))
-				@event = TriggerEvent.AgentHeartbeat;
+				@event = TriggerEvent.Refresh;
 
 			var ctx = EnvironmentContextToken.Get(context);
 
@@ -51,7 +51,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 			internal AgentRefresh RequestRefresh(
 			EnvironmentContextToken context,
 			ZoneRefreshType type,
-			TriggerEvent @event = TriggerEvent.AgentHeartbeat,
+			TriggerEvent @event = TriggerEvent.Refresh,
 			bool deferred = false,
 			bool trigger = false
 			)
@@ -64,19 +64,19 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 					context.Workspace?.LastRefreshedAt == DateTime.MinValue)
 					type = type switch
 					{
-						ZoneRefreshType.None => ZoneRefreshType.BackupLogin,
-						ZoneRefreshType.PrecacheOnly or ZoneRefreshType.ForcedPrecacheOnly => ZoneRefreshType.BackupLogin,
+						ZoneRefreshType.None => ZoneRefreshType.TryFullRefresh,
+						ZoneRefreshType.LocalRefresh or ZoneRefreshType.ForceLocalRefresh => ZoneRefreshType.TryFullRefresh,
 						_ => type
 					};
 
 				var force = false;
 
-				if (type == ZoneRefreshType.ForcedPrecacheOnly)
+				if (type == ZoneRefreshType.ForceLocalRefresh)
 				{
-					type = ZoneRefreshType.PrecacheOnly;
+					type = ZoneRefreshType.LocalRefresh;
 					force = true;
 				}
-				else if (type == ZoneRefreshType.ForcedFullSync)
+				else if (type == ZoneRefreshType.ForceFullRefresh)
 				{
 					type = ZoneRefreshType.FullRefresh;
 					force = true;
@@ -90,7 +90,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 					refresh = _refresh;
 					if (refresh is not null)
 					{
-						if (refresh.RefreshType == ZoneRefreshType.PrecacheOnly && type > refresh.RefreshType)
+						if (refresh.RefreshType == ZoneRefreshType.LocalRefresh && type > refresh.RefreshType)
 							refresh = null;
 						else if (!refresh.IsDone)
 							;
@@ -166,7 +166,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 					case ZoneRefreshType.None:
 						break;
 					//We're asked to do a cache only refresh.
-					case ZoneRefreshType.PrecacheOnly:
+					case ZoneRefreshType.LocalRefresh:
 						this.RefreshFromCache(context);
 						break;
 					default:
@@ -176,7 +176,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 						}
 						catch (Exception ex)
 						{
-							LogManager.Write(_type == ZoneRefreshType.BackupLogin ? LogLevel.Debug : LogLevel.Error, Config.Locale.AgentRefreshFailedUsingCache, ex);
+							LogManager.Write(_type == ZoneRefreshType.TryFullRefresh ? LogLevel.Debug : LogLevel.Error, Config.Locale.AgentRefreshFailedUsingCache, ex);
 							this.RefreshFromCache(context);
 						}
 						break;

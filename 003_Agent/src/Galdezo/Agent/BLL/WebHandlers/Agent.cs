@@ -25,7 +25,7 @@ public sealed class Agent : RequestWebSocketHandler
         Session = false;
     }
 
-    protected override Task HandleRequestAsync(HttpContext httpContext)
+    protected override System.Threading.Tasks.Task HandleRequestAsync(HttpContext httpContext)
     {
         ProcessContext processContext = ProcessAuthorization.GetCallerProcess(httpContext);
         AgentRpcService agent = new ();

@@ -15,7 +15,7 @@ public sealed class Shell : RequestWebSocketHandler
         Session = false;
     }
 
-    protected override Task HandleRequestAsync(HttpContext httpContext)
+    protected override System.Threading.Tasks.Task HandleRequestAsync(HttpContext httpContext)
     {
         ProcessContext processContext = ProcessAuthorization.GetCallerProcess(httpContext);
 

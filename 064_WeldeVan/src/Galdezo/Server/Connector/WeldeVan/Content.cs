@@ -1,9 +1,9 @@
 using System;
 using System.IO;
-using API = Galdezo.API.Service.V3;
 using Galdezo.Server.Connector;
 
 namespace Galdezo.Server.Connector.WeldeVan {
+	using API = Galdezo.API.Service.V3;
 	public class Content : Galdezo.Server.Connector.Content
 	{
 		private readonly Provider Provider;

@@ -56,7 +56,7 @@ namespace Galdezo.Server.Connector.NutanixFrame
 
 		public override bool UseQuery => false;
 
-		public override FeatureFlags Features => FeatureFlags.Publication | FeatureFlags.Reporting;
+		public override FeatureFlags Features => FeatureFlags.IsPull | FeatureFlags.NotifySync;
 
 		internal ContentClient Client
 		{
@@ -161,9 +161,9 @@ namespace Galdezo.Server.Connector.NutanixFrame
 			{
 				ActionSet val2 = new ActionSet("Install Dependencies")
 				{
-					Frequency = ActionSetFrequency.AfterVersionChange,
+					Frequency = ActionSetFrequency.OncePerDevice,
 					Enabled = true,
-					Process = ActionSetProcess.PreCache,
+					Process = ActionSetProcess.Sequential,
 					Type = ActionSetType.Install
 				};
 				val.ActionSets.Add(val2);
@@ -185,9 +185,9 @@ namespace Galdezo.Server.Connector.NutanixFrame
 			}
 			ActionSet val3 = new ActionSet("Install Resource")
 			{
-				Frequency = ActionSetFrequency.AfterVersionChange,
+				Frequency = ActionSetFrequency.OncePerDevice,
 				Enabled = true,
-				Process = ActionSetProcess.PreCache,
+				Process = ActionSetProcess.Sequential,
 				Type = ActionSetType.Launch
 			};
 			val.ActionSets.Add(val3);
@@ -197,7 +197,7 @@ namespace Galdezo.Server.Connector.NutanixFrame
 				{
 					Enabled = true,
 					IgnoreError = false,
-					Context = ActionContext.Publication,
+					Context = ActionContext.User,
 					Settings = new Dictionary<string, object>
 					{
 						["ClientType"] = "native",
@@ -211,7 +211,7 @@ namespace Galdezo.Server.Connector.NutanixFrame
 						Filters = {
 							new Filter("ClientOSVersion", "ClientOSVersion")
 							{
-								Operator = FilterOperator.SmallerThanOrEquals,
+								Operator = FilterOperator.LessThan,
 								Value = "6.3.9600.00000"
 							}
 						}
@@ -225,7 +225,7 @@ namespace Galdezo.Server.Connector.NutanixFrame
 				{
 					Enabled = true,
 					IgnoreError = false,
-					Context = ActionContext.Publication,
+					Context = ActionContext.User,
 					Settings = new Dictionary<string, object>
 					{
 						["LaunchUrl"] = resource.Version.Data["FQDN"] as string,

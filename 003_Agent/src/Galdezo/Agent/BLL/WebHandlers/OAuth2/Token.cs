@@ -43,7 +43,7 @@ public sealed class Token : RequestHandlerAsync
         Session = false;
     }
 
-    protected override async Task HandleRequestAsync(HttpContext httpContext)
+    protected override async System.Threading.Tasks.Task HandleRequestAsync(HttpContext httpContext)
     {
         HttpRequest httpRequest = httpContext.Request;
         HttpResponse httpResponse = httpContext.Response;

@@ -17,7 +17,7 @@ public sealed class ContentRdp: ActionHandler<ContentRdp.Data, ContentRdp.State>
         public  bool TryRdClient { get; init; }
     }
 
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
         {

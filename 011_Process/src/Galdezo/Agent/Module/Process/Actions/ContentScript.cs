@@ -6,7 +6,7 @@ using Galdezo.Vfs;
 
 public sealed class ContentScript: ActionHandler<ContentScript.Data>
 {
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         yield return new(context.Action.Context, _  =>
         {

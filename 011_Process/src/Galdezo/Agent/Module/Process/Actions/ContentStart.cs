@@ -31,7 +31,7 @@ namespace Galdezo.Agent.Module.Process.Actions
             public VariableOutput ReturnCodeVariable { get; init; }
         }
 
-        public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+        public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
         {
             yield return new ActionContextHandler(ActionContext.Device, CapturePolicies);
 

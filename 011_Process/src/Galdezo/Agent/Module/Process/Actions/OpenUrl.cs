@@ -23,7 +23,7 @@ namespace Galdezo.Agent.Module.Process.Actions
             public string AdditionalTrustedUrlSchemes { get; private set; }
         }
 
-        public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+        public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
         {
             yield return new ActionContextHandler(ActionContext.Device, delegate (ActionExecuteContext context)
             {

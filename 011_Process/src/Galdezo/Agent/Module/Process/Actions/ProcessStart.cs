@@ -16,7 +16,7 @@ namespace Galdezo.Agent.Module.Process.Actions;
 
 public sealed class ProcessStart : ActionHandler<ProcessStart.Data, ProcessStart.State>
 {
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         yield return new ActionContextHandler(ActionContext.Device, PrepareTarget);
         yield return new ActionContextHandler(context.Action.Context, RunProcess);

@@ -13,7 +13,7 @@ namespace Galdezo.Agent.Module.Process.Actions;
 
 public sealed class ProcessStop : ActionHandler<ProcessStop.Data>
 {
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         yield return new ActionContextHandler(context.Action.Context, delegate(ActionExecuteContext context)
         {

@@ -77,7 +77,7 @@ public sealed class ScriptStart : ActionHandler<ScriptStart.Data, ScriptStart.St
         public bool Clean { get; set; }
     }
 
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         // Create script path
         yield return new ActionContextHandler(ActionContext.Device, c =>

@@ -26,7 +26,7 @@ public sealed class BrowserExists : FilterHandler<BrowserExists.Data>
     /// Filter main processing.
     /// </summary>
     /// <param name="context">Filter execution context.</param>
-    public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+    public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
     {
         yield return new FilterContextHandler(FilterContext.Device, (i) => Browsers.GetLaunchInfo(i.Data.Browser, false, false) != null);
     }
@@ -87,7 +87,7 @@ public sealed class ContentScript : FilterHandler<ContentScript.Data>
     }
 
     /// <inheritdoc />
-    public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+    public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
     {
         yield return new FilterContextHandler(context.Filter.Context, (i) =>
         {

@@ -26,7 +26,7 @@ public sealed class ContentCopy : ActionHandler<ContentCopy.Data>
 		}
 	}
 
-	public override IEnumerable<ActionContextHandler> Create( Shared.ActionExecuteContext context )
+	public override IEnumerable<ActionContextHandler> Create( ActionExecuteContext context )
 	{
 		yield return new ActionContextHandler( context.Action.Context, ctx =>
 		{

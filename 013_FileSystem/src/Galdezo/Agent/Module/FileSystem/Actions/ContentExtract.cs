@@ -27,7 +27,7 @@ public sealed class ContentExtract : ActionHandler<ContentExtract.Data>
 		}
 	}
 
-	public override IEnumerable<ActionContextHandler> Create( Shared.ActionExecuteContext context )
+	public override IEnumerable<ActionContextHandler> Create( ActionExecuteContext context )
 	{
 		yield return new ActionContextHandler( context.Action.Context, ctx =>
 		{

@@ -19,7 +19,7 @@ public sealed class ContentFont : ActionHandler<ContentFont.Data, ContentFont.St
 		public string Path { get; set; }
 	}
 
-	public override IEnumerable<ActionContextHandler> Create( Shared.ActionExecuteContext context )
+	public override IEnumerable<ActionContextHandler> Create( ActionExecuteContext context )
 	{
 		yield return new ActionContextHandler( RuntimeInformation.IsOSPlatform( OSPlatform.Windows ) ? ActionContext.Device : context.Action.Context, ctx =>
 		{

@@ -23,7 +23,7 @@ public sealed class DetachVirtualDisk : ActionHandler<DetachVirtualDisk.Data>
 		}
 	}
 
-	public override IEnumerable<ActionContextHandler> Create( Shared.ActionExecuteContext context )
+	public override IEnumerable<ActionContextHandler> Create( ActionExecuteContext context )
 	{
 		yield return new ActionContextHandler( context.Action.Context, ctx => { VirtualDiskManager.Detach( ctx.Variables.Parse( ctx, ctx.Data.DiskPath ), !string.IsNullOrWhiteSpace( ctx.Data.Path ) ? ctx.Variables.Parse( ctx, ctx.Data.Path ) : null ); } );
 	}

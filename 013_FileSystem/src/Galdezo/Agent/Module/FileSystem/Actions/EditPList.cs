@@ -53,7 +53,7 @@ public sealed class EditPList : ActionHandler<EditPList.Data>
 		Equal, NotEqual
 	}
 
-	public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+	public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
 	{
 		yield return new ActionContextHandler(context.Action.Context, executeContext =>
 		{

@@ -34,7 +34,7 @@ public sealed class EditText : ActionHandler<EditText.Data>
 		public string Value { get; init; }
 	}
 
-	public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+	public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
 	{
 		yield return new ActionContextHandler(context.Action.Context, executeContext =>
 		{

@@ -7,7 +7,7 @@ namespace Galdezo.Agent.Module.FileSystem.Actions;
 
 public sealed class FontInstall : ActionHandler<FontInstall.Data, FontInstall.State>
 {
-    public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         if (context.Action.Context == ActionContext.User)
             yield return new(ActionContext.Device, context =>

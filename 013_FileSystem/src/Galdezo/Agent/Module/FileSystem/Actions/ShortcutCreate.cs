@@ -6,7 +6,7 @@ namespace Galdezo.Agent.Module.FileSystem.Actions;
 
 public sealed class ShortcutCreate : ActionHandler<ShortcutCreate.Data>
 {
-    public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         yield return new(context.Action.Context, context =>
         {

@@ -8,7 +8,7 @@ namespace Galdezo.Agent.Module.Generic.Actions;
 
 public sealed class PromptUser : ActionHandler<PromptUser.Data>
 {
-    public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context) {
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context) {
         yield return new ActionContextHandler(ActionContext.User, ctx => {
             Data d = ctx.Data;
             string title = !string.IsNullOrWhiteSpace(d.Title) ? d.Title : ctx.Resource.Agent.DefaultContextName;

@@ -9,7 +9,7 @@ namespace Galdezo.Agent.Module.Generic.Actions;
 
 public sealed class Reboot : ActionHandler<Reboot.Data>
 {
-    public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context) {
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context) {
         yield return new ActionContextHandler(ActionContext.Device, ctx => {
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 using (Process current = Process.GetCurrentProcess()) {

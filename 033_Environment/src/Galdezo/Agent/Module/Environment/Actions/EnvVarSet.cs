@@ -7,7 +7,7 @@ public sealed class EnvVarSet : ActionHandler<EnvVarSet.Data> {
         public string Value { get; init; }
         public Data() {}
     }
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context) {
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context) {
         yield return new ActionContextHandler(context.Action.Context, (ctx) => {
             string vName = ctx.Variables.Parse(ctx, ctx.Data.Name);
             string vValue = ctx.Variables.Parse(ctx, ctx.Data.Value);

@@ -6,7 +6,7 @@ public sealed class EnvVarExists : FilterHandler<EnvVarExists.Data> {
         public string Name { get; init; }
         public Data() {}
     }
-    public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context) {
+    public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context) {
         yield return new FilterContextHandler(context.Filter.Context, (FilterExecuteContext ctx) => {
             string v1 = ctx.Variables.Parse(ctx, ctx.Data.Name);
             try {

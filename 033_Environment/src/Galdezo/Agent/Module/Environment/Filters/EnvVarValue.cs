@@ -7,7 +7,7 @@ public sealed class EnvVarValue : FilterHandler<EnvVarExists.Data> {
         public string Value { get; init; }
         public Data() {}
     }
-    public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context) {
+    public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context) {
         yield return new FilterContextHandler(context.Filter.Context, (ctx) => {
             string v1 = ctx.Variables.Parse(ctx, ctx.Data.Name);
             try {

@@ -59,7 +59,7 @@ public sealed class ContentMSI : ActionHandler<ContentMSI.Data, ContentMSI.State
         return true;
     }
 
-    public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
 
         //Apply MSI policies before installation

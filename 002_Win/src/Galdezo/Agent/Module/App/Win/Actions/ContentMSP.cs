@@ -32,7 +32,7 @@ public sealed class ContentMSP : ActionHandler<ContentMSP.Data, ContentMSP.State
         private readonly VariableOutput? _ReturnCodeVariable;
     }
 
-    public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         //Apply MSI policies before installation
         yield return new ActionContextHandler(default(ActionContext), (context) =>

@@ -30,7 +30,7 @@ public sealed class ContentMSU : ActionHandler<ContentMSU.Data,ContentMSU.State>
         public VariableOutput ReturnCodeVariable { get { return m_returnCodeVariable; } init { m_returnCodeVariable=value; } }
     }
 
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context) {
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context) {
         // Handlers must be ordered by execution order first and then registration context 
         yield return new ActionContextHandler(ActionContext.Device, // Apply install policies for package installation
         static (context) => {

@@ -16,7 +16,7 @@ public sealed class ContentWinAppInstall:ActionHandler<ContentWinAppInstall.Data
         public bool Register { get { return m_register; } init { m_register=value; } }
     }
 
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context) {
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context) {
         // Handlers must be ordered by execution order first and then registration context 
         yield return new ActionContextHandler(ActionContext.Device,static (context) => {
             // Content for app installation

@@ -34,7 +34,7 @@ public sealed class PathMSIUninstall : ActionHandler<PathMSIUninstall.Data, Path
 
     public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
 
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         yield return new ActionContextHandler(ActionContext.Device, context =>
         {

@@ -30,7 +30,7 @@ public sealed class PathMSPInstall : ActionHandler<PathMSPInstall.Data, PathMSPI
         public VariableOutput ReturnCodeVariable { get; init; }
     }
 
-    public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         yield return new ActionContextHandler(ActionContext.Device, c =>
         {

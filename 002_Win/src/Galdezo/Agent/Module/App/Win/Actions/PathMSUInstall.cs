@@ -45,7 +45,7 @@ namespace Galdezo.Agent.Module.App.Win.Actions
         }
 
         #endregion
-        public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+        public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
         {
             yield return new ActionContextHandler(ActionContext.User, PrepareInstallerFile);
 

@@ -25,7 +25,7 @@ namespace Galdezo.Agent.Module.App.Win.Actions
             public String Path { get; set; }
             public Boolean Clean { get; set; }
         }
-        public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+        public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
         {
             yield return new ActionContextHandler(ActionContext.User, PrepareMsixPackage);
             

@@ -6,7 +6,7 @@ namespace Galdezo.Agent.Module.Registry.Win.Actions;
 [SupportedOSPlatform("windows")]
 public sealed class RegContent : ActionHandler<RegContent.Data>
 {
-    public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         yield return new ActionContextHandler(
             context.Action.Context == ActionContext.User ? ActionContext.Device : context.Action.Context,

@@ -6,7 +6,7 @@ namespace Galdezo.Agent.Module.Registry.Win.Actions;
 [SupportedOSPlatform("windows")]
 public sealed class RegImport : ActionHandler<RegImport.Data, RegImport.State>
 {
-    public override IEnumerable<ActionContextHandler> Create(Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         if (context.Action.Context == ActionContext.User)
         {

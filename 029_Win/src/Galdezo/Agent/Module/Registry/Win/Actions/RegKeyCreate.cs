@@ -27,7 +27,7 @@ public sealed class RegKeyCreate : ActionHandler<RegKeyCreate.Data>
     }
 
     /// <inheritdoc />
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         // A user-context action is run in the system context so that it can reach the user's hive.
         // The key is then mapped onto that user's hive, not the hive of the account running the

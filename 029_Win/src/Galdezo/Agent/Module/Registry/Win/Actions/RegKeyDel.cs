@@ -27,7 +27,7 @@ public sealed class RegKeyDel : ActionHandler<RegKeyDel.Data>
     }
 
     /// <inheritdoc />
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         // For a user action, deletion runs with system rights against the user's hive. The key
         // path is expanded first and then mapped to that user's ID, which may be null without a

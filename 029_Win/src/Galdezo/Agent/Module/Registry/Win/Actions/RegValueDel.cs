@@ -32,7 +32,7 @@ public sealed class RegValueDel : ActionHandler<RegValueDel.Data>
     }
 
     /// <inheritdoc />
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         // Only the key is mapped to the user's hive; the value name is expanded but left
         // unchanged. In the system branch, both the key and the name are expanded with the

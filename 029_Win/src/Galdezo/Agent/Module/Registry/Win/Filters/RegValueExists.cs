@@ -6,7 +6,7 @@ namespace Galdezo.Agent.Module.Registry.Win.Filters;
 [SupportedOSPlatform("windows")]
 public sealed class RegValueExists : FilterHandler<RegValueExists.Data>
 {
-    public override IEnumerable<FilterContextHandler> Create(Shared.FilterExecuteContext context)
+    public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
     {
         yield return new FilterContextHandler(context.Filter.Context, context =>
         {

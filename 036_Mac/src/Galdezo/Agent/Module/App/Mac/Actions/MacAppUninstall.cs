@@ -164,7 +164,7 @@ public sealed class MacAppUninstall : ActionHandler<MacAppUninstall.Data>
     }
 
     /// <inheritdoc />
-    public override IEnumerable<ActionContextHandler> Create(Galdezo.Agent.Shared.ActionExecuteContext context)
+    public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
         yield return new ActionContextHandler(context.Action.Context == ActionContext.ElevatedUser ? ActionContext.Device : context.Action.Context, ctx =>
         {

@@ -16,7 +16,7 @@ namespace Galdezo.Agent.Module.App.Mac.Filters
             public string Identity { get => identity; init => identity = value; }
         }
 
-        public override IEnumerable<FilterContextHandler> Create(Galdezo.Agent.Shared.FilterExecuteContext context)
+        public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
         {
             yield return new FilterContextHandler(context.Filter.Context, executeContext => IsInstalled(executeContext));
         }
