@@ -111,7 +111,7 @@ internal sealed class EntityCache<T0, T1, T2> : CacheBase where T1: DataObject<T
 			if ( data == null )
 				return default;
 
-    if (data.ObjectState == DataObjectState.Deleted)
+    if (data.ObjectState == DataObjectState.Writable)
       return mCreateEntity(data);
 
 			mLock.EnterReadLock();
@@ -173,7 +173,7 @@ internal sealed class EntityCache<T0, T1, T2> : CacheBase where T1: DataObject<T
       
 				foreach ( var item in data )
 				{
-        if (item.ObjectState == DataObjectState.Deleted)
+        if (item.ObjectState == DataObjectState.Writable)
         {
           result.Add(mCreateEntity(item));
           continue;

@@ -64,7 +64,7 @@ internal sealed class JsonWebKeyCache
                 return jwk;
             }
 
-            JsonWebKeySet keys = _zone.ServerPool.GetJwkKeyset();
+            JsonWebKeySet keys = _zone.ServerPool.GetKeySet();
             _updateCache(keys);
             LogManager.Write(LogLevel.Debug, $"Reloaded keys from core...");
 
@@ -112,7 +112,7 @@ internal sealed class JsonWebKeyCache
                 return _collect(usage);
             }
 
-            JsonWebKeySet keys = _zone.ServerPool.GetJwkKeyset();
+            JsonWebKeySet keys = _zone.ServerPool.GetKeySet();
             _updateCache(keys);
             LogManager.Write(LogLevel.Debug, $"Reloaded keys from core...");
 

@@ -6,6 +6,7 @@ using Galdezo.Agent.DAL;
 using Galdezo.Agent.Shared;
 using Galdezo.Json;
 using Galdezo.WebServer;
+using Package = Galdezo.Agent.BLL.Package;
 
 /// <summary>
 /// Business logic trigger.
@@ -26,7 +27,7 @@ internal sealed class PackageActionTrigger : TriggerHandler
         [JsonProperty(Name = "actionSet")]
         internal ActionSetType Type { get; private set; } = ActionSetType.Launch;
         [JsonProperty(Name = "stage")]
-        internal ExecuteContextStage Stage { get; private set; } = ExecuteContextStage.Bootstrap;
+        internal ExecuteContextStage Stage { get; private set; } = ExecuteContextStage.Production;
     }
 
     private readonly PackageActionTrigger.Config config;
@@ -49,6 +50,6 @@ internal sealed class PackageActionTrigger : TriggerHandler
     internal override void Execute(EnvironmentContextToken ect)
     {
         Package package = ect.Zone.PackageSet.Get(Entity.ID);
-        package.StartTask(new ExecuteContext(ect, null, null, false, ExecuteContextStage.Bootstrap, null, EventType), config.Stage, config.Type, config.Collection, true);
+        package.StartTask(new ExecuteContext(ect, null, null, false, ExecuteContextStage.Production, null, EventType), config.Stage, config.Type, config.Collection, true);
     }
 }

@@ -125,7 +125,7 @@ internal sealed class PackageSnapshotActionRunner
 			eventType = EventType.DistributePackage;
 			break;
 		case ActionSetType.Install:
-			eventType = (isSpecialEntity ? EventType.InstallEntity : EventType.InstallPackage);
+			eventType = (isSpecialEntity ? EventType.InstallDeployment : EventType.InstallPackage);
 			break;
 		case ActionSetType.Launch:
 			eventType = EventType.LaunchPackage;
@@ -146,7 +146,7 @@ internal sealed class PackageSnapshotActionRunner
 	{
 		if (type == ActionSetType.Launch)
 		{
-			context.Progress.Hide = true;
+			context.Progress.Hidden = true;
 		}
 		int executed = 0;
 		bool skipRemaining = false;
@@ -161,7 +161,7 @@ internal sealed class PackageSnapshotActionRunner
 			LogManager.Write(LogLevel.Info, string.Format("Starting {0} for package {1}-({2}) PackageVersion={3} Type={4} Execution={5} PackageExecution={6} Collection={7}.", type, package.Name, package.ID, snapshot.Version, snapshot.Type, executeMode, forceMode, collection));
 		}
 		token = EnvironmentContextToken.Get(context);
-		lockObject = package.ActionStates.aez(context, type, executeMode);
+		lockObject = package.ActionStates.GetExecuteLock(context, type, executeMode);
 		if (lockObject != null)
 		{
 			Monitor.Enter(lockObject);
@@ -194,12 +194,12 @@ internal sealed class PackageSnapshotActionRunner
 						}
 						catch (AgentException agentException)
 						{
-							if (agentException.ResumeAction == ResumeAction.RebootAndContinue)
+							if (agentException.ResumeAction == ResumeAction.ShutdownRequestedResume)
 							{
 								skipRemaining = true;
 								continue;
 							}
-							if (agentException.ResumeAction == ResumeAction.Quit)
+							if (agentException.ResumeAction == ResumeAction.SkipActionSet)
 							{
 								skipRemaining = false;
 								continue;
@@ -225,7 +225,7 @@ internal sealed class PackageSnapshotActionRunner
 						}
 					}
 				}
-				package.ActionStates.afd(context, snapshot, type, forceMode == PackageSnapshotExecuteMode.Always);
+				package.ActionStates.MarkExecuted(context, snapshot, type, forceMode == PackageSnapshotExecuteMode.Always);
 				childContext.Progress.Complete();
 				if (resumeViaParent)
 				{
@@ -240,7 +240,7 @@ internal sealed class PackageSnapshotActionRunner
 			else
 			{
 				LogManager.Write(LogLevel.Info, $"Complete {type} for package {package.Name}-({package.ID}) PackageVersion={snapshot.Version} Type={snapshot.Type} Status=UpToDate.");
-				package.ActionStates.afd(context, snapshot, type, false);
+				package.ActionStates.MarkExecuted(context, snapshot, type, false);
 				childContext.Progress.Complete();
 			}
 		}
@@ -248,11 +248,11 @@ internal sealed class PackageSnapshotActionRunner
 		{
 			failed = true;
 			AgentException agentException = exception as AgentException;
-			if (agentException == null || agentException.ResumeAction == ResumeAction.Unknown)
+			if (agentException == null || agentException.ResumeAction == ResumeAction.Throw)
 			{
 				LogManager.Write(LogLevel.Error, $"Failed {type} for package {package.Name}-({package.ID}) PackageVersion={snapshot.Version} Type={snapshot.Type} Reason=Execution Error.");
-				package.ActionStates.afc(context, snapshot, type);
-				zone.EventSet.ts(token, GetEventType(type, package.IsSpecialEntity), EventStatus.Failed, new Dictionary<string, object>
+				package.ActionStates.MarkFailed(context, snapshot, type);
+				zone.EventSet.PublishWithDetails(token, GetEventType(type, package.IsSpecialEntity), EventStatus.Failed, new Dictionary<string, object>
 				{
 					["Message"] = exception.Message,
 					["Collection"] = ((type == ActionSetType.Launch || type == ActionSetType.Repair) ? collection : null)
@@ -273,7 +273,7 @@ internal sealed class PackageSnapshotActionRunner
 		{
 			if (executed > 0 && !failed || resumed)
 			{
-				zone.EventSet.ts(token, GetEventType(type, package.IsSpecialEntity), EventStatus.Success, new Dictionary<string, object>
+				zone.EventSet.PublishWithDetails(token, GetEventType(type, package.IsSpecialEntity), EventStatus.Success, new Dictionary<string, object>
 				{
 					["Collection"] = ((type == ActionSetType.Launch || type == ActionSetType.Repair) ? collection : null)
 				}, package.ID, snapshot.ID);

@@ -215,11 +215,11 @@ internal sealed class PackageStateTracker
             // runs again regardless of status.
             state = PackageStateExecute.Execute;
         }
-        else if( stateActionSet.Status == (int)PackageStateStatus.Running )
+        else if( stateActionSet.Status == (int)PackageStateStatus.Failed )
         {
             // A Running entry loaded from the database for another action with state preserved is
             // resumed as Continue; any other Running case asks for a prompt.
-            state = stateActionSet.FromDatabase && action.ID != stateActionSet.Action && preserveState ? PackageStateExecute.Continue : PackageStateExecute.Prompt;
+            state = stateActionSet.FromDatabase && action.ID != stateActionSet.Action && preserveState ? PackageStateExecute.Execute : PackageStateExecute.Blocked;
         }
         else if( stateActionSet.Status == (int)PackageStateStatus.Continue )
         {
@@ -233,7 +233,7 @@ internal sealed class PackageStateTracker
             this.actionState[index] = new PackageStateActionSet
             {
                 Action = action.ID,
-                Status = (int)PackageStateStatus.Running,
+                Status = (int)PackageStateStatus.Failed,
                 Version = actionSet.Version,
                 FromDatabase = false,
                 UpdatedAt = DateTime.UtcNow
@@ -286,7 +286,7 @@ internal sealed class PackageStateRegistry
 
         lock( this.create )
         {
-            foreach( PackageState state in PackageStates.List( this.package.ParentId, this.package.ID, behavior: CacheBehavior.Stale ) )
+            foreach( PackageState state in PackageStates.List( this.package.ParentId, this.package.ID, behavior: CacheBehavior.Stale, access: CacheAccess.Read ) )
             {
                 // A state without a user name is the device-wide one; if several exist, the last
                 // read wins.

@@ -1,6 +1,8 @@
 internal enum ProcessLaunchMode
 {
-    Default,
-    Elevated,
-    Hidden
+    NoChange,
+    CreateUserHost,
+    ChangeUserHost,
+    ZoneChanged,
+    ZoneInitialized
 }

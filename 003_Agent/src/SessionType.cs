@@ -1,7 +1,7 @@
 internal enum SessionType
 {
-    Console,
-    Remote,
-    Service,
-    Unknown
+    Created,
+    Removed,
+    NoChange,
+    None
 }

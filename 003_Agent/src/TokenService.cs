@@ -75,7 +75,7 @@ internal sealed class TokenService
 	{
 		AsymmetricAlgorithm s = Cache.GetOrAdd(keyId, delegate
 		{
-			return zone.Keyring.Get(keyId, StringDecoder.DecodeString("cf", 59136))?.AsAsymmetricAlgorithm();
+			return zone.Keyring.GetKey(keyId, StringDecoder.DecodeString("cf", 59136))?.AsAsymmetricAlgorithm();
 		});
 		if (s == null)
 		{
@@ -118,7 +118,7 @@ internal sealed class TokenService
 		{
 			return VerifySignature(jsonWebSignature, jsonWebSignature.Header.KeyId);
 		}
-		foreach (JsonWebKey item in zone.Keyring.List(StringDecoder.DecodeString("74b142c4860e4227bbd95a1ec22859f6", 59080)))
+		foreach (JsonWebKey item in zone.Keyring.GetKeysByUsage(StringDecoder.DecodeString("74b142c4860e4227bbd95a1ec22859f6", 59080)))
 		{
 			if (VerifySignature(jsonWebSignature, item.Id))
 			{

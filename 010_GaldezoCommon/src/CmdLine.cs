@@ -6,8 +6,8 @@ namespace Galdezo.Common
     public static class CmdLine
     {
         /// <summary>
-        /// Reads the program's named arguments: "-name", "--name", "-name=value", "-name:value" or "--name value"
-        /// (a following argument that doesn't start with '-' is the value). Arguments without a name are skipped.
+        /// Reads the program's named arguments: "-name", "--name" or "/name", each with "=value" or followed by its value
+        /// (a following argument that is no name). Arguments without a name are skipped.
         /// </summary>
         public static Dictionary<string, string> ParseArguments(bool ignoreCase)
         {
@@ -15,25 +15,30 @@ namespace Galdezo.Common
             string[] args = Environment.GetCommandLineArgs();
             for (int i = 1; i < args.Length; i++)
             {
-                if (!args[i].StartsWith("-") || args[i].TrimStart('-').Length == 0)
+                if (!IsName(args[i]))
                 {
                     continue;
                 }
-                string name = args[i].TrimStart('-');
+                string name = args[i].TrimStart('-', '/');
                 string value = null;
-                int split = name.IndexOfAny(new[] { '=', ':' });
+                int split = name.IndexOf('=');
                 if (split > 0)
                 {
                     value = name.Substring(split + 1);
                     name = name.Substring(0, split);
                 }
-                else if (i + 1 < args.Length && !args[i + 1].StartsWith("-"))
+                else if (i + 1 < args.Length && !IsName(args[i + 1]))
                 {
                     value = args[++i];
                 }
                 result[name] = value;
             }
             return result;
+        }
+
+        private static bool IsName(string arg)
+        {
+            return (arg.StartsWith("-") || arg.StartsWith("/")) && arg.TrimStart('-', '/').Length > 0;
         }
     }
 }

@@ -29,6 +29,9 @@ namespace Galdezo.Common
         /// <summary>What is being done now.</summary>
         public string Action { get; set; }
 
+        /// <summary>Whether the work is shown to the user.</summary>
+        public bool Hidden { get; set; }
+
         public long Total
         {
             get => this.total;
@@ -60,6 +63,17 @@ namespace Galdezo.Common
         }
 
         public void Increment() => Increase(1);
+
+        /// <summary>Sets the progress to <paramref name="current"/> units, e.g. 0 to start over.</summary>
+        public void Set(long current)
+        {
+            lock (this.sync)
+            {
+                this.spans.Clear();
+                this.current = Math.Min(Math.Max(current, 0), Math.Max(this.total, 0));
+            }
+            OnChanged();
+        }
 
         public void Complete()
         {

@@ -116,7 +116,7 @@ internal static class WindowManager
 
                 windowInfo.Window.OnOpenURLRequested += static (_, requestedUrl) =>
                 {
-                    Browsers.OpenURL(null, requestedUrl);
+                    Browsers.OpenURL(null, requestedUrl, BrowserType.Default, BrowserDisplayType.Normal);
                 };
 
                 windowInfo.Window.SetDefaultIcon();

@@ -10,6 +10,7 @@ using Galdezo.Agent.Shared;
 using Galdezo.Agent.Shell;
 using Galdezo.Common;
 using Galdezo.WebWindow;
+using Galdezo.ShellAPI.Win.Interop;
 
 class ShellRunner
 {
@@ -213,7 +214,7 @@ class ShellRunner
 				LogMessage("Starting zone...");
 				Shell.Refresh(true);
 				ShellDeploymentInfo deploymentInfo = Shell.GetDeploymentInfo();
-				if (deploymentInfo == null || deploymentInfo.DeploymentMode == DeploymentMode.Offline)
+				if (deploymentInfo == null || deploymentInfo.DeploymentMode == DeploymentMode.Disabled)
 				{
 					throw new Exception("Application is running offline");
 				}
@@ -308,7 +309,7 @@ class ShellRunner
 				LogMessage("Resume zone...");
 				Shell.Refresh(true);
 				ShellDeploymentInfo deploymentInfo = Shell.GetDeploymentInfo();
-				if (deploymentInfo == null || deploymentInfo.DeploymentMode == DeploymentMode.Offline)
+				if (deploymentInfo == null || deploymentInfo.DeploymentMode == DeploymentMode.Disabled)
 				{
 					throw new Exception("Application is running offline");
 				}
@@ -367,7 +368,7 @@ class ShellRunner
 			{
 				Shell.Refresh(true);
 				ShellDeploymentInfo deploymentInfo = Shell.GetDeploymentInfo();
-				if (deploymentInfo == null || deploymentInfo.DeploymentMode == DeploymentMode.Offline)
+				if (deploymentInfo == null || deploymentInfo.DeploymentMode == DeploymentMode.Disabled)
 				{
 					throw new Exception("Application is running offline");
 				}
@@ -535,7 +536,7 @@ class ShellRunner
 			{
 				title = caption ?? "Galdezo Agent",
 				message = message,
-				buttons = DialogPrompt.PromptButtons.Ok,
+				buttons = DialogPrompt.PromptButtons.OK,
 				icon = icon
 			});
 		}

@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Threading;
+using Action = System.Action;
 
 internal static class VersionInfo
 {
@@ -84,7 +85,7 @@ internal sealed class DeploymentWindow
 	private void Show()
 	{
 		_window.Activate(ActivationMode.Normal);
-		_window.NavigateToUrl(new Uri("Resources/ShellAPI.html"));
+		_window.NavigateToUrl(new Uri(System.IO.Path.Combine(Galdezo.Agent.Config.Configuration.ResourcesPath, "ShellAPI.html")));
 		_window.SetLocationCenter();
 
 	}

@@ -8,6 +8,10 @@ namespace Galdezo.API.Server.V3
 	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.Category")]
 	public class Category : Entity<Guid>
 	{
+		// Query keys Get-GaldezoCategory (080) lists categories by.
+		public const string API_SUMMARY_SORTORDER = "search";
+		public const string API_SUMMARY_NAME = "name";
+
 		[RestProperty]
 		public string Name { get; set; }
 

@@ -8,6 +8,10 @@ namespace Galdezo.API.Server.V3
 	[RestResource(Type = RestResourceType.Entity, Name = "Galdezo.Server.BLL.ConditionSet")]
 	public class ConditionSet : Entity<Guid>
 	{
+		// Query keys Get-GaldezoConditionSet (080) lists condition sets by.
+		public const string API_SUMMARY_COMMENT = "search";
+		public const string API_INFO_NAME = "name";
+
 		[RestProperty]
 		public string Name { get; set; }
 

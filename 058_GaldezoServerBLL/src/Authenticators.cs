@@ -31,7 +31,7 @@ namespace Galdezo.Server.BLL
         {
             if (types.TryGetValue(dataObject.Type, out var type))
             {
-                var constructor = type.GetConstructor(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.CreateInstance, null, new Type[]
+                var constructor = type.GetConstructor(global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.CreateInstance, null, new Type[]
                 {
                     typeof(DAL.Authenticator)
                 }, null);
@@ -43,10 +43,10 @@ namespace Galdezo.Server.BLL
                             dataObject
                         });
                 }
-                catch (System.Reflection.TargetInvocationException x)
+                catch (global::System.Reflection.TargetInvocationException x)
                 {
                     if (x.InnerException != null)
-                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(x.InnerException).Throw();
+                        global::System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(x.InnerException).Throw();
                     else
                         throw;
                 }

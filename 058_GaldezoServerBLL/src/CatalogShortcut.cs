@@ -36,7 +36,7 @@ namespace Galdezo.Server.BLL
         public Content Icon { get { return shortcut.Icon ?? mItem.Icon; } }
 
         public override IEntity Parent { get { return mItem; } }
-        internal CatalogItem Item { get { return mItem; } set { if(System.Guid.TryParse(value.ID, out System.Guid id)) { mItem = value; shortcut.Item = id; } } }
+        internal CatalogItem Item { get { return mItem; } set { if(global::System.Guid.TryParse(value.ID, out global::System.Guid id)) { mItem = value; shortcut.Item = id; } } }
 
         #endregion
 

@@ -305,7 +305,7 @@ namespace Galdezo.Server.BLL
 		public Certificate Import(MultipartDecoder stream, string description, string password, bool importChain, Certificate certificate)
 		{
 			var data = new byte[0];
-			using (var ms = new System.IO.MemoryStream())
+			using (var ms = new global::System.IO.MemoryStream())
 			{
 				stream.CopyTo(ms);
 				data = ms.ToArray();
@@ -320,7 +320,7 @@ namespace Galdezo.Server.BLL
 				{
 					kk = new X509Certificate2(data, password, X509KeyStorageFlags.MachineKeySet|X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);                    
 				}
-				catch (System.Security.Cryptography.CryptographicException ex)
+				catch (global::System.Security.Cryptography.CryptographicException ex)
 				{
 					if (ex.Message.StartsWith("ASN1 bad tag value", StringComparison.OrdinalIgnoreCase))  // as this only work for .p12 from windows we force .p12 on uploaded cert
 						throw new RestException(HttpStatusCode.BadRequest, "/Methods/CertificateAsnBadTag", "No valid passwort");
@@ -340,7 +340,7 @@ namespace Galdezo.Server.BLL
 				{
 					kk = new X509Certificate2(data, "", X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 				}
-				catch (System.Security.Cryptography.CryptographicException ex)
+				catch (global::System.Security.Cryptography.CryptographicException ex)
 				{
 					if (ex.Message.StartsWith("ASN1 bad tag value", StringComparison.OrdinalIgnoreCase))  // as this only work for .p12 from windows we force .p12 on uploaded cert
 						throw new RestException(HttpStatusCode.BadRequest, "/Methods/CertificateAsnBadTag", "No valid passwort");

@@ -23,19 +23,19 @@ namespace Galdezo.Server.BLL
         internal Stream OpenContent(ConnectorPackageContext context, Content content) => m_satellite.Open("Get_Content", content.ID);
 
 
-        public override Package Create(ConnectorContext context, string id, IEnumerable<Setting> settings)
+        public override Galdezo.Server.Connector.Package Create(Galdezo.Server.Connector.ConnectorContext context, string id, IEnumerable<Galdezo.Server.Connector.Setting> settings)
             => m_satellite.Connector_Create(context, id, settings);
 
-        public override OptionSet Options(ConnectorContext context, string id) 
+        public override OptionSet Options(Galdezo.Server.Connector.ConnectorContext context, string id) 
             => m_satellite.Connector_Options(context, id);
 
-        public override IEnumerable<ResourceSync> Updates(ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.None)
+        public override IEnumerable<ResourceSync> Updates(Galdezo.Server.Connector.ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.None)
             => m_satellite.Connector_Updates(context, packages, flags);
 
-        public override Resource Get(ConnectorContext context, string id)
+        public override Galdezo.Server.Connector.Resource Get(Galdezo.Server.Connector.ConnectorContext context, string id)
             => m_satellite.Connector_Get(context, id);
 
-        public override ResultSet List(ConnectorContext context, int skip, int top, QueryFilters filters, IEnumerable<string> search, IList<QuerySort> sorting)
+        public override ResultSet List(Galdezo.Server.Connector.ConnectorContext context, int skip, int top, QueryFilters filters, IEnumerable<string> search, IList<QuerySort> sorting)
             => m_satellite.Connector_List(context, skip, top, filters, sorting, search);
 
         public override void Initialize(object config)

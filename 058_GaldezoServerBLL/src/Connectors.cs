@@ -112,7 +112,7 @@ namespace Galdezo.Server.BLL
 				{
 					if(e.InnerException != null)
 					{
-						System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+						global::System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
 					}
 					else
 					{

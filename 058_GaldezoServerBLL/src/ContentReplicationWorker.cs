@@ -19,7 +19,7 @@ namespace Galdezo.Server.BLL
         const Byte StateAvailable = 2;
         const Byte StateRemoved = 4;
 
-        ContentState content;
+        DAL.ContentState content;
         Task task;
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace Galdezo.Server.BLL
         /// Constructs a new content replication worker
         /// </summary>
         /// <param name="c">The content item to be processed</param>
-        internal ContentReplicationWorker(ContentState c)
+        internal ContentReplicationWorker(DAL.ContentState c)
         {
             this.content = c;
         }
@@ -81,7 +81,7 @@ namespace Galdezo.Server.BLL
             }
             if (storage.FileExists(this.content.Parent))
             {
-                ContentStates.Modify(new ContentState
+                ContentStates.Modify(new DAL.ContentState
                 {
                     Entity = Database.ServerID,
                     Parent = this.content.Parent,
@@ -126,7 +126,7 @@ namespace Galdezo.Server.BLL
                     }
                 }
                 catch { }
-                System.Threading.Thread.Sleep(5000);
+                global::System.Threading.Thread.Sleep(5000);
                 return;
             }
             try
@@ -135,7 +135,7 @@ namespace Galdezo.Server.BLL
                 {
                     throw new Exception("Failed to commit file");
                 }
-                ContentStates.Modify(new ContentState
+                ContentStates.Modify(new DAL.ContentState
                 {
                     Entity = Database.ServerID,
                     Parent = this.content.Parent,

@@ -59,7 +59,7 @@ namespace Galdezo.Server.BLL
 
 		private static ContentReplicationWorker NextContent()
 		{
-			ContentState content = ContentStates.Fetch( Database.ServerID );
+			DAL.ContentState content = ContentStates.Fetch( Database.ServerID );
 
 			return content != null ? new ContentReplicationWorker( content ) : null;
 		}

@@ -127,11 +127,11 @@ namespace Galdezo.Server.BLL
 		{
 			switch (c.Type)
 			{
-				case (byte)ContextType.SCRIPT:
+				case (byte)ContextType.Script:
 					script = new EnvironmentContextScriptValue(c.Filter);
 					break;
 
-				case (byte)ContextType.FILTER:
+				case (byte)ContextType.Filter:
 					script = new EnvironmentContextScriptFilter(c.Filter);
 					break;
 
@@ -164,10 +164,10 @@ namespace Galdezo.Server.BLL
 
 			switch (data.Type)
 			{
-				case (byte)ContextType.SCRIPT:
+				case (byte)ContextType.Script:
 					data.Filter = ((EnvironmentContextScriptValue)script).Value;
 					break;
-				case (byte)ContextType.FILTER:
+				case (byte)ContextType.Filter:
 					data.Filter = ((EnvironmentContextScriptFilter)script).FiltersValue;
 					break;
 				default:

@@ -31,17 +31,17 @@ namespace Galdezo.Server.BLL
 		private static readonly EntityCache<Guid, DAL.Context, Context> cache = new EntityCache<Guid, DAL.Context, Context>(3600 * 24, 256, x =>
 		{
 			var info = x.Type < types.Length ? types[x.Type] : null;
-			var ctor = info?.GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.CreateInstance, null, new Type[] { typeof(DAL.Context) }, null);
+			var ctor = info?.GetConstructor(global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.CreateInstance, null, new Type[] { typeof(DAL.Context) }, null);
 
 			try
 			{
 				if (ctor != null)
 					return (Context)ctor.Invoke(new object[] { x });
 			}
-			catch (System.Reflection.TargetInvocationException e)
+			catch (global::System.Reflection.TargetInvocationException e)
 			{
 				if (e.InnerException != null)
-					System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+					global::System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
 				else
 					throw;
 			}

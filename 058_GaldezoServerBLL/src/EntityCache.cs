@@ -63,7 +63,7 @@ namespace Galdezo.Server.BLL {
             }
             catch(TargetInvocationException e) {
                 if(e.InnerException != null)
-                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture( e.InnerException ).Throw(); //Preserving Stack trace when throwing
+                    global::System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture( e.InnerException ).Throw(); //Preserving Stack trace when throwing
                 else
                     throw;
             }

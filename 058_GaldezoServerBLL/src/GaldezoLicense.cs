@@ -746,11 +746,11 @@ namespace Galdezo.Server.BLL {
 
             var requestType = (weakType as RestEntry).NativeType;
 
-            return this.Match(request, RestFilterFlags.Preview, $"{verb}.{requestType}");
+            return this.Match(request, RestFilterFlags.Default, $"{verb}.{requestType}");
         }
 
         internal bool Test(RestCustomEntry request, string requestTypeId) {
-            return this.Match(request, RestFilterFlags.Preview, requestTypeId);
+            return this.Match(request, RestFilterFlags.Default, requestTypeId);
         }
 
         internal static string CreateRequest(Zone zone) {

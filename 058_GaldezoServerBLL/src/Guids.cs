@@ -197,10 +197,16 @@ namespace Galdezo.Server.BLL
 
         internal static Guid FilteredAssignedActivationLogic { get { return filteredAssignedActivationLogic; } }
 
+        // The kinds of identity whose setting values outweigh inherited ones (SettingDefaultsType.strength).
+        internal static readonly Guid GroupGUID = new Guid("4d4a1f0e-7c1b-4a53-9d0e-2f1c3b6a8e01");
+        internal static readonly Guid EndpointGUID = new Guid("4d4a1f0e-7c1b-4a53-9d0e-2f1c3b6a8e02");
+        internal static readonly Guid ContextGUID = new Guid("4d4a1f0e-7c1b-4a53-9d0e-2f1c3b6a8e03");
+        internal static readonly Guid ManagerGUID = new Guid("4d4a1f0e-7c1b-4a53-9d0e-2f1c3b6a8e04");
+
         static Guid Add(string guidText, string name)
         {
             Guid g = Guid.Parse(guidText);
-            AppRoletoText.Add(g, name);
+            AppRoletoText.TryAdd(g, name);
             return g;
         }
     }

@@ -49,14 +49,14 @@ namespace Galdezo.Server.BLL {
         internal static global::System.Drawing.Bitmap GaldeZo {
             get {
                 object obj = ResourceManager.GetObject("GaldeZo", resourceCulture);
-                return ((System.Drawing.Bitmap)(obj));
+                return ((global::System.Drawing.Bitmap)(obj));
             }
         }
         
         internal static global::System.Drawing.Bitmap GaldeZo__HQ {
             get {
                 object obj = ResourceManager.GetObject("GaldeZo-HQ", resourceCulture);
-                return ((System.Drawing.Bitmap)(obj));
+                return ((global::System.Drawing.Bitmap)(obj));
             }
         }
     }

@@ -126,7 +126,7 @@ namespace Galdezo.Server.BLL
                             Host = data.Server,
                             Port = data.Port,
                             EnableSsl = data.Secure,
-                            Credentials = string.IsNullOrEmpty(data.Username) ? null : new System.Net.NetworkCredential(data.Username, Encryption.Decrypt(data.Parent, data.Password))
+                            Credentials = string.IsNullOrEmpty(data.Username) ? null : new global::System.Net.NetworkCredential(data.Username, Encryption.Decrypt(data.Parent, data.Password))
                         };
                     }
                     else

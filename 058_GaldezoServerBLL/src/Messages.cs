@@ -44,7 +44,7 @@ namespace Galdezo.Server.BLL
 					catch ( TargetInvocationException exc )
 					{
 						if ( exc.InnerException != null )
-							System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture( exc.InnerException ).Throw();
+							global::System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture( exc.InnerException ).Throw();
 						else
 							throw;
 					}

@@ -65,6 +65,11 @@ namespace Galdezo.Server.BLL
 
         public static void Initialize()
         {
+            // The business layer holds task handlers of its own (its code creates them by type), so it is inspected
+            // as it is loaded: a second copy through LoadFile would load in its own context and match no base type.
+            var self = typeof(PluginSystem).Assembly;
+            lock (plugins)
+                plugins[self.Location] = new PluginEntry(self, PluginRestModel.Include);
             AddAssembly(Path.Combine(Galdezo.Server.Config.Configuration.BasePath, "Galdezo.Server.Plugin.dll"), PluginRestModel.Include);
             AddAssembly(Galdezo.Server.Config.Configuration.BasePath, "Galdezo.Server.Plugin.dll", PluginRestModel.Detect);
             AddAssembly(Path.Combine(Galdezo.Server.Config.Configuration.BasePath, "Plugins"), PluginRestModel.Exclude);

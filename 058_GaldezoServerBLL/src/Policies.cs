@@ -215,12 +215,12 @@ namespace Galdezo.Server.BLL {
 
         private static Policy Create(DAL.Policy def) {
             if (def.Type < types.Length && types[def.Type] != null) {
-                var constructor = types[def.Type].GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.CreateInstance,
+                var constructor = types[def.Type].GetConstructor(global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.NonPublic | global::System.Reflection.BindingFlags.CreateInstance,
                     null, new[] { typeof(DAL.Policy) }, null);
                 try {
                     if (constructor != null)
                         return (Policy)constructor.Invoke(new Object[] { def });
-                } catch (System.Reflection.TargetInvocationException ex) {
+                } catch (global::System.Reflection.TargetInvocationException ex) {
                     if (ex.InnerException != null)
                         ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                     else
@@ -232,9 +232,9 @@ namespace Galdezo.Server.BLL {
 
         public override void Add(EnvironmentContext context, Policy entity) {
             if (entity.GetType() == typeof(Policy))
-                throw new System.ArgumentException(Galdezo.Server.Connector.Resources.Environment, nameof(entity));
+                throw new global::System.ArgumentException(Galdezo.Server.Connector.Resources.Environment, nameof(entity));
             if (!entity.environment.Equals(Guid.Empty))
-                throw new System.ArgumentException(Galdezo.Server.Connector.Resources.Environment, nameof(entity));
+                throw new global::System.ArgumentException(Galdezo.Server.Connector.Resources.Environment, nameof(entity));
             entity.environment = environment;
             entity.Commit(context);
         }

@@ -54,7 +54,7 @@ namespace Galdezo.Server.BLL
 
         internal void SystemUpdate_Stage(SystemUpdate data)
         {
-            RpcSatelliteServer client = RpcClient.Create(this);
+            RpcSatelliteServer client = Rpc.ServerChannel.Get(this);
 
             Stream stream;
 
@@ -75,17 +75,17 @@ namespace Galdezo.Server.BLL
 
         internal void SystemUpdate_Prepare(SystemUpdate data)
         {
-            RpcClient.Create(this).SystemUpdate_Validate(data.ID, data.Version.ToString(), data.PackageHash != null ? ConvertBytes.FromByteArray(data.PackageHash) : null);
+            Rpc.ServerChannel.Get(this).SystemUpdate_Validate(data.ID, data.Version.ToString(), data.PackageHash != null ? ConvertBytes.FromByteArray(data.PackageHash) : null);
         }
 
         internal void SystemUpdate_Install(SystemUpdate data)
         {
-            RpcClient.Create(this).SystemUpdate_Install(data.ID, data.Version.ToString(), data.PackageHash != null ? ConvertBytes.FromByteArray(data.PackageHash) : null);
+            Rpc.ServerChannel.Get(this).SystemUpdate_Install(data.ID, data.Version.ToString(), data.PackageHash != null ? ConvertBytes.FromByteArray(data.PackageHash) : null);
         }
 
         internal void ConnectionTest()
         {
-            RpcSatelliteServer client = RpcClient.Create(this);
+            RpcSatelliteServer client = Rpc.ServerChannel.Get(this);
 
             string state = Guid.NewGuid().ToString();
 

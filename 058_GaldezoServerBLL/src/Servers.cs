@@ -53,7 +53,7 @@ namespace Galdezo.Server.BLL
                 catch (TargetInvocationException ex)
                 {
                     if (ex.InnerException != null)
-                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+                        global::System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                     throw;
                 }
             }
@@ -194,7 +194,7 @@ namespace Galdezo.Server.BLL
                 URL = url.ToString(),
                 Version = new Version(0, 0, 0, 0),
                 Maintenance = false,
-                IP = System.Net.IPAddress.Any
+                IP = global::System.Net.IPAddress.Any
             };
             
             try

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 
 using Galdezo.DAL;
 using Galdezo.Rest;
@@ -19,9 +20,9 @@ namespace Galdezo.Server.BLL
             SecurityHandler = HandleRequest;
         }
 
-        protected override void BeginRequest(HttpContext httpContext)
+        protected override async global::System.Threading.Tasks.Task BeginRequestAsync(HttpContext httpContext)
         {
-            base.BeginRequest(httpContext);
+            await base.BeginRequestAsync(httpContext);
 
             Database.Insights.RestRequests.Increment();
 
@@ -39,7 +40,7 @@ namespace Galdezo.Server.BLL
             return RequestHandler.HandleAuthCorsRequest(context, session as EnvironmentContext, String.Join(", ", Methods), String.Join(", ", Headers));
         }
 
-        public override RestTransaction Begin()
+        public override RestTransaction StartTransaction()
         {
             return new RequestTransaction();
         }
@@ -67,7 +68,7 @@ namespace Galdezo.Server.BLL
             request.GetData<CacheScope>(RequestData.CacheScope).Dispose();
         }
 
-        protected override object Root(object session)
+        protected override Task<object> RootAsync(object session)
         {
             EnvironmentContext context = session as EnvironmentContext;
 
@@ -81,10 +82,10 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException(GaldezoStrings.OnlyApi);
 
             if (context.Token is AccessTokenWorkspace)
-                return context.Zone?.ServiceRoot;
+                return Task.FromResult<object>(context.Zone?.ServiceRoot);
 
             if (context.Token is AccessTokenServer)
-                return Database.System;
+                return Task.FromResult<object>(Database.System);
 
             throw new RestAccessDeniedException(GaldezoStrings.OnlyApi);
         }

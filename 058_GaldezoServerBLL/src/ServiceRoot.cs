@@ -429,5 +429,21 @@ namespace Galdezo.Server.BLL
         {
             return ((IRestEntity)zone).GetAnnotations(request);
         }
+
+        // The service root only leads to the zone's collections and operations; it is not changed itself.
+        IRestEntity IRestEntity.Patch(RestRequestContext request, RestEntry input)
+        {
+            throw new RestMethodNotSupportedException();
+        }
+
+        void IRestEntity.Set(RestRequestContext request, string segment, IRestEntity input)
+        {
+            throw new RestMethodNotSupportedException();
+        }
+
+        void IRestEntity.Delete(RestRequestContext request)
+        {
+            throw new RestMethodNotSupportedException();
+        }
     }
 }

@@ -231,7 +231,7 @@ namespace Galdezo.Server.BLL
 
 		internal bool TransferContext(IList<Context> contexts)
 		{
-			var builder = new System.Text.StringBuilder(1024);
+			var builder = new global::System.Text.StringBuilder(1024);
 
 			for (int i = 0; i < contexts.Count; i++)
 			{

@@ -693,6 +693,24 @@ namespace Galdezo.Server.BLL
                                                                                                                                   modify = SettingPlacement.System
                                                                                                                               }
                                                                                        },
+                                                                                       {"Server/Reporting/Insights/Replica", new SettingDefaultsType<string>("Server/Reporting/Insights/Replica")
+                                                                                                                              {
+                                                                                                                                  defaultValue = null,
+                                                                                                                                  accessLevel = SettingAccess.System,
+                                                                                                                                  writeAccessLevel = SettingAccess.System,
+                                                                                                                                  access = SettingPlacement.System,
+                                                                                                                                  modify = SettingPlacement.System
+                                                                                                                              }
+                                                                                       },
+                                                                                       {"Server/Reporting/Insights/Replica/Secondary", new SettingDefaultsType<bool>("Server/Reporting/Insights/Replica/Secondary")
+                                                                                                                              {
+                                                                                                                                  defaultValue = false,
+                                                                                                                                  accessLevel = SettingAccess.System,
+                                                                                                                                  writeAccessLevel = SettingAccess.System,
+                                                                                                                                  access = SettingPlacement.System,
+                                                                                                                                  modify = SettingPlacement.System
+                                                                                                                              }
+                                                                                       },
                                                                                        {"Server/Storage/Content/Active", new SettingDefaultsType<string>("Server/Storage/Content/Active")
                                                                                                                          {
                                                                                                                               defaultValue = ActiveStorage.FileStorageReference,

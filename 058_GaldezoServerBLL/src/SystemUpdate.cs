@@ -269,19 +269,19 @@ namespace Galdezo.Server.BLL
       url = temp2.ToString();
       
       // check url
-      var request = (System.Net.HttpWebRequest) System.Net.HttpWebRequest.Create( new Uri( url ));
+      var request = (global::System.Net.HttpWebRequest) global::System.Net.HttpWebRequest.Create( new Uri( url ));
 
       // we need the response headers to exced the content, so do this manually
-      request.AutomaticDecompression = System.Net.DecompressionMethods.GZip;
+      request.AutomaticDecompression = global::System.Net.DecompressionMethods.GZip;
       request.AllowAutoRedirect = true;
       request.MaximumAutomaticRedirections = 5;
 
       // get content
-      using( var response = (System.Net.HttpWebResponse)request.GetResponse())
+      using( var response = (global::System.Net.HttpWebResponse)request.GetResponse())
       {
         // create buffer
         var length = response.ContentLength;
-        var buffer = new System.IO.MemoryStream( length >= 0 ? (int)length : 0 );
+        var buffer = new global::System.IO.MemoryStream( length >= 0 ? (int)length : 0 );
         using( var input = response.GetResponseStream())
           input.CopyTo( buffer );
 

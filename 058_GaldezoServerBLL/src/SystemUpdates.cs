@@ -217,7 +217,7 @@ namespace Galdezo.Server.BLL
                 {
                     if (taskThing.Settings != null && taskThing.Settings.TryGetValue("serverIds", out var serverIds))
                     {
-                        if (serverIds is System.Collections.IEnumerable list)
+                        if (serverIds is global::System.Collections.IEnumerable list)
                         {
                             foreach (var listItem in list)
                             {

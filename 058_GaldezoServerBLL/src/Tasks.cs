@@ -55,7 +55,7 @@ namespace Galdezo.Server.BLL
 			foreach (var type in PluginSystem.GetClasses(typeof(Task), true))
 			{
 				Tasks.classes.Add(type.Name.ToLower(), type);
-				if (type.GetProperty("Internal", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)?.GetValue(null) is bool isInternal && isInternal)
+				if (type.GetProperty("Internal", global::System.Reflection.BindingFlags.Static | global::System.Reflection.BindingFlags.NonPublic)?.GetValue(null) is bool isInternal && isInternal)
 					self.Add(type.Name.ToLower());
 			}
 			selfClasses = self.ToArray();
@@ -107,7 +107,7 @@ namespace Galdezo.Server.BLL
 			var rnd = new Random(DateTime.UtcNow.Millisecond);
 
 			Task task = null;
-			var running = TaskCache.List(Galdezo.Server.DAL.Tasks.List(default(Guid?), "", (Byte)TaskState.Running, Database.ServerID, CacheBehavior.Fresh, CacheAccess.ReadWrite)).ToList();
+			var running = TaskCache.List(Galdezo.Server.DAL.Tasks.List(default(Guid?), "", (Byte)TaskState.InProgress, Database.ServerID, CacheBehavior.Fresh, CacheAccess.ReadWrite)).ToList();
 			if (running.Count > 0)
 			{
 				running.Sort((a, b) => DateTime.Compare(a.CreatedAt, b.CreatedAt));
@@ -207,7 +207,7 @@ namespace Galdezo.Server.BLL
 				Name = name ?? throw new ArgumentNullException("name"),
 				Parent = parent,
 				Type = typeof(T).Name.ToLower(),
-				State = createSuspended ? (Byte)TaskState.Suspended : (Byte)TaskState.Normal,
+				State = createSuspended ? (Byte)TaskState.Suspended : (Byte)TaskState.Queued,
 				Source = Database.ServerID,
 				Target = target,
 				CreatedBy = createdBy,
@@ -226,14 +226,14 @@ namespace Galdezo.Server.BLL
 		private static Task Create(Galdezo.Server.DAL.Task task)
 		{
 			classes.TryGetValue(task.Type.ToLower(), out var type);
-			var ctor = type?.GetConstructor(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.CreateInstance, null, new[] { typeof(Galdezo.Server.DAL.Task) }, null);
+			var ctor = type?.GetConstructor(global::System.Reflection.BindingFlags.Public | global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.CreateInstance, null, new[] { typeof(Galdezo.Server.DAL.Task) }, null);
 			try
 			{
 				if (ctor != null) return (Task)ctor.Invoke(new object[] { task });
 			}
-			catch (System.Reflection.TargetInvocationException tex)
+			catch (global::System.Reflection.TargetInvocationException tex)
 			{
-				if (tex.InnerException != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(tex.InnerException).Throw();
+				if (tex.InnerException != null) global::System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(tex.InnerException).Throw();
 				else throw;
 			}
 

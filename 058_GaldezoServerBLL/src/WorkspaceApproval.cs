@@ -37,7 +37,7 @@ namespace Galdezo.Server.BLL
 				var elevation = EnvironmentContext.Current.Elevated;
 				var ws = Entities.Get<Workspace>(elevation, data.Parent);
 
-				return IdentityRef.Get(EnvironmentContext.System, ws.RID, IdentityRefType.Any);
+				return IdentityRef.Get(EnvironmentContext.System, ws.RID, IdentityRefType.Name);
 			}
 		}
 
@@ -56,7 +56,7 @@ namespace Galdezo.Server.BLL
 		[RestProperty()]
 		public IdentityRef ModifiedBy
 		{
-			get { return IdentityRef.Get(EnvironmentContext.System, data.ModifiedBy, IdentityRefType.Any); }
+			get { return IdentityRef.Get(EnvironmentContext.System, data.ModifiedBy, IdentityRefType.Name); }
 		}
 
 		[RestProperty()]

@@ -153,7 +153,7 @@ namespace Galdezo.Server.BLL
             this.cachedShortcut = shortcut;
 
             if (this.cachedSnapshot != null) this.snapshotSummary = new PackageSnapshotSummary (this.cachedSnapshot);
-            this.packageRef = EntityRef.Get (this.cachedEntity, EntityRefType.Reference);
+            this.packageRef = EntityRef.Get (this.cachedEntity, EntityRefType.Name);
             this.sourceRef = new EntityRef (this.cachedEntity.SourceID, (EntityType) item.Source);
 
             this.Icons = new WorkspaceItemIcons (item);
@@ -336,7 +336,7 @@ namespace Galdezo.Server.BLL
             switch (this.Source.Type)
             {
                 case EntityType.Workspace:
-                case EntityType.Shared:
+                case EntityType.Team:
                     DAL.Packages.Remove (this.data.ID, true, context != null ? context.User?.ID : null);
                     break;
 

@@ -7,9 +7,9 @@ namespace Galdezo.Server.BLL {
     public class WorkspaceTeams : EntitySet<global::System.Guid,WorkspaceTeam>, IRestEntitySet, IRestReadOnlyEntityCollection {
         private readonly global::System.Guid workspaceId;
         public override void Add( EnvironmentContext context,  WorkspaceTeam entity) {
-            System.Guid id = entity.etw;
-            if (!id.Equals(System.Guid.Empty))
-                throw new System.ArgumentException(kv.elr("", 62688), kv.elr("", 61628));
+            global::System.Guid id = entity.etw;
+            if (!id.Equals(global::System.Guid.Empty))
+                throw new global::System.ArgumentException(kv.elr("", 62688), kv.elr("", 61628));
             entity.etw = workspaceId;
             entity.etx = context.Zone.ID;
             entity.Commit(context);
@@ -45,7 +45,7 @@ namespace Galdezo.Server.BLL {
         }
 
         internal static WorkspaceTeams ForWorkspace(global::System.Guid workspaceId) {
-            return Singleton<System.Guid,WorkspaceTeams>.Instance(workspaceId, id => new WorkspaceTeams(id));
+            return Singleton<global::System.Guid,WorkspaceTeams>.Instance(workspaceId, id => new WorkspaceTeams(id));
         }
     }
 }

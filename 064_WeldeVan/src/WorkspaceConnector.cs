@@ -31,19 +31,19 @@ internal class WorkspaceConnector : ProviderBase
         switch (type)
         {
             default:
-                return IdentityType.None;
+                return IdentityType.Unknown;
             case API.Service.V3.IdentityType.User:
                 return IdentityType.User;
             case API.Service.V3.IdentityType.Device:
                 return IdentityType.Device;
             case API.Service.V3.IdentityType.UserGroup:
-                return IdentityType.UserGroup;
+                return IdentityType.Group;
             case API.Service.V3.IdentityType.DeviceGroup:
-                return IdentityType.DeviceGroup;
+                return IdentityType.DeviceCollection;
             case API.Service.V3.IdentityType.Organization:
-                return IdentityType.Organization;
+                return IdentityType.Group;
             case API.Service.V3.IdentityType.Everyone:
-                return IdentityType.Everyone;
+                return IdentityType.Group;
         }
     }
 
@@ -67,7 +67,7 @@ internal class WorkspaceConnector : ProviderBase
                 MacDesktop = entitlement.Icons.MacDesktop
             },
             Publish = entitlement.Publish,
-            Stage = PackageStageType.Both,
+            Stage = PackageStageType.Production,
             Events = new List<EntitlementEvent>()
         };
 
@@ -130,7 +130,7 @@ internal class WorkspaceConnector : ProviderBase
             Operator = filter.Operator,
             Settings = (Dictionary<string, object>)filter.Settings,
             Context = filter.Context == API.Service.V3.FilterContext.All ?
-                supportedFilterContext.Contains(filter.Type) ? FilterContext.Device : FilterContext.All
+                supportedFilterContext.Contains(filter.Type) ? FilterContext.Device : FilterContext.User
                  : (FilterContext)filter.Context,
             Value = filter.Value,
         };
@@ -277,7 +277,7 @@ internal class WorkspaceConnector : ProviderBase
                 if (variable.Type == API.Service.V3.VariableType.String || variable.Type == API.Service.V3.VariableType.Secure)
                 {
                     result.Version.Variables.Add(variable.ID, variable.Value);
-                    result.Version.Variables2.Add(variable.ID, new Variable(variable.ID, variable.Type == API.Service.V3.VariableType.String ? VariableType.EnvironmentVariable : (VariableType)variable.Type)
+                    result.Version.Variables2.Add(variable.ID, new Variable(variable.ID, variable.Type == API.Service.V3.VariableType.String ? VariableType.Static : (VariableType)variable.Type)
                     {
                         Sensitive = variable.Sensitive,
                         Value = variable.Value

@@ -27,7 +27,7 @@ namespace UserHost
             window.Size = new Size(500, 175);
             window.SetLocationCenter();
             zoneData = Agent.Instance.ProcessEncodedZoneData();
-            window.NavigateToUrl(new Uri("/zone.html"));
+            window.NavigateToUrl(new Uri(System.IO.Path.Combine(Galdezo.Agent.Config.Configuration.ResourcesPath, "zone.html")));
         }
         public static bool OpenWindow(string title)
         {

@@ -93,7 +93,7 @@ namespace Galdezo.Server.BLL.IdpAttributes
 					return MakeValue(EnvironmentContext.Current.User.DisplayName);
 
 				default:
-					throw new System.Exception($"No value found for user attribs '{Attribute}'");
+					throw new global::System.Exception($"No value found for user attribs '{Attribute}'");
 			}
 		}
 

@@ -28,17 +28,17 @@ namespace Galdezo.Server.BLL.Rpc
 
 		#region Connector
 
-		ResultSet Connector_List(ConnectorContext context, Int32 skip, Int32 top, Galdezo.Server.Connector.QueryFilters filters, IList<QuerySort> sorting, IEnumerable<String> search = null);
+		ResultSet Connector_List(Galdezo.Server.Connector.ConnectorContext context, Int32 skip, Int32 top, Galdezo.Server.Connector.QueryFilters filters, IList<QuerySort> sorting, IEnumerable<String> search = null);
 
-		Package Connector_Create(ConnectorContext context, String id, IEnumerable<Setting> settings);
+		Galdezo.Server.Connector.Package Connector_Create(Galdezo.Server.Connector.ConnectorContext context, String id, IEnumerable<Galdezo.Server.Connector.Setting> settings);
 
-		OptionSet Connector_Options(ConnectorContext context, String id);
+		OptionSet Connector_Options(Galdezo.Server.Connector.ConnectorContext context, String id);
 
-		Resource Connector_Get(ConnectorContext context, String id);
+		Galdezo.Server.Connector.Resource Connector_Get(Galdezo.Server.Connector.ConnectorContext context, String id);
 
-		IEnumerable<ResourceSync> Connector_Updates(ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.None);
+		IEnumerable<ResourceSync> Connector_Updates(Galdezo.Server.Connector.ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.None);
 
-		SyncReport ConnectorPush_Update(ConnectorContext context, string id, Package package);
+		SyncReport ConnectorPush_Update(Galdezo.Server.Connector.ConnectorContext context, string id, Galdezo.Server.Connector.Package package);
 
 		#endregion
 		#endregion

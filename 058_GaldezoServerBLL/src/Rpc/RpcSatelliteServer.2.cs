@@ -69,32 +69,32 @@ namespace Galdezo.Server.BLL.Rpc
 			return Remote.Request<string>("SystemUpdate.Install", new Dictionary<string, object> { { "id", id }, { "version", version }, { "hash", hash } });
 		}
 
-		public ResultSet Connector_List(ConnectorContext context, int skip, int top, Galdezo.Server.Connector.QueryFilters filters, IList<QuerySort> sorting, IEnumerable<string> search = null)
+		public ResultSet Connector_List(Galdezo.Server.Connector.ConnectorContext context, int skip, int top, Galdezo.Server.Connector.QueryFilters filters, IList<QuerySort> sorting, IEnumerable<string> search = null)
 		{
 			return Remote.Request<ResultSet>("Connector.List", new Dictionary<string, object> { { "context", context }, { "skip", skip }, { "top", top }, { "filters", filters }, { "search", search }, { "sorting", sorting } });
 		}
 
-		public Package Connector_Create(ConnectorContext context, string id, IEnumerable<Setting> settings)
+		public Galdezo.Server.Connector.Package Connector_Create(Galdezo.Server.Connector.ConnectorContext context, string id, IEnumerable<Galdezo.Server.Connector.Setting> settings)
 		{
-			return Remote.Request<Package>("Connector.Create", new Dictionary<string, object> { { "context", context }, { "id", id }, { "settings", settings } });
+			return Remote.Request<Galdezo.Server.Connector.Package>("Connector.Create", new Dictionary<string, object> { { "context", context }, { "id", id }, { "settings", settings } });
 		}
 
-		public OptionSet Connector_Options(ConnectorContext context, string id)
+		public OptionSet Connector_Options(Galdezo.Server.Connector.ConnectorContext context, string id)
 		{
 			return Remote.Request<OptionSet>("Connector.Options", new Dictionary<string, object> { { "context", context }, { "id", id } });
 		}
 
-		public Resource Connector_Get(ConnectorContext context, string id)
+		public Galdezo.Server.Connector.Resource Connector_Get(Galdezo.Server.Connector.ConnectorContext context, string id)
 		{
-			return Remote.Request<Resource>("Connector.Get", new Dictionary<string, object> { { "context", context }, { "id", id } });
+			return Remote.Request<Galdezo.Server.Connector.Resource>("Connector.Get", new Dictionary<string, object> { { "context", context }, { "id", id } });
 		}
 
-		public IEnumerable<ResourceSync> Connector_Updates(ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.None)
+		public IEnumerable<ResourceSync> Connector_Updates(Galdezo.Server.Connector.ConnectorContext context, IEnumerable<PackageSync> packages, SynchronizeFlags flags = SynchronizeFlags.None)
 		{
 			return Remote.Request<IEnumerable<ResourceSync>>("Connector.Updates", new Dictionary<string, object> { { "context", context }, { "packages", packages }, { "flags", flags } });
 		}
 
-		public SyncReport ConnectorPush_Update(ConnectorContext context, string id, Package package)
+		public SyncReport ConnectorPush_Update(Galdezo.Server.Connector.ConnectorContext context, string id, Galdezo.Server.Connector.Package package)
 		{
 			return Remote.Request<SyncReport>("ConnectorPush.Update", new Dictionary<string, object> { { "context", context }, { "id", id }, { "package", package } });
 		}

@@ -48,7 +48,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 			for (var _i = 0; _i < 6; _i++)
 			{
 				_packet[_i] = 0xFF;
-				_packet[6 + _i] = Byte.Parse(Device.Network.MAC.Substring(_i << 1, 2), System.Globalization.NumberStyles.HexNumber);
+				_packet[6 + _i] = Byte.Parse(Device.Network.MAC.Substring(_i << 1, 2), global::System.Globalization.NumberStyles.HexNumber);
 			}
 
 			for (var _i = 0; _i < 15; _i++)
@@ -153,12 +153,12 @@ namespace Galdezo.Server.BLL.TaskHandlers
 				foreach (var _device in _devices)
 				{
 					Wol(_udp, _device.Value);
-					System.Threading.Thread.Sleep(1);
+					global::System.Threading.Thread.Sleep(1);
 
 					Update((int)((++_i / (float)_sum) * 80));
 				}
 
-				System.Threading.Thread.Sleep(_input.interval * 1000);
+				global::System.Threading.Thread.Sleep(_input.interval * 1000);
 			}
 
 			Completed();

@@ -27,21 +27,21 @@ namespace Galdezo.UserHost
             var processStartInfo =
                 new ProcessStartInfo(AgentConfiguration.BrowserPath);
             {
-                processStartInfo.ArgumentList.Add("--popupCreate");
+                processStartInfo.ArgumentList.Add("/open");
                 processStartInfo.ArgumentList.Add(uri.ToString());
             }
 
             if (target != null)
             {
-                processStartInfo.ArgumentList.Add("--target");
+                processStartInfo.ArgumentList.Add("/target");
                 processStartInfo.ArgumentList.Add(target);
             }
 
-            if (hidden) processStartInfo.ArgumentList.Add("--hidden");
+            if (hidden) processStartInfo.ArgumentList.Add("/hidden");
 
             if (closeAfter != 0)
             {
-                processStartInfo.ArgumentList.Add("--closeAfter");
+                processStartInfo.ArgumentList.Add("/close-after");
                 processStartInfo.ArgumentList.Add("" + closeAfter);
             }
 

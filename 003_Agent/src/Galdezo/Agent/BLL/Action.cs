@@ -62,7 +62,7 @@ namespace Galdezo.Agent.BLL
                         LogManager.Write(LogLevel.Debug, $"# Tracking package references of deseciplined {this.Name} at {this.ID} for type {this.Type} and context {this.Context}");
                         return;
                     }
-                    EnvironmentContextToken.Get(context).Zone.PackageSet.Get(link.ID)?.Snapshot.AddSnapshots(ref snapshots, context, stage);
+                    EnvironmentContextToken.Get(context).Zone.PackageSet.Get(link.ID)?.Snapshots.CollectDependencies(ref snapshots, context, stage);
                 }
             }
         }
@@ -202,7 +202,7 @@ namespace Galdezo.Agent.BLL
                             }
                             else if (item.Context == ActionContext.Server)
                             {
-                                environmentContextToken.Zone.ServerPool.ExecuteActionPart(actionExecuteContext, num);
+                                environmentContextToken.Zone.ServerPool.ExecuteContextAction(actionExecuteContext, num);
                             }
                             else
                             {

@@ -118,11 +118,11 @@ namespace Galdezo.Agent.BLL
 			return Type switch
 			{
 
-				ActionSetType.Distribute => AgentErrorCode.ActionSetDistributeFailed,
-				ActionSetType.Install => AgentErrorCode.ActionSetInstallFailed,
-				ActionSetType.Launch => AgentErrorCode.ActionSetLaunchFailed,
-				ActionSetType.Repair => AgentErrorCode.ActionSetRepairFailed,
-				ActionSetType.Uninstall => AgentErrorCode.ActionSetUninstallFailed,
+				ActionSetType.Distribute => AgentErrorCode.FailedToDistribute,
+				ActionSetType.Install => AgentErrorCode.FailedToInstall,
+				ActionSetType.Launch => AgentErrorCode.FailedToLaunch,
+				ActionSetType.Repair => AgentErrorCode.FailedToRepair,
+				ActionSetType.Uninstall => AgentErrorCode.FailedToUninstall,
 				_ => default
 			};
 		}
@@ -144,10 +144,10 @@ namespace Galdezo.Agent.BLL
 			foreach (var action in _actions)
 			{
 				// Check if we should run or skip this action
-				var skipSpecial = package.ActionStates.DetermineExecute(context, action, isDetect);
+				var skipSpecial = package.ActionStates.ResolveActionExecute(context, action, isDetect);
 
 				if (isError)
-					throw new AgentException(GetErrorCode(), "Reverting prior actions.") { ResumeAction = ResumeAction.Halt };
+					throw new AgentException(GetErrorCode(), "Reverting prior actions.") { ResumeAction = ResumeAction.SkipActionSet };
 
 				if (!skipFilter)
 				{
@@ -189,12 +189,12 @@ namespace Galdezo.Agent.BLL
 						{
 							if (ae.ResumeAction == ResumeAction.Continue)
 								exit = false;
-							else if (ae.ResumeAction == ResumeAction.Halt)
+							else if (ae.ResumeAction == ResumeAction.SkipActionSet)
 							{
 								LogManager.Write(LogLevel.Verbose, "Halting rest of execution AgentException.ResumeAction = Revert");
 								throw;
 							}
-							else if (ae.ResumeAction == ResumeAction.Revert)
+							else if (ae.ResumeAction == ResumeAction.SkipActionSets)
 							{
 								LogManager.Write(LogLevel.Verbose, "Halting rest of execution AgentException.ResumeAction = Revert");
 								exit = false;
@@ -230,7 +230,7 @@ namespace Galdezo.Agent.BLL
 			if (isError)
 			{
 				LogManager.Write(LogLevel.Verbose, "Skipping last ActionSet because we hit an error while executing them.");
-				throw new AgentException(GetErrorCode(), "Reverting prior actions.") { ResumeAction = ResumeAction.Revert };
+				throw new AgentException(GetErrorCode(), "Reverting prior actions.") { ResumeAction = ResumeAction.SkipActionSets };
 			}
 			return result;
 		}

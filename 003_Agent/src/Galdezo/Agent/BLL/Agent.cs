@@ -209,13 +209,13 @@ namespace Galdezo.Agent.BLL
         Stream IRestStreamProvider.GetStream(RestRequestContext request)
         {
             return OpenStream(new ExecuteContext(
-                context: (EnvironmentContext)EnvironmentContextToken.Current,
+                environment: (EnvironmentContext)EnvironmentContextToken.Current,
                 variables: null,
                 progress: null,
-                isTest: false,
-                stage: ExecuteContextStage.Complete,
-                triggerVariables: null,
-                events: unchecked((TriggerEvent)(-1))));
+                force: false,
+                stage: ExecuteContextStage.Production,
+                supportedWebActions: null,
+                @event: unchecked((TriggerEvent)(-1))));
         }
 
         internal Stream OpenStream(ExecuteContext context)
@@ -340,7 +340,7 @@ namespace Galdezo.Agent.BLL
                 if (ex is InvalidDataException)
                 {
                     //Invalid data recieved, fully abort
-                    data.State = (byte)ContentState.Failed;
+                    data.State = (byte)ContentState.Unavailable;
                     data.ModifiedAt = DateTime.MinValue;
                     DAL.Contents.Modify(data);
                     File.Delete(FilePath);
@@ -459,7 +459,7 @@ namespace Galdezo.Agent.BLL
             var file = new FileInfo(path);
             if (!file.Exists || file.Length == 0)
             {
-                using (var stream = OpenStream(new ExecuteContext((EnvironmentContext)EnvironmentContextToken.System, null, null, false, ExecuteContextStage.Complete, null, unchecked((TriggerEvent)(-1)))))
+                using (var stream = OpenStream(new ExecuteContext((EnvironmentContext)EnvironmentContextToken.System, null, null, false, ExecuteContextStage.Production, null, unchecked((TriggerEvent)(-1)))))
                 {
                     var image = SixLabors.ImageSharp.Image.Load(stream);
                     if (image is null)
@@ -486,7 +486,7 @@ namespace Galdezo.Agent.BLL
             var file = new FileInfo(path);
             if (!file.Exists || file.Length == 0)
             {
-                using (var stream = OpenStream(new ExecuteContext((EnvironmentContext)EnvironmentContextToken.System, null, null, false, ExecuteContextStage.Complete, null, unchecked((TriggerEvent)(-1)))))
+                using (var stream = OpenStream(new ExecuteContext((EnvironmentContext)EnvironmentContextToken.System, null, null, false, ExecuteContextStage.Production, null, unchecked((TriggerEvent)(-1)))))
                 {
                     var image = SixLabors.ImageSharp.Image.Load(stream);
                     if (image is null)
@@ -510,7 +510,7 @@ namespace Galdezo.Agent.BLL
             var file = new FileInfo(path);
             if (!file.Exists || file.Length == 0)
             {
-                using (var stream = OpenStream(new ExecuteContext((EnvironmentContext)EnvironmentContextToken.System, null, null, false, ExecuteContextStage.Complete, null, unchecked((TriggerEvent)(-1)))))
+                using (var stream = OpenStream(new ExecuteContext((EnvironmentContext)EnvironmentContextToken.System, null, null, false, ExecuteContextStage.Production, null, unchecked((TriggerEvent)(-1)))))
                 {
                     var image = SixLabors.ImageSharp.Image.Load(stream);
                     if (image is null)

@@ -76,12 +76,12 @@ internal static class AgentCredentials
             agentCertificate = null;
         }
 
-        foreach (var certificate in CertificateStore.Find(CertificateStore.StoreType.CurrentUser, X509FindType.FindBySubjectDistinguishedName, "CN=Galdezo Agent Authentication", false))
+        foreach (var certificate in CertificateStore.Find(CertificateStore.StoreType.Device, X509FindType.FindBySubjectDistinguishedName, "CN=Galdezo Agent Authentication", false))
         {
             if (!IsValid(certificate, true))
             {
                 LogManager.Write(LogLevel.Warning, "Found Galdezo Agent Auth certificate with thumbprint \"" + certificate.Thumbprint + "\", but the certificate is not valid for this device.");
-                CertificateStore.FindAndDelete(CertificateStore.StoreType.CurrentUser, X509FindType.FindByThumbprint, certificate.Thumbprint, false);
+                CertificateStore.FindAndDelete(CertificateStore.StoreType.Device, X509FindType.FindByThumbprint, certificate.Thumbprint, false);
                 continue;
             }
 
@@ -114,7 +114,7 @@ internal static class AgentCredentials
         }
 
         LogManager.Write(LogLevel.Info, "New self-signed certificate has been created and will be used for Agent authentication. Certificate thumbprint: \"" + agentCertificate.Thumbprint + "\".");
-        CertificateStore.Add(CertificateStore.StoreType.CurrentUser, agentCertificate);
+        CertificateStore.Add(CertificateStore.StoreType.Device, agentCertificate);
         return agentCertificate;
     }
     private static string? GetAgentPublicKey()
@@ -135,10 +135,10 @@ internal static class AgentCredentials
             KeyId = certificate.GetJsonWebKeyId()
         }, new JwtClaimsSet
         {
-            [TokenType.TOKEN_TYPE_KEY] = TokenType.DeviceRegistration,
-            [TokenType.TOKEN_UNIQUE_DEVICE_NAME_KEY] = Dns.GetHostName().Trim(),
-            [TokenType.TOKEN_NOT_BEFORE_KEY] = now.AddSeconds(-5),
-            [TokenType.TOKEN_EXPIRES_KEY] = now.AddSeconds(60)
+            [TokenClaims.TOKEN_TYPE_KEY] = TokenType.DeviceRegistration,
+            [TokenClaims.TOKEN_UNIQUE_DEVICE_NAME_KEY] = Dns.GetHostName().Trim(),
+            [TokenClaims.TOKEN_NOT_BEFORE_KEY] = now.AddSeconds(-5),
+            [TokenClaims.TOKEN_EXPIRES_KEY] = now.AddSeconds(60)
         });
         signature.Sign(certificate);
         return signature.ToString();
@@ -170,14 +170,14 @@ internal static class AgentCredentials
                         if (!string.Equals(deployed.Thumbprint, thumbprint, StringComparison.OrdinalIgnoreCase))
                             throw new Exception($"The deployed certificate with thumbprint \"{deployed.Thumbprint}\" does not match the specified thumbprint, \"{thumbprint}\".");
 
-                        if (CertificateStore.Find(CertificateStore.StoreType.CurrentUser, X509FindType.FindByThumbprint, thumbprint, false).Any())
+                        if (CertificateStore.Find(CertificateStore.StoreType.Device, X509FindType.FindByThumbprint, thumbprint, false).Any())
                         {
                             LogManager.Write(LogLevel.Info, "Already installed certificate with thumbprint \"" + deployed.Thumbprint + "\" found.");
                         }
                         else
                         {
                             LogManager.Write(LogLevel.Info, "New certificate with thumbprint \"" + deployed.Thumbprint + "\" found and being installed.");
-                            CertificateStore.Add(CertificateStore.StoreType.CurrentUser, deployed);
+                            CertificateStore.Add(CertificateStore.StoreType.Device, deployed);
                         }
 
                         File.Delete(deployedPath);
@@ -193,7 +193,7 @@ internal static class AgentCredentials
 
             if (!string.IsNullOrWhiteSpace(thumbprint))
             {
-                foreach (var certificate in CertificateStore.Find(CertificateStore.StoreType.CurrentUser, X509FindType.FindByThumbprint, thumbprint, false))
+                foreach (var certificate in CertificateStore.Find(CertificateStore.StoreType.Device, X509FindType.FindByThumbprint, thumbprint, false))
                 {
                     if (!IsValid(certificate, registrationType == RegistrationType.CertificateEnrollment))
                     {
@@ -209,7 +209,7 @@ internal static class AgentCredentials
 
             if (!string.IsNullOrWhiteSpace(issuer))
             {
-                foreach (var certificate in CertificateStore.Find(CertificateStore.StoreType.CurrentUser, X509FindType.FindByIssuerName, issuer, false))
+                foreach (var certificate in CertificateStore.Find(CertificateStore.StoreType.Device, X509FindType.FindByIssuerName, issuer, false))
                 {
                     if (!IsValid(certificate, registrationType == RegistrationType.CertificateEnrollment))
                     {
@@ -239,16 +239,16 @@ internal static class AgentCredentials
 
         LogManager.Write(LogLevel.Info, "Sending self-authenticating registration certificate with thumbprint \"" + certificate.Thumbprint + "\".");
         var now = DateTime.UtcNow;
-        var encryption = new JsonWebEncryption(new JweHeader(JweAlgorithm.RsaOaep)
+        var encryption = new JsonWebEncryption(new JweHeader(JweAlgorithm.RSA_OAEP)
         {
             Compression = JweCompression.Deflate,
             KeyId = certificate.GetJsonWebKeyId()
         }, new JwtClaimsSet
         {
-            [TokenType.TOKEN_TYPE_KEY] = TokenType.DeviceRegistration,
-            [TokenType.TOKEN_UNIQUE_DEVICE_NAME_KEY] = Dns.GetHostName().Trim(),
-            [TokenType.TOKEN_NOT_BEFORE_KEY] = now.AddSeconds(-5),
-            [TokenType.TOKEN_EXPIRES_KEY] = now.AddSeconds(60)
+            [TokenClaims.TOKEN_TYPE_KEY] = TokenType.DeviceRegistration,
+            [TokenClaims.TOKEN_UNIQUE_DEVICE_NAME_KEY] = Dns.GetHostName().Trim(),
+            [TokenClaims.TOKEN_NOT_BEFORE_KEY] = now.AddSeconds(-5),
+            [TokenClaims.TOKEN_EXPIRES_KEY] = now.AddSeconds(60)
         });
         encryption.Encrypt(certificate);
         return encryption.ToString();
@@ -274,11 +274,11 @@ internal static class AgentCredentials
             KeyId = certificate.GetJsonWebKeyId()
         }, new JwtClaimsSet
         {
-            [TokenType.TOKEN_TYPE_KEY] = TokenType.DeviceRegistration,
-            [TokenType.TOKEN_UNIQUE_DEVICE_NAME_KEY] = Dns.GetHostName().Trim(),
-            [TokenType.TOKEN_NOT_BEFORE_KEY] = now.AddSeconds(-5),
-            [TokenType.TOKEN_EXPIRES_KEY] = now.AddSeconds(60),
-            [TokenType.TOKEN_CERTIFICATE_KEY] = key
+            [TokenClaims.TOKEN_TYPE_KEY] = TokenType.DeviceRegistration,
+            [TokenClaims.TOKEN_UNIQUE_DEVICE_NAME_KEY] = Dns.GetHostName().Trim(),
+            [TokenClaims.TOKEN_NOT_BEFORE_KEY] = now.AddSeconds(-5),
+            [TokenClaims.TOKEN_EXPIRES_KEY] = now.AddSeconds(60),
+            [TokenClaims.TOKEN_CERTIFICATE_KEY] = key
         });
         signature.Sign(certificate);
         return signature.ToString();
@@ -294,7 +294,7 @@ internal static class AgentCredentials
         if (registerPublicKey)
             return new RefreshRequest.RegistrationInfo
             {
-                Type = RefreshRequest.RegistrationType.None,
+                Type = RefreshRequest.RegistrationType.User,
                 AgentAuthRegistration = GetAgentPublicKey()
             };
 
@@ -304,7 +304,7 @@ internal static class AgentCredentials
             if (webTokenSelf != null)
                 return new RefreshRequest.RegistrationInfo
                 {
-                    Type = RefreshRequest.RegistrationType.AgentAuthentication,
+                    Type = RefreshRequest.RegistrationType.AgentAuthToken,
                     AgentAuthToken = webTokenSelf
                 };
         }
@@ -326,7 +326,7 @@ internal static class AgentCredentials
             if (protectedCertificate != null)
                 return new RefreshRequest.RegistrationInfo
                 {
-                    Type = RefreshRequest.RegistrationType.ProtectedCertificate,
+                    Type = RefreshRequest.RegistrationType.Certificate,
                     Certificate = protectedCertificate,
                     AgentAuthRegistration = GetAgentPublicKey()
                 };
@@ -337,7 +337,7 @@ internal static class AgentCredentials
             if (unprotectedCertificate != null)
                 return new RefreshRequest.RegistrationInfo
                 {
-                    Type = RefreshRequest.RegistrationType.UnprotectedCertificate,
+                    Type = RefreshRequest.RegistrationType.CertificateEnrollment,
                     Certificate = unprotectedCertificate,
                     AgentAuthRegistration = GetAgentPublicKey()
                 };
@@ -345,7 +345,7 @@ internal static class AgentCredentials
 
         return new RefreshRequest.RegistrationInfo
         {
-            Type = RefreshRequest.RegistrationType.None,
+            Type = RefreshRequest.RegistrationType.User,
             AgentAuthRegistration = GetAgentPublicKey()
         };
     }

@@ -252,7 +252,7 @@ namespace Galdezo.Agent.BLL
         [RpcMethod]
         public string GetWebLink(EnvironmentContext context, string url)
         {
-            return EnvironmentContextToken.Get(context, false)?.Zone.ServerPool.MakeUrl(url);
+            return EnvironmentContextToken.Get(context, false)?.Zone.ServerPool.GetWebLink(url);
         }
     }
 }

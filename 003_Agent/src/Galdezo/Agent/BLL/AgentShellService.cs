@@ -250,11 +250,11 @@ namespace Galdezo.Agent.BLL
                 {
                     return item.Package.ID;
                 }
-                if (item.Source.Type == EntityType.Source)
+                if (item.Source.Type == EntityType.Team)
                 {
                     workspaceItem = item;
                 }
-                else if (item.Source.Type == EntityType.Shortcut && (workspaceItem == null || workspaceItem.Source.Type != EntityType.Source))
+                else if (item.Source.Type == EntityType.Workspace && (workspaceItem == null || workspaceItem.Source.Type != EntityType.Team))
                 {
                     workspaceItem = item;
                 }
@@ -321,23 +321,23 @@ namespace Galdezo.Agent.BLL
                 switch (type)
                 {
                     case ActionSetType.Distribute:
-                        result = package.CreateDistributeTask(new ExecuteContext(environmentContextToken, variableSet), stage ?? ExecuteContextStage.ExecuteAction, false);
+                        result = package.CreateDistributeTask(new ExecuteContext(environmentContextToken, variableSet), stage ?? ExecuteContextStage.Production, false);
                         break;
 
                     case ActionSetType.Install:
-                        result = package.CreateInstallTask(new ExecuteContext(environmentContextToken, variableSet), stage ?? ExecuteContextStage.ExecuteAction, false);
+                        result = package.CreateInstallTask(new ExecuteContext(environmentContextToken, variableSet), stage ?? ExecuteContextStage.Production, false);
                         break;
 
                     case ActionSetType.Repair:
-                        result = package.CreateRepairTask(new ExecuteContext(environmentContextToken, variableSet), stage ?? ExecuteContextStage.ExecuteAction, shortcutId, false);
+                        result = package.CreateRepairTask(new ExecuteContext(environmentContextToken, variableSet), stage ?? ExecuteContextStage.Production, shortcutId, false);
                         break;
 
                     case ActionSetType.Uninstall:
-                        result = package.CreateUninstallTask(new ExecuteContext(environmentContextToken, variableSet), stage ?? ExecuteContextStage.ExecuteAction, false);
+                        result = package.CreateUninstallTask(new ExecuteContext(environmentContextToken, variableSet), stage ?? ExecuteContextStage.Production, false);
                         break;
 
                     default:
-                        result = package.CreateLaunchTask(new ExecuteContext(environmentContextToken, variableSet), stage ?? ExecuteContextStage.ExecuteAction, shortcutId, false);
+                        result = package.CreateLaunchTask(new ExecuteContext(environmentContextToken, variableSet), stage ?? ExecuteContextStage.Production, shortcutId, false);
                         break;
                 }
                 if (result != null & wait)
@@ -407,7 +407,7 @@ namespace Galdezo.Agent.BLL
         [RpcMethod]
         public TaskProgress StartDeployment(Guid id, bool wait = false, bool resume = false, Dictionary<string, string> variables = null)
         {
-            if (Agent.DeploymentMode == DeploymentMode.None)
+            if (Agent.DeploymentMode == DeploymentMode.Disabled)
             {
                 throw new AgentException(StringDecoder.DecodeString("This agent is not deployable.", 63593));
             }
@@ -417,7 +417,7 @@ namespace Galdezo.Agent.BLL
             {
                 throw new AgentException(StringDecoder.DecodeString("Failed to create environment context.", 60712));
             }
-            if (Agent.DeploymentMode == DeploymentMode.ApplicationLogon)
+            if (Agent.DeploymentMode == DeploymentMode.Device)
             {
                 environmentContextToken = EnvironmentContextToken.Get(environmentContextToken.Zone);
             }

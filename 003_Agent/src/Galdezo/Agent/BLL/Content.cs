@@ -239,7 +239,7 @@ namespace Galdezo.Agent.BLL
                 {
                     if (this.ContentLocation.Auth == AgentContentServerAuth.ContentToken)
                     {
-                        var token = this.Zone.ServerPool.apsToken;
+                        var token = this.Zone.ServerPool.ContentToken;
                         if (!string.IsNullOrEmpty(token))
                         {
                             request.Headers.Authorization = new AuthenticationHeaderValue("AzMan", token);

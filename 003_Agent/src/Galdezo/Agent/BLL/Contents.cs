@@ -51,20 +51,20 @@ public sealed class Contents : EntitySet<Guid, Content>
 
 		var contents = new Dictionary<Guid, Content>();
 
-        foreach (DAL.Content content in DAL.Contents.List(zone.ID))
+        foreach (DAL.Content content in DAL.Contents.List(zone.ID, CacheBehavior.Default, CacheAccess.Read))
 		{
 			contents[content.ID] = new Content(content);
 		}
 
 		sets = contents;
 
-        this._path = Path.Combine(Agent.Config.Configuration.CachePath, zone.ID.ToString());
+        this._path = Path.Combine(Config.Configuration.CachePath, zone.ID.ToString());
 
         Directory.CreateDirectory(Path.Combine(_path, "Files"));
-        new DirectoryInfo(Path.Combine(_path, "Files")).Secure();
+        new DirectoryInfo(Path.Combine(_path, "Files")).Secure(FileSystemPermissions.ReadWrite, FileSystemPermissions.None);
 
         Directory.CreateDirectory(Path.Combine(_path, "Cache"));
-        new DirectoryInfo(Path.Combine(_path, "Cache")).Secure();
+        new DirectoryInfo(Path.Combine(_path, "Cache")).Secure(FileSystemPermissions.ReadWrite, FileSystemPermissions.None);
     }
 
     internal void DeleteAll(EnvironmentContextToken context)
@@ -84,7 +84,7 @@ public sealed class Contents : EntitySet<Guid, Content>
         var referenced = new HashSet<Guid>();
         var stale = DateTime.UtcNow - excludeStaleAfter;
 
-        foreach (var item in zone.GatherContent(new ExecuteContext(EnvironmentContextToken.Get(zone), null, null, false, ExecuteContextStage.Run, null, TriggerEvent.None), true, excludeOlderThan))
+        foreach (var item in zone.GatherContent(new ExecuteContext(EnvironmentContextToken.Get(zone), null, null, false, ExecuteContextStage.Production, null, TriggerEvent.None), true, excludeOlderThan))
         {
             referenced.Add(item.ID);
         }
@@ -126,7 +126,7 @@ public sealed class Contents : EntitySet<Guid, Content>
                     {
                         var content = zone?.Contents.Get(context, contentId);
 
-                        if (content == null || content.State == ContentState.Unavailable || content.State == ContentState.Outdated)
+                        if (content == null || content.State == ContentState.Unavailable || content.State == ContentState.Download)
                         {
                             cleaned += 1;
 
@@ -147,7 +147,7 @@ public sealed class Contents : EntitySet<Guid, Content>
                     {
                         var content = zone?.Contents.Get(context, contentId);
 
-                        if (content == null || content.State == ContentState.Unavailable || content.State == ContentState.Outdated)
+                        if (content == null || content.State == ContentState.Unavailable || content.State == ContentState.Download)
                         {
                             cleaned += 1;
 
@@ -225,7 +225,7 @@ public sealed class Contents : EntitySet<Guid, Content>
                 return content;
             }
 
-            var contentEntity = new DAL.Content(contents.ID) { Parent = zone.ID, State = (byte)ContentState.Empty, Size = contents.Size, Hash = contents.Hash!, FileName = contents.FileName };
+            var contentEntity = new DAL.Content(contents.ID) { Parent = zone.ID, State = (byte)ContentState.Download, Size = contents.Size, Hash = contents.Hash!, FileName = contents.FileName };
             DAL.Contents.Add(contentEntity);
 
             content = new Content(contentEntity);
@@ -348,7 +348,7 @@ public sealed class Contents : EntitySet<Guid, Content>
         {
             var tmpId = Path.GetFileNameWithoutExtension(path) + ".png";
 
-            var contentId = environmentContext.Zone.ServerPool.AddFile(tmpId, ms, size);
+            var contentId = environmentContext.Zone.ServerPool.UploadContent(tmpId, ms, size);
 
             var content = new DAL.Content(contentId) { Parent = zone.ID, FileName = tmpId };
 

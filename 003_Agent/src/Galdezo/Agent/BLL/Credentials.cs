@@ -105,7 +105,7 @@ namespace Galdezo.Agent.BLL
             Zone zone = this.Find<Zone>();
             foreach (Credential item in this.List(context))
             {
-                if (item.Type == CredentialType.TemplateCache && item.StoredState == CredentialState.Modified)
+                if (item.Type == CredentialType.TemplateCache && item.StoredState == CredentialState.Local)
                 {
                     Galdezo.API.ServerAgent.V1.Credential credential = new Galdezo.API.ServerAgent.V1.Credential();
                     credential.ID = item.ID;

@@ -107,7 +107,7 @@ namespace Galdezo.Agent.BLL
         internal void UpdateEnabled(ExecuteContext context)
         {
             var package2 = Find<Zone>()?.PackageSet.Get(this.ID);
-            var snapshot = package2?.Snapshots.Find(context, this.Stage);
+            var snapshot = package2?.Snapshots.FindSnapshotForStage(context, this.Stage);
 
             this.Enabled = (package2?.Enabled == true) && (snapshot?.Filters.Evaluate(context) ?? false);
         }
@@ -135,7 +135,7 @@ namespace Galdezo.Agent.BLL
         internal DeploymentStart StartDeployment(ExecuteContext context, VariableSet? variables, bool resume = false, bool wait = false)
         {
             var pkg = zone.PackageSet.Get(this.ID);
-            var ver = pkg?.Snapshots.Find(context, this.Stage);
+            var ver = pkg?.Snapshots.FindSnapshotForStage(context, this.Stage);
 
             if (ver == null)
             {

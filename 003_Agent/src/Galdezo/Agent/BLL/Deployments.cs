@@ -108,7 +108,7 @@ namespace Galdezo.Agent.BLL
                 // Sicherstellen, dass nur eine Aufgabe gleichzeitig ausgeführt wird
                 if (this.task != null && !this.task.IsDone)
                 {
-                    throw new AgentException(AgentErrorCode.Busy, "Es wird bereits eine Anwendungsverteilung verarbeitet.");
+                    throw new AgentException(AgentErrorCode.FailedToDeploy, "Es wird bereits eine Anwendungsverteilung verarbeitet.");
                 }
 
                 this.task = task;
@@ -163,14 +163,14 @@ namespace Galdezo.Agent.BLL
         {
             var zone = context?.Zone;
 
-            if (!forceReload || zone == null || zone.ID.Equals(Guid.Empty) || zone.Offline || !context!.Zone!.IsAgentZone || zone.ContactedAt != DateTime.MinValue || Agent.DeploymentMode == DeploymentMode.None) // Double-Checked-Lock-Pattern
+            if (!forceReload || zone == null || zone.ID.Equals(Guid.Empty) || zone.Offline || !context!.Zone!.IsAgentZone || zone.ContactedAt != DateTime.MinValue || Agent.DeploymentMode == DeploymentMode.Disabled) // Double-Checked-Lock-Pattern
             {
                 return;
             }
 
             lock (forceReloadLock)
             {
-                if (!forceReload || zone == null || zone.ID.Equals(Guid.Empty) || zone.Offline || !context!.Zone!.IsAgentZone || zone.ContactedAt != DateTime.MinValue || Agent.DeploymentMode == DeploymentMode.None) // Double-Checked-Lock-Pattern
+                if (!forceReload || zone == null || zone.ID.Equals(Guid.Empty) || zone.Offline || !context!.Zone!.IsAgentZone || zone.ContactedAt != DateTime.MinValue || Agent.DeploymentMode == DeploymentMode.Disabled) // Double-Checked-Lock-Pattern
                 {
                     return;
                 }

@@ -31,7 +31,7 @@ namespace Galdezo.Agent.BLL
 
     public sealed override void Commit( EnvironmentContextToken context )
     {
-      if ( data.ObjectState == DataObjectState.Unmodified )
+      if ( data.ObjectState == DataObjectState.ReadOnly )
         throw new InvalidOperationException( "You cannot commit an object which has not yet been modified." );
 
       Commit( context, data.ObjectState );

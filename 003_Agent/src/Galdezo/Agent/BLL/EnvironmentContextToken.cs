@@ -96,7 +96,7 @@ public sealed class EnvironmentContextToken : EnvironmentContext
     private void SetZone(Zone? zone)
     {
         this.zone = zone;
-        base.Zone = zone == null ? null : new ZoneContext(zone.ID, zone.Uri);
+        base.Zone = zone == null ? null : new ZoneContext(zone.ID, new Uri(zone.Uri));
     }
 
     /// <summary>

@@ -97,7 +97,7 @@ namespace Galdezo.Agent.BLL
 
 				try
 				{
-					zone.ZoneServer.Connection.Push(events);
+					((Rpc.IPrimaryServerEvents)zone.ZoneServer).Push(events);
 					MarkSent(events, false);
 				}
 				catch (Exception ex)

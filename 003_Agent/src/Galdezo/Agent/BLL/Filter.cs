@@ -5,6 +5,7 @@ namespace Galdezo.Agent.BLL
     using System.Linq;
     using System.Threading.Tasks;
     using Galdezo.Agent.Shared;
+    using Galdezo.Common;
     using Galdezo.Logger;
 
     public sealed class Filter : Shared.Filter
@@ -35,7 +36,7 @@ namespace Galdezo.Agent.BLL
             foreach (KeyValuePair<string, Shared.Attribute> pair in Attributes)
             {
                 var link = pair.Value.Link;
-                if (link != null && link.Type == EntityType.ContentRef)
+                if (link != null && link.Type == EntityType.Content)
                 {
                     if (negativeMatch)
                     {
@@ -45,7 +46,7 @@ namespace Galdezo.Agent.BLL
 
                     var environment = EnvironmentContextToken.Get(context);
                     var contentRef = environment.Zone.PackageSet.Get(link.ID);
-                    contentRef?.Package.CollectContentSnapshotRefs(ref snapshots, context, stage);
+                    contentRef?.Snapshots.CollectDependencies(ref snapshots, context, stage);
                 }
             }
         }
@@ -205,11 +206,11 @@ namespace Galdezo.Agent.BLL
 
             if (value == null)
             {
-                return filter.Operator == FilterOperator.NotEqual || filter.Operator == FilterOperator.NotInclude || filter.Operator == FilterOperator.NotExists;
+                return filter.Operator == FilterOperator.NotEqual || filter.Operator == FilterOperator.NotContains || filter.Operator == FilterOperator.IsNull;
             }
 
             // check for exists before parsing or any action that has null exception
-            if (filter.Operator == FilterOperator.Exists)
+            if (filter.Operator == FilterOperator.IsNotNull)
             {
                 return true;
             }
@@ -219,7 +220,7 @@ namespace Galdezo.Agent.BLL
             if (value is ICollection<string> enumerable)
             {
                 bool matched = false;
-                if (filter.Operator == FilterOperator.Include || filter.Operator == FilterOperator.NotInclude)
+                if (filter.Operator == FilterOperator.Contains || filter.Operator == FilterOperator.NotContains)
                 {
                     foreach (string item in enumerable)
                     {
@@ -229,7 +230,7 @@ namespace Galdezo.Agent.BLL
                             break;
                         }
                     }
-                    return filter.Operator == FilterOperator.Include ? matched : !matched;
+                    return filter.Operator == FilterOperator.Contains ? matched : !matched;
 
                 }
                 else if (filter.Operator == FilterOperator.Equal || filter.Operator == FilterOperator.NotEqual)
@@ -290,11 +291,11 @@ namespace Galdezo.Agent.BLL
                         return !string.Equals(valueStr, filterValue, StringComparison.OrdinalIgnoreCase);
                     }
                 }
-                else if (filter.Operator == FilterOperator.Include)
+                else if (filter.Operator == FilterOperator.Contains)
                 {
                     return (valueStr.IndexOf(filterValue, StringComparison.OrdinalIgnoreCase) != -1);
                 }
-                else if (filter.Operator == FilterOperator.NotInclude)
+                else if (filter.Operator == FilterOperator.NotContains)
                 {
                     return valueStr.IndexOf(filterValue, StringComparison.OrdinalIgnoreCase) == -1;
                 }
@@ -306,7 +307,7 @@ namespace Galdezo.Agent.BLL
                 {
                     return (valueStr.EndsWith(filterValue, StringComparison.OrdinalIgnoreCase));
                 }
-                else if (filter.Operator == FilterOperator.GreaterThen)
+                else if (filter.Operator == FilterOperator.GreaterThan)
                 {
                     if (Version.TryParse(valueStr, out var versionObj))
                     {
@@ -324,7 +325,7 @@ namespace Galdezo.Agent.BLL
                         return value2Number > filterNumber;
                     }
                 }
-                else if (filter.Operator == FilterOperator.LessThen)
+                else if (filter.Operator == FilterOperator.LessThan)
                 {
                     if (Version.TryParse(valueStr, out var versionObj))
                     {
@@ -342,7 +343,7 @@ namespace Galdezo.Agent.BLL
                         return value2Number < filterNumber;
                     }
                 }
-                else if (filter.Operator == FilterOperator.GreaterOrEqualThen)
+                else if (filter.Operator == FilterOperator.GreaterThanOrEqual)
                 {
                     if (Version.TryParse(valueStr, out var versionObj))
                     {
@@ -360,7 +361,7 @@ namespace Galdezo.Agent.BLL
                         return value2Number >= filterNumber;
                     }
                 }
-                else if (filter.Operator == FilterOperator.LessOrEqualThen)
+                else if (filter.Operator == FilterOperator.LessThanOrEqual)
                 {
                     if (Version.TryParse(valueStr, out var versionObj))
                     {

@@ -30,7 +30,7 @@ public static class Inventory
 		get
 		{
 			AgentInfo info = new AgentInfo();
-			info.Type = __os.Container.BUILD_INFO.V1;
+			info.Type = AgentType.Zone.ToString();
 			info.Version = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
 			return info;
 		}

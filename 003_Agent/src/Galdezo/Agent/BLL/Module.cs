@@ -27,7 +27,7 @@ namespace Galdezo.Agent.BLL
         protected override bool IsAuthorized(EnvironmentContextToken environment, string action)
         {
             // inaccessible...
-            if (action.Equals(ModuleAction.ModuleAttach.ToProfileValue()) || action.Equals(ModuleAction.ModuleDetach.ToProfileValue()))
+            if (action.Equals(BLL.Authorization.Add) || action.Equals(BLL.Authorization.Remove))
                 return false;
 
             return base.IsAuthorized(environment, action);
@@ -46,7 +46,7 @@ namespace Galdezo.Agent.BLL
         protected override bool IsAuthorized(EnvironmentContextToken environment, string action)
         {
             // inaccessible...
-            if (action.Equals(ModuleAction.ModuleList.ToProfileValue()))
+            if (action.Equals(BLL.Authorization.View))
                 return false;
 
             return base.IsAuthorized(environment, action);
@@ -62,7 +62,7 @@ namespace Galdezo.Agent.BLL
             if (module is null) return null;
 
             Module m = new(module);
-            if (!m.Authorized(context, ModuleAction.ModuleGet.ToProfileValue()))
+            if (!m.Authorized(context, BLL.Authorization.View))
                 throw new RestAccessDeniedException();
 
             return m;
@@ -73,7 +73,7 @@ namespace Galdezo.Agent.BLL
             foreach (Assembly module in ModuleLoader.Modules)
             {
                 Module m = new(module);
-                if(m.Authorized(context, ModuleAction.ModuleList.ToProfileValue())) yield return m;
+                if(m.Authorized(context, BLL.Authorization.View)) yield return m;
             }
         }
     }

@@ -130,14 +130,14 @@ public static class NetworkObserver
 
                 Triggers.Trigger(EnvironmentContextToken.Get(primaryZone), TriggerEvent.NetworkChange, false, true);
 
-                WebSession[] webSessions = primaryZone.Sessions.List();
+                WebSession[] webSessions = primaryZone.Sessions.List().ToArray();
 
                 for (int i = 0; i < webSessions.Length; i++)
                 {
                     Triggers.Trigger(webSessions[i].Context, TriggerEvent.NetworkChange, false, false);
                 }
 
-                UserSession[] userSessions = UserSessions.List();
+                UserSession[] userSessions = UserSessions.List().ToArray();
 
                 for (int i = 0; i < userSessions.Length; i++)
                 {
@@ -165,4 +165,7 @@ public static class NetworkObserver
             { f("xQjwBXnao0GJKGCCkZqGJA"), netInfo?.IP },
         });
     }
+
+    // The hidden strings of this class: handed on as they are (not decoded).
+    private static string f(string value) => value;
 }

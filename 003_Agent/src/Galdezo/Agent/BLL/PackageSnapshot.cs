@@ -61,13 +61,13 @@ public sealed class PackageSnapshot : Entity<System.Guid>
 
 
     internal bool CanDistribute(EnvironmentContextToken context) => this.Distributable == PackageSnapshotExecuteMode.None // Not distributable
-                                                                      || this.parent.ActionStates.HasCompleted(context, ActionSetType.Distribute, this.model.Version);
+                                                                      || this.parent.ActionStates.IsActionSetActive(context, ActionSetType.Distribute, this.model.Version);
 
-    internal bool CanInstall(EnvironmentContextToken context) => this.CanDistribute(context) && this.Installable == PackageSnapshotExecuteMode.None || this.parent.ActionStates.HasCompleted(context, ActionSetType.Install, this.model.Version);
+    internal bool CanInstall(EnvironmentContextToken context) => this.CanDistribute(context) && this.Installable == PackageSnapshotExecuteMode.None || this.parent.ActionStates.IsActionSetActive(context, ActionSetType.Install, this.model.Version);
 
-    internal bool CanRepair(EnvironmentContextToken context) => (this.Repairable != PackageSnapshotExecuteMode.None) && this.parent.ActionStates.HasCompleted(context, ActionSetType.Distribute, this.model.Version);
+    internal bool CanRepair(EnvironmentContextToken context) => (this.Repairable != PackageSnapshotExecuteMode.None) && this.parent.ActionStates.IsActionSetActive(context, ActionSetType.Distribute, this.model.Version);
 
-    internal bool CanUninstall(EnvironmentContextToken context) => (this.Uninstallable != PackageSnapshotExecuteMode.None) && this.parent.ActionStates.HasCompleted(context, ActionSetType.Install, this.model.Version);
+    internal bool CanUninstall(EnvironmentContextToken context) => (this.Uninstallable != PackageSnapshotExecuteMode.None) && this.parent.ActionStates.IsActionSetActive(context, ActionSetType.Install, this.model.Version);
 
     private void Init()
     {
@@ -175,7 +175,7 @@ public sealed class PackageSnapshot : Entity<System.Guid>
 
         if (type == ActionSetType.Uninstall)
         {
-            if (this.parent.ActionStates.TryGetUninstallable(context, ActionSetType.Uninstall, out int uninstallableVersion, false) == PackageStateStatus.Continue)
+            if (this.parent.ActionStates.GetActionSetStatus(context, ActionSetType.Uninstall, out int uninstallableVersion, false) == PackageStateStatus.Continue)
             {
                 // Can uninstall elegantly
                 if (this.Version == uninstallableVersion)
@@ -185,7 +185,7 @@ public sealed class PackageSnapshot : Entity<System.Guid>
                 else
                 {
                     // Uninstall older version
-                    this.parent.Snapshots.Get(uninstallableVersion)?.ExecuteActionSet(context, ActionSetType.Uninstall);
+                    this.parent.Snapshots.FindByVersion(uninstallableVersion)?.ExecuteActionSet(context, ActionSetType.Uninstall);
                 }
             }
         }

@@ -281,7 +281,7 @@ namespace Galdezo.Agent.BLL
 
             foreach( var pair in this.snapshots )
             {
-                if( pair.Value.Type == PackageSnapshotType.Invalid )
+                if( pair.Value.Type == PackageSnapshotType.Archived )
                 {
                     // Skip invalid snapshots.
                     continue;
@@ -306,7 +306,7 @@ namespace Galdezo.Agent.BLL
             // not when the method is called.
             foreach( var pair in this.snapshots )
             {
-                if( pair.Value.Type == PackageSnapshotType.Invalid )
+                if( pair.Value.Type == PackageSnapshotType.Archived )
                 {
                     // Do not transmit invalid snapshots
                     continue;
@@ -337,12 +337,12 @@ namespace Galdezo.Agent.BLL
                 // Update or create snapshots.
                 foreach( var usnapshot in update.Snapshots )
                 {
-                    if( (usnapshot.Flags & PackageUpdate.Flags.Cleanup) == 0 )
+                    if( (usnapshot.Flags & PackageSnapshotUpdateFlag.Archive) == 0 )
                     {
                         cleanup.Add( usnapshot.ID );
                     }
 
-                    if( (usnapshot.Flags & PackageUpdate.Flags.Delete) != 0 )
+                    if( (usnapshot.Flags & PackageSnapshotUpdateFlag.Updated) != 0 )
                     {
                         // The lookup uses the current dictionary, so an ID repeated within one
                         // update can create two instances, the later one stored.
@@ -363,7 +363,7 @@ namespace Galdezo.Agent.BLL
                 // reset.
                 foreach( var pair in @new )
                 {
-                    if( cleanup.Contains( pair.Key ) || pair.Value.Type == PackageSnapshotType.Invalid )
+                    if( cleanup.Contains( pair.Key ) || pair.Value.Type == PackageSnapshotType.Archived )
                     {
                         continue;
                     }

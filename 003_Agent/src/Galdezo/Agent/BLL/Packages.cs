@@ -79,7 +79,7 @@ namespace Galdezo.Agent.BLL
         /// </summary>
         internal Guid ParentId => data.Parent;
 
-        internal Boolean IsSpecialEntity => EntityType == EntityType.NET;
+        internal Boolean IsSpecialEntity => EntityType == EntityType.System;
 
         #region Constructors
         internal Package(Zone zone, DAL.Package data) : base(data)
@@ -360,7 +360,7 @@ namespace Galdezo.Agent.BLL
         {
             Package4 data = update.Data;
 
-            if ((update.Flags & PackageUpdateFlag.Data) > 0 && data != null)
+            if ((update.Flags & PackageUpdateFlag.Updated) > 0 && data != null)
             {
                 this.data.Name        = data.Name;
                 this.data.Type        = data.Type;
@@ -370,7 +370,7 @@ namespace Galdezo.Agent.BLL
                 this.data.ETag        = update.ETag;
             }
 
-            if ((update.Flags & PackageUpdateFlag.Snapshot) > 0)
+            if ((update.Flags & PackageUpdateFlag.Snapshots) > 0)
             {
                 Snapshots.ApplyUpdate(update);
             }
@@ -597,7 +597,7 @@ namespace Galdezo.Agent.BLL
                 {
                     foreach (PackageUpdate update in updates)
                     {
-                        if ((update.Flags & PackageUpdateFlag.Remove) > 0)
+                        if ((update.Flags & PackageUpdateFlag.Archive) > 0)
                         {
                             if (_packages.TryGetValue(update.ID, out Package package))
                             {
@@ -607,7 +607,7 @@ namespace Galdezo.Agent.BLL
                         }
                         else
                         {
-                            if ((update.Flags & PackageUpdateFlag.Data | PackageUpdateFlag.Snapshot) == 0) continue;
+                            if ((update.Flags & (PackageUpdateFlag.Updated | PackageUpdateFlag.Snapshots)) == 0) continue;
 
                             if (!_packages.TryGetValue(update.ID, out Package package))
                                 _packages[update.ID] = package = new Package(_zone, new DAL.Package() { ID = update.ID, Parent = _zone.ID, });
@@ -647,7 +647,7 @@ namespace Galdezo.Agent.BLL
                     {
                         ID    = package.ID,
 
-                        Flags = PackageUpdateFlag.Data | PackageUpdateFlag.Snapshot,
+                        Flags = PackageUpdateFlag.Updated | PackageUpdateFlag.Snapshots,
 
                         Data  = new Package4(package),
                     };
@@ -656,7 +656,7 @@ namespace Galdezo.Agent.BLL
                 update.Snapshots.Add(new PackageUpdate.Snapshot
                 {
                     ID    = package.Snapshot.ID,
-                    Flags = PackageSnapshotUpdateFlag.Data,
+                    Flags = PackageSnapshotUpdateFlag.Updated,
                     Data  = new PackageSnapshot4(package),
                 });
             }

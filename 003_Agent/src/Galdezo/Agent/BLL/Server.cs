@@ -35,7 +35,7 @@ namespace Galdezo.Agent.BLL
             this.zone = zone;
             uri = WebSocketUri(zone);
 
-            zone.ServerPool.OnUpdatedToken += (_, arg) =>
+            zone.ServerPool.TokenUpdated += (_, arg) =>
             {
                 try
                 {
@@ -83,7 +83,7 @@ namespace Galdezo.Agent.BLL
                     {
                         if (available || DateTime.UtcNow >= retryAfter)
                         {
-                            if (zone.ServerPool.AccessToken == null)
+                            if (zone.ServerPool.DeviceToken == null)
                             {
                                 var client = rpcClient;
                                 return client is { State: RpcConnectionState.Connected };
@@ -116,7 +116,7 @@ namespace Galdezo.Agent.BLL
         {
             var socket = new ClientWebSocket();
 
-            var token = zone.ServerPool.AccessToken;
+            var token = zone.ServerPool.DeviceToken;
             if (token == null)
                 return null;
 
@@ -124,11 +124,11 @@ namespace Galdezo.Agent.BLL
 
             await socket.ConnectAsync(uri, CancellationToken.None).ConfigureAwait(false);
 
-            var connection = TmbConnection.Create(new TmbWebSocketProtocol(TmbConnectionDirection.Outbound, socket));
+            var connection = TmbConnection.Create(new TmbWebSocketProtocol(TmbConnectionDirection.Outgoing, socket));
             try
             {
                 var channel = connection.GetChannel("ServerAgent.v1", 255);
-                return new RpcStreamClient(RpcConnectionDirection.Outbound, channel.Stream, new ZoneAgentService(zone), null);
+                return new RpcStreamClient(RpcConnectionDirection.Outgoing, channel.Stream, new ZoneAgentService(zone), null);
             }
             catch
             {

@@ -50,7 +50,7 @@ public sealed class Servers
         get
         {
             object result = null;
-            return _token?.Parameters?.TryGetValue("DownloadToken", out result) == true && result is string content &&
+            return _token?.Parameters?.TryGetValue("galdezo_content_token", out result) == true && result is string content &&
                    !string.IsNullOrEmpty(content)
                 ? content
                 : DeviceToken;

@@ -378,7 +378,7 @@ public partial class Settings : EntitySet<string, BLL.Setting>
 
     protected override bool IsAuthorized(EnvironmentContextToken environment, string action)
     {
-        if (action.Equals(Runtime.Update))
+        if (action.Equals(BLL.Authorization.Update))
         {
             return false;
         }
@@ -495,7 +495,7 @@ public partial class Settings : EntitySet<string, BLL.Setting>
             return null;
         }
 
-        if (setting.Authorized(context, Runtime.Read) == false)
+        if (setting.Authorized(context, BLL.Authorization.View) == false)
         {
             throw new RestAccessDeniedException();
         }
@@ -514,7 +514,7 @@ public partial class Settings : EntitySet<string, BLL.Setting>
     {
         foreach (BLL.Setting setting in _cache.Values)
         {
-            if (setting.Authorized(context, Runtime.List) == false)
+            if (setting.Authorized(context, BLL.Authorization.View) == false)
             {
                 continue;
             }

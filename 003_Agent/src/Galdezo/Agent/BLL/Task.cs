@@ -47,19 +47,19 @@ namespace Galdezo.Agent.BLL
         /// Progress title.
         /// </summary>
         [RestProperty]
-        public string Name { get { return this.Context.Progress.TopAction ?? this.GetType().Name; } }
+        public string Name { get { return this.Context.Progress.Action ?? this.GetType().Name; } }
 
         /// <summary>
         /// Title.
         /// </summary>
         [RestProperty]
-        public string Title { get { return this.Context.Progress.SubActionTitle; } }
+        public string Title { get { return this.Context.Progress.Action; } }
 
         /// <summary>
         /// Action message.
         /// </summary>
         [RestProperty]
-        public string Action { get { return this.Context.Progress.SubAction; } }
+        public string Action { get { return this.Context.Progress.Action; } }
 
         /// <summary>
         /// Job state.
@@ -214,7 +214,7 @@ namespace Galdezo.Agent.BLL
                 };
 
                 if (ex.ResumeAction == ResumeAction.Continue ||
-                    ex.ResumeAction == ResumeAction.RepeatTasks)
+                    ex.ResumeAction == ResumeAction.ShutdownRequestedResume)
                     log = false;
 
                 throw;
@@ -248,7 +248,7 @@ namespace Galdezo.Agent.BLL
             TaskProgress progress = new TaskProgress()
             {
                 ID = this.ID,
-                State = this.State,
+                State = (TaskProgressState)this.State,
                 Name = this.Name,
                 Title = this.Title,
                 Action = this.Action,

@@ -135,7 +135,7 @@ public sealed class Triggers
             {
                 if(activity is PackageActionTrigger packageTrigger)
                 {
-                    zone.PackageSet.Get(packageTrigger.Entity.ID)?.cache.Filter(ref tasks, context, packageTrigger.ExecuteStage);
+                    zone.PackageSet.Get(packageTrigger.Entity.ID)?.Snapshots.CollectDependencies(ref tasks, context, packageTrigger.ExecuteStage);
                 }
             }
         }

@@ -56,7 +56,7 @@ public sealed class UserHost : IUserHost
 
     public void Update(AgentData data)
     {
-        this.rpcClient.Notify("update", new Dictionary<string, object?>
+        this.rpcClient.Notify("Update", new Dictionary<string, object?>
         {
             { "data", data }
         });
@@ -66,7 +66,7 @@ public sealed class UserHost : IUserHost
     {
         this.RefreshWindowHandle(processContext);
 
-        return this.rpcClient.Request<ApprovalState>("verify", 0x493E0, new Dictionary<string, object?>
+        return this.rpcClient.Request<ApprovalState>("IsTrusted", 0x493E0, new Dictionary<string, object?>
         {
             { "processContext", processContext },
             { "zone", zone }
@@ -77,7 +77,7 @@ public sealed class UserHost : IUserHost
     {
         this.RefreshWindowHandle(processContext);
 
-        return this.rpcClient.Request<Shared.Credential?>("prompt", -1, new Dictionary<string, object?>
+        return this.rpcClient.Request<Shared.Credential?>("PromptCredential", -1, new Dictionary<string, object?>
         {
             { "processContext", processContext },
             { "template", template }
@@ -88,7 +88,7 @@ public sealed class UserHost : IUserHost
     {
         this.RefreshWindowHandle(context.Environment?.Process);
 
-        ActionExecuteResult result = this.rpcClient.Request<ActionExecuteResult>("executeAction", -1, new Dictionary<string, object?>
+        ActionExecuteResult result = this.rpcClient.Request<ActionExecuteResult>("ExecuteAction", -1, new Dictionary<string, object?>
         {
             { "context", context },
             { "index", index }
@@ -122,7 +122,7 @@ public sealed class UserHost : IUserHost
 
     public FilterExecuteResult ExecuteFilter(FilterExecuteContext context, int index)
     {
-        FilterExecuteResult result = this.rpcClient.Request<FilterExecuteResult>("executeFilter",
+        FilterExecuteResult result = this.rpcClient.Request<FilterExecuteResult>("ExecuteFilter",
             new Dictionary<string, object?>
             {
                 { "context", context },
@@ -134,7 +134,7 @@ public sealed class UserHost : IUserHost
 
     public async Task<FilterExecuteResult> ExecuteFilterAsync(FilterExecuteContext context, int index)
     {
-        FilterExecuteResult result = await this.rpcClient.RequestAsync<FilterExecuteResult>("executeFilter",
+        FilterExecuteResult result = await this.rpcClient.RequestAsync<FilterExecuteResult>("ExecuteFilter",
             new Dictionary<string, object?>
             {
                 { "context", context },
@@ -146,7 +146,7 @@ public sealed class UserHost : IUserHost
 
     public void UpdatePackageIcons(List<PackageIcon> icons)
     {
-        this.rpcClient.Notify("updatePackageIcons", new Dictionary<string, object?>
+        this.rpcClient.Notify("UpdatePackageIcons", new Dictionary<string, object?>
         {
             { "icons", icons }
         });
@@ -154,7 +154,7 @@ public sealed class UserHost : IUserHost
 
     public void ToggleOfflineMode(bool offline)
     {
-        this.rpcClient.Notify("toggleOfflineMode", new Dictionary<string, object?>
+        this.rpcClient.Notify("ToggleOfflineMode", new Dictionary<string, object?>
         {
             { "offline", offline }
         });
@@ -162,7 +162,7 @@ public sealed class UserHost : IUserHost
 
     public void ToggleLauncher(bool show = true, bool startup = false)
     {
-        this.rpcClient.Notify("toggleLauncher", new Dictionary<string, object?>
+        this.rpcClient.Notify("ToggleLauncher", new Dictionary<string, object?>
         {
             { "show", show },
             { "startup", startup }
@@ -171,7 +171,7 @@ public sealed class UserHost : IUserHost
 
     public bool OpenUrl(string url, string? target = null, bool hidden = false, int closeAfter = 0)
     {
-        return this.rpcClient.Request<bool>("openUrl", new Dictionary<string, object?>
+        return this.rpcClient.Request<bool>("OpenUrl", new Dictionary<string, object?>
         {
             { "url", url },
             { "target", target },
@@ -182,7 +182,7 @@ public sealed class UserHost : IUserHost
 
     public void Relog(bool resetWebSession = true)
     {
-        this.rpcClient.Notify("relog", new Dictionary<string, object?>
+        this.rpcClient.Notify("Relog", new Dictionary<string, object?>
         {
             { "resetWebSession", resetWebSession }
         });
@@ -190,7 +190,7 @@ public sealed class UserHost : IUserHost
 
     public void Refresh(ZoneRefreshType type, TriggerEvent trigger, bool silent)
     {
-        this.rpcClient.Notify("refresh", new Dictionary<string, object?>
+        this.rpcClient.Notify("Refresh", new Dictionary<string, object?>
         {
             { "type", type },
             { "trigger", trigger },
@@ -200,7 +200,7 @@ public sealed class UserHost : IUserHost
 
     public Dictionary<string, object?> GetMetadata(ExecuteContext context, string path)
     {
-        return this.rpcClient.Request<Dictionary<string, object?>>("getMetadata", -1, new Dictionary<string, object?>
+        return this.rpcClient.Request<Dictionary<string, object?>>("GetMetadata", -1, new Dictionary<string, object?>
         {
             { "context", context },
             { "path", path }
@@ -211,7 +211,7 @@ public sealed class UserHost : IUserHost
     {
         this.RefreshWindowHandle(processContext);
 
-        return this.rpcClient.Request<string?>("selectFile", -1, new Dictionary<string, object?>
+        return this.rpcClient.Request<string?>("SelectFile", -1, new Dictionary<string, object?>
         {
             { "processContext", processContext },
             { "title", title },
@@ -225,7 +225,7 @@ public sealed class UserHost : IUserHost
     {
         this.RefreshWindowHandle(processContext);
 
-        return this.rpcClient.Request<string?>("selectPath", -1, new Dictionary<string, object?>
+        return this.rpcClient.Request<string?>("SelectPath", -1, new Dictionary<string, object?>
         {
             { "processContext", processContext },
             { "title", title },
@@ -237,7 +237,7 @@ public sealed class UserHost : IUserHost
     {
         this.RefreshWindowHandle(processContext);
 
-        return this.rpcClient.Request<string?>("selectIcon", -1, new Dictionary<string, object?>
+        return this.rpcClient.Request<string?>("SelectIcon", -1, new Dictionary<string, object?>
         {
             { "processContext", processContext },
             { "title", title },
@@ -249,7 +249,7 @@ public sealed class UserHost : IUserHost
     {
         this.RefreshWindowHandle(processContext);
 
-        return this.rpcClient.Request<byte[]?>("extractIcon", -1, new Dictionary<string, object?>
+        return this.rpcClient.Request<byte[]?>("ExtractIcon", -1, new Dictionary<string, object?>
         {
             { "processContext", processContext },
             { "path", path },
@@ -268,7 +268,7 @@ public sealed class UserHost : IUserHost
 
     public PrepareUploadResult PrepareUpload(string path)
     {
-        return this.rpcClient.Request<PrepareUploadResult>("prepareUpload", -1,
+        return this.rpcClient.Request<PrepareUploadResult>("PrepareUpload", -1,
             new Dictionary<string, object?>
             {
                 { "path", path }
@@ -279,7 +279,7 @@ public sealed class UserHost : IUserHost
     {
         try
         {
-            return this.rpcClient.Request<ulong?>("getActiveWindowHandle", timeout: 2000,
+            return this.rpcClient.Request<ulong?>("GetActiveWindowHandle", timeout: 2000,
                 new Dictionary<string, object?>
                 {
                     { "processContext", processContext }

@@ -19,7 +19,7 @@ namespace Galdezo.Agent.BLL
     {
         private const    int                       WtsClientAddress = 14;
         private readonly object                    syncRoot = new();
-        private readonly TriggerGate               gate = new(ConnectionState.Unlocked);
+        private readonly TriggerGate               gate = new(ConnectionState.Connecting);
         private          UserHost                  userHost;
         private          UserSessionData           data;
         private          WebSession                webSession;
@@ -65,7 +65,7 @@ namespace Galdezo.Agent.BLL
                     var zone = Zones.Primary;
                     if (zone is null) return null;
 
-                    webSession.ReplaceToken(zone.Connection.GenerateToken(zone.Connection.GenerateSessionPayload(workspace, webSession.ID, 1800).ToString()));
+                    webSession.ReplaceToken(zone.Connection.ParseAccessToken(zone.Connection.CreateWorkspaceToken(workspace, webSession.ID, 1800).ToString()));
                 }
                 return webSession;
             }
@@ -76,10 +76,10 @@ namespace Galdezo.Agent.BLL
                 var zone = Zones.Primary;
                 if (zone is null) return null;
 
-                var successor = zone.Sessions.Create();
+                var successor = zone.Sessions.CreateSession();
                 if (successor != null)
-                    successor.ReplaceToken(zone.Connection.GenerateToken(
-                                    zone.Connection.GenerateSessionPayload(workspace, successor.ID, 1800).ToString()));
+                    successor.ReplaceToken(zone.Connection.ParseAccessToken(
+                                    zone.Connection.CreateWorkspaceToken(workspace, successor.ID, 1800).ToString()));
 
                 webSession = successor;
                 return successor;

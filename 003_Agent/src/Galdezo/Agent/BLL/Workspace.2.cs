@@ -36,7 +36,7 @@ public sealed class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
 
     protected override bool IsAuthorized(EnvironmentContextToken environment, string action)
     {
-        if (action.Equals(AccessRight.WRITE))
+        if (action.Equals(BLL.Authorization.Update))
             return false;
 
         return base.IsAuthorized(environment, action);
@@ -80,7 +80,7 @@ public sealed class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
         if (!Tags.TryGetValue(id, out WorkspaceTag? tag))
             return null;
 
-        if (!tag.Authorized(context, AccessRight.READ))
+        if (!tag.Authorized(context, BLL.Authorization.View))
             throw new RestAccessDeniedException();
 
         return tag;
@@ -90,7 +90,7 @@ public sealed class WorkspaceTags : EntitySet<Guid, WorkspaceTag>
     {
         foreach (var tag in Tags.Values)
         {
-            if (!tag.Authorized(context, AccessRight.READ))
+            if (!tag.Authorized(context, BLL.Authorization.View))
                 continue;
 
             yield return tag;
@@ -149,10 +149,10 @@ public sealed class WorkspaceTeam : Entity<Guid>
     {
         bool offline = this.Find<Zone>().Offline;
 
-        if (action.Equals(AccessRight.UPDATE))
+        if (action.Equals(BLL.Authorization.Update))
             return !offline && data.Updatable;
 
-        if (action.Equals(AccessRight.DELETE))
+        if (action.Equals(BLL.Authorization.Delete))
             return !offline && data.Removable;
 
         return base.IsAuthorized(environment, action);

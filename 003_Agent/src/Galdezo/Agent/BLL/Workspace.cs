@@ -245,7 +245,7 @@ namespace Galdezo.Agent.BLL
 
     public override void Commit(EnvironmentContextToken context, Galdezo.DAL.DataObjectState state)
     {
-      if (!Authorized(context, state == Galdezo.DAL.DataObjectState.Added ? "Add" : "Commit"))
+      if (!Authorized(context, state == Galdezo.DAL.DataObjectState.New ? "Add" : "Commit"))
       {
         throw new Rest.RestAccessDeniedException();
       }
@@ -256,7 +256,7 @@ namespace Galdezo.Agent.BLL
       {
         try
         {
-          if (state == Galdezo.DAL.DataObjectState.Added)
+          if (state == Galdezo.DAL.DataObjectState.New)
           {
             DAL.Workspaces.Add(data);
           }

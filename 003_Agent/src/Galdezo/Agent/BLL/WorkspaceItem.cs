@@ -325,7 +325,7 @@ public sealed class WorkspaceItem : Entity<string>
     internal void CollectSnapshots(ref Dictionary<Guid, PackageSnapshot>? parent, ExecuteContext context)
     {
         var package = Find<Zone>().PackageSet!.Get(_entity.Package.ID)!;
-        package.Snapshots.GetWorkflowAndAddNodes(ref parent, context, (ExecuteContextStage)_entity.Snapshot.Stage);
+        package.Snapshots.CollectDependencies(ref parent, context, (ExecuteContextStage)_entity.Snapshot.Stage);
     }
 
     internal IEnumerable<ContentRef> GetContentRefs(ExecuteContext context, bool recursive)
@@ -339,7 +339,7 @@ public sealed class WorkspaceItem : Entity<string>
     /// <inheritdoc />
     protected override IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request)
     {
-        if (request.Metadata is ODataMetadataLevel.All)
+        if (request.Metadata is ODataMetadataLevel.Full)
         {
             var session = request.Session as EnvironmentContextToken;
             yield return new RestBooleanAnnotation("Workspace.ManageIcons", Authorized(session, "ManageIcons"));

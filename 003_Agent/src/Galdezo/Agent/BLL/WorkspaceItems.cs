@@ -79,7 +79,7 @@ namespace Galdezo.Agent.BLL
                     workspaceItem.Enabled = false;
                     continue;
                 }
-                var snapshot = package?.Snapshots.Get(workspaceItem.Snapshot.ID);
+                var snapshot = package?.Snapshots.FindById(workspaceItem.Snapshot.ID);
                 if(snapshot==null)
                 {
                     workspaceItem.Enabled = false;

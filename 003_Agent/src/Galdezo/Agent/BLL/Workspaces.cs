@@ -115,7 +115,7 @@ public sealed class Workspaces : EntitySet<Guid, Workspace>
             }
         }
 
-        if (!result.Authorized(context, AccessRight.READ))
+        if (!result.Authorized(context, BLL.Authorization.View))
             throw new RestAccessDeniedException();
 
         return result;
@@ -123,7 +123,7 @@ public sealed class Workspaces : EntitySet<Guid, Workspace>
 
     public override void Add(EnvironmentContextToken context, Workspace entity)
     {
-        if (entity.ObjectState != Galdezo.DAL.DataObjectState.IsNew)
+        if (entity.ObjectState != Galdezo.DAL.DataObjectState.New)
             throw new ArgumentException(Resourcen.Picture_AppID_Invalid, "package");
 
         lock (save)
@@ -145,7 +145,7 @@ public sealed class Workspaces : EntitySet<Guid, Workspace>
         if (!workspacesByUserName.TryGetValue(username, out Workspace? result) || result is null)
             return null;
 
-        if (!result.Authorized(context, AccessRight.READ))
+        if (!result.Authorized(context, BLL.Authorization.View))
             return null;
 
         return result;
@@ -155,7 +155,7 @@ public sealed class Workspaces : EntitySet<Guid, Workspace>
     {
         foreach (var item in workspacesByUserName.Values)
         {
-            if (!item.Authorized(context, AccessRight.READ))
+            if (!item.Authorized(context, BLL.Authorization.View))
                 continue;
 
             yield return item;

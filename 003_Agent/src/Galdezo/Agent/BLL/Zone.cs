@@ -152,7 +152,7 @@ namespace Galdezo.Agent.BLL
                 });
 
             ContentLocations = new ContentLocations(this.data.Uri, preicon,
-                this.Settings.Get(EnvironmentContextToken.System, ZoneSettings.CONTENT_SERVERS)?.Value as AgentContentServer[] ?? Array.Empty<AgentContentServer>());
+                this.Settings.Get(EnvironmentContextToken.System, ZoneSettings.CacheContentServers)?.Value as AgentContentServer[] ?? Array.Empty<AgentContentServer>());
 
             SecretStore = new AesStringCipher(this.data.Secret);
             Links = new ZoneStringCipher(this);
@@ -232,7 +232,7 @@ namespace Galdezo.Agent.BLL
             {
                 Settings.ReloadSettings(info.Device.Settings);
 
-                ContentLocations.UpdateLocations(Settings.Get(EnvironmentContextToken.System, ZoneSettings.CONTENT_SERVERS)?.Value as AgentContentServer[] ?? Array.Empty<AgentContentServer>(), false);
+                ContentLocations.UpdateLocations(Settings.Get(EnvironmentContextToken.System, ZoneSettings.CacheContentServers)?.Value as AgentContentServer[] ?? Array.Empty<AgentContentServer>(), false);
             }
 
             this.ZoneServer.Supported = info.Version >= MINIMUM_WEBSOCKET_REFRESH_VERSION
@@ -275,7 +275,7 @@ namespace Galdezo.Agent.BLL
 
         public override void Commit(EnvironmentContextToken context, DataObjectState state)
         {
-            if (!Authorized(context, state == DataObjectState.Created ? @"resource/zone/create" : @"resource/zone/edit"))
+            if (!Authorized(context, state == DataObjectState.New ? @"resource/zone/create" : @"resource/zone/edit"))
             {
                 throw new RestAccessDeniedException();
             }
@@ -294,7 +294,7 @@ namespace Galdezo.Agent.BLL
 
             try
             {
-                if (state == DataObjectState.Created)
+                if (state == DataObjectState.New)
                 {
                     DAL.Zones.Add(this.data);
                 }

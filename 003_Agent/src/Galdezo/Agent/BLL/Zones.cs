@@ -314,7 +314,7 @@ namespace Galdezo.Agent.BLL
     public override void Add(EnvironmentContextToken context, Zone entity)
     {
       // Check if the zone is a new zone.
-      if (entity.ObjectState != global::Galdezo.DAL.DataObjectState.None)
+      if (entity.ObjectState != global::Galdezo.DAL.DataObjectState.New)
       {
         throw new ArgumentException($"Unable to add zones with predefined ids.", nameof(entity));
       }

@@ -71,7 +71,7 @@ public sealed class Program
 
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX) || RuntimeInformation.IsOSPlatform(OSPlatform.Linux))
         {
-            mutexName = $"/tmp/.com.galdezo/univid.{sid}";
+            mutexName = $"Global\\.com.galdezo.univid.{sid}";
         }
 
         using var mutex = new Mutex(false, mutexName);

@@ -9,7 +9,7 @@ namespace Galdezo.Agent.BLL.Filters
         {
             // True for every deployment mode except Unmamanged, so any future mode also counts as
             // a managed deployment.
-            yield return new FilterContextHandler(default(FilterContext), _ => global::Galdezo.Agent.BLL.Agent.DeploymentMode != DeploymentMode.Unmamanged);
+            yield return new FilterContextHandler(default(FilterContext), _ => global::Galdezo.Agent.BLL.Agent.DeploymentMode != DeploymentMode.Disabled);
         }
     }
 }

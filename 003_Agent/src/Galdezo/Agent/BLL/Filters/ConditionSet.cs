@@ -20,9 +20,9 @@ public sealed class ConditionSet : Galdezo.Agent.Shared.FilterHandler<ConditionS
 		}
 		if (!predict)
 		{
-			return snapshot.Filters.rv(context);
+			return snapshot.Filters.Matches(context);
 		}
-		FilterPredictResult result = snapshot.Filters.ru(context);
+		FilterPredictResult result = snapshot.Filters.Predict(context);
 		predictable = result != default(FilterPredictResult);
 		return result == FilterPredictResult.Match;
 	}
@@ -54,11 +54,11 @@ public sealed class ConditionSet : Galdezo.Agent.Shared.FilterHandler<ConditionS
 		{
 			if (context.Filter.Value.Equals(StringDecoder.DecodeString("", 59198), System.StringComparison.OrdinalIgnoreCase))
 			{
-				value = MatchesSnapshot(context, package.Snapshots.ads(context, context.Stage), predict, out predictable) ? context.Filter.Value : "";
+				value = MatchesSnapshot(context, package.Snapshots.FindSnapshotForStage(context, context.Stage), predict, out predictable) ? context.Filter.Value : "";
 			}
 			else
 			{
-				PackageSnapshot snapshot = package.Snapshots.ads(context, context.Stage);
+				PackageSnapshot snapshot = package.Snapshots.FindSnapshotForStage(context, context.Stage);
 				value = MatchesSnapshot(context, snapshot, predict, out predictable) ? snapshot.Version.ToString() : "";
 			}
 		}

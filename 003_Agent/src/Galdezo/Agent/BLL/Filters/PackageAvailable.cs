@@ -19,11 +19,11 @@ namespace Galdezo.Agent.BLL.Filters
 			}
 			if ( !predictMatch )
 			{
-				return package.Filters.MatchExecute(context);
+				return package.Filters.Matches(context);
 			}
 
-			var match = package.Filters.MatchPredict(context);
-			predictResult = match != FilterPredictResult.MatchNotUnderstandable;
+			var match = package.Filters.Predict(context);
+			predictResult = match != FilterPredictResult.NotPredictable;
 			return match == FilterPredictResult.Match;
 		}
 
@@ -54,26 +54,26 @@ namespace Galdezo.Agent.BLL.Filters
 			{
 				if (context.Filter.Value.Equals("previous", StringComparison.OrdinalIgnoreCase))
 				{
-					return GetPredictedAvailableResult(context, package.Snapshots.GetLocalVersion(context, context.Stage), predict, out predictResult)
+					return GetPredictedAvailableResult(context, package.Snapshots.FindSnapshotForStage(context, context.Stage), predict, out predictResult)
 						? context.Filter.Value
 						: "";
 				}
 
 				if (context.Filter.Value.Equals("pending", StringComparison.OrdinalIgnoreCase))
 				{
-					return GetPredictedAvailableResult(context, package.Snapshots.GetPendingVersion(context), false, out predictResult)
+					return GetPredictedAvailableResult(context, package.Snapshots.GetDistributedSnapshot(context), false, out predictResult)
 						? context.Filter.Value
 						: "";
 				}
 
 				if (context.Filter.Value.Equals("best", StringComparison.OrdinalIgnoreCase))
 				{
-					return GetPredictedAvailableResult(context, package.Snapshots.GetServerVersion(context, true), false, out predictResult)
+					return GetPredictedAvailableResult(context, package.Snapshots.GetInstallSnapshot(context, true), false, out predictResult)
 						? context.Filter.Value
 						: "";
 				}
 
-				var version = package.Snapshots.GetLocalVersion(context, context.Stage);
+				var version = package.Snapshots.FindSnapshotForStage(context, context.Stage);
 				return GetPredictedAvailableResult(context, version, predict, out predictResult) ? version.Version.ToString() : "";
 			}
 			finally

@@ -16,10 +16,10 @@ namespace Galdezo.Agent.BLL.Filters
 				{
 					return false.ToString();
 				}
-				var installedPackageVersion = package.Snapshots.GetPendingVersion(_);
+				var installedPackageVersion = package.Snapshots.GetDistributedSnapshot(_);
 				if (_.Filter.Value.Equals("current", StringComparison.OrdinalIgnoreCase))
 				{
-					var versionOnline = package.Snapshots.GetLocalVersion(_, _.Stage);
+					var versionOnline = package.Snapshots.FindSnapshotForStage(_, _.Stage);
 					if (versionOnline == null || installedPackageVersion == null || installedPackageVersion.Version != versionOnline.Version)
 					{
 						return "";

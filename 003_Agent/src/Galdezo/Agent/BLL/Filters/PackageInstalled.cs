@@ -16,10 +16,10 @@ namespace Galdezo.Agent.BLL.Filters
 				{
 					return false.ToString();
 				}
-				var installedPackageVersion = package.Snapshots.GetServerVersion(_, true);
+				var installedPackageVersion = package.Snapshots.GetInstallSnapshot(_, true);
 				if (_.Filter.Value.Equals("current", StringComparison.OrdinalIgnoreCase))
 				{
-					var versionOnline = package.Snapshots.GetLocalVersion(_, _.Stage);
+					var versionOnline = package.Snapshots.FindSnapshotForStage(_, _.Stage);
 					if (versionOnline == null || installedPackageVersion == null || installedPackageVersion.Version != versionOnline.Version)
 					{
 						return "";

@@ -82,7 +82,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 					force = true;
 				}
 
-				var context2 = new ExecuteContext(context, null, null, false, ExecuteContextStage.PostDeploy, null, TriggerEvent.None);
+				var context2 = new ExecuteContext(context, null, null, false, ExecuteContextStage.Production, null, TriggerEvent.None);
 
 				AgentRefresh refresh;
 				lock (_lock)
@@ -297,13 +297,13 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 			}
 			request.Flags |= RefreshFlags.Failures | RefreshFlags.FailuresHistory;
 			request.Inventory = Galdezo.Agent.BLL.Inventory.Get(CacheBehavior.Fresh);
-			if (zone.ContactedAt == DateTime.MinValue || zone.ServerPool.Token is null || flags == RefreshPhase.Reregister)
+			if (zone.ContactedAt == DateTime.MinValue || zone.ServerPool.DeviceToken is null || flags == RefreshPhase.Reregister)
 			{
 				request.Registration = AgentCredentials.BuildRegistrationInfo(zone, flags == RefreshPhase.Fallback);
 				if (request.Registration is not null)
 				{
 					request.Flags |= RefreshFlags.Registration;
-					if (request.Registration.Type == RefreshRequest.RegistrationType.Agent && request.User is null)
+					if (request.Registration.Type == RefreshRequest.RegistrationType.User && request.User is null)
 					{
 						LogManager.Write(LogLevel.Warning, Config.Locale.AgentRefreshAgentRegistrationNoUser);
 						return;
@@ -316,20 +316,20 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 			}
 			if (request.Flags.HasFlag(RefreshFlags.Events))
 			{
-				request.Events.AddRange(zone.EventSet.TryGetEntries());
+				request.Events.AddRange(zone.EventSet.GetPendingEvents());
 				if (request.Events.Count == 0)
 					request.Flags &= ~RefreshFlags.Events;
 			}
 
-			RefreshResponse response;
+			API.ServerAgent.V1.Zone response;
 
 			try
 			{
-				response = zone.ServerPool.Refresh(request);
+				response = zone.ServerPool.RefreshZone(request);
 			}
 			catch (Exception ex)
 			{
-				zone.EventSet.RestoreEntries(request.Events, true);
+				zone.EventSet.MarkSent(request.Events, true);
 				if (ex is RestException rex)
 				{
 					if (rex.Code.Equals("invalid_token") && context.Primary)
@@ -352,7 +352,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 						zone.AgentAuthenticated = false;
 						zone.Commit(EnvironmentContextToken.System);
 						LogManager.Write(LogLevel.Warning, Config.Locale.AgentRefreshMissingDeviceID);
-						if (request.Registration?.Type == RefreshRequest.RegistrationType.ExistingDevice)
+						if (request.Registration?.Type == RefreshRequest.RegistrationType.AgentAuthToken)
 							zone.ServerPool.ClearDeviceToken();
 						RefreshFromServer(context);
 						return;
@@ -385,7 +385,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 
 			if (response.Device?.Token is not null)
 			{
-				zone.ServerPool.SetDeviceToken(
+				zone.ServerPool.SetToken(
 				new OAuth2Token(new Dictionary<string, object>()
 				{
 					["refresh_token"] = response.Device.Token.RefreshToken,
@@ -411,7 +411,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 				using (new EnvironmentScope(context))
 				{
 					context.Workspace.ApplyRefresh(request.Flags, response.Workspace);
-					context.Workspace.DownloadContent(new ExecuteContext(context, null, null, false, ExecuteContextStage.PostDeploy, null, TriggerEvent.None));
+					context.Workspace.DownloadContent(new ExecuteContext(context, null, null, false, ExecuteContextStage.Production, null, TriggerEvent.None));
 				}
 			}
 
@@ -423,7 +423,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 				});
 				if(Config.Configuration.Zone.Cache.Offline)
 				{
-					zone.Tasks.Start(new OfflineUIFetch(new(context, null, null, false, ExecuteContextStage.PostDeploy, null, TriggerEvent.None), zone));
+					zone.Tasks.Start(new OfflineUIFetch(new(context, null, null, false, ExecuteContextStage.Production, null, TriggerEvent.None), zone));
 					zone.Precache(context, false, true);
 				}
 			}

@@ -46,7 +46,7 @@ public sealed class AgentTrigger : Task
             return default;
         }
 
-        if (Agent.DeploymentMode != DeploymentMode.None && !Configuration.Zone.Deployment.Triggers)
+        if (Agent.DeploymentMode != DeploymentMode.Disabled && !Configuration.Zone.Deployment.Triggers)
         {
             LogManager.Write(
                 level: LogLevel.Info,
@@ -69,9 +69,9 @@ public sealed class AgentTrigger : Task
 
             if (workspace != null)
             {
-                if (user?.SyncGate.Contains(value: this._event) != true)
+                if (user?.SyncGate.TryBegin(this._event) != true)
                 {
-                    if (webSession?.StateHolder.Contains(value: this._event) != true)
+                    if (webSession?.StateHolder.TryBegin(this._event) != true)
                     {
                         return default;
                     }
@@ -83,7 +83,7 @@ public sealed class AgentTrigger : Task
                         @event: this._event,
                         includeWorkspace: true));
 
-                if (this._includeDevice == true && zone.Status.Contains(value: this._event) == true)
+                if (this._includeDevice == true && zone.Status.TryBegin(this._event) == true)
                 {
                     try
                     {
@@ -125,7 +125,7 @@ public sealed class AgentTrigger : Task
             }
             else
             {
-                if (zone.Status.Contains(value: this._event) == false)
+                if (zone.Status.TryBegin(this._event) == false)
                 {
                     return default;
                 }

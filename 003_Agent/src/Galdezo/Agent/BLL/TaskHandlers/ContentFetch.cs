@@ -31,7 +31,7 @@ public sealed class ContentFetch : Task
         var progress2 = this.Context.Progress;
         progress2.Action = $"Downloading content [{this._content.ID}]";
 
-        using (var stream = (this._content.Parent as Zone)!.ServerPool.Download(content: this._content))
+        using (var stream = (this._content.Parent as Zone)!.ServerPool.OpenContentStream(content: this._content))
         {
             this._content.WriteContent(context: this.Context, data: stream);
         }

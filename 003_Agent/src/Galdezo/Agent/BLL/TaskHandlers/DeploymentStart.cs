@@ -78,7 +78,7 @@ public sealed class DeploymentStart : Task
             return HandleResult();
         }
 
-        if (!snapshot.Filters.MatchesFilters(this.Context))
+        if (!snapshot.Filters.Matches(this.Context))
         {
             LogManager.Write( LogLevel.Info, $"Skipping package '{_package.Name}' ({_package.ID}) because filters do not match!");
 
@@ -89,7 +89,7 @@ public sealed class DeploymentStart : Task
 
         if (!useSessionSnapshot)
         {
-            _package.ActionStates.RefreshFromAPI( this.Context );
+            _package.ActionStates.ResetAll( this.Context );
         }
 
         // ReSharper disable once ConditionIsAlwaysTrueOrFalse
@@ -121,7 +121,7 @@ public sealed class DeploymentStart : Task
             Configuration.Patch( ConfigurationType.User,
                                  dict =>
                                  {
-                                     Agent.DeploymentMode = Shared.DeploymentMode.Regular;
+                                     Agent.DeploymentMode = Shared.DeploymentMode.Disabled;
 
                                      if ( !dict.TryGetValue( "client", out var clientVal ) ||
                                           clientVal is not Dictionary<string, object> client )
@@ -138,12 +138,12 @@ public sealed class DeploymentStart : Task
         {
             try
             {
-                if (exception.ResumeAction != ResumeAction.Retry)
+                if (exception.ResumeAction != ResumeAction.ShutdownRequestedResume)
                 {
                     Configuration.Patch( ConfigurationType.User,
                                          dict =>
                                          {
-                                             Agent.DeploymentMode = Shared.DeploymentMode.Regular;
+                                             Agent.DeploymentMode = Shared.DeploymentMode.Disabled;
 
                                              if ( !dict.TryGetValue( "client", out var clientVal ) ||
                                                   clientVal is not Dictionary<string, object> client )
@@ -163,14 +163,14 @@ public sealed class DeploymentStart : Task
 
             switch (exception.ResumeAction)
             {
-                case ResumeAction.Abort:
+                case ResumeAction.SkipPackage:
                 return HandleResult();
 
-                case ResumeAction.Retry:
+                case ResumeAction.ShutdownRequestedResume:
                 LogManager.Write( LogLevel.Info, $"Package '{_package.Name}' ({_package.ID}) execution should be retried!");
                 return HandleResult();
 
-                case ResumeAction.Ignore:
+                case ResumeAction.Continue:
                 LogManager.Write( LogLevel.Info, $"Package '{_package.Name}' ({_package.ID}) execution completed!");
                 return HandleResult();
 

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using ContentRef = Galdezo.Agent.Shared.ContentRef;
 
 namespace Galdezo.Agent.BLL.TaskHandlers;
 
@@ -53,7 +54,7 @@ public sealed class OfflineUIFetch : Task
 				{
 					EnvironmentContextToken environmentContextToken = EnvironmentContextToken.Get(this._zone);
 					ExecuteContext executeContext = new ExecuteContext(environmentContextToken, null, null, false,
-					                                                   ExecuteContextStage.ZoneConfiguration,
+					                                                   ExecuteContextStage.Production,
 					                                                   null,
 					                                                   TriggerEvent.None);
 					Content content = this._zone.Contents.Get(environmentContextToken, EntityRef.Create(contentRef));

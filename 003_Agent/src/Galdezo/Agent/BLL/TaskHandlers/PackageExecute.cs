@@ -92,7 +92,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 
         protected override sealed Dictionary<string, object> Execute()
         {
-            if (!snapshot.Filters.Check(Context))
+            if (!snapshot.Filters.Matches(Context))
             {
                 LogManager.Write(LogLevel.Info, $"Applicability check (filter) resulted in false for package {package.Name}, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type}");
                 return GetExecuteResult();
@@ -110,16 +110,16 @@ namespace Galdezo.Agent.BLL.TaskHandlers
             }
             catch (AgentException ex)
             {
-                if (ex.ResumeAction == ResumeAction.Cancel)
+                if (ex.ResumeAction == ResumeAction.SkipPackage)
                     return GetExecuteResult();
 
-                if (ex.ResumeAction == ResumeAction.Shutdown)
+                if (ex.ResumeAction == ResumeAction.ShutdownRequestedResume)
                 {
                     LogManager.Write(LogLevel.Info, $"Skipping the {Translation.Nuon} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type} because the environment is being shut down");
                     if (throwShutdown)
                         throw;
                 }
-                else if (ex.ResumeAction == ResumeAction.ResumeUnsafe)
+                else if (ex.ResumeAction == ResumeAction.ShutdownRequestedDone)
                 {
                     LogManager.Write(LogLevel.Info, $"Skipping the {Translation.Nuon} the {package.Name} package, ID {package.ID}, version {snapshot.Version}, type {snapshot.Type} because the action sets contain unsafe actions");
                     if (throwShutdown)
@@ -181,7 +181,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
             public Dictionary<string, string> Variables { get; private set; }
 
             [JsonProperty(Name = "stage")]
-            public string Stage { get; private set; } = ExecuteContextStage.Pre.ToString();
+            public string Stage { get; private set; } = ExecuteContextStage.Production.ToString();
         }
     }
 }

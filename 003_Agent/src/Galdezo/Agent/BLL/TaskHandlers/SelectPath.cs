@@ -63,7 +63,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 
                 LogManager.Write( LogLevel.Debug, "Galdezo User Manager not available" );
 
-                throw new AgentException( AgentErrorCode.BAD_VALUE, "Galdezo User Agent not available" );
+                throw new AgentException( AgentErrorCode.UnexpectedError, "Galdezo User Agent not available" );
 
             }
 

@@ -25,7 +25,7 @@ namespace Galdezo.Server.Connector.WeldeVan
 		}
 		private Config _config;
 		private readonly CacheDictionary<Guid, Resource> Cache = new CacheDictionary<Guid, Resource>(300, false);
-		public override FeatureFlags Features => FeatureFlags.Pull | FeatureFlags.PackageView | FeatureFlags.ResourceView;
+		public override FeatureFlags Features => FeatureFlags.IsPull | FeatureFlags.NotifySync;
 		public override bool                            UseQuery => true;
 		public Provider()
 		{

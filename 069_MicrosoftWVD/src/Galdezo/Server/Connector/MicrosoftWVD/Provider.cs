@@ -44,7 +44,7 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
         private Config _config;
 
         public override bool UseQuery => false;
-        public override FeatureFlags Features => FeatureFlags.Push | FeatureFlags.Offline | FeatureFlags.Dependencies;
+        public override FeatureFlags Features => FeatureFlags.IsPull | FeatureFlags.NotifySync;
 
         private readonly CacheSynchronizer<Dictionary<string, Resource>> _cache;
 
@@ -180,8 +180,8 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
                 {
                     Frequency = ActionSetFrequency.Always,
                     Enabled = true,
-                    Process = ActionSetProcess.Serial,
-                    Type = ActionSetType.Download
+                    Process = ActionSetProcess.Sequential,
+                    Type = ActionSetType.Distribute
                 };
 
                 version.ActionSets.Add(dependencies);
@@ -210,8 +210,8 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
             {
                 Frequency = ActionSetFrequency.Always,
                 Enabled = true,
-                Process = ActionSetProcess.Serial,
-                Type = ActionSetType.Internal
+                Process = ActionSetProcess.Sequential,
+                Type = ActionSetType.Distribute
             };
 
             version.ActionSets.Add(download);
@@ -220,7 +220,7 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
             {
                 Enabled = true,
                 IgnoreError = false,
-                Context = ActionContext.Service,
+                Context = ActionContext.Device,
                 Settings = new Dictionary<string, object>
                 {
                     [f.cm("", 59271)] = type + f.cm("", 62045),
@@ -249,7 +249,7 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
             {
                 var filters = new FilterSet(f.cm("", 59481));
 
-                filters.Filters.Add(new Filter(f.cm("", 61447), f.cm("", 60985)) { Context = FilterContext.Service, Operator = FilterOperator.Text, Value = f.cm("", 63171) });
+                filters.Filters.Add(new Filter(f.cm("", 61447), f.cm("", 60985)) { Context = FilterContext.Device, Operator = FilterOperator.Equal, Value = f.cm("", 63171) });
 
                 mediaDownload.Filters.Sets.Add(filters);
             }
@@ -262,7 +262,7 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
                 {
                     Enabled = true,
                     IgnoreError = false,
-                    Context = ActionContext.Service
+                    Context = ActionContext.Device
                 };
 
                 decoder.Settings = new Dictionary<string, object>()

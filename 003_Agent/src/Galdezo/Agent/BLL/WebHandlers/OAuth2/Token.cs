@@ -130,7 +130,7 @@ public sealed class Token : RequestHandlerAsync
 
                             // Validate parameters.
                             JsonWebToken jsonWebToken = JsonWebToken.Parse(refresh_token);
-                            if (!zone.Connection.amm(TokenType.Refresh, jsonWebToken))
+                            if (!zone.Connection.IsValidToken(TokenType.Refresh, jsonWebToken))
                             {
                                 throw new OAuth2InvalidRequestException("Invalid refresh token.");
                             }
@@ -151,7 +151,7 @@ public sealed class Token : RequestHandlerAsync
                             }
 
                             // Validate token ID.
-                            WebSession? userSessionFromTokensClient = userSession.GetWebSession(workspace, UserSession.SessionLookupMode.WebSocket);
+                            WebSession? userSessionFromTokensClient = userSession.GetWebSession(workspace, UserSession.SessionLookupMode.EnsureValid);
                             if (userSessionFromTokensClient == null)
                             {
                                 throw new OAuth2UnauthorizedClient($"Unauthorized client \"{client_id}\".");
@@ -168,9 +168,9 @@ public sealed class Token : RequestHandlerAsync
                                 token_type = "Bearer",
                                 access_token = userSessionFromTokensClient.Token.ToString(),
                                 expires_in = 1800,
-                                refresh_token = zone.Connection.amj(workspace, claimUserSessionId, state).ToString(),
+                                refresh_token = zone.Connection.CreateRefreshToken(workspace, claimUserSessionId, state).ToString(),
                             };
-                            userSessionFromTokensClient.ReplaceToken(zone.Connection.amn(tokenResponse.access_token));
+                            userSessionFromTokensClient.ReplaceToken(zone.Connection.ParseAccessToken(tokenResponse.access_token));
                         }
                         else if (string.Equals(grant_type, "client_credentials"))
                         {
@@ -192,7 +192,7 @@ public sealed class Token : RequestHandlerAsync
                             {
                                 throw new OAuth2UnauthorizedClient("Forbidden request URL.");
                             }
-                            WebSession? userSessionFromTokensClient = userSession.GetWebSession(workspace, UserSession.SessionLookupMode.WebSocket);
+                            WebSession? userSessionFromTokensClient = userSession.GetWebSession(workspace, UserSession.SessionLookupMode.EnsureValid);
                             if (userSessionFromTokensClient == null)
                             {
                                 throw new OAuth2UnauthorizedClient($"Unauthorized client \"{client_id}\".");
@@ -202,7 +202,7 @@ public sealed class Token : RequestHandlerAsync
                                 token_type = "Bearer",
                                 access_token = userSessionFromTokensClient.Token.ToString(),
                                 expires_in = 1800,
-                                refresh_token = zone.Connection.amj(workspace, userSessionFromTokensClient.ID, state).ToString(),
+                                refresh_token = zone.Connection.CreateRefreshToken(workspace, userSessionFromTokensClient.ID, state).ToString(),
                             };
                         }
 

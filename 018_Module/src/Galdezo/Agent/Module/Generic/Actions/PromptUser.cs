@@ -89,7 +89,7 @@ public sealed class PromptUser : ActionHandler<PromptUser.Data>
         public string? Message { get; init; }
         public string? Title { get; init; }
         
-        public ResumeAction[]? Actions { get; init; } = [ ResumeAction.Continue, ResumeAction.Abort ];
+        public ResumeAction[]? Actions { get; init; } = [ ResumeAction.Continue, ResumeAction.SkipPackage ];
         public bool WaitForInput { get; init; } = true;
         public InputData[]? Inputs { get; init; }
 

@@ -42,7 +42,7 @@ public sealed class Reboot : ActionHandler<Reboot.Data>
             }
 
             throw new AgentException(ctx.Resource.Process.UnsupportedPlatformMessage) {
-                ResumeAction = ResumeAction.Reboot
+                ResumeAction = ResumeAction.ShutdownRequestedResume
             };
         });
     }
