@@ -21,12 +21,12 @@ namespace Galdezo.Server.BLL
             => contentToken ?? (contentToken=EnvironmentContext.Current?.Zone?.Tokens.AccessTokenWorkspace(EnvironmentContext.Current.Session, 1800,
                 new AccessTokenPermission[]
                 {
-                    new AccessTokenPermission {method = RestMethodType.Get, path="Workspace/Software"},
-                    new AccessTokenPermission {method = RestMethodType.Get, path="Workspace/Apps"},
-                    new AccessTokenPermission {method = RestMethodType.Get, path="Workspace/Services"},
-                    new AccessTokenPermission {method = RestMethodType.Get, path="Workspace/Shares"},
-                    new AccessTokenPermission {method = RestMethodType.Get, path="Workspace/Printers"},
-                    new AccessTokenPermission {method = RestMethodType.Get, path="Workspace/Devices"}
+                    new AccessTokenPermission {method = RestMethodType.GET, path="Workspace/Software"},
+                    new AccessTokenPermission {method = RestMethodType.GET, path="Workspace/Apps"},
+                    new AccessTokenPermission {method = RestMethodType.GET, path="Workspace/Services"},
+                    new AccessTokenPermission {method = RestMethodType.GET, path="Workspace/Shares"},
+                    new AccessTokenPermission {method = RestMethodType.GET, path="Workspace/Printers"},
+                    new AccessTokenPermission {method = RestMethodType.GET, path="Workspace/Devices"}
                 }));
 
         internal AccessTokenWorkspace(JwtClaimsSet token) : base(token)

@@ -928,7 +928,7 @@ namespace Galdezo.Server.BLL
 	#pragma warning disable 618
 				if (zone.CertificateRef?.ID == ID)
 				{
-					yield return new EntityDependency(EntityRef.Get(zone, EntityRefType.Reference));
+					yield return new EntityDependency(EntityRef.Get(zone, EntityRefType.Name));
 					continue;
 				}
 	#pragma warning restore 618
@@ -940,7 +940,7 @@ namespace Galdezo.Server.BLL
 					continue;
 				}
 
-				yield return new EntityDependency(EntityRef.Get(zone, EntityRefType.Reference));
+				yield return new EntityDependency(EntityRef.Get(zone, EntityRefType.Name));
 			}
 		}
 

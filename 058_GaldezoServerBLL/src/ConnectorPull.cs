@@ -617,7 +617,7 @@ namespace Galdezo.Server.BLL
 				switch (snapshot.Type)
 				{
 					case PackageSnapshotType.Cancelled:
-					case PackageSnapshotType.Complete:
+					case PackageSnapshotType.Production:
 					{
 						if (index++ < count || expiration <= snapshot.CreatedAt) continue;
 						snapshot.Delete();

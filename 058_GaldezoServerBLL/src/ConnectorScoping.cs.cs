@@ -28,7 +28,7 @@ namespace Galdezo.Server.BLL
 
 				for( int i = 0; i < Identities.Length; i++ )
 				{
-					identityRefs[i] = IdentityRef.Get( EnvironmentContext.System, Identities[i], IdentityRefType.All, Cache.CacheBehavior.Stale );
+					identityRefs[i] = IdentityRef.Get( EnvironmentContext.System, Identities[i], IdentityRefType.Full, Cache.CacheBehavior.Stale );
 				}
 
 				return identityRefs;

@@ -45,7 +45,7 @@ namespace Galdezo.Server.BLL
 			var zone = context.Zone;
 
 			foreach (var entry in zone.Devices.List(context, behavior, access))
-				if (parentContext.Match(null, entry, null, null, RestFilterFlags.IgnoreCase | RestFilterFlags.IgnoreUnknown))
+				if (parentContext.Match(null, entry, null, null, RestFilterFlags.Default | RestFilterFlags.Default))
 					yield return entry;
 		}
 	}

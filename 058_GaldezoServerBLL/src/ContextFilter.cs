@@ -22,7 +22,7 @@ namespace Galdezo.Server.BLL
 			}
 		}
 
-		public ContextFilter() : base( new global::Galdezo.Server.DAL.Context() { Type = ContextType.FilterScript } )
+		public ContextFilter() : base( new global::Galdezo.Server.DAL.Context() { Type = (byte)ContextType.Filter } )
 		{
 			scriptValue = script as ScriptFilter<EnvironmentContext>;
 		}

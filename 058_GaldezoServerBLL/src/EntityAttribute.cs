@@ -56,7 +56,7 @@ namespace Galdezo.Server.BLL
                 if (!link.HasValue)
                     return null;
 
-                return EntityRef.Get(EnvironmentContext.Current.Elevated, (EntityType)data.Type, link.Value, EntityRefType.Weak);
+                return EntityRef.Get(EnvironmentContext.Current.Elevated, (EntityType)data.Type, link.Value, EntityRefType.Minimal);
             }
         }
 

@@ -203,7 +203,7 @@ namespace Galdezo.Server.BLL
 			{
 				if (data.DeletedBy == null)
 					return null;
-				return IdentityRef.Get(EnvironmentContext.System, data.DeletedBy, IdentityRefType.All, CacheBehavior.Bypass);
+				return IdentityRef.Get(EnvironmentContext.System, data.DeletedBy, IdentityRefType.Full, CacheBehavior.Bypass);
 			}
 		}
 
@@ -408,7 +408,7 @@ namespace Galdezo.Server.BLL
 			using (new EnvironmentScope(EnvironmentContext.System))
 			foreach (var s in Snapshots.List(CacheBehavior.Default, CacheAccess.Read))
 			{
-				var r = EntityRef.Get(s, EntityRefType.Basic);
+				var r = EntityRef.Get(s, EntityRefType.Name);
 				foreach (var sd in s.GetDependencies(false))
 				{
 					sd.Tree.Insert(0, r);

@@ -181,7 +181,7 @@ namespace Galdezo.Server.BLL
         /// <exception cref="RestResourceNotFoundException"></exception>
         protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state)
         {
-            if (Stage != PackageEntitlementStage.Finalized && !this.Find<Zone>().License.HasFeature(GaldezoFeatures.ClientIcons))
+            if (Stage != PackageEntitlementStage.Production && !this.Find<Zone>().License.HasFeature(GaldezoFeatures.ClientIcons))
                 throw new RestAccessDeniedException();
 
             if (!Authorized(context, state == DataObjectState.New ? ActionCreate : ActionModify))
@@ -209,7 +209,7 @@ namespace Galdezo.Server.BLL
         
         internal void UpdateInternal()
         {
-            if (Stage != PackageEntitlementStage.Finalized && !this.Find<Zone>().License.HasFeature(GaldezoFeatures.ClientIcons))
+            if (Stage != PackageEntitlementStage.Production && !this.Find<Zone>().License.HasFeature(GaldezoFeatures.ClientIcons))
                 throw new RestAccessDeniedException();
 
             UpdateData();

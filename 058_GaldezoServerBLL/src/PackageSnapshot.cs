@@ -49,7 +49,7 @@ namespace Galdezo.Server.BLL
             {
                 if (data.CreatedBy == null)
                     return null;
-                return IdentityRef.Get(EnvironmentContext.System, data.CreatedBy, IdentityRefType.Unresolved, CacheBehavior.Valid);
+                return IdentityRef.Get(EnvironmentContext.System, data.CreatedBy, IdentityRefType.Minimal, CacheBehavior.Valid);
             }
         }
 
@@ -76,7 +76,7 @@ namespace Galdezo.Server.BLL
             {
                 if (data.ModifiedBy == null)
                     return null;
-                return IdentityRef.Get(EnvironmentContext.System, data.ModifiedBy, IdentityRefType.Unresolved, CacheBehavior.Valid);
+                return IdentityRef.Get(EnvironmentContext.System, data.ModifiedBy, IdentityRefType.Minimal, CacheBehavior.Valid);
             }
         }
 
@@ -173,7 +173,7 @@ namespace Galdezo.Server.BLL
         public PackageSnapshot() : base(new Galdezo.Server.DAL.PackageSnapshot
             {
                 // Set type since default (0) will be a project
-                Type = (byte) PackageSnapshotType.Backup
+                Type = (byte) PackageSnapshotType.Archived
             })
         {
         }
@@ -322,7 +322,7 @@ namespace Galdezo.Server.BLL
                         continue;
 
                     // Update stack
-                    var stack2 = new List<EntityRef>(stack) { EntityRef.Get(set, EntityRefType.RelativeInstance) };
+                    var stack2 = new List<EntityRef>(stack) { EntityRef.Get(set, EntityRefType.Name) };
 
                     // Iterate actions
                     foreach (var action in set.Actions.List(behavior))
@@ -332,13 +332,13 @@ namespace Galdezo.Server.BLL
                             continue;
 
                         // Update stack
-                        var stack3 = new List<EntityRef>(stack2) { EntityRef.Get(action, EntityRefType.RelativeInstance) };
+                        var stack3 = new List<EntityRef>(stack2) { EntityRef.Get(action, EntityRefType.Name) };
 
                         // Iterate attribute collection
                         foreach (EntityAttribute item in action.Attributes.List(behavior))
                         {
                             // Check if item has a reference
-                            if (item.Type != EntityType.Any && item.Reference != null)
+                            if (item.Type != EntityType.Unknown && item.Reference != null)
                                 outcome.Add(new EntityDependency(item.Reference) { Tree = stack3 });
 
                         }
@@ -355,19 +355,19 @@ namespace Galdezo.Server.BLL
                     foreach (var set in collection.Sets.List(behavior))
                     {
                         // Update stack
-                        var stack2 = new List<EntityRef>(stack) { EntityRef.Get(set, EntityRefType.RelativeInstance) };
+                        var stack2 = new List<EntityRef>(stack) { EntityRef.Get(set, EntityRefType.Name) };
 
                         // Iterate filters
                         foreach (var filter in set.Filters.List(behavior))
                         {
                             // Update stack
-                            var stack3 = new List<EntityRef>(stack2) { EntityRef.Get(filter, EntityRefType.RelativeInstance) };
+                            var stack3 = new List<EntityRef>(stack2) { EntityRef.Get(filter, EntityRefType.Name) };
 
                             // Iterate attribute
                             foreach (var attribute in filter.Attributes.List(behavior))
                             {
                                 // Check if item has a reference
-                                if (attribute.Type != EntityType.Any && attribute.Reference != null)
+                                if (attribute.Type != EntityType.Unknown && attribute.Reference != null)
                                     outcome.Add(new EntityDependency(attribute.Reference) { Tree = stack3 });
 
                             }
@@ -401,7 +401,7 @@ namespace Galdezo.Server.BLL
         {
             switch (data.Type)
             {
-                case (byte) PackageSnapshotType.Backup:
+                case (byte) PackageSnapshotType.Archived:
                     break;
                 default:
                     if (action.Equals("update"))
@@ -563,7 +563,7 @@ namespace Galdezo.Server.BLL
             var context = request?.Session as EnvironmentContext;
 
             // Check if access is allowed
-            if (data.Type == (byte) PackageSnapshotType.Current ||
+            if (data.Type == (byte) PackageSnapshotType.Production ||
                 data.Type == (byte) PackageSnapshotType.Production || Authorized(context, AccessRights.Archive) == false)
                 throw new RestAccessDeniedException();
 

@@ -181,12 +181,12 @@ namespace Galdezo.Server.BLL
             request.TryGetValue(RestEntry.PROPERTY_CONTEXT, out object ctx);
             var model = (ctx as RestEntry).NativeType;
 
-            return Filter(request, RestFilterFlags.Test, $"{type}#{model}");
+            return Filter(request, RestFilterFlags.Default, $"{type}#{model}");
         }
 
         internal bool Test(RestEntry request, string nativeType)
         {
-            return Filter(request, RestFilterFlags.Test, nativeType);
+            return Filter(request, RestFilterFlags.Default, nativeType);
         }
 
         /// <summary>

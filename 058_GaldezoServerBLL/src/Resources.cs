@@ -61,7 +61,7 @@ namespace Galdezo.Server.BLL
 
                             foreach (var s in p.Snapshots.List(behavior, CacheAccess.ReadWrite))
                             {
-                                if (s.Type == PackageSnapshotType.Cancelled || s.Type == PackageSnapshotType.Deprecated) continue; //Skip cancelled and deprecated snapshots
+                                if (s.Type == PackageSnapshotType.Cancelled || s.Type == PackageSnapshotType.Archived) continue; //Skip cancelled and deprecated snapshots
 
                                 if ((int)parent.Snapshots.Staging.Destination != (int)s.Type && packageVersion != null && s.Type != PackageSnapshotType.Development) continue; //Select Release/Production, fallback to Development only
                                 
@@ -89,7 +89,7 @@ namespace Galdezo.Server.BLL
             }
 
             if (sync.Count == 0) yield break;
-            foreach (var r in parent.Synchronize(new ConnectorContext(parent), sync, SynchronizeFlags.NoPackageLogging))
+            foreach (var r in parent.Synchronize(new ConnectorContext(parent), sync, SynchronizeFlags.None))
                 if (packages.TryGetValue(r.PackageID, out var p))
                     yield return new ResourceUpdate
                     {
@@ -197,7 +197,7 @@ namespace Galdezo.Server.BLL
                                 return new QueryFilter
                                 {
                                     Property = ParseProperty(f.Parameters[0]),
-                                    Operator = value.ToString().Equals("null", StringComparison.OrdinalIgnoreCase) ? QueryFilterOperator.Null : QueryFilterOperator.StartsWith,
+                                    Operator = value.ToString().Equals("null", StringComparison.OrdinalIgnoreCase) ? QueryFilterOperator.Equal : QueryFilterOperator.StartsWith,
                                     Value = f.Parameters[1].ToString(),
                                 };
                             if (!f.Name.Equals("ne", StringComparison.OrdinalIgnoreCase) &&
@@ -211,12 +211,12 @@ namespace Galdezo.Server.BLL
                     
                     switch (b.Type)
                     {
-                        case RestBinaryOperatorType.Eq: op = QueryFilterOperator.Equal; break;
-                        case RestBinaryOperatorType.Ne: op = QueryFilterOperator.NotEqual; break;
-                        case RestBinaryOperatorType.Lt: op = QueryFilterOperator.LessThan; break;
-                        case RestBinaryOperatorType.Le: op = QueryFilterOperator.LessThanOrEqual; break;
-                        case RestBinaryOperatorType.Ge: op = QueryFilterOperator.GreaterThanOrEqual; break;
-                        case RestBinaryOperatorType.Gt: op = QueryFilterOperator.GreaterThan; break;
+                        case RestBinaryOperatorType.Equal: op = QueryFilterOperator.Equal; break;
+                        case RestBinaryOperatorType.NotEqual: op = QueryFilterOperator.NotEqual; break;
+                        case RestBinaryOperatorType.LessThan: op = QueryFilterOperator.LessThan; break;
+                        case RestBinaryOperatorType.LessEqual: op = QueryFilterOperator.LessThanOrEqual; break;
+                        case RestBinaryOperatorType.GreaterEqual: op = QueryFilterOperator.GreaterThanOrEqual; break;
+                        case RestBinaryOperatorType.GreaterThan: op = QueryFilterOperator.GreaterThan; break;
                     }
 
                     return new QueryFilter
@@ -231,14 +231,14 @@ namespace Galdezo.Server.BLL
                         return new QueryFilter
                         {
                             Property = ParseProperty(f.Parameters[0]),
-                            Operator = QueryFilterOperator.NotLike,
+                            Operator = QueryFilterOperator.NotContains,
                             Value = f.Parameters[1].ToString(),
                         };
                     if (f.Name.Equals("like", StringComparison.OrdinalIgnoreCase))
                         return new QueryFilter
                         {
                             Property = ParseProperty(f.Parameters[0]),
-                            Operator = QueryFilterOperator.Like,
+                            Operator = QueryFilterOperator.Contains,
                             Value = f.Parameters[1].ToString(),
                         };
                     if (f.Name.Equals("startswith", StringComparison.OrdinalIgnoreCase))

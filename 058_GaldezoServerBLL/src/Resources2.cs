@@ -70,7 +70,7 @@ namespace Galdezo.Server.BLL
                         var snapshots = package.Snapshots.List(behavior, CacheAccess.Default);
                         foreach (var snapshot in snapshots)
                         {
-                            if (snapshot.Type != PackageSnapshotType.Cancelled && snapshot.Type != PackageSnapshotType.Unknown)
+                            if (snapshot.Type != PackageSnapshotType.Cancelled && snapshot.Type != PackageSnapshotType.Archived)
                             {
                                 if (parent.Snapshots.Staging.Destination == snapshot.Type || version == null || snapshot.Type == PackageSnapshotType.Development)
                                 {
@@ -91,7 +91,7 @@ namespace Galdezo.Server.BLL
             }
 
             // Process resources
-            foreach (var resource in parent.ResourcesSynchronize(new ConnectorContext(parent), criteria, SynchronizeFlags.AlwaysPerformFullSync))
+            foreach (var resource in parent.ResourcesSynchronize(new ConnectorContext(parent), criteria, SynchronizeFlags.Unchanged))
             {
                 var result = new ResourceUpdate
                 {
@@ -200,7 +200,7 @@ namespace Galdezo.Server.BLL
                             return new QueryFilter
                             {
                                 Property = ParseProperty(function.Parameters[0]),
-                                Operator = string.Equals(valueNode.ToString(), "true", StringComparison.OrdinalIgnoreCase) ? QueryFilterOperator.NotLike : QueryFilterOperator.Like,
+                                Operator = string.Equals(valueNode.ToString(), "true", StringComparison.OrdinalIgnoreCase) ? QueryFilterOperator.NotContains : QueryFilterOperator.Contains,
                                 Value = function.Parameters[1].ToString()
                             };
                         }
@@ -210,12 +210,12 @@ namespace Galdezo.Server.BLL
                         throw new InvalidOperationException();
                     switch (node.Type)
                     {
-                        case RestBinaryOperatorType.Eq: @operator = QueryFilterOperator.Equal; break;
-                        case RestBinaryOperatorType.NotEq: @operator = QueryFilterOperator.NotEqual; break;
-                        case RestBinaryOperatorType.LesserThan: @operator = QueryFilterOperator.Lesser; break;
-                        case RestBinaryOperatorType.LesserThanOrEqual: @operator = QueryFilterOperator.LesserOrEqual; break;
-                        case RestBinaryOperatorType.GreaterThan: @operator = QueryFilterOperator.Greater; break;
-                        case RestBinaryOperatorType.GreaterThanOrEqual: @operator = QueryFilterOperator.GreaterOrEqual; break;
+                        case RestBinaryOperatorType.Equal: @operator = QueryFilterOperator.Equal; break;
+                        case RestBinaryOperatorType.NotEqual: @operator = QueryFilterOperator.NotEqual; break;
+                        case RestBinaryOperatorType.LessThan: @operator = QueryFilterOperator.LessThan; break;
+                        case RestBinaryOperatorType.LessEqual: @operator = QueryFilterOperator.LessThanOrEqual; break;
+                        case RestBinaryOperatorType.GreaterThan: @operator = QueryFilterOperator.GreaterThan; break;
+                        case RestBinaryOperatorType.GreaterEqual: @operator = QueryFilterOperator.GreaterThanOrEqual; break;
                     }
                     return new QueryFilter
                     {
@@ -247,7 +247,7 @@ namespace Galdezo.Server.BLL
                         return new QueryFilter
                         {
                             Property = ParseProperty(fn.Parameters[0]),
-                            Operator = QueryFilterOperator.Like,
+                            Operator = QueryFilterOperator.Contains,
                             Value = fn.Parameters[1].ToString()
                         };
                     }
@@ -261,9 +261,9 @@ namespace Galdezo.Server.BLL
             List<QueryFilter> filters = new List<QueryFilter>();
             foreach (var criteria in criterias)
             {
-                filters.Add(new QueryFilter { Operator = QueryFilterOperator.Like, Property = "Name", Value = criteria });
-                filters.Add(new QueryFilter { Operator = QueryFilterOperator.Like, Property = "Genuine", Value = criteria });
-                filters.Add(new QueryFilter { Operator = QueryFilterOperator.Like, Property = "Category", Value = criteria });
+                filters.Add(new QueryFilter { Operator = QueryFilterOperator.Contains, Property = "Name", Value = criteria });
+                filters.Add(new QueryFilter { Operator = QueryFilterOperator.Contains, Property = "Genuine", Value = criteria });
+                filters.Add(new QueryFilter { Operator = QueryFilterOperator.Contains, Property = "Category", Value = criteria });
             }
             if (filters.Count > 0)
                 return new QueryFilters { Logic = QueryFilterLogic.Or, Filters = filters };

@@ -113,7 +113,7 @@ namespace Galdezo.Server.BLL
                     return null;
                 }
 
-                return EntityRef.Get(EnvironmentContext.System, EntityType.Server, data.Target.Value, EntityRefType.Reference);
+                return EntityRef.Get(EnvironmentContext.System, EntityType.Server, data.Target.Value, EntityRefType.Name);
             }
         }
 
@@ -239,7 +239,7 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public EntityRef Source
         {
-            get { return EntityRef.Get((EnvironmentContext)EnvironmentContext.Current.Elevated, data.Parent, EntityRefType.Default); }
+            get { return EntityRef.Get((EnvironmentContext)EnvironmentContext.Current.Elevated, data.Parent, EntityRefType.Minimal); }
         }
 
         /// <inheritdoc />

@@ -386,7 +386,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.Function)]
         public EntityRef GetServer()
         {
-            return EntityRef.Get(EnvironmentContext.System, EntityType.Server, Database.ServerID, EntityRefType.None, Galdezo.Cache.CacheBehavior.Default);
+            return EntityRef.Get(EnvironmentContext.System, EntityType.Server, Database.ServerID, EntityRefType.Minimal, Galdezo.Cache.CacheBehavior.Default);
         }
 
         [RestOperation(Type = RestOperationKind.Action)]

@@ -65,7 +65,7 @@ namespace Galdezo.Server.BLL
         [RestProperty()]
         public IdentityRef CreatedBy
         {
-            get { return IdentityRef.Get(EnvironmentContext.System, data.CreatedBy, IdentityRefType.All, CacheBehavior.Default); }
+            get { return IdentityRef.Get(EnvironmentContext.System, data.CreatedBy, IdentityRefType.Full, CacheBehavior.Default); }
         }
         [RestProperty()]
         public DateTime CreatedAt
@@ -75,7 +75,7 @@ namespace Galdezo.Server.BLL
         [RestProperty(Searchable = true)]
         public EntityRef StartedBy
         {
-            get { return data.StartedBy == null ? null : EntityRef.Get(EnvironmentContext.Current.Elevated, EntityType.Admin, data.StartedBy.Value, EntityRefType.Basic, CacheBehavior.Default); }
+            get { return data.StartedBy == null ? null : EntityRef.Get(EnvironmentContext.Current.Elevated, EntityType.User, data.StartedBy.Value, EntityRefType.Name, CacheBehavior.Default); }
         }
         [RestProperty()]
         public DateTime? StartedAt
@@ -124,17 +124,17 @@ namespace Galdezo.Server.BLL
         [RestProperty()]
         public EntityRef Source
         {
-            get { return EntityRef.Get(EnvironmentContext.Current.Elevated, EntityType.Server, data.Source, EntityRefType.Basic, CacheBehavior.Default); }
+            get { return EntityRef.Get(EnvironmentContext.Current.Elevated, EntityType.Server, data.Source, EntityRefType.Name, CacheBehavior.Default); }
         }
         [RestProperty(Searchable = true)]
         public EntityRef Target
         {
-            get { return data.Target == null ? null : EntityRef.Get(EnvironmentContext.Current.Elevated, EntityType.Admin, data.Target.Value, EntityRefType.Basic, CacheBehavior.Default); }
+            get { return data.Target == null ? null : EntityRef.Get(EnvironmentContext.Current.Elevated, EntityType.Server, data.Target.Value, EntityRefType.Name, CacheBehavior.Default); }
         }
         [RestProperty()]
         public EntityRef ParentRef
         {
-            get { return EntityRef.Get((Entity<Guid>)Find<Zone>() ?? Database.System, EntityRefType.All); }
+            get { return EntityRef.Get((Entity<Guid>)Find<Zone>() ?? Database.System, EntityRefType.Full); }
         }
         internal Guid? TargetID
         {

@@ -814,7 +814,7 @@ namespace Galdezo.Server.BLL
                     report.Permissions.Add(new GaldezoLicenseReportPermission
                     {
                         Count = p.users,
-                        Identity = Galdezo.Server.BLL.IdentityRef.Get(container, p.identity.id, IdentityRefType.Any, CacheBehavior.Fresh)
+                        Identity = Galdezo.Server.BLL.IdentityRef.Get(container, p.identity.id, IdentityRefType.Name, CacheBehavior.Fresh)
                     });
                 }
             }

@@ -36,14 +36,14 @@ internal class WorkspaceConnector : ProviderBase
                 return IdentityType.User;
             case API.Service.V3.IdentityType.Device:
                 return IdentityType.Device;
-            case API.Service.V3.IdentityType.UserGroup:
+            case API.Service.V3.IdentityType.Group:
                 return IdentityType.Group;
-            case API.Service.V3.IdentityType.DeviceGroup:
+            case API.Service.V3.IdentityType.DeviceCollection:
                 return IdentityType.DeviceCollection;
-            case API.Service.V3.IdentityType.Organization:
-                return IdentityType.Group;
-            case API.Service.V3.IdentityType.Everyone:
-                return IdentityType.Group;
+            case API.Service.V3.IdentityType.Context:
+                return IdentityType.Context;
+            case API.Service.V3.IdentityType.Unknown:
+                return IdentityType.Unknown;
         }
     }
 
@@ -66,14 +66,14 @@ internal class WorkspaceConnector : ProviderBase
                 Taskbar = entitlement.Icons.Taskbar,
                 MacDesktop = entitlement.Icons.MacDesktop
             },
-            Publish = entitlement.Publish,
+            Publish = (PackageEntitlementPublish)entitlement.Publish,
             Stage = PackageStageType.Production,
             Events = new List<EntitlementEvent>()
         };
 
         if (entitlement.Events != null)
             foreach (var evnt in entitlement.Events)
-                result.Events.Add(new EntitlementEvent() { ActionSet = evnt.ActionSet, Type = evnt.Type, Collection = evnt.Collection });
+                result.Events.Add(new EntitlementEvent() { ActionSet = (ActionSetType)evnt.ActionSet, Type = (PackageEvent)evnt.Type, Collection = evnt.Collection });
 
         return result;
     }
@@ -85,17 +85,17 @@ internal class WorkspaceConnector : ProviderBase
 
         switch (entity.Type)
         {
-            case API.Service.V3.EntityType.Application:
+            case API.Service.V3.EntityType.Package:
             {
-                return new NamedEntity(EntityType.Application, entity.ID.ToString(), entity.Name);
+                return new NamedEntity(EntityType.Package, entity.ID.ToString(), entity.Name);
             }
-            case API.Service.V3.EntityType.Document:
+            case API.Service.V3.EntityType.Content:
             {
-                return new NamedEntity(EntityType.Document, entity.ID.ToString(), entity.Name);
+                return new NamedEntity(EntityType.Content, entity.ID.ToString(), entity.Name);
             }
-            case API.Service.V3.EntityType.Module:
+            case API.Service.V3.EntityType.Resource:
             {
-                return new NamedEntity(EntityType.Module, entity.ID.ToString(), entity.Name);
+                return new NamedEntity(EntityType.Resource, entity.ID.ToString(), entity.Name);
             }
             case API.Service.V3.EntityType.Filter:
             {
@@ -127,9 +127,9 @@ internal class WorkspaceConnector : ProviderBase
     {
         var result = new Filter(filter.ID.ToString(), filter.Type)
         {
-            Operator = filter.Operator,
+            Operator = (FilterOperator)filter.Operator,
             Settings = (Dictionary<string, object>)filter.Settings,
-            Context = filter.Context == API.Service.V3.FilterContext.All ?
+            Context = filter.Context == API.Service.V3.FilterContext.User ?
                 supportedFilterContext.Contains(filter.Type) ? FilterContext.Device : FilterContext.User
                  : (FilterContext)filter.Context,
             Value = filter.Value,
@@ -156,7 +156,7 @@ internal class WorkspaceConnector : ProviderBase
 
     private void Convert(Connector.Filters target, API.Service.V3.EntityFilter filters)
     {
-        target.Operator = filters.Operator;
+        target.Operator = (FilterSetOperator)filters.Operator;
 
         if (filters.Sets != null)
             foreach (var filterSet in filters.Sets)
@@ -167,7 +167,7 @@ internal class WorkspaceConnector : ProviderBase
     {
         var result = new Action(action.ID.ToString(), action.Name, action.Type)
         {
-            Context = action.Context,
+            Context = (ActionContext)action.Context,
             Enabled = action.Enabled,
             IgnoreError = action.IgnoreErrors,
             Settings = (Dictionary<string, object>)action.Settings
@@ -190,9 +190,9 @@ internal class WorkspaceConnector : ProviderBase
             Name = actionSet.Name,
             Collection = actionSet.Collection,
             Enabled = actionSet.Enabled,
-            Frequency = actionSet.Frequency,
-            Process = actionSet.Process,
-            Type = actionSet.Type
+            Frequency = (ActionSetFrequency)actionSet.Frequency,
+            Process = (ActionSetProcess)actionSet.Process,
+            Type = (ActionSetType)actionSet.Type
         };
 
         if (actionSet.Actions != null)
@@ -259,7 +259,7 @@ internal class WorkspaceConnector : ProviderBase
         if (package.Media != null)
             foreach (var media in package.Media)
                 if (media.Content != null)
-                    result.Media.Add(new PackageMedia(media.ID.ToString(), media.Type)
+                    result.Media.Add(new PackageMedia(media.ID.ToString(), (PackageMediaType)media.Type)
                     {
                         Name = media.Name,
                         Description = media.Description,
@@ -269,15 +269,15 @@ internal class WorkspaceConnector : ProviderBase
 
         if (package.Entitlements != null)
             foreach (var entitlement in package.Entitlements)
-                if (entitlement.Stage == API.Service.V3.PackageSnapshotType.Both)
+                if (entitlement.Stage == API.Service.V3.PackageSnapshotType.Production)
                     result.Entitlements.Add(Convert(entitlement));
 
         if (version.Variables != null)
             foreach (var variable in version.Variables)
-                if (variable.Type == API.Service.V3.VariableType.String || variable.Type == API.Service.V3.VariableType.Secure)
+                if (variable.Type == API.Service.V3.VariableType.Static || variable.Type == API.Service.V3.VariableType.Dynamic)
                 {
                     result.Version.Variables.Add(variable.ID, variable.Value);
-                    result.Version.Variables2.Add(variable.ID, new Variable(variable.ID, variable.Type == API.Service.V3.VariableType.String ? VariableType.Static : (VariableType)variable.Type)
+                    result.Version.Variables2.Add(variable.ID, new Variable(variable.ID, variable.Type == API.Service.V3.VariableType.Static ? VariableType.Static : (VariableType)variable.Type)
                     {
                         Sensitive = variable.Sensitive,
                         Value = variable.Value
@@ -367,7 +367,7 @@ internal class WorkspaceConnector : ProviderBase
                 result.Catalog.Tags.Add(Convert(tag));
 
         foreach (var entityRef in package.Version.Dependencies)
-            result.Version.Dependencies.Add(new NamedEntity(entityRef.Type, entityRef.ID.ToString(), entityRef.Name));
+            result.Version.Dependencies.Add(new NamedEntity((EntityType)entityRef.Type, entityRef.ID.ToString(), entityRef.Name));
 
         return result;
     }

@@ -106,17 +106,17 @@ namespace Galdezo.Server.BLL.TaskHandlers
                     }
                     Update(20);
 
-                    if (input.action >= SystemUpdateAction.Download)
+                    if (input.action >= SystemUpdateAction.Stage)
                     {
                         server.Download(update);
                         Update(50);
 
-                        if (input.action >= SystemUpdateAction.Upgrade)
+                        if (input.action >= SystemUpdateAction.Validate)
                         {
                             server.Upgrade(update);
                             Update(60);
 
-                            if (input.action >= SystemUpdateAction.Restart)
+                            if (input.action >= SystemUpdateAction.Install)
                             {
                                 server.Restart(update);
                                 Update(70);
@@ -163,7 +163,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
                 var updatePath = Path.Combine(Configuration.DataPath, "Updates", update.ID.ToString());
                 var downloadPath = Path.Combine(Configuration.DataPath, "Updates", update.ID.ToString() + ".zip");
-                if ((int)input.action >= (int)SystemUpdateAction.Download)
+                if ((int)input.action >= (int)SystemUpdateAction.Stage)
                 {
                     if (Directory.Exists(updatePath))
                     {
@@ -261,7 +261,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
                     Update(17);
 
-                    if ((int)input.action >= (int)SystemUpdateAction.Upgrade)
+                    if ((int)input.action >= (int)SystemUpdateAction.Validate)
                     {
                         var processStartInfo = new ProcessStartInfo
                         {
@@ -286,7 +286,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
                                 if (exitCode == 2)
                                 {
-                                    data.State = (byte)TaskState.Released;
+                                    data.State = (byte)TaskState.Continue;
                                 }
                                 if (exitCode != 0)
                                 {
@@ -322,7 +322,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
                                 if (exitCode == 2)
                                 {
-                                    data.State = (byte)TaskState.Released;
+                                    data.State = (byte)TaskState.Continue;
                                 }
                                 if (exitCode != 0)
                                 {
@@ -336,12 +336,12 @@ namespace Galdezo.Server.BLL.TaskHandlers
                         }
                         Update(19);
 
-                        if ((int)input.action >= (int)SystemUpdateAction.Restart)
+                        if ((int)input.action >= (int)SystemUpdateAction.Install)
                         {
                             processStartInfo = new ProcessStartInfo
                             {
                                 FileName = processFile,
-                                Arguments = "" + configurationPath + "\" -e " + this.ID.ToString() + "" + ((int)input.action >= (int)SystemUpdateAction.Service ? " -r" : ""),
+                                Arguments = "" + configurationPath + "\" -e " + this.ID.ToString() + "" + ((int)input.action >= (int)SystemUpdateAction.ForceInstall ? " -r" : ""),
                                 WorkingDirectory = updatePath,
                                 UseShellExecute = false,
                                 RedirectStandardInput = true,
@@ -361,7 +361,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
                                     if (exitCode == 2)
                                     {
-                                        data.State = (byte)TaskState.Released;
+                                        data.State = (byte)TaskState.Continue;
                                     }
                                     if (exitCode != 0)
                                     {
@@ -375,7 +375,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                             }
                             Update(40);
 
-                            var arguments = string.Format("" + ((int)input.action >= (int)SystemUpdateAction.Service ? " -s" : ""), configurationPath, this.ID.ToString());
+                            var arguments = string.Format("" + ((int)input.action >= (int)SystemUpdateAction.ForceInstall ? " -s" : ""), configurationPath, this.ID.ToString());
 
                             if (input.acceptEula && !String.IsNullOrWhiteSpace(update.EulaVersion))
                             {
@@ -402,7 +402,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                             {
                                 if (lastExitCode == 2)
                                 {
-                                    data.State = (byte)TaskState.Released;
+                                    data.State = (byte)TaskState.Continue;
                                 }
                                 if (lastExitCode.Value != 0)
                                 {

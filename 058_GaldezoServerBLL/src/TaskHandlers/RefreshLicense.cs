@@ -286,7 +286,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                   var eCtx = EnvironmentContextToken.Create( zone, user, null, null, null, null, SYSTEM_CONTEXT, userContexts ).ToEntry();
                   rest.Set( Constants.GALDEZO_CONTEXT_TOKEN, eCtx );
 
-                  if( P.Test( rest ) && context.Match( eCtx, Galdezo.Rest.RestFilterFlags.Assignment ) )
+                  if( P.Test( rest ) && context.Match( eCtx, Galdezo.Rest.RestFilterFlags.Default ) )
                   {
                      result++;
                      testedIDs.Add( user.ID );

@@ -82,8 +82,8 @@ namespace Galdezo.Server.BLL.TaskHandlers
                 if(!connector.Enabled)throw new InvalidOperationException(Resources.TaskConnectorDisabled);
                 
                 // Synchronize the connector
-                var flags = SynchronizeFlags.ModifyMetadata;
-                if (connector.Method == ConnectorMethod.Synchronize) flags |= SynchronizeFlags.Create | SynchronizeFlags.Modify | SynchronizeFlags.Delete | SynchronizeFlags.Enrich;
+                var flags = SynchronizeFlags.Updated;
+                if (connector.Method == ConnectorMethod.Synchronize) flags |= SynchronizeFlags.New | SynchronizeFlags.Updated | SynchronizeFlags.Removed | SynchronizeFlags.Unchanged;
 
                 // Determine the direction of the connector
                 if (connector is ConnectorPull pull)
@@ -168,20 +168,20 @@ namespace Galdezo.Server.BLL.TaskHandlers
             {
                 foreach (var diff in diffs)
                 {
-                    var pkg = diff.Type != ResourceSyncType.PackageCreated ? zone.Packages.Get(diff.PackageID, Cache.CacheBehavior.Fresh, Cache.CacheAccess.Read) : null;
+                    var pkg = diff.Type != ResourceSyncType.New ? zone.Packages.Get(diff.PackageID, Cache.CacheBehavior.Fresh, Cache.CacheAccess.Read) : null;
                     var res = diff.Resource;
 
-                    if (diff.Type == ResourceSyncType.MetadataEnriched)
+                    if (diff.Type == ResourceSyncType.Updated)
                     {
                         entitlements.Add(GetData(res, pkg));
                         sb.AppendFormat("resource enriched: {0}" + (!string.IsNullOrWhiteSpace(res.Version.Name) ? " version: {1}" : "") + "\r\n", pkg.Name, res.Version.Name);
                     }
-                    else if (diff.Type == ResourceSyncType.PackageCreated)
+                    else if (diff.Type == ResourceSyncType.New)
                     {
                         uploads.Add(GetData(res, pkg));
                         sb.AppendFormat("new package: {0}", res.Name);
                     }
-                    else if (diff.Type == ResourceSyncType.PackageRemoved)
+                    else if (diff.Type == ResourceSyncType.Removed)
                     {
                         assignments.Add(GetData(res, pkg));
                         sb.AppendFormat("package enriched: {0}", pkg.Name);
@@ -203,7 +203,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                 foreach (var diff in diffs)
                 {
                     p_progress.Increment();
-                    if (diff.Type != ResourceSyncType.PackageCreated) continue;
+                    if (diff.Type != ResourceSyncType.New) continue;
                     try
                     {
                         zone.Packages.Add(new Package()
@@ -222,7 +222,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                 // Next perform the syncrhonization on all resources
                 foreach (var diff in diffs)
                 {
-                    var pkg = diff.Type != ResourceSyncType.PackageCreated ? 
+                    var pkg = diff.Type != ResourceSyncType.New ? 
                         zone.Packages.Get(diff.PackageID, Cache.CacheBehavior.Bypass, Cache.CacheAccess.ReadWrite) : 
                         null;
 
@@ -241,7 +241,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                     
                     switch (diff.Type)
                     {
-                        case ResourceSyncType.MetadataEnriched:
+                        case ResourceSyncType.Updated:
                             try
                             {
                                 if (task != null)
@@ -278,7 +278,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                 row["reason"] = null;
                                 switch (diff.Type)
                                 {
-                                    case ResourceSyncType.PackageEnriched:
+                                    case ResourceSyncType.Unchanged:
                                         if (pkg != null)
                                         {
                                             ctx.settings = null;
@@ -289,7 +289,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                         }
                                         break;
 
-                                    case ResourceSyncType.PackageRemoved:
+                                    case ResourceSyncType.Removed:
                                         if (pkg != null)
                                         {
                                             try
@@ -310,7 +310,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                         }
                                         break;
 
-                                    case ResourceSyncType.PackageCreated:
+                                    case ResourceSyncType.New:
                                         try
                                         {
                                             LogManager.Write(LogLevel.Info, "creating resource: {0}, {1} ({2})", connector.ID, res.Name, res.ID);

@@ -10,7 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
-using ContentRef = Galdezo.Agent.Shared.ContentRef;
+using ContentRef = Galdezo.API.ServerAgent.V1.ContentRef;
 
 namespace Galdezo.Agent.BLL.TaskHandlers;
 
