@@ -282,7 +282,7 @@ internal sealed class PackageSnapshotActionRunner
 			{
 				Monitor.Exit(lockObject);
 			}
-			token?.Workspace?.Items.axe(token, snapshot);
+			token?.Workspace?.Items.ApplyPackageSnapshot(token, snapshot);
 		}
 		return executed;
 	}

@@ -457,7 +457,7 @@ namespace Galdezo.API.Service.V3 {
         /// Gets the context of the filter
         /// </summary>
         [RestProperty]
-        public FilterContext Context { get; protected set; } = FilterContext.Unknown;
+        public FilterContext Context { get; protected set; } = FilterContext.Device;
 
         // [rest:property]
         /// <summary>

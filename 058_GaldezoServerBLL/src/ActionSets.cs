@@ -55,7 +55,7 @@ namespace Galdezo.Server.BLL
 
             if (!parent.Equals(Guid.Empty))
             {
-                throw new ArgumentException(Resources.ErrorCannotCreateHierarchy, Resources.EntityParent);
+                throw new ArgumentException(Properties.Resources.ErrorCannotCreateHierarchy, Properties.Resources.EntityParent);
             }
             else
             {
@@ -180,7 +180,7 @@ namespace Galdezo.Server.BLL
 
             if (!parent.Equals(Guid.Empty))
             {
-                throw new ArgumentException(Resources.ErrorCannotCreateHierarchy, Resources.EntityParent);
+                throw new ArgumentException(Properties.Resources.ErrorCannotCreateHierarchy, Properties.Resources.EntityParent);
             }
             else
             {
@@ -317,7 +317,7 @@ namespace Galdezo.Server.BLL
                     {
                         if (value != ActionSetFrequency.None)
                         {
-                            throw new ArgumentException(String.Format(Resources.ErrorActionSetInvalidFrequency, Type), Resources.TermType);
+                            throw new ArgumentException(String.Format(Properties.Resources.ErrorActionSetInvalidFrequency, Type), Properties.Resources.TermType);
                         }
                     }
 
@@ -325,7 +325,7 @@ namespace Galdezo.Server.BLL
                     {
                         if (value != ActionSetFrequency.OncePerDevice)
                         {
-                            throw new ArgumentException(String.Format(Resources.ErrorActionSetInvalidFrequency, Type), Resources.TermType);
+                            throw new ArgumentException(String.Format(Properties.Resources.ErrorActionSetInvalidFrequency, Type), Properties.Resources.TermType);
                         }
                     }
                 }
@@ -344,7 +344,7 @@ namespace Galdezo.Server.BLL
 
                 if (!container.Equals(Guid.Empty))
                 {
-                    throw new ArgumentException(Resources.ErrorCannotCreateHierarchy, Resources.TermCollection);
+                    throw new ArgumentException(Properties.Resources.ErrorCannotCreateHierarchy, Properties.Resources.TermCollection);
                 }
 
                 value.ContainerId = this.ID;
@@ -411,7 +411,7 @@ namespace Galdezo.Server.BLL
                 // Convert the exception.
                 if (e is DalReferencedException)
                 {
-                    throw new RestResourceReferencedException(Resources.ErrorActionSetReferenced);
+                    throw new RestResourceReferencedException(Properties.Resources.ErrorActionSetReferenced);
                 }
 
                 // Pass it along.
@@ -433,13 +433,13 @@ namespace Galdezo.Server.BLL
                 {
                     if (data.Frequency != (Byte)ActionSetFrequency.None)
                     {
-                        throw new ArgumentException(String.Format(Resources.ErrorActionSetInvalidFrequency, Type), Resources.TermType);
+                        throw new ArgumentException(String.Format(Properties.Resources.ErrorActionSetInvalidFrequency, Type), Properties.Resources.TermType);
                     }
                 }
 
                 if ((data.Type == (Byte)ActionSetType.Pull) && (data.Frequency != (Byte)ActionSetFrequency.OncePerDevice))
                 {
-                    throw new ArgumentException(String.Format(Resources.ErrorActionSetInvalidFrequency, Type), Resources.TermType);
+                    throw new ArgumentException(String.Format(Properties.Resources.ErrorActionSetInvalidFrequency, Type), Properties.Resources.TermType);
                 }
 
                 // Add the entity.

@@ -204,11 +204,11 @@ namespace Galdezo.Server.BLL {
                 if (settings.TryGetValue("RestoreProfileZoneName", out value) && value is string) {
                     restoreProfileZoneName = value as string;
                 } else {
-                    throw new ArgumentException(Resources.Strings.MissingRestoreProfileZoneName);
+                    throw new ArgumentException(Strings.MissingRestoreProfileZoneName);
                 }
 
                 if (filter.Operator != ScriptFilterOperator.Equal) {
-                    throw new ArgumentException(Resources.Strings.UnsupportedRestoreProfileZoneOperator);
+                    throw new ArgumentException(Strings.UnsupportedRestoreProfileZoneOperator);
                 }
 
                 StringBuilder query = new StringBuilder();
@@ -226,7 +226,7 @@ namespace Galdezo.Server.BLL {
                 if (settings.TryGetValue("RestoreProfileZoneName", out value) && value is string) {
                     restoreProfileZoneName = value as string;
                 } else {
-                    throw new ArgumentException(Resources.Strings.MissingRestoreProfileZoneName);
+                    throw new ArgumentException(Strings.MissingRestoreProfileZoneName);
                 }
 
                 StringBuilder query = new StringBuilder();
@@ -253,20 +253,20 @@ namespace Galdezo.Server.BLL {
                 if (settings.TryGetValue("SubnetZoneName", out value) && value is string) {
                     subnetZoneName = value as string;
                 } else {
-                    throw new ArgumentException(Resources.Strings.MissingSubnetZoneName);
+                    throw new ArgumentException(Strings.MissingSubnetZoneName);
                 }
 
                 if (settings.TryGetValue("SubnetNames", out value) && value is string) {
                     subnetNames = value as string;
                 } else {
-                    throw new ArgumentException(Resources.Strings.MissingSubnetZoneName);
+                    throw new ArgumentException(Strings.MissingSubnetZoneName);
                 }
 
                 List<object> subnetSources;
                 if (settings.TryGetValue("SubnetSources", out value) && value is List<object>) {
                     subnetSources = value as List<object>;
                 } else {
-                    throw new ArgumentException(Resources.Strings.MissingSubnetHosts);
+                    throw new ArgumentException(Strings.MissingSubnetHosts);
                 }
 
                 HashSet<string> subnets = new HashSet<string>();
@@ -337,7 +337,7 @@ namespace Galdezo.Server.BLL {
                 return "FALSE";
             }
 
-            throw new ArgumentException(Resources.Strings.UnsupportedScriptFilterPropertyType);
+            throw new ArgumentException(Strings.UnsupportedScriptFilterPropertyType);
         }
         #endregion
 

@@ -55,7 +55,7 @@ namespace Galdezo.Server.BLL
         public override void Add(EnvironmentContext context, FilterCollection entity)
         {
             if (!entity.ParentID.Equals(Guid.Empty))
-                throw new ArgumentException(Resources.ParentIDMustBeEmptyForNewLocationFilter, Resources.ParentID);
+                throw new ArgumentException(Properties.Resources.ParentIDMustBeEmptyForNewLocationFilter, Properties.Resources.ParentID);
 
             entity.ParentID = _parentId; // Parent object load happens when needed. It's not the best way to set it, but on constructor we would slow it down
 
@@ -68,7 +68,7 @@ namespace Galdezo.Server.BLL
             if (!(_cache.Get(Galdezo.Server.DAL.FilterCollections.Get(id, behavior, access)) is FilterCollectionBase filterCollection))
                 return null;
 
-            if (!filterCollection.Authorized(context, Resources.LoadEntity))
+            if (!filterCollection.Authorized(context, Properties.Resources.LoadEntity))
                 throw new RestAccessDeniedException();
 
             return filterCollection;
@@ -87,7 +87,7 @@ namespace Galdezo.Server.BLL
                 !filterCollection.ParentID.Equals(_parentId))
                 return null;
 
-            if (!filterCollection.Authorized(context, Resources.LoadEntity))
+            if (!filterCollection.Authorized(context, Properties.Resources.LoadEntity))
                 throw new RestAccessDeniedException();
 
             return filterCollection as FilterCollection;
@@ -99,7 +99,7 @@ namespace Galdezo.Server.BLL
             using (var enumerator = _cache.List(Galdezo.Server.DAL.FilterCollections.List(_parentId, behavior, access)).GetEnumerator())
             {
                 while (enumerator.MoveNext())
-                    if (enumerator.Current.Authorized(context, Resources.LoadEntity))
+                    if (enumerator.Current.Authorized(context, Properties.Resources.LoadEntity))
                         yield return enumerator.Current as FilterCollection;
             }
         }

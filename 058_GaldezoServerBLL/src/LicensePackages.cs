@@ -32,7 +32,7 @@ namespace Galdezo.Server.BLL
 
         public override void Add(EnvironmentContext context, Package entity)
         {
-            if (!Authorized(context, Resources.AddEntity))
+            if (!Authorized(context, Properties.Resources.AddEntity))
                 throw new RestAccessDeniedException();
 
             try
@@ -42,7 +42,7 @@ namespace Galdezo.Server.BLL
             catch (DalException dalex)
             {
                 if (dalex is DalDuplicateException)
-                    throw new RestDuplicateResourceException(Resources.CantClashWithExistingIDOrName);
+                    throw new RestDuplicateResourceException(Properties.Resources.CantClashWithExistingIDOrName);
 
                 throw;
             }
@@ -57,7 +57,7 @@ namespace Galdezo.Server.BLL
 
         public override void Remove(EnvironmentContext context, Package entity)
         {
-            if (!Authorized(context, Resources.RemoveEntity))
+            if (!Authorized(context, Properties.Resources.RemoveEntity))
                 throw new RestAccessDeniedException();
 
             Galdezo.Server.DAL.LicensePackages.Remove(new Galdezo.Server.DAL.LicensePackage() { Parent = _parentId, Package = entity.ID });

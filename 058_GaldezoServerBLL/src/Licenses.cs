@@ -47,7 +47,7 @@ namespace Galdezo.Server.BLL
         {
             if (_cache.Get(DAL.Licenses.Get(id, behavior, access)) is var license && license != null)
             {
-                if (license.Authorized(context, Resources.Read))
+                if (license.Authorized(context, Properties.Resources.Read))
                     return license;
                 else
                     throw new Rest.RestAccessDeniedException();
@@ -60,7 +60,7 @@ namespace Galdezo.Server.BLL
         {
             if (_cache.Get(DAL.Licenses.Get(id, behavior, access)) is var l && l != null && l.ParentId.Equals(_parent))
             {
-                if (l.Authorized(context, Resources.Read))
+                if (l.Authorized(context, Properties.Resources.Read))
                     return l;
                 else
                     throw new Rest.RestAccessDeniedException();

@@ -59,7 +59,7 @@ namespace Galdezo.Server.BLL
         /// <param name="context"></param>
         protected override void InternalDelete(EnvironmentContext context)
         {
-            if (Authorized(context, Resources.Delete) == false)
+            if (Authorized(context, Properties.Resources.Delete) == false)
                 throw new RestAccessDeniedException();
 
             try
@@ -77,7 +77,7 @@ namespace Galdezo.Server.BLL
 
         protected internal override void InternalCommit(EnvironmentContext context, Galdezo.DAL.DataObjectState state)
         {
-            if (Authorized(context, (state == Galdezo.DAL.DataObjectState.New ? Resources.Create : Resources.Modify)) == false)
+            if (Authorized(context, (state == Galdezo.DAL.DataObjectState.New ? Properties.Resources.Create : Properties.Resources.Modify)) == false)
                 throw new RestAccessDeniedException();
 
             try

@@ -76,7 +76,7 @@ namespace Galdezo.Server.BLL
 
         protected override void InternalDelete(EnvironmentContext context)
         {
-            if (!Authorized(context, Resources.Properties.Resources.Access_cc_Api_cc_Messages))
+            if (!Authorized(context, Properties.Resources.Access_cc_Api_cc_Messages))
                 throw new RestAccessDeniedException();
 
             try
@@ -86,7 +86,7 @@ namespace Galdezo.Server.BLL
             catch (DalException exc)
             {
                 if (exc is DalReferencedException)
-                    throw new RestResourceReferencedException(Resources.Properties.Resources.MessageDeletioonRestriction);
+                    throw new RestResourceReferencedException(Properties.Resources.MessageDeletioonRestriction);
 
                 throw;
             }
@@ -96,8 +96,8 @@ namespace Galdezo.Server.BLL
         {
             if (!Authorized(context,
                 state == DataObjectState.New
-                    ? Resources.Properties.Resources.Access_cc_Api_cc_Messages
-                    : Resources.Properties.Resources.Access_cc_Api_cc_Messages))
+                    ? Properties.Resources.Access_cc_Api_cc_Messages
+                    : Properties.Resources.Access_cc_Api_cc_Messages))
                 throw new RestAccessDeniedException();
 
             try
@@ -121,7 +121,7 @@ namespace Galdezo.Server.BLL
             catch (DalException exc)
             {
                 if (exc is DalDuplicateException)
-                    throw new RestDuplicateResourceException(Resources.Properties.Resources.MessageDuplicateDefinition);
+                    throw new RestDuplicateResourceException(Properties.Resources.MessageDuplicateDefinition);
 
                 throw;
             }

@@ -62,7 +62,7 @@ namespace Galdezo.Server.BLL
 		{
 			if ( _Cache.Get( DAL.Messages.Get( id, behavior, access ) ) is Message msg )
 			{
-				if ( !msg.Authorized( context, Resources.Properties.Resources.Access_cc_Api_cc_Messages ) )
+				if ( !msg.Authorized( context, Properties.Resources.Access_cc_Api_cc_Messages ) )
 					throw new RestAccessDeniedException();
 
 				return msg;
@@ -88,7 +88,7 @@ namespace Galdezo.Server.BLL
 			{
 				if ( c.ParentId.Equals( _parentId ) )
 				{
-					if ( !c.Authorized( context, Resources.Properties.Resources.Access_cc_Api_cc_Messages ) )
+					if ( !c.Authorized( context, Properties.Resources.Access_cc_Api_cc_Messages ) )
 						throw new RestAccessDeniedException();
 
 					return c as T;
@@ -101,10 +101,10 @@ namespace Galdezo.Server.BLL
 		public override void Add( EnvironmentContext context, T entity )
 		{
 			if ( typeof( T ) == typeof( Message ) )
-				throw new ArgumentException( Resources.Properties.Resources.GenericArgumentMustBeAtLeastMessage, nameof( entity ) );
+				throw new ArgumentException( Properties.Resources.GenericArgumentMustBeAtLeastMessage, nameof( entity ) );
 
 			if ( !entity.ParentId.Equals( Guid.Empty ) )
-				throw new ArgumentException( Resources.Properties.Resources.Type_cc__2_EntryIsNotQuestionMessage, nameof( entity ) );
+				throw new ArgumentException( Properties.Resources.Type_cc__2_EntryIsNotQuestionMessage, nameof( entity ) );
 
 			entity.ParentId = _parentId;
 			entity.Commit( context );
@@ -114,7 +114,7 @@ namespace Galdezo.Server.BLL
 		{
 			foreach ( var entry in _Cache.List( DAL.Messages.List( _parentId, behavior, access ) ) )
 			{
-				if ( entry is T msg && entry.Authorized( context, Resources.Properties.Resources.Access_cc_Api_cc_Messages ) )
+				if ( entry is T msg && entry.Authorized( context, Properties.Resources.Access_cc_Api_cc_Messages ) )
 					yield return msg;
 			}
 

@@ -37,7 +37,7 @@ namespace Galdezo.Server.BLL
         public override void Add(EnvironmentContext context, Package entity)
         {
             if (!entity.ZoneId.Equals(Guid.Empty))
-                throw new ArgumentException(Resources.CannotSpecifiedParent, "@_zoneId");
+                throw new ArgumentException(Properties.Resources.CannotSpecifiedParent, "@_zoneId");
 
             entity.ZoneId = _zoneId;
             entity.Commit(context);
@@ -53,7 +53,7 @@ namespace Galdezo.Server.BLL
             if (!types.Contains(package.Type))
                 return null;
 
-            if (!package.Authorized(context, Resources.ImpactPackageContent))
+            if (!package.Authorized(context, Properties.Resources.ImpactPackageContent))
                 throw new RestAccessDeniedException();
 
             return package;
@@ -67,7 +67,7 @@ namespace Galdezo.Server.BLL
                 return null;
             if (package.Archived)
                 return null;
-            if (!package.Authorized(context, Resources.ReadPackage))
+            if (!package.Authorized(context, Properties.Resources.ReadPackage))
                 throw new RestAccessDeniedException();
 
             return package;
@@ -83,7 +83,7 @@ namespace Galdezo.Server.BLL
             if (!types.Contains(p.Type))
                 return null;
 
-            if (!p.Authorized(context, Resources.AssignPackageToAssets))
+            if (!p.Authorized(context, Properties.Resources.AssignPackageToAssets))
                 throw new RestAccessDeniedException();
 
             return p;
@@ -99,7 +99,7 @@ namespace Galdezo.Server.BLL
             if (p.Type.StartsWith("Software.Galdezo.Template."))
                 return null;
 
-            if (!p.Authorized(context, Resources.ReadPackage))
+            if (!p.Authorized(context, Properties.Resources.ReadPackage))
                 throw new RestAccessDeniedException();
 
             return p;
@@ -118,7 +118,7 @@ namespace Galdezo.Server.BLL
             if (package.Type.StartsWith("Software.Galdezo.Template."))
                 return null;
 
-            if (!package.Authorized(context, Resources.ReadPackage))
+            if (!package.Authorized(context, Properties.Resources.ReadPackage))
                 throw new RestAccessDeniedException();
 
             return package;
@@ -128,7 +128,7 @@ namespace Galdezo.Server.BLL
             CacheBehavior behavior = default(CacheBehavior), CacheAccess access = default(CacheAccess))
         {
             foreach (var i in _cache.List(Galdezo.Server.DAL.Packages.List(_zoneId, behavior, access)))
-                if (i.Archived == archived && types.Contains(i.Type) && i.Authorized(context, Resources.ReadPackage))
+                if (i.Archived == archived && types.Contains(i.Type) && i.Authorized(context, Properties.Resources.ReadPackage))
                     yield return i;
         }
 
@@ -137,7 +137,7 @@ namespace Galdezo.Server.BLL
         {
             foreach (var i in _cache.List(Galdezo.Server.DAL.Packages.List(_zoneId, behavior, access)))
                 if (i.Archived == archived && !i.Type.StartsWith("Software.Galdezo.Template.") &&
-                    i.Authorized(context, Resources.ReadPackage))
+                    i.Authorized(context, Properties.Resources.ReadPackage))
                     yield return i;
         }
 

@@ -125,7 +125,7 @@ namespace Galdezo.Server.BLL
             catch (DalException e)
             {
                 if(e is DalDuplicateException)
-                    throw new RestDuplicateResourceException(Resources.PolicyDuplicateMessage);
+                    throw new RestDuplicateResourceException(Properties.Resources.PolicyDuplicateMessage);
                 throw;
             }
         }
@@ -152,7 +152,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.Action)]
         public Policy Clone(string name, PolicyType? type = null) {
             if( ((type ?? Type) == PolicyType.Role && Type != PolicyType.Role) || (type ?? Type) == PolicyType.Team)
-                throw new ArgumentException(string.Format(Resources.PolicyConvertMessage, type ?? Type), nameof(type));
+                throw new ArgumentException(string.Format(Properties.Resources.PolicyConvertMessage, type ?? Type), nameof(type));
 
             var newType = type ?? (PolicyType)data.Type;
             var model = new DAL.Policy
@@ -226,7 +226,7 @@ namespace Galdezo.Server.BLL
                         }
                         catch(Exception e)
                         {
-                            LogManager.Write(LogLevel.Warning, Resources.PolicyGenerateFailure, Name, e.ToString());
+                            LogManager.Write(LogLevel.Warning, Properties.Resources.PolicyGenerateFailure, Name, e.ToString());
                             _CachedFilter = new RestEntryFilter(Database.Model, "false" /* Block, i.e. DENY */);
                         }
                     }

@@ -245,7 +245,7 @@ namespace Galdezo.Server.BLL
         protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state)
         {
             if (state == DataObjectState.New && data.Parent.Equals(Database.System.ID))
-                throw new RestAccessDeniedException(Resources.ServerParentMessage);
+                throw new RestAccessDeniedException(Properties.Resources.ServerParentMessage);
             if(!Authorized(context, state == DataObjectState.New ? PermissionActions.Create : PermissionActions.Edit))
                 throw new RestAccessDeniedException();
             try
@@ -257,7 +257,7 @@ namespace Galdezo.Server.BLL
             catch (DalException e)
             {
                 if(e is DalDuplicateException)
-                    throw new RestDuplicateResourceException(Resources.ServerDuplicateMessage);
+                    throw new RestDuplicateResourceException(Properties.Resources.ServerDuplicateMessage);
                 throw;
             }
         }

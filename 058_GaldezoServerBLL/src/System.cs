@@ -179,19 +179,19 @@ namespace Galdezo.Server.BLL
 				Builtin = true,
 				Filter = "INHERIT(0, 1);"
 			});
-			Servers = Servers.Create(entity.ID);
+			Servers = Servers.Instance(new Guid[] { entity.ID });
 			Zones = new Zones(entity.ID);
-			Settings = Settings.Create(entity.ID, SettingPlacement.System);
-			Permissions = EntityPermissions.Create(entity.ID);
+			Settings = Settings.Instance(new Guid[] { entity.ID }, SettingPlacement.System);
+			Permissions = EntityPermissions.Get(new Guid[] { entity.ID });
 			Protection = new ProtectionClient(entity.Secret);
 			Tokens = new Tokens(EntityType.System, entity.ID, Protection);
-			Tasks = Tasks.Create(entity.ID);
-			Policies = Policies.Create(entity.ID);
-			ScheduledTasks = ScheduledTasks.Create(entity.ID);
-			SystemUpdates = SystemUpdates.Create(entity.ID);
-			MailTemplates = MailTemplates.Create(entity.ID);
-			Contents = Contents.Create(entity.ID);
-			Tags = Tags.Create(entity.ID);
+			Tasks = Tasks.Create(new Guid[] { entity.ID });
+			Policies = Policies.Get(new Guid[] { entity.ID });
+			ScheduledTasks = ScheduledTasks.Instance(entity.ID);
+			SystemUpdates = SystemUpdates.GetInstance(new Guid[] { entity.ID });
+			MailTemplates = MailTemplates.Instance(entity.ID);
+			Contents = Contents.Instance(entity.ID);
+			Tags = Tags.Get(entity.ID);
 		}
 
 		#endregion

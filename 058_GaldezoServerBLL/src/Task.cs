@@ -38,7 +38,7 @@ namespace Galdezo.Server.BLL
             set
             {
                 if (data.ObjectState != DataObjectState.New)
-                    throw new Exception(Resources.Strings.ErrorCannotChangeParent);
+                    throw new Exception(Strings.ErrorCannotChangeParent);
 
                 _target = value == null ? (Guid?)null : value.ID;
             }
@@ -113,11 +113,11 @@ namespace Galdezo.Server.BLL
                                 data.State = (byte)value;
                                 break;
                             default:
-                                throw new Exception(Resources.Strings.ErrorCreateTaskKnownState);
+                                throw new Exception(Strings.ErrorCreateTaskKnownState);
                         }
                         break;
                     default:
-                        throw new Exception(Resources.Strings.ErrorChangeTaskNotExistingEntity);
+                        throw new Exception(Strings.ErrorChangeTaskNotExistingEntity);
                 }
             }
         }

@@ -66,7 +66,7 @@ namespace Galdezo.Server.BLL
                 ids[index++] = data.Parent;
                 ids[index++] = Database.System.ID;
 
-                return Settings.GetAll(ids, SettingPlacement.Workspace);
+                return Settings.Instance(ids, SettingPlacement.Workspace);
             }
         }
 

@@ -3,10 +3,14 @@
 // connection string's AttachDbFilename, else "<Initial Catalog>.db"; a relative path is taken
 // from the program's own directory (|DataDirectory| is that directory too). Every open
 // registers the T-SQL functions SQLite lacks, turns foreign keys on, attaches one file per
-// schema made with CREATE SCHEMA ("<file>.<schema>") and loads the stored procedures and
-// functions (see TSqlBatch).
+// schema made with CREATE SCHEMA ("<file>.<schema>"), loads the stored procedures, functions
+// and views (see TSqlBatch) and makes the triggers of rowversion columns and change tracking
+// (see TSqlTracking). The keyword "Initial Scripts" names T-SQL script files (comma-separated,
+// relative to the program's directory) that are run in that order when the database is new
+// (no file, or a file without tables): the server's schema and first-run rows.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.Data.Sqlite;
 
 namespace System.Data.SqlClient
@@ -27,6 +31,12 @@ namespace System.Data.SqlClient
         /// <summary>Table types by name (CREATE TYPE ... AS TABLE), for empty table-valued parameters.</summary>
         internal readonly Dictionary<string, string[]> TableTypes = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Tables with a rowversion column or change tracking, by name (see TSqlTracking).</summary>
+        internal readonly Dictionary<string, TSqlTable> Tables = new Dictionary<string, TSqlTable>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Held while a new database gets its initial scripts.</summary>
+        private static readonly object Initializing = new object();
+
         /// <summary>SQLite has no sign-in: the credential is not used.</summary>
         public SqlConnection(string connectionString, SqlCredential credential)
         {
@@ -46,9 +56,11 @@ namespace System.Data.SqlClient
                 var catalog = string.IsNullOrEmpty(builder.InitialCatalog) ? "master" : builder.InitialCatalog;
                 file = catalog.IndexOfAny(new[] { '/', '\\' }) >= 0 || catalog.EndsWith(".db", StringComparison.OrdinalIgnoreCase) ? catalog : catalog + ".db";
             }
-            file = file.Replace("|DataDirectory|", AppContext.BaseDirectory.TrimEnd('/', '\\') + Path.DirectorySeparatorChar);
-            return Path.GetFullPath(file, AppContext.BaseDirectory);
+            return FullPath(file);
         }
+
+        private static string FullPath(string file) =>
+            Path.GetFullPath(file.Trim().Replace("|DataDirectory|", AppContext.BaseDirectory.TrimEnd('/', '\\') + Path.DirectorySeparatorChar), AppContext.BaseDirectory);
 
         public void Open()
         {
@@ -57,11 +69,25 @@ namespace System.Data.SqlClient
             if (string.IsNullOrEmpty(ConnectionString))
                 throw new InvalidOperationException("The ConnectionString property has not been initialized.");
 
+            var scripts = new SqlConnectionStringBuilder(ConnectionString).InitialScripts;
+            if (scripts.Length == 0)
+            {
+                Open(null);
+                return;
+            }
+            lock (Initializing)
+                Open(scripts);
+        }
+
+        private void Open(string[] scripts)
+        {
             var file = File;
             var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = file, Pooling = false, DefaultTimeout = 30 }.ToString());
             try
             {
                 connection.Open();
+                if (scripts != null && Read(connection, "SELECT COUNT(*) FROM sqlite_master")[0][0] is long count && count > 0)
+                    scripts = null;
                 TSqlFunctions.Register(connection);
                 Run(connection, "PRAGMA foreign_keys = ON; PRAGMA journal_mode = WAL; " + TSqlBatch.CatalogSchema);
                 foreach (var schema in Read(connection, "SELECT [Name] FROM [__Schemas]"))
@@ -70,6 +96,10 @@ namespace System.Data.SqlClient
                     Routines[(string)row[0]] = new TSqlRoutine((string)row[0], (string)row[1], (string)row[2], (string)row[3]);
                 foreach (var row in Read(connection, "SELECT [Name], [Columns] FROM [__Types]"))
                     TableTypes[(string)row[0]] = ((string)row[1]).Split(',');
+                foreach (var row in Read(connection, "SELECT [Name], [Schema], [Table], [Rowversion], [Keys], [MinValid] FROM [__Tables]"))
+                    Tables[(string)row[0]] = new TSqlTable { Name = (string)row[0], Schema = (string)row[1], Table = (string)row[2], Rowversion = row[3] as string, Keys = (row[4] as string)?.Split(','), MinValid = row[5] as long? };
+                if (Tables.Count > 0)
+                    Run(connection, string.Concat(Tables.Values.Select(t => t.Triggers())));
             }
             catch (SqliteException ex)
             {
@@ -77,6 +107,16 @@ namespace System.Data.SqlClient
                 throw SqlException.From(ex);
             }
             inner = connection;
+            try
+            {
+                foreach (var script in scripts ?? Array.Empty<string>())
+                    new TSqlBatch(this, null, 0, Array.Empty<SqlParameter>()).Run(System.IO.File.ReadAllText(FullPath(script)));
+            }
+            catch (Exception ex)
+            {
+                Close();
+                throw ex is SqliteException e ? SqlException.From(e) : ex;
+            }
         }
 
         internal static void Attach(SqliteConnection connection, string file, string schema)
@@ -96,9 +136,14 @@ namespace System.Data.SqlClient
 
         private static List<object[]> Read(SqliteConnection connection, string sql)
         {
-            var rows = new List<object[]>();
             using var command = connection.CreateCommand();
             command.CommandText = sql;
+            return Rows(command);
+        }
+
+        internal static List<object[]> Rows(SqliteCommand command)
+        {
+            var rows = new List<object[]>();
             using var reader = command.ExecuteReader();
             while (reader.Read())
             {

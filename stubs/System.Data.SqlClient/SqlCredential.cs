@@ -53,6 +53,9 @@ namespace System.Data.SqlClient
         /// <summary>The SQLite file the stand-in opens (see SqlConnection.DatabaseFile).</summary>
         public string AttachDBFilename => Get("AttachDbFilename", "Extended Properties", "Initial File Name");
 
+        /// <summary>Stand-in only: script files run on a new database (see SqlConnection).</summary>
+        public string[] InitialScripts => Get("Initial Scripts").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+
         public ApplicationIntent ApplicationIntent
         {
             get => Get("ApplicationIntent", "Application Intent").Equals("ReadOnly", StringComparison.OrdinalIgnoreCase) ? ApplicationIntent.ReadOnly : ApplicationIntent.ReadWrite;

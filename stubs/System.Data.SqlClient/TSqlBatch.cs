@@ -95,12 +95,14 @@ namespace System.Data.SqlClient
         internal readonly List<object[]> Rows = new List<object[]>();
     }
 
-    internal sealed class TSqlBatch
+    internal sealed partial class TSqlBatch
     {
         internal const string CatalogSchema =
             "CREATE TABLE IF NOT EXISTS [__Routines] ([Name] TEXT PRIMARY KEY COLLATE NOCASE, [Kind] TEXT NOT NULL, [Parameters] TEXT NOT NULL, [Body] TEXT NOT NULL);" +
             "CREATE TABLE IF NOT EXISTS [__Schemas] ([Name] TEXT PRIMARY KEY COLLATE NOCASE);" +
-            "CREATE TABLE IF NOT EXISTS [__Types] ([Name] TEXT PRIMARY KEY COLLATE NOCASE, [Columns] TEXT NOT NULL);";
+            "CREATE TABLE IF NOT EXISTS [__Types] ([Name] TEXT PRIMARY KEY COLLATE NOCASE, [Columns] TEXT NOT NULL);" +
+            "CREATE TABLE IF NOT EXISTS [__Versions] ([Name] TEXT PRIMARY KEY, [Value] INTEGER);" +
+            "CREATE TABLE IF NOT EXISTS [__Tables] ([Name] TEXT PRIMARY KEY COLLATE NOCASE, [Schema] TEXT NOT NULL, [Table] TEXT NOT NULL, [Rowversion] TEXT, [Keys] TEXT, [MinValid] INTEGER);";
 
         private sealed class Variable
         {
@@ -127,6 +129,13 @@ namespace System.Data.SqlClient
             "SERIALIZABLE", "TABLOCK", "TABLOCKX", "PAGLOCK", "XLOCK", "NOWAIT", "INDEX", "FORCESEEK", "FORCESCAN", "SNAPSHOT",
             "PAD_INDEX", "STATISTICS_NORECOMPUTE", "FILLFACTOR", "IGNORE_DUP_KEY", "ALLOW_ROW_LOCKS", "ALLOW_PAGE_LOCKS",
             "DATA_COMPRESSION", "ONLINE", "SORT_IN_TEMPDB", "DROP_EXISTING", "OPTIMIZE_FOR_SEQUENTIAL_KEY",
+        };
+
+        /// <summary>Words that may follow a table in FROM and are no alias.</summary>
+        private static readonly HashSet<string> NotAlias = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "WHERE", "JOIN", "INNER", "LEFT", "RIGHT", "FULL", "CROSS", "OUTER", "ON", "GROUP", "ORDER", "HAVING", "UNION", "EXCEPT",
+            "INTERSECT", "LIMIT", "WITH", "OPTION", "APPLY", "FOR", "WINDOW", "SET", "OUTPUT", "VALUES", "SELECT",
         };
 
         private readonly SqlConnection connection;
@@ -445,7 +454,7 @@ namespace System.Data.SqlClient
                     {
                         if (k == "UPDATE" && !seenSet) { seenSet = true; continue; }
                         if (k == "WITH" && mainSeen && !seenSet) { seenSet = true; continue; }
-                        if (k == "MERGE" || prev is "UPDATE" or "DELETE") continue;
+                        if (k == "MERGE" || prev is "UPDATE" or "DELETE" || (k == "ALTER" && t[start + 1].Is("DATABASE"))) continue;
                     }
                     if (w is "DROP" or "ENABLE" or "DISABLE" && (k is "ALTER" || prev is "ON")) continue;
                     break;
@@ -567,7 +576,7 @@ namespace System.Data.SqlClient
                     toks = Tokenize("DELETE FROM").Concat(toks.Skip(2)).ToList();
                     break;
                 case "CREATE": case "ALTER": case "DROP":
-                    if (Catalog(toks)) return;
+                    if (Catalog(toks) || Tracking(toks, false)) return;
                     break;
                 case "SELECT":
                     if (toks.Count > 2 && toks[1].Kind == TokKind.Param && toks[2].IsP("="))
@@ -580,6 +589,8 @@ namespace System.Data.SqlClient
             var result = Query(toks, out var affected);
             if (result != null)
                 Results.Add(result);
+            if (k is "CREATE" or "DROP")
+                Tracking(toks, true);
             if (k is "INSERT" or "UPDATE" or "DELETE" or "MERGE" or "TRUNCATE" || (k == "WITH" && affected > 0))
             {
                 rowCount = affected;
@@ -704,7 +715,7 @@ namespace System.Data.SqlClient
             if (i + 1 < toks.Count && toks[i].Is("OR") && toks[i + 1].Is("ALTER")) { replace = true; i += 2; }
             var what = i < toks.Count ? toks[i].Name : "";
             if (what == "PROC") what = "PROCEDURE";
-            if (what is not ("PROCEDURE" or "FUNCTION" or "SCHEMA" or "TYPE")) return false;
+            if (what is not ("PROCEDURE" or "FUNCTION" or "VIEW" or "SCHEMA" or "TYPE")) return false;
             i++;
             var ifExists = verb == "DROP" && i + 1 < toks.Count && toks[i].Is("IF") && toks[i + 1].Is("EXISTS");
             if (ifExists) i += 2;
@@ -768,7 +779,8 @@ namespace System.Data.SqlClient
             }
 
             var body = toks.GetRange(asAt + 1, toks.Count - asAt - 1);
-            var kind = "P";
+            var kind = what == "VIEW" ? "V" : "P";
+            while (kind == "V" && body.Count > 0 && body[body.Count - 1].IsP(";")) body.RemoveAt(body.Count - 1);
             if (what == "FUNCTION")
             {
                 // Only functions made of one RETURN are kept: they are put in place of their calls.
@@ -882,6 +894,11 @@ namespace System.Data.SqlClient
                     i--;
                     continue;
                 }
+                if (next.IsP("(") && i + 2 < t.Count && ChangeTracking(t, i))
+                {
+                    i--;
+                    continue;
+                }
                 if (next.IsP("(") && i + 2 < t.Count)
                 {
                     if ((x.Is("DATEADD") || x.Is("DATEDIFF")) && t[i + 2].Kind == TokKind.Word)
@@ -939,6 +956,7 @@ namespace System.Data.SqlClient
                     var name = x.Text.ToUpperInvariant();
                     if (name == "@@ROWCOUNT") t[i] = new Tok(TokKind.Param, "@__rowcount");
                     else if (name == "@@IDENTITY") t[i] = new Tok(TokKind.Raw, "last_insert_rowid()");
+                    else if (name == "@@DBTS") t[i] = new Tok(TokKind.Raw, "IFNULL((SELECT [Value] FROM main.[__Versions] WHERE [Name] = 'DBTS'), 0)");
                 }
                 if (t[i].Kind != TokKind.Param) continue;
                 if (vars.TryGetValue(t[i].Text, out var variable) && variable.Columns != null && i > 0 && (t[i - 1].Is("FROM") || t[i - 1].Is("JOIN") || t[i - 1].Is("IN") || t[i - 1].Is("APPLY")))
@@ -970,8 +988,24 @@ namespace System.Data.SqlClient
             {
                 if (!t[i].IsIdent || (i > 0 && t[i - 1].IsP("."))) continue;
                 var end = ChainEnd(t, i);
-                if (end >= t.Count || !t[end].IsP("(")) continue;
-                if (!connection.Routines.TryGetValue(RoutineName(t.GetRange(i, end - i)), out var routine) || routine.Kind == "P") continue;
+                var call = end < t.Count && t[end].IsP("(");
+                if (!call && (i == 0 || !(t[i - 1].Is("FROM") || t[i - 1].Is("JOIN") || t[i - 1].Is("APPLY")))) continue;
+                if (!connection.Routines.TryGetValue(RoutineName(t.GetRange(i, end - i)), out var routine) || routine.Kind == "P" || call == (routine.Kind == "V")) continue;
+                if (!call)
+                {
+                    // A view is put in place of its name as a subquery, under the view's name unless an alias follows.
+                    var view = new List<Tok> { new Tok(TokKind.Punct, "(") };
+                    view.AddRange(routine.Tokens);
+                    Inline(view, depth + 1);
+                    view.Add(new Tok(TokKind.Punct, ")"));
+                    var a = end < t.Count ? t[end] : null;
+                    if (a == null || !(a.Is("AS") || a.Kind == TokKind.QIdent || (a.Kind == TokKind.Word && !NotAlias.Contains(a.Text))))
+                        view.AddRange(new[] { new Tok(TokKind.Word, "AS"), t[end - 1] });
+                    t.RemoveRange(i, end - i);
+                    t.InsertRange(i, view);
+                    i += view.Count - 1;
+                    continue;
+                }
                 var close = Close(t, end);
                 var args = SplitCommas(t, end + 1, close);
                 var body = new List<Tok>();

@@ -30,7 +30,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
         /// <returns>An instance of SyncConnector</returns>
         public static SyncConnector Create(EnvironmentContext context, Connector connector, ConnectorScheduleType type)
         {
-            return (connector.Parent as Zone).Tasks.Create<SyncConnector>(context, $"{Resources.SyncConnector}{connector.Name}", new Input()
+            return (connector.Parent as Zone).Tasks.Create<SyncConnector>(context, $"{Properties.Resources.SyncConnector}{connector.Name}", new Input()
             {
                 connector = connector.ID,
                 type = type,
@@ -77,9 +77,9 @@ namespace Galdezo.Server.BLL.TaskHandlers
                 // Get the zone where the connector exists
                 progress.Increase(5);
                 
-                var zone = Find<Zone>() ?? throw new InvalidOperationException(Resources.TaskErrorZoneNotFound);
-                var connector = zone.Connectors.Get(input.connector) ?? throw new InvalidOperationException(Resources.TaskErrorConnectorNotFound);
-                if(!connector.Enabled)throw new InvalidOperationException(Resources.TaskConnectorDisabled);
+                var zone = Find<Zone>() ?? throw new InvalidOperationException(Properties.Resources.TaskErrorZoneNotFound);
+                var connector = zone.Connectors.Get(input.connector) ?? throw new InvalidOperationException(Properties.Resources.TaskErrorConnectorNotFound);
+                if(!connector.Enabled)throw new InvalidOperationException(Properties.Resources.TaskConnectorDisabled);
                 
                 // Synchronize the connector
                 var flags = SynchronizeFlags.Updated;

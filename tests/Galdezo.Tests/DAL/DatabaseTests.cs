@@ -6,9 +6,16 @@ using Xunit;
 
 namespace Galdezo.Tests.DAL
 {
+    /// <summary>Tests that set the process-wide Database.Connection run alone.</summary>
+    [CollectionDefinition("Database", DisableParallelization = true)]
+    public sealed class DatabaseCollection
+    {
+    }
+
     /// <summary>
     /// Galdezo.DAL through the SQL Server stand-in (stubs/System.Data.SqlClient) on a temporary file.
     /// </summary>
+    [Collection("Database")]
     public sealed class DatabaseTests : IDisposable
     {
         private readonly string file = Path.Combine(Path.GetTempPath(), "galdezo-dal-" + Guid.NewGuid().ToString("N") + ".db");

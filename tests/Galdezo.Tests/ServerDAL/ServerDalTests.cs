@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Galdezo.Tests.ServerDAL
 {
-    /// <summary>A new database file with the shipped schema and first-run rows, for the whole class.</summary>
+    /// <summary>A new database file with the shipped schema, change tracking and first-run rows, for the whole class.</summary>
     public sealed class ServerDatabase : IDisposable
     {
         internal static readonly Guid SystemId = Guid.Parse("10000000-0000-4000-8000-000000000001");
@@ -22,9 +22,9 @@ namespace Galdezo.Tests.ServerDAL
 
         public ServerDatabase()
         {
-            Database.Connection = "Data Source=127.0.0.1;Initial Catalog=Galdezo;AttachDbFilename=" + file;
-            foreach (var script in new[] { "schema.sql", "first-run.sql" })
-                Database.Execute(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "sql", script)));
+            // As the server configuration names them: the stand-in runs the scripts on the new file.
+            Database.Connection = "Data Source=127.0.0.1;Initial Catalog=Galdezo;AttachDbFilename=" + file +
+                ";Initial Scripts=sql/schema.sql,sql/change-tracking.sql,sql/first-run.sql";
         }
 
         public void Dispose()
@@ -32,12 +32,6 @@ namespace Galdezo.Tests.ServerDAL
             foreach (var path in Directory.GetFiles(Path.GetDirectoryName(file), Path.GetFileName(file) + "*"))
                 File.Delete(path);
         }
-    }
-
-    /// <summary>Tests that set the process-wide Database.Connection run alone.</summary>
-    [CollectionDefinition("Database", DisableParallelization = true)]
-    public sealed class DatabaseCollection
-    {
     }
 
     /// <summary>Galdezo.Server.DAL (074) on the SQL Server stand-in, one test per entity family.</summary>

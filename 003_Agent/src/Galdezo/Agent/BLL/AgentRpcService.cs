@@ -27,7 +27,7 @@ namespace Galdezo.Agent.BLL
         protected override void PreExecute(string method)
         {
             base.PreExecute(method);
-            new EnvironmentScope(UserSessions.Get(UserHost.ProcessContext.SessionId)?.CreateEnvironmentContextToken(UserHost.ProcessContext, true));
+            new EnvironmentScope(UserSessions.Get(UserHost.ProcessContext.SessionId)?.GetContextToken(UserHost.ProcessContext, true));
         }
 
         protected override void PostExecute(string method)
@@ -59,7 +59,7 @@ namespace Galdezo.Agent.BLL
             }
             if (sessionType == 0)
             {
-                EnvironmentContextToken token = UserSessions.Get(UserHost.ProcessContext.SessionId).CreateEnvironmentContextToken(UserHost.ProcessContext, false);
+                EnvironmentContextToken token = UserSessions.Get(UserHost.ProcessContext.SessionId).GetContextToken(UserHost.ProcessContext, false);
                 LogManager.Write(LogLevel.Info, $"Active WebSession[{data.WebSession.ID}]");
                 token?.Zone?.Refresh(token, ZoneRefreshType.FullRefresh, TriggerEvent.GaldezoLogon, false, false);
             }
@@ -129,7 +129,7 @@ namespace Galdezo.Agent.BLL
             {
                 Directory.CreateDirectory(text);
             }
-            UserSessionContext userSessionContext = EnvironmentContextToken.Current?.UserSession?.GetUserSessionContext();
+            UserSessionContext userSessionContext = EnvironmentContextToken.Current?.UserSession?.GetSessionContext();
             if (userSessionContext != null && userSessionContext.ID != 0 && !string.IsNullOrEmpty(userSessionContext.UserID))
             {
                 text = Path.Combine(text, userSessionContext.ID.ToString());

@@ -206,7 +206,7 @@ namespace Galdezo.Agent.BLL
                         return result;
                     }
                 }
-                foreach (TriggerHandler handler in zone.Workspace.Triggers.AllHandlers())
+                foreach (TriggerHandler handler in zone.Workspace.TriggerSet.AllHandlers())
                 {
                     EntityRef package2 = handler.Entity;
                     if (package2 != null && package2.ID == result)
@@ -393,7 +393,7 @@ namespace Galdezo.Agent.BLL
             Zone zone2 = zone;
             ShellDeploymentInfo shellDeploymentInfo = new ShellDeploymentInfo
             {
-                Current = zone2.Deployments.Current?.AsTaskProgress(),
+                Current = zone2.Deployments.CurrentStart?.AsTaskProgress(),
                 Configuration = new Configuration.ConfigDeployment(Configuration.Agent.Deployment, Configuration.Zone.Deployment),
                 DeploymentMode = Agent.DeploymentMode
             };

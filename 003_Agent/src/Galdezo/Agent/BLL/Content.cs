@@ -289,7 +289,7 @@ namespace Galdezo.Agent.BLL
                     if (position > 0 && response.StatusCode == HttpStatusCode.OK)
                     {
                         LogManager.Write(LogLevel.Debug, $"Content- The source server did not support seek, we have to do the heavy lifting ourselves. Seeking {position} bytes ahead.");
-                        stream.ConsumeChunk(position);
+                        stream.CopyChunkToAsync(Stream.Null, position).GetAwaiter().GetResult();
                     }
                     return stream;
                 }

@@ -109,7 +109,7 @@ namespace Galdezo.Agent.BLL
             var package2 = Find<Zone>()?.PackageSet.Get(this.ID);
             var snapshot = package2?.Snapshots.FindSnapshotForStage(context, this.Stage);
 
-            this.Enabled = (package2?.Enabled == true) && (snapshot?.Filters.Evaluate(context) ?? false);
+            this.Enabled = (package2?.Enabled == true) && (snapshot?.Filters.Matches(context) ?? false);
         }
 
         /// <summary>

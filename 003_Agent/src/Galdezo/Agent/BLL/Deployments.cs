@@ -134,7 +134,7 @@ namespace Galdezo.Agent.BLL
             // Auch in Entity.Get implementiert, wird aber für die Lazy-Loading-Instanz noch
             // nicht ausgewertet und muss daher hier nachgeholt werden.
 
-            if (!deployment!.Authorized(context, RestActions.Get))
+            if (!deployment!.Authorized(context, BLL.Authorization.View))
             {
                 throw new RestAccessDeniedException();
             }
@@ -152,7 +152,7 @@ namespace Galdezo.Agent.BLL
 
             foreach (var entity in cache.Values)
             {
-                if (entity.Authorized(context, RestActions.Get))
+                if (entity.Authorized(context, BLL.Authorization.View))
                 {
                     yield return entity;
                 }

@@ -127,7 +127,7 @@ public sealed class PackageSnapshot : Entity<System.Guid>
         EnvironmentContextToken state = EnvironmentContextToken.Get(context);
         foreach (ContentRef triggerRef in this.GetContentRefs(context, false))
         {
-            state.Zone.Contents.Get(state, triggerRef).CheckTrigger(context, execute);
+            state.Zone.Contents.Get(state, triggerRef).EnsureFetched(context, execute);
         }
     }
 

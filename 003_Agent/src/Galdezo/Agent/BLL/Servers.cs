@@ -329,7 +329,7 @@ public sealed class Servers
 
             LogManager.Write(LogLevel.Debug, "Reauthenticating the device.");
             LogManager.Write(LogLevel.Debug, "Performing forced automatic actions for the environment.");
-            zone.Refresh(environmentContextToken);
+            zone.Refresh(environmentContextToken, ZoneRefreshType.ForceFullRefresh, TriggerEvent.Refresh, true);
             if (DeviceToken == null)
             {
                 throw new InvalidOperationException("No device token set for the server.");

@@ -145,7 +145,7 @@ namespace Galdezo.Agent.BLL
         /// </summary>
         protected override bool IsAuthorized(EnvironmentContextToken environment, string action)
         {
-            if (action == Galdezo.Rest.Action.ACTION_DELETE || action == Galdezo.Rest.Action.ACTION_MODIFY)
+            if (action == BLL.Authorization.Delete || action == BLL.Authorization.Update)
                 return false;
 
             if (environment.Token is AccessTokenSystem)
@@ -224,7 +224,7 @@ namespace Galdezo.Agent.BLL
                 this.exception = ex;
                 this.Result = new Dictionary<string, object>
                 {
-                    { "error", ErrorCode.InternalError },
+                    { "error", AgentErrorCode.UnexpectedError },
                     { "message", ex.Message }
                 };
 

@@ -341,7 +341,7 @@ public sealed class UserHost : IUserHost
                 }
             }
 
-            if (!ProcessNative.CreateProcessAsUser(tokenDupe, program, arguments, IntPtr.Zero, IntPtr.Zero, false, ProcessNative.ProcessCreationFlags.CreateUnicodeEnvironment, environmentBlock, null, ref startupInfo, out processInformation))
+            if (!ProcessNative.CreateProcessAsUser(tokenDupe, program, arguments, IntPtr.Zero, IntPtr.Zero, false, ProcessNative.ProcessCreationFlags.UnicodeEnvironment, environmentBlock, null, ref startupInfo, out processInformation))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }

@@ -150,7 +150,7 @@ public sealed class Variables : EntitySet<string, Variable>
                 linked.Add(new(id.ID)
                 {
                     Path = id.Path,
-                    Value = id.Sensitive ? (zone.SecretStore.DecryptValue(id.Value)) : (id.Value),
+                    Value = id.Sensitive ? (zone.SecretStore.Decrypt(id.Value)) : (id.Value),
                     Link = EntityRef.Create(id.Link),
                     Sensitive = id.Sensitive
                 });
@@ -178,7 +178,7 @@ public sealed class Variables : EntitySet<string, Variable>
                         Galdezo.Agent.DAL.Variable snatch = new()
                         {
                             ID = id.ID,
-                            Value = id.Sensitive ? (zone.SecretStore.EncryptValue(id.Value)) : (id.Value),
+                            Value = id.Sensitive ? (zone.SecretStore.Encrypt(id.Value)) : (id.Value),
                             Link = EntityRef.Create(id.Link),
                             Path = id.Path,
                             Sensitive = id.Sensitive

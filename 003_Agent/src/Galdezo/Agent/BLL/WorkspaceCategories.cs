@@ -29,7 +29,7 @@ namespace Galdezo.Agent.BLL
 
         protected override bool IsAuthorized(EnvironmentContextToken environment, string action)
         {
-            if (action.Equals(nameof(Create))) return false;
+            if (action.Equals(BLL.Authorization.Create)) return false;
 
             return base.IsAuthorized(environment, action);
         }

@@ -273,7 +273,7 @@ public sealed class WorkspaceItem : Entity<string>
             context,
             variables,
             null,
-            webActions: webActions
+            supportedWebActions: webActions
         );
 
         try

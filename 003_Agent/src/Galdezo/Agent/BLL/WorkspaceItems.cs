@@ -92,7 +92,7 @@ namespace Galdezo.Agent.BLL
                     continue;
                 }
                 tasks.Add(System.Threading.Tasks.Task.Run(async () => {                    
-                    workspaceItem.Enabled = await snapshot.Filters.Evaluate(new ExecuteContext(context));
+                    workspaceItem.Enabled = await snapshot.Filters.MatchAsync(new ExecuteContext(context));
                 }));
             }
             foreach (var item in items)
@@ -120,7 +120,7 @@ namespace Galdezo.Agent.BLL
                     {
                         ID = string.IsNullOrEmpty(item.ShortcutID) || string.Equals(item.ShortcutID, "00000000-0000-0000-0000-000000000000") ? item.ID.ToString() : $"{item.ID}_{item.ShortcutID}",
                         Collection = item.Collection,
-                        Package = new EntityRef { ID = item.ID, Type = EntityType.Package },
+                        Package = new DAL.EntityRef { ID = item.ID, Type = (int)EntityType.Package },
                         Source = EntityRef.Create(item.Source),
                         Name = item.Name,
                         Icon = EntityRef.Create(item.Icon),

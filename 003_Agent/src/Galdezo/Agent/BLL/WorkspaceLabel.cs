@@ -31,7 +31,7 @@ namespace Galdezo.Agent.BLL
         }
         protected override bool IsAuthorized(EnvironmentContextToken environment, string action)
         {
-            if (action.Equals(nameof(Update)) || action.Equals(nameof(Remove)))
+            if (action.Equals(BLL.Authorization.Update) || action.Equals(BLL.Authorization.Remove))
                 return false;
             return base.IsAuthorized(environment, action);
         }

@@ -33,7 +33,7 @@ public sealed class Workspaces : EntitySet<Guid, Workspace>
 
         lock (save)
         {
-            foreach (var dataWorkspace in Agent.DAL.Workspaces.List(myZone.ID))
+            foreach (var dataWorkspace in DAL.Workspaces.List(myZone.ID, CacheBehavior.Default, CacheAccess.Read))
                 workspacesByUserName[dataWorkspace.UserName!] = new Workspace(myZone, dataWorkspace);
 
             this.workspacesByUserName = workspacesByUserName;
@@ -100,7 +100,7 @@ public sealed class Workspaces : EntitySet<Guid, Workspace>
         if (!workspacesByUserName.TryGetValue(session.Name, out Workspace? result) || !result.ID.Equals(accessTokenWorkspace.WorkspaceID))
         {
             Zone zone = myZone;
-            Agent.DAL.Workspace dalWorkspace = new()
+            DAL.Workspace dalWorkspace = new()
             {
                 ID = accessTokenWorkspace.WorkspaceID,
                 Parent = accessTokenWorkspace.ZoneID,

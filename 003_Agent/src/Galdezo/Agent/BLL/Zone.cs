@@ -387,7 +387,7 @@ namespace Galdezo.Agent.BLL
 
             foreach (KeyValuePair<Guid, ContentRef> job in content)
             {
-                Contents.Get(context, job.Value).Precache(environment, wait);
+                Contents.Get(context, job.Value).EnsureFetched(environment, wait);
             }
         }
 

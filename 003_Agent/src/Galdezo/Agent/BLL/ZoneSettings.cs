@@ -11,7 +11,7 @@ namespace Galdezo.Agent.BLL;
 
 public sealed class ZoneSettings : Settings
 {
-    internal ZoneSettings(Entity entity, ICollection<Setting> list) : base(entity, SettingPlacement.Zone, list)
+    internal ZoneSettings(Entity entity, ICollection<DAL.Setting> list) : base(entity, SettingPlacement.Zone, list)
     {
     }
 

@@ -6,7 +6,6 @@ namespace Galdezo.Agent.BLL
   using Galdezo.Agent.Config;
   using Galdezo.Cache;
   using Galdezo.Rest;
-  using Database = Galdezo.Agent.BLL.Database;
 
   /// <summary>
   /// Zone instance manager.
@@ -82,9 +81,9 @@ namespace Galdezo.Agent.BLL
           if (zone.LastUpdated <= expires && !zone.IsAgentZone)
           {
             // Clean the zone data.
-            zone.PackageSet.Cleanup(context);
-            zone.Workspaces.Cleanup(context);
-            zone.Contents.Cleanup(context);
+            zone.PackageSet.DeleteAll(context);
+            zone.Workspaces.ClearAll(context);
+            zone.Contents.DeleteAll(context);
             zone.Delete(context);
 
             // Forget the zone data.

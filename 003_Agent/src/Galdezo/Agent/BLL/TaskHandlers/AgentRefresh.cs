@@ -212,9 +212,9 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 			var zone_ = context.Zone;
 			var workspace_ = context.Workspace;
 			if (workspace_ != null)
-				workspace_.Items.Precache(context);
+				workspace_.Items.RefreshItems(context);
 			if (zone_ != null)
-				zone_.Deployments.Precache(context);
+				zone_.Deployments.UpdateAllEnabled(context);
 			LogManager.Write(LogLevel.Info, $"Cache Redownload Complete! ({DateTime.UtcNow - ts})");
 		}
 		private enum RefreshPhase
@@ -263,7 +263,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 				{
 					ID = zone.Device,
 				};
-				request.Device.Packages.AddRange(zone.PackageSet.GetFileVersions());
+				request.Device.Packages.AddRange(zone.PackageSet.GetDeltas());
 			}
 			if (agentSystemLogin)
 			{
@@ -277,11 +277,11 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 					PlatformSession = context.UserSession?.ID,
 					PlatformUserName = context.UserSession?.Name,
 					PlatformLanguage = context.UserSession?.Language,
-					RemoteAddress = context.UserSession?.GetRemoteAddress()?.ToString()
+					RemoteAddress = context.UserSession?.GetClientAddress()?.ToString()
 				};
 				if (context.Workspace != null)
 				{
-					foreach (var credential in context.Workspace.Credentials.GetStored(context))
+					foreach (var credential in context.Workspace.Credentials.ExportTemplateCacheCredentials(context))
 						request.User.Credentials.Add(credential);
 				}
 				request.Flags |= RefreshFlags.WorkspaceState | RefreshFlags.WorkspaceResources | RefreshFlags.WorkspacePackages;
@@ -400,11 +400,11 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 			zone.ApplyRefresh(request, response);
 
 			if (response.Packages.Count > 0)
-				zone.PackageSet.SetFileVersions(response.Packages);
+				zone.PackageSet.ApplyUpdates(response.Packages);
 			if (response.Packages3.Count > 0)
-				zone.PackageSet.SetFileVersions(response.Packages3);
+				zone.PackageSet.ApplyPackage3Updates(response.Packages3);
 
-			zone.Deployments.Precache(context);
+			zone.Deployments.UpdateAllEnabled(context);
 
 			if (response.Workspace is not null && context.Workspace is not null)
 			{

@@ -34,7 +34,7 @@ public sealed class AgentTrigger : Task
         {
             LogManager.Write(
                 level: LogLevel.Info,
-                message: $"#{this._event} for {userName} does not execute because this endpoint does not need triggers.");
+                format: $"#{this._event} for {userName} does not execute because this endpoint does not need triggers.");
             return default;
         }
 
@@ -42,7 +42,7 @@ public sealed class AgentTrigger : Task
         {
             LogManager.Write(
                 level: LogLevel.Info,
-                message: $"#{this._event} for {userName} does not execute because this endpoint is not primary by config.");
+                format: $"#{this._event} for {userName} does not execute because this endpoint is not primary by config.");
             return default;
         }
 
@@ -50,7 +50,7 @@ public sealed class AgentTrigger : Task
         {
             LogManager.Write(
                 level: LogLevel.Info,
-                message: $"#{this._event} for {userName} does not execute because this endpoint is deployment and doesn't need to execute triggers.");
+                format: $"#{this._event} for {userName} does not execute because this endpoint is deployment and doesn't need to execute triggers.");
             return default;
         }
 
@@ -60,7 +60,7 @@ public sealed class AgentTrigger : Task
 
         LogManager.Write(
             level: LogLevel.Info,
-            message: $"#{this._event} executing triggers for {userName}.");
+            format: $"#{this._event} executing triggers for {userName}.");
 
         try
         {
@@ -78,19 +78,19 @@ public sealed class AgentTrigger : Task
                 }
 
                 triggers.AddRange(
-                    collection: workspace.TriggerSet.Select(
+                    collection: workspace.TriggerSet.GetHandlers(
                         context: environment,
-                        @event: this._event,
-                        includeWorkspace: true));
+                        value: this._event,
+                        log: true));
 
                 if (this._includeDevice == true && zone.Status.TryBegin(this._event) == true)
                 {
                     try
                     {
-                        foreach (var trigger in zone.Triggers.Select(
+                        foreach (var trigger in zone.Triggers.GetHandlers(
                                      context: environment,
-                                     @event: this._event,
-                                     includeWorkspace: false))
+                                     value: this._event,
+                                     log: false))
                         {
                             if (this.FoundOverride(
                                     trigger: trigger,
@@ -117,8 +117,8 @@ public sealed class AgentTrigger : Task
                     {
                         LogManager.Write(
                             level: LogLevel.Error,
-                            message: $"#{this._event} triggers failed for workspace.",
-                            exception: exception);
+                            format: $"#{this._event} triggers failed for workspace.",
+                            args: exception);
                         return default;
                     }
                 }
@@ -131,10 +131,10 @@ public sealed class AgentTrigger : Task
                 }
 
                 triggers.AddRange(
-                    collection: zone.Triggers.Select(
+                    collection: zone.Triggers.GetHandlers(
                         context: environment,
-                        @event: this._event,
-                        includeWorkspace: true));
+                        value: this._event,
+                        log: true));
             }
 
             triggers.Sort(
@@ -152,14 +152,14 @@ public sealed class AgentTrigger : Task
                     return result;
                 });
 
-            var result = (workspace?.TriggerSet ?? zone.Triggers).Execute(
+            var result = (workspace?.TriggerSet ?? zone.Triggers).Dispatch(
                 context: environment,
-                triggers: triggers);
+                activities: triggers);
             if (result.IsEmpty == true)
             {
                 LogManager.Write(
                     level: LogLevel.Info,
-                    message: $"#{this._event} for {userName} stopped from executing.");
+                    format: $"#{this._event} for {userName} stopped from executing.");
 
                 return default;
             }
@@ -170,14 +170,14 @@ public sealed class AgentTrigger : Task
         {
             LogManager.Write(
                 level: LogLevel.Error,
-                message: $"#{this._event} for {userName} force stopped due to failure.",
-                exception: exception);
+                format: $"#{this._event} for {userName} force stopped due to failure.",
+                args: exception);
             return default;
         }
 
         LogManager.Write(
             level: LogLevel.Info,
-            message: $"#{this._event} for {userName} completed.");
+            format: $"#{this._event} for {userName} completed.");
 
         return default;
     }

@@ -33,7 +33,7 @@ public sealed class ContentFetch : Task
 
         using (var stream = (this._content.Parent as Zone)!.ServerPool.OpenContentStream(content: this._content))
         {
-            this._content.WriteContent(context: this.Context, data: stream);
+            this._content.WriteContent(context: this.Context, stream: stream);
         }
 
         return default;

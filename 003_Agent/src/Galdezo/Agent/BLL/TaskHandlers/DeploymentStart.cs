@@ -22,7 +22,7 @@ public sealed class DeploymentStart : Task
                    {
                        [ "package" ] = new Dictionary<string, object>
                                        {
-                                           [ nameof( Identifiable.ID ) ] = _package.ID
+                                           [ nameof( Package.ID ) ] = _package.ID
                                        }
                    };
         }

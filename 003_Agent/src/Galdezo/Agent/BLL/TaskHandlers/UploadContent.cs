@@ -70,7 +70,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 
                 using var stream = File.Open( path, FileMode.Open, FileAccess.Read, FileShare.Read );
 
-                var bid = _context.Zone.Hub.CreateBlob( file, stream, mediaType: mime );
+                var bid = _context.Zone.ServerPool.UploadContent( file, stream, contentType: mime );
 
                 return new Dictionary<string, object>
                 {
