@@ -67,7 +67,7 @@ namespace Galdezo.Deploy
             return ActionConcurrency.Default;
         }
 
-        public static string Content(DeployContext context, Action action, Guid contentId, string extension)
+        public static string Content(DeployContext context, Action action, Guid contentId, string extension = null)
         {
             return Content(context, action.content, contentId, extension);
         }

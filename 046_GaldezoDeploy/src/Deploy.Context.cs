@@ -45,7 +45,7 @@ namespace Galdezo.Deploy
         public SessionContext(Guid sessionId, string identity = null)
         {
             this.ID = sessionId;
-            this.Identity = identity != null ? new Identity(IdentityType.Username, identity) : null;
+            this.Identity = identity != null ? new Identity(IdentityType.User, identity) : null;
         }
     }
 

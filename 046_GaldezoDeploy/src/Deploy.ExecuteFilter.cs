@@ -75,12 +75,12 @@ namespace Galdezo.Deploy
         {
             var result = Execute(context, filter, (D)data, variables, executeContext);
             if (result == null)
-                return filter.@operator == FilterOperator.NotEquals || filter.@operator == FilterOperator.NotContains;
+                return filter.@operator == FilterOperator.NotEqual || filter.@operator == FilterOperator.NotContains;
 
             var value = variables.Parse(filter.value);
             if (result is string str)
             {
-                if (filter.@operator == FilterOperator.Equals)
+                if (filter.@operator == FilterOperator.Equal)
                 {
                     if (Version.TryParse(str, out var version1))
                     {
@@ -95,7 +95,7 @@ namespace Galdezo.Deploy
                         return String.Equals(str, value, StringComparison.OrdinalIgnoreCase);
                     }
                 }
-                else if (filter.@operator == FilterOperator.NotEquals)
+                else if (filter.@operator == FilterOperator.NotEqual)
                 {
                     if (Version.TryParse(str, out var version1))
                     {
@@ -183,9 +183,9 @@ namespace Galdezo.Deploy
                     }
                 }
 
-                if (filter.@operator == FilterOperator.Equals || filter.@operator == FilterOperator.Contains)
+                if (filter.@operator == FilterOperator.Equal || filter.@operator == FilterOperator.Contains)
                     return matched;
-                else if (filter.@operator == FilterOperator.NotEquals || filter.@operator == FilterOperator.NotContains)
+                else if (filter.@operator == FilterOperator.NotEqual || filter.@operator == FilterOperator.NotContains)
                     return !matched;
             }
 

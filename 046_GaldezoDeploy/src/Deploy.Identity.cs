@@ -1,3 +1,4 @@
+using Galdezo.API.Server.V2;
 using Galdezo.API.Server.V2.Common;
 using Galdezo.Json;
 using System;

@@ -39,13 +39,13 @@ namespace Galdezo.Deploy
                     {
                         // Count and announce handler
                         loads++;
-                        ActionHandlers.AnnounceHandler(type);
+                        ActionHandlers.Registry(type);
                     }
                     else if (type.IsSubclassOf(typeof(FilterHandler)))
                     {
                         // Count and announce handler
                         loads++;
-                        FilterHandlers.AnnounceHandler(type);
+                        FilterHandlers.Registry(type);
                     }
                 }
             }

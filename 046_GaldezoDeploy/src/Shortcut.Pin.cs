@@ -19,7 +19,7 @@ namespace Galdezo.Deploy
             // path to shell Explorer.exe
             string path = null;
 
-            using (var shellKey = Registry.LocalMachine.OpenSubKey(ShellStrings.TaskbarPinCommandKey, false))
+            using (var shellKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ShellStrings.TaskbarPinCommandKey, false))
             {
                 if (shellKey != null)
                     path = shellKey.GetValue(ShellStrings.CommandHandlerValue) as string;
@@ -28,7 +28,7 @@ namespace Galdezo.Deploy
             }
 
             // Assign a new shell to the specified path
-            using (var shellKey = Registry.ClassesRoot.CreateSubKey(ShellStrings.TaskbarPinShellKey))
+            using (var shellKey = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(ShellStrings.TaskbarPinShellKey))
             {
                 if (shellKey == null)
                     return;
@@ -46,7 +46,7 @@ namespace Galdezo.Deploy
         public static void DisableTaskbarPinSupport()
         {
             // Open shell command registry node
-            using (var shellKey = Registry.ClassesRoot.OpenSubKey(ShellStrings.ShellKey, true))
+            using (var shellKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(ShellStrings.ShellKey, true))
             {
                 // Remove the path
                 if (shellKey != null)

@@ -135,7 +135,7 @@ namespace Galdezo.Server.BLL
             if (action.Equals("item:request") && !(State == CatalogItemState.Available || State == CatalogItemState.Approval))
                 return false;
 
-            if (action.Equals("item:cancel") && State != CatalogItemState.Requested)
+            if (action.Equals("item:cancel") && State != CatalogItemState.Pending)
                 return false;
 
             return base.IsAuthorized(environment, action);

@@ -28,7 +28,7 @@ namespace Galdezo.Server.BLL
             if (this.catalogItem is CatalogItemPackage package)
             {
                 var tag = context.Zone.Tags.Get(id, Cache.CacheBehavior.Default, Cache.CacheAccess.Default);
-                if (tag == null || tag.Type != TagType.Standard)
+                if (tag == null || tag.Type != TagType.Workspace)
                 {
                     return null;
                 }
@@ -43,7 +43,7 @@ namespace Galdezo.Server.BLL
             {
                 foreach (var tag in context.Zone.Tags.List(context.Elevated, Galdezo.Server.DAL.EntityTags.List(package.catalogItemPackage.ID, CacheBehavior.Valid), CacheBehavior.Valid, CacheAccess.Read))
                 {
-                    if (tag.Type != TagType.Standard)
+                    if (tag.Type != TagType.Workspace)
                     {
                         continue;
                     }

@@ -1317,7 +1317,7 @@ namespace Galdezo.Server.BLL
 							break;
 
 						// Computer entitlement.
-						case IdentityType.Computer:
+						case IdentityType.Device:
 							resource = context.ResultThrow.Collections.Get(j.Identity.Name, Cache.CacheBehavior.Valid, Cache.CacheAccess.Read);
 							break;
 					}

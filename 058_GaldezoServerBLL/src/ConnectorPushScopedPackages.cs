@@ -61,7 +61,7 @@ namespace Galdezo.Server.BLL
             PackageSnapshot snapshot = package.Snapshots.Select(stage);
 
             // Verify that the snapshot is sufficiently staged
-            if (snapshot == null || (PackageEntitlementStage)snapshot.Type < PackageEntitlementStage.LimitedStage)
+            if (snapshot == null || (PackageEntitlementStage)snapshot.Type < PackageEntitlementStage.Development)
             {
                 return;
             }

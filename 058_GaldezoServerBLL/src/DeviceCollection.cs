@@ -36,7 +36,7 @@ namespace Galdezo.Server.BLL {
     internal DeviceCollection( Galdezo.Server.DAL.DeviceCollection c ) : base( c ) { }
 
     protected override IEnumerable<Galdezo.Rest.IRestAnnotation> GetAnnotations( Galdezo.Rest.RestRequestContext request ) {
-      if( request.Metadata == Galdezo.Rest.ODataMetadataLevel.full )
+      if( request.Metadata == Galdezo.Rest.ODataMetadataLevel.Full )
         yield return new Galdezo.Rest.Annotations.RestBooleanAnnotation( "#Devices.Allow_Assign_Policies", Authorized( request.Session as EnvironmentContext, "access" ) );
 
       foreach( var a in base.GetAnnotations( request ) )

@@ -50,7 +50,7 @@ namespace Galdezo.Server.BLL {
         /// Enumerates all effective policies in reverse parent order.
         /// </summary>
         protected internal virtual IEnumerable<Policy> Effective(EnvironmentContext context, EffectiveDepth depth, CacheBehavior behavior) {
-            if( depth != EffectiveDepth.None ) {
+            if( depth != EffectiveDepth.Self ) {
                 var p = (this as IEntity).Parent;
 
                 if( p != null ) {

@@ -39,5 +39,9 @@ namespace Galdezo
 	{
 		internal const string Create = "create";
 		internal const string Read = "read";
+		internal const string List = "list";
+		internal const string Write = "write";
+		internal const string Execute = "execute";
+		internal const string Delete = "delete";
 	}
 }

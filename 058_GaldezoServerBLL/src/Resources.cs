@@ -266,7 +266,7 @@ namespace Galdezo.Server.BLL
 
             while (order != null)
             {
-                sorts.Add(new QuerySort(order.Expression.ToString(), order.Direction == RestOrderByDirection.Ascending ? QuerySortDirection.Ascending : QuerySortDirection.Descending));
+                sorts.Add(new QuerySort(order.Expression.ToString(), order.Direction == RestOrderByDirection.Asc ? QuerySortDirection.Ascending : QuerySortDirection.Descending));
                 order = order.ThenBy;
             }
 

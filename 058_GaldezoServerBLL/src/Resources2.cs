@@ -294,7 +294,7 @@ namespace Galdezo.Server.BLL
 
             while (orderBy != null)
             {
-                sortings.Add(new QuerySort(orderBy.Expression.ToString(), orderBy.Direction == RestOrderByDirection.Ascending ? QuerySortDirection.Ascending : QuerySortDirection.Descending));
+                sortings.Add(new QuerySort(orderBy.Expression.ToString(), orderBy.Direction == RestOrderByDirection.Asc ? QuerySortDirection.Ascending : QuerySortDirection.Descending));
                 orderBy = orderBy.ThenBy;
             }
 

@@ -52,13 +52,13 @@ namespace Galdezo.Server.BLL {
             m_azureService = azure;
             m_uri = Uri.TryCreate(directAccessUri, UriKind.Absolute, out Uri uri) ? uri : null;
             m_directAccessDomain = directAccessDomain;
-            m_access = string.IsNullOrWhiteSpace(directAccessDomain) ? DirectStorageAccess.Proxy : directAccess;
+            m_access = string.IsNullOrWhiteSpace(directAccessDomain) ? DirectStorageAccess.Disabled : directAccess;
             m_directAccessUri = m_uri != null ? m_uri.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped) : m_azureService.AccountUri;
 
             LogManager.Write( LogLevel.Debug, i18n.GetText("azs000 azure storage account") + m_azureService.AccountUri);
             LogManager.Write( LogLevel.Debug, i18n.GetText("azs000 azure storage container") + container);
             LogManager.Write( LogLevel.Debug, i18n.GetText("azs000 azure storage access tier") + accessTire.ToString());
-            LogManager.Write( LogLevel.Debug, i18n.GetText("azs000 azure storage authentication") + (m_azureService.Authentication == BlobService.AuthMethod.AccountKey ? i18n.GetText("azs000 azure storage authentication service account") : i18n.GetText("azs000 azure storage authentication shared access")));
+            LogManager.Write( LogLevel.Debug, i18n.GetText("azs000 azure storage authentication") + (m_azureService.Authentication == BlobService.AuthMethod.SharedKey ? i18n.GetText("azs000 azure storage authentication service account") : i18n.GetText("azs000 azure storage authentication shared access")));
         }
 
         /// <summary>
@@ -191,9 +191,9 @@ namespace Galdezo.Server.BLL {
                         LogManager.Write(LogLevel.Debug, i18n.GetText("azs201 azure storage file copy initiated"), id, fileId);
                         // wait until copied
                         Thread.Sleep(1000);
-                        BlobService.CopyStatus status = BlobService.CopyStatus.pending;
-                        while ((status = m_azureService.GetBlobInfo(m_container, fileId.ToString()).CopyStatus) == BlobService.CopyStatus.pending) Thread.Sleep(2000);
-                        if (status != BlobService.CopyStatus.success) throw new Exception(i18n.GetText("azs202 azure storage file copy failed") + status.ToString());
+                        BlobService.CopyStatus status = BlobService.CopyStatus.Pending;
+                        while ((status = m_azureService.GetBlobInfo(m_container, fileId.ToString()).CopyStatus) == BlobService.CopyStatus.Pending) Thread.Sleep(2000);
+                        if (status != BlobService.CopyStatus.Success) throw new Exception(i18n.GetText("azs202 azure storage file copy failed") + status.ToString());
                         // cleanup temp
                         m_azureService.DeleteBlob(m_container, id.ToString());
                         LogManager.Write(LogLevel.Debug, i18n.GetText("azs203 azure storage file copy completed"), id, fileId);

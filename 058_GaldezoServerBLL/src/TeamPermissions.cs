@@ -22,7 +22,7 @@ namespace Galdezo.Server.BLL
             get { return Find<Zone>().Identities.Get(ID, CacheBehavior.Bypass); }
             set
             {
-                if (value.Type != IdentityType.Group && value.Type != IdentityType.Custom)
+                if (value.Type != IdentityType.Group && value.Type != IdentityType.Context)
                     throw new ArgumentException("Team permission identity must be of type group or custom.", "value");
                 data.ID = value.ID;
             }

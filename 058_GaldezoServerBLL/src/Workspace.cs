@@ -130,7 +130,7 @@ namespace Galdezo.Server.BLL
 
         protected override IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request)
         {
-            if (request.Metadata == ODataMetadataLevel.Verbose)
+            if (request.Metadata == ODataMetadataLevel.Full)
             {
                 var environment = request.Session as EnvironmentContext;
                 yield return new RestBooleanAnnotation("Resettable", Authorized(environment, Permission.Administer));

@@ -211,7 +211,7 @@ namespace Galdezo.Server.BLL
             // Stop the execution if the package is not found or not enabled and log the event as appropriate.
             if (!this.Enabled)
             {
-                context.Zone.Events.Add (Database.ServerID, context.User.ID, EventType.LaunchPackage, EventStatus.Blocked, this.ItemID, this.cachedShortcut?.Collection != null
+                context.Zone.Events.Add (Database.ServerID, context.User.ID, EventType.LaunchPackage, EventStatus.Denied, this.ItemID, this.cachedShortcut?.Collection != null
                     ? new Dictionary<string, object> { ["collection"] = this.cachedShortcut?.Collection }
                     : null);
 
@@ -238,7 +238,7 @@ namespace Galdezo.Server.BLL
             }
 
             // Log a successful event.
-            context.Zone.Events.Add (Database.ServerID, context.User.ID, EventType.LaunchPackage, EventStatus.OK, this.ItemID, this.cachedShortcut?.Collection != null
+            context.Zone.Events.Add (Database.ServerID, context.User.ID, EventType.LaunchPackage, EventStatus.Success, this.ItemID, this.cachedShortcut?.Collection != null
                 ? new Dictionary<string, object> { ["collection"] = this.cachedShortcut?.Collection }
                 : null);
 

@@ -315,7 +315,7 @@ namespace Galdezo.Server.BLL
             }
             foreach (WorkspaceItem current in List(context, CacheBehavior.Bypass, CacheAccess.Read))
             {
-                if (current.Enabled && ((type == PackageEvent.LOGON && current.AutoLaunch) || hashSet.Contains(current.PackageID)))
+                if (current.Enabled && ((type == PackageEvent.GaldezoLogon && current.AutoLaunch) || hashSet.Contains(current.PackageID)))
                 {
                     yield return current.PackageID;
                 }

@@ -66,14 +66,14 @@ internal class WorkspaceConnector : ProviderBase
                 Taskbar = entitlement.Icons.Taskbar,
                 MacDesktop = entitlement.Icons.MacDesktop
             },
-            Publish = (PackageEntitlementPublish)entitlement.Publish,
+            Publish = entitlement.Publish,
             Stage = PackageStageType.Production,
             Events = new List<EntitlementEvent>()
         };
 
         if (entitlement.Events != null)
             foreach (var evnt in entitlement.Events)
-                result.Events.Add(new EntitlementEvent() { ActionSet = (ActionSetType)evnt.ActionSet, Type = (PackageEvent)evnt.Type, Collection = evnt.Collection });
+                result.Events.Add(new EntitlementEvent() { ActionSet = evnt.ActionSet, Type = evnt.Type, Collection = evnt.Collection });
 
         return result;
     }
@@ -127,7 +127,7 @@ internal class WorkspaceConnector : ProviderBase
     {
         var result = new Filter(filter.ID.ToString(), filter.Type)
         {
-            Operator = (FilterOperator)filter.Operator,
+            Operator = filter.Operator,
             Settings = (Dictionary<string, object>)filter.Settings,
             Context = filter.Context == API.Service.V3.FilterContext.User ?
                 supportedFilterContext.Contains(filter.Type) ? FilterContext.Device : FilterContext.User
@@ -156,7 +156,7 @@ internal class WorkspaceConnector : ProviderBase
 
     private void Convert(Connector.Filters target, API.Service.V3.EntityFilter filters)
     {
-        target.Operator = (FilterSetOperator)filters.Operator;
+        target.Operator = filters.Operator;
 
         if (filters.Sets != null)
             foreach (var filterSet in filters.Sets)
@@ -167,7 +167,7 @@ internal class WorkspaceConnector : ProviderBase
     {
         var result = new Action(action.ID.ToString(), action.Name, action.Type)
         {
-            Context = (ActionContext)action.Context,
+            Context = action.Context,
             Enabled = action.Enabled,
             IgnoreError = action.IgnoreErrors,
             Settings = (Dictionary<string, object>)action.Settings
@@ -190,9 +190,9 @@ internal class WorkspaceConnector : ProviderBase
             Name = actionSet.Name,
             Collection = actionSet.Collection,
             Enabled = actionSet.Enabled,
-            Frequency = (ActionSetFrequency)actionSet.Frequency,
-            Process = (ActionSetProcess)actionSet.Process,
-            Type = (ActionSetType)actionSet.Type
+            Frequency = actionSet.Frequency,
+            Process = actionSet.Process,
+            Type = actionSet.Type
         };
 
         if (actionSet.Actions != null)
@@ -259,7 +259,7 @@ internal class WorkspaceConnector : ProviderBase
         if (package.Media != null)
             foreach (var media in package.Media)
                 if (media.Content != null)
-                    result.Media.Add(new PackageMedia(media.ID.ToString(), (PackageMediaType)media.Type)
+                    result.Media.Add(new PackageMedia(media.ID.ToString(), media.Type)
                     {
                         Name = media.Name,
                         Description = media.Description,

@@ -22,7 +22,7 @@ namespace Galdezo.Server.DAL
         private static readonly string _SqlSelect = @"SELECT * FROM [Server] WHERE [ID]=@ID;";
         private static readonly string _SqlSelectNameOnParent = @"SELECT * FROM [Server] WHERE [Parent]=@Parent AND [Name]=@Name;";
         private static readonly string _SqlSelectOnParent = @"SELECT * FROM [Server] WHERE [Parent] IN (SELECT [Value] FROM @Parent);";
-        private static readonly string _SqlSelectCache = @"SELECT CHANGE_TRACKING_CURRENT_VERSION(), CAST(CASE WHEN CHANGE_TRACKING_MIN_VALID_VERSION(OBJECT_ID(N'[Server]')) <= @Version THEN 1 ELSE 0 END AS bit);SELECT [CT].[ID],[CT].[SYS_CHANGE_OPERATION],[O].* FROM CHANGETABLE(CHANGES [Server],@Version) AS [CT] LEFT JOIN [Server] AS [O] on CT.[ID]=[O].[ID];";
+        private static readonly string _SqlSelectCache = @"SELECT CHANGE_TRACKING_CURRENT_VERSION(), CAST(CASE WHEN CHANGE_TRACKING_MIN_VALID_VERSION(OBJECT_ID(N'[Server]')) <= @Version THEN 1 ELSE 0 END AS bit);SELECT [CT].[ID],[CT].[SYS_CHANGE_OPERATION],[O].[Parent],[O].[Name],[O].[Type],[O].[FQDN],[O].[IP],[O].[Version],[O].[URL],[O].[Maintenance],[O].[Description],[O].[RPC],[O].[Secret],[O].[Timestamp] FROM CHANGETABLE(CHANGES [Server],@Version) AS [CT] LEFT JOIN [Server] AS [O] on CT.[ID]=[O].[ID];";
         private static readonly string _SqlUpdate = @"UPDATE [Server] SET {0} WHERE [ID]=@ID;";
         private static readonly string _SqlDelete = @"DELETE FROM [Server] WHERE [ID]=@ID;";
 

@@ -7,7 +7,8 @@
 // and views (see TSqlBatch) and makes the triggers of rowversion columns and change tracking
 // (see TSqlTracking). The keyword "Initial Scripts" names T-SQL script files (comma-separated,
 // relative to the program's directory) that are run in that order when the database is new
-// (no file, or a file without tables): the server's schema and first-run rows.
+// (no file, or a file without tables; its folder is made): the server's schema and first-run rows.
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -34,8 +35,9 @@ namespace System.Data.SqlClient
         /// <summary>Tables with a rowversion column or change tracking, by name (see TSqlTracking).</summary>
         internal readonly Dictionary<string, TSqlTable> Tables = new Dictionary<string, TSqlTable>(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Held while a new database gets its initial scripts.</summary>
+        /// <summary>Held while a new database gets its initial scripts; the files known to have them.</summary>
         private static readonly object Initializing = new object();
+        private static readonly ConcurrentDictionary<string, bool> Initialized = new ConcurrentDictionary<string, bool>();
 
         /// <summary>SQLite has no sign-in: the credential is not used.</summary>
         public SqlConnection(string connectionString, SqlCredential credential)
@@ -70,13 +72,17 @@ namespace System.Data.SqlClient
                 throw new InvalidOperationException("The ConnectionString property has not been initialized.");
 
             var scripts = new SqlConnectionStringBuilder(ConnectionString).InitialScripts;
-            if (scripts.Length == 0)
+            if (scripts.Length == 0 || Initialized.ContainsKey(File))
             {
                 Open(null);
                 return;
             }
             lock (Initializing)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(File));
                 Open(scripts);
+                Initialized[File] = true;
+            }
         }
 
         private void Open(string[] scripts)

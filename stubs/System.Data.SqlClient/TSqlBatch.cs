@@ -8,12 +8,15 @@
 //   0x.. -> X'..'; ISNULL -> IFNULL; SCOPE_IDENTITY()/@@IDENTITY -> last_insert_rowid();
 //   @@ROWCOUNT; DATEADD/DATEDIFF/CONVERT get their first argument as text (see TSqlFunctions);
 //   (MAX) sizes, IDENTITY(1,1), [NON]CLUSTERED, ON [PRIMARY] and DEFAULT f() in CREATE TABLE;
-//   a table-valued parameter used as a table (FROM/JOIN/IN @p) -> json_each over its rows.
+//   a table-valued parameter used as a table (FROM/JOIN/IN @p) -> json_each over its rows;
+//   @@DBTS, CHANGETABLE(CHANGES ...) and the CHANGE_TRACKING_* functions (see TSqlTracking).
 // Stored procedures and functions: CREATE [OR ALTER] PROCEDURE/FUNCTION keeps the routine's
 // parameters and body in the table [__Routines] (Name, Kind P/TF/SF, Parameters, Body) of the
 // database file; EXEC (or a batch that starts with a procedure's name) runs the body with its
 // own variables; an inline table function (RETURNS TABLE AS RETURN SELECT ...) or a scalar
-// function (RETURNS type AS BEGIN RETURN expr END) is put in place of its call. CREATE SCHEMA
+// function (RETURNS type AS BEGIN RETURN expr END) is put in place of its call, a view (kept
+// as Kind V, since a view in an attached schema file could not read the other files) in place
+// of its name after FROM/JOIN. CREATE SCHEMA
 // names go to [__Schemas], CREATE TYPE ... AS TABLE columns to [__Types]. Lines holding only GO
 // split a script into batches.
 using System.Collections.Generic;

@@ -1,9 +1,12 @@
-// Part of the SQL Server stand-in: the T-SQL functions SQLite lacks, registered on each
+// Part of the SQL Server stand-in: the T-SQL functions SQLite lacks (GETUTCDATE, NEWID, DATEADD,
+// DATEDIFF, LEN, CONVERT, GREATEST ...), registered on each
 // connection, and the formats values take in the SQLite file. Guids are stored as upper-case
 // text, date-times as "yyyy-MM-dd HH:mm:ss.fffffff" (so text order is time order), booleans
 // as 1/0; readers turn them back by the column's declared T-SQL type.
+using System.Collections.Generic;
 using System.Data.SqlTypes;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using Microsoft.Data.Sqlite;
 
@@ -25,7 +28,13 @@ namespace System.Data.SqlClient
             connection.CreateFunction("DATEDIFF", (string part, object start, object end) => DateDiff(part, start, end));
             connection.CreateFunction("LEN", (object value) => value is string s ? s.TrimEnd(' ').Length : value is byte[] b ? b.Length : value == null || value is DBNull ? null : (object)System.Convert.ToString(value, CultureInfo.InvariantCulture).Length);
             connection.CreateFunction("CONVERT", (object[] args) => args.Length < 2 ? null : Convert((string)args[0], args[1]));
+            // GREATEST skips NULLs (SQLite's max(a, b) would give NULL).
+            connection.CreateFunction("GREATEST", (object[] args) => args.Where(a => a != null && !(a is DBNull)).OrderByDescending(a => a, Comparer<object>.Create(Compare)).FirstOrDefault());
         }
+
+        private static int Compare(object a, object b) => a is string || b is string
+            ? string.CompareOrdinal(System.Convert.ToString(a, CultureInfo.InvariantCulture), System.Convert.ToString(b, CultureInfo.InvariantCulture))
+            : System.Convert.ToDouble(a, CultureInfo.InvariantCulture).CompareTo(System.Convert.ToDouble(b, CultureInfo.InvariantCulture));
 
         internal static string Format(DateTime value) => value.ToString(DateTimeFormat, CultureInfo.InvariantCulture);
 

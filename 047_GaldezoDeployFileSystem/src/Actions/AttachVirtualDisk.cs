@@ -22,7 +22,7 @@ namespace Galdezo.Deploy.FileSystem.Actions {
 			} else
 				path = null;
 
-			VirtualDisk.Load(variables.Parse(context, data.diskPath), path, data.readOnly);
+			VirtualDiskManager.Attach(variables.Parse(context, data.diskPath), path, data.readOnly);
 		}
 
 		public class Data {

@@ -31,7 +31,7 @@ namespace Galdezo.Deploy.FileSystem.Actions {
 						throw new InvalidDataException("Archive entry '" + iEntry.FullName + "' lies outside the destination folder.");
 
 					if (CopyPolicyHelper.Check(iEntry, iEntryDest, data.policy))
-						return;
+						continue;
 
 					Directory.CreateDirectory(iEntryDest.DirectoryName);
 

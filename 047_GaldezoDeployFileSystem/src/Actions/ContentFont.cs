@@ -13,16 +13,16 @@ namespace Galdezo.Deploy.FileSystem.Actions {
 				throw new SystemException("No content could be resolved.");
 
 			FileInfo iFile = new FileInfo(iPath);
-			handlerContext.path = CopyPolicyHelper.Install(iFile, data.policy, CopyPolicyFlags.NoModifiedAt, data.content);
+			handlerContext.path = FontStore.Copy(iFile, data.policy, CopyPolicyFlags.NoModifiedAt, data.content);
 		}
 		protected override void Execute(DeployContext context, Action action, Data data, ContextData handlerContext, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext) {
 			if (handlerContext.path != null)
-				FontSetup.AddFont(handlerContext.path);
+				Font.Install(handlerContext.path);
 		}
 
 		public class Data {
 			public string content;
-			public CopyPolicy policy = CopyPolicy.MissingOrNewer;
+			public CopyPolicy policy = CopyPolicy.Newer;
 		}
 
 		public class ContextData : HandlerContext {

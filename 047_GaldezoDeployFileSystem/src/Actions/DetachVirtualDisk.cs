@@ -9,7 +9,7 @@ namespace Galdezo.Deploy.FileSystem.Actions {
 		}
 
 		protected override void Execute(DeployContext context, Action action, Data data, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext) {
-			VirtualDisk.Unload(variables.Parse(context, data.diskPath), !String.IsNullOrWhiteSpace(data.path) ? variables.Parse(context, data.path) : null);
+			VirtualDiskManager.Detach(variables.Parse(context, data.diskPath), !String.IsNullOrWhiteSpace(data.path) ? variables.Parse(context, data.path) : null);
 		}
 
 		public class Data {

@@ -6,6 +6,7 @@ using Action = Galdezo.Deploy.Action;
 namespace Galdezo.Deploy.FileSystem.Actions
 {
     using Common;
+    using Progress = Galdezo.Deploy.Progress;
 
     /// <summary>
     /// Action that deletes a directory
@@ -34,7 +35,7 @@ namespace Galdezo.Deploy.FileSystem.Actions
 		protected override void Execute(DeployContext context, Action action, Data data, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext)
         {
             System.Net.NetworkCredential networkCredentials = credential != null ? credential.ToNetworkCredential() : null;
-            System.Net.NetworkCredential actionNetworkCredentials = action.context == ActionContext.system ? networkCredentials : null;
+            System.Net.NetworkCredential actionNetworkCredentials = action.context == ActionContext.Device ? networkCredentials : null;
 
             using (new Impersonator(actionNetworkCredentials))
             {

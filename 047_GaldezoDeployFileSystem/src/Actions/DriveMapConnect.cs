@@ -6,6 +6,7 @@ using Action = Galdezo.Deploy.Action;
 namespace Galdezo.Deploy.FileSystem.Actions
 {
     using Common;
+    using Progress = Galdezo.Deploy.Progress;
 
     /// <summary>
     /// Action that maps a drive-letter to a network location
@@ -49,7 +50,7 @@ namespace Galdezo.Deploy.FileSystem.Actions
         public override ActionConcurrency Concurrency(DeployContext context, Action action, out string category)
         {
             category = "drivemap";
-            return ActionConcurrency.many;
+            return ActionConcurrency.Shared;
         }
 
         /// <summary>

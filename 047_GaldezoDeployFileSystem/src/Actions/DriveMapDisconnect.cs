@@ -7,6 +7,7 @@ using Action = Galdezo.Deploy.Action;
 namespace Galdezo.Deploy.FileSystem.Actions
 {
     using Common;
+    using Progress = Galdezo.Deploy.Progress;
 
     /// <summary>
     /// Action that removes a mapped drive-letter from a network location
@@ -35,7 +36,7 @@ namespace Galdezo.Deploy.FileSystem.Actions
         public override ActionConcurrency Concurrency(DeployContext context, Action action, out string category)
         {
             category = "drivemap";
-            return ActionConcurrency.many;
+            return ActionConcurrency.Shared;
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using Action = Galdezo.Deploy.Action;
 namespace Galdezo.Deploy.FileSystem.Actions
 {
     using Common;
+    using Progress = Galdezo.Deploy.Progress;
 
     /// <summary>
     /// Action that edits a text file

@@ -8,6 +8,7 @@ using Action = Galdezo.Deploy.Action;
 namespace Galdezo.Deploy.FileSystem.Actions
 {
     using Common;
+    using Progress = Galdezo.Deploy.Progress;
 
     /// <summary>
     /// Action that copies a file or a set of files
@@ -44,7 +45,7 @@ namespace Galdezo.Deploy.FileSystem.Actions
             string destinationPath = variables.Parse(context, data.destination);
 
             System.Net.NetworkCredential networkCredentials = credential != null ? credential.ToNetworkCredential() : null;
-            System.Net.NetworkCredential actionNetworkCredentials = action.context == ActionContext.system ? networkCredentials : null;
+            System.Net.NetworkCredential actionNetworkCredentials = action.context == ActionContext.Device ? networkCredentials : null;
 
             using (new Impersonator(actionNetworkCredentials))
             {
@@ -57,7 +58,7 @@ namespace Galdezo.Deploy.FileSystem.Actions
                 else
                 {
                     VfsFile source = VfsFile.Open(sourcePath, networkCredentials);
-                    if (data.policy != CopyPolicy.EnforceSize)
+                    if (data.policy != CopyPolicy.Exists)
                     {
                         if (!destination.Exists)
                             destination.Create();

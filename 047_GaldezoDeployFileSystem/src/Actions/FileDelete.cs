@@ -7,6 +7,7 @@ using Action = Galdezo.Deploy.Action;
 namespace Galdezo.Deploy.FileSystem.Actions
 {
     using Common;
+    using Progress = Galdezo.Deploy.Progress;
 
     /// <summary>
     /// Action that deletes a file or a set of files
@@ -37,7 +38,7 @@ namespace Galdezo.Deploy.FileSystem.Actions
             string sourcePath = variables.Parse(context, data.source);
 
             System.Net.NetworkCredential networkCredentials = credential != null ? credential.ToNetworkCredential() : null;
-            System.Net.NetworkCredential actionNetworkCredentials = action.context == ActionContext.system ? networkCredentials : null;
+            System.Net.NetworkCredential actionNetworkCredentials = action.context == ActionContext.Device ? networkCredentials : null;
 
             using (new Impersonator(actionNetworkCredentials))
             {

@@ -6,6 +6,7 @@ using Action = Galdezo.Deploy.Action;
 namespace Galdezo.Deploy.FileSystem.Actions
 {
     using Common;
+    using Progress = Galdezo.Deploy.Progress;
 
     /// <summary>
     /// Action that moves a file or a set of files
@@ -44,7 +45,7 @@ namespace Galdezo.Deploy.FileSystem.Actions
                 destinationPath = destinationPath + VfsEntry.GetFileName(sourcePath);
 
             System.Net.NetworkCredential networkCredentials = credential != null ? credential.ToNetworkCredential() : null;
-            System.Net.NetworkCredential actionNetworkCredentials = action.context == ActionContext.system ? networkCredentials : null;
+            System.Net.NetworkCredential actionNetworkCredentials = action.context == ActionContext.Device ? networkCredentials : null;
 
             using (new Impersonator(actionNetworkCredentials))
             {

@@ -8,6 +8,7 @@ using Action = Galdezo.Deploy.Action;
 namespace Galdezo.Deploy.FileSystem.Actions
 {
     using Common;
+    using Progress = Galdezo.Deploy.Progress;
 
     /// <summary>
     /// Action that installs a font
@@ -25,9 +26,9 @@ namespace Galdezo.Deploy.FileSystem.Actions
             public string path;
 
             /// <summary>
-            /// The copy policy to use, default is CopyPolicy.OverwriteIfNewer
+            /// The copy policy to use, default is CopyPolicy.Newer
             /// </summary>
-            public CopyPolicy policy = CopyPolicy.OverwriteIfNewer;
+            public CopyPolicy policy = CopyPolicy.Newer;
         }
 
         /// <summary>
@@ -47,7 +48,7 @@ namespace Galdezo.Deploy.FileSystem.Actions
 		protected override void PreExecute(DeployContext context, Action action, Data data, ContextData handlerContext, Credential credential, VariableSet variables)
         {
             /* prepare temporary destination if action is executing in user context */
-            handlerContext.path = action.context == ActionContext.user ? GetTempFile() : null;
+            handlerContext.path = action.context == ActionContext.User ? GetTempFile() : null;
         }
 
         /// <summary>
@@ -56,7 +57,7 @@ namespace Galdezo.Deploy.FileSystem.Actions
 		protected override void Execute(DeployContext context, Action action, Data data, ContextData handlerContext, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext)
         {
             System.Net.NetworkCredential networkCredentials = credential != null ? credential.ToNetworkCredential() : null;
-            System.Net.NetworkCredential actionNetworkCredentials = action.context == ActionContext.system ? networkCredentials : null;
+            System.Net.NetworkCredential actionNetworkCredentials = action.context == ActionContext.Device ? networkCredentials : null;
 
             using (new Impersonator(actionNetworkCredentials))
             {
@@ -80,7 +81,7 @@ namespace Galdezo.Deploy.FileSystem.Actions
         /// </summary>
 		protected override void PostExecute(DeployContext context, Action action, Data data, ContextData handlerContext, Credential credential, VariableSet variables)
         {
-            if (action.context == ActionContext.user && handlerContext.path != null)
+            if (action.context == ActionContext.User && handlerContext.path != null)
             {
                 /* delete temporary destination */
                 try

@@ -92,7 +92,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
           Certificate csrReference = null;
 
           if (zone.Options.acme.certificate != null)
-            csrReference = Certificates.Lookup(EnvironmentContext.System, zone.Options.acme.certificate.Value, CacheBehavior.Default, CacheAccess.Default);
+            csrReference = Certificates.Singleton(EnvironmentContext.System, zone.Options.acme.certificate.Value, CacheBehavior.Default, CacheAccess.Default);
 
           if (csrReference == null)
           {

@@ -109,7 +109,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 					Settings = _input.settings,
 					Update = _input.update ? DuplicatePackageMode.Keep : DuplicatePackageMode.Ignore,
 					New = !_input.update,
-					Type = _input.type == ConnectorPackageType.Managed || (_input.type == ConnectorPackageType.Unset && _connector.PackageType == ConnectorPackageType.Managed)
+					Type = _input.type == ConnectorPackageType.Managed || (_input.type == ConnectorPackageType.Default && _connector.PackageType == ConnectorPackageType.Managed)
 						? ManagedPackageType.Managed
 						: ManagedPackageType.Unmanaged,
 					IgnoreMissingDependencies = _input.ignoreMissingDependencies ? ManagedPackageDependency.Ignore : ManagedPackageDependency.Enforce,

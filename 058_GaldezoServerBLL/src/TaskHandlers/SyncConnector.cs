@@ -164,7 +164,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             var uploads = new List<Dictionary<string, object>>(); // External resources
             var assignments = new List<Dictionary<string, object>>(); // External Assignments
             var errors = new List<Dictionary<string, object>>();
-            if (input.type == ConnectorScheduleType.scanUpdates)
+            if (input.type == ConnectorScheduleType.CheckForUpdates)
             {
                 foreach (var diff in diffs)
                 {
@@ -397,7 +397,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                         {
                             case SyncSeverity.Error: sb.AppendFormat("Caught error while syncrhonizing package {0}:\r\n", pkg.Package.Name); break;
                             case SyncSeverity.Warning: sb.AppendFormat("Caught warning while syncrhonizing package {0}:\r\n", pkg.Package.Name); break;
-                            case SyncSeverity.Information: sb.AppendFormat("Syncrhonized package {0}:\r\n", pkg.Package.Name); break;
+                            case SyncSeverity.Info: sb.AppendFormat("Syncrhonized package {0}:\r\n", pkg.Package.Name); break;
                         }
                         foreach (var row in result.Details)
                         {

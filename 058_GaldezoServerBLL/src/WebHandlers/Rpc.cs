@@ -24,13 +24,13 @@ namespace Galdezo.Server.BLL.WebHandlers
 
             if (context.Token is AccessTokenSatellite)
             {
-                JsonRpcHost.RegisterWebSocket(RpcConnectionDirection.Server, context.Server as ServerSatellite, webSocket);
+                BLL.Rpc.ServerChannel.Create(RpcConnectionDirection.Incoming, context.Server as ServerSatellite, webSocket);
                 return;
             }
 
             if (context.Token is AccessTokenServer) {
 
-                JsonRpcHost.RegisterWebSocket(RpcConnectionDirection.Server, context.Server as ServerPrimary, webSocket);
+                BLL.Rpc.ServerChannel.Create(RpcConnectionDirection.Incoming, context.Server as ServerPrimary, webSocket);
                 return;
             }
 

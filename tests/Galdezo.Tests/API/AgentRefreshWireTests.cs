@@ -11,6 +11,8 @@ using Xunit;
 
 namespace Galdezo.Tests.API
 {
+    using Agent = Galdezo.API.Server.V2.Agent;
+
     // The agent's V2 client (ServerZone over HTTP) against a server end that reads and writes
     // as the server's refresh handler does: JsonSerializer with the default contract.
     public class AgentRefreshWireTests

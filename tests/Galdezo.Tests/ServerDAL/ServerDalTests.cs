@@ -70,6 +70,27 @@ namespace Galdezo.Tests.ServerDAL
         }
 
         [Fact]
+        public void Servers_CacheSynchronizesThroughChangeTracking()
+        {
+            Assert.Equal("primary", Servers.Get(ServerDatabase.ServerId, CacheBehavior.Fresh, CacheAccess.Read).Name);
+
+            var server = new Galdezo.Server.DAL.Server { Parent = ServerDatabase.ZoneId, Name = "cached", Type = 2, FQDN = "c.local", IP = "127.0.0.3", Version = "3.9" };
+            Servers.Add(server);
+            var added = Servers.Get(server.ID, CacheBehavior.Fresh, CacheAccess.ReadWrite);
+            Assert.Equal("c.local", added.FQDN);
+
+            added.Maintenance = true;
+            Servers.Modify(added);
+            var modified = Servers.Get(server.ID, CacheBehavior.Fresh, CacheAccess.Read);
+            Assert.True(modified.Maintenance);
+            Assert.True(modified.ObjectVersion > added.ObjectVersion);
+
+            Servers.Remove(server.ID);
+            Assert.Null(Servers.Get(server.ID, CacheBehavior.Fresh, CacheAccess.Read));
+            Assert.NotNull(Servers.Get(ServerDatabase.ServerId, CacheBehavior.Fresh, CacheAccess.Read));
+        }
+
+        [Fact]
         public void Zones_AddGetListModifyAndPrimary()
         {
             var zone = new Zone { Parent = ServerDatabase.SystemId, Name = "Branch", Enabled = true, VirtualHost = "branch.local", Secret = new byte[] { 1, 2, 3 } };

@@ -6,6 +6,8 @@ namespace Galdezo.Agent.Shared
 
         public ContextState? State { get; set; }
 
+        public AgentResources Resource => AgentResources.Default;
+
         protected HandlerExecuteContext(ExecuteContext context) : base(context)
         {
         }

@@ -12,7 +12,7 @@ namespace Galdezo.Deploy.FileSystem.Filters
 			public string name;
 		}
 
-		public override object Execute(DeployContext context, Filter filter, Data data, VariableSet variables)
+		public override object Execute(DeployContext context, Filter filter, Data data, VariableSet variables, ExecuteContext executeContext)
 		{
 			var name = variables.Parse(data.name);
 
@@ -25,7 +25,7 @@ namespace Galdezo.Deploy.FileSystem.Filters
 				name = Path.GetFileName(name);
 			}
 
-			foreach (var process in Process.GetProcesses())
+			foreach (var process in System.Diagnostics.Process.GetProcesses())
 			{
 				if (context.User != null && process.SessionId != context.User.SessionID)
 				{

@@ -9,6 +9,8 @@ using System.Security.Cryptography;
 using Galdezo.Deploy;
 using Galdezo.Logger;
 using Galdezo.Vfs;
+using Galdezo.Agent.Shared.Credentials;
+using CredentialRecord = Galdezo.Agent.Shared.Credentials.Credential;
 
 namespace Galdezo.Deploy.Process.Actions
 {
@@ -91,14 +93,14 @@ namespace Galdezo.Deploy.Process.Actions
 						if (CredentialStore.TryGetWithType(pwTargetName, CredentialType.Generic, out storedCred))
 						{
 							string storedPassword = null;
-							try { storedPassword = (storedCred.SecretBlob != null) ? Decrypt(pwTargetName, storedCred.SecretBlob) : null; }
+							try { storedPassword = (storedCred.Secret != null) ? Decrypt(pwTargetName, storedCred.Secret) : null; }
 							catch { storedPassword = null; }
 								
 							if (storedPassword == null || !string.Equals(storedPassword, credential.Password))
 							{
 								LogManager.Write(LogLevel.Debug, "Updating Credential for :", file.Identity, credential.UserName);
-								storedCred.SecretBlob = Encrypt(pwTargetName, credential.Password);
-								storedCred.Persistence = CredentialPersistence.LocalMachine;
+								storedCred.Secret = Encrypt(pwTargetName, credential.Password);
+								storedCred.Persistance = CredentialPersistence.Device;
 
 								CredentialStore.Write(storedCred);
 							}
@@ -109,9 +111,9 @@ namespace Galdezo.Deploy.Process.Actions
 
 							storedCred = new CredentialRecord(pwTargetName, CredentialType.Generic)
 							{
-								Persistence = CredentialPersistence.LocalMachine,
+								Persistance = CredentialPersistence.Device,
 								UserName = credential.UserName,
-								SecretBlob = Encrypt(pwTargetName, credential.Password)
+								Secret = Encrypt(pwTargetName, credential.Password)
 							};
 
 							CredentialStore.Write(storedCred);

@@ -31,8 +31,8 @@ namespace Galdezo.Deploy.Process.Actions
 		protected override void PreExecute(DeployContext context, Action action, Data data, ContextData handlerContext, Credential credential, VariableSet variables)
 		{
 			// UAC Elevation prompt
-			if (action.context == ActionContext.Elevated)
-				handlerContext.originalPolicies = RegistryTweaks.BackupAndDisableSettings((context.User != null) ? context.User.UserID : null);
+			if (action.context == ActionContext.ElevatedUser)
+				handlerContext.originalPolicies = RegistryPolicyBackup.CaptureRegistryState((context.User != null) ? context.User.UserID : null);
 		}
 
 		protected override void Execute(DeployContext context, Action action, Data data, ContextData handlerContext, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext)
@@ -61,7 +61,7 @@ namespace Galdezo.Deploy.Process.Actions
 			// Under UAC we always want to wait
 			try
 			{
-				if(data.wait || action.context == ActionContext.Elevated)
+				if(data.wait || action.context == ActionContext.ElevatedUser)
 				{
 					// Just in case
 					try {
@@ -88,10 +88,10 @@ namespace Galdezo.Deploy.Process.Actions
 		
 		protected override void PostExecute(DeployContext context, Action action, Data data, ContextData handlerContext, Credential credential, VariableSet variables)
 		{
-			if (action.context == ActionContext.Elevated)
+			if (action.context == ActionContext.ElevatedUser)
 			{
 				if (handlerContext.originalPolicies != null)
-					RegistryTweaks.RestoreSettings(handlerContext.originalPolicies, (context.User != null) ? context.User.UserID : null);
+					RegistryPolicyBackup.RestoreRegistryState(handlerContext.originalPolicies, (context.User != null) ? context.User.UserID : null);
 			}
 		}
 	}

@@ -29,7 +29,7 @@ namespace Galdezo.Deploy.Process.Actions
                 {
                     var temp = VfsFile.Open( BaseHandler.GetTempFile() );
 
-                    path.CopyTo( temp, CopyPolicy.Transfer );
+                    path.CopyTo( temp, CopyPolicy.Always );
 
                     handlerContext.path = temp.FullName;
                     handlerContext.clean = true;
@@ -45,7 +45,7 @@ namespace Galdezo.Deploy.Process.Actions
                     {
                         var temp = VfsFile.Open( BaseHandler.GetTempFile() );
 
-                        path.CopyTo( temp, CopyPolicy.Transfer );
+                        path.CopyTo( temp, CopyPolicy.Always );
 
                         handlerContext.transform = temp.FullName;
                         handlerContext.cleant = true;
@@ -63,7 +63,7 @@ namespace Galdezo.Deploy.Process.Actions
                 {
                     var temp = VfsFile.Open( BaseHandler.GetTempFile() );
 
-                    path.CopyTo( temp, CopyPolicy.Transfer );
+                    path.CopyTo( temp, CopyPolicy.Always );
 
                     handlerContext.path = temp.FullName;
                     handlerContext.clean = true;
@@ -79,7 +79,7 @@ namespace Galdezo.Deploy.Process.Actions
                     {
                         var temp = VfsFile.Open( BaseHandler.GetTempFile() );
 
-                        path.CopyTo( temp, CopyPolicy.Transfer );
+                        path.CopyTo( temp, CopyPolicy.Always );
 
                         handlerContext.transform = temp.FullName;
                         handlerContext.cleant = true;
@@ -87,8 +87,8 @@ namespace Galdezo.Deploy.Process.Actions
                 }
             }
 
-            if ( action.context == ActionContext.Interactive )
-                handlerContext.originalPolicies = RegistryTweaks.BackupAndDisableSettings( context.User != null ? context.User.UserID : null );
+            if ( action.context == ActionContext.ElevatedUser )
+                handlerContext.originalPolicies = RegistryPolicyBackup.CaptureRegistryState( context.User != null ? context.User.UserID : null );
         }
 
         protected override void Execute( DeployContext context, Action action, Data data, ContextData handlerContext, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext )
@@ -138,9 +138,9 @@ namespace Galdezo.Deploy.Process.Actions
         {
             switch ( action.context )
             {
-                case ActionContext.Interactive:
+                case ActionContext.ElevatedUser:
                     if ( handlerContext.originalPolicies != null )
-                        RegistryTweaks.RestoreSettings( handlerContext.originalPolicies, context.User != null ? context.User.UserID : null );
+                        RegistryPolicyBackup.RestoreRegistryState( handlerContext.originalPolicies, context.User != null ? context.User.UserID : null );
 
                     break;
             }

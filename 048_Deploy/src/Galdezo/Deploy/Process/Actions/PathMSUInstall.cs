@@ -27,7 +27,7 @@ namespace Galdezo.Deploy.Process.Actions
                 {
                     var temp = VfsFile.Open( BaseHandler.GetTempFile() );
 
-                    path.CopyTo( temp, CopyPolicy.Transfer );
+                    path.CopyTo( temp, CopyPolicy.Always );
 
                     handlerContext.path = temp.FullName;
                     handlerContext.clean = true;
@@ -44,15 +44,15 @@ namespace Galdezo.Deploy.Process.Actions
                 {
                     var temp = VfsFile.Open( BaseHandler.GetTempFile() );
 
-                    path.CopyTo( temp, CopyPolicy.Transfer );
+                    path.CopyTo( temp, CopyPolicy.Always );
 
                     handlerContext.path = temp.FullName;
                     handlerContext.clean = true;
                 }
             }
 
-            if ( action.context == ActionContext.Interactive )
-                handlerContext.originalPolicies = RegistryTweaks.BackupAndDisableSettings( context.User != null ? context.User.UserID : null );
+            if ( action.context == ActionContext.ElevatedUser )
+                handlerContext.originalPolicies = RegistryPolicyBackup.CaptureRegistryState( context.User != null ? context.User.UserID : null );
         }
 
         protected override void Execute( DeployContext context, Action action, Data data, ContextData handlerContext, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext )
@@ -102,9 +102,9 @@ namespace Galdezo.Deploy.Process.Actions
         {
             switch ( action.context )
             {
-                case ActionContext.Interactive:
+                case ActionContext.ElevatedUser:
                     if ( handlerContext.originalPolicies != null )
-                        RegistryTweaks.RestoreSettings( handlerContext.originalPolicies, context.User != null ? context.User.UserID : null );
+                        RegistryPolicyBackup.RestoreRegistryState( handlerContext.originalPolicies, context.User != null ? context.User.UserID : null );
 
                     break;
             }

@@ -25,7 +25,7 @@ namespace Galdezo.Deploy.Process.Actions
                     {
                         var temp = VfsFile.Open( BaseHandler.GetTempFile() );
 
-                        path.CopyTo( temp, CopyPolicy.Transfer );
+                        path.CopyTo( temp, CopyPolicy.Always );
 
                         handlerContext.path = temp.FullName;
                         handlerContext.clean = true;
@@ -41,15 +41,15 @@ namespace Galdezo.Deploy.Process.Actions
                     {
                         var temp = VfsFile.Open( BaseHandler.GetTempFile() );
 
-                        path.CopyTo( temp, CopyPolicy.Transfer );
+                        path.CopyTo( temp, CopyPolicy.Always );
 
                         handlerContext.path = temp.FullName;
                         handlerContext.clean = true;
                     }
                 }
 
-                if ( action.context == ActionContext.Interactive )
-                    handlerContext.originalPolicies = RegistryTweaks.BackupAndDisableSettings( context.User != null ? context.User.UserID : null );
+                if ( action.context == ActionContext.ElevatedUser )
+                    handlerContext.originalPolicies = RegistryPolicyBackup.CaptureRegistryState( context.User != null ? context.User.UserID : null );
             }
             catch ( UriFormatException )
             {
@@ -92,7 +92,7 @@ namespace Galdezo.Deploy.Process.Actions
                 if ( p == null )
                     return;
 
-                if ( handlerContext.clean || data.wait || action.context == ActionContext.Interactive )
+                if ( handlerContext.clean || data.wait || action.context == ActionContext.ElevatedUser )
                 {
                     try
                     {
@@ -125,9 +125,9 @@ namespace Galdezo.Deploy.Process.Actions
         {
             switch ( action.context )
             {
-                case ActionContext.Interactive:
+                case ActionContext.ElevatedUser:
                     if ( handlerContext.originalPolicies != null )
-                        RegistryTweaks.RestoreSettings( handlerContext.originalPolicies, context.User != null ? context.User.UserID : null );
+                        RegistryPolicyBackup.RestoreRegistryState( handlerContext.originalPolicies, context.User != null ? context.User.UserID : null );
 
                     break;
             }

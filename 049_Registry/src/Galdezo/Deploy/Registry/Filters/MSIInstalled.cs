@@ -10,7 +10,7 @@ public class MSIInstalled : FilterHandler<MSIInstalled.Data>
 		public string productCode;
 	}
 
-	public override FilterContext Context => FilterContext.Pc;
+	public override FilterContext Context => FilterContext.Device;
 
 	public override object Execute(DeployContext context, Filter filter, Data data, VariableSet variables, ExecuteContext executeContext)
 	{

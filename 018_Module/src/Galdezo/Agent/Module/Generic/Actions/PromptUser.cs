@@ -16,7 +16,7 @@ public sealed class PromptUser : ActionHandler<PromptUser.Data>
             if (d.Inputs != null)
                 for (int i = 0; i < d.Inputs.Length; i++) {
                     InputData? c = d.Inputs[i];
-                    if (c != null && c.Type == ControlType.TextBox)
+                    if (c != null && c.Type == ControlType.Text)
                         controls.Add(new ControlText {
                             Id = i.ToString(),
                             Title = c.Title,
@@ -51,8 +51,8 @@ public sealed class PromptUser : ActionHandler<PromptUser.Data>
             Dictionary<string, object>? inputs = null;
             DialogResult action = Shared.Agent.Context == ActionContext.User ? DialogPrompt.Show(prompt, out inputs) : DialogResult.Cancel;
             int button = action switch {
-                DialogResult.Cancel or DialogResult.Abort => 0,
-                DialogResult.OK or DialogResult.Retry => 1,
+                DialogResult.Cancel or DialogResult.No => 0,
+                DialogResult.OK or DialogResult.Yes => 1,
                 DialogResult.None => d.Buttons != PromptButtons.OK ? 1 : 0,
                 _ => -1
             };

@@ -12,7 +12,7 @@ public sealed class VarExists : FilterHandler<VarExists.Data>
 
 	public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context)
 	{
-		yield return new FilterContextHandler(ctx =>
+		yield return new FilterContextHandler(FilterContext.Device, ctx =>
 		{
 			string name = ctx.Variables.Parse(ctx, ctx.Data.Name, true);
 			return ctx.Variables.TryGetValue(name, out string _, false);

@@ -1,0 +1,11 @@
+namespace Agnosia
+{
+    /// <summary>
+    /// Decoder of the strings this part keeps hidden. No decoder is written: the hidden value is handed
+    /// on as it is.
+    /// </summary>
+    internal static class AES
+    {
+        internal static string Decrypt(string value) => value;
+    }
+}
