@@ -2,6 +2,7 @@ using System;
 using Galdezo.API.Server.V2;
 using Galdezo.Common;
 using Galdezo.Json;
+using Version = System.Version;
 
 namespace Galdezo.Deploy
 {

@@ -26,6 +26,9 @@ public sealed class ConnectPrinter: ActionHandler<ConnectPrinter.Data, ConnectPr
         public Printers.PrinterDescriptor Printer { get; set; }
     }
 
+    /// <summary>The action attribute that links the credential to connect with.</summary>
+    private const string CredentialAttributeKey = "Credential";
+
     public override ActionConcurrencyMode ConcurrencyMode => ActionConcurrencyMode.PerDevice;
     public override string ConcurrencyScope => "PrintersChange";
 

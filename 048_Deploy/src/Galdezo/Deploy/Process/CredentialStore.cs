@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 using Galdezo.Agent.Shared.Credentials;
+using CredentialRecord = Galdezo.Agent.Shared.Credentials.Credential;
 
 namespace Galdezo.Deploy.Process
 {
@@ -10,7 +11,7 @@ namespace Galdezo.Deploy.Process
     /// </summary>
     public static class CredentialStore
     {
-        public static bool TryGetWithType(string target, CredentialType type, out Credential credential)
+        public static bool TryGetWithType(string target, CredentialType type, out CredentialRecord credential)
         {
             credential = null;
             if (!CredRead(target, (uint)type, 0, out var pointer))
@@ -26,7 +27,7 @@ namespace Galdezo.Deploy.Process
                     Marshal.Copy(native.CredentialBlob, secret, 0, secret.Length);
                 }
 
-                credential = new Credential(native.TargetName, type)
+                credential = new CredentialRecord(native.TargetName, type)
                 {
                     Persistance = (CredentialPersistence)native.Persist,
                     TargetAlias = native.TargetAlias,
@@ -43,7 +44,7 @@ namespace Galdezo.Deploy.Process
             }
         }
 
-        public static void Write(Credential credential)
+        public static void Write(CredentialRecord credential)
         {
             var secret = credential.Secret ?? new byte[0];
             var blob = Marshal.AllocHGlobal(Math.Max(secret.Length, 1));

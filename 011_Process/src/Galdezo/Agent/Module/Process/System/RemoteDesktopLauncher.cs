@@ -14,7 +14,7 @@ using Galdezo.Vfs;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 
-namespace Galdezo.Agent.Module.Process.System;
+namespace Galdezo.Agent.Module.Process;
 
 [UnconditionalSuppressMessage("AssemblyLoadTrimming", "IL2026:RequiresUnreferencedCode", Justification = "RDP classes fall outside of the dotnet framework and will not be stripped")]
 [UnconditionalSuppressMessage("AssemblyLoadTrimming", "IL2072:DynamicallyAccessedMemberTypes.PublicConstructors", Justification = "RDP classes fall outside of the dotnet framework and will not be stripped")]
