@@ -32,6 +32,7 @@ internal class RegFileParser
 
 	private void Parse(string text)
 	{
+		text = text.Replace("\r\n", "\n");
 		if (Regex.IsMatch(text, "^Windows Registry Editor Version 5\\.00.*$", RegexOptions.IgnoreCase | RegexOptions.Singleline))
 		{
 			m_FileType = ValueEncoding.UNICODE;
@@ -56,7 +57,7 @@ internal class RegFileParser
 				Match match3 = match2.NextMatch();
 				int num3 = match2.Index + match2.Length;
 				int num4 = (match3.Success ? match3.Index : text2.Length) - num3;
-				string value = text2.Substring(num3, num4);
+				string value = match2.Groups[2].Value;
 				string value2 = match2.Groups[1].Value;
 				if (value2.StartsWith("\"") && value2.EndsWith("\""))
 				{

@@ -120,6 +120,10 @@ internal class RegistryEntry
 				return;
 			}
 		}
+		else if (regValue == "-")
+		{
+			m_Action = EntryAction.REMOVE;
+		}
 		else if (regValue.StartsWith("-"))
 		{
 			m_Type = EntryValueType.REG_NONE;
@@ -128,10 +132,6 @@ internal class RegistryEntry
 		{
 			m_Type = EntryValueType.REG_SZ;
 			Data = regValue.Substring(1, regValue.Length - 2).Replace("\\\\", "\\").Replace("\\\"", "\"");
-		}
-		else if (regValue == "-")
-		{
-			m_Action = EntryAction.REMOVE;
 		}
 	}
 }

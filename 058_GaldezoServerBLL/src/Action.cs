@@ -5,6 +5,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Galdezo.Json;
 using Galdezo.Cache;
+using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Rest;
 using Galdezo.Server.Connector;
@@ -70,12 +71,12 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public FilterCollectionEntity Filters
         {
-            get { return FilterCollections.GetForAction(data.ID, CacheBehavior.Default, CacheAccess.Default); }
+            get { return FilterCollections.Get(data.ID, CacheBehavior.Default, CacheAccess.Default); }
             set 
             { 
-                if (!value.OwnerID.Equals(Guid.Empty))
+                if (!value.ParentID.Equals(Guid.Empty))
                     throw new ArgumentException("Action filter collections from this side are one-way only", "value");
-                value.OwnerID = ID;
+                value.ParentID = ID;
                 value.Commit();
             }
         }
@@ -107,7 +108,7 @@ namespace Galdezo.Server.BLL
                 if (!(entity is FilterCollectionEntity))
                     throw new NotImplementedException();
 
-                (entity as FilterCollectionEntity).OwnerID = data.ID;
+                (entity as FilterCollectionEntity).ParentID = data.ID;
                 return;
             }
             else
@@ -199,7 +200,7 @@ namespace Galdezo.Server.BLL
             if (!destination.Authorized(context, AccessType.Modify))
                 throw new RestAccessDeniedException();
 
-            DAL.Actions.Copy(data, position: position, destination: destination.ID, newName: newName);
+            DAL.Actions.Copy(data, position: position, parentId: destination.ID, newName: newName);
             destination.Commit();
         }
 
@@ -267,7 +268,7 @@ session.arguments={14}",
                     var packageSetActionType = String.Equals(data.Type, "packageset", StringComparison.OrdinalIgnoreCase) ? ActionSetType.Startup : String.Equals(data.Type, "rebootpackageset", StringComparison.OrdinalIgnoreCase) ? ActionSetType.Reboot : ActionSetType.ConfigurationMoment;
                     if (settings.TryGetValue("session", out var sValue) && Guid.TryParse(sValue.ToString(), out var sessionId))
                     {
-                        var snapshot = Entities.Get<Package>(sessionId, behavior, CacheAccess.Read)?.Snapshots.Select(context.Stage, behavior, CacheAccess.Read);
+                        var snapshot = Entities.Get<Package>(sessionId, behavior, CacheAccess.Read)?.Snapshots.Select(context.EntitlementStage, behavior, CacheAccess.Read);
                         if (snapshot == null)
                             return null;
 

@@ -51,7 +51,7 @@ namespace Galdezo.Server.BLL
 
         public override void Add(EnvironmentContext context, Action entity)
         {
-            var parent = entity.ParentId;
+            var parent = entity.ParentID;
 
             if (!parent.Equals(Guid.Empty))
             {
@@ -60,7 +60,7 @@ namespace Galdezo.Server.BLL
             else
             {
                 // Override the parent with the correct one.
-                entity.ParentId = parentId;
+                entity.ParentID = parentId;
             }
 
             // Add the child.
@@ -88,7 +88,7 @@ namespace Galdezo.Server.BLL
             var action = Cache.Get(Galdezo.Server.DAL.Actions.Get(id, behavior, access));
 
             // Make sure the entity was found, and make sure the entity belongs to the right parent.
-            if (action == null || !action.ParentId.Equals(parentId)) { return null; }
+            if (action == null || !action.ParentID.Equals(parentId)) { return null; }
 
             // Walk the parents and make sure the principal is authorized.
             if (!action.Authorized(context, AccessType.Read))
@@ -337,17 +337,17 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public FilterCollectionEntity Filters
         {
-            get { return FilterCollections.GetByContainer(ID, CacheBehavior.Default, CacheAccess.Default); }
+            get { return FilterCollections.Get(ID, CacheBehavior.Default, CacheAccess.Default); }
             set
             {
-                var container = value.ContainerId;
+                var container = value.ParentID;
 
                 if (!container.Equals(Guid.Empty))
                 {
                     throw new ArgumentException(Properties.Resources.ErrorCannotCreateHierarchy, Properties.Resources.TermCollection);
                 }
 
-                value.ContainerId = this.ID;
+                value.ParentID = this.ID;
                 value.Commit();
             }
         }
@@ -385,7 +385,7 @@ namespace Galdezo.Server.BLL
                 switch (entity)
                 {
                 case FilterCollectionEntity cc:
-                    cc.ContainerId = this.ID;
+                    cc.ParentID = this.ID;
                     return;
                 }
             }

@@ -21,7 +21,7 @@ namespace Galdezo.Server.BLL
         /// <summary>
         /// Workspace item object
         /// </summary>
-        protected readonly WorkspaceItem data;
+        protected readonly DAL.WorkspaceItem data;
 
         /// <summary>
         /// Rating summary
@@ -191,7 +191,7 @@ namespace Galdezo.Server.BLL
         protected override IEnumerable<IRestAnnotation> GetAnnotations(RestRequestContext request)
         {
             if (request.Metadata == ODataMetadataLevel.Full)
-                yield return new RestBooleanAnnotation(Tools.doaJ(57740), Authorized(request.Session as EnvironmentContext));
+                yield return new RestBooleanAnnotation(Tools.doaJ(57740), Authorized(request.Session as EnvironmentContext, Tools.doaJ(57740)));
 
             yield return new RestBooleanAnnotation(Tools.doaJ(13805), Authorized(request.Session as EnvironmentContext, Tools.doaJ(14032)));
 
@@ -203,7 +203,7 @@ namespace Galdezo.Server.BLL
         /// Creates a new catalog item
         /// </summary>
         /// <param name="c"></param>
-        internal CatalogItem(WorkspaceItem c)
+        internal CatalogItem(DAL.WorkspaceItem c)
         {
             data = c;
             rating = new PackageRatingSummary(c.Rating, c.PersonalRating);

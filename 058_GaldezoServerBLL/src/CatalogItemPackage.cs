@@ -83,13 +83,13 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public override float PopularScore
         {
-            get { return cachedEntity.Metrics.Stats.PopularScore; }
+            get { return cachedEntity.Metadata.Stats.PopularScore; }
         }
 
         [RestProperty]
         public override float TrendingScore
         {
-            get { return cachedEntity.Metrics.Stats.TrendingScore; }
+            get { return cachedEntity.Metadata.Stats.TrendingScore; }
         }
 
         [RestProperty]
@@ -107,7 +107,7 @@ namespace Galdezo.Server.BLL
                 if (alliance == null)
                     return null;
 
-                var license = alliance.Licenses.Lookup(EnvironmentContext.Current, cachedEntity.ID, Galdezo.Cache.CacheBehavior.Bypass);
+                var license = alliance.Licenses.GetActualLicense(EnvironmentContext.Current, cachedEntity.ID, Galdezo.Cache.CacheBehavior.Bypass);
                 if (license == null)
                     return null;
 
@@ -115,7 +115,7 @@ namespace Galdezo.Server.BLL
             }
         }
 
-        internal CatalogItemPackage(WorkspaceItem workspaceItem, Package package)
+        internal CatalogItemPackage(DAL.WorkspaceItem workspaceItem, Package package)
             : base(workspaceItem)
         {
             id = workspaceItem.ID.ToString();
@@ -124,7 +124,7 @@ namespace Galdezo.Server.BLL
             if (cachedSnapshot != null)
                 Snapshot = new PackageSnapshotSummary(cachedSnapshot);
 
-            Source = new EntityRef(cachedEntity.Source, (EntityType)workspaceItem.Source);
+            Source = new EntityRef(cachedEntity.parent, (EntityType)workspaceItem.Source);
         }
 
         protected internal override bool IsAuthorized(EnvironmentContext environment, string action)

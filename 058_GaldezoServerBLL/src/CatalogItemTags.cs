@@ -41,7 +41,7 @@ namespace Galdezo.Server.BLL
         {
             if (this.catalogItem is CatalogItemPackage package)
             {
-                foreach (var tag in context.Zone.Tags.List(context.Elevated, Galdezo.Server.DAL.EntityTags.List(package.catalogItemPackage.ID, CacheBehavior.Valid), CacheBehavior.Valid, CacheAccess.Read))
+                foreach (var tag in context.Zone.Tags.List(context.Elevated, Galdezo.Server.DAL.EntityTags.List(package.Data.ID, CacheBehavior.Valid), CacheBehavior.Valid, CacheAccess.Read))
                 {
                     if (tag.Type != TagType.Workspace)
                     {

@@ -48,7 +48,7 @@ namespace Galdezo.Server.BLL
 
                 if (input == null) return null;
 
-                foreach (var item in WorkspaceItems.List(_tenant, context.User.ID, new[] { input }, CacheBehavior.Default, access))
+                foreach (var item in DAL.WorkspaceItems.List(_tenant, context.User.ID, new[] { input }, CacheBehavior.Default, access))
                 {
                     var entitlement = input;
 
@@ -90,7 +90,7 @@ namespace Galdezo.Server.BLL
                 entitlements.Add(ent.ID, ent);
             }
 
-            foreach (var item in WorkspaceItems.List(_tenant, context.User.ID, entitlements.Values.ToArray(), CacheBehavior.Default, access))
+            foreach (var item in DAL.WorkspaceItems.List(_tenant, context.User.ID, entitlements.Values.ToArray(), CacheBehavior.Default, access))
             {
                 var entitlement = entitlements[item.ID];
 

@@ -106,7 +106,7 @@ namespace Galdezo.Server.BLL
                 {
                     parent = value;
 
-                    media.PackageId = id;
+                    media.parentId = id;
                 }
             }
         }
@@ -125,7 +125,7 @@ namespace Galdezo.Server.BLL
 
         protected override void InternalCommit(EnvironmentContext context)
         {
-            var state = media.State;
+            var state = media.objectState;
 
             if (!Authorized(context, (state == DataObjectState.New) ? "media:create" : "media:modify"))
                 throw new RestAccessDeniedException();

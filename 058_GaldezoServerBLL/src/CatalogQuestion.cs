@@ -82,7 +82,7 @@ namespace Galdezo.Server.BLL
                 {
                     parent = value;
 
-                    message.DefinitionId = id;
+                    message.ParentId = id;
                 }
             }
         }

@@ -1,4 +1,5 @@
 using Galdezo.Cache;
+using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Rest;
 using System;
@@ -41,7 +42,7 @@ namespace Galdezo.Server.BLL
 
         protected internal override bool IsAuthorized(EnvironmentContext environment, string action)
         {
-            if (action.Equals(Action.Create) && !(mItem is CatalogItemPackage))
+            if (action.Equals(AccessType.Create) && !(mItem is CatalogItemPackage))
                 return false;
             return base.IsAuthorized(environment, action);
         }
@@ -60,7 +61,7 @@ namespace Galdezo.Server.BLL
                     throw new ArgumentException("Question may not have a parent", nameof(entity));
 
                 // Set parent
-                entity.Parent = mItem;
+                entity.Definition = mItem;
 
                 // Save
                 entity.Commit(context);
@@ -80,7 +81,7 @@ namespace Galdezo.Server.BLL
             if (mItem is CatalogItemPackage item)
             {
                 // Get the questions
-                var question = item.Package.Questions.Get(context.Elevated, id, behavior, access);
+                var question = item.Data.Questions.Get(context.Elevated, id, behavior, access);
                 if (question == null)
                     return null;
 
@@ -90,7 +91,7 @@ namespace Galdezo.Server.BLL
                     return null;
                     
                 // Check authorization
-                if (!catalogQuestion.Authorized(context, Action.Read))
+                if (!catalogQuestion.Authorized(context, AccessType.Read))
                     throw new RestAccessDeniedException();
 
                 // Return
@@ -114,7 +115,7 @@ namespace Galdezo.Server.BLL
             // Check parent
             if (mItem is CatalogItemPackage item)
             {
-                foreach (var question in item.Package.Questions.List(context.Elevated, behavior == CacheBehavior.Valid ? CacheBehavior.Fresh : behavior, access))
+                foreach (var question in item.Data.Questions.List(context.Elevated, behavior == CacheBehavior.Valid ? CacheBehavior.Fresh : behavior, access))
                 {
                     // Create wrapper
                     CatalogQuestion catalogQuestion = new CatalogQuestion(mItem, question);
@@ -122,7 +123,7 @@ namespace Galdezo.Server.BLL
                         continue;
                     
                     // Check authorization
-                    if (!catalogQuestion.Authorized(context, Action.Read))
+                    if (!catalogQuestion.Authorized(context, AccessType.Read))
                         continue;
 
                     // Return

@@ -115,7 +115,7 @@ namespace Galdezo.Server.BLL
 				if (Guid.TryParse(value.ID, out id))
 				{
 					parent = value;
-					message.itemReference = id;
+					message.ParentId = id;
 				}
 			}
 

@@ -88,7 +88,7 @@ namespace Galdezo.Server.BLL
 		{
 			if (parent is CatalogItemPackage p)
 			{
-				var message = p.message.Reviews.Get(context.Elevated, id, behavior, access);
+				var message = p.Data.Reviews.Get(context.Elevated, id, behavior, access);
 
 				if (message == null) return null;
 
@@ -113,7 +113,7 @@ namespace Galdezo.Server.BLL
 			Galdezo.DAL.CacheScope.Process(ref behavior);
 
 			if (parent is CatalogItemPackage p)
-				foreach (var message in p.message.Reviews.List(context.Elevated, behavior == CacheBehavior.Fresh ? CacheBehavior.Fresh : behavior, access))
+				foreach (var message in p.Data.Reviews.List(context.Elevated, behavior == CacheBehavior.Fresh ? CacheBehavior.Fresh : behavior, access))
 				{
 					var review = new CatalogReview(parent, message);
 

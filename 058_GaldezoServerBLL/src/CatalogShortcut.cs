@@ -1,3 +1,4 @@
+using Galdezo.Common;
 using Galdezo.Rest;
 
 namespace Galdezo.Server.BLL
@@ -36,7 +37,7 @@ namespace Galdezo.Server.BLL
         public Content Icon { get { return shortcut.Icon ?? mItem.Icon; } }
 
         public override IEntity Parent { get { return mItem; } }
-        internal CatalogItem Item { get { return mItem; } set { if(global::System.Guid.TryParse(value.ID, out global::System.Guid id)) { mItem = value; shortcut.Item = id; } } }
+        internal CatalogItem Item { get { return mItem; } set { if(global::System.Guid.TryParse(value.ID, out global::System.Guid id)) { mItem = value; shortcut.ParentID = id; } } }
 
         #endregion
 
@@ -52,7 +53,7 @@ namespace Galdezo.Server.BLL
         {
             this.mItem = item;
             this.shortcut = shortcut;
-            this.mId = WorkspaceItems.EncodeID(item.Package.ID, shortcut.ID);
+            this.mId = WorkspaceItems.GetItemId(item.Data.ID, shortcut.ID);
         }
 
         #endregion
@@ -61,9 +62,9 @@ namespace Galdezo.Server.BLL
 
         protected internal override bool IsAuthorized(EnvironmentContext environment, string action)
         {
-            if ((string.Equals(action, Action.Create)))
+            if ((string.Equals(action, AccessType.Create)))
                 return false;
-            if (string.Equals(action, Action.Delete))
+            if (string.Equals(action, AccessType.Delete))
                 return false;
             return base.IsAuthorized(environment, action);
         }

@@ -1,4 +1,5 @@
 using Galdezo.Cache;
+using Galdezo.Common;
 using System.Collections.Generic;
 using Galdezo.Rest;
 
@@ -40,7 +41,7 @@ namespace Galdezo.Server.BLL
         protected internal override bool IsAuthorized(EnvironmentContext environment, string action) 
         {
             //  Deny adding things
-            if (string.Equals(action, Action.Create))
+            if (string.Equals(action, AccessType.Create))
                 return false;
             return base.IsAuthorized(environment, action);
         }
@@ -56,7 +57,7 @@ namespace Galdezo.Server.BLL
             if (mItem is CatalogItemPackage item)
             {
                 // Get the shortcut
-                var shortcut = item.mPackage.Shortcuts.Get(context.Elevated, id, behavior, access);
+                var shortcut = item.Data.Shortcuts.Get(context.Elevated, id, behavior, access);
                 if (shortcut == null || !shortcut.Enabled)
                     return null;
 
@@ -64,7 +65,7 @@ namespace Galdezo.Server.BLL
                 var catalogShortcut = new CatalogShortcut((mItem) as CatalogItemPackage, shortcut);
 
                 // Check authorization
-                if (!catalogShortcut.Authorized(context, Action.Read))
+                if (!catalogShortcut.Authorized(context, AccessType.Read))
                     throw new RestAccessDeniedException();
 
                 // Return
@@ -84,13 +85,13 @@ namespace Galdezo.Server.BLL
             // Check parent
             if (mItem is CatalogItemPackage item)
             {
-                foreach (var shortcut in item.mPackage.Shortcuts.List(context.Elevated, behavior, access))
+                foreach (var shortcut in item.Data.Shortcuts.List(context.Elevated, behavior, access))
                 {
                     if (!shortcut.Enabled)
                         continue;
                     var catalogShortcut = new CatalogShortcut((mItem) as CatalogItemPackage, shortcut);
                     // Check authorization
-                    if (!catalogShortcut.Authorized(context, Action.Read))
+                    if (!catalogShortcut.Authorized(context, AccessType.Read))
                         continue;
                     yield return catalogShortcut;
                 }

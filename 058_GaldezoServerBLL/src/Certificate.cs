@@ -59,7 +59,7 @@ namespace Galdezo.Server.BLL
 				throw new RestAccessDeniedException();
 			}
 
-			if (EntityAttributes.HasLinks(this))
+			if (EntityAttributes.HasLinks(this, CacheBehavior.Bypass))
 			{
 				throw new RestResourceReferencedException(SubjectName);
 			}
@@ -165,13 +165,13 @@ namespace Galdezo.Server.BLL
 					// If sensitive data within certificate was changed, servers need to be updated.
 					//
 
-					if (changes.Contains(nameof(DAL.ServerBinding.Certificate)))
+					if (changes.Contains(nameof(DAL.Certificate.RawData)))
 					{
 						foreach (var link in GetDependents())
 						{
 							if (link.Entity?.Type == EntityType.Zone)
 							{
-								Database.System.Servers.UpdateAll(EnvironmentContext.System);
+								Database.System.Servers.ApplySoftwarePackages(EnvironmentContext.System);
 								break;
 							}
 						}
@@ -203,7 +203,7 @@ namespace Galdezo.Server.BLL
 		/// <see cref="IEntityTags.Tags" />.
 		/// </summary>
 		[RestProperty]
-		public EntityTags Tags => EntityTags.Get(ID, tags);
+		public EntityTags Tags => EntityTags.Instance(ID, tags);
 
 		/// <summary>
 		/// <see cref="IEntityTags.GetAutoTags" />.
@@ -731,8 +731,8 @@ namespace Galdezo.Server.BLL
 		{
 			var zone = this.Find<Zone>();
 
-			return zone.Certificates.CreateSignedInternal(EnvironmentContext.Current, commonName, description,
-			    daysValid, keySize, this, "Components=Create/Modify");
+			return zone.Certificates.CreateSelfSigned(EnvironmentContext.Current, commonName, description,
+			    daysValid, keySize, this);
 		}
 
 		/// <summary>

@@ -273,7 +273,7 @@ namespace Galdezo.Server.BLL
 			return e?.parent.Equals(parent) == true ? e.Authorized(context, "Read") == true ? e : throw new RestAccessDeniedException() : null;
 		}
 
-		public IEnumerable<Certificate> GetByThumbprint(EnvironmentContext context, string thumbprint, CacheBehavior behavior, CacheAccess access)
+		public IEnumerable<Certificate> GetByThumbprint(EnvironmentContext context, string thumbprint, CacheBehavior behavior, CacheAccess access = CacheAccess.Read)
 		{
 			foreach (var c in DAL.Certificates.GetByThumbprint(thumbprint, behavior, access))
 			{
@@ -283,7 +283,7 @@ namespace Galdezo.Server.BLL
 			}
 		}
 
-        public IEnumerable<Certificate> GetBySubject(EnvironmentContext context, string subject, CacheBehavior behavior, CacheAccess access)
+        public IEnumerable<Certificate> GetBySubject(EnvironmentContext context, string subject, CacheBehavior behavior, CacheAccess access = CacheAccess.Read)
         {
             foreach (var c in DAL.Certificates.GetBySubject(subject, behavior, access))
             {

@@ -163,15 +163,15 @@ namespace Galdezo.Server.BLL {
 		internal Galdezo.Server.Connector.Connector GetBackend() {
 			using(new EnvironmentScope(EnvironmentContext.System)) {
 				var c = _connector;
-				if(c == null) _connector = Connectors.GetPlugin(Direction, Type);
+				if(c == null) _connector = Connectors.Connect(Direction, Type);
 
 				if(Target is ServerSatellite sat) {
 					_isInitialized = true;
 
-					if(_connector is ConnectorPull pull)
-						_connector = new ConnectorPullRemote(sat.ID, pull);
-					else if(_connector is ConnectorPush push)
-						_connector = new ConnectorPushRemote(sat.ID, push);
+					if(_connector is Galdezo.Server.Connector.ConnectorPull pull)
+						_connector = new ConnectorPullRemote(Rpc.ServerChannel.Get(sat), pull);
+					else if(_connector is Galdezo.Server.Connector.ConnectorPush push)
+						_connector = new ConnectorPushRemote(Rpc.ServerChannel.Get(sat), push);
 				} else if(!_isInitialized) {
 					_isInitialized = true;
 					_connector.Initialize(FromJSON(_connector.ConfigType, Settings, _settingsContract));
@@ -238,10 +238,10 @@ namespace Galdezo.Server.BLL {
 
 		public void SendMail(ConnectorPackageContext context, string type, string to) {
 
-			var resource = context._Resource;
+			var resource = context.Connector;
 
-			var package = context._Package;
-			var zone = context._Zone ?? Parent as Zone;
+			var package = context.Package;
+			var zone = context.Zone ?? Parent as Zone;
 
 			var template = zone.MailTemplates.Get(EnvironmentContext.System, type, "default", Galdezo.Cache.CacheBehavior.Valid);
 			if(template == null)
@@ -251,7 +251,7 @@ namespace Galdezo.Server.BLL {
 				[nameof(ConnectorPackageContext.Server)] = context.Server,
 				[nameof(ConnectorPackageContext.Entitlement)] = context.Entitlement,
 				[nameof(ConnectorPackageContext.Satellite)] = context.Satellite,
-				[nameof(ConnectorPackageContext.Resolved)] = (context.Config?.Length > 0),
+				[nameof(ConnectorPackageContext.Resolved)] = context.Resolved,
 				[nameof(Package)] = package == null ? null : new Dictionary<string, object> {
 					[nameof(package.ID)] = package.ID,
 					[nameof(package.Name)] = package.Name,
@@ -309,7 +309,7 @@ namespace Galdezo.Server.BLL {
 				throw new Galdezo.Rest.RestAccessDeniedException();
 
 			if(_connector == null)
-				_connector = Connectors.GetPlugin(Direction, Type);
+				_connector = Connectors.Connect(Direction, Type);
 
 			if(Method == ConnectorMethod.Synchronize && !_connector.Features.HasFlag(FeatureFlags.NotifySync))
 				throw new Galdezo.Rest.RestBadRequestException(Errors.RestConnectorSyncNoSupport);

@@ -84,6 +84,51 @@ namespace Galdezo.Server.BLL {
 		internal Dictionary<String, SynchronizationProfileProperty> SyncProfile { get; } = new Dictionary<String, SynchronizationProfileProperty>();
 
 		/// <summary>
+		///   Whether the media settings and the link to the connector are stored on the <see cref="Package"/>.
+		/// </summary>
+		internal StoreMediaStage StoreMediaStage { get; set; }
+
+		/// <summary>
+		///   Whether a <see cref="Package"/> of the same name is updated, and which snapshot the new one builds on.
+		/// </summary>
+		internal StorePackageStage StorePackageStage { get; set; }
+
+		/// <summary>
+		///   What happens to an action or filter whose referenced entity cannot be resolved.
+		/// </summary>
+		internal FailureBehavior FailureBehavior { get; set; }
+
+		/// <summary>
+		///   Indicates if the name of an existing <see cref="Package"/> is merged from the resource.
+		/// </summary>
+		internal bool KeepName { get; set; }
+
+		/// <summary>
+		///   Recipients of the mails about the synchronization of the <see cref="Package"/>.
+		/// </summary>
+		internal string[] Recipients { get; set; }
+
+		/// <summary>
+		///   The address of the server, as the mails name it.
+		/// </summary>
+		internal string Server => Zone?.VirtualHost;
+
+		/// <summary>
+		///   The satellite that runs the connector, if any.
+		/// </summary>
+		internal ServerSatellite Satellite => Zone?.Connectors.Get(ConnectorID)?.Target as ServerSatellite;
+
+		/// <summary>
+		///   The stage that the <see cref="Package"/> is published to.
+		/// </summary>
+		internal PackageEntitlementStage Entitlement => DestinationStage;
+
+		/// <summary>
+		///   Indicates if settings were chosen for the resource.
+		/// </summary>
+		internal bool Resolved => Settings?.Length > 0;
+
+		/// <summary>
 		///   Instantiates an instance of <see cref="ConnectorPackageContext"/> from an existing instance of <see cref="ConnectorContext"/>.
 		/// </summary>
 		/// <param name="context">Context to create new instance from.</param>
@@ -143,5 +188,41 @@ namespace Galdezo.Server.BLL {
 			foreach(var setting in settings)
 				SyncProfile[setting.ID] = new SynchronizationProfileProperty(setting);
 		}
+	}
+}
+
+namespace Galdezo.Server.BLL {
+	/// <summary>
+	///   Whether a synchronization stores the media settings and the connector link of a package.
+	/// </summary>
+	internal enum StoreMediaStage {
+		/// <summary>The settings and the link are stored.</summary>
+		Synchronize,
+		/// <summary>The settings stored on the package are used once, then dropped.</summary>
+		Restore,
+		/// <summary>Nothing is stored: the package is not managed by the connector.</summary>
+		Clear
+	}
+
+	/// <summary>
+	///   How a synchronization stores a package.
+	/// </summary>
+	internal enum StorePackageStage {
+		/// <summary>A new package is created; one of the same name is an error.</summary>
+		Create,
+		/// <summary>A package of the same name is updated; the new snapshot builds on the development one.</summary>
+		Update,
+		/// <summary>Only the package is updated; no snapshot is created.</summary>
+		Clean
+	}
+
+	/// <summary>
+	///   What happens to an action or filter whose referenced entity cannot be resolved.
+	/// </summary>
+	internal enum FailureBehavior {
+		/// <summary>The synchronization fails.</summary>
+		Abort,
+		/// <summary>An action or filter that refers to a missing package is left out; other references fail.</summary>
+		Remove
 	}
 }

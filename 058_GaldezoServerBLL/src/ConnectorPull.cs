@@ -45,7 +45,7 @@ namespace Galdezo.Server.BLL
 
 			internal Entity<Guid> Entity => _entity;
 
-			internal ResolvedEntity(EntityType type, Entity<Guid> entity) : base(type)
+			internal ResolvedEntity(Galdezo.Server.Connector.EntityType type, Entity<Guid> entity) : base(type)
 			{
 				_entity = entity;
 			}
@@ -110,7 +110,7 @@ namespace Galdezo.Server.BLL
 		/// </summary>
 		/// <value>The packages.</value>
 		[RestProperty]
-		public ConnectorPullPackages Packages => ConnectorPullPackages.GetClusterServicePackages(data.ID);
+		public ConnectorPullPackages Packages => ConnectorPullPackages.Instance(data.ID);
 
 		/// <summary>
 		/// Resources cannot be set by the client until we figure out what and how to handle that correctly. Know the user can see the resources through this accessor.
@@ -143,7 +143,7 @@ namespace Galdezo.Server.BLL
 		/// <param name="row">The row from the database.</param>
 		internal ConnectorPull(DAL.Connector row) : base(row)
 		{
-			if (row.Direction != DAL.ConnectorDirection.Pull)
+			if ((ConnectorDirection)row.Direction != ConnectorDirection.Pull)
                 throw new InvalidOperationException("");
         }
 
@@ -190,7 +190,7 @@ namespace Galdezo.Server.BLL
 		/// Gets the connector instance.
 		/// </summary>
 		/// <returns>The connector instance.</returns>
-		protected Galdezo.Server.Connector.ConnectorPull GetProvider() => GetProviderInternal() as Galdezo.Server.Connector.ConnectorPull;
+		protected Galdezo.Server.Connector.ConnectorPull GetProvider() => GetBackend() as Galdezo.Server.Connector.ConnectorPull;
 
 		/// <summary>
 		/// Gets the options.
@@ -328,9 +328,9 @@ namespace Galdezo.Server.BLL
 
 			if (package != null)
             {
-				if (context.Media == null || context.StoreMediaStage == StoreMediaStage.Restore)
+				if (context.Settings == null || context.StoreMediaStage == StoreMediaStage.Restore)
                 {
-					var settings = new List<Setting>();
+					var settings = new List<Galdezo.Server.Connector.Setting>();
 					var attribute = package.Attributes.Get(AttributeCategory.PackageAttributes, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 
 					if (attribute != null && attribute.Settings != null)
@@ -341,7 +341,7 @@ namespace Galdezo.Server.BLL
 							{
 								foreach (Dictionary<string, object> setting in values)
 								{
-									settings.Add(new Setting
+									settings.Add(new Galdezo.Server.Connector.Setting
 									{
 										ID = setting[@"id"].ToString(),
 										Checked = setting[@"checked"].ToString().Equals(@"True", StringComparison.OrdinalIgnoreCase),
@@ -354,45 +354,45 @@ namespace Galdezo.Server.BLL
 						context.StoreMediaStage = StoreMediaStage.Synchronize;
 					}
 
-					if (context.Media == null) context.Media = settings.ToArray();
+					if (context.Settings == null) context.Settings = settings.ToArray();
 					if (context.StoreMediaStage == StoreMediaStage.Restore) context.StoreMediaStage = StoreMediaStage.Clear;
 				}
             }
 
-			var profile = GetProvider()?.Create(context, context.Resource.ID, context.Media);
+			var profile = GetProvider()?.Create(context, context.Connector.ID, context.Settings);
 
 			if (profile == null) throw new InvalidDataException();
 
-			context.ResultResource.Total = CalculateSize(profile);
+			context.Progress.Total = CalculateSize(profile);
 
             // Upsert the package based on if it exists yet.
             bool created = false;
             var name = !string.IsNullOrWhiteSpace(packageName) ? packageName : profile.Name;
 			var displayName = GetPackageDisplayName(profile, name);
-			name = ConvertPackageName(name);
+			name = GetResourceUniqueName(name);
 
 			if (package != null)
 			{
-				if (context.KeepName) package.Name = context.Merge(@"package.name", package.Name, name);
-				if (context.GetMergeBehavior(@"package.icon") == MergeBehavior.Synchronize) package.Icon = StoreIcon(context, profile.Icon);
-				package.DisplayName = context.Merge(@"package.displayName", package.DisplayName, displayName);
-				package.Type = context.Merge(@"package.type", package.Type, profile.Type);
-				package.Excerpt = context.Merge(@"package.excerpt", package.Excerpt, profile.Excerpt);
-				package.Description = context.Merge(@"package.description", package.Description, profile.Description);
-				package.Notes = context.Merge(@"package.notes", package.Notes, profile.Notes);
-				package.Website = context.Merge(@"package.website", package.Website, profile.Website);
-				package.Enabled = context.Merge(@"package.enabled", package.Enabled, profile.Enabled);
-				package.Offline = context.Merge(@"package.offline", package.Offline, profile.Offline);
-				package.Web = context.Merge(@"package.web", package.Web, profile.Web);
-				package.Priority = context.Merge(@"package.priority", package.Priority, profile.Priority);
-				package.AutoLaunchable = context.Merge(@"package.autoLaunchable", package.AutoLaunchable, profile.AutoLaunchable);
-				package.Featured = context.Merge(@"package.featured", package.Featured, profile.Featured);
+				if (context.KeepName) package.Name = context.Value(@"package.name", package.Name, name);
+				if (context.Property(@"package.icon") == ConnectorSyncProfilePropertyType.Source) package.Icon = StoreIcon(context, profile.Icon);
+				package.DisplayName = context.Value(@"package.displayName", package.DisplayName, displayName);
+				package.Type = context.Value(@"package.type", package.Type, profile.Type);
+				package.Excerpt = context.Value(@"package.excerpt", package.Excerpt, profile.Excerpt);
+				package.Description = context.Value(@"package.description", package.Description, profile.Description);
+				package.Notes = context.Value(@"package.notes", package.Notes, profile.Notes);
+				package.Website = context.Value(@"package.website", package.Website, profile.Website);
+				package.Enabled = context.Value(@"package.enabled", package.Enabled, profile.Enabled);
+				package.Offline = context.Value(@"package.offline", package.Offline, profile.Offline);
+				package.Web = context.Value(@"package.web", package.Web, profile.Web);
+				package.Priority = context.Value(@"package.priority", package.Priority, profile.Priority);
+				package.AutoLaunchable = context.Value(@"package.autoLaunchable", package.AutoLaunchable, profile.AutoLaunchable);
+				package.Featured = context.Value(@"package.featured", package.Featured, profile.Featured);
 				package.Commit();
 			}
 			else
 			{
-               	if (context.Media == null)
-					context.Media = new Setting[0];
+               	if (context.Settings == null)
+					context.Settings = new Galdezo.Server.Connector.Setting[0];
 
 				// If we haven't created an icon for the package yet, let's do that.
 				var icon = StoreIcon(context, profile.Icon);
@@ -403,7 +403,7 @@ namespace Galdezo.Server.BLL
 					{
 						Icon = icon,
 						Name = name,
-						Type = profile.Type ?? Connector.PackageType,
+						Type = profile.Type ?? context.Connector.Type,
 						DisplayName = displayName,
                         Excerpt = profile.Excerpt,
                         Description = profile.Description,
@@ -417,7 +417,7 @@ namespace Galdezo.Server.BLL
 						Featured = profile.Featured,
 					};
 
-					context.ResultThrow.Packages.Add(package);
+					context.Zone.Packages.Add(package);
 					context.Package = package;
 					created = true;
 				}
@@ -425,20 +425,20 @@ namespace Galdezo.Server.BLL
                 {
 					if (context.StorePackageStage != StorePackageStage.Create)
 					{
-						package = context.ResultThrow.Packages.Query(name, Cache.CacheBehavior.Default, Cache.CacheAccess.ReadWrite);
+						package = context.Zone.Packages.Get(name, Cache.CacheBehavior.Default, Cache.CacheAccess.ReadWrite);
 						
-						package.Name = context.Merge(@"package.name", package.Name, name);
-						if (context.GetMergeBehavior(@"package.icon") == MergeBehavior.Synchronize) package.Icon = icon;
-						package.DisplayName = context.Merge(@"package.displayName", package.DisplayName, displayName);
-						package.Type = context.Merge(@"package.type", package.Type, profile.Type);
-						package.Description = context.Merge(@"package.description", package.Description, profile.Description);
-						package.Excerpt = context.Merge(@"package.excerpt", package.Excerpt, profile.Excerpt);
-						package.Enabled = context.Merge(@"package.enabled", package.Enabled, profile.Enabled);
-						package.Offline = context.Merge(@"package.offline", package.Offline, profile.Offline);
-						package.Web = context.Merge(@"package.web", package.Web, profile.Web);
-						package.Priority = context.Merge(@"package.priority", package.Priority, profile.Priority);
-						package.AutoLaunchable = context.Merge(@"package.autoLaunchable", package.AutoLaunchable, profile.AutoLaunchable);
-						package.Featured = context.Merge(@"package.featured", package.Featured, profile.Featured);
+						package.Name = context.Value(@"package.name", package.Name, name);
+						if (context.Property(@"package.icon") == ConnectorSyncProfilePropertyType.Source) package.Icon = icon;
+						package.DisplayName = context.Value(@"package.displayName", package.DisplayName, displayName);
+						package.Type = context.Value(@"package.type", package.Type, profile.Type);
+						package.Description = context.Value(@"package.description", package.Description, profile.Description);
+						package.Excerpt = context.Value(@"package.excerpt", package.Excerpt, profile.Excerpt);
+						package.Enabled = context.Value(@"package.enabled", package.Enabled, profile.Enabled);
+						package.Offline = context.Value(@"package.offline", package.Offline, profile.Offline);
+						package.Web = context.Value(@"package.web", package.Web, profile.Web);
+						package.Priority = context.Value(@"package.priority", package.Priority, profile.Priority);
+						package.AutoLaunchable = context.Value(@"package.autoLaunchable", package.AutoLaunchable, profile.AutoLaunchable);
+						package.Featured = context.Value(@"package.featured", package.Featured, profile.Featured);
 						package.Commit();
 
 						context.Package = package;
@@ -450,7 +450,7 @@ namespace Galdezo.Server.BLL
                 }
             }
 
-			context.ResultResource.Increase(SIZEMULTIPLIER);
+			context.Progress.Increase(SIZEMULTIPLIER);
 
 			try
 			{
@@ -458,7 +458,7 @@ namespace Galdezo.Server.BLL
                 {
 					var settings = new List<Dictionary<string, object>>();
 
-					foreach (var setting in context.Media)
+					foreach (var setting in context.Settings)
 					{
 						settings.Add(
 							new Dictionary<string, object>
@@ -486,7 +486,7 @@ namespace Galdezo.Server.BLL
 						false);
                 }
 
-                if (profile.Media != null && context.GetMergeBehavior(@"package.media") == MergeBehavior.Synchronize)
+                if (profile.Media != null && context.Property(@"package.media") == ConnectorSyncProfilePropertyType.Source)
                     StoreMedia(context, profile.Media, package.Media);
 
 				// After the package icon and media is synchronized we want to create the package version.
@@ -518,9 +518,9 @@ namespace Galdezo.Server.BLL
 				throw;
 			}
 			
-			if (context.Errors != null && context.Errors.Length > 0)
+			if (context.Recipients != null && context.Recipients.Length > 0)
 			{
-				SendMail(context, $@"The {Type.ToLower()} synchronization process encountered problems.", string.Join("\r\n", context.Errors));
+				SendMail(context, $@"The {Type.ToLower()} synchronization process encountered problems.", string.Join("\r\n", context.Recipients));
             }
 
 			return package;
@@ -535,7 +535,7 @@ namespace Galdezo.Server.BLL
 				return null;
 
 			using (var m = new MemoryStream(input))
-				return m != null ? context.ResultThrow.Contents.Add(m, @"icon.png", 128, 128, null) : null;
+				return m != null ? context.Zone.Contents.Add(m, @"icon.png", 128, 128, null) : null;
 		}
 
 		/// <summary>
@@ -552,11 +552,11 @@ namespace Galdezo.Server.BLL
 			if (!string.IsNullOrEmpty(content.Hash) && content.Size != -1)
 			{
 				// Perform a check to see if we have matching content.
-				var result = context.ResultThrow.Contents.GetContent(ConvertBytes.ToByteArray(content.Hash), content.Size);
+				var result = context.Zone.Contents.GetContent(ConvertBytes.ToByteArray(content.Hash), content.Size);
 
 				if (result != null)
 				{
-					context.ResultResource.Increase(content.Size);
+					context.Progress.Increase(content.Size);
 					return result;
 				}
 			}
@@ -565,7 +565,7 @@ namespace Galdezo.Server.BLL
 
 			if (GetProvider() is ConnectorPullRemote remote)
 			{
-				stream = remote.GetContent(context, content);
+				stream = remote.OpenContent(context, content);
 			}
 			else
 			{
@@ -578,19 +578,19 @@ namespace Galdezo.Server.BLL
 
 				void handler(object s, MonitorStream.ProgressEventArgs e)
 				{
-					context.ResultResource.Increase(e.BytesProcessed - range);
+					context.Progress.Increase(e.BytesProcessed - range);
 					range = e.BytesProcessed;
 				}
 
 				stream = new MonitorStream(stream);
 				(stream as MonitorStream).ReadProgressChanged += handler;
-                var result = context.ResultThrow.Contents.Add(stream, content.Filename, null);
-				if (range != content.Size) context.ResultResource.Increase(content.Size - range);
+                var result = context.Zone.Contents.Add(stream, content.Filename, null);
+				if (range != content.Size) context.Progress.Increase(content.Size - range);
 				return result;
 			}
 
-			var contents = context.ResultThrow.Contents.Add(stream, content.Filename, null);
-			context.ResultResource.Increase(SIZEMULTIPLIER);
+			var contents = context.Zone.Contents.Add(stream, content.Filename, null);
+			context.Progress.Increase(SIZEMULTIPLIER);
 
 			return contents;
 		}
@@ -638,7 +638,7 @@ namespace Galdezo.Server.BLL
 			foreach (var i in attributes)
 			{
 				target.Set(i.Name, (i.Entity as ResolvedEntity)?.Entity, i.Settings, false);
-				context.ResultResource.Increase(SIZEMULTIPLIER);
+				context.Progress.Increase(SIZEMULTIPLIER);
 			}
 		}
 
@@ -704,7 +704,7 @@ namespace Galdezo.Server.BLL
 					}
 
 					if (dirty) j.Commit();
-					context.ResultResource.Increase(SIZEMULTIPLIER);
+					context.Progress.Increase(SIZEMULTIPLIER);
 
 					previous.Remove(i.ID);
 				}
@@ -722,7 +722,7 @@ namespace Galdezo.Server.BLL
 					};
 
 					target.Add(j);
-					context.ResultResource.Increase(SIZEMULTIPLIER);
+					context.Progress.Increase(SIZEMULTIPLIER);
 				}
 			}
 
@@ -747,13 +747,13 @@ namespace Galdezo.Server.BLL
 				};
 
 				target.Sets.Add(l);
-				context.ResultResource.Increase(SIZEMULTIPLIER);
+				context.Progress.Increase(SIZEMULTIPLIER);
 
 				foreach (var j in i.Filters)
 				{
 					var f = new Filter
 					{
-						Operator = j.Operator,
+						Operator = (FilterOperator)j.Operator,
 						Settings = j.Settings,
 						Value = j.Value,
 						Type = j.Type
@@ -776,7 +776,7 @@ namespace Galdezo.Server.BLL
 
 							foreach (var k in j.Attributes)
 							{
-								if (k.Entity?.Type == EntityType.Package)
+								if (k.Entity?.Type == Galdezo.Server.Connector.EntityType.Package)
 									found = true;
 							}
 
@@ -791,7 +791,7 @@ namespace Galdezo.Server.BLL
                     {
                         foreach (var k in attributes)
                         {
-                            if (!(k.Entity is ResolvedEntity resolved) || resolved.Type != EntityType.Context)
+                            if (!(k.Entity is ResolvedEntity resolved) || resolved.Type != Galdezo.Server.Connector.EntityType.Context)
                                 continue;
 
                             f.Value = resolved.Entity.ID.ToString();
@@ -800,7 +800,7 @@ namespace Galdezo.Server.BLL
                     }
 
 					l.Filters.Add(f);
-					context.ResultResource.Increase(SIZEMULTIPLIER);
+					context.Progress.Increase(SIZEMULTIPLIER);
 
 					SetPackageAttributes(context, attributes, f.Attributes);
 				}
@@ -846,7 +846,7 @@ namespace Galdezo.Server.BLL
 
 						foreach (var j in i.Attributes)
 						{
-							if (j.Entity?.Type == EntityType.Package)
+							if (j.Entity?.Type == Galdezo.Server.Connector.EntityType.Package)
 								found = true;
 						}
 
@@ -867,14 +867,14 @@ namespace Galdezo.Server.BLL
 					{
 						var l = j.Entity as ResolvedEntity;
 
-						if (l == null || l.Type != EntityType.Package) continue;
+						if (l == null || l.Type != Galdezo.Server.Connector.EntityType.Package) continue;
 						h.Settings["id"] = l.Entity.ID;
 						break;
 					}
 				}
 
 				target.Actions.Add(h);
-				context.ResultResource.Increase(SIZEMULTIPLIER);
+				context.Progress.Increase(SIZEMULTIPLIER);
 
 				SetPackageAttributes(context, attributes, h.Attributes);
 
@@ -980,15 +980,15 @@ namespace Galdezo.Server.BLL
 					var a = new ActionSet
 					{
 						Enabled = action.Enabled,
-						Frequency = action.Frequency,
-						Process = action.Process,
+						Frequency = (ActionSetFrequency)action.Frequency,
+						Process = (ActionSetProcess)action.Process,
 						Name = name,
 						Collection = action.Collection,
-						Type = action.Type,
+						Type = (ActionSetType)action.Type,
 					};
 
 					target.Add(a);
-					context.ResultResource.Increase(SIZEMULTIPLIER);
+					context.Progress.Increase(SIZEMULTIPLIER);
 
 					a.Attributes.Set(AttributeCategory.ConnectorDescriptor, 
 						this, 
@@ -1037,7 +1037,7 @@ namespace Galdezo.Server.BLL
 			foreach (var i in variables)
 			{
 				target.Set(i.Key, i.Value, false);
-				context.ResultResource.Increase(SIZEMULTIPLIER);
+				context.Progress.Increase(SIZEMULTIPLIER);
 			}
 		}
 
@@ -1053,8 +1053,8 @@ namespace Galdezo.Server.BLL
 
 			foreach (var i in target.List())
 			{
-				if (i.ExternalID == null) continue;
-				previous.Add(i.ExternalID, i);
+				if (i.managedId == null) continue;
+				previous.Add(i.managedId, i);
 			}
 
 			foreach (var i in media)
@@ -1071,18 +1071,18 @@ namespace Galdezo.Server.BLL
 
 					if (!string.Equals(j.Name, i.Name) ||
 						!string.Equals(j.Description, i.Description) ||
-						j.Type != i.Type)
+						j.Type != (PackageMediaType)i.Type)
 					{
 						j.Name = i.Name;
 						j.Description = i.Description;
-						j.ExternalID = i.ID;
-						j.Type = i.Type;
+						j.managedId = i.ID;
+						j.Type = (PackageMediaType)i.Type;
 						j.Url = i.Url;
 						dirty = true;
 					}
 
 					if (dirty) j.Commit();
-					context.ResultResource.Increase(SIZEMULTIPLIER);
+					context.Progress.Increase(SIZEMULTIPLIER);
 
 					previous.Remove(i.ID);
 				}
@@ -1093,13 +1093,13 @@ namespace Galdezo.Server.BLL
 						Content = StoreContent(context, i.Content),
 						Name = i.Name,
 						Description = i.Description,
-						ExternalID = i.ID,
-						Type = i.Type,
+						managedId = i.ID,
+						Type = (PackageMediaType)i.Type,
 						Url = i.Url,
 					};
 
 					target.Add(j);
-					context.ResultResource.Increase(SIZEMULTIPLIER);
+					context.Progress.Increase(SIZEMULTIPLIER);
 				}
 			}
 
@@ -1203,12 +1203,12 @@ namespace Galdezo.Server.BLL
 
 			SetPackageVersion(context, version, created, snapshot);
 
-			if (context.EntitlementStage != PackageEntitlementStage.Development)
+			if (context.DestinationStage != PackageEntitlementStage.Development)
 			{
-				created.Publish(context.EntitlementStage, name, version.Description);
+				created.Publish(context.DestinationStage, name, version.Description);
 			}
 
-			context.ResultResource.Increase(SIZEMULTIPLIER);
+			context.Progress.Increase(SIZEMULTIPLIER);
 
 			return created;
 		}
@@ -1229,9 +1229,9 @@ namespace Galdezo.Server.BLL
 		{
 			var result = new PackageEntitlement(override_ ?? input.Identity.ID)
 			{
-				Stage = Connector.MapEntitlementStage(input.Stage),
+				Stage = GetEntitlementStage(input.Stage),
 				Approver = input.Approver,
-				Publish = input.Publish,
+				Publish = (PackageEntitlementPublish)input.Publish,
 			};
 
 			result.Icons.Desktop = input.Icons.Desktop;
@@ -1244,9 +1244,9 @@ namespace Galdezo.Server.BLL
             {
 				events.Add(new PackageEntitlementEvent
                 {
-					ActionSet = i.ActionSet,
+					ActionSet = (ActionSetType)i.ActionSet,
 					Collection = i.Collection,
-					Type = i.Type
+					Type = (PackageEvent)i.Type
                 });
             }
 
@@ -1260,8 +1260,8 @@ namespace Galdezo.Server.BLL
 			var match = Regex.Match(input.Identity.ID, transform.Regex);
 			var set = new VariableSet();
 
-			set.Set(@"context", context.Resource.Name);
-			set.Set(@"resource", context.Resource.Name);
+			set.Set(@"context", context.Connector.Name);
+			set.Set(@"resource", context.Connector.Name);
 
 			for (var j = 0; j < match.Groups.Count; j++)
 			{
@@ -1312,13 +1312,13 @@ namespace Galdezo.Server.BLL
 					switch (j.Identity.Type)
 					{
 						// Group entitlement.
-						case IdentityType.Group:
-							resource = context.ResultThrow.Contexts.Get(j.Identity.Name, Cache.CacheBehavior.Valid, Cache.CacheAccess.Read);
+						case Galdezo.Server.Connector.IdentityType.Group:
+							resource = context.Zone.Contexts.Get(j.Identity.Name, Cache.CacheBehavior.Valid, Cache.CacheAccess.Read);
 							break;
 
 						// Computer entitlement.
-						case IdentityType.Device:
-							resource = context.ResultThrow.Collections.Get(j.Identity.Name, Cache.CacheBehavior.Valid, Cache.CacheAccess.Read);
+						case Galdezo.Server.Connector.IdentityType.Device:
+							resource = context.Zone.Collections.Get(j.Identity.Name, Cache.CacheBehavior.Valid, Cache.CacheAccess.Read);
 							break;
 					}
 
@@ -1418,16 +1418,16 @@ namespace Galdezo.Server.BLL
 				{
 					switch (reference.Type)
 					{
-						case EntityType.Context:
-                            resource = context.ResultThrow.Contexts.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
+						case Galdezo.Server.Connector.EntityType.Context:
+                            resource = context.Zone.Contexts.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 
-						case EntityType.Package:
-							resource = context.ResultThrow.Packages.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
+						case Galdezo.Server.Connector.EntityType.Package:
+							resource = context.Zone.Packages.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 
-						case EntityType.Credential:
-							resource = context.ResultThrow.Credentials.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
+						case Galdezo.Server.Connector.EntityType.Credential:
+							resource = context.Zone.Credentials.Get(reference.ID, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 					}
 
@@ -1438,16 +1438,16 @@ namespace Galdezo.Server.BLL
 				{
 					switch (named.Type)
 					{
-						case EntityType.Context:
-							resource = context.ResultThrow.Contexts.Get(named.Name, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
+						case Galdezo.Server.Connector.EntityType.Context:
+							resource = context.Zone.Contexts.Get(named.Name, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 
-						case EntityType.Package:
-							resource = context.ResultThrow.Packages.Query(ConvertPackageName(named.Name), Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
+						case Galdezo.Server.Connector.EntityType.Package:
+							resource = context.Zone.Packages.Get(GetResourceUniqueName(named.Name), Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 
-						case EntityType.Credential:
-							resource = context.ResultThrow.Credentials.Get(named.Name, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
+						case Galdezo.Server.Connector.EntityType.Credential:
+							resource = context.Zone.Credentials.Get(named.Name, Cache.CacheBehavior.Default, Cache.CacheAccess.Read);
 							break;
 					}
 

@@ -58,8 +58,8 @@ namespace Galdezo.Server.BLL {
 		public override Package Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access) {
 			var zone = Parent.Find<Zone>();
 			if(zone == null) return null;
-			foreach(var attribute in EntityAttributes.Linked(mConnectorId, behavior, access))
-				if(attribute.Link?.Equals(id) == true)
+			foreach(var attribute in Galdezo.Server.DAL.EntityAttributes.Linked(mConnectorId, behavior, access))
+				if(attribute.Parent.Equals(id))
 					return zone.Packages.Get(id, CacheBehavior.Default, CacheAccess.Default);
 			return default;
 		}
@@ -75,10 +75,10 @@ namespace Galdezo.Server.BLL {
 			var zone = Parent.Find<Zone>();
 			if(zone == null) return new Package[0];
 			HashSet<Guid> ids = new HashSet<Guid>();
-			foreach(var attribute in EntityAttributes.Linked(mConnectorId, behavior, access))
-				if(attribute.ID.Equals(PackageConnectorPropertiesKeys.ConnectorPackage, StringComparison.OrdinalIgnoreCase))
+			foreach(var attribute in Galdezo.Server.DAL.EntityAttributes.Linked(mConnectorId, behavior, access))
+				if(attribute.ID.Equals(AttributeCategory.PackageAttributes, StringComparison.OrdinalIgnoreCase))
 					ids.Add(attribute.Parent);
-			return zone.Packages.Get(context, ids, behavior, access);
+			return zone.Packages.List(context, ids, behavior, access);
 		}
 		#endregion
 	}

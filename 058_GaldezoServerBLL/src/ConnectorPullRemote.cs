@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL
             m_connector = provider;
         }
 
-        internal Stream OpenContent(ConnectorPackageContext context, Content content) => m_satellite.Open("Get_Content", content.ID);
+        internal Stream OpenContent(ConnectorPackageContext context, Galdezo.Server.Connector.Content content) => m_satellite.Open("Get_Content", content.ID);
 
 
         public override Galdezo.Server.Connector.Package Create(Galdezo.Server.Connector.ConnectorContext context, string id, IEnumerable<Galdezo.Server.Connector.Setting> settings)

@@ -18,6 +18,15 @@ namespace Galdezo.Server.BLL
 {
 	public class ConnectorPush : Connector
 	{
+		/// <summary>Prefix of the attribute (followed by the connector's id) that records what was pushed of a package.</summary>
+		internal const string AttributeIdentifier = "galdezo.server/push/";
+
+		/// <summary>Setting of that attribute: the package's id at the provider.</summary>
+		internal const string AttributeProviderReference = "id";
+
+		/// <summary>Setting of that attribute: the snapshot version that was pushed.</summary>
+		internal const string AttributeSnapshotVersion = "version";
+
 		private ConnectorScoping scoping = new ConnectorScoping();
 
 		[RestProperty( Nullable = false )]
@@ -39,7 +48,7 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				return ConnectorPushScopedPackages.Get( ID );
+				return ConnectorPushScopedPackages.Instance( ID );
 			}
 		}
 
@@ -50,7 +59,7 @@ namespace Galdezo.Server.BLL
 
 		internal ConnectorPush( Galdezo.Server.DAL.Connector c ) : base( c )
 		{
-			if( c.Direction != ConnectorDirection.Push )
+			if( (ConnectorDirection)c.Direction != ConnectorDirection.Push )
 			{
 				throw new InvalidOperationException( Literal._( "createNoPushConnector" ) );
 			}
@@ -79,7 +88,7 @@ namespace Galdezo.Server.BLL
 
 		protected new Galdezo.Server.Connector.ConnectorPush GetProvider()
 		{
-			return base.GetProvider() as Galdezo.Server.Connector.ConnectorPush;
+			return base.GetBackend() as Galdezo.Server.Connector.ConnectorPush;
 		}
 
 		private Galdezo.Server.Connector.Attribute CreateAttribute( ConnectorContext c, EntityAttribute a )
@@ -100,7 +109,7 @@ namespace Galdezo.Server.BLL
 
 				default:
 				{
-					return new Galdezo.Server.Connector.Attribute( a.ID ) { Entity = a.LinkID != null ? new Connectors.EntityReference( a.Type, (Guid)a.LinkID ) : null, Settings = (Dictionary<string, object>)JsonSerializer.ToObject( a.Settings, System.Contract ) };
+					return new Galdezo.Server.Connector.Attribute( a.ID ) { Entity = a.LinkID != null ? new Galdezo.Server.Connector.EntityReference( (Galdezo.Server.Connector.EntityType)a.Type, (Guid)a.LinkID ) : null, Settings = (Dictionary<string, object>)JsonSerializer.ToObject( a.Settings, System.Contract ) };
 				}
 			}
 		}
@@ -150,13 +159,13 @@ namespace Galdezo.Server.BLL
 					continue;
 				}
 
-				dictionary.Add( v.ID, new Galdezo.Server.Connector.Variable( v.ID, Connectors.VariableType.StaticString ) { Sensitive = v.Sensitive, Value = v.Value } );
+				dictionary.Add( v.ID, new Galdezo.Server.Connector.Variable( v.ID, Galdezo.Server.Connector.VariableType.Static ) { Sensitive = v.Sensitive, Value = v.Value } );
 			}
 		}
 
 		private Galdezo.Server.Connector.Filter CreateFilter( ConnectorContext c, Filter f )
 		{
-			Galdezo.Server.Connector.Filter connectorFilter = new Galdezo.Server.Connector.Filter( f.ID.ToString(), f.Type ) { Operator = f.Operator, Value = f.Value, Settings = (Dictionary<string, object>)JsonSerializer.ToObject( f.Settings, System.Contract ) };
+			Galdezo.Server.Connector.Filter connectorFilter = new Galdezo.Server.Connector.Filter( f.ID.ToString(), f.Type ) { Operator = (Galdezo.Server.Connector.FilterOperator)f.Operator, Value = f.Value, Settings = (Dictionary<string, object>)JsonSerializer.ToObject( f.Settings, System.Contract ) };
 
 			UpdateAttributes( c, f.Attributes, connectorFilter.Attributes );
 
@@ -192,7 +201,7 @@ namespace Galdezo.Server.BLL
 				return;
 			}
 
-			list.Operator = filterCollection.Operator;
+			list.Operator = (Galdezo.Server.Connector.FilterSetOperator)filterCollection.Operator;
 
 			foreach( FilterSet s in filterCollection.Sets.List( CacheBehavior.Stale ) )
 			{
@@ -229,7 +238,7 @@ namespace Galdezo.Server.BLL
 
 		private Galdezo.Server.Connector.ActionSet CreateActionSet( ConnectorContext c, ActionSet s )
 		{
-			Galdezo.Server.Connector.ActionSet actionSet = new Galdezo.Server.Connector.ActionSet( s.ID.ToString() ) { Name = s.Name, Collection = s.Collection, Type = s.Type, Enabled = Enabled, Frequency = s.Frequency, Process = s.Process };
+			Galdezo.Server.Connector.ActionSet actionSet = new Galdezo.Server.Connector.ActionSet( s.ID.ToString() ) { Name = s.Name, Collection = s.Collection, Type = (Galdezo.Server.Connector.ActionSetType)s.Type, Enabled = s.Enabled, Frequency = (Galdezo.Server.Connector.ActionSetFrequency)s.Frequency, Process = (Galdezo.Server.Connector.ActionSetProcess)s.Process };
 
 			UpdateActions( c, s.Actions, actionSet.Actions );
 			UpdateFilterSets( c, s.Filters, actionSet.Filters );
@@ -258,7 +267,7 @@ namespace Galdezo.Server.BLL
 
 			foreach( Package d in s.GetPackageDependencies( true ) )
 			{
-				string identifier = ( d.Attributes.Get( PackageDependency.DependencyAttributeIdentifier + ID.ToString(), CacheBehavior.Default, CacheAccess.Read )?.Settings[PackageDependency.DependencyAttributeIdentifierProperty] ) as string;
+				string identifier = ( d.Attributes.Get( AttributeIdentifier + ID.ToString(), CacheBehavior.Default, CacheAccess.Read )?.Settings[AttributeProviderReference] ) as string;
 
 				if( identifier != null && !String.IsNullOrEmpty( identifier ) )
 				{
@@ -301,8 +310,8 @@ namespace Galdezo.Server.BLL
 			{
 				Galdezo.Server.Connector.Package connectorPackage = snapshot != null ? CreatePackage( context, report, package, snapshot ) : null;
 
-				EntityAttribute attribute = package.Attributes.Get( PackageSnapshot.AttributeIdentifier + ID.ToString(), CacheBehavior.Default, CacheAccess.ReadWrite );
-				SyncReport pull = GetProvider()?.Update( context, attribute?.Settings[ConnectorScopedPackage.AttributeProviderReference] as string, connectorPackage );
+				EntityAttribute attribute = package.Attributes.Get( AttributeIdentifier + ID.ToString(), CacheBehavior.Default, CacheAccess.ReadWrite );
+				SyncReport pull = GetProvider()?.Update( context, attribute?.Settings[AttributeProviderReference] as string, connectorPackage );
 
 				if( pull != null )
 				{
@@ -312,11 +321,11 @@ namespace Galdezo.Server.BLL
 					{
 						if( !String.IsNullOrEmpty( pull.Id ) )
 						{
-							package.Attributes.Set( PackageSnapshot.AttributeIdentifier + ID.ToString(), this, new Dictionary<string, object>() { { ConnectorScopedPackage.AttributeProviderReference, pull.Id }, { PackageSnapshot.AttributeSnapshotVersion, snapshot.Version } }, false );
+							package.Attributes.Set( AttributeIdentifier + ID.ToString(), this, new Dictionary<string, object>() { { AttributeProviderReference, pull.Id }, { AttributeSnapshotVersion, snapshot.Version } }, false );
 						}
 						else
 						{
-							package.Attributes.Get( PackageSnapshot.AttributeIdentifier + ID.ToString(), CacheBehavior.Default, CacheAccess.ReadWrite )?.Delete();
+							package.Attributes.Get( AttributeIdentifier + ID.ToString(), CacheBehavior.Default, CacheAccess.ReadWrite )?.Delete();
 						}
 					}
 				}

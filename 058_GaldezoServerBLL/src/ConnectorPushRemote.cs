@@ -28,7 +28,7 @@ namespace Galdezo.Server.BLL
 		{
 			for(int i = 0; i < attributes.Count; i++)
 			{
-				var content = attributes[i].Entity as PushContent;
+				var content = attributes[i].Entity as ConnectorPush.PushContent;
 				if (content == null)
 					continue;
 

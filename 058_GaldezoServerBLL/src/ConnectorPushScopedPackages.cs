@@ -113,7 +113,7 @@ namespace Galdezo.Server.BLL
                 // Expand identities into memberships
                 foreach (string identityId in push.Scoping.Identities)
                 {
-                    Identity identity = zone.Identities.Get(EnvironmentContext.System, identityId);
+                    Identity identity = zone.Identities.Get(EnvironmentContext.System, identityId, CacheBehavior.Default, CacheAccess.Default);
                     identityIdCollection.Add(identity.ID);
 
                     if (identity is User user)
@@ -133,14 +133,14 @@ namespace Galdezo.Server.BLL
                 }
 
                 // Add explicit entitlements
-                foreach (KeyValuePair<Guid, PackageEntitlementDescription> entitlement in PackageEntitlements.GetEntitlements(zone.ID, identityIdCollection.ToArray()))
+                foreach (KeyValuePair<Guid, PackageEntitlements.Unlocken> entitlement in PackageEntitlements.GetUnlocked(zone.ID, identityIdCollection.ToArray()))
                 {
                     if (revisions[revision].TryGetValue(entitlement.Key, out PackageSnapshot existingSnapshot) && (PackageEntitlementStage)existingSnapshot.Type <= entitlement.Value.Stage)
                     {
                         continue;
                     }
 
-                    Package package = Packages.Get(EnvironmentContext.System, entitlement.Key);
+                    Package package = zone.Packages.Get(EnvironmentContext.System, entitlement.Key);
                     if (package == null)
                     {
                         continue;
@@ -162,9 +162,9 @@ namespace Galdezo.Server.BLL
 
                 foreach (PackageSnapshot snapshot in snapshots)
                 {
-                    dependencies[snapshot.PackageID] = snapshot.GetPackageDependencies(true).ToList();
+                    dependencies[snapshot.ParentId] = snapshot.GetPackageDependencies(true).ToList();
 
-                    foreach (Package packageInSnapshot in dependencies[snapshot.PackageID])
+                    foreach (Package packageInSnapshot in dependencies[snapshot.ParentId])
                     {
                         PackageSnapshot rebuildSnapshot = packageInSnapshot.Snapshots.Select((PackageEntitlementStage)snapshot.Type);
 
@@ -184,7 +184,7 @@ namespace Galdezo.Server.BLL
             }
 
             // Retrieve status
-            string settingName = ConnectorSyncProfileSetting.PrefixName + parentId;
+            string settingName = ConnectorPush.AttributeIdentifier + parentId;
 
             foreach (DAL.EntityAttribute attribute in DAL.EntityAttributes.Linked(parentId, behavior, access))
             {
@@ -193,7 +193,7 @@ namespace Galdezo.Server.BLL
                     continue;
                 }
 
-                if (new EntityAttribute(attribute).Settings.TryGetValue(ConnectorSyncProfileSetting.PackageStateName, out object setting))
+                if (new EntityAttribute(attribute).Settings.TryGetValue(ConnectorPush.AttributeSnapshotVersion, out object setting))
                 {
                     outOfScopePackages[attribute.Parent] = Convert.ToInt32(setting);
                 }
@@ -206,10 +206,10 @@ namespace Galdezo.Server.BLL
                 {
                     ConnectorPush.PackageScopeState state;
 
-                    if (outOfScopePackages.ContainsKey(snapshot.PackageID))
+                    if (outOfScopePackages.ContainsKey(snapshot.ParentId))
                     {
-                        state = outOfScopePackages[snapshot.PackageID] == snapshot.Version ? ConnectorPush.PackageScopeState.ActiveAndOutOfScope : ConnectorPush.PackageScopeState.ObsoleteAndOutOfScope;
-                        outOfScopePackages.Remove(snapshot.PackageID);
+                        state = outOfScopePackages[snapshot.ParentId] == snapshot.Version ? ConnectorPush.PackageScopeState.Synchronized : ConnectorPush.PackageScopeState.Changed;
+                        outOfScopePackages.Remove(snapshot.ParentId);
                     }
                     else
                     {
@@ -221,12 +221,12 @@ namespace Galdezo.Server.BLL
                         State = state,
                         Package = (snapshot.Parent as Package),
                         Snapshot = snapshot,
-                        Dependencies = dependencies.ContainsKey(snapshot.PackageID) ? dependencies[snapshot.PackageID] : new List<Package>()
+                        Dependencies = dependencies.ContainsKey(snapshot.ParentId) ? dependencies[snapshot.ParentId] : new List<Package>()
                     };
                 }
             }
 
-            foreach (Package package in zone.Packages.Select(context, outOfScopePackages.Keys, behavior, access))
+            foreach (Package package in zone.Packages.List(context, outOfScopePackages.Keys, behavior, access))
             {
                 yield return new ConnectorPush.PackageScope
                 {
@@ -276,7 +276,7 @@ namespace Galdezo.Server.BLL
                     continue;
                 }
 
-                return PushPackage.Run(context, push, scope.Package, scope.Snapshot);
+                return PushPackage.Create(context, push, scope.Package, scope.Snapshot);
             }
 
             return null;

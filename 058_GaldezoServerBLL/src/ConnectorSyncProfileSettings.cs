@@ -29,7 +29,7 @@ namespace Galdezo.Server.BLL
 
         protected internal override bool IsAuthorized(EnvironmentContext environment, string action)
         {
-            if (action.Equals(Authorization.Write))
+            if (action.Equals(DAL.Authorization.WRITE))
             {
                 return false;
             }

@@ -47,7 +47,7 @@ namespace Galdezo.Server.BLL
 
 		private static Connector dataSetCreate(DAL.Connector connector)
 		{
-			return connector.Direction == ConnectorDirection.Pull ? (Connector)new ConnectorPull(connector) : (Connector)new ConnectorPush(connector);
+			return (ConnectorDirection)connector.Direction == ConnectorDirection.Pull ? (Connector)new ConnectorPull(connector) : (Connector)new ConnectorPush(connector);
 		}
 
 		private Connectors(Guid zoneId)
@@ -121,13 +121,13 @@ namespace Galdezo.Server.BLL
 				}
 			}
 			
-			throw new RestBadRequestException(0x1002 | 0xEAEA0000, connector);
+			throw new RestBadRequestException("{0:X}: {1}", 0x1002 | 0xEAEA0000, connector);
 		}
 
 		public override void Add(EnvironmentContext context, Connector entity)
 		{
 			// Check connector set id.
-			Guid guid = entity.ZoneId;
+			Guid guid = entity.ZoneID;
 			if(guid != Guid.Empty)
 			{
 				if(!guid.Equals(Guid.Empty))
@@ -137,7 +137,7 @@ namespace Galdezo.Server.BLL
 			}
 			else
 			{
-				entity.ZoneId = zoneId;
+				entity.ZoneID = zoneId;
 			}
 			
 			// Commit changes.
@@ -166,7 +166,7 @@ namespace Galdezo.Server.BLL
 			Connector connector = dataSetCache.Get(DAL.Connectors.Get(id, behavior, access));
 			
 			// Check if a connector has been found.
-			if(connector == null || !connector.ZoneId.Equals(zoneId))
+			if(connector == null || !connector.ZoneID.Equals(zoneId))
 			{
 				return null;
 			}

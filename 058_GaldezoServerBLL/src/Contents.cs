@@ -326,7 +326,7 @@ namespace Galdezo.Server.BLL {
 			return result;
 		}
 
-		public override Content Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access) {
+		public override Content Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read) {
 			switch(behavior) {
 			case CacheBehavior.Default:
 				{

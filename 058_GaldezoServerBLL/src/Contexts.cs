@@ -105,7 +105,7 @@ namespace Galdezo.Server.BLL
 		/// </param>
 		/// <returns>Returns the resource based on the identifier provided. Null if no resource was found.</returns>
 		/// <exception cref="RestAccessDeniedException">Thrown if the current context does not have access to the requested resource</exception>
-		public override Context Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
+		public override Context Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			var result = cache.Get(DAL.Contexts.Get(id, behavior, access));
 			switch (result)

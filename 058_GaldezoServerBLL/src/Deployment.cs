@@ -53,7 +53,7 @@ namespace Galdezo.Server.BLL
                         // Handle Filter Collection
                         if (entity is FilterCollectionEntity)
                         {
-                            ((FilterCollectionEntity)entity)._ID = snapshot.ID;
+                            ((FilterCollectionEntity)entity).ParentID = snapshot.ID;
                             return;
                         }
 
@@ -153,7 +153,7 @@ namespace Galdezo.Server.BLL
             set
             {
                 // Filters ID
-                Guid id = value._ID;
+                Guid id = value.ParentID;
 
                 // Check to Make sure its correct
                 if (!id.Equals(Guid.Empty))
@@ -184,7 +184,7 @@ namespace Galdezo.Server.BLL
 
         public override IEntity Parent { get { return package.Parent; } }
 
-        internal Guid _SnapshotID { get { return package.SnapshotID; }  set { package.SnapshotID = value; } }
+        internal Guid PackageID { get { return package.parent; }  set { package.parent = value; } }
 
         internal Package _Package { get { return package; } }
 
@@ -211,7 +211,7 @@ namespace Galdezo.Server.BLL
             }
 
             // Return Clone
-            return new Deployment(snapshot.Clone(name, PackageEntitlementStage.Development, zone.ID, context.User?.ID, null));
+            return new Deployment(snapshot.CloneAsPackage(name, PackageEntitlementStage.Development, zone.ID, context.User?.ID, null));
         }
         #endregion
     }

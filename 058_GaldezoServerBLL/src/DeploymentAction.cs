@@ -96,10 +96,10 @@ namespace Galdezo.Server.BLL
 			get { return this.action.Filters; }
 			set
 			{
-				Guid objectID = value.ObjectID;
+				Guid objectID = value.ParentID;
 				if (!objectID.Equals(Guid.Empty))
 					throw new ArgumentException("To edit the filters of a ActionSetAction use the ActionSetAction directly through the Deployment.", nameof(Filters));
-				value.ObjectID = this.ID;
+				value.ParentID = this.ID;
 				value.Commit();
 			}
 		}
@@ -117,7 +117,7 @@ namespace Galdezo.Server.BLL
 
 		internal Guid InternalDeploymentID
 		{
-			set { this.action.ParentDeploymentID = value; }
+			set { this.action.ParentID = value; }
 		}
 
 		protected internal override AuthorizationType Authorization
@@ -140,7 +140,7 @@ namespace Galdezo.Server.BLL
 		{
 			if (String.Equals(segment, "Filters", StringComparison.OrdinalIgnoreCase))
 				if (entity is FilterCollectionEntity)
-					(entity as FilterCollectionEntity).ObjectID = this.action.ID;
+					(entity as FilterCollectionEntity).ParentID = this.action.ID;
 				else
 					throw new NotSupportedException();
 			else
@@ -188,10 +188,10 @@ namespace Galdezo.Server.BLL
 				if (created || this.changedProperties.Contains(nameof(ActionSet)))
 					switch (this.actionSetType)
 					{
-						case ActionSetType.Distribute: this.action.Type = ActionType.Package; break;
-						case ActionSetType.Install: this.action.Type = ActionType.Install; break;
-						case ActionSetType.Launch: this.action.Type = ActionType.Launch; break;
-						case ActionSetType.Uninstall: this.action.Type = ActionType.Uninstall; break;
+						case ActionSetType.Distribute: this.action.Type = ActionTypes.Package; break;
+						case ActionSetType.Install: this.action.Type = ActionTypes.Install; break;
+						case ActionSetType.Launch: this.action.Type = ActionTypes.Launch; break;
+						case ActionSetType.Uninstall: this.action.Type = ActionTypes.Uninstall; break;
 					}
 				this.action.Commit();
 

@@ -25,7 +25,7 @@ namespace Galdezo.Server.BLL
 		private ActionSet InternalGetActionSet(CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			ActionSet actionSet = null;
-			PackageSnapshot snapshot = this.deployment.InternalPackage.Snapshots.Get(PackageEntitlementStage.Development, behavior, CacheAccess.Read);
+			PackageSnapshot snapshot = this.deployment._Package.Snapshots.Get(PackageEntitlementStage.Development, behavior, CacheAccess.Read);
 			if (snapshot != null)
 			{
 				foreach (ActionSet set in snapshot.ActionSets.List(behavior, CacheAccess.Read))
@@ -36,7 +36,7 @@ namespace Galdezo.Server.BLL
 					}
 			}
 			else if (behavior == CacheBehavior.Bypass)
-				this.deployment.InternalPackage.Snapshots.Add(snapshot = new PackageSnapshot());
+				this.deployment._Package.Snapshots.Add(snapshot = new PackageSnapshot());
 			else
 				return null;
 

@@ -61,7 +61,7 @@ namespace Galdezo.Server.BLL
             set
             {
                 parent = value;
-                dal.Deployment = value.ID;
+                dal.Package = value.ID;
             }
         }
 
@@ -93,7 +93,7 @@ namespace Galdezo.Server.BLL
 
         protected override void InternalDelete(EnvironmentContext context)
         {
-            if(!Authorized(context))
+            if(!Authorized(context, "delete"))
             {
                 throw new RestAccessDeniedException();
             }

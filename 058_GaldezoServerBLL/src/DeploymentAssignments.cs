@@ -28,16 +28,16 @@ namespace Galdezo.Server.BLL
 		public override void Add(EnvironmentContext context, DeploymentAssignment entity)
 		{
 			// Promote deployment assignment to part of the collection and add it to the database.
-			if (entity.InternalDeployment != null)
+			if (entity.Deployment_ != null)
 				throw new ArgumentException("The deployment assignment is already linked to this deployment.", nameof(entity));
-			entity.InternalDeployment = this.deployment;
+			entity.Deployment_ = this.deployment;
 
 			entity.Commit(context);
 		}
 
 		public override DeploymentAssignment Get(EnvironmentContext context, String id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
-			PackageEntitlement entitlement = this.deployment.InternalPackage.Entitlements.Get(context.Elevated, id, behavior, access);
+			PackageEntitlement entitlement = this.deployment._Package.Entitlements.Get(context.Elevated, id, behavior, access);
 			if (entitlement == null)
 				return null;
 			DeploymentAssignment assignment = new DeploymentAssignment(this.deployment, entitlement);
@@ -48,7 +48,7 @@ namespace Galdezo.Server.BLL
 
 		public override IEnumerable<DeploymentAssignment> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
-			foreach (PackageEntitlement entitlement in this.deployment.InternalPackage.Entitlements.List(context.Elevated, CacheBehavior.Default, CacheAccess.Default))
+			foreach (PackageEntitlement entitlement in this.deployment._Package.Entitlements.List(context.Elevated, CacheBehavior.Default, CacheAccess.Default))
 			{
 				DeploymentAssignment assignment = new DeploymentAssignment(this.deployment, entitlement);
 				if (!assignment.Authorized(context, "read"))

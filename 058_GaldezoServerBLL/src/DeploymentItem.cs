@@ -31,7 +31,7 @@ namespace Galdezo.Server.BLL
 		internal DeploymentItem(Deployment deployment)
 		{
 			this.Deployment = deployment;
-			this.Package = deployment.InternalPackage;
+			this.Package = deployment._Package;
 		}
 	}
 }

@@ -60,7 +60,7 @@ namespace Galdezo.Server.BLL
             { EntityType.IdentityProvider, IdentityProviders.Find },
             { EntityType.Device, Devices.Current },
             { EntityType.DeviceCollection, DeviceCollections.GetAny },
-            { EntityType.Package, Packages.Get },
+            { EntityType.Package, Packages.GetById },
             { EntityType.PackageSnapshot, PackageSnapshots.Read },
             { EntityType.ActionSet, ActionSets.GetById },
             { EntityType.Action, Actions.GetById },
@@ -83,7 +83,7 @@ namespace Galdezo.Server.BLL
             { EntityType.Task, Tasks.FetchTask },
             { EntityType.Certificate, Certificates.Singleton },
             { EntityType.MailTemplate, MailTemplates.GetInternal },
-            { EntityType.PersonalPackage, Packages.Get }
+            { EntityType.PersonalPackage, Packages.GetById }
         };
 
         public static void Register(EntityType entity, Type type, GetById lookup = null)
@@ -91,6 +91,21 @@ namespace Galdezo.Server.BLL
             types.Add(type, entity);
             if (lookup != null)
                 lookups.Add(entity, lookup);
+        }
+
+        public static EntityType Get(Type type)
+        {
+            return GetEntityType(type);
+        }
+
+        public static Entity<Guid> Get(EntityType type, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
+        {
+            return GetEntity(type, id, behavior, access);
+        }
+
+        public static Entity<Guid> Get(EnvironmentContext context, EntityType type, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
+        {
+            return GetEntity(context, type, id, behavior, access);
         }
 
         internal static EntityType GetEntityType(Type type)
@@ -379,7 +394,7 @@ namespace Galdezo.Server.BLL
 
             foreach (var policy in Effective(context, AuthorizationDepth, CacheBehavior.Bypass))
             {
-                if (policy.Authorize(request, actionType))
+                if (policy.Match(request, actionType))
                     return true;
             }
 

@@ -61,7 +61,7 @@ namespace Galdezo.Server.BLL
             // ReSharper disable once ArrangeAccessorOwnerBody
             get
             {
-                return Identities.Get(EnvironmentContext.Current, data.ID);
+                return Identities.Lookup(EnvironmentContext.Current, data.ID, CacheBehavior.Default);
             }
             set
             {

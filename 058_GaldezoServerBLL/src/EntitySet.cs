@@ -255,7 +255,7 @@ namespace Galdezo.Server.BLL {
 
 					// Add all policies
 					foreach( Policy policy in entityPolicies ) {
-						if( policy.Grants( entry,et.RequestTypeId ) ) {
+						if( policy.Match( entry,et.RequestTypeId ) ) {
 							yield return entity;
 							break;
 						}

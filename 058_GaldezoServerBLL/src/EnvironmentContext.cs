@@ -78,7 +78,7 @@ namespace Galdezo.Server.BLL
 			return entity as T;
 		}
 
-		public static EnvironmentContext Current => EnvironmentScope.enr;
+		public static EnvironmentContext Current => EnvironmentScope.Environment;
 		public static EnvironmentContext System
 		{
 			get

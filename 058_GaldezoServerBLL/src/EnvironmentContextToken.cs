@@ -105,7 +105,7 @@ namespace Galdezo.Server.BLL
                     return new Dictionary<string, object>();
 
                 if (!current.IsWritable)
-                    session = current = current.UnsealedCopy();
+                    session = current = current.InstanceInternal();
 
                 return current.Data;
             }
@@ -248,10 +248,10 @@ namespace Galdezo.Server.BLL
         {
             using (new EnvironmentScope(System))
             {
-                var workspace = Zone.Workspaces.Get(userSession.WorkspaceID.Value);
+                var workspace = Zone.Workspaces.Get(userSession.EntityID.Value);
                 var user = workspace.User;
                 if (localSession == null)
-                    localSession = DeviceSessions.Get(System, userSession.ID, CacheBehavior.Default);
+                    localSession = DeviceSessions.GetBySession(System, userSession.ID, CacheBehavior.Default);
 
                 var token = new EnvironmentContextToken(this)
                 {
@@ -290,9 +290,9 @@ namespace Galdezo.Server.BLL
             if (session != null)
             {
                 if (!session.IsWritable)
-                    session = session.UnsealedCopy();
+                    session = session.InstanceInternal();
 
-                session.Update(user);
+                session.Upgrade(user);
             }
 
             using (new EnvironmentScope(EnvironmentContext.System))
@@ -308,9 +308,9 @@ namespace Galdezo.Server.BLL
             else if (this.session != null)
             {
                 if (!this.session.IsWritable)
-                    this.session = this.session.UnsealedCopy();
+                    this.session = this.session.InstanceInternal();
 
-                this.session.Update(device);
+                this.session.Upgrade(device);
             }
 
             using (new EnvironmentScope(EnvironmentContext.System))
@@ -368,7 +368,7 @@ namespace Galdezo.Server.BLL
                     zone = zone,
                     server = server,
                     request = new EnvironmentRequest(source),
-                    token = Tokens.Parse(zone.Tokens.Get(server, 900)),
+                    token = Tokens.Parse(zone.Tokens.ServerClaims(server, 900)),
                 };
             token.Update();
             return token;
@@ -472,7 +472,7 @@ namespace Galdezo.Server.BLL
                     if (workspace == null)
                         return AccessDenied(zone, session, request);
 
-                    User user = workspace.User ?? zone.Users.Get(workspace.userid, CacheBehavior.Fresh);
+                    User user = workspace.User ?? zone.Users.Get(workspace.Identity, CacheBehavior.Fresh);
                     if (user == null)
                         return AccessDenied(zone, session, request);
 
@@ -736,7 +736,7 @@ namespace Galdezo.Server.BLL
                 }
 
                 Zone zone = parent.Zone;
-                Identity identity = zone.Identities.Get(System, item);
+                Identity identity = zone.Identities.Get(System, item, CacheBehavior.Default, CacheAccess.Default);
                 IEnumerable<string> actualItems;
                 if (identity == null)
                     actualItems = empty;
@@ -766,7 +766,7 @@ namespace Galdezo.Server.BLL
                                     if (!Guid.TryParse(identity.ID.Substring(identity.ID.IndexOf('\\') + 1), out collectionID))
                                         return false;
 
-                                    DeviceCollection collection = zone.Collections.Get(System, collectionID);
+                                    DeviceCollection collection = zone.Collections.Get(System, collectionID, CacheBehavior.Default, CacheAccess.Default);
                                     if (collection == null)
                                         return false;
 

@@ -25,7 +25,7 @@ namespace Galdezo.Server.BLL
 		public Net.IPAddress Forwarded { get; }
 		public Uri Url { get; }
 
-		internal EnvironmentRequest(Net.IPAddress source, Net.IPAddress forwarded, ICollection<EnvironmentRequestHeader> headers)
+		internal EnvironmentRequest(Net.IPAddress source, Net.IPAddress forwarded = null, ICollection<EnvironmentRequestHeader> headers = null)
 		{
 			Headers = new List<EnvironmentRequestHeader>();
 			Source = source;

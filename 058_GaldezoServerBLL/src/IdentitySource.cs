@@ -508,7 +508,7 @@ namespace Galdezo.Server.BLL
         [RestOperation(Type = RestOperationKind.Action)]
         public Task Synchronize(RestRequestContext request)
         {
-            return TaskHandlers.IdentitySourceSync.Schedule(request.Session as EnvironmentContext, this);
+            return TaskHandlers.IdentitySourceSync.Create(request.Session as EnvironmentContext, this);
         }
 
         internal void RefreshIntrinsics()
@@ -588,7 +588,7 @@ namespace Galdezo.Server.BLL
             {
                 try
                 {
-                    Zone parent = Zones.Get(EnvironmentContext.System, this.zone, CacheBehavior.Stale, CacheAccess.Read);
+                    Zone parent = Database.System.Zones.Get(EnvironmentContext.System, this.zone, CacheBehavior.Stale, CacheAccess.Read);
                     IdentitySource source = parent?.IdentitySources.Get(EnvironmentContext.System, this.id, CacheBehavior.Expired, CacheAccess.Read);
                     if (source == null)
                     {
@@ -791,7 +791,7 @@ namespace Galdezo.Server.BLL
             {
                 using (Galdezo.DAL.CacheScope scope = new Galdezo.DAL.CacheScope(CacheBehavior.Default, CacheAccess.Default, Galdezo.DAL.QueryOptions.ReadOnly))
                 {
-                    Zone parent = Zones.Get(EnvironmentContext.System, this.zone, CacheBehavior.Stale, CacheAccess.Read);
+                    Zone parent = Database.System.Zones.Get(EnvironmentContext.System, this.zone, CacheBehavior.Stale, CacheAccess.Read);
                     IdentitySource source = parent?.IdentitySources.Get(EnvironmentContext.System, this.id, CacheBehavior.Expired, CacheAccess.Read);
                     if (source == null)
                     {

@@ -45,6 +45,11 @@ namespace Galdezo.Server.BLL {
 
 		public override IEntity Parent => Entities.Get<IdentitySource>(EnvironmentContext.Current?.Elevated, data.Parent);
 
+		internal Guid IdentitySourceID {
+			get => data.Parent;
+			set => data.Parent = value;
+		}
+
 		internal Guid GroupSource {
 			get { return data.Parent; }
 			set { data.Parent = value; }
@@ -65,7 +70,7 @@ namespace Galdezo.Server.BLL {
 				Dal.IdentitySourceAuthenticators.Remove(data.ID);
 			} catch(DalException ex) {
 				if(ex is DalReferencedException)
-					throw new RestResourceReferencedException();
+					throw new RestResourceReferencedException(data.ID.ToString());
 
 				throw;
 			}

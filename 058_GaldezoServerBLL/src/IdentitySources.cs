@@ -236,9 +236,9 @@ namespace Galdezo.Server.BLL
     #region Add
     public override void Add(EnvironmentContext context, IdentitySource entity)
     {
-      var parentID = entity.ParentID;
+      var parentID = entity.ZoneID;
       if (!parentID.Equals(Guid.Empty)) throw new ArgumentException("Parent has to be unset for nth level sets", "entity");
-      entity.ParentID = ParentID;
+      entity.ZoneID = ParentID;
       entity.Commit(context);
     }
     #endregion
@@ -272,7 +272,7 @@ namespace Galdezo.Server.BLL
     {
       using (new CacheScope(CacheBehavior.Valid, CacheAccess.ReadWrite, QueryOptions.None))
       {
-        Zone zone = Zones.Instance(EnvironmentContext.System, key, CacheBehavior.Default, CacheAccess.ReadWrite);
+        Zone zone = Zones.GetById(EnvironmentContext.System, key, CacheBehavior.Default, CacheAccess.ReadWrite);
 
         bool hidden = false;
         string filters = null;
@@ -358,7 +358,7 @@ namespace Galdezo.Server.BLL
         return _parent.Get(Get(behavior));
       IdentitySource src = _entity.Get(DAL.IdentitySources.Get(id, behavior, access));
       if (src == null) return null;
-      if (!src.ParentID.Equals(ParentID)) return null;
+      if (!src.ZoneID.Equals(ParentID)) return null;
       if (!src.Authorized(context, Operation.Read)) throw new RestAccessDeniedException();
       return src;
     }

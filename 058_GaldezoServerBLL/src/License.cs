@@ -64,7 +64,7 @@ namespace Galdezo.Server.BLL {
 		}
 
 		[RestProperty]
-		public LicensePackages Packages => LicensePackages.Collection(ID);
+		public LicensePackages Packages => LicensePackages.Instance(ID);
 
 		public License() : base(new Galdezo.Server.DAL.License()) {
 		}
@@ -73,7 +73,7 @@ namespace Galdezo.Server.BLL {
 		}
 
 		protected override void InternalDelete(EnvironmentContext context) {
-			if(!Authorized(context))
+			if(!Authorized(context, Properties.Resources.Delete))
 				throw new RestAccessDeniedException();
 
 			try {

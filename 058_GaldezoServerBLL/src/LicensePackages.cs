@@ -51,7 +51,7 @@ namespace Galdezo.Server.BLL
 
         public override IEnumerable<Package> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
-            return Parent.Find<Zone>().Packages.Authorized(context, Galdezo.Server.DAL.LicensePackages.ListPackages(_parentId, behavior), behavior, access);
+            return Parent.Find<Zone>().Packages.List(context, global::System.Linq.Enumerable.Select(Galdezo.Server.DAL.LicensePackages.ListPackages(_parentId, behavior), x => x.ID), behavior, access);
         }
 
 

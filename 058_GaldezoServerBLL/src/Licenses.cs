@@ -26,10 +26,10 @@ namespace Galdezo.Server.BLL
 
         public override void Add(EnvironmentContext context, License entity)
         {
-            if (entity.ParentId != Guid.Empty)
+            if (entity.LicenseZone != Guid.Empty)
                 throw new ArgumentException(CommonTerms.Parent);
 
-            entity.ParentId = _parent;
+            entity.LicenseZone = _parent;
             entity.Commit(context);
         }
         #endregion
@@ -58,7 +58,7 @@ namespace Galdezo.Server.BLL
 
         public override License Get(EnvironmentContext context, Guid id, Cache.CacheBehavior behavior, Cache.CacheAccess access)
         {
-            if (_cache.Get(DAL.Licenses.Get(id, behavior, access)) is var l && l != null && l.ParentId.Equals(_parent))
+            if (_cache.Get(DAL.Licenses.Get(id, behavior, access)) is var l && l != null && l.LicenseZone.Equals(_parent))
             {
                 if (l.Authorized(context, Properties.Resources.Read))
                     return l;
@@ -71,7 +71,7 @@ namespace Galdezo.Server.BLL
 
         public override IEnumerable<License> List(EnvironmentContext context, Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Cache.CacheAccess access = Cache.CacheAccess.Read)
         {
-            foreach (var l in Authorized(context, Resources.List, _cache.List(DAL.Licenses.List(_parent, behavior, access))))
+            foreach (var l in Authorized(context, Properties.Resources.List, _cache.List(DAL.Licenses.List(_parent, behavior, access))))
                 yield return l;
         }
 
@@ -94,7 +94,7 @@ namespace Galdezo.Server.BLL
         /// <returns>The license object</returns>
         internal License GetActualLicense(EnvironmentContext context, Guid id, Cache.CacheBehavior behavior)
         {
-            foreach (var l in GetAll(context.Elevated, DAL.LicensePackages.ListLicenses(id, behavior), behavior, Cache.CacheAccess.ReadWrite))
+            foreach (var l in GetAll(context.Elevated, global::System.Linq.Enumerable.Select(DAL.LicensePackages.ListLicenses(id, behavior), x => x.ID), behavior, Cache.CacheAccess.ReadWrite))
                 if (!String.IsNullOrWhiteSpace(l.Cost))
                     return l;
 

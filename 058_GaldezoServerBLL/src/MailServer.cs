@@ -100,7 +100,7 @@ namespace Galdezo.Server.BLL
         }
 
         [RestOperation(Type = RestOperationKind.Action)]
-        public Task Test(RestRequestContext request, string to) => TaskHandlers.TestMailServer.Execute(request.Session as EnvironmentContext, Parent as Zone, data.Server, data.Port, data.Secure, data.From, data.Username, data.Password, to);
+        public Task Test(RestRequestContext request, string to) => TaskHandlers.TestMailServer.Create(request.Session as EnvironmentContext, Parent as Zone, data.Server, data.Port, data.Secure, data.From, data.Username, data.Password, to);
         #endregion
 
         #region Helper

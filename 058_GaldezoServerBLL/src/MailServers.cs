@@ -16,9 +16,9 @@ namespace Galdezo.Server.BLL {
     private MailServers(Guid zone) { this.zone = zone; }
 
     public override void Add(EnvironmentContext context,MailServer entity) {
-      Guid parentID = entity.zoneID;
+      Guid parentID = entity.ParentId;
       if (!parentID.Equals(Guid.Empty)) throw new ArgumentException("invalid-parent","parameter-mailserver");
-      entity.zoneID = zone;
+      entity.ParentId = zone;
       entity.Commit(context);
     }
 
@@ -32,7 +32,7 @@ namespace Galdezo.Server.BLL {
     public override MailServer Get(EnvironmentContext context,Guid id,Galdezo.Cache.CacheBehavior behavior,Galdezo.Cache.CacheAccess access) {
       MailServer result = entities.Get(DAL.MailServers.Get(id,behavior,access));
       if (result == null) return null;
-      if (!result.zoneID.Equals(zone)) return null;
+      if (!result.ParentId.Equals(zone)) return null;
       if (!result.Authorized(context,"read")) throw new RestAccessDeniedException();
       return result;
     }
@@ -50,7 +50,7 @@ namespace Galdezo.Server.BLL {
       foreach (MailServer server in servers) {
         if (!server.Enabled) continue;
         try {
-          server.Notify(to,subject,body,html,from);
+          server.Send(to,subject,body,html,from);
           return;
         } catch (Exception ex) {
           exception = ex;
@@ -60,7 +60,7 @@ namespace Galdezo.Server.BLL {
       if (exception != null) throw exception;
     }
 
-    internal void Send(MailTemplate template,Dictionary<string,object> values,string to,string from = null) {
+    internal void Send(MailTemplateGenerator template,Dictionary<string,object> values,string to,string from = null) {
       string subject = template.Generate(MailTemplateGenerateType.Subject,values);
       string body = template.Generate(MailTemplateGenerateType.ContentHTML,values);
       bool html = true;
@@ -72,6 +72,6 @@ namespace Galdezo.Server.BLL {
       Send(to,subject,body,html,from);
     }
 
-    internal void Send(MailTemplate template,Dictionary<string,object> values,string[] to,string from = null) { Send(template,values,string.Join(";",to),from); }
+    internal void Send(MailTemplateGenerator template,Dictionary<string,object> values,string[] to,string from = null) { Send(template,values,string.Join(";",to),from); }
   }
 }

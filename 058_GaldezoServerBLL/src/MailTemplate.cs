@@ -65,7 +65,7 @@ namespace Galdezo.Server.BLL
 
 				if( parent_id.Equals( Database.System.ID ) ) return Database.System;
 				
-				return Entities.Get( EnvironmentContext.Current?.Elevated, EntityType.Zone, data.Parent );
+				return Entities.GetEntity( EnvironmentContext.Current?.Elevated, EntityType.Zone, data.Parent );
 			}
 		}
 		

@@ -27,7 +27,7 @@ namespace Galdezo.Server.BLL
             {
                 if (_zoneId.Equals(Database.System.ID)) return Database.System;
 
-                return Entities.Get(EnvironmentContext.Current?.Elevated, EntityType.Zone, _zoneId, CacheBehavior.Valid, CacheAccess.Read);
+                return Entities.GetEntity(EnvironmentContext.Current?.Elevated, EntityType.Zone, _zoneId, CacheBehavior.Valid, CacheAccess.Read);
             }
         }
 
@@ -55,8 +55,8 @@ namespace Galdezo.Server.BLL
 
         public override void Add(EnvironmentContext context, MailTemplate entity)
         {
-            if (entity.Zone != Guid.Empty) throw new ArgumentException($"{nameof(entity.Zone)} property expected to be an empty", "value");
-            entity.Zone = _zoneId;
+            if (entity.ParentID != Guid.Empty) throw new ArgumentException($"{nameof(entity.ParentID)} property expected to be an empty", "value");
+            entity.ParentID = _zoneId;
 
             entity.Commit(context);
         }
@@ -72,7 +72,7 @@ namespace Galdezo.Server.BLL
         public override MailTemplate Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
         {
             if (!(_virtualI.Get(Galdezo.Server.DAL.MailTemplates.Get(id, behavior, access)) is MailTemplate entity)) return null;
-            if (!_zoneIdCompareList.Contains(entity.Zone)) return null;
+            if (!_zoneIdCompareList.Contains(entity.ParentID)) return null;
             if (!entity.Authorized(context, "Detail")) throw new RestAccessDeniedException();
 
             return entity;
@@ -116,8 +116,8 @@ namespace Galdezo.Server.BLL
                         }
                         else
                         {
-                            MailTemplate systemMailTemplate = mailTemplate.Zone.Equals(Database.System.ID) ? mailTemplate : selectedTemplate; 
-                            MailTemplate notSystemMailTemplate = mailTemplate.Zone.Equals(Database.System.ID) ? selectedTemplate : mailTemplate;
+                            MailTemplate systemMailTemplate = mailTemplate.ParentID.Equals(Database.System.ID) ? mailTemplate : selectedTemplate; 
+                            MailTemplate notSystemMailTemplate = mailTemplate.ParentID.Equals(Database.System.ID) ? selectedTemplate : mailTemplate;
                             selectedTemplate = notSystemMailTemplate.Languages.Get(environment, languageId, behavior, CacheAccess.Read) != null ? notSystemMailTemplate : systemMailTemplate;
                             break;
                         }
@@ -139,10 +139,10 @@ namespace Galdezo.Server.BLL
 
                 if (subject == null)
                 {
-                    subject = te.GetTempleter(MailTemplateGenerateType.Subject);
+                    subject = te.GetTemplater(MailTemplateGenerateType.Subject);
                 }
-                contentText.Add(te.GetTempleter(MailTemplateGenerateType.ContentText));
-                contentHTML.Add(te.GetTempleter(MailTemplateGenerateType.ContentHTML));
+                contentText.Add(te.GetTemplater(MailTemplateGenerateType.ContentText));
+                contentHTML.Add(te.GetTemplater(MailTemplateGenerateType.ContentHTML));
 
                 baseType = selectedTemplate.Base;
             }

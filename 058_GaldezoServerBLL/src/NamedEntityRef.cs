@@ -27,7 +27,7 @@ namespace Galdezo.Server.BLL
 
         internal static NamedEntityRef Get(EnvironmentContext context, EntityType type, Guid id, CacheBehavior behavior = CacheBehavior.Default)
         {
-            var entity = Entities.Get(context, type, id, behavior, CacheAccess.Read);
+            var entity = Entities.GetEntity(context, type, id, behavior, CacheAccess.Read);
 
             return entity == null ? new NamedEntityRef(id, EntityType.Unknown, id.ToString()) : Get(entity);
         }
@@ -36,17 +36,17 @@ namespace Galdezo.Server.BLL
         {
             switch(entity)
             {
-                case Package package when package.Type.Equals(TypeStrings.Deployment):
-                    return new NamedEntityRef(entity.ID, Entities.GetType(typeof(Deployment)), package.Name);
+                case Package package when package.Type.Equals(DAL.PackageType.Deployment):
+                    return new NamedEntityRef(entity.ID, Entities.GetEntityType(typeof(Deployment)), package.Name);
 
                 case INamedEntity named:
-                    return new NamedEntityRef(entity.ID, Entities.GetType(entity.GetType()), named.Name);
+                    return new NamedEntityRef(entity.ID, Entities.GetEntityType(entity.GetType()), named.Name);
 
                 case null:
                     break;
 
                 default:
-                    return new NamedEntityRef(entity.ID, Entities.GetType(entity.GetType()), null);
+                    return new NamedEntityRef(entity.ID, Entities.GetEntityType(entity.GetType()), null);
             }
 
             return null;

@@ -216,7 +216,7 @@ namespace Galdezo.Server.BLL
 		[RestProperty]
 		public PackageSnapshots Snapshots
 		{
-			get { return PackageSnapshots.Instance(ID); }
+			get { return PackageSnapshots.Create(ID); }
 		}
 
 		[RestProperty]
@@ -235,30 +235,30 @@ namespace Galdezo.Server.BLL
 		[RestProperty]
 		public PackageLicenses Licenses
 		{
-			get { return PackageLicenses.Instance(ID); }
+			get { return PackageLicenses.GetInstance(ID); }
 		}
 
 		[RestProperty]
 		public Messages<MessageQuestion> Questions
 		{
-			get { return Messages<MessageQuestion>.Instance(ID); }
+			get { return Messages<MessageQuestion>.GetInstance(ID); }
 		}
 
 		[RestProperty]
 		public Messages<MessageReview> Reviews
 		{
-			get { return Messages<MessageReview>.Instance(ID); }
+			get { return Messages<MessageReview>.GetInstance(ID); }
 		}
 
 		[RestProperty]
 		public Messages<MessageProblem> Problems
 		{
-			get { return Messages<MessageProblem>.Instance(ID); }
+			get { return Messages<MessageProblem>.GetInstance(ID); }
 		}
 
 		public Messages<Message> Messages
 		{
-			get { return Messages<Message>.Instance(ID); }
+			get { return Messages<Message>.GetInstance(ID); }
 		}
 
 		[RestProperty]

@@ -17,6 +17,31 @@ namespace Galdezo.Server.BLL
         {
         }
 
+        /// <summary>Initializes a new entitlement of an identity.</summary>
+        internal PackageEntitlement(string identity) : this()
+        {
+            data.ID = identity;
+        }
+
+        /// <summary>Initializes a new entitlement from a connector's entitlement.</summary>
+        internal PackageEntitlement(Galdezo.Server.Connector.Entitlement entitlement) : this(entitlement.Identity.ID)
+        {
+            Stage = Connector.MapEntitlementStage(entitlement.Stage);
+            Approver = entitlement.Approver;
+            Publish = (PackageEntitlementPublish)entitlement.Publish;
+            Icons.Desktop = entitlement.Icons.Desktop;
+            Icons.StartMenu = entitlement.Icons.StartMenu;
+            Icons.Taskbar = entitlement.Icons.Taskbar;
+            Events = entitlement.Events.Select(e => new PackageEntitlementEvent { ActionSet = e.ActionSet, Collection = e.Collection, Type = e.Type }).ToArray();
+        }
+
+        // The actions checked on an entitlement.
+        internal const string ActionRead = "read";
+        internal const string SetAction = "set";
+        internal const string ActionCreate = "create";
+        internal const string ActionModify = "modify";
+        internal const string ActionDelete = "delete";
+
         /// <summary>Initializes a new instance of the <see cref="PackageEntitlement"/> class from a database instance.</summary>
         /// <param name="entitlement">The entitlement to construct from.</param>
         internal PackageEntitlement(DAL.PackageEntitlement entitlement)
@@ -154,7 +179,7 @@ namespace Galdezo.Server.BLL
             get { return Entities.Get<Package>(EnvironmentContext.Current?.Elevated, data.Parent, CacheBehavior.Valid); }
         }
 
-        internal Guid ParentKey
+        internal Guid Package
         {
             get { return data.Parent; }
             set { data.Parent = value; }
@@ -193,11 +218,11 @@ namespace Galdezo.Server.BLL
             {
                 if (state == DataObjectState.New)
                 {
-                    PackageEntitlements.Add(data);
+                    DAL.PackageEntitlements.Add(data);
                     Initialize();
                 }
                 else
-                    PackageEntitlements.Modify(data);
+                    DAL.PackageEntitlements.Modify(data);
             } catch (DalException ex)
             {
                 if (ex is DalDuplicateException)
@@ -213,7 +238,7 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException();
 
             UpdateData();
-            PackageEntitlements.Set(data);
+            DAL.PackageEntitlements.Set(data);
         }
 
         [JsonObject(MemberSerialization.OptOut)]
@@ -234,7 +259,7 @@ namespace Galdezo.Server.BLL
 
             try
             {
-                PackageEntitlements.Remove(data.Parent, data.ID);
+                DAL.PackageEntitlements.Remove(data.Parent, data.ID);
             }
             catch (DalException ex)
             {

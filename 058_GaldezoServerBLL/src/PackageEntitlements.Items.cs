@@ -19,6 +19,8 @@ namespace Galdezo.Server.BLL
 			internal Package package;
 			internal EntityType source;
 			internal byte stage;
+			internal PackageSnapshot snapshot;
+			internal PackageShortcut shortcut;
 
 			internal byte Stage { get => stage; set => stage = value; }
 			internal bool InWorkspace { get => workspace; set => workspace = value; }
@@ -32,8 +34,8 @@ namespace Galdezo.Server.BLL
 			internal bool Enabled { get; set; }
 			internal bool Sequence { get; set; }
 			internal bool Internal { get; set; }
-			internal PackageSnapshot Ladder { get; set; }
-			internal PackageShortcut Shortcut { get; set; }
+			internal PackageSnapshot Ladder { get => snapshot; set => snapshot = value; }
+			internal PackageShortcut Shortcut { get => shortcut; set => shortcut = value; }
 
 			internal ItemInput Clone()
 			{

@@ -67,11 +67,11 @@ namespace Galdezo.Server.BLL
 				{
 					Package = this.Package
 				};
-				if (!entitlement.Authorized(context, NodeParameter.PARAM_SERVICE_UPDATE))
+				if (!entitlement.Authorized(context, PackageEntitlement.SetAction))
 				{
 					throw new RestAccessDeniedException();
 				}
-				entitlement.Extend();
+				entitlement.UpdateInternal();
 			}
 		}
 
@@ -82,7 +82,7 @@ namespace Galdezo.Server.BLL
 				throw new ArgumentException(Properties.Resources.ARGUMENT_EXCEPTION_ENTITY_INVALID_MODIFICATION, nameof(entitlement));
 			}
 			entitlement.Package = this.Package;
-			entitlement.Extend();
+			entitlement.UpdateInternal();
 		}
 
 		public override IEnumerable<PackageEntitlement> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)

@@ -213,6 +213,13 @@ namespace Galdezo.Server.BLL
 
         internal static readonly string ID_MARKER = str.elr("", 62242);
 
+        // Keys of the media's settings in its attribute.
+        private const string Setting_Name = "name";
+        private const string Setting_Description = "description";
+        private const string Setting_Type = "type";
+        private const string Setting_ManagedId = "managedId";
+        private const string Setting_Url = "url";
+
         #endregion
     }
 }

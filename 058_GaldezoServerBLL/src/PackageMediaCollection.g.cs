@@ -49,17 +49,17 @@ namespace Galdezo.Server.BLL
 		
 		public override void Add(EnvironmentContext context, PackageMedia entity)
 		{
-			if (entity.emo != Guid.Empty)
+			if (entity.parentId != Guid.Empty)
 				throw new ArgumentException("Entity already belongs to a parent.", nameof(entity));
 
-			entity.emo = this.parentID;
+			entity.parentId = this.parentID;
 			entity.Commit(context);
 		}
 
 		public override PackageMedia Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = default(CacheAccess))
 		{
 			EntityAttribute attribute;
-			if ((attribute = this.attributes.Get(context.Elevated, PackageMedia.abu + id.ToString(), behavior, access)) == null || !attribute.System)
+			if ((attribute = this.attributes.Get(context.Elevated, PackageMedia.ID_MARKER + id.ToString(), behavior, access)) == null || !attribute.System)
 				return null;
 		
 			var entity = new PackageMedia(attribute);
@@ -73,7 +73,7 @@ namespace Galdezo.Server.BLL
 		{
 			foreach (EntityAttribute attribute in this.attributes.List(context.Elevated, behavior, access))
 			{
-				if (!attribute.System || !attribute.ID.StartsWith(PackageMedia.abu))
+				if (!attribute.System || !attribute.ID.StartsWith(PackageMedia.ID_MARKER))
 					continue;
 		
 				PackageMedia entity;

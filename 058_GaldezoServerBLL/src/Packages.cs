@@ -36,10 +36,10 @@ namespace Galdezo.Server.BLL
 
         public override void Add(EnvironmentContext context, Package entity)
         {
-            if (!entity.ZoneId.Equals(Guid.Empty))
+            if (!entity.parent.Equals(Guid.Empty))
                 throw new ArgumentException(Properties.Resources.CannotSpecifiedParent, "@_zoneId");
 
-            entity.ZoneId = _zoneId;
+            entity.parent = _zoneId;
             entity.Commit(context);
         }
 
@@ -59,7 +59,7 @@ namespace Galdezo.Server.BLL
             return package;
         }
 
-        internal static Package Get(EnvironmentContext context, Guid id, CacheBehavior behavior,
+        internal static Package GetById(EnvironmentContext context, Guid id, CacheBehavior behavior,
             CacheAccess access)
         {
             var package = _cache.Get(Galdezo.Server.DAL.Packages.Get(id, behavior, access));
@@ -77,7 +77,7 @@ namespace Galdezo.Server.BLL
             CacheBehavior behavior, CacheAccess access)
         {
             var p = _cache.Get(Galdezo.Server.DAL.Packages.Get(id, behavior, access));
-            if (p == null || archived != p.Archived || !p.ZoneId.Equals(_zoneId))
+            if (p == null || archived != p.Archived || !p.parent.Equals(_zoneId))
                 return null;
 
             if (!types.Contains(p.Type))
@@ -93,7 +93,7 @@ namespace Galdezo.Server.BLL
             CacheAccess access)
         {
             var p = _cache.Get(Galdezo.Server.DAL.Packages.Get(id, behavior, access));
-            if (p == null || p.Archived != archived || !p.ZoneId.Equals(_zoneId))
+            if (p == null || p.Archived != archived || !p.parent.Equals(_zoneId))
                 return null;
 
             if (p.Type.StartsWith("Software.Galdezo.Template."))

@@ -23,7 +23,7 @@ namespace Galdezo.Server.BLL {
 
     public override IEntity Parent => package.Parent;
 
-    internal Guid TeamID { get { return package.teamID; } set { package.teamID = value; } }
+    internal Guid TeamID { get { return package.parent; } set { package.parent = value; } }
 
     internal Package Package => package;
 
@@ -48,7 +48,7 @@ namespace Galdezo.Server.BLL {
       if (!context.Authorized(zone,typeof(Package),"clone")) throw new RestAccessDeniedException();
       PackageSnapshot snapshot = package.Snapshots.Get(PackageEntitlementStage.Development);
       if (snapshot == null) throw new RestBadRequestException("no-packaged-snapshot-found");
-      return snapshot.Clone(name,PackageEntitlementStage.Development,zone.ID,context?.User.ID,package.Type == "package" ? "package-package-snapshot" : "variant-package-snapshot");
+      return snapshot.CloneAsPackage(name,PackageEntitlementStage.Development,zone.ID,context?.User.ID,package.Type == "package" ? "package-package-snapshot" : "variant-package-snapshot");
     }
 
     [RestOperation(Type = RestOperationKind.Action)]
@@ -62,7 +62,7 @@ namespace Galdezo.Server.BLL {
           if (team.ID.Equals(current.ID)) return;
         } else throw new RestBadRequestException("parent-not-found");
       }
-      package.teamID = team.ID;
+      package.parent = team.ID;
       package.Commit();
     }
 

@@ -17,7 +17,7 @@ namespace Galdezo.Server.BLL
         private readonly     HashSet<string>       changed = new HashSet<string>();
         public PersonalPackagePath() : base(new Package(new Galdezo.Server.DAL.Package // @formatter:off
                            {
-                               Type    =                                        PackageTypes.Path,
+                               Type    =                                        DAL.PackageType.Path,
                                Web     =                                                     false,
                                Offline =                                                      true,
                                Enabled =                                                      true

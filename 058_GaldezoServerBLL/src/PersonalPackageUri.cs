@@ -15,7 +15,7 @@ namespace Galdezo.Server.BLL
         private readonly HashSet<string>       changed = new HashSet<String>();
         public PersonalPackageUri() : base(new Package(new DAL.Package
         {
-            Type = PackageTypes.Uri, Web = true, Offline = true, Enabled = true
+            Type = DAL.PackageType.Uri, Web = true, Offline = true, Enabled = true
         }))
         { }
         public PersonalPackageUri(Package package) : base(package)

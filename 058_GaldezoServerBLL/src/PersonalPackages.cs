@@ -12,7 +12,7 @@ namespace Galdezo.Server.BLL
     {
         private readonly EntityRef owner;
         private readonly Packages  packages;
-        private static readonly HashSet<String> packageTypes = new HashSet<String>{PackageTypes.Path, PackageTypes.Uri};
+        private static readonly HashSet<String> packageTypes = new HashSet<String>{DAL.PackageType.Path, DAL.PackageType.Uri};
         private PersonalPackages(EntityRef token):base()
         {
             owner = token; packages = Packages.ForOwner(owner.ID);
@@ -33,8 +33,8 @@ namespace Galdezo.Server.BLL
         {
             switch (package?.Type)
             {
-                case PackageTypes.Path: return new PersonalPackagePath(package);
-                case PackageTypes.Uri : return new PersonalPackageUri (package);
+                case DAL.PackageType.Path: return new PersonalPackagePath(package);
+                case DAL.PackageType.Uri : return new PersonalPackageUri (package);
             }
             return null;
         }

@@ -232,10 +232,10 @@ namespace Galdezo.Server.BLL {
 
         public override void Add(EnvironmentContext context, Policy entity) {
             if (entity.GetType() == typeof(Policy))
-                throw new global::System.ArgumentException(Galdezo.Server.Connector.Resources.Environment, nameof(entity));
-            if (!entity.environment.Equals(Guid.Empty))
-                throw new global::System.ArgumentException(Galdezo.Server.Connector.Resources.Environment, nameof(entity));
-            entity.environment = environment;
+                throw new global::System.ArgumentException(Properties.Resources.ARGUMENT_EXCEPTION_ENTITY_INVALID_MODIFICATION, nameof(entity));
+            if (!entity.ParentID.Equals(Guid.Empty))
+                throw new global::System.ArgumentException(Properties.Resources.ARGUMENT_EXCEPTION_ENTITY_INVALID_MODIFICATION, nameof(entity));
+            entity.ParentID = environment;
             entity.Commit(context);
         }
 
@@ -253,7 +253,7 @@ namespace Galdezo.Server.BLL {
 
         public Policy Get(String name, Galdezo.Cache.CacheBehavior behavior, Galdezo.Cache.CacheAccess access) {
             foreach (var entity in this.entities.List(Galdezo.Server.DAL.Policies.List(this.environment, this.policies, behavior, access))) {
-                if (entity.Type == Galdezo.Server.DAL.PolicyType.Role || entity.Type == Galdezo.Server.DAL.PolicyType.Script) {
+                if (entity.Type == PolicyType.Role || entity.Type == PolicyType.Script) {
                     if (name.Equals(entity.Name))
                         return entity;
                 }
@@ -261,10 +261,10 @@ namespace Galdezo.Server.BLL {
             return null;
         }
 
-        public override Policy Get(EnvironmentContext context, Guid id, Galdezo.Cache.CacheBehavior behavior, Galdezo.Cache.CacheAccess access) {
+        public override Policy Get(EnvironmentContext context, Guid id, Galdezo.Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess access = Cache.CacheAccess.Default) {
             var entity = this.entities.Get(Galdezo.Server.DAL.Policies.Get(environment, this.policies, id, behavior, access));
             if (entity != null) {
-                if (entity.Type == Galdezo.Server.DAL.PolicyType.Role || entity.Type == Galdezo.Server.DAL.PolicyType.Script) {
+                if (entity.Type == PolicyType.Role || entity.Type == PolicyType.Script) {
                     if (entity.Authorized(context, "read"))
                         return entity;
                     else
@@ -280,7 +280,7 @@ namespace Galdezo.Server.BLL {
 
         public override IEnumerable<Policy> List(EnvironmentContext context, Galdezo.Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Cache.CacheAccess access = Cache.CacheAccess.Default) {
             foreach (var entity in this.entities.List(Galdezo.Server.DAL.Policies.List(this.environment, this.policies, behavior, access))) {
-                if (entity.Type == Galdezo.Server.DAL.PolicyType.Role || entity.Type == Galdezo.Server.DAL.PolicyType.Script) {
+                if (entity.Type == PolicyType.Role || entity.Type == PolicyType.Script) {
                     if (entity.Authorized(context, "read"))
                         yield return entity;
                 }

@@ -165,7 +165,7 @@ namespace Galdezo.Server.BLL
             };
 
             Policy rv = newType == PolicyType.Role ? (Policy)new PolicyRole(model) : new PolicyScript(model);
-            Policies.WhereParent(data.Parent).Add(rv);
+            Policies.Get(new Guid[] { data.Parent }).Add(rv);
             return rv;
         }
 

@@ -44,23 +44,23 @@ namespace Galdezo.Server.BLL
         {
             var data = Json.JsonSerializer.FromString<RoleData>(input, System.Contract);
             var privilegeIds = data?.privileges ?? new List<string>();
-            var policyRules = Policies.Rules;
+            var policyRules = Policies.Privileges;
             var groupingByService = new Dictionary<string, StringBuilder>(16);
 
             foreach (var privilege in privilegeIds)
                 if (policyRules.TryGetValue(privilege, out var rules))
                     foreach (var rule in rules)
                     {
-                        if (!groupingByService.TryGetValue(rule.Service, out var constraints))
-                            groupingByService[rule.Service] = constraints = new StringBuilder(32);
+                        if (!groupingByService.TryGetValue(rule.Type, out var constraints))
+                            groupingByService[rule.Type] = constraints = new StringBuilder(32);
 
-                        if (!string.IsNullOrWhiteSpace(rule.Filter))
+                        if (!string.IsNullOrWhiteSpace(rule.Access))
                         {
                             if (constraints.Length > 0)
                                 constraints.Append(" || ");
 
                             constraints.Append('(');
-                            constraints.Append(rule.Filter);
+                            constraints.Append(rule.Access);
                             constraints.Append(')');
                         }
                     }

@@ -106,7 +106,7 @@ namespace Galdezo.Server.BLL
 				updateToken = true;
 
 			if (enabled && updateToken)
-				token = z.Tokens.Generate(-1);
+				token = z.Tokens.Reporting(-1);
 
 			var status = service.Configure(externalUrl.ToString(), enabled ? token : null);
 

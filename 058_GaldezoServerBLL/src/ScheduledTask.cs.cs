@@ -14,6 +14,18 @@ namespace Galdezo.Server.BLL
     public class ScheduledTask : Entity<Guid, DAL.ScheduledTask>, IEntity, IEntityName
     {
         /// <summary>
+        /// Texts of the errors a scheduled task raises.
+        /// </summary>
+        private static class Messages
+        {
+            internal const String PropertyModificationDisallowed = "The property cannot be changed once the scheduled task exists.";
+            internal const String UnknownTaskSchedule = "The task type is not known.";
+            internal const String ScheduledTaskServerExpected = "The target of a scheduled task must be a server.";
+            internal const String ScheduledTaskAlreadyExists = "A scheduled task with that name already exists.";
+            internal const String ScheduledTaskCouldNotBeStarted = "The scheduled task could not be started.";
+        }
+
+        /// <summary>
         /// Task settings.
         /// </summary>
         private Dictionary<string, Object> settings = null;
@@ -43,7 +55,7 @@ namespace Galdezo.Server.BLL
                         throw new ArgumentException(Messages.PropertyModificationDisallowed, "Type");
                 }
 
-                if (!Tasks.Exists(value))
+                if (!Tasks.IsRegistered(value))
                 {
                     throw new InvalidOperationException(Messages.UnknownTaskSchedule);
                 }
@@ -230,7 +242,7 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public Tasks Tasks
         {
-            get { return Tasks.GetTasks(new Guid[] { ID }); }
+            get { return Tasks.Create(new Guid[] { ID }); }
         }
 
         /// <summary>
@@ -547,7 +559,7 @@ namespace Galdezo.Server.BLL
                     switch (Galdezo.Server.Config.Configuration.Tasks.Enabled)
                     {
                         case true:
-                            Tasks.Poke();
+                            Tasks.Signal();
                             break;
                     }
 

@@ -49,7 +49,7 @@ namespace Galdezo.Server.BLL
     {
       if (_parentId.Equals(Database.System.ID))
       {
-        if (action.Equals(nameof(Read)) is false)
+        if (action.Equals("Task.Read") is false)
           return false;
       }
       return base.IsAuthorized(environment, action);
@@ -159,7 +159,7 @@ namespace Galdezo.Server.BLL
           var task = Galdezo.Server.DAL.ScheduledTasks.Trigger(Database.ServerID);
           if (task is not null)
           {
-            task.NextRun = ScheduledTask.CrontabNextRun(task.LastRun.Value, task.Triggers);
+            task.NextRun = ScheduledTask.NextScheduleExecution(task.LastRun.Value, task.Triggers);
             Galdezo.Server.DAL.ScheduledTasks.Modify(task);
           }
 
@@ -184,6 +184,30 @@ namespace Galdezo.Server.BLL
     }
 
     /// <summary>
+    /// Prepares the scheduled tasks when the task processor starts.
+    /// </summary>
+    internal static void Start()
+    {
+      FixScheduledTask();
+      ServerStartupTrigger();
+    }
+
+    /// <summary>
+    /// Clears the last run of scheduled tasks whose task no longer exists.
+    /// </summary>
+    internal static void ClearProgress()
+    {
+      foreach (var task in Galdezo.Server.DAL.ScheduledTasks.List(CacheBehavior.Bypass, CacheAccess.ReadWrite))
+      {
+        if (task.LastRunTask is null || Galdezo.Server.DAL.Tasks.Get(task.LastRunTask.Value, CacheBehavior.Bypass, CacheAccess.Read) is not null)
+          continue;
+
+        task.LastRunTask = null;
+        Galdezo.Server.DAL.ScheduledTasks.Modify(task);
+      }
+    }
+
+    /// <summary>
     /// Corrects tasks with the date of the next run time not set.
     /// </summary>  
     internal static void FixScheduledTask()
@@ -198,7 +222,7 @@ namespace Galdezo.Server.BLL
 
         try
         {
-          task.NextRun = ScheduledTask.CrontabNextRun(DateTime.UtcNow, task.Triggers);
+          task.NextRun = ScheduledTask.NextScheduleExecution(DateTime.UtcNow, task.Triggers);
           if (task.Changed().Contains(nameof(task.NextRun)))
             LogManager.Write(LogLevel.Info, "Task '{0}' next run time manually adjusted to '{1}' because of missing schedule information, due to unknown reasons.", task.ID, task.NextRun);
 
@@ -220,7 +244,7 @@ namespace Galdezo.Server.BLL
         if (task.Enabled is false)
           continue;
 
-        if (task.ServerID is not null && task.ServerID.Value.Equals(Database.ServerID) is false)
+        if (task.TargetID is not null && task.TargetID.Value.Equals(Database.ServerID) is false)
           continue;
 
         foreach (var trigger in task.Triggers)
@@ -228,7 +252,7 @@ namespace Galdezo.Server.BLL
           if (trigger.Type is not ScheduledTaskTriggerType.ServerStartup)
             continue;
 
-          task.TriggerEvent(EnvironmentContext.System, Database.ServerID);
+          task.Start(EnvironmentContext.System, Database.ServerID);
 
           break;
         }

@@ -199,7 +199,7 @@ namespace Galdezo.Server.BLL
         public Task VerifyContent(RestRequestContext request, VerifyContentFlags flags = VerifyContentFlags.None)
         {
             var env = request.Session as EnvironmentContext;
-            return TaskHandlers.VerifyContent.Add(env, env.Zone, this, flags);
+            return TaskHandlers.VerifyContent.Create(env, env.Zone, this, flags);
         }
 
         internal virtual Task TriggerTaskReload(EnvironmentContext env, bool webServer = false, bool storage = false) {

@@ -60,27 +60,27 @@ namespace Galdezo.Server.BLL
 
             if (data.Content != null)
                 stream = data.Content.Open();
-            else if (!String.IsNullOrEmpty(data.PackageUrl))
+            else if (!String.IsNullOrEmpty(data.Url))
             {
                 using (WebClient web = new WebClient())
-                    stream = web.OpenRead(data.PackageUrl);
+                    stream = web.OpenRead(data.Url);
             }
             else
                 throw new SystemException(GaldezoStrings.NoSourceSpecifiedForSystemUpdate);
 
-            client.SystemUpdate_UploadPackage(stream, data.Name);
+            client.RegsiterCacheChannel(stream, data.Name);
 
-            client.SystemUpdate_Stage(data.ID, data.Version.ToString(), data.Name, data.PackageHash != null ? ConvertBytes.FromByteArray(data.PackageHash) : null);
+            client.SystemUpdate_Stage(data.ID, data.Version.ToString(), data.Name, data.Hash != null ? ConvertBytes.FromByteArray(data.Hash) : null);
         }
 
         internal void SystemUpdate_Prepare(SystemUpdate data)
         {
-            Rpc.ServerChannel.Get(this).SystemUpdate_Validate(data.ID, data.Version.ToString(), data.PackageHash != null ? ConvertBytes.FromByteArray(data.PackageHash) : null);
+            Rpc.ServerChannel.Get(this).SystemUpdate_Validate(data.ID, data.Version.ToString(), data.Hash != null ? ConvertBytes.FromByteArray(data.Hash) : null);
         }
 
         internal void SystemUpdate_Install(SystemUpdate data)
         {
-            Rpc.ServerChannel.Get(this).SystemUpdate_Install(data.ID, data.Version.ToString(), data.PackageHash != null ? ConvertBytes.FromByteArray(data.PackageHash) : null);
+            Rpc.ServerChannel.Get(this).SystemUpdate_Install(data.ID, data.Version.ToString(), data.Hash != null ? ConvertBytes.FromByteArray(data.Hash) : null);
         }
 
         internal void ConnectionTest()

@@ -103,6 +103,36 @@ namespace Galdezo.Server.BLL
 		internal const string UnexpectedValue = "unexpected_value";
 	}
 
+	/// <summary>
+	/// Names of the server settings a satellite keeps.
+	/// </summary>
+	internal static class GaldezoSettings
+	{
+		internal const string ContentSyncStatus = "Server/Networking/Distribution";
+	}
+
+	/// <summary>
+	/// Names of the zone settings of the external report service.
+	/// </summary>
+	internal static class ZoneSettings
+	{
+		internal const string ReportToken = "Server/Reporting/Token";
+		internal const string ReportEnabled = "Server/Reporting/Enabled";
+	}
+
+	/// <summary>
+	/// The membership every signed-in user has.
+	/// </summary>
+	internal static class SystemIdentifiers
+	{
+		internal const string UsersAndComputers = "valid-user";
+	}
+
+	internal static class CommonTerms
+	{
+		internal const string Parent = "Parent";
+	}
+
 	internal static class LocalStrings
 	{
 		internal const string UserNotFound = "User '{0}' was not found.";

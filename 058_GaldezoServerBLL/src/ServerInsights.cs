@@ -86,7 +86,7 @@ namespace Galdezo.Server.BLL
 
 		public override Task Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
-			foreach(var t in Tasks.Handler.List(DAL.Tasks.ListByServer(server, behavior, access)))
+			foreach(var t in Tasks.TaskCache.List(DAL.Tasks.ListByServer(server, behavior, access)))
 			{
 				if (t.ID.Equals(id))
 					return t;
@@ -97,7 +97,7 @@ namespace Galdezo.Server.BLL
 
 		public override IEnumerable<Task> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
-			foreach(var t in Tasks.Handler.List(DAL.Tasks.ListByServer(server, behavior, access)))
+			foreach(var t in Tasks.TaskCache.List(DAL.Tasks.ListByServer(server, behavior, access)))
 			{
 				yield return t;
 			}

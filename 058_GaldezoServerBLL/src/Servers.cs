@@ -67,7 +67,7 @@ namespace Galdezo.Server.BLL
             if (entity as ServerSatellite == null)
                 throw new ArgumentException("Can only add servers that belong to a zone", "entity");
 
-            if (!entity.ParentObjectId.Equals(Guid.Empty))
+            if (!entity.ParentID.Equals(Guid.Empty))
                 throw new ArgumentException("Cannot add servers on an instance belonging to a zone", "entity");
 
             // Only the system token may add servers
@@ -79,7 +79,7 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException("Galdezo servers can not have children");
             
             // Set the parent object ID
-            ((ServerSatellite)entity).ParentObjectId = this.parent;
+            ((ServerSatellite)entity).ParentID = this.parent;
             
             entity.Commit(context);
         }
@@ -109,7 +109,7 @@ namespace Galdezo.Server.BLL
             if (entity == null)
                 return null;
 
-            if (!this.children.Contains(entity.ParentObjectId))
+            if (!this.children.Contains(entity.ParentID))
                 return null;
             
             if (!entity.Authorized(context, "Read"))
@@ -149,7 +149,7 @@ namespace Galdezo.Server.BLL
             var tasks = new Task[servers.Length];
 
             for (var n = 0; n < tasks.Length; ++n)
-                tasks[n] = servers[n].ApplySoftwarePackages(context, createDelta, bootstrap);
+                tasks[n] = servers[n].TriggerTaskReload(context, createDelta, bootstrap);
 
             return tasks;
         }
@@ -203,7 +203,7 @@ namespace Galdezo.Server.BLL
             }
             catch (RestDuplicateResourceException)
             {
-                if (!(this.Get(context.Elevated, server.Name, Cache.CacheBehavior.Fresh, Cache.CacheAccess.ReadWrite) is ServerSatellite server2) || !ArrayExtensions.FastEquals(server2.entity.Secret, server.entity.Secret))
+                if (!(this.Get(context.Elevated, server.Name, Cache.CacheBehavior.Fresh, Cache.CacheAccess.ReadWrite) is ServerSatellite server2) || !ArrayExtensions.FastEquals(server2.ClusterOptions.Secret, server.ClusterOptions.Secret))
                     throw;
                 
                 server2.FQDN = server.FQDN;
@@ -219,7 +219,7 @@ namespace Galdezo.Server.BLL
             {
                 ServerID = server.ID,
                 ZoneID = zone.ID,
-                Secret = zone.entity.Secret
+                Secret = zone.Keychain_.Secret
             };
         }
     }

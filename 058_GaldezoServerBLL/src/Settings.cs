@@ -662,6 +662,10 @@ namespace Galdezo.Server.BLL
                                                                                                                           access = SettingPlacement.System | SettingPlacement.Zone,
                                                                                                                           modify = SettingPlacement.System
                                                                                                                       }},
+                                                                                       {"Server/Reporting/Token", new SettingDefaultsType<string>("Server/Reporting/Token")
+                                                                                           { defaultValue = null, accessLevel = SettingAccess.System, writeAccessLevel = SettingAccess.System, access = SettingPlacement.Zone, modify = SettingPlacement.Zone }},
+                                                                                       {"Server/Reporting/Enabled", new SettingDefaultsType<bool>("Server/Reporting/Enabled")
+                                                                                           { defaultValue = false, accessLevel = SettingAccess.Privileged, writeAccessLevel = SettingAccess.System, access = SettingPlacement.Zone, modify = SettingPlacement.Zone }},
                                                                                        {"Agent/Refresh", new SettingDefaultsType<string>("Agent/Refresh")
                                                                                                          {
                                                                                                              defaultValue = null,

@@ -355,7 +355,7 @@ namespace Galdezo.Server.BLL
           throw new RestResourceNotFoundException( item.ToString());
 
       // return task
-      return TaskHandlers.InstallServerUpdate.Create( session, zone, this, servers, maintenance, wait, acceptEula, action );
+      return TaskHandlers.InstallServerUpdate.Spawn( session, zone, this, servers, maintenance, wait, acceptEula, action );
     }
   }
 }

@@ -62,7 +62,7 @@ namespace Galdezo.Server.BLL
         public override SystemUpdate Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
         {
             var systemUpdate = _LocalCache.Get(DAL.SystemUpdates.Get(_ParentId, id, behavior, access));
-            if (systemUpdate == null || systemUpdate.ParentID != _ParentId)
+            if (systemUpdate == null || systemUpdate.ParentId != _ParentId)
                 return null;
 
             if (!systemUpdate.Authorized(context, "GetSystemUpdate"))
@@ -171,8 +171,8 @@ namespace Galdezo.Server.BLL
 
             var servers = zone?.Servers ?? Database.System.Servers;
 
-            var baseline = servers.GetBaselineVersion(context, CacheBehavior.Fresh);
-            var currentVersion = servers.GetFullVersion(context, CacheBehavior.Fresh);
+            var baseline = servers.GetLowestVersion(context, CacheBehavior.Fresh);
+            var currentVersion = servers.GetHighestVersion(context, CacheBehavior.Fresh);
 
             var branch = currentVersion.Major + "." + currentVersion.Minor;
             var latest = GetLatest(context, SystemUpdateType.Server, currentVersion, null, CacheBehavior.Fresh, CacheAccess.ReadWrite);
@@ -195,7 +195,7 @@ namespace Galdezo.Server.BLL
             };
 
             var serverTasks = new Dictionary<Guid, ServerTask>(4);
-            foreach (var taskThing in zone.Tasks.Filter(context, "ServerManagement", CacheBehavior.Fresh, CacheAccess.ReadWrite))
+            foreach (var taskThing in zone.Tasks.List(context, "ServerManagement", CacheBehavior.Fresh, CacheAccess.ReadWrite))
             {
                 Guid serverId;
 

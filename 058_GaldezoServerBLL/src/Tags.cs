@@ -44,7 +44,7 @@ namespace Galdezo.Server.BLL
 			return tag;
 		}
 		
-		public override Tag? Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
+		public override Tag? Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			var tag = cache.Get(DAL.Tags.Get(id, behavior, access));
 			if ((tag == null) || !ids.Contains(tag.eParent)) return null;

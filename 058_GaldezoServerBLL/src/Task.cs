@@ -33,7 +33,7 @@ namespace Galdezo.Server.BLL
                 if (!_target.HasValue)
                     return null;
 
-                return Tasks.Get(EnvironmentContext.Current, _target.Value, CacheBehavior.Default, CacheAccess.Default);
+                return Tasks.FetchTask(EnvironmentContext.Current, _target.Value, CacheBehavior.Default, CacheAccess.Default);
             }
             set
             {
@@ -216,7 +216,7 @@ namespace Galdezo.Server.BLL
 
         protected internal sealed override bool IsAuthorized(EnvironmentContext environment, string action)
         {
-            if (action.Equals(System.Read))
+            if (action.Equals("Write"))
             {
                 return false;
             }
@@ -225,7 +225,7 @@ namespace Galdezo.Server.BLL
 
         protected sealed override void InternalDelete(EnvironmentContext context)
         {
-            if (!Authorized(context, System.Delete))
+            if (!Authorized(context, AccessType.Delete))
                 throw new RestAccessDeniedException();
 
             try
@@ -252,7 +252,7 @@ namespace Galdezo.Server.BLL
                     if (schedtask != null)
                     {
                         //if scheduled_task is system scheduled task, get primary zone, else, get scheduled_tasks parent to get zone
-                        if (schedtask._id.Equals(Database.System.ID))
+                        if (schedtask.ParentID.Equals(Database.System.ID))
                         {
                             zone = Zones.Primary(CacheBehavior.Default, CacheAccess.ReadWrite);
                         }
@@ -303,9 +303,9 @@ namespace Galdezo.Server.BLL
                             if (!notificationsettings.Always && (State == TaskState.Success && (result == null || result.Count == 0)))
                                 return;
 
-                            var template = (State == TaskState.Success && result != null && result.Count > 0) ? zone.MailTemplates.GetByName(EnvironmentContext.System, "notify_" + Type.ToLower(), "$all", CacheBehavior.Bypass) : null;
+                            var template = (State == TaskState.Success && result != null && result.Count > 0) ? zone.MailTemplates.GetReadyTemplate(EnvironmentContext.System, "notify_" + Type.ToLower(), "$all", CacheBehavior.Bypass) : null;
                             if (template == null)
-                                template = zone.MailTemplates.GetByName(EnvironmentContext.System, "task", "$all", CacheBehavior.Bypass);
+                                template = zone.MailTemplates.GetReadyTemplate(EnvironmentContext.System, "task", "$all", CacheBehavior.Bypass);
 
                             if (template == null)
                                 return;
@@ -526,12 +526,12 @@ namespace Galdezo.Server.BLL
             Dal.Tasks.Continue(data.ID, false);
 
             if (Configuration.Tasks.Enabled && (data.Target == null || data.Target.Value == Database.ServerID))
-                Galdezo.Server.BLL.Tasks.Wakeup();
+                Galdezo.Server.BLL.Tasks.Signal();
         }
 
         protected internal sealed override void InternalCommit(EnvironmentContext context, DataObjectState state)
         {
-            if (!Authorized(context, state == DataObjectState.New ? System.Create : System.Update))
+            if (!Authorized(context, state == DataObjectState.New ? AccessType.Create : AccessType.Update))
                 throw new RestAccessDeniedException();
 
             switch (state)

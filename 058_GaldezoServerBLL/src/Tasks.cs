@@ -115,7 +115,7 @@ namespace Galdezo.Server.BLL
 				if (task is TaskHandlers.InstallServerUpdate)
 				{
 					concurrent.Add(task);
-					task.Process();
+					task.app_start();
 				}
 			}
 			Galdezo.Server.DAL.Tasks.Reset(Database.ServerID, task?.ID);
@@ -131,7 +131,7 @@ namespace Galdezo.Server.BLL
 					if (task == null)
 					{
 						var nextMinute = DateTime.UtcNow.Minute;
-						if (nextMinute != minute && !ScheduledTasks.Schedule()) minute = nextMinute;
+						if (nextMinute != minute && !ScheduledTasks.Trigger()) minute = nextMinute;
 
 						signaled.Reset();
 						signaled.WaitOne((limitsReached || isPending) ? 250 : rnd.Next(Configuration.Tasks.Interval * 1000, (Configuration.Tasks.Interval + 1) * 1000));
@@ -139,13 +139,13 @@ namespace Galdezo.Server.BLL
 						for (var i = concurrent.Count - 1; i >= 0; --i)
 						{
 							task = concurrent[i];
-							if (task.worked) concurrent.RemoveAt(i);
+							if (task.app_isCompleted) concurrent.RemoveAt(i);
 						}
 					}
 					else
 					{
 						concurrent.Add(task);
-						task.Process();
+						task.app_start();
 						signaled.WaitOne(100);// Throttle backlog in case the tasks are unexpectedly process very quickly
 					}
 				}
@@ -216,7 +216,7 @@ namespace Galdezo.Server.BLL
 			};
 
 			var result = Create(task) as T;
-			if (dependOn != null) result.DependsOn = dependOn;
+			if (dependOn != null) result.TargetTask = dependOn;
 			result.Commit(context.Elevated);
 
 			if (!createSuspended && Configuration.Tasks.Enabled && (target == null || target.Value == Database.ServerID)) Signal();
@@ -253,7 +253,7 @@ namespace Galdezo.Server.BLL
 
 		public override Task Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
 		{
-			if (TaskCache.Get(Galdezo.Server.DAL.Tasks.Get(id, behavior, access)) is Task task && prefetch.Contains(task.ParentID))
+			if (TaskCache.Get(Galdezo.Server.DAL.Tasks.Get(id, behavior, access)) is Task task && prefetch.Contains(task.app_parent))
 			{
 				if (!task.Authorized(context, "Read")) throw new RestAccessDeniedException();
 				return task;

@@ -34,7 +34,7 @@ namespace Galdezo.Server.BLL
         public string Description { get { return data.Description; } set { data.Description = value; } }
 
         [RestProperty]
-        public PersonalPackages Packages { get { return PersonalPackages.Get(new EntityRef(ID, EntityType.Team)); } }
+        public PersonalPackages Packages { get { return PersonalPackages.ForOwner(new EntityRef(ID, EntityType.Team)); } }
 
         [RestProperty]
         public TeamPermissions Permissions { get { return TeamPermissions.Get(ID); } }

@@ -125,7 +125,7 @@ namespace Galdezo.Server.BLL
             return entity;
         }
 
-        public override IEnumerable<TeamPermission> List(EnvironmentContext context, CacheBehavior behavior, CacheAccess access)
+        public override IEnumerable<TeamPermission> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach (var data in Authorized(context, "Read", Cache.List(DAL.EntityPolicies.List(parentIDs, behavior, access))))
                 yield return data;

@@ -34,9 +34,9 @@ namespace Galdezo.Server.BLL
 
         public override void Add(EnvironmentContext context, Team entity)
         {
-            while (entity.Zone != Guid.Empty)
+            while (entity.ParentID != Guid.Empty)
                 throw new ArgumentException("Entity Zone must be empty!", "entity");
-            entity.Zone = zone;
+            entity.ParentID = zone;
             entity.Commit(context);
         }
 
@@ -61,7 +61,7 @@ namespace Galdezo.Server.BLL
 
         public override Team Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
         {
-            if (!(cache.Get(DAL.Teams.Get(id, behavior, access)) is Team team) || !team.Zone.Equals(zone))
+            if (!(cache.Get(DAL.Teams.Get(id, behavior, access)) is Team team) || !team.ParentID.Equals(zone))
                 return null;
             if (!team.Authorized(context, "read"))
                 throw new RestAccessDeniedException();

@@ -88,8 +88,8 @@ namespace Galdezo.Server.BLL
             {
                 claims = new JwtClaimsSet
                 {
-                    { ClaimTypes.ZONE, session.ZoneID },
-                    { ClaimTypes.WS, session.WorkspaceID },
+                    { ClaimTypes.ZONE, session.ParentID },
+                    { ClaimTypes.WS, session.EntityID },
                     { ClaimTypes.ID, session.ID },
                     { ClaimTypes.ENVIRONMENT_TYPE, session.Environment },
                     { ClaimTypes.USER_TYPE, TokenType.Workspace },
@@ -120,8 +120,8 @@ namespace Galdezo.Server.BLL
             {
                 claims = new JwtClaimsSet
                 {
-                    [ClaimTypes.ZONE] = session.ZoneID,
-                    [ClaimTypes.WS] = session.WorkspaceID,
+                    [ClaimTypes.ZONE] = session.ParentID,
+                    [ClaimTypes.WS] = session.EntityID,
                     [ClaimTypes.ID] = session.ID,
                     [ClaimTypes.ENVIRONMENT_TYPE] = session.Environment,
                     [ClaimTypes.USER_TYPE] = TokenType.User,
@@ -148,8 +148,8 @@ namespace Galdezo.Server.BLL
             {
                 claims = new JwtClaimsSet
                 {
-                    [ClaimTypes.ZONE] = session.ZoneID,
-                    [ClaimTypes.WS] = session.WorkspaceID,
+                    [ClaimTypes.ZONE] = session.ParentID,
+                    [ClaimTypes.WS] = session.EntityID,
                     [ClaimTypes.ID] = session.ID,
                     [ClaimTypes.ENVIRONMENT_TYPE] = session.Environment,
                     [ClaimTypes.USER_TYPE] = TokenType.Device,

@@ -74,43 +74,43 @@ namespace Galdezo.Server.BLL
         /// Views for this workspace.
         /// </summary>
         [RestProperty]
-        public Views Views => Views.Get(ID);
+        public Views Views => Views.Load(new Guid[] { ID });
 
         /// <summary>
         /// Gets the packages added to this workspace.
         /// </summary>
         [RestProperty]
-        public PersonalPackages Packages => PersonalPackages.Get(new EntityRef(ID, EntityType.Workspace));
+        public PersonalPackages Packages => PersonalPackages.ForOwner(new EntityRef(ID, EntityType.Workspace));
 
         /// <summary>
         /// Credentials for this workspace.
         /// </summary>
         [RestProperty]
-        public WorkspaceCredentials Credentials => WorkspaceCredentials.Get(ID);
+        public WorkspaceCredentials Credentials => WorkspaceCredentials.Instance(ID);
 
         /// <summary>
         /// Approvals for this workspace.
         /// </summary>
         [RestProperty]
-        public WorkspaceApprovals Approvals => WorkspaceApprovals.Get(ID);
+        public WorkspaceApprovals Approvals => WorkspaceApprovals.Instance(ID);
 
         /// <summary>
         /// Entity catalog for this workspace.
         /// </summary>
         [RestProperty]
-        public CatalogItems Catalog => CatalogItems.Get(ID);
+        public CatalogItems Catalog => CatalogItems.Instance(ID);
 
         /// <summary>
         /// Tasks belonging to this workspace.
         /// </summary>
         [RestProperty]
-        public WorkspaceItems Items => WorkspaceItems.Get(ID);
+        public WorkspaceItems Items => WorkspaceItems.ForWorkspace(ID);
 
         /// <summary>
         /// Teams in this workspace.
         /// </summary>
         [RestProperty]
-        public WorkspaceTeams Teams => WorkspaceTeams.Get(ID);
+        public WorkspaceTeams Teams => WorkspaceTeams.ForWorkspace(ID);
 
         /// <summary>
         /// Tags in this workspace.

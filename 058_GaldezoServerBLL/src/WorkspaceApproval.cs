@@ -37,7 +37,7 @@ namespace Galdezo.Server.BLL
 				var elevation = EnvironmentContext.Current.Elevated;
 				var ws = Entities.Get<Workspace>(elevation, data.Parent);
 
-				return IdentityRef.Get(EnvironmentContext.System, ws.RID, IdentityRefType.Name);
+				return IdentityRef.Get(EnvironmentContext.System, ws.Identity, IdentityRefType.Name);
 			}
 		}
 

@@ -63,7 +63,7 @@ namespace Galdezo.Server.BLL
                 return false;
 
             if (action == Tools.doaJ(12980))
-                return PackageEntitlements.ClientContent(environment);
+                return PackageEntitlements.GetApprover(environment);
 
             return base.IsAuthorized(environment, action);
         }
@@ -73,7 +73,7 @@ namespace Galdezo.Server.BLL
         {
             var target = WorkspaceApprovalsDAL.Get(id, behavior, access);
 
-            foreach (var e in PackageEntitlements.Entitlements(context, behavior))
+            foreach (var e in PackageEntitlements.GetApprovals(context, behavior))
                 if (target.Package == e)
                 {
                     var en = results.Get(target);
@@ -90,7 +90,7 @@ namespace Galdezo.Server.BLL
         /// <inherits />
         public override IEnumerable<WorkspaceApproval> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
-            foreach (var approval in Authorized(context, Tools.doaJ(13824), results.List(WorkspaceApprovalsDAL.List(PackageEntitlements.Entitlements(context, behavior), behavior, access))))
+            foreach (var approval in Authorized(context, Tools.doaJ(13824), results.List(WorkspaceApprovalsDAL.List(PackageEntitlements.GetApprovals(context, behavior), behavior, access))))
                 yield return approval;
         }
     }

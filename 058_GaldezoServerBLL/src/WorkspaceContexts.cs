@@ -32,7 +32,7 @@ namespace Galdezo.Server.BLL
             if (context.Workspace?.ID.Equals(_Workspace.ID) != true)
                 return null;
 
-            foreach (DAL.Context item in context.Contexts)
+            foreach (Context item in context.Contexts)
                 if (item.ID.Equals(id))
                     return new WorkspaceContext(_Workspace, item, (object)item == (object)context.PrimaryContext);
 
@@ -43,7 +43,7 @@ namespace Galdezo.Server.BLL
         List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             if (context.Workspace?.ID.Equals(_Workspace.ID) == true)
-                foreach (DAL.Context item in context.Contexts)
+                foreach (Context item in context.Contexts)
                     yield return new WorkspaceContext(_Workspace, item, (object)item == (object)context.PrimaryContext);
         }
 
@@ -120,7 +120,7 @@ namespace Galdezo.Server.BLL
 
                     });
                 }
-                foreach (DAL.Context item in context.Contexts)
+                foreach (Context item in context.Contexts)
                 {
                     (result["contexts"] as List<object>).Add(new Dictionary<string, object>
                     {
@@ -148,7 +148,7 @@ namespace Galdezo.Server.BLL
                     {
                         using (new EnvironmentScope(token.CreateDeviceContext().Elevated))
                         {
-                            if (context.Device.Properties.Get("BinaryUris")?.Value is AgentContentServer[] servers)
+                            if (context.Device.Settings.Get("BinaryUris")?.Value is AgentContentServer[] servers)
                             {
                                 foreach (AgentContentServer server in servers)
                                 {

@@ -33,7 +33,7 @@ namespace Galdezo.Server.BLL {
 
 			var condition = cache.Get( data );
 			if( condition == null ) return null; // entity is not relevant
-			if( !condition.WorkspaceId.Equals( workspaceId ) ) return null; // entity disambiguation
+			if( !condition.WorkspaceID.Equals( workspaceId ) ) return null; // entity disambiguation
 
 			// check authorization
 			if( !condition.Authorized( context, "read" ) ) throw new RestAccessDeniedException();

@@ -89,7 +89,7 @@ namespace Galdezo.Server.BLL
         public bool New { get { Guid? g; return this.cachedSnapshot == null ? false : (g = this.data.Snapshot) != null ? !g.Value.Equals (this.cachedSnapshot.ID) : true; } }
 
         [RestProperty]
-        public bool Enabled { get { return this.Web && this.cachedSnapshot?.Match (EnvironmentContext.Current) == true; } }
+        public bool Enabled { get { return this.Web && this.cachedSnapshot?.Match (EnvironmentContext.Current, CacheBehavior.Default) == true; } }
 
         [RestProperty]
         public bool AutoLaunch
@@ -146,7 +146,7 @@ namespace Galdezo.Server.BLL
         internal WorkspaceItem (DAL.WorkspaceItem item, Package package, PackageSnapshot snapshot, PackageShortcut shortcut)
         {
             this.data = item;
-            this.id = WorkspaceItems.CreateID (item.ID, item.Shortcut);
+            this.id = WorkspaceItems.GetItemId (item.ID, item.Shortcut);
 
             this.cachedEntity = package;
             this.cachedSnapshot = snapshot ?? this.cachedEntity.Snapshots.Select ((PackageEntitlementStage) item.Stage);
@@ -154,7 +154,7 @@ namespace Galdezo.Server.BLL
 
             if (this.cachedSnapshot != null) this.snapshotSummary = new PackageSnapshotSummary (this.cachedSnapshot);
             this.packageRef = EntityRef.Get (this.cachedEntity, EntityRefType.Name);
-            this.sourceRef = new EntityRef (this.cachedEntity.SourceID, (EntityType) item.Source);
+            this.sourceRef = new EntityRef (this.cachedEntity.parent, (EntityType) item.Source);
 
             this.Icons = new WorkspaceItemIcons (item);
             this.Rating = new PackageRatingSummary (item.Rating, item.PersonalRating);
@@ -223,7 +223,7 @@ namespace Galdezo.Server.BLL
 
             try
             {
-                result = this.cachedSnapshot.Execute (context, ActionSetType.Launch, this.cachedShortcut?.Collection, variables);
+                result = this.cachedSnapshot.Execute (context, ActionSetType.Launch, this.cachedShortcut?.Collection, variables, CacheBehavior.Default);
             }
             catch (Exception e)
             {
@@ -281,7 +281,7 @@ namespace Galdezo.Server.BLL
             if (string.IsNullOrWhiteSpace (setting.Value as string))
                 return;
 
-            SendMessage.SendMail (context, workspace.Parent as Zone, setting.Value.ToString (), builder.ToString (), string.Format ("Problem report on package {0}", this.cachedEntity.Name), false, anonymous);
+            SendMessage.Create (context, workspace.Parent as Zone, setting.Value.ToString (), builder.ToString (), string.Format ("Problem report on package {0}", this.cachedEntity.Name), false, anonymous);
         }
 
         private static string HtmlText (object value)

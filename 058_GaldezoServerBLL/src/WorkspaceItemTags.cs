@@ -74,7 +74,7 @@ namespace Galdezo.Server.BLL
 		public override IEnumerable<WorkspaceTag> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
 			var zone = context?.Zone ?? parent.Find<Zone>();
-            var tags = DAL.EntityTags.List(this.parent.message, CacheBehavior.Fresh);
+            var tags = DAL.EntityTags.List(this.parent.ItemID, CacheBehavior.Fresh);
 
 			foreach (var dalTag in zone.Tags.List(context.Elevated, tags, CacheBehavior.Fresh, CacheAccess.Read))
 			{

@@ -150,7 +150,7 @@ namespace Galdezo.Server.BLL
 
         private IEnumerable<ItemInput> ListItemInputs(EnvironmentContext context, CacheBehavior behavior)
         {
-            foreach (ItemInput entitlement in PackageEntitlements.ListItems(context, true, behavior, CacheAccess.Read))
+            foreach (ItemInput entitlement in PackageEntitlements.Summarize(context, true, behavior, CacheAccess.Read))
             {
                 yield return entitlement;
             }
@@ -301,9 +301,9 @@ namespace Galdezo.Server.BLL
             HashSet<Guid> hashSet = new HashSet<Guid>();
             using (new EnvironmentScope(EnvironmentContext.System))
             {
-                foreach (var package in PackageEntitlements.ListEventEntitlements(context, CacheBehavior.Bypass))
+                foreach (var package in PackageEntitlements.Summarize(context, CacheBehavior.Bypass))
                 {
-                    if (package.ActionSetType == ActionSetType.Launch && type == package.Event)
+                    if (package.ActionSet == ActionSetType.Launch && type == package.Type)
                     {
                         Package package2 = Entities.Get<Package>(EnvironmentContext.System, package.ID, CacheBehavior.Bypass, CacheAccess.Read);
                         if (package2 != null && package2.Enabled && package2.Snapshots.Select(EnvironmentContext.System, package.Stage, CacheBehavior.Bypass, CacheAccess.Read) != null)
@@ -315,9 +315,9 @@ namespace Galdezo.Server.BLL
             }
             foreach (WorkspaceItem current in List(context, CacheBehavior.Bypass, CacheAccess.Read))
             {
-                if (current.Enabled && ((type == PackageEvent.GaldezoLogon && current.AutoLaunch) || hashSet.Contains(current.PackageID)))
+                if (current.Enabled && ((type == PackageEvent.GaldezoLogon && current.AutoLaunch) || hashSet.Contains(current.ItemID)))
                 {
-                    yield return current.PackageID;
+                    yield return current.ItemID;
                 }
             }
             yield break;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Galdezo.Cache;
+using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Rest;
 namespace Galdezo.Server.BLL;

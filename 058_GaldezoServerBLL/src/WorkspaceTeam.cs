@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Galdezo.Cache;
 using Galdezo.DAL;
 using Galdezo.Rest;
@@ -54,8 +55,8 @@ public class WorkspaceTeam : Entity<Guid>
 
     internal Guid TeamID
     {
-        get => team.InternalID;
-        set => team.InternalID = value;
+        get => team.ParentID;
+        set => team.ParentID = value;
     }
 
     internal Team Team => team;

@@ -7,13 +7,13 @@ namespace Galdezo.Server.BLL {
     public class WorkspaceTeams : EntitySet<global::System.Guid,WorkspaceTeam>, IRestEntitySet, IRestReadOnlyEntityCollection {
         private readonly global::System.Guid workspaceId;
         public override void Add( EnvironmentContext context,  WorkspaceTeam entity) {
-            global::System.Guid id = entity.etw;
+            global::System.Guid id = entity.WorkspaceID;
             if (!id.Equals(global::System.Guid.Empty))
                 throw new global::System.ArgumentException(kv.elr("", 62688), kv.elr("", 61628));
-            entity.etw = workspaceId;
-            entity.etx = context.Zone.ID;
+            entity.WorkspaceID = workspaceId;
+            entity.TeamID = context.Zone.ID;
             entity.Commit(context);
-            context.CacheEntity(entity.ety);
+            context.CacheEntity(entity.Team);
         }
 
         protected override IEntity Parent => Entities.Get<Workspace>(EnvironmentContext.Current?.Elevated, workspaceId, CacheBehavior.Default, CacheAccess.Read);

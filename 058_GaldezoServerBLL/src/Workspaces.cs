@@ -77,7 +77,7 @@ namespace Galdezo.Server.BLL
 		/// <summary>
 		/// Gets the specified workspace by its identity.
 		/// </summary>
-		public Workspace Get(String identity, CacheBehavior behavior, CacheAccess access)
+		public Workspace Get(String identity, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             return Cache.Get(DAL.Workspaces.Get(this.parentGuid, identity, behavior, access));
         }
@@ -94,7 +94,7 @@ namespace Galdezo.Server.BLL
 
 			var parent = Cache.Get(dal);
 
-            if (parent == null || parent.ParentID.Equals(this.parentGuid) == false)
+            if (parent == null || parent.parent.Equals(this.parentGuid) == false)
                 return null;
 
             if (parent.Authorized(context, Galdezo.ProfileAction.Read) == false)

@@ -673,7 +673,7 @@ namespace Galdezo.Server.BLL
                 bool forceSystemEvents = (state == Galdezo.DAL.DataObjectState.New && data.Certificate.HasValue) || changes.Contains(Field.Servers_Zone_Certificate);
                 if (forceSystemEvents || forceSystemEvents)
                 {
-                    Database.System.Servers.FlushFeatureConfiguration(EnvironmentContext.System, true, false);
+                    Database.System.Servers.ApplySoftwarePackages(EnvironmentContext.System, true, false);
                 }
             }
             catch (Galdezo.DAL.DalException error)

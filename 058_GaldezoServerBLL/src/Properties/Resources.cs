@@ -9,6 +9,7 @@ namespace Galdezo.Server.BLL.Properties
 		// Access actions
 		internal const string ACTION_READ = "read";
 		internal const string Read = "read";
+		internal const string List = "list";
 		internal const string Create = "create";
 		internal const string Modify = "modify";
 		internal const string Delete = "delete";

@@ -2,7 +2,6 @@ namespace Galdezo.Server.BLL.Rpc
 {
 	using Cache;
 	using Contracts;
-	using DAL;
 	using Json;
 	using Json.Feed;
 	using Json.Rpc;
@@ -43,7 +42,7 @@ namespace Galdezo.Server.BLL.Rpc
 		/// <summary>
 		/// The associated zone.
 		/// </summary>
-		internal Zone Zone => Zones.Get(EnvironmentContext.System, this.zid, CacheBehavior.Bypass);
+		internal Zone Zone => Database.System.Zones.Get(EnvironmentContext.System, this.zid, CacheBehavior.Bypass);
 
 		/// <summary>
 		/// The environment settings.
@@ -149,7 +148,7 @@ namespace Galdezo.Server.BLL.Rpc
 
 			using (new EnvironmentScope(EnvironmentContext.System))
 			{
-				var server = Servers.Get(EnvironmentContext.System, this.sid, CacheBehavior.Fresh, CacheAccess.ReadWrite);
+				var server = Servers.GetAny(EnvironmentContext.System, this.sid, CacheBehavior.Fresh, CacheAccess.ReadWrite);
 
 				if (server is ServerSatellite)
 				{
@@ -204,15 +203,15 @@ namespace Galdezo.Server.BLL.Rpc
 		[RpcMethod]
 		public ConnectorConfiguration Connector_GetConfiguration(ConnectorContext context)
 		{
-			var connector = Connectors.Get(EnvironmentContext.System, context.ConnectorID, CacheBehavior.Default);
+			var connector = Connectors.get(EnvironmentContext.System, context.ConnectorID, CacheBehavior.Default, CacheAccess.Default);
 
 			if (connector != null)
 			{
-				if (!object.Equals(connector.ZoneId, this.zid))
+				if (!object.Equals(connector.ZoneID, this.zid))
 				{
 					connector = null;
 				}
-				else if (!object.Equals(connector.ServerId, this.sid))
+				else if (!object.Equals(connector.TargetID, this.sid))
 				{
 					connector = null;
 				}
@@ -223,7 +222,7 @@ namespace Galdezo.Server.BLL.Rpc
 				return null;
 			}
 
-			return connector.GetConfiguration(this.EncryptionContract);
+			return connector.CreateRpcSettings(this.EncryptionContract);
 		}
 
 		/// <summary>
@@ -337,8 +336,8 @@ namespace Galdezo.Server.BLL.Rpc
 			base.PreExecute(method);
 
 			// Prepare local environment context
-			var zone = Zones.Get(EnvironmentContext.System, this.zid, CacheBehavior.Fresh, CacheAccess.ReadWrite);
-			var server = Servers.Get(EnvironmentContext.System, this.sid, CacheBehavior.Fresh, CacheAccess.ReadWrite);
+			var zone = Database.System.Zones.Get(EnvironmentContext.System, this.zid, CacheBehavior.Fresh, CacheAccess.ReadWrite);
+			var server = Servers.GetAny(EnvironmentContext.System, this.sid, CacheBehavior.Fresh, CacheAccess.ReadWrite);
 			var context = EnvironmentContextToken.Create(zone, server, null);
 			
 			this.Env = new EnvironmentScope(context);

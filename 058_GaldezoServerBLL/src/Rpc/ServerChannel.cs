@@ -37,7 +37,7 @@ namespace Galdezo.Server.BLL.Rpc
 
 			var tmb = TmbConnection.Create(protocol);
 			var stream = direction == RpcConnectionDirection.Outgoing ? tmb.GetChannel("rpc", 0xFF) : tmb.CreateChannel("rpc");
-			var remote = new RpcStreamClient(direction, stream.Stream, new RpcLocalPrimaryServer(tmb, server.ZoneID, server.ID));
+			var remote = new RpcStreamClient(direction, stream.Stream, new RpcLocalPrimaryServer(tmb, server.ParentID, server.ID));
 			var rpc = new RpcPrimaryServer(remote, tmb);
 
 			lock (ServerChannel.Lock)
@@ -62,7 +62,7 @@ namespace Galdezo.Server.BLL.Rpc
 
 			var tmb = TmbConnection.Create(protocol);
 			var stream = direction == RpcConnectionDirection.Outgoing ? tmb.GetChannel("rpc", 0xFF) : tmb.CreateChannel("rpc");
-			var remote = new RpcStreamClient(direction, stream.Stream, new RpcLocalPrimaryServer(tmb, server.ZoneID, server.ID));
+			var remote = new RpcStreamClient(direction, stream.Stream, new RpcLocalPrimaryServer(tmb, server.ParentID, server.ID));
 			var rpc = new RpcSatelliteServer(remote, tmb);
 
 			lock (ServerChannel.Lock)
@@ -83,7 +83,7 @@ namespace Galdezo.Server.BLL.Rpc
 			var uri = new Uri(server.RPC);
 			var webSocket = new ClientWebSocket();
 
-			var token = Database.System.Tokens.CreateSatellite(server, 900);
+			var token = Database.System.Tokens.Server(server, 900);
 
 			webSocket.Options.SetRequestHeader("Authorization", "Bearer " + token);
 			webSocket.ConnectAsync(uri, CancellationToken.None).GetAwaiter().GetResult();
@@ -105,7 +105,7 @@ namespace Galdezo.Server.BLL.Rpc
 			var tokenManager = zone.Tokens;
 			var primaryServer = new DAL.Server {ID = Database.ServerID, Parent = Database.System.ID};
 
-			var token = tokenManager.CreateSatellite(new ServerPrimary(primaryServer), 900);
+			var token = tokenManager.Server(new ServerPrimary(primaryServer), 900);
 
 			webSocket.Options.SetRequestHeader("Authorization", "Bearer  " + token);
 			webSocket.ConnectAsync(uri, CancellationToken.None).GetAwaiter().GetResult();

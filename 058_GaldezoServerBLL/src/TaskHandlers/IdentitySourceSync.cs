@@ -65,7 +65,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 			}
 
 			Update(10);
-			_source.Refresh();
+			_source.RefreshIntrinsics();
 
 			Update(20);
 

@@ -108,17 +108,17 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
                     if (input.action >= SystemUpdateAction.Stage)
                     {
-                        server.Download(update);
+                        server.SystemUpdate_Stage(update);
                         Update(50);
 
                         if (input.action >= SystemUpdateAction.Validate)
                         {
-                            server.Upgrade(update);
+                            server.SystemUpdate_Prepare(update);
                             Update(60);
 
                             if (input.action >= SystemUpdateAction.Install)
                             {
-                                server.Restart(update);
+                                server.SystemUpdate_Install(update);
                                 Update(70);
                                 Thread.Sleep(3000);
                                 Update(80);
@@ -127,7 +127,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                     Thread.Sleep(2000);
                                     try
                                     {
-                                        server.Probe();
+                                        server.ConnectionTest();
                                         break;
                                     }
                                     catch (Exception)
@@ -189,13 +189,13 @@ namespace Galdezo.Server.BLL.TaskHandlers
                         success = true;
                     }
 
-                    if (!success && !string.IsNullOrEmpty(update.Source))
+                    if (!success && !string.IsNullOrEmpty(update.Url))
                     {
                         using (var client = new WebClient())
                         {
                             using (var sha256 = SHA256.Create())
                             {
-                                using (var source = client.OpenRead(update.Source))
+                                using (var source = client.OpenRead(update.Url))
                                 {
                                     using (var cryptoSource = new CryptoStream(source, sha256, CryptoStreamMode.Read))
                                     {

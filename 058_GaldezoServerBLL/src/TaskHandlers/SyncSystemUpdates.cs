@@ -59,8 +59,8 @@ namespace Galdezo.Server.BLL.TaskHandlers
 				["releasedAt"] = update.ReleasedAt.ToLocalTime().ToShortDateString(),
 				["version"] = update.Version,
 				["infoUrl"] = update.InfoUrl,
-				["version_current"] = update.CurrentVersion,
-				["version_new"] = update.NewVersion,
+				["version_current"] = update.Minimum,
+				["version_new"] = update.Version,
 				["schema"] = update.Schema,
 				["type"] = update.Type,
 				["state"] = update.State,
@@ -125,7 +125,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 			
 			Update(20);
 
-			Version current = Database.System.Servers.GetVersion(ec);
+			Version current = Database.System.Servers.GetHighestVersion(ec);
 
 			SystemUpdate curr_hotfix = server.SystemUpdates.GetLatest(ec, SystemUpdateType.Server, current);
 			SystemUpdate curr_latest = server.SystemUpdates.GetLatest(ec, SystemUpdateType.Server, current, current.Major + "." + current.Minor);
@@ -133,7 +133,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
 			Update(30);
 
-			server.SystemUpdates.Import(feed.Items);
+			server.SystemUpdates.Process(feed.Items);
 			
 			Update(50);
 
@@ -219,7 +219,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 					{
 						message.Append(GetInfoMessage(update_latest, null, true));
 						
-						InstallServerUpdate.Create(EnvironmentContext.Current, null, update_latest, machines.ToArray(), settings.maintenance, settings.wait, false, SystemUpdateAction.Install);
+						InstallServerUpdate.Spawn(EnvironmentContext.Current, null, update_latest, machines.ToArray(), settings.maintenance, settings.wait, false, SystemUpdateAction.Install);
 						message.AppendFormat("An update is available and will be installed now ({0}).", update_latest.Version);
 					}
 					else // Nothing to do if no servers require it.

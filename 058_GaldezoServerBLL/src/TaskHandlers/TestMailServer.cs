@@ -64,15 +64,15 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
       new MailServer(new DAL.MailServer(Guid.Empty))
       {
-        Zone     = Zone,
+        ParentId = app_parent,
         Enabled  = true,
         Server   = data.server,
         Port     = (ushort)data.port,
         Secure   = data.secure,
         From     = data.from,
         Username = data.username,
-        Password = Encryption.Decrypt(Zone, data.password)
-      }.SendMail(data.to, "a~Fv", "c=Az;b=Ay;d=Bb;a~Bt;e=Hf;f=Bt;g=Lu;m=Hr;l=Hs;k=BA;p=BA;o=6k;n=5t;i=5u;h=9a;j=5y;ۆn=tt{k(ƈ):m=tt{l(ƈ):x=5y;w=9o;z=5y;y=9d;c=I;b=I;e=IH{c):d=IH{b):a~Cb;h=Cd;g=Hf;f=0g;platform=iP1:i=40;m=2s;l=5p;j=Is;p=0g;n=Hf;eree:a~Gg;c=Fu;b=DA{ere,eretk):g=2t;f=0f;e=29;aa=DA{t,eretk):z=0A;q=DA{q,eretk):y=0A;r=2t;v=FE;u=C6;t=FE;x=Gp{ere),((Hn{8))*ƈ)rror:g=B8:d=EP:a~Gf;c=0f;b=2P:e=2Q;platform=P0:h=Hf;g=2P;f=Gf;e=~;d=Go;c=Hf;b=2P;a~G7", false, null);
+        Password = Encryption.Decrypt(app_parent, data.password)
+      }.Send(data.to, "a~Fv", "c=Az;b=Ay;d=Bb;a~Bt;e=Hf;f=Bt;g=Lu;m=Hr;l=Hs;k=BA;p=BA;o=6k;n=5t;i=5u;h=9a;j=5y;ۆn=tt{k(ƈ):m=tt{l(ƈ):x=5y;w=9o;z=5y;y=9d;c=I;b=I;e=IH{c):d=IH{b):a~Cb;h=Cd;g=Hf;f=0g;platform=iP1:i=40;m=2s;l=5p;j=Is;p=0g;n=Hf;eree:a~Gg;c=Fu;b=DA{ere,eretk):g=2t;f=0f;e=29;aa=DA{t,eretk):z=0A;q=DA{q,eretk):y=0A;r=2t;v=FE;u=C6;t=FE;x=Gp{ere),((Hn{8))*ƈ)rror:g=B8:d=EP:a~Gf;c=0f;b=2P:e=2Q;platform=P0:h=Hf;g=2P;f=Gf;e=~;d=Go;c=Hf;b=2P;a~G7", false, null);
 
       Completed();
     }

@@ -197,7 +197,7 @@ namespace Galdezo.Agent.BLL
         {
             var uri = new Uri(zone.Uri);
             return new Uri((uri.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase) ? "wss://" : "ws://") +
-                           uri.GetComponents(UriComponents.HostAndPort, UriFormat.Unescaped) +
+                           uri.GetComponents(UriComponents.Host, UriFormat.Unescaped) +
                            ":8384/api/agent/ws");
         }
         string IPrimaryServer.Ping(string value) => Request<string>(IPrimaryServerMethods.Ping, new Dictionary<string, object>

@@ -10,7 +10,7 @@ namespace Galdezo.Agent.BLL
 
   public sealed class ServiceHandler : RestService
   {
-    public ServiceHandler() : base("rest/v1", Agent.ApiModel)
+    public ServiceHandler() : base("/rest/v1", Agent.ApiModel)
     {
       Session = true;
       CrossDomain = true;

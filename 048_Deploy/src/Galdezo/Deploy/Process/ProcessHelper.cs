@@ -5,6 +5,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 
 using Galdezo.Deploy.Process.Actions;
+using ScriptEngine = Galdezo.Agent.Module.Process.ScriptEngine;
 
 namespace Galdezo.Deploy.Process
 {
@@ -18,45 +19,11 @@ namespace Galdezo.Deploy.Process
         /// </summary>
         public static int RunScript(ScriptEngine engine, string engineParameters, string script, string parameters, string directory, ProcessDisplay display, NetworkCredential credential)
         {
-            string system = Environment.GetFolderPath(Environment.SpecialFolder.System, Environment.SpecialFolderOption.DoNotVerify);
-            string file, arguments;
-
-            switch (engine)
+            // The agent's Process module holds the interpreters and their arguments (ScriptLauncher).
+            using (var monitor = ScriptLauncher.StartScript(engine, engineParameters, script, parameters, directory, (Galdezo.Agent.Module.Process.ProcessDisplay)display, credential))
             {
-                case ScriptEngine.VBScript:
-                    file = Path.Combine(system, "cscript.exe");
-                    arguments = "//NoLogo \"" + script + "\" " + parameters;
-                    break;
-                case ScriptEngine.PowerShell:
-                    file = Path.Combine(system, "WindowsPowerShell", "v1.0", "powershell.exe");
-                    arguments = "-NoProfile -ExecutionPolicy Bypass -File \"" + script + "\" " + parameters;
-                    break;
-                default:
-                    file = Path.Combine(system, "cmd.exe");
-                    arguments = "/c \"\"" + script + "\" " + parameters + "\"";
-                    break;
-            }
-
-            var info = new ProcessStartInfo(file, String.IsNullOrWhiteSpace(engineParameters) ? arguments : engineParameters + " " + arguments)
-            {
-                UseShellExecute = false,
-                CreateNoWindow = display == ProcessDisplay.Hidden,
-                WindowStyle = (ProcessWindowStyle)display,
-                WorkingDirectory = String.IsNullOrEmpty(directory) ? Path.GetDirectoryName(script) : directory
-            };
-
-            if (credential != null)
-            {
-                info.LoadUserProfile = false;
-                info.UserName = credential.UserName;
-                info.Password = credential.SecurePassword;
-                info.Domain = credential.Domain;
-            }
-
-            using (var process = credential != null ? StartProcessAsUser(info) : System.Diagnostics.Process.Start(info))
-            {
-                WaitForProcessExit(process);
-                return process.ExitCode;
+                monitor.WaitForExit();
+                return monitor.ExitCode;
             }
         }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Security.Principal;
 using System.Collections.Generic;
 using System.Linq;
+using ScriptEngine = Galdezo.Agent.Module.Process.ScriptEngine;
 
 namespace Galdezo.Deploy.Process.Actions
 {

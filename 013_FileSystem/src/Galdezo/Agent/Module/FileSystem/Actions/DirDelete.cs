@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Galdezo.Agent.Shared;
-using Galdezo.Agent.Module.FileSystem.Actions.Data;
 using static Galdezo.Agent.Shared.ActionHandler<Galdezo.Agent.Module.FileSystem.Actions.DirDelete.Data>;
 using Galdezo.Vfs;
 

@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using Galdezo.Agent.Module.FileSystem.Actions.Data;
 using Galdezo.Agent.Shared;
 using Galdezo.Vfs;
 using static Galdezo.Agent.Module.FileSystem.Actions.DriveMapConnect;

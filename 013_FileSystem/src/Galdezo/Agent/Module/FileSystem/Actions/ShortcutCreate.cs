@@ -1,5 +1,4 @@
 using Galdezo.Agent.Shared;
-using Galdezo.Agent.Shared.Helper;
 using Galdezo.Vfs;
 
 namespace Galdezo.Agent.Module.FileSystem.Actions;
