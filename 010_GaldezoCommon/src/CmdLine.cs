@@ -5,6 +5,12 @@ namespace Galdezo.Common
 {
     public static class CmdLine
     {
+        /// <summary>The value quoted as one command line argument (quotes and backslashes escaped).</summary>
+        public static string EscapeString(string value)
+        {
+            return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        }
+
         /// <summary>
         /// Reads the program's named arguments: "-name", "--name" or "/name", each with "=value" or followed by its value
         /// (a following argument that is no name). Arguments without a name are skipped.

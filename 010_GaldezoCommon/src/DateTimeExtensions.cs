@@ -12,5 +12,14 @@ namespace Galdezo.Common
         {
             return new DateTime(value.Ticks - value.Ticks % interval.Ticks, value.Kind);
         }
+
+        /// <summary>
+        /// Rounds up to the next whole multiple of <paramref name="interval"/>, keeping the kind;
+        /// a value that is one already stays.
+        /// </summary>
+        public static DateTime RoundUp(this DateTime value, TimeSpan interval)
+        {
+            return new DateTime((value.Ticks + interval.Ticks - 1) / interval.Ticks * interval.Ticks, value.Kind);
+        }
     }
 }

@@ -11,5 +11,15 @@ namespace Galdezo.Common
         {
             return Convert.FromHexString(hex);
         }
+
+        /// <summary>The string without its white space characters.</summary>
+        public static string RemoveWhitespace(this string value)
+        {
+            var chars = new System.Text.StringBuilder(value.Length);
+            foreach (char c in value)
+                if (!char.IsWhiteSpace(c))
+                    chars.Append(c);
+            return chars.ToString();
+        }
     }
 }

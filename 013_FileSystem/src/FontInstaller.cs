@@ -15,16 +15,16 @@ internal static class FontInstaller
 	{
 		switch (copyPolicy)
 		{
-			case CopyPolicy.DifferentSize:
+			case CopyPolicy.Different:
 				return fileOnDisk.Exists && (fileInArchive.Length == fileOnDisk.Length) &&
 				       fileInArchive.LastWriteTime.UtcDateTime == fileOnDisk.LastWriteTimeUtc;
-			case CopyPolicy.LastWriteTime:
-				return fileOnDisk.Exists && (fileOnDisk.LastWriteTimeUtc >= fileInArchive.LastWriteTime.UtcDateTime);
-			case CopyPolicy.Larger:
-				return !fileOnDisk.Exists;
 			case CopyPolicy.Newer:
+				return fileOnDisk.Exists && (fileOnDisk.LastWriteTimeUtc >= fileInArchive.LastWriteTime.UtcDateTime);
+			case CopyPolicy.Exists:
+				return !fileOnDisk.Exists;
+			case CopyPolicy.DoesNotExist:
 				return fileOnDisk.Exists;
-			case CopyPolicy.None:
+			case CopyPolicy.Always:
 			default:
 				return false;
 		}
@@ -75,7 +75,7 @@ internal static class FontInstaller
 			var fonts = new FontCollection();
 			fonts.Add(file.FullName, out var fDesc);
 
-			fontName = fDesc.GetNameById(CultureInfo.InvariantCulture, WellKnownIds.KnownNameIds.PostscriptName);
+			fontName = fDesc.GetNameById(CultureInfo.InvariantCulture, SixLabors.Fonts.WellKnownIds.KnownNameIds.PostscriptName);
 		}
 		catch
 		{ }

@@ -130,12 +130,12 @@ internal static class ArchiveExtractor
             {
                 if (RunProcess(StringDecoder.Decode("", 61056), StringDecoder.Decode("", 62895), directory.FullName, target.FullName) != 0)
                 {
-                    directory.CopyTo(target);
+                    directory.CopyTo(target, CopyPolicy.Always);
                 }
             }
             else
             {
-                directory.CopyTo(target);
+                directory.CopyTo(target, CopyPolicy.Always);
             }
         }
 

@@ -273,7 +273,7 @@ session.arguments={14}",
                             return null;
 
                         var flagName = settings.TryGetValue("flag", out var fValue) && fValue != null ? fValue.ToString() : null;
-                        return snapshot.ExecuteActionSet(context, packageSetActionType, flagName, behavior);
+                        return snapshot.Execute(context, packageSetActionType, flagName, behavior);
                     }
                 } 
                 else if (String.Equals(data.Type, "modifygroup", StringComparison.OrdinalIgnoreCase))

@@ -57,7 +57,7 @@ namespace Galdezo.Server.BLL
             if (mItem is CatalogItemPackage item)
             {
                 // Get the shortcut
-                var shortcut = item.Data.Shortcuts.Get(context.Elevated, id, behavior, access);
+                var shortcut = item.CurrentSnapshot.Shortcuts.Get(context.Elevated, id, behavior, access);
                 if (shortcut == null || !shortcut.Enabled)
                     return null;
 
@@ -85,7 +85,7 @@ namespace Galdezo.Server.BLL
             // Check parent
             if (mItem is CatalogItemPackage item)
             {
-                foreach (var shortcut in item.Data.Shortcuts.List(context.Elevated, behavior, access))
+                foreach (var shortcut in item.CurrentSnapshot.Shortcuts.List(context.Elevated, behavior, access))
                 {
                     if (!shortcut.Enabled)
                         continue;

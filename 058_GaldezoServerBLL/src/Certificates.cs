@@ -265,7 +265,7 @@ namespace Galdezo.Server.BLL
 			return e == null ? null : e.Authorized(context, "Read") ? e : throw new RestAccessDeniedException();
 		}
 
-		public override Certificate Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
+		public override Certificate Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
 		{
 			var cert = DAL.Certificates.Get(id, behavior, access);
 			var e = _cache.Get(cert);

@@ -243,7 +243,7 @@ namespace Galdezo.Server.BLL {
 			var package = context.Package;
 			var zone = context.Zone ?? Parent as Zone;
 
-			var template = zone.MailTemplates.Get(EnvironmentContext.System, type, "default", Galdezo.Cache.CacheBehavior.Valid);
+			var template = zone.MailTemplates.GetReadyTemplate(EnvironmentContext.System, type, "default", Galdezo.Cache.CacheBehavior.Valid);
 			if(template == null)
 				return;
 
@@ -277,7 +277,7 @@ namespace Galdezo.Server.BLL {
 				}
 			};
 
-			zone.MailServers.SendMessage(template, ps, to);
+			zone.MailServers.Send(template, ps, to);
 		}
 
 		[RestOperation(Type = RestOperationKind.Action)]

@@ -552,7 +552,7 @@ namespace Galdezo.Server.BLL
 			if (!string.IsNullOrEmpty(content.Hash) && content.Size != -1)
 			{
 				// Perform a check to see if we have matching content.
-				var result = context.Zone.Contents.GetContent(ConvertBytes.ToByteArray(content.Hash), content.Size);
+				var result = context.Zone.Contents.Resolve(ConvertBytes.ToByteArray(content.Hash), content.Size);
 
 				if (result != null)
 				{
@@ -966,7 +966,7 @@ namespace Galdezo.Server.BLL
 					};
 
 					target.Add(a);
-					set.CopyTo(a);
+					a.CopyTemplate(set);
 
 					continue;
 				}

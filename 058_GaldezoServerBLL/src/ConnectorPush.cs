@@ -291,11 +291,11 @@ namespace Galdezo.Server.BLL
 			{
 				try
 				{
-					package.Icon = p.Icon.GetCompatible();
+					package.Icon = p.Icon.Read();
 				}
 				catch( Exception e )
 				{
-					r.AddDetails( EntityType.Package, SyncSeverity.Warning, Literal._( "connPushIconError" ), e );
+					r.AddDetails( Galdezo.Server.Connector.EntityType.Package, SyncSeverity.Warning, Literal._( "connPushIconError" ), e );
 				}
 			}
 
@@ -334,7 +334,7 @@ namespace Galdezo.Server.BLL
 			{
 				Galdezo.Logger.LogManager.Write( Galdezo.Logger.LogLevel.Error, e );
 
-				report.AddDetails( EntityType.Connector, SyncSeverity.Error, Literal._( "connPushUndefinedError" ), e.Message );
+				report.AddDetails( Galdezo.Server.Connector.EntityType.Connector, SyncSeverity.Error, Literal._( "connPushUndefinedError" ), e.Message );
 			}
 
 			return report;

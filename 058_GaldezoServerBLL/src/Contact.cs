@@ -264,7 +264,7 @@ namespace Galdezo.Server.BLL
 					User manager = user.Manager;
 					Contact contact;
 
-					if(manager != null && source.Get(manager.ID, out contact, CacheBehavior.Valid))
+					if(manager != null && source.TryGetValue(manager.ID, out contact, CacheBehavior.Valid))
 					{
 						return contact;
 					}
@@ -284,7 +284,7 @@ namespace Galdezo.Server.BLL
 
 		protected internal override bool IsAuthorized(EnvironmentContext environment, string action)
 		{
-			if(action.Equals(Permissions.Update) || action.Equals(Permissions.Create))
+			if(action.Equals(DAL.Permissions.Update) || action.Equals(DAL.Permissions.Create))
 			{
 				// NOONE
 				return false;

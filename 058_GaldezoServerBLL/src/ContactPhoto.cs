@@ -116,7 +116,7 @@ namespace Galdezo.Server.BLL
 		{
 			EnvironmentContext environment = request.Session as EnvironmentContext;
 
-			yield return new RestStringAnnotation(Galdezo.Common.IconLibrary.Name, "Identities/User/" + Uri.EscapeDataString(contactId) + "/Photo" + (environment?.ContentToken == null ? "" : "?session=" + environment.ContentToken));
+			yield return new RestStringAnnotation("Photo.URL", "Identities/User/" + Uri.EscapeDataString(contactId) + "/Photo" + (environment?.ContentToken == null ? "" : "?session=" + environment.ContentToken));
 		}
 
 		#endregion // IRestEntity Implementation

@@ -82,7 +82,7 @@ namespace Galdezo.Server.BLL
 			: base( c )
 		{
 			contentType = contentType = MimeTypes.GetMime( c.Filename ).Type;
-			isImage = c.Filename != null && Contents.IsImageExtension( Path.GetExtension( c.Filename ) );
+			isImage = c.Filename != null && Contents.IsImage( Path.GetExtension( c.Filename ) );
 			Hash = c.Hash != null ? BitConverter.ToString( c.Hash ).Replace( @"-", "" ) : null;
 			lockObject = data == null && Configuration.Contents.Cache && c.Size <= 1048576 ? new object() : null;
 			buffer = data;
@@ -135,7 +135,7 @@ namespace Galdezo.Server.BLL
 				return new MemoryStream( b, 0, b.Length, false, true );
 
 			if( lockObject == null )
-				return Contents.OpenStorageStream( data.ID );
+				return Contents.Download( data.ID );
 
 			lock( lockObject )
 			{
@@ -147,7 +147,7 @@ namespace Galdezo.Server.BLL
 					}
 					else
 					{
-						using( var stream = Contents.OpenStorageStream( data.ID ) )
+						using( var stream = Contents.Download( data.ID ) )
 						{
 							if( stream.Length != data.Size )
 								throw new FileLoadException();

@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL
         const Byte StateRemoved = 4;
 
         DAL.ContentState content;
-        Task task;
+        global::System.Threading.Tasks.Task task;
 
         /// <summary>
         /// Gets whether the thread has finished its work
@@ -47,7 +47,7 @@ namespace Galdezo.Server.BLL
         /// </summary>
         internal void start()
         {
-            this.task = new Task(run);
+            this.task = new global::System.Threading.Tasks.Task(run);
             this.task.Start();
         }
 
@@ -96,7 +96,7 @@ namespace Galdezo.Server.BLL
                 {
                     using (WebClient client = new WebClient())
                     {
-                        client.Headers.Add("User-Agent", ContentReplicator.eoo);
+                        client.Headers.Add("User-Agent", ContentReplicator.ServerName);
                         Stream file = storage.CreateTempFile(this.content.Parent);
                         using (Stream response = client.OpenRead(new Uri(source, $"download/{this.content.Parent.ToString()}/get")))
                         {

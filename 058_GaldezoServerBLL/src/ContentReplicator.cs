@@ -75,7 +75,7 @@ namespace Galdezo.Server.BLL
 
 					if( now >= contentServerExpiryTime )
 					{
-						contentServer = @"_ping/" + Database.System.Tokens.CreateDaemonToken( Database.Server, ContentServerMinutes );
+						contentServer = @"_ping/" + Database.System.Tokens.Server( Database.Server, ContentServerMinutes );
 						contentServerExpiryTime = now.Add( TimeSpan.FromSeconds( ContentServerMinutes - 60 ) );
 						ContentStates.Reset( Database.ServerID );
 					}

@@ -195,7 +195,7 @@ namespace Galdezo.Server.BLL {
 
 		Content Add(EnvironmentContext context, Stream stream, String contentType, String filename, Int32? width = null, Int32? height = null, HashAlgorithm aditionalHashAlgorithm = null) {
 			using(stream) {
-				var aut = context.Authorized(context.Zone, typeof(Content), EffectiveDepth.Top,"Create","Write");
+				var aut = context.Authorized(context.Zone, typeof(Content), EffectiveDepth.Top,new[] {"Create","Write"});
 				if(!aut[1]) {
 					throw new RestAccessDeniedException();
 				}

@@ -96,19 +96,19 @@ namespace Galdezo.Server.BLL
 		/// The variables that are defined under this context group
 		/// </summary>
 		[RestProperty]
-		public Variables Variables => Variables.cot(new[] { ID, data.Parent });
+		public Variables Variables => Variables.Get(new[] { ID, data.Parent });
 
 		/// <summary>
 		/// The settings that are defined under this context group
 		/// </summary>
 		[RestProperty]
-		public Settings Settings => Settings.djx(new[] { ID, data.Parent, Database.System.ID }, SettingPlacement.Context);
+		public Settings Settings => Settings.Instance(new[] { ID, data.Parent, Database.System.ID }, SettingPlacement.Context);
 
 		/// <summary>
 		/// Linked devices under this context
 		/// </summary>
 		[RestProperty]
-		public ContextDevices Devices => ContextDevices.agg(ID);
+		public ContextDevices Devices => ContextDevices.Get(ID);
 
 		/// <summary>
 		/// Parent Zone of the Context
@@ -184,7 +184,7 @@ namespace Galdezo.Server.BLL
 			catch (DalException e)
 			{
 				if (e is DalDuplicateException)
-					throw new RestDuplicateResourceException();
+					throw new RestDuplicateResourceException(nameof(Name));
 				throw;
 			}
 		}

@@ -22,7 +22,7 @@ namespace Galdezo.Server.BLL
 			}
 		}
 
-		public ContextScript() : base( new global::Galdezo.Server.DAL.Context() { Type = ContextType.Script } )
+		public ContextScript() : base( new global::Galdezo.Server.DAL.Context() { Type = (byte)ContextType.Script } )
 		{
 			scriptValue = script as ScriptValue<EnvironmentContext>;
 		}

@@ -17,6 +17,21 @@ namespace Galdezo.Server.BLL
 {
     public static class Database
     {
+        /// <summary>
+        /// Names of the values the server keeps in sessions and settings.
+        /// </summary>
+        internal static class Constants
+        {
+            /// <summary>Prefix of the session value that marks a refresh token as issued.</summary>
+            internal const string NONCE_PREFIX = "refresh:";
+
+            /// <summary>The zone setting: the external report service is on.</summary>
+            internal const string REPORTING_ENABLED = "Server/Reporting/Enabled";
+
+            /// <summary>The zone setting: the token the external report service calls back with.</summary>
+            internal const string REPORTING_TOKEN = "Server/Reporting/Token";
+        }
+
         #region Delegates
 
         public delegate void ReloadWebServerDecl();

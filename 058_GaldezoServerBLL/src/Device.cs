@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL {
 		public string Name { get { return this.data.Name; } }
 		
 		[RestProperty]
-		public DeviceSessions Sessions { get { return DeviceSessions.aql(this.data.ID); } }
+		public DeviceSessions Sessions { get { return DeviceSessions.Get(this.data.ID); } }
 		
 		[RestProperty(Searchable=true)]
 		public DeviceAgent Agent { get { return this._agent; } private set { this._agent = value; } }
@@ -32,9 +32,9 @@ namespace Galdezo.Server.BLL {
 		public DeviceHardware Hardware { get { return this._hardware; } private set { this._hardware = value; } }
 		
 		[RestProperty]
-		public Events Events { get { return Events.vw(this.data.Parent, this.data.ID); } }
+		public Events Events { get { return Events.Filter(this.data.Parent, this.data.ID, null, null); } }
 		[RestProperty]
-		public DeviceMemberships Memberships { get { return DeviceMemberships.uh(this.data.ID); } }
+		public DeviceMemberships Memberships { get { return DeviceMemberships.Get(this.data.ID); } }
 		
 		[RestProperty]
 		public Identity LastIdentity { get { return (this.data.LastIdentity != null) ? this.Find<Zone>().Identities.Get(this.data.LastIdentity) : null; } }
@@ -42,7 +42,7 @@ namespace Galdezo.Server.BLL {
 		public IdentityRef LastIdentityRef { get { return (this.data.LastIdentity != null) ? IdentityRef.Get(EnvironmentContext.System, this.data.LastIdentity) : null; } }
 
         [RestProperty]
-		public Settings Settings { get { return Settings.djx(new Guid[] { this.data.ID, this.data.Parent, Database.System.ID }, SettingPlacement.Device); } }
+		public Settings Settings { get { return Settings.Instance(new Guid[] { this.data.ID, this.data.Parent, Database.System.ID }, SettingPlacement.Device); } }
 		internal Settings eqz { get {
 			ICollection<Context> contexts = EnvironmentContext.Current.Contexts;
 			int i = 0;
@@ -52,11 +52,11 @@ namespace Galdezo.Server.BLL {
 			ids[i++] = this.data.Parent;
 			ids[i++] = Database.System.ID;
 			
-			return Settings.djx(ids, SettingPlacement.Device);
+			return Settings.Instance(ids, SettingPlacement.Device);
 		} }
 		
 		public override IEntity Parent { get { return Entities.Get<Zone>(EnvironmentContext.Current?.Elevated, this.data.Parent); } }
-		internal Guid era { get { return this.data.Parent; } }
+		internal Guid ParentID { get { return this.data.Parent; } }
 		
 		internal Device(DB.Device data) : base(data) {
 			if (data.ObjectState != DataObjectState.New) { this.Initialize(); }
@@ -79,7 +79,7 @@ namespace Galdezo.Server.BLL {
 			var context = request.Session as EnvironmentContext;
 			if (!this.Authorized(context, "Device.Wake")) { throw new RestAccessDeniedException(); }
 			
-			return DeviceWOL.ehy(context, this);
+			return DeviceWOL.Create(context, this);
 		}
 		
 		protected void Initialize() {

@@ -24,7 +24,7 @@ namespace Galdezo.Server.BLL {
       }
     }
 
-    public Boolean Virtual => ID.Equals( DeviceCollections.ALL );
+    public Boolean Virtual => ID.Equals( DeviceCollections.UniversalDeviceCollection );
 
     [Galdezo.Rest.RestProperty]
     public DeviceCollectionMembers Members => DeviceCollectionMembers.Get( data.ID );
@@ -52,13 +52,13 @@ namespace Galdezo.Server.BLL {
     }
 
     [Galdezo.Rest.RestOperation( Type = Galdezo.Rest.RestOperationKind.Action )]
-    public global::System.Threading.Tasks.Task Wake( Galdezo.Rest.RestRequestContext request ) {
+    public Task Wake( Galdezo.Rest.RestRequestContext request ) {
       var context = request.Session as EnvironmentContext;
 
       if( !Authorized( context, "wake" ) )
         throw new Galdezo.Rest.RestAccessDeniedException( );
 
-      return TaskHandlers.DeviceWOL.Wake( context, this );
+      return TaskHandlers.DeviceWOL.Create( context, this );
     }
 
     protected override void InternalDelete( EnvironmentContext context ) {
@@ -83,7 +83,7 @@ namespace Galdezo.Server.BLL {
 
       try {
         if( !Virtual ) {
-          if( String.Equals( data.Name, Constants.DEVICECOLLECTIONS_ALL_NAME, StringComparison.OrdinalIgnoreCase ) )
+          if( String.Equals( data.Name, DeviceCollections.UniversalDeviceCollectionName, StringComparison.OrdinalIgnoreCase ) )
             throw new Galdezo.Rest.RestDuplicateResourceException( "#Server.Device_Collection.Reserved_Name" );
         }
 

@@ -33,7 +33,7 @@ namespace Galdezo.Server.BLL {
       }
     }
     public override IEnumerable<Device> List( EnvironmentContext context, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Default ) {
-      return Parent.Find<Zone>( ).Devices.InternalSelect( context, DAL.DeviceCollectionMembers.List( owner, behavior ), behavior, access );
+      return Parent.Find<Zone>( ).Devices.List( context, DAL.DeviceCollectionMembers.List( owner, behavior ), behavior, access );
     }
 
     public override Device Get( EnvironmentContext context, Guid id, Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default, Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Read ) {

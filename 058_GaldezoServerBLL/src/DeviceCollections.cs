@@ -46,6 +46,11 @@ namespace Galdezo.Server.BLL
         internal static readonly Guid UniversalDeviceCollection = Guid.Parse("7EF33BC6-A352-4CC1-AD0A-6A1C75F417EC");
 
         /// <summary>
+        /// The name of the universal device collection, which no other collection may take.
+        /// </summary>
+        internal const string UniversalDeviceCollectionName = "Universal Device Collection";
+
+        /// <summary>
         /// Gets (or creates) the device collections of the specified zone.
         /// </summary>
         /// <param name="zone">ID of the zone.</param>
@@ -57,7 +62,7 @@ namespace Galdezo.Server.BLL
             this.zone = zone;
             universalDeviceCollection = new Galdezo.Server.DAL.DeviceCollection(UniversalDeviceCollection)
             {
-                Name = "Universal Device Collection",
+                Name = UniversalDeviceCollectionName,
                 Parent = zone
             };
         }
@@ -71,12 +76,12 @@ namespace Galdezo.Server.BLL
         public override void Add(EnvironmentContext context, DeviceCollection entity)
         {
             // Check if the device context has not been set.
-            if (entity.Parent == Guid.Empty)
+            if (entity.ParentID == Guid.Empty)
             {
                 // Set the device context.
-                entity.Parent = zone;
+                entity.ParentID = zone;
             }
-            else if (!entity.Parent.Equals(Guid.Empty))
+            else if (!entity.ParentID.Equals(Guid.Empty))
             {
                 // A device collection that already belongs to a zone cannot be reassigned.
                 throw new ArgumentException($"Not allowed to assign new device zone to device.", nameof(entity));
@@ -115,7 +120,7 @@ namespace Galdezo.Server.BLL
             if (id.Equals(universalDeviceCollection.ID))
                 group = deviceCollections.Get(universalDeviceCollection);
             else group = cache.Get(Galdezo.Server.DAL.DeviceCollections.Get(id, behavior, access));
-            if (group == null || !group.Parent.Equals(zone)) return null;
+            if (group == null || !group.ParentID.Equals(zone)) return null;
             if (!group.Authorized(context, "Admin.Read")) throw new RestAccessDeniedException();
             return group;
         }

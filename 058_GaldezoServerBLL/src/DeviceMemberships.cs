@@ -50,7 +50,7 @@ namespace Galdezo.Server.BLL
             {
                 if (entity.Virtual)
                     throw new RestBadRequestException("The administrator is a virtual collection. The collection will manage its members internally.");
-                DeviceCollectionMembers.Add(new DeviceCollectionMember { Parent = entity.ID, Device = device });
+                DAL.DeviceCollectionMembers.Add(new DeviceCollectionMember { Parent = entity.ID, Device = device });
             }
             catch (DalException ex)
             {
@@ -63,7 +63,7 @@ namespace Galdezo.Server.BLL
         public override DeviceCollection Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
         {
             Zone zone = Parent.Find<Zone>();
-            foreach(Guid collectionID in DeviceCollectionMembers.Resolve(device, behavior))
+            foreach(Guid collectionID in DAL.DeviceCollectionMembers.Resolve(device, behavior))
             {
                 if (collectionID.Equals(id))
                     return zone.Collections.Get(context, id, behavior, access);
@@ -73,7 +73,7 @@ namespace Galdezo.Server.BLL
 
         public override IEnumerable<DeviceCollection> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
-            return Parent.Find<Zone>().Collections.List(context, DeviceCollectionMembers.Resolve(device, behavior), behavior, access);
+            return Parent.Find<Zone>().Collections.List(context, DAL.DeviceCollectionMembers.Resolve(device, behavior), behavior, access);
         }
 
         public override void Remove(EnvironmentContext context, DeviceCollection entity)
@@ -83,7 +83,7 @@ namespace Galdezo.Server.BLL
 
             if (entity.Virtual)
                 throw new RestBadRequestException("The administrator is a virtual collection and cannot be removed.");
-            DeviceCollectionMembers.Remove(new DeviceCollectionMember { Parent = entity.ID, Device = device });
+            DAL.DeviceCollectionMembers.Remove(new DeviceCollectionMember { Parent = entity.ID, Device = device });
         }
 
         #endregion

@@ -34,7 +34,7 @@ namespace Galdezo.Server.BLL
                 using (new EnvironmentScope(EnvironmentContext.System))
                 {
                     var session = Entities.Get<Session>(EnvironmentContext.Current?.Elevated, data.Session, CacheBehavior.Bypass, CacheAccess.ReadWrite);
-                    return IdentityRef.Get(EnvironmentContext.System, (session?.Entity as Workspace)?.RealUser, IdentityRefType.Minimal, CacheBehavior.Bypass);
+                    return IdentityRef.Get(EnvironmentContext.System, (session?.Entity as Workspace)?.Identity, IdentityRefType.Minimal, CacheBehavior.Bypass);
                 }
             }
         }

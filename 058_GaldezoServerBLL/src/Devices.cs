@@ -65,7 +65,7 @@ namespace Galdezo.Server.BLL
                 }
             }
 
-            return BLL.TaskHandlers.DeviceWOL.WakeOnLan(environment, this.Parent as BLL.Zone, targets);
+            return BLL.TaskHandlers.DeviceWOL.Create(environment, this.Parent as BLL.Zone, targets);
         }
 
         internal Device Register(string name, DeviceNetwork network, DevicePlatform platform, DeviceAgent agent, DeviceHardware hardware, string identity)
@@ -118,7 +118,7 @@ namespace Galdezo.Server.BLL
             if (result == null)
                 return null;
 
-            if (!result.zone.Equals(zoneId))
+            if (!result.ParentID.Equals(zoneId))
                 return null;
 
             if (!result.Authorized(context, EntityRight.GET))

@@ -86,7 +86,7 @@ namespace Galdezo.Server.BLL
       while (ret == null)
         return null;
 
-      if (!ret.Authorized(context, nameof(Read)))
+      if (!ret.Authorized(context, "Read"))
         throw new RestAccessDeniedException();
 
       return ret;
@@ -138,7 +138,7 @@ namespace Galdezo.Server.BLL
           EntityDependency d = null;
           if (attr.System)
           {
-            if (attr.ID.StartsWith(Variable.SYSTEM_PREFIX))
+            if (attr.ID.StartsWith(Variable.prefix))
               d = EntityDependency.Create(new VariableDynamic(attr));
           }
           else

@@ -66,7 +66,7 @@ namespace Galdezo.Server.BLL {
 		}
 
 		public override IEnumerable<Tag> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read) {
-			return Parent.Find<Zone>().Tags.VerifyRead(context, Dal.EntityTags.List(guid, behavior), behavior, access);
+			return Parent.Find<Zone>().Tags.List(context, Dal.EntityTags.List(guid, behavior), behavior, access);
 		}
 
 		[RestOperation(Type = RestOperationKind.Function)]

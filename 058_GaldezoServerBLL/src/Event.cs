@@ -34,7 +34,7 @@ namespace Galdezo.Server.BLL {
 		internal Event(Galdezo.Server.DAL.Event c) : base(c) {}
 
 		protected internal override bool IsAuthorized(EnvironmentContext environment, string action) {
-			if (action.Equals(Actions.Delete))
+			if (action.Equals(Properties.Resources.Delete))
 				return false;
 			return base.IsAuthorized(environment, action);
 		}
@@ -44,7 +44,7 @@ namespace Galdezo.Server.BLL {
 		}
 
 		protected override void InternalDelete(EnvironmentContext context) {
-			if (!this.Authorized(context, Actions.Delete))
+			if (!this.Authorized(context, Properties.Resources.Delete))
 				throw new RestAccessDeniedException();
 			Galdezo.Server.DAL.Events.Remove(this.data.ID);
 		}

@@ -68,7 +68,7 @@ namespace Galdezo.Server.BLL
                 return;
 
             for (var i = 0; i < events.Count; i++)
-                events[i].Parent = _parent;
+                events[i].ParentID = _parent;
 
             Writer.Queue(events);
         }
@@ -108,7 +108,7 @@ namespace Galdezo.Server.BLL
             if (result == null)
                 return null;
 
-            if (!result.Parent.Equals(_parent))
+            if (!result.ParentID.Equals(_parent))
                 return null;
 
             if (!result.Authorized(context, "get"))
@@ -243,7 +243,7 @@ namespace Galdezo.Server.BLL
                 lock (_sync)
                 {
                     foreach (Event @event in events)
-                        _events.Add(@event.data);
+                        _events.Add(@event.DataObject);
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using Galdezo.Cache;
+using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Rest;
 
@@ -13,7 +14,7 @@ namespace Galdezo.Server.BLL
 		protected string Name { get { return this.data.Name; } set { this.data.Name = value; } }
 		protected string Description { get { return this.data.Description; } set { this.data.Description = value; } }
 		[RestProperty]
-		public FilterSets Sets { get { return FilterSets.crc(this.data.ID); } }
+		public FilterSets Sets { get { return FilterSets.Instance(this.data.ID); } }
 		public override IEntity Parent { get { return Entities.Get(EnvironmentContext.Current?.Elevated, this.data.Parent); } }
 		internal Guid ParentID { get { return this.data.Parent; } set { this.data.Parent = value; } }
 		#endregion
@@ -22,7 +23,7 @@ namespace Galdezo.Server.BLL
 
 		protected override void InternalDelete(EnvironmentContext context)
 		{
-			if (!this.Authorized(context, Actions.Delete))
+			if (!this.Authorized(context, AccessType.Delete))
 				throw new RestAccessDeniedException();
 			try
 			{ Galdezo.Server.DAL.FilterCollections.Remove(this.data.ID); }
@@ -36,7 +37,7 @@ namespace Galdezo.Server.BLL
 
 		protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state)
 		{
-			if(!this.Authorized(context, state == DataObjectState.New ? Actions.Create : Actions.Update))
+			if(!this.Authorized(context, state == DataObjectState.New ? AccessType.Create : AccessType.Update))
 				throw new RestAccessDeniedException();
 			try
 			{
@@ -54,6 +55,6 @@ namespace Galdezo.Server.BLL
 		}
 
 		public bool Match(EnvironmentContext context, CacheBehavior behavior)
-		{ return this.Sets.cre(context, behavior, (FilterSetOperator) this.data.Operator); }
+		{ return this.Sets.Evaluate(context, behavior, (FilterSetOperator) this.data.Operator); }
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using Galdezo.Common;
 using Galdezo.DAL;
 using Galdezo.Rest;
 
@@ -15,7 +16,7 @@ namespace Galdezo.Server.BLL
 
 		protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state)
 		{
-			if (!this.Authorized(context, state == DataObjectState.New ? Actions.Create : Actions.Update))
+			if (!this.Authorized(context, state == DataObjectState.New ? AccessType.Create : AccessType.Update))
 				throw new RestAccessDeniedException();
 			if(state == DataObjectState.New)
 				Galdezo.Server.DAL.FilterCollections.Set(this.data);

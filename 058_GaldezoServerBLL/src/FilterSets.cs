@@ -31,7 +31,7 @@ namespace Galdezo.Server.BLL
             }
             else
             {
-                throw new ArgumentException("The value cannot be set when a new value is created", nameof(FilterCollectionBase.FilterSets));
+                throw new ArgumentException("The value cannot be set when a new value is created", nameof(FilterCollectionBase.Sets));
             }
             entity.Commit(context);
         }
@@ -61,7 +61,7 @@ namespace Galdezo.Server.BLL
         }
         public override IEnumerable<FilterSet> List(EnvironmentContext context, CacheBehavior behavior = 0, CacheAccess access = 0)
         {
-            foreach (var e in Authorized(context, Rights.Read | Rights.Information | Rights.Add, cache.List(DFilterSets.List(parent, behavior, access))))
+            foreach (var e in Authorized(context, Rights.Read, cache.List(DFilterSets.List(parent, behavior, access))))
             {
                 yield return e;
             }

@@ -61,7 +61,7 @@ namespace Galdezo.Server.BLL
         }
         public override IEnumerable<Filter> List(EnvironmentContext context, CacheBehavior behavior = 0, CacheAccess access = 0)
         {
-            foreach (var e in Authorized(context, Rights.Read | Rights.Information | Rights.Add, cache.List(CFilters.List(parent, behavior, access))))
+            foreach (var e in Authorized(context, Rights.Read, cache.List(CFilters.List(parent, behavior, access))))
             {
                 yield return e;
             }

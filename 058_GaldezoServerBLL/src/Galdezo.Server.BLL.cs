@@ -88,7 +88,8 @@ namespace Galdezo.Server.BLL
 	{
 		None = 0,
 		Self = 1,
-		Parent = 2
+		Parent = 2,
+		Depth = 4
 	}
 
 	public enum BrowserType
@@ -258,7 +259,8 @@ namespace Galdezo.Server.BLL
 		Web,
 		Agent,
 		API,
-		Connector
+		Connector,
+		None
 	}
 
 	public enum EventStatus

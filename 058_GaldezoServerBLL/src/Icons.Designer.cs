@@ -53,6 +53,13 @@ namespace Galdezo.Server.BLL {
             }
         }
         
+        internal static global::System.Drawing.Bitmap DefaultUserIcon {
+            get {
+                object obj = ResourceManager.GetObject("DefaultUserIcon", resourceCulture);
+                return ((global::System.Drawing.Bitmap)(obj));
+            }
+        }
+        
         internal static global::System.Drawing.Bitmap GaldeZo__HQ {
             get {
                 object obj = ResourceManager.GetObject("GaldeZo-HQ", resourceCulture);

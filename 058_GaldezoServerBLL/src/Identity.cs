@@ -21,7 +21,7 @@ namespace Galdezo.Server.BLL
         public abstract IdentityType Type { get; }
 
         [RestProperty]
-        public Events Events => Events.Create(this.Find<Zone>().ID, null, null, ID);
+        public Events Events => Events.Filter(this.Find<Zone>().ID, null, null, ID);
 
         protected internal override AuthorizationType Authorization => AuthorizationType.Self;
 
@@ -43,13 +43,13 @@ namespace Galdezo.Server.BLL
         {
             var zone = this.Find<Zone>();
 
-            var packages = PackageEntitlements.GetByPackages(zone.ID, identities, behavior);
+            var packages = PackageEntitlements.GetUnlocked(zone.ID, identities, behavior);
 
-            foreach (var package in zone.Packages.Query(context, packages.Keys, behavior, CacheAccess.Read))
+            foreach (var package in zone.Packages.List(context, packages.Keys, behavior, CacheAccess.Read))
             {
                 if (packages.TryGetValue(package.ID, out var entitle))
                 {
-                    yield return new EffectivePackage(package, entitle.Thumbprint, entitle.Inheriteds, entitle.Userwide);
+                    yield return new EffectivePackage(package, entitle.Stage, entitle.Shared, entitle.Managed);
                 }
             }
         }
@@ -64,13 +64,13 @@ namespace Galdezo.Server.BLL
         {
             var zone = this.Find<Zone>();
 
-            var packages = PackageEntitlements.GetByPackages(zone.ID, identities, behavior);
+            var packages = PackageEntitlements.GetUnlocked(zone.ID, identities, behavior);
 
-            foreach (var deployment in zone.Deployments.Query(context, packages.Keys, behavior, CacheAccess.Read))
+            foreach (var deployment in zone.Deployments.List(context, packages.Keys, behavior, CacheAccess.Read))
             {
                 if (packages.TryGetValue(deployment.ID, out var entitle))
                 {
-                    yield return new EffectiveDeployment(deployment, entitle.Thumbprint, entitle.Inheriteds, entitle.Userwide);
+                    yield return new EffectiveDeployment(deployment, entitle.Stage, entitle.Shared, entitle.Managed);
                 }
             }
         }

@@ -21,7 +21,7 @@ namespace Galdezo.Server.BLL
 		[ RestProperty( Searchable = true ) ]
 		public string DisplayName { get; }
 
-		IdentityRef( Identity identity, IdentityRefType refType )
+		protected IdentityRef( Identity identity, IdentityRefType refType )
 		{
 			this.ID = identity.ID;
 			this.Type = identity.Type;
@@ -33,7 +33,7 @@ namespace Galdezo.Server.BLL
 				this.DisplayName = !string.IsNullOrWhiteSpace( identity.DisplayName ) ? identity.DisplayName : identity.Name;
 		}
 
-		IdentityRef( string id, IdentityRefType refType )
+		protected IdentityRef( string id, IdentityRefType refType )
 		{
 			this.ID = id;
 			this.Type = IdentityType.Unknown;

@@ -279,7 +279,7 @@ namespace Galdezo.Server.BLL
         string stLockout = null;
         string stPassPolicy = null;
 
-        foreach (Setting setting in zone.Settings.List(EnvironmentContext.System, new[] {DefaultConfig.Identity_Visible, DefaultConfig.Identity_Contact, DefaultConfig.Identity_AccountLockoutPolicy, DefaultConfig.Identity_PasswordPolicy},cacheBehavior: CacheBehavior.Fresh))
+        foreach (Setting setting in zone.Settings.List(EnvironmentContext.System, new[] {DefaultConfig.Identity_Visible, DefaultConfig.Identity_Contact, DefaultConfig.Identity_AccountLockoutPolicy, DefaultConfig.Identity_PasswordPolicy}, CacheBehavior.Fresh))
         {
           switch (setting.ID)
           {

@@ -45,7 +45,7 @@ namespace Galdezo.Server.BLL
         public IdentityRef CreatedByRef =>
             data.CreatedBy == null
                 ? null
-                : IdentityRef.Get(EnvironmentContext.System, data.CreatedBy, CacheBehavior: CacheBehavior.Valid);
+                : IdentityRef.Get(EnvironmentContext.System, data.CreatedBy, behavior: CacheBehavior.Valid);
 
         [RestProperty()]
         public DateTime? ModifiedAt => data.ModifiedAt;
@@ -60,7 +60,7 @@ namespace Galdezo.Server.BLL
         public IdentityRef ModifiedByRef =>
             data.ModifiedBy == null
                 ? null
-                : IdentityRef.Get(EnvironmentContext.System, data.ModifiedBy, CacheBehavior: CacheBehavior.Valid);
+                : IdentityRef.Get(EnvironmentContext.System, data.ModifiedBy, behavior: CacheBehavior.Valid);
 
         public override IEntity Parent => Entities.Get(EnvironmentContext.Current.Elevated, data.Parent);
 

@@ -85,7 +85,7 @@ namespace Galdezo.Server.BLL
         }
         public double Aggregate(MetricAggregation aggregation, DateTime start, DateTime end)
         {
-            return Galdezo.Server.DAL.Insights.Aggregate(data, aggregation, start, end);
+            return Galdezo.Server.DAL.Insights.Aggregate(data, (Galdezo.Server.DAL.InsightsAggregation)aggregation, start, end);
         }
         public IEnumerable<MetricDataPoint> Range(TimeSpan range, int sampleInterval, MetricAggregation aggregation)
         {
@@ -93,7 +93,7 @@ namespace Galdezo.Server.BLL
         }
         public IEnumerable<MetricDataPoint> Range(DateTime start, DateTime end, int sampleInterval, MetricAggregation aggregation)
         {
-            foreach (var point in Galdezo.Server.DAL.Insights.Range(data, start, end, sampleInterval, aggregation))
+            foreach (var point in Galdezo.Server.DAL.Insights.Range(data, start, end, sampleInterval, (Galdezo.Server.DAL.InsightsAggregation)aggregation))
                 yield return new MetricDataPoint(point);
         }
         #endregion

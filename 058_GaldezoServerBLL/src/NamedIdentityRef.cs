@@ -13,12 +13,12 @@ namespace Galdezo.Server.BLL
 		[RestProperty(Searchable = true)]
 		public string DisplayName => _displayName;
 
-		NamedIdentityRef(Identity identity) : base(identity)
+		NamedIdentityRef(Identity identity) : base(identity, IdentityRefType.Minimal)
 		{
 			_name = identity.Name;
 			_displayName = string.IsNullOrWhiteSpace(identity.DisplayName) ? identity.Name : identity.DisplayName;
 		}
-		NamedIdentityRef(string user) : base(user)
+		NamedIdentityRef(string user) : base(user, IdentityRefType.Minimal)
 		{
 			_name = user;
 			_displayName = user;
@@ -27,7 +27,7 @@ namespace Galdezo.Server.BLL
 		public static NamedIdentityRef Get(EnvironmentContext context, string id, CacheBehavior behavior = CacheBehavior.Default)
 		{
 			if (id == null) return null;
-			Identity identity = Identities.GetById(context, id, behavior);
+			Identity identity = Identities.Lookup(context, id, behavior);
 			if (identity == null) return new NamedIdentityRef(id);
 			return new NamedIdentityRef(identity);
 		}

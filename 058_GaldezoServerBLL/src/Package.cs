@@ -264,7 +264,7 @@ namespace Galdezo.Server.BLL
 		[RestProperty]
 		public Events Events
 		{
-			get { return BLL.Events.Instance(this.Find<Zone>().ID, package: ID); }
+			get { return BLL.Events.Filter(this.Find<Zone>().ID, null, ID, null); }
 		}
 
 		[RestProperty]

@@ -32,7 +32,7 @@ namespace Galdezo.Server.BLL
             Icons.Desktop = entitlement.Icons.Desktop;
             Icons.StartMenu = entitlement.Icons.StartMenu;
             Icons.Taskbar = entitlement.Icons.Taskbar;
-            Events = entitlement.Events.Select(e => new PackageEntitlementEvent { ActionSet = e.ActionSet, Collection = e.Collection, Type = e.Type }).ToArray();
+            Events = entitlement.Events.Select(e => new PackageEntitlementEvent { ActionSet = (ActionSetType)e.ActionSet, Collection = e.Collection, Type = (PackageEvent)e.Type }).ToArray();
         }
 
         // The actions checked on an entitlement.

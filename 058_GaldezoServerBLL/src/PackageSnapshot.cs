@@ -128,7 +128,7 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public Variables Variables
         {
-            get { return Variables.Instance(data.ID, Find<Zone>().ID); }
+            get { return Variables.Get(new Guid[] { data.ID, Find<Zone>().ID }); }
         }
 
         /// <summary>
@@ -152,13 +152,13 @@ namespace Galdezo.Server.BLL
         [RestProperty]
         public FilterCollectionEntity Filters
         {
-            get { return FilterCollections.FindByParent(data.ID, CacheBehavior.Default, CacheAccess.Default); }
+            get { return FilterCollections.Get(data.ID, CacheBehavior.Default, CacheAccess.Default); }
             set
             {
                 // Verify that we didn't belong to a different instance
-                if (value.ParentId.Equals(Guid.Empty))
+                if (value.ParentID.Equals(Guid.Empty))
                 {
-                    value.ParentId = ID;
+                    value.ParentID = ID;
                 }
                 else
                     throw new ArgumentException(kv.elr("", 59533), kv.elr("", 59465));
@@ -241,7 +241,7 @@ namespace Galdezo.Server.BLL
                 }
 
                 // Iterate filter-collection (if one exist)
-                var collection = FilterCollections.FindByParent(ID, behavior);
+                var collection = FilterCollections.Get(ID, behavior);
                 if (collection != null)
                 {
                     // Iterate sets
@@ -348,7 +348,7 @@ namespace Galdezo.Server.BLL
                 }
 
                 // Iterate filter-collection (if one exist)
-                var collection = FilterCollections.FindByParent(ID, behavior);
+                var collection = FilterCollections.Get(ID, behavior);
                 if (collection != null)
                 {
                     // Iterate sets
@@ -419,11 +419,11 @@ namespace Galdezo.Server.BLL
 
         protected internal override void Set(EnvironmentContext context, string segment, IRestEntity entity)
         {
-            if (string.Equals(segment, Entity.FilterCollectionSegment, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(segment, nameof(Filters), StringComparison.OrdinalIgnoreCase))
             {
                 if (entity is FilterCollectionEntity collection)
                 {
-                    collection.ParentId = data.ID;
+                    collection.ParentID = data.ID;
                     return;
                 }
 

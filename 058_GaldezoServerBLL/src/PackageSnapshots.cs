@@ -44,9 +44,9 @@ namespace Galdezo.Server.BLL
 
         public override void Add(EnvironmentContext context, PackageSnapshot entity)
         {
-            if (!entity.guid.Equals(Guid.Empty)) throw new ArgumentException("A new entity should have guid Guid.Empty", nameof(entity.guid));
+            if (!entity.ParentId.Equals(Guid.Empty)) throw new ArgumentException("A new entity should have guid Guid.Empty", nameof(entity.ParentId));
 
-            entity.guid = package;
+            entity.ParentId = package;
 
             entity.Commit(context);
         }
@@ -57,14 +57,14 @@ namespace Galdezo.Server.BLL
 
             var result = cache.Get(ss);
 
-            if (result == null || !result.guid.Equals(package)) return null;
+            if (result == null || !result.ParentId.Equals(package)) return null;
 
             if (!result.Authorized(context, "")) throw new RestAccessDeniedException();
 
             return result;
         }
 
-        public PackageSnapshot Get(PackageEntitlementStage stage, CacheBehavior behavior, CacheAccess access)
+        public PackageSnapshot Get(PackageEntitlementStage stage, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             return Get(EnvironmentContext.Current, stage, behavior, access);
         }

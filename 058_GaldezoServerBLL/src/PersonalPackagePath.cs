@@ -98,7 +98,7 @@ namespace Galdezo.Server.BLL
                 {
                     foreach (Action  item in a.Actions.List(b))   if(string.Equals(item.Type, ActionTypes.Process, StringComparison.OrdinalIgnoreCase)) { i = item; break; }
                 }
-                if     (i == null) a.Actions.Add(i = new Action                    {Context = ActionContext.User, Enabled = true, IgnoreErrors = false, 
+                if     (i == null) a.Actions.Add(i = new Action                    {Context = Galdezo.Server.Connector.ActionContext.User, Enabled = true, IgnoreErrors = false, 
                             Name = ActionTypes.Process, Type       = ActionTypes.Process,
                             Settings = new Dictionary<String, Object>
                             {

@@ -68,7 +68,7 @@ namespace Galdezo.Server.BLL
                 if     (a == null) s.ActionSets.Add(a = new ActionSet { Enabled = true, Frequency = ActionSetFrequency.Always,
                     Process = ActionSetProcess.Sequential, Type = ActionSetType.Launch});
                 else                foreach (Action        item in a.Actions.List(b))       if(string.Equals(item.Type, ActionTypes.Browser, StringComparison.OrdinalIgnoreCase)) { l = item; break; }
-                if     (l == null) a.Actions.Add(l = new Action                    {Context  = ActionContext.User, Enabled = true, IgnoreErrors = false, 
+                if     (l == null) a.Actions.Add(l = new Action                    {Context  = Galdezo.Server.Connector.ActionContext.User, Enabled = true, IgnoreErrors = false, 
                             Name = ActionTypes.Browser, Type       = ActionTypes.Browser,
                             Settings = new Dictionary<String, Object>
                             {

@@ -15,7 +15,7 @@ namespace Galdezo.Server.BLL
         private static readonly HashSet<String> packageTypes = new HashSet<String>{DAL.PackageType.Path, DAL.PackageType.Uri};
         private PersonalPackages(EntityRef token):base()
         {
-            owner = token; packages = Packages.ForOwner(owner.ID);
+            owner = token; packages = Packages.Instance(owner.ID);
         }
         internal static PersonalPackages ForOwner(EntityRef token)   => Singleton<Guid, PersonalPackages>.Instance(token.ID, id => new PersonalPackages(token));
         protected internal override EffectiveDepth AuthorizationDepth => (owner.Type == EntityType.Team) ? EffectiveDepth.Parent : base.AuthorizationDepth;
@@ -24,8 +24,8 @@ namespace Galdezo.Server.BLL
         public override void Add(EnvironmentContext context, PersonalPackage entity)
         {
             if (entity.GetType() == typeof(PersonalPackage)) throw new ArgumentException("Instantiate a specific personal package class, such as PersonalPackage{Uri|Path}", nameof(entity));
-            if (!entity.ID.Equals(Guid.Empty))                      throw new ArgumentException("Invalid ID value specified", nameof(entity));
-                                                                    entity.ID = owner.ID;
+            if (!entity.TeamID.Equals(Guid.Empty))                      throw new ArgumentException("Invalid ID value specified", nameof(entity));
+                                                                    entity.TeamID = owner.ID;
                                                                     entity.Commit(context);
         }
 

@@ -74,7 +74,7 @@ namespace Galdezo.Server.BLL
 
 			return new ReportInfo
 			{
-				Status = status.Status,
+				Status = (ReportInfoStatus)status.Status,
 				SynchronizedAt = status.SynchronizedAt,
 				SynchronizeAt = status.SynchronizeAt,
 				SynchronizeResult = status.SynchronizeResult,
@@ -100,7 +100,7 @@ namespace Galdezo.Server.BLL
 
 			Zone z = Parent as Zone;
 
-			string token = enabled ? z.Settings.GetValue<string>(EnvironmentContext.System, ZoneSettings.ReportToken, CacheBehavior.Bypass) : null;
+			string token = enabled ? z.Settings.GetValue<string>(EnvironmentContext.System, Database.Constants.REPORTING_TOKEN, CacheBehavior.Bypass) : null;
 
 			if(string.IsNullOrWhiteSpace(token))
 				updateToken = true;
@@ -111,13 +111,13 @@ namespace Galdezo.Server.BLL
 			var status = service.Configure(externalUrl.ToString(), enabled ? token : null);
 
 			if (updateToken)
-				z.Settings.SetValue(EnvironmentContext.System, ZoneSettings.ReportToken, token);
+				z.Settings.SetValue(EnvironmentContext.System, Database.Constants.REPORTING_TOKEN, token);
 
-			z.Settings.SetValue(EnvironmentContext.System, ZoneSettings.ReportEnabled, enabled && status.Enabled);
+			z.Settings.SetValue(EnvironmentContext.System, Database.Constants.REPORTING_ENABLED, enabled && status.Enabled);
 
 			return new ReportInfo
 			{
-				Status = status.Status,
+				Status = (ReportInfoStatus)status.Status,
 				SynchronizedAt = status.SynchronizedAt,
 				SynchronizeAt = status.SynchronizeAt,
 				SynchronizeResult = status.SynchronizeResult,
@@ -169,7 +169,7 @@ namespace Galdezo.Server.BLL
 			{
 				// Set auth header and expires time
 
-				this.headers["Authorization"] = "Bearer " + zone.License.GetAccessToken();
+				this.headers["Authorization"] = "Bearer " + zone.License.GetAccessToken(zone.ID);
 				this.expires = DateTime.UtcNow.AddHours(1);
 			}
 		}

@@ -13,7 +13,7 @@ namespace Galdezo.Server.BLL
 
         public RequestTransaction()
         {
-            _transaction = Database.BeginTransaction();
+            _transaction = Galdezo.DAL.Database.BeginTransaction();
         }
 
         /// <summary>

@@ -59,7 +59,7 @@ namespace Galdezo.Server.BLL
 		[RestOperation( Type = RestOperationKind.Function )]
 		public Galdezo.Server.Connector.OptionSet Options()
 		{
-			return this.parent?.LoadPackageOptions( new ConnectorContext( this.parent ), this.data.ID );
+			return this.parent?.GetOptions( new ConnectorContext( this.parent ), this.data.ID );
 		}
 
 		[RestOperation( Type = RestOperationKind.Action )]
@@ -80,7 +80,7 @@ namespace Galdezo.Server.BLL
 			if ( !environment.Authorized( environment.Zone, typeof( Package ), "Create" ) )
 				throw new RestAccessDeniedException();
 
-			return TaskHandlers.CreateResource.Run( environment, this, name, update, type, PackageEntitlementStage.Production, publish, entitlements, settings, package, ignoreMissingDependencies );
+			return TaskHandlers.CreateResource.Create( environment, this, name, update, type, PackageEntitlementStage.Production, publish, entitlements, settings, package, ignoreMissingDependencies );
 		}
 
 		object IDictionary<string, object>.this[ string key ] { get => this.data.Properties[ key ]; set => throw new NotImplementedException(); }

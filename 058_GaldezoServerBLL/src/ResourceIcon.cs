@@ -36,7 +36,7 @@ namespace Galdezo.Server.BLL
 		{
 			using (MemoryStream stream = new MemoryStream())
 			{
-				Icons.Default.Save(stream, ImageFormat.Png);
+				Icons.GaldeZo.Save(stream, ImageFormat.Png);
 				stream.Position = 0;
 				defaultIcon = stream.ToArray();
 			}

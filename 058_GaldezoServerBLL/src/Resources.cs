@@ -29,7 +29,7 @@ namespace Galdezo.Server.BLL
 
         public override Resource Get(EnvironmentContext context, string id, CacheBehavior behavior, CacheAccess access)
         {
-            var d = parent?.Get(new ConnectorContext(parent), id);
+            var d = parent?.GetResource(new ConnectorContext(parent), id);
             if (d == null) return null;
             var s = new Resource(parent, d);
             if (s.Authorized(context, "show") == false) throw new RestAccessDeniedException();
@@ -65,13 +65,13 @@ namespace Galdezo.Server.BLL
 
                                 if ((int)parent.Snapshots.Staging.Destination != (int)s.Type && packageVersion != null && s.Type != PackageSnapshotType.Development) continue; //Select Release/Production, fallback to Development only
                                 
-                                var ea = s.Attributes.Get("version", behavior, CacheAccess.Read);
-                                if (ea == null || ea.Settings.TryGetValue("id", out var pid) == false || pid == null) continue;
+                                var ea = s.Attributes.Get(AttributeCategory.PackageInstance, behavior, CacheAccess.Read);
+                                if (ea == null || ea.Settings.TryGetValue("version", out var pid) == false || pid == null) continue;
 
                                 if (ea.Settings.TryGetValue("datecreated", out var c) == false || c == null)
                                     c = s.CreatedAt.ToString();
                                 
-                                if (ea.Settings.TryGetValue("arguments", out var a) == false || a == null)
+                                if (ea.Settings.TryGetValue("connector", out var a) == false || a == null)
                                     a = "";
 
                                 packageVersion = new PackageSyncVersion(
@@ -89,7 +89,7 @@ namespace Galdezo.Server.BLL
             }
 
             if (sync.Count == 0) yield break;
-            foreach (var r in parent.Synchronize(new ConnectorContext(parent), sync, SynchronizeFlags.None))
+            foreach (var r in parent.GetUpdates(new ConnectorContext(parent), sync, SynchronizeFlags.Updated))
                 if (packages.TryGetValue(r.PackageID, out var p))
                     yield return new ResourceUpdate
                     {
@@ -108,7 +108,7 @@ namespace Galdezo.Server.BLL
 
         public override IEnumerable<Resource> List(EnvironmentContext context, CacheBehavior behavior = default(CacheBehavior), CacheAccess access = CacheAccess.Read)
         {
-            foreach (var p in Authorized(context, "show", List(parent?.List(new ConnectorContext(parent)))))
+            foreach (var p in Authorized(context, "show", List(parent?.GetResources(new ConnectorContext(parent)))))
                 yield return p;
         }
         
@@ -270,7 +270,7 @@ namespace Galdezo.Server.BLL
                 order = order.ThenBy;
             }
 
-            var resultSet = parent?.List(new ConnectorContext(parent), query.ParseSkip() ?? 0, query.ParseTop() ?? 2000, filters, criteria, sorts) ?? new ResultSet();
+            var resultSet = parent?.GetResources(new ConnectorContext(parent), query.ParseSkip() ?? 0, query.ParseTop() ?? 2000, filters, criteria, sorts) ?? new ResultSet();
             
             count = resultSet.Count;
             return List(resultSet);

@@ -6,7 +6,6 @@ namespace Galdezo.Server.BLL
 	public static class Rights
 	{
 		public const string Read = "read";
-		public const string Information = "information";
 		public const string Add = "add";
 		public const string Manage = "manage";
 		public const string Remove = "remove";

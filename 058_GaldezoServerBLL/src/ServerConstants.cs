@@ -112,15 +112,6 @@ namespace Galdezo.Server.BLL
 	}
 
 	/// <summary>
-	/// Names of the zone settings of the external report service.
-	/// </summary>
-	internal static class ZoneSettings
-	{
-		internal const string ReportToken = "Server/Reporting/Token";
-		internal const string ReportEnabled = "Server/Reporting/Enabled";
-	}
-
-	/// <summary>
 	/// The membership every signed-in user has.
 	/// </summary>
 	internal static class SystemIdentifiers

@@ -82,10 +82,10 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException(GaldezoStrings.OnlyApi);
 
             if (context.Token is AccessTokenWorkspace)
-                return Task.FromResult<object>(context.Zone?.ServiceRoot);
+                return global::System.Threading.Tasks.Task.FromResult<object>(context.Zone?.ServiceRoot);
 
             if (context.Token is AccessTokenServer)
-                return Task.FromResult<object>(Database.System);
+                return global::System.Threading.Tasks.Task.FromResult<object>(Database.System);
 
             throw new RestAccessDeniedException(GaldezoStrings.OnlyApi);
         }

@@ -12,6 +12,11 @@ namespace Galdezo.Server.BLL
 
         private readonly Zone zone;
 
+        internal ServiceRoot(Zone zone)
+        {
+            this.zone = zone;
+        }
+
         string IRestEntity.ID
         {
             get

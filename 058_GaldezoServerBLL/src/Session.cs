@@ -61,7 +61,7 @@ namespace Galdezo.Server.BLL
 				if (data.Type == 0)
 					return null;
 
-				return Entities.Get((EntityType)data.Type, data.Entity, CacheBehavior.Valid, CacheAccess.Read);
+				return Entities.GetEntity((EntityType)data.Type, data.Entity, CacheBehavior.Valid, CacheAccess.Read);
 			}
 			set
 			{
@@ -375,7 +375,7 @@ namespace Galdezo.Server.BLL
 
 			prop.groups.Add("valid-user");
 
-			var s = new Session(new DAL.Session { Parent = workspace.ParentID, Entity = workspace.ID, Type = 16 });
+			var s = new Session(new DAL.Session { Parent = workspace.parent, Entity = workspace.ID, Type = 16 });
 			s.dataEx = prop;
 			s.RefreshEntityMemberships();
 
@@ -412,7 +412,7 @@ namespace Galdezo.Server.BLL
 
 		public void Upgrade(Workspace workspace, User user, EnvironmentType environment)
 		{
-			if (data.Parent != workspace.ParentID)
+			if (data.Parent != workspace.parent)
 				throw new Galdezo.DAL.DalUnexpectedException("Cannot transition to workspace of a different zone.");
 
 			dataEx.identity    = user.ID;

@@ -55,7 +55,7 @@ namespace Galdezo.Server.BLL
                     if (s.Type == typeof(Content))
                         return data.Value != null ? Database.Model.ToEntry(Contents.GetById(EnvironmentContext.Current, Guid.Parse(data.Value))) : null;
                     if (typeof(Entity<Guid>).IsAssignableFrom(s.Type))
-                        return data.Value != null ? Database.Model.ToEntry(Entities.GetByType(EnvironmentContext.Current, Entities.ResolveType(s.Type), Guid.Parse(data.Value))) : null;
+                        return data.Value != null ? Database.Model.ToEntry(Entities.GetEntity(EnvironmentContext.Current, Entities.GetEntityType(s.Type), Guid.Parse(data.Value))) : null;
                     if (s.Type.IsClass)
                         return JsonSerializer.FromString(s.Type, data.Value, s.Contract);
                     if (s.Type.IsEnum)

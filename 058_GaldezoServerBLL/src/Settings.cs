@@ -889,7 +889,7 @@ namespace Galdezo.Server.BLL
                                                       guid => new Settings(parents, access));
         }
 
-        protected override IEntity Parent => Entities.Instance(EnvironmentContext.Current?.Elevated, _type, _parents[0], CacheBehavior.Default, CacheAccess.Read);
+        protected override IEntity Parent => Entities.GetEntity(EnvironmentContext.Current?.Elevated, _type, _parents[0], CacheBehavior.Default, CacheAccess.Read);
 
         /// <summary>
         ///     Gets the hard coded defaults for the specified setting

@@ -139,7 +139,7 @@ namespace Galdezo.Server.BLL {
         /// </summary>
         /// <returns>Returns list of all temporary files</returns>
         public override IEnumerable<StorageFileInfo> ListTempFiles() {
-            foreach (var blob in m_azureService.ListBlobs(m_container, details: false)) {
+            foreach (var blob in m_azureService.ListBlobs(m_container, includeMetadata: true)) {
                 if (!Guid.TryParse(blob.Name, out Guid id)) continue;
                 if (blob.Metadata.TryGetValue("galdezo_temp", out string temp) && Convert.ToBoolean(temp))
                     yield return new StorageFileInfo(id, true, !blob.Deleted, blob.ContentLength, blob.LastModifiedTime);
@@ -248,7 +248,7 @@ namespace Galdezo.Server.BLL {
         /// <returns>Returns the file</returns>
         public override Stream ReadFile(Guid id) {
             try {
-                return m_azureService.GetBlob(m_container, id.ToString(), seekable: true);
+                return m_azureService.GetBlob(m_container, id.ToString(), restoreStream: true);
             } catch (AzureStorageException ex) {
                 if (ex.Code == "BlobNotFound") throw new FileNotFoundException(string.Format(i18n.GetText("azs206 azure storage blob does not exist on server"), id.ToString()), ex);
                 throw;
@@ -294,7 +294,7 @@ namespace Galdezo.Server.BLL {
         /// </summary>
         /// <returns>Returns list of all files</returns>
         public override IEnumerable<StorageFileInfo> ListFiles() {
-            foreach (var blob in m_azureService.ListBlobs(m_container, details: false)) {
+            foreach (var blob in m_azureService.ListBlobs(m_container, includeMetadata: true)) {
                 if (!Guid.TryParse(blob.Name, out Guid id)) continue;
                 if (blob.Metadata.TryGetValue("galdezo_temp", out string temp) && Convert.ToBoolean(temp)) continue;
                 yield return new StorageFileInfo(id, false, !blob.Deleted, blob.ContentLength, blob.LastModifiedTime);

@@ -12,6 +12,11 @@ namespace Galdezo.Server.BLL
 {
 	public class Tag : Entity<Guid, DAL.Tag>, IEntity, IEntityName
 	{
+		// The actions checked on a tag.
+		private const string ACTION_CREATE = "create";
+		private const string ACTION_MODIFY = "modify";
+		private const string ACTION_DELETE = "delete";
+
 		[RestProperty(Required = true)]
 		public TagType Type
 		{
@@ -63,7 +68,7 @@ namespace Galdezo.Server.BLL
 		}
 		
 		[RestProperty]
-		public TagEntities Entities => TagEntities.Get(ID, Managed);
+		public TagEntities Entities => TagEntities.Instance(ID, Managed);
 		
 		public Tag() : base(new DAL.Tag() { Builtin = false })
 		{

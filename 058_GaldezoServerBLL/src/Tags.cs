@@ -11,6 +11,10 @@ namespace Galdezo.Server.BLL
 {
 	public class Tags : EntitySet<Guid, Tag>
 	{
+		// The actions checked on the tags of a zone.
+		private const string ACTION_READ = "read";
+		private const string ACTION_LIST = "list";
+
 		private static readonly EntityCache<Guid, DAL.Tag, Tag> cache = new EntityCache<Guid, DAL.Tag, Tag>(240 * 60, 256);
 		
 		internal static Tags Get(params Guid[] ids)

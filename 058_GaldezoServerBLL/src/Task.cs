@@ -140,6 +140,10 @@ namespace Galdezo.Server.BLL
         {
             get { return data.Target; }
         }
+        internal Guid? StartedByID
+        {
+            get { return data.StartedBy; }
+        }
         [RestProperty()]
         public ScheduledTask ScheduledTask
         {

@@ -63,7 +63,7 @@ namespace Galdezo.Server.BLL
             {
                 [ClaimTypes.ID] = server.ID,
                 [ClaimTypes.SYSTEM] = s,
-                [ClaimTypes.ENVIRONMENT_TYPE] = Galdezo.Common.EnvironmentType.API,
+                [ClaimTypes.ENVIRONMENT_TYPE] = EnvironmentType.API,
                 [ClaimTypes.USER_TYPE] = server is ServerSatellite ? TokenType.Satellite : TokenType.Server,
                 [ClaimTypes.ISSUED_AT] = DateTime.UtcNow
             };
@@ -335,7 +335,7 @@ namespace Galdezo.Server.BLL
                             }
                             try
                             {
-                                jws.VerifySignature(s.Tokens.PublicKeySigning());
+                                jws.VerifySignature(s.ClusterOptions.PublicKeySigning());
                             }
                             catch
                             {

@@ -170,8 +170,8 @@ namespace Galdezo.Server.BLL {
 
             var foundDevices = new HashSet<Guid>();
             
-            foreach (var deviceSession in DeviceSessions.GetByWorkspace(session, workspace.ID, CacheBehavior.Valid, CacheAccess.Read)) {
-                if (foundDevices.Add(deviceSession.DeviceID)) {
+            foreach (var deviceSession in DeviceSessions.LoggedOn(session, workspace.ID, CacheBehavior.Valid, CacheAccess.Read)) {
+                if (foundDevices.Add(deviceSession.ParentID)) {
                     var device = deviceSession.Parent as Device;
                     if (device != null)
                         yield return device;
@@ -185,7 +185,7 @@ namespace Galdezo.Server.BLL {
             if (!Authorized(session, "identity/user/workspace/reset")) throw new RestAccessDeniedException();
 
             var zone = Find<Zone>();
-            zone.Workspaces.Get(ID, CacheBehavior.Bypass, CacheAccess.ReadWrite)?.ResetWorkspace(items, settings);
+            zone.Workspaces.Get(ID, CacheBehavior.Bypass, CacheAccess.ReadWrite)?.Reset(items, settings);
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace Galdezo.Server.BLL {
 
             var foundDevices = new HashSet<Guid>();
 
-            foreach (var session2 in DeviceSessions.GetByWorkspace(session.Elevated, workspace.ID, CacheBehavior.Valid, CacheAccess.Read)) {
+            foreach (var session2 in DeviceSessions.LoggedOn(session.Elevated, workspace.ID, CacheBehavior.Valid, CacheAccess.Read)) {
                 var device = session2.Parent as Device;
                 if (device == null || !foundDevices.Add(device.ID)) continue;
 

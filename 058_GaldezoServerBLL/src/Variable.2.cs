@@ -65,7 +65,7 @@ namespace Galdezo.Server.BLL
         {
             get
             {
-                return attribute.erb;
+                return attribute.Inherited;
             }
         }
 
@@ -136,7 +136,7 @@ namespace Galdezo.Server.BLL
 
         protected internal override bool IsAuthorized(EnvironmentContext environment, string action)
         {
-            var inherited = attribute.erb;
+            var inherited = attribute.Inherited;
             if (inherited)
             {
                 if (action.Equals(kv.elr("", 60313)))

@@ -39,7 +39,7 @@ namespace Galdezo.Server.BLL
 
 				name = value;
 
-				attribute.ID = PREFIX + value;
+				attribute.ID = prefix + value;
 			}
 		}
 
@@ -92,7 +92,7 @@ namespace Galdezo.Server.BLL
 		internal VariableDynamic(EntityAttribute attribute)
 			: base(attribute)
 		{
-			name = attribute.ID.Substring(PREFIX.Length);
+			name = attribute.ID.Substring(prefix.Length);
 		}
 
 		protected override void Initialize()
@@ -207,7 +207,7 @@ namespace Galdezo.Server.BLL
 
 				name = value;
 
-				attribute.ID = PREFIX + value;
+				attribute.ID = prefix + value;
 			}
 		}
 
@@ -231,7 +231,7 @@ namespace Galdezo.Server.BLL
 		internal VariableStatic(EntityAttribute attribute)
 			: base(attribute)
 		{
-			name = attribute.ID.Substring(PREFIX.Length);
+			name = attribute.ID.Substring(prefix.Length);
 		}
 
 		protected override void Initialize()

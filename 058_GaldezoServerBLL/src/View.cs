@@ -1,3 +1,4 @@
+using Galdezo.Common;
 using Galdezo.Json;
 using Galdezo.Rest;
 using System;
@@ -68,7 +69,7 @@ namespace Galdezo.Server.BLL
 
 		protected internal override bool IsAuthorized(EnvironmentContext environment, string action)
 		{
-			if (Builtin && !action.Equals(Actions.Edit))
+			if (Builtin && !action.Equals(AccessType.Edit))
 				return false;
 
 			return base.IsAuthorized(environment, action);
@@ -84,7 +85,7 @@ namespace Galdezo.Server.BLL
 
 		protected override void InternalDelete(EnvironmentContext context)
 		{
-			if (!Authorized(context, Actions.Delete))
+			if (!Authorized(context, AccessType.Delete))
 				throw new RestAccessDeniedException();
 
 			if (Builtin)
@@ -108,7 +109,7 @@ namespace Galdezo.Server.BLL
 
 		protected internal override void InternalCommit(EnvironmentContext context, Galdezo.DAL.DataObjectState state)
 		{
-			if (!Authorized(context, state == Galdezo.DAL.DataObjectState.New ? Actions.Add : Actions.Edit))
+			if (!Authorized(context, state == Galdezo.DAL.DataObjectState.New ? AccessType.Add : AccessType.Edit))
 				throw new RestAccessDeniedException();
 
 			if (Builtin)

@@ -48,7 +48,7 @@ namespace Galdezo.Server.BLL
 
 			if ( entity != null && agencyIds.Contains(entity.agencyID) )
 			{
-				if (!entity.Authorized(context, Actions.View))
+				if (!entity.Authorized(context, AccessType.Read))
 					throw new RestAccessDeniedException();
 
 				return entity;
@@ -59,7 +59,7 @@ namespace Galdezo.Server.BLL
 
 		public override IEnumerable<View> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
 		{
-			foreach (View entity in Authorized(context, Actions.View, cache.List(DAL.Views.List(agencyIds, behavior, access))))
+			foreach (View entity in Authorized(context, AccessType.Read, cache.List(DAL.Views.List(agencyIds, behavior, access))))
 				yield return entity;
 		}
 	}

@@ -26,7 +26,7 @@ namespace Galdezo.Server.BLL {
 			return base.IsAuthorized( environment, action ); 
 		}
 
-		public override WorkspaceCredential Get( EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access ) {
+		public override WorkspaceCredential Get( EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default ) {
 			// get data first
 			var data = DAL.WorkspaceCredentials.Get( workspaceId, id, behavior, access );
 			if( data == null ) return null;

@@ -89,7 +89,7 @@ namespace Galdezo.Server.BLL
         public bool New { get { Guid? g; return this.cachedSnapshot == null ? false : (g = this.data.Snapshot) != null ? !g.Value.Equals (this.cachedSnapshot.ID) : true; } }
 
         [RestProperty]
-        public bool Enabled { get { return this.Web && this.cachedSnapshot?.Match (EnvironmentContext.Current, CacheBehavior.Default) == true; } }
+        public bool Enabled { get { return this.Web && this.cachedSnapshot?.Match (EnvironmentContext.Current, Galdezo.Cache.CacheBehavior.Default) == true; } }
 
         [RestProperty]
         public bool AutoLaunch
@@ -223,7 +223,7 @@ namespace Galdezo.Server.BLL
 
             try
             {
-                result = this.cachedSnapshot.Execute (context, ActionSetType.Launch, this.cachedShortcut?.Collection, variables, CacheBehavior.Default);
+                result = this.cachedSnapshot.Execute (context, ActionSetType.Launch, this.cachedShortcut?.Collection, variables, Galdezo.Cache.CacheBehavior.Default);
             }
             catch (Exception e)
             {

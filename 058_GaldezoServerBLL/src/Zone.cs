@@ -670,7 +670,7 @@ namespace Galdezo.Server.BLL
                     DAL.Zones.Modify(data);
                 }
 
-                bool forceSystemEvents = (state == Galdezo.DAL.DataObjectState.New && data.Certificate.HasValue) || changes.Contains(Field.Servers_Zone_Certificate);
+                bool forceSystemEvents = (state == Galdezo.DAL.DataObjectState.New && data.Certificate.HasValue) || changes.Contains(nameof(DAL.Zone.Certificate));
                 if (forceSystemEvents || forceSystemEvents)
                 {
                     Database.System.Servers.ApplySoftwarePackages(EnvironmentContext.System, true, false);
@@ -680,7 +680,7 @@ namespace Galdezo.Server.BLL
             {
                 if (error is Galdezo.DAL.DalDuplicateException duplicate)
                 {
-                    throw new RestDuplicateResourceException(string.Equals(duplicate.Index, Field.Index_Zone_Unique_Name) ? nameof(Name) : nameof(VirtualHost));
+                    throw new RestDuplicateResourceException(string.Equals(duplicate.Index, "UQ_Zones_Name") ? nameof(Name) : nameof(VirtualHost));
                 }
 
                 throw;
@@ -766,7 +766,7 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException();
             }
 
-            return TaskHandlers.RefreshLicense.ScheduleNow(container, this, key ?? throw new ArgumentNullException(nameof(key)));
+            return TaskHandlers.RefreshLicense.Create(container, this, key ?? throw new ArgumentNullException(nameof(key)));
         }
 
         [RestOperation(Type = RestOperationKind.Action)]
@@ -778,7 +778,7 @@ namespace Galdezo.Server.BLL
                 throw new RestAccessDeniedException();
             }
 
-            return TaskHandlers.RefreshLicense.ScheduleNow(container, this, null);
+            return TaskHandlers.RefreshLicense.Create(container, this, null);
         }
 
         [RestOperation(Type = RestOperationKind.Function)]
@@ -849,13 +849,13 @@ namespace Galdezo.Server.BLL
             }
 
             // Load latest zone state
-            var zone = Zones.Get(EnvironmentContext.System, ID, CacheBehavior.Bypass, CacheAccess.ReadWrite);
+            var zone = Database.System.Zones.Get(EnvironmentContext.System, ID, CacheBehavior.Bypass, CacheAccess.ReadWrite);
             if (!config.acme.enabled || AcmeCurrentOrder() != null)
             {
                 throw new RestBadRequestException();
             }
 
-            var task = TaskHandlers.AcmeOrder.ScheduleNow(EnvironmentContext.System, this, true);
+            var task = TaskHandlers.AcmeOrder.Schedule(EnvironmentContext.System, this, true);
             zone.config.acme.orderTaskId = task.ID;
             zone.Commit(EnvironmentContext.System);
             return task;
@@ -869,7 +869,7 @@ namespace Galdezo.Server.BLL
                 return null;
             }
 
-            var task = Galdezo.Server.BLL.Tasks.GetOne(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.Read);
+            var task = Galdezo.Server.BLL.Tasks.FetchTask(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.Read);
             if (task == null || task.State == TaskState.Failed || task.State == TaskState.Cancelled || task.State == TaskState.Success)
             {
                 return null;
@@ -886,7 +886,7 @@ namespace Galdezo.Server.BLL
                 return null;
             }
 
-            return Galdezo.Server.BLL.Tasks.GetOne(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.Read);
+            return Galdezo.Server.BLL.Tasks.FetchTask(EnvironmentContext.System, config.acme.orderTaskId.Value, CacheBehavior.Bypass, CacheAccess.Read);
         }
 
         internal IEnumerable<Acme.AcmeAuthorizationChallenge> AcmeAuthorizationChallenges(string mode)

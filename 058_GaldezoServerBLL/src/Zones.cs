@@ -21,13 +21,13 @@ namespace Galdezo.Server.BLL
 
         public override void Add(EnvironmentContext context, Zone entity)
         {
-            if (!entity.Parent.Equals(Guid.Empty))
+            if (!entity.Parent_.Equals(Guid.Empty))
             {
                 throw new ArgumentException("Can not add zone as it does not belong to a child environment", nameof(entity));
             }
 
             // Set the parent.
-            entity.Parent = _parent;
+            entity.Parent_ = _parent;
 
             // Commit.
             entity.Commit(context);
@@ -54,7 +54,7 @@ namespace Galdezo.Server.BLL
         public override Zone Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             Zone zone = Cache.Get(DAL.Zones.Get(id, behavior, access));
-            if (zone == null || !zone.Parent.Equals(_parent))
+            if (zone == null || !zone.Parent_.Equals(_parent))
             {
                 return null;
             }
@@ -71,7 +71,7 @@ namespace Galdezo.Server.BLL
         public static Zone Primary(CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             Zone zone = Cache.Get(DAL.Zones.GetPrimary(behavior, access));
-            if (zone == null || !zone.Parent.Equals(Database.System.ID))
+            if (zone == null || !zone.Parent_.Equals(Database.System.ID))
             {
                 return null;
             }
@@ -83,7 +83,7 @@ namespace Galdezo.Server.BLL
         public Zone Resolve(string virtualHost, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Read)
         {
             Zone zone = Cache.Get(DAL.Zones.Resolve(virtualHost, behavior, access));
-            if (zone == null || !zone.Parent.Equals(_parent))
+            if (zone == null || !zone.Parent_.Equals(_parent))
             {
                 return null;
             }

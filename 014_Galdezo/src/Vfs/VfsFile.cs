@@ -61,6 +61,8 @@ namespace Galdezo.Vfs
             }
         }
 
+        public static VfsFile Open(Uri uri, System.Net.NetworkCredential credentials = null) => Open(uri.AbsoluteUri, credentials);
+
         public static VfsFile Open(string path, System.Net.NetworkCredential credentials = null)
         {
             Uri uri = ParseUri(path);

@@ -110,7 +110,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
           switch (zone.Options.acme.provider)
           {
             default: continue;
-            case AcmeProvider.LetsEncrypt: acmeUrl = AcmeOrder.acmeUri; break;
+            case Zone.AcmeConfig.AcmeProvider.LetsEncrypt: acmeUrl = AcmeOrder.acmeUri; break;
           }
 
           AcmeClient client = new AcmeClient(acmeUrl, zone.Options.acme.accountUrl, csrReference.X509);
@@ -163,12 +163,12 @@ namespace Galdezo.Server.BLL.TaskHandlers
           // Finalize the order..
           LogManager.Write(LogLevel.Info, "Conformed '{0}' on '{1}'", zone.VirtualHost, zone.Options.acme.provider);
 
-          Certificates.SigningRequest csr = Certificates.CreateSigningRequest(zone.VirtualHost, 90, 4096);
+          Certificates.CertEnrollRequest csr = Certificates.CreateCertEnrollRequest(zone.VirtualHost, 90, 4096);
 
-          string signedPkcs10 = client.FinalizeOrder(ref order, csr.Encode(EncodingType.XCN_CRYPT_STRING_BASE64URI | EncodingType.XCN_CRYPT_STRING_NOCRLF));
-          csr.Accept(signedPkcs10, EncodingType.XCN_CRYPT_STRING_BASE64HEADER);
+          string signedPkcs10 = client.FinalizeOrder(ref order, csr.CreateRequest(EncodingType.XCN_CRYPT_STRING_BASE64URI | EncodingType.XCN_CRYPT_STRING_NOCRLF));
+          csr.InstallResponce(signedPkcs10, EncodingType.XCN_CRYPT_STRING_BASE64HEADER);
 
-          reference = zone.Certificates.Import(EnvironmentContext.System, csr, "Let's Encrypt ACME Certificate", true);
+          reference = zone.Certificates.CreateSelfSigned(EnvironmentContext.System, csr, "Let's Encrypt ACME Certificate", true);
           LogManager.Write(LogLevel.Trace, "Recieved signed certificate '{0}' on '{1}'", zone.VirtualHost, zone.Options.acme.provider);
 
           result.AppendLine(" complete");
@@ -182,7 +182,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
           try
           {
-            MailTemplate mail = zone.MailTemplates.Find(EnvironmentContext.System, "error", "acme", CacheBehavior.Fresh);
+            MailTemplateGenerator mail = zone.MailTemplates.GetReadyTemplate(EnvironmentContext.System, "error", "acme", CacheBehavior.Fresh);
             zone.MailServers.Send(mail, new Dictionary<string, object> {
               {
                 "Task", new Dictionary<string, object> {
@@ -204,7 +204,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
         }
         finally
         {
-          zone = Zones.Load(EnvironmentContext.System, zone.ID, CacheBehavior.Default, CacheAccess.ReadWrite);
+          zone = Zones.GetById(EnvironmentContext.System, zone.ID, CacheBehavior.Default, CacheAccess.ReadWrite);
           zone.Options.acme.orderAuthorizations = null;
           if (reference != null)
             zone.Certificate = reference;

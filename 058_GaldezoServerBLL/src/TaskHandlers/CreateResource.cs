@@ -39,7 +39,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 			internal PackageEntitlementStage publish = PackageEntitlementStage.Production;
 
 			[JsonProperty]
-			internal Setting[] settings;
+			internal Galdezo.Server.Connector.Setting[] settings;
 			[JsonProperty]
 			internal Entitlement[] entitlements;
 		}
@@ -64,7 +64,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 		#region Methods
 
 		internal static CreateResource Create(
-			EnvironmentContext context, Resource Resource, string Name, bool Update, ConnectorPackageType Type, PackageEntitlementStage Stage, PackageEntitlementStage Publish, Entitlement[] Entitlements, Setting[] Settings, Guid? Package, bool IgnoreMissingDependencies
+			EnvironmentContext context, Resource Resource, string Name, bool Update, ConnectorPackageType Type, PackageEntitlementStage Stage, PackageEntitlementStage Publish, Entitlement[] Entitlements, Galdezo.Server.Connector.Setting[] Settings, Guid? Package, bool IgnoreMissingDependencies
 		)
 		{
 			var _connector = Resource.Parent as Connector;
@@ -104,24 +104,23 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
 				var _context = new ConnectorPackageContext(new ConnectorContext(_connector), _progress.Span(85))
 				{
-					Data = _connectorResource.Data,
-					Publish = _input.publish,
+					Connector = _connectorResource.Data,
+					DestinationStage = _input.publish,
 					Settings = _input.settings,
-					Update = _input.update ? DuplicatePackageMode.Keep : DuplicatePackageMode.Ignore,
-					New = !_input.update,
-					Type = _input.type == ConnectorPackageType.Managed || (_input.type == ConnectorPackageType.Default && _connector.PackageType == ConnectorPackageType.Managed)
-						? ManagedPackageType.Managed
-						: ManagedPackageType.Unmanaged,
-					IgnoreMissingDependencies = _input.ignoreMissingDependencies ? ManagedPackageDependency.Ignore : ManagedPackageDependency.Enforce,
+					StorePackageStage = _input.update ? StorePackageStage.Update : StorePackageStage.Create,
+					StoreMediaStage = _input.type == ConnectorPackageType.Managed || (_input.type == ConnectorPackageType.Default && _connector.PackageType == ConnectorPackageType.Managed)
+						? StoreMediaStage.Synchronize
+						: StoreMediaStage.Clear,
+					FailureBehavior = _input.ignoreMissingDependencies ? FailureBehavior.Remove : FailureBehavior.Abort,
 				};
 				
-				_context.AddProfile(_connector.SyncProfile.List(Cache.CacheBehavior.Valid, Cache.CacheAccess.Read));
+				_context.InitializeSyncProfile(_connector.SyncProfile.List(Cache.CacheBehavior.Valid, Cache.CacheAccess.Read));
 				if (_input.package != null)
 				{
 					_context.Package = _zone.Packages.Get(_input.package.Value, Cache.CacheBehavior.Valid, Cache.CacheAccess.ReadWrite);
 				}
 
-				var _package = _context.Package = _connector.Install(_context, _input.name);
+				var _package = _context.Package = _connector.GetPackage(_context, _input.name);
 			
 				_progress.Increase(2);
 

@@ -24,11 +24,11 @@ namespace Galdezo.Server.BLL.TaskHandlers
                 Update(5);
                 Workspaces.Clean(365);
                 Update(10);
-                PackageSnapshots.DeleteUnused();
+                PackageSnapshots.Clean();
                 Update(15);
-                Packages.CleanZeroTime();
+                Packages.CleanPersonal();
                 Update(20);
-                WorkspaceItems.DeleteVolatileOrphans();
+                WorkspaceItems.Clean();
                 Update(25);
                 for (int x = 5; x <= 15; ++x)
                 {

@@ -222,8 +222,8 @@ namespace Galdezo.Server.BLL.TaskHandlers
             var rest = Database.Model.CreateEntry( new Dictionary<string, object>()
             {
                [Rpc.Constants.RPC_CONTEXT] = Database.Model.MODEL_BLL_USER_SYSTEM,
-               [Constants.GALDEZO_CONTEXT_ZONE] = Database.Model.ToEntry( zone ),
-               [Constants.GALDEZO_CONTEXT_TOKEN] = null,
+               [Rpc.Constants.GALDEZO_CONTEXT_ZONE] = Database.Model.ToEntry( zone ),
+               [Rpc.Constants.GALDEZO_CONTEXT_TOKEN] = null,
             } );
 
             if( ID is User )
@@ -232,7 +232,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                   return result;
 
                var eCtx = EnvironmentContextToken.Create( zone, ID as User, null, null, null, null, SYSTEM_CONTEXT, userContexts ).ToEntry();
-               rest.Set( Constants.GALDEZO_CONTEXT_TOKEN, eCtx );
+               rest.Set( Rpc.Constants.GALDEZO_CONTEXT_TOKEN, eCtx );
 
                if( !P.Test( rest ) )
                   return result;
@@ -257,7 +257,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                      continue;
 
                   var eCtx = EnvironmentContextToken.Create( zone, user, null, null, null, null, SYSTEM_CONTEXT, userContexts ).ToEntry();
-                  rest.Set( Constants.GALDEZO_CONTEXT_TOKEN, eCtx );
+                  rest.Set( Rpc.Constants.GALDEZO_CONTEXT_TOKEN, eCtx );
 
                   if( P.Test( rest ) )
                   {
@@ -284,7 +284,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                      continue;
 
                   var eCtx = EnvironmentContextToken.Create( zone, user, null, null, null, null, SYSTEM_CONTEXT, userContexts ).ToEntry();
-                  rest.Set( Constants.GALDEZO_CONTEXT_TOKEN, eCtx );
+                  rest.Set( Rpc.Constants.GALDEZO_CONTEXT_TOKEN, eCtx );
 
                   if( P.Test( rest ) && context.Match( eCtx, Galdezo.Rest.RestFilterFlags.Default ) )
                   {
@@ -518,7 +518,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
                   var zoneData = Database.System.Zones.Get( zone.ID, Galdezo.Cache.CacheBehavior.Fresh, Galdezo.Cache.CacheAccess.ReadWrite );
 
-                  zoneData.State = new Zone.BillableInfo { devices = r.i.t, users = r.u.e, localUsers = r.u.f, refreshedAt = DateTime.UtcNow, permissions = permissions };
+                  zoneData.BillableInfo_ = new Zone.BillableInfo { devices = r.i.t, users = r.u.e, localUsers = r.u.f, refreshedAt = DateTime.UtcNow, permissions = permissions };
                   zoneData.Commit( EnvironmentContext.System );
 
                   // checksum
@@ -658,7 +658,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
                               }
                            }
 
-                           if( zone.License.OverUsage >= Zone.BillableInfo.OverUsageState.Normal )
+                           if( zone.License.OverUsage >= GaldezoLicenseOverUsage.Informational )
                            {
                               if( zone.License.BillableCount > zone.License.PurchasedCount )
                               {

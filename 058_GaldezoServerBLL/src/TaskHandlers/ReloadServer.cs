@@ -56,7 +56,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
         Database.InitializeStorage();
 
         foreach (var zone in Database.System.Zones.List(EnvironmentContext.System))
-          zone.UpdateAccess();
+          zone.DetermineCspHeaderValue();
       }
 
       Update(60);

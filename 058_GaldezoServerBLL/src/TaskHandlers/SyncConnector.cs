@@ -43,20 +43,20 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
             data["resource"] = res == null ? null : new Dictionary<string, object>()
             {
-                [Rest.Api.V2.PackageEntitlement.PROPERTY_PACKAGE_ID] = res.ID,
-                [Rest.Api.V2.PackageEntitlement.PROPERTY_PACKAGE_NAME] = res.Name,
+                ["id"] = res.ID,
+                ["name"] = res.Name,
                 ["version"] = res.Version == null ? null : new Dictionary<string, object>()
                 {
-                    [Rest.Api.V2.PackageEntitlement.PROPERTY_PACKAGE_ID] = res.Version.ID,
-                    [Rest.Api.V2.PackageEntitlement.PROPERTY_PACKAGE_NAME] = res.Version.Name,
-                    [Rest.Api.V2.PackageEntitlement.PROPERTY_PACKAGE_CREATION_DATE] = res.Version.Created?.ToLocalTime().ToShortDateString(),
+                    ["id"] = res.Version.ID,
+                    ["name"] = res.Version.Name,
+                    ["created"] = res.Version.Created?.ToLocalTime().ToShortDateString(),
                 }
             };
 
             data["package"] = pkg == null ? null : new Dictionary<string, object>()
             {
-                [Rest.Api.V2.PackageEntitlement.PROPERTY_PACKAGE_ID] = pkg.ID,
-                [Rest.Api.V2.PackageEntitlement.PROPERTY_PACKAGE_NAME] = pkg.Name,
+                ["id"] = pkg.ID,
+                ["name"] = pkg.Name,
             };
 
             return data;
@@ -110,7 +110,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             foreach (var attribute in EntityAttributes.Linked(connector, cb, Cache.CacheAccess.Read))
             {
                 if (attribute.Settings == null) continue;
-                if (!attribute.Settings.ContainsKey(Rest.Api.V2.Connector.LINK_PROPERTY_TAG) || !attribute.Settings.ContainsKey(Rest.Api.V2.Connector.LINK_PROPERTY_TYPE))
+                if (!attribute.Settings.ContainsKey("id") || !attribute.Settings.ContainsKey("connector"))
                     continue;
 
                 // Load the package
@@ -131,19 +131,19 @@ namespace Galdezo.Server.BLL.TaskHandlers
                     if (connector.Direction == ConnectorDirection.Pull && (int)connector.Snapshots.Staging.Destination != (int)snapshot.Type && (version != null || snapshot.Type != PackageSnapshotType.Development)) continue;
                     if (connector.Direction == ConnectorDirection.Push && (int)connector.Snapshots.Staging.Source != (int)snapshot.Type && (version != null || snapshot.Type != PackageSnapshotType.Development)) continue;
                     
-                    var version_attribute = snapshot.Attributes.Get(Rest.Api.V2.PackageEntitlement.ATTRIBUTE_CONNECTOR_VERSION, cb);
+                    var version_attribute = snapshot.Attributes.Get(AttributeCategory.PackageInstance, cb);
                     if (version_attribute == null) continue;
                     if (version_attribute.Settings == null) continue;
-                    if (!version_attribute.Settings.TryGetValue(Rest.Api.V2.Connector.LINK_PROPERTY_TAG, out var tag)) continue;
+                    if (!version_attribute.Settings.TryGetValue("version", out var tag)) continue;
                     if (tag == null) continue;
-                    if (!version_attribute.Settings.TryGetValue(Rest.Api.V2.PackageEntitlement.PROPERTY_CONNECTOR_VERSION_EXTERNAL_ID, out var ext_id) || ext_id == null) ext_id = "";
-                    if (!version_attribute.Settings.TryGetValue(Rest.Api.V2.PackageEntitlement.PROPERTY_CONNECTOR_VERSION_EXTERNAL_CREATION_DATE, out var ext_creationDate) || ext_creationDate == null)
+                    if (!version_attribute.Settings.TryGetValue("connector", out var ext_id) || ext_id == null) ext_id = "";
+                    if (!version_attribute.Settings.TryGetValue("created", out var ext_creationDate) || ext_creationDate == null)
                         ext_creationDate = snapshot.CreatedAt.ToString();
                     version = new PackageSyncVersion(tag.ToString(), ext_id.ToString(), DateTime.Parse(ext_creationDate.ToString()));
                 }
 
                 // Add package id to the sync task
-                packages.Add(new PackageSync(package.ID, attribute.Settings[Rest.Api.V2.Connector.LINK_PROPERTY_TAG].ToString(), version));
+                packages.Add(new PackageSync(package.ID, attribute.Settings["id"].ToString(), version));
                 if (!packageIDs.Contains(package.ID)) 
                     packageIDs.Add(package.ID);
             }
@@ -153,7 +153,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
             var context = new ConnectorContext(connector);
 
             var diffs = connector
-                .Synchronize(context, packages, flags)
+                .GetUpdates(context, packages, flags)
                 .ToList();
 
             var sb = new StringBuilder(1024);
@@ -208,8 +208,8 @@ namespace Galdezo.Server.BLL.TaskHandlers
                     {
                         zone.Packages.Add(new Package()
                         {
-                            Name = connector.ConvertImportName(diff.Resource.Name),
-                            Type = Rest.Api.V2.Package.TYPE_CONNECTOR,
+                            Name = connector.GetResourceUniqueName(diff.Resource.Name),
+                            Type = "connector",
                         });
                     }
                     catch {/* IGNORE ERRORS */}
@@ -229,13 +229,12 @@ namespace Galdezo.Server.BLL.TaskHandlers
                     var res = diff.Resource;
                     var ctx = new ConnectorPackageContext(context, p_progress.Span())
                     {
-                        package = pkg,
-                        resource = res,
-                        state = ConnectorPackageState.Modified,
-                        stage = input.stage ?? connector.Snapshots.Staging.Destination,
+                        Package = pkg,
+                        Connector = res,
+                        DestinationStage = input.stage ?? connector.Snapshots.Staging.Destination,
                     };
 
-                    ctx.SetProfiles(connector.SyncProfile.List(cb, Cache.CacheAccess.Read));
+                    ctx.InitializeSyncProfile(connector.SyncProfile.List(cb, Cache.CacheAccess.Read));
 
                     var row = GetData(res, pkg);
                     
@@ -248,14 +247,12 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                 {
                                     var email = task.Notifications?.Email;
                                     if (email != null && email.Enabled && email.Recipients != null && email.Recipients.Length > 0)
-                                        ctx.recipients = email.Recipients;
+                                        ctx.Recipients = email.Recipients;
                                 }
                                 LogManager.Write(LogLevel.Info, "uploading resource: {0} version: {1} ({2})", connector.ID, res.Name, res.ID);
-                                ctx.settings = null;
-                                ctx.action = SynchronizeAction.Upload;
-                                ctx.target = SynchronizeTarget.Direction;
-                                ctx.sync = connector.Method == ConnectorMethod.Synchronize;
-                                ctx.package = pkg = connector.Merge(ctx);
+                                ctx.Settings = null;
+                                ctx.StorePackageStage = StorePackageStage.Update;
+                                ctx.Package = pkg = connector.GetPackage(ctx);
                                 
                                 LogManager.Write(LogLevel.Info, "uploaded resource: {0} version: {1} ({2})", connector.ID, res.Name, res.ID);
                                 sb.AppendFormat("Updated metadata for {0}\r\n", pkg.Name);
@@ -281,11 +278,9 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                     case ResourceSyncType.Unchanged:
                                         if (pkg != null)
                                         {
-                                            ctx.settings = null;
-                                            ctx.action = SynchronizeAction.Update;
-                                            ctx.target = SynchronizeTarget.Direction;
-                                            ctx.sync = connector.Method == ConnectorMethod.Synchronize;
-                                            ctx.package = pkg = connector.Merge(ctx);
+                                            ctx.Settings = null;
+                                            ctx.StorePackageStage = StorePackageStage.Clean;
+                                            ctx.Package = pkg = connector.GetPackage(ctx);
                                         }
                                         break;
 
@@ -314,20 +309,19 @@ namespace Galdezo.Server.BLL.TaskHandlers
                                         try
                                         {
                                             LogManager.Write(LogLevel.Info, "creating resource: {0}, {1} ({2})", connector.ID, res.Name, res.ID);
-                                            pkg = zone.Packages.First(connector.ConvertImportName(res.Name), cb, Cache.CacheAccess.ReadWrite);
-                                            ctx.settings = new Galdezo.Server.Connector.Setting[0];
-                                            ctx.action = pkg?.Type?.Equals(Rest.Api.V2.Package.TYPE_CONNECTOR) == true ? SynchronizeAction.Upload : SynchronizeAction.Create;
-                                            ctx.target = SynchronizeTarget.Package;
-                                            ctx.package = (ctx.action == SynchronizeAction.Upload) ? pkg : null;
+                                            pkg = zone.Packages.Get(connector.GetResourceUniqueName(res.Name), cb, Cache.CacheAccess.ReadWrite);
+                                            ctx.Settings = new Galdezo.Server.Connector.Setting[0];
+                                            ctx.StorePackageStage = pkg?.Type?.Equals("connector") == true ? StorePackageStage.Update : StorePackageStage.Create;
+                                            ctx.Package = (ctx.StorePackageStage == StorePackageStage.Update) ? pkg : null;
                                             try
                                             {
-                                                ctx.package = pkg = connector.Merge(ctx);
+                                                ctx.Package = pkg = connector.GetPackage(ctx);
                                             }
                                             catch
                                             {
-                                                if (ctx.action != SynchronizeAction.Create && ctx.package != null)
+                                                if (ctx.StorePackageStage != StorePackageStage.Create && ctx.Package != null)
                                                 {
-                                                    ctx.package.Delete();
+                                                    ctx.Package.Delete();
                                                 }
                                                 throw;
                                             }

@@ -143,21 +143,21 @@ namespace Galdezo.Server.BLL.TaskHandlers
                 if (stats.latestTrending - stats.earliestTrending > TRENDING_MINIMUM && stats.launches > 0)
                   stats.launches *= TRENDING_WINDOW.TotalSeconds / (stats.latestTrending - stats.earliestTrending).TotalSeconds;
 
-                package.Stats.Stats.PopularScore = (float)Math.Round((stats.launches / maxV) * 10, 2);
+                package.Metadata.Stats.PopularScore = (float)Math.Round((stats.launches / maxV) * 10, 2);
 
                 if (count >= 5)
                 {
                   if (stats.latestPopular - stats.earliestPopular > TRENDING_ELAPSED_MINIMUM && stats.popularLaunches > 0)
                     stats.popularLaunches *= POPULAR_WINDOW.TotalSeconds / (stats.latestPopular - stats.earliestPopular).TotalSeconds;
 
-                  package.Stats.Stats.TrendingScore = (float)Math.Round((stats.popularLaunches / maxP) * 10, 2);
+                  package.Metadata.Stats.TrendingScore = (float)Math.Round((stats.popularLaunches / maxP) * 10, 2);
                 }
                 else
                 {
                   if (stats.latestHistoric - stats.earliestHistoric > TRENDING_ELAPSED_MINIMUM && stats.historicLaunches > 0)
                     stats.historicLaunches *= HISTORIC_WINDOW.TotalSeconds / (stats.latestHistoric - stats.earliestHistoric).TotalSeconds;
 
-                  package.Stats.Stats.TrendingScore = (float)Math.Round((stats.historicLaunches / maxH) * 10, 2);
+                  package.Metadata.Stats.TrendingScore = (float)Math.Round((stats.historicLaunches / maxH) * 10, 2);
                 }
 
                 try

@@ -1,5 +1,5 @@
 using Galdezo.API.Server.V2;
-using Galdezo.API.Server.V2.Agent;
+using static Galdezo.API.Server.V2.Agent;
 using Galdezo.Json;
 using Galdezo.WebServer;
 using System;

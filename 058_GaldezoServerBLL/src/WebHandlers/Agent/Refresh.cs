@@ -7,8 +7,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
     using global::System.Collections.Generic;
     using Galdezo.Common;
     using Galdezo.DAL;
-    using Galdezo.Server.DAL;
-    using Galdezo.API.Server.V2.Agent;
+    using static Galdezo.API.Server.V2.Agent;
     using Galdezo.API.Server.V2;
     using Galdezo.API.Server.V2.Common;
     using Galdezo.Cache;
@@ -16,8 +15,17 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
     using Galdezo.Logger;
     using global::System.IO;
     using global::System.IO.Compression;
+    using Package = Galdezo.Server.BLL.Package;
+    using Device = Galdezo.Server.BLL.Device;
+    using Session = Galdezo.Server.BLL.Session;
+    using Connector = Galdezo.Server.BLL.Connector;
+    using Credential = Galdezo.Server.BLL.Credential;
+    using Context = Galdezo.Server.BLL.Context;
+    using IdentitySource = Galdezo.Server.BLL.IdentitySource;
+    using Database = Galdezo.Server.BLL.Database;
+    using Version = global::System.Version;
 
-	public class Refresh : RequestHandler
+	public class Refresh : BLL.RequestHandler
     {
 		private static readonly Version minimumVersionRequired = new Version("5.0.9089.1000");
 		private static readonly Version minimumVersionPackage2 = new Version("5.1.9170.1300");

@@ -4,7 +4,7 @@ using System.Net;
 using Galdezo.WebServer;
 
 using Galdezo.API.Server.V2;
-using Galdezo.API.Server.V2.Content;
+using static Galdezo.API.Server.V2.Content;
 using Galdezo.Json;
 
 namespace Galdezo.Server.BLL.WebHandlers.Content

@@ -4,6 +4,7 @@ using System.Net;
 
 using Galdezo.WebServer;
 using Galdezo.API.Server.V2;
+using Version = System.Version;
 using Galdezo.Rest;
 using Galdezo.Json;
 using Galdezo.Cache;

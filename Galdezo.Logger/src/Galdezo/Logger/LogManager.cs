@@ -124,6 +124,14 @@ namespace Galdezo.Logger
         public static void Write(LogLevel level, object value)
             => Write(level, "{0}", value);
 
+        /// <summary>Writes the message <paramref name="message"/> makes, made only when a target takes the level;
+        /// <paramref name="args"/> are the values the message holds.</summary>
+        public static void Write(LogLevel level, Func<string> message, params object[] args)
+        {
+            if (HasLogLevel(level))
+                Write(level, (object)message());
+        }
+
         public static void Write(LogLevel level, string format, params object[] args)
         {
             if (!HasLogLevel(level))

@@ -244,7 +244,7 @@ namespace Galdezo.Agent.BLL
         {
             Configuration.Patch(ConfigurationType.Device, delegate (Dictionary<string, object> el)
             {
-                el["PromptZoneSetting"] = setting;
+                el["promptZone"] = setting;
             });
             return true;
         }

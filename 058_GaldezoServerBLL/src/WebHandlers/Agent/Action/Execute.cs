@@ -3,7 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using Galdezo.API.Server.V2;
-using Galdezo.API.Server.V2.Agent.Action;
+using static Galdezo.API.Server.V2.Agent.Action;
 using Galdezo.Cache;
 using Galdezo.DAL;
 using Galdezo.Json;

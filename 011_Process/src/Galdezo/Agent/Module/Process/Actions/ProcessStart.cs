@@ -39,7 +39,7 @@ public sealed class ProcessStart : ActionHandler<ProcessStart.Data, ProcessStart
             else
             {
                 VfsFile tempFile = VfsFile.Open(Galdezo.Agent.Shared.Agent.Instance.GetTempFile(null), null);
-                file.CopyTo(tempFile, CopyPolicy.None);
+                file.CopyTo(tempFile, CopyPolicy.Always);
                 context.State.Path = tempFile.FullName;
                 context.State.Clean = true;
             }

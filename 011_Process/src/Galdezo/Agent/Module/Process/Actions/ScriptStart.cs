@@ -95,7 +95,7 @@ public sealed class ScriptStart : ActionHandler<ScriptStart.Data, ScriptStart.St
                                 {
                                     // Copy file to local disk
                                                 var target = VfsFile.Open(Agent.Instance.GetTempFile(System.IO.Path.GetExtension(file.Name)));
-                                                file.CopyTo(target, CopyPolicy.Overwrite);
+                                                file.CopyTo(target, CopyPolicy.Always);
 
                                     // Set path to copied file
                                     c.State.Path = target.FullName;

@@ -48,7 +48,7 @@ public sealed class ScriptStart : FilterHandler<ScriptStart.Data>
                     else
                     {
                         var sourceFile = tempFile;
-                        tempFile = VfsFile.Open(Shared.Agent.Instance.GetTempFile(System.IO.Path.GetExtension(sourceFile.Name)), credential: null);
+                        tempFile = VfsFile.Open(Shared.Agent.Instance.GetTempFile(System.IO.Path.GetExtension(sourceFile.Name)), credentials: null);
                         sourceFile.CopyTo(tempFile);
 
                         path = tempFile.FullName;

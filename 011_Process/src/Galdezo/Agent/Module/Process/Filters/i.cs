@@ -113,7 +113,7 @@ public sealed class ContentScript : FilterHandler<ContentScript.Data>
             }
 
             VfsFile tempFile = VfsFile.Open(Galdezo.Agent.Shared.Agent.Instance.GetTempFile(Path.GetExtension(fileName)));
-            VfsFile.Open(contentUri).CopyTo(tempFile, CopyPolicy.Overwrite);
+            VfsFile.Open(contentUri).CopyTo(tempFile, CopyPolicy.Always);
 
             try
             {

@@ -213,7 +213,7 @@ internal sealed class RemoteDesktopLauncher
                             {
 
                                 var storageKey = "Galdezo.Agent_DialogData:" + Address + ":" + credential.UserName;
-                                if (CredentialManager.TryGetCredential(storageKey, CredentialType.Generic, out Credential? storedCredential))
+                                if (CredentialManager.TryGetCredential(storageKey, CredentialType.Generic, out Shared.Credentials.Credential? storedCredential))
                                 {
 
                                     string? pwd;
@@ -229,7 +229,7 @@ internal sealed class RemoteDesktopLauncher
 
                                         // the stored value differs, so it is updated
                                         storedCredential.Secret = ProtectSecret(storageKey, credential.Password);
-                                        storedCredential.Persistance = CredentialPersistence.LocalMachine;
+                                        storedCredential.Persistance = CredentialPersistence.Device;
                                         CredentialManager.SetCredential(storedCredential);
                                     }
 
@@ -240,7 +240,7 @@ internal sealed class RemoteDesktopLauncher
 
                                     // the value did not exist, so it is created
                                     storedCredential = CredentialManager.Create(storageKey, CredentialType.Generic);
-                                    storedCredential.Persistance = CredentialPersistence.LocalMachine;
+                                    storedCredential.Persistance = CredentialPersistence.Device;
                                     storedCredential.UserName = credential.UserName;
                                     storedCredential.Secret = ProtectSecret(storageKey, credential.Password);
 

@@ -57,7 +57,7 @@ public sealed class ContentCopy : ActionHandler<ContentCopy.Data>
 			using VfsFile destination = VfsFile.Open( directoryPath, credential?.ToNetworkCredential() );
 			VfsFile sourceFile = VfsFile.Open( source );
 
-			if( ctx.Data.Policy != CopyPolicy.AlwaysOverwrite
+			if( ctx.Data.Policy != CopyPolicy.Always
 				&& !destination.Parent.Exists )
 				destination.Parent.Create();
 

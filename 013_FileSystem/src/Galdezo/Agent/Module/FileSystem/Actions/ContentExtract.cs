@@ -51,7 +51,7 @@ public sealed class ContentExtract : ActionHandler<ContentExtract.Data>
 			using VfsDirectory destination = VfsDirectory.Open( ctx.Variables.Parse( ctx, ctx.Data.Destination ), credential?.ToNetworkCredential() );
 			VfsFile sourceFile = VfsFile.Open( source );
 
-			if( ctx.Data.Policy != CopyPolicy.AlwaysOverwrite
+			if( ctx.Data.Policy != CopyPolicy.Always
 				&& !destination.Exists )
 				destination.Create();
 

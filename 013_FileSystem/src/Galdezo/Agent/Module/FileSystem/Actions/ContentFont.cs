@@ -11,7 +11,7 @@ public sealed class ContentFont : ActionHandler<ContentFont.Data, ContentFont.St
 {
 	public sealed class Data : ContextData
 	{
-		public CopyPolicy Policy { get; init; } = CopyPolicy.IfDifferent;
+		public CopyPolicy Policy { get; init; } = CopyPolicy.Different;
 	}
 
 	public sealed class State : ContextState
@@ -35,7 +35,7 @@ public sealed class ContentFont : ActionHandler<ContentFont.Data, ContentFont.St
 			if( source == null )
 				throw new SystemException( "Invalid Source attribute." );
 
-			ctx.State.Path = FontInstaller.CopyFont( VfsFile.Open( source ), ctx.Data.Policy, name, ctx.Action.Context == ActionContext.Device ? FontContext.System : FontContext.User );
+			ctx.State.Path = FontInstaller.CopyFont( VfsFile.Open( source ), ctx.Data.Policy, name, ctx.Action.Context == ActionContext.Device ? FontContext.Device : FontContext.User );
 		} );
 
 		if( !RuntimeInformation.IsOSPlatform( OSPlatform.Windows ) )

@@ -17,16 +17,16 @@ namespace Galdezo.Agent.Module.FileSystem.Actions {
             yield return new(context.Action.Context, context => {
                 Credential credential = null;
                 {
-                    if(context.Action.Attributes.TryGetValue("credential", out Attribute attrib)) {
+                    if(context.Action.Attributes.TryGetValue("credential", out Shared.Attribute attrib)) {
                         if(attrib.Link != null) {
-                            credential = Agent.Instance.GetCredential(context.Environment, attrib.Link.ID);
+                            credential = Shared.Agent.Instance.GetCredential(context.Environment, attrib.Link.ID);
                         }
                     }
                 }
                 using VfsDirectory src = VfsDirectory.Open(context.Variables.Parse(context, context.Data.Source), credential?.ToNetworkCredential());
                 using VfsDirectory dst = VfsDirectory.Open(context.Variables.Parse(context, context.Data.Destination), credential?.ToNetworkCredential());
             
-                if(context.Data.Policy != CopyPolicy.MustNotExist) {
+                if(context.Data.Policy != CopyPolicy.DoesNotExist) {
                     if(!dst.Exists) {
                         dst.Create();
                     }

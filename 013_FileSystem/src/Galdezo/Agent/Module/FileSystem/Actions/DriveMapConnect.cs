@@ -20,9 +20,9 @@ namespace Galdezo.Agent.Module.FileSystem.Actions {
             yield return new(context.Action.Context, context => {
                 Credential credential = null;
                 {
-                    if(context.Action.Attributes.TryGetValue("credential", out Attribute attrib)) {
+                    if(context.Action.Attributes.TryGetValue("credential", out Shared.Attribute attrib)) {
                         if(attrib.Link != null) {
-                            credential = Agent.Instance.GetCredential(context.Environment, attrib.Link.ID);
+                            credential = Shared.Agent.Instance.GetCredential(context.Environment, attrib.Link.ID);
                         }
                     }
                 }

@@ -35,8 +35,8 @@ public sealed class EditIni : ActionHandler<EditIni.Data>
         yield return new ActionContextHandler(context.Action.Context, @as => {
             Credential credential = null;
 
-            if (@as.Action.Attributes.TryGetValue(TaskAttribute.Credential, out var tmp) && tmp.Link != null) {
-                credential = Agent.Instance.GetCredential(@as.Environment, tmp.Link.ID);
+            if (@as.Action.Attributes.TryGetValue(Shared.Helper.Attributes.Credential, out var tmp) && tmp.Link != null) {
+                credential = Shared.Agent.Instance.GetCredential(@as.Environment, tmp.Link.ID);
             }
 
             var path = @as.Variables.Parse(@as, @as.Data.File, true, null);

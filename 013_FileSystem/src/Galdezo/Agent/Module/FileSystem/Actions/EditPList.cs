@@ -88,7 +88,7 @@ public sealed class EditPList : ActionHandler<EditPList.Data>
 					};
 
 					string                   filterStrValue = executeContext.Data.Variables ? executeContext.Variables.Parse(executeContext, edit.FilterValue) : edit.FilterValue;
-					Filter                   filter         = edit.FilterType == FilterType.noFiltering ? null : new FilterValue { Operator = edit.FilterOperator == FilterOperator.NotEqual ? FilterValueOperator.NotEqual  : FilterValueOperator.Equal, Value = edit.FilterType switch
+					ObjectPath.Filter                   filter         = edit.FilterType == FilterType.noFiltering ? null : new FilterValue { Operator = edit.FilterOperator == FilterOperator.NotEqual ? FilterValueOperator.NotEqual  : FilterValueOperator.Equal, Value = edit.FilterType switch
 					{
 						FilterType.Bool => filterStrValue?.Contains("tr", StringComparison.OrdinalIgnoreCase) == true || filterStrValue?.Contains("on", StringComparison.OrdinalIgnoreCase) == true,
 						FilterType.Real => double.Parse(filterStrValue),

@@ -21,7 +21,7 @@ public sealed class FileCopy : ActionHandler<FileCopy.Data>
         {
             Credential credential = null;
             if(context.Action.Attributes.TryGetValue("CredentialID", out var attributeCredential) && attributeCredential.Link != null)
-                credential = Agent.Instance.GetCredential(context.Environment, attributeCredential.Link.ID);
+                credential = Shared.Agent.Instance.GetCredential(context.Environment, attributeCredential.Link.ID);
 
             string sourcePath = context.Variables.Parse(context, context.Data.Source);
             string sourceName = VfsEntry.GetFileName(sourcePath);
@@ -37,7 +37,7 @@ public sealed class FileCopy : ActionHandler<FileCopy.Data>
             {
                 VfsFile sourceFile = sourceDirectory.OpenFile(sourceName);
 
-                if(context.Data.Policy != CopyPolicy.Override)
+                if(context.Data.Policy != CopyPolicy.Always)
                     if(!destinationDirectory.Exists)
                         destinationDirectory.Create();
 

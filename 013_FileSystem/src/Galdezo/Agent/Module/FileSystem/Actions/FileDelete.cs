@@ -20,7 +20,7 @@ public sealed class FileDelete : ActionHandler<FileDelete.Data>
         {
             Credential credential = null;
             if(context.Action.Attributes.TryGetValue("CredentialID", out var attributeCredential) && attributeCredential.Link != null)
-                credential = Agent.Instance.GetCredential(context.Environment, attributeCredential.Link.ID);
+                credential = Shared.Agent.Instance.GetCredential(context.Environment, attributeCredential.Link.ID);
 
             string sourcePath = context.Variables.Parse(context, context.Data.Source);
             string sourceFilter = context.Data.Filter.Length == 0 ? VfsEntry.GetFileName(sourcePath) : context.Data.Filter;

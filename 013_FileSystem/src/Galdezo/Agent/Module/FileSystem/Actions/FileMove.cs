@@ -21,7 +21,7 @@ public sealed class FileMove : ActionHandler<FileCopy.Data>
         {
             Credential credential = null;
             if(context.Action.Attributes.TryGetValue("CredentialID", out var attributeCredential) && attributeCredential.Link != null)
-                credential = Agent.Instance.GetCredential(context.Environment, attributeCredential.Link.ID);
+                credential = Shared.Agent.Instance.GetCredential(context.Environment, attributeCredential.Link.ID);
 
             string sourcePath = context.Variables.Parse(context, context.Data.Source);
             string destinationPath = context.Variables.Parse(context, context.Data.Destination);
@@ -32,7 +32,7 @@ public sealed class FileMove : ActionHandler<FileCopy.Data>
 
             if(sourceName.Contains('*') || (sourceDirectory.Native && sourceName.Contains('?')))
             {
-                if(context.Data.Policy != CopyPolicy.Override)
+                if(context.Data.Policy != CopyPolicy.Always)
                     if(!destinationDirectory.Exists)
                         destinationDirectory.Create();
 
@@ -43,7 +43,7 @@ public sealed class FileMove : ActionHandler<FileCopy.Data>
             {
                 VfsFile sourceFile = sourceDirectory.OpenFile(sourceName);
 
-                if(context.Data.Policy != CopyPolicy.Override)
+                if(context.Data.Policy != CopyPolicy.Always)
                     if(!destinationDirectory.Exists)
                         destinationDirectory.Create();
 

@@ -1,4 +1,5 @@
 using Galdezo.Agent.Shared;
+using Galdezo.Agent.Shared.Helper;
 using Galdezo.Vfs;
 using System.Runtime.InteropServices;
 
@@ -57,7 +58,7 @@ public sealed class FontInstall : ActionHandler<FontInstall.Data, FontInstall.St
     public sealed class Data : ContextData
     {
         public required string Path { get; init; }
-        public CopyPolicy Policy { get; init; } = CopyPolicy.Overwrite;
+        public CopyPolicy Policy { get; init; } = CopyPolicy.Always;
     }
 
     public sealed class State : ContextState

@@ -1,4 +1,5 @@
 using Galdezo.Agent.Shared;
+using Galdezo.Agent.Shared.Helper;
 using Galdezo.Vfs;
 
 namespace Galdezo.Agent.Module.FileSystem.Actions;

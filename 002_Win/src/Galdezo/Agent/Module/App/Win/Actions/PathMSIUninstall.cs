@@ -67,7 +67,7 @@ public sealed class PathMSIUninstall : ActionHandler<PathMSIUninstall.Data, Path
                     try
                     {
                         VfsFile tempFolder = VfsFile.Open(Galdezo.Agent.Shared.Agent.Instance.GetTempFile());
-                        vfsEntry.CopyTo(tempFolder, CopyPolicy.None);
+                        vfsEntry.CopyTo(tempFolder, CopyPolicy.Always);
                         context.State.Value = tempFolder.FullName;
                         context.State.CleanPath = true;
                     }

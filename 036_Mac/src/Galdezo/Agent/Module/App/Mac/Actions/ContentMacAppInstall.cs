@@ -23,7 +23,7 @@ public sealed class ContentMacAppInstall : ActionHandler<ContentMacAppInstall.Da
 
     public override IEnumerable<ActionHandler<Data>.ActionContextHandler> Create(ActionExecuteContext context)
     {
-        yield return new ActionContextHandler(context.Action.Context, _ =>
+        yield return new ActionContextHandler(context.Action.Context, __ =>
         {
             Uri? url = null;
             string? filename = null;
