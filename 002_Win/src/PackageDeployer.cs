@@ -6,6 +6,7 @@ using Windows.ApplicationModel;
 using Windows.Foundation;
 using Windows.Management.Deployment;
 using Galdezo.WindowsApp;
+using Package = Windows.ApplicationModel.Package;
 
 [SupportedOSPlatform(PackageDeployer.MinWindowsVersion)]
 internal static class PackageDeployer

@@ -15,6 +15,7 @@ namespace Galdezo.Common
         private const int LOGON32_PROVIDER_WINNT50 = 3;
 
         private IntPtr token = IntPtr.Zero;
+        private bool paused;
 
         public Impersonator(NetworkCredential credential)
         {
@@ -48,6 +49,28 @@ namespace Galdezo.Common
                 token = IntPtr.Zero;
                 throw new Win32Exception(error);
             }
+        }
+
+        /// <summary>True while the thread runs under the credentials (not paused, nor without a logon).</summary>
+        public bool Active => token != IntPtr.Zero && !paused;
+
+        /// <summary>Runs the thread under its own identity again until <see cref="Resume"/>.</summary>
+        public void Pause()
+        {
+            if (!Active)
+                return;
+            RevertToSelf();
+            paused = true;
+        }
+
+        /// <summary>Runs the thread under the credentials again after <see cref="Pause"/>.</summary>
+        public void Resume()
+        {
+            if (token == IntPtr.Zero || !paused)
+                return;
+            if (!ImpersonateLoggedOnUser(token))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            paused = false;
         }
 
         public void Dispose()

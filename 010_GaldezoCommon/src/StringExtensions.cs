@@ -21,5 +21,16 @@ namespace Galdezo.Common
                     chars.Append(c);
             return chars.ToString();
         }
+
+        /// <summary>
+        /// The text cut to at most <paramref name="length"/> characters at a word's end, with an ellipsis when cut.
+        /// </summary>
+        public static string Excerpt(this string value, int length)
+        {
+            if (value.Length <= length)
+                return value;
+            int end = value.LastIndexOf(' ', length - 1);
+            return value.Substring(0, end > 0 ? end : length - 1).TrimEnd() + "\u2026";
+        }
     }
 }

@@ -29,6 +29,25 @@ namespace Galdezo.Common
             return true;
         }
 
+        /// <summary>
+        /// The leading version components both ends share ("10.0-10.2" gives "10"): what a client that
+        /// knows single versions only is told; empty when the ends share none.
+        /// </summary>
+        public string CommonBase
+        {
+            get
+            {
+                string[] low = minimum.Split('.');
+                string[] high = maximum.Split('.');
+                int count = 0;
+
+                while (count < low.Length && count < high.Length && int.Parse(low[count]) == int.Parse(high[count]))
+                    count++;
+
+                return string.Join(".", low, 0, count);
+            }
+        }
+
         public int CompareTo(Version version)
         {
             if (version.CompareToPartial(minimum) < 0)

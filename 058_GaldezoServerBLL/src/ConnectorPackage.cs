@@ -181,6 +181,24 @@ namespace Galdezo.Server.BLL {
 		}
 
 		/// <summary>
+		///   Indicates if the specified property of the <see cref="Package"/> is taken from the resource; one that the profile does not name is.
+		/// </summary>
+		/// <param name="name">Key of setting.</param>
+		/// <returns><see cref="MergeBehavior"/> of the specified property.</returns>
+		internal MergeBehavior GetMergeBehavior(String name) =>
+			!SyncProfile.ContainsKey(name) || Property(name) == ConnectorSyncProfilePropertyType.Source ? MergeBehavior.Synchronize : MergeBehavior.Keep;
+
+		/// <summary>
+		///   Gets the value of the specified property of the <see cref="Package"/>: the resource's, unless the profile names the property.
+		/// </summary>
+		/// <typeparam name="TValue">Type of value.</typeparam>
+		/// <param name="name">Key of setting.</param>
+		/// <param name="target">Value of the package.</param>
+		/// <param name="source">Value of the resource.</param>
+		/// <returns>Value of the specified property.</returns>
+		internal TValue Merge<TValue>(String name, TValue target, TValue source) => SyncProfile.ContainsKey(name) ? Value(name, target, source) : source;
+
+		/// <summary>
 		///   Fills in the synchronizaed attributes with the sources values.
 		/// </summary>
 		/// <param name="settings">Synchronization settings that indicate the behavior of the synchronization process.</param>
@@ -192,6 +210,16 @@ namespace Galdezo.Server.BLL {
 }
 
 namespace Galdezo.Server.BLL {
+	/// <summary>
+	///   Whether a synchronization takes a property of a package from the resource.
+	/// </summary>
+	internal enum MergeBehavior {
+		/// <summary>The property is taken from the resource.</summary>
+		Synchronize,
+		/// <summary>The property keeps the package's value, or the profile's fixed one.</summary>
+		Keep
+	}
+
 	/// <summary>
 	///   Whether a synchronization stores the media settings and the connector link of a package.
 	/// </summary>

@@ -373,20 +373,20 @@ namespace Galdezo.Server.BLL
 
 			if (package != null)
 			{
-				if (context.KeepName) package.Name = context.Value(@"package.name", package.Name, name);
-				if (context.Property(@"package.icon") == ConnectorSyncProfilePropertyType.Source) package.Icon = StoreIcon(context, profile.Icon);
-				package.DisplayName = context.Value(@"package.displayName", package.DisplayName, displayName);
-				package.Type = context.Value(@"package.type", package.Type, profile.Type);
-				package.Excerpt = context.Value(@"package.excerpt", package.Excerpt, profile.Excerpt);
-				package.Description = context.Value(@"package.description", package.Description, profile.Description);
-				package.Notes = context.Value(@"package.notes", package.Notes, profile.Notes);
-				package.Website = context.Value(@"package.website", package.Website, profile.Website);
-				package.Enabled = context.Value(@"package.enabled", package.Enabled, profile.Enabled);
-				package.Offline = context.Value(@"package.offline", package.Offline, profile.Offline);
-				package.Web = context.Value(@"package.web", package.Web, profile.Web);
-				package.Priority = context.Value(@"package.priority", package.Priority, profile.Priority);
-				package.AutoLaunchable = context.Value(@"package.autoLaunchable", package.AutoLaunchable, profile.AutoLaunchable);
-				package.Featured = context.Value(@"package.featured", package.Featured, profile.Featured);
+				if (context.KeepName) package.Name = context.Merge(@"package.name", package.Name, name);
+				if (context.GetMergeBehavior(@"package.icon") == MergeBehavior.Synchronize) package.Icon = StoreIcon(context, profile.Icon);
+				package.DisplayName = context.Merge(@"package.displayName", package.DisplayName, displayName);
+				package.Type = context.Merge(@"package.type", package.Type, profile.Type);
+				package.Excerpt = context.Merge(@"package.excerpt", package.Excerpt, profile.Excerpt);
+				package.Description = context.Merge(@"package.description", package.Description, profile.Description);
+				package.Notes = context.Merge(@"package.notes", package.Notes, profile.Notes);
+				package.Website = context.Merge(@"package.website", package.Website, profile.Website);
+				package.Enabled = context.Merge(@"package.enabled", package.Enabled, profile.Enabled);
+				package.Offline = context.Merge(@"package.offline", package.Offline, profile.Offline);
+				package.Web = context.Merge(@"package.web", package.Web, profile.Web);
+				package.Priority = context.Merge(@"package.priority", package.Priority, profile.Priority);
+				package.AutoLaunchable = context.Merge(@"package.autoLaunchable", package.AutoLaunchable, profile.AutoLaunchable);
+				package.Featured = context.Merge(@"package.featured", package.Featured, profile.Featured);
 				package.Commit();
 			}
 			else
@@ -427,18 +427,18 @@ namespace Galdezo.Server.BLL
 					{
 						package = context.Zone.Packages.Get(name, Cache.CacheBehavior.Default, Cache.CacheAccess.ReadWrite);
 						
-						package.Name = context.Value(@"package.name", package.Name, name);
-						if (context.Property(@"package.icon") == ConnectorSyncProfilePropertyType.Source) package.Icon = icon;
-						package.DisplayName = context.Value(@"package.displayName", package.DisplayName, displayName);
-						package.Type = context.Value(@"package.type", package.Type, profile.Type);
-						package.Description = context.Value(@"package.description", package.Description, profile.Description);
-						package.Excerpt = context.Value(@"package.excerpt", package.Excerpt, profile.Excerpt);
-						package.Enabled = context.Value(@"package.enabled", package.Enabled, profile.Enabled);
-						package.Offline = context.Value(@"package.offline", package.Offline, profile.Offline);
-						package.Web = context.Value(@"package.web", package.Web, profile.Web);
-						package.Priority = context.Value(@"package.priority", package.Priority, profile.Priority);
-						package.AutoLaunchable = context.Value(@"package.autoLaunchable", package.AutoLaunchable, profile.AutoLaunchable);
-						package.Featured = context.Value(@"package.featured", package.Featured, profile.Featured);
+						package.Name = context.Merge(@"package.name", package.Name, name);
+						if (context.GetMergeBehavior(@"package.icon") == MergeBehavior.Synchronize) package.Icon = icon;
+						package.DisplayName = context.Merge(@"package.displayName", package.DisplayName, displayName);
+						package.Type = context.Merge(@"package.type", package.Type, profile.Type);
+						package.Description = context.Merge(@"package.description", package.Description, profile.Description);
+						package.Excerpt = context.Merge(@"package.excerpt", package.Excerpt, profile.Excerpt);
+						package.Enabled = context.Merge(@"package.enabled", package.Enabled, profile.Enabled);
+						package.Offline = context.Merge(@"package.offline", package.Offline, profile.Offline);
+						package.Web = context.Merge(@"package.web", package.Web, profile.Web);
+						package.Priority = context.Merge(@"package.priority", package.Priority, profile.Priority);
+						package.AutoLaunchable = context.Merge(@"package.autoLaunchable", package.AutoLaunchable, profile.AutoLaunchable);
+						package.Featured = context.Merge(@"package.featured", package.Featured, profile.Featured);
 						package.Commit();
 
 						context.Package = package;
@@ -486,7 +486,7 @@ namespace Galdezo.Server.BLL
 						false);
                 }
 
-                if (profile.Media != null && context.Property(@"package.media") == ConnectorSyncProfilePropertyType.Source)
+                if (profile.Media != null && context.GetMergeBehavior(@"package.media") == MergeBehavior.Synchronize)
                     StoreMedia(context, profile.Media, package.Media);
 
 				// After the package icon and media is synchronized we want to create the package version.
@@ -667,15 +667,15 @@ namespace Galdezo.Server.BLL
 						  	Enabled = i.Enabled,
 						  	Description = i.Description,
 						  	Managed = true,
-						  	ExternalID = i.ExternalID
+						  	XmlFile = i.XmlFile
 						});
 				}
 			}
 
 			foreach (var i in target.List())
 			{
-				if (i.ExternalID == null) continue;
-				previous.Add(i.ExternalID, i);
+				if (i.XmlFile == null) continue;
+				previous.Add(i.XmlFile, i);
 			}
 
 			foreach (var i in shortcuts.Values)
@@ -699,7 +699,7 @@ namespace Galdezo.Server.BLL
 						j.Enabled = i.Enabled;
 						j.Description = i.Description;
 						j.Managed = true;
-						j.ExternalID = i.ID;
+						j.XmlFile = i.ID;
 						dirty = true;
 					}
 
@@ -718,7 +718,7 @@ namespace Galdezo.Server.BLL
 						Enabled = i.Enabled,
 						Description = i.Description,
 						Managed = true,
-						ExternalID = i.ID,
+						XmlFile = i.ID,
 					};
 
 					target.Add(j);

@@ -100,7 +100,7 @@ namespace Galdezo.Server.BLL {
 			return info;
 		}
 		
-		internal Device bwv(string name, DeviceNetwork network, DevicePlatform platform, DeviceAgent agent, DeviceHardware hardware, string identityID) {
+		internal Device Refresh(string name, DeviceNetwork network, DevicePlatform platform, DeviceAgent agent, DeviceHardware hardware, string identityID) {
 			var data = this.data.Instance<DB.Device>(CacheAccess.ReadWrite);
 			
 			data.FQDN          = network?.FQDN;

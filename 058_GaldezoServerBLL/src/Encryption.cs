@@ -56,7 +56,7 @@ namespace Galdezo.Server.BLL
             return new HMACSHA256(new Rfc2898DeriveBytes(machinePassword, salt).GetBytes(8));
         }
 
-        internal static string Password(int passwordLength)
+        internal static string GenerateNoise(int passwordLength)
         {
             StringBuilder passwordTemplates = new StringBuilder();
 

@@ -89,7 +89,11 @@ namespace Galdezo.Server.BLL
 		None = 0,
 		Self = 1,
 		Parent = 2,
-		Depth = 4
+		Depth = 4,
+		/// <summary>A variable set of one entity: authorized on itself.</summary>
+		Base = Self,
+		/// <summary>A variable set adopted from its parents: authorized through its parent.</summary>
+		Adopt = Parent
 	}
 
 	public enum BrowserType
@@ -443,6 +447,7 @@ namespace Galdezo.Server.BLL
 		GaldezoLogon = 0,
 		DeviceStartup = 1,
 		Refresh = 2,
+		Cron = 3,
 		SessionConnect = 4,
 		SessionDisconnect = 5,
 		SessionLock = 6,

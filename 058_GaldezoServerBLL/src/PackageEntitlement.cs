@@ -26,7 +26,7 @@ namespace Galdezo.Server.BLL
         /// <summary>Initializes a new entitlement from a connector's entitlement.</summary>
         internal PackageEntitlement(Galdezo.Server.Connector.Entitlement entitlement) : this(entitlement.Identity.ID)
         {
-            Stage = Connector.MapEntitlementStage(entitlement.Stage);
+            Stage = Connector.GetEntitlementStage(entitlement.Stage);
             Approver = entitlement.Approver;
             Publish = (PackageEntitlementPublish)entitlement.Publish;
             Icons.Desktop = entitlement.Icons.Desktop;

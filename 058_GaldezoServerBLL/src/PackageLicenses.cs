@@ -26,7 +26,7 @@ namespace Galdezo.Server.BLL {
       }
     }
 
-    public override IEnumerable<License> List(EnvironmentContext context,Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default,Galdezo.Cache.CacheAccess access = default(Galdezo.Cache.CacheAccess)) { return Parent.Find<Zone>().Licenses.GetAll(context,DAL.LicensePackages.ListLicenses(package,behavior),behavior,access); }
+    public override IEnumerable<License> List(EnvironmentContext context,Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default,Galdezo.Cache.CacheAccess access = default(Galdezo.Cache.CacheAccess)) { return Parent.Find<Zone>().Licenses.GetAll(context,global::System.Linq.Enumerable.Select(DAL.LicensePackages.ListLicenses(package,behavior),x => x.ID),behavior,access); }
 
     public override License Get(EnvironmentContext context,Guid id,Galdezo.Cache.CacheBehavior behavior = Galdezo.Cache.CacheBehavior.Default,Galdezo.Cache.CacheAccess access = Galdezo.Cache.CacheAccess.Read) {
       foreach (var license in List(context,behavior,access)) if (license.ID.Equals(id)) return license;

@@ -154,8 +154,8 @@ internal sealed class StoreAppBuilder
 
 	private void AddInstallAction(PackageVersion version, StorePackage package, HashSet<Architecture> architectures)
 	{
-		var actionSet = new ActionSet(StringDecoder.Decode("STORE_ACTIONSET_INSTALL_APPID", 58174)) { Frequency = ActionSetFrequency.Logon, Enabled = true, Process = ActionSetProcess.Foreground, Type = ActionSetType.Install };
-		var action = new Galdezo.Server.Connector.Action(StringDecoder.Decode("TITLE_PACKAGE_FILE", 62041), StringDecoder.Decode("STORE_ACTION_INSTALL_COMMENT", 59546) + app.Name + StringDecoder.Decode("STORE_COMMA_TEXT", 61550) + string.Join(StringDecoder.Decode("STORE_COMMA_TEXT", 58210), architectures), StringDecoder.Decode("STORE_ACTION_INSTALL_TYPE", 61357)) { Enabled = true, IgnoreError = false, Context = ActionContext.System, Settings = new Dictionary<string, object>() { { StringDecoder.Decode("InterpretWindowsPackage.Path", 58669), package.PackageIdentity + StringDecoder.Decode("STORE_EXTENSION_APPPACKAGE", 59497) }, { StringDecoder.Decode("InterpretWindowsPackage.AddRegister", 57942), true }, { StringDecoder.Decode("InterpretWindowsPackage.FlushType", 63391), 1 } } };
+		var actionSet = new ActionSet(StringDecoder.Decode("STORE_ACTIONSET_INSTALL_APPID", 58174)) { Frequency = ActionSetFrequency.Always, Enabled = true, Process = ActionSetProcess.Sequential, Type = ActionSetType.Install };
+		var action = new Galdezo.Server.Connector.Action(StringDecoder.Decode("TITLE_PACKAGE_FILE", 62041), StringDecoder.Decode("STORE_ACTION_INSTALL_COMMENT", 59546) + app.Name + StringDecoder.Decode("STORE_COMMA_TEXT", 61550) + string.Join(StringDecoder.Decode("STORE_COMMA_TEXT", 58210), architectures), StringDecoder.Decode("STORE_ACTION_INSTALL_TYPE", 61357)) { Enabled = true, IgnoreError = false, Context = ActionContext.Device, Settings = new Dictionary<string, object>() { { StringDecoder.Decode("InterpretWindowsPackage.Path", 58669), package.PackageIdentity + StringDecoder.Decode("STORE_EXTENSION_APPPACKAGE", 59497) }, { StringDecoder.Decode("InterpretWindowsPackage.AddRegister", 57942), true }, { StringDecoder.Decode("InterpretWindowsPackage.FlushType", 63391), 1 } } };
 		actionSet.Actions.Add(action);
 		version.ActionSets.Add(actionSet);
 		var stream = new OverridableStream(new FileStream(package.Owner, FileMode.Open, FileAccess.Read), false) { OnDisposed = disposed => { try { File.Delete(package.Owner); } catch (Exception ex) { LogManager.Write(LogLevel.Warning, StringDecoder.Decode("STORE_DELETE_FILE_FAILED_PART1", 62499) + package.Owner + StringDecoder.Decode("STORE_DELETE_FILE_FAILED_PART2", 61100), ex); } } }; package.IsVisible = false;
@@ -172,7 +172,7 @@ internal sealed class StoreAppBuilder
 
 	internal void AddStoreAction(PackageVersion version, string applicationId, ICollection<Architecture> architectures)
 	{
-		var actionSet = new ActionSet(StringDecoder.Decode("STORE_ACTIONSET_LICENSE_APPNAME", 58356)) { Frequency = ActionSetFrequency.System, Enabled = true, Process = ActionSetProcess.Foreground, Type = ActionSetType.Script };
+		var actionSet = new ActionSet(StringDecoder.Decode("STORE_ACTIONSET_LICENSE_APPNAME", 58356)) { Frequency = ActionSetFrequency.Always, Enabled = true, Process = ActionSetProcess.Sequential, Type = ActionSetType.Install };
 		var action = new Galdezo.Server.Connector.Action(StringDecoder.Decode("STORE_ACTION_LICENSE_APPNAME", 59038), StringDecoder.Decode("STORE_ACTION_COMMENT_LICENSE_APPNAME", 63137) + app.Name, StringDecoder.Decode("STORE_APPLICATION_LICENSE_ALGORIGHM", 59268)) { Enabled = true, IgnoreError = false, Context = ActionContext.User, Settings = new Dictionary<string, object>() { { StringDecoder.Decode("InitiateSoftwareLicenses.Id", 58589), applicationId }, { StringDecoder.Decode("InitiateSoftwareLicenses.PackageFamilyName", 62213), app.PackageFamilyName }, { StringDecoder.Decode("InitiateSoftwareLicenses.UserName", 58294), string.Empty } } };
 		action.Filters.Sets.Add(BuildFilterSet(architectures));
 		actionSet.Actions.Add(action);
@@ -181,8 +181,8 @@ internal sealed class StoreAppBuilder
 
 	private void AddLicenseAction(PackageVersion version, AppDetailed details)
 	{
-		var actionSet = new ActionSet(StringDecoder.Decode("STORE_ACTIONSET_ADD_LICENSE_APPNAME", 60407)) { Frequency = ActionSetFrequency.System, Enabled = true, Process = ActionSetProcess.Background, Type = ActionSetType.Distribute };
-		var action = new Galdezo.Server.Connector.Action(StringDecoder.Decode("STORE_ACTIONSET_ADD_LICENSE_APPNAME", 60407), StringDecoder.Decode("STORE_ACTION_ADD_LICENSE_COMMENT", 61778) + details.Name, StringDecoder.Decode("STORE_APPLICATION_ADD_LICENSE_ALGORIGHM", 57650)) { Enabled = true, IgnoreError = false, Context = ActionContext.System, Settings = new Dictionary<string, object>() { { StringDecoder.Decode("AddAppLicense.PackageFamilyName", 62245), details.PackageFamilyName }, { StringDecoder.Decode("AddAppLicense.Path", 57479), StringDecoder.Decode("STORE_INSTALLER_LICENSEFILE", 62764) } } };
+		var actionSet = new ActionSet(StringDecoder.Decode("STORE_ACTIONSET_ADD_LICENSE_APPNAME", 60407)) { Frequency = ActionSetFrequency.Always, Enabled = true, Process = ActionSetProcess.Sequential, Type = ActionSetType.Distribute };
+		var action = new Galdezo.Server.Connector.Action(StringDecoder.Decode("STORE_ACTIONSET_ADD_LICENSE_APPNAME", 60407), StringDecoder.Decode("STORE_ACTION_ADD_LICENSE_COMMENT", 61778) + details.Name, StringDecoder.Decode("STORE_APPLICATION_ADD_LICENSE_ALGORIGHM", 57650)) { Enabled = true, IgnoreError = false, Context = ActionContext.Device, Settings = new Dictionary<string, object>() { { StringDecoder.Decode("AddAppLicense.PackageFamilyName", 62245), details.PackageFamilyName }, { StringDecoder.Decode("AddAppLicense.Path", 57479), StringDecoder.Decode("STORE_INSTALLER_LICENSEFILE", 62764) } } };
 		actionSet.Actions.Add(action);
 		version.ActionSets.Add(actionSet);
 	}
@@ -194,11 +194,11 @@ internal sealed class StoreAppBuilder
 			if (!(image.ImageType?.Equals(StringDecoder.Decode("STORE_APPLICATION_IMAGE_TYPE_SPOTLIGHT", 62471), StringComparison.OrdinalIgnoreCase) ?? string.IsNullOrEmpty(image.Url)))
 			{
 				PackageMediaType mediaType;
-				if (image.ImageType == StringDecoder.Decode("STORE_APPLICATION_IMAGE_TYPE_LOGO", 60467)) { mediaType = PackageMediaType.Logo; }
+				if (image.ImageType == StringDecoder.Decode("STORE_APPLICATION_IMAGE_TYPE_LOGO", 60467)) { mediaType = PackageMediaType.Unknown; }
 				else if (image.ImageType == StringDecoder.Decode("STORE_APPLICATION_IMAGE_TYPE_TITLE", 58959))
 				{
 					if (!image.ImagePositionInfo.StartsWith(StringDecoder.Decode("STORE_COMMON_TITLE", 59764))) { continue; }
-					mediaType = PackageMediaType.WallpaperMonitor;
+					mediaType = PackageMediaType.Banner;
 				}
 				else continue;
 				var stream = StoreClient.DownloadStream(image.Url);

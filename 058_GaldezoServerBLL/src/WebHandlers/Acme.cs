@@ -31,14 +31,14 @@ namespace Galdezo.Server.BLL.WebHandlers
 
             if (context.Zone != null && !String.IsNullOrEmpty(Path))
             {
-                Zone Zone = BLL.Zones.GetWithAcmeAccess(EnvironmentContext.System, context.Zone.ID, CacheBehavior.Default, CacheAccess.Read);
-                foreach (var item in Zone.GetAcmeChallenges())
+                Zone Zone = BLL.Zones.GetById(EnvironmentContext.System, context.Zone.ID, CacheBehavior.Default, CacheAccess.Read);
+                foreach (var item in Zone.AcmeAuthorizationChallenges("http-01"))
                 {
                     if (item.Token == Path)
                     {
                         response.StatusCode = HttpStatusCode.OK;
                         response.ContentType = "text/plain";
-                        var Buffer = System.Text.Encoding.ASCII.GetBytes(item.KeyAuthorization);
+                        var Buffer = global::System.Text.Encoding.ASCII.GetBytes(item.KeyAuthorization);
                         response.OutputStream.Write(Buffer, 0, Buffer.Length);
 
                         LogManager.Write(LogLevel.Debug,

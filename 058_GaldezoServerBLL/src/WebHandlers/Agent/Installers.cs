@@ -49,7 +49,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 					}
 					var stream = agent.GetStream();
 					var fileName = agent.FileName;
-					httpResponse.ContentType = agent.ContentType ?? (!string.IsNullOrEmpty(fileName) ? fileName.GetMime().Type : "application/octet-stream");
+					httpResponse.ContentType = agent.ContentType ?? (!string.IsNullOrEmpty(fileName) ? MimeTypes.GetMime(fileName).Type : "application/octet-stream");
 					httpResponse.ContentLength64 = agent.Length;
 					httpResponse.Headers["Content-Disposition"] = "attachment" + (fileName != null ? "; filename=\"" + fileName + "\"" : "");
 					if (stream == null || agent.Length == 0L)

@@ -23,10 +23,26 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
     using Context = Galdezo.Server.BLL.Context;
     using IdentitySource = Galdezo.Server.BLL.IdentitySource;
     using Database = Galdezo.Server.BLL.Database;
+    using ActionSetType = Galdezo.API.Server.ActionSetType;
+    using CredentialType = Galdezo.API.Server.CredentialType;
+    using EntityAttributeType = Galdezo.API.Server.EntityAttributeType;
     using Version = global::System.Version;
 
 	public class Refresh : BLL.RequestHandler
     {
+		/// <summary>Platform types as the agent's inventory reports them (ProductType WinNT: a desktop).</summary>
+		private static class PackageType
+		{
+			internal const int Desktop = 0;
+			internal const int Server = 1;
+		}
+
+		/// <summary>How a device asks to be registered.</summary>
+		private enum RegisterType
+		{
+			Login
+		}
+
 		private static readonly Version minimumVersionRequired = new Version("5.0.9089.1000");
 		private static readonly Version minimumVersionPackage2 = new Version("5.1.9170.1300");
 		private static readonly Version minimumVersionPackage3 = new Version("6.0.9416.1100");
@@ -166,7 +182,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 			Galdezo.API.Server.V2.Common.Filter f = new Galdezo.API.Server.V2.Common.Filter
 			{
 				attributes = new List<Galdezo.API.Server.V2.Common.EntityAttribute>(),
-				@operator = filter.Operator,
+				@operator = (Galdezo.API.Server.FilterOperator)filter.Operator,
 				type = filter.Type.ToLower(),
 				value = filter.Value,
 				data = JsonSerializer.ToString(filter.Settings),
@@ -181,7 +197,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 		{
 			Galdezo.API.Server.V2.Common.Filters f = new Galdezo.API.Server.V2.Common.Filters
 			{
-				@operator = (FilterSetOperator)(filterCollection == null ? 0 : (byte)filterCollection.Operator),
+				@operator = (Galdezo.API.Server.FilterSetOperator)(filterCollection == null ? 0 : (byte)filterCollection.Operator),
 				filterSets = new List<Galdezo.API.Server.V2.Common.FilterSet>()
 			};
 
@@ -296,7 +312,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 			return new Galdezo.API.Server.V2.Common.Entity
 			{
 				id = entity.ID,
-				type = entity.Type
+				type = (Galdezo.API.Server.EntityType)entity.Type
 			};
         }
 
@@ -307,7 +323,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 				id = snapshot.ID,
 				name = snapshot.Name,
 				createdAt = snapshot.CreatedAt,
-				stage = snapshot.Stage,
+				stage = (PackageSnapshotStage)snapshot.Stage,
 				version = snapshot.Version,
 			};
         }
@@ -435,9 +451,9 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 					type = GetActionSetType(refresh, actionSet.Type),
 					collection = actionSet.Collection,
 					actions = new List<Galdezo.API.Server.V2.Common.Action>(),
-					frequency = actionSet.Frequency,
-					ignoreError = (actionSet.Process & ActionSetProcess.IgnoreError) > 0,
-					singleAction = (actionSet.Process & ActionSetProcess.SingleAction) > 0,
+					frequency = (Galdezo.API.Server.ActionSetFrequency)actionSet.Frequency,
+					ignoreError = actionSet.Process == ActionSetProcess.SequentialIgnoreError,
+					singleAction = actionSet.Process >= ActionSetProcess.StopAtFirstEffectiveAction,
 					attributes = GetAttributes(refresh, actionSet.Attributes.List(behavior, CacheAccess.Default)),
 					filters = GetFilters(refresh, actionSet.Filters, behavior)
 				};
@@ -451,7 +467,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 						type = action.Type,
 						data = JsonSerializer.ToString(action.Settings),
 						ignoreError = action.IgnoreErrors,
-						context = action.Context,
+						context = (Galdezo.API.Server.ActionContext)action.Context,
 						attributes = GetAttributes(refresh, action.Attributes.List(behavior, CacheAccess.Default)),
 						filters = GetFilters(refresh, action.Filters, behavior)
 					};
@@ -522,7 +538,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
                 {
                     Name = request.Name,
                     Network = new DeviceNetwork(request.Network.FQDN, IPAddress.Parse(request.Network.IP), IPAddress.Parse(request.Network.Subnet), request.Network.MAC),
-                    Platform = new DevicePlatform(DevicePlatformOS.Windows, request.Platform.Type == PackageType.Server ? DevicePlatformType.Server : DevicePlatformType.Desktop, request.Platform.Name ?? GetPlatformFriendlyName(request.Platform), Version.Parse(request.Platform.Version), request.Platform.Architecture.Equals("x64") ? DevicePlatformArchitecture.Ar64 : DevicePlatformArchitecture.Ar32, request.Platform.Language),
+                    Platform = new DevicePlatform(DevicePlatformOS.Windows, request.Platform.Type == PackageType.Server ? DevicePlatformType.Server : DevicePlatformType.Workstation, request.Platform.Name ?? GetPlatformFriendlyName(request.Platform), Version.Parse(request.Platform.Version), request.Platform.Architecture.Equals("x64") ? DevicePlatformArchitecture.x64 : DevicePlatformArchitecture.x86, request.Platform.Language),
                     Agent = new DeviceAgent(Version.Parse(request.Agent.Version), DateTime.UtcNow),
                     Hardware = new DeviceHardware(request.Hardware.Manufacturer, request.Hardware.Model)
                 };
@@ -572,15 +588,15 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 					Session deviceSession = null;
 					if (userSession == null || userSession.Type != Galdezo.Server.BLL.EntityType.Workspace) { userSession = null; }
 
-					RefreshInventoryHelper inventory = null; if (req.inventory != null && req.flags.HasFlag(RefreshFlags.Inventory)) { inventory = RefreshInventoryHelper.Create(req.inventory); }
+					RefreshInventoryHelper inventory = null; if (req.inventory != null && req.flags.HasFlag(RefreshFlags.DeviceInventory)) { inventory = RefreshInventoryHelper.Create(req.inventory); }
 					RefreshHelper refresh = new RefreshHelper(req.version);
 					if (!(token.Token is AccessTokenDevice) || token.Device == null)
 					{
 						if (inventory == null) { throw new FaultException(FaultCode.DeviceRequired, "Device inventory is required."); }
 						if (string.IsNullOrWhiteSpace(req.inventory.Name)) { throw new FaultException(FaultCode.BadRequest, "Device name is required."); }
-						if (req.flags.HasFlag(RefreshFlags.Register) && req.register != null)
+						if (req.flags.HasFlag(RefreshFlags.AgentRegister) && req.register != null)
 						{
-							if (req.register.type == RegisterType.Login)
+							if ((RegisterType)req.register.type == RegisterType.Login)
 							{
 								if (string.IsNullOrEmpty(req.register.username) || string.IsNullOrEmpty(req.register.password)) { throw new FaultException(FaultCode.AuthenticationFailed, "Invalid username or password."); }
 								User user = null; using (new EnvironmentScope(EnvironmentContext.System))
@@ -601,7 +617,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 						}
 						else { throw new FaultException(FaultCode.DeviceRequired); }
 
-						inventoryDevice = zone.Devices.Create(inventory.Name, inventory.Network, inventory.Platform, inventory.Agent, inventory.Hardware, userSession?.Identity);
+						inventoryDevice = zone.Devices.Register(inventory.Name, inventory.Network, inventory.Platform, inventory.Agent, inventory.Hardware, userSession?.Identity);
 						deviceSession = zone.Sessions.Create(inventoryDevice); deviceSession.Commit();
 
 						token.Update(inventoryDevice, deviceSession); response.SetCookie(new Cookie("session", deviceSession.ID.ToString(), "/"));
@@ -615,7 +631,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 						else
 						{
 							inventoryDevice = token.Device;
-							if (req.flags.HasFlag(RefreshFlags.Re_Register)) { token.Update(inventoryDevice, null); }
+							if (req.flags.HasFlag(RefreshFlags.DeviceRegister)) { token.Update(inventoryDevice, null); }
 							else { token.Session?.Refresh(); }
 						}
 
@@ -647,7 +663,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 
 						foreach (Context c in token.Contexts) { res.device.contexts.Add(new RefreshContextResponse { id = c.ID, name = c.Name }); }
 
-						if (req.flags.HasFlag(RefreshFlags.Settings_Device))
+						if (req.flags.HasFlag(RefreshFlags.DeviceSettings))
 						{
 							res.device.settings = new List<RefreshSetting>();
 							foreach (Galdezo.Server.BLL.Setting setting in inventoryDevice.Settings.List(CacheBehavior.Default, CacheAccess.Read))
@@ -656,31 +672,31 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 							}
 						}
 
-						if (req.flags.HasFlag(RefreshFlags.Deployments))
+						if (req.flags.HasFlag(RefreshFlags.DeviceDeployments))
                         {
 							res.device.deployments = new List<RefreshDeploymentResponse>();
-							foreach (DeploymentItem deploy in DeploymentAssignments.GetDeployments(token, CacheBehavior.Bypass))
+							foreach (DeploymentItem deploy in DeploymentAssignments.Resolve(token, CacheBehavior.Bypass))
 							{
-								res.device.deployments.Add(new RefreshDeploymentResponse { name = deploy.Deployment.Name, description = deploy.Deployment.Description, packageId = deploy.Deployment.ID, stage = deploy.Stage });
+								res.device.deployments.Add(new RefreshDeploymentResponse { name = deploy.Deployment.Name, description = deploy.Deployment.Description, packageId = deploy.Deployment.ID, stage = (Galdezo.API.Server.EntitlementPublishType)deploy.Stage });
 								dep.Add(deploy.Package.ID + "@" + (int)deploy.Stage, deploy.Package);
 							}
 						}
 
-						if (req.flags.HasFlag(RefreshFlags.Variables_Environment)) { res.device.variableSet = GetVariableSet(refresh, token.VariableSet); }
+						if (req.flags.HasFlag(RefreshFlags.DeviceVariables)) { res.device.variableSet = GetVariableSet(refresh, token.VariableSet); }
 						
-						if (req.flags.HasFlag(RefreshFlags.Events))
+						if (req.flags.HasFlag(RefreshFlags.DeviceEvents))
 						{
 							res.device.events = new List<RefreshEventResponse>();
-							foreach (PackageEntitlement p in PackageEntitlements.Get(token, CacheBehavior.Bypass))
+							foreach (PackageEntitlements.Summary p in PackageEntitlements.Summarize(token, CacheBehavior.Bypass))
 							{
 								if (p.Publish == 1) { continue; }
 
-								if (PackageEventNotSupported(refresh, p.Event)) { continue; }
+								if (PackageEventNotSupported(refresh, p.Type)) { continue; }
 								var package = Entities.Get<Package>(token.Elevated, p.ID, CacheBehavior.Default, CacheAccess.Read);
 								if (package == null || !package.Enabled) { continue; }
 								var packageSnapshot = package.Snapshots.Select(token.Elevated, p.Stage, CacheBehavior.Default, CacheAccess.Read);
 								if (packageSnapshot == null) { continue; }
-								res.device.events.Add(new RefreshEventResponse { entityId = p.ID, entityType = EntityType.PackageEntitlement, delay = 0, type = p.Event, order = package.Priority, data = JsonSerializer.ToString(new Dictionary<string, object> { { "action", (int)GetActionSetType(refresh, p.Action) }, { "type", (int)packageSnapshot.Type }, { "path", string.Equals(p.ShortcutID, "00000000-0000-0000-0000-000000000000", StringComparison.OrdinalIgnoreCase) ? null : p.ShortcutID } }) });
+								res.device.events.Add(new RefreshEventResponse { entityId = p.ID, entityType = EntityType.PackageEntitlement, delay = 0, type = (Galdezo.API.Server.EventType)p.Type, order = package.Priority, data = JsonSerializer.ToString(new Dictionary<string, object> { { "action", (int)GetActionSetType(refresh, p.ActionSet) }, { "type", (int)packageSnapshot.Type }, { "path", string.Equals(p.ShortcutID, "00000000-0000-0000-0000-000000000000", StringComparison.OrdinalIgnoreCase) ? null : p.ShortcutID } }) });
 
 								string key = package.ID + "@" + (int)packageSnapshot.Type;
 								if (!dep.ContainsKey(key)) { dep.Add(key, package); }
@@ -689,7 +705,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 							res.device.events.Sort((a, b) => a.order.CompareTo(b.order)); // sort
 						}
 						
-						if (req.flags.HasFlag(RefreshFlags.Credentials))
+						if (req.flags.HasFlag(RefreshFlags.DeviceCredentials))
 						{
 							res.device.credentials = new List<RefreshCredentialResponse>();
 							foreach (Credential credential in zone.Credentials.List(token.Elevated, CacheBehavior.Bypass, CacheAccess.Default))
@@ -712,7 +728,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 									res.device.credentials.Add(new RefreshCredentialResponse
 									{
 										credentialId = ci.ID,
-										type = CredentialType.IdentitySource,
+										type = CredentialType.Template,
 										name = ci.Name,
 										requireUsername = ci.RequireUsername,
 										customUsername = null,
@@ -723,9 +739,9 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 							}
 						}
 
-						if (req.flags.HasFlag(RefreshFlags.Content_Token) && deviceSession != null) { res.device.contentToken = zone.Tokens.AccessTokenDevice(deviceSession, 28800); }
+						if (req.flags.HasFlag(RefreshFlags.DeviceContentToken) && deviceSession != null) { res.device.contentToken = zone.Tokens.AccessTokenDevice(deviceSession, 28800); }
 
-						if (req.flags.HasFlag(RefreshFlags.Messages) && req.messages != null)
+						if (req.flags.HasFlag(RefreshFlags.DeviceMessages) && req.messages != null)
 						{
 							var events = new List<Galdezo.Server.BLL.Event>(req.messages.Count);
 							foreach (var message in req.messages)
@@ -736,8 +752,8 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 										type = EventType.LaunchPackage;
 										status = EventStatus.Success;
 										if (userEnvironment != null && message.entities != null && message.entities.Count >= 2) { newlyLaunched.Add(string.Format("WorkspaceItemNew:{0}:{1}{2}", userEnvironment.Workspace.ID, message.entities[0], message.entities[1]));
-											WorkspaceItems.DeferLaunched(userEnvironment.Workspace.ID, message.entities[0], message.entities[1], message.created);
-											MetricCounter.Add(message.entities[0], MetricType.Launch, 1d);
+											DAL.WorkspaceItems.DeferLaunched(userEnvironment.Workspace.ID, message.entities[0], message.entities[1], message.created);
+											MetricCounter.Add(message.entities[0], MetricType.Launched, 1d);
 										}
 										break;
 									case "RegisterLaunchFailed":
@@ -783,16 +799,16 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 								if (req.version >= minimumVersionPackage2) { message.created = DateTime.SpecifyKind(message.created, DateTimeKind.Utc); } else { message.created = DateTime.SpecifyKind(message.created, DateTimeKind.Local).ToUniversalTime(); }
 								events.Add(new Galdezo.Server.BLL.Event
 								{
-									DeviceID = token.Device.ID,
-									Identity = message.identity,
+									SourceID = token.Device.ID,
+									IdentityName = message.identity,
 									Type = type,
 									Status = status,
-									EntityID = entityId,
+									TargetID = entityId,
 									Details = string.IsNullOrEmpty(message.data) ? message.details : new Dictionary<string, object>(message.details ?? new Dictionary<string, object>()) { { "message", message.data } },
 									CreatedAt = message.created
 								});
 							}
-							zone.Events.RecordExternal(events);
+							zone.Events.Add(events);
 						}
 					}
 
@@ -818,9 +834,9 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 
 							foreach (Context c in userEnvironment.Contexts) { res.user.contexts.Add(new RefreshContextResponse { id = c.ID, name = c.Name }); }
 
-							if (req.flags.HasFlag(RefreshFlags.Variables_Account)) { res.user.variableSet = GetVariableSet(refresh, userEnvironment.VariableSet); }
+							if (req.flags.HasFlag(RefreshFlags.UserVariables)) { res.user.variableSet = GetVariableSet(refresh, userEnvironment.VariableSet); }
 
-							if (req.flags.HasFlag(RefreshFlags.Settings_User))
+							if (req.flags.HasFlag(RefreshFlags.UserSettings))
 							{
 								res.user.settings = new List<RefreshSetting>();
 								foreach (Galdezo.Server.BLL.Setting setting in userEnvironment.Workspace.Settings.List(CacheBehavior.Default, CacheAccess.Read))
@@ -829,7 +845,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 								}
 							}
 
-							if (req.flags.HasFlag(RefreshFlags.Teams))
+							if (req.flags.HasFlag(RefreshFlags.UserTeams))
 							{
 								res.user.teams = new List<ResponseUserTeam>();
 								foreach (var team in userEnvironment.Workspace.Teams.List(CacheBehavior.Bypass, CacheAccess.Read))
@@ -850,7 +866,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 							{
 								foreach (RefreshCredentialRequest credentialRequest in req.user.credentials)
 								{
-									if (credentialRequest.type == CredentialType.IdentitySourceOverride)
+									if (credentialRequest.type == CredentialType.TemplateCache)
 									{
 										try
 										{
@@ -872,7 +888,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 								}
 							}
 
-							if (req.flags.HasFlag(RefreshFlags.Credentials_User))
+							if (req.flags.HasFlag(RefreshFlags.UserCredentials))
 							{
 								res.user.credentials = new List<RefreshCredentialResponse>();
 								foreach (var workspaceCredential in userEnvironment.Workspace.Credentials.List())
@@ -888,7 +904,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 										res.user.credentials.Add(new RefreshCredentialResponse
 										{
 											credentialId = workspaceCredential.ID,
-											type = CredentialType.IdentitySourceOverride,
+											type = CredentialType.TemplateCache,
 											name = workspaceCredential.Name,
 											requireUsername = workspaceCredential.RequireUsername,
 											customUsername = workspaceCredential.CustomUsername,
@@ -901,21 +917,21 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 
 							Dictionary<string, WorkspaceItem> items = new Dictionary<string, WorkspaceItem>(32);
 							Dictionary<Guid, Package> itemPackages = new Dictionary<Guid, Package>(32);
-							if (req.flags.HasFlag(RefreshFlags.Events_Package | RefreshFlags.Items))
+							if (req.flags.HasFlag(RefreshFlags.UserEvents | RefreshFlags.UserPackages))
 							{
 								foreach (var item in userEnvironment.Workspace.Items.List(userEnvironment, req.version >= minimumVersionPackage3, CacheBehavior.Bypass, CacheAccess.Read))
 								{
 									items.Add(item.ID, item);
-									itemPackages[item.PackageID] = item.Entity;
+									itemPackages[item.ItemID] = item.Entity;
 								}
 							}
 
-							if (req.flags.HasFlag(RefreshFlags.Events_Package))
+							if (req.flags.HasFlag(RefreshFlags.UserEvents))
 							{
 								res.user.events = new List<RefreshEventResponse>();
-								foreach (PackageEntitlement p in PackageEntitlements.Get(userEnvironment, CacheBehavior.Bypass))
+								foreach (PackageEntitlements.Summary p in PackageEntitlements.Summarize(userEnvironment, CacheBehavior.Bypass))
 								{
-									if (PackageEventNotSupported(refresh, p.Event)) { continue; }
+									if (PackageEventNotSupported(refresh, p.Type)) { continue; }
 
 									Package package = null; if (itemPackages.TryGetValue(p.ID, out Package itemPackage)) { package = itemPackage; }
 									else if (p.Publish == 3 || p.Publish == 0) { package = zone.Packages.Get(token.Elevated, p.ID, CacheBehavior.Default, CacheAccess.Read); }
@@ -924,7 +940,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 									
 									if (packageSnapshot == null) { continue; }
 									
-									var evt = new RefreshEventResponse { entityId = p.ID, entityType = EntityType.PackageEntitlement, delay = 0, type = p.Event, order = package.Priority, data = JsonSerializer.ToString(new Dictionary<string, object> { { "action", (int)GetActionSetType(refresh, p.Action) }, { "type", (int)packageSnapshot.Type }, { "path", string.Equals(p.ShortcutID, "00000000-0000-0000-0000-000000000000", StringComparison.OrdinalIgnoreCase) ? null : p.ShortcutID } }) };
+									var evt = new RefreshEventResponse { entityId = p.ID, entityType = EntityType.PackageEntitlement, delay = 0, type = (Galdezo.API.Server.EventType)p.Type, order = package.Priority, data = JsonSerializer.ToString(new Dictionary<string, object> { { "action", (int)GetActionSetType(refresh, p.ActionSet) }, { "type", (int)packageSnapshot.Type }, { "path", string.Equals(p.ShortcutID, "00000000-0000-0000-0000-000000000000", StringComparison.OrdinalIgnoreCase) ? null : p.ShortcutID } }) };
 									if (res.device?.events != null && EventsContains(res.device.events, evt)) { continue; }
 									res.user.events.Add(evt);
 
@@ -935,7 +951,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 								res.user.events.Sort((a, b) => a.order.CompareTo(b.order)); // sort
 							}
 
-							if (req.flags.HasFlag(RefreshFlags.Items))
+							if (req.flags.HasFlag(RefreshFlags.UserPackages))
 							{
 								PackageEvent pkgEvent = userEnvironment.Workspace.Settings.GetValue<PackageEvent>("WorkspaceItemPackageEvent", CacheBehavior.Default);
 								if (PackageEventNotSupported(refresh, pkgEvent)) { pkgEvent = PackageEvent.GaldezoLogon; }
@@ -948,7 +964,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 
 									if (item.AutoLaunch && res.user.events != null)
 									{
-										var evt = new RefreshEventResponse { entityId = item.PackageID, entityType = EntityType.PackageEntitlement, delay = 0, order = 10000 + package.Priority, type = pkgEvent, data = JsonSerializer.ToString(new Dictionary<string, object> { { "action", (int)ActionSetType.Launch }, { "type", item.Snapshot.Stage }, { "path", item.Collection } }) };
+										var evt = new RefreshEventResponse { entityId = item.ItemID, entityType = EntityType.PackageEntitlement, delay = 0, order = 10000 + package.Priority, type = (Galdezo.API.Server.EventType)pkgEvent, data = JsonSerializer.ToString(new Dictionary<string, object> { { "action", (int)ActionSetType.Launch }, { "type", item.Snapshot.Stage }, { "path", item.Collection } }) };
 
 										if (EventsContains(res.user.events, evt))
 											continue;
@@ -963,8 +979,8 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 
 									RefreshWorkspaceItemResponse r = new RefreshWorkspaceItemResponse
 									{
-										id = item.PackageID,
-										shortcutId = item.ShortcutID,
+										id = item.ItemID,
+										shortcutId = item.ShortcutName,
 										collection = item.Collection,
 										editable = item.Editable,
 										removable = item.Authorized(userEnvironment, "Remove"),
@@ -1006,7 +1022,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 										createdAt = item.CreatedAt,
 									};
 
-									if (r.@new && newlyLaunched.Count > 0 && newlyLaunched.Contains(string.Format("WorkspaceItemNew:{0}:{1}{2}", userEnvironment.Workspace.ID, item.PackageID, item.Snapshot))) { r.@new = false; }
+									if (r.@new && newlyLaunched.Count > 0 && newlyLaunched.Contains(string.Format("WorkspaceItemNew:{0}:{1}{2}", userEnvironment.Workspace.ID, item.ItemID, item.Snapshot))) { r.@new = false; }
 
 									foreach (var tag in item.Tags.List(CacheBehavior.Bypass, CacheAccess.Read))
 									{

@@ -32,27 +32,27 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
             try
             {
                 // Check what we do
-                if (request.Method != "GET") throw new FaultException(FaultCode.INVALID_REQUEST_METHOD);
+                if (request.Method != "GET") throw new FaultException(FaultCode.InvalidMethod);
 
                 // If we do not have an session -> access denied
-                if (deviceContext == null || deviceContext.Token == null) throw new FaultException(FaultCode.NO_ACTIVE_SESSION);
+                if (deviceContext == null || deviceContext.Token == null) throw new FaultException(FaultCode.NoSession);
 
                 // Currently we allow contents only for devices
-                if ((deviceContext.Token as AccessTokenDevice) == null) throw new FaultException(FaultCode.ACCESS_DENIED);
+                if ((deviceContext.Token as AccessTokenDevice) == null) throw new FaultException(FaultCode.AccessDenied);
 
-                string Path = System.Uri.UnescapeDataString(request.Url.AbsolutePath).Substring(this.path.Length);
+                string Path = global::System.Uri.UnescapeDataString(request.Url.AbsolutePath).Substring(this.path.Length);
                 Guid actionID = Guid.Empty;
-                if (Guid.TryParse(Path, out actionID) == false || actionID == Guid.Empty) throw new FaultException(FaultCode.INVALID_REQUEST_METHOD);
+                if (Guid.TryParse(Path, out actionID) == false || actionID == Guid.Empty) throw new FaultException(FaultCode.InvalidMethod);
 
                 var action = Entities.Get<BLL.Action>((EnvironmentContext)EnvironmentContext.Current.Elevated, actionID,
                     CacheBehavior.Fresh, CacheAccess.Read);
 
                 // ID is not a Content ID
-                if (action == null) throw new FaultException(FaultCode.ENTITY_NOT_FOUND);
+                if (action == null) throw new FaultException(FaultCode.NotFound);
 
                 // Process request
-                var content = action.ToContent();
-                if (content == null) throw new FaultException(FaultCode.ENTITY_NOT_FOUND);
+                var content = action.ToContent(null);
+                if (content == null) throw new FaultException(FaultCode.NotFound);
 
                 // 304 Not modified
                 try
@@ -83,7 +83,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
                 response.Headers["Content-Disposition"] = "attachment" + (fileName != null ? $"; filename=\"{fileName}\"" : "");
 
                 // Request stream
-                Stream stream = content.GetStream();
+                Stream stream = content.GetStream(null);
 
                 // If we do not have data -> http no content
                 if (stream == null)

@@ -22,13 +22,13 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
             HttpResponse response = httpContext.Response;
             try
             {
-                if (request.Method != "POST") throw new FaultException(FaultCode.INVALID_REQUEST_METHOD);
+                if (request.Method != "POST") throw new FaultException(FaultCode.InvalidMethod);
 
                 // If we do not have an session -> access denied
-                if (deviceContext == null || deviceContext.Token == null) throw new FaultException(FaultCode.NO_ACTIVE_SESSION);
+                if (deviceContext == null || deviceContext.Token == null) throw new FaultException(FaultCode.NoSession);
 
                 // Currently we allow contents only for devices
-                if ((deviceContext.Token as AccessTokenDevice) == null) throw new FaultException(FaultCode.ACCESS_DENIED);
+                if ((deviceContext.Token as AccessTokenDevice) == null) throw new FaultException(FaultCode.AccessDenied);
 
                 Zone zone = deviceContext.Zone;
 
@@ -57,9 +57,9 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
                 MultipartDecoder MultipartDecoder = new MultipartDecoder(request.InputStream);
                 var Response = new AddResponse();
 
-                while (MultipartDecoder.Next())
+                while (MultipartDecoder.NextAsync().GetAwaiter().GetResult())
                 {
-                    string filename = Path.GetFileName(MultipartDecoder.Filename);
+                    string filename = global::System.IO.Path.GetFileName(MultipartDecoder.Filename);
 
                     try {
                         BLL.Content content = null;
@@ -84,7 +84,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
                         Response.fault = new ResponseFault(exc);
                     }
                     catch (Exception exc) {
-                        Response.fault = new ResponseFault(FaultCode.INTERNAL_SERVER_ERROR, exc.Message);
+                        Response.fault = new ResponseFault(FaultCode.InternalError, exc.Message);
                     }
                 }
 

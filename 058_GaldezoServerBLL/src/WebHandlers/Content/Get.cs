@@ -56,7 +56,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
 
                 Zone zone = deviceContext.Zone;
 
-                string Path = System.Uri.UnescapeDataString(request.Url.AbsolutePath).Substring(this.path.Length);
+                string Path = global::System.Uri.UnescapeDataString(request.Url.AbsolutePath).Substring(this.path.Length);
                 Guid id = Guid.Empty;
                 if (Guid.TryParse(Path, out id) == false || id == Guid.Empty)
                 {
@@ -75,8 +75,8 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
                 // 304 Not modified
                 try
                 {
-                    DateTime modified = content.LastModified;
-                    string dateTime = content.LastModified.ToString("R");
+                    DateTime modified = content.Modified;
+                    string dateTime = content.Modified.ToString("R");
                     response.Headers["Last-Modified"] = dateTime;
                     string _ifModified = request.Headers["If-Modified-Since"];
                     if (_ifModified != null)
@@ -105,18 +105,18 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
                 }
 
                 // Request stream
-                Stream stream = content.GetStream();
+                Stream stream = content.Open();
 
                 // Prepare file name
-                string fileName = content.FileName;
+                string fileName = content.Filename;
 
                 // Fill response header
                 response.ContentType = content.ContentType ?? (string.IsNullOrEmpty(fileName) ? "application/octet-stream" : MimeTypes.GetMime(fileName).Type);
-                response.ContentLength64 = content.Length;
+                response.ContentLength64 = content.Size;
                 response.Headers["Content-Disposition"] = "attachment" + (fileName != null ? $"; filename=\"{fileName}\"" : "");
 
                 // When we do not have content specified in destination storange
-                if (stream == null || content.Length == 0)
+                if (stream == null || content.Size == 0)
                 {
                     response.StatusCode = HttpStatusCode.NoContent;
                     return;
@@ -124,7 +124,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Content
 
                 // Return OK status
                 response.StatusCode = HttpStatusCode.OK;
-                response.AllowCompression = content.AllowCompression;
+                response.AllowCompression = ((Galdezo.Rest.IRestStreamProvider)content).AllowCompression;
 
                 // Copy stream => response.body
                 using (stream)

@@ -36,7 +36,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Server
                 return;
             }
 
-            string Path = System.Uri.UnescapeDataString(Request.Url.AbsolutePath.Substring(this.path.Length));
+            string Path = global::System.Uri.UnescapeDataString(Request.Url.AbsolutePath.Substring(this.path.Length));
             Guid ApplicationID = Guid.Empty;
             if (
                 !(

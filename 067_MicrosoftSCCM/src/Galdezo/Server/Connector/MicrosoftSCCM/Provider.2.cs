@@ -51,7 +51,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
             if (content != null)
             {
                 nativeDeploymentHandler.Contents.Add(content);
-                nativeDeploymentHandler.InstallContent = sccm.CreateContentRef(content);
+                nativeDeploymentHandler.InstallContent = sccm.NewContentRef(content);
             }
 
             return deploymentType;

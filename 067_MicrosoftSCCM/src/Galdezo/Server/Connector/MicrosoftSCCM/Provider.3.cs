@@ -4,14 +4,12 @@ using System.IO;
 
 using Galdezo.Logger;
 using Galdezo.Server;
-using Galdezo.Services;
-using Galdezo.Utilities;
 
 namespace Galdezo.Server.Connector.MicrosoftSCCM
 {
     public partial class Provider : ConnectorPush<Provider.Config>
     {
-        public dynamic CreateDeploymentProcessStart(SCCM sccm, SyncReport report, Galdezo.Core.Package package, Galdezo.Core.Action action, Filters filters, dynamic app, dynamic content, string contentPath)
+        public dynamic CreateDeploymentProcessStart(SCCM sccm, SyncReport report, Package package, Action action, Filters filters, dynamic app, dynamic content, string contentPath)
         {
             LogManager.Write(LogLevel.Debug, "");
 
@@ -27,7 +25,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
 
             dynamic metaDataInfo = sccm.CreateEnumInstance("DeploymentMetaData");
 
-            dynamic deploymentInfo = sccm.InitializeDeploymentType(app, metaDataInfo, "");
+            dynamic deploymentInfo = sccm.NewSettingReference(app, metaDataInfo, "");
 
             string _installName, _installLocation;
             dynamic installBehavior;
@@ -46,7 +44,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
             }
             else
             {
-                report.AddDetails(EntityType.ACTION, SyncSeverity.INFO, "No installation behaviour found for action", null);
+                report.AddDetails(EntityType.Action, SyncSeverity.Info, "No installation behaviour found for action", null);
                 LogManager.Write(LogLevel.Warning, "No installation behavior found for action");
                 return null;
             }
@@ -60,9 +58,9 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
 
             catalog.Args.Add(metaDataInfo);
 
-            dynamic executableCommandInfo = sccm.CreateExecutableCommand("ExecuteInstallAction", deploymentInfo, installBehavior);
+            dynamic executableCommandInfo = sccm.NewExpression("ExecuteInstallAction", deploymentInfo, installBehavior);
 
-            catalog.DetectAction = sccm.CreateProperty("DefaultSetting", "", executableCommandInfo);
+            catalog.DetectAction = sccm.NewRulesRule("DefaultSetting", "", executableCommandInfo);
 
             installer.DetectionMethod = catalog;
 
@@ -86,7 +84,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
             if (content != null)
             {
                 installer.Contents.Add(content);
-                installer.Source = sccm.UpdateDeploymentTypeContent(content);
+                installer.Source = sccm.NewContentRef(content);
             }
 
             return deploymentType;

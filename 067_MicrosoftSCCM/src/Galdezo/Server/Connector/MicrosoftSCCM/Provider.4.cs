@@ -26,7 +26,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
 
             dynamic content_im  = sccm.NewEmptyCollection();
             dynamic file_target = sccm.CreateEnumInstance("ContentFile");
-            dynamic file_source = sccm.ContentReference(app, file_target, "Local");
+            dynamic file_source = sccm.NewSettingReference(app, file_target, "Local");
             dynamic file_content;
             string file_local, file_remote;
             if (TryGetPrimaryFilter(filters, out file_local, out file_remote) && !file_remote.Equals(string.Empty))
@@ -43,7 +43,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
             }
             else
             {
-                report.AddDetails(EntityType.Job, SyncSeverity.Error, "No MSP filters configured", null);
+                report.AddDetails(EntityType.Action, SyncSeverity.Error, "No MSP filters configured", null);
 
                 LogManager.Write(LogLevel.Error, "Failed to create deploymenttype (MSP), no filters specified");
 
@@ -61,8 +61,8 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
 
             content_im.Files.Add(file_target);
 
-            dynamic content_file = sccm.File("Import", file_source, file_content);
-            content_im.Source    = sccm.LocalMsp("Content", "Source", content_file);
+            dynamic content_file = sccm.NewExpression("Import", file_source, file_content);
+            content_im.Source    = sccm.NewRulesRule("Content", "Source", content_file);
             installer.Contents   = content_im;
 
             string upgrade_code = ReplaceIgnoreCase((((Dictionary<string, object>) action.Settings)["upgradecode"] as string).Replace("%CONTENT_ROOT%", contentPath));
@@ -85,7 +85,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
             if (content != null)
             {
                 installer.ContentFiles.Add(content);
-                installer.ContentImport = sccm.ContentInfo(content);
+                installer.ContentImport = sccm.NewContentRef(content);
             }
 
             return target;

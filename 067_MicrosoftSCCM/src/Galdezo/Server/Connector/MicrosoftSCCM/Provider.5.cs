@@ -94,7 +94,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
                     if(actionset == null || actionset.Enabled == false)
                         continue;
 
-                    if(actionset.Type == ActionSetType.CommandLine || actionset.Type == ActionSetType.UI)
+                    if(actionset.Type == ActionSetType.Install || actionset.Type == ActionSetType.Uninstall)
                     {
                         foreach(Action onAction in actionset.Actions)
                         {
@@ -103,15 +103,15 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
                             switch (onAction.Type.ToLower())
                             {
                                 case "install":
-                                    program = CreateInstallCommand(sccm, report, package, onAction, actionset.Filters, SCCMPackage, folder, packageContentPath);
+                                    program = CreateDeploymentMsi(sccm, report, package, onAction, actionset.Filters, SCCMPackage, folder, packageContentPath);
                                     break;
 
                                 case "uninstall":
-                                    program = CreateUninstallCommand(sccm, report, package, onAction, actionset.Filters, SCCMPackage, folder, packageContentPath);
+                                    program = CreateDeploymentProcessStart(sccm, report, package, onAction, actionset.Filters, SCCMPackage, folder, packageContentPath);
                                     break;
 
                                 case "auto":
-                                    program = CreateAutoCommand(sccm, report, package, onAction, actionset.Filters, SCCMPackage, folder, packageContentPath);
+                                    program = CreateDeploymentMsp(sccm, report, package, onAction, actionset.Filters, SCCMPackage, folder, packageContentPath);
                                     break;
 
                                 default:
@@ -138,9 +138,9 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
                                     {
                                         try
                                         {
-                                            var intent = sccm.CreateIntentExpression(DepPackage.Scope, DepPackage.LogicalName, DepPackage.SendPriority, deploymentType.Scope, deploymentType.LogicalName, deploymentType.SendPriority, "Required", true);
-                                            var expression = sccm.CreateExpression("Or", intent);
-                                            var rule = sccm.CreateRule("DTRule_" + Guid.NewGuid().ToString("N"), "None", expression);
+                                            var intent = sccm.NewSettingReference(DepPackage, deploymentType, "Required", true);
+                                            var expression = sccm.NewDeploymentTypeExpression("Or", intent);
+                                            var rule = sccm.NewRulesDeploymentTypeRule("DTRule_" + Guid.NewGuid().ToString("N"), "None", expression);
 
                                             program.Dependencies.Add(rule);
 
@@ -170,13 +170,13 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
 
                 try
                 {
-                    sccm.SavePackage(SCCMPackage);
+                    sccm.SaveApplication(SCCMPackage);
                 }
                 catch
                 {
                     LogManager.Write(LogLevel.Error, "[SCCM] Saving package failed, retrying.");
                     Thread.Sleep(5000);
-                    sccm.SavePackage(SCCMPackage);
+                    sccm.SaveApplication(SCCMPackage);
                 }
 
                 LogManager.Write(LogLevel.Info, "[SCCM] Package saved.");

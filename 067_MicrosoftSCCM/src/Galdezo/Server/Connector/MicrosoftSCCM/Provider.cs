@@ -12,7 +12,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
     {
         private Config configuration;
 
-        public override FeatureFlags Features => FeatureFlags.FolderStructure;
+        public override FeatureFlags Features => FeatureFlags.IsPush;
 
         protected override void Initialize(Config config)
         {
@@ -60,7 +60,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
             {
                 if (actionSet != null && actionSet.Enabled)
                 {
-                    if (actionSet.Type == ActionSetType.Predefined || actionSet.Type == ActionSetType.Install)
+                    if (actionSet.Type == ActionSetType.Distribute || actionSet.Type == ActionSetType.Install)
                     {
                         foreach (var action in actionSet.Actions)
                         {
@@ -209,7 +209,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
                 {
                     foreach (var f in set.Filters)
                     {
-                        if (f.Type.Equals(FilterType.Registry, StringComparison.OrdinalIgnoreCase) && f.Operator == FilterOperator.Equals && f.Settings.TryGetValue(FilterSetting.Value, out var val))
+                        if (f.Type.Equals(FilterType.Registry, StringComparison.OrdinalIgnoreCase) && f.Operator == FilterOperator.Equal && f.Settings.TryGetValue(FilterSetting.Value, out var val))
                         {
                             var value = val as string;
                             if (value != null && !string.IsNullOrEmpty(value))
@@ -240,7 +240,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
                 {
                     foreach (var f in set.Filters)
                     {
-                        if (f.Type.Equals(FilterType.Value, StringComparison.OrdinalIgnoreCase) && f.Operator == FilterOperator.Not && f.Settings.TryGetValue(FilterSetting.Path, out var val))
+                        if (f.Type.Equals(FilterType.Value, StringComparison.OrdinalIgnoreCase) && f.Operator == FilterOperator.NotEqual && f.Settings.TryGetValue(FilterSetting.Path, out var val))
                         {
                             var filename = val as string;
                             if (filename != null && !string.IsNullOrEmpty(filename))
@@ -273,7 +273,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
                 {
                     foreach (var f in set.Filters)
                     {
-                        if (f.Type.Equals(FilterType.File, StringComparison.OrdinalIgnoreCase) && f.Operator == FilterOperator.Not && f.Settings.TryGetValue(FilterSetting.Name, out var val))
+                        if (f.Type.Equals(FilterType.File, StringComparison.OrdinalIgnoreCase) && f.Operator == FilterOperator.NotEqual && f.Settings.TryGetValue(FilterSetting.Name, out var val))
                         {
                             var filename = val as string;
                             if (filename != null && !string.IsNullOrEmpty(filename))

@@ -57,11 +57,8 @@ namespace Galdezo.Server.Connector.MicrosoftStore
             get
             {
                 return
-                    FeatureFlags.ContainerizeWindowsUwp |
-                    FeatureFlags.ContainerizeWindowsAppX |
-                    FeatureFlags.ContainerizeWindowsMsi |
-                    FeatureFlags.ContainerizeWindowsExe |
-                    FeatureFlags.ContainerizeWindows ;
+                    FeatureFlags.IsPull |
+                    FeatureFlags.NotifySync;
             }
         }
 
