@@ -52,6 +52,9 @@ namespace Galdezo.API.Server
 
         //Distribute the package version.
         Distribute = 3,
+
+        //Repair the package version.
+        Repair = 4,
     }
 
     //Approval status enumerator for packages.
@@ -243,6 +246,12 @@ namespace Galdezo.API.Server
         //Attribute connector reference attribute.
         Connector = 5,
 
+        //Context based reference attribute.
+        Context = 6,
+
+        //No reference.
+        None = 7,
+
     }
 
     //Entity attribute message type enumerator.
@@ -272,6 +281,12 @@ namespace Galdezo.API.Server
     {
         //Package entity.
         Package = 0,
+
+        //Package entitlement entity.
+        PackageEntitlement = 1,
+
+        //Credential variable entity.
+        CredentialVariable = 2,
 
     }
 

@@ -26,6 +26,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
     using ActionSetType = Galdezo.API.Server.ActionSetType;
     using CredentialType = Galdezo.API.Server.CredentialType;
     using EntityAttributeType = Galdezo.API.Server.EntityAttributeType;
+    using EntityType = Galdezo.API.Server.EntityType;
     using Version = global::System.Version;
 
 	public class Refresh : BLL.RequestHandler
