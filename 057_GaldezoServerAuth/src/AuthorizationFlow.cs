@@ -86,7 +86,7 @@ namespace Galdezo.Server.Auth
                     if (request.sourceUri != null)
                     {
                         url.Append(StringDecoder.DecryptText("", 57459) + Uri.EscapeDataString(request.sourceUri));
-                        if (RequestHandler.IsTrustedAuthCorsRequest(context, environment, request.sourceUri))
+                        if (BLL.RequestHandler.IsTrustedAuthCorsRequest(context, environment, request.sourceUri))
                         { url.Append(StringDecoder.DecryptText("", 62340)); }
                     }
                 }
@@ -113,7 +113,7 @@ namespace Galdezo.Server.Auth
                 if (!string.IsNullOrEmpty(identityName))
                 { user = zone.IdentitySources.Find(identityName) as User; }
                 if (user != null)
-                { zone.Events.Add(Database.ServerID, user.ID, EventType.Authentication, EventStatus.Warning); }
+                { zone.Events.Add(Database.ServerID, user.ID, EventType.UserLogin, EventStatus.Warning); }
                 throw new RestBadRequestException(StringDecoder.DecryptText("Aries", 62107));
             }
             {
@@ -134,44 +134,44 @@ namespace Galdezo.Server.Auth
                 EnvironmentContextToken contextToken = EnvironmentContextToken.Get(context, session, false);
                 if (!zone.Authorized(contextToken))
                 {
-                    zone.Events.Add(Database.ServerID, user.ID, EventType.Authentication, EventStatus.Critical);
+                    zone.Events.Add(Database.ServerID, user.ID, EventType.UserLogin, EventStatus.Denied);
                     throw new RestAccessDeniedException(StringDecoder.DecryptText("laptop", 62611));
                 }
                 if (authenticate)
                 {
-                    IdentitySourceAuthenticator sourceAuthenticator = contextToken.Authenticator; AuthenticatorResult result = AuthenticatorResult.Error;
+                    IdentitySourceAuthenticator sourceAuthenticator = contextToken.Authenticator; AuthenticatorResult result = AuthenticatorResult.Failed;
                     if (sourceAuthenticator != null)
                     {
                         string userName = string.Format(StringDecoder.DecryptText("AC-10{:/,> (}! *", 58645), sourceAuthenticator.Prefix, user.Name, sourceAuthenticator.Suffix);
                         Authenticator authenticator = sourceAuthenticator.Authenticator;
                         if (authenticator == null || !authenticator.Enabled)
                         {
-                            result = AuthenticatorResult.Success;
+                            result = AuthenticatorResult.Accepted;
                         }
                         else
                         {
                             string authenticatorState = null;
-                            if (authenticator.AuthType == AuthenticatorAuthType.Passport)
+                            if (authenticator.AuthType == AuthenticatorAuthType.OTP)
                             {
                                 return BuildAuthenticationRedirect(request, zone, user, authenticatorState, authenticator);
                             }
                             result = authenticator.Authenticate(userName, password, ref authenticatorState);
-                            if (result == AuthenticatorResult.SelectTenant)
+                            if (result == AuthenticatorResult.Challenge)
                             {
                                 return BuildAuthenticationRedirect(request, zone, user, authenticatorState, authenticator);
                             }
                         }
                     }
-                    else { result = AuthenticatorResult.Success; }
-                    if (result == AuthenticatorResult.AccessDenied)
+                    else { result = AuthenticatorResult.Accepted; }
+                    if (result == AuthenticatorResult.Rejected)
                     {
                         throw new RestBadRequestException(StringDecoder.DecryptText("Aries", 62107));
                     }
-                    if (result == AuthenticatorResult.AccessDeniedLocked)
+                    if (result == AuthenticatorResult.PasswordRequired)
                     {
                         throw new OAuth2Exception(StringDecoder.DecryptText("-4AF6=437@C0", 58008), StringDecoder.DecryptText("0A;8>>3B4352=0B>@ 4>ABC?0 >36@0=5=", 63702));
                     }
-                    if (result == AuthenticatorResult.Error)
+                    if (result == AuthenticatorResult.Failed)
                     {
                         throw new RestBadRequestException(StringDecoder.DecryptText("04H2>@4 25@=C;AO =5 C4040AL CAB0=>28BL", 59580));
                     }
@@ -184,7 +184,7 @@ namespace Galdezo.Server.Auth
                     fragment = redirect.Substring(hashIndex);
                     redirect = redirect.Substring(0, hashIndex);
                 }
-                if (!string.IsNullOrEmpty(redirect) && !RequestHandler.IsTrustedAuthCorsRequest(context, environment, redirect))
+                if (!string.IsNullOrEmpty(redirect) && !BLL.RequestHandler.IsTrustedAuthCorsRequest(context, environment, redirect))
                 { throw new OAuth2UnauthorizedClient(StringDecoder.DecryptText("7@54A B=K9 4><5=", 58426)); }
                 StringBuilder response = new StringBuilder(128);
                 response.Append(redirect); response.Append(redirect != null && redirect.Contains('?') ? '&' : '?');
@@ -192,7 +192,7 @@ namespace Galdezo.Server.Auth
                 {
                     response.Append(StringDecoder.DecryptText("Gabrielle", 62844));
                     response.Append(Uri.EscapeDataString(request.sourceUri ?? ""));
-                    if (RequestHandler.IsTrustedAuthCorsRequest(context, environment, request.sourceUri))
+                    if (BLL.RequestHandler.IsTrustedAuthCorsRequest(context, environment, request.sourceUri))
                     { response.Append(StringDecoder.DecryptText("iZAM8E 0@0<5B@", 61392)); }
                     response.Append('&');
                 }
@@ -227,7 +227,7 @@ namespace Galdezo.Server.Auth
                         throw new OAuth2InvalidRequestException(StringDecoder.DecryptText("<:;0?=0O G>@<0, :>B>@0O ?5@5450=0 2 response_type, =5 ?>;C~8;0AL segment", 61368));
                     }
                 }
-                zone.Events.Add(Database.ServerID, user.ID, EventType.Authentication, EventStatus.Normal);
+                zone.Events.Add(Database.ServerID, user.ID, EventType.UserLogin, EventStatus.Success);
                 if (request.state != null) { response.Append(StringDecoder.DecryptText("b<VF$tB~@!<", 60989) + Uri.EscapeDataString(request.state)); }
                 response.Append(fragment); session.Commit(); return new AuthorizeResponse { url = response.ToString(), sessionId = session.ID };
             }

@@ -7,7 +7,7 @@ using Galdezo.WebServer;
 
 namespace Galdezo.Server.Auth
 {
-	public class Challenge : RequestHandler
+	public class Challenge : BLL.RequestHandler
 	{
 		public Challenge() : base("/api/auth/challenge") { SessionCookie = true; }
 
@@ -18,7 +18,7 @@ namespace Galdezo.Server.Auth
 
 			try
 			{
-				if (!HandleAuthCorsRequest(httpContext, context))
+				if (!HandleAuthCorsRequest(httpContext, context, null, null))
 					return;
 
 				if (request.Method.Equals("OPTIONS", StringComparison.OrdinalIgnoreCase))
@@ -43,21 +43,21 @@ namespace Galdezo.Server.Auth
 					IdentitySourceAuthenticator idpAuth = context.Authenticator;
 					AuthorizeRequest oauthRequest = JsonSerializer.FromString<AuthorizeRequest>(accessToken.Request);
 					Authenticator authenticator = idpAuth?.Authenticator;
-					AuthenticatorResult result = AuthenticatorResult.Error;
+					AuthenticatorResult result = AuthenticatorResult.Failed;
 
 					if (authenticator == null)
-						result = AuthenticatorResult.Success;
+						result = AuthenticatorResult.Accepted;
 					else if (!authenticator.ID.Equals(accessToken.Authenticator) && !accessToken.Authenticator.Equals(Guid.Empty))
-						result = AuthenticatorResult.Error;
+						result = AuthenticatorResult.Failed;
 					else if (!authenticator.Enabled)
-						result = AuthenticatorResult.Success;
+						result = AuthenticatorResult.Accepted;
 					else {
 						string state = accessToken.State;
 						string username = $"{idpAuth.Prefix}{user.Name}{idpAuth.Suffix}";
 						result = authenticator.Authenticate(username, req.response, ref state);
 					}
 
-					if (result == AuthenticatorResult.Success) {
+					if (result == AuthenticatorResult.Accepted) {
 						AuthorizeResponse orep = AuthorizationFlow.BuildAuthorizeResponse(httpContext, context, oauthRequest, zone, user, null, user?.Name, null, false);
 						if (!orep.sessionId.Equals(Guid.Empty))
 							SessionHelper.SetCookie(orep.sessionId, httpContext);

@@ -10,7 +10,7 @@ using Galdezo.WebServer;
 
 namespace Galdezo.Server.Auth
 {
-	public class Contents : RequestHandler
+	public class Contents : BLL.RequestHandler
 	{
 		public override bool Dynamic => true;
 

@@ -7,7 +7,7 @@ using Galdezo.WebServer;
 
 namespace Galdezo.Server.Auth
 {
-	public class Login : RequestHandler
+	public class Login : BLL.RequestHandler
 	{
 		public Login() : base("/api/auth/login") { SessionCookie = true; }
 
@@ -18,7 +18,7 @@ namespace Galdezo.Server.Auth
 
 			try
 			{
-				if (!HandleAuthCorsRequest(httpContext, context))
+				if (!HandleAuthCorsRequest(httpContext, context, null, null))
 					return;
 
 				if (request.Method.Equals("OPTIONS", StringComparison.OrdinalIgnoreCase))
@@ -45,7 +45,7 @@ namespace Galdezo.Server.Auth
 					if (string.IsNullOrWhiteSpace(req.responseType))
 						throw new OAuth2MissingParameterException("response_type");
 
-					User user = zone.IdentitySources.Authenticate(AuthenticationMethod.None, req.username, req.password, true);
+					User user = zone.IdentitySources.Authenticate(AuthenticationMethod.Login, req.username, req.password, true);
 					AuthorizeResponse orep = AuthorizationFlow.BuildAuthorizeResponse(httpContext, context, req, zone, user, null, req.username, req.password, true);
 					if(!orep.sessionId.Equals(Guid.Empty))
 						SessionHelper.SetCookie(orep.sessionId, httpContext);

@@ -14,7 +14,7 @@ using HttpResponse = Galdezo.WebServer.HttpResponse;
 
 namespace Galdezo.Server.Auth {
 
-   public class Logout : RequestHandler {
+   public class Logout : BLL.RequestHandler {
 
       public Logout()
          : base( "Access forbidden" ) {
@@ -39,7 +39,7 @@ namespace Galdezo.Server.Auth {
                throw new OAuth2InvalidRequestException( "POST request method expected" );
 
             Session session = context?.Session;
-            Zone    zone    = context?.Zone ?? Database.System.Zones.Resolve( request.Url.Host, CacheBehavior.Bypass, CacheAccess.Read );
+            Zone    zone    = context?.Zone ?? BLL.Database.System.Zones.Resolve( request.Url.Host, CacheBehavior.Bypass, CacheAccess.Read );
             if( zone == null )
                throw new OAuth2Exception( "Server Error", "Zone not found" );
 
@@ -50,20 +50,20 @@ namespace Galdezo.Server.Auth {
                   throw new OAuth2MissingParameterException( "refresh_token" );
 
                JsonWebToken jws = zone.Tokens.ParseJws( req.refresh_token );
-               session = zone.Sessions.Get( Guid.Parse( jws.Claims[Claim.Session].ToString() ) );
+               session = zone.Sessions.Get( Guid.Parse( jws.Claims[ClaimTypes.ID].ToString() ) );
             }
 
-            if( session == null || session.Type == EntityType.GUEST )
+            if( session == null || session.Type == EntityType.Unknown )
                throw new Exception( "Session not found" );
 
             response.ContentType = "application/json";
 
             using( new EnvironmentScope( EnvironmentContext.System ) ) {
-               zone.Events.Add( Database.ServerID, context.User.ID, EventType.UserSignOut, EventStatus.OK );
+               zone.Events.Add( BLL.Database.ServerID, context.User.ID, EventType.UserLogoff, EventStatus.Success );
 
                if( session != null ) {
-                  if( session.Environment == EnvironmentType.PERSISTENT ) {
-                     if( session.Type != EntityType.GUEST ) {
+                  if( session.Environment == EnvironmentType.Web ) {
+                     if( session.Type != EntityType.Unknown ) {
                         Session writableSession = session.ObjectState == DataObjectState.ReadOnly
                            ? zone.Sessions.Get( session.ID, CacheBehavior.Fresh, CacheAccess.ReadWrite ) // wykorzystuję get do true read, inaczej session bymo nadal ej postaci z cachea
                            : session;

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Galdezo.Server.Auth
 {
-    public class SSO : RequestHandler
+    public class SSO : BLL.RequestHandler
     {
         public override bool SupportAuthentication => true;
 
@@ -27,11 +27,11 @@ namespace Galdezo.Server.Auth
                 {
                     if (identitySource.Enabled)
                     {
-                        if (identitySource.Methods.Contains(AuthenticationMethod.Password))
+                        if (identitySource.Methods.Contains(AuthenticationMethod.HTTP))
                         {
                             schemes |= System.Net.AuthenticationSchemes.Basic;
                         }
-                        if (identitySource.Methods.Contains(AuthenticationMethod.Windows))
+                        if (identitySource.Methods.Contains(AuthenticationMethod.NTLM))
                         {
                             schemes |= System.Net.AuthenticationSchemes.IntegratedWindowsAuthentication;
                         }
@@ -48,9 +48,9 @@ namespace Galdezo.Server.Auth
 
             switch (authenticationMethod)
             {
-                case AuthenticationMethod.Windows:
+                case AuthenticationMethod.NTLM:
                     return schemes.HasFlag(System.Net.AuthenticationSchemes.IntegratedWindowsAuthentication);
-                case AuthenticationMethod.Password:
+                case AuthenticationMethod.HTTP:
                     return schemes.HasFlag(System.Net.AuthenticationSchemes.Basic);
                 default:
                     break;
@@ -118,7 +118,7 @@ namespace Galdezo.Server.Auth
                             var requestBasicIdentity = httpContext.Identity as System.Net.HttpListenerBasicIdentity;
                             password = requestBasicIdentity != null ? requestBasicIdentity.Password ?? "" : null;
 
-                            method = password == null ? AuthenticationMethod.Windows : AuthenticationMethod.Password;
+                            method = password == null ? AuthenticationMethod.NTLM : AuthenticationMethod.HTTP;
 
                             if (!SupportedAuthentication(httpRequest, method))
                             {
@@ -180,7 +180,7 @@ namespace Galdezo.Server.Auth
                     var basicIdentity = httpContext.Identity as System.Net.HttpListenerBasicIdentity;
                     password = basicIdentity != null ? basicIdentity.Password ?? "" : null;
 
-                    method = password == null ? AuthenticationMethod.Windows : AuthenticationMethod.Password;
+                    method = password == null ? AuthenticationMethod.NTLM : AuthenticationMethod.HTTP;
 
                     if (!SupportedAuthentication(httpRequest, method))
                     {

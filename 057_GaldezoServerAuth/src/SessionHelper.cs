@@ -136,8 +136,8 @@ namespace Galdezo.Server.Auth {
          Session session = context.Session;
          Zone zone = context.Zone;
          if( session == null ) // Session could not detected by sessionId
-            session = zone.Sessions.Create( zone, EnvironmentType.PERSISTENT ); // Create new session
-         else if( session.ObjectState != DataObjectState.ReadWrite ) // Re-read session in readwrite state
+            session = zone.Sessions.Create( zone, EnvironmentType.Web ); // Create new session
+         else if( session.ObjectState != DataObjectState.Writable ) // Re-read session in readwrite state
             session = zone.Sessions.Get( session.ID, CacheBehavior.Fresh, CacheAccess.ReadWrite );
          return session;
       }

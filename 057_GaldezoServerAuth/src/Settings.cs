@@ -153,7 +153,7 @@ namespace Galdezo.Server.Auth
 
             internal BLL.Settings Create()
             {
-                return new BLL.Settings(ContextIds, BLL.SettingPlacement.Inherited);
+                return new BLL.Settings(ContextIds, BLL.SettingPlacement.Context);
             }
         }
     }

@@ -5,7 +5,7 @@ using System;
 
 namespace Galdezo.Server.Auth
 {
-    public class WebLink : RequestHandler
+    public class WebLink : BLL.RequestHandler
     {
         public WebLink()
             : base("auth/weblink")
@@ -41,7 +41,7 @@ namespace Galdezo.Server.Auth
                 throw new OAuth2InvalidRequestException("Weblink was not found");
             }
 
-            Galdezo.Server.BLL.Action action = Actions.GetById(context, linkId, Cache.CacheBehavior.Valid);
+            Galdezo.Server.BLL.Action action = Actions.GetById(context, linkId, Cache.CacheBehavior.Valid, Cache.CacheAccess.Read);
             object enabled = null;
             if (action == null ||
                 !action.Type.Equals("web-link", StringComparison.OrdinalIgnoreCase) ||

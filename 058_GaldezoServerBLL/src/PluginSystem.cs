@@ -66,7 +66,8 @@ namespace Galdezo.Server.BLL
         public static void Initialize()
         {
             // The business layer holds task handlers of its own (its code creates them by type), so it is inspected
-            // as it is loaded: a second copy through LoadFile would load in its own context and match no base type.
+            // as it is loaded. Plugins load with LoadFrom: on .NET, LoadFile gives each file a load context of its own,
+            // so a plugin that another plugin uses (the login plugin for the identity providers) would load twice.
             var self = typeof(PluginSystem).Assembly;
             lock (plugins)
                 plugins[self.Location] = new PluginEntry(self, PluginRestModel.Include);
@@ -129,7 +130,7 @@ namespace Galdezo.Server.BLL
                 {
                     if (!plugins.ContainsKey(filename))
                     {
-                        plugins[filename] = new PluginEntry(Assembly.LoadFile(filename), model);
+                        plugins[filename] = new PluginEntry(Assembly.LoadFrom(filename), model);
                         Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Info, "Added '{0}' to inspection list", filename);
                     }
                 }
@@ -152,7 +153,7 @@ namespace Galdezo.Server.BLL
                         {
                             if (!plugins.ContainsKey(filename))
                             {
-                                plugins[filename] = new PluginEntry(Assembly.LoadFile(filename), model);
+                                plugins[filename] = new PluginEntry(Assembly.LoadFrom(filename), model);
                                 Galdezo.Logger.LogManager.Write(Galdezo.Logger.LogLevel.Info, "Added '{0}' to plugin list", filename);
                             }
                         }

@@ -715,6 +715,25 @@ namespace Galdezo.Server.BLL
                                                                                                                                   modify = SettingPlacement.System
                                                                                                                               }
                                                                                        },
+                                                                                       // the events database (Events.Initialize): none writes events to the server database
+                                                                                       {"galdezo.events", new SettingDefaultsType<string>("galdezo.events")
+                                                                                                                          {
+                                                                                                                              defaultValue = null,
+                                                                                                                              accessLevel = SettingAccess.System,
+                                                                                                                              writeAccessLevel = SettingAccess.System,
+                                                                                                                              access = SettingPlacement.System,
+                                                                                                                              modify = SettingPlacement.System
+                                                                                                                          }
+                                                                                       },
+                                                                                       {"galdezo.events.replica.enable", new SettingDefaultsType<bool>("galdezo.events.replica.enable")
+                                                                                                                          {
+                                                                                                                              defaultValue = false,
+                                                                                                                              accessLevel = SettingAccess.System,
+                                                                                                                              writeAccessLevel = SettingAccess.System,
+                                                                                                                              access = SettingPlacement.System,
+                                                                                                                              modify = SettingPlacement.System
+                                                                                                                          }
+                                                                                       },
                                                                                        {"Server/Storage/Content/Active", new SettingDefaultsType<string>("Server/Storage/Content/Active")
                                                                                                                          {
                                                                                                                               defaultValue = ActiveStorage.FileStorageReference,

@@ -62,6 +62,9 @@ namespace Galdezo.Server.BLL
 			get { return contractDerivedTypes; }
 		}
 
+		/// <summary>The separator between an identity source's name and an identity's id in the source ("Name@id").</summary>
+		public const string Separator = "@";
+
 		public override IEntity Parent
 		{
 			get { return null; }

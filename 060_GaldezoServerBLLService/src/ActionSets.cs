@@ -131,9 +131,9 @@ namespace Galdezo.Server.BLL.Service
     public class ActionSets
         : EntityCollection< Guid, ActionSet >
     {
-        private readonly PackageSnapshot _packageSnapshot;
+        private readonly BLL.PackageSnapshot _packageSnapshot;
 
-        internal ActionSets( PackageSnapshot packageSnapshot )
+        internal ActionSets( BLL.PackageSnapshot packageSnapshot )
         {
             _packageSnapshot = packageSnapshot;
         }

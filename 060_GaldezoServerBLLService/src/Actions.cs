@@ -6,6 +6,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Security;
 using Galdezo.Cache;
 using Galdezo.Rest;
+using Galdezo.Server.Connector;
 
 #endregion
 

@@ -72,3 +72,34 @@ namespace Galdezo.Server.BLL.Service
         
     }
 }
+
+namespace Galdezo.Server.BLL.Service
+{
+    public class Attributes
+        : EntityCollection< string, Attribute >
+    {
+        private readonly EntityAttributes _attributes;
+
+        internal Attributes( EntityAttributes attributes )
+        {
+            _attributes = attributes;
+        }
+
+        protected override Attribute Get( EnvironmentContext context, string id, CacheBehavior behavior = default( CacheBehavior ), CacheAccess access = default( CacheAccess ) )
+        {
+            var attribute = _attributes.Get( context.Elevated, id, behavior, access );
+
+            if( attribute != null )
+                return new Attribute( attribute );
+
+            return null;
+        }
+
+
+        protected override IEnumerable< Attribute > List( EnvironmentContext context, CacheBehavior behavior = default( CacheBehavior ), CacheAccess access = default( CacheAccess ) )
+        {
+            foreach( var item in _attributes.List( context.Elevated, behavior, access ) )
+                yield return new Attribute( item );
+        }
+    }
+}

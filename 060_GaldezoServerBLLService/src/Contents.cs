@@ -128,7 +128,7 @@ namespace Galdezo.Server.BLL.Service
         }
 
 
-        System.IO.Stream IRestStreamProvider.GetStream( RestRequestContext request )
+        global::System.IO.Stream IRestStreamProvider.GetStream( RestRequestContext request )
         {
             return ( (IRestStreamProvider)_content ).GetStream( request );
         }

@@ -26,7 +26,7 @@ namespace Galdezo.Server.BLL.Service
         {
             // Each stored set is wrapped as an API FilterSet; listing runs under the elevated
             // context, not the caller's.
-            foreach (Server.BLL.FilterSet set in collection.Sets.List(context.Elevated, behavior, access))
+            foreach (global::Galdezo.Server.BLL.FilterSet set in collection.Sets.List(context.Elevated, behavior, access))
             {
                 yield return new FilterSet(set);
             }

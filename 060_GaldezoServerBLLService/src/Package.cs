@@ -64,7 +64,7 @@ namespace Galdezo.Server.BLL.Service
         public bool Featured { get { return entity.Featured; } }
 
         /// <summary>
-        /// A fresh wrapper per read; it shows only entitlements in the Ready stage.
+        /// A fresh wrapper per read; it shows only entitlements in the Production stage.
         /// </summary>
         [RestProperty()]
         public PackageEntitlements Entitlements { get { return new PackageEntitlements(this.entity); } }
@@ -85,18 +85,18 @@ namespace Galdezo.Server.BLL.Service
         public PackageMediaCollection Media { get { return new PackageMediaCollection(entity); } }
 
         /// <summary>
-        /// The Local snapshot is picked once at construction, while the other collections are
+        /// The Production snapshot is picked once at construction, while the other collections are
         /// rebuilt on each property read.
         /// </summary>
         internal Package(BLL.Package entity)
         {
             this.entity = entity;
 
-            // If several Local snapshots exist, the last one listed wins; with none, Version stays
+            // If several Production snapshots exist, the last one listed wins; with none, Version stays
             // null.
-            foreach (Server.BLL.PackageSnapshot snapshot in entity.Snapshots.List(0, 0))
+            foreach (global::Galdezo.Server.BLL.PackageSnapshot snapshot in entity.Snapshots.List(0, 0))
             {
-                if (snapshot.Type == PackageSnapshotType.Local)
+                if (snapshot.Type == PackageSnapshotType.Production)
                 {
                     this.snapshot = new PackageSnapshot(snapshot);
                 }

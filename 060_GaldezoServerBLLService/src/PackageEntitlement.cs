@@ -8,7 +8,7 @@ namespace Galdezo.Server.BLL.Service
     /// </summary>
     public class PackageEntitlement : Entity<string>
     {
-        private readonly Server.BLL.PackageEntitlement entity;
+        private readonly global::Galdezo.Server.BLL.PackageEntitlement entity;
 
         public override string ID { get { return entity.ID; } }
 
@@ -34,7 +34,7 @@ namespace Galdezo.Server.BLL.Service
         [RestProperty()]
         public bool Approver { get { return entity.Approver; } }
 
-        internal PackageEntitlement(Server.BLL.PackageEntitlement entity)
+        internal PackageEntitlement(global::Galdezo.Server.BLL.PackageEntitlement entity)
         {
             this.entity = entity;
         }

@@ -3,14 +3,14 @@ using Galdezo.Rest;
 
 namespace Galdezo.Server.BLL.Service
 {
-    using PackageMediaType = Server.BLL.PackageMediaType;
+    using PackageMediaType = global::Galdezo.Server.BLL.PackageMediaType;
 
     /// <summary>
     /// Read-only API view of one media file of a package, keyed by its Guid.
     /// </summary>
     public class PackageMedia : Entity<Guid>
     {
-        private readonly Server.BLL.PackageMedia entity;
+        private readonly global::Galdezo.Server.BLL.PackageMedia entity;
 
         public override Guid ID { get { return entity.ID; } }
 
@@ -59,13 +59,13 @@ namespace Galdezo.Server.BLL.Service
         {
             get
             {
-                Server.BLL.Content content = entity.Content;
+                global::Galdezo.Server.BLL.Content content = entity.Content;
 
                 return content == null ? null : new Content(content);
             }
         }
 
-        internal PackageMedia(Server.BLL.PackageMedia entity)
+        internal PackageMedia(global::Galdezo.Server.BLL.PackageMedia entity)
         {
             this.entity = entity;
         }

@@ -8,9 +8,9 @@ namespace Galdezo.Server.BLL.Service
     [RestResource()]
     public class PackageMediaCollection : EntityCollection<Guid, PackageMedia>
     {
-        private readonly Server.BLL.Package parent;
+        private readonly global::Galdezo.Server.BLL.Package parent;
 
-        internal PackageMediaCollection(Server.BLL.Package parent)
+        internal PackageMediaCollection(global::Galdezo.Server.BLL.Package parent)
         {
             this.parent = parent;
         }
@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL.Service
         /// </summary>
         protected override PackageMedia Get(EnvironmentContext context, Guid id, CacheBehavior behavior = 0, CacheAccess access = 0)
         {
-            Server.BLL.PackageMedia media = parent.Media.Get(context.Elevated, id, behavior, access);
+            global::Galdezo.Server.BLL.PackageMedia media = parent.Media.Get(context.Elevated, id, behavior, access);
 
             if (media != null)
             {

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace Galdezo.Server.BLL.Service
 {
     /// <summary>
-    /// Exposes only revision snapshots of a package. Any other snapshot type stays hidden from both
+    /// Exposes only archived (earlier) snapshots of a package. Any other snapshot type stays hidden from both
     /// lookup and listing.
     /// </summary>
     [RestResource]
@@ -29,7 +29,7 @@ namespace Galdezo.Server.BLL.Service
             // null, the same as a snapshot of another type.
             switch(snapshot?.Type)
             {
-                case PackageSnapshotType.Revision: return new Service.PackageSnapshot(snapshot);
+                case PackageSnapshotType.Archived: return new Service.PackageSnapshot(snapshot);
                 default: return null;
             }
         }
@@ -37,9 +37,9 @@ namespace Galdezo.Server.BLL.Service
         protected override IEnumerable<PackageSnapshot> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
             foreach(Galdezo.Server.BLL.PackageSnapshot snapshot in parent.Snapshots.List(context.Elevated, behavior, access)){
-                // Same rule as lookup: non-revision snapshots are skipped so that listing and
+                // Same rule as lookup: non-archived snapshots are skipped so that listing and
                 // lookup agree.
-                if(snapshot.Type != PackageSnapshotType.Revision)
+                if(snapshot.Type != PackageSnapshotType.Archived)
                 {
                     continue;
                 }

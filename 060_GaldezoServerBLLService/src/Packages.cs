@@ -9,10 +9,10 @@ namespace Galdezo.Server.BLL.Service {
 
   [RestResource]
   public class Packages : EntityCollection<Guid, Package> {
-    private readonly Zone parent;
+    private readonly BLL.Zone parent;
 
 
-    internal Packages(Zone parent) {
+    internal Packages(BLL.Zone parent) {
       this.parent = parent;
     }
 
@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL.Service {
     protected override Package Get(EnvironmentContext context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default) {
       var package = parent.Packages.Get(context.Elevated, id, behavior, access);
       if (package != null)
-        foreach (var pid in PackageEntitlements.Resolve(parent.ID, new [] { context.User.ID, 
+        foreach (var pid in BLL.PackageEntitlements.Resolve(parent.ID, new [] { context.User.ID, 
                                                                             RESTClient.REMOTEHOST }))
           if (package.ID.Equals(pid))
             return new Package(package);
@@ -31,7 +31,7 @@ namespace Galdezo.Server.BLL.Service {
 
     protected override IEnumerable<Package> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default,
                                                  CacheAccess access = CacheAccess.Default) {
-      var ids = new HashSet<Guid>(PackageEntitlements.Resolve(parent.ID,
+      var ids = new HashSet<Guid>(BLL.PackageEntitlements.Resolve(parent.ID,
                                                               new [] { context.User.ID,
                                                                        RESTClient.REMOTEHOST }));
 

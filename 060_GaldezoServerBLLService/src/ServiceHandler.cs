@@ -1,12 +1,11 @@
 using System;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 using Galdezo.Cache;
 using Galdezo.Rest;
 using Galdezo.Rest.Model;
 using Galdezo.DAL;
-using Galdezo.Server.BLL.Datastore;
-using Galdezo.Server.BLL.Service.Session;
 
 namespace Galdezo.Server.BLL.Service
 {
@@ -55,21 +54,21 @@ namespace Galdezo.Server.BLL.Service
     /// Gets called when a root response object needs to be created.
     /// </summary>
     /// <returns>A valid object.</returns>
-    protected override object Root(object session)
+    protected override Task<object> RootAsync(object session)
     {
       EnvironmentContext context = session as EnvironmentContext;
 
       // Validate the token of the session.
-      if (context == null || context.Token == null || context.Token.Type == TokenType.Anonymous)
+      if (context == null || context.Token == null || context.Token.Type == TokenType.Authentication)
         throw new RestMissingTokenException();
 
       if (context.Token.Expired)
         throw new RestExpiredTokenException();
 
-      if (context.Token.Environment != EnvironmentType.Zone)
+      if (context.Token.Environment != EnvironmentType.API)
         throw new RestAccessDeniedException("Access denied.");
 
-      return new Zone(context.Zone);
+      return global::System.Threading.Tasks.Task.FromResult<object>(new Zone(context.Zone));
     }
 
     #endregion

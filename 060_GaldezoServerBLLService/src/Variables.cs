@@ -27,9 +27,9 @@ namespace Galdezo.Server.BLL.Service
             // snapshot's own variable listing.
             foreach( var variable in parent.Variables.List(context.Elevated, false, behavior, access))
             {
-                // Inherited variables and every non-public type are dropped, so a snapshot with
-                // none of its own public variables lists empty.
-                if(variable.Inherited || variable.Type != VariableType.Public)
+                // Inherited variables and variables of unknown type are dropped, so a snapshot with
+                // none of its own typed variables lists empty.
+                if(variable.Inherited || variable.Type == VariableType.Unknown)
                 {
                     continue;
                 }

@@ -5,13 +5,13 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 	
 	internal void RegisterHandlers () {
 		this.RegisterHandler (new VersionHandler (""));
-		foreach (var pluginType in global::Galdezo.Server.BLL.PluginSystem.GetClasses (typeof (global::Galdezo.WebServer.RequestHandler)))
+		foreach (var pluginType in global::Galdezo.Server.BLL.PluginSystem.GetClasses (typeof (global::Galdezo.WebServer.RequestHandlerAsync)))
 		{
 			var constructor = pluginType.GetConstructor (global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.CreateInstance | global::System.Reflection.BindingFlags.Public, (global::System.Reflection.Binder)null, new global::System.Type [0], (global::System.Reflection.ParameterModifier [])null);
 			if (constructor == null)
 				continue;
 			try {
-				this.RegisterHandler (constructor.Invoke (new object [0]) as global::Galdezo.WebServer.RequestHandler);
+				this.RegisterHandler (constructor.Invoke (new object [0]) as global::Galdezo.WebServer.RequestHandlerAsync);
 			} catch (global::System.Exception ex) {
 				global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Critical, "", new object[2] {(object)pluginType.FullName, (object)ex.ToString ()});
 			}
@@ -28,30 +28,30 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Error, "", new object [1] {(object)zipPath});
 		if (overlayPath != null && global::System.IO.Directory.Exists (overlayPath)) {
 			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Debug, "", new object [1] {(object)overlayPath});
-			this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", overlayPath, new global::Galdezo.WebServer.RequestContentHandler.RequestSecurityHandler (SiteListener.ApplySecurityHeaders)) {
+			this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", overlayPath, new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplySecurityHeaders)) {
 				MatchStrict = true
 			});
 		}
 		if (global::System.IO.Directory.Exists (uiPath)) {
 			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Debug, "", new object [1] {(object)uiPath});
-			this.SetDefaultHandler (new global::Galdezo.WebServer.RequestContentHandler ("", uiPath, new global::Galdezo.WebServer.RequestContentHandler.RequestSecurityHandler (SiteListener.ApplySecurityHeaders)));
+			this.SetDefaultHandler (new global::Galdezo.WebServer.RequestContentHandler ("", uiPath, new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplySecurityHeaders)));
 		} else if (zipExists) {
 			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Debug, "", new object [1] {(object)zipPath});
-			this.SetDefaultHandler (new global::Galdezo.WebServer.RequestZipContentHandler ("", zipPath, new global::Galdezo.WebServer.RequestZipContentHandler.RequestSecurityHandler (SiteListener.ApplySecurityHeaders)));
+			this.SetDefaultHandler (new global::Galdezo.WebServer.RequestZipContentHandler ("", zipPath, new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplySecurityHeaders)));
 			if (global::System.IO.Directory.Exists (global::Galdezo.Server.Config.Configuration.ThemesPath))
-				this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", global::Galdezo.Server.Config.Configuration.ThemesPath, new global::Galdezo.WebServer.RequestContentHandler.RequestSecurityHandler (SiteListener.ApplySecurityHeaders)));
+				this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", global::Galdezo.Server.Config.Configuration.ThemesPath, new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplySecurityHeaders)));
 			else
 				global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Error, "", new object [1] {(object)global::Galdezo.Server.Config.Configuration.ThemesPath});
 			var extraPath = global::System.IO.Path.Combine (global::Galdezo.Server.Config.Configuration.UIPath, "");
 			if (global::System.IO.Directory.Exists (extraPath))
-				this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", extraPath, new global::Galdezo.WebServer.RequestContentHandler.RequestSecurityHandler (SiteListener.ApplySecurityHeaders)));
+				this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", extraPath, new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplySecurityHeaders)));
 		} else
 			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Error, "", new object [1] {(object)uiPath});
 		if (global::System.IO.Directory.Exists (global::System.IO.Path.Combine (global::Galdezo.Server.Config.Configuration.UIPath, "")))
-			this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", global::System.IO.Path.Combine (global::Galdezo.Server.Config.Configuration.UIPath, ""), new global::Galdezo.WebServer.RequestContentHandler.RequestSecurityHandler (SiteListener.ApplyCachedSecurityHeaders)));
+			this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", global::System.IO.Path.Combine (global::Galdezo.Server.Config.Configuration.UIPath, ""), new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplyCachedSecurityHeaders)));
 	}
 
-	public override bool ShouldRedirect (global::System.Uri uri) {
+	public override bool ShouldRedirect (global::System.Uri uri, bool hasSecureAddressBinding) {
 		return global::Galdezo.Server.BLL.Database.System.Zones.Resolve (uri.Host, global::Galdezo.Cache.CacheBehavior.Default, global::Galdezo.Cache.CacheAccess.Read)?.Enabled ?? false;
 	}
 
@@ -64,7 +64,7 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 			metrics.Zone = token.Zone;
 			token.Scope = new global::Galdezo.Server.BLL.EnvironmentScope (token);
 			if (token.RequestCacheScope == null)
-				token.RequestCacheScope = new global::Galdezo.DAL.CacheScope (global::Galdezo.Cache.CacheBehavior.Valid, global::Galdezo.Cache.CacheAccess.Read, global::Galdezo.DAL.QueryOptions.Default);
+				token.RequestCacheScope = new global::Galdezo.DAL.CacheScope (global::Galdezo.Cache.CacheBehavior.Valid, global::Galdezo.Cache.CacheAccess.Read, global::Galdezo.DAL.QueryOptions.None);
 		}
 		if (metrics.Zone != null) {
 			metrics.Zone.Insights.WebRequests.Increment ();
@@ -92,7 +92,7 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 		}
 	}
 
-	private static bool ApplyCachedSecurityHeaders (global::Galdezo.WebServer.HttpContext context, string path, global::Galdezo.WebServer.MimeType mimeType, out global::System.Net.HttpStatusCode statusCode) {
+	private static bool ApplyCachedSecurityHeaders (global::Galdezo.WebServer.HttpContext context, global::Galdezo.WebServer.MimeType mimeType, global::Galdezo.WebServer.RequestSecurity.Context securityContext, out global::System.Net.HttpStatusCode statusCode) {
 		statusCode = global::System.Net.HttpStatusCode.OK;
 		if (!mimeType.Type.Equals (""))
 			return true;
@@ -111,7 +111,7 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 		return true;
 	}
 
-	private static bool ApplySecurityHeaders (global::Galdezo.WebServer.HttpContext context, string path, global::Galdezo.WebServer.MimeType mimeType, out global::System.Net.HttpStatusCode statusCode) {
+	private static bool ApplySecurityHeaders (global::Galdezo.WebServer.HttpContext context, global::Galdezo.WebServer.MimeType mimeType, global::Galdezo.WebServer.RequestSecurity.Context securityContext, out global::System.Net.HttpStatusCode statusCode) {
 		statusCode = global::System.Net.HttpStatusCode.OK;
 		if (!mimeType.Type.Equals (""))
 			return true;
@@ -147,11 +147,11 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 		return true;
 	}
 
-	public override object GetSession (global::Galdezo.WebServer.HttpContext context, global::Galdezo.WebServer.RequestHandler handler) {
+	public override object GetSession (global::Galdezo.WebServer.HttpContext context, global::Galdezo.WebServer.RequestHandlerAsync handler) {
 		if (context.Request.Method.Equals ("", global::System.StringComparison.OrdinalIgnoreCase))
 			return null;
 		try {
-			var cacheScope = new global::Galdezo.DAL.CacheScope (global::Galdezo.Cache.CacheBehavior.Valid, global::Galdezo.Cache.CacheAccess.Read, global::Galdezo.DAL.QueryOptions.Default);
+			var cacheScope = new global::Galdezo.DAL.CacheScope (global::Galdezo.Cache.CacheBehavior.Valid, global::Galdezo.Cache.CacheAccess.Read, global::Galdezo.DAL.QueryOptions.None);
 			global::Galdezo.Server.BLL.EnvironmentContextToken token;
 			if (handler is global::Galdezo.Server.BLL.RequestHandler serverHandler) {
 				token = global::Galdezo.Server.BLL.EnvironmentContextToken.Get (context, (global::Galdezo.Server.BLL.Session)null, serverHandler.SessionCookie, serverHandler.SessionCacheBehavior);

@@ -1,12 +1,12 @@
 using System;
 
 using Galdezo.API.Server.V2;
-using Galdezo.API.Server.V2.Version;
+using static Galdezo.API.Server.V2.Version;
 using Galdezo.Server.BLL;
 using Galdezo.WebServer;
 using Galdezo.Json;
 
-internal class VersionHandler : RequestHandler
+internal class VersionHandler : Galdezo.Server.BLL.RequestHandler
 {
     private static readonly Response _Response;
 
@@ -49,7 +49,7 @@ internal class VersionHandler : RequestHandler
 
             if( request.Method != "GET" )
             {
-                throw new FaultException( FaultCode.UNKNOWN_ERROR, "Invalid HTTP method, expected GET." );
+                throw new FaultException( FaultCode.UnexpectedError, "Invalid HTTP method, expected GET." );
             }
 
             response.ContentType = "application/json";
@@ -58,7 +58,7 @@ internal class VersionHandler : RequestHandler
         catch( Exception e )
         {
             ResponseBase responseFAULT = new ResponseBase();
-            responseFAULT.fault = new ResponseFault( FaultCode.UNKNOWN_ERROR, e.ToString() );
+            responseFAULT.fault = new ResponseFault( FaultCode.UnexpectedError, e.ToString() );
 
             response.ContentType = "application/json";
             response.StatusCode = System.Net.HttpStatusCode.InternalServerError;

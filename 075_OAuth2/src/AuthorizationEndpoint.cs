@@ -109,7 +109,7 @@ internal class AuthorizationEndpoint
 
         if (longestvalidity > 0)
         {
-            if (session.ObjectState != DataObjectState.Modified)
+            if (session.ObjectState != DataObjectState.Writable)
             {
                 session = environment.Zone.Sessions.Get(session.ID, CacheBehavior.Bypass);
             }

@@ -52,7 +52,7 @@ internal class EncryptedAuthCode
             claimsSet["code_challenge"] = CodeChallenge;
         }
 
-        JsonWebEncryption jwe = new JsonWebEncryption(new JweHeader(JweAlgorithm.dir, JweEncryption.A256GCM) { Compression = JweCompression.DEF }, claimsSet);
+        JsonWebEncryption jwe = new JsonWebEncryption(new JweHeader(JweAlgorithm.Direct, JweEncryption.A128CBC_HS256) { Compression = JweCompression.Deflate }, claimsSet);
         zone.EncryptJwe(jwe);
 
         return jwe.ToString();
@@ -89,7 +89,7 @@ internal class EncryptedAuthCode
             if (jwe.Claims.TryGetValue("code_challenge_method", out value) && Enum.TryParse(value.ToString(),out Toggle challengeMethod))
                 parameters.CodeChallengeMethod = challengeMethod;
             else
-                parameters.CodeChallengeMethod = Toggle.None;                
+                parameters.CodeChallengeMethod = Toggle.Plain;                
         }
 
         List<string> scope = new List<string>();

@@ -52,7 +52,7 @@ internal class AuthorizationCodeRequest : OAuth2Request
 
                     break;
 
-                case Toggle.Transform_S256:
+                case Toggle.S256:
 
                     using (SHA256 sha256Hash = SHA256.Create())
                     {
@@ -92,7 +92,7 @@ internal class PasswordGrantRequest : OAuth2Request
         }
 
         // Authenticate
-        Galdezo.Server.BLL.User user = zone.IdentitySources.Authenticate(Galdezo.Server.BLL.AuthenticationMethod.Password, QueryString["username"], QueryString["password"]);
+        Galdezo.Server.BLL.User user = zone.IdentitySources.Authenticate(Galdezo.Server.BLL.AuthenticationMethod.Login, QueryString["username"], QueryString["password"]);
 
         if (user == null)
         {
@@ -100,7 +100,7 @@ internal class PasswordGrantRequest : OAuth2Request
 
             if (user != null)
             {
-                zone.Events.Add(Galdezo.Server.BLL.Database.ServerID, user.ID, Galdezo.Server.BLL.EventType.AccountBadPassword, Galdezo.Server.BLL.EventStatus.Failed);
+                zone.Events.Add(Galdezo.Server.BLL.Database.ServerID, user.ID, Galdezo.Server.BLL.EventType.UserLogin, Galdezo.Server.BLL.EventStatus.Failed);
             }
 
 
@@ -110,7 +110,7 @@ internal class PasswordGrantRequest : OAuth2Request
 
         Galdezo.Server.BLL.Workspace workspace = zone.Workspaces.Create(user.ID);
 
-        this.Session = zone.Sessions.Create(workspace, user);
+        this.Session = zone.Sessions.Create(workspace, user, Galdezo.Server.BLL.EnvironmentType.Web);
         this.SilentLogin = QueryString["remember_me"]?.Equals("true") ?? false;
 
         if (!string.IsNullOrEmpty(QueryString["acr_values"]))
@@ -273,7 +273,7 @@ internal abstract class OAuth2Request
                 throw new Galdezo.OAuth2.OAuth2InvalidRequestException("You must use application/x-www-form-urlencoded in the request body to post OAuth2 Parameters");
             }
 
-            QueryString = HttpQuery.Parse(httpRequest.InputStream);
+            QueryString = HttpQuery.ParseAsync(httpRequest.InputStream).GetAwaiter().GetResult();
         }
         else
         {
@@ -281,21 +281,21 @@ internal abstract class OAuth2Request
         }
 
         // Galdezo.OAuth2.OAuth2MissingParameterException from Galdezo.OAuth2
-        Level grantType = (Level) Enum.Parse(typeof(Level), QueryString["grant_type"] ?? throw new Galdezo.OAuth2.OAuth2MissingParameterException("grant_type"), true);
+        Galdezo.Server.IdentityProvider.OAuth2.GrantType grantType = (Galdezo.Server.IdentityProvider.OAuth2.GrantType) Enum.Parse(typeof(Galdezo.Server.IdentityProvider.OAuth2.GrantType), QueryString["grant_type"] ?? throw new Galdezo.OAuth2.OAuth2MissingParameterException("grant_type"), true);
 
         OAuth2Request tokenRequest = null;
 
         switch (grantType)
         {
-            case Level.AuthorizationCode:
+            case Galdezo.Server.IdentityProvider.OAuth2.GrantType.AuthorizationCode:
                 tokenRequest = new AuthorizationCodeRequest(zone, provider, HttpContext, QueryString);
                 break;
 
-            case Level.RefreshToken:
+            case Galdezo.Server.IdentityProvider.OAuth2.GrantType.RefreshToken:
                 tokenRequest = new RefreshTokenRequest(zone, provider, HttpContext, QueryString);
                 break;
 
-            case Level.Password:
+            case Galdezo.Server.IdentityProvider.OAuth2.GrantType.Password:
                 tokenRequest = new PasswordGrantRequest(zone, provider, HttpContext, QueryString);
                 break;
         }
@@ -303,7 +303,7 @@ internal abstract class OAuth2Request
         if (tokenRequest == null)
         {
             // OAuth2InvalidRequestException from Galdezo.OAuth2
-            throw new Galdezo.OAuth2.OAuth2InvalidRequestException(message: "Unknown or unsupported grant type");
+            throw new Galdezo.OAuth2.OAuth2InvalidRequestException("Unknown or unsupported grant type");
         }
 
         if (tokenRequest.Client.RequireSecretForTokenEndpoint)
@@ -311,7 +311,7 @@ internal abstract class OAuth2Request
             if (!tokenRequest.ClientAuthenticated)
             {
                 // OAuth2InvalidRequestException from Galdezo.OAuth2
-                throw new Galdezo.OAuth2.OAuth2InvalidRequestException(message: "You must use client_id and client_secret in the request body to post OAuth2 Parameters");
+                throw new Galdezo.OAuth2.OAuth2InvalidRequestException("You must use client_id and client_secret in the request body to post OAuth2 Parameters");
             }
         }
 

@@ -11,6 +11,7 @@ using Galdezo.Server.BLL;
 using Galdezo.WebServer;
 using Galdezo.Server.IdentityProvider.OAuth2;
 using System.IO;
+using RequestHandler = Galdezo.Server.BLL.RequestHandler;
 
 
 
@@ -57,7 +58,7 @@ class EncryptedGrant
 			claimsSet["exp"] = DateTimeOffset.UtcNow.AddSeconds(lifeTime).ToUnixTimeSeconds() + 5;
 		}
 
-		var jwe = new JsonWebEncryption(new JweHeader(JweAlgorithm.Aes128KW, JweEncryption.Aes128Cbc) { Compression = JweCompression.Deflate }, claimsSet);
+		var jwe = new JsonWebEncryption(new JweHeader(JweAlgorithm.A128KW, JweEncryption.A128CBC_HS256) { Compression = JweCompression.Deflate }, claimsSet);
 		zone.EncryptJwe(jwe);
 		return jwe.ToString();
 	}
@@ -322,14 +323,14 @@ class SignedGrant
     {
         var jws = JsonWebSignature.Parse(request);
 
-        if (jws.State != JwsState.Encrypted)
+        if (jws.State != JwsState.Signed)
         {
             throw new OAuth2InvalidRequestException("invalid_PushedRequest");
         }
 
         zone.VerifyJws(jws);
 
-        if (jws.State != JwsState.Claimed)
+        if (jws.State != JwsState.Verified)
         {
             throw new OAuth2InvalidRequestException("invalid_PushedRequest");
         }

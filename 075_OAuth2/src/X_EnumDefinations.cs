@@ -4,10 +4,10 @@ using System;
 internal enum AccessFlags
 {
     None = 0,
-    Bit0 = 1,
-    Bit1 = 2,
-    Bit2 = 4,
-    Bit2Alias = 4,
+    code = 1,
+    token = 2,
+    id_token = 4,
+    IdToken = 4,
     Bits01 = 3,
     Bit0Bit2 = 5,
     Bits12 = 6,
@@ -17,17 +17,17 @@ internal enum AccessFlags
 [Flags]
 internal enum FeatureFlags
 {
-    Flag1 = 1,
-    Flag2 = 2,
-    Flag4 = 4,
-    Flag8 = 8,
-    Flag8Alias = 8,
+    none = 1,
+    login = 2,
+    Consent = 4,
+    select_account = 8,
+    SelectAccount = 8,
 }
 
 internal enum Toggle
 {
-    Off = 0,
-    On = 1,
+    Plain = 0,
+    S256 = 1,
 }
 
 internal enum Level

@@ -37,22 +37,22 @@ internal class SamlInboundMessage
 	{
 		if ( httpRequest.HttpMethod.Equals( "POST" ) )
 		{
-			BindingKind = SAMLIdentifiers.Binding.HTTP_Post;
+			BindingKind = SAMLIdentifiers.Binding.HTTPPost;
 		}
 		else if ( httpRequest.HttpMethod.Equals( "GET" ) )
 		{
-			BindingKind = SAMLIdentifiers.Binding.HTTP_Redirect;
+			BindingKind = SAMLIdentifiers.Binding.HTTPRedirect;
 		}
 		else
 		{
 			throw new RestException( HttpStatusCode.BadRequest, "Bad Request", "The IDP does not support this request type." );
 		}
 
-		if ( BindingKind == SAMLIdentifiers.Binding.HTTP_Post )
+		if ( BindingKind == SAMLIdentifiers.Binding.HTTPPost )
 		{
 			HTTPPostBinding.ReceiveMessage( httpRequest, out message, out relayState, out isSigned );
 		}
-		else if ( BindingKind == SAMLIdentifiers.Binding.HTTP_Redirect )
+		else if ( BindingKind == SAMLIdentifiers.Binding.HTTPRedirect )
 		{
 			HTTPRedirectBinding.ReceiveMessage( httpRequest, out message, out relayState, out queryString, out signature, out isSigned );
 		}
@@ -77,7 +77,7 @@ internal class SamlInboundMessage
 
 	public bool Verify( HttpListenerRequestWrapper httpRequest, bool requireSignature, Certificate cert )
 	{
-		if ( BindingKind == SAMLIdentifiers.Binding.HTTP_Post )
+		if ( BindingKind == SAMLIdentifiers.Binding.HTTPPost )
 		{
 			return SamlBindingHelper.VerifyMessageSignature( message, requireSignature, cert );
 		}

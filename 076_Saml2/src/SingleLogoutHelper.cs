@@ -6,7 +6,7 @@ using Galdezo.Cache;
 using Galdezo.Logger;
 using Galdezo.Rest;
 using Galdezo.Server.Auth;
-using Galdezo.Server.Auth.SLO;
+using static Galdezo.Server.Auth.SLO;
 using Galdezo.Server.BLL;
 using Galdezo.Server.IdentityProvider.Saml2;
 using Galdezo.WebServer;
@@ -189,7 +189,7 @@ internal static class SingleLogoutHelper
 			ServiceProviderSession sessionData = orCreateSession.GetDataObject<ServiceProviderSession>(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString(), true);
 			if (sessionData == null)
 			{
-				context.ReportLogoutActionStatus(serviceProvider.ID.ToString(), Galdezo.Server.Auth.SLO.LogoutActionStatus.Skipped);
+				ReportLogoutActionStatus(context, serviceProvider.ID.ToString(), Galdezo.Server.Auth.SLO.LogoutActionStatus.Skipped);
 			}
 			else
 			{
@@ -284,7 +284,7 @@ internal static class SingleLogoutHelper
 				LogManager.Write(LogLevel.Debug, StringDecryptor.Decrypt("嘜᳟䠣俆穔旸π޼᫒♎ૈ攃ᯔ⌽䟮㺕䰐蛐晚岐㑒㷦亄Ⳟ", 61083), serviceProvider.EntityId, sloResponseData.Code);
 				inboundMessage.Verify(request, provider.SloRequireSigning, serviceProvider.SigningCertificate);
 				orCreateSession.RemoveDataObject(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString());
-				context.ReportLogoutActionStatus(serviceProvider.ID.ToString(), sloResponseData.Code.Equals(StringDecryptor.Decrypt("ј㡦点士", 57433), StringComparison.OrdinalIgnoreCase) ? Galdezo.Server.Auth.SLO.LogoutActionStatus.Done : Galdezo.Server.Auth.SLO.LogoutActionStatus.Error);
+				ReportLogoutActionStatus(context, serviceProvider.ID.ToString(), sloResponseData.Code.Equals(StringDecryptor.Decrypt("ј㡦点士", 57433), StringComparison.OrdinalIgnoreCase) ? Galdezo.Server.Auth.SLO.LogoutActionStatus.Success : Galdezo.Server.Auth.SLO.LogoutActionStatus.Error);
 				orCreateSession.Commit();
 				break;
 			}

@@ -8,6 +8,7 @@ using System.Net;
 using Container = Galdezo.Ldap.Container;
 using Server = Galdezo.Server.IdentitySource.Ldap.Server;
 using User = Galdezo.Ldap.User;
+using UserPhoto = Galdezo.Server.IdentitySource.Ldap.UserPhoto;
 
 class LdapSession
 {
@@ -47,7 +48,7 @@ class LdapSession
 			SearchTimeout = server.SearchTimeout
 		};
 		foreach (var context in conf.contexts)
-			client.AddContext(context.Scope == ContextSearchScope.Base ? ContextScope.Base : ContextScope.Tree, context.OU, context.Users, context.Groups);
+			client.AddContext(context.Scope == ContextSearchScope.Base ? ContextScope.Base : ContextScope.Subtree, context.OU, context.Users, context.Groups);
 	}
 
 	internal int Priority => server.Priority;
@@ -56,32 +57,32 @@ class LdapSession
 	{
 		try
 		{
-			var user = client.Users.Get(nativeID) ?? throw new LdapException(LdapErrorCode.NO_SUCH_OBJECT);
+			var user = client.Users.Get(nativeID) ?? throw new LdapException(LdapErrorCode.InvalidCredentials);
 			if (password == null || client.VerifyAuthorization(user, password))
 				return user;
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}
 
-		throw new LdapException(LdapErrorCode.NO_SUCH_OBJECT);
+		throw new LdapException(LdapErrorCode.InvalidCredentials);
 	}
 
 	internal DirectoryObject GetDirectoryObject(string nativeId, EntityType type)
 	{
 		try
 		{
-			if (type == EntityType.User || type == EntityType.Identity)
+			if (type == EntityType.User || type == EntityType.Unknown)
 			{
 				var user = client.Users.Get(nativeId);
 				if (user != null)
 					return user;
 			}
 
-			if (type == EntityType.Group || type == EntityType.Identity)
+			if (type == EntityType.Group || type == EntityType.Unknown)
 			{
 				var group = client.Groups.Get(nativeId);
 				if (group != null)
@@ -91,7 +92,7 @@ class LdapSession
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}
@@ -120,7 +121,7 @@ class LdapSession
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}
@@ -134,7 +135,7 @@ class LdapSession
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}
@@ -151,7 +152,7 @@ class LdapSession
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}
@@ -165,7 +166,7 @@ class LdapSession
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}
@@ -182,7 +183,7 @@ class LdapSession
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}
@@ -196,7 +197,7 @@ class LdapSession
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}
@@ -210,7 +211,7 @@ class LdapSession
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}
@@ -224,7 +225,7 @@ class LdapSession
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}
@@ -238,7 +239,7 @@ class LdapSession
 		}
 		catch (LdapException e)
 		{
-			if (e.Code == LdapErrorCode.SERVER_DOWN)
+			if (e.Code == LdapErrorCode.Unavailable)
 				IsUnavailable = true;
 			throw;
 		}

@@ -7,7 +7,7 @@ using Galdezo.WebServer;
 
 namespace Galdezo.Server.Auth.Contracts
 {
-	public class List : RequestHandler
+	public class List : BLL.RequestHandler
 	{
 		public List() : base("")
 		{

@@ -3,8 +3,6 @@ using Galdezo.Jwt;
 using Galdezo.Json;
 using Galdezo.OAuth2;
 using Galdezo.Server.BLL;
-using Galdezo.Server.BLL.Cache;
-using Galdezo.Server.BLL.Localization;
 using Galdezo.Server.DAL;
 using Galdezo.WebServer;
 using System;
@@ -14,7 +12,7 @@ using System.Linq;
 using System.Net;
 
 namespace Galdezo.Server.Auth.OAuth2 {
-	public class Authorize : RequestHandler {
+	public class Authorize : BLL.RequestHandler {
 
 		/// <summary>
 		/// constructor
@@ -79,7 +77,7 @@ namespace Galdezo.Server.Auth.OAuth2 {
 						// Valid http only SSO cookie found, use this and redirect:
 						AuthorizeResponse authorizeResponse = AuthorizationFlow.BuildAuthorizeResponse( httpContext, context, new AuthorizeRequest() { clientId = clientIdString, redirectUri = redirectUri, sourceUri = sourceUri, nonce = nonce, scope = scope, state = state, responseType = responseType, responseMode = responseMode, codeChallenge=codeChallenge, codeChallengeMethod=codeChallengeMethod }, context.Zone, context.User, null, null, null, false );
 						if ( !authorizeResponse.sessionId.Equals( Guid.Empty ) ) {
-							if ( responseMode?.Equals( "form_post" ) == true && RequestHandler.IsTrustedAuthCorsRequest(httpContext, context, sourceUri)) {
+							if ( responseMode?.Equals( "form_post" ) == true && BLL.RequestHandler.IsTrustedAuthCorsRequest(httpContext, context, sourceUri)) {
 								Dictionary<string, object> args = new Dictionary<string, object>();
 								foreach(string kv in authorizeResponse.url.Split('?').Last().Split('&')) {
 									if(kv.Length == 0) {
@@ -102,7 +100,7 @@ namespace Galdezo.Server.Auth.OAuth2 {
 						}
 					}
 
-					bool isTrustedCORS = RequestHandler.IsTrustedAuthCorsRequest(httpContext, context, redirectUri);
+					bool isTrustedCORS = BLL.RequestHandler.IsTrustedAuthCorsRequest(httpContext, context, redirectUri);
 					if ( !isTrustedCORS ) {
 						if ( !( responseMode?.Equals( "form_post" ) == true ) ) {
 							throw new OAuth2UnauthorizedClient("Origin header is not valid or the redirect_uri is not allowed, supporting zone requests or redirect through the queried system.");

@@ -13,7 +13,7 @@ using Galdezo.WebServer;
 
 namespace Galdezo.Server.Auth.OAuth2
 {
-	public class Token : RequestHandler
+	public class Token : BLL.RequestHandler
 	{
 		internal class TokenResponse
 		{
@@ -74,7 +74,7 @@ namespace Galdezo.Server.Auth.OAuth2
 							throw new OAuth2InvalidRequestException(string.Format("Unexpected Content-Type '{0}'", req.ContentType));
 						}
 
-						parameters = HttpQuery.Parse(req.InputStream);
+						parameters = HttpQuery.ParseAsync(req.InputStream).GetAwaiter().GetResult();
 					}
 					else
 					{
@@ -109,7 +109,7 @@ namespace Galdezo.Server.Auth.OAuth2
 							}
 						}
 
-						if (authorizationToken.Claims["grant_type"] == null || !int.TryParse(authorizationToken.Claims["grant_type"].ToString(), out int tokenGrantType) || tokenGrantType != ( int )OAuth2TokenGrantType.AUTHORIZATION_CODE)
+						if (authorizationToken.Claims["grant_type"] == null || !int.TryParse(authorizationToken.Claims["grant_type"].ToString(), out int tokenGrantType) || tokenGrantType != ( int )TokenType.Code)
 						{
 							throw new OAuth2InvalidRequestException($"Invalid Authorization Code");
 						}
@@ -124,7 +124,7 @@ namespace Galdezo.Server.Auth.OAuth2
 							throw new OAuth2InvalidRequestException($"Invalid Authorization Code");
 						}
 
-						if (session.Type == EntityType.WORKSPACE)
+						if (session.Type == EntityType.Workspace)
 						{
 							var workspace = session.Entity as Workspace;
 							User user = workspace?.User;
@@ -166,7 +166,7 @@ namespace Galdezo.Server.Auth.OAuth2
 							throw new OAuth2UnauthorizedClient($"Invalid client_id: {clientId}");
 						}
 
-						User user = zone.IdentitySources.Authenticate(AuthenticationMethod.Password, username, password, true);
+						User user = zone.IdentitySources.Authenticate(AuthenticationMethod.Login, username, password, true);
 						if (user == null)
 						{
 							if (!string.IsNullOrEmpty(username))
@@ -176,7 +176,7 @@ namespace Galdezo.Server.Auth.OAuth2
 
 							if (user != null)
 							{
-								zone.Events.Add(Database.ServerID, user.ID, EventType.Authenticate, EventStatus.Failed);
+								zone.Events.Add(Database.ServerID, user.ID, EventType.UserLogin, EventStatus.Failed);
 							}
 
 							throw new OAuth2InvalidRequestException($"Invalid Username/Password");
@@ -188,7 +188,7 @@ namespace Galdezo.Server.Auth.OAuth2
 
 						if (!zone.Authorized(evironmentTokenContext))
 						{
-							zone.Events.Add(Database.ServerID, user.ID, EventType.Authenticate, EventStatus.Denied);
+							zone.Events.Add(Database.ServerID, user.ID, EventType.UserLogin, EventStatus.Denied);
 							throw new OAuth2AccessDenied("User is not authorized to access this zone");
 						}
 
@@ -201,7 +201,7 @@ namespace Galdezo.Server.Auth.OAuth2
 								token_type    = StringDecoder.DecryptText("", 62503),
 								expires_in    = AuthorizationFlow.TokenLifetimeSeconds
 						};
-						zone.Events.Add(Database.ServerID, user.ID, EventType.Authenticate, EventStatus.Success);
+						zone.Events.Add(Database.ServerID, user.ID, EventType.UserLogin, EventStatus.Success);
 					}
 					else if (string.Equals(grantType, "refresh_token"))
 					{
@@ -221,7 +221,7 @@ namespace Galdezo.Server.Auth.OAuth2
 
 						Session session = null;
 
-						if (refreshTokenObject.Claims["grant_type"] == null || !int.TryParse(refreshTokenObject.Claims["grant_type"].ToString(), out int tokenGrantType) || tokenGrantType != ( int )OAuth2TokenGrantType.REFRESH_TOKEN)
+						if (refreshTokenObject.Claims["grant_type"] == null || !int.TryParse(refreshTokenObject.Claims["grant_type"].ToString(), out int tokenGrantType) || tokenGrantType != ( int )TokenType.Refresh)
 						{
 							throw new OAuth2InvalidRequestException($"Invalid grant_type");
 						}
@@ -285,7 +285,7 @@ namespace Galdezo.Server.Auth.OAuth2
 							}
 						}
 
-						if (session.Type == EntityType.WORKSPACE)
+						if (session.Type == EntityType.Workspace)
 						{
 							var user = (session.Entity as Workspace).User;
 							tokenResponse = new TokenResponse
@@ -337,7 +337,7 @@ namespace Galdezo.Server.Auth.OAuth2
 
 						SessionHelper.SetCookie(authorizeResponse.sessionId, httpContext);
 						Session session = zone.Sessions.Get(authorizeResponse.sessionId, CacheBehavior.Valid, CacheAccess.Read);
-						if (session.Type == EntityType.WORKSPACE)
+						if (session.Type == EntityType.Workspace)
 						{
 							tokenResponse = new TokenResponse
 							{

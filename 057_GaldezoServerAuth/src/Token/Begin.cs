@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace Galdezo.Server.Auth.Token
 {
-    public class Begin : RequestHandler
+    public class Begin : BLL.RequestHandler
     {
         public Begin()
             : base("auth/token/begin")

@@ -4,15 +4,13 @@ using Galdezo.Json;
 using Galdezo.Logger;
 using Galdezo.OAuth2;
 using Galdezo.Server.BLL;
-using Galdezo.Server.BLL.Cache;
-using Galdezo.Server.BLL.Crypto;
 using Galdezo.WebServer;
 using System;
 using System.Collections.Specialized;
 using System.Net;
 
 namespace Galdezo.Server.Auth.Token {
-	public class End : RequestHandler {
+	public class End : BLL.RequestHandler {
 
 		/// <summary>
 		/// constructor
@@ -45,7 +43,7 @@ namespace Galdezo.Server.Auth.Token {
 						nonce = request.QueryString["nonce"];
 					}
 					else if ( request.Method == "POST" ) {
-						NameValueCollection bodyQuery = HttpQuery.Parse(request.InputStream);
+						NameValueCollection bodyQuery = HttpQuery.ParseAsync(request.InputStream).GetAwaiter().GetResult();
 						accesToken = bodyQuery["access_token"];
 						clientSecret = bodyQuery["client_secret"];
 						state = bodyQuery["state"];
@@ -67,7 +65,7 @@ namespace Galdezo.Server.Auth.Token {
 						throw new OAuth2Exception( OAuth2Exception.ERR_INVALID_GRANT, "Not a valid request token" );
 					}
 					object tokenTypeObject;
-					if ( !( json.Claims.TryGetValue( Zone.TOKEN_TYPE, out tokenTypeObject ) ) || (TokenType)System.Enum.Parse( typeof( TokenType ), tokenTypeObject.ToString(), true ) != TokenType.SigninRedirect ) {
+					if ( !( json.Claims.TryGetValue( ClaimTypes.USER_TYPE, out tokenTypeObject ) ) || (TokenType)System.Enum.Parse( typeof( TokenType ), tokenTypeObject.ToString(), true ) != TokenType.FederatedState ) {
 						throw new OAuth2Exception( OAuth2Exception.ERR_INVALID_GRANT, "Not a valid request token" );
 					}
 					redirectSignInRequest = JsonSerializer.FromJSON<Begin.Request>( json.Claims );

@@ -30,6 +30,14 @@ namespace Galdezo.Server.Core
 		public delegate void LoadConfig(string path);
 
 		/// <summary>
+		/// Program entry: a console run (Esc stops) when started from a terminal, a service run otherwise
+		/// </summary>
+		private static void Main(string[] args)
+		{
+			new Service().Start(args, Environment.UserInteractive && !Console.IsInputRedirected);
+		}
+
+		/// <summary>
 		/// Create service component with default config-loader
 		/// </summary>
 		public Service()
@@ -301,7 +309,7 @@ namespace Galdezo.Server.Core
 			}
 
 			// Initialize events
-			try { Events.Initialize(); }
+			try { BLL.Events.Initialize(); }
 			catch (Exception e)
 			{
 				LogManager.Write(LogLevel.Critical, e.ToString());
@@ -341,7 +349,7 @@ namespace Galdezo.Server.Core
 			LogManager.Write(LogLevel.Trace, "Starting HTTP processor");
 			WebServer = new SiteListener();
 			foreach (var listener in Configuration.Listeners)
-				WebServer.AddPrefix(listener.Port, listener.Address, listener.Certificate, listener.Required);
+				WebServer.AddPrefix(listener.Port, listener.Address, listener.Secure, listener.Certificate, listener.Required);
 			WebServer.SupportRedirect = Configuration.Redirect;
 			WebServer.RegisterHandlers();
 			try { WebServer.Start(true); }
@@ -353,7 +361,7 @@ namespace Galdezo.Server.Core
 			LogManager.Write(LogLevel.Trace, "DONE");
 
 			// Synchronize certificates and identity sources in the background
-			Task.Factory.StartNew(() =>
+			System.Threading.Tasks.Task.Factory.StartNew(() =>
 			{
 				Certificates.Synchronize();
 				// Synchronize identity sources of the primary zone

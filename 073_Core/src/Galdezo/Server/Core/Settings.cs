@@ -46,7 +46,7 @@ namespace Galdezo.Server.Core
                 Dictionary<string, CertificateBindingName> bindings = new Dictionary<string, CertificateBindingName>();
                 using (new EnvironmentScope(EnvironmentContext.System))
                 {
-                    using (new DAL.CacheScope(Cache.CacheBehavior.Valid, Cache.CacheAccess.ReadWrite, DAL.QueryOptions.None))
+                    using (new Galdezo.DAL.CacheScope(Cache.CacheBehavior.Valid, Cache.CacheAccess.ReadWrite, Galdezo.DAL.QueryOptions.None))
                     {
                         foreach (Zone zone in Database.System.Zones.List(EnvironmentContext.System, Cache.CacheBehavior.Bypass, Cache.CacheAccess.Default))
                         {
@@ -89,7 +89,7 @@ namespace Galdezo.Server.Core
                 }
                 {
                     Dictionary<string, CertificateBindingName> existingBindings = new Dictionary<string, CertificateBindingName>();
-                    foreach (CertificateBindingName existingBinding in CertificateBindings.List(CertificateBindingsQueryFlags.Unused))
+                    foreach (CertificateBindingName existingBinding in CertificateBindings.List(CertificateBindingsQueryFlags.Hostname))
                         existingBindings[existingBinding.Hostname] = existingBinding;
                     foreach (KeyValuePair<string, CertificateBindingName> existingEntry in existingBindings)
                     {

@@ -7,6 +7,7 @@ using Galdezo.Server.DAL;
 using Galdezo.WebServer;
 using System;
 using System.Collections.Specialized;
+using Session = Galdezo.Server.BLL.Session;
 
 namespace Galdezo.Server.IdentityProvider.OAuth2
 {

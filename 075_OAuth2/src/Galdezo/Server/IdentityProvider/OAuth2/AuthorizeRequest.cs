@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Net;
 
 using Galdezo.Server.BLL;
-using Galdezo.Server.BLL.EnvironmentContexts;
 
 using Galdezo.Logger;
 using Galdezo.WebServer;
@@ -82,7 +81,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
 
             if (String.IsNullOrWhiteSpace(query["response_mode"]))
             {
-                if (ResponseType.HasFlag(AccessFlags.AccessToken))
+                if (ResponseType.HasFlag(AccessFlags.token))
                 {
                     ResponseMode = ResponseMode.Fragment;
                 }
@@ -102,9 +101,9 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
                     throw new OAuth2InvalidRequestException("Invalid response mode");
                 }
 
-                if (ResponseType.HasFlag(AccessFlags.AccessToken) || ResponseType.HasFlag(AccessFlags.IdToken))
+                if (ResponseType.HasFlag(AccessFlags.token) || ResponseType.HasFlag(AccessFlags.IdToken))
                 {
-                    if (ResponseMode == ResponseMode.None || ResponseMode == ResponseMode.FormPost)
+                    if (ResponseMode == ResponseMode.Query || ResponseMode == ResponseMode.FormPost)
                     {
                         throw new OAuth2InvalidRequestException("Invalid response mode");
                     }

@@ -2,14 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Galdezo.Server.BLL;
-using Galdezo.Server.BLL.DataAccess;
-using Galdezo.Server.BLL.Documents;
-using Galdezo.Server.BLL.EnvironmentContexts;
 using Galdezo.OAuth2;
 using Galdezo.Rest;
 using Galdezo.Json;
-using Galdezo.Json.Converters;
-using Galdezo.Server.BLL.Converter;
 
 namespace Galdezo.Server.IdentityProvider.OAuth2
 {
@@ -17,7 +12,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
 	[JsonObject(MemberSerialization = MemberSerialization.OptIn)]
     public class Client : EmbeddedEntity<Guid>
     {
-        protected override AuthorizationType Authorization => AuthorizationType.AuthenticationRequired | AuthorizationType.ServerAdministrator;
+        protected override AuthorizationType Authorization => AuthorizationType.Self;
 
         [JsonProperty]
         [RestProperty(Required = true, Nullable = false)]

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Galdezo.Server.BLL;
-using Galdezo.Server.BLL.DataAccess;
-using Galdezo.Server.BLL.Documents;
-using Galdezo.Server.BLL.EnvironmentContexts;
 using Galdezo.Logger;
 
 using Galdezo.Json;
@@ -13,6 +10,9 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
     [JsonObject(MemberSerialization = MemberSerialization.OptOut)]
     class ClientSession
     {
+        /// <summary>The start of the session data key of a client's sessions (provider and client ids follow).</summary>
+        internal static readonly string SessionObjectName = StringDecoder.Decode("", 62396);
+
         public Guid Id { get; set; }
         public DateTime? NotOnOrAfter { get; set; }
 

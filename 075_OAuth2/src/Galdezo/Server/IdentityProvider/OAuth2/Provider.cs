@@ -16,7 +16,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
     public class Provider : BLL.IdentityProvider
     {
 
-        [RestProperty(Access = RestPropertyAccessFlags.All - RestPropertyAccessFlags.Write)]
+        [RestProperty(Access = RestPropertyAccessFlags.Read)]
         public override string RelativeBaseUrl => "api/v1/oauth2/" + ID + "/";
 
         [RestProperty()]
@@ -70,7 +70,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
             return client;
         }
 
-        [RestOperation(Type = RestOperationKind.Read, Format = RestOutputFormat.Native)]
+        [RestOperation(Type = RestOperationKind.Function, Format = RestOutputFormat.Raw)]
         public EndPoints.Configuration.MetadataStreamProvider ExportMetadata(RestRequestContext request)
         {
             EnvironmentContext context = request.Session as EnvironmentContext;
@@ -89,7 +89,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
         }
         internal Config settings = new Config { };
 
-        public Provider() : this(new DAL.IdentityProvider() { Type = "OAuth2" })
+        public Provider() : this(new DAL.IdentityProvider() { Type = "oauth2" })
         {
 
         }

@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Configuration;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Security.Cryptography.X509Certificates;
@@ -14,11 +13,14 @@ using System.Xml;
 using ComponentSpace.SAML2.Metadata;
 using Galdezo.Rest;
 using Galdezo.Server.BLL;
-using Galdezo.Server.BLL.AdminSPI;
-using Galdezo.Server.BLL.IdpAttributes;
+using Galdezo.Server.IdentityProvider.Saml2.Attributes;
 using Galdezo.Server.DAL;
 using Galdezo.WebServer;
 using IdentityProvider = Galdezo.Server.BLL.IdentityProvider;
+using Certificate = Galdezo.Server.BLL.Certificate;
+using Entities = Galdezo.Server.BLL.Entities;
+using User = Galdezo.Server.IdentityProvider.Saml2.Attributes.User;
+using Zone = Galdezo.Server.BLL.Zone;
 using Galdezo.Logger;
 
 #pragma warning disable CS1591 // Missing XML comment for publicly visible type or member
@@ -66,7 +68,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
 
         internal Config settings = new Config();
 
-        public Provider() : base(new DAL.IdentityProvider{ Type = "SAML2" })
+        public Provider() : base(new DAL.IdentityProvider{ Type = "saml2" })
         {
         }
 
@@ -170,7 +172,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
             set => this.settings.signingCertificateId = value == null ? null : (Guid?)value.ID;
         }
 
-        [RestProperty(Access = RestPropertyAccessFlags.ReadOnly)]
+        [RestProperty(Access = RestPropertyAccessFlags.Read)]
         public override string RelativeBaseUrl => $"/IdP/IdentityProviders/{this.ID.ToString()}/";
 
         [RestProperty]
@@ -415,7 +417,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
                             {
                                 try
                                 {
-                                    var existingcert = certificates.GetByThumbprint(EnvironmentContext.Current, foundCert.Thumbprint).FirstOrDefault();
+                                    var existingcert = certificates.GetByThumbprint(EnvironmentContext.Current, foundCert.Thumbprint, Cache.CacheBehavior.Default).FirstOrDefault();
                                     if (existingcert != null)
                                     {
                                         sp.SigningCertificate = existingcert;
@@ -471,7 +473,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
                                 sp.NameId = new Persistent();
                                 break;
                             case NameIdFormat.EmailAddress:
-                                sp.NameId = new User{ Attribute=UserAttribute.EmailAddress };
+                                sp.NameId = new User{ Attribute=UserAttribute.Mail };
                                 break;
                             default:
                             case NameIdFormat.Transient:
@@ -495,7 +497,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
          * This rest method is used to fetch new metadata for a service using the
          * information from a given URL.
          */
-        [RestOperation(Type = RestOperationKind.Default)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public ServiceProvider UpdateServiceProviderFromUrl(string entityId, string url)
         {
             var sp = this.FindServiceProviderByEntityId(entityId);
@@ -552,7 +554,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
          * This rest method is used to fetch new metadata for a service using the
          * data that was just pasted in as inline Xml.
          */
-        [RestOperation(Type = RestOperationKind.Default)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public ServiceProvider UpdateServiceProviderFromXml(string entityId, string xml)
         {
             var sp = this.FindServiceProviderByEntityId(entityId);
@@ -578,7 +580,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
         /**
          * This rest method is used to fetch new metadata for a service using an uploaded file.
          */
-        [RestOperation(Type = RestOperationKind.Default)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public ServiceProvider UpdateServiceProviderFromFile(string entityId, MultipartDecoder stream)
         {
             string xml;
@@ -611,7 +613,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
         /**
          * This rest method is used to download and import metadata from a URL.
          */
-        [RestOperation(Type = RestOperationKind.Default)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public ServiceProvider ImportServiceProviderFromUrl(string name, string url)
         {
             Uri uri = null;
@@ -669,7 +671,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
         /**
          * This rest method is used to download and import metadata from inline Xml.
          */
-        [RestOperation(Type = RestOperationKind.Default)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public ServiceProvider ImportServiceProviderFromXml(string name, string xml)
         {
             var sp = new ServiceProvider()
@@ -699,7 +701,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
         /**
          * This rest method is used to download and import metadata from a file input.
          */
-        [RestOperation(Type = RestOperationKind.Default)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public ServiceProvider ImportServiceProviderFromFile(string name, MultipartDecoder stream)
         {
             string xml;
@@ -731,7 +733,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
             return sp;
         }
 
-        [RestOperation(Type = RestOperationKind.Default, Format = RestOutputFormat.XML)]
+        [RestOperation(Type = RestOperationKind.Function, Format = RestOutputFormat.Raw)]
         public MetadataService.MetadataStreamProvider ExportMetadata(RestRequestContext request)
         {
             var environment = request.Session as EnvironmentContext;

@@ -6,6 +6,7 @@ using Galdezo.Rest;
 using Galdezo.Server.Auth;
 using Galdezo.Server.BLL;
 using Galdezo.WebServer;
+using RequestHandler = Galdezo.Server.BLL.RequestHandler;
 
 namespace Galdezo.Server.IdentityProvider.Saml2
 {

@@ -11,12 +11,8 @@ using Galdezo.Rest;
 using Galdezo.Cache;
 using Galdezo.Logger;
 using ComponentSpace.SAML2.Bindings;
-using ComponentSpace.SAML2.Binding;
 using ComponentSpace.SAML2;
-using ComponentSpace.SAML2.Configuration;
-using ComponentSpace.SAML2.Assertion;
-using ComponentSpace.SAML2.Protocol;
-using ComponentSpace.SAML2.Schema.Protocol;
+using Galdezo.Server.IdentityProvider.Abstract;
 
 namespace Galdezo.Server.IdentityProvider.Saml2
 {

@@ -9,19 +9,14 @@ using ComponentSpace.SAML2.Assertions;
 using ComponentSpace.SAML2.Bindings;
 using ComponentSpace.SAML2.Exceptions;
 using ComponentSpace.SAML2.Metadata;
-using ComponentSpace.SAML2.Profiles.ArtifactResolution;
-using ComponentSpace.SAML2.Profiles.SingleLogout;
-using ComponentSpace.SAML2.Profiles.SSOBrowserPost;
 using ComponentSpace.SAML2.Protocols;
-using ComponentSpace.SAML2.SAMLIdentifiers;
+using static ComponentSpace.SAML2.SAMLIdentifiers;
 
 
 using System.Xml;
-using System.Web.Security;
 using System.Security.Cryptography;
 
 using Galdezo.Rest;
-using Galdezo.Rest.Attributes;
 using Galdezo.Server.BLL;
 using Galdezo.Server.Auth;
 using System.Net.Mail;

@@ -24,7 +24,7 @@ namespace Galdezo.Server.IdentityProvider.Saml2
 
         protected override AuthorizationType Authorization
         {
-        	get { return AuthorizationType.Editable; }
+        	get { return AuthorizationType.Self; }
         }
 
         [JsonProperty]

@@ -28,7 +28,7 @@ namespace Galdezo.Server.IdentitySource.AzureAD
 		public class Config
 		{
 			public UserPhoto photo;
-			public WriteMode write = WriteMode.None;
+			public WriteMode write = WriteMode.Disabled;
 			public string clientId;
 
 			public bool useClientIdAsResource = false;
@@ -37,7 +37,7 @@ namespace Galdezo.Server.IdentitySource.AzureAD
 			public OAuth2Config federation = null;
 			public bool delta = false;
 			public bool includeNonSecurityGroups = false;
-			public AuthenticationMethod[] methods = new AuthenticationMethod[] { AuthenticationMethod.UsernameOnly, default(AuthenticationMethod) };
+			public AuthenticationMethod[] methods = new AuthenticationMethod[] { AuthenticationMethod.Federated, default(AuthenticationMethod) };
 			public Uri tokenUri = new Uri("https://login.microsoftonline.com/common/oauth2/token");
 			public Uri authorizationUri = new Uri("https://login.microsoftonline.com/common/oauth2/authorize");
 			public Uri logoutUri = new Uri("https://login.microsoftonline.com/common/oauth2/logout");
@@ -164,7 +164,7 @@ namespace Galdezo.Server.IdentitySource.AzureAD
 				}
 			}
 			return result;
-		}, synchronizationTime: 4 * 60 * 60 * 1000, retryTime: 24 * 60 * 60, failureCacheTime: 20 * 60 * 60 * 1000);
+		}, refreshIntervalInMs: 4 * 60 * 60 * 1000, expiresAfter: 24 * 60 * 60, staleTimeInMs: 20 * 60 * 60 * 1000);
 
 		[RestProperty(Required = true)]
 		public string ClientSecret
@@ -318,7 +318,7 @@ namespace Galdezo.Server.IdentitySource.AzureAD
 		private string resource;
 		private ADClient client;
 
-		public Provider() : base(new DAL.IdentitySource { Type = "{1af9d991-c69a-4b51-b15c-ccd5d046f461}" })
+		public Provider() : base(new DAL.IdentitySource { Type = "azuread" })
 		{
 		}
 
@@ -370,7 +370,7 @@ namespace Galdezo.Server.IdentitySource.AzureAD
 
 			client = new ADClient(oauth2)
 			{
-				SecurityEnabledOnly = !config.includeNonSecurityGroups || !this.Find<Zone>().License.HasFeature(advancedGuid)
+				SecurityEnabledOnly = !config.includeNonSecurityGroups || !this.Find<Galdezo.Server.BLL.Zone>().License.HasFeature(advancedGuid)
 			};
 		}
 
@@ -407,7 +407,7 @@ namespace Galdezo.Server.IdentitySource.AzureAD
 		{
 			if (Guid.TryParse(id, out Guid objectId))
 			{
-				if (type == EntityType.User || type == EntityType.Undefined)
+				if (type == EntityType.User || type == EntityType.Unknown)
 				{
 					Galdezo.Azure.User user = client.Users.Get(objectId);
 					if (user != null)
@@ -415,7 +415,7 @@ namespace Galdezo.Server.IdentitySource.AzureAD
 						return GetIdentity(user);
 					}
 				}
-				if (type == EntityType.Group || type == EntityType.Undefined)
+				if (type == EntityType.Group || type == EntityType.Unknown)
 				{
 					Galdezo.Azure.Group group = client.Groups.Get(objectId);
 					if (group != null)
@@ -534,7 +534,7 @@ namespace Galdezo.Server.IdentitySource.AzureAD
 
 		internal byte[] GetUserPhoto(Guid id)
 		{
-			if (config.photo == UserPhoto.Hidden)
+			if (config.photo == UserPhoto.Disabled)
 			{
 				return null;
 			}
@@ -550,7 +550,7 @@ namespace Galdezo.Server.IdentitySource.AzureAD
 
 		public override Galdezo.Server.BLL.User Authenticate(AuthenticationMethod method, string username, string password)
 		{
-			if (password == null && method != AuthenticationMethod.UsernameOnly && method != AuthenticationMethod.UsernameAndPassword)
+			if (password == null && method != AuthenticationMethod.Federated && method != AuthenticationMethod.NTLM)
 			{
 				throw new RestBadRequestException();
 			}

@@ -24,7 +24,7 @@ namespace Galdezo.Server.IdentitySource.Ldap
             public OAuth2Config federation;
             public IDProperty format = IDProperty.ID;
             public LdapSchemaType schema = LdapSchemaType.ActiveDirectory;
-            public AuthenticationMethod[] methods = new AuthenticationMethod[] { AuthenticationMethod.Password, AuthenticationMethod.Token};
+            public AuthenticationMethod[] methods = new AuthenticationMethod[] { AuthenticationMethod.Login, AuthenticationMethod.HTTP};
             public Server[] servers = new Server[0];
             public Context[] contexts = new Context[0];
             public Config() { }
@@ -160,7 +160,7 @@ namespace Galdezo.Server.IdentitySource.Ldap
             }
         }
 
-        public Provider() : base(new Galdezo.Server.DAL.IdentitySource() { Type = "IDENTITY_SOURCE_TYPE" })
+        public Provider() : base(new Galdezo.Server.DAL.IdentitySource() { Type = "ldap" })
         {
         }
 
@@ -216,8 +216,8 @@ namespace Galdezo.Server.IdentitySource.Ldap
                     exception = ex;
                     switch (ex.Code)
                     {
-                        case LdapErrorCode.UnableToConnect:
-                        case LdapErrorCode.ServerDown:
+                        case LdapErrorCode.Retry:
+                        case LdapErrorCode.Unavailable:
                             continue;
                         default:
                             LogManager.Write(LogLevel.Error, ex.ToString());
@@ -325,13 +325,13 @@ namespace Galdezo.Server.IdentitySource.Ldap
         {
             if (password == null)
             {
-                if (method != AuthenticationMethod.Federated && method != AuthenticationMethod.Integrated)
+                if (method != AuthenticationMethod.Federated && method != AuthenticationMethod.NTLM)
                     throw new RestBadRequestException();
             }
             return Execute((Func<LdapSession, Galdezo.Server.BLL.User>)((LdapSession client) => Convert(client.AuthenticateUser(username, password)) as Galdezo.Server.BLL.User));
         }
 
-        [RestOperation(Type = RestOperationKind.List)]
+        [RestOperation(Type = RestOperationKind.Function)]
         public System.Collections.Generic.IEnumerable<Container> Browse(string path = null)
         {
             return Execute((Func<LdapSession, List<Container>>)delegate (LdapSession client)

@@ -15,7 +15,7 @@ namespace Galdezo.Server.IdentitySource.Local
 
 		internal readonly Group DefaultGroup;
 		internal readonly DeviceCollection DefaultDeviceCollection;
-		private static readonly AuthenticationMethod[] SupportedMethods = new AuthenticationMethod[] { AuthenticationMethod.Disabled, AuthenticationMethod.Enabled };
+		private static readonly AuthenticationMethod[] SupportedMethods = new AuthenticationMethod[] { AuthenticationMethod.Login, AuthenticationMethod.HTTP };
 
 		public override AuthenticationMethod[] Methods { get { return SupportedMethods; } set { throw new InvalidOperationException(); } }
 		internal Guid ParentId { get { return this.data.Parent; } }
@@ -38,8 +38,8 @@ namespace Galdezo.Server.IdentitySource.Local
 			var user = identity as global::Galdezo.Server.IdentitySource.Local.User;
 
 			if (!(identity is global::Galdezo.Server.IdentitySource.Local.User)) throw new RestBadRequestException();
-			if (user.bl != null) throw new RestBadRequestException();
-			user.bl = this;
+			if (user.IdentitySource != null) throw new RestBadRequestException();
+			user.IdentitySource = this;
 			user.Commit();
 		}
 

@@ -5,6 +5,7 @@ using Galdezo.DAL;
 using Galdezo.Server.BLL;
 using Galdezo.Server.DAL;
 using DalUser = Galdezo.Server.DAL.User;
+using Users = Galdezo.Server.DAL.Users;
 
 namespace Galdezo.Server.IdentitySource.Local
 {

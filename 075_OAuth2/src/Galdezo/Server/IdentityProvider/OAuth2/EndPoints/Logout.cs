@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Galdezo.Server.Auth;
 using Galdezo.Server.BLL;
-using Galdezo.Server.Auth.SLO;
+using static Galdezo.Server.Auth.SLO;
 
 namespace Galdezo.Server.IdentityProvider.OAuth2.EndPoints
 {

@@ -1,6 +1,7 @@
 using Galdezo.Json;
 using Galdezo.Rest;
 using System.Collections.Generic;
+using Attribute = Galdezo.Server.BLL.IdpAttribute;
 
 namespace Galdezo.Server.IdentityProvider.Saml2.Attributes
 {

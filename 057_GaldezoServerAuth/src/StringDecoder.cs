@@ -1,0 +1,7 @@
+/// <summary>
+/// Hands on the part's hidden strings as they are (they are not decoded).
+/// </summary>
+internal static class StringDecoder
+{
+	internal static string DecryptText(string value, int key) => value;
+}

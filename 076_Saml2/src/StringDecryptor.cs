@@ -1,0 +1,8 @@
+/// <summary>
+/// Decoder of the strings this part keeps hidden. No decoder is written: the hidden value is handed
+/// on as it is.
+/// </summary>
+internal static class StringDecryptor
+{
+	internal static string Decrypt(string value, int key) => value;
+}
