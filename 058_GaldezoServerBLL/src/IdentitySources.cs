@@ -310,7 +310,7 @@ namespace Galdezo.Server.BLL
             Filters = filters,
             AccountLockoutPolicy = stLockout,
             PasswordPolicy = stPassPolicy,
-            Type = "file",
+            Type = "local",
             Description = null,
             ObjectVersion = (ulong)CacheTicker.Current
           };

@@ -15,12 +15,22 @@ CREATE SCHEMA [Events];
 GO
 CREATE SCHEMA [Galdezo];
 GO
+CREATE SCHEMA [Insights];
+GO
 CREATE SCHEMA [Sync];
 GO
 
 CREATE TYPE [dbo].[GuidTableType] AS TABLE ([Value] uniqueidentifier NOT NULL);
 GO
 CREATE TYPE [dbo].[StringTableType] AS TABLE ([Value] varchar(255) NOT NULL);
+GO
+CREATE TYPE [Insights].[tt_Data] AS TABLE ([Entity] uniqueidentifier NOT NULL, [Type] smallint NOT NULL, [Value] float NOT NULL);
+GO
+CREATE TYPE [galdezo].[updates_item] AS TABLE (
+	[ID] uniqueidentifier NOT NULL, [Name] nvarchar(255) NOT NULL, [Type] tinyint NOT NULL, [Superseded] bit NOT NULL, [Version] nvarchar(32) NOT NULL,
+	[ReleasedAt] datetime2 NOT NULL, [ModifiedAt] datetime2 NULL, [Branch] nvarchar(64) NULL, [Minimum] nvarchar(32) NULL, [Size] bigint NOT NULL,
+	[Hash] varbinary(64) NULL, [Url] nvarchar(1024) NULL, [Data] nvarchar(max) NULL, [Description] nvarchar(max) NULL, [InfoUrl] nvarchar(1024) NULL
+);
 GO
 
 -- System, servers and zones -------------------------------------------------------------------
@@ -99,6 +109,16 @@ CREATE TABLE [dbo].[User] (
 	[ResetPassword] bit NOT NULL DEFAULT 0,
 	[Timestamp] rowversion,
 	CONSTRAINT [UQ_User_Username] UNIQUE ([Parent], [Username])
+);
+
+-- The authenticator of an identity source: one per source.
+CREATE TABLE [Identity.Source.Authenticator] (
+	[ID] uniqueidentifier NOT NULL PRIMARY KEY,
+	[Parent] uniqueidentifier NOT NULL UNIQUE,
+	[Authenticator] uniqueidentifier NOT NULL,
+	[Prefix] nvarchar(255) NULL,
+	[Suffix] nvarchar(255) NULL,
+	[ObjectVersion] rowversion
 );
 
 CREATE TABLE [Core].[AuthSource] (
@@ -243,8 +263,11 @@ CREATE TABLE [dbo].[Blobs] (
 	[Length] bigint NULL
 );
 
+-- Which server holds which content: State 0 queued, 1 in progress, 2 available. A content
+-- without a row for a server is queued for it; a row whose content is gone (removed) stays until
+-- that server has dropped its copy.
 CREATE TABLE [dbo].[ServerMap] (
-	[Content] uniqueidentifier NOT NULL REFERENCES [dbo].[Contents] ([ID]) ON DELETE CASCADE,
+	[Content] uniqueidentifier NOT NULL,
 	[Server] uniqueidentifier NOT NULL REFERENCES [Server] ([ID]) ON DELETE CASCADE,
 	[State] tinyint NOT NULL DEFAULT 0,
 	PRIMARY KEY ([Content], [Server])
@@ -504,6 +527,17 @@ CREATE TABLE [syst_variables] (
 	PRIMARY KEY ([sysvar_sysbranch_id], [sysvar_id])
 );
 
+-- Insights: metric samples. Level 1 holds what the server adds each sample interval; levels 2-4
+-- hold the samples rolled up from the level below. [End] is the end of the sample's interval.
+CREATE TABLE [Insights].[Data] (
+	[Level] tinyint NOT NULL,
+	[Entity] uniqueidentifier NOT NULL,
+	[Type] smallint NOT NULL,
+	[End] datetime2 NOT NULL,
+	[Value] float NOT NULL,
+	PRIMARY KEY ([Level], [Entity], [Type], [End])
+);
+
 -- Devices, sessions, workspaces ----------------------------------------------------------------
 
 CREATE TABLE [Devices] (
@@ -693,6 +727,27 @@ CREATE FUNCTION [DAL].[Settings_Synchronized_Details] (@Version bigint) RETURNS 
 );
 GO
 
+-- The cache synchronize pair of [Server.EntityTag]: the tags are re-read in full each time
+-- (ResultsetMembershipChange 0: the changeset replaces the cache).
+CREATE FUNCTION [dbo].[Server.Cache.Synchronize] (@Table nvarchar(128), @Since bigint) RETURNS TABLE AS RETURN (
+	SELECT CONVERT(bigint, @@DBTS) AS [DataTimestamp], CONVERT(bit, 0) AS [ResultsetMembershipChange]
+);
+GO
+
+CREATE FUNCTION [dbo].[Server.Cache.GetChangeset] (@Table nvarchar(128), @Since bigint) RETURNS TABLE AS RETURN (
+	SELECT [Parent], [Tag], 'I' AS [TC] FROM [Server.EntityTag] WHERE @Table = 'Server.EntityTag' AND [Tag] IS NOT NULL
+);
+GO
+
+-- The insights level that samples of @Entity/@Type are read from for a range that starts at
+-- @Start: the finest level holding samples from @Start on, else the one reaching back furthest.
+CREATE FUNCTION [Insights].[fn_Level] (@Entity uniqueidentifier, @Type smallint, @Start datetime2) RETURNS TABLE AS RETURN (
+	SELECT TOP 1 L.[Level]
+	FROM (SELECT [Level], MIN([End]) AS [First] FROM [Insights].[Data] WHERE [Entity] = @Entity AND [Type] = @Type GROUP BY [Level]) AS L
+	ORDER BY CASE WHEN L.[First] <= @Start THEN @Start ELSE L.[First] END, L.[Level]
+);
+GO
+
 -- Procedures -----------------------------------------------------------------------------------
 
 CREATE PROCEDURE [DAL].[Settings_Set] @ID varchar(255), @Parent uniqueidentifier, @Value nvarchar(max), @Force bit AS
@@ -753,5 +808,233 @@ BEGIN
 	INSERT INTO [Tasks] ([ID], [Parent], [Type], [Name], [Source], [Target], [Settings])
 	SELECT @serviceId, [parent], [type], [name], @server, [target], [settings] FROM [ScheduledTask] WHERE [lastRunTask] = @serviceId;
 	SELECT [id], [lastRun], [trigger] FROM [ScheduledTask] WHERE [lastRunTask] = @serviceId;
+END;
+GO
+
+-- Content replication (ContentStates): what each server holds, see [dbo].[ServerMap].
+
+-- Queued, in progress and available contents of @serverId, the size it holds and the size of all.
+CREATE PROCEDURE [SelectStatesForServer] @serverId uniqueidentifier AS
+BEGIN
+	SELECT COUNT(CASE WHEN M.[State] IS NULL OR M.[State] = 0 THEN 1 END), COUNT(CASE WHEN M.[State] = 1 THEN 1 END), COUNT(CASE WHEN M.[State] = 2 THEN 1 END),
+		SUM(CASE WHEN M.[State] = 2 THEN C.[Size] ELSE 0 END), SUM(C.[Size])
+	FROM [dbo].[Contents] AS C LEFT JOIN [dbo].[ServerMap] AS M ON M.[Content] = C.[ID] AND M.[Server] = @serverId;
+END;
+GO
+
+-- The URLs of the other servers that hold content @parentId.
+CREATE PROCEDURE [SelectContentSources] @parentId uniqueidentifier, @serverId uniqueidentifier AS
+BEGIN
+	SELECT S.[URL] FROM [dbo].[ServerMap] AS M INNER JOIN [Server] AS S ON S.[ID] = M.[Server]
+	WHERE M.[Content] = @parentId AND M.[Server] <> @serverId AND M.[State] = 2 AND S.[URL] IS NOT NULL;
+END;
+GO
+
+-- @serverId holds content @parentId.
+CREATE PROCEDURE [UpdateStateCommit] @parentId uniqueidentifier, @serverId uniqueidentifier AS
+BEGIN
+	UPDATE [dbo].[ServerMap] SET [State] = 2 WHERE [Content] = @parentId AND [Server] = @serverId;
+	INSERT INTO [dbo].[ServerMap] ([Content], [Server], [State]) SELECT @parentId, @serverId, 2
+	WHERE NOT EXISTS (SELECT 1 FROM [dbo].[ServerMap] WHERE [Content] = @parentId AND [Server] = @serverId);
+END;
+GO
+
+CREATE PROCEDURE [UpdateModifyState] @parent uniqueidentifier, @serverId uniqueidentifier, @state tinyint AS
+BEGIN
+	UPDATE [dbo].[ServerMap] SET [State] = @state WHERE [Content] = @parent AND [Server] = @serverId;
+END;
+GO
+
+CREATE PROCEDURE [DeleteContentsForServer] @parentId uniqueidentifier, @serverId uniqueidentifier AS
+BEGIN
+	DELETE FROM [dbo].[ServerMap] WHERE [Content] = @parentId AND [Server] = @serverId;
+END;
+GO
+
+-- Downloads of @serverId that never completed are queued again.
+CREATE PROCEDURE [DeleteFailedForServer] @serverId uniqueidentifier AS
+BEGIN
+	DELETE FROM [dbo].[ServerMap] WHERE [Server] = @serverId AND [State] = 1;
+END;
+GO
+
+-- The next content for @serverId: the oldest queued one, now in progress (State 1), else one that
+-- was removed (State 4); nothing when there is none.
+CREATE PROCEDURE [SelectItemState] @serverId uniqueidentifier AS
+BEGIN
+	DECLARE @parent uniqueidentifier = (SELECT TOP 1 C.[ID] FROM [dbo].[Contents] AS C LEFT JOIN [dbo].[ServerMap] AS M ON M.[Content] = C.[ID] AND M.[Server] = @serverId
+		WHERE M.[State] IS NULL OR M.[State] = 0 ORDER BY C.[Modified]);
+	IF @parent IS NOT NULL
+	BEGIN
+		UPDATE [dbo].[ServerMap] SET [State] = 1 WHERE [Content] = @parent AND [Server] = @serverId;
+		INSERT INTO [dbo].[ServerMap] ([Content], [Server], [State]) SELECT @parent, @serverId, 1
+		WHERE NOT EXISTS (SELECT 1 FROM [dbo].[ServerMap] WHERE [Content] = @parent AND [Server] = @serverId);
+		SELECT [Content], [State] FROM [dbo].[ServerMap] WHERE [Content] = @parent AND [Server] = @serverId;
+		RETURN;
+	END
+	SELECT TOP 1 M.[Content], CONVERT(tinyint, 4) FROM [dbo].[ServerMap] AS M
+	WHERE M.[Server] = @serverId AND NOT EXISTS (SELECT 1 FROM [dbo].[Contents] AS C WHERE C.[ID] = M.[Content]);
+END;
+GO
+
+-- Insights (see [Insights].[Data]). The server adds level 1 samples; the rollups sum the samples of
+-- the level below into samples of @SampleSize minutes (@SampleSizeFactor of the level below), for
+-- each interval that is over and newer than the level's last sample; the cleans drop samples older
+-- than @Age hours. The DAL runs the fn_ readers as commands, so they are procedures too.
+
+CREATE PROCEDURE [Insights].[sp_AddData] @End datetime2, @Data [Insights].[tt_Data] READONLY AS
+BEGIN
+	UPDATE [Insights].[Data] SET [Value] = [Value] + (SELECT SUM(D.[Value]) FROM @Data AS D WHERE D.[Entity] = [Data].[Entity] AND D.[Type] = [Data].[Type])
+	WHERE [Level] = 1 AND [End] = @End AND EXISTS (SELECT 1 FROM @Data AS D WHERE D.[Entity] = [Data].[Entity] AND D.[Type] = [Data].[Type]);
+	INSERT INTO [Insights].[Data] ([Level], [Entity], [Type], [End], [Value])
+	SELECT 1, D.[Entity], D.[Type], @End, SUM(D.[Value]) FROM @Data AS D
+	WHERE NOT EXISTS (SELECT 1 FROM [Insights].[Data] AS I WHERE I.[Level] = 1 AND I.[Entity] = D.[Entity] AND I.[Type] = D.[Type] AND I.[End] = @End)
+	GROUP BY D.[Entity], D.[Type];
+END;
+GO
+
+CREATE PROCEDURE [Insights].[sp_Rollup] @Level tinyint, @SampleSize int, @SampleSizeFactor int AS
+BEGIN
+	DECLARE @Last datetime2 = (SELECT MAX([End]) FROM [Insights].[Data] WHERE [Level] = @Level);
+	INSERT INTO [Insights].[Data] ([Level], [Entity], [Type], [End], [Value])
+	SELECT @Level, S.[Entity], S.[Type], S.[Period], SUM(S.[Value])
+	FROM (SELECT [Entity], [Type], [Value], DATEADD(MINUTE, (DATEDIFF(MINUTE, '2000-01-01', [End]) + @SampleSize - 1) / @SampleSize * @SampleSize, '2000-01-01') AS [Period]
+		FROM [Insights].[Data] WHERE [Level] = @Level - 1) AS S
+	WHERE (@Last IS NULL OR S.[Period] > @Last) AND S.[Period] <= DATEADD(MINUTE, -(@SampleSize / @SampleSizeFactor), GETUTCDATE())
+	GROUP BY S.[Entity], S.[Type], S.[Period];
+END;
+GO
+
+CREATE PROCEDURE [Insights].[sp_Rollup5Minutes] @SampleSize int, @SampleSizeFactor int AS
+	EXEC [Insights].[sp_Rollup] 2, @SampleSize, @SampleSizeFactor;
+GO
+
+CREATE PROCEDURE [Insights].[sp_Rollup1Hour] @SampleSize int, @SampleSizeFactor int AS
+	EXEC [Insights].[sp_Rollup] 3, @SampleSize, @SampleSizeFactor;
+GO
+
+CREATE PROCEDURE [Insights].[sp_Rollup1Day] @SampleSize int, @SampleSizeFactor int AS
+	EXEC [Insights].[sp_Rollup] 4, @SampleSize, @SampleSizeFactor;
+GO
+
+CREATE PROCEDURE [Insights].[sp_Clean1] @SampleSize int, @Age int AS
+	DELETE FROM [Insights].[Data] WHERE [Level] = 1 AND [End] < DATEADD(HOUR, -@Age, GETUTCDATE());
+GO
+
+CREATE PROCEDURE [Insights].[sp_Clean2] @SampleSize int, @Age int AS
+	DELETE FROM [Insights].[Data] WHERE [Level] = 2 AND [End] < DATEADD(HOUR, -@Age, GETUTCDATE());
+GO
+
+CREATE PROCEDURE [Insights].[sp_Clean3] @SampleSize int, @Age int AS
+	DELETE FROM [Insights].[Data] WHERE [Level] = 3 AND [End] < DATEADD(HOUR, -@Age, GETUTCDATE());
+GO
+
+CREATE PROCEDURE [Insights].[sp_Clean4] @SampleSize int, @Age int AS
+	DELETE FROM [Insights].[Data] WHERE [Level] = 4 AND [End] < DATEADD(HOUR, -@Age, GETUTCDATE());
+GO
+
+-- Samples of entities that are gone: metrics are kept for zones, servers and packages.
+CREATE PROCEDURE [Insights].[sp_CleanMetrics] AS
+	DELETE FROM [Insights].[Data] WHERE [Entity] NOT IN (SELECT [ID] FROM [Zones]) AND [Entity] NOT IN (SELECT [ID] FROM [Server]) AND [Entity] NOT IN (SELECT [ID] FROM [Packages]);
+GO
+
+-- The samples of @Entity/@Type that end after @Start and by @End, summed (@Aggr 1), averaged (2),
+-- least (3) or greatest (4) per interval of @SampleInterval minutes, by the interval's end.
+CREATE PROCEDURE [Insights].[fn_Data] @Entity uniqueidentifier, @Type smallint, @Start datetime2, @End datetime2, @Aggr tinyint, @SampleInterval int AS
+BEGIN
+	SELECT S.[Period], CASE @Aggr WHEN 2 THEN AVG(S.[Value]) WHEN 3 THEN MIN(S.[Value]) WHEN 4 THEN MAX(S.[Value]) ELSE SUM(S.[Value]) END
+	FROM (SELECT [Value], DATEADD(MINUTE, (DATEDIFF(MINUTE, '2000-01-01', [End]) + @SampleInterval - 1) / @SampleInterval * @SampleInterval, '2000-01-01') AS [Period]
+		FROM [Insights].[Data] WHERE [Level] = (SELECT [Level] FROM [Insights].[fn_Level](@Entity, @Type, @Start)) AND [Entity] = @Entity AND [Type] = @Type AND [End] > @Start AND [End] <= @End) AS S
+	GROUP BY S.[Period]
+	ORDER BY S.[Period];
+END;
+GO
+
+-- The sum of the samples of @Entity/@Type that end after @Start and by @End.
+CREATE PROCEDURE [Insights].[fn_Aggr_Date] @Entity uniqueidentifier, @Type smallint, @Start datetime2, @End datetime2 AS
+	SELECT CONVERT(float, COALESCE(SUM([Value]), 0)) FROM [Insights].[Data]
+	WHERE [Level] = (SELECT [Level] FROM [Insights].[fn_Level](@Entity, @Type, @Start)) AND [Entity] = @Entity AND [Type] = @Type AND [End] > @Start AND [End] <= @End;
+GO
+
+-- The greatest of those samples.
+CREATE PROCEDURE [Insights].[fn_Aggr_Date_Sample_Total] @Entity uniqueidentifier, @Type smallint, @Start datetime2, @End datetime2 AS
+	SELECT CONVERT(float, COALESCE(MAX([Value]), 0)) FROM [Insights].[Data]
+	WHERE [Level] = (SELECT [Level] FROM [Insights].[fn_Level](@Entity, @Type, @Start)) AND [Entity] = @Entity AND [Type] = @Type AND [End] > @Start AND [End] <= @End;
+GO
+
+-- Identity source authenticators: one per identity source (@Parent); Set gives back the row's id.
+
+CREATE PROCEDURE [Identity.Source.Authenticator.Set] @ID uniqueidentifier, @Parent uniqueidentifier, @Authenticator uniqueidentifier, @Prefix nvarchar(255), @Suffix nvarchar(255) AS
+BEGIN
+	UPDATE [Identity.Source.Authenticator] SET [Authenticator] = @Authenticator, [Prefix] = @Prefix, [Suffix] = @Suffix WHERE [Parent] = @Parent;
+	INSERT INTO [Identity.Source.Authenticator] ([ID], [Parent], [Authenticator], [Prefix], [Suffix]) SELECT @ID, @Parent, @Authenticator, @Prefix, @Suffix
+	WHERE NOT EXISTS (SELECT 1 FROM [Identity.Source.Authenticator] WHERE [Parent] = @Parent);
+	SELECT [ID] FROM [Identity.Source.Authenticator] WHERE [Parent] = @Parent;
+END;
+GO
+
+CREATE PROCEDURE [Identity.Source.Authenticator.GetByID] @ID uniqueidentifier AS
+	SELECT [ID], [Parent], [Authenticator], [Prefix], [Suffix], [ObjectVersion] FROM [Identity.Source.Authenticator] WHERE [ID] = @ID;
+GO
+
+CREATE PROCEDURE [Identity.Source.Authenticator.GetByParent] @Parent uniqueidentifier AS
+	SELECT [ID], [Parent], [Authenticator], [Prefix], [Suffix], [ObjectVersion] FROM [Identity.Source.Authenticator] WHERE [Parent] = @Parent;
+GO
+
+-- The identity sources of authenticator @ID.
+CREATE PROCEDURE [Identity.Source.Authenticator.ListByParent] @ID uniqueidentifier AS
+	SELECT [ID], [Parent], [Authenticator], [Prefix], [Suffix], [ObjectVersion] FROM [Identity.Source.Authenticator] WHERE [Authenticator] = @ID;
+GO
+
+CREATE PROCEDURE [Identity.Source.Authenticator.List] AS
+	SELECT [ID], [Parent], [Authenticator], [Prefix], [Suffix], [ObjectVersion] FROM [Identity.Source.Authenticator];
+GO
+
+CREATE PROCEDURE [Identity.Source.Authenticator.RemoveByID] @ID uniqueidentifier AS
+	DELETE FROM [Identity.Source.Authenticator] WHERE [ID] = @ID;
+GO
+
+-- Filter collections: the cache re-reads them in full; an entity's collection (Type 1) is saved
+-- in place of the one it had.
+
+CREATE PROCEDURE [FilterCollection_Synchronize] @Timestamp bigint AS
+BEGIN
+	SELECT CONVERT(bigint, @@DBTS), CONVERT(bit, 0);
+	SELECT [ID], 'U', [Parent], [Type], [Operator], [Name], [Description], [Version] FROM [FilterCollection];
+END;
+GO
+
+CREATE PROCEDURE [FilterCollection_Save] @ID uniqueidentifier, @Parent uniqueidentifier, @Operator tinyint AS
+BEGIN
+	DELETE FROM [FilterCollection] WHERE [Parent] = @Parent AND [Type] = 1;
+	INSERT INTO [FilterCollection] ([ID], [Parent], [Type], [Operator]) VALUES (@ID, @Parent, 1, @Operator);
+END;
+GO
+
+-- Variables: an unset variable is kept as deleted.
+
+CREATE PROCEDURE [SYSP_VARIABLE_SET] @variable varchar(255), @branch uniqueidentifier, @value nvarchar(max) AS
+BEGIN
+	UPDATE [syst_variables] SET [sysvar_value] = @value, [sysvar_deleted] = 0 WHERE [sysvar_sysbranch_id] = @branch AND [sysvar_id] = @variable;
+	INSERT INTO [syst_variables] ([sysvar_id], [sysvar_sysbranch_id], [sysvar_value]) SELECT @variable, @branch, @value
+	WHERE NOT EXISTS (SELECT 1 FROM [syst_variables] WHERE [sysvar_sysbranch_id] = @branch AND [sysvar_id] = @variable);
+END;
+GO
+
+CREATE PROCEDURE [SYSP_VARIABLE_UNSET] @branch uniqueidentifier, @variable varchar(255) AS
+	UPDATE [syst_variables] SET [sysvar_deleted] = 1 WHERE [sysvar_sysbranch_id] = @branch AND [sysvar_id] = @variable AND [sysvar_deleted] = 0;
+GO
+
+-- System updates of @ParentID as the update feed lists them: new ones are added, known ones take
+-- the feed's values; whether one is enabled, archived or has content stays.
+CREATE PROCEDURE [galdezo].[updates_upsert] @ParentID uniqueidentifier, @Data [galdezo].[updates_item] READONLY AS
+BEGIN
+	UPDATE [galdezo].[updates] SET [Name] = D.[Name], [Type] = D.[Type], [Supersed] = D.[Superseded], [Version] = D.[Version], [Released] = D.[ReleasedAt],
+		[Updated] = D.[ModifiedAt], [Branch] = D.[Branch], [Minimum] = D.[Minimum], [Size] = D.[Size], [Hash] = D.[Hash], [Url] = D.[Url], [Data] = D.[Data],
+		[Description] = D.[Description], [InfoUrl] = D.[InfoUrl]
+	FROM @Data AS D WHERE [updates].[ID] = D.[ID] AND [updates].[ParentID] = @ParentID;
+	INSERT INTO [galdezo].[updates] ([ID], [ParentID], [Name], [Type], [Supersed], [Version], [Released], [Updated], [Branch], [Minimum], [Size], [Hash], [Url], [Data], [Description], [InfoUrl])
+	SELECT D.[ID], @ParentID, D.[Name], D.[Type], D.[Superseded], D.[Version], D.[ReleasedAt], D.[ModifiedAt], D.[Branch], D.[Minimum], D.[Size], D.[Hash], D.[Url], D.[Data], D.[Description], D.[InfoUrl]
+	FROM @Data AS D WHERE NOT EXISTS (SELECT 1 FROM [galdezo].[updates] AS U WHERE U.[ID] = D.[ID]);
 END;
 GO

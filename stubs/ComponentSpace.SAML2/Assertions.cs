@@ -156,7 +156,9 @@ namespace ComponentSpace.SAML2.Assertions
 				int colon = Type.IndexOf(':');
 				if (colon > 0)
 					e.SetAttribute("xmlns:" + Type.Substring(0, colon), SamlXml.XmlSchema);
-				e.SetAttribute("type", SamlXml.XmlSchemaInstance, Type);
+				XmlAttribute type = doc.CreateAttribute("xsi", "type", SamlXml.XmlSchemaInstance);
+				type.Value = Type;
+				e.Attributes.Append(type);
 			}
 			return e;
 		}

@@ -74,7 +74,7 @@ namespace Galdezo.Tests.Server
 
     /// <summary>The server's web jobs, through the running server.</summary>
     [Collection("Database")]
-    public sealed class ServerTests : IClassFixture<RunningServer>
+    public sealed partial class ServerTests : IClassFixture<RunningServer>
     {
         private readonly RunningServer server;
 

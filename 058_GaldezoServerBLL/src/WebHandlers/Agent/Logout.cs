@@ -8,7 +8,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 {
 	public class Logout : RequestHandler
 	{
-		public Logout() : base(typeof(Logout).Name)
+		public Logout() : base("/agent/logout")
 		{
 			this.SessionCookie = true;
 		}

@@ -9,7 +9,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 {
 	public class Ping : RequestHandler
 	{
-		public Ping() : base(typeof(Ping).Name)
+		public Ping() : base("/agent/ping")
 		{
 			this.Session = false;
 		}

@@ -97,7 +97,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
             return 3;
         }
 
-        public Refresh() : base("refresh/packages")
+        public Refresh() : base("/agent/refresh")
 		{
 			SessionCookie = true;
 		}

@@ -285,7 +285,7 @@ public sealed class Servers
 
     internal void ExecuteAction(ExecuteContext context, Shared.Action action, int step = 0)
     {
-        Send<ActionExecuteResponse>("v1/execute", new ActionExecuteRequest
+        Send<ActionExecuteResponse>("agent/action/execute", new ActionExecuteRequest
         {
             Action = action.ID,
             Step = step,
@@ -300,7 +300,7 @@ public sealed class Servers
 
     internal void LogoutSessions(params Guid[] sessions)
     {
-        Send<LogoutResponse>("v1/logout", new LogoutRequest
+        Send<LogoutResponse>("agent/logout", new LogoutRequest
         {
             Sessions = sessions
         });
@@ -308,7 +308,7 @@ public sealed class Servers
 
     internal API.ServerAgent.V1.Zone RefreshZone(RefreshRequest request)
     {
-        return Send<API.ServerAgent.V1.Zone>("v1/login", request);
+        return Send<API.ServerAgent.V1.Zone>("agent/refresh", request);
     }
 
     internal void ExecuteContextAction(ActionExecuteContext context, int step = 0)
@@ -346,7 +346,7 @@ public sealed class Servers
         var streamContent = new StreamContent(stream);
         streamContent.Headers.ContentType = MediaTypeHeaderValue.Parse(contentType);
         content.Add(streamContent, "file", fileName);
-        var response = Send<AddContentResponse>("v1/add" + (parent.HasValue ? "?parent=" + parent.ToString() : ""), content);
+        var response = Send<AddContentResponse>("svc2/content/" + (parent.HasValue ? "?parent=" + parent.ToString() : ""), content);
         if (response.Contents.Count > 0)
         {
             return response.Contents[0].ID;
@@ -384,7 +384,7 @@ public sealed class Servers
             {
                 Data = payload
             };
-            var pingResponse = Send<PingResponse>("v1/ping", pingRequest, TokenType.None, true, timeout + 200);
+            var pingResponse = Send<PingResponse>("agent/ping", pingRequest, TokenType.None, true, timeout + 200);
             if (payload.Equals(pingResponse.Data))
             {
                 return PingResult.Success;

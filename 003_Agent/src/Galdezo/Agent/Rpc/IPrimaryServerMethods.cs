@@ -4,12 +4,12 @@ namespace Galdezo.Agent.Rpc {
 	/// <see cref="IPrimaryServerTasks"/> on the primary server's agent websocket.
 	/// </summary>
 	public static class IPrimaryServerMethods {
-		public const string Ping = "ping";
-		public const string UpdateInfo = "info/update";
-		public const string Push = "events/push";
-		public const string Reset = "tasks/reset";
-		public const string TaskGet = "tasks/get";
-		public const string TaskQuery = "tasks/query";
-		public const string TaskUpdate = "tasks/update";
+		public const string Ping = "Ping";
+		public const string UpdateInfo = "UpdateInfo";
+		public const string Push = "Push";
+		public const string Reset = "Reset";
+		public const string TaskGet = "Get";
+		public const string TaskQuery = "Query";
+		public const string TaskUpdate = "Update";
 	}
 }

@@ -142,11 +142,11 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 
         internal static PackageExecute CreateFromTask(ExecuteContext context, API.ServerAgent.V1.Task task)
         {
-            if (!task.Type.StartsWith("package-execute", StringComparison.OrdinalIgnoreCase))
+            if (!task.Type.StartsWith("package-", StringComparison.OrdinalIgnoreCase))
                 return null;
 
-            if (!Enum.TryParse(task.Type.Substring(7), true, out ActionSetType type))
-                throw new AgentException($"Unknown package execute type '{task.Type.Substring(7)}'");
+            if (!Enum.TryParse(task.Type.Substring(8), true, out ActionSetType type))
+                throw new AgentException($"Unknown package execute type '{task.Type.Substring(8)}'");
 
             var settings = JsonSerializer.FromJSON<TaskSettings>(task.Settings);
 
