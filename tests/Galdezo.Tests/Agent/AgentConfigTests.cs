@@ -9,13 +9,11 @@ namespace Galdezo.Tests.Agent
 {
     public class AgentConfigTests
     {
-        private static readonly string home = Path.Combine(Path.GetTempPath(), "agentcfg-" + Guid.NewGuid().ToString("N"));
+        // The run's configuration folder (TestSettings).
+        private static readonly string home = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
         static AgentConfigTests()
         {
-            // The user host configuration lives under the user's configuration folder.
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
             Configuration.Load(ConfigurationType.Device);
             Configuration.Load(ConfigurationType.User);
         }
