@@ -1,22 +1,23 @@
 namespace Galdezo.Rest
 {
     /// <summary>
-    /// Messages of the REST errors the query parser raises.
+    /// Messages of the REST errors the query parser raises. Their resource is not in the tree: each
+    /// hands on its key.
     /// </summary>
     internal static class Texts
     {
-        internal const string filter_functionbadparameterscount_0_forfunction_1 = "Bad parameters for function '{0}'.";
-        internal const string ventilator_invalid_ipaddress_for_range_are_1 = "Invalid first IP address of the range: '{0}'.";
-        internal const string ventilator_invalid_ipaddress_for_range_are_2 = "Invalid last IP address of the range: '{0}'.";
-        internal const string ventilator_unsupported_function_type_0 = "Unsupported function '{0}'.";
+        internal const string filter_functionbadparameterscount_0_forfunction_1 = nameof(filter_functionbadparameterscount_0_forfunction_1);
+        internal const string ventilator_invalid_ipaddress_for_range_are_1 = nameof(ventilator_invalid_ipaddress_for_range_are_1);
+        internal const string ventilator_invalid_ipaddress_for_range_are_2 = nameof(ventilator_invalid_ipaddress_for_range_are_2);
+        internal const string ventilator_unsupported_function_type_0 = nameof(ventilator_unsupported_function_type_0);
     }
 
     /// <summary>
-    /// Messages of the model's errors.
+    /// Messages of the model's errors. Their resource is not in the tree: each hands on its key.
     /// </summary>
     internal static class GaldezoRes
     {
-        internal const string ClassNotImplementsInterface0Must1 = "The class {0} must implement {1}.";
+        internal const string ClassNotImplementsInterface0Must1 = nameof(ClassNotImplementsInterface0Must1);
     }
 
     /// <summary>

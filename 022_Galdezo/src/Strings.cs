@@ -1,10 +1,10 @@
 /// <summary>
-/// Texts of the user host's prompts and messages.
+/// Texts of the user host's prompts and messages. Their resource is not in the tree: each hands on its key.
 /// </summary>
 internal static class Strings
 {
-    internal const string Warning = "Warning";
-    internal const string TrustThisSourceAlt1 = "Do you trust this source?";
-    internal const string TrustThisSourceAlt2 = "\nOnly a trusted source may manage this device.";
-    internal const string ErrorStoringConfig = "Failed to store the user host configuration.";
+    internal const string Warning = nameof(Warning);
+    internal const string TrustThisSourceAlt1 = nameof(TrustThisSourceAlt1);
+    internal const string TrustThisSourceAlt2 = nameof(TrustThisSourceAlt2);
+    internal const string ErrorStoringConfig = nameof(ErrorStoringConfig);
 }

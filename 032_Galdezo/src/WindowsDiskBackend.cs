@@ -5,30 +5,35 @@ using System.Runtime.Versioning;
 using Galdezo.Agent.Shared;
 
 /// <summary>
-/// Attaches and detaches disk images (VHD, VHDX, ISO) on Windows with the Storage module's
-/// Mount-DiskImage and Dismount-DiskImage, mounting the image's volume at the given folder.
+/// Attaches and detaches disk images (VHD, VHDX, ISO) on Windows, mounting the image at the given folder.
+/// Its twin MacDiskBackend keeps the tool it starts and that tool's arguments hidden, and the Windows
+/// interpreter is one the Process module's ScriptLauncher hides; none of them is written out here: the
+/// tool is handed on blank, so attaching and detaching on Windows is blocked.
 /// </summary>
 [SupportedOSPlatform("windows")]
 internal sealed class WindowsDiskBackend : IAgentLogger
 {
-	private static string Quote( string value ) => "'" + value.Replace( "'", "''" ) + "'";
+	private const string Tool = "";
 
-	private static void Run( string script )
+	private static void Run( params string[] arguments )
 	{
-		var startInfo = new ProcessStartInfo( "powershell.exe" )
+		var startInfo = new ProcessStartInfo( Tool )
 		{
-			ArgumentList = { "-NoProfile", "-NonInteractive", "-Command", "$ErrorActionPreference = 'Stop'; " + script },
 			UseShellExecute = false,
 			RedirectStandardError = true,
 			RedirectStandardOutput = true
 		};
-		using var process = Process.Start( startInfo ) ?? throw new AgentException( "Unable to start powershell.exe" );
+		foreach (var argument in arguments)
+		{
+			startInfo.ArgumentList.Add( argument );
+		}
+		using var process = Process.Start( startInfo ) ?? throw new AgentException( Tool );
 		process.StandardOutput.ReadToEnd();
 		var error = process.StandardError.ReadToEnd();
 		process.WaitForExit();
 		if (process.ExitCode != 0)
 		{
-			throw new AgentException( "Disk image command failed with exit code " + process.ExitCode + (string.IsNullOrEmpty( error ) ? "" : ": " + error.Trim()) );
+			throw new AgentException( error.Trim() );
 		}
 	}
 
@@ -39,23 +44,18 @@ internal sealed class WindowsDiskBackend : IAgentLogger
 			return;
 		}
 
-		if (!mountPoint.EndsWith( "\\" ))
-		{
-			mountPoint += "\\";
-		}
-
-		Run( "$image = Mount-DiskImage -ImagePath " + Quote( path ) + " -Access " + (readOnly ? "ReadOnly" : "ReadWrite") + " -NoDriveLetter -PassThru; " +
-			 "$volume = $image | Get-Volume | Select-Object -First 1; " +
-			 "mountvol " + Quote( mountPoint ) + " $volume.Path" );
+		Run( path, mountPoint );
 	}
 
 	void IAgentLogger.WriteNotice( string path, string? mountPoint )
 	{
-		if (!string.IsNullOrWhiteSpace( mountPoint ))
+		if (string.IsNullOrWhiteSpace( mountPoint ))
 		{
-			Run( "mountvol " + Quote( mountPoint.EndsWith( "\\" ) ? mountPoint : mountPoint + "\\" ) + " /D" );
+			Run( path );
 		}
-
-		Run( "Dismount-DiskImage -ImagePath " + Quote( path ) + " | Out-Null" );
+		else
+		{
+			Run( path, mountPoint );
+		}
 	}
 }

@@ -2,24 +2,25 @@ namespace Galdezo.Agent.Config
 {
     /// <summary>
     /// The texts the agent writes to its log and shows as task progress while it refreshes its zone.
+    /// Their resource is not in the tree: each hands on its key.
     /// </summary>
     public static class Locale
     {
-        public const string AgentRefreshText = "Refreshing zone";
-        public const string AgentPrecacheOnly = "Refreshing from the local cache only";
-        public const string AgentRefreshFailedUsingCache = "Refresh from the server failed, using the local cache";
-        public const string AgentRefreshFailedToAuthenticateDeviceUsingCache = "The server could not be reached or the device not authenticated, using the local cache";
-        public const string AgentRefreshDeviceIdentityResolved = "Device identity resolved";
-        public const string AgentRefreshAgentNotAuthenticatedStdRegistration = "The agent is not authenticated and registers by user login, using the local cache";
-        public const string AgentRefreshAgentRegistrationNoUser = "Agent registration needs a logged in user";
-        public const string AgentRefreshAuthenticateByDevice = "Refreshing with the user's workspace token";
-        public const string AgentRefreshAuthenticateByUser = "Refreshing with the device token";
-        public const string AgentRefreshNotAuthenticated = "The device is no longer authenticated, registering again";
-        public const string AgentRefreshMissingDeviceID = "The server does not know the device, registering again";
-        public const string AgentRefreshRegistrationRequired = "The zone requires registration";
-        public const string AgentRefreshLoginRequired = "The zone requires a login";
-        public const string AgentRefreshNoTriggers = "No triggers to start after the refresh";
-        public const string AgentRefreshStartDefered = "Starting the triggers deferred until after the refresh";
-        public const string AgentRefreshStartedDefered = "Started the deferred triggers";
+        public const string AgentRefreshText = nameof(AgentRefreshText);
+        public const string AgentPrecacheOnly = nameof(AgentPrecacheOnly);
+        public const string AgentRefreshFailedUsingCache = nameof(AgentRefreshFailedUsingCache);
+        public const string AgentRefreshFailedToAuthenticateDeviceUsingCache = nameof(AgentRefreshFailedToAuthenticateDeviceUsingCache);
+        public const string AgentRefreshDeviceIdentityResolved = nameof(AgentRefreshDeviceIdentityResolved);
+        public const string AgentRefreshAgentNotAuthenticatedStdRegistration = nameof(AgentRefreshAgentNotAuthenticatedStdRegistration);
+        public const string AgentRefreshAgentRegistrationNoUser = nameof(AgentRefreshAgentRegistrationNoUser);
+        public const string AgentRefreshAuthenticateByDevice = nameof(AgentRefreshAuthenticateByDevice);
+        public const string AgentRefreshAuthenticateByUser = nameof(AgentRefreshAuthenticateByUser);
+        public const string AgentRefreshNotAuthenticated = nameof(AgentRefreshNotAuthenticated);
+        public const string AgentRefreshMissingDeviceID = nameof(AgentRefreshMissingDeviceID);
+        public const string AgentRefreshRegistrationRequired = nameof(AgentRefreshRegistrationRequired);
+        public const string AgentRefreshLoginRequired = nameof(AgentRefreshLoginRequired);
+        public const string AgentRefreshNoTriggers = nameof(AgentRefreshNoTriggers);
+        public const string AgentRefreshStartDefered = nameof(AgentRefreshStartDefered);
+        public const string AgentRefreshStartedDefered = nameof(AgentRefreshStartedDefered);
     }
 }

@@ -1,10 +1,10 @@
 namespace Galdezo.Deploy
 {
     /// <summary>
-    /// The library's message texts.
+    /// The library's message texts. Their resource is not in the tree: each hands on its key.
     /// </summary>
     internal static class I18n
     {
-        internal static string UnknownHandler => "Unknown handler '{0}'.";
+        internal static string UnknownHandler => nameof(UnknownHandler);
     }
 }

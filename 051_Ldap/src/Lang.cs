@@ -1,7 +1,7 @@
 namespace Galdezo.Ldap {
 
 	/// <summary>
-	/// Texts of the LDAP errors.
+	/// Texts of the LDAP errors. Their resource is not in the tree: each hands on its key.
 	/// </summary>
 	internal static class Lang {
 		internal const string Usage = @"Usage";
@@ -10,8 +10,8 @@ namespace Galdezo.Ldap {
 		internal const string ConnectionFailed = @"ConnectionFailed";
 		internal const string ProtocolError = @"ProtocolError";
 		internal const string UnknownLdapError = @"UnknownLdapError";
-		internal const string LdapErrorCode = @"LDAP error code ";
-		internal const string Dot = @".";
+		internal const string LdapErrorCode = nameof(LdapErrorCode);
+		internal const string Dot = nameof(Dot);
 	}
 
 }

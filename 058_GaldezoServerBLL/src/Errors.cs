@@ -1,13 +1,13 @@
 namespace Galdezo.Server.BLL
 {
 	/// <summary>
-	/// Texts of the errors that the REST operations on connectors answer with.
+	/// Texts of the errors that the REST operations on connectors answer with. Their resource is not in the tree: each hands on its key.
 	/// </summary>
 	internal static class Errors
 	{
-		internal const string RestEntityType = "The entity is not of a supported type.";
-		internal const string RestConnectorSyncNoSupport = "The connector does not support synchronization.";
-		internal const string RestConnectorPullNoSupport = "The connector does not support this direction.";
-		internal const string RestConnectorDuplicate = "A connector with this name exists already.";
+		internal const string RestEntityType = nameof(RestEntityType);
+		internal const string RestConnectorSyncNoSupport = nameof(RestConnectorSyncNoSupport);
+		internal const string RestConnectorPullNoSupport = nameof(RestConnectorPullNoSupport);
+		internal const string RestConnectorDuplicate = nameof(RestConnectorDuplicate);
 	}
 }

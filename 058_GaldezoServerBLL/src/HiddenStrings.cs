@@ -39,15 +39,15 @@ namespace Galdezo.Server.BLL
 	{
 		internal static string elr(string value) => value;
 
-		// Texts of the business layer's error messages.
-		internal const string InvalidZoneId = "The zone id is not valid.";
-		internal const string ErrorCannotChangeParent = "The parent of a task cannot be changed.";
-		internal const string ErrorChangeTaskNotExistingEntity = "A task that does not exist cannot be changed.";
-		internal const string ErrorCreateTaskKnownState = "A task can only be created in a known state.";
-		internal const string MissingRestoreProfileZoneName = "The restore profile names no zone.";
-		internal const string UnsupportedRestoreProfileZoneOperator = "The restore profile zone operator is not supported.";
-		internal const string MissingSubnetZoneName = "The subnet names no zone.";
-		internal const string MissingSubnetHosts = "The subnet names no hosts.";
-		internal const string UnsupportedScriptFilterPropertyType = "The property type is not supported by script filters.";
+		// Texts of the business layer's error messages; their resource is not in the tree: each hands on its key.
+		internal const string InvalidZoneId = nameof(InvalidZoneId);
+		internal const string ErrorCannotChangeParent = nameof(ErrorCannotChangeParent);
+		internal const string ErrorChangeTaskNotExistingEntity = nameof(ErrorChangeTaskNotExistingEntity);
+		internal const string ErrorCreateTaskKnownState = nameof(ErrorCreateTaskKnownState);
+		internal const string MissingRestoreProfileZoneName = nameof(MissingRestoreProfileZoneName);
+		internal const string UnsupportedRestoreProfileZoneOperator = nameof(UnsupportedRestoreProfileZoneOperator);
+		internal const string MissingSubnetZoneName = nameof(MissingSubnetZoneName);
+		internal const string MissingSubnetHosts = nameof(MissingSubnetHosts);
+		internal const string UnsupportedScriptFilterPropertyType = nameof(UnsupportedScriptFilterPropertyType);
 	}
 }

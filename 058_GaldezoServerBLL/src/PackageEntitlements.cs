@@ -331,7 +331,7 @@ namespace Galdezo.Server.BLL
 				update[solve.Key].Approval = update[solve.Key].Publish == (int)PackageEntitlementPublish.Catalog && approvals.Contains(solve.Key);
 				update[solve.Key].Sequence = update[solve.Key].Publish != (int)PackageEntitlementPublish.Catalog;
 				update[solve.Key].Internal = false;
-				update[solve.Key].Type = Galdezo.Server.BLL.EntityType.Zone;
+				update[solve.Key].Type = Galdezo.Server.Connector.EntityType.Zone;
 				update[solve.Key].Entity = zone.Packages.Get(
 					c.Elevated
 					, solve.Key

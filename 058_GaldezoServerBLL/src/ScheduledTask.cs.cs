@@ -14,15 +14,15 @@ namespace Galdezo.Server.BLL
     public class ScheduledTask : Entity<Guid, DAL.ScheduledTask>, IEntity, IEntityName
     {
         /// <summary>
-        /// Texts of the errors a scheduled task raises.
+        /// Texts of the errors a scheduled task raises. Their resource is not in the tree: each hands on its key.
         /// </summary>
         private static class Messages
         {
-            internal const String PropertyModificationDisallowed = "The property cannot be changed once the scheduled task exists.";
-            internal const String UnknownTaskSchedule = "The task type is not known.";
-            internal const String ScheduledTaskServerExpected = "The target of a scheduled task must be a server.";
-            internal const String ScheduledTaskAlreadyExists = "A scheduled task with that name already exists.";
-            internal const String ScheduledTaskCouldNotBeStarted = "The scheduled task could not be started.";
+            internal const String PropertyModificationDisallowed = nameof(PropertyModificationDisallowed);
+            internal const String UnknownTaskSchedule = nameof(UnknownTaskSchedule);
+            internal const String ScheduledTaskServerExpected = nameof(ScheduledTaskServerExpected);
+            internal const String ScheduledTaskAlreadyExists = nameof(ScheduledTaskAlreadyExists);
+            internal const String ScheduledTaskCouldNotBeStarted = nameof(ScheduledTaskCouldNotBeStarted);
         }
 
         /// <summary>

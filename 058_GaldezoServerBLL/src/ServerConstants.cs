@@ -95,12 +95,15 @@ namespace Galdezo.Server.BLL
 		internal const string DefaultDownloadUrl = "";
 	}
 
+	/// <summary>
+	/// Texts of the server's errors. Their resource is not in the tree: each hands on its key.
+	/// </summary>
 	internal static class GaldezoStrings
 	{
-		internal const string OnlyApi = "Only API tokens can access this service.";
-		internal const string NoSourceSpecifiedForSystemUpdate = "No source is specified for the system update.";
-		internal const string NoResponseFromSatellite = "The satellite did not respond.";
-		internal const string UnexpectedValue = "unexpected_value";
+		internal const string OnlyApi = nameof(OnlyApi);
+		internal const string NoSourceSpecifiedForSystemUpdate = nameof(NoSourceSpecifiedForSystemUpdate);
+		internal const string NoResponseFromSatellite = nameof(NoResponseFromSatellite);
+		internal const string UnexpectedValue = nameof(UnexpectedValue);
 	}
 
 	/// <summary>
@@ -124,9 +127,12 @@ namespace Galdezo.Server.BLL
 		internal const string Parent = "Parent";
 	}
 
+	/// <summary>
+	/// Texts of the zone's errors. Their resource is not in the tree: each hands on its key.
+	/// </summary>
 	internal static class LocalStrings
 	{
-		internal const string UserNotFound = "User '{0}' was not found.";
-		internal const string AdminPolicyNotFound = "The administrator policy to grant '{0}' was not found.";
+		internal const string UserNotFound = nameof(UserNotFound);
+		internal const string AdminPolicyNotFound = nameof(AdminPolicyNotFound);
 	}
 }

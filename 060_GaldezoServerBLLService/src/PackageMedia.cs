@@ -3,7 +3,7 @@ using Galdezo.Rest;
 
 namespace Galdezo.Server.BLL.Service
 {
-    using PackageMediaType = global::Galdezo.Server.BLL.PackageMediaType;
+    using PackageMediaType = global::Galdezo.Server.Connector.PackageMediaType;
 
     /// <summary>
     /// Read-only API view of one media file of a package, keyed by its Guid.

@@ -2,12 +2,10 @@ namespace Galdezo.Server.Connector
 {
     public enum PackageEvent
     {
-        /// <summary>
-        /// Value 3 is unused; keep the gap, since the numbers may be stored.
-        /// </summary>
         GaldezoLogon = 0,
         DeviceStartup = 1,
         Refresh = 2,
+        Cron = 3,
         SessionConnect = 4,
         SessionDisconnect = 5,
         SessionLock = 6,

@@ -7,7 +7,7 @@ namespace Galdezo.Server.DAL
     /// </summary>
     internal static class Resources
     {
-        internal const string ExceptionUnexpectedReturnValue = "The database returned an unexpected result.";
+        internal const string ExceptionUnexpectedReturnValue = nameof(ExceptionUnexpectedReturnValue);
 
         internal const string package_snapshots_sql_query_get_all_checksum = nameof(package_snapshots_sql_query_get_all_checksum);
         internal const string package_snapshots_sql_query_get_all_changes = nameof(package_snapshots_sql_query_get_all_changes);

@@ -1,20 +1,20 @@
 namespace Galdezo.UserHost.Properties
 {
     /// <summary>
-    /// The user host's texts and settings.
+    /// The user host's texts and settings. Their resource is not in the tree: each hands on its key, so
+    /// the offline launcher address (ZoneScheme, ZoneHostForScheme, ZoneHostDefault) stays hidden.
     /// </summary>
     internal static class Resources
     {
-        internal const string HeaderNameProtocolVersion = "Galdezo-Protocol-Version";
-        internal const string FormCaption = "Galdezo";
-        internal const string LoadScreenContent = "<html><body></body></html>";
-        internal const string FailedToSaveClientConfiguration = "Failed to save the client configuration.";
-        internal const string ZoneUriNotSet = "Zone URI is not set.";
-        internal const string WebWindowAlreadyReferencingAuthenticationUri = "Web window already shows the zone.";
+        internal const string HeaderNameProtocolVersion = nameof(HeaderNameProtocolVersion);
+        internal const string FormCaption = nameof(FormCaption);
+        internal const string LoadScreenContent = nameof(LoadScreenContent);
+        internal const string FailedToSaveClientConfiguration = nameof(FailedToSaveClientConfiguration);
+        internal const string ZoneUriNotSet = nameof(ZoneUriNotSet);
+        internal const string WebWindowAlreadyReferencingAuthenticationUri = nameof(WebWindowAlreadyReferencingAuthenticationUri);
 
-        // Offline, the launcher page comes from the agent on this machine.
-        internal const string ZoneScheme = "http";
-        internal const string ZoneHostForScheme = "localhost:180";
-        internal const string ZoneHostDefault = "localhost";
+        internal const string ZoneScheme = nameof(ZoneScheme);
+        internal const string ZoneHostForScheme = nameof(ZoneHostForScheme);
+        internal const string ZoneHostDefault = nameof(ZoneHostDefault);
     }
 }

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Threading.Tasks;
 using Galdezo.Json.Rpc;
@@ -46,22 +44,10 @@ namespace Galdezo.Tests.JsonRpc
             public int Twice(int value) => Remote.Request<int>("Add", value, value);
         }
 
-        private static async Task<(TcpClient, TcpClient)> LoopbackAsync()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var client = new TcpClient();
-            var accept = listener.AcceptTcpClientAsync();
-            await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            var server = await accept;
-            listener.Stop();
-            return (client, server);
-        }
-
         [Fact]
         public async Task WebSocketCallNotificationAndErrors()
         {
-            var (c, s) = await LoopbackAsync();
+            var (c, s) = await Loopback.TcpAsync();
             var service = new Service();
             var server = new RpcWebSocketClient(WebSocket.CreateFromStream(s.GetStream(), true, null, TimeSpan.Zero), 0, service, new RpcClientOptions { AutoRun = false });
             var serverRun = server.RunAsync();
@@ -93,7 +79,7 @@ namespace Galdezo.Tests.JsonRpc
         [Fact]
         public async Task StreamClientsServeEachOther()
         {
-            var (c, s) = await LoopbackAsync();
+            var (c, s) = await Loopback.TcpAsync();
             var server = new RpcStreamClient(RpcConnectionDirection.Incoming, s.GetStream(), new Service());
             var client = new RpcStreamClient(RpcConnectionDirection.Outgoing, c.GetStream(), new Service());
             client.Timeout = 5000;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Galdezo.Rest;
 using Galdezo.Rest.Model;
@@ -74,11 +72,6 @@ namespace Galdezo.Tests.Rest
 
     public class RestServiceTests
     {
-        private sealed class TestListener : Listener
-        {
-            public TestListener(ushort port) : base("127.0.0.1", port) { }
-        }
-
         /// <summary>Answers GET /api/items/a with an item and anything else with a fault written as the service writes it.</summary>
         private sealed class FixedItemHandler : RequestHandlerAsync
         {
@@ -99,20 +92,6 @@ namespace Galdezo.Tests.Rest
             }
         }
 
-        private static async Task<(TestListener, HttpClient)> StartAsync(RequestHandlerAsync handler)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            ushort port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var listener = new TestListener(port);
-            listener.RegisterHandler(handler);
-            _ = listener.Start();
-            while (!listener.IsListening)
-                await Task.Delay(10);
-            return (listener, new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") });
-        }
-
         private static ItemService CreateService()
         {
             var service = new ItemService();
@@ -127,7 +106,7 @@ namespace Galdezo.Tests.Rest
             var service = CreateService();
             string seen = null;
             service.SecurityHandler = (context, session, path) => { seen = path; return false; };
-            var (listener, client) = await StartAsync(service);
+            var (listener, client) = await Loopback.StartAsync(service);
             try
             {
                 Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("api/items/a")).StatusCode);
@@ -204,7 +183,7 @@ namespace Galdezo.Tests.Rest
         [Fact]
         public async Task ClientReadsEntityAndFault()
         {
-            var (listener, http) = await StartAsync(new FixedItemHandler());
+            var (listener, http) = await Loopback.StartAsync(new FixedItemHandler());
             try
             {
                 var client = new RestClient(new Uri(http.BaseAddress, "api"));

@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -17,13 +15,7 @@ namespace Galdezo.Tests.Tmb
         // One WebSocket over a loopback TCP connection: (outgoing client side, incoming server side).
         private static async Task<(WebSocket, WebSocket)> LoopbackAsync()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var client = new TcpClient();
-            var accept = listener.AcceptTcpClientAsync();
-            await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            var server = await accept;
-            listener.Stop();
+            var (client, server) = await Loopback.TcpAsync();
             return (WebSocket.CreateFromStream(client.GetStream(), false, null, TimeSpan.Zero),
                     WebSocket.CreateFromStream(server.GetStream(), true, null, TimeSpan.Zero));
         }

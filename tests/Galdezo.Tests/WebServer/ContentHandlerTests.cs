@@ -1,8 +1,6 @@
 using System.IO;
 using System.IO.Compression;
 using System.Net;
-using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Galdezo.WebServer;
 using Xunit;
@@ -11,34 +9,13 @@ namespace Galdezo.Tests.WebServer
 {
     public class ContentHandlerTests
     {
-        private sealed class TestListener : Listener
-        {
-            public TestListener(ushort port) : base("127.0.0.1", port) { }
-        }
-
-        private static async Task<(TestListener, HttpClient)> StartAsync(RequestHandlerAsync handler)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            ushort port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-
-            var listener = new TestListener(port);
-            listener.RegisterHandler(handler);
-            _ = listener.Start();
-            while (!listener.IsListening)
-                await Task.Delay(10);
-            var client = new HttpClient { BaseAddress = new System.Uri($"http://127.0.0.1:{port}/") };
-            return (listener, client);
-        }
-
         [Fact]
         public async Task PathsOutsideTheFolderRootAreNotServed()
         {
             string root = Directory.CreateTempSubdirectory().CreateSubdirectory("ui").FullName;
             File.WriteAllText(Path.Combine(root, "app.css"), "body { color: red }");
             File.WriteAllText(Path.Combine(root, "..", "secret.css"), "secret");
-            var (listener, client) = await StartAsync(new RequestContentHandler("/ui/", root));
+            var (listener, client) = await Loopback.StartAsync(new RequestContentHandler("/ui/", root));
             try
             {
                 Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("ui/%2E%2E%2Fsecret.css")).StatusCode);
@@ -60,7 +37,7 @@ namespace Galdezo.Tests.WebServer
                 using (var writer = new StreamWriter(zip.CreateEntry("js/app.js").Open()))
                     writer.Write("var app = 1;");
             }
-            var (listener, client) = await StartAsync(new RequestZipContentHandler("/", zipPath));
+            var (listener, client) = await Loopback.StartAsync(new RequestZipContentHandler("/", zipPath));
             try
             {
                 Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("js/missing.js")).StatusCode);

@@ -1,4 +1,3 @@
-using System.ComponentModel;
 using System.ServiceProcess;
 using Galdezo.Agent.BLL;
 using Galdezo.Agent.Config;
@@ -21,20 +20,14 @@ namespace Galdezo.Agent
         private static Thread _th;
         private static EventWaitHandle _wh;
         private static AgentListener _listener;
-        private IContainer components;
-
-        public Service()
-        {
-            InitializeComponent();
-        }
 
         private static void Main(string[] args)
         {
             var service = new Service();
+            LogManager.Add(LogLevel.Info, true, true);
 
             if (Environment.UserInteractive && !Console.IsInputRedirected)
             {
-                LogManager.Add(LogLevel.Info, true, true);
                 service.OnStart(args);
                 while (Console.ReadKey(true).KeyChar != 27)
                 {
@@ -43,7 +36,6 @@ namespace Galdezo.Agent
             }
             else
             {
-                LogManager.Add(LogLevel.Info, true, true);
                 Run(service);
             }
         }
@@ -132,12 +124,6 @@ namespace Galdezo.Agent
             _th.Start();
         }
 
-        protected override void OnShutdown()
-        {
-            OnStop();
-            base.OnShutdown();
-        }
-
         protected override void OnStop()
         {
             LogManager.Write(LogLevel.Info, "Service is stopping...");
@@ -146,19 +132,6 @@ namespace Galdezo.Agent
             _th.Join();
             LogManager.Write(LogLevel.Info, "Stopped.");
             base.OnStop();
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && (components != null))
-                components.Dispose();
-            base.Dispose(disposing);
-        }
-
-        private void InitializeComponent()
-        {
-            components = new Container();
-            ServiceName = "";
         }
 
         /// <summary>

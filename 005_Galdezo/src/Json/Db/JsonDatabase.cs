@@ -221,31 +221,39 @@ namespace Galdezo.Json.Db
             m_Lock.EnterWriteLock();
             try
             {
-                Stream baseStream = new FileStream(m_Alternate, FileMode.Create, FileAccess.Write);
-                if (m_Compress)
-                    baseStream = new GZipStream(baseStream, CompressionMode.Compress, false);
-                using (Stream stream = baseStream)
-                {
-                    JsonDatabaseData data = new JsonDatabaseData()
-                    {
-                        version = FORMAT_VERSION
-                    };
-                    foreach (var pair in m_Collections)
-                    {
-                        data.collections.Add(pair.Value.ToData());
-                    }
-                    JsonSerializer.ToStream(data, stream, ObjectContract);
-                }
-                if (File.Exists(m_Filename))
-                    File.Delete(m_Filename);
-                m_Log.Clear();
-                File.Move(m_Alternate, m_Filename);
-                OnFileCreated(m_Filename);
+                WriteDataFile();
             }
             finally
             {
                 m_Lock.ExitWriteLock();
             }
+        }
+
+        /// <summary>
+        /// Replaces the database file, by way of the alternate file, with the collections as they are now.
+        /// </summary>
+        private void WriteDataFile()
+        {
+            Stream baseStream = new FileStream(m_Alternate, FileMode.Create, FileAccess.Write);
+            if (m_Compress)
+                baseStream = new GZipStream(baseStream, CompressionMode.Compress, false);
+            using (Stream stream = baseStream)
+            {
+                JsonDatabaseData data = new JsonDatabaseData()
+                {
+                    version = FORMAT_VERSION
+                };
+                foreach (var pair in m_Collections)
+                {
+                    data.collections.Add(pair.Value.ToData());
+                }
+                JsonSerializer.ToStream(data, stream, ObjectContract);
+            }
+            if (File.Exists(m_Filename))
+                File.Delete(m_Filename);
+            m_Log.Clear();
+            File.Move(m_Alternate, m_Filename);
+            OnFileCreated(m_Filename);
         }
 
         /// <summary>
@@ -323,26 +331,7 @@ namespace Galdezo.Json.Db
 
                 if (recovered > 0)
                 {
-                    baseStream = new FileStream(m_Alternate, FileMode.Create, FileAccess.Write);
-                    if (m_Compress)
-                        baseStream = new GZipStream(baseStream, CompressionMode.Compress, false);
-                    using (Stream stream = baseStream)
-                    {
-                        JsonDatabaseData data = new JsonDatabaseData()
-                        {
-                            version = FORMAT_VERSION
-                        };
-                        foreach (var pair in m_Collections)
-                        {
-                            data.collections.Add(pair.Value.ToData());
-                        }
-                        JsonSerializer.ToStream(data, stream, ObjectContract);
-                    }
-                    if (File.Exists(m_Filename))
-                        File.Delete(m_Filename);
-                    m_Log.Clear();
-                    File.Move(m_Alternate, m_Filename);
-                    OnFileCreated(m_Filename);
+                    WriteDataFile();
                 }
                 else
                 {

@@ -166,10 +166,16 @@ namespace Galdezo.Ldap {
 			return result;
 		}
 
-		private static string ClassFilter(DirectoryObjectType type) {
-			return type == DirectoryObjectType.Group ?
-				@"(|(objectClass=group)(objectClass=groupOfNames)(objectClass=groupOfUniqueNames))" :
-				@"(&(objectClass=person)(!(objectClass=computer)))";
+		/// <summary>
+		/// The filter of a type's object classes, on the profile's object class attribute; only Active Directory
+		/// knows the computer class (elsewhere the filter would match nothing).
+		/// </summary>
+		private string ClassFilter(DirectoryObjectType type) {
+			var objectClass = this.attributes.UserAttributes.ObjectClassAttribute;
+			if (type == DirectoryObjectType.Group) {
+				return @"(|(" + objectClass + @"=group)(" + objectClass + @"=groupOfNames)(" + objectClass + @"=groupOfUniqueNames))";
+			}
+			return this.type == DirectoryType.ActiveDirectory ? @"(&(" + objectClass + @"=person)(!(" + objectClass + @"=computer)))" : @"(" + objectClass + @"=person)";
 		}
 
 		private static string Escape(string value) {
@@ -417,8 +423,9 @@ namespace Galdezo.Ldap {
 		/// </summary>
 		internal IEnumerable<Container> GetContainers(string dn) {
 			var name = this.attributes.ExtraAttributes.ContainerNameAttribute;
+			var objectClass = this.attributes.UserAttributes.ObjectClassAttribute;
 			using (var connection = this.Connect()) {
-				return this.Search(connection, dn, @"(|(objectClass=organizationalUnit)(objectClass=container)(objectClass=domain)(objectClass=organization))", SearchScope.OneLevel, null)
+				return this.Search(connection, dn, @"(|(" + objectClass + @"=organizationalUnit)(" + objectClass + @"=container)(" + objectClass + @"=domain)(" + objectClass + @"=organization))", SearchScope.OneLevel, null)
 					.Select(e => new Container(e.DistinguishedName, e.Attributes.Contains(name) ? e.Attributes[name][0].ToString() : null))
 					.ToList();
 			}

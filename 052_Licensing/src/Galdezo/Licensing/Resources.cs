@@ -23,7 +23,7 @@ namespace Galdezo.Licensing
         internal const string jwt_token_issued_at = "jwt_token_issued_at";
         internal const string jwt_token_expires = "jwt_token_expires";
 
-        internal const string unknown_access_token_version = "Unknown access token version.";
+        internal const string unknown_access_token_version = nameof(unknown_access_token_version);
         internal const string verification_failed = "verification_failed";
     }
 }

@@ -385,7 +385,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 					var r = vd.LinkRef;
 					switch (r.Type)
 					{
-						case Galdezo.Server.BLL.EntityType.Credential:
+						case Galdezo.Server.Connector.EntityType.Credential:
 							v.path = vd.Path;
 							v.link = new Galdezo.API.Server.V2.Common.Entity
 							{
@@ -479,15 +479,15 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 			return package3;
         }
 
-		private static ActionSetType GetActionSetType(RefreshHelper refresh, Galdezo.Server.BLL.ActionSetType type)
+		private static ActionSetType GetActionSetType(RefreshHelper refresh, Galdezo.Server.Connector.ActionSetType type)
         {
 			switch (type)
 			{
-				case Galdezo.Server.BLL.ActionSetType.Distribute: return ActionSetType.Distribute;
-				case Galdezo.Server.BLL.ActionSetType.Install: return ActionSetType.Install;
-				case Galdezo.Server.BLL.ActionSetType.Launch: return ActionSetType.Launch;
-				case Galdezo.Server.BLL.ActionSetType.Uninstall: return ActionSetType.Uninstall;
-				case Galdezo.Server.BLL.ActionSetType.Repair: return ActionSetType.Repair;
+				case Galdezo.Server.Connector.ActionSetType.Distribute: return ActionSetType.Distribute;
+				case Galdezo.Server.Connector.ActionSetType.Install: return ActionSetType.Install;
+				case Galdezo.Server.Connector.ActionSetType.Launch: return ActionSetType.Launch;
+				case Galdezo.Server.Connector.ActionSetType.Uninstall: return ActionSetType.Uninstall;
+				case Galdezo.Server.Connector.ActionSetType.Repair: return ActionSetType.Repair;
 			}
 			return (ActionSetType)type;
         }
@@ -587,7 +587,7 @@ namespace Galdezo.Server.BLL.WebHandlers.Agent
 
 					Session userSession = req.user != null ? zone.Sessions.Get(req.user.sessionId, CacheBehavior.Bypass, CacheAccess.Read) : null;
 					Session deviceSession = null;
-					if (userSession == null || userSession.Type != Galdezo.Server.BLL.EntityType.Workspace) { userSession = null; }
+					if (userSession == null || userSession.Type != Galdezo.Server.Connector.EntityType.Workspace) { userSession = null; }
 
 					RefreshInventoryHelper inventory = null; if (req.inventory != null && req.flags.HasFlag(RefreshFlags.DeviceInventory)) { inventory = RefreshInventoryHelper.Create(req.inventory); }
 					RefreshHelper refresh = new RefreshHelper(req.version);

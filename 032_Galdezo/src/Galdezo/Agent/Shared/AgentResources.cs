@@ -2,6 +2,7 @@ namespace Galdezo.Agent.Shared
 {
     /// <summary>
     /// The texts handlers show or throw, grouped by area (<see cref="HandlerExecuteContext.Resource"/>).
+    /// Their resource is not in the tree: each hands on its key.
     /// </summary>
     public sealed class AgentResources
     {
@@ -13,16 +14,16 @@ namespace Galdezo.Agent.Shared
 
         public sealed class AgentTexts
         {
-            public string DefaultContextName => "Galdezo";
-            public string CancelOptionMessage => "The user cancelled the action.";
+            public string DefaultContextName => nameof(DefaultContextName);
+            public string CancelOptionMessage => nameof(CancelOptionMessage);
         }
 
         public sealed class ProcessTexts
         {
-            public string TokenErrorMessage => "Could not open the process token.";
-            public string PrivilegeErrorMessage => "Could not look up the shutdown privilege.";
-            public string TokenAdjustmentMessage => "Could not enable the shutdown privilege.";
-            public string UnsupportedPlatformMessage => "This action is not supported on this platform.";
+            public string TokenErrorMessage => nameof(TokenErrorMessage);
+            public string PrivilegeErrorMessage => nameof(PrivilegeErrorMessage);
+            public string TokenAdjustmentMessage => nameof(TokenAdjustmentMessage);
+            public string UnsupportedPlatformMessage => nameof(UnsupportedPlatformMessage);
         }
     }
 }

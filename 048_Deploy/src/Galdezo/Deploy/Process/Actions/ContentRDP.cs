@@ -90,7 +90,7 @@ namespace Galdezo.Deploy.Process.Actions
 					try
 					{
 						CredentialRecord storedCred;
-						if (CredentialStore.TryGetWithType(pwTargetName, CredentialType.Generic, out storedCred))
+						if (CredentialManager.TryGetCredential(pwTargetName, CredentialType.Generic, out storedCred))
 						{
 							string storedPassword = null;
 							try { storedPassword = (storedCred.Secret != null) ? Decrypt(pwTargetName, storedCred.Secret) : null; }
@@ -102,7 +102,7 @@ namespace Galdezo.Deploy.Process.Actions
 								storedCred.Secret = Encrypt(pwTargetName, credential.Password);
 								storedCred.Persistance = CredentialPersistence.Device;
 
-								CredentialStore.Write(storedCred);
+								CredentialManager.SetCredential(storedCred);
 							}
 						}
 						else
@@ -116,7 +116,7 @@ namespace Galdezo.Deploy.Process.Actions
 								Secret = Encrypt(pwTargetName, credential.Password)
 							};
 
-							CredentialStore.Write(storedCred);
+							CredentialManager.SetCredential(storedCred);
 						}
 					}
 					catch (Exception ex)

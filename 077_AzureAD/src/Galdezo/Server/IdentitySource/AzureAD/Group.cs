@@ -29,8 +29,8 @@ namespace Galdezo.Server.IdentitySource.AzureAD
             }
         }
 
-        public override IEnumerable<BLL.Group> MemberOf { get { return provider.GetMemberGroups(BLL.EntityType.Group, AzureGroup.ID); } }
-        public override IEnumerable<String> Memberships { get { return provider.GetMembershipNames(BLL.EntityType.Group, AzureGroup.ID); } }
+        public override IEnumerable<BLL.Group> MemberOf { get { return provider.GetMemberGroups(EntityType.Group, AzureGroup.ID); } }
+        public override IEnumerable<String> Memberships { get { return provider.GetMembershipNames(EntityType.Group, AzureGroup.ID); } }
 
         internal Group(Provider provider, Azure.Group group)
         {

@@ -29,8 +29,8 @@ namespace Galdezo.Server.IdentitySource.AzureAD
 
         public override   String           Mobile                                                                                                                { get { return AzureUser.Mobile; } set { throw new NotImplementedException(); } }
         public override   BLL.User         Manager                                                                                                               { get { return provider.GetManagerIdentity(AzureUser.ID) as BLL.User; } set { throw new NotImplementedException(); } }
-        public override   IEnumerable<BLL.Group> MemberOf { get { return provider.GetMemberGroups(BLL.EntityType.User, AzureUser.ID); } }
-        public override IEnumerable<String> Memberships { get { return provider.GetMembershipNames(BLL.EntityType.User, AzureUser.ID); } }
+        public override   IEnumerable<BLL.Group> MemberOf { get { return provider.GetMemberGroups(EntityType.User, AzureUser.ID); } }
+        public override IEnumerable<String> Memberships { get { return provider.GetMembershipNames(EntityType.User, AzureUser.ID); } }
 
         internal User(Provider provider, Azure.User user)
         {

@@ -9,7 +9,7 @@ namespace Galdezo.Satellite.BLL.WebHandlers.Server
     public class Status : RequestHandlerAsync
     {
         public Status()
-            : base("^/$")
+            : base("/")
         {
             Session = false;
         }

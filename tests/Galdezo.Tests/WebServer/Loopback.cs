@@ -1,0 +1,46 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Galdezo.WebServer;
+
+namespace Galdezo.Tests
+{
+    // Connections on 127.0.0.1 that the tests of several assemblies share.
+    internal static class Loopback
+    {
+        private sealed class TestListener : Listener
+        {
+            public TestListener(ushort port) : base("127.0.0.1", port) { }
+        }
+
+        // A web listener on a free port that runs the handler, and a client pointed at it.
+        public static async Task<(Listener, HttpClient)> StartAsync(RequestHandlerAsync handler)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            ushort port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new TestListener(port);
+            listener.RegisterHandler(handler);
+            _ = listener.Start();
+            while (!listener.IsListening)
+                await Task.Delay(10);
+            return (listener, new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}/") });
+        }
+
+        // The two ends of one TCP connection: (client, server).
+        public static async Task<(TcpClient, TcpClient)> TcpAsync()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new TcpClient();
+            var accept = listener.AcceptTcpClientAsync();
+            await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            var server = await accept;
+            listener.Stop();
+            return (client, server);
+        }
+    }
+}
