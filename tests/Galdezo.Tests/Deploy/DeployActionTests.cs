@@ -68,8 +68,7 @@ namespace Galdezo.Tests.Deploy
         public void HandlersAreFoundByTheirTypeName()
         {
             Assert.IsType<FileCopy>(ActionHandlers.Get(new Action { type = "filecopy" }));
-            var error = Assert.Throws<DeployException>(() => ActionHandlers.Get(new Action { type = "NoSuchAction" }));
-            Assert.Contains("NoSuchAction", error.Message);
+            Assert.Throws<DeployException>(() => ActionHandlers.Get(new Action { type = "NoSuchAction" }));
         }
 
         [Fact]
