@@ -7,10 +7,10 @@ namespace Galdezo.Server.BLL
 	public static class ClaimTypes
 	{
 		public const string ID = "sub";
-		public const string SYSTEM = "sys";
+		public const string SYSTEM = "sid";
 		public const string ZONE = "zid";
 		public const string WS = "wid";
-		public const string SESSION = "sid";
+		public const string SESSION = "ses";
 		public const string USER_TYPE = "utp";
 		public const string ENVIRONMENT_TYPE = "env";
 		public const string TARGET = "tgt";
