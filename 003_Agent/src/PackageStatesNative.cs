@@ -527,7 +527,9 @@ internal sealed class PackageStateRegistry
                     if( this.states.TryGetValue( userName, out PackageStateTracker single ) )
                     {
                         single.Remove();
-                        this.states.Remove( userName );
+                        Dictionary<string, PackageStateTracker> @new = new Dictionary<string, PackageStateTracker>( this.states );
+                        @new.Remove( userName );
+                        this.states = @new;
                     }
                 }
             }
