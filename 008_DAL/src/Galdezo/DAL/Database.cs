@@ -303,16 +303,24 @@ namespace Galdezo.DAL
                 // Outside a transaction, each reader gets its own connection. GetConnectionString
                 // picks the replica string only when both replica flags are set.
                 connection = new SqlConnection(connectionInfo.GetConnectionString(options), connectionInfo._credential);
-                connection.Open();
-
-                using (var command = new SqlCommand(query, connection) { CommandTimeout = timeout })
+                try
                 {
-                    foreach (var parameter in parameters)
-                        command.Parameters.Add(parameter);
+                    connection.Open();
 
-                    // CloseConnection ties the connection's life to the reader, so the caller must
-                    // close or dispose the reader or the connection stays open.
-                    return command.ExecuteReader(GetCommandBehavior(hint) | CommandBehavior.CloseConnection);
+                    using (var command = new SqlCommand(query, connection) { CommandTimeout = timeout })
+                    {
+                        foreach (var parameter in parameters)
+                            command.Parameters.Add(parameter);
+
+                        // CloseConnection ties the connection's life to the reader, so the caller must
+                        // close or dispose the reader or the connection stays open.
+                        return command.ExecuteReader(GetCommandBehavior(hint) | CommandBehavior.CloseConnection);
+                    }
+                }
+                catch
+                {
+                    connection.Dispose();
+                    throw;
                 }
             }
             catch (SqlException ex)
