@@ -91,8 +91,16 @@ namespace Galdezo.Tmb {
         private async Task<int> PullAsync(SemaphoreSlim signal, SemaphoreSlim @lock, List<byte[]> buckets, byte[] buffer, int offset, int count, CancellationToken cancellationToken) {
             // The signal is awaited before the lock; waiting on the lock first would let a blocked
             // reader hold it and stop writers from ever releasing the signal.
-            await signal.WaitAsync(cancellationToken).ConfigureAwait(false);
-            await @lock.WaitAsync(cancellationToken).ConfigureAwait(false);
+            while (true) {
+                await signal.WaitAsync(cancellationToken).ConfigureAwait(false);
+                await @lock.WaitAsync(cancellationToken).ConfigureAwait(false);
+
+                // A permit may be left over from a push whose data an earlier pull already took.
+                if (buckets.Count > 0 || closed) {
+                    break;
+                }
+                @lock.Release();
+            }
 
             try {
                 // Consume all the buckets as one contiguous list.
