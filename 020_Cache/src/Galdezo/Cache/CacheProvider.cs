@@ -303,7 +303,7 @@ namespace Galdezo.Cache {
                                 // A faulted fetch also counts as completed. The next call that
                                 // needs newer data therefore starts a new fetch instead of waiting
                                 // on the failed one.
-                                this.fetchTask = FetchAsync();
+                                this.fetchTask = Task.Run(FetchAsync);
                             }
                             else {
                                 return target > CacheBehavior.Fresh
@@ -371,7 +371,7 @@ namespace Galdezo.Cache {
                         if (this.fetchTask.IsCompleted) {
                             if (accessIndex > Interlocked.Read(ref lastUpdateAccess)
                                 || CacheTicker.HasElapsed(this.elapsedSincePreviousFetch, this.options.CurrentRefreshMs)) {
-                                this.fetchTask = FetchAsync();
+                                this.fetchTask = Task.Run(FetchAsync);
                             }
                             else {
                                 return target > CacheBehavior.Fresh
