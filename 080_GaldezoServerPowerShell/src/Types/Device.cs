@@ -108,9 +108,8 @@ namespace Galdezo.Server.PowerShell.Types
             this._Network  = new DeviceNetwork(inner.Network);
             this._Platform = new DevicePlatform(inner.Platform);
 
-            // An IdentityRef is always constructed, so LastLoggedOn itself is never null here even
-            // when inner.LastIdentityRef is.
-            this._LastLoggedOn = new IdentityRef(inner.LastIdentityRef);
+            // LastLoggedOn is null when inner.LastIdentityRef is null (no user has logged on).
+            this._LastLoggedOn = inner.LastIdentityRef == null ? null : new IdentityRef(inner.LastIdentityRef);
         }
 
         /// <summary>
