@@ -449,7 +449,7 @@ namespace Galdezo.Cache
                     if (this._synchronizingTask.IsCompleted)
                     {
                         if (curVersion > Interlocked.Read(ref _synchronizedValid) || CacheTicker.HasElapsed(_synchronized, _synchronizeWithdrawThreshold))
-                            _synchronizingTask = InternalSynchronize();
+                            _synchronizingTask = Task.Run(InternalSynchronize);
                         else
                             return behavior > CacheBehavior.Fresh ? CacheBehavior.Valid : CacheBehavior.Fresh;
                     }
@@ -570,7 +570,7 @@ namespace Galdezo.Cache
                     if (this._synchronizingTask.IsCompleted)
                     {
                         if (curVersion > Interlocked.Read(ref _synchronizedValid) || CacheTicker.HasElapsed(_synchronized, _synchronizeWithdrawThreshold))
-                            _synchronizingTask = InternalSynchronize();
+                            _synchronizingTask = Task.Run(InternalSynchronize);
                         else
                             return behavior > CacheBehavior.Fresh ? CacheBehavior.Valid : CacheBehavior.Fresh;
                     }
