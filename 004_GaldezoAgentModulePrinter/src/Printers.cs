@@ -108,10 +108,10 @@ public static class Printers
         if (OperatingSystem.IsWindows())
         {
             Printers_Windows.PRINTER_CONNECTION_FLAGS flags = Printers_Windows.PRINTER_CONNECTION_FLAGS.PRINTER_ENUM_LOCAL | Printers_Windows.PRINTER_CONNECTION_FLAGS.PRINTER_ENUM_CONNECTIONS;
-            uint num2 = 0u;
+            uint bytesNeeded = 0u;
             uint printerCount = 0u;
 
-            if (Printers_Windows.EnumPrintersA(flags, null, 2u, IntPtr.Zero, 0u, ref num2, ref printerCount))
+            if (Printers_Windows.EnumPrintersA(flags, null, 2u, IntPtr.Zero, 0u, ref bytesNeeded, ref printerCount))
                 yield break;
 
             int lastWin32Error = Marshal.GetLastWin32Error();
@@ -119,20 +119,20 @@ public static class Printers
             if (lastWin32Error != 122L)
                 throw new Win32Exception(lastWin32Error);
 
-            nint ptr = Marshal.AllocHGlobal((int)num2);
+            nint ptr = Marshal.AllocHGlobal((int)bytesNeeded);
 
-            if (!Printers_Windows.EnumPrintersA(flags, null, 2u, ptr, num2, ref num2, ref printerCount))
+            if (!Printers_Windows.EnumPrintersA(flags, null, 2u, ptr, bytesNeeded, ref bytesNeeded, ref printerCount))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
 
             Printers_Windows.PRINTER_INFO_2A[] array = new Printers_Windows.PRINTER_INFO_2A[printerCount];
             Type type = typeof(Printers_Windows.PRINTER_INFO_2A);
-            int num4 = Marshal.SizeOf(type);
-            int num5 = 0;
-            nint num6 = ptr;
-            for (; num5 < printerCount; ++num5)
+            int infoSize = Marshal.SizeOf(type);
+            int index = 0;
+            nint current = ptr;
+            for (; index < printerCount; ++index)
             {
-                array[num5] = (Printers_Windows.PRINTER_INFO_2A)Marshal.PtrToStructure(num6, type);
-                num6 += num4;
+                array[index] = (Printers_Windows.PRINTER_INFO_2A)Marshal.PtrToStructure(current, type);
+                current += infoSize;
             }
 
             Marshal.FreeHGlobal(ptr);
@@ -151,13 +151,13 @@ public static class Printers
         }
         else if (OperatingSystem.IsMacOS())
         {
-            int num = RunProcess("lpstat", out var stdout, "-v");
+            int exitCode = RunProcess("lpstat", out var stdout, "-v");
 
-            if (num == 1)
+            if (exitCode == 1)
                 yield break;
 
-            if (num != 0 && num != 1)
-                throw new Exception($"The 'lpstat' process exited with non-zero exit code {num}");
+            if (exitCode != 0 && exitCode != 1)
+                throw new Exception($"The 'lpstat' process exited with non-zero exit code {exitCode}");
 
             var lines = stdout.Split(['\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
@@ -224,9 +224,9 @@ public static class Printers
                     pPrinterName = SanitizePrinterName(string.IsNullOrEmpty(descriptor.Name) ? normalizedAddress : descriptor.Name),
                 };
 
-                nint ptr1 = nint.Zero;
-                nint ptr2 = nint.Zero;
-                nint ptr3 = nint.Zero;
+                nint printerHandle = nint.Zero;
+                nint devMode = nint.Zero;
+                nint infoBuffer = nint.Zero;
                 Printers_Windows.PRINTER_DEFAULTSA printerDefaults = new()
                 {
                     DesiredAccess = PRINTER_ALL_ACCESS
@@ -234,10 +234,10 @@ public static class Printers
 
                 try
                 {
-                    if (Printers_Windows.OpenPrinterA(info.pPrinterName, out ptr1, ref printerDefaults) && ptr1 != nint.Zero)
+                    if (Printers_Windows.OpenPrinterA(info.pPrinterName, out printerHandle, ref printerDefaults) && printerHandle != nint.Zero)
                     {
                         uint pcbNeeded = 0;
-                        Printers_Windows.GetPrinterA(ptr1, 2u, nint.Zero, 0u, ref pcbNeeded);
+                        Printers_Windows.GetPrinterA(printerHandle, 2u, nint.Zero, 0u, ref pcbNeeded);
 
                         int lastWin32Error = Marshal.GetLastWin32Error();
 
@@ -247,41 +247,41 @@ public static class Printers
                         if (pcbNeeded == 0)
                             throw new AgentException("Failed to retrieve size of printer configuration.");
 
-                        ptr3 = Marshal.AllocHGlobal((int)pcbNeeded);
+                        infoBuffer = Marshal.AllocHGlobal((int)pcbNeeded);
 
-                        if (ptr3 == nint.Zero)
+                        if (infoBuffer == nint.Zero)
                             throw new AgentException("Allocating unmanaged memory failed.");
 
-                        if (!Printers_Windows.GetPrinterA(ptr1, 2u, ptr3, pcbNeeded, ref pcbNeeded))
+                        if (!Printers_Windows.GetPrinterA(printerHandle, 2u, infoBuffer, pcbNeeded, ref pcbNeeded))
                         {
                             throw new Win32Exception(Marshal.GetLastWin32Error());
                         }
 
                         // pDevMode may point into this buffer, so it is released after the printer is updated.
-                        info = Marshal.PtrToStructure<Printers_Windows.PRINTER_INFO_2A>(ptr3);
+                        info = Marshal.PtrToStructure<Printers_Windows.PRINTER_INFO_2A>(infoBuffer);
 
                         if (info.pDevMode == nint.Zero)
                         {
-                            nint ptr4 = nint.Zero;
-                            int num = Printers_Windows.DocumentProperties(nint.Zero, ptr1, info.pPrinterName, nint.Zero, ref ptr4, 0);
+                            nint devModeInput = nint.Zero;
+                            int devModeSize = Printers_Windows.DocumentProperties(nint.Zero, printerHandle, info.pPrinterName, nint.Zero, ref devModeInput, 0);
 
-                            if (num <= 0)
+                            if (devModeSize <= 0)
                             {
                                 throw new Win32Exception(Marshal.GetLastWin32Error());
                             }
 
-                            ptr2 = Marshal.AllocHGlobal(num);
+                            devMode = Marshal.AllocHGlobal(devModeSize);
 
-                            if (ptr2 == nint.Zero)
+                            if (devMode == nint.Zero)
                                 throw new AgentException("Allocating unmanaged memory failed.");
 
-                            if (Printers_Windows.DocumentProperties(nint.Zero, ptr1, info.pPrinterName, ptr2, ref ptr4, 2) < 0)
+                            if (Printers_Windows.DocumentProperties(nint.Zero, printerHandle, info.pPrinterName, devMode, ref devModeInput, 2) < 0)
                             {
-                                Marshal.FreeHGlobal(ptr2);
+                                Marshal.FreeHGlobal(devMode);
                                 throw new Win32Exception(Marshal.GetLastWin32Error());
                             }
 
-                            info.pDevMode = ptr2;
+                            info.pDevMode = devMode;
                         }
 
                         info.pSecurityDescriptor = nint.Zero;
@@ -290,10 +290,10 @@ public static class Printers
                     {
                         Printers_Windows.DEVMODEA value = new();
 
-                        ptr2 = Marshal.AllocHGlobal(Marshal.SizeOf(value));
-                        Marshal.StructureToPtr(value, ptr2, false);
+                        devMode = Marshal.AllocHGlobal(Marshal.SizeOf(value));
+                        Marshal.StructureToPtr(value, devMode, false);
 
-                        info.pDevMode = ptr2;
+                        info.pDevMode = devMode;
                     }
 
                     info.pPortName = normalizedAddress;
@@ -305,27 +305,27 @@ public static class Printers
                     info.pParameters = "";
                     info.Priority = 1;
                     info.pDatatype = "RAW";
-                    if (ptr1 != nint.Zero)
+                    if (printerHandle != nint.Zero)
                     {
-                        if (!Printers_Windows.SetPrinterA(ptr1, 2u, ref info, 0u))
+                        if (!Printers_Windows.SetPrinterA(printerHandle, 2u, ref info, 0u))
                             throw new Win32Exception(Marshal.GetLastWin32Error());
                     }
-                    else if ((ptr1 = Printers_Windows.AddPrinterA(string.Empty, 2u, ref info)) == nint.Zero)
+                    else if ((printerHandle = Printers_Windows.AddPrinterA(string.Empty, 2u, ref info)) == nint.Zero)
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
                 finally
                 {
-                    if (ptr1 != nint.Zero)
-                        Printers_Windows.ClosePrinter(ptr1);
+                    if (printerHandle != nint.Zero)
+                        Printers_Windows.ClosePrinter(printerHandle);
 
-                    if (ptr2 != nint.Zero)
+                    if (devMode != nint.Zero)
                     {
-                        Marshal.DestroyStructure<Printers_Windows.DEVMODEA>(ptr2);
-                        Marshal.FreeHGlobal(ptr2);
+                        Marshal.DestroyStructure<Printers_Windows.DEVMODEA>(devMode);
+                        Marshal.FreeHGlobal(devMode);
                     }
 
-                    if (ptr3 != nint.Zero)
-                        Marshal.FreeHGlobal(ptr3);
+                    if (infoBuffer != nint.Zero)
+                        Marshal.FreeHGlobal(infoBuffer);
                 }
             }
             else
@@ -396,13 +396,13 @@ public static class Printers
                 return;
             }
 
-            int num = RunProcess("lpstat", "-p", SanitizePrinterName(printer.Name));
-            if (num != 0)
-                throw new Exception($"The 'lpstat' process exited with non-zero exit code {num}");
+            int exitCode = RunProcess("lpstat", "-p", SanitizePrinterName(printer.Name));
+            if (exitCode != 0)
+                throw new Exception($"The 'lpstat' process exited with non-zero exit code {exitCode}");
 
-            num = RunProcess("lpadmin", "-x", SanitizePrinterName(printer.Name));
-            if (num != 0)
-                throw new Exception($"The 'lpadmin' process exited with non-zero exit code {num}");
+            exitCode = RunProcess("lpadmin", "-x", SanitizePrinterName(printer.Name));
+            if (exitCode != 0)
+                throw new Exception($"The 'lpadmin' process exited with non-zero exit code {exitCode}");
         }
         else
             throw new PlatformNotSupportedException();
