@@ -41,8 +41,7 @@ namespace Galdezo.Agent.DAL
         public static Content Get(Guid parent, Guid id, CacheBehavior behavior, CacheAccess access)
         {
             CacheScope.Process(ref behavior, ref access);
-            var context = Database.Contents.FirstOrDefault(JsonQuery.And(JsonQuery.Equal(nameof(Content.Parent), parent), JsonQuery.Equal(nameof(Content.ID), id)))?.InstanceSelf<Content>(access);
-            return context;
+            return Database.Contents.FirstOrDefault(JsonQuery.And(JsonQuery.Equal(nameof(Content.Parent), parent), JsonQuery.Equal(nameof(Content.ID), id)))?.InstanceSelf<Content>(access);
         }
 
         /// <summary> Gets data list. </summary>
@@ -65,8 +64,7 @@ namespace Galdezo.Agent.DAL
         /// <summary> Removes the described id. </summary>
         public static bool Remove(Guid parent, Guid id)
         {
-            var nt = Database.Contents.Remove(JsonQuery.And(JsonQuery.Equal(nameof(Content.Parent), parent), JsonQuery.Equal(nameof(Content.ID), id))) > 0;
-            return nt;
+            return Database.Contents.Remove(JsonQuery.And(JsonQuery.Equal(nameof(Content.Parent), parent), JsonQuery.Equal(nameof(Content.ID), id))) > 0;
         }
     }
 }

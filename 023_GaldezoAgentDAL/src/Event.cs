@@ -54,8 +54,7 @@ namespace Galdezo.Agent.DAL
         public static Event Get(Guid parent, Guid id, CacheBehavior behavior, CacheAccess access)
         {
             CacheScope.Process(ref behavior, ref access);
-            var context = Database.Events.FirstOrDefault(JsonQuery.And(JsonQuery.Equal(nameof(Event.Parent), parent), JsonQuery.Equal(nameof(Event.ID), id)))?.InstanceSelf<Event>(access);
-            return context;
+            return Database.Events.FirstOrDefault(JsonQuery.And(JsonQuery.Equal(nameof(Event.Parent), parent), JsonQuery.Equal(nameof(Event.ID), id)))?.InstanceSelf<Event>(access);
         }
 
         /// <summary> Gets data list. </summary>
@@ -111,8 +110,7 @@ namespace Galdezo.Agent.DAL
         /// <summary> Removes the described id. </summary>
         public static bool Remove(Guid parent, Guid id)
         {
-            var nt = Database.Events.Remove(JsonQuery.And(JsonQuery.Equal(nameof(Event.Parent), parent), JsonQuery.Equal(nameof(Event.ID), id))) > 0;
-            return nt;
+            return Database.Events.Remove(JsonQuery.And(JsonQuery.Equal(nameof(Event.Parent), parent), JsonQuery.Equal(nameof(Event.ID), id))) > 0;
         }
     }
 }

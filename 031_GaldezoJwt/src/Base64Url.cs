@@ -49,8 +49,7 @@ namespace Galdezo.Jwt
                 default:
                     break;
             }
-            var bytes = Convert.FromBase64String(value);
-            return bytes;
+            return Convert.FromBase64String(value);
         }
     }
 }
