@@ -39,8 +39,8 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
         private static readonly Regex Pattern = new Regex(@"^(Id|Caption|Description|InstallDate|Architecture)[\t ]*=[\t ]*.*?$\r\n?", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Compiled);
         private static readonly byte[] IconData = null;
 
-        private c _csp;
-        private c _cspFallback;
+        private RemoteDesktopFeedClient _csp;
+        private RemoteDesktopFeedClient _cspFallback;
         private Config _config;
 
         public override bool UseQuery => false;
@@ -64,33 +64,33 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
             }
         }
 
-        private string MakeVersion(c.d data)
+        private string MakeVersion(RemoteDesktopFeedClient.FeedResource data)
         {
-            var version = Pattern.Replace(Encoding.UTF8.GetString(data.cz), "") + (_config.useWebClient ? "_web" : "") + (data.dd.HasValue ? $"_{data.dd.Value}" : string.Empty);
+            var version = Pattern.Replace(Encoding.UTF8.GetString(data.ConnectionFile), "") + (_config.useWebClient ? "_web" : "") + (data.PublisherUpdated.HasValue ? $"_{data.PublisherUpdated.Value}" : string.Empty);
 
             return CreateVersion(version);
         }
 
-        private Resource MakeResource(c.d data, bool fallback)
+        private Resource MakeResource(RemoteDesktopFeedClient.FeedResource data, bool fallback)
         {
-            var resource = new Resource(data.cv)
+            var resource = new Resource(data.Id)
             {
-                Name = data.cw,
-                Icon = data.cy != null && data.cy.Length > 0 ? data.cy : IconData,
-                Type = data.cx,
+                Name = data.Title,
+                Icon = data.Icon != null && data.Icon.Length > 0 ? data.Icon : IconData,
+                Type = data.Type,
                 Version = new ResourceVersion(MakeVersion(data))
                 {
                     Data =
                         {
-                            [f.cm("", 59763)] = data.cz,
-                            [f.cm("", 63168)] = data.db,
-                            [f.cm("", 59513)] = data.dc,
+                            [f.cm("", 59763)] = data.ConnectionFile,
+                            [f.cm("", 63168)] = data.PublisherId,
+                            [f.cm("", 59513)] = data.ResourceId,
                             [f.cm("", 62330)] = fallback ? f.cm("", 60496) : f.cm("", 60384)
                         }
                 },
                 Properties =
                 {
-                    [f.cm("", 61727)] = data.da,
+                    [f.cm("", 61727)] = data.Folder,
                     [f.cm("", 61579)] = fallback
                 }
             };
@@ -114,7 +114,7 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
                 {
                     if (_csp == null)
                     {
-                        _csp = new c(
+                        _csp = new RemoteDesktopFeedClient(
                             new Uri(f.cm("", 58820)),
                             new OAuth2Client(
                                 f.cm("", 63724),
@@ -124,9 +124,9 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
                             _config.password);
                     }
 
-                    foreach (var entry in _csp.ar())
+                    foreach (var entry in _csp.ListResources())
                     {
-                        build[entry.cv] = MakeResource(entry, false);
+                        build[entry.Id] = MakeResource(entry, false);
                     }
                 }
                     break;
@@ -139,7 +139,7 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
                 {
                     if (_cspFallback == null)
                     {
-                        _cspFallback = new c(
+                        _cspFallback = new RemoteDesktopFeedClient(
                             new Uri(f.cm("", 63338)),
                             new OAuth2Client(
                                 _config.clientId,
@@ -151,9 +151,9 @@ namespace Galdezo.Server.Connector.MicrosoftWVD
                             _config.password);
                     }
 
-                    foreach (var entry in _cspFallback.ar())
+                    foreach (var entry in _cspFallback.ListResources())
                     {
-                        build[entry.cv] = MakeResource(entry, true);
+                        build[entry.Id] = MakeResource(entry, true);
                     }
                 }
                     break;

@@ -9,31 +9,31 @@ using Galdezo.OAuth2;
 ///   Client of a remote desktop web feed: signs in with the OAuth2 password grant for the feed's
 ///   scope and reads the published resources of the feed, each with its icon and connection file.
 /// </summary>
-internal class c
+internal class RemoteDesktopFeedClient
 {
     /// <summary>
     ///   One published resource of the feed.
     /// </summary>
-    internal class d
+    internal class FeedResource
     {
         /// <summary>Identifier.</summary>
-        internal string cv;
+        internal string Id;
         /// <summary>Title.</summary>
-        internal string cw;
+        internal string Title;
         /// <summary>Type (RemoteApp or Desktop).</summary>
-        internal string cx;
+        internal string Type;
         /// <summary>Icon.</summary>
-        internal byte[] cy;
+        internal byte[] Icon;
         /// <summary>Connection (.rdp) file.</summary>
-        internal byte[] cz;
+        internal byte[] ConnectionFile;
         /// <summary>Folder.</summary>
-        internal string da;
+        internal string Folder;
         /// <summary>Publisher (workspace) identifier.</summary>
-        internal string db;
+        internal string PublisherId;
         /// <summary>Resource identifier within the publisher.</summary>
-        internal string dc;
+        internal string ResourceId;
         /// <summary>When the publisher last changed.</summary>
-        internal DateTime? dd;
+        internal DateTime? PublisherUpdated;
     }
 
     private readonly Uri feed;
@@ -42,7 +42,7 @@ internal class c
     private readonly string username;
     private readonly string password;
 
-    internal c(Uri feed, OAuth2Client client, string scope, string username, string password)
+    internal RemoteDesktopFeedClient(Uri feed, OAuth2Client client, string scope, string username, string password)
     {
         this.feed = feed;
         this.client = client;
@@ -54,7 +54,7 @@ internal class c
     /// <summary>
     ///   Lists the resources of the feed.
     /// </summary>
-    internal IEnumerable<d> ar()
+    internal IEnumerable<FeedResource> ListResources()
     {
         var token = client.GetToken(username, password, new Dictionary<string, string> { ["scope"] = scope }).AccessToken;
 
@@ -65,7 +65,7 @@ internal class c
             document.Load(reader);
         }
 
-        var result = new List<d>();
+        var result = new List<FeedResource>();
         foreach (XmlElement publisher in document.SelectNodes("//Publisher"))
         {
             DateTime? updated = DateTime.TryParse(publisher.GetAttribute("LastUpdated"), out var value) ? value : (DateTime?)null;
@@ -75,17 +75,17 @@ internal class c
                 var icon = (resource.SelectSingleNode("Icons/IconRaw[@FileType='Png']") ?? resource.SelectSingleNode("Icons/IconRaw")) as XmlElement;
                 var file = resource.SelectSingleNode(".//ResourceFile[@FileExtension='.rdp']") as XmlElement;
 
-                result.Add(new d
+                result.Add(new FeedResource
                 {
-                    cv = publisher.GetAttribute("ID") + ":" + resource.GetAttribute("ID"),
-                    cw = resource.GetAttribute("Title"),
-                    cx = resource.GetAttribute("Type"),
-                    cy = icon == null ? null : Read(new Uri(feed, icon.GetAttribute("FileURL")), token),
-                    cz = file == null ? Array.Empty<byte>() : Read(new Uri(feed, file.GetAttribute("URL")), token),
-                    da = (resource.SelectSingleNode("Folders/Folder") as XmlElement)?.GetAttribute("Name"),
-                    db = publisher.GetAttribute("ID"),
-                    dc = resource.GetAttribute("ID"),
-                    dd = updated
+                    Id = publisher.GetAttribute("ID") + ":" + resource.GetAttribute("ID"),
+                    Title = resource.GetAttribute("Title"),
+                    Type = resource.GetAttribute("Type"),
+                    Icon = icon == null ? null : Read(new Uri(feed, icon.GetAttribute("FileURL")), token),
+                    ConnectionFile = file == null ? Array.Empty<byte>() : Read(new Uri(feed, file.GetAttribute("URL")), token),
+                    Folder = (resource.SelectSingleNode("Folders/Folder") as XmlElement)?.GetAttribute("Name"),
+                    PublisherId = publisher.GetAttribute("ID"),
+                    ResourceId = resource.GetAttribute("ID"),
+                    PublisherUpdated = updated
                 });
             }
         }
