@@ -47,17 +47,17 @@ internal sealed class LauncherWindow
     LauncherWindow.webWindow = new WebWindow(Resources.FormCaption, (Action<WebWindowOptions>) null, Configuration.Zone.Launcher.Close, true);
     LauncherWindow.loginExternalJS = new LoginExternalJS(LauncherWindow.webWindow, false);
     LauncherWindow.webWindow.SetDefaultIcon();
-    int num1 = Configuration.UserHost.Launcher.Width ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).Width ?? 1000;
-    int? nullable1 = Configuration.UserHost.Launcher.Height;
-    int num2 = nullable1 ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).Height ?? 714;
-    int num3 = Math.Clamp(num1, 400, int.MaxValue);
-    int num4 = Math.Clamp(num2, 300, int.MaxValue);
-    LauncherWindow.webWindow.Size = new Size(num3, num4);
-    int? nullable2 = Configuration.UserHost.Launcher.X;
-    int? x = nullable2 ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).X;
-    nullable2 = Configuration.UserHost.Launcher.Y;
-    int? y = nullable2 ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).Y;
-    if (x.HasValue && y.HasValue && LauncherWindow.IsVisible(new Point(x.Value, y.Value), new Size(num3, num4)))
+    int configuredWidth = Configuration.UserHost.Launcher.Width ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).Width ?? 1000;
+    int? userHeight = Configuration.UserHost.Launcher.Height;
+    int configuredHeight = userHeight ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).Height ?? 714;
+    int width = Math.Clamp(configuredWidth, 400, int.MaxValue);
+    int height = Math.Clamp(configuredHeight, 300, int.MaxValue);
+    LauncherWindow.webWindow.Size = new Size(width, height);
+    int? userCoordinate = Configuration.UserHost.Launcher.X;
+    int? x = userCoordinate ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).X;
+    userCoordinate = Configuration.UserHost.Launcher.Y;
+    int? y = userCoordinate ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).Y;
+    if (x.HasValue && y.HasValue && LauncherWindow.IsVisible(new Point(x.Value, y.Value), new Size(width, height)))
       LauncherWindow.webWindow.Location = new Point(x.Value, y.Value);
     else
       LauncherWindow.webWindow.SetLocationCenter();
