@@ -58,7 +58,7 @@ namespace Galdezo.Server.PowerShell.Commands
         [Parameter]
         public Hashtable Settings
         {
-            get => Types.Entity.ToHashtable((Dictionary<string, object>) action.Settings);
+            get => Types.Entity.ToHashtable(action.Settings);
 
             set => action.Settings = Types.Entity.ToDictionary(value);
         }

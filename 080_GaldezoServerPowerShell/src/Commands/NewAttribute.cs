@@ -37,7 +37,7 @@ namespace Galdezo.Server.PowerShell.Commands
         [Parameter]
         public Hashtable Settings
         {
-            get => Types.Entity.ToHashtable((Dictionary<string, object>) attribute.Settings);
+            get => Types.Entity.ToHashtable(attribute.Settings);
 
             set => attribute.Settings = Types.Entity.ToDictionary(value);
         }

@@ -84,7 +84,7 @@ namespace Galdezo.Server.PowerShell.Commands
         [ValidateNotNull()]
         public Hashtable Settings
         {
-            get => Entity.ToHashtable((Dictionary<string,object>)connector.Settings);
+            get => Entity.ToHashtable(connector.Settings);
             set => connector.Settings = Entity.ToDictionary(value);
         }
         #endregion

@@ -51,7 +51,7 @@ namespace Galdezo.Server.PowerShell.Commands
         [Parameter]
         public System.Collections.Hashtable Settings
         {
-            get => Types.Entity.ToHashtable((Dictionary<string, object>) filter.Settings);
+            get => Types.Entity.ToHashtable(filter.Settings);
 
             set => filter.Settings = Types.Entity.ToDictionary(value);
         }

@@ -38,7 +38,7 @@ namespace Galdezo.Server.PowerShell.Commands
         public bool Enabled { get { return internalObject.Enabled; } set { internalObject.Enabled = value; } }
 
         [Parameter]
-        public Hashtable Settings { get { return Entity.ToHashtable((Dictionary<string, object>)internalObject.Settings); } set { internalObject.Settings = Entity.ToDictionary(value); } }
+        public Hashtable Settings { get { return Entity.ToHashtable(internalObject.Settings); } set { internalObject.Settings = Entity.ToDictionary(value); } }
 
         protected override void ProcessRecord(GaldezoContext context)
         {

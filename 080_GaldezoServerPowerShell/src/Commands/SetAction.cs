@@ -46,7 +46,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		[Parameter()]
 		public System.Collections.Hashtable Settings
 		{
-			get { return Types.Entity.ToHashtable((Dictionary<string,object>)this._actionToSend.Settings); }
+			get { return Types.Entity.ToHashtable(this._actionToSend.Settings); }
 			set { this._actionToSend.Settings = Types.Entity.ToDictionary(value); this._propertiesToSend.Add(nameof(_actionToSend.Settings)); }
 		}
 

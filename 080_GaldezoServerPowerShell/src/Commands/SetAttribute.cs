@@ -32,7 +32,7 @@ namespace Galdezo.Server.PowerShell.Commands
 		[Parameter()]
 		public System.Collections.Hashtable Settings
 		{
-			get { return Types.Entity.ToHashtable((Dictionary<string,object>)this._attributeToSend.Settings); }
+			get { return Types.Entity.ToHashtable(this._attributeToSend.Settings); }
 			set { this._attributeToSend.Settings = Types.Entity.ToDictionary(value); this._propertiesToSend.Add(nameof(_attributeToSend.Settings)); }
 		}
 		#endregion

@@ -91,7 +91,7 @@ namespace Galdezo.Server.PowerShell.Commands
     [ValidateNotNull]
     public Hashtable Settings
     {
-      get => Types.Entity.ToHashtable((Dictionary<string, object>)this.patch.Settings);
+      get => Types.Entity.ToHashtable(this.patch.Settings);
       set
       {
         this.patch.Settings = Types.Entity.ToDictionary(value);

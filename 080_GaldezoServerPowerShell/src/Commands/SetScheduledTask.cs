@@ -90,7 +90,7 @@ namespace Galdezo.Server.PowerShell.Commands
         [Parameter]
         public Hashtable Settings
         {
-            get { return Types.Entity.ToHashtable((Dictionary<string, object>)patch.Settings); }
+            get { return Types.Entity.ToHashtable(patch.Settings); }
             set
             {
                 patch.Settings = Types.Entity.ToDictionary(value);
