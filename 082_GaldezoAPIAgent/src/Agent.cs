@@ -200,8 +200,7 @@ namespace Galdezo.API.Agent
 					req.ContentLength = 0;
 				}
 				var result = (HttpWebResponse)req.GetResponse();
-				var respStream = result.GetResponseStream();
-				return respStream;
+				return result.GetResponseStream();
 			}
 			catch (WebException ex)
 			{
