@@ -20,11 +20,11 @@ public sealed class EnvVarSet : ActionHandler<EnvVarSet.Data> {
                 );
             }
             else if (OperatingSystem.IsMacOS()) {
-                var v2 = Process.Start(new ProcessStartInfo("/usr/bin/env") {
+                var process = Process.Start(new ProcessStartInfo("/usr/bin/env") {
                     UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true,
                     ArgumentList = { "launchctl", vName, vValue }
                 }) ?? throw new Exception();
-                using (v2) { v2.WaitForExit(); }
+                using (process) { process.WaitForExit(); }
             }
             else {throw new PlatformNotSupportedException();}
             // Set for the agent process too.

@@ -8,21 +8,21 @@ public sealed class EnvVarExists : FilterHandler<EnvVarExists.Data> {
     }
     public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context) {
         yield return new FilterContextHandler(context.Filter.Context, (FilterExecuteContext ctx) => {
-            string v1 = ctx.Variables.Parse(ctx, ctx.Data.Name);
+            string name = ctx.Variables.Parse(ctx, ctx.Data.Name);
             try {
-                if (System.Environment.GetEnvironmentVariable(v1, EnvironmentVariableTarget.Process) != null) {return true;}
+                if (System.Environment.GetEnvironmentVariable(name, EnvironmentVariableTarget.Process) != null) {return true;}
                 if (OperatingSystem.IsWindows()) {
-                    if (System.Environment.GetEnvironmentVariable(v1, EnvironmentVariableTarget.User) != null) {return true;}
-                    if (System.Environment.GetEnvironmentVariable(v1, EnvironmentVariableTarget.Machine) != null) {return true;}
+                    if (System.Environment.GetEnvironmentVariable(name, EnvironmentVariableTarget.User) != null) {return true;}
+                    if (System.Environment.GetEnvironmentVariable(name, EnvironmentVariableTarget.Machine) != null) {return true;}
                 }
                 else if (OperatingSystem.IsMacOS()) {
-                    var v2 = Process.Start(new ProcessStartInfo("/usr/bin/env") {
+                    var process = Process.Start(new ProcessStartInfo("/usr/bin/env") {
                         UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true,
-                        ArgumentList = { "printenv", v1 }
+                        ArgumentList = { "printenv", name }
                     }) ?? throw new Exception();
-                    var v3 = v2.StandardOutput.ReadLine();
-                    using (v2) { v2.WaitForExit(); }
-                    return v3 != null;
+                    var line = process.StandardOutput.ReadLine();
+                    using (process) { process.WaitForExit(); }
+                    return line != null;
                 }
                 else {throw new PlatformNotSupportedException();}
                 return false;

@@ -9,22 +9,22 @@ public sealed class EnvVarValue : FilterHandler<EnvVarExists.Data> {
     }
     public override IEnumerable<FilterContextHandler> Create(FilterExecuteContext context) {
         yield return new FilterContextHandler(context.Filter.Context, (ctx) => {
-            string v1 = ctx.Variables.Parse(ctx, ctx.Data.Name);
+            string name = ctx.Variables.Parse(ctx, ctx.Data.Name);
             try {
-                string? v2;
-                if ((v2 = System.Environment.GetEnvironmentVariable(v1, EnvironmentVariableTarget.Process)) != null) {return v2;}
+                string? value;
+                if ((value = System.Environment.GetEnvironmentVariable(name, EnvironmentVariableTarget.Process)) != null) {return value;}
                 if (OperatingSystem.IsWindows()) {
-                    if ((v2 = System.Environment.GetEnvironmentVariable(v1, EnvironmentVariableTarget.User)) != null) {return v2;}
-                    if ((v2 = System.Environment.GetEnvironmentVariable(v1, EnvironmentVariableTarget.Machine)) != null) {return v2;}
+                    if ((value = System.Environment.GetEnvironmentVariable(name, EnvironmentVariableTarget.User)) != null) {return value;}
+                    if ((value = System.Environment.GetEnvironmentVariable(name, EnvironmentVariableTarget.Machine)) != null) {return value;}
                 }
                 else if (OperatingSystem.IsMacOS()) {
-                    var v3 = Process.Start(new ProcessStartInfo("/usr/bin/env") {
+                    var process = Process.Start(new ProcessStartInfo("/usr/bin/env") {
                         UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true,
-                        ArgumentList = { "printenv", v1 }
+                        ArgumentList = { "printenv", name }
                     }) ?? throw new Exception();
-                    v2 = v3.StandardOutput.ReadLine();
-                    using (v3) { v3.WaitForExit(); }
-                    if (v2 != null) {return v2;}
+                    value = process.StandardOutput.ReadLine();
+                    using (process) { process.WaitForExit(); }
+                    if (value != null) {return value;}
                 }
                 else {throw new PlatformNotSupportedException();}
             }
