@@ -24,7 +24,7 @@ internal sealed class LauncherWindow
   {
     get
     {
-      if (LauncherWindow.visible && Configuration.Zone.Launcher.Enabled && !(Configuration.Agent.Zone == (Uri) null) && (AgentProgram.CurrentMode == OperatingMode.Normal || AgentProgram.CurrentMode == OperatingMode.Background))
+      if (LauncherWindow.visible && Configuration.Zone.Launcher.Enabled && !(Configuration.Agent.Zone == null) && (AgentProgram.CurrentMode == OperatingMode.Normal || AgentProgram.CurrentMode == OperatingMode.Background))
         return !Configuration.Agent.Deployment.Enabled;
       return false;
     }
@@ -44,27 +44,27 @@ internal sealed class LauncherWindow
   {
     if (LauncherWindow.webWindow != null && !LauncherWindow.webWindow.IsClosed)
       LauncherWindow.webWindow.Close(true);
-    LauncherWindow.webWindow = new WebWindow(Resources.FormCaption, (Action<WebWindowOptions>) null, Configuration.Zone.Launcher.Close, true);
+    LauncherWindow.webWindow = new WebWindow(Resources.FormCaption, null, Configuration.Zone.Launcher.Close, true);
     LauncherWindow.loginExternalJS = new LoginExternalJS(LauncherWindow.webWindow, false);
     LauncherWindow.webWindow.SetDefaultIcon();
-    int configuredWidth = Configuration.UserHost.Launcher.Width ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).Width ?? 1000;
+    int configuredWidth = Configuration.UserHost.Launcher.Width ?? Configuration.Zone.Launcher.Width ?? 1000;
     int? userHeight = Configuration.UserHost.Launcher.Height;
-    int configuredHeight = userHeight ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).Height ?? 714;
+    int configuredHeight = userHeight ?? Configuration.Zone.Launcher.Height ?? 714;
     int width = Math.Clamp(configuredWidth, 400, int.MaxValue);
     int height = Math.Clamp(configuredHeight, 300, int.MaxValue);
     LauncherWindow.webWindow.Size = new Size(width, height);
     int? userCoordinate = Configuration.UserHost.Launcher.X;
-    int? x = userCoordinate ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).X;
+    int? x = userCoordinate ?? Configuration.Zone.Launcher.X;
     userCoordinate = Configuration.UserHost.Launcher.Y;
-    int? y = userCoordinate ?? ((Configuration.ConfigLauncherUser) Configuration.Zone.Launcher).Y;
+    int? y = userCoordinate ?? Configuration.Zone.Launcher.Y;
     if (x.HasValue && y.HasValue && LauncherWindow.IsVisible(new Point(x.Value, y.Value), new Size(width, height)))
       LauncherWindow.webWindow.Location = new Point(x.Value, y.Value);
     else
       LauncherWindow.webWindow.SetLocationCenter();
-    LauncherWindow.webWindow.OnRefreshRequested += (EventHandler) ((sender, e) => Task.Run((Action) (() => LauncherWindow.RefreshZoneState())));
-    LauncherWindow.webWindow.OnOpenURLRequested += (EventHandler<string>) ((sender, url) => Browsers.OpenURL((EnvironmentContext) null, url, BrowserType.Default, BrowserDisplayType.Normal));
-    LauncherWindow.webWindow.OnOpenFileRequested += (EventHandler<string>) ((sender, name) => LauncherWindow.OpenFast(name));
-    LauncherWindow.webWindow.OnClosed += (EventHandler) ((sender, e) => LauncherWindow.SaveLocation());
+    LauncherWindow.webWindow.OnRefreshRequested += (sender, e) => Task.Run((Action) (() => LauncherWindow.RefreshZoneState()));
+    LauncherWindow.webWindow.OnOpenURLRequested += (sender, url) => Browsers.OpenURL(null, url, BrowserType.Default, BrowserDisplayType.Normal);
+    LauncherWindow.webWindow.OnOpenFileRequested += (sender, name) => LauncherWindow.OpenFast(name);
+    LauncherWindow.webWindow.OnClosed += (sender, e) => LauncherWindow.SaveLocation();
   }
 
   private static bool IsVisible(Point location, Size size)
@@ -98,7 +98,7 @@ internal sealed class LauncherWindow
 
   internal static void ShowLauncher()
   {
-    if (Configuration.Agent.Zone == (Uri) null)
+    if (Configuration.Agent.Zone == null)
     {
       LogManager.Write(LogLevel.Debug, Resources.ZoneUriNotSet);
     }
@@ -107,7 +107,7 @@ internal sealed class LauncherWindow
       if (!LauncherWindow.IsManagedLauncher)
         return;
       bool activate = true;
-      AgentProgram.MainWindow.Invoke((Action) (() =>
+      AgentProgram.MainWindow.Invoke(() =>
       {
         if (LauncherWindow.webWindow == null || LauncherWindow.webWindow.IsClosed)
         {
@@ -117,11 +117,11 @@ internal sealed class LauncherWindow
         {
           activate = !LauncherWindow.IsOpen;
         }
-      }));
-      LauncherWindow.webWindow.Invoke((Action) (() =>
+      });
+      LauncherWindow.webWindow.Invoke(() =>
       {
         LoginWindow.CloseLoginWindow();
-        ActivationMode mode = ((Configuration.ConfigZone) Configuration.Agent).Launcher.State == Configuration.LauncherState.Maximized ? ActivationMode.Maximized : (((Configuration.ConfigZone) Configuration.Agent).Launcher.State == Configuration.LauncherState.Minimized ? ActivationMode.Minimized : ActivationMode.Normal);
+        ActivationMode mode = Configuration.Agent.Launcher.State == Configuration.LauncherState.Maximized ? ActivationMode.Maximized : (Configuration.Agent.Launcher.State == Configuration.LauncherState.Minimized ? ActivationMode.Minimized : ActivationMode.Normal);
         string url = LauncherWindow.webWindow.GetURL();
         if (!LauncherWindow.webWindow.IsClosed && LauncherWindow.LocationEquals(url))
         {
@@ -142,14 +142,14 @@ internal sealed class LauncherWindow
             return;
           WebWindow.SetAppUsageMode(UsageMode.Background);
         }
-      }));
+      });
     }
   }
 
   private static bool RedirectZonePage()
   {
     bool navigated = false;
-    LauncherWindow.webWindow?.Invoke((Action) (() =>
+    LauncherWindow.webWindow?.Invoke(() =>
     {
       if (LauncherWindow.webWindow.IsClosed)
       {
@@ -160,7 +160,7 @@ internal sealed class LauncherWindow
         LauncherWindow.webWindow.NavigateToUrl((LauncherWindow.zoneUri = LauncherWindow.GetZoneUri(AgentClient.IsEnabled)));
         navigated = true;
       }
-    }));
+    });
     return navigated;
   }
 
@@ -183,8 +183,8 @@ internal sealed class LauncherWindow
 
   private static Uri? GetZoneUri(bool initRedirect)
   {
-    if (Configuration.Agent.Zone == (Uri) null)
-      return (Uri) null;
+    if (Configuration.Agent.Zone == null)
+      return null;
     return initRedirect ? new Uri($"{Configuration.Agent.Zone.Scheme}://{(Configuration.Agent.Zone.Scheme.Equals(Resources.ZoneScheme) ? Resources.ZoneHostForScheme : Resources.ZoneHostDefault)}/galdezo/zone/launcher?v={BuildInfo.MajorVersion}.{BuildInfo.MinorVersion}.{BuildInfo.BuildNumber}.{BuildInfo.Revision}") : new Uri(Configuration.Agent.Zone, $"/galdezo/zone/launcher?v={BuildInfo.MajorVersion}.{BuildInfo.MinorVersion}.{BuildInfo.BuildNumber}.{BuildInfo.Revision}{(string.IsNullOrWhiteSpace(Configuration.Zone.Login.IdentitySource) ? "" : "&source=" + Uri.EscapeDataString(Configuration.Zone.Login.IdentitySource))}{(Configuration.Zone.Launcher.Minimal ? "&minimal" : "")}{((Configuration.Zone.Launcher.SideMenu != null ? "&menu=" + Uri.EscapeDataString(Configuration.Zone.Launcher.SideMenu) : ""))}{(!Configuration.Zone.Launcher.ContextMenu ? "&isContextMenu=false" : "")}{(Configuration.Zone.Launcher.Tiles ? "&isTile=true" : "")}{(Configuration.Zone.Login.SSO ? "&sso=true" : "")}");
   }
 
@@ -197,9 +197,9 @@ internal sealed class LauncherWindow
     else
     {
       Uri? zoneUrl = LauncherWindow.GetZoneUri(AgentClient.IsEnabled);
-      if (zoneUrl == (Uri) null)
+      if (zoneUrl == null)
         return;
-      LauncherWindow.webWindow?.Invoke((Action) (() =>
+      LauncherWindow.webWindow?.Invoke(() =>
       {
         if (zoneUrl.Equals((object) LauncherWindow.zoneUri))
           return;
@@ -207,7 +207,7 @@ internal sealed class LauncherWindow
         if (LauncherWindow.webWindow?.IsClosed != false)
           return;
         LauncherWindow.webWindow.NavigateToUrl(zoneUrl);
-      }));
+      });
     }
   }
 
@@ -227,7 +227,7 @@ internal sealed class LauncherWindow
   private static bool LocationEquals(string url)
   {
     Uri? zoneUri = LauncherWindow.GetZoneUri(AgentClient.IsEnabled);
-    if (zoneUri != (Uri) null)
+    if (zoneUri != null)
     {
       Uri result;
       if (Uri.TryCreate(url, UriKind.Absolute, out result))
@@ -238,7 +238,7 @@ internal sealed class LauncherWindow
 
   internal static void CloseWindow()
   {
-    LauncherWindow.webWindow?.Invoke((Action) (() => LauncherWindow.webWindow.Close(true)));
+    LauncherWindow.webWindow?.Invoke(() => LauncherWindow.webWindow.Close(true));
   }
 
   private static void OpenFast(string fileIdentifier)
