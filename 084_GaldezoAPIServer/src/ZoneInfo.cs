@@ -253,12 +253,12 @@ namespace Galdezo.API.Server
         #endregion
 
         #region SendRequest
-        internal static void SendRequest(ApiContext context, string functionName, object body, int? flags = null)
+        internal static void SendRequest(ApiContext context, string functionName, object body, int? timeout = null)
         {
-            SendRequest(context, functionName, body, typeof(ResponseBase), flags);
+            SendRequest(context, functionName, body, typeof(ResponseBase), timeout);
         }
 
-        internal static ResponseBase SendRequest(ApiContext context, string functionName, object body, Type responseType, int? flags = null)
+        internal static ResponseBase SendRequest(ApiContext context, string functionName, object body, Type responseType, int? timeout = null)
         {
             Stream responseStream;
             if (body != null)
@@ -266,12 +266,12 @@ namespace Galdezo.API.Server
                 using (StreamWriter writer = new StreamWriter(new MemoryStream(1024)))
                 {
                     JsonSerializer.ToStream(body, writer, jsonContract);
-                    responseStream = SendRequest(context, functionName, writer.BaseStream, flags: flags);
+                    responseStream = SendRequest(context, functionName, writer.BaseStream, timeout: timeout);
                 }
             }
             else
             {
-                responseStream = SendRequest(context, functionName, null, flags: flags);
+                responseStream = SendRequest(context, functionName, null, timeout: timeout);
             }
 
             using (responseStream)
@@ -283,7 +283,7 @@ namespace Galdezo.API.Server
             }
         }
 
-        internal static Stream SendRequest(ApiContext context, string functionName, Stream body, string contentType = null, int? flags = null)
+        internal static Stream SendRequest(ApiContext context, string functionName, Stream body, string contentType = null, int? timeout = null)
         {
             bool requestFailed = false;
             ZoneInfo info = GetZoneInfo(context);
@@ -297,7 +297,7 @@ namespace Galdezo.API.Server
                     Stream stream;
                     try
                     {
-                        result = entry.Request(info, context, functionName, body, out stream, queryFallback, contentType, timeout: flags);
+                        result = entry.Request(info, context, functionName, body, out stream, queryFallback, contentType, timeout: timeout);
                     }
                     finally
                     {
