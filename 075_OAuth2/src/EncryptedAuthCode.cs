@@ -11,7 +11,7 @@ internal class EncryptedAuthCode
     internal Session Session { get; private set; }
     internal string ClientId { get; private set; }
     internal string[] Scopes { get; private set; }
-    internal Toggle CodeChallengeMethod { get; private set; }
+    internal CodeChallengeMethod CodeChallengeMethod { get; private set; }
     internal string CodeChallenge { get; private set; }
     internal string Nonce { get; private set; }
 
@@ -86,10 +86,10 @@ internal class EncryptedAuthCode
         {
             parameters.CodeChallenge = value.ToString();
 
-            if (jwe.Claims.TryGetValue("code_challenge_method", out value) && Enum.TryParse(value.ToString(),out Toggle challengeMethod))
+            if (jwe.Claims.TryGetValue("code_challenge_method", out value) && Enum.TryParse(value.ToString(),out CodeChallengeMethod challengeMethod))
                 parameters.CodeChallengeMethod = challengeMethod;
             else
-                parameters.CodeChallengeMethod = Toggle.Plain;                
+                parameters.CodeChallengeMethod = CodeChallengeMethod.Plain;                
         }
 
         List<string> scope = new List<string>();

@@ -39,11 +39,11 @@ internal class AuthorizationCodeRequest : OAuth2Request
             }
 
             string CodeVerifier = QueryString["code_verifier"];
-            Toggle TransformType = code.CodeChallengeMethod;
+            CodeChallengeMethod TransformType = code.CodeChallengeMethod;
 
             switch (TransformType)
             {
-                case Toggle.Plain:
+                case CodeChallengeMethod.Plain:
                     if (!CodeVerifier.Equals(code.CodeChallenge))
                     {
                         // Galdezo.OAuth2.OAuth2InvalidRequestException from Galdezo.OAuth2
@@ -52,7 +52,7 @@ internal class AuthorizationCodeRequest : OAuth2Request
 
                     break;
 
-                case Toggle.S256:
+                case CodeChallengeMethod.S256:
 
                     using (SHA256 sha256Hash = SHA256.Create())
                     {

@@ -1,7 +1,7 @@
 using System;
 
 [Flags]
-internal enum AccessFlags
+internal enum ResponseType
 {
     None = 0,
     code = 1,
@@ -15,7 +15,7 @@ internal enum AccessFlags
 }
 
 [Flags]
-internal enum FeatureFlags
+internal enum Prompt
 {
     none = 1,
     login = 2,
@@ -24,7 +24,7 @@ internal enum FeatureFlags
     SelectAccount = 8,
 }
 
-internal enum Toggle
+internal enum CodeChallengeMethod
 {
     Plain = 0,
     S256 = 1,

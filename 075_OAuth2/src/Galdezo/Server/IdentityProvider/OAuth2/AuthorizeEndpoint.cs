@@ -77,7 +77,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
                 qp["state"] = authorizeRequest.State;
             }
             Int32 seconds = 0;
-            if (authorizeRequest.ResponseType.HasFlag(AccessFlags.code))
+            if (authorizeRequest.ResponseType.HasFlag(ResponseType.code))
             {
                 EncryptedAuthCode acGrant = new EncryptedAuthCode(session, client, authorizeRequest);
                 qp["code"] = acGrant.ToEncryptedString(environment, client.CodeLifetime);
@@ -87,7 +87,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
                 }
             }
 
-            if (authorizeRequest.ResponseType.HasFlag(AccessFlags.token))
+            if (authorizeRequest.ResponseType.HasFlag(ResponseType.token))
             {
                 if (!client.ImplicitAccessToken)
                 {
@@ -103,7 +103,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
                 }
                
             }
-            if (authorizeRequest.ResponseType.HasFlag(AccessFlags.id_token))
+            if (authorizeRequest.ResponseType.HasFlag(ResponseType.id_token))
             {
                 if (!client.ImplicitIdToken)
                 {
@@ -133,7 +133,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
 
         static void AskAuthorization(HttpContext context, Session session, Provider provider, AuthorizeRequest authorizeRequest)
         {
-            if (authorizeRequest.Prompt.HasFlag(FeatureFlags.none))
+            if (authorizeRequest.Prompt.HasFlag(Prompt.none))
             {               
                 LogManager.Write(LogLevel.Info, "Interaktionsfreier Login angefragt.");
                 SendAuthorizationResult(context, provider, authorizeRequest, "login_required", "error_session_not_found");
@@ -206,7 +206,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
                 return;
             }
 
-            if (authorizeRequest.Prompt == FeatureFlags.login)
+            if (authorizeRequest.Prompt == Prompt.login)
             {
                 throw new OAuth2InvalidRequestException("Die Authorisierung wird nicht fortgesetzt.");
             }

@@ -19,15 +19,15 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
 
         public Guid ClientId { get; set; }
         public bool ClientVerified { get; set; }
-        public AccessFlags ResponseType { get; set; }
+        public ResponseType ResponseType { get; set; }
         public ResponseMode ResponseMode { get; set; }
         public string[] Scope { get; set; }
         public string Nonce { get; set; }
         public string State { get; set; }
-        public FeatureFlags Prompt { get; set; }
+        public Prompt Prompt { get; set; }
         public string RedirectUri { get; set; }
         public string CodeChallenge { get; set; }
-        public Toggle CodeChallengeMethod { get; set; }
+        public CodeChallengeMethod CodeChallengeMethod { get; set; }
 
         public AuthorizeRequest() { }
         public AuthorizeRequest(Provider server, HttpContext httpContext)
@@ -68,7 +68,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
             {
                 throw new OAuth2MissingParameterException("response_type");
             }
-            else if (Enum.TryParse(query["response_type"], true, out AccessFlags responseType))
+            else if (Enum.TryParse(query["response_type"], true, out ResponseType responseType))
             {
                 ResponseType = responseType;
             }
@@ -81,7 +81,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
 
             if (String.IsNullOrWhiteSpace(query["response_mode"]))
             {
-                if (ResponseType.HasFlag(AccessFlags.token))
+                if (ResponseType.HasFlag(ResponseType.token))
                 {
                     ResponseMode = ResponseMode.Fragment;
                 }
@@ -101,7 +101,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
                     throw new OAuth2InvalidRequestException("Invalid response mode");
                 }
 
-                if (ResponseType.HasFlag(AccessFlags.token) || ResponseType.HasFlag(AccessFlags.IdToken))
+                if (ResponseType.HasFlag(ResponseType.token) || ResponseType.HasFlag(ResponseType.IdToken))
                 {
                     if (ResponseMode == ResponseMode.Query || ResponseMode == ResponseMode.FormPost)
                     {
@@ -130,9 +130,9 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
 
             if (String.IsNullOrWhiteSpace(query["prompt"]))
             {
-                Prompt = FeatureFlags.Consent;
+                Prompt = Prompt.Consent;
             }
-            else if (Enum.TryParse(query["prompt"], true, out FeatureFlags prompt))
+            else if (Enum.TryParse(query["prompt"], true, out Prompt prompt))
             {
                 Prompt = prompt;
             }
@@ -167,9 +167,9 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
             CodeChallenge = query["code_challenge"];
             if (String.IsNullOrWhiteSpace(query["code_challenge_method"]))
             {
-                CodeChallengeMethod = Toggle.Plain;
+                CodeChallengeMethod = CodeChallengeMethod.Plain;
             }
-            else if (Enum.TryParse(query["code_challenge_method"], true, out Toggle codeChallengeMethod))
+            else if (Enum.TryParse(query["code_challenge_method"], true, out CodeChallengeMethod codeChallengeMethod))
             {
                 CodeChallengeMethod = codeChallengeMethod;
             }
@@ -188,7 +188,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
                 }
             }
 
-            if (!String.IsNullOrWhiteSpace(CodeChallenge) && CodeChallengeMethod == Toggle.Plain && (client.RequirePkce == Client.PkceRequirement.AlwaysHashed || (!ClientVerified && client.RequirePkce == Client.PkceRequirement.NoSecretHashed)))
+            if (!String.IsNullOrWhiteSpace(CodeChallenge) && CodeChallengeMethod == CodeChallengeMethod.Plain && (client.RequirePkce == Client.PkceRequirement.AlwaysHashed || (!ClientVerified && client.RequirePkce == Client.PkceRequirement.NoSecretHashed)))
             {
                 throw new OAuth2InvalidRequestException("Hashed PKCE only");
             }
