@@ -58,7 +58,7 @@ namespace Galdezo.AzureStorage
         }
 
 
-#if BLOBSERVICE_COPIES // also in BlobService.4.cs, whose copy is built
+#if BLOBSERVICE_COPIES // also in BlobService.Blocks.cs, whose copy is built
         public async Task<HttpStatusCode> SetBlobTierAsync(string container, string name, AccessTier accessTier)
         {
             return await this.SetBlobTierAsync(container, name, accessTier, RehydratePriority.Standard);
@@ -86,14 +86,14 @@ namespace Galdezo.AzureStorage
         }
 
 
-#if BLOBSERVICE_COPIES // also in BlobService.5.cs, whose copy is built
+#if BLOBSERVICE_COPIES // also in BlobService.Leases.cs, whose copy is built
         public async Task<Guid> AcquireLeaseBlobAsync(string container, string name)
         {
             return await this.AcquireLeaseBlobAsync(container, name, -1, null);
         }
 #endif
 
-#if BLOBSERVICE_COPIES // also in BlobService.5.cs, whose copy is built
+#if BLOBSERVICE_COPIES // also in BlobService.Leases.cs, whose copy is built
         public async Task<Guid> AcquireLeaseBlobAsync(string container, string name, int leaseDuration)
         {
             return await this.AcquireLeaseBlobAsync(container, name, leaseDuration, null);
@@ -153,7 +153,7 @@ namespace Galdezo.AzureStorage
         }
 
 
-#if BLOBSERVICE_COPIES // also in BlobService.5.cs, whose copy is built
+#if BLOBSERVICE_COPIES // also in BlobService.Leases.cs, whose copy is built
         public async Task<int> BreakLeaseBlobAsync(string container, string name)
         {
 
