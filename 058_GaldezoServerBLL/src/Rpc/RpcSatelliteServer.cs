@@ -20,7 +20,7 @@ namespace Galdezo.Server.BLL.Rpc
 	public partial class RpcSatelliteServer : RpcServer, IRpcSatelliteService
 	{
 #if RPCSATELLITESERVER_COPIES
-		// The TMB connection, the constructor, Ping and UpdateInfo are built from RpcSatelliteServer.2.cs,
+		// The TMB connection, the constructor, Ping and UpdateInfo are built from RpcSatelliteServer.SatelliteCalls.cs,
 		// which calls the satellite for them; this file adds the local service members and Open.
 		/// <summary>
 		/// The associated TMB instance.
