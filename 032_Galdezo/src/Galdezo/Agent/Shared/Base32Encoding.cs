@@ -21,8 +21,8 @@ namespace Galdezo.Agent.Shared
 			byte temp = 0;
 			byte bitsAvailableInTemp = 8;
 
-			int temp2 = 0;
-			int temp2Slot = 0;
+			int shifted = 0;
+			int outputIndex = 0;
 
 			foreach (char c in input)
 			{
@@ -30,19 +30,19 @@ namespace Galdezo.Agent.Shared
 
 				if (bitsAvailableInTemp > 5)
 				{
-					temp2 = x << (bitsAvailableInTemp - 5);
+					shifted = x << (bitsAvailableInTemp - 5);
 
-					temp = (byte)(temp | temp2);
+					temp = (byte)(temp | shifted);
 
 					bitsAvailableInTemp -= 5;
 				}
 				else
 				{
-					temp2 = x >> (5 - bitsAvailableInTemp);
+					shifted = x >> (5 - bitsAvailableInTemp);
 
-					temp = (byte)(temp | temp2);
+					temp = (byte)(temp | shifted);
 
-					bytes[temp2Slot++] = temp;
+					bytes[outputIndex++] = temp;
 
 					temp = (byte)(x << 3 + bitsAvailableInTemp);
 
@@ -50,8 +50,8 @@ namespace Galdezo.Agent.Shared
 				}
 			}
 
-			if (temp2Slot != bytes.Length)
-				bytes[temp2Slot] = temp;
+			if (outputIndex != bytes.Length)
+				bytes[outputIndex] = temp;
 
 			return bytes;
 		}

@@ -92,9 +92,9 @@ namespace Galdezo.Agent.Shared {
                 if (useFallback) {
                     try {
                         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\Shell\Associations\UrlAssociations\https\UserChoice")) {
-                            var type2 = key.GetValue("ProgId") as string;
-                            if (type2 != null) 
-                                using (RegistryKey cmd = Registry.ClassesRoot.OpenSubKey(type2 + @"\shell\open\command", false))
+                            var progId = key.GetValue("ProgId") as string;
+                            if (progId != null) 
+                                using (RegistryKey cmd = Registry.ClassesRoot.OpenSubKey(progId + @"\shell\open\command", false))
                                     return new BrowserLaunchInfo(cmd.GetValue(null).ToString(), privateMode, null, false);
                         }
                     } catch {

@@ -22,11 +22,11 @@ public static class PickIconPrompt
 				}
 
 				var buffer = new StringBuilder(path);
-				var index2 = 0;
+				var selectedIndex = 0;
 
-				if (CredApi.PickIconDialog(hWndOwner, buffer, buffer.Length + 1, ref index2) == 1)
+				if (CredApi.PickIconDialog(hWndOwner, buffer, buffer.Length + 1, ref selectedIndex) == 1)
 				{
-					index = index2;
+					index = selectedIndex;
 					return true;
 				}
 			}
