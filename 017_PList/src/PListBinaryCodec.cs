@@ -40,8 +40,8 @@ internal static class PListBinaryCodec
             byte intType = (byte)((intByte & 0xF0) >> 4);
             int intCount = (intByte & 0x0F);
             if (intType != 0x1) return 0; //should be a number, every other point should be in the count then. this prevents infinite recursion.
-            int count2 = (int)Math.Pow(2, intCount);
-            return reader.ReadBeInt(count2);
+            int intByteCount = (int)Math.Pow(2, intCount);
+            return reader.ReadBeInt(intByteCount);
         }
         return count;
     }
