@@ -35,15 +35,15 @@ internal class AuthorizationEndpoint
         }
 
 
-        OAuth2Request varequest = OAuth2Request.FromHttpRequest(zone, provider, context);
+        OAuth2Request tokenRequest = OAuth2Request.FromHttpRequest(zone, provider, context);
 
-        if (varequest.Session == null)
+        if (tokenRequest.Session == null)
         {
             throw new OAuth2InvalidRequestException("Invalid client id - ");
         }
 
-        EnvironmentContextToken token = EnvironmentContextToken.Get(context, varequest.Session, false);
-        if (varequest.Client.AccessScript?.Match(token) == false)
+        EnvironmentContextToken token = EnvironmentContextToken.Get(context, tokenRequest.Session, false);
+        if (tokenRequest.Client.AccessScript?.Match(token) == false)
         {
             LogManager.Write(LogLevel.Debug, "Access verboten!");
             SetError(context, "invalid_request", "");
@@ -51,7 +51,7 @@ internal class AuthorizationEndpoint
         }
 
         //Setting the response stream
-        Generate(context, token, varequest.Session, provider, varequest.Client, varequest);
+        Generate(context, token, tokenRequest.Session, provider, tokenRequest.Client, tokenRequest);
     }
 
     private static void SetError(HttpContext context, string error, string error_description)
@@ -74,7 +74,7 @@ internal class AuthorizationEndpoint
         }
     }
 
-    private static void Generate(HttpContext context, EnvironmentContext environment, Session session, Provider provider, Client client, OAuth2Request varequest)
+    private static void Generate(HttpContext context, EnvironmentContext environment, Session session, Provider provider, Client client, OAuth2Request tokenRequest)
     {
         HttpResponse response = context.Response;
         int longestvalidity = client.AccessTokenLifetime;
@@ -84,16 +84,16 @@ internal class AuthorizationEndpoint
 
 
         //Calculate and fill AccessToken lifetime
-        SignedGrant at = new SignedGrant(session, client, varequest);
+        SignedGrant at = new SignedGrant(session, client, tokenRequest);
         responseobj["access_token"] = at.CreateSignedToken(environment, client.AccessTokenLifetime);
         responseobj["expires_in"] = client.AccessTokenLifetime.ToString();
 
-        EncryptedGrant rt = new EncryptedGrant(session, client, varequest);
+        EncryptedGrant rt = new EncryptedGrant(session, client, tokenRequest);
         responseobj["refresh_token"] = rt.CreateEncryptedToken(environment, client.RefreshTokenLifetime);
 
-        if (varequest.Scopes.Contains("IdToken"))
+        if (tokenRequest.Scopes.Contains("IdToken"))
         {
-            IdToken it = new IdToken(session, client, varequest);
+            IdToken it = new IdToken(session, client, tokenRequest);
             responseobj["id_token"] = it.ToSignedString(environment, responseobj["access_token"], client.IdTokenLifetime);
 
             if (longestvalidity < client.IdTokenLifetime)
@@ -102,7 +102,7 @@ internal class AuthorizationEndpoint
             }
         }
 
-        responseobj["token_type"] = string.Join(" ", varequest.Scopes);
+        responseobj["token_type"] = string.Join(" ", tokenRequest.Scopes);
 
         response.ContentType = "application/json;charset=UTF-8";
         response.StatusCode = HttpStatusCode.OK;
@@ -122,7 +122,7 @@ internal class AuthorizationEndpoint
         }
 
         // Identification information
-        if (varequest.SilentLogin)
+        if (tokenRequest.SilentLogin)
         {
             responseobj["id"] = Base64Url.Encode(JsonSerializer.ToString(new Dictionary<string, object>
                                                                          {
