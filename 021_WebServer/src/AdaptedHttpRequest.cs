@@ -74,11 +74,11 @@ internal sealed class AdaptedHttpRequest : global::Galdezo.WebServer.HttpRequest
 			}
 		}
 		query = new NameValueCollection(context.Request.Query.Count);
-		foreach (KeyValuePair<string, StringValues> item2 in context.Request.Query)
+		foreach (KeyValuePair<string, StringValues> parameter in context.Request.Query)
 		{
-			foreach (string item3 in item2.Value)
+			foreach (string parameterValue in parameter.Value)
 			{
-				QueryString.Add(item2.Key, item3);
+				QueryString.Add(parameter.Key, parameterValue);
 			}
 		}
 		cookies = new CookieCollection();
