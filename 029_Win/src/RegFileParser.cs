@@ -43,25 +43,25 @@ internal sealed class RegFileParser
     }
     else
       throw new InvalidDataException(ResourceTextDecoder.DecodeText("", 61823));
-    foreach (Match match1 in RegFileParser.KeyRegex.Matches(content))
+    foreach (Match keyMatch in RegFileParser.KeyRegex.Matches(content))
     {
-      RegistryKeyEntry entry = new RegistryKeyEntry(match1.Groups[1].Value == ResourceTextDecoder.DecodeText("", 62560) ? ChoiceKind.Delete : ChoiceKind.AssumeTrue, match1.Groups[2].Value);
-      Match nextMatch = match1.NextMatch();
-      int start = match1.Index + match1.Length;
-      string str1 = content.Substring(start, (nextMatch.Success ? nextMatch.Index : content.Length) - start);
-      foreach (Match match2 in RegFileParser.ValueRegex.Matches(str1))
+      RegistryKeyEntry entry = new RegistryKeyEntry(keyMatch.Groups[1].Value == ResourceTextDecoder.DecodeText("", 62560) ? ChoiceKind.Delete : ChoiceKind.AssumeTrue, keyMatch.Groups[2].Value);
+      Match nextMatch = keyMatch.NextMatch();
+      int start = keyMatch.Index + keyMatch.Length;
+      string keyBody = content.Substring(start, (nextMatch.Success ? nextMatch.Index : content.Length) - start);
+      foreach (Match valueMatch in RegFileParser.ValueRegex.Matches(keyBody))
       {
-        Match nextMatch1 = match2.NextMatch();
-        int valueStart = match2.Index + match2.Length;
-        string str2 = str1.Substring(valueStart, (nextMatch1.Success ? nextMatch1.Index : str1.Length) - valueStart);
-        string valueName = match2.Groups[1].Value.Replace(ResourceTextDecoder.DecodeText("", 61471), ResourceTextDecoder.DecodeText("", 59219)).Replace(ResourceTextDecoder.DecodeText("", 59361), ResourceTextDecoder.DecodeText("", 59629));
+        Match nextValueMatch = valueMatch.NextMatch();
+        int valueStart = valueMatch.Index + valueMatch.Length;
+        string valueData = keyBody.Substring(valueStart, (nextValueMatch.Success ? nextValueMatch.Index : keyBody.Length) - valueStart);
+        string valueName = valueMatch.Groups[1].Value.Replace(ResourceTextDecoder.DecodeText("", 61471), ResourceTextDecoder.DecodeText("", 59219)).Replace(ResourceTextDecoder.DecodeText("", 59361), ResourceTextDecoder.DecodeText("", 59629));
         if (valueName.StartsWith('"') && valueName.EndsWith('"'))
         {
-          entry.AddValue(valueName.Substring(1, valueName.Length - 2), str2, this.encoding);
+          entry.AddValue(valueName.Substring(1, valueName.Length - 2), valueData, this.encoding);
         }
         else
         {
-          entry.AddValue((string) null, str2, this.encoding);
+          entry.AddValue((string) null, valueData, this.encoding);
         }
       }
       this.entries.Add(entry);
