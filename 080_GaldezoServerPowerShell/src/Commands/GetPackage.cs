@@ -146,15 +146,15 @@ namespace Galdezo.Server.PowerShell.Commands
                 // Get effective packages for each user
                 foreach (User user in _users)
                 {
-                    IEnumerable<Package> results2 = user.GetIdentity().GetEffectivePackages(
+                    IEnumerable<Package> effectivePackages = user.GetIdentity().GetEffectivePackages(
                         filter
                     );
 
                     // Filter packages if we need to
                     if (_ids.Count > 0)
-                        results2 = results2.Where(x => _ids.Contains(x.ID)).ToList();
+                        effectivePackages = effectivePackages.Where(x => _ids.Contains(x.ID)).ToList();
 
-                    results.AddRange(results2);
+                    results.AddRange(effectivePackages);
                 }
             }
             else if (_groups.Count > 0)
@@ -162,15 +162,15 @@ namespace Galdezo.Server.PowerShell.Commands
                 // Get effective packages for each group
                 foreach (Group group in _groups)
                 {
-                    IEnumerable<Package> results2 = group.GetIdentity().GetEffectivePackages(
+                    IEnumerable<Package> effectivePackages = group.GetIdentity().GetEffectivePackages(
                         filter
                     );
 
                     // Filter packages if we need to
                     if (_ids.Count > 0)
-                        results2 = results2.Where(x => _ids.Contains(x.ID)).ToList();
+                        effectivePackages = effectivePackages.Where(x => _ids.Contains(x.ID)).ToList();
 
-                    results.AddRange(results2);
+                    results.AddRange(effectivePackages);
                 }
             }
             else
