@@ -64,9 +64,9 @@ internal class IdToken
             claimsSet["c_hash"] = Base64Url.Encode(hash);
         }
 
-        JsonWebSignature jwe = new JsonWebSignature(new JwsHeader(JwsAlgorithm.HS256), claimsSet);
-        zone.SignJws(jwe);
+        JsonWebSignature jws = new JsonWebSignature(new JwsHeader(JwsAlgorithm.HS256), claimsSet);
+        zone.SignJws(jws);
 
-        return jwe.ToString();
+        return jws.ToString();
     }
 }
