@@ -12,9 +12,9 @@ namespace Galdezo.Server.BLL
 	{
 		private readonly Templater[][] templaters;
 
-		internal MailTemplateGenerator( Templater subject, IEnumerable< Templater > chain2, IEnumerable< Templater > chain1 )
+		internal MailTemplateGenerator( Templater subject, IEnumerable< Templater > contentHTML, IEnumerable< Templater > contentText )
 		{
-			templaters = new Templater[][] { new Templater[] { subject }, global::System.Linq.Enumerable.ToArray( chain1 ), global::System.Linq.Enumerable.ToArray( chain2 ) };
+			templaters = new Templater[][] { new Templater[] { subject }, global::System.Linq.Enumerable.ToArray( contentText ), global::System.Linq.Enumerable.ToArray( contentHTML ) };
 		}
 
 		internal string Generate( MailTemplateGenerateType type, Dictionary< string, object > context )

@@ -51,7 +51,7 @@ namespace Galdezo.Server.BLL
 
         protected internal override AuthorizationType Authorization => AuthorizationType.Self;
 
-        private static readonly EntityCache<Guid, Galdezo.Server.DAL.MailTemplate, MailTemplate> _virtualI = new EntityCache<Guid, Galdezo.Server.DAL.MailTemplate, MailTemplate>(60 * 60 * 4, 64);
+        private static readonly EntityCache<Guid, Galdezo.Server.DAL.MailTemplate, MailTemplate> _cache = new EntityCache<Guid, Galdezo.Server.DAL.MailTemplate, MailTemplate>(60 * 60 * 4, 64);
 
         public override void Add(EnvironmentContext context, MailTemplate entity)
         {
@@ -63,7 +63,7 @@ namespace Galdezo.Server.BLL
 
         internal static MailTemplate GetInternal(EnvironmentContext c, Guid id, CacheBehavior b, CacheAccess a)
         {
-            if (!(_virtualI.Get(Galdezo.Server.DAL.MailTemplates.Get(id, b, a)) is MailTemplate i)) return null;
+            if (!(_cache.Get(Galdezo.Server.DAL.MailTemplates.Get(id, b, a)) is MailTemplate i)) return null;
             if (!i.Authorized(c, "Detail")) throw new RestAccessDeniedException();
 
             return i;
@@ -71,7 +71,7 @@ namespace Galdezo.Server.BLL
 
         public override MailTemplate Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
         {
-            if (!(_virtualI.Get(Galdezo.Server.DAL.MailTemplates.Get(id, behavior, access)) is MailTemplate entity)) return null;
+            if (!(_cache.Get(Galdezo.Server.DAL.MailTemplates.Get(id, behavior, access)) is MailTemplate entity)) return null;
             if (!_zoneIdCompareList.Contains(entity.ParentID)) return null;
             if (!entity.Authorized(context, "Detail")) throw new RestAccessDeniedException();
 
@@ -80,7 +80,7 @@ namespace Galdezo.Server.BLL
 
         public override IEnumerable<MailTemplate> List(EnvironmentContext context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.ReadWrite)
         {
-            foreach (var e in Authorized(context, "Detail", _virtualI.List(Galdezo.Server.DAL.MailTemplates.List(_zoneIdCompareList, behavior, access))))
+            foreach (var e in Authorized(context, "Detail", _cache.List(Galdezo.Server.DAL.MailTemplates.List(_zoneIdCompareList, behavior, access))))
             {
                 yield return e;
             }

@@ -131,25 +131,25 @@ namespace Galdezo.Server.BLL
 			}
 			var approvals = new HashSet<Guid>(Galdezo.Server.DAL.PackageEntitlements.Approvals(p.Keys, b));
 			var summary = new Dictionary<string, Summary>(16);
-			foreach (var l0 in l)
+			foreach (var entry in l)
 			{
-				if (!p.TryGetValue(l0.ID, out Summary package)
-					|| l0.Stage != package.Stage)
+				if (!p.TryGetValue(entry.ID, out Summary package)
+					|| entry.Stage != package.Stage)
 				{
 					continue;
 				}
-				l0.Publish = package.Publish;
-				l0.Approval = approvals.Contains(package.ID);
-				var key = l0.ID.ToString() + ":" + l0.Type.ToString();
+				entry.Publish = package.Publish;
+				entry.Approval = approvals.Contains(package.ID);
+				var key = entry.ID.ToString() + ":" + entry.Type.ToString();
 				if (!summary.TryGetValue(key, out package))
 				{
-					summary[key] = l0;
+					summary[key] = entry;
 				}
 				else
 				{
-					if (l0.ActionSet > package.ActionSet)
+					if (entry.ActionSet > package.ActionSet)
 					{
-						package.ActionSet = l0.ActionSet;
+						package.ActionSet = entry.ActionSet;
 					}
 				}
 			}

@@ -40,8 +40,8 @@ namespace Galdezo.Server.BLL
 
 		private          SessionData      dataEx;
 		private          List<string>     memberships = new List<string>();
-		private          AccessToken      tokenR      ;
-		private readonly object           tokenS      = new object();
+		private          AccessToken      token       ;
+		private readonly object           tokenLock   = new object();
 
 		/// <summary>
 		/// The type of the entity the session represents
@@ -173,16 +173,16 @@ namespace Galdezo.Server.BLL
 		{
 			get
 			{
-				var c = tokenR;
+				var c = token;
 				if (c != null)
 					return c;
 
 				switch (Type)
 				{
 				case EntityType.Workspace:
-					lock (tokenS)
+					lock (tokenLock)
 					{
-						return tokenR ?? (tokenR = new AccessTokenWorkspace(new JwtClaimsSet
+						return token ?? (token = new AccessTokenWorkspace(new JwtClaimsSet
 						{
 							{ "wspID", data.Entity },
 							{ "zonID", data.Parent },
@@ -194,9 +194,9 @@ namespace Galdezo.Server.BLL
 					}
 
 				case EntityType.Device:
-					lock (tokenS)
+					lock (tokenLock)
 					{
-						return tokenR ?? (tokenR = new AccessTokenDevice(new JwtClaimsSet
+						return token ?? (token = new AccessTokenDevice(new JwtClaimsSet
 						{
 							{ "devID", data.Entity },
 							{ "zonID", data.Parent },
@@ -426,7 +426,7 @@ namespace Galdezo.Server.BLL
 
 			data.Entity = workspace.ID;
 			data.Type   = 16;
-			tokenR = null;
+			token = null;
 
 			RefreshEntityMemberships();
 		}
@@ -437,7 +437,7 @@ namespace Galdezo.Server.BLL
 			data.Type   = 0;
 			dataEx.groups    = null;
 			dataEx.identity  = null;
-			tokenR = null;
+			token = null;
 
 			RefreshEntityMemberships();
 		}

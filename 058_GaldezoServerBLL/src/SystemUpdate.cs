@@ -150,19 +150,19 @@ namespace Galdezo.Server.BLL
       details = JsonSerializer.FromString(systemUpdate.Data) as Dictionary<string, object>;
 
       // schema version
-      object xs;
+      object schemaValue;
       int num;
-      schema = details.TryGetValue("Schema", out xs) && xs != null && int.TryParse(xs.ToString(), out num) ? num : 0;
+      schema = details.TryGetValue("Schema", out schemaValue) && schemaValue != null && int.TryParse(schemaValue.ToString(), out num) ? num : 0;
 
       // eula version
       object
-        temp1;
+        eulaEntry;
       string eulaVersion;
 
-      if (details.TryGetValue( "Eula", out temp1) == true &&
-          temp1 is IDictionary<string, object> e &&
-          e.TryGetValue( "Version", out object temp2) == true)
-        eulaVersion = temp2?.ToString();
+      if (details.TryGetValue( "Eula", out eulaEntry) == true &&
+          eulaEntry is IDictionary<string, object> e &&
+          e.TryGetValue( "Version", out object eulaVersionValue) == true)
+        eulaVersion = eulaVersionValue?.ToString();
       else
         eulaVersion = null;
 
@@ -257,16 +257,16 @@ namespace Galdezo.Server.BLL
     {
       // retrieve to data
       object
-        temp1;
+        eulaEntry;
       string url;
 
-      if (details.TryGetValue("Eula", out temp1) != true ||
-          !( temp1 is IDictionary<string, object> e) || 
-          e.TryGetValue( "Location", out object temp2) != true ||
-          !( temp2 is string))
+      if (details.TryGetValue("Eula", out eulaEntry) != true ||
+          !( eulaEntry is IDictionary<string, object> e) || 
+          e.TryGetValue( "Location", out object location) != true ||
+          !( location is string))
         return null;
 
-      url = temp2.ToString();
+      url = location.ToString();
       
       // check url
       var request = (global::System.Net.HttpWebRequest) global::System.Net.HttpWebRequest.Create( new Uri( url ));

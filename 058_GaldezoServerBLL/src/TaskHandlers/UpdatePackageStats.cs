@@ -59,7 +59,7 @@ namespace Galdezo.Server.BLL.TaskHandlers
         {
             if (input?.zoneId.HasValue == true && input.zoneId.Value != zone.ID) continue;
 
-            double maxV = 1, maxP = 1, maxH = 1;
+            double maxLaunches = 1, maxPopularLaunches = 1, maxHistoricLaunches = 1;
             int count = 0;
 
             var statsTable = new Dictionary<Guid, Observation>(128);
@@ -116,14 +116,14 @@ namespace Galdezo.Server.BLL.TaskHandlers
 
                     statsTable[package.ID] = stats;
 
-                    if (stats.launches > maxV)
-                        maxV = stats.launches;
+                    if (stats.launches > maxLaunches)
+                        maxLaunches = stats.launches;
 
-                    if (stats.historicLaunches > maxH)
-                        maxH = stats.historicLaunches;
+                    if (stats.historicLaunches > maxHistoricLaunches)
+                        maxHistoricLaunches = stats.historicLaunches;
 
-                    if (stats.popularLaunches > maxP)
-                        maxP = stats.popularLaunches;
+                    if (stats.popularLaunches > maxPopularLaunches)
+                        maxPopularLaunches = stats.popularLaunches;
                 }
                 catch (Exception ex)
                 {
@@ -143,21 +143,21 @@ namespace Galdezo.Server.BLL.TaskHandlers
                 if (stats.latestTrending - stats.earliestTrending > TRENDING_MINIMUM && stats.launches > 0)
                   stats.launches *= TRENDING_WINDOW.TotalSeconds / (stats.latestTrending - stats.earliestTrending).TotalSeconds;
 
-                package.Metadata.Stats.PopularScore = (float)Math.Round((stats.launches / maxV) * 10, 2);
+                package.Metadata.Stats.PopularScore = (float)Math.Round((stats.launches / maxLaunches) * 10, 2);
 
                 if (count >= 5)
                 {
                   if (stats.latestPopular - stats.earliestPopular > TRENDING_ELAPSED_MINIMUM && stats.popularLaunches > 0)
                     stats.popularLaunches *= POPULAR_WINDOW.TotalSeconds / (stats.latestPopular - stats.earliestPopular).TotalSeconds;
 
-                  package.Metadata.Stats.TrendingScore = (float)Math.Round((stats.popularLaunches / maxP) * 10, 2);
+                  package.Metadata.Stats.TrendingScore = (float)Math.Round((stats.popularLaunches / maxPopularLaunches) * 10, 2);
                 }
                 else
                 {
                   if (stats.latestHistoric - stats.earliestHistoric > TRENDING_ELAPSED_MINIMUM && stats.historicLaunches > 0)
                     stats.historicLaunches *= HISTORIC_WINDOW.TotalSeconds / (stats.latestHistoric - stats.earliestHistoric).TotalSeconds;
 
-                  package.Metadata.Stats.TrendingScore = (float)Math.Round((stats.historicLaunches / maxH) * 10, 2);
+                  package.Metadata.Stats.TrendingScore = (float)Math.Round((stats.historicLaunches / maxHistoricLaunches) * 10, 2);
                 }
 
                 try
