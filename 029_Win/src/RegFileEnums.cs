@@ -1,12 +1,12 @@
 /// <summary>What a .reg file entry does with its key or value: set it, or delete it ("-").</summary>
-internal enum ChoiceKind
+internal enum RegFileOperation
 {
     AssumeTrue,
     Delete
 }
 
 /// <summary>The text encoding of a .reg file's binary string data: REGEDIT4 (ANSI) or version 5 (Unicode).</summary>
-internal enum SwitchState
+internal enum RegFileEncoding
 {
     Ansi,
     Unicode

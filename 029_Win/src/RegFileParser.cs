@@ -11,7 +11,7 @@ internal sealed class RegFileParser
   private static readonly Regex KeyRegex = new Regex(ResourceTextDecoder.DecodeText("", 59027), RegexOptions.Multiline | RegexOptions.Compiled);
   private static readonly Regex ValueRegex = new Regex(ResourceTextDecoder.DecodeText("", 60727), RegexOptions.Multiline | RegexOptions.Compiled);
   private readonly List<RegistryKeyEntry> entries = new List<RegistryKeyEntry>(16 /*0x10*/);
-  private SwitchState encoding = SwitchState.Ansi;
+  private RegFileEncoding encoding = RegFileEncoding.Ansi;
 
   internal ICollection<RegistryKeyEntry> Entries => (ICollection<RegistryKeyEntry>) this.entries;
 
@@ -36,16 +36,16 @@ internal sealed class RegFileParser
   private void ParseContent(string content)
   {
     if (RegFileParser.FirstHeaderRegex.IsMatch(content))
-      this.encoding = SwitchState.Ansi;
+      this.encoding = RegFileEncoding.Ansi;
     else if (RegFileParser.SecondHeaderRegex.IsMatch(content))
     {
-      this.encoding = SwitchState.Unicode;
+      this.encoding = RegFileEncoding.Unicode;
     }
     else
       throw new InvalidDataException(ResourceTextDecoder.DecodeText("", 61823));
     foreach (Match keyMatch in RegFileParser.KeyRegex.Matches(content))
     {
-      RegistryKeyEntry entry = new RegistryKeyEntry(keyMatch.Groups[1].Value == ResourceTextDecoder.DecodeText("", 62560) ? ChoiceKind.Delete : ChoiceKind.AssumeTrue, keyMatch.Groups[2].Value);
+      RegistryKeyEntry entry = new RegistryKeyEntry(keyMatch.Groups[1].Value == ResourceTextDecoder.DecodeText("", 62560) ? RegFileOperation.Delete : RegFileOperation.AssumeTrue, keyMatch.Groups[2].Value);
       Match nextMatch = keyMatch.NextMatch();
       int start = keyMatch.Index + keyMatch.Length;
       string keyBody = content.Substring(start, (nextMatch.Success ? nextMatch.Index : content.Length) - start);

@@ -5,11 +5,11 @@ using System.Collections.Generic;
 internal sealed class RegistryKeyEntry
 {
   private readonly Dictionary<string, RegistryValue> values = new Dictionary<string, RegistryValue>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
-  private ChoiceKind operation;
+  private RegFileOperation operation;
   private string path;
   private RegistryValue defaultValue;
 
-  internal ChoiceKind Operation
+  internal RegFileOperation Operation
   {
     get => this.operation;
     private set
@@ -38,13 +38,13 @@ internal sealed class RegistryKeyEntry
     }
   }
 
-  internal RegistryKeyEntry(ChoiceKind operation, string path)
+  internal RegistryKeyEntry(RegFileOperation operation, string path)
   {
     this.Operation = operation;
     this.Path = path;
   }
 
-  internal void AddValue(string name, string data, SwitchState encoding = SwitchState.Unicode)
+  internal void AddValue(string name, string data, RegFileEncoding encoding = RegFileEncoding.Unicode)
   {
     RegistryValue value = new RegistryValue(data, encoding);
     if (name == null)

@@ -7,12 +7,12 @@ using System.Text.RegularExpressions;
 #nullable disable
 internal sealed class RegistryValue
 {
-  private ChoiceKind operation;
+  private RegFileOperation operation;
   private RegValueType valueKind;
   private static readonly Regex CleanupRegex = new Regex(ResourceTextDecoder.DecodeText("", 60997), RegexOptions.Compiled);
   private static readonly Regex SeparatorRegex = new Regex(ResourceTextDecoder.DecodeText("", 62480), RegexOptions.Compiled);
   internal object Data;
-  internal ChoiceKind Operation
+  internal RegFileOperation Operation
   {
     get => this.operation;
     private set
@@ -30,9 +30,9 @@ internal sealed class RegistryValue
     }
   }
 
-  internal RegistryValue(string text, SwitchState encoding)
+  internal RegistryValue(string text, RegFileEncoding encoding)
   {
-    this.Operation = ChoiceKind.AssumeTrue;
+    this.Operation = RegFileOperation.AssumeTrue;
     this.ParseData(text.Trim(), encoding);
   }
 
@@ -47,14 +47,14 @@ internal sealed class RegistryValue
     return numArray;
   }
 
-  private static string[] ParseStrings(string text, SwitchState encoding)
+  private static string[] ParseStrings(string text, RegFileEncoding encoding)
   {
     List<string> stringList = new List<string>();
     byte[] numArray = RegistryValue.ParseHexBytes(text);
     StringBuilder stringBuilder = new StringBuilder();
     switch (encoding)
     {
-      case SwitchState.Unicode:
+      case RegFileEncoding.Unicode:
         for (int index = 0; index < numArray.Length; index += 2)
         {
           if ((int) BitConverter.ToUInt16(numArray, index) == 0)
@@ -66,7 +66,7 @@ internal sealed class RegistryValue
             stringBuilder.Append(Convert.ToChar(BitConverter.ToUInt16(numArray, index)));
         }
         break;
-      case SwitchState.Ansi:
+      case RegFileEncoding.Ansi:
         for (int index = 0; index < numArray.Length; ++index)
         {
           if ((int) numArray[index] == 0)
@@ -82,7 +82,7 @@ internal sealed class RegistryValue
     return stringList.ToArray();
   }
 
-  private void ParseData(string text, SwitchState encoding)
+  private void ParseData(string text, RegFileEncoding encoding)
   {
     if (text.StartsWith(ResourceTextDecoder.DecodeText("", 62968), StringComparison.OrdinalIgnoreCase))
     {
@@ -132,7 +132,7 @@ internal sealed class RegistryValue
     {
       if (text != ResourceTextDecoder.DecodeText("", 60089))
         return;
-      this.Operation = ChoiceKind.Delete;
+      this.Operation = RegFileOperation.Delete;
     }
   }
 }

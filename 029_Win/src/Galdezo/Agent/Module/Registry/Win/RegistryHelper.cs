@@ -20,7 +20,7 @@ namespace Galdezo.Agent.Module.Registry.Win;
     {
       foreach (RegistryKeyEntry entry in RegFileParser.Parse(content).Entries)
       {
-        if (entry.Operation == ChoiceKind.Delete)
+        if (entry.Operation == RegFileOperation.Delete)
         {
           RegistryHelper.DeleteKey(entry.Path, architecture);
           continue;
@@ -29,14 +29,14 @@ namespace Galdezo.Agent.Module.Registry.Win;
         {
           if (entry.DefaultValue != null)
           {
-            if (entry.DefaultValue.Operation == ChoiceKind.Delete)
+            if (entry.DefaultValue.Operation == RegFileOperation.Delete)
               registryKey.DeleteValue((string) null, false);
             else
               registryKey.SetValue((string) null, entry.DefaultValue.Data, (RegistryValueKind) entry.DefaultValue.ValueKind);
           }
           foreach (KeyValuePair<string, RegistryValue> keyValuePair in entry.Values)
           {
-            if (keyValuePair.Value.Operation == ChoiceKind.Delete)
+            if (keyValuePair.Value.Operation == RegFileOperation.Delete)
               registryKey.DeleteValue(keyValuePair.Key, false);
             else
               registryKey.SetValue(keyValuePair.Key, keyValuePair.Value.Data, (RegistryValueKind) keyValuePair.Value.ValueKind);
