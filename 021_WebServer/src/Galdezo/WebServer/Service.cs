@@ -46,7 +46,7 @@ namespace Galdezo.WebServer
 
 		private CancellationToken token = CancellationToken.None;
 
-		private static readonly int any = IPAddress.Any.GetHashCode();
+		private static readonly int anyAddressHash = IPAddress.Any.GetHashCode();
 
 		private RequestHandlerAsync default_;
 
@@ -215,7 +215,7 @@ namespace Galdezo.WebServer
 			await Task.Yield();
 
 			ConnectionInfo connection = context.Connection;
-			if (!offloadings.TryGetValue((connection.LocalIpAddress?.GetHashCode() ?? 0) ^ connection.LocalPort, out ushort value) && !offloadings.TryGetValue(any ^ connection.LocalPort, out value))
+			if (!offloadings.TryGetValue((connection.LocalIpAddress?.GetHashCode() ?? 0) ^ connection.LocalPort, out ushort value) && !offloadings.TryGetValue(anyAddressHash ^ connection.LocalPort, out value))
 			{
 				value = 0;
 			}
