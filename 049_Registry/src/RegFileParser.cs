@@ -48,20 +48,20 @@ internal class RegFileParser
 		foreach (Match item in Regex.Matches(text, "^(?:\\[(-)?(.*)\\]$|@=)$", RegexOptions.Multiline))
 		{
 			RegistryKeyDefinition registryKeyContent = new RegistryKeyDefinition((item.Groups[1].Value == "-") ? EntryAction.REMOVE : EntryAction.ADD, item.Groups[2].Value);
-			Match match = item.NextMatch();
-			int num = item.Index + item.Length;
-			int num2 = (match.Success ? match.Index : text.Length) - num;
-			string text2 = text.Substring(num, num2);
-			foreach (Match match2 in Regex.Matches(text2, "^\\s*(\\\"(?:[^\\\"])*\\\"|@|.*?)\\s*=\\s*((?:.*(?:\\\\\\s*(?:\\n.*)*)*)+|\\\"(?:[^\\\"]|\\\")*\\\")\\s*(?:;.+)?$", RegexOptions.Multiline))
+			Match nextKey = item.NextMatch();
+			int sectionStart = item.Index + item.Length;
+			int sectionLength = (nextKey.Success ? nextKey.Index : text.Length) - sectionStart;
+			string section = text.Substring(sectionStart, sectionLength);
+			foreach (Match valueMatch in Regex.Matches(section, "^\\s*(\\\"(?:[^\\\"])*\\\"|@|.*?)\\s*=\\s*((?:.*(?:\\\\\\s*(?:\\n.*)*)*)+|\\\"(?:[^\\\"]|\\\")*\\\")\\s*(?:;.+)?$", RegexOptions.Multiline))
 			{
-				Match match3 = match2.NextMatch();
-				int num3 = match2.Index + match2.Length;
-				int num4 = (match3.Success ? match3.Index : text2.Length) - num3;
-				string value = match2.Groups[2].Value;
-				string value2 = match2.Groups[1].Value;
-				if (value2.StartsWith("\"") && value2.EndsWith("\""))
+				Match nextValue = valueMatch.NextMatch();
+				int valueEnd = valueMatch.Index + valueMatch.Length;
+				int restLength = (nextValue.Success ? nextValue.Index : section.Length) - valueEnd;
+				string value = valueMatch.Groups[2].Value;
+				string valueName = valueMatch.Groups[1].Value;
+				if (valueName.StartsWith("\"") && valueName.EndsWith("\""))
 				{
-					registryKeyContent.AddValue(value2.Substring(1, value2.Length - 2), value, m_FileType);
+					registryKeyContent.AddValue(valueName.Substring(1, valueName.Length - 2), value, m_FileType);
 				}
 				else
 				{

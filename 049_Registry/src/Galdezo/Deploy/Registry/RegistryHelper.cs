@@ -98,17 +98,17 @@ public static class RegistryHelper
 		}
 		if (valueType == RegValueType.REG_BINARY && value.GetType() == typeof(string))
 		{
-			string text = (string)value;
-			byte[] array = new byte[text.Length / 2];
+			string hex = (string)value;
+			byte[] array = new byte[hex.Length / 2];
 			for (int i = 0; i < array.Length; i++)
 			{
-				array[i] = byte.Parse(text.Substring(i * 2, 2), NumberStyles.HexNumber);
+				array[i] = byte.Parse(hex.Substring(i * 2, 2), NumberStyles.HexNumber);
 			}
 			registryKey.SetValue(name, array, RegistryValueKind.Binary);
 		}
-		else if (valueType == RegValueType.REG_MULTI_SZ && value is string text2)
+		else if (valueType == RegValueType.REG_MULTI_SZ && value is string lines)
 		{
-			registryKey.SetValue(name, text2.Split(new string[2] { "\n\n", "\r\n\r\n" }, StringSplitOptions.None), RegistryValueKind.MultiString);
+			registryKey.SetValue(name, lines.Split(new string[2] { "\n\n", "\r\n\r\n" }, StringSplitOptions.None), RegistryValueKind.MultiString);
 		}
 		else
 		{
