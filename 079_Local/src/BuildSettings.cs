@@ -2,25 +2,25 @@ using System;
 
 static class BuildSettings
 {
-    internal static int Format;
-    internal static int MajorVersion;
-    internal static int MinorVersion;
-    internal static int BuildNumber;
-    internal static string ConfiguredAddress;
-    internal static string EffectiveAddress;
+    internal static int Major;
+    internal static int Minor;
+    internal static int Build;
+    internal static int Revision;
+    internal static string ReleaseChannel;
+    internal static string ReleaseSuffix;
     static BuildSettings()
     {
-        Format = 3;
-        MajorVersion = 9;
-        MinorVersion = 2923;
-        BuildNumber = 5397;
-        ConfiguredAddress = d.be("", 61896);
-        EffectiveAddress = d.be("", 63306);
-        if (string.IsNullOrWhiteSpace(ConfiguredAddress) || ConfiguredAddress.Equals(d.be("", 62604), StringComparison.OrdinalIgnoreCase) || ConfiguredAddress.Equals(d.be("", 58809), StringComparison.OrdinalIgnoreCase) || ConfiguredAddress.StartsWith(d.be("", 57348), StringComparison.OrdinalIgnoreCase)) { EffectiveAddress = d.be("", 63306); return; }
-        EffectiveAddress = ConfiguredAddress;
+        Major = 3;
+        Minor = 9;
+        Build = 2923;
+        Revision = 5397;
+        ReleaseChannel = d.be("", 61896);
+        ReleaseSuffix = d.be("", 63306);
+        if (string.IsNullOrWhiteSpace(ReleaseChannel) || ReleaseChannel.Equals(d.be("", 62604), StringComparison.OrdinalIgnoreCase) || ReleaseChannel.Equals(d.be("", 58809), StringComparison.OrdinalIgnoreCase) || ReleaseChannel.StartsWith(d.be("", 57348), StringComparison.OrdinalIgnoreCase)) { ReleaseSuffix = d.be("", 63306); return; }
+        ReleaseSuffix = ReleaseChannel;
     }
-    internal static string DescribeSettings()
+    internal static string FormatVersion()
     {
-        return Format.ToString() + d.be("", 57722) + MajorVersion.ToString() + d.be("", 57722) + MinorVersion.ToString() + d.be("", 57722) + BuildNumber.ToString() + (EffectiveAddress.Equals(d.be("", 60417)) ? "" : d.be("", 63416) + EffectiveAddress + d.be("", 58693));
+        return Major.ToString() + d.be("", 57722) + Minor.ToString() + d.be("", 57722) + Build.ToString() + d.be("", 57722) + Revision.ToString() + (ReleaseSuffix.Equals(d.be("", 60417)) ? "" : d.be("", 63416) + ReleaseSuffix + d.be("", 58693));
     }
 }
