@@ -97,8 +97,7 @@ namespace Galdezo.Server.BLL
             var identities = new List<string> {ID};
             foreach (var membership in Memberships)
                 identities.Add(membership);
-            var r = GetEffectivePackages(request.Session as EnvironmentContext, identities.ToArray(), CacheBehavior.Valid);
-            return r;
+            return GetEffectivePackages(request.Session as EnvironmentContext, identities.ToArray(), CacheBehavior.Valid);
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace Galdezo.Server.BLL
             this.Queued = (int)status[0];
             this.InProgress = (int)status[1];
             this.Available = (int)status[2];
-            this.Unavailable = (int)0;
+            this.Unavailable = 0;
             this.Total = (int)(status[0] + status[1] + status[2]);
             this.UsedSize = status[3];
             this.TotalSize = status[4];
