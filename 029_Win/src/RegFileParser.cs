@@ -13,7 +13,7 @@ internal sealed class RegFileParser
   private readonly List<RegistryKeyEntry> entries = new List<RegistryKeyEntry>(16 /*0x10*/);
   private RegFileEncoding encoding = RegFileEncoding.Ansi;
 
-  internal ICollection<RegistryKeyEntry> Entries => (ICollection<RegistryKeyEntry>) this.entries;
+  internal ICollection<RegistryKeyEntry> Entries => this.entries;
 
   private RegFileParser()
   {
@@ -61,7 +61,7 @@ internal sealed class RegFileParser
         }
         else
         {
-          entry.AddValue((string) null, valueData, this.encoding);
+          entry.AddValue(null, valueData, this.encoding);
         }
       }
       this.entries.Add(entry);

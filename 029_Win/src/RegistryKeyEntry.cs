@@ -4,7 +4,7 @@ using System.Collections.Generic;
 #nullable disable
 internal sealed class RegistryKeyEntry
 {
-  private readonly Dictionary<string, RegistryValue> values = new Dictionary<string, RegistryValue>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+  private readonly Dictionary<string, RegistryValue> values = new Dictionary<string, RegistryValue>(StringComparer.OrdinalIgnoreCase);
   private RegFileOperation operation;
   private string path;
   private RegistryValue defaultValue;
@@ -27,7 +27,7 @@ internal sealed class RegistryKeyEntry
     }
   }
 
-  internal IDictionary<string, RegistryValue> Values => (IDictionary<string, RegistryValue>) this.values;
+  internal IDictionary<string, RegistryValue> Values => this.values;
 
   internal RegistryValue DefaultValue
   {

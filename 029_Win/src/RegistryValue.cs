@@ -57,7 +57,7 @@ internal sealed class RegistryValue
       case RegFileEncoding.Unicode:
         for (int index = 0; index < numArray.Length; index += 2)
         {
-          if ((int) BitConverter.ToUInt16(numArray, index) == 0)
+          if (BitConverter.ToUInt16(numArray, index) == 0)
           {
             stringList.Add(stringBuilder.ToString());
             stringBuilder.Clear();
@@ -69,7 +69,7 @@ internal sealed class RegistryValue
       case RegFileEncoding.Ansi:
         for (int index = 0; index < numArray.Length; ++index)
         {
-          if ((int) numArray[index] == 0)
+          if (numArray[index] == 0)
           {
             stringList.Add(stringBuilder.ToString());
             stringBuilder.Clear();
@@ -87,46 +87,46 @@ internal sealed class RegistryValue
     if (text.StartsWith(ResourceTextDecoder.DecodeText("", 62968), StringComparison.OrdinalIgnoreCase))
     {
       this.ValueKind = RegValueType.REG_DWORD;
-      this.Data = (object) Convert.ToInt32(text.Substring(6), 16 /*0x10*/);
+      this.Data = Convert.ToInt32(text.Substring(6), 16 /*0x10*/);
     }
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 63562), StringComparison.OrdinalIgnoreCase))
     {
       this.ValueKind = RegValueType.REG_BINARY;
-      this.Data = (object) RegistryValue.ParseHexBytes(text.Substring(4));
+      this.Data = RegistryValue.ParseHexBytes(text.Substring(4));
     }
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 63052), StringComparison.OrdinalIgnoreCase))
     {
       this.ValueKind = RegValueType.REG_EXPAND_SZ;
       string[] strArray = RegistryValue.ParseStrings(text.Substring(7), encoding);
-      this.Data = strArray.Length != 0 ? (object) strArray[0] : (object) "";
+      this.Data = strArray.Length != 0 ? strArray[0] : "";
     }
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 58462), StringComparison.OrdinalIgnoreCase))
     {
       this.ValueKind = RegValueType.REG_LINK;
       string[] strArray = RegistryValue.ParseStrings(text.Substring(7), encoding);
-      this.Data = strArray.Length != 0 ? (object) strArray[0] : (object) "";
+      this.Data = strArray.Length != 0 ? strArray[0] : "";
     }
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 61216), StringComparison.OrdinalIgnoreCase))
     {
       this.ValueKind = RegValueType.REG_MULTI_SZ;
-      this.Data = (object) RegistryValue.ParseStrings(text.Substring(7), encoding);
+      this.Data = RegistryValue.ParseStrings(text.Substring(7), encoding);
     }
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 62352), StringComparison.OrdinalIgnoreCase))
     {
       this.ValueKind = RegValueType.REG_QWORD;
       byte[] numArray = RegistryValue.ParseHexBytes(text.Substring(7));
       if (numArray.Length == 8)
-        this.Data = (object) BitConverter.ToUInt64(numArray, 0);
+        this.Data = BitConverter.ToUInt64(numArray, 0);
     }
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 57750)))
     {
       this.ValueKind = RegValueType.REG_NONE;
-      this.Data = (object) Array.Empty<byte>();
+      this.Data = Array.Empty<byte>();
     }
     else if (text.StartsWith('"') && text.EndsWith('"'))
     {
       this.ValueKind = RegValueType.REG_SZ;
-      this.Data = (object) text.Substring(1, text.Length - 2).Replace(ResourceTextDecoder.DecodeText("", 57989), ResourceTextDecoder.DecodeText("", 63172)).Replace(ResourceTextDecoder.DecodeText("", 63163), ResourceTextDecoder.DecodeText("", 60702));
+      this.Data = text.Substring(1, text.Length - 2).Replace(ResourceTextDecoder.DecodeText("", 57989), ResourceTextDecoder.DecodeText("", 63172)).Replace(ResourceTextDecoder.DecodeText("", 63163), ResourceTextDecoder.DecodeText("", 60702));
     }
     else
     {

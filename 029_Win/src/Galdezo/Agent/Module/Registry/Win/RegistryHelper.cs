@@ -30,9 +30,9 @@ namespace Galdezo.Agent.Module.Registry.Win;
           if (entry.DefaultValue != null)
           {
             if (entry.DefaultValue.Operation == RegFileOperation.Delete)
-              registryKey.DeleteValue((string) null, false);
+              registryKey.DeleteValue(null, false);
             else
-              registryKey.SetValue((string) null, entry.DefaultValue.Data, (RegistryValueKind) entry.DefaultValue.ValueKind);
+              registryKey.SetValue(null, entry.DefaultValue.Data, (RegistryValueKind) entry.DefaultValue.ValueKind);
           }
           foreach (KeyValuePair<string, RegistryValue> keyValuePair in entry.Values)
           {
@@ -88,11 +88,11 @@ namespace Galdezo.Agent.Module.Registry.Win;
           byte[] numArray = new byte[str.Length / 2];
           for (int index = 0; index < numArray.Length; index++)
             numArray[index] = byte.Parse(str.Substring(index * 2, 2), NumberStyles.HexNumber);
-          registryKey.SetValue(valueName, (object) numArray, RegistryValueKind.Binary);
+          registryKey.SetValue(valueName, numArray, RegistryValueKind.Binary);
         }
         else if (valueType == RegValueType.REG_MULTI_SZ && value is string text)
         {
-          registryKey.SetValue(valueName, (object) text.Split(new string[] { ResourceTextDecoder.DecodeText("", 60305), ResourceTextDecoder.DecodeText("", 62916) }, StringSplitOptions.None), RegistryValueKind.MultiString);
+          registryKey.SetValue(valueName, text.Split(new string[] { ResourceTextDecoder.DecodeText("", 60305), ResourceTextDecoder.DecodeText("", 62916) }, StringSplitOptions.None), RegistryValueKind.MultiString);
         }
         else
           registryKey.SetValue(valueName, value, (RegistryValueKind) valueType);
@@ -149,8 +149,8 @@ namespace Galdezo.Agent.Module.Registry.Win;
       int num = keyPath.LastIndexOf('\\');
       if (num == -1)
       {
-        name = (string) null;
-        return (RegistryKey) null;
+        name = null;
+        return null;
       }
       name = keyPath.Substring(num + 1);
       return RegistryHelper.OpenKeyWithOptions(keyPath.Substring(0, num), writable, false, architecture);
@@ -165,7 +165,7 @@ namespace Galdezo.Agent.Module.Registry.Win;
       RegistryHive regHive;
       string subKeyName;
       if (!RegistryHelper.TryParseHive(keyPath, out regHive, out subKeyName))
-        return (RegistryKey) null;
+        return null;
       using (RegistryKey registryKey = RegistryKey.OpenBaseKey(regHive, (RegistryView) architecture))
       {
         RegistryKey subKey = registryKey.OpenSubKey(subKeyName, writable);
@@ -183,7 +183,7 @@ namespace Galdezo.Agent.Module.Registry.Win;
     internal static bool TryParseHive(string keyPath, out RegistryHive hive, out string subKeyName)
     {
       hive = RegistryHive.CurrentUser;
-      subKeyName = (string) null;
+      subKeyName = null;
       int num = keyPath.IndexOf('\\');
       if (num == -1)
         return false;

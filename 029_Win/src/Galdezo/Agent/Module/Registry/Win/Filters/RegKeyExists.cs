@@ -17,11 +17,11 @@ namespace Galdezo.Agent.Module.Registry.Win.Filters;
       try
       {
         using (RegistryKey registryKey = RegistryHelper.OpenKeyWithOptions(filterContext.Variables.Parse((ExecuteContext)filterContext, filterContext.Data.Key), false, false, filterContext.Data.Architecture))
-          return (object) (registryKey != null);
+          return registryKey != null;
       }
       catch
       {
-        return (object) false;
+        return false;
       }
     });
   }
