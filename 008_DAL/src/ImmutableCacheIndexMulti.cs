@@ -14,7 +14,7 @@ internal sealed class ImmutableCacheIndexMulti<TKey, TValue> : CacheIndexMulti<T
     {
     }
 
-    internal override void Replace22(TValue oldValue, TValue newValue)
+    internal override void Replace(TValue oldValue, TValue newValue)
     {
         cache.AddOrReplace(key(newValue), oldValue, newValue);
     }

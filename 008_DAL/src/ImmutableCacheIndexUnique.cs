@@ -14,7 +14,7 @@ internal sealed class ImmutableCacheIndexUnique<TKey, TValue> : CacheIndexUnique
     {
     }
 
-    internal override void Replace22(TValue oldValue, TValue newValue)
+    internal override void Replace(TValue oldValue, TValue newValue)
     {
         cache[key(newValue)] = newValue;
     }

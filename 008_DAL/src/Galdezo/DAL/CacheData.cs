@@ -28,7 +28,7 @@ namespace Galdezo.DAL
             {
                 for (var i = 0; i < indexes.Length; i++)
                 {
-                    indexes[i].Replace22(oldValue, value);
+                    indexes[i].Replace(oldValue, value);
                 }
             }
             else

@@ -37,7 +37,7 @@ namespace Galdezo.DAL
 
         internal abstract void Update(TValue value);
 
-        internal abstract void Replace22(TValue oldValue, TValue newValue);
+        internal abstract void Replace(TValue oldValue, TValue newValue);
 
         internal abstract bool Remove(TValue value);
 
@@ -74,7 +74,7 @@ namespace Galdezo.DAL
             Update(key(value), value);
         }
 
-        internal override void Replace22(TValue oldValue, TValue newValue)
+        internal override void Replace(TValue oldValue, TValue newValue)
         {
             Remove(key(oldValue));
             Update(key(newValue), newValue);

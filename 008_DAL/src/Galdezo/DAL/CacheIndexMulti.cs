@@ -28,7 +28,7 @@ namespace Galdezo.DAL
 		internal override void Update(TKey key, TValue value)
 			=> cache.Add(key, value);
 
-		internal override void Replace22(TValue replace, TValue value)
+		internal override void Replace(TValue replace, TValue value)
 		{
 			Int32 index = cache.AddOrReplace(key(value), replace, value);
 

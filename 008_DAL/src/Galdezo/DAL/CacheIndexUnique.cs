@@ -28,7 +28,7 @@ namespace Galdezo.DAL
 		internal override void Update(TKey key, TValue value)
 			=> cache[key] = value;
 
-		internal override void Replace22(TValue replace, TValue value)
+		internal override void Replace(TValue replace, TValue value)
 		{
 			TKey key = this.key(replace);
 
