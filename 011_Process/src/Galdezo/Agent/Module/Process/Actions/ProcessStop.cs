@@ -17,26 +17,26 @@ public sealed class ProcessStop : ActionHandler<ProcessStop.Data>
     {
         yield return new ActionContextHandler(context.Action.Context, delegate(ActionExecuteContext context)
         {
-            string text = context.Variables.Parse(context, context.Data.Name);
-            if (text.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            string processName = context.Variables.Parse(context, context.Data.Name);
+            if (processName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
             {
-                text = VfsEntry.GetFileNameWithoutExtension(text);
+                processName = VfsEntry.GetFileNameWithoutExtension(processName);
             }
             else
             {
-                text = VfsEntry.GetFileName(text);
+                processName = VfsEntry.GetFileName(processName);
             }
             System.Diagnostics.Process? process = null;
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                foreach (System.Diagnostics.Process process2 in System.Diagnostics.Process.GetProcesses())
+                foreach (System.Diagnostics.Process candidate in System.Diagnostics.Process.GetProcesses())
                 {
-                    if ((context.Action.Context != ActionContext.User && context.Action.Context != ActionContext.ElevatedUser) || context.Environment.UserSession == null || ProcessExtensions.GetSessionId(process2) == context.Environment.UserSession.ID)
+                    if ((context.Action.Context != ActionContext.User && context.Action.Context != ActionContext.ElevatedUser) || context.Environment.UserSession == null || ProcessExtensions.GetSessionId(candidate) == context.Environment.UserSession.ID)
                     {
-                        _ = process2.ProcessName;
-                        if (string.Equals(text, process2.ProcessName, StringComparison.OrdinalIgnoreCase))
+                        _ = candidate.ProcessName;
+                        if (string.Equals(processName, candidate.ProcessName, StringComparison.OrdinalIgnoreCase))
                         {
-                            process = process2;
+                            process = candidate;
                             break;
                         }
                     }
@@ -44,22 +44,22 @@ public sealed class ProcessStop : ActionHandler<ProcessStop.Data>
             }
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
             {
-                foreach (System.Diagnostics.Process process3 in System.Diagnostics.Process.GetProcesses())
+                foreach (System.Diagnostics.Process candidate in System.Diagnostics.Process.GetProcesses())
                 {
-                    if (context.Environment.UserSession == null || !string.IsNullOrEmpty(process3.ProcessName))
+                    if (context.Environment.UserSession == null || !string.IsNullOrEmpty(candidate.ProcessName))
                     {
-                        string text3;
+                        string moduleName;
                         try
                         {
-                            text3 = process3.MainModule?.ModuleName ?? process3.ProcessName;
+                            moduleName = candidate.MainModule?.ModuleName ?? candidate.ProcessName;
                         }
                         catch
                         {
-                            text3 = process3.ProcessName;
+                            moduleName = candidate.ProcessName;
                         }
-                        if (string.Equals(text, text3, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(processName, moduleName, StringComparison.OrdinalIgnoreCase))
                         {
-                            process = process3;
+                            process = candidate;
                             break;
                         }
                     }
