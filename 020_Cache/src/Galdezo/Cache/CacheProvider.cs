@@ -160,20 +160,20 @@ namespace Galdezo.Cache {
         // can access it.
         private sealed class FetchSettings {
             // Internal constructor
-            internal FetchSettings(object options_Context, FetchCallbackAsync fetch, int refreshInterval, int expires, int expired, TValue defaultValue) {
-                this.Context2 = options_Context;
+            internal FetchSettings(object context, FetchCallbackAsync fetch, int refreshInterval, int expires, int expired, TValue defaultValue) {
+                this.Context = context;
                 this.BaseRefreshMs = refreshInterval;
                 this.CurrentRefreshMs = refreshInterval;
                 this.ExpiresMs = expires;
                 this.StaleMs = expired;
-                this.DefaultValue2 = defaultValue;
+                this.DefaultValue = defaultValue;
                 this.Fetch = fetch;
             }
 
             /// <summary>
             /// Context given when the default callback is invoked.
             /// </summary>
-            internal readonly object Context2;
+            internal readonly object Context;
 
             /// <summary>
             /// The amount of time (milliseconds), since last update of the data, during which it counts as <see cref="CacheBehavior.Valid"/>.
@@ -198,13 +198,13 @@ namespace Galdezo.Cache {
             internal readonly int StaleMs;
 
             // How long the value will live in the cache before the maintenance removes it.
-            // A new entry for the same key starts again with the DefaultValue2.
+            // A new entry for the same key starts again with the DefaultValue.
             internal readonly int ExpiresMs;
 
             /// <summary>
             /// Default value, if the fetch operation throws <see cref="KeyNotFoundException"/>.
             /// </summary>
-            internal readonly TValue DefaultValue2;
+            internal readonly TValue DefaultValue;
 
             /// <summary>
             /// Default callback for fetching the current data.
@@ -243,7 +243,7 @@ namespace Galdezo.Cache {
             internal CacheEntry(TKey key, FetchSettings options) {
                 this.key = key;
                 this.options = options;
-                this.value = options.DefaultValue2;
+                this.value = options.DefaultValue;
                 // Zero means no data has been fetched yet. IsExpired treats such an entry as never
                 // expired, so maintenance keeps it until it is fetched once.
                 this.elapsedSincePreviousFetch = 0;
@@ -429,12 +429,12 @@ namespace Galdezo.Cache {
                 try {
                     // The current value is passed to the callback, so a fetch can build on the
                     // previous result. For a new entry, that value is the default value.
-                    this.value = await this.options.Fetch.Invoke(this.options.Context2, this.key, this.value).ConfigureAwait(false);
+                    this.value = await this.options.Fetch.Invoke(this.options.Context, this.key, this.value).ConfigureAwait(false);
                 }
                 catch (KeyNotFoundException) {
                     // A KeyNotFoundException from the callback is not passed to waiters. It resets
                     // the value to the default and still counts as a completed fetch.
-                    this.value = this.options.DefaultValue2;
+                    this.value = this.options.DefaultValue;
                 }
 
                 // The timestamp marks the end of the fetch, not its start. The refresh, stale and
@@ -463,7 +463,7 @@ namespace Galdezo.Cache {
 
             // Marks the value as needing a refresh, causing the next call
             // to fetch new data.
-            internal void Expire2() {
+            internal void Expire() {
                 // Raising the counter above lastUpdateAccess makes the next call start a fetch.
                 // Valid and Stale callers may still return the old value without waiting, while
                 // they are within their windows.
@@ -699,7 +699,7 @@ namespace Galdezo.Cache {
         public void Expire() {
             // This only marks entries. No fetch starts until each entry is next read.
             foreach (var kvp in this.cache) {
-                kvp.Value.Expire2();
+                kvp.Value.Expire();
             }
         }
 
@@ -710,7 +710,7 @@ namespace Galdezo.Cache {
         public void Expire(TKey key) {
             // An unknown key is ignored, and no entry is created.
             if (this.cache.TryGetValue(key, out var value)) {
-                value.Expire2();
+                value.Expire();
             }
         }
     }
