@@ -96,8 +96,7 @@ namespace Galdezo.Server.Auth
         }
         internal static HashSet<string> ParseScopes(string scope)
         {
-            HashSet<string> scopes = new HashSet<string>((scope ?? StringDecoder.DecryptText("name", 57766)).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.OrdinalIgnoreCase);
-            return scopes;
+            return new HashSet<string>((scope ?? StringDecoder.DecryptText("name", 57766)).Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), StringComparer.OrdinalIgnoreCase);
         }
         internal static EnvironmentType ParseEnvironmentType(HashSet<string> scopes)
         {

@@ -16,8 +16,7 @@ static internal class VersionInfo
     static internal string Suffix = "";
     static internal string FormatVersion()
     {
-        string version = Major.ToString() + "." + Minor.ToString() + "." + Build.ToString() + "." + Revision.ToString() + (!Suffix.Equals("") ? " [" + Suffix + "]" : "");
-        return version;
+        return Major.ToString() + "." + Minor.ToString() + "." + Build.ToString() + "." + Revision.ToString() + (!Suffix.Equals("") ? " [" + Suffix + "]" : "");
     }
     static VersionInfo()
     {
