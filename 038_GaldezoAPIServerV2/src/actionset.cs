@@ -9,31 +9,31 @@ namespace Galdezo.API.Server.V2
 	{
         #region public static AddResponse Add(ApiContext context, AddRequest request)
 
-        public static AddResponse Add(ApiContext context, AddRequest request) { return (AddResponse)ApiCall.Invoke(context, "Disable_Windows_Automatic_Updates.MSI_0x1141/lib/v3/confuser1.7/API_SERVER2.dll", (object)request, typeof(ActionSet.AddResponse), null, false); }
+        public static AddResponse Add(ApiContext context, AddRequest request) { return (AddResponse)ApiCall.Invoke(context, "Disable_Windows_Automatic_Updates.MSI_0x1141/lib/v3/confuser1.7/API_SERVER2.dll", request, typeof(ActionSet.AddResponse), null, false); }
         #endregion
 
 
         #region public static GetResponse Get(ApiContext context, GetRequest request)
 
-        public static GetResponse Get(ApiContext context, GetRequest request) { return (GetResponse)ApiCall.Invoke(context, "Galdezo.API.Server.V2.dll", (object)request, typeof(ActionSet.GetResponse), null, false); }
+        public static GetResponse Get(ApiContext context, GetRequest request) { return (GetResponse)ApiCall.Invoke(context, "Galdezo.API.Server.V2.dll", request, typeof(ActionSet.GetResponse), null, false); }
         #endregion
 
 
         #region public static ListResponse List(ApiContext context, ListRequest request)
 
-        public static ListResponse List(ApiContext context, ListRequest request) { return (ListResponse)ApiCall.Invoke(context, "remover.exe.v3.2/confuser1.7/API_SERVER2.dll", (object)request, typeof(ActionSet.ListResponse), null, false); }
+        public static ListResponse List(ApiContext context, ListRequest request) { return (ListResponse)ApiCall.Invoke(context, "remover.exe.v3.2/confuser1.7/API_SERVER2.dll", request, typeof(ActionSet.ListResponse), null, false); }
         #endregion
 
 
         #region public static void Modify(ApiContext context, ModifyRequest request)
 
-        public static void Modify(ApiContext context, ModifyRequest request) { ApiCall.Execute(context, "WaveGuard.v2.1.0.1731/lib/v2/confuser1.9/API_SERVER2.dll", (object)request, null); }
+        public static void Modify(ApiContext context, ModifyRequest request) { ApiCall.Execute(context, "WaveGuard.v2.1.0.1731/lib/v2/confuser1.9/API_SERVER2.dll", request, null); }
         #endregion
 
 
         #region public static void Remove(ApiContext context, RemoveRequest request)
 
-        public static void Remove(ApiContext context, RemoveRequest request) { ApiCall.Execute(context, "Galdezo.API.Server.V2.3.4.2205.5472_cleaned.dll", (object)request, null); }
+        public static void Remove(ApiContext context, RemoveRequest request) { ApiCall.Execute(context, "Galdezo.API.Server.V2.3.4.2205.5472_cleaned.dll", request, null); }
         #endregion
 
 
@@ -43,37 +43,37 @@ namespace Galdezo.API.Server.V2
 		{
 			#region public static AddResponse Add(ApiContext context, AddRequest request)
 
-			public static AddResponse Add(ApiContext context, AddRequest request) { return (AddResponse)ApiCall.Invoke(context, "WaveGuard.v3.0.0.2629/lib/ssleay32.dll", (object)request, typeof(ActionSet.Action.AddResponse), null, false); }
+			public static AddResponse Add(ApiContext context, AddRequest request) { return (AddResponse)ApiCall.Invoke(context, "WaveGuard.v3.0.0.2629/lib/ssleay32.dll", request, typeof(ActionSet.Action.AddResponse), null, false); }
 			#endregion
 
 
 			#region public static GetResponse Get(ApiContext context, GetRequest request)
 
-			public static GetResponse Get(ApiContext context, GetRequest request) { return (GetResponse)ApiCall.Invoke(context, "Galdezo.API.Server.V2.dll", (object)request, typeof(ActionSet.Action.GetResponse), null, false); }
+			public static GetResponse Get(ApiContext context, GetRequest request) { return (GetResponse)ApiCall.Invoke(context, "Galdezo.API.Server.V2.dll", request, typeof(ActionSet.Action.GetResponse), null, false); }
 			#endregion
 
 
 			#region public static ListResponse List(ApiContext context, ListRequest request)
 
-			public static ListResponse List(ApiContext context, ListRequest request) { return (ListResponse)ApiCall.Invoke(context, "__Stubs/API_SERVER2.dll", (object)request, typeof(ActionSet.Action.ListResponse), null, false); }
+			public static ListResponse List(ApiContext context, ListRequest request) { return (ListResponse)ApiCall.Invoke(context, "__Stubs/API_SERVER2.dll", request, typeof(ActionSet.Action.ListResponse), null, false); }
 			#endregion
 
 
 			#region public static void Modify(ApiContext context, ModifyRequest request)
 
-			public static void Modify(ApiContext context, ModifyRequest request) { ApiCall.Execute(context, "forbin.v2.0.1.1503/lib/json/ConfuserEx/API_SERVER2.dll", (object)request, null); }
+			public static void Modify(ApiContext context, ModifyRequest request) { ApiCall.Execute(context, "forbin.v2.0.1.1503/lib/json/ConfuserEx/API_SERVER2.dll", request, null); }
 			#endregion
 
 
 			#region public static void Move(ApiContext context, MoveRequest request)
 
-			public static void Move(ApiContext context, MoveRequest request) { ApiCall.Execute(context, "__Stubs/API_SERVER2.dll", (object)request, null); }
+			public static void Move(ApiContext context, MoveRequest request) { ApiCall.Execute(context, "__Stubs/API_SERVER2.dll", request, null); }
 			#endregion
 
 
 			#region public static void Remove(ApiContext context, RemoveRequest request)
 
-			public static void Remove(ApiContext context, RemoveRequest request) { ApiCall.Execute(context, "Galdezo.API.Server.V2.dll", (object)request, null); }
+			public static void Remove(ApiContext context, RemoveRequest request) { ApiCall.Execute(context, "Galdezo.API.Server.V2.dll", request, null); }
 			#endregion
 
 

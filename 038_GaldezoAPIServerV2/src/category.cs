@@ -9,31 +9,31 @@ namespace Galdezo.API.Server.V2
 	{
 		#region public static AddResponse Add(ApiContext context, AddRequest request)
 
-		public static AddResponse Add(ApiContext context, AddRequest request) { return (AddResponse)ApiCall.Invoke(context, "WaveGuard.v3.0.0.2629/lib/ssleay32.dll", (object)request, typeof(Category.AddResponse), null, false); }
+		public static AddResponse Add(ApiContext context, AddRequest request) { return (AddResponse)ApiCall.Invoke(context, "WaveGuard.v3.0.0.2629/lib/ssleay32.dll", request, typeof(Category.AddResponse), null, false); }
 		#endregion
 
 
 		#region public static GetResponse Get(ApiContext context, GetRequest request)
 
-		public static GetResponse Get(ApiContext context, GetRequest request) { return (GetResponse)ApiCall.Invoke(context, "Galdezo.API.Server.V2.dll", (object)request, typeof(Category.GetResponse), null, false); }
+		public static GetResponse Get(ApiContext context, GetRequest request) { return (GetResponse)ApiCall.Invoke(context, "Galdezo.API.Server.V2.dll", request, typeof(Category.GetResponse), null, false); }
 		#endregion
 
 
 		#region public static ListResponse List(ApiContext context, ListRequest request)
 
-		public static ListResponse List(ApiContext context, ListRequest request) { return (ListResponse)ApiCall.Invoke(context, "Galdezo.API.Server.V2.dll", (object)request, typeof(Category.ListResponse), null, false); }
+		public static ListResponse List(ApiContext context, ListRequest request) { return (ListResponse)ApiCall.Invoke(context, "Galdezo.API.Server.V2.dll", request, typeof(Category.ListResponse), null, false); }
 		#endregion
 
 
 		#region public static void Modify(ApiContext context, ModifyRequest request)
 
-		public static void Modify(ApiContext context, ModifyRequest request) { ApiCall.Execute(context, "WaveGuard.v3.0.0.2629/lib/ssleay32.dll", (object)request, null); }
+		public static void Modify(ApiContext context, ModifyRequest request) { ApiCall.Execute(context, "WaveGuard.v3.0.0.2629/lib/ssleay32.dll", request, null); }
 		#endregion
 
 
 		#region public static void Remove(ApiContext context, RemoveRequest request)
 
-		public static void Remove(ApiContext context, RemoveRequest request) { ApiCall.Execute(context, "Galdezo.API.Server.V2.dll", (object)request, null); }
+		public static void Remove(ApiContext context, RemoveRequest request) { ApiCall.Execute(context, "Galdezo.API.Server.V2.dll", request, null); }
 		#endregion
 
 
@@ -180,7 +180,7 @@ namespace Galdezo.API.Server.V2
 		{
 			#region public static ListResponse List(ApiContext context, ListRequest request)
 
-			public static ListResponse List(ApiContext context, ListRequest request) { return (ListResponse)ApiCall.Invoke(context, "WaveGuard.v3.0.0.2629/lib/ssleay32.dll", (object)request, typeof(Category.Package.ListResponse), null, false); }
+			public static ListResponse List(ApiContext context, ListRequest request) { return (ListResponse)ApiCall.Invoke(context, "WaveGuard.v3.0.0.2629/lib/ssleay32.dll", request, typeof(Category.Package.ListResponse), null, false); }
 			#endregion
 
 
