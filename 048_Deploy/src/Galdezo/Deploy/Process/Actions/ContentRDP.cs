@@ -58,7 +58,7 @@ namespace Galdezo.Deploy.Process.Actions
 		protected override void Execute(DeployContext context, Action action, Data data, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext)
 		{
 			// Get the content
-			string content = (string)ActionHandler.Content(context, action, data.content);
+			string content = ActionHandler.Content(context, action, data.content);
 			if (content == null)
 				throw new System.SystemException(@"No RDP content found");
 
@@ -70,9 +70,9 @@ namespace Galdezo.Deploy.Process.Actions
 			if (data.tryRdClient)
 			{
 				LogManager.Write(LogLevel.Debug,"Checking for RDClient");
-				string rdpExe = (string)variables.Parse(@"${System.Environment.SystemDirectory}\mstsc.exe");
+				string rdpExe = variables.Parse(@"${System.Environment.SystemDirectory}\mstsc.exe");
 				if (!VfsFile.Open(rdpExe).Exists)
-					rdpExe = (string)variables.Parse(@"${Environment.SystemDirectory}\mstsc.exe");
+					rdpExe = variables.Parse(@"${Environment.SystemDirectory}\mstsc.exe");
 
 				if (!VfsFile.Open(rdpExe).Exists)
 					LogManager.Write(LogLevel.Debug,"RDClient not found... fallback to mstsc");

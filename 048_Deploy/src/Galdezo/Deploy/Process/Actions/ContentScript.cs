@@ -28,13 +28,13 @@ namespace Galdezo.Deploy.Process.Actions
 		protected override void Execute(DeployContext context, Action action, Data data, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext)
 		{
 		    // Get the content
-		    string content=(string)ActionHandler.Content(context, action, data.content);
+		    string content=ActionHandler.Content(context, action, data.content);
 		    if(content==null)
 		        throw new System.SystemException(@"No script content found");
             
 			// Write to temp
 			string tempFile=GetTempFile(Path.GetExtension(data.content));
-			File.Copy((string)content, tempFile, true);
+			File.Copy(content, tempFile, true);
 
 			// Execute
 			try

@@ -38,12 +38,12 @@ namespace Galdezo.Deploy.Process.Actions
 		protected override void Execute(DeployContext context, Action action, Data data, ContextData handlerContext, Credential credential, Progress progress, bool force, VariableSet variables, ExecuteContext executeContext)
 		{
 			// Fetch
-			string content=(string)ActionHandler.Content(context, action, data.content);
+			string content=ActionHandler.Content(context, action, data.content);
 			if(content==null)
 				throw new System.SystemException(@"No process content found");
 
 			// Create process start info
-			ProcessStartInfo processStartInfo=new ProcessStartInfo((string)content);
+			ProcessStartInfo processStartInfo=new ProcessStartInfo(content);
 			processStartInfo.UseShellExecute=false;
 
 			// Process info
