@@ -425,7 +425,7 @@ namespace Galdezo.Server.BLL
 			dataEx.groups.Add("valid-user");
 
 			data.Entity = workspace.ID;
-			data.Type   = 16;
+			data.Type   = (byte)EntityType.Workspace;
 			token = null;
 
 			RefreshEntityMemberships();

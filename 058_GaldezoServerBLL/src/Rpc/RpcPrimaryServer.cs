@@ -58,7 +58,7 @@ namespace Galdezo.Server.BLL.Rpc
 		public Stream Open(string type, string name)
 		{
 			// Create new tmb channel
-			return this.Tmb.GetChannel(type, name, 100).Stream;
+			return this.Tmb.GetChannel(type, name, TmbChannel.ChannelDefaultResponse).Stream;
 		}
 
 		ServerInformation IRpcLocalService.UpdateInfo(ServerInformation info)

@@ -37,7 +37,7 @@ namespace Galdezo.Server.BLL.Rpc
 
 		internal Stream OpenCacheChannel(string owner, string id)
 		{
-			return Tmb.GetChannel(owner, id, (byte)100).Stream;
+			return Tmb.GetChannel(owner, id, TmbChannel.ChannelDefaultResponse).Stream;
 		}
 
 		#endregion
