@@ -241,35 +241,35 @@ sealed class UserHostService : RpcService, IUserHost {
 				case ".dll": {
 					//Is PE?
 					try {
-						var nfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(path);
+						var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(path);
 						answer["Pe"] = new Dictionary<string, object> {
-							["IsPrivateBuild"] = nfo.IsPrivateBuild,
-							["ProductPrivatePart"] = nfo.ProductPrivatePart,
-							["ProductName"] = nfo.ProductName?.Trim(),
-							["ProductMinorPart"] = nfo.ProductMinorPart,
-							["ProductMajorPart"] = nfo.ProductMajorPart,
-							["ProductBuildPart"] = nfo.ProductBuildPart,
-							["PrivateBuild"] = nfo.PrivateBuild?.Trim(),
-							["OriginalFilename"] = nfo.OriginalFilename?.Trim(),
-							["LegalTrademarks"] = nfo.LegalTrademarks?.Trim(),
-							["LegalCopyright"] = nfo.LegalCopyright?.Trim(),
-							["Language"] = nfo.Language?.Trim(),
-							["IsSpecialBuild"] = nfo.IsSpecialBuild,
-							["IsPreRelease"] = nfo.IsPreRelease,
-							["ProductVersion"] = nfo.ProductVersion?.Trim(),
-							["SpecialBuild"] = nfo.SpecialBuild?.Trim(),
-							["IsDebug"] = nfo.IsDebug,
-							["InternalName"] = nfo.InternalName?.Trim(),
-							["FileVersion"] = nfo.FileVersion?.Trim(),
-							["FilePrivatePart"] = nfo.FilePrivatePart,
-							["FileName"] = Path.GetFileName(nfo.FileName?.Trim()),
-							["FileMinorPart"] = nfo.FileMinorPart,
-							["FileMajorPart"] = nfo.FileMajorPart,
-							["FileDescription"] = nfo.FileDescription?.Trim(),
-							["FileBuildPart"] = nfo.FileBuildPart,
-							["CompanyName"] = nfo.CompanyName?.Trim(),
-							["Comments"] = nfo.Comments?.Trim(),
-							["IsPatched"] = nfo.IsPatched
+							["IsPrivateBuild"] = versionInfo.IsPrivateBuild,
+							["ProductPrivatePart"] = versionInfo.ProductPrivatePart,
+							["ProductName"] = versionInfo.ProductName?.Trim(),
+							["ProductMinorPart"] = versionInfo.ProductMinorPart,
+							["ProductMajorPart"] = versionInfo.ProductMajorPart,
+							["ProductBuildPart"] = versionInfo.ProductBuildPart,
+							["PrivateBuild"] = versionInfo.PrivateBuild?.Trim(),
+							["OriginalFilename"] = versionInfo.OriginalFilename?.Trim(),
+							["LegalTrademarks"] = versionInfo.LegalTrademarks?.Trim(),
+							["LegalCopyright"] = versionInfo.LegalCopyright?.Trim(),
+							["Language"] = versionInfo.Language?.Trim(),
+							["IsSpecialBuild"] = versionInfo.IsSpecialBuild,
+							["IsPreRelease"] = versionInfo.IsPreRelease,
+							["ProductVersion"] = versionInfo.ProductVersion?.Trim(),
+							["SpecialBuild"] = versionInfo.SpecialBuild?.Trim(),
+							["IsDebug"] = versionInfo.IsDebug,
+							["InternalName"] = versionInfo.InternalName?.Trim(),
+							["FileVersion"] = versionInfo.FileVersion?.Trim(),
+							["FilePrivatePart"] = versionInfo.FilePrivatePart,
+							["FileName"] = Path.GetFileName(versionInfo.FileName?.Trim()),
+							["FileMinorPart"] = versionInfo.FileMinorPart,
+							["FileMajorPart"] = versionInfo.FileMajorPart,
+							["FileDescription"] = versionInfo.FileDescription?.Trim(),
+							["FileBuildPart"] = versionInfo.FileBuildPart,
+							["CompanyName"] = versionInfo.CompanyName?.Trim(),
+							["Comments"] = versionInfo.Comments?.Trim(),
+							["IsPatched"] = versionInfo.IsPatched
 						};
 					}
 					catch (Exception ex) {

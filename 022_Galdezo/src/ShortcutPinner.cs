@@ -25,7 +25,7 @@ internal static class ShortcutPinner
 			string basePath = Path.GetFullPath(PinIconUtils.ResolvePinPath(target, true));
 			string basePinPath = Path.GetRelativePath(basePath, PinIconUtils.ResolvePinPath(target, false)) + Path.DirectorySeparatorChar;
 
-			string precenedForDesktop = AppIcons.GameExplorer.Tag ==null ? AppIcons.GameExplorer.Name : AppIcons.GameExplorer.Tag.ToString();
+			string managedDescription = AppIcons.GameExplorer.Tag ==null ? AppIcons.GameExplorer.Name : AppIcons.GameExplorer.Tag.ToString();
 
 			foreach (string file in Directory.EnumerateFiles(basePath, "*.lnk", target == PinTarget.Start ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
 			{
@@ -35,7 +35,7 @@ internal static class ShortcutPinner
 				{
 					ShortcutWin sc = new ShortcutWin(file);
 					//Check for managed shortcut
-					if (sc.Description != precenedForDesktop && sc.Description != "Pinned by Galdezo " + target.ToString())
+					if (sc.Description != managedDescription && sc.Description != "Pinned by Galdezo " + target.ToString())
 						continue;
 
 					Match pinMatch = PinRegex.Match(sc.Arguments);

@@ -59,10 +59,10 @@ class ShellRunner
 				WebWindow window = new WebWindow("Galdezo", onWindowCreating: null, autoClose: true, autoReload: true);
 				MainForm.Form = window;
 				window.Activate(ActivationMode.Hidden);
-				var runer = Task.Run(() => _Execute());
+				var execution = Task.Run(() => _Execute());
 				window.WaitForExit();
-				runer.Wait();
-				if (runer.Exception != null) exitcode = 1; else exitcode = runer.Result;
+				execution.Wait();
+				if (execution.Exception != null) exitcode = 1; else exitcode = execution.Result;
 			}
 			else
 			{

@@ -67,13 +67,13 @@ sealed class MacNetworkDriveAgent : IUriCredentialHandler
                 var idx = line.IndexOf(" on /", StringComparison.InvariantCulture);
                 if (idx != -1)
                 {
-                    var share123 = line.Substring(0, idx);
-                    if (!share123.StartsWith("//"))
+                    var sharePath = line.Substring(0, idx);
+                    if (!sharePath.StartsWith("//"))
                     {
-                        share123 = "//" + share123;
+                        sharePath = "//" + sharePath;
                     }
 
-                    if (Uri.TryCreate(share123, UriKind.Absolute, out var share))
+                    if (Uri.TryCreate(sharePath, UriKind.Absolute, out var share))
                     {
                         var components = UriComponents.Scheme | UriComponents.Host | UriComponents.Port | UriComponents.Path;
                         if (!string.IsNullOrEmpty(u.UserInfo))
