@@ -66,9 +66,9 @@ public sealed class PathMSIUninstall : ActionHandler<PathMSIUninstall.Data, Path
                     }
                     try
                     {
-                        VfsFile tempFolder = VfsFile.Open(Galdezo.Agent.Shared.Agent.Instance.GetTempFile());
-                        vfsEntry.CopyTo(tempFolder, CopyPolicy.Always);
-                        context.State.Value = tempFolder.FullName;
+                        VfsFile tempFile = VfsFile.Open(Galdezo.Agent.Shared.Agent.Instance.GetTempFile());
+                        vfsEntry.CopyTo(tempFile, CopyPolicy.Always);
+                        context.State.Value = tempFile.FullName;
                         context.State.CleanPath = true;
                     }
                     catch (Exception exception)
@@ -130,20 +130,20 @@ public sealed class PathMSIUninstall : ActionHandler<PathMSIUninstall.Data, Path
             {
             }
 
-            int num1 = processMonitor.ExitCode;
+            int exitCode = processMonitor.ExitCode;
             if (!string.IsNullOrEmpty(context.Data.ReturnCodeVariable?.Name))
             {
-                context.Variables.Set(context, context.Data.ReturnCodeVariable, num1.ToString());
+                context.Variables.Set(context, context.Data.ReturnCodeVariable, exitCode.ToString());
             }
 
-            switch (num1)
+            switch (exitCode)
             {
                 case 0:
                 case 1641:
                 case 3010:
                     break;
                 default:
-                    throw new AgentException($"The process exited with the code {num1}");
+                    throw new AgentException($"The process exited with the code {exitCode}");
             }
         });
 
