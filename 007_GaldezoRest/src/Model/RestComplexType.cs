@@ -314,7 +314,7 @@ namespace Galdezo.Rest.Model
 
         internal override RestType ResolveTarget(RestType type)
         {
-            return type.IsAssignableFrom2(this, true)
+            return type.IsAssignableFrom(this, true)
                 ? type
                 : null;
         }

@@ -520,7 +520,7 @@ namespace Galdezo.Rest.Model
             return type.IsInterface && type.NativeType.IsAssignableFrom(NativeType);
         }
 
-        internal bool IsAssignableFrom2(RestType type, bool isOutput)
+        internal bool IsAssignableFrom(RestType type, bool isOutput)
         {
             RestType p = this;
             while(p != null)
