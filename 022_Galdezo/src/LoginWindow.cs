@@ -56,7 +56,7 @@ internal static class LoginWindow
 	{
 		LogManager.Write(LogLevel.Info, ResourceStrings.lw("", 63167));
 		timer.Stop();
-		window.Invoke((Action)delegate
+		window.Invoke(delegate
 		{
 			window.Activate(ActivationMode.Normal);
 		});
@@ -70,7 +70,7 @@ internal static class LoginWindow
 	{
 		if (IsWebLoginRequired)
 		{
-			AgentProgram.MainWindow.Invoke((Action)delegate
+			AgentProgram.MainWindow.Invoke(delegate
 			{
 				if (!LauncherWindow.IsOpen)
 				{
@@ -130,7 +130,7 @@ internal static class LoginWindow
 		timer.Stop();
 		if (window != null)
 		{
-			window.Invoke((Action)delegate
+			window.Invoke(delegate
 			{
 				window.Close(wait: true);
 			});

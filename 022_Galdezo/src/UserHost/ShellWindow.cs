@@ -36,7 +36,7 @@ namespace UserHost
                 Title = title
             };
             bool succeeded;
-            if ((object)MainForm.Form != null)
+            if (MainForm.Form != null)
             {
                 MainForm.Form.Invoke(new Action(state.CreateWindow));
                 succeeded = state.Window.WaitForClose(false);
@@ -82,7 +82,7 @@ namespace UserHost
                 Owner = this,
                 Size = size
             };
-            if ((object)MainForm.Form != null)
+            if (MainForm.Form != null)
             {
                 MainForm.Form.Invoke(new Action(state.ApplySize));
                 return;
