@@ -13,11 +13,11 @@ internal sealed class NavigationPropertyProxy
 		accessors.Property = property;
 		accessors.Owner = this;
 		this.target = accessors.Property;
-		if (((int)accessors.Property.Access & 1) > 0)
+		if (((int)accessors.Property.Access & (int)RestPropertyAccessFlags.Read) > 0)
 		{
 			this.getter = new Func<object, object>(accessors.ReadProperty);
 		}
-		if (((int)accessors.Property.Access & (2 | 4)) > 0)
+		if (((int)accessors.Property.Access & (int)(RestPropertyAccessFlags.Create | RestPropertyAccessFlags.Modify)) > 0)
 		{
 			this.setter = new Action<object, object>(accessors.WriteProperty);
 		}
