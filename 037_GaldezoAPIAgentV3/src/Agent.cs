@@ -17,7 +17,7 @@ namespace Galdezo.API.Agent.V3 {
     public Zone Zone {
       get {
         var zone = Request.Get<Zone>("/v3.0/zone");
-        zone.bd = "/v3.0/zone";
+        zone.path = "/v3.0/zone";
         return zone;
       }
     }
@@ -28,7 +28,7 @@ namespace Galdezo.API.Agent.V3 {
     /// (sub object)
     /// </summary>
     [JsonProperty(Ignore = IgnoreCondition.Always)]
-    public Tasks Tasks => new Tasks(bd);
+    public Tasks Tasks => new Tasks(path);
         
     /// <summary>
     /// Launches the Galdezo Agent on the device. This will, Just like the icon on the home screen of
@@ -36,7 +36,7 @@ namespace Galdezo.API.Agent.V3 {
     /// 
     /// (command)
     /// </summary>
-    public void Launcher(bool show = true) => Request.Action(bd + "/launcher", new Dictionary<string, object>() { { "show", show } });
+    public void Launcher(bool show = true) => Request.Action(path + "/launcher", new Dictionary<string, object>() { { "show", show } });
         
   }
 }

@@ -3,10 +3,10 @@ namespace Galdezo.API.Agent.V3 {
   /// The task queue of an entity, addressed below the entity's path.
   /// </summary>
   public class Tasks {
-    readonly string bd;
+    readonly string path;
 
     internal Tasks(string entity) {
-      bd = entity + "/tasks";
+      path = entity + "/tasks";
     }
   }
 }

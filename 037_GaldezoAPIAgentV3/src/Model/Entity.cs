@@ -11,6 +11,6 @@ namespace Galdezo.API.Agent.V3.Model {
     /// Path of the object below "/api"; commands and sub objects are addressed from it.
     /// </summary>
     [JsonProperty(Ignore = IgnoreCondition.Always)]
-    internal string bd;
+    internal string path;
   }
 }
