@@ -208,8 +208,8 @@ namespace Galdezo.Agent.BLL
                 }
                 foreach (TriggerHandler handler in zone.Workspace.TriggerSet.AllHandlers())
                 {
-                    EntityRef package2 = handler.Entity;
-                    if (package2 != null && package2.ID == result)
+                    EntityRef entity = handler.Entity;
+                    if (entity != null && entity.ID == result)
                     {
                         return result;
                     }
@@ -220,7 +220,7 @@ namespace Galdezo.Agent.BLL
 
         private static WorkspaceItem FindWorkspaceItem(EnvironmentContextToken context, Zone zone, string id, string shortcutId)
         {
-            bool flag = !string.IsNullOrEmpty(shortcutId);
+            bool hasShortcut = !string.IsNullOrEmpty(shortcutId);
             if (!Guid.TryParse(id, out Guid _))
             {
                 Guid? guid = FindPackageIdByName(context, zone, id);
@@ -229,7 +229,7 @@ namespace Galdezo.Agent.BLL
                     id = guid.ToString();
                 }
             }
-            WorkspaceItem workspaceItem = zone.Workspace.Items.Get(context, flag ? (id + StringDecoder.DecodeString("_", 58825) + shortcutId) : id);
+            WorkspaceItem workspaceItem = zone.Workspace.Items.Get(context, hasShortcut ? (id + StringDecoder.DecodeString("_", 58825) + shortcutId) : id);
             if (workspaceItem != null)
             {
                 return workspaceItem;
