@@ -79,7 +79,7 @@ namespace Galdezo.Agent.Shared
                     Image img = Image.Load(path);
                     if (img != null)
                     {
-                        data = new List<IconEntry>() { new IconEntry(img, (int) img.PixelType.BitsPerPixel) };
+                        data = new List<IconEntry>() { new IconEntry(img, img.PixelType.BitsPerPixel) };
                     }
                 }
                 catch
@@ -122,7 +122,7 @@ namespace Galdezo.Agent.Shared
                         Image img = Image.Load(imgdata);
                         if (img != null)
                         {
-                            data = new List<IconEntry>() { new IconEntry(img, (int) img.PixelType.BitsPerPixel) };
+                            data = new List<IconEntry>() { new IconEntry(img, img.PixelType.BitsPerPixel) };
                         }
                     }
                 }
@@ -380,7 +380,7 @@ internal static class IcoReader
                     }
 
                     // convert the icon width
-                    uint width = (uint) file[6 + 16 * num + 0];
+                    uint width = file[6 + 16 * num + 0];
                     if (width == 0)
                     {
                         width = BitConverter.ToUInt16(file, imageOffset + 4);
