@@ -136,18 +136,18 @@ namespace Galdezo.Rest.QueryParser
 
 
 		// This functino converts the given 'self' (which should be a RestEntry) to another type of object.
-		internal RestEntry CastEntry(RestEntry str1, string str2)
+		internal RestEntry CastEntry(RestEntry entry, string typeName)
 		{
 			// We do this by executing the underlying '.Cast()' function. Please refer to this function for more details.
-			return str1?.Cast(str2);
+			return entry?.Cast(typeName);
 		}
 
 
 		// Check if the given value is of a certain type.
-		internal bool IsOfEntryType(RestEntry str1, string str2)
+		internal bool IsOfEntryType(RestEntry entry, string typeName)
 		{
 			// We do this by executing the underlying '.IsOf()' function. Please refer to this function for more details.
-			return (str1 != null) && str1.IsOf(str2);
+			return (entry != null) && entry.IsOf(typeName);
 		}
 
 
@@ -189,12 +189,12 @@ namespace Galdezo.Rest.QueryParser
 
 
 		// This function returns the difference between the given version-range and a specific version.
-		internal int CompareVersions(string str1, string str2)
+		internal int CompareVersions(string version, string versionRange)
 		{
 			// Try to parse the string containing a version-range. If the parse fails, we simply assume that the input-string
 			// is not a valid version-range, which in turn means the outcome is always 1.
 			VersionRange range;
-			if ((str1 == null) || !VersionRange.TryParse(str2, out range))
+			if ((version == null) || !VersionRange.TryParse(versionRange, out range))
 			{
 				// This is really not a valid range, so we return 1.
 				return 1;
@@ -203,7 +203,7 @@ namespace Galdezo.Rest.QueryParser
 
 			// We use the built-in CompareTo() function which is crafted exactly for this situation to gather the outcome. If the outcome
 			// is 0, the value was within range. Otherwise we are either above or below the range, we simply return the outcome.
-			return range.CompareTo(str1);
+			return range.CompareTo(version);
 		}
 
 
