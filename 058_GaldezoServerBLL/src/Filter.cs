@@ -35,7 +35,7 @@ namespace Galdezo.Server.BLL
         public FilterOperator Operator
         {
             get => (FilterOperator)data.Operator;
-            set => data.Operator = (Byte)(Int32)value;
+            set => data.Operator = (Byte)value;
         }
 
         [RestProperty]
