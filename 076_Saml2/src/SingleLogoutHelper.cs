@@ -144,11 +144,11 @@ internal static class SingleLogoutHelper
 
 	private static void SendLogoutResponse(HttpResponseWrapper response, Provider provider, ServiceProvider serviceProvider, SloRequestData requestData, string statusCode, string statusMessage, string issuer)
 	{
-		string text;
+		string sloUrl;
 		SAMLIdentifiers.Binding binding;
 		if (!string.IsNullOrEmpty(serviceProvider.SloHttpPostUrl))
 		{
-			text = serviceProvider.SloHttpPostUrl;
+			sloUrl = serviceProvider.SloHttpPostUrl;
 			binding = SAMLIdentifiers.Binding.HTTPPost;
 		}
 		else
@@ -157,16 +157,16 @@ internal static class SingleLogoutHelper
 			{
 				throw new RestException(HttpStatusCode.InternalServerError, StringDecryptor.Decrypt("ı㢼⎽毱嫿种啯嚵前㡓坨䡕儲氢䔩獭薛䛭峩尰卣巽佂放说殨涟㔥嘷娎附", 61737), StringDecryptor.Decrypt("ı⬳䐴㧯䦸営勮䲿批㉲奺掬儗格跴妹㽪㽱朎垤坾㠧䆰", 59659));
 			}
-			text = serviceProvider.SloHttpRedirectUrl;
+			sloUrl = serviceProvider.SloHttpRedirectUrl;
 			binding = SAMLIdentifiers.Binding.HTTPRedirect;
 		}
 		LogoutResponse logoutResponse = new LogoutResponse();
 		logoutResponse.Issuer = new Issuer(issuer);
 		logoutResponse.Status = new Status(statusCode, statusMessage);
 		logoutResponse.InResponseTo = requestData.MessageId;
-		logoutResponse.Destination = text;
+		logoutResponse.Destination = sloUrl;
 		XmlElement xml = logoutResponse.ToXml();
-		SamlBindingHelper.SendResponseMessage(response, provider.SigningCertificate, xml, binding, text, requestData.RelayState);
+		SamlBindingHelper.SendResponseMessage(response, provider.SigningCertificate, xml, binding, sloUrl, requestData.RelayState);
 	}
 
 	public static void HandleSloRequest(HttpContext context, EnvironmentContext environment, Provider provider)
@@ -174,47 +174,47 @@ internal static class SingleLogoutHelper
 		HttpListenerRequestWrapper request = new HttpListenerRequestWrapper(context.Request);
 		HttpResponseWrapper responseWrapper = new HttpResponseWrapper(context.Response);
 		Uri url = context.Request.Url;
-		string text = ((url != null) ? url.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped) : null) + provider.RelativeBaseUrl;
-		Session orCreateSession = SessionHelper.GetOrCreateSession(environment, true);
-		SessionHelper.SetCookie(orCreateSession, context);
+		string issuer = ((url != null) ? url.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped) : null) + provider.RelativeBaseUrl;
+		Session session = SessionHelper.GetOrCreateSession(environment, true);
+		SessionHelper.SetCookie(session, context);
 		switch (context.Request.QueryString.Get(StringDecryptor.Decrypt("馥粭忇", 58814)))
 		{
 		case "SPInitiated":
 		{
-			if (!Guid.TryParse(context.Request.QueryString.Get(StringDecryptor.Decrypt("ᶣ䯭䲒㷷ذ許荕槠泃拑∅", 57391)), out var result2) || provider.GetServiceProvider(result2) is not ServiceProvider serviceProvider)
+			if (!Guid.TryParse(context.Request.QueryString.Get(StringDecryptor.Decrypt("ᶣ䯭䲒㷷ذ許荕槠泃拑∅", 57391)), out var serviceProviderId) || provider.GetServiceProvider(serviceProviderId) is not ServiceProvider serviceProvider)
 			{
 				throw new RestException(HttpStatusCode.InternalServerError, StringDecryptor.Decrypt("稕రᾄ仫弽ίᚺᚍ劂䡝彸ῠ磞", 57898), StringDecryptor.Decrypt("どಽ㝇㨃ࠚᔁᔎ㵎䌂曬厏ཤ", 60540));
 			}
 			LogManager.Write(LogLevel.Debug, StringDecryptor.Decrypt("輝乛ダ䉽段窦叹仇㒻", 57847), serviceProvider.EntityId);
-			ServiceProviderSession sessionData = orCreateSession.GetDataObject<ServiceProviderSession>(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString(), true);
+			ServiceProviderSession sessionData = session.GetDataObject<ServiceProviderSession>(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString(), true);
 			if (sessionData == null)
 			{
 				ReportLogoutActionStatus(context, serviceProvider.ID.ToString(), Galdezo.Server.Auth.SLO.LogoutActionStatus.Skipped);
 			}
 			else
 			{
-				SendLogoutRequest(responseWrapper, provider, serviceProvider, sessionData, text);
-				orCreateSession.Commit();
+				SendLogoutRequest(responseWrapper, provider, serviceProvider, sessionData, issuer);
+				session.Commit();
 			}
 			break;
 		}
 		case "Return":
 		{
 			Guid.TryParse(context.Request.QueryString.Get(StringDecryptor.Decrypt("忧刺秨", 57391)), out var result);
-			SloRequestData dataObject = orCreateSession.GetDataObject<SloRequestData>(StringDecryptor.Decrypt("㌫呭婓廩Ⴒ唥䐘唖⿗䑔让儦砂幛⨄㤃", 62998) + provider.ID.ToString(), false);
+			SloRequestData dataObject = session.GetDataObject<SloRequestData>(StringDecryptor.Decrypt("㌫呭婓廩Ⴒ唥䐘唖⿗䑔让儦砂幛⨄㤃", 62998) + provider.ID.ToString(), false);
 			if (dataObject == null)
 			{
 				throw new RestException(HttpStatusCode.BadRequest, StringDecryptor.Decrypt("늀ⵋ挀峷ⴎ厫䌹䪃忯炙", 62379), StringDecryptor.Decrypt("ح⚺搸䩣ู橣䉐᪗㽛ࣱほᥗ", 59645));
 			}
-			orCreateSession.RemoveDataObject(StringDecryptor.Decrypt("㌫呭婓廩Ⴒ唥䐘唖⿗䑔让儦砂幛⨄㤃", 62998) + provider.ID.ToString());
+			session.RemoveDataObject(StringDecryptor.Decrypt("㌫呭婓廩Ⴒ唥䐘唖⿗䑔让儦砂幛⨄㤃", 62998) + provider.ID.ToString());
 			LogManager.Write(LogLevel.Debug, StringDecryptor.Decrypt("㌫呭婓廩ㄤ", 62140));
 			ServiceProvider serviceProvider2 = provider.GetServiceProvider(dataObject.ServiceProviderId);
 			if (serviceProvider2 == null)
 			{
 				throw new RestException(HttpStatusCode.InternalServerError, StringDecryptor.Decrypt("稕రᾄ仫弽ίᚺᚍ劂䡝彸ῠ磞", 57898), StringDecryptor.Decrypt("どಽ㝇㨃ࠚᔁᔎ㵎䌂曬厏ཤ", 60540));
 			}
-			SendLogoutResponse(responseWrapper, provider, serviceProvider2, dataObject, StringDecryptor.Decrypt("ј㡦点士", 57433), null, text);
-			orCreateSession.Commit();
+			SendLogoutResponse(responseWrapper, provider, serviceProvider2, dataObject, StringDecryptor.Decrypt("ј㡦点士", 57433), null, issuer);
+			session.Commit();
 			break;
 		}
 		default:
@@ -242,11 +242,11 @@ internal static class SingleLogoutHelper
 				inboundMessage.Verify(request, provider.SloRequireSigning, serviceProvider.SigningCertificate);
 				if (sloRequestData.SessionIds.Count == 0)
 				{
-					orCreateSession.RemoveDataObject(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString());
+					session.RemoveDataObject(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString());
 				}
 				else
 				{
-					ServiceProviderSession dataObject2 = orCreateSession.GetDataObject<ServiceProviderSession>(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString(), false);
+					ServiceProviderSession dataObject2 = session.GetDataObject<ServiceProviderSession>(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString(), false);
 					if (dataObject2 != null)
 					{
 						foreach (string sessionId in sloRequestData.SessionIds)
@@ -255,21 +255,21 @@ internal static class SingleLogoutHelper
 						}
 						if (!dataObject2.IsValid)
 						{
-							orCreateSession.RemoveDataObject(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString());
+							session.RemoveDataObject(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString());
 						}
 					}
 				}
 				if (environment.Token is AccessTokenWorkspace && serviceProvider.DoFullLogout)
 				{
 					sloRequestData.Id = Guid.NewGuid();
-					orCreateSession.SetDataObject(StringDecryptor.Decrypt("㌫呭婓廩Ⴒ唥䐘唖⿗䑔让儦砂幛⨄㤃", 62998) + provider.ID.ToString(), sloRequestData);
-					orCreateSession.Commit();
+					session.SetDataObject(StringDecryptor.Decrypt("㌫呭婓廩Ⴒ唥䐘唖⿗䑔让儦砂幛⨄㤃", 62998) + provider.ID.ToString(), sloRequestData);
+					session.Commit();
 					context.Response.Redirect(string.Format(StringDecryptor.Decrypt("耂ᾦ栒夢㧢粺歅翙禴禨㲕䲕⩋㨥⤓幉眽⺥廷頛槼幅孮ᖮ⨅⼺⑔Њ㞂椉っ⻼˕ㅦ⯌Ҙ䴌⠄蟡⯂脓扵恣咧亀", 58912), Uri.EscapeDataString(provider.RelativeBaseUrl + StringDecryptor.Decrypt("⑈㌶歼莲筭䆼磪咬ኄ柶⎹㡚㏏⌜株恝椈㕝涯碘⑏䶠且蟯ಷ户Ḳˮ㹃炓㱛Ḷۅṗ✊㿛᳠", 63064) + sloRequestData.Id.ToString())));
 				}
 				else
 				{
-					SendLogoutResponse(responseWrapper, provider, serviceProvider, sloRequestData, StringDecryptor.Decrypt("ј㡦点士", 57433), null, text);
-					orCreateSession.Commit();
+					SendLogoutResponse(responseWrapper, provider, serviceProvider, sloRequestData, StringDecryptor.Decrypt("ј㡦点士", 57433), null, issuer);
+					session.Commit();
 				}
 				break;
 			}
@@ -283,9 +283,9 @@ internal static class SingleLogoutHelper
 				}
 				LogManager.Write(LogLevel.Debug, StringDecryptor.Decrypt("嘜᳟䠣俆穔旸π޼᫒♎ૈ攃ᯔ⌽䟮㺕䰐蛐晚岐㑒㷦亄Ⳟ", 61083), serviceProvider.EntityId, sloResponseData.Code);
 				inboundMessage.Verify(request, provider.SloRequireSigning, serviceProvider.SigningCertificate);
-				orCreateSession.RemoveDataObject(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString());
+				session.RemoveDataObject(StringDecryptor.Decrypt("嘤↪嗦䓥⪝坚䕛㕱馹嶽屣牟", 59980) + provider.ID.ToString() + StringDecryptor.Decrypt("ɱ→繓㭃⭓䶜ࢾ冰⹞瘱怌繳⾐熉料", 60269) + serviceProvider.ID.ToString());
 				ReportLogoutActionStatus(context, serviceProvider.ID.ToString(), sloResponseData.Code.Equals(StringDecryptor.Decrypt("ј㡦点士", 57433), StringComparison.OrdinalIgnoreCase) ? Galdezo.Server.Auth.SLO.LogoutActionStatus.Success : Galdezo.Server.Auth.SLO.LogoutActionStatus.Error);
-				orCreateSession.Commit();
+				session.Commit();
 				break;
 			}
 			default:
