@@ -270,7 +270,6 @@ namespace Galdezo.Agent.BLL
             {
                 throw new AgentException(StringDecoder.DecodeString("Invalid environment context", 57631));
             }
-            Zone zone2 = zone;
             Match match = IdPattern.Match(id);
             if (match.Success)
             {
@@ -290,28 +289,28 @@ namespace Galdezo.Agent.BLL
             Package package = null;
             Task result;
             VariableSet variableSet = (variables != null) ? new VariableSet(variables) : null;
-            if (zone2.Workspace != null)
+            if (zone.Workspace != null)
             {
                 if (type == ActionSetType.Launch || type == ActionSetType.Repair)
                 {
-                    result = FindWorkspaceItem(environmentContextToken, zone2, id, shortcutId).RunActionCore(environmentContextToken, type, variableSet, null, stage);
+                    result = FindWorkspaceItem(environmentContextToken, zone, id, shortcutId).RunActionCore(environmentContextToken, type, variableSet, null, stage);
                     if (result != null & wait)
                     {
                         result.WaitForCompletion();
                     }
                     return result;
                 }
-                Guid? guid = FindPackageId(environmentContextToken, zone2, id);
+                Guid? guid = FindPackageId(environmentContextToken, zone, id);
                 if (guid.HasValue)
                 {
-                    package = zone2.PackageSet.Get(guid.Value);
+                    package = zone.PackageSet.Get(guid.Value);
                 }
             }
             if (Configuration.Agent.Deployment.Enabled || package != null)
             {
                 if (package == null)
                 {
-                    package = FindPackage(environmentContextToken, zone2, id);
+                    package = FindPackage(environmentContextToken, zone, id);
                 }
                 if (package == null)
                 {
@@ -390,14 +389,13 @@ namespace Galdezo.Agent.BLL
             {
                 throw new AgentException(StringDecoder.DecodeString("Invalid environment context", 59449));
             }
-            Zone zone2 = zone;
             ShellDeploymentInfo shellDeploymentInfo = new ShellDeploymentInfo
             {
-                Current = zone2.Deployments.CurrentStart?.AsTaskProgress(),
+                Current = zone.Deployments.CurrentStart?.AsTaskProgress(),
                 Configuration = new Configuration.ConfigDeployment(Configuration.Agent.Deployment, Configuration.Zone.Deployment),
                 DeploymentMode = Agent.DeploymentMode
             };
-            foreach (Deployment deployment in zone2.Deployments.List())
+            foreach (Deployment deployment in zone.Deployments.List())
             {
                 shellDeploymentInfo.Deployments.Add(new Shared.Deployment(deployment.ID, deployment.Name, deployment.Enabled, deployment.Description));
             }
@@ -457,23 +455,22 @@ namespace Galdezo.Agent.BLL
             {
                 throw new AgentException(StringDecoder.DecodeString("Invalid environment context", 60535));
             }
-            Zone zone2 = zone;
             if (wait)
             {
                 for (int i = 0; i < 300; i++)
                 {
-                    if (!zone2.Device.Equals(Guid.Empty))
+                    if (!zone.Device.Equals(Guid.Empty))
                     {
-                        return zone2.Device;
+                        return zone.Device;
                     }
                     Thread.Sleep(1000);
                 }
             }
-            if (zone2.Device.Equals(Guid.Empty))
+            if (zone.Device.Equals(Guid.Empty))
             {
                 return null;
             }
-            return zone2.Device;
+            return zone.Device;
         }
 
         /// <summary>
@@ -488,9 +485,8 @@ namespace Galdezo.Agent.BLL
             {
                 throw new AgentException(StringDecoder.DecodeString("Invalid environment context", 57701));
             }
-            Zone zone2 = zone;
             TaskHandlers.UploadContent uploadContent = new TaskHandlers.UploadContent(new ExecuteContext(environmentContextToken), path);
-            zone2.Tasks.Start(uploadContent);
+            zone.Tasks.Start(uploadContent);
             return uploadContent.AsTaskProgress();
         }
     }
