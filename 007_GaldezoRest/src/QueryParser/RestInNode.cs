@@ -86,14 +86,14 @@ namespace Galdezo.Rest.QueryParser {
     }
 
     internal override object Evaluate(RestEntry entry, Dictionary<string, RangeVariable> lambdaSource, RestFilterFlags flags) {
-      var t1 = this.Left.Evaluate(entry, lambdaSource, flags);
+      var leftValue = this.Left.Evaluate(entry, lambdaSource, flags);
 
       var evaluatedRightSideManyNode = this.Right.Evaluate(entry, lambdaSource, flags);
       var evaluatedRightSideCollectionOfNodes = evaluatedRightSideManyNode as IEnumerable<RestNode>;
       if(evaluatedRightSideCollectionOfNodes != null) {
         foreach(var evaluatedRightSideNode in evaluatedRightSideCollectionOfNodes) {
-          var t2 = evaluatedRightSideNode.Evaluate(entry, lambdaSource, flags);
-          if(RestBinaryOperatorNode.CompareValues(t1, t2) == 0) {
+          var rightValue = evaluatedRightSideNode.Evaluate(entry, lambdaSource, flags);
+          if(RestBinaryOperatorNode.CompareValues(leftValue, rightValue) == 0) {
             return RestNode.True;
           }
         }
@@ -103,15 +103,15 @@ namespace Galdezo.Rest.QueryParser {
           var helper = CollectionContainsInvoker.GetOrCreate(evaluatedRightSideManyNode.GetType());
           if(helper != null) {
             Type itemType = helper.ItemType;
-            if(t1 == null || itemType == t1.GetType()) {
-              return helper.Contains(evaluatedRightSideManyNode, t1);
+            if(leftValue == null || itemType == leftValue.GetType()) {
+              return helper.Contains(evaluatedRightSideManyNode, leftValue);
             } else if(itemType == typeof(string)) {
-              return helper.Contains(evaluatedRightSideManyNode, t1.ToString());
+              return helper.Contains(evaluatedRightSideManyNode, leftValue.ToString());
             }
           }
 
-          foreach (var t2 in evaluatedRightSideEnumerable) {
-            if (RestBinaryOperatorNode.CompareValues(t1, t2) == 0) {
+          foreach (var rightValue in evaluatedRightSideEnumerable) {
+            if (RestBinaryOperatorNode.CompareValues(leftValue, rightValue) == 0) {
               return RestNode.True;
             }
           }
