@@ -61,15 +61,15 @@ internal class RegistryEntry
 		}
 		for (int j = 0; j < enumerable.Count(); j += 2)
 		{
-			ushort num = BitConverter.ToUInt16(enumerable.ToArray(), j);
-			if (num == 0)
+			ushort character = BitConverter.ToUInt16(enumerable.ToArray(), j);
+			if (character == 0)
 			{
 				list.Add(stringBuilder.ToString());
 				stringBuilder.Clear();
 			}
 			else
 			{
-				stringBuilder.Append(Convert.ToChar(num));
+				stringBuilder.Append(Convert.ToChar(character));
 			}
 		}
 		return list.ToArray();
@@ -96,14 +96,14 @@ internal class RegistryEntry
 		else if (regValue.StartsWith("hex(2):", StringComparison.OrdinalIgnoreCase))
 		{
 			m_Type = EntryValueType.REG_EXPAND_SZ;
-			string[] array = BytesToStrings(regValue.Substring(7), fileType).ToArray();
-			Data = ((array.Length != 0) ? array[0] : "");
+			string[] strings = BytesToStrings(regValue.Substring(7), fileType).ToArray();
+			Data = ((strings.Length != 0) ? strings[0] : "");
 		}
 		else if (regValue.StartsWith("hex(0):", StringComparison.OrdinalIgnoreCase))
 		{
 			m_Type = EntryValueType.REG_LINK;
-			string[] array2 = BytesToStrings(regValue.Substring(7), fileType).ToArray();
-			Data = ((array2.Length != 0) ? array2[0] : "");
+			string[] strings = BytesToStrings(regValue.Substring(7), fileType).ToArray();
+			Data = ((strings.Length != 0) ? strings[0] : "");
 		}
 		else if (regValue.StartsWith("hex(7):", StringComparison.OrdinalIgnoreCase))
 		{
@@ -113,10 +113,10 @@ internal class RegistryEntry
 		else if (regValue.StartsWith("hex(b):", StringComparison.OrdinalIgnoreCase))
 		{
 			m_Type = EntryValueType.REG_QWORD;
-			byte[] array3 = StringToBytes(regValue.Substring(7)).ToArray();
-			if (array3.Length == 8)
+			byte[] bytes = StringToBytes(regValue.Substring(7)).ToArray();
+			if (bytes.Length == 8)
 			{
-				Data = BitConverter.ToUInt64(array3, 0);
+				Data = BitConverter.ToUInt64(bytes, 0);
 				return;
 			}
 		}

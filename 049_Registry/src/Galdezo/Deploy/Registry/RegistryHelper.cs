@@ -128,14 +128,14 @@ public static class RegistryHelper
 
 	internal static RegistryKey OpenParentKey(string path, out string lastPath, bool writable = false)
 	{
-		int num = path.LastIndexOf('\\');
-		if (num == -1)
+		int separator = path.LastIndexOf('\\');
+		if (separator == -1)
 		{
 			lastPath = null;
 			return null;
 		}
-		lastPath = path.Substring(num + 1);
-		return OpenKey(path.Substring(0, num), writable, create: false);
+		lastPath = path.Substring(separator + 1);
+		return OpenKey(path.Substring(0, separator), writable, create: false);
 	}
 
 	internal static RegistryKey OpenKey(string path, bool writable = false, bool create = false)
@@ -145,12 +145,12 @@ public static class RegistryHelper
 		{
 			return null;
 		}
-		RegistryKey registryKey2 = registryKey.OpenSubKey(lastPath, writable);
-		if (registryKey2 == null && create)
+		RegistryKey subKey = registryKey.OpenSubKey(lastPath, writable);
+		if (subKey == null && create)
 		{
 			return registryKey.CreateSubKey(lastPath);
 		}
-		return registryKey2;
+		return subKey;
 	}
 
 	internal static string ResolveHiveOverride(string path, string user)
@@ -168,14 +168,14 @@ public static class RegistryHelper
 
 	internal static RegistryKey OpenRootKey(string path, out string lastPath)
 	{
-		int num = path.IndexOf('\\');
-		if (num == -1)
+		int separator = path.IndexOf('\\');
+		if (separator == -1)
 		{
 			lastPath = null;
 			return null;
 		}
-		lastPath = path.Substring(num + 1);
-		return path.Substring(0, num).ToUpper() switch
+		lastPath = path.Substring(separator + 1);
+		return path.Substring(0, separator).ToUpper() switch
 		{
 			"HKCC" => Microsoft.Win32.Registry.CurrentConfig, 
 			"HKCR" => Microsoft.Win32.Registry.ClassesRoot, 

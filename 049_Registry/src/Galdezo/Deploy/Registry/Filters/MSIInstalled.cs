@@ -25,7 +25,7 @@ public class MSIInstalled : FilterHandler<MSIInstalled.Data>
 				return true.ToString();
 			}
 		}
-		using RegistryKey registryKey2 = RegistryHelper.OpenKey("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432NODE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + result.ToString() + "_is1");
-		return (registryKey2 != null).ToString();
+		using RegistryKey wow64Key = RegistryHelper.OpenKey("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432NODE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + result.ToString() + "_is1");
+		return (wow64Key != null).ToString();
 	}
 }

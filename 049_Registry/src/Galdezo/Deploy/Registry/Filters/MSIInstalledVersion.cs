@@ -31,8 +31,8 @@ public class MSIInstalledVersion : FilterHandler<MSIInstalledVersion.Data>
 		}
 		try
 		{
-			using RegistryKey registryKey2 = RegistryHelper.OpenKey("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432NODE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + result.ToString() + "_is1");
-			return registryKey2?.GetValue("DisplayVersion")?.ToString();
+			using RegistryKey wow64Key = RegistryHelper.OpenKey("HKEY_LOCAL_MACHINE\\SOFTWARE\\WOW6432NODE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + result.ToString() + "_is1");
+			return wow64Key?.GetValue("DisplayVersion")?.ToString();
 		}
 		catch
 		{
