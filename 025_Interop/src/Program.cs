@@ -229,7 +229,7 @@ class ShellRunner
 					}
 					else
 					{
-						ConfigDeploymentZone configuration = (ConfigDeploymentZone)deploymentInfo.Configuration;
+						ConfigDeploymentZone configuration = deploymentInfo.Configuration;
 						if (!configuration.AutoStart.Enabled)
 						{
 							throw new Exception("Auto start is disabled");
@@ -318,7 +318,7 @@ class ShellRunner
 				if (string.IsNullOrWhiteSpace(arg))
 				{
 					// take the default setting.
-					arg = ((ConfigDeploymentZone)deploymentInfo.Configuration).AutoStart.Deployment;
+					arg = deploymentInfo.Configuration.AutoStart.Deployment;
 				}
 
 				if (string.IsNullOrWhiteSpace(arg))
