@@ -78,10 +78,10 @@ namespace Galdezo.Rest.Model
 					Type[] array = interfaces = nativeType.GetInterfaces();
 					for (int i = 0; i < array.Length; i++)
 					{
-						Type type2 = interfaces[i];
-						if (type2.IsGenericType && type2.GetGenericTypeDefinition() == typeof(IEnumerable<>))
+						Type interfaceType = interfaces[i];
+						if (interfaceType.IsGenericType && interfaceType.GetGenericTypeDefinition() == typeof(IEnumerable<>))
 						{
-							type = type2.GetGenericArguments()[0];
+							type = interfaceType.GetGenericArguments()[0];
 							break;
 						}
 					}
@@ -124,15 +124,15 @@ namespace Galdezo.Rest.Model
 			if (type.IsArray)
 			{
 				IList list = (IList)input;
-				IList list2 = (IList)Activator.CreateInstance(type, new object[]
+				IList array = (IList)Activator.CreateInstance(type, new object[]
 				{
 					list.Count
 				});
 				for (int i = 0; i < list.Count; i++)
 				{
-					list2[i] = this.itemType.Create(list[i]);
+					array[i] = this.itemType.Create(list[i]);
 				}
-				return list2;
+				return array;
 			}
 			if (type == typeof(HashSet<string>))
 			{
@@ -149,14 +149,14 @@ namespace Galdezo.Rest.Model
 			{
 				itemType.NativeType
 			});
-			IList list3 = (IList)Activator.CreateInstance(fullType);
-			IEnumerator enumerator2 = (input as IEnumerable).GetEnumerator();
-			while (enumerator2.MoveNext())
+			IList result = (IList)Activator.CreateInstance(fullType);
+			IEnumerator itemEnumerator = (input as IEnumerable).GetEnumerator();
+			while (itemEnumerator.MoveNext())
 			{
-				object current2 = enumerator2.Current;
-				list3.Add(itemType.Create(current2));
+				object item = itemEnumerator.Current;
+				result.Add(itemType.Create(item));
 			}
-			return list3;
+			return result;
 		}
 		public override object Load(object context, string path, object input, bool extend)
 		{
@@ -171,15 +171,15 @@ namespace Galdezo.Rest.Model
 			if (type.IsArray)
 			{
 				IList list = (IList)input;
-				IList list2 = (IList)Activator.CreateInstance(type, new object[]
+				IList array = (IList)Activator.CreateInstance(type, new object[]
 				{
 					list.Count
 				});
 				for (int i = 0; i < list.Count; i++)
 				{
-					list2[i] = this.itemType.Load(context, path, list[i], false);
+					array[i] = this.itemType.Load(context, path, list[i], false);
 				}
-				return list2;
+				return array;
 			}
 			if (type == typeof(HashSet<string>))
 			{
@@ -196,16 +196,16 @@ namespace Galdezo.Rest.Model
 			{
 				itemType.NativeType
 			});
-			IList list3 = (IList)Activator.CreateInstance(fullType);
-			IEnumerator enumerator2 = (input as IEnumerable).GetEnumerator();
-			while (enumerator2.MoveNext())
+			IList result = (IList)Activator.CreateInstance(fullType);
+			IEnumerator itemEnumerator = (input as IEnumerable).GetEnumerator();
+			while (itemEnumerator.MoveNext())
 			{
-				object obj = enumerator2.Current;
+				object obj = itemEnumerator.Current;
 				string path2 = path;
 				object itemValue = this.itemType.Load(context, path2, obj, true);
-				list3.Add(itemValue);
+				result.Add(itemValue);
 			}
-			return list3;
+			return result;
 		}
 		internal virtual RestOperationType FindOperation(string name, IEnumerable<KeyValuePair<string, object>> parameters)
 		{
