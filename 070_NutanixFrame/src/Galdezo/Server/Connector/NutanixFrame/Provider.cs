@@ -118,15 +118,15 @@ namespace Galdezo.Server.Connector.NutanixFrame
 
 		private Resource convertEntryToResource(ContentClient.CacheEntry entry)
 		{
-			byte[] array = entry.IconBytes;
-			if (array == null || array.Length == 0)
+			byte[] icon = entry.IconBytes;
+			if (icon == null || icon.Length == 0)
 			{
-				array = (ContentClient.ParseFrameType(entry.Details) != 0) ? resourceIcon : packageIcon;
+				icon = (ContentClient.ParseFrameType(entry.Details) != 0) ? resourceIcon : packageIcon;
 			}
 			Resource resource = new Resource(entry.Id)
 			{
 				Name = entry.Name,
-				Icon = array,
+				Icon = icon,
 				Type = entry.KindLabel,
 				Version = new ResourceVersion(createVersionIdentifier(entry))
 				{
@@ -156,18 +156,18 @@ namespace Galdezo.Server.Connector.NutanixFrame
 		public override Package Create(ConnectorContext context, string id, IEnumerable<Setting> settings)
 		{
 			Resource resource = Get(context, id);
-			PackageVersion val = new PackageVersion(resource.Version.ID, null);
+			PackageVersion packageVersion = new PackageVersion(resource.Version.ID, null);
 			if (_config.installDependencyId.HasValue)
 			{
-				ActionSet val2 = new ActionSet("Install Dependencies")
+				ActionSet dependencies = new ActionSet("Install Dependencies")
 				{
 					Frequency = ActionSetFrequency.OncePerDevice,
 					Enabled = true,
 					Process = ActionSetProcess.Sequential,
 					Type = ActionSetType.Install
 				};
-				val.ActionSets.Add(val2);
-				val2.Actions.Add(new Action("Dependency", "Install Dependency", "SetupDependency")
+				packageVersion.ActionSets.Add(dependencies);
+				dependencies.Actions.Add(new Action("Dependency", "Install Dependency", "SetupDependency")
 				{
 					Enabled = true,
 					IgnoreError = false,
@@ -183,17 +183,17 @@ namespace Galdezo.Server.Connector.NutanixFrame
 					} }
 				});
 			}
-			ActionSet val3 = new ActionSet("Install Resource")
+			ActionSet launch = new ActionSet("Install Resource")
 			{
 				Frequency = ActionSetFrequency.OncePerDevice,
 				Enabled = true,
 				Process = ActionSetProcess.Sequential,
 				Type = ActionSetType.Launch
 			};
-			val.ActionSets.Add(val3);
+			packageVersion.ActionSets.Add(launch);
 			if (_config.useNativeClient)
 			{
-				Action val4 = new Action("Galdezo", "GaldezoShellStart: " + resource.Type, "TriggerLGSLAppStart")
+				Action nativeLaunch = new Action("Galdezo", "GaldezoShellStart: " + resource.Type, "TriggerLGSLAppStart")
 				{
 					Enabled = true,
 					IgnoreError = false,
@@ -206,7 +206,7 @@ namespace Galdezo.Server.Connector.NutanixFrame
 				};
 				if (_config.useWebClient)
 				{
-					val4.Filters.Sets.Add(new FilterSet("OSIsClientR2")
+					nativeLaunch.Filters.Sets.Add(new FilterSet("OSIsClientR2")
 					{
 						Filters = {
 							new Filter("ClientOSVersion", "ClientOSVersion")
@@ -217,11 +217,11 @@ namespace Galdezo.Server.Connector.NutanixFrame
 						}
 					});
 				}
-				val3.Actions.Add(val4);
+				launch.Actions.Add(nativeLaunch);
 			}
 			if (_config.useWebClient)
 			{
-				Action val5 = new Action("Install Resource", "GaldezoShellStart: " + resource.Type, "TriggerLGSLAppStart")
+				Action webLaunch = new Action("Install Resource", "GaldezoShellStart: " + resource.Type, "TriggerLGSLAppStart")
 				{
 					Enabled = true,
 					IgnoreError = false,
@@ -233,7 +233,7 @@ namespace Galdezo.Server.Connector.NutanixFrame
 						["ShowAuthSession"] = _config.needAuthSession
 					}
 				};
-				val3.Actions.Add(val5);
+				launch.Actions.Add(webLaunch);
 			}
 			return new Package(resource.ID, resource.Name, resource.Type)
 			{
@@ -243,7 +243,7 @@ namespace Galdezo.Server.Connector.NutanixFrame
 				Enabled = true,
 				Offline = false,
 				Web = true,
-				Version = val
+				Version = packageVersion
 			};
 		}
 
