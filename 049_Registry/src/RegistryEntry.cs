@@ -40,7 +40,7 @@ internal class RegistryEntry
 		IEnumerable<byte> enumerable = StringToBytes(text);
 		StringBuilder stringBuilder = new StringBuilder();
 		ValueEncoding regFileType = fileType;
-		if (regFileType != 0)
+		if (regFileType != ValueEncoding.UNICODE)
 		{
 			if (regFileType == ValueEncoding.ANSI)
 			{
