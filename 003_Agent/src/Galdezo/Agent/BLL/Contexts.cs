@@ -47,25 +47,25 @@ namespace Galdezo.Agent.BLL
 
         private void Load(ICollection<DAL.Context> models)
         {
-            Context context = null;
+            Context primary = null;
             Dictionary<Guid, Context> dictionary = new Dictionary<Guid, Context>(models.Count);
             foreach (DAL.Context item in models)
             {
-                Context context2 = new Context(this._parent, item);
-                if (context == null)
+                Context created = new Context(this._parent, item);
+                if (primary == null)
                 {
-                    context = context2;
+                    primary = created;
                 }
-                dictionary[item.ID] = context2;
+                dictionary[item.ID] = created;
             }
-            this.Primary = context;
+            this.Primary = primary;
             this._storage = dictionary;
             if (LogManager.HasLogLevel(LogLevel.Debug))
             {
                 List<string> list = new List<string> { StringDecoder.DecodeString("", 61936) + ((this._parent is Zone) ? StringDecoder.DecodeString("", 59130) : StringDecoder.DecodeString("", 57915)) + StringDecoder.DecodeString("", 63724) };
                 foreach (KeyValuePair<Guid, Context> item in dictionary)
                 {
-                    list.Add(string.Concat(new string[] { StringDecoder.DecodeString("", 62876), item.Value.Name, StringDecoder.DecodeString("", 57426), item.Key.ToString(), StringDecoder.DecodeString("", 58546), (item.Value.ID == context.ID).ToString(), StringDecoder.DecodeString("", 61866) }));
+                    list.Add(string.Concat(new string[] { StringDecoder.DecodeString("", 62876), item.Value.Name, StringDecoder.DecodeString("", 57426), item.Key.ToString(), StringDecoder.DecodeString("", 58546), (item.Value.ID == primary.ID).ToString(), StringDecoder.DecodeString("", 61866) }));
                 }
                 LogManager.Write(LogLevel.Debug, list);
             }
@@ -102,18 +102,18 @@ namespace Galdezo.Agent.BLL
                     }
                     list.Add(context);
                 }
-                foreach (API.ServerAgent.V1.Context context2 in collection)
+                foreach (API.ServerAgent.V1.Context source in collection)
                 {
-                    DAL.Context context3 = new DAL.Context
+                    DAL.Context model = new DAL.Context
                     {
-                        ID = context2.ID,
-                        Name = context2.Name
+                        ID = source.ID,
+                        Name = source.Name
                     };
-                    if (context2.Offline)
+                    if (source.Offline)
                     {
-                        this._collection.Add(context3);
+                        this._collection.Add(model);
                     }
-                    list.Add(context3);
+                    list.Add(model);
                 }
                 this.Load(list);
             }
@@ -121,25 +121,25 @@ namespace Galdezo.Agent.BLL
 
         public override Context Get(EnvironmentContextToken context, Guid id, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
-            Context context2;
-            if (!this._storage.TryGetValue(id, out context2))
+            Context found;
+            if (!this._storage.TryGetValue(id, out found))
             {
                 return null;
             }
-            if (!context2.Authorized(context, StringDecoder.DecodeString("", 61346)))
+            if (!found.Authorized(context, StringDecoder.DecodeString("", 61346)))
             {
                 throw new RestAccessDeniedException();
             }
-            return context2;
+            return found;
         }
 
         public override IEnumerable<Context> List(EnvironmentContextToken context, CacheBehavior behavior = CacheBehavior.Default, CacheAccess access = CacheAccess.Default)
         {
-            foreach (Context context2 in this._storage.Values)
+            foreach (Context item in this._storage.Values)
             {
-                if (context2.Authorized(context, StringDecoder.DecodeString("", 60904)))
+                if (item.Authorized(context, StringDecoder.DecodeString("", 60904)))
                 {
-                    yield return context2;
+                    yield return item;
                 }
             }
         }
