@@ -407,29 +407,29 @@ namespace Galdezo.Server.Connector.VelsaNia
 
 		private ActionSet ProcessActionSet(Types.ActionSet actionSet)
 		{
-			ActionSetType t2;
+			ActionSetType actionSetType;
 
 			switch (actionSet.type)
 			{
 				case Types.ActionSetType.Install:
-					t2 = ActionSetType.Install;
+					actionSetType = ActionSetType.Install;
 					break;
 				case Types.ActionSetType.CustomReinstall:
-					t2 = ActionSetType.Repair;
+					actionSetType = ActionSetType.Repair;
 					break;
 				case Types.ActionSetType.CustomUpdate:
-					t2 = ActionSetType.Install;
+					actionSetType = ActionSetType.Install;
 					break;
 				case Types.ActionSetType.UpdateOnly:
-					t2 = ActionSetType.Install;
+					actionSetType = ActionSetType.Install;
 					break;
 				case Types.ActionSetType.Custom:
-					t2 = ActionSetType.ConfigurationMoment;
+					actionSetType = ActionSetType.ConfigurationMoment;
 					break;
 				default:
 					return null;
 			}
-			return ProcessActionSet(actionSet, t2);
+			return ProcessActionSet(actionSet, actionSetType);
 		}
 
 		private ActionSet ProcessActionSet(Types.ActionSet actionSet, ActionSetType type)
