@@ -201,8 +201,7 @@ namespace Galdezo.Rest.Model
 			while (itemEnumerator.MoveNext())
 			{
 				object obj = itemEnumerator.Current;
-				string path2 = path;
-				object itemValue = this.itemType.Load(context, path2, obj, true);
+				object itemValue = this.itemType.Load(context, path, obj, true);
 				result.Add(itemValue);
 			}
 			return result;
