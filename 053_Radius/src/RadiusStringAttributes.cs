@@ -35,18 +35,18 @@ class UserPasswordAttribute : RadiusAttribute {
 	internal override byte[] GetData() {
 		if (requestAuthenticator == null || sharedSecret == null) return new byte[0];
 		MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-		byte[] ph = Encoding.ASCII.GetBytes(sharedSecret);
-		byte[] split = new byte[ph.Length + requestAuthenticator.Length];
-		Array.Copy(ph, split, ph.Length);
-		Array.Copy(requestAuthenticator, 0, split, ph.Length, requestAuthenticator.Length);
-		byte[] bp = md5.ComputeHash(split);
-		int spl = (int)Math.Ceiling(Password.Length / 16.00);
-		byte[] result = new byte[spl * 16];
-		for (int i=0; i<spl; i++) {
-			byte[] pm = Encoding.ASCII.GetBytes(Password.Substring(i*16, (Password.Length<(i+1)*16)?(Password.Length-(i*16)):16));
-			for (int j=0; j<16; j++) result[i*16+j] = (byte)(bp[j] ^ (j<pm.Length?pm[j]:0));
-			Array.Copy(result, i*16, split, ph.Length, 16);
-			bp = md5.ComputeHash(split);
+		byte[] secret = Encoding.ASCII.GetBytes(sharedSecret);
+		byte[] hashInput = new byte[secret.Length + requestAuthenticator.Length];
+		Array.Copy(secret, hashInput, secret.Length);
+		Array.Copy(requestAuthenticator, 0, hashInput, secret.Length, requestAuthenticator.Length);
+		byte[] hash = md5.ComputeHash(hashInput);
+		int chunks = (int)Math.Ceiling(Password.Length / 16.00);
+		byte[] result = new byte[chunks * 16];
+		for (int i=0; i<chunks; i++) {
+			byte[] chunk = Encoding.ASCII.GetBytes(Password.Substring(i*16, (Password.Length<(i+1)*16)?(Password.Length-(i*16)):16));
+			for (int j=0; j<16; j++) result[i*16+j] = (byte)(hash[j] ^ (j<chunk.Length?chunk[j]:0));
+			Array.Copy(result, i*16, hashInput, secret.Length, 16);
+			hash = md5.ComputeHash(hashInput);
 		}
 		return result;
 	}
