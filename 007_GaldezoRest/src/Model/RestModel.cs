@@ -672,58 +672,58 @@ namespace Galdezo.Rest.Model
                 }
             }
 
-            string __name;
+            string schemaName;
             
             if (string.IsNullOrEmpty(name))
             {
                 if(string.IsNullOrWhiteSpace(type.FullName))
                 {
-                    __name = type.Name;
+                    schemaName = type.Name;
                 }
                 else
                 {
-                    __name = type.FullName.Replace('+', '_');
+                    schemaName = type.FullName.Replace('+', '_');
                 }
 
-                if (resourceNamespace != null && __name.StartsWith(resourceNamespace))
-                    __name = __name.Substring(resourceNamespace.Length);
+                if (resourceNamespace != null && schemaName.StartsWith(resourceNamespace))
+                    schemaName = schemaName.Substring(resourceNamespace.Length);
 
                 if (!type.IsGenericType)
-                    return __name;
+                    return schemaName;
 
-                int tick = __name.IndexOf('`');
+                int tick = schemaName.IndexOf('`');
 
                 if (tick == -1)
-                    return __name;
+                    return schemaName;
 
-                __name = __name.Substring(0, tick);
+                schemaName = schemaName.Substring(0, tick);
             }
             else
             {
-                __name = name;
+                schemaName = name;
             }
 
             if (resourceNamespace == null)
             {
-                int index = __name.LastIndexOf('.');
+                int index = schemaName.LastIndexOf('.');
 
                 if (index != -1)
-                    resourceNamespace = __name.Substring(0, index + 1);
+                    resourceNamespace = schemaName.Substring(0, index + 1);
             }
 
-            System.Type[] arguments2 = type.GetGenericArguments();
+            System.Type[] genericArguments = type.GetGenericArguments();
 
-            if(arguments2.Length > 0)
+            if(genericArguments.Length > 0)
             {
-                __name = __name + "{" + arguments2.Length + "}";
+                schemaName = schemaName + "{" + genericArguments.Length + "}";
 
-                foreach (System.Type arg in arguments2)
+                foreach (System.Type arg in genericArguments)
                 {
-                    __name = __name + "<" + GetSchemaTypeName(arg, null, resourceNamespace).Replace('.', '_');
+                    schemaName = schemaName + "<" + GetSchemaTypeName(arg, null, resourceNamespace).Replace('.', '_');
                 }
             }
 
-            return __name;
+            return schemaName;
         }
     }
 }
