@@ -18,15 +18,15 @@ internal static class SingleLogoutHelper
 {
 	internal static IEnumerable<LogoutAction> GetLogoutActions(Session session)
 	{
-		List<LogoutAction> list = new List<LogoutAction>();
+		List<LogoutAction> logoutActions = new List<LogoutAction>();
 		if (session == null)
 		{
-			return list;
+			return logoutActions;
 		}
 		Zone zone = EnvironmentContext.Current.Zone;
 		using (new EnvironmentScope(EnvironmentContext.System))
 		{
-			List<string> list2 = new List<string>();
+			List<string> keysToRemove = new List<string>();
 			foreach (KeyValuePair<string, object> datum in session.Data)
 			{
 				try
@@ -47,11 +47,11 @@ internal static class SingleLogoutHelper
 					}
 					if (!serviceProviderSession.IsValid)
 					{
-						list2.Add(datum.Key);
+						keysToRemove.Add(datum.Key);
 					}
 					else if (serviceProvider.CustomLogoutEnabled)
 					{
-						list.Add(new LogoutAction
+						logoutActions.Add(new LogoutAction
 						{
 							Name = serviceProvider.Name,
 							DisplayName = serviceProvider.Name,
@@ -62,11 +62,11 @@ internal static class SingleLogoutHelper
 							Reporting = serviceProvider.CustomLogoutReporting,
 							NeedSession = false
 						});
-						list2.Add(datum.Key);
+						keysToRemove.Add(datum.Key);
 					}
 					else if (TryGetSloUrl(serviceProvider, out var binding, out var sloUrl))
 					{
-						list.Add(new LogoutAction
+						logoutActions.Add(new LogoutAction
 						{
 							Name = serviceProvider.Name,
 							DisplayName = serviceProvider.Name,
@@ -80,23 +80,23 @@ internal static class SingleLogoutHelper
 					}
 					else
 					{
-						list2.Add(datum.Key);
+						keysToRemove.Add(datum.Key);
 					}
 				}
 				catch
 				{
 				}
 			}
-			foreach (string item in list2)
+			foreach (string item in keysToRemove)
 			{
 				session.RemoveDataObject(item);
 			}
-			if (list2.Count > 0)
+			if (keysToRemove.Count > 0)
 			{
 				session.Commit();
 			}
 		}
-		return list;
+		return logoutActions;
 	}
 
 	private static bool TryGetSloUrl(ServiceProvider serviceProvider, out SAMLIdentifiers.Binding binding, out string sloUrl)
