@@ -101,9 +101,9 @@ namespace Galdezo.Rest
             return uri.Substring(0, end);
         }
 
-        private T2 Convert<T2>(string relative, Dictionary<string, object> values, bool inheritParent = false)
+        private T Convert<T>(string relative, Dictionary<string, object> values, bool inheritParent = false)
         {
-            RestType type = this.model.Get(typeof(T2));
+            RestType type = this.model.Get(typeof(T));
             object   initialInput;
 
             if (type is RestComplexType)
@@ -115,7 +115,7 @@ namespace Galdezo.Rest
                 throw new RestBadRequestException("Invalid response entity, a entity that does not map to the base class must have a local property");
             }
 
-            return (T2)type.Load(this, this.TrimODataQuery(relative), initialInput, inheritParent);
+            return (T)type.Load(this, this.TrimODataQuery(relative), initialInput, inheritParent);
         }
 
         public void Action(string path)
