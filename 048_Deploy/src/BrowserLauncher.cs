@@ -279,12 +279,12 @@ internal static class BrowserLauncher
             if (config != null && config.Name.StartsWith("iexplore", StringComparison.OrdinalIgnoreCase)) {
                 LogManager.Write(LogLevel.Verbose, "User has configured ID to be {0}", config.ID);
                 try {
-                    uint TargetProcessId = ProcessHelper.QueryProcessProperty((uint)config.ID);
+                    uint ConfiguredParentId = ProcessHelper.QueryProcessProperty((uint)config.ID);
                     foreach (SHDocVw.WebBrowser Window in shellWindows) {
                         NativeCredentialMethods.GetWindowThreadProcessId(new IntPtr(Window.HWND), out uint CurrentId);
-                        uint DwpsId = ProcessHelper.QueryProcessProperty(CurrentId);
-                        if (config.ID == CurrentId || config.ID == DwpsId
-                                || TargetProcessId == CurrentId || TargetProcessId == DwpsId) {
+                        uint CurrentParentId = ProcessHelper.QueryProcessProperty(CurrentId);
+                        if (config.ID == CurrentId || config.ID == CurrentParentId
+                                || ConfiguredParentId == CurrentId || ConfiguredParentId == CurrentParentId) {
                             LogManager.Write(LogLevel.Verbose, "Found a match by HWND");
                             Window.Navigate2(url, 0x800, Type.Missing, Type.Missing, Type.Missing);
                             Window.Visible = true;
