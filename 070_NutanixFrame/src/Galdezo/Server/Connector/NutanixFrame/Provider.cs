@@ -121,7 +121,7 @@ namespace Galdezo.Server.Connector.NutanixFrame
 			byte[] icon = entry.IconBytes;
 			if (icon == null || icon.Length == 0)
 			{
-				icon = (ContentClient.ParseFrameType(entry.Details) != 0) ? resourceIcon : packageIcon;
+				icon = (ContentClient.ParseFrameType(entry.Details) != ContentClient.FrameType.Application) ? resourceIcon : packageIcon;
 			}
 			Resource resource = new Resource(entry.Id)
 			{
