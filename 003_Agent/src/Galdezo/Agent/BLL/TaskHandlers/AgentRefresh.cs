@@ -82,7 +82,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 					force = true;
 				}
 
-				var context2 = new ExecuteContext(context, null, null, false, ExecuteContextStage.Production, null, TriggerEvent.None);
+				var executeContext = new ExecuteContext(context, null, null, false, ExecuteContextStage.Production, null, TriggerEvent.None);
 
 				AgentRefresh refresh;
 				lock (_lock)
@@ -102,19 +102,19 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 
 					if (refresh is null)
 					{
-						_refresh = refresh = new(context2, type);
+						_refresh = refresh = new(executeContext, type);
 						zone.Tasks.Start(refresh);
 					}
 				}
 
-				AgentTrigger trigger_ = null;
+				AgentTrigger agentTrigger = null;
 				if(@event != TriggerEvent.None)
 				{
-					trigger_ = refresh?.GetTrigger(@event);
-					if (trigger_ is null)
+					agentTrigger = refresh?.GetTrigger(@event);
+					if (agentTrigger is null)
 					{
-						trigger_ = new(context2, @event, true);
-						zone.Tasks.Start(trigger_);
+						agentTrigger = new(executeContext, @event, true);
+						zone.Tasks.Start(agentTrigger);
 					}
 				}
 
@@ -122,7 +122,7 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 					refresh.WaitForCompletion();
 
 				if (trigger)
-					trigger_?.WaitForCompletion();
+					agentTrigger?.WaitForCompletion();
 
 				return refresh;
 			}

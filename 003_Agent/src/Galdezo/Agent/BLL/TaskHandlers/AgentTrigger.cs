@@ -95,12 +95,12 @@ public sealed class AgentTrigger : Task
                             if (this.FoundOverride(
                                     trigger: trigger,
                                     triggers: triggers,
-                                    trigger2: out var trigger2))
+                                    overridden: out var overridden))
                             {
-                                if (trigger2 != null)
+                                if (overridden != null)
                                 {
                                     triggers.Remove(
-                                        item: trigger2);
+                                        item: overridden);
 
                                     triggers.Add(
                                         item: trigger);
@@ -182,9 +182,9 @@ public sealed class AgentTrigger : Task
         return default;
     }
 
-    private bool FoundOverride(TriggerHandler trigger, List<TriggerHandler> triggers, out TriggerHandler? trigger2)
+    private bool FoundOverride(TriggerHandler trigger, List<TriggerHandler> triggers, out TriggerHandler? overridden)
     {
-        trigger2 = default;
+        overridden = default;
 
         if (triggers.Count == 0)
         {
@@ -198,16 +198,16 @@ public sealed class AgentTrigger : Task
 
         for (var i = 0; i < triggers.Count; i++)
         {
-            if (triggers[index: i] is not PackageActionTrigger custom2)
+            if (triggers[index: i] is not PackageActionTrigger existing)
             {
                 continue;
             }
 
-            if (custom.HandlerName.Equals(custom2.HandlerName) && Equals(objA: custom.CollectionName, objB: custom2.CollectionName))
+            if (custom.HandlerName.Equals(existing.HandlerName) && Equals(objA: custom.CollectionName, objB: existing.CollectionName))
             {
-                if (custom.ExecuteStage < custom2.ExecuteStage)
+                if (custom.ExecuteStage < existing.ExecuteStage)
                 {
-                    trigger2 = triggers[index: i];
+                    overridden = triggers[index: i];
                 }
 
                 return true;
