@@ -590,8 +590,8 @@ namespace Galdezo.Rest
 
                         string modify = context.Headers["If-Modified-Since"];
 
-                        if (modify != null && DateTime.TryParse(val, out DateTime res1)
-                            && DateTime.TryParse(modify, out DateTime res2) && res1.CompareTo(res2) == 0)
+                        if (modify != null && DateTime.TryParse(val, out DateTime lastModified)
+                            && DateTime.TryParse(modify, out DateTime modifiedSince) && lastModified.CompareTo(modifiedSince) == 0)
                         {
                             writer.StatusCode = HttpStatusCode.NotModified;
                             return;
