@@ -7,25 +7,25 @@ using System.Net;
 using System.Net.Http;
 using System.Reflection;
 
-internal static class Galdezo_API_Service_V3_Aspect {
+internal static class VersionInfo {
 	internal static Int32 Major, Minor, Patch, Revision;
 
 	internal static String Prerelease;
 	internal static String Tag;
 
-	static Galdezo_API_Service_V3_Aspect() {
+	static VersionInfo() {
 		Major = 4;
 		Minor = 2;
 		Patch = 3735;
 		Revision = 5913;
 		Prerelease = "";
-		Tag = nameof(Galdezo_API_Service_V3_Aspect);
+		Tag = nameof(VersionInfo);
 
         if (String.IsNullOrWhiteSpace(Prerelease) || 
             Prerelease.Equals(@"local", StringComparison.OrdinalIgnoreCase) ||
             Prerelease.Equals(@"$(PreRelease)", StringComparison.OrdinalIgnoreCase) ||
             Prerelease.StartsWith(@"$(", StringComparison.OrdinalIgnoreCase)) {
-            Tag = nameof(Galdezo_API_Service_V3_Aspect);
+            Tag = nameof(VersionInfo);
         } else {
             Tag = Prerelease;
         }
@@ -33,7 +33,7 @@ internal static class Galdezo_API_Service_V3_Aspect {
 
     internal static String GetVersion() {
         return Major.ToString() + "." + Minor.ToString() + "." + Patch.ToString() + "." + Revision.ToString() +
-               ( Tag.Equals(nameof(Galdezo_API_Service_V3_Aspect)) ? "" : "-" + Tag);
+               ( Tag.Equals(nameof(VersionInfo)) ? "" : "-" + Tag);
     }
 }
 
