@@ -25,7 +25,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
             }
 
             //When package is added or updated
-            using (var id10t = new Impersonator(this.configuration.username, this.configuration.password))
+            using (var impersonator = new Impersonator(this.configuration.username, this.configuration.password))
             {
                 SCCM sccm = new SCCM(this.configuration.assemblyPath, this.configuration.address, this.configuration.username, this.configuration.password);
                 Guid packageId = id == null ? Guid.NewGuid() : Guid.Parse(id);
@@ -74,7 +74,7 @@ namespace Galdezo.Server.Connector.MicrosoftSCCM
                 dynamic folder = null;
                 try
                 {
-                    folder = ExtractPackageContent(sccm, context, package, packageContentPath, id10t);
+                    folder = ExtractPackageContent(sccm, context, package, packageContentPath, impersonator);
                 }
                 catch (Exception e)
                 {
