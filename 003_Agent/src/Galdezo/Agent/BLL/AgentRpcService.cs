@@ -85,13 +85,13 @@ namespace Galdezo.Agent.BLL
                     }
                     if (credential?.Type == CredentialType.Template)
                     {
-                        Credential credential2 = credential.PromptForTemplate(token);
-                        if (credential2 == null)
+                        Credential specialized = credential.PromptForTemplate(token);
+                        if (specialized == null)
                         {
                             LogManager.Write(LogLevel.Warning, "Credential template " + credential.Name + " can't be specialized.");
                             return null;
                         }
-                        credential = credential2;
+                        credential = specialized;
                     }
                 }
                 else

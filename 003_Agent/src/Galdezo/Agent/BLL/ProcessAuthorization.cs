@@ -22,22 +22,22 @@ namespace Galdezo.Agent.BLL
                 throw new RestAccessDeniedException();
             }
 
-            string text = context.Request.Headers["Galdezo-Agent-Identify"];
-            if (string.IsNullOrEmpty(text) || !text.StartsWith("worker/"))
+            string agentIdentify = context.Request.Headers["Galdezo-Agent-Identify"];
+            if (string.IsNullOrEmpty(agentIdentify) || !agentIdentify.StartsWith("worker/"))
             {
                 throw new RestAccessDeniedException("Agent identify mismatch.");
             }
-            string text2 = context.Request.Headers["Galdezo-Agent-Type"];
-            if (string.IsNullOrEmpty(text2) || !UriSchemeBrowserWhitelist.Contains(text2))
+            string agentType = context.Request.Headers["Galdezo-Agent-Type"];
+            if (string.IsNullOrEmpty(agentType) || !UriSchemeBrowserWhitelist.Contains(agentType))
             {
                 throw new RestAccessDeniedException("Agent session type mismatch.");
             }
-            int? num = TcpPortOwnerLookup.GetOwningProcessId(context.Request.RemoteEndPoint);
-            if (num == null || num <= 0)
+            int? processId = TcpPortOwnerLookup.GetOwningProcessId(context.Request.RemoteEndPoint);
+            if (processId == null || processId <= 0)
             {
                 throw new RestAccessDeniedException("Failed to retrieve client process id.");
             }
-            using (Process process = Process.GetProcessById(num.Value))
+            using (Process process = Process.GetProcessById(processId.Value))
             {
                 ProcessContext processContext = EnvironmentContextToken.CreateProcessContext(process);
                 if (!processContext.Trusted)

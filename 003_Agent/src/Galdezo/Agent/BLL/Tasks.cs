@@ -237,27 +237,27 @@ public sealed class Tasks : EntitySet<Guid, Task>
 	public void Clean()
 	{
 		DateTime utcNow = DateTime.UtcNow;
-		DateTime dateTime = utcNow.AddSeconds(-120.0);
-		DateTime dateTime2 = utcNow.AddSeconds(-300.0);
+		DateTime succeededCutoff = utcNow.AddSeconds(-120.0);
+		DateTime failedCutoff = utcNow.AddSeconds(-300.0);
 		lock (globalSyncRoot)
 		{
 			lock (syncRoot)
 			{
-				Dictionary<Guid, Task> dictionary = new Dictionary<Guid, Task>(tasks);
-				Dictionary<Guid, Task> dictionary2 = new Dictionary<Guid, Task>(globalTasks);
+				Dictionary<Guid, Task> keptTasks = new Dictionary<Guid, Task>(tasks);
+				Dictionary<Guid, Task> keptGlobalTasks = new Dictionary<Guid, Task>(globalTasks);
 				foreach (KeyValuePair<Guid, Task> item in tasks)
 				{
-					if ((item.Value.State == TaskState.Success && dateTime >= item.Value.CompletedAt)
-						|| (item.Value.State == TaskState.Failed && dateTime2 >= item.Value.CompletedAt))
+					if ((item.Value.State == TaskState.Success && succeededCutoff >= item.Value.CompletedAt)
+						|| (item.Value.State == TaskState.Failed && failedCutoff >= item.Value.CompletedAt))
 					{
-						dictionary2.Remove(item.Key);
-						dictionary.Remove(item.Key);
+						keptGlobalTasks.Remove(item.Key);
+						keptTasks.Remove(item.Key);
 					}
 				}
-				if (dictionary.Count != tasks.Count)
+				if (keptTasks.Count != tasks.Count)
 				{
-					globalTasks = dictionary2;
-					tasks = dictionary;
+					globalTasks = keptGlobalTasks;
+					tasks = keptTasks;
 				}
 			}
 		}

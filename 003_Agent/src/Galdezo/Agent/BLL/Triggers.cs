@@ -69,7 +69,7 @@ public sealed class Triggers
 
             foreach(API.ServerAgent.V1.Trigger update in triggers)
             {
-                Trigger update2 = new()
+                Trigger trigger = new()
                 {
                     Data = (Dictionary<string, object?>)update.Settings,
                     Delay = update.Delay,
@@ -83,7 +83,7 @@ public sealed class Triggers
                     Type = update.Type,
                 };
 
-                dataTriggers.Add(update2);
+                dataTriggers.Add(trigger);
             }
 
             // Zet alles weer voor ons klaar.
