@@ -429,13 +429,13 @@ internal sealed class JsonReader
 			case '-':
 			case '+':
 			case '.':
-				StringBuilder stringBuilder2 = new(3);
+				StringBuilder numberBuilder = new(3);
 				bool hasDot = c == '.';
 				bool hasExp = false;
 
 				if (c != '+')/* + must be discarded */
 				{
-					stringBuilder2.Append((char)c);
+					numberBuilder.Append((char)c);
 				}
 
 				while (true)
@@ -444,22 +444,22 @@ internal sealed class JsonReader
 
 					if (c >= '0' && c <= '9')
 					{
-						stringBuilder2.Append((char)c);
+						numberBuilder.Append((char)c);
 					}
 					else if (c == '.' && !hasDot)
 					{
 						hasDot = true;
-						stringBuilder2.Append((char)c);
+						numberBuilder.Append((char)c);
 					}
 					else if ((c == 'e' || c == 'E') && !hasExp && hasDot)
 					{
 						hasExp = true;
-						stringBuilder2.Append((char)c);
+						numberBuilder.Append((char)c);
 						c = this._reader.Read();
 
 						if (c == '-' || c == '+')
 						{
-							stringBuilder2.Append((char)c);
+							numberBuilder.Append((char)c);
 						}
 						else
 						{
@@ -472,13 +472,13 @@ internal sealed class JsonReader
 					}
 				}
 
-				if (stringBuilder2.Length == 0 || c == '-' || c == '.')
+				if (numberBuilder.Length == 0 || c == '-' || c == '.')
 				{
 					throw new JsonParserException("Error parsing constant in parser.");
 				}
 
 				this._nextChar = c;
-				this._nextValue = stringBuilder2.ToString();
+				this._nextValue = numberBuilder.ToString();
 				return this._nextType = hasDot ? TokenType.Real : TokenType.Integer;
 		}
 
@@ -636,13 +636,13 @@ internal sealed class JsonReader
 			case '-':
 			case '+':
 			case '.':
-				StringBuilder stringBuilder2 = new(3);
+				StringBuilder numberBuilder = new(3);
 				bool hasDot = c == '.';
 				bool hasExp = false;
 
 				if (c != '+')/* + must be discarded */
 				{
-					stringBuilder2.Append((char)c);
+					numberBuilder.Append((char)c);
 				}
 
 				while (true)
@@ -651,22 +651,22 @@ internal sealed class JsonReader
 
 					if (c >= '0' && c <= '9')
 					{
-						stringBuilder2.Append((char)c);
+						numberBuilder.Append((char)c);
 					}
 					else if (c == '.' && !hasDot)
 					{
 						hasDot = true;
-						stringBuilder2.Append((char)c);
+						numberBuilder.Append((char)c);
 					}
 					else if ((c == 'e' || c == 'E') && !hasExp && hasDot)
 					{
 						hasExp = true;
-						stringBuilder2.Append((char)c);
+						numberBuilder.Append((char)c);
 						c = await this._reader.ReadAsync().ConfigureAwait(false);
 
 						if (c == '-' || c == '+')
 						{
-							stringBuilder2.Append((char)c);
+							numberBuilder.Append((char)c);
 						}
 						else
 						{
@@ -679,13 +679,13 @@ internal sealed class JsonReader
 					}
 				}
 
-				if (stringBuilder2.Length == 0 || c == '-' || c == '.')
+				if (numberBuilder.Length == 0 || c == '-' || c == '.')
 				{
 					throw new JsonParserException("Error parsing constant in parser.");
 				}
 
 				this._nextChar = c;
-				this._nextValue = stringBuilder2.ToString();
+				this._nextValue = numberBuilder.ToString();
 				return this._nextType = hasDot ? TokenType.Real : TokenType.Integer;
 		}
 
