@@ -51,7 +51,7 @@ namespace Galdezo.Agent.BLL
                 value.Commit();
                 return value;
             }
-            Galdezo.Agent.DAL.Credential credential2 = new Galdezo.Agent.DAL.Credential
+            Galdezo.Agent.DAL.Credential model = new Galdezo.Agent.DAL.Credential
             {
                 RequireUserName = credential.RequireUserName,
                 UserName = credential.UserName,
@@ -64,8 +64,8 @@ namespace Galdezo.Agent.BLL
             };
             lock (this._lock)
             {
-                this._collection.Add(credential2);
-                value = new Credential(this._parent, credential2);
+                this._collection.Add(model);
+                value = new Credential(this._parent, model);
                 value.Commit();
                 Dictionary<Guid, Credential> dictionary = new Dictionary<Guid, Credential>(this._storage);
                 Guid key = value.ID;

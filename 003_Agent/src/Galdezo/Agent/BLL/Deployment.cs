@@ -161,9 +161,9 @@ namespace Galdezo.Agent.BLL
         [RestOperation(Type = RestOperationKind.Action)]
         public DeploymentStart Install(RestRequestContext request, Dictionary<string, string?>? variables = null, bool resume = false)
         {
-            var session2 = request.Session as EnvironmentContextToken;
+            var session = request.Session as EnvironmentContextToken;
 
-            var context = new ExecuteContext(session2);
+            var context = new ExecuteContext(session);
 
             return StartDeployment(context, new VariableSet(variables), resume);
         }
