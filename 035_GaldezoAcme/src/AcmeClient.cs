@@ -484,17 +484,17 @@ namespace Galdezo.Acme
         /// <summary>
         /// Handles ACME protocol post requests
         /// </summary>
-        /// <typeparam name="T0">The request result type</typeparam>
+        /// <typeparam name="T">The request result type</typeparam>
         /// <param name="url">The destination url of the request</param>
         /// <param name="method">The request method</param>
         /// <param name="body">The optionally data to include in the request</param>
         /// <returns></returns>
-        private T0 post<T0>(Uri url, string method = "GET", object body = null) where T0 : class
+        private T post<T>(Uri url, string method = "GET", object body = null) where T : class
         {
-            return post<T0>(url, method, body, out _);
+            return post<T>(url, method, body, out _);
         }
                 
-        private T0 post<T0>(Uri url, string method,object body,out Uri responseUrl) where T0:class
+        private T post<T>(Uri url, string method,object body,out Uri responseUrl) where T:class
         { 
             HttpWebRequest request = (HttpWebRequest)System.Net.HttpWebRequest.Create(url);
             
@@ -569,7 +569,7 @@ namespace Galdezo.Acme
 
                             if (error.type == "urn:ietf:params:acme:error:badNonce")
                             {
-                                return post<T0>(url,method,body,out responseUrl);                                
+                                return post<T>(url,method,body,out responseUrl);                                
                             }
 
                             throw new AcmeException(error);
@@ -579,19 +579,19 @@ namespace Galdezo.Acme
                     {
                         using (Stream requestResult = response.GetResponseStream())
                         {
-                            if (response.StatusCode == HttpStatusCode.NoContent || typeof(T0) == typeof(IgnoreReponse))
+                            if (response.StatusCode == HttpStatusCode.NoContent || typeof(T) == typeof(IgnoreReponse))
                             {
                                 return null;
                             }
-                            else if (typeof(T0) == typeof(string))
+                            else if (typeof(T) == typeof(string))
                             {
                                 using (StreamReader reader = new StreamReader(requestResult,Encoding.UTF8))
                                 {
-                                    return reader.ReadToEnd() as T0;
+                                    return reader.ReadToEnd() as T;
                                 }
                             }
 
-                            return JsonSerializer.FromStream<T0>(requestResult, AcmeErrorResponseType);
+                            return JsonSerializer.FromStream<T>(requestResult, AcmeErrorResponseType);
                         }
                     }
                 }
@@ -618,7 +618,7 @@ namespace Galdezo.Acme
                                     {
                                         this.Nonce = response.Headers["Replay-Nonce"];
 
-                                        return post<T0>(url, method, body, out responseUrl);                                        
+                                        return post<T>(url, method, body, out responseUrl);                                        
                                     }
                                 }
                             }
