@@ -11,27 +11,27 @@ namespace Galdezo.Common
             endpoint = null;
             if (string.IsNullOrEmpty(addressWithPort))
                 return false;
-            var indexOf = addressWithPort.LastIndexOf(':');
-            if (indexOf > 0)
+            var lastColonIndex = addressWithPort.LastIndexOf(':');
+            if (lastColonIndex > 0)
             {
-                var startIndex1 = addressWithPort.LastIndexOf(']');
-                if (startIndex1 > 0)
+                var closingBracketIndex = addressWithPort.LastIndexOf(']');
+                if (closingBracketIndex > 0)
                 {
-                    addressPart = addressWithPort.Substring(1, startIndex1 - 1);
-                    if (startIndex1 < indexOf)
-                        portPart = addressWithPort.Substring(indexOf + 1);
+                    addressPart = addressWithPort.Substring(1, closingBracketIndex - 1);
+                    if (closingBracketIndex < lastColonIndex)
+                        portPart = addressWithPort.Substring(lastColonIndex + 1);
                 }
                 else
                 {
-                    var startIndex2 = addressWithPort.IndexOf(':');
-                    if (startIndex2 != indexOf)
+                    var firstColonIndex = addressWithPort.IndexOf(':');
+                    if (firstColonIndex != lastColonIndex)
                     {
                         addressPart = addressWithPort;
                     }
                     else
                     {
-                        addressPart = addressWithPort.Substring(0, startIndex2);
-                        portPart = addressWithPort.Substring(startIndex2 + 1);
+                        addressPart = addressWithPort.Substring(0, firstColonIndex);
+                        portPart = addressWithPort.Substring(firstColonIndex + 1);
                     }
                 }
             }
