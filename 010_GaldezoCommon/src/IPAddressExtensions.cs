@@ -54,9 +54,9 @@ namespace Galdezo.Common
 
         public static bool Match(this IPAddress address, string network, string subnet)
         {
-            var address1 = IPAddress.Parse(network);
-            var address2 = IPAddress.Parse(subnet);
-            return Match(address, address1, address2);
+            var networkAddress = IPAddress.Parse(network);
+            var subnetMask = IPAddress.Parse(subnet);
+            return Match(address, networkAddress, subnetMask);
         }
     }
 }
