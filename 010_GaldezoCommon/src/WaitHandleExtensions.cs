@@ -72,7 +72,7 @@ namespace Galdezo.Common
             {
                 m_registeredWaitHandle = ThreadPool.RegisterWaitForSingleObject(
                     handle,
-                    (__obj, __timedOut) => ((TaskCompletionSource<bool>)__obj).TrySetResult(!__timedOut),
+                    (obj, timedOut) => ((TaskCompletionSource<bool>)obj).TrySetResult(!timedOut),
                     tcs,
                     timeout,
                     executeOnlyOnce: true);
