@@ -69,7 +69,7 @@ namespace Galdezo.Agent.BLL
             {
                 if (!string.Equals(this._model.CustomUserName, value))
                 {
-                    this._model.State = 0;
+                    this._model.State = (byte)CredentialState.Local;
                 }
                 this._model.CustomUserName = value;
             }
@@ -83,7 +83,7 @@ namespace Galdezo.Agent.BLL
             }
             set
             {
-                this._model.State = 0;
+                this._model.State = (byte)CredentialState.Local;
                 this._model.Password = this.Find<Zone>().SecretStore.Encrypt(value);
             }
         }

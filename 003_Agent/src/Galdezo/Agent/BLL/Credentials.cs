@@ -57,10 +57,10 @@ namespace Galdezo.Agent.BLL
                 UserName = credential.UserName,
                 ID = credential.ID,
                 Name = null,
-                Type = 2,
+                Type = (int)CredentialType.TemplateCache,
                 CustomUserName = credential.CustomUserName,
                 Password = this.Find<Zone>().SecretStore.Encrypt(credential.Password),
-                State = 0
+                State = (byte)CredentialState.Local
             };
             lock (this._lock)
             {
@@ -92,7 +92,7 @@ namespace Galdezo.Agent.BLL
                         UserName = item.UserName,
                         CustomUserName = item.CustomUserName,
                         Password = zone.SecretStore.Encrypt(zone.Links.Decrypt(item.Password)),
-                        State = 1
+                        State = (byte)CredentialState.Stored
                     };
                     this._collection.Add(credential);
                 }
