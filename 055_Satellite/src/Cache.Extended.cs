@@ -86,7 +86,7 @@ internal class EntityCache<TKey, TSource, TValue> : CacheBase where TSource : Da
 
   public TValue GetOrAdd(TSource data) {
     object val = data;
-    if (val == (object)null) {
+    if (val == null) {
       return null;
     }
 

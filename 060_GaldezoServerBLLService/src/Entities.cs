@@ -90,7 +90,7 @@ namespace Galdezo.Server.BLL.Service
 
         IRestEntity IRestReadOnlyEntityCollection.Get( RestRequestContext request, string id )
         {
-            return (IRestEntity)Get( request.Session as EnvironmentContext, typeof(TKey) == typeof(Guid) ? (TKey)(object)Guid.Parse(id) : (typeof( TKey ) == typeof(String) ? (TKey)(object)id : (TKey)Convert.ChangeType( id, typeof(TKey) )), default( CacheBehavior ) );
+            return Get( request.Session as EnvironmentContext, typeof(TKey) == typeof(Guid) ? (TKey)(object)Guid.Parse(id) : (typeof( TKey ) == typeof(String) ? (TKey)(object)id : (TKey)Convert.ChangeType( id, typeof(TKey) )), default( CacheBehavior ) );
         }
 
 

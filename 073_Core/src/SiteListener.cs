@@ -7,13 +7,13 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 		this.RegisterHandler (new VersionHandler (""));
 		foreach (var pluginType in global::Galdezo.Server.BLL.PluginSystem.GetClasses (typeof (global::Galdezo.WebServer.RequestHandlerAsync)))
 		{
-			var constructor = pluginType.GetConstructor (global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.CreateInstance | global::System.Reflection.BindingFlags.Public, (global::System.Reflection.Binder)null, new global::System.Type [0], (global::System.Reflection.ParameterModifier [])null);
+			var constructor = pluginType.GetConstructor (global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.CreateInstance | global::System.Reflection.BindingFlags.Public, null, new global::System.Type [0], null);
 			if (constructor == null)
 				continue;
 			try {
 				this.RegisterHandler (constructor.Invoke (new object [0]) as global::Galdezo.WebServer.RequestHandlerAsync);
 			} catch (global::System.Exception ex) {
-				global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Critical, "", new object[2] {(object)pluginType.FullName, (object)ex.ToString ()});
+				global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Critical, "", new object[2] {pluginType.FullName, ex.ToString ()});
 			}
 		}
 
@@ -25,28 +25,28 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 		if (zipExists)
 			this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", zipPath, null));
 		else
-			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Error, "", new object [1] {(object)zipPath});
+			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Error, "", new object [1] {zipPath});
 		if (overlayPath != null && global::System.IO.Directory.Exists (overlayPath)) {
-			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Debug, "", new object [1] {(object)overlayPath});
+			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Debug, "", new object [1] {overlayPath});
 			this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", overlayPath, new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplySecurityHeaders)) {
 				MatchStrict = true
 			});
 		}
 		if (global::System.IO.Directory.Exists (uiPath)) {
-			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Debug, "", new object [1] {(object)uiPath});
+			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Debug, "", new object [1] {uiPath});
 			this.SetDefaultHandler (new global::Galdezo.WebServer.RequestContentHandler ("", uiPath, new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplySecurityHeaders)));
 		} else if (zipExists) {
-			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Debug, "", new object [1] {(object)zipPath});
+			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Debug, "", new object [1] {zipPath});
 			this.SetDefaultHandler (new global::Galdezo.WebServer.RequestZipContentHandler ("", zipPath, new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplySecurityHeaders)));
 			if (global::System.IO.Directory.Exists (global::Galdezo.Server.Config.Configuration.ThemesPath))
 				this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", global::Galdezo.Server.Config.Configuration.ThemesPath, new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplySecurityHeaders)));
 			else
-				global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Error, "", new object [1] {(object)global::Galdezo.Server.Config.Configuration.ThemesPath});
+				global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Error, "", new object [1] {global::Galdezo.Server.Config.Configuration.ThemesPath});
 			var extraPath = global::System.IO.Path.Combine (global::Galdezo.Server.Config.Configuration.UIPath, "");
 			if (global::System.IO.Directory.Exists (extraPath))
 				this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", extraPath, new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplySecurityHeaders)));
 		} else
-			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Error, "", new object [1] {(object)uiPath});
+			global::Galdezo.Logger.LogManager.Write (global::Galdezo.Logger.LogLevel.Error, "", new object [1] {uiPath});
 		if (global::System.IO.Directory.Exists (global::System.IO.Path.Combine (global::Galdezo.Server.Config.Configuration.UIPath, "")))
 			this.RegisterHandler (new global::Galdezo.WebServer.RequestContentHandler ("", global::System.IO.Path.Combine (global::Galdezo.Server.Config.Configuration.UIPath, ""), new global::Galdezo.WebServer.RequestSecurity.Handler (SiteListener.ApplyCachedSecurityHeaders)));
 	}
@@ -154,9 +154,9 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 			var cacheScope = new global::Galdezo.DAL.CacheScope (global::Galdezo.Cache.CacheBehavior.Valid, global::Galdezo.Cache.CacheAccess.Read, global::Galdezo.DAL.QueryOptions.None);
 			global::Galdezo.Server.BLL.EnvironmentContextToken token;
 			if (handler is global::Galdezo.Server.BLL.RequestHandler serverHandler) {
-				token = global::Galdezo.Server.BLL.EnvironmentContextToken.Get (context, (global::Galdezo.Server.BLL.Session)null, serverHandler.SessionCookie, serverHandler.SessionCacheBehavior);
+				token = global::Galdezo.Server.BLL.EnvironmentContextToken.Get (context, null, serverHandler.SessionCookie, serverHandler.SessionCacheBehavior);
 			} else
-				token = global::Galdezo.Server.BLL.EnvironmentContextToken.Get (context, (global::Galdezo.Server.BLL.Session)null, false, global::Galdezo.Cache.CacheBehavior.Valid);
+				token = global::Galdezo.Server.BLL.EnvironmentContextToken.Get (context, null, false, global::Galdezo.Cache.CacheBehavior.Valid);
 			if (token != null)
 				token.RequestCacheScope = cacheScope;
 			else
@@ -175,13 +175,13 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 		}
 		
 		internal void TrackBytesIn (object sender, global::Galdezo.Common.MonitorStream.ProgressEventArgs e) {
-			global::Galdezo.Server.BLL.Database.Insights.BandwidthIn.Add ((double)e.BytesProcessed);
-			this.Zone.Insights.BandwidthIn.Add ((double)e.BytesProcessed);
+			global::Galdezo.Server.BLL.Database.Insights.BandwidthIn.Add (e.BytesProcessed);
+			this.Zone.Insights.BandwidthIn.Add (e.BytesProcessed);
 		}
 
 		internal void TrackBytesOut (object sender, global::Galdezo.Common.MonitorStream.ProgressEventArgs e) {
-			global::Galdezo.Server.BLL.Database.Insights.BandwidthOut.Add ((double)e.BytesProcessed);
-			this.Zone.Insights.BandwidthOut.Add ((double)e.BytesProcessed);
+			global::Galdezo.Server.BLL.Database.Insights.BandwidthOut.Add (e.BytesProcessed);
+			this.Zone.Insights.BandwidthOut.Add (e.BytesProcessed);
 		}
 	}
 
@@ -194,11 +194,11 @@ internal class SiteListener : Galdezo.WebServer.Listener {
 		}
 
 		internal void CountBytesIn (object sender, global::Galdezo.Common.MonitorStream.ProgressEventArgs e) {
-			global::Galdezo.Server.BLL.Database.Insights.BandwidthIn.Add ((double)e.BytesProcessed);
+			global::Galdezo.Server.BLL.Database.Insights.BandwidthIn.Add (e.BytesProcessed);
 		}
 
 		internal void CountBytesOut (object sender, global::Galdezo.Common.MonitorStream.ProgressEventArgs e) {
-			global::Galdezo.Server.BLL.Database.Insights.BandwidthOut.Add ((double)e.BytesProcessed);
+			global::Galdezo.Server.BLL.Database.Insights.BandwidthOut.Add (e.BytesProcessed);
 		}
 	}
 }

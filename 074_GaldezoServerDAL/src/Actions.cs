@@ -264,7 +264,7 @@ namespace Galdezo.Server.DAL
 
         public static void Modify(Action data)
         {
-            ICollection<string> fields = ((DataObject)data).Changed();
+            ICollection<string> fields = data.Changed();
 
             if (fields.Count == 0)
                 return;

@@ -238,7 +238,7 @@ namespace Galdezo.Server.DAL
 			}
 			finally
 			{
-				if (reader != null) ((IDisposable)reader).Dispose();
+				if (reader != null) reader.Dispose();
 			}
 			return result;
 		}

@@ -188,7 +188,7 @@ namespace Galdezo.Server.DAL
 			{
 				if (sqlDataReader != null)
 				{
-					((IDisposable)sqlDataReader).Dispose();
+					sqlDataReader.Dispose();
 				}
 			}
 			return dict;

@@ -124,7 +124,7 @@ delete from [{Table.FilterSet}] where [{Table.FilterSet.ID}] = @id;
             Database.Execute(qPost, options, new SqlParameter("id", data.ID),
                              new SqlParameter("parent", data.Parent));
 
-            ((DataObjectVersioned)data).ObjectVersion = 0;
+            data.ObjectVersion = 0;
 
             data.Commit();
         }
@@ -165,7 +165,7 @@ delete from [{Table.FilterSet}] where [{Table.FilterSet.ID}] = @id;
                     Parent = rsp.GetGuid(1)
                 };
 
-            ((DataObjectVersioned)result).ObjectVersion = rsp.GetTimestamp(2);
+            result.ObjectVersion = rsp.GetTimestamp(2);
             return result.InstanceSelf<FilterSet>(access);
         }
 
@@ -203,7 +203,7 @@ delete from [{Table.FilterSet}] where [{Table.FilterSet.ID}] = @id;
                         result[id] = new FilterSet(id) {
                             Parent = rsp.GetGuid(2)
                         };
-                        ((DataObjectVersioned)result[id]).ObjectVersion = rsp.GetTimestamp(3);
+                        result[id].ObjectVersion = rsp.GetTimestamp(3);
                         break;
                     case 'D':
                     default:

@@ -184,7 +184,7 @@ namespace Galdezo.Server.DAL
                 SQL_QUERY_GET_ALL_CHANGES,
                 QueryHint.Default,
                 (options | QueryOptions.None | QueryOptions.None) & ~QueryOptions.None,
-                new SqlParameter("@checksum", (object)data == null ? 0 : checksum)
+                new SqlParameter("@checksum", data == null ? 0 : checksum)
                 ))
             {
                 if (!reader.Read())

@@ -82,7 +82,7 @@ namespace Galdezo.Server.DAL {
 				Password = !reader.IsDBNull (4) ? reader.GetString (4) : null
 			};
 			
-			res.ObjectVersion = (reader.IsDBNull (5) ? 0 : (UInt64) reader.GetTimestamp (5)) + reader.GetTimestamp (6);
+			res.ObjectVersion = (reader.IsDBNull (5) ? 0 : reader.GetTimestamp (5)) + reader.GetTimestamp (6);
 			return res.InstanceSelf<WorkspaceCredential> (access);
 		}
 		

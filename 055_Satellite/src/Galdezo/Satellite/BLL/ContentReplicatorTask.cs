@@ -201,7 +201,7 @@ namespace Galdezo.Satellite.BLL
                         }
                         fs.Write(buffer, 0, num2);
                         sHA.TransformBlock(buffer, 0, num2, buffer, 0);
-                        num += (long)num2;
+                        num += num2;
                         if (readers.Count > 0)
                         {
                             fs.Flush();

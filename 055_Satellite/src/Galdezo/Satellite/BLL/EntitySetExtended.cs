@@ -39,7 +39,7 @@ namespace Galdezo.Satellite.BLL {
         itm = (TID)Convert.ChangeType(id, typeof(TID));
       }
 
-      return (IRestEntity)Get(env, itm);
+      return Get(env, itm);
     }
 
     public abstract IEnumerable<TEntity> List(EnvironmentContext context, Cache.CacheBehavior behavior = Cache.CacheBehavior.Default, Cache.CacheAccess access = Cache.CacheAccess.Read);
