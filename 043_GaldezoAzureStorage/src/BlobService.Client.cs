@@ -255,17 +255,17 @@ namespace Galdezo.AzureStorage
                 sb.Append('/').Append(_account).Append(request.RequestUri.AbsolutePath);
                 if (string.IsNullOrEmpty(request.RequestUri.Query)) return;
                 var dic = new SortedDictionary<string, string>();
-                string[] strs = request.RequestUri.Query.Substring(1).Split(new char[1] { '&' });
-                for (int index = 0; index < strs.Length; ++index)
+                string[] parameters = request.RequestUri.Query.Substring(1).Split(new char[1] { '&' });
+                for (int index = 0; index < parameters.Length; ++index)
                 {
-                    string strArray = strs[index];
-                    if (strArray.Length != 0)
+                    string parameter = parameters[index];
+                    if (parameter.Length != 0)
                     {
-                        string[] strArray2 = strArray.Split(new char[1] { '=' }, 2);
-                        if (strArray2.Length == 2)
-                            dic.Add(Uri.UnescapeDataString(strArray2[0]).ToLower(), Uri.UnescapeDataString(strArray2[1]));
+                        string[] nameAndValue = parameter.Split(new char[1] { '=' }, 2);
+                        if (nameAndValue.Length == 2)
+                            dic.Add(Uri.UnescapeDataString(nameAndValue[0]).ToLower(), Uri.UnescapeDataString(nameAndValue[1]));
                         else
-                            dic.Add(Uri.UnescapeDataString(strArray2[0]).ToLower(), null);
+                            dic.Add(Uri.UnescapeDataString(nameAndValue[0]).ToLower(), null);
                     }
                 }
                 foreach (var kvp in dic)
