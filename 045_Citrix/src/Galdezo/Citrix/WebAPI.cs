@@ -273,10 +273,10 @@ namespace Galdezo.Citrix
 		{
 			// Construct URI
 			var uri = new Uri(BaseURI, loginurl);
-			var kcd = Credentials.Domain == string.Empty;
+			var noDomain = Credentials.Domain == string.Empty;
 
 			// Credentials without domain cannot be used for the handshake
-			if (kcd)
+			if (noDomain)
 				throw new SystemException("Properly constructed credentials appears to be required for this version of Web Interface to authenticate login.");
 
 			var authcache = new CredentialCache();
