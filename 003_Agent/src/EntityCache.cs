@@ -5,9 +5,9 @@ using Galdezo.Agent.BLL;
 using Galdezo.Cache;
 using Galdezo.DAL;
 
-internal sealed class EntityCache<T0, T1, T2> : CacheBase where T1: DataObject<T0> where T2: Entity<T0, T1>
+internal sealed class EntityCache<TKey, TSource, TValue> : CacheBase where TSource: DataObject<TKey> where TValue: Entity<TKey, TSource>
 	{
-		private readonly Dictionary<T0, CacheSlot> mCache;
+		private readonly Dictionary<TKey, CacheSlot> mCache;
 		private readonly int mTimeOut;
   private readonly int mCapacity;
 		private readonly ReaderWriterLockSlim mLock = new ReaderWriterLockSlim( LockRecursionPolicy.NoRecursion );
@@ -31,16 +31,16 @@ internal sealed class EntityCache<T0, T1, T2> : CacheBase where T1: DataObject<T
     mTimeOut = seconds*1000;
     mCreateEntity = createEntity;
     mCapacity = capacity;
-    mCache = new Dictionary<T0, CacheSlot>( capacity );
+    mCache = new Dictionary<TKey, CacheSlot>( capacity );
   }
 
   [System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage( "AssemblyLoadTrimming", "IL2090:DynamicallyAccessedMemberTypes.NonPublicConstructors", Justification = "Agent libraries are not trimmed" )]
-  private static T2 CreateEntity( T1 data )
+  private static TValue CreateEntity( TSource data )
 		{
 			try
 			{
-      var constructor = typeof( T2 ).GetConstructor( System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.CreateInstance, null, new[]{ typeof( T1 ) }, null );
-      return constructor == null ? null : ( T2 )constructor.Invoke( new object[]{ data } );
+      var constructor = typeof( TValue ).GetConstructor( System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.CreateInstance, null, new[]{ typeof( TSource ) }, null );
+      return constructor == null ? null : ( TValue )constructor.Invoke( new object[]{ data } );
     }
     catch (System.Reflection.TargetInvocationException tie)
     {
@@ -54,7 +54,7 @@ internal sealed class EntityCache<T0, T1, T2> : CacheBase where T1: DataObject<T
 
   protected override void Maintenance()
 		{
-			var claimed = new List<T0>( mCache.Count );
+			var claimed = new List<TKey>( mCache.Count );
 			var minTick = CacheTicker.Current - mTimeOut;
 
     mLock.EnterReadLock();
@@ -86,7 +86,7 @@ internal sealed class EntityCache<T0, T1, T2> : CacheBase where T1: DataObject<T
 			}
 		}
 
-  public T2 GetCached( T0 id )
+  public TValue GetCached( TKey id )
   {
     mLock.EnterReadLock();
 
@@ -106,7 +106,7 @@ internal sealed class EntityCache<T0, T1, T2> : CacheBase where T1: DataObject<T
     return default;
   }
 
-  public T2 Get( T1 data )
+  public TValue Get( TSource data )
   {
 			if ( data == null )
 				return default;
@@ -158,10 +158,10 @@ internal sealed class EntityCache<T0, T1, T2> : CacheBase where T1: DataObject<T
 			}
 		}
 
-  public IEnumerable<T2> GetMany( IEnumerable<T1> data )
+  public IEnumerable<TValue> GetMany( IEnumerable<TSource> data )
   {
-    var request = new List<T1>( 4 );
-    var result = new List<T2>( mCapacity );
+    var request = new List<TSource>( 4 );
+    var result = new List<TValue>( mCapacity );
 
     var compare = 0;
 
@@ -253,10 +253,10 @@ internal sealed class EntityCache<T0, T1, T2> : CacheBase where T1: DataObject<T
     return result;
   }
 
-  public delegate T2 EntityLoader( T1 data );
+  public delegate TValue EntityLoader( TSource data );
   private sealed class CacheSlot
   {
     internal long lastAccessTicks;
-    internal T2 Entity;
+    internal TValue Entity;
   }
 	}
