@@ -5,9 +5,9 @@ namespace Galdezo.Reporting {
 	public abstract class ReportService : Galdezo.Rest.RestClient {
 
 		private static readonly System.Uri uri = new System.Uri(StringDecoder.Decode("", 62812));
-		private static readonly Galdezo.Rest.Model.RestModel assembly = new Galdezo.Rest.Model.RestModel(typeof(ReportService).Assembly);
+		private static readonly Galdezo.Rest.Model.RestModel model = new Galdezo.Rest.Model.RestModel(typeof(ReportService).Assembly);
 
-		protected ReportService() : base(assembly, uri) {
+		protected ReportService() : base(model, uri) {
 		}
 
 		public ReportInfo Configure(string url, string accessToken) {
