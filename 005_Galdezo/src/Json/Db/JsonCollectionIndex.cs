@@ -92,8 +92,8 @@ namespace Galdezo.Json.Db
 			int hashCode = txa.GetHashCode(this.fields);
 			foreach (var entry in entries)
 			{
-				int hashCode2 = entry.Value.GetHashCode(this.fields);
-				if (hashCode == hashCode2)
+				int entryHashCode = entry.Value.GetHashCode(this.fields);
+				if (hashCode == entryHashCode)
 				{
 					if (!txa.ID.Equals(entry.Key) && txa.Compare(this.fields, entry.Value))
 					{
