@@ -166,7 +166,7 @@ namespace Galdezo.AzureStorage
             Request.Method = "PUT";
             Request.ContentLength = 0;
             Request.Headers.Add("X-MS-Date", DateTime.UtcNow.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
-            Request.Headers.Add("x-ms-version", StorageVersions.Version201805);
+            Request.Headers.Add("x-ms-version", StorageVersions.Version20180328);
             Request.Headers.Add("x-ms-access-tier", accessTier.ToString());
             Request.Headers.Add("x-ms-rehydrate-priority", priority.ToString());
 

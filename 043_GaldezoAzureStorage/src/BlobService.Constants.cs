@@ -83,7 +83,7 @@ namespace Galdezo.AzureStorage
     /// </summary>
     internal static class StorageVersions
     {
-        internal const string Version201805 = "2018-03-28";
+        internal const string Version20180328 = "2018-03-28";
     }
 
     internal static class Constants
