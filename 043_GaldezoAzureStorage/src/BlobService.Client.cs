@@ -233,7 +233,7 @@ namespace Galdezo.AzureStorage
                 _key = key;
             }
 
-            private void AppendSX(StringBuilder sb, WebRequest request)
+            private void AppendCanonicalizedHeaders(StringBuilder sb, WebRequest request)
             {
                 var dic = new SortedDictionary<string, string>();
                 foreach (string key in request.Headers.AllKeys)
@@ -305,7 +305,7 @@ namespace Galdezo.AzureStorage
                 AppendValue(stringBuilder, request, "If-None-Match");
                 AppendValue(stringBuilder, request, "If-Unmodified-Since");
                 AppendValue(stringBuilder, request, "Range");
-                AppendSX(stringBuilder, request);
+                AppendCanonicalizedHeaders(stringBuilder, request);
                 AppendCanonicalizedResource(stringBuilder, request);
 
                 string signature;
