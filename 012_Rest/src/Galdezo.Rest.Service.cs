@@ -123,7 +123,7 @@ if (this.writer.Depth == 0) {
 this.type = global::Galdezo.Rest.RestEntryWriter.RestEntryWriterType.ResourceSet;
 await this.writer.WriteStartObjectAsync().ConfigureAwait(false);
 foreach (global::Galdezo.Rest.IRestAnnotation annotation in annotations.Annotations) {
-await this.writer.WriteKeyValueAsync(StringTable.Get("", 57846) + annotation.Name, (object)annotation.Value).ConfigureAwait(false);
+await this.writer.WriteKeyValueAsync(StringTable.Get("", 57846) + annotation.Name, annotation.Value).ConfigureAwait(false);
 }
 await this.writer.WriteKeyAsync(StringTable.Get("", 60786)).ConfigureAwait(false);
 }
@@ -131,7 +131,7 @@ await this.writer.WriteStartArrayAsync().ConfigureAwait(false);
 }
 public async Task WriteNamedAnnotations(string prefix, AnnotationSet annotations) {
 foreach (global::Galdezo.Rest.IRestAnnotation annotation in annotations.Annotations) {
-await this.writer.WriteKeyValueAsync(prefix + StringTable.Get("", 60054) + annotation.Name, (object)annotation.Value).ConfigureAwait(false);
+await this.writer.WriteKeyValueAsync(prefix + StringTable.Get("", 60054) + annotation.Name, annotation.Value).ConfigureAwait(false);
 }
 await this.writer.WriteKeyAsync(prefix).ConfigureAwait(false);
 await this.writer.WriteStartArrayAsync().ConfigureAwait(false);

@@ -803,7 +803,7 @@ namespace Galdezo.Rest
                         if ((property.Type is RestEntityCollectionType || property.Type is RestEntitySetType) && property.Value is IRestReadOnlyEntityCollection collection)
                         {
                             foreach (IRestAnnotation annotation in collection.GetAnnotations(context, (property.Type as RestCollectionType).ItemType.NativeType))
-                                await writer.WriteKeyValueAsync(property.Name + StringTable.Get("", 58726) + annotation.Name, (object)annotation.Value).ConfigureAwait(false);
+                                await writer.WriteKeyValueAsync(property.Name + StringTable.Get("", 58726) + annotation.Name, annotation.Value).ConfigureAwait(false);
                         }
                     }
                     catch
@@ -848,7 +848,7 @@ namespace Galdezo.Rest
                     await writer.WriteEndAsync().ConfigureAwait(false);
                 }
                 else
-                    await writer.WriteKeyValueAsync(property.Name, (object)null).ConfigureAwait(false);
+                    await writer.WriteKeyValueAsync(property.Name, null).ConfigureAwait(false);
             }
 
         }
