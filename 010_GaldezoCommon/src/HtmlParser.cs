@@ -70,7 +70,7 @@ namespace Galdezo.Common
                     if (data[i] != '=')
                     {
                         index = (i - 1);
-                        return new KeyValuePair<string, string>(attrName, (string)null);
+                        return new KeyValuePair<string, string>(attrName, null);
                     }
 
                     i++;
