@@ -104,7 +104,7 @@ internal static class BrowserLauncher
 
     }
 
-    internal static void OpenInBrowser(DeployContext context, string url, BrowserType browserType, BrowserDisplayType browserDisplayType, bool skipVar = false, int timeout = 0)
+    internal static void OpenInBrowser(DeployContext context, string url, BrowserType browserType, BrowserDisplayType browserDisplayType, bool doTabs = false, int timeout = 0)
     {
         if (browserDisplayType == BrowserDisplayType.Hidden) {
 
@@ -126,7 +126,7 @@ internal static class BrowserLauncher
         if (browserType == BrowserType.Galdezo) {
             Galdezo.Deploy.Agent.agent.OpenUrl(context, url, null, false, timeout);
         } else if (Environment.OSVersion.Platform == PlatformID.Win32NT) {
-            NTOpenWithBrowser(context, url, browserType, browserDisplayType, skipVar);
+            NTOpenWithBrowser(context, url, browserType, browserDisplayType, doTabs);
         } else {
             UnixOpenWithBrowser(context, url, browserType, browserDisplayType);
         }
