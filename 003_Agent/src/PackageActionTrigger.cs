@@ -47,9 +47,9 @@ internal sealed class PackageActionTrigger : TriggerHandler
     /// <summary>
     /// Execute trigger action.
     /// </summary>
-    internal override void Execute(EnvironmentContextToken ect)
+    internal override void Execute(EnvironmentContextToken context)
     {
-        Package package = ect.Zone.PackageSet.Get(Entity.ID);
-        package.StartTask(new ExecuteContext(ect, null, null, false, ExecuteContextStage.Production, null, EventType), config.Stage, config.Type, config.Collection, true);
+        Package package = context.Zone.PackageSet.Get(Entity.ID);
+        package.StartTask(new ExecuteContext(context, null, null, false, ExecuteContextStage.Production, null, EventType), config.Stage, config.Type, config.Collection, true);
     }
 }

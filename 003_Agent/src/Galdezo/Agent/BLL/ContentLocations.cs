@@ -37,7 +37,7 @@ public sealed class ContentLocations
     /// <summary>
     /// The agent zone URI this collection belongs to.
     /// </summary>
-    private readonly string zomeUri;
+    private readonly string zoneUri;
 
     /// <summary>
     /// The last known zone default content server.
@@ -63,7 +63,7 @@ public sealed class ContentLocations
     /// <param name="locations">The last known remote content locations.</param>
     public ContentLocations(string zoneUri, ContentLocation defaultLocation, AgentContentServer[] locations)
     {
-        this.zomeUri = zoneUri;
+        this.zoneUri = zoneUri;
         this.defaultLocation = defaultLocation;
         UpdateLocations(locations, true);
     }
@@ -123,11 +123,11 @@ public sealed class ContentLocations
 
                 if (initial)
                 {
-                    infoLines.Add($"  Initialization of {zomeUri} with");
+                    infoLines.Add($"  Initialization of {zoneUri} with");
                 }
                 else
                 {
-                    infoLines.Add($"Reinitialization of {zomeUri} with");
+                    infoLines.Add($"Reinitialization of {zoneUri} with");
                 }
 
                 foreach (var item in newLocations)

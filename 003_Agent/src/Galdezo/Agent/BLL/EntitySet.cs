@@ -116,21 +116,21 @@ namespace Galdezo.Agent.BLL
     {
       EnvironmentContextToken context = request.Session as EnvironmentContextToken;
 
-      TID true_id;
+      TID typedId;
 
       if (typeof(TID) == typeof(Guid))
       {
-        true_id = (TID)(object)Guid.Parse(id);
+        typedId = (TID)(object)Guid.Parse(id);
       }
       else if (typeof(TID) == typeof(string))
       {
-        true_id = (TID)(object)id;
+        typedId = (TID)(object)id;
       }
       else
       {
-        true_id = (TID)Convert.ChangeType(id, typeof(TID));
+        typedId = (TID)Convert.ChangeType(id, typeof(TID));
       }
-      return Get(context, true_id);
+      return Get(context, typedId);
     }
 
     #endregion

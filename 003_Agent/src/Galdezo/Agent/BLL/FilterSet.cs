@@ -41,11 +41,11 @@ public sealed class FilterSet
 
 
 
-	internal IEnumerable<ContentRef> EnumerateContentRefs( ExecuteContext stage1_context, bool shared, bool includeTransient )
+	internal IEnumerable<ContentRef> EnumerateContentRefs( ExecuteContext context, bool shared, bool includeTransient )
 	{
 		foreach( var filter in m_filters )
 		{
-			foreach( var dependency in filter.EnumerateContentRefs(stage1_context, shared, includeTransient) )
+			foreach( var dependency in filter.EnumerateContentRefs(context, shared, includeTransient) )
 			{
 				yield return dependency;
 			}

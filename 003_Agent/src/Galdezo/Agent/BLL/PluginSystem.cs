@@ -61,9 +61,9 @@ public static class PluginSystem {
         }
     }
 
-    internal static void LoadPluginsFromDirectory(string path, string patten, bool loadService = true) {
+    internal static void LoadPluginsFromDirectory(string path, string pattern, bool loadService = true) {
         try {
-            foreach (string file in Directory.EnumerateFiles(path, patten)) {
+            foreach (string file in Directory.EnumerateFiles(path, pattern)) {
                 try {
                     lock (m_Assemblies) {
                         if (m_Assemblies.ContainsKey(file) == false) {

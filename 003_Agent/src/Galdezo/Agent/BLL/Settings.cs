@@ -523,7 +523,7 @@ public partial class Settings : EntitySet<string, BLL.Setting>
         }
     }
 
-    internal IEnumerable<Shared.ContentRef> GetContentRefs(Shared.ExecuteContext AC, bool downloadable)
+    internal IEnumerable<Shared.ContentRef> GetContentRefs(Shared.ExecuteContext context, bool downloadable)
     {
         HashSet<Guid> ids = new(64);
 

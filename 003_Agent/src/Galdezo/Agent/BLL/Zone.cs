@@ -441,8 +441,8 @@ namespace Galdezo.Agent.BLL
             int maximumTries = attemptLimit * 2;
 
             int attempted = 0;
-            PingResult mistake;
-            while ((mistake = this.Ping(true)) != PingResult.Success && attempted < maximumTries)
+            PingResult result;
+            while ((result = this.Ping(true)) != PingResult.Success && attempted < maximumTries)
             {
                 attempted++;
 
@@ -452,9 +452,9 @@ namespace Galdezo.Agent.BLL
             }
 
             LogManager.Write(LogLevel.Debug,
-                $"Validity check has {(mistake == PingResult.Success ? "successfully completed" : "totally failed")} after {attempted * 500} ms");
+                $"Validity check has {(result == PingResult.Success ? "successfully completed" : "totally failed")} after {attempted * 500} ms");
 
-            return mistake == PingResult.Success;
+            return result == PingResult.Success;
         }
 
         private PingResult PerformContact()

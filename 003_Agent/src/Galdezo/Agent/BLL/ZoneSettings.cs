@@ -15,14 +15,14 @@ public sealed class ZoneSettings : Settings
     {
     }
 
-    private void FillIfHasValue(EnvironmentContextToken token, ref Dictionary<string, object> dict, string seatingProperty, string settingsName)
+    private void FillIfHasValue(EnvironmentContextToken token, ref Dictionary<string, object> dict, string propertyPath, string settingsName)
     {
         if (TryGetValue<object>(token, settingsName, out var o, CacheBehavior.Valid))
         {
-            dict.SetValueByPath(seatingProperty, o);
+            dict.SetValueByPath(propertyPath, o);
         }
     }
-    private Dictionary<string, object> GetSeatingsAsDictionary(EnvironmentContextToken token)
+    private Dictionary<string, object> GetSettingsAsDictionary(EnvironmentContextToken token)
     {
         Dictionary<string, object> dict = new(16);
         FillIfHasValue(token, ref dict, StringDecoder.DecodeString("", 61696), StringDecoder.DecodeString("", 60184));
@@ -84,7 +84,7 @@ public sealed class ZoneSettings : Settings
         }
 
         EnvironmentContextToken token = EnvironmentContextToken.Current;
-        Dictionary<string, object> dict = GetSeatingsAsDictionary(token);
+        Dictionary<string, object> dict = GetSettingsAsDictionary(token);
 
         LagConfig.Update(dict);
 

@@ -35,9 +35,9 @@ public sealed class DeploymentStart : Task
                               Package        package,
                               PackageSnapshot snapshot,
                               VariableSet    variables,
-                              ExecuteContextStage eness,
+                              ExecuteContextStage stage,
                               bool           useSessionSnapshot):
-        base(MakeContext(context, variables, eness), null)
+        base(MakeContext(context, variables, stage), null)
     {
         _package = package;
         this.snapshot = snapshot;
@@ -47,7 +47,7 @@ public sealed class DeploymentStart : Task
     }
 
 
-    private static ExecuteContext MakeContext(ExecuteContext context, VariableSet variables, ExecuteContextStage eness)
+    private static ExecuteContext MakeContext(ExecuteContext context, VariableSet variables, ExecuteContextStage stage)
     {
         if (context.Environment?.Process != null)
         {
@@ -59,7 +59,7 @@ public sealed class DeploymentStart : Task
 
         VariableSet vars = new VariableSet(context.Variables, variables != null ? new VariableSet(variables) : null);
 
-        return new ExecuteContext(context, context.Progress, vars, false, eness, null);
+        return new ExecuteContext(context, context.Progress, vars, false, stage, null);
     }
 
 

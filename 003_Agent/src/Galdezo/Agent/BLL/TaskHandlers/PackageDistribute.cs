@@ -10,9 +10,9 @@ public sealed class PackageDistribute : PackageExecute
                                PackageSnapshot snapshot,
                                string         zoneId,
                                VariableSet    variables,
-                               ExecuteContextStage eness,
+                               ExecuteContextStage stage,
                                bool useSessionSnapshot = false):
-        base(context, package, snapshot, ActionSetType.Distribute, zoneId, variables, eness, useSessionSnapshot, null)
+        base(context, package, snapshot, ActionSetType.Distribute, zoneId, variables, stage, useSessionSnapshot, null)
     {
     }
 
