@@ -48,12 +48,12 @@ namespace Galdezo.Json.Rpc.Clients
             if (!StartConnecting())
                 return;
             TcpClient client = new TcpClient(Address.AddressFamily);
-            client.BeginConnect(Address, Port, ACON, client);
+            client.BeginConnect(Address, Port, ConnectCallback, client);
         }
 
         internal override void Connect(Stream stream) => OnConnected(stream);
 
-        private void ACON(IAsyncResult ar)
+        private void ConnectCallback(IAsyncResult ar)
         {
             var client = ar.AsyncState as TcpClient;
             try
