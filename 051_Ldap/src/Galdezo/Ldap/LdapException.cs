@@ -17,7 +17,7 @@ namespace Galdezo.Ldap
 
 		#region Error codes
 
-		private static readonly Dictionary<int, string> eb = new Dictionary<int, string> { { 0, Lang.Usage }, { 1, Lang.SuccessfulResult }, { 2, Lang.OperationsError }, { 3, Lang.ConnectionFailed }, { 4, Lang.ProtocolError } };
+		private static readonly Dictionary<int, string> errorMessages = new Dictionary<int, string> { { 0, Lang.Usage }, { 1, Lang.SuccessfulResult }, { 2, Lang.OperationsError }, { 3, Lang.ConnectionFailed }, { 4, Lang.ProtocolError } };
 
 		#endregion
 
@@ -47,14 +47,14 @@ namespace Galdezo.Ldap
 		/// Handles LDAP Exception depending on the specified error code.
 		/// </summary>
 		/// <param name="code">ldap error code</param>
-		public LdapException(LdapErrorCode code) : base(eb.ContainsKey((int) code) ? eb[(int) code] : Lang.UnknownLdapError, Lang.LdapErrorCode + code + ".") { ec = code; }
+		public LdapException(LdapErrorCode code) : base(errorMessages.ContainsKey((int) code) ? errorMessages[(int) code] : Lang.UnknownLdapError, Lang.LdapErrorCode + code + ".") { ec = code; }
 
 		/// <summary>
 		/// Handles LDAP Exception depending on the specified error code.
 		/// </summary>
 		/// <param name="code">ldap error code</param>
 		/// <param name="description">more detailed description</param>
-		internal LdapException(LdapErrorCode code, string description) : base(eb.ContainsKey((int) code) ? eb[(int) code] : Lang.UnknownLdapError, Lang.LdapErrorCode + code + Lang.Dot + (description != null ? " " + description : ""))
+		internal LdapException(LdapErrorCode code, string description) : base(errorMessages.ContainsKey((int) code) ? errorMessages[(int) code] : Lang.UnknownLdapError, Lang.LdapErrorCode + code + Lang.Dot + (description != null ? " " + description : ""))
 		{
 			ec = code;
 			ed = description;
