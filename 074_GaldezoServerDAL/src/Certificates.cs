@@ -278,7 +278,7 @@ WHERE
 				QueryOptions options;
 				CacheScope.Process(ref behavior, ref access, out options);
 				#region SqlParameter[]
-				var parameters0 = new SqlParameter[]
+				var parameters = new SqlParameter[]
 				{
 					new SqlParameter("ID", id)
 				};
@@ -288,7 +288,7 @@ WHERE
 				if (behavior == CacheBehavior.Bypass)
 				{
 					#region Query: _queryQuerySingle
-					using (var reader = Database.Query(_queryQuerySingle, QueryHint.SingleRow, options | QueryOptions.None, parameters0))
+					using (var reader = Database.Query(_queryQuerySingle, QueryHint.SingleRow, options | QueryOptions.None, parameters))
 					if (reader.Read())
 					return LoadSelf(reader, access);
 					#endregion
@@ -308,14 +308,14 @@ WHERE
 				QueryOptions options;
 				CacheScope.Process(ref behavior, ref access, out options);
 				#region SqlParameter[]
-				var parameters0 = new SqlParameter[]
+				var parameters = new SqlParameter[]
 				{
 					new SqlParameter("Thumbprint", (Object)thumbprint)
 				};
                 #endregion
 				#endregion
 
-				using (var reader = Database.Query(_queryQueryByThumbprint, QueryHint.Default, options | QueryOptions.None, parameters0))
+				using (var reader = Database.Query(_queryQueryByThumbprint, QueryHint.Default, options | QueryOptions.None, parameters))
 				while (reader.Read())
 				yield return LoadSelf(reader, access);
 				#endregion
@@ -332,14 +332,14 @@ WHERE
 				QueryOptions options;
 				CacheScope.Process(ref behavior, ref access, out options);
 				#region SqlParameter[]
-				var parameters0 = new SqlParameter[]
+				var parameters = new SqlParameter[]
 				{
 					new SqlParameter("Subject", (Object)subject)
 				};
                 #endregion
 				#endregion
 
-				using (var reader = Database.Query(_queryQueryBySubject, QueryHint.Default, options | QueryOptions.None, parameters0))
+				using (var reader = Database.Query(_queryQueryBySubject, QueryHint.Default, options | QueryOptions.None, parameters))
 				while (reader.Read())
 				yield return LoadSelf(reader, access);
 				#endregion
@@ -360,13 +360,13 @@ WHERE
 				{
 					#region Query: _queryQueryList
 					#region SqlParameter[]
-					var parameters0 = new SqlParameter[]
+					var parameters = new SqlParameter[]
 					{
 						new SqlParameter("Parent", parent)
 					};
                     #endregion
 
-					using (var reader = Database.Query(_queryQueryList, QueryHint.Default, options | QueryOptions.None, parameters0))
+					using (var reader = Database.Query(_queryQueryList, QueryHint.Default, options | QueryOptions.None, parameters))
 					while (reader.Read())
 					yield return LoadSelf(reader, access);
 					#endregion
@@ -479,44 +479,44 @@ WHERE
 				if (0 == changes.Count)
 				return;
 
-				var builderl = new QueryBuilder(_queryUpdate, 
+				var builder = new QueryBuilder(_queryUpdate, 
 					new SqlParameter("ID", data.ID));
 
 				if (changes.Contains("HasPrivateKey"))
-				builderl.AddValue("HasPrivateKey", data.HasPrivateKey);
+				builder.AddValue("HasPrivateKey", data.HasPrivateKey);
 
 				if (changes.Contains("Issuer"))
-				builderl.AddValue("Issuer", data.Issuer);
+				builder.AddValue("Issuer", data.Issuer);
 
 				if (changes.Contains("IssuerName"))
-				builderl.AddValue("IssuerName", data.IssuerName);
+				builder.AddValue("IssuerName", data.IssuerName);
 
 				if (changes.Contains("NotAfter"))
-				builderl.AddValue("NotAfter", data.NotAfter);
+				builder.AddValue("NotAfter", data.NotAfter);
 
 				if (changes.Contains("NotBefore"))
-				builderl.AddValue("NotBefore", data.NotBefore);
+				builder.AddValue("NotBefore", data.NotBefore);
 
 				if (changes.Contains("KeySize"))
-				builderl.AddValue("KeySize", data.KeySize);
+				builder.AddValue("KeySize", data.KeySize);
 
 				if (changes.Contains("SerialNumber"))
-				builderl.AddValue("SerialNumber", data.SerialNumber);
+				builder.AddValue("SerialNumber", data.SerialNumber);
 
 				if (changes.Contains("Subject"))
-				builderl.AddValue("Subject", data.Subject);
+				builder.AddValue("Subject", data.Subject);
 
 				if (changes.Contains("SubjectName"))
-				builderl.AddValue("SubjectName", data.SubjectName);
+				builder.AddValue("SubjectName", data.SubjectName);
 
 				if (changes.Contains("Thumbprint"))
-				builderl.AddValue("Thumbprint", data.Thumbprint);
+				builder.AddValue("Thumbprint", data.Thumbprint);
 
 				if (changes.Contains("RawData"))
-				builderl.AddValue("RawData", data.RawData);
+				builder.AddValue("RawData", data.RawData);
 
 				if (changes.Contains("Description"))
-				builderl.AddValue("Description", (Object)data.Description ?? DBNull.Value);
+				builder.AddValue("Description", (Object)data.Description ?? DBNull.Value);
 
 				QueryOptions options;
 				CacheScope.Process(out options);
@@ -524,7 +524,7 @@ WHERE
 				#endregion
 
 				#region Execute
-				if (0 == Database.Execute(builderl.ToString(), options, builderl.Parameters))
+				if (0 == Database.Execute(builder.ToString(), options, builder.Parameters))
 				return;
 				#endregion
 				break;

@@ -136,50 +136,50 @@ namespace Galdezo.Server.DAL
 					throw new DalUnexpectedException("[Server.Cache.Synchronize('Server.EntityTag')] returned no data");
 				}
 				lastModification = sqlDataReader.GetInt64(0);
-				bool flag = sqlDataReader.GetBoolean(1) && interlocked != null;
+				bool incremental = sqlDataReader.GetBoolean(1) && interlocked != null;
 				if (!sqlDataReader.NextResult())
 				{
 					lastModification = 0L;
 					throw new DalUnexpectedException("[Server.Cache.GetChangeset('Server.EntityTag')] returned no data");
 				}
-				int num = 0;
+				int rows = 0;
 				while (sqlDataReader.Read())
 				{
-					if (num++ == 0)
+					if (rows++ == 0)
 					{
-						dict = (flag ? CopyTagCache(interlocked) : new Dictionary<Guid, List<Guid>>((interlocked == null) ? 0 : interlocked.Count));
+						dict = (incremental ? CopyTagCache(interlocked) : new Dictionary<Guid, List<Guid>>((interlocked == null) ? 0 : interlocked.Count));
 					}
-					Guid guid = sqlDataReader.GetGuid(0);
-					Guid guid2 = sqlDataReader.GetGuid(1);
+					Guid parent = sqlDataReader.GetGuid(0);
+					Guid tag = sqlDataReader.GetGuid(1);
 					switch (sqlDataReader.GetString(2)[0])
 					{
 					case 'I':
 					case 'U':
 					{
-						List<Guid> list;
-						if (!dict.TryGetValue(guid, out list))
+						List<Guid> tags;
+						if (!dict.TryGetValue(parent, out tags))
 						{
-							dict[guid] = list = new List<Guid>(1);
+							dict[parent] = tags = new List<Guid>(1);
 						}
-						list.Add(guid2);
+						tags.Add(tag);
 						break;
 					}
 					default:
 					{
-						List<Guid> list2;
-						if (dict.TryGetValue(guid, out list2))
+						List<Guid> tags;
+						if (dict.TryGetValue(parent, out tags))
 						{
-							list2.Remove(guid2);
-							if (list2.Count == 0)
+							tags.Remove(tag);
+							if (tags.Count == 0)
 							{
-								dict.Remove(guid);
+								dict.Remove(parent);
 							}
 						}
 						break;
 					}
 					}
 				}
-				if (num == 0 && !flag)
+				if (rows == 0 && !incremental)
 				{
 					dict = new Dictionary<Guid, List<Guid>>();
 				}

@@ -86,8 +86,8 @@ namespace Galdezo.Server.DAL
                     return dr.Read() ? SqlReadRow(dr, access) : null;
                 }
             }
-            foreach (var _ in _cache.Value(behavior))
-                if (parent.Equals(_.Value.Parent) && name.Equals(_.Value.Name, StringComparison.OrdinalIgnoreCase)) return _.Value.Instance<Server>(access);
+            foreach (var entry in _cache.Value(behavior))
+                if (parent.Equals(entry.Value.Parent) && name.Equals(entry.Value.Name, StringComparison.OrdinalIgnoreCase)) return entry.Value.Instance<Server>(access);
             return null;
         }
 
@@ -111,14 +111,14 @@ namespace Galdezo.Server.DAL
             }
             else
             {
-                foreach (var _ in _Cache(behavior).Values)
-                    if (parents.Contains(_.Parent)) yield return _.Instance<Server>(access);
+                foreach (var server in _Cache(behavior).Values)
+                    if (parents.Contains(server.Parent)) yield return server.Instance<Server>(access);
             }
         }
 
         private static Server SqlReadRow(SqlDataReader dr, CacheAccess access)
         {
-            var _ =
+            var server =
             new Server(dr.GetGuid(0)) {
                 Parent = dr.GetGuid(1),
                 Name = dr.GetString(2),
@@ -133,7 +133,7 @@ namespace Galdezo.Server.DAL
                 Secret = !dr.IsDBNull(11) ? dr.GetBytes(11) : null,
                 ObjectVersion = dr.GetTimestamp(12),
             };
-            return _.InstanceSelf<Server>(access);
+            return server.InstanceSelf<Server>(access);
         }
 
         private static Dictionary<Guid, Server> _Process(object _, Dictionary<Guid, Server> cache)

@@ -106,7 +106,7 @@ namespace Galdezo.Satellite.BLL
         /// </summary>
         internal int NotifyReaders()
         {
-            int num = 0;
+            int notified = 0;
             lock (readersLock)
             {
                 int i = readers.Count;
@@ -120,11 +120,11 @@ namespace Galdezo.Satellite.BLL
                     else
                     {
                         stream.SignalAvailable();
-                        num++;
+                        notified++;
                     }
                 }
             }
-            return num;
+            return notified;
         }
 
         /// <summary>
@@ -149,10 +149,10 @@ namespace Galdezo.Satellite.BLL
         {
             directDownloadUrl = DirectDownload;
             this.sources = new ContentReplicatorTask.DownloadSource[sources.Count];
-            int num = 0;
+            int index = 0;
             foreach (PrimaryServerClient source in sources)
             {
-                this.sources[num++] = new ContentReplicatorTask.DownloadSource
+                this.sources[index++] = new ContentReplicatorTask.DownloadSource
                 {
                     sourceId = token,
                     peer = source
@@ -189,31 +189,31 @@ namespace Galdezo.Satellite.BLL
             using (Common.MonitorStream monitorStream = new Common.MonitorStream(ns, content.Size))
             {
                 state = ContentState.Download;
-                long num = 0L;
-                using (SHA256 sHA = SHA256.Create())
+                long copied = 0L;
+                using (SHA256 sha256 = SHA256.Create())
                 {
-                    while (content.Size > num)
+                    while (content.Size > copied)
                     {
-                        int num2 = monitorStream.Read(buffer, 0, buffer.Length);
-                        if (num2 == 0)
+                        int read = monitorStream.Read(buffer, 0, buffer.Length);
+                        if (read == 0)
                         {
                             throw new IOException("Remote Stream Closed");
                         }
-                        fs.Write(buffer, 0, num2);
-                        sHA.TransformBlock(buffer, 0, num2, buffer, 0);
-                        num += num2;
+                        fs.Write(buffer, 0, read);
+                        sha256.TransformBlock(buffer, 0, read, buffer, 0);
+                        copied += read;
                         if (readers.Count > 0)
                         {
                             fs.Flush();
-                            Interlocked.Exchange(ref bytesDownloaded, num);
+                            Interlocked.Exchange(ref bytesDownloaded, copied);
                             NotifyReaders();
                         }
                     }
-                    sHA.TransformFinalBlock(buffer, 0, 0);
-                    string text = BitConverter.ToString(sHA.Hash).Replace("-", "");
-                    if (!string.Equals(text, content.Hash, StringComparison.OrdinalIgnoreCase))
+                    sha256.TransformFinalBlock(buffer, 0, 0);
+                    string hash = BitConverter.ToString(sha256.Hash).Replace("-", "");
+                    if (!string.Equals(hash, content.Hash, StringComparison.OrdinalIgnoreCase))
                     {
-                        throw new InvalidDataException(string.Format("Incoming hash does not match: {0} != {1}", text, content.Hash));
+                        throw new InvalidDataException(string.Format("Incoming hash does not match: {0} != {1}", hash, content.Hash));
                     }
                 }
                 state = (content.State = ContentState.Available);
@@ -299,7 +299,7 @@ namespace Galdezo.Satellite.BLL
                             return;
                         }
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
                         LogManager.Write(LogLevel.Warning, "{0}: Failed to replicate from - {1} - {2} - {3} {4}", new object[]
                         {
@@ -307,7 +307,7 @@ namespace Galdezo.Satellite.BLL
                             s.peer.Zone?.Name,
                             s.peer.ServerName,
                             s.sourceId,
-                            ex2
+                            ex
                         });
                     }
                 }
