@@ -9,7 +9,7 @@ namespace Galdezo.Server.DAL
 {
 	public static class Variables
 	{
-		private static long vesion=0;
+		private static long version=0;
 		private static readonly CacheSynchronizer<Dictionary<Guid, Dictionary<string, Variable>>> sync = new CacheSynchronizer<Dictionary<Guid, Dictionary<string, Variable>>>(Synchronize);
 		private static readonly string QRY_SCHEMA = "SELECT sysvar_id,sysvar_sysbranch_id,sysvar_value,sysvar_timestamp FROM syst_variables WHERE sysvar_sysbranch_id IN ({0}) AND NOT sysvar_deleted";
 		private static readonly string QRY_SCHEMA_ID = "SELECT sysvar_id,sysvar_sysbranch_id,sysvar_value,sysvar_timestamp FROM syst_variables WHERE sysvar_sysbranch_id IN ({0}) AND sysvar_id=@id AND NOT sysvar_deleted";
@@ -94,15 +94,15 @@ namespace Galdezo.Server.DAL
 		}
 		private static Dictionary<Guid, Dictionary<string, Variable>> Synchronize(object state, Dictionary<Guid, Dictionary<string, Variable>> data)
 		{
-			using (var reader = Database.Query(UPD_SCHEMA, default(QueryHint), QueryOptions.None, new SqlParameter("@sync", data!=null ? vesion : 0L)))
+			using (var reader = Database.Query(UPD_SCHEMA, default(QueryHint), QueryOptions.None, new SqlParameter("@sync", data!=null ? version : 0L)))
 			{
 				if (!reader.Read())
 					throw new DalUnexpectedException("Missing synchronization header.");
-				vesion = reader.GetInt64(0);
+				version = reader.GetInt64(0);
 				bool sync = reader.GetBoolean(1) && data != null;
 				if (!reader.NextResult())
 				{
-					vesion = 0;
+					version = 0;
 					throw new DalUnexpectedException("Missing synchronization data.");
 				}
 				int i = 0;
