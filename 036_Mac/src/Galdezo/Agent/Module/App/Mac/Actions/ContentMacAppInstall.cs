@@ -29,7 +29,7 @@ public sealed class ContentMacAppInstall : ActionHandler<ContentMacAppInstall.Da
             string? filename = null;
             Uri? licenseUrl = null;
 
-            if (context.Action.Attributes.TryGetValue("content", out Attribute? conentAttribute) && conentAttribute.Link is ContentRef contentRef)
+            if (context.Action.Attributes.TryGetValue("content", out Attribute? contentAttribute) && contentAttribute.Link is ContentRef contentRef)
             {
                 filename = contentRef.FileName;
                 url = Shared.Agent.Instance.GetContent(context, contentRef);
