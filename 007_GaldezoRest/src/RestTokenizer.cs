@@ -268,19 +268,19 @@ internal sealed class QueryTokenizer
 
             if ((value[0] >= '0' && value[0] <= '9') || value[0] == '-' || value[0] == '+')
             {
-                if (long.TryParse(value, out var _l))
+                if (long.TryParse(value, out var integer))
                 {
-                    o = _l;
+                    o = integer;
                     return TokenKind.Int32;
                 }
-                if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var _d))
+                if (double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number))
                 {
-                    o = _d;
+                    o = number;
                     return TokenKind.Double;
                 }
-                else if (Guid.TryParse(value, out Guid _g))
+                else if (Guid.TryParse(value, out Guid guid))
                 {
-                    o = _g;
+                    o = guid;
                     return TokenKind.Guid;
                 }
                 else if (DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out DateTime dt))
@@ -301,9 +301,9 @@ internal sealed class QueryTokenizer
             {
                 if (value[0] >= 'a' && value[0] <= 'f')
                 {
-                    if (Guid.TryParse(value, out Guid _g))
+                    if (Guid.TryParse(value, out Guid guid))
                     {
-                        o = _g;
+                        o = guid;
                         return TokenKind.Guid;
                     }
                 }
