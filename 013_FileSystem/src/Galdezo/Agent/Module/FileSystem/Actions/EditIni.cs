@@ -32,22 +32,22 @@ public sealed class EditIni : ActionHandler<EditIni.Data>
 
     public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
-        yield return new ActionContextHandler(context.Action.Context, @as => {
+        yield return new ActionContextHandler(context.Action.Context, actionContext => {
             Credential credential = null;
 
-            if (@as.Action.Attributes.TryGetValue(Shared.Helper.Attributes.Credential, out var tmp) && tmp.Link != null) {
-                credential = Shared.Agent.Instance.GetCredential(@as.Environment, tmp.Link.ID);
+            if (actionContext.Action.Attributes.TryGetValue(Shared.Helper.Attributes.Credential, out var credentialAttribute) && credentialAttribute.Link != null) {
+                credential = Shared.Agent.Instance.GetCredential(actionContext.Environment, credentialAttribute.Link.ID);
             }
 
-            var path = @as.Variables.Parse(@as, @as.Data.File, true, null);
+            var path = actionContext.Variables.Parse(actionContext, actionContext.Data.File, true, null);
             var dir = VfsDirectory.Open(VfsEntry.GetDirectoryName(path), credential?.ToNetworkCredential());
 
             using var _ = dir as IDisposable;
             var file = dir.OpenFile(VfsEntry.GetFileName(path));
             var ini = IniFile.Create(file.FullName);
 
-            foreach (var entry in @as.Data.Edit) {
-                var value = @as.Data.Variables ? @as.Variables.Parse(@as, entry.Value, true, null) : entry.Value;
+            foreach (var entry in actionContext.Data.Edit) {
+                var value = actionContext.Data.Variables ? actionContext.Variables.Parse(actionContext, entry.Value, true, null) : entry.Value;
 
                 if (string.Equals(entry.Action, "Add", StringComparison.OrdinalIgnoreCase)) {
                     if (!ini.ContainsSection(entry.Section)) {
