@@ -50,7 +50,7 @@ namespace Galdezo.Satellite {
             const int connections = 32;
             ServicePointManager.DefaultConnectionLimit = connections;
 
-            const SecurityProtocolType tls13 = (SecurityProtocolType)12288;
+            const SecurityProtocolType tls13 = SecurityProtocolType.Tls13;
             try {
                 ServicePointManager.SecurityProtocol |= tls13 | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             } catch( NotSupportedException ) {

@@ -164,7 +164,7 @@ namespace Galdezo.Server.Core
 		{
 			// Setup default HTTP settings
 			ServicePointManager.DefaultConnectionLimit = 16;
-			try { ServicePointManager.SecurityProtocol |= (SecurityProtocolType)(0x300 | 0xc00 | 0x3000); }
+			try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
 			catch (NotSupportedException)
 			{
 				try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12; }
