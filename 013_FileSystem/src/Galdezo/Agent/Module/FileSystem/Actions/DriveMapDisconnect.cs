@@ -24,19 +24,19 @@ public sealed class DriveMapDisconnect : ActionHandler<DriveMapDisconnect.Data>
 
     public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context)
     {
-        yield return new ActionContextHandler(context.Action.Context, @as => {
+        yield return new ActionContextHandler(context.Action.Context, actionContext => {
             Uri drive = null;
             Uri path = null;
 
-            if (!string.IsNullOrWhiteSpace(@as.Data.Drive)) {
-                drive = VfsDirectory.ParseUri(@as.Data.Drive + ":");
+            if (!string.IsNullOrWhiteSpace(actionContext.Data.Drive)) {
+                drive = VfsDirectory.ParseUri(actionContext.Data.Drive + ":");
             }
 
-            if (!string.IsNullOrWhiteSpace(@as.Data.Path)) {
-                path = VfsDirectory.ParseUri(@as.Variables.Parse(@as, @as.Data.Path, true, null));
+            if (!string.IsNullOrWhiteSpace(actionContext.Data.Path)) {
+                path = VfsDirectory.ParseUri(actionContext.Variables.Parse(actionContext, actionContext.Data.Path, true, null));
             }
 
-            ShareManager.Unmount(path, drive, @as.Data.Force);
+            ShareManager.Unmount(path, drive, actionContext.Data.Force);
         });
     }
 }

@@ -31,9 +31,9 @@ public sealed class ServiceStartup : ActionHandler<ServiceStartup.Data>
 		 * Action
 		 */
 
-		yield return new(ActionContext.Device, (@as) =>
+		yield return new(ActionContext.Device, (actionContext) =>
 		{
-			var name = @as.Variables.Parse(@as, @as.Data.Name);
+			var name = actionContext.Variables.Parse(actionContext, actionContext.Data.Name);
 
 			if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
 			{
@@ -41,23 +41,23 @@ public sealed class ServiceStartup : ActionHandler<ServiceStartup.Data>
 
 				using var key = Registry.LocalMachine.OpenSubKey($@"System\CurrentControlSet\Services\{controller.ServiceName}", true)!;
 
-				key.SetValue(@"Start", (int)@as.Data.Value, RegistryValueKind.DWord);
+				key.SetValue(@"Start", (int)actionContext.Data.Value, RegistryValueKind.DWord);
 
 			}
 
 			if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 			{
-				var command = @as.Data.Value switch
+				var command = actionContext.Data.Value switch
 				{
 					ServiceStartupType.Disabled => @"disable",
 					ServiceStartupType.Automatic => @"enable",
-					ServiceStartupType.System or ServiceStartupType.Boot when @as.Action.Context == ActionContext.Device => @"enable",
-					_ => throw new ArgumentException($@"Cannot associate service startup type '{@as.Data.Value}'")
+					ServiceStartupType.System or ServiceStartupType.Boot when actionContext.Action.Context == ActionContext.Device => @"enable",
+					_ => throw new ArgumentException($@"Cannot associate service startup type '{actionContext.Data.Value}'")
 				};
 
 				var quotedName = @"'" + name?.Replace(@"'", @"'\''") + @"'";
 
-				var arguments = (@as.Action.Context == ActionContext.User && @as.Environment.UserSession != null ? $@"asuser {@as.Environment.UserSession.UserID} /bin/launchctl" : $@"/bin/launchctl") + $@" system/{quotedName}";
+				var arguments = (actionContext.Action.Context == ActionContext.User && actionContext.Environment.UserSession != null ? $@"asuser {actionContext.Environment.UserSession.UserID} /bin/launchctl" : $@"/bin/launchctl") + $@" system/{quotedName}";
 
 				{
 					using var process = Process.Start(new ProcessStartInfo(@"/bin/sh")
@@ -98,7 +98,7 @@ public sealed class ServiceStartup : ActionHandler<ServiceStartup.Data>
 					process.WaitForExit();
 
 					if (process.ExitCode != 0)
-						throw new AgentException($@"Could not associate startup type {@as.Data.Value} to service {name}");
+						throw new AgentException($@"Could not associate startup type {actionContext.Data.Value} to service {name}");
 
 				}
 			}

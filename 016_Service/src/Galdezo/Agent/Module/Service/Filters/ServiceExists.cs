@@ -18,9 +18,9 @@ public sealed class ServiceExists : FilterHandler<ServiceExists.Data>
 		 * Filter
 		 */
 
-		yield return new(context.Filter.Context, (@as) =>
+		yield return new(context.Filter.Context, (filterContext) =>
 		{
-			var name = @as.Variables.Parse(@as, @as.Data.Name);
+			var name = filterContext.Variables.Parse(filterContext, filterContext.Data.Name);
 
 			if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
 			{
@@ -38,7 +38,7 @@ public sealed class ServiceExists : FilterHandler<ServiceExists.Data>
 			{
 				var quotedName = @"'" + name?.Replace(@"'", @"'\''") + @"'";
 
-				var arguments = (@as.Filter.Context == FilterContext.User && @as.Environment.UserSession != null ? $@"asuser {@as.Environment.UserSession.UserID} /bin/launchctl" : $@"/bin/launchctl") + $@" print system/{quotedName}";
+				var arguments = (filterContext.Filter.Context == FilterContext.User && filterContext.Environment.UserSession != null ? $@"asuser {filterContext.Environment.UserSession.UserID} /bin/launchctl" : $@"/bin/launchctl") + $@" print system/{quotedName}";
 
 				using var process = Process.Start(new ProcessStartInfo(@"/bin/sh")
 				{
