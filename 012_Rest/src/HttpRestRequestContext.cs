@@ -124,7 +124,7 @@ internal sealed class HttpRestRequestContext : Galdezo.Rest.RestRequestContext
 
         if (string.IsNullOrWhiteSpace(contentTypeHeader))
         {
-            return this.inputStream == Stream.Null ? (object)null : (object)this.inputStream;
+            return this.inputStream == Stream.Null ? null : this.inputStream;
         }
         else if (contentTypeHeader.StartsWith(StringTable.lt("XIAinFcYQZ0ANpkf0V5x0Ab9Xg4WXg5TiXDYTiDDXD0WBEABKWdNgk3IN0CGB099YQZ0_2qQ94K706zWq1G6ku4Lc", 59222), StringComparison.OrdinalIgnoreCase))
         {
