@@ -176,11 +176,11 @@ namespace Galdezo.Agent.BLL
                     throw new AgentException("Unsuppored action type " + data.Type);
                 }
                 ActionExecuteContext actionExecuteContext = actionHandlerBase.Create(context, this, context.Progress.Span());
-                int num = 0;
-                Object obj = GetConcurrencyLock(actionExecuteContext, actionHandlerBase);
-                if (obj != null)
+                int handlerIndex = 0;
+                Object concurrencyLock = GetConcurrencyLock(actionExecuteContext, actionHandlerBase);
+                if (concurrencyLock != null)
                 {
-                    Monitor.Enter(obj);
+                    Monitor.Enter(concurrencyLock);
                 }
                 try
                 {
@@ -192,7 +192,7 @@ namespace Galdezo.Agent.BLL
                             {
                                 if (context.Environment.UserSession != null)
                                 {
-                                    context.Environment.UserHost.ExecuteAction(actionExecuteContext, num);
+                                    context.Environment.UserHost.ExecuteAction(actionExecuteContext, handlerIndex);
                                 }
                                 else
                                 {
@@ -202,7 +202,7 @@ namespace Galdezo.Agent.BLL
                             }
                             else if (item.Context == ActionContext.Server)
                             {
-                                environmentContextToken.Zone.ServerPool.ExecuteContextAction(actionExecuteContext, num);
+                                environmentContextToken.Zone.ServerPool.ExecuteContextAction(actionExecuteContext, handlerIndex);
                             }
                             else
                             {
@@ -217,14 +217,14 @@ namespace Galdezo.Agent.BLL
                             }
                             throw new AgentException(ex.Message, ex);
                         }
-                        num++;
+                        handlerIndex++;
                     }
                 }
                 finally
                 {
-                    if (obj != null)
+                    if (concurrencyLock != null)
                     {
-                        Monitor.Exit(obj);
+                        Monitor.Exit(concurrencyLock);
                     }
                 }
             }

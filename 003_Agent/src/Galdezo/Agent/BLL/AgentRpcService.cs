@@ -124,22 +124,22 @@ namespace Galdezo.Agent.BLL
         [RpcMethod]
         public string GetTempFile(string extension = null)
         {
-            string text = Configuration.TempPath;
-            if (!Directory.Exists(text))
+            string tempPath = Configuration.TempPath;
+            if (!Directory.Exists(tempPath))
             {
-                Directory.CreateDirectory(text);
+                Directory.CreateDirectory(tempPath);
             }
             UserSessionContext userSessionContext = EnvironmentContextToken.Current?.UserSession?.GetSessionContext();
             if (userSessionContext != null && userSessionContext.ID != 0 && !string.IsNullOrEmpty(userSessionContext.UserID))
             {
-                text = Path.Combine(text, userSessionContext.ID.ToString());
-                if (!Directory.Exists(text))
+                tempPath = Path.Combine(tempPath, userSessionContext.ID.ToString());
+                if (!Directory.Exists(tempPath))
                 {
-                    Directory.CreateDirectory(text);
+                    Directory.CreateDirectory(tempPath);
                 }
-                new DirectoryInfo(text).Secure(FileSystemPermissions.ReadWrite, FileSystemPermissions.ReadWrite, FileSystemPermissions.None, userSessionContext);
+                new DirectoryInfo(tempPath).Secure(FileSystemPermissions.ReadWrite, FileSystemPermissions.ReadWrite, FileSystemPermissions.None, userSessionContext);
             }
-            return Path.Combine(text, (extension != null) ? Path.ChangeExtension(Path.GetRandomFileName(), extension) : Path.GetRandomFileName());
+            return Path.Combine(tempPath, (extension != null) ? Path.ChangeExtension(Path.GetRandomFileName(), extension) : Path.GetRandomFileName());
         }
 
         [RpcMethod]
@@ -203,12 +203,12 @@ namespace Galdezo.Agent.BLL
             string result = null;
             try
             {
-                string text = Path.Combine(Configuration.DataPath, ".zone");
-                if (File.Exists(text))
+                string zoneDataPath = Path.Combine(Configuration.DataPath, ".zone");
+                if (File.Exists(zoneDataPath))
                 {
                     try
                     {
-                        string value = File.ReadAllText(text, Encoding.UTF8).Trim();
+                        string value = File.ReadAllText(zoneDataPath, Encoding.UTF8).Trim();
                         result = Encoding.UTF8.GetString(Base32Encoding.ToBytes(value));
                     }
                     catch (Exception ex)
@@ -217,7 +217,7 @@ namespace Galdezo.Agent.BLL
                     }
                     try
                     {
-                        File.Delete(text);
+                        File.Delete(zoneDataPath);
                     }
                     catch (Exception ex2)
                     {

@@ -32,7 +32,7 @@ public sealed class OfflineUIFetch : Task
 	{
 		Progress progress = this.Context.Progress;
 		string filePath = Path.Combine(Configuration.CachePath, "OfflineUI.zip");
-		Servers.ContentPayload val;
+		Servers.ContentPayload payload;
 
 		lock (syncRoot)
 		{
@@ -42,7 +42,7 @@ public sealed class OfflineUIFetch : Task
 			}
 
 			progress.Action = "Checking for OfflineUI file changes";
-			val = null;
+			payload = null;
 			DateTime? localWriteTime = File.Exists(filePath) ? File.GetLastWriteTimeUtc(filePath) : null;
 			ContentRef contentRef = this._zone.Settings.GetValue<ContentRef>("OfflineUI", CacheBehavior.Valid);
 
@@ -64,7 +64,7 @@ public sealed class OfflineUIFetch : Task
 						FileInfo info = new FileInfo(content.FilePath);
 						DateTime updateWriteTime = info.LastWriteTimeUtc;
 
-						val = new Servers.ContentPayload(localWriteTime == updateWriteTime ? Stream.Null : content.OpenStream(executeContext), content.Size, info.LastWriteTimeUtc);
+						payload = new Servers.ContentPayload(localWriteTime == updateWriteTime ? Stream.Null : content.OpenStream(executeContext), content.Size, info.LastWriteTimeUtc);
 					}
 				}
 				catch (Exception exception)
@@ -73,42 +73,42 @@ public sealed class OfflineUIFetch : Task
 				}
 			}
 
-			if (val == null)
+			if (payload == null)
 			{
 				LogManager.Write( LogLevel.Debug, "Fetching OfflineUI file defaults from upstream servers" );
-				val = this._zone.ServerPool.GetContentPayload( localWriteTime );
+				payload = this._zone.ServerPool.GetContentPayload( localWriteTime );
 			}
 
-			if (val.Stream == Stream.Null)
+			if (payload.Stream == Stream.Null)
 			{
 				LogManager.Write( LogLevel.Info, "OFFLINEUI => No updates found!" );
 				return null;
 			}
 
-			LogManager.Write( LogLevel.Info, $"OFFLINEUI => File update found with size {val.Length}!" );
+			LogManager.Write( LogLevel.Info, $"OFFLINEUI => File update found with size {payload.Length}!" );
 
 			progress.Action = "Updating OfflineUI file";
-			progress.Total  = val.Length.GetValueOrDefault(long.MaxValue);
+			progress.Total  = payload.Length.GetValueOrDefault(long.MaxValue);
 
-			using (Stream stream = val.Stream)
+			using (Stream stream = payload.Stream)
 			{
 				using (FileStream fileStream = File.Open(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
 				{
 					byte[] buffer = new byte[327680];
-					int num;
+					int read;
 
-					while ((num = stream.Read(buffer, 0, 327680)) != 0)
+					while ((read = stream.Read(buffer, 0, 327680)) != 0)
 					{
-						fileStream.Write(buffer, 0, num);
-						progress.Increase(num);
+						fileStream.Write(buffer, 0, read);
+						progress.Increase(read);
 					}
 				}
 
 				try
 				{
-					if ( val.LastModified != null )
+					if ( payload.LastModified != null )
 					{
-						File.SetLastWriteTimeUtc( filePath, val.LastModified.Value );
+						File.SetLastWriteTimeUtc( filePath, payload.LastModified.Value );
 					}
 				}
 				catch {}

@@ -83,10 +83,10 @@ namespace Galdezo.Agent.BLL.TaskHandlers
             List<string> log = new(64);
             if (!string.IsNullOrEmpty(message))
                 log.Add(message);
-            int flag = log.Count;
+            int headerCount = log.Count;
             foreach (var variable in set.ToDictionary())
                 log.Add($"        {variable.Key}: {variable.Value}");
-            if (log.Count > flag)
+            if (log.Count > headerCount)
                 LogManager.Write(LogLevel.Debug, log);
         }
 
