@@ -40,42 +40,42 @@ internal sealed class RegistryValue
   {
     if (text.Length == 0)
       return Array.Empty<byte>();
-    string[] strArray = RegistryValue.SeparatorRegex.Split(RegistryValue.CleanupRegex.Replace(text, string.Empty));
-    byte[] numArray = new byte[strArray.Length];
-    for (int index = 0; index < numArray.Length; ++index)
-      numArray[index] = Convert.ToByte(strArray[index], 16 /*0x10*/);
-    return numArray;
+    string[] strings = RegistryValue.SeparatorRegex.Split(RegistryValue.CleanupRegex.Replace(text, string.Empty));
+    byte[] bytes = new byte[strings.Length];
+    for (int index = 0; index < bytes.Length; ++index)
+      bytes[index] = Convert.ToByte(strings[index], 16 /*0x10*/);
+    return bytes;
   }
 
   private static string[] ParseStrings(string text, RegFileEncoding encoding)
   {
     List<string> stringList = new List<string>();
-    byte[] numArray = RegistryValue.ParseHexBytes(text);
+    byte[] bytes = RegistryValue.ParseHexBytes(text);
     StringBuilder stringBuilder = new StringBuilder();
     switch (encoding)
     {
       case RegFileEncoding.Unicode:
-        for (int index = 0; index < numArray.Length; index += 2)
+        for (int index = 0; index < bytes.Length; index += 2)
         {
-          if (BitConverter.ToUInt16(numArray, index) == 0)
+          if (BitConverter.ToUInt16(bytes, index) == 0)
           {
             stringList.Add(stringBuilder.ToString());
             stringBuilder.Clear();
           }
           else
-            stringBuilder.Append(Convert.ToChar(BitConverter.ToUInt16(numArray, index)));
+            stringBuilder.Append(Convert.ToChar(BitConverter.ToUInt16(bytes, index)));
         }
         break;
       case RegFileEncoding.Ansi:
-        for (int index = 0; index < numArray.Length; ++index)
+        for (int index = 0; index < bytes.Length; ++index)
         {
-          if (numArray[index] == 0)
+          if (bytes[index] == 0)
           {
             stringList.Add(stringBuilder.ToString());
             stringBuilder.Clear();
           }
           else
-            stringBuilder.Append(Convert.ToChar(numArray[index]));
+            stringBuilder.Append(Convert.ToChar(bytes[index]));
         }
         break;
     }
@@ -97,14 +97,14 @@ internal sealed class RegistryValue
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 63052), StringComparison.OrdinalIgnoreCase))
     {
       this.ValueKind = RegValueType.REG_EXPAND_SZ;
-      string[] strArray = RegistryValue.ParseStrings(text.Substring(7), encoding);
-      this.Data = strArray.Length != 0 ? strArray[0] : "";
+      string[] strings = RegistryValue.ParseStrings(text.Substring(7), encoding);
+      this.Data = strings.Length != 0 ? strings[0] : "";
     }
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 58462), StringComparison.OrdinalIgnoreCase))
     {
       this.ValueKind = RegValueType.REG_LINK;
-      string[] strArray = RegistryValue.ParseStrings(text.Substring(7), encoding);
-      this.Data = strArray.Length != 0 ? strArray[0] : "";
+      string[] strings = RegistryValue.ParseStrings(text.Substring(7), encoding);
+      this.Data = strings.Length != 0 ? strings[0] : "";
     }
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 61216), StringComparison.OrdinalIgnoreCase))
     {
@@ -114,9 +114,9 @@ internal sealed class RegistryValue
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 62352), StringComparison.OrdinalIgnoreCase))
     {
       this.ValueKind = RegValueType.REG_QWORD;
-      byte[] numArray = RegistryValue.ParseHexBytes(text.Substring(7));
-      if (numArray.Length == 8)
-        this.Data = BitConverter.ToUInt64(numArray, 0);
+      byte[] bytes = RegistryValue.ParseHexBytes(text.Substring(7));
+      if (bytes.Length == 8)
+        this.Data = BitConverter.ToUInt64(bytes, 0);
     }
     else if (text.StartsWith(ResourceTextDecoder.DecodeText("", 57750)))
     {

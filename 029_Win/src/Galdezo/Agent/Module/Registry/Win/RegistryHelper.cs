@@ -85,10 +85,10 @@ namespace Galdezo.Agent.Module.Registry.Win;
         if (valueType == RegValueType.REG_BINARY && value.GetType() == typeof (string))
         {
           string str = (string) value;
-          byte[] numArray = new byte[str.Length / 2];
-          for (int index = 0; index < numArray.Length; index++)
-            numArray[index] = byte.Parse(str.Substring(index * 2, 2), NumberStyles.HexNumber);
-          registryKey.SetValue(valueName, numArray, RegistryValueKind.Binary);
+          byte[] bytes = new byte[str.Length / 2];
+          for (int index = 0; index < bytes.Length; index++)
+            bytes[index] = byte.Parse(str.Substring(index * 2, 2), NumberStyles.HexNumber);
+          registryKey.SetValue(valueName, bytes, RegistryValueKind.Binary);
         }
         else if (valueType == RegValueType.REG_MULTI_SZ && value is string text)
         {
@@ -146,14 +146,14 @@ namespace Galdezo.Agent.Module.Registry.Win;
       bool writable = false,
       RegistryHelper.RegistryArchitecture architecture = RegistryHelper.RegistryArchitecture.Default)
     {
-      int num = keyPath.LastIndexOf('\\');
-      if (num == -1)
+      int separatorIndex = keyPath.LastIndexOf('\\');
+      if (separatorIndex == -1)
       {
         name = null;
         return null;
       }
-      name = keyPath.Substring(num + 1);
-      return RegistryHelper.OpenKeyWithOptions(keyPath.Substring(0, num), writable, false, architecture);
+      name = keyPath.Substring(separatorIndex + 1);
+      return RegistryHelper.OpenKeyWithOptions(keyPath.Substring(0, separatorIndex), writable, false, architecture);
     }
 
     internal static RegistryKey OpenKeyWithOptions(
@@ -184,11 +184,11 @@ namespace Galdezo.Agent.Module.Registry.Win;
     {
       hive = RegistryHive.CurrentUser;
       subKeyName = null;
-      int num = keyPath.IndexOf('\\');
-      if (num == -1)
+      int separatorIndex = keyPath.IndexOf('\\');
+      if (separatorIndex == -1)
         return false;
-      subKeyName = keyPath.Substring(num + 1);
-      switch (keyPath.Substring(0, num).ToUpperInvariant())
+      subKeyName = keyPath.Substring(separatorIndex + 1);
+      switch (keyPath.Substring(0, separatorIndex).ToUpperInvariant())
       {
         case "HKCR":
         case "HKEY_CLASSES_ROOT":
