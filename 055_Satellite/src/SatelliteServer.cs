@@ -40,6 +40,6 @@ internal partial class SatelliteServer : RpcEndpoint, ISatelliteServer
 
         zone.Servers.ApplyInformation(info);
 
-        return ServerInfoBuilder.GenerateInfomation(zone, true);
+        return ServerInfoBuilder.GenerateInformation(zone, true);
     }
 }

@@ -92,7 +92,7 @@ namespace Galdezo.Satellite.BLL
         /// <param name="content">Content object</param>
         internal ContentReplicatorTask(Content content)
         {
-            filePath = Contents.iy(content.ID);
+            filePath = Contents.GetFilePath(content.ID);
             this.content = content;
         }
 

@@ -19,19 +19,19 @@ namespace Galdezo.Satellite.BLL
     /// <summary>
     /// The file of a content item.
     /// </summary>
-    internal static string iy(Guid id)
+    internal static string GetFilePath(Guid id)
     {
       return Path.Combine(Config.Configuration.Contents.Path, id.ToString("N"));
     }
 
     internal static bool Exists(Guid id)
     {
-      return File.Exists(iy(id));
+      return File.Exists(GetFilePath(id));
     }
 
     internal static Stream Stream(Guid id)
     {
-      return File.Open(iy(id), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+      return File.Open(GetFilePath(id), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
     }
 
     internal static Stream GetData(Guid id)

@@ -12,7 +12,7 @@ namespace Galdezo.Satellite.BLL
   /// </summary>
   internal static class ServerInfoBuilder
   {
-    internal static ServerInformation GenerateInfomation(Zone zone, bool settings)
+    internal static ServerInformation GenerateInformation(Zone zone, bool settings)
     {
       var listener = Config.Configuration.Listeners.FirstOrDefault();
       var address = listener == null || listener.Address == "*" || listener.Address == "+" ? Dns.GetHostName() : listener.Address;

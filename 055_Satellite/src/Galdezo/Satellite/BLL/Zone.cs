@@ -119,7 +119,7 @@ namespace Galdezo.Satellite.BLL
       try
       {
         var client = RpcConnection.EnsureIncoming(null, true);
-        var info = client.UpdateInfo(ServerInfoBuilder.GenerateInfomation(this, settings));
+        var info = client.UpdateInfo(ServerInfoBuilder.GenerateInformation(this, settings));
         if (info != null)
           Servers.ApplyInformation(info);
       }

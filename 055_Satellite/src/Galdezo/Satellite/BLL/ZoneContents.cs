@@ -85,7 +85,7 @@ namespace Galdezo.Satellite.BLL
 
         try
         {
-          File.Delete(Contents.iy(data.ID));
+          File.Delete(Contents.GetFilePath(data.ID));
         }
         catch (IOException)
         {
