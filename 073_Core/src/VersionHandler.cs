@@ -57,12 +57,12 @@ internal class VersionHandler : Galdezo.Server.BLL.RequestHandler
         }
         catch( Exception e )
         {
-            ResponseBase responseFAULT = new ResponseBase();
-            responseFAULT.fault = new ResponseFault( FaultCode.UnexpectedError, e.ToString() );
+            ResponseBase faultResponse = new ResponseBase();
+            faultResponse.fault = new ResponseFault( FaultCode.UnexpectedError, e.ToString() );
 
             response.ContentType = "application/json";
             response.StatusCode = System.Net.HttpStatusCode.InternalServerError;
-            JsonSerializer.ToStream( responseFAULT, response.OutputStream );
+            JsonSerializer.ToStream( faultResponse, response.OutputStream );
         }
         finally
         {

@@ -245,14 +245,14 @@ namespace Galdezo.Server.DAL
 
 						Dictionary<Guid, Device> usedata = mergeddata;
 
-						Guid modeltype = dreader.GetGuid(0);
+						Guid deviceId = dreader.GetGuid(0);
 
 						switch (dreader.GetString(1)[0])
 						{
 							case 'I':
 							case 'U':
 							{
-								usedata[modeltype] = new Device(modeltype)
+								usedata[deviceId] = new Device(deviceId)
 								{
 									Parent = dreader.GetGuid(2),
 									Name = dreader.GetString(3),
@@ -279,7 +279,7 @@ namespace Galdezo.Server.DAL
 							case 'D':
 							default:
 							{
-								usedata.Remove(modeltype);
+								usedata.Remove(deviceId);
 
 								break;
 							}
