@@ -9,8 +9,8 @@ internal static class GaldezoBLLService
 {
     internal static int _Major = 3;
     internal static int _Minor = 9;
-    internal static int _Day = 2923;
-    internal static int _Year = 5397;
+    internal static int _Build = 2923;
+    internal static int _Revision = 5397;
     internal static string _Key = "";
     internal static string _Trademark = "GaldezoPatchManagement";
 
@@ -30,8 +30,8 @@ internal static class GaldezoBLLService
     {
         return _Major.ToString() + "." +
                _Minor.ToString() + "." +
-               _Day.ToString() + "." +
-               _Year.ToString() +
+               _Build.ToString() + "." +
+               _Revision.ToString() +
                (!_Trademark.Equals("GaldezoPatchManagement") ? " (" + _Trademark + ')' : string.Empty);
     }
 }
