@@ -178,10 +178,10 @@ namespace Galdezo.Server.DAL
                     lastVersion = 0L;
                     throw new DalUnexpectedException(dm.cbd("", 58773));
                 }
-                var temp = 0;
+                var rows = 0;
                 while (data.Read())
                 {
-                    if (temp++ == 0)
+                    if (rows++ == 0)
                     {
                         element = incremental ? new Dictionary<Guid, Policy>(current) : new Dictionary<Guid, Policy>(current != null ? current.Count : 0);
                     }
@@ -203,7 +203,7 @@ namespace Galdezo.Server.DAL
                             break;
                     }
                 }
-                if (temp == 0 && !incremental)
+                if (rows == 0 && !incremental)
                 {
                     element = new Dictionary<Guid, Policy>();
                 }

@@ -178,8 +178,8 @@ namespace Galdezo.Server.DAL {
 						case 'D':
 						default: {
 								//remove record from state
-								if (result.Entities.TryGetValue(id, out var tmp)) {
-									result.Names.Remove(tmp.VirtualHost);
+								if (result.Entities.TryGetValue(id, out var removed)) {
+									result.Names.Remove(removed.VirtualHost);
 									result.Entities.Remove(id);
 								}   //if
 								var primary = result.Primary;
