@@ -123,12 +123,12 @@ namespace Galdezo.Server.DAL
 			}
 		}
 
-		private static Dictionary<Guid, List<Guid>> SynchronizeTagToParentCache(object state, Dictionary<Guid, List<Guid>> interlocked)
+		private static Dictionary<Guid, List<Guid>> SynchronizeTagToParentCache(object state, Dictionary<Guid, List<Guid>> current)
 		{
 			QueryOptions options;
 			CacheScope.Process(out options);
-			Dictionary<Guid, List<Guid>> dict = interlocked;
-			SqlDataReader sqlDataReader = Database.Query(EntityTags.SynchronizeQuery, QueryHint.Default, (options | QueryOptions.ReadOnly | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@Since", interlocked == null ? 0L : lastModification));
+			Dictionary<Guid, List<Guid>> dict = current;
+			SqlDataReader sqlDataReader = Database.Query(EntityTags.SynchronizeQuery, QueryHint.Default, (options | QueryOptions.ReadOnly | QueryOptions.None) & ~QueryOptions.None, new SqlParameter("@Since", current == null ? 0L : lastModification));
 			try
 			{
 				if (!sqlDataReader.Read())
@@ -136,7 +136,7 @@ namespace Galdezo.Server.DAL
 					throw new DalUnexpectedException("[Server.Cache.Synchronize('Server.EntityTag')] returned no data");
 				}
 				lastModification = sqlDataReader.GetInt64(0);
-				bool incremental = sqlDataReader.GetBoolean(1) && interlocked != null;
+				bool incremental = sqlDataReader.GetBoolean(1) && current != null;
 				if (!sqlDataReader.NextResult())
 				{
 					lastModification = 0L;
@@ -147,7 +147,7 @@ namespace Galdezo.Server.DAL
 				{
 					if (rows++ == 0)
 					{
-						dict = (incremental ? CopyTagCache(interlocked) : new Dictionary<Guid, List<Guid>>((interlocked == null) ? 0 : interlocked.Count));
+						dict = (incremental ? CopyTagCache(current) : new Dictionary<Guid, List<Guid>>((current == null) ? 0 : current.Count));
 					}
 					Guid parent = sqlDataReader.GetGuid(0);
 					Guid tag = sqlDataReader.GetGuid(1);
