@@ -5,7 +5,7 @@ using System.Runtime.ExceptionServices;
 using Galdezo.Cache;
 using Galdezo.DAL;
 
-using Rte = System.Threading;
+using Threading = System.Threading;
 
 internal class EntityCache<TKey, TSource, TValue> : CacheBase where TSource : DataObject<TKey> where TValue : Galdezo.Satellite.BLL.Entity<TKey, TSource> {
   public delegate TValue EntityFactory(TSource data);
@@ -25,7 +25,7 @@ internal class EntityCache<TKey, TSource, TValue> : CacheBase where TSource : Da
   private readonly int batchSize;
 
   private readonly EntityFactory callback;
-  private readonly Rte::ReaderWriterLockSlim rw = new Rte::ReaderWriterLockSlim(Rte::LockRecursionPolicy.NoRecursion);
+  private readonly Threading::ReaderWriterLockSlim rw = new Threading::ReaderWriterLockSlim(Threading::LockRecursionPolicy.NoRecursion);
 
   protected override bool Dirty {
     get {
