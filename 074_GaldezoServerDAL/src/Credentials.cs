@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using GaldezoMember = Galdezo.Server.DAL.Credential;
+using Credential = Galdezo.Server.DAL.Credential;
 using Galdezo.Cache;
 using Galdezo.DAL;
 
@@ -11,15 +11,15 @@ namespace Galdezo.Server.DAL
 	{
 		static Credentials()
 		{
-			InsertQuery = "INSERT INTO [" + GaldezoMember.DataTable + "] ([" + GaldezoMember.DataColumnID + "],[" + GaldezoMember.DataColumnParent + "],[" + GaldezoMember.DataColumnName + "],[" + GaldezoMember.DataColumnType + "],[" + GaldezoMember.DataColumnUsername + "],[" + GaldezoMember.DataColumnPassword + "],[" + GaldezoMember.DataColumnDescription + "],[" + GaldezoMember.DataColumnSettings + "]) VALUES (@pID,@pParent,@pName,@pType,@pUsername,@pPassword,@pDescription,@pSettings); SELECT @@DBTS";
-			ListQuery = "SELECT [" + GaldezoMember.DataColumnID + "],[" + GaldezoMember.DataColumnParent + "],[" + GaldezoMember.DataColumnName + "],[" + GaldezoMember.DataColumnType + "],[" + GaldezoMember.DataColumnUsername + "],[" + GaldezoMember.DataColumnPassword + "],[" + GaldezoMember.DataColumnDescription + "],[" + GaldezoMember.DataColumnSettings + "]," + GaldezoMember.DataColumnObjectVersion + " FROM [" + GaldezoMember.DataTable + "] WHERE [" + GaldezoMember.DataColumnParent + "]=@parent ORDER BY [" + GaldezoMember.DataColumnName + "] ASC";
-			DetailByIDQuery = "SELECT [" + GaldezoMember.DataColumnID + "],[" + GaldezoMember.DataColumnParent + "],[" + GaldezoMember.DataColumnName + "],[" + GaldezoMember.DataColumnType + "],[" + GaldezoMember.DataColumnUsername + "],[" + GaldezoMember.DataColumnPassword + "],[" + GaldezoMember.DataColumnDescription + "],[" + GaldezoMember.DataColumnSettings + "]," + GaldezoMember.DataColumnObjectVersion + " FROM [" + GaldezoMember.DataTable + "] WHERE [" + GaldezoMember.DataColumnID + "]=@id";
-			DetailByParentAndNameQuery = "SELECT [" + GaldezoMember.DataColumnID + "],[" + GaldezoMember.DataColumnParent + "],[" + GaldezoMember.DataColumnName + "],[" + GaldezoMember.DataColumnType + "],[" + GaldezoMember.DataColumnUsername + "],[" + GaldezoMember.DataColumnPassword + "],[" + GaldezoMember.DataColumnDescription + "],[" + GaldezoMember.DataColumnSettings + "]," + GaldezoMember.DataColumnObjectVersion + " FROM [" + GaldezoMember.DataTable + "] WHERE [" + GaldezoMember.DataColumnParent + "]=@parent AND [" + GaldezoMember.DataColumnName + "]=@name";
-			SyncQuery = "SELECT CAST(@@DBTS AS bigint),CAST(0 AS bit); SELECT [" + GaldezoMember.DataColumnID + "],[Operation],[" + GaldezoMember.DataColumnParent + "],[" + GaldezoMember.DataColumnName + "],[" + GaldezoMember.DataColumnType + "],[" + GaldezoMember.DataColumnUsername + "],[" + GaldezoMember.DataColumnPassword + "],[" + GaldezoMember.DataColumnDescription + "],[" + GaldezoMember.DataColumnSettings + "]," + GaldezoMember.DataColumnObjectVersion + " FROM [" + GaldezoMember.DataChangeTable + "] WHERE [" + GaldezoMember.DataColumnObjectVersion + "]>@ts ORDER BY [" + GaldezoMember.DataColumnObjectVersion + "] ASC";
-			UpdateQuery = "UPDATE [" + GaldezoMember.DataTable + "] SET {0} WHERE [" + GaldezoMember.DataColumnID + "]=@id";
-			DeleteQuery = "DELETE FROM [" + GaldezoMember.DataTable + "] WHERE [" + GaldezoMember.DataColumnID + "]=@id";
+			InsertQuery = "INSERT INTO [" + Credential.DataTable + "] ([" + Credential.DataColumnID + "],[" + Credential.DataColumnParent + "],[" + Credential.DataColumnName + "],[" + Credential.DataColumnType + "],[" + Credential.DataColumnUsername + "],[" + Credential.DataColumnPassword + "],[" + Credential.DataColumnDescription + "],[" + Credential.DataColumnSettings + "]) VALUES (@pID,@pParent,@pName,@pType,@pUsername,@pPassword,@pDescription,@pSettings); SELECT @@DBTS";
+			ListQuery = "SELECT [" + Credential.DataColumnID + "],[" + Credential.DataColumnParent + "],[" + Credential.DataColumnName + "],[" + Credential.DataColumnType + "],[" + Credential.DataColumnUsername + "],[" + Credential.DataColumnPassword + "],[" + Credential.DataColumnDescription + "],[" + Credential.DataColumnSettings + "]," + Credential.DataColumnObjectVersion + " FROM [" + Credential.DataTable + "] WHERE [" + Credential.DataColumnParent + "]=@parent ORDER BY [" + Credential.DataColumnName + "] ASC";
+			DetailByIDQuery = "SELECT [" + Credential.DataColumnID + "],[" + Credential.DataColumnParent + "],[" + Credential.DataColumnName + "],[" + Credential.DataColumnType + "],[" + Credential.DataColumnUsername + "],[" + Credential.DataColumnPassword + "],[" + Credential.DataColumnDescription + "],[" + Credential.DataColumnSettings + "]," + Credential.DataColumnObjectVersion + " FROM [" + Credential.DataTable + "] WHERE [" + Credential.DataColumnID + "]=@id";
+			DetailByParentAndNameQuery = "SELECT [" + Credential.DataColumnID + "],[" + Credential.DataColumnParent + "],[" + Credential.DataColumnName + "],[" + Credential.DataColumnType + "],[" + Credential.DataColumnUsername + "],[" + Credential.DataColumnPassword + "],[" + Credential.DataColumnDescription + "],[" + Credential.DataColumnSettings + "]," + Credential.DataColumnObjectVersion + " FROM [" + Credential.DataTable + "] WHERE [" + Credential.DataColumnParent + "]=@parent AND [" + Credential.DataColumnName + "]=@name";
+			SyncQuery = "SELECT CAST(@@DBTS AS bigint),CAST(0 AS bit); SELECT [" + Credential.DataColumnID + "],[Operation],[" + Credential.DataColumnParent + "],[" + Credential.DataColumnName + "],[" + Credential.DataColumnType + "],[" + Credential.DataColumnUsername + "],[" + Credential.DataColumnPassword + "],[" + Credential.DataColumnDescription + "],[" + Credential.DataColumnSettings + "]," + Credential.DataColumnObjectVersion + " FROM [" + Credential.DataChangeTable + "] WHERE [" + Credential.DataColumnObjectVersion + "]>@ts ORDER BY [" + Credential.DataColumnObjectVersion + "] ASC";
+			UpdateQuery = "UPDATE [" + Credential.DataTable + "] SET {0} WHERE [" + Credential.DataColumnID + "]=@id";
+			DeleteQuery = "DELETE FROM [" + Credential.DataTable + "] WHERE [" + Credential.DataColumnID + "]=@id";
 
-			_Data = new CacheSynchronizer<Dictionary<Guid, GaldezoMember>>(_syncData);
+			_Data = new CacheSynchronizer<Dictionary<Guid, Credential>>(_syncData);
 		}
 
 		private static readonly string InsertQuery;
@@ -30,9 +30,9 @@ namespace Galdezo.Server.DAL
 		private static readonly string UpdateQuery;
 		private static readonly string DeleteQuery;
 
-		private static Dictionary<Guid, GaldezoMember> _GetSynchronizedData(CacheBehavior behavior)
+		private static Dictionary<Guid, Credential> _GetSynchronizedData(CacheBehavior behavior)
 		{
-			Dictionary<Guid, GaldezoMember> data = CacheScope.Current?.Get("Credentials", ref behavior, () => _Data.Value(ref behavior));
+			Dictionary<Guid, Credential> data = CacheScope.Current?.Get("Credentials", ref behavior, () => _Data.Value(ref behavior));
 
 			if (data != null)
 			{
@@ -43,9 +43,9 @@ namespace Galdezo.Server.DAL
 		}
 		private static long _SyncTime;
 
-		private static readonly CacheSynchronizer<Dictionary<Guid, GaldezoMember>> _Data;
+		private static readonly CacheSynchronizer<Dictionary<Guid, Credential>> _Data;
 
-		public static void Add(GaldezoMember data)
+		public static void Add(Credential data)
 		{
 			QueryOptions option;
 			string query = InsertQuery;
@@ -67,7 +67,7 @@ namespace Galdezo.Server.DAL
 			data.Commit();
 		}
 
-		public static GaldezoMember Get(Guid id, CacheBehavior behavior, CacheAccess access)
+		public static Credential Get(Guid id, CacheBehavior behavior, CacheAccess access)
 		{
 			QueryOptions option;
 
@@ -86,12 +86,12 @@ namespace Galdezo.Server.DAL
 				return null;
 			}
 
-			Dictionary<Guid, GaldezoMember> data = _GetSynchronizedData(behavior);
+			Dictionary<Guid, Credential> data = _GetSynchronizedData(behavior);
 
-			GaldezoMember item;
-			return data.TryGetValue(id, out item) ? item.Instance<GaldezoMember>(access) : null;
+			Credential item;
+			return data.TryGetValue(id, out item) ? item.Instance<Credential>(access) : null;
 		}
-		public static GaldezoMember Get(Guid parent, string name, CacheBehavior behavior, CacheAccess access)
+		public static Credential Get(Guid parent, string name, CacheBehavior behavior, CacheAccess access)
 		{
 			QueryOptions option;
 
@@ -109,18 +109,18 @@ namespace Galdezo.Server.DAL
 			}
 			else
 			{
-				foreach (KeyValuePair<Guid, GaldezoMember> valuePair in _GetSynchronizedData(behavior))
+				foreach (KeyValuePair<Guid, Credential> valuePair in _GetSynchronizedData(behavior))
 				{
 					if (parent.Equals(valuePair.Value.Parent) && name.Equals(valuePair.Value.Name, StringComparison.OrdinalIgnoreCase))
 					{
-						return valuePair.Value.Instance<GaldezoMember>(access);
+						return valuePair.Value.Instance<Credential>(access);
 					}
 				}
 			}
 
 			return null;
 		}
-		public static IEnumerable<GaldezoMember> List(Guid parent, CacheBehavior behavior, CacheAccess access)
+		public static IEnumerable<Credential> List(Guid parent, CacheBehavior behavior, CacheAccess access)
 		{
 			QueryOptions option;
 
@@ -138,20 +138,20 @@ namespace Galdezo.Server.DAL
 			}
 			else
 			{
-				foreach (GaldezoMember valuePair in _GetSynchronizedData(behavior).Values)
+				foreach (Credential valuePair in _GetSynchronizedData(behavior).Values)
 				{
 					if (!parent.Equals(valuePair.Parent))
 					{
 						continue;
 					}
 
-					yield return valuePair.Instance<GaldezoMember>(access);
+					yield return valuePair.Instance<Credential>(access);
 				}
 			}
 		}
-		private static GaldezoMember _FromReaderAccess(SqlDataReader reader, CacheAccess access)
+		private static Credential _FromReaderAccess(SqlDataReader reader, CacheAccess access)
 		{
-			GaldezoMember data = new GaldezoMember(reader.GetGuid(0))
+			Credential data = new Credential(reader.GetGuid(0))
 			{
 				Parent = reader.GetGuid(1),
 				Name = reader.GetString(2),
@@ -165,10 +165,10 @@ namespace Galdezo.Server.DAL
 				ObjectVersion = reader.GetTimestamp(8)
 			};
 
-			return data.InstanceSelf<GaldezoMember>(access);
+			return data.InstanceSelf<Credential>(access);
 		}
 
-		private static Dictionary<Guid, GaldezoMember> _syncData(object tag, Dictionary<Guid, GaldezoMember> data)
+		private static Dictionary<Guid, Credential> _syncData(object tag, Dictionary<Guid, Credential> data)
 		{
 			QueryOptions option;
 
@@ -197,7 +197,7 @@ namespace Galdezo.Server.DAL
 				{
 					if (read++ == 0)
 					{
-						data = incremental ? new Dictionary<Guid, GaldezoMember>(data) : new Dictionary<Guid, GaldezoMember>(data != null ? data.Count : 0);
+						data = incremental ? new Dictionary<Guid, Credential>(data) : new Dictionary<Guid, Credential>(data != null ? data.Count : 0);
 					}
 
 					Guid id = reader.GetGuid(0);
@@ -206,7 +206,7 @@ namespace Galdezo.Server.DAL
 					{
 					case 'I':
 					case 'U':
-						data[id] = new GaldezoMember(id)
+						data[id] = new Credential(id)
 						{
 							Parent = reader.GetGuid(2),
 							Name = reader.GetString(3),
@@ -228,14 +228,14 @@ namespace Galdezo.Server.DAL
 
 				if (read == 0 && !incremental)
 				{
-					data = new Dictionary<Guid, GaldezoMember>();
+					data = new Dictionary<Guid, Credential>();
 				}
 			}
 
 			return data;
 		}
 
-		public static void Modify(GaldezoMember data)
+		public static void Modify(Credential data)
 		{
 			QueryOptions option;
 
@@ -249,16 +249,16 @@ namespace Galdezo.Server.DAL
 			string query = UpdateQuery;
 			QueryBuilder queryBuilder = new QueryBuilder(query, new SqlParameter("@id", data.ID));
 
-			if (changed.Contains(GaldezoMember.DataColumnName))
-				queryBuilder.AddValue(GaldezoMember.DataColumnName, data.Name);
-			if (changed.Contains(GaldezoMember.DataColumnUsername))
-				queryBuilder.AddValue(GaldezoMember.DataColumnUsername, data.Username);
-			if (changed.Contains(GaldezoMember.DataColumnPassword))
-				queryBuilder.AddValue(GaldezoMember.DataColumnPassword, (object) data.Password ?? DBNull.Value);
-			if (changed.Contains(GaldezoMember.DataColumnDescription))
-				queryBuilder.AddValue(GaldezoMember.DataColumnDescription, (object) data.Description ?? DBNull.Value);
-			if (changed.Contains(GaldezoMember.DataColumnSettings))
-				queryBuilder.AddValue(GaldezoMember.DataColumnSettings, (object) data.Settings ?? DBNull.Value);
+			if (changed.Contains(Credential.DataColumnName))
+				queryBuilder.AddValue(Credential.DataColumnName, data.Name);
+			if (changed.Contains(Credential.DataColumnUsername))
+				queryBuilder.AddValue(Credential.DataColumnUsername, data.Username);
+			if (changed.Contains(Credential.DataColumnPassword))
+				queryBuilder.AddValue(Credential.DataColumnPassword, (object) data.Password ?? DBNull.Value);
+			if (changed.Contains(Credential.DataColumnDescription))
+				queryBuilder.AddValue(Credential.DataColumnDescription, (object) data.Description ?? DBNull.Value);
+			if (changed.Contains(Credential.DataColumnSettings))
+				queryBuilder.AddValue(Credential.DataColumnSettings, (object) data.Settings ?? DBNull.Value);
 
 			CacheScope.Process(out option);
 

@@ -1,7 +1,7 @@
 using System;
 using System.Security.Cryptography;
 using Jwt = Galdezo.Jwt;
-using Exceptions = System.SystemException;
+using SystemException = System.SystemException;
 
 namespace Galdezo.Satellite.BLL {
   public class Tokens {
@@ -61,7 +61,7 @@ namespace Galdezo.Satellite.BLL {
       try {
         token.VerifySignature(system.GetProvider());
       } catch {
-        throw new Exceptions("Invalid.");
+        throw new SystemException("Invalid.");
       }
 
       bool ret = token.Claims.TryGetValue(ApiConstants.AccessTokenFieldType, out object val);
