@@ -18,9 +18,9 @@ namespace Galdezo.Server.BLL.Service
             {
                 // Null when the package has no icon, so the API reports no icon instead of an
                 // empty Content.
-                var entity = this.entity.Icon;
+                var icon = this.entity.Icon;
 
-                return entity == null ? null : new Content(entity);
+                return icon == null ? null : new Content(icon);
             }
         }
 
