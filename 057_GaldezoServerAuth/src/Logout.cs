@@ -59,7 +59,7 @@ namespace Galdezo.Server.Auth {
             response.ContentType = "application/json";
 
             using( new EnvironmentScope( EnvironmentContext.System ) ) {
-               zone.Events.Add( BLL.Database.ServerID, context.User.ID, EventType.UserLogoff, EventStatus.Success );
+               zone.Events.Add( BLL.Database.ServerID, session.Identity, EventType.UserLogoff, EventStatus.Success );
 
                if( session != null ) {
                   if( session.Environment == EnvironmentType.Web ) {
@@ -89,6 +89,7 @@ namespace Galdezo.Server.Auth {
 
                   if( !Uri.IsWellFormedUriString( redirectUrl, UriKind.Relative ) // jeżeli dalej jest bezwzględna to błąd - > nie może wychodzić poza aplikację
                      || redirectUrl.StartsWith( "/../" ) // co do zasady powrót w hierarchie folderów jest niemiły
+                     || redirectUrl.StartsWith( "//" ) // adres bez schematu ("//host/...") prowadzi do innego serwera
                      ) {
                      throw new Exception( "Referring URL cannot point to other application!" );
                   }
