@@ -45,6 +45,10 @@ namespace Galdezo.Server.BLL
         {
           this.Expires = date;
         }
+        else if (double.TryParse(expires?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds))
+        {
+          this.Expires = DateTime.UnixEpoch.AddSeconds(seconds);
+        }
         else
         {
           this.Expires = DateTime.MaxValue;
