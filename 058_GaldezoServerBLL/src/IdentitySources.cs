@@ -355,7 +355,11 @@ namespace Galdezo.Server.BLL
     public override IdentitySource Get(EnvironmentContext context, Guid id, CacheBehavior behavior, CacheAccess access)
     {
       if (id.Equals(Guid.Empty))
-        return _parent.Get(Get(behavior));
+      {
+        var main = _parent.Get(Get(behavior));
+        if (!main.Authorized(context, Operation.Read)) throw new RestAccessDeniedException();
+        return main;
+      }
       IdentitySource src = _entity.Get(DAL.IdentitySources.Get(id, behavior, access));
       if (src == null) return null;
       if (!src.ZoneID.Equals(ParentID)) return null;
