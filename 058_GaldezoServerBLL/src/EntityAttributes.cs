@@ -128,6 +128,7 @@ namespace Galdezo.Server.BLL
 
     public static IEnumerable<EntityDependency> Dependents(Entity<Guid> entity, CacheBehavior behavior)
     {
+      List<EntityDependency> dependents = new List<EntityDependency>();
       using (EnvironmentScope context = new EnvironmentScope(EnvironmentContext.System))
       {
         foreach (var attr in Linked(entity, behavior, CacheAccess.Read))
@@ -146,9 +147,10 @@ namespace Galdezo.Server.BLL
 
           if (d == null) continue;
 
-          yield return d;
+          dependents.Add(d);
         }
       }
+      return dependents;
     }
     #endregion
   }

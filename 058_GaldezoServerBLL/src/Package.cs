@@ -405,6 +405,7 @@ namespace Galdezo.Server.BLL
 		[RestOperation(Type = RestOperationKind.Function)]
 		public IEnumerable<EntityDependency> GetDependencies()
 		{
+			List<EntityDependency> dependencies = new List<EntityDependency>();
 			using (new EnvironmentScope(EnvironmentContext.System))
 			foreach (var s in Snapshots.List(CacheBehavior.Default, CacheAccess.Read))
 			{
@@ -412,9 +413,10 @@ namespace Galdezo.Server.BLL
 				foreach (var sd in s.GetDependencies(false))
 				{
 					sd.Tree.Insert(0, r);
-					yield return sd;
+					dependencies.Add(sd);
 				}
 			}
+			return dependencies;
 		}
 
 		protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state)

@@ -199,6 +199,7 @@ namespace Galdezo.Server.BLL
             {
                 // Store already seen packages so we prevent duplicates
                 HashSet<Guid> seen = new HashSet<Guid>();
+                List<Package> outcome = new List<Package>();
 
                 // Iterate action-sets
                 foreach (var set in ActionSets.List(behavior))
@@ -227,9 +228,9 @@ namespace Galdezo.Server.BLL
                                     if (!(attribute.Link is Package package))
                                         continue;
 
-                                    // Hash & yield package for first potential instance
+                                    // Hash & add package for first potential instance
                                     if (seen.Add(package.ID))
-                                        yield return package;
+                                        outcome.Add(package);
 
                                     break;
                                 }
@@ -263,9 +264,9 @@ namespace Galdezo.Server.BLL
                                         if (!(attribute.Link is Package package))
                                             continue;
 
-                                        // Hash & yield package for first potential instance
+                                        // Hash & add package for first potential instance
                                         if (seen.Add(package.ID))
-                                            yield return package;
+                                            outcome.Add(package);
 
                                         break;
                                     }
@@ -278,6 +279,8 @@ namespace Galdezo.Server.BLL
                     }
                 }
 
+                // Return outcome
+                return outcome;
             }
 
         }
