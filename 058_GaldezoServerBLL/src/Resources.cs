@@ -273,7 +273,7 @@ namespace Galdezo.Server.BLL
             var resultSet = parent?.GetResources(new ConnectorContext(parent), query.ParseSkip() ?? 0, query.ParseTop() ?? 2000, filters, criteria, sorts) ?? new ResultSet();
             
             count = resultSet.Count;
-            return List(resultSet);
+            return Authorized(request.Session as EnvironmentContext, "show", List(resultSet));
         }
     }
 }

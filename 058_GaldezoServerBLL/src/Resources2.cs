@@ -300,7 +300,7 @@ namespace Galdezo.Server.BLL
 
             var resultSet = parent?.ResourcesQuery(new ConnectorContext(parent), query.ParseSkip() ?? 0, query.ParseTop() ?? 2000, filters as QueryFilters, sortings) ?? new ResultSet();
             count = resultSet.Count;
-            return List(resultSet);
+            return Authorized(request.Session as EnvironmentContext, CacheActions.List, List(resultSet));
         }
     }
 }
