@@ -56,12 +56,16 @@ public sealed class ContentExtract : ActionHandler<ContentExtract.Data>
 				destination.Create();
 
 			HashSet<string> foldersCreated = new HashSet<string> { destination.FullName };
+			string root = Path.EndsInDirectorySeparator( destination.FullName ) ? destination.FullName : destination.FullName + Path.DirectorySeparatorChar;
 
 			using ZipArchive zip = ZipFile.OpenRead( sourceFile.FullName );
 			foreach( ZipArchiveEntry entry in zip.Entries )
 			{
 				FileInfo destTargetInfo =
 					new FileInfo( Path.Combine( destination.FullName, entry.FullName ) );
+
+				if( !destTargetInfo.FullName.StartsWith( root, StringComparison.Ordinal ) )
+					throw new InvalidDataException( "Archive entry '" + entry.FullName + "' lies outside the destination folder." );
 
 				//if entry is directory, recreate it at destination and move on
 				if( string.IsNullOrEmpty( entry.Name ) )
