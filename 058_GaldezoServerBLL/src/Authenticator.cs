@@ -130,7 +130,7 @@ namespace Galdezo.Server.BLL
 
         public virtual AuthenticatorResult Authenticate(string username, string password, ref string state)
         {
-            return AuthenticatorResult.Accepted;
+            return AuthenticatorResult.Failed;
         }
     }
 }

@@ -759,7 +759,7 @@ namespace Galdezo.Server.BLL
 
 			var filename = SubjectName.Replace('.', '-');
 
-			if (!safeFilename.IsMatch(filename))
+			if (safeFilename.IsMatch(filename))
 			{
 				filename = "unknown";
 			}
