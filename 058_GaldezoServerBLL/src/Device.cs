@@ -130,7 +130,7 @@ namespace Galdezo.Server.BLL {
 		}
 		
 		protected override void InternalDelete(EnvironmentContext context) {
-			if (!this.Authorized(context, "LocalUser.Remove")) { throw new RestAccessDeniedException(); }
+			if (!this.Authorized(context, "Device.Remove")) { throw new RestAccessDeniedException(); }
 			
 			try { DB.Devices.Remove(this.data.ID); }
 			catch (DalException e) {
@@ -141,7 +141,7 @@ namespace Galdezo.Server.BLL {
 		}
 		
 		protected internal override void InternalCommit(EnvironmentContext context, DataObjectState state) {
-			if (!this.Authorized(context, (state == DataObjectState.New) ? "LocalUser.Create" : "LocalUser.Update")) { throw new RestAccessDeniedException(); }
+			if (!this.Authorized(context, (state == DataObjectState.New) ? "Device.Create" : "Device.Update")) { throw new RestAccessDeniedException(); }
 			
 			try {
 				switch (state) {
