@@ -99,6 +99,8 @@ namespace Galdezo.Server.BLL
 				Guid objectID = value.ParentID;
 				if (!objectID.Equals(Guid.Empty))
 					throw new ArgumentException("To edit the filters of a ActionSetAction use the ActionSetAction directly through the Deployment.", nameof(Filters));
+				if (!this.Authorized(EnvironmentContext.Current, this.action.ObjectState == DataObjectState.New ? "create" : "update"))
+					throw new RestAccessDeniedException();
 				value.ParentID = this.ID;
 				value.Commit();
 			}
