@@ -81,7 +81,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
 
             if (String.IsNullOrWhiteSpace(query["response_mode"]))
             {
-                if (ResponseType.HasFlag(ResponseType.token))
+                if (ResponseType.HasFlag(ResponseType.token) || ResponseType.HasFlag(ResponseType.IdToken))
                 {
                     ResponseMode = ResponseMode.Fragment;
                 }
@@ -103,7 +103,7 @@ namespace Galdezo.Server.IdentityProvider.OAuth2
 
                 if (ResponseType.HasFlag(ResponseType.token) || ResponseType.HasFlag(ResponseType.IdToken))
                 {
-                    if (ResponseMode == ResponseMode.Query || ResponseMode == ResponseMode.FormPost)
+                    if (ResponseMode == ResponseMode.Query)
                     {
                         throw new OAuth2InvalidRequestException("Invalid response mode");
                     }
