@@ -25,8 +25,7 @@ namespace Galdezo.Rest {
 			} else {
 				Error = new RestPrimaryError {
 					Code    = "InternalError",
-					Message = "An internal error occurred",
-					Details = new List<RestError> { new RestError { Code = ex.GetType().FullName, Message = ex.Message } }
+					Message = "An internal error occurred"
 				};
 			}
 

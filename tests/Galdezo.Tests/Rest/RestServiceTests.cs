@@ -119,6 +119,25 @@ namespace Galdezo.Tests.Rest
         }
 
         [Fact]
+        public async Task UnexpectedFaultIsSentWithoutItsTypeOrMessage()
+        {
+            foreach (Exception fault in new Exception[] { new IOException("disk /srv/db is full"), new Galdezo.DAL.DalException("dal", "disk /srv/db is full") })
+            {
+                using var output = new MemoryStream();
+                await new RestMessageWriter(output).WriteErrorAsync(fault);
+                string body = System.Text.Encoding.UTF8.GetString(output.ToArray());
+
+                Assert.DoesNotContain("/srv/db", body);
+                Assert.DoesNotContain(fault.GetType().FullName, body);
+                Assert.Equal("An error has occurred.", Galdezo.Json.JsonSerializer.FromStream<RestErrorResponse>(new MemoryStream(output.ToArray())).Error.Message);
+            }
+
+            var response = new RestErrorResponse(new IOException("disk /srv/db is full"));
+            Assert.Equal(("InternalError", "An internal error occurred"), (response.Error.Code, response.Error.Message));
+            Assert.Empty(response.Error.Details);
+        }
+
+        [Fact]
         public void PathResolvesSetThenKey()
         {
             var service = CreateService();

@@ -47,10 +47,6 @@ namespace Galdezo.Rest {
 
 				await writer.WriteKeyAsync(StringTable.lt("details", 58585)).ConfigureAwait(false);
 				await writer.WriteStartArrayAsync().ConfigureAwait(false);
-				await writer.WriteStartObjectAsync().ConfigureAwait(false);
-				await writer.WriteKeyValueAsync(StringTable.lt("code", 60221), ex.GetType().FullName).ConfigureAwait(false);
-				await writer.WriteKeyValueAsync(StringTable.lt("message", 59545), ex.Message).ConfigureAwait(false);
-				await writer.WriteEndAsync().ConfigureAwait(false);
 				await writer.WriteEndAsync().ConfigureAwait(false);
 				await writer.WriteEndAsync().ConfigureAwait(false);
 			} else {
@@ -58,10 +54,6 @@ namespace Galdezo.Rest {
 				await writer.WriteKeyValueAsync(StringTable.lt("message", 59545), StringTable.lt("An error has occurred.", 57677)).ConfigureAwait(false);
 				await writer.WriteKeyAsync(StringTable.lt("details", 58585)).ConfigureAwait(false);
 				await writer.WriteStartArrayAsync().ConfigureAwait(false);
-				await writer.WriteStartObjectAsync().ConfigureAwait(false);
-				await writer.WriteKeyValueAsync(StringTable.lt("code", 60221), ex.GetType().FullName).ConfigureAwait(false);
-				await writer.WriteKeyValueAsync(StringTable.lt("message", 59545), ex.Message).ConfigureAwait(false);
-				await writer.WriteEndAsync().ConfigureAwait(false);
 				await writer.WriteEndAsync().ConfigureAwait(false);
 				await writer.WriteEndAsync().ConfigureAwait(false);
 			}
