@@ -1270,6 +1270,14 @@ namespace Galdezo.Rest
 			}
 		}
 
+		private void CheckBatchPartAccess(HttpContext httpContext, string queryPath)
+		{
+			if (securityHandler != null && securityHandler(httpContext, httpContext.Session, queryPath) == false)
+			{
+				throw new UnauthorizedAccessException();
+			}
+		}
+
 		protected virtual void BeginRequest(RestRequestContext request)
 		{
 			return;
@@ -1424,12 +1432,14 @@ namespace Galdezo.Rest
 
 												if (queryPath.StartsWith("$"))
 												{
+													CheckBatchPartAccess(httpContext, queryPath);
 													target = subChangeSet.Get(queryPath, out queryPath);
 													localType = model.Get(target) as RestStructuredType;
 												}
 												else
 												{
 													queryPath = queryPath.Substring(this.path.Length - 1);
+													CheckBatchPartAccess(httpContext, queryPath);
 												}
 
 												using (var context = new RestRequestContext(this, subChangeSet, subRequest, RestPath.Parse(localType, queryPath, RestPathMode.Batch)))
@@ -1492,6 +1502,8 @@ namespace Galdezo.Rest
 										queryPath2 = queryPath.Substring(queryIndex + 1);
 										queryPath = queryPath.Substring(0, queryIndex);
 									}
+
+									CheckBatchPartAccess(httpContext, queryPath);
 
 									using (var context = new RestRequestContext(this, changeSet, subRequest, RestPath.Parse(type, queryPath, RestPathMode.Batch)))
 									{
