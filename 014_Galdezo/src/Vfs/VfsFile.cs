@@ -61,7 +61,7 @@ namespace Galdezo.Vfs
             }
         }
 
-        public static VfsFile Open(Uri uri, System.Net.NetworkCredential credentials = null) => Open(uri.AbsoluteUri, credentials);
+        public static VfsFile Open(Uri uri, System.Net.NetworkCredential credentials = null) => Open(uri.IsFile ? uri.LocalPath : uri.AbsoluteUri, credentials);
 
         public static VfsFile Open(string path, System.Net.NetworkCredential credentials = null)
         {
