@@ -451,13 +451,13 @@ internal sealed class JsonReader
 						hasDot = true;
 						numberBuilder.Append((char)c);
 					}
-					else if ((c == 'e' || c == 'E') && !hasExp && hasDot)
+					else if ((c == 'e' || c == 'E') && !hasExp)
 					{
 						hasExp = true;
 						numberBuilder.Append((char)c);
 						c = this._reader.Read();
 
-						if (c == '-' || c == '+')
+						if (c == '-' || c == '+' || (c >= '0' && c <= '9'))
 						{
 							numberBuilder.Append((char)c);
 						}
@@ -479,7 +479,7 @@ internal sealed class JsonReader
 
 				this._nextChar = c;
 				this._nextValue = numberBuilder.ToString();
-				return this._nextType = hasDot ? TokenType.Real : TokenType.Integer;
+				return this._nextType = hasDot || hasExp ? TokenType.Real : TokenType.Integer;
 		}
 
 		throw new JsonParserException($"Unexpected character constant in string: {c}");
@@ -658,13 +658,13 @@ internal sealed class JsonReader
 						hasDot = true;
 						numberBuilder.Append((char)c);
 					}
-					else if ((c == 'e' || c == 'E') && !hasExp && hasDot)
+					else if ((c == 'e' || c == 'E') && !hasExp)
 					{
 						hasExp = true;
 						numberBuilder.Append((char)c);
 						c = await this._reader.ReadAsync().ConfigureAwait(false);
 
-						if (c == '-' || c == '+')
+						if (c == '-' || c == '+' || (c >= '0' && c <= '9'))
 						{
 							numberBuilder.Append((char)c);
 						}
@@ -686,7 +686,7 @@ internal sealed class JsonReader
 
 				this._nextChar = c;
 				this._nextValue = numberBuilder.ToString();
-				return this._nextType = hasDot ? TokenType.Real : TokenType.Integer;
+				return this._nextType = hasDot || hasExp ? TokenType.Real : TokenType.Integer;
 		}
 
 		throw new JsonParserException($"Unexpected character constant in string: {c}");

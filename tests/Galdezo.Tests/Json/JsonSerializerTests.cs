@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
 using Galdezo.Json;
 using Xunit;
 
@@ -105,6 +108,13 @@ namespace Galdezo.Tests.Json
 
             Assert.Throws<JsonParserException>(() => JsonSerializer.FromString("{\"a\" 1}"));
             Assert.Throws<JsonEndOfStreamException>(() => JsonSerializer.FromString("[\"abc"));
+        }
+
+        [Fact]
+        public async Task ExponentNumbersWithoutDotOrSignAreRead()
+        {
+            Assert.Equal(new[] { 1e5, 1.5e3, 2e-1 }, JsonSerializer.FromString<double[]>("[1e5,1.5e3,2E-1]"));
+            Assert.Equal(1.5e3, ((List<object>)await JsonSerializer.FromStreamAsync(new MemoryStream(Encoding.UTF8.GetBytes("[1.5e3]"))))[0]);
         }
     }
 }

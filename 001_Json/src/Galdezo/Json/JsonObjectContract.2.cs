@@ -58,7 +58,10 @@ namespace Galdezo.JSON {
 		/// <param name="from">Json object contract used to create the new
 		/// instance.</param>
 		internal JsonObjectContract(JsonObjectContract from) {
-			_property = from._property;
+			_property = new JsonPropertyAttribute() {
+				Required = from._property._required, Name = from._property._name,
+				_ignore = from._property._ignore, _transform = from._property._transform,
+				_dictionaryFormat = from._property._dictionaryFormat };
 			_memberSerialization = from._memberSerialization;
 			_constructor = from._constructor;
 			_dictionaryFormat = from._dictionaryFormat;

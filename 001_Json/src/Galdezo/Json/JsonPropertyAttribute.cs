@@ -98,6 +98,8 @@ namespace Galdezo.Json
 			this.isRequired = other.isRequired;
 			this.ignoreCondition = other.ignoreCondition;
 			this.useTransform = other.useTransform;
+			this.useCustom = other.useCustom;
+			this.dictionaryFormat = other.dictionaryFormat;
 		}
 	}
 }

@@ -455,7 +455,7 @@ namespace Galdezo.Json
 
 		private static DateTime ToUniversal(DateTime value) => value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : DateTime.SpecifyKind(value, DateTimeKind.Utc);
 
-		/// <summary>The reader takes an exponent only after a decimal point: "1E+20" is written "1.0E+20".</summary>
+		/// <summary>An exponent is written after a decimal point: "1E+20" is written "1.0E+20".</summary>
 		private static string RealText(string text)
 		{
 			int exponent = text.IndexOf('E');
