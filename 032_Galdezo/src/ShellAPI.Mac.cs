@@ -12,10 +12,8 @@ sealed class MacNetworkDriveAgent : IUriCredentialHandler
         var psi = new ProcessStartInfo
         {
             UseShellExecute = false,
-            FileName = "/usr/bin/osascript",
-            ArgumentList = { "-e" }
+            FileName = "/usr/bin/osascript"
         };
-        psi.ArgumentList.Add($"tell application \"Finder\" to mount volume \"{uri}\"");
 
         psi.RedirectStandardError = true;
         psi.RedirectStandardInput = true;
@@ -23,6 +21,9 @@ sealed class MacNetworkDriveAgent : IUriCredentialHandler
         psi.CreateNoWindow = true;
 
         using var process = Process.Start(psi)!;
+        // The script goes through stdin, so the password stays off the command line.
+        process.StandardInput.Write($"tell application \"Finder\" to mount volume \"{uri}\"");
+        process.StandardInput.Close();
         process.WaitForExit();
     }
 

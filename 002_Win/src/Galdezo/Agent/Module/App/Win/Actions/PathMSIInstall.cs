@@ -128,7 +128,7 @@ public sealed class PathMSIInstall : ActionHandler<PathMSIInstall.Data, PathMSII
             var command = $"/qn /norestart /i \"{ctx.State.Path}\"" + (ctx.State.Transforms.Count > 0 ? $" TRANSFORMS=\"" + string.Join(";",ctx.State.Transforms)+ $"\"" : string.Empty);
 
             // Start the installation process.
-            var processInfo = new ProcessStartInfo("msiexec",command + ctx.Variables.Parse(ctx, ctx.Data.Arguments, true));
+            var processInfo = new ProcessStartInfo("msiexec",command + " " + ctx.Variables.Parse(ctx, ctx.Data.Arguments, true));
             
             // Apply credential.
             processInfo.UseShellExecute = false;

@@ -95,7 +95,7 @@ public sealed class PathMSPInstall : ActionHandler<PathMSPInstall.Data, PathMSPI
 
         // run the setup command
         var startInfo = new ProcessStartInfo("msiexec.exe",
-            "/i " + context.State.Path + " " + context.Variables.Parse(context, context.Data.Arguments))
+            "/p \"" + context.State.Path + "\" " + context.Variables.Parse(context, context.Data.Arguments))
         {
             UseShellExecute = false
         };
