@@ -319,7 +319,7 @@ namespace Galdezo.Server.BLL
             if (decrypted == null)
                 return null;
 
-            return Encoding.ASCII.GetString(decrypted);
+            return Encoding.UTF8.GetString(decrypted);
         }
 
         public static string Decrypt(Guid zoneId, Guid entityId, string password)
@@ -359,7 +359,7 @@ namespace Galdezo.Server.BLL
                     encrypted[i] ^= entropy[i % entropy.Length];
 
                 using (var encryptor = aes.CreateDecryptor(aes.Key, aes.IV))
-                    return Encoding.ASCII.GetString(encryptor.TransformFinalBlock(encrypted, 0, encrypted.Length));
+                    return Encoding.UTF8.GetString(encryptor.TransformFinalBlock(encrypted, 0, encrypted.Length));
             }
         }
     }

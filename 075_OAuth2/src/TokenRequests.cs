@@ -145,6 +145,12 @@ internal class RefreshTokenRequest : OAuth2Request
 
         this.Client = provider.ValidateClient(QueryString["client_id"] ?? throw new Galdezo.OAuth2.OAuth2MissingParameterException("client_id"), QueryString["client_secret"], out bool secretMatch);
         this.ClientAuthenticated = secretMatch;
+
+        if (!this.Client.ClientId.Equals(refreshToken.ClientId, StringComparison.OrdinalIgnoreCase))
+        {
+            throw new Galdezo.OAuth2.OAuth2Exception(Galdezo.OAuth2.OAuth2Exception.ERR_INVALID_GRANT, "The refresh token was issued to another client");
+        }
+
         this.Scopes = this.Client.ParseRequestedScope(QueryString["scope"]);
         this.SilentLogin = QueryString["remember_me"]?.Equals("true") ?? false;
 

@@ -57,3 +57,19 @@ namespace Galdezo.Tests.Logins
         }
     }
 }
+
+namespace Galdezo.Tests.Server
+{
+    // Secrets of identity sources and credentials, on the system of the server that ServerTests starts.
+    partial class ServerTests
+    {
+        [Fact]
+        public void SecretsWithLettersBeyondAsciiComeBackAsStored()
+        {
+            Guid zone = Guid.NewGuid(), entity = Guid.NewGuid();
+            // As an LDAP identity source keeps its bind password, and as a credential goes to an agent and back.
+            Assert.Equal("Grüße2024", Galdezo.Server.BLL.Encryption.Decrypt(zone, Galdezo.Server.BLL.Encryption.Encrypt(zone, "Grüße2024", null, true)));
+            Assert.Equal("Grüße2024", Galdezo.Server.BLL.Encryption.Decrypt(zone, entity, Galdezo.Server.BLL.Encryption.Encrypt(zone, entity, "Grüße2024")));
+        }
+    }
+}
