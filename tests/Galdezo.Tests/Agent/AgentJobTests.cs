@@ -6,12 +6,17 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Threading;
 using Galdezo.Agent.BLL;
 using Galdezo.Agent.BLL.TaskHandlers;
 using Galdezo.Agent.Config;
 using Galdezo.Agent.Module.FileSystem.Actions;
 using Galdezo.Agent.Shared;
+using Galdezo.Json;
+using Galdezo.OAuth2;
+using Galdezo.Rest;
 using Xunit;
 using AgentDal = Galdezo.Agent.DAL;
 using ServerTask = Galdezo.API.ServerAgent.V1.Task;
@@ -175,6 +180,104 @@ namespace Galdezo.Tests.Agent
         {
             var launch = RunRemote("package-launch");
             Assert.True(File.Exists(launched), launch.State + " " + string.Join(",", launch.Result ?? new()));
+        }
+
+        // Zones of their own beside the primary one, so that the cases below leave it as it is.
+        private static Zone OtherZone(string uri) => (Zone)typeof(Zones).GetMethod("GetOrCreate", BindingFlags.NonPublic | BindingFlags.Static)
+            .Invoke(null, new object[] { EnvironmentContextToken.System, Guid.NewGuid(), new Uri(uri) });
+
+        [Fact]
+        public void RefreshThatChangesTheZoneIdFindsTheZoneByItsNewId()
+        {
+            var other = OtherZone("http://127.0.0.1:9/");
+            var previous = other.ID;
+            var info = new Galdezo.API.ServerAgent.V1.Zone { ID = Guid.NewGuid(), Device = new() { ID = Guid.NewGuid() } };
+            typeof(Zone).GetMethod("ApplyRefresh", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(other, new object[] { new Galdezo.API.ServerAgent.V1.RefreshRequest(), info });
+
+            Assert.Same(other, Database.Zones.Get(EnvironmentContextToken.System, info.ID));
+            Assert.Null(Database.Zones.Get(EnvironmentContextToken.System, previous));
+        }
+
+        [Fact]
+        public void SessionsAreListedWhileOneIsCreated()
+        {
+            var other = OtherZone("http://127.0.0.1:10/");
+            var create = typeof(WebSessions).GetMethod("CreateSession", BindingFlags.NonPublic | BindingFlags.Instance);
+            create.Invoke(other.Sessions, null);
+            var listed = 0;
+            foreach (var session in other.Sessions.List())
+            {
+                create.Invoke(other.Sessions, null);
+                listed++;
+            }
+            Assert.Equal(1, listed);
+        }
+
+        [Fact]
+        public void ItemOfAPackageMissingFromTheZoneIsDisabledOnRefresh()
+        {
+            var other = OtherZone("http://127.0.0.1:11/");
+            var data = new AgentDal.Workspace { ID = Guid.NewGuid(), Parent = other.ID, UserName = "bob" };
+            data.Items.Add(new AgentDal.WorkspaceItem
+            {
+                ID = "missing", Offline = true, Snapshot = new() { ID = Guid.NewGuid() },
+                Package = new AgentDal.EntityRef { ID = Guid.NewGuid(), Type = (int)EntityType.Package }
+            });
+            var workspace = (Workspace)Activator.CreateInstance(typeof(Workspace), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { other, data }, null);
+            typeof(WorkspaceItems).GetMethod("RefreshItems", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(workspace.Items, new object[] { EnvironmentContextToken.System });
+
+            Assert.False(workspace.Items.Get(EnvironmentContextToken.System, "missing").Enabled);
+        }
+
+        [Fact]
+        public void UploadIsSentAgainWithItsBodyAfterTheDeviceTokenIsRefreshed()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var pool = typeof(Zone).GetProperty("ServerPool", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(OtherZone($"http://127.0.0.1:{port}/"));
+            pool.GetType().GetMethod("SetToken", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pool, new object[] { new OAuth2Token(new Dictionary<string, object>
+            {
+                ["access_token"] = "expired", ["refresh_token"] = "refresh", ["expires_in"] = 3600, ["token_type"] = "Bearer"
+            }) });
+
+            // The first upload is refused as expired, the token is refreshed and the upload is sent again.
+            var stored = Guid.NewGuid();
+            var uploads = new List<string>();
+            var server = System.Threading.Tasks.Task.Run(() =>
+            {
+                while (uploads.Count < 2)
+                {
+                    var context = listener.GetContext();
+                    var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                    using var output = context.Response.OutputStream;
+                    if (context.Request.Url.AbsolutePath == "/auth/token")
+                        JsonSerializer.ToStream(new Dictionary<string, object> { ["access_token"] = "fresh", ["refresh_token"] = "refresh", ["expires_in"] = 3600, ["token_type"] = "Bearer" }, output);
+                    else if (uploads.Count == 0)
+                    {
+                        uploads.Add(body);
+                        context.Response.StatusCode = 401;
+                        JsonSerializer.ToStream(new RestErrorResponse { Error = new RestPrimaryError { Code = "AUTH002", Message = "The token has expired." } }, output);
+                    }
+                    else
+                    {
+                        uploads.Add(body);
+                        JsonSerializer.ToStream(new Galdezo.API.ServerAgent.V1.AddContentResponse { Contents = { new() { ID = stored } } }, output);
+                    }
+                }
+            });
+
+            var id = pool.GetType().GetMethod("UploadContent", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(pool, new object[] { "notes.txt", new MemoryStream(Encoding.UTF8.GetBytes("hello")), null, null });
+            server.Wait();
+
+            Assert.Equal(stored, id);
+            Assert.Contains("hello", uploads[1]);
         }
     }
 }

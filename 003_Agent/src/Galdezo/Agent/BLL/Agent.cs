@@ -320,12 +320,12 @@ namespace Galdezo.Agent.BLL
 
                         sha256.TransformFinalBlock(buffer, 0, 0);
                         byte[] hash = sha256.Hash;
-                        if (hash.Length != data.Hash.Length)
+                        if (data.Hash != null && hash.Length != data.Hash.Length)
                         {
                             throw new InvalidDataException("Hash check failed");
                         }
 
-                        for (int i = 0; i < hash.Length; i++)
+                        for (int i = 0; data.Hash != null && i < hash.Length; i++)
                         {
                             if (hash[i] != data.Hash[i])
                             {

@@ -158,7 +158,7 @@ internal static class AgentCredentials
             {
                 try
                 {
-                    var deployed = new X509Certificate2(deployedPath);
+                    var deployed = new X509Certificate2(deployedPath, (string?)null, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
                     if (!IsValid(deployed, registrationType == RegistrationType.CertificateEnrollment))
                         throw new Exception("The deployed certificate is not valid.");
 

@@ -293,7 +293,7 @@ namespace Galdezo.Agent.BLL
             {
                 if (type == ActionSetType.Launch || type == ActionSetType.Repair)
                 {
-                    result = FindWorkspaceItem(environmentContextToken, zone, id, shortcutId).RunActionCore(environmentContextToken, type, variableSet, null, stage);
+                    result = (FindWorkspaceItem(environmentContextToken, zone, id, shortcutId) ?? throw new AgentException(StringDecoder.DecodeString("No packages available to ", 62594) + id + StringDecoder.DecodeString(".", 61368))).RunActionCore(environmentContextToken, type, variableSet, null, stage);
                     if (result != null & wait)
                     {
                         result.WaitForCompletion();

@@ -28,7 +28,7 @@ namespace Galdezo.Agent.BLL
 
     public override WorkspaceCategory Get( EnvironmentContextToken context, Guid id, Cache.CacheBehavior behavior = default, Cache.CacheAccess access = default )
     {
-      if ( mParentCategories.Contains( id ) )
+      if ( !mParentCategories.Contains( id ) )
         return null;
 
       return mWorkspace.Categories.Get( context, id, behavior, access );

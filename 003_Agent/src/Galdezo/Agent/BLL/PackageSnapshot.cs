@@ -180,7 +180,7 @@ public sealed class PackageSnapshot : Entity<System.Guid>
                 // Can uninstall elegantly
                 if (this.Version == uninstallableVersion)
                 {
-                    this.ExecuteActionSet(context, ActionSetType.Uninstall);
+                    return this.actionSets[(int)type].Execute(context, reason);
                 }
                 else
                 {

@@ -174,7 +174,8 @@ public sealed class Servers
             }
             finally
             {
-                message.Content?.Dispose();
+                if (!allowRetry)
+                    message.Content?.Dispose();
             }
 
             if (!httpResponseMessage.IsSuccessStatusCode && httpResponseMessage.StatusCode != HttpStatusCode.NotModified)
@@ -254,7 +255,7 @@ public sealed class Servers
                                        ex.Code.Equals("AUTH002") && RefreshToken())
         {
             httpResponseMessage?.Dispose();
-            return Send<TReturn>(path, body, tokenType, false, timeout, ifModifiedSince);
+            return Send<TReturn>(path, message.Content ?? body, tokenType, false, timeout, ifModifiedSince);
         }
         catch (RestException ex)
         {

@@ -64,7 +64,19 @@ namespace Galdezo.Agent.BLL
 
     public IEnumerable<WebSession> List()
     {
-      foreach (KeyValuePair<Guid, WebSession> pair in storage)
+      List<KeyValuePair<Guid, WebSession>> pairs;
+
+      Lock.EnterReadLock();
+      try
+      {
+        pairs = new List<KeyValuePair<Guid, WebSession>>(storage);
+      }
+      finally
+      {
+        Lock.ExitReadLock();
+      }
+
+      foreach (KeyValuePair<Guid, WebSession> pair in pairs)
       {
         yield return pair.Value;
       }

@@ -149,7 +149,7 @@ namespace Galdezo.Agent.BLL
             {
               break;
             }
-            if (isLate && retryEnvironmentContextToken.UserHost != null)
+            if (isLate && retryEnvironmentContextToken?.UserHost != null)
             {
               retryEnvironmentContextToken.UserHost?.Relog(false);
               isLate = false;

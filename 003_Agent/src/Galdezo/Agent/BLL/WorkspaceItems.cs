@@ -74,7 +74,7 @@ namespace Galdezo.Agent.BLL
                     continue;
                 }
                 var package = zone.PackageSet.Get(workspaceItem.Package.ID);
-                if(!package.Enabled)
+                if(package == null || !package.Enabled)
                 {
                     workspaceItem.Enabled = false;
                     continue;

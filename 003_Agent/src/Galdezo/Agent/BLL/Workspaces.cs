@@ -59,12 +59,14 @@ public sealed class Workspaces : EntitySet<Guid, Workspace>
 
         lock (save)
         {
+            var workspaces = new Dictionary<string, Workspace>(workspacesByUserName);
+
             //
             // Iterate through all items and look for items which have been used longer
             // then the given interval.
             //
 
-            foreach (var me in workspacesByUserName.Values.ToList())
+            foreach (var me in workspaces.Values.ToList())
             {
                 //
                 // If the current workspace is not valid anymore, remove it and
@@ -74,9 +76,11 @@ public sealed class Workspaces : EntitySet<Guid, Workspace>
                 if (me.LastUpdated <= limit)
                 {
                     me.Delete(context);
-                    workspacesByUserName.Remove(me.OwnerName);
+                    workspaces.Remove(me.OwnerName);
                 }
             }
+
+            workspacesByUserName = workspaces;
         }
     }
 

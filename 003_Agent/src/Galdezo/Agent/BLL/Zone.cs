@@ -190,7 +190,8 @@ namespace Galdezo.Agent.BLL
             var flags = request.Flags;
             if (!this.data.ID.Equals(info.ID))
             {
-                bool hadID = !this.data.ID.Equals(Guid.Empty);
+                Guid previousID = this.data.ID;
+                bool hadID = !previousID.Equals(Guid.Empty);
                 if (hadID)
                 {
                     LogManager.Write(LogLevel.Warning, $"Agent GUID changed from {this.data.ID} to {info.ID}");
@@ -199,7 +200,7 @@ namespace Galdezo.Agent.BLL
                 this.data.ID = info.ID;
                 _zoneContext = new ZoneContext(this.data.ID, new Uri(this.data.Uri));
 
-                Zones.UpdateCache(this, hadID ? this.data.ID : (Guid?)null);
+                Zones.UpdateCache(this, hadID ? previousID : (Guid?)null);
             }
 
             data.Device = info.Device.ID;

@@ -12,7 +12,7 @@ public sealed class DistributePackageContent : ActionHandler<DistributePackageCo
     public override IEnumerable<ActionContextHandler> Create(ActionExecuteContext context) {
         yield return new ActionContextHandler(ActionContext.Device, static ctx => {
             var package = EnvironmentContextToken.Get(ctx).Zone?.PackageSet.Get(ctx.Data.Package) ?? throw new AgentException($@"Package {ctx.Data.Package} not found.");
-            package.Snapshots.FindById(ctx.Data.Snapshot)?.ProcessContents(ctx, true);
+            (package.Snapshots.FindById(ctx.Data.Snapshot) ?? throw new AgentException($@"Package snapshot {ctx.Data.Snapshot} not found.")).ProcessContents(ctx, true);
         });
     }
     /// <summary>

@@ -358,14 +358,14 @@ namespace Galdezo.Agent.BLL.TaskHandlers
 						return;
 					}
 
-					if (rex.Code.Equals("zone_requires_registration"))
+					if (rex.Code.Equals("zone_requires_registration") && flags != RefreshPhase.Fallback)
 					{
 						LogManager.Write(LogLevel.Warning, Config.Locale.AgentRefreshRegistrationRequired);
 						RefreshFromServer(context, RefreshPhase.Fallback);
 						return;
 					}
 
-					if (rex.Code.Equals("zone_requires_login"))
+					if (rex.Code.Equals("zone_requires_login") && flags != RefreshPhase.Fallback)
 					{
 						LogManager.Write(LogLevel.Warning, Config.Locale.AgentRefreshLoginRequired);
 						RefreshFromServer(context, RefreshPhase.Fallback);
