@@ -77,7 +77,7 @@ internal static class TcpPortOwnerLookup
             p.StartInfo = new ProcessStartInfo
             {
                 FileName = "lsof",
-                Arguments = $"-t -i tcp:{(ep.AddressFamily == AddressFamily.InterNetwork ? "4" : "6")}:{ep.Port}",
+                Arguments = $"-F p -i {(ep.AddressFamily == AddressFamily.InterNetwork ? "4" : "6")}tcp:{ep.Port}",
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

@@ -19,6 +19,7 @@ internal sealed class TriggerDispatcher
                 if(queue.Count == 0)
                 {
                     LogManager.Write(LogLevel.Trace, "No workitem left. Stopping worker.");
+                    worker = System.Threading.Tasks.Task.CompletedTask;
                     break;
                 }
 

@@ -215,6 +215,47 @@ namespace Galdezo.Tests.Agent
         }
 
         [Fact]
+        public void OwnerOfALocalConnectionIsTheProcessThatOpenedIt()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using var client = Process.Start(new ProcessStartInfo("bash") { ArgumentList = { "-c", $"exec 3<>/dev/tcp/127.0.0.1/{((IPEndPoint)listener.LocalEndpoint).Port}; read -u 3" } });
+            try
+            {
+                using var accepted = listener.AcceptSocket();
+                var owner = typeof(Zones).Assembly.GetType("TcpPortOwnerLookup").GetMethod("GetOwningProcessId", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { (IPEndPoint)accepted.RemoteEndPoint });
+                Assert.Equal(client.Id, (int?)owner);
+            }
+            finally
+            {
+                client.Kill();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void BatchEnqueuedAsTheWorkerStopsIsRun()
+        {
+            var agent = typeof(Zones).Assembly;
+            var dispatcher = Activator.CreateInstance(agent.GetType("TriggerDispatcher"), true);
+            var handlers = Array.CreateInstance(agent.GetType("TriggerHandler"), 1);
+            handlers.SetValue(Activator.CreateInstance(agent.GetType("PackageActionTrigger"), BindingFlags.NonPublic | BindingFlags.Instance, null,
+                new object[] { new AgentDal.Trigger { Entity = new AgentDal.EntityRef { ID = Guid.NewGuid() }, Data = new() } }, null), 0);
+            var enqueue = dispatcher.GetType().GetMethod("EnqueueBatch", BindingFlags.NonPublic | BindingFlags.Instance);
+            var completed = agent.GetType("TriggerDispatcher+TriggerBatch").GetField("completed", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            // Each batch is enqueued as soon as the one before has run, while its worker may still be stopping.
+            for (var i = 0; i < 10000; i++)
+            {
+                var done = (ManualResetEvent)completed.GetValue(enqueue.Invoke(dispatcher, new object[] { EnvironmentContextToken.System, handlers }));
+                var waited = Stopwatch.StartNew();
+                while (!done.WaitOne(0))
+                    Assert.True(waited.Elapsed < TimeSpan.FromSeconds(5), $"Batch {i} was not run.");
+            }
+        }
+
+        [Fact]
         public void ItemOfAPackageMissingFromTheZoneIsDisabledOnRefresh()
         {
             var other = OtherZone("http://127.0.0.1:11/");

@@ -86,8 +86,11 @@ namespace Galdezo.Agent.BLL
             zone.Contents.DeleteAll(context);
             zone.Delete(context);
 
-            // Forget the zone data.
-            data.Remove(zone.ID);
+            // Forget the zone data: create a copy of the dictionary, remove the zone and link
+            // it to the main dictionary atomically.
+            var copy = new Dictionary<Guid, Zone>(data);
+            copy.Remove(zone.ID);
+            data = copy;
           }
         }
       }
