@@ -18,13 +18,13 @@ public static class Printers
         {
             if (value.StartsWith("file://", StringComparison.OrdinalIgnoreCase) ||
                 value.StartsWith("file:-", StringComparison.OrdinalIgnoreCase))
-                return string.Concat("file://", value.AsSpan(3));
+                return string.Concat("file://", value.AsSpan(value[5] == '-' ? 6 : 7));
         }
         else if (OperatingSystem.IsMacOS())
         {
             if (value.StartsWith("lpj:-", StringComparison.OrdinalIgnoreCase) ||
                 value.StartsWith("lpj://", StringComparison.OrdinalIgnoreCase))
-                return string.Concat("lpj://", value.AsSpan(4));
+                return string.Concat("lpj://", value.AsSpan(value[4] == '-' ? 5 : 6));
         }
         return value;
     }
@@ -376,14 +376,14 @@ public static class Printers
             throw new PlatformNotSupportedException();
     }
 
-    internal static void RemovePrinter(PrinterDescriptor printer)
+    internal static void SetDefaultPrinter(PrinterDescriptor printer)
     {
         if (printer == null)
             throw new ArgumentNullException(nameof(printer));
 
         if (OperatingSystem.IsWindows())
         {
-            if (Printers_Windows.DeletePrinterConnectionA(printer.Address.StartsWith("\\\\") ? printer.Address : SanitizePrinterName(printer.Name)))
+            if (Printers_Windows.SetDefaultPrinterA(printer.Address.StartsWith("\\\\") ? printer.Address : SanitizePrinterName(printer.Name)))
                 return;
 
             throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -400,7 +400,7 @@ public static class Printers
             if (exitCode != 0)
                 throw new Exception($"The 'lpstat' process exited with non-zero exit code {exitCode}");
 
-            exitCode = RunProcess("lpadmin", "-x", SanitizePrinterName(printer.Name));
+            exitCode = RunProcess("lpadmin", "-d", SanitizePrinterName(printer.Name));
             if (exitCode != 0)
                 throw new Exception($"The 'lpadmin' process exited with non-zero exit code {exitCode}");
         }

@@ -137,7 +137,7 @@ internal static class Printers_Windows
     internal static extern bool AddPrinterConnectionA(string name);
 
     [DllImport("winspool.drv", CharSet = CharSet.Ansi, SetLastError = true)]
-    internal static extern bool DeletePrinterConnectionA(string name);
+    internal static extern bool SetDefaultPrinterA(string name);
 
     [DllImport("winspool.drv", CharSet = CharSet.Ansi, SetLastError = true, EntryPoint = "DeletePrinterConnectionA")]
     internal static extern bool RemovePrinterConnectionA(string name);

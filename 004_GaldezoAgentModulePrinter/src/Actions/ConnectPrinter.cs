@@ -55,7 +55,7 @@ public sealed class ConnectPrinter: ActionHandler<ConnectPrinter.Data, ConnectPr
             Printers.InstallPrinter(actionContext.State.Printer, credential);
 
             if (!RuntimeInformation.IsOSPlatform(OSPlatform.OSX) && actionContext.Data.Default)
-                Printers.RemovePrinter(actionContext.State.Printer);
+                Printers.SetDefaultPrinter(actionContext.State.Printer);
         });
 
         if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
@@ -63,7 +63,7 @@ public sealed class ConnectPrinter: ActionHandler<ConnectPrinter.Data, ConnectPr
             yield return new ActionContextHandler(ActionContext.Device, actionContext =>
             {
                 if (actionContext.Data.Default)
-                    Printers.RemovePrinter(actionContext.State.Printer);
+                    Printers.SetDefaultPrinter(actionContext.State.Printer);
             });
         }
     }

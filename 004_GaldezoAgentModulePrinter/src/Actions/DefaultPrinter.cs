@@ -25,7 +25,7 @@ public sealed class DefaultPrinter: ActionHandler<DefaultPrinter.Data>
             if(printer == null)
                 LogManager.Write(LogLevel.Warning, $"Default printer for '{actionContext.Data.Printer}' is not installed on the machine");
             else
-                Printers.RemovePrinter(printer);
+                Printers.SetDefaultPrinter(printer);
         });
     }
 }
