@@ -57,6 +57,16 @@ namespace Galdezo.Tests.JsonDb
         }
 
         [Fact]
+        public void FailedStartKeepsTheCommittedTransactionsOfTheJournal()
+        {
+            var items = Open(out var db);
+            items.Insert(new Item { Name = "a" });
+
+            Assert.Throws<SystemException>(() => db.Start());   // started already
+            Assert.Equal(new[] { "a" }, Open(out _).Query().Select(i => i.Name));
+        }
+
+        [Fact]
         public void RolledBackTransactionLeavesNothingBehind()
         {
             var items = Open(out var db);

@@ -340,11 +340,6 @@ namespace Galdezo.Json.Db
             }
             catch (Exception e)
             {
-                try
-                {
-                    m_Log.Clear();
-                }
-                catch { }
                 throw new SystemException("The database could not be loaded.", e);
             }
             finally
