@@ -512,12 +512,13 @@ namespace Galdezo.Rest
                             list = new List<T>(count);
                         }
 
-                        return this.Convert<IEnumerable<T>>(path, values);
+                        list.AddRange(this.Convert<IEnumerable<T>>(path, values));
+                        continue;
                     }
 
                     if (response.StatusCode == HttpStatusCode.NoContent)
                     {
-                        return new List<T>();
+                        return list ?? new List<T>();
                     }
 
                     throw CreateException(response);

@@ -29,7 +29,7 @@ namespace Galdezo.Rest {
             }
 
             foreach( var pair in backup as IDictionary<string, object> ) {
-                _properties.Add( pair.Key, new RestCustomProperty( pair.Key, RestEntry.GetValue( Model.Get( pair.Value, true ), pair.Value ) ) );
+                _properties.TryAdd( pair.Key, new RestCustomProperty( pair.Key, RestEntry.GetValue( Model.Get( pair.Value, true ), pair.Value ) ) );
             }
         }
         internal RestCustomEntry( RestType type, IDictionary<string,object> model = null, object backup = null ) : base( type, backup ) {

@@ -26,7 +26,9 @@ namespace Galdezo.Rest {
 			var dict = Resource as IDictionary<string, object>;
 
 			foreach (var kv in dict) {
-				var p = ResolveProperty(kv.Key);
+				if (Type.FindProperty(kv.Key) != null)
+					continue;
+				var p = ResolveProperty(kv.Key, flags);
 				if (p != null)
 					yield return p;
 			}

@@ -299,7 +299,7 @@ internal sealed class QueryTokenizer
             }
             else
             {
-                if (value[0] >= 'a' && value[0] <= 'f')
+                if ((value[0] >= 'a' && value[0] <= 'f') || (value[0] >= 'A' && value[0] <= 'F'))
                 {
                     if (Guid.TryParse(value, out Guid guid))
                     {

@@ -108,7 +108,7 @@ namespace Galdezo.Rest.Model
 			{
 				target.NativeType
 			};
-			return new RestCollectionType(model, typeof(IEnumerable<>).MakeGenericType(types));
+			return new RestCollectionType(model, typeof(IEnumerable<>).MakeGenericType(types), null);
 		}
 
 		public override object Create(object input)

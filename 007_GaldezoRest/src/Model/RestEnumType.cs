@@ -13,7 +13,7 @@ namespace Galdezo.Rest.Model
         {
             foreach (string name in type.GetEnumNames())
             {
-                int value = (int)Enum.Parse(type, name);
+                int value = Convert.ToInt32(Enum.Parse(type, name));
                 members.Add(name, new RestEnumMemberType(name, value));
             }
         }

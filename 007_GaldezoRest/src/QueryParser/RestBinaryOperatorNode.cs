@@ -587,7 +587,7 @@ namespace Galdezo.Rest.QueryParser
 					if (leftSub || rightSub)
 						return this;
 
-					if (CompareValues(left, right) <= 0)
+					if (CompareValues(left, right) >= 0)
 						return RestNode.True;
 
 					return RestNode.False;
@@ -596,7 +596,7 @@ namespace Galdezo.Rest.QueryParser
 					if (leftSub || rightSub)
 						return this;
 
-					if (CompareValues(left, right) < 0)
+					if (CompareValues(left, right) > 0)
 						return RestNode.True;
 
 					return RestNode.False;
@@ -605,7 +605,7 @@ namespace Galdezo.Rest.QueryParser
 					if (leftSub || rightSub)
 						return this;
 
-					if (CompareValues(left, right) >= 0)
+					if (CompareValues(left, right) <= 0)
 						return RestNode.True;
 
 					return RestNode.False;
@@ -614,7 +614,7 @@ namespace Galdezo.Rest.QueryParser
 					if (leftSub || rightSub)
 						return this;
 
-					if (CompareValues(left, right) > 0)
+					if (CompareValues(left, right) < 0)
 						return RestNode.True;
 
 					return RestNode.False;

@@ -172,8 +172,8 @@ namespace Galdezo.Rest.QueryParser
                         if (!identifier.Equals(StringLookup.tt("", 61408)))
                         {
                             while (
-                                operatorStack.Count > 0 &&
-                                OperatorPrecedence[operatorStack.Peek()] >= valuePrecedence)
+                                operatorStack.Count > 0 && operatorStack.Peek() != StringLookup.tt("", 57775) &&
+                                OperatorPrecedence[operatorStack.Peek()] <= valuePrecedence)
                             {
                                 string operatorString = operatorStack.Pop();
                                 if (operatorString.Equals(StringLookup.tt("", 61408)))

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
@@ -8,7 +9,7 @@ using System.Text;
 using Galdezo.Rest.Model;
 
 internal sealed class CollectionContainsInvoker {
-  private static readonly Dictionary<string, CollectionContainsInvoker> cache = new Dictionary<string, CollectionContainsInvoker>();
+  private static readonly ConcurrentDictionary<string, CollectionContainsInvoker> cache = new ConcurrentDictionary<string, CollectionContainsInvoker>();
   private static readonly object cacheLock = new object();
 
   private readonly Func<object, object, bool> contains;

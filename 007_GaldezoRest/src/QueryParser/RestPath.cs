@@ -348,7 +348,11 @@ namespace Galdezo.Rest.QueryParser
                     // Check for the special property '$value'
                     if (!isSelect && name.Length > 0 && name[0] == '$')
                     {
-                        if (type is RestEntityType entityType && entityType.HasStream && String.Equals("$value", name))
+                        if (segment is RestPathSpecialSegment)
+                        {
+                            // The $batch or $metadata segment found above stands as it is
+                        }
+                        else if (type is RestEntityType entityType && entityType.HasStream && String.Equals("$value", name))
                         {
                             segment = new RestPathValueSegment();
                         }

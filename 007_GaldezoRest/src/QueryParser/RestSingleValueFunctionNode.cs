@@ -343,14 +343,14 @@ namespace Galdezo.Rest.QueryParser
 				{
 					// Check that we get exactly 2 parameters, and the all fit the specification (which currently translates to 'string')
 					if (parameters.Length != 2) throw new RestBadRequestException(Texts.filter_functionbadparameterscount_0_forfunction_1, Name);
-					return CompareVersions(parameters[0]?.ToString(), parameters[1].ToString()) == 0;
+					return CompareVersions(parameters[0]?.ToString(), parameters[1].ToString());
 				}
 
 				case RestSpecifications.Function_VersionInRange:
 				{
 					// Check that we get exactly 2 parameters, and the all fit the specification (which currently translates to 'string')
 					if (parameters.Length != 2) throw new RestBadRequestException(Texts.filter_functionbadparameterscount_0_forfunction_1, Name);
-					return CompareVersions(parameters[0]?.ToString(), parameters[1].ToString());
+					return CompareVersions(parameters[0]?.ToString(), parameters[1].ToString()) == 0;
 				}
 
 				case RestSpecifications.Function_RegularExpressions:

@@ -91,6 +91,10 @@ namespace Galdezo.Rest.QueryParser
 			}
 
 
+			// A null operand stays null, as in Evaluate
+			if (operand == null) return null;
+
+
 			// We got back a constant value, so we can return the full outcome immediatley. This is where the answer ultimeately is gathered.
 			return (RestBinaryOperatorNode.CompareValues(operand, RestNode.True) != 0) ? RestNode.True : RestNode.False;
 		}

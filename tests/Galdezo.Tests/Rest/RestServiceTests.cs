@@ -154,6 +154,15 @@ namespace Galdezo.Tests.Rest
         }
 
         [Fact]
+        public void PathKeepsBatchAndMetadataSegmentsOnRoot()
+        {
+            var rootType = (RestComplexType)CreateService().Model.Get(typeof(Root));
+
+            Assert.IsType<RestPathBatchSegment>(Assert.Single(RestPath.Parse(rootType, "/$batch").Segments));
+            Assert.IsType<RestPathMetadataSegment>(Assert.Single(RestPath.Parse(rootType, "/$metadata").Segments));
+        }
+
+        [Fact]
         public void OrderByAndTopApplyToEntries()
         {
             var service = CreateService();
@@ -166,6 +175,73 @@ namespace Galdezo.Tests.Rest
             Assert.Equal(new[] { "b", "c", "a" }, ordered.Select(e => ((Item)e.Resource).Id));
             Assert.Equal(2, query.ParseTop());
             Assert.Throws<RestTokenizerException>(() => new RestQueryParser(itemType, "?$top=two").ParseTop());
+        }
+
+        private static object NewInternal(Type type, params object[] args) =>
+            Activator.CreateInstance(type, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, args, null);
+
+        /// <summary>Runs the node's Evaluate or Simplify on the entry, as a filter does.</summary>
+        private static object RunNode(RestNode node, string method, RestEntry entry) =>
+            typeof(RestNode).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(node, new object[] { entry, null, RestFilterFlags.Default });
+
+        private static RestNode PropertyNode(RestModel model, Type type, string name) =>
+            (RestNode)typeof(RestNode).Assembly.GetType("NodeFactory").GetMethod("CreatePropertyNode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static, null, new[] { typeof(RestComplexType), typeof(string) }, null)
+                .Invoke(null, new object[] { (RestComplexType)model.Get(type), name });
+
+        [Fact]
+        public void ComparisonSimplifiesAsItEvaluates()
+        {
+            var service = CreateService();
+            RestEntry entry = service.Model.ToEntry(service.Root.Items.All["a"]);
+            var rank = PropertyNode(service.Model, typeof(Item), "rank");
+            var one = NewInternal(typeof(RestConstantNode), service.Model, 1L);
+
+            foreach (var (op, expected) in new[] { ("gt", true), ("ge", true), ("lt", false), ("le", false) })
+            {
+                // The parser hands the operands over as it pops them: the right one first.
+                var node = (RestNode)NewInternal(typeof(RestBinaryOperatorNode), service.Model, op, one, rank);
+                Assert.Equal(expected, RunNode(node, "Evaluate", entry));
+                Assert.Equal(expected, RunNode(node, "Simplify", entry));
+            }
+        }
+
+        [Fact]
+        public void NegationOfNullSimplifiesToNullAsItEvaluates()
+        {
+            var service = CreateService();
+            RestEntry entry = service.Model.ToEntry(new Item { Id = "n" });
+            string not = ((System.Collections.IDictionary)typeof(RestUnaryOperatorNode).GetField("Operators", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Keys.Cast<string>().Single();
+            var node = (RestNode)NewInternal(typeof(RestUnaryOperatorNode), service.Model, not, PropertyNode(service.Model, typeof(Item), "name"));
+
+            Assert.Null(RunNode(node, "Evaluate", entry));
+            Assert.Null(RunNode(node, "Simplify", entry));
+        }
+
+        [Fact]
+        public void VersionInRangeIsAFlagAndVersionCompareAnOrder()
+        {
+            var model = CreateService().Model;
+            RestNode Function(string name, string version) => (RestNode)NewInternal(typeof(RestSingleValueFunctionNode), name,
+                new RestNode[] { (RestNode)NewInternal(typeof(RestConstantNode), model, version), (RestNode)NewInternal(typeof(RestConstantNode), model, "1.0-2.0") });
+
+            Assert.Equal(true, RunNode(Function("versioninrange", "1.5"), "Evaluate", null));
+            Assert.Equal(false, RunNode(Function("versioninrange", "3.0"), "Evaluate", null));
+            Assert.Equal(0, RunNode(Function("versioncompare", "1.5"), "Evaluate", null));
+            Assert.Equal(1, RunNode(Function("versioncompare", "3.0"), "Evaluate", null));
+        }
+
+        [Fact]
+        public void TokenizerReadsGuidInEitherCase()
+        {
+            foreach (var text in new[] { "ab2504e0-4f89-11d3-9a0c-0305e82c3301", "AB2504E0-4F89-11D3-9A0C-0305E82C3301" })
+            {
+                var tokenizer = NewInternal(typeof(RestNode).Assembly.GetType("QueryTokenizer"), text, ParseMode.Default);
+                var args = new object[1];
+                var kind = tokenizer.GetType().GetMethod("ReadWithValue", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(tokenizer, args);
+
+                Assert.Equal(TokenKind.Guid, kind);
+                Assert.Equal(Guid.Parse(text), args[0]);
+            }
         }
 
         [Fact]
