@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using Galdezo.DAL;
 using Xunit;
@@ -72,6 +73,29 @@ namespace Galdezo.Tests.DAL
 
             Assert.Throws<DalDuplicateException>(() => Database.Execute("INSERT INTO [Item] ([ID], [Name]) VALUES (@ID, 'two')", new SqlParameter("@ID", id)));
             Assert.Equal(1, Count());
+        }
+
+        [Fact]
+        public void UnknownTableRaisesDalUnexpectedExceptionWithItsOwnCode()
+        {
+            var ex = Assert.Throws<DalUnexpectedException>(() => Database.Execute("INSERT INTO [Missing] ([ID]) VALUES (1)"));
+            Assert.Equal(nameof(DalUnexpectedException), ex.Code);
+            Assert.DoesNotContain(nameof(DalDuplicateException), ex.Message);
+        }
+
+        [Fact]
+        public void FormatArrayWritesDoublesWithAPointUnderACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal("1.5,2.25", QueryBuilder.FormatArray(1.5, 2.25));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace Galdezo.DAL
         /// Maakt een nieuwe instantie van deze exceptie aan
         /// </summary>
         public DalNotFoundException()
-            : base(nameof(Transaction))
+            : base(nameof(DalNotFoundException))
         { }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace Galdezo.DAL
         /// <param name="message">De verduidelijkende boodschap</param>
         /// <param name="innerException">De inwendige exceptie</param>
         public DalNotFoundException(string message, Exception innerException)
-            : base(nameof(Transaction), message, innerException)
+            : base(nameof(DalNotFoundException), message, innerException)
         { }
     }
 }

@@ -12,7 +12,7 @@ namespace Galdezo.DAL
         /// Constructor.
         /// </summary>
         public DalUnexpectedException()
-            : base(nameof(DalDuplicateException))
+            : base(nameof(DalUnexpectedException))
         {
         }
 
@@ -21,7 +21,7 @@ namespace Galdezo.DAL
         /// </summary>
         /// <param name="message">Boodschap.</param>
         public DalUnexpectedException(string message)
-            : base(nameof(DalDuplicateException), message)
+            : base(nameof(DalUnexpectedException), message)
         {
         }
 
@@ -31,7 +31,7 @@ namespace Galdezo.DAL
         /// <param name="message">Boodschap.</param>
         /// <param name="innerException">Inwendige exceptie.</param>
         public DalUnexpectedException(string message, Exception innerException)
-            : base(nameof(DalDuplicateException), message, innerException)
+            : base(nameof(DalUnexpectedException), message, innerException)
         { }
     }
 }

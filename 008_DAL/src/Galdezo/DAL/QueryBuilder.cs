@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Text;
 
 namespace Galdezo.DAL
@@ -34,7 +35,7 @@ namespace Galdezo.DAL
                 if (builder.Length > 0)
                     builder.Append(',');
                 if (value.GetType().IsPrimitive)
-                    builder.Append(value);
+                    builder.Append(Convert.ToString(value, CultureInfo.InvariantCulture));
                 else
                 {
                     builder.Append('\'');
