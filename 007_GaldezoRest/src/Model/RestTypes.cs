@@ -274,8 +274,6 @@ namespace Galdezo.Rest.Model
             _access = property.Access;
             _nullable = property.Nullable;
             _overrides = property.Overrides;
-            setter = property.setter;
-            getter = property.getter;
         }
         internal RestPropertyType(RestComplexType parent, PropertyInfo property, RestPropertyAttribute attribute, RestPropertyType overrides = null)
             : base(parent, parent.Model.Get(property.PropertyType, true))

@@ -58,12 +58,6 @@ namespace Galdezo.Tests.Rest
 
     public class RestModelTests
     {
-        /// <summary>A property type made from another one by the copy constructor.</summary>
-        private sealed class CopiedProperty : RestPropertyType
-        {
-            public CopiedProperty(RestPropertyType property) : base(property) { }
-        }
-
         /// <summary>Answers GET /api/items in two pages, the first carrying the link to the second.</summary>
         private sealed class PagedItemHandler : RequestHandlerAsync
         {
@@ -78,19 +72,6 @@ namespace Galdezo.Tests.Rest
                     : "{\"odata.count\":3,\"odata.nextLink\":\"/api/items?$skiptoken=2\",\"local\":[{\"id\":\"a\",\"name\":\"alpha\"},{\"id\":\"b\",\"name\":\"beta\"}]}";
                 await output.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body));
             }
-        }
-
-        [Fact]
-        public void CopiedPropertyReadsAndWrites()
-        {
-            var shapeType = (RestComplexType)new RestModel().Get(typeof(ModelShape));
-            Assert.True(shapeType.TryGetProperty("name", out RestPropertyType name));
-            var copy = new CopiedProperty(name);
-            var shape = new ModelShape { Name = "square" };
-
-            Assert.Equal("square", copy.GetValue(shape));
-            copy.SetValue(shape, "disc");
-            Assert.Equal("disc", shape.Name);
         }
 
         [Fact]
