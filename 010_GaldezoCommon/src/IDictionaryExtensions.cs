@@ -46,7 +46,7 @@ namespace Galdezo.Common
                 throw new ArgumentNullException(nameof(path));
             foreach (var key in path.Split('/'))
             {
-                if ((obj as IDictionary<string, object>)?.TryGetValue(key, out obj) == false)
+                if ((obj as IDictionary<string, object>)?.TryGetValue(key, out obj) != true)
                 {
                     item = default(T);
                     return false;

@@ -87,6 +87,21 @@ namespace Galdezo.Tests.Tmb
             await client.CloseAsync();
         }
 
+        [Fact]
+        public async Task BadHandshakeHeaderGivesNullAndTerminate()
+        {
+            var (outgoing, incoming) = await LoopbackAsync();
+            var server = TmbConnection.CreateAsync(new TmbWebSocketProtocol(TmbConnectionDirection.Incoming, incoming), CancellationToken.None);
+            // Seven header bytes whose command byte (0) is no TmbCommand.
+            await outgoing.SendAsync(new ArraySegment<byte>(new byte[TmbFrame.HeaderLength]), WebSocketMessageType.Binary, true, CancellationToken.None);
+
+            Assert.Null(await server);
+            var reply = new byte[16];
+            var received = await outgoing.ReceiveAsync(new ArraySegment<byte>(reply), CancellationToken.None);
+            Assert.Equal(TmbFrame.HeaderLength, received.Count);
+            Assert.Equal((byte)TmbCommand.Terminate, reply[0]);
+        }
+
         private sealed class Provider : TmbChannelProvider
         {
             public override Stream Create(TmbConnection connection, string type, string name)

@@ -81,7 +81,7 @@ namespace Galdezo.Tmb {
 			var frame = await ReadFrameAsync(protocol, cancellationToken).ConfigureAwait(false);
 
 			var protocolVersion = -1;
-			using (var ms = new MemoryStream(frame.Payload))
+			using (var ms = new MemoryStream(frame?.Payload ?? new byte[0]))
 			using (var br = new BinaryReader(ms, Encoding.UTF8)) {
 				// Two 32-bit values need 8 bytes and the single version reply needs 4. A shorter
 				// payload, or a null frame, leaves the version at -1.
