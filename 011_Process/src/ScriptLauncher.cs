@@ -118,7 +118,7 @@ internal static class ScriptLauncher
             startInfo.Domain = credential.Domain;
         }
 
-        return ProcessMonitor.Execute(startInfo, false);
+        return ProcessMonitor.Execute(startInfo, true);
     }
 
     private static string GetPowerShellCorePath()
@@ -166,7 +166,7 @@ internal static class ScriptLauncher
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
 
-            return output;
+            return output.TrimEnd('\r', '\n');
         }
         catch (Exception exception)
         {

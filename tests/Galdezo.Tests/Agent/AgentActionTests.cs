@@ -12,15 +12,16 @@ using Credential = Galdezo.Agent.Shared.Credential;
 
 namespace Galdezo.Tests.Agent
 {
+    [Collection("Agent.Instance")]
     public class AgentActionTests
     {
-        private sealed class TestAction : Action
+        internal sealed class TestAction : Action
         {
-            public TestAction(string type, Dictionary<string, object> settings)
+            public TestAction(string type, Dictionary<string, object> settings, ActionContext context = ActionContext.Device)
             {
                 Type = type;
                 Settings = settings;
-                Context = ActionContext.Device;
+                Context = context;
             }
         }
 
@@ -43,11 +44,11 @@ namespace Galdezo.Tests.Agent
             public TestAttribute(ContentRef link) => Link = link;
         }
 
-        private sealed class ContentAgent(Uri content) : IAgent
+        internal sealed class ContentAgent(Uri content, string tempFile = null) : IAgent
         {
             public Uri GetContent(ExecuteContext context, ContentRef contentRef, bool executable = false) => content;
             public Credential GetCredential(EnvironmentContext context, Guid id) => throw new NotImplementedException();
-            public string GetTempFile(string extension = null) => throw new NotImplementedException();
+            public string GetTempFile(string extension = null) => tempFile;
             public PingResult Ping(bool force = false) => throw new NotImplementedException();
             public string AgentPing(string echo) => throw new NotImplementedException();
             public bool IsOfflineSupported() => throw new NotImplementedException();

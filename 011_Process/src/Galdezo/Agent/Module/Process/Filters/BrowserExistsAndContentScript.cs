@@ -127,9 +127,9 @@ public sealed class ContentScript : FilterHandler<ContentScript.Data>
                     output = output.TrimEnd(new[] { '\r', '\n' });
                 }
 
-                monitor.WaitForExit(timeout * 1000);
+                bool exited = monitor.WaitForExit(timeout * 1000);
 
-                return i.Data.ScriptFilterResultType == ScriptFilterResultType.ExitCode ? (object)i.Data.SuccessReturnCodes.Contains(monitor.ExitCode) : output;
+                return i.Data.ScriptFilterResultType == ScriptFilterResultType.ExitCode ? (object)(exited && i.Data.SuccessReturnCodes.Contains(monitor.ExitCode)) : output;
             }
             finally
             {

@@ -83,9 +83,9 @@ public sealed class ScriptStart : FilterHandler<ScriptStart.Data>
                         response = response.TrimEnd('\n', '\r');
                     }
 
-                    process.WaitForExit(timeout * 1000);
+                    var exited = process.WaitForExit(timeout * 1000);
 
-                    return filterContext.Data.ScriptFilterResultType == ScriptFilterResultType.ExitCode ? filterContext.Data.SuccessReturnCodes.Contains(process.ExitCode) : response;
+                    return filterContext.Data.ScriptFilterResultType == ScriptFilterResultType.ExitCode ? exited && filterContext.Data.SuccessReturnCodes.Contains(process.ExitCode) : response;
                 }
                 finally
                 {
