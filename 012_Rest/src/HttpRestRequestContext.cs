@@ -202,7 +202,7 @@ internal sealed class HttpRestRequestContext : Galdezo.Rest.RestRequestContext
             ? mo
             : RestMarkdownOutput.Markdown;
 
-        readOnly = (this.State == null && (Method == RestMethodType.GET || Method == RestMethodType.PATCH || Method == RestMethodType.OPTIONS));
+        readOnly = (this.State == null && (Method == RestMethodType.GET || Method == RestMethodType.HEAD || Method == RestMethodType.OPTIONS));
     }
 
     private async Task ProcessEntriesAsync(RestCustomEntry Entry)

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -64,7 +65,7 @@ internal sealed class AdaptedHttpResponse : global::Galdezo.WebServer.HttpRespon
 		CookieOptions cookieOptions = new CookieOptions
 		{
 			Domain = cookie.Domain,
-			Expires = cookie.Expires,
+			Expires = ((cookie.Expires != DateTime.MinValue) ? new DateTimeOffset?(cookie.Expires) : null),
 			HttpOnly = cookie.HttpOnly,
 			IsEssential = false,
 			Path = cookie.Path,

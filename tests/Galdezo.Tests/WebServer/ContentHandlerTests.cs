@@ -47,5 +47,18 @@ namespace Galdezo.Tests.WebServer
                 listener.Stop();
             }
         }
+
+        [Fact]
+        public void CookieWithoutExpiryIsSentAsSessionCookie()
+        {
+            var context = new Microsoft.AspNetCore.Http.DefaultHttpContext();
+            HttpResponse response = new AdaptedHttpResponse(context);
+
+            response.SetCookie(new Cookie("session", "1234", "/"));
+
+            string header = context.Response.Headers["Set-Cookie"].ToString();
+            Assert.StartsWith("session=1234", header);
+            Assert.DoesNotContain("expires", header);
+        }
     }
 }
