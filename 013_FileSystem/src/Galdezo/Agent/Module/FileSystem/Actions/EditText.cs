@@ -47,7 +47,7 @@ public sealed class EditText : ActionHandler<EditText.Data>
 			using(VfsDirectory directory = VfsDirectory.Open(VfsEntry.GetDirectoryName(filePath), credential?.ToNetworkCredential()))
 			{
 				VfsFile file     = directory.OpenFile(VfsEntry.GetFileName(filePath));
-				Encoding encoding = Encoding.ASCII;
+				Encoding encoding = Encoding.Latin1;
 				string   content  = file.ReadText(ref encoding);
 
 				foreach(DataEntry edit in executeContext.Data.Edit)
@@ -58,7 +58,7 @@ public sealed class EditText : ActionHandler<EditText.Data>
 
 					if(string.Equals(edit.Action, "regex", StringComparison.OrdinalIgnoreCase))
 					{
-						pattern    =  @"(?m:^)" + Regex.Escape(edit.Search) + @"(?m:$)";
+						pattern    =  @"(?m:^)" + edit.Search + @"(?m:$)";
 						replacement = replacement.Replace(@"\n", Environment.NewLine) + Environment.NewLine;
 					}
 					else

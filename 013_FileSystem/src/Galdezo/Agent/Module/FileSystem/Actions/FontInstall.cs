@@ -28,7 +28,7 @@ public sealed class FontInstall : ActionHandler<FontInstall.Data, FontInstall.St
             yield return new(ActionContext.Device, context =>
             {
                 var file = VfsFile.Open(context.State.Path, null);
-                FontInstaller.CopyFont(file, context.Data.Policy, context.State.FileName, FontContext.User);
+                context.State.Path = FontInstaller.CopyFont(file, context.Data.Policy, context.State.FileName, FontContext.User);
                 file.Delete();
             });
         else
@@ -42,7 +42,7 @@ public sealed class FontInstall : ActionHandler<FontInstall.Data, FontInstall.St
 
                 using var directory = VfsDirectory.Open(VfsDirectory.GetDirectoryName(source), credential?.ToNetworkCredential());
 
-                FontInstaller.CopyFont(directory.OpenFile(VfsDirectory.GetFileName(source)), context.Data.Policy, VfsDirectory.GetFileName(source), FontContext.Device);
+                context.State.Path = FontInstaller.CopyFont(directory.OpenFile(VfsDirectory.GetFileName(source)), context.Data.Policy, VfsDirectory.GetFileName(source), FontContext.Device);
             });
 
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
