@@ -305,7 +305,7 @@ internal static class PListBinaryCodec
             if ((long)data < 0)
             {
                 byte[] convToBytes = new byte[16];
-                Buffer.BlockCopy(BitConverter.GetBytes(data), 0, convToBytes, 8, 8);
+                Buffer.BlockCopy(BitConverter.GetBytes(data), 0, convToBytes, 0, 8);
                 Array.Reverse(convToBytes);
                 writer.WriteByteCount(0x1, 0x4);
                 writer.Write(convToBytes);

@@ -160,6 +160,7 @@ namespace Galdezo.Vfs
 			req.Credentials = base.Credential;
 			req.Method = "GET";
 			req.AutomaticDecompression = DecompressionMethods.GZip;
+			_files.Clear();
 			using (StreamReader reader = new StreamReader(req.GetResponse().GetResponseStream()))
 			{
 				string str = reader.ReadToEnd();

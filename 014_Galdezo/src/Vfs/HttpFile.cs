@@ -122,12 +122,12 @@ namespace Galdezo.Vfs
             {
                 return;
             }
-            if (target.Exists)
-            {
-                target.Delete();
-            }
             if (target is VfsFile)
             {
+                if (target.Exists)
+                {
+                    target.Delete();
+                }
                 using (Stream stream = Read())
                 {
                     (target as VfsFile).Write(stream);

@@ -72,6 +72,9 @@ namespace Galdezo.Vfs
 
         public override void MoveTo(VfsEntry target, bool overwrite)
         {
+            if(!(target is LocalDirectory))
+                throw new System.NotSupportedException();
+
             if(target.Exists)
             {
                 if (overwrite)
@@ -79,9 +82,7 @@ namespace Galdezo.Vfs
                 else throw new IOException();
             }
 
-            if(target is LocalDirectory)
-                directory.MoveTo(target.FullName);
-            else throw new System.NotSupportedException();
+            directory.MoveTo(target.FullName);
         }
         public override VfsEntry Open(VfsEntry entry)
         {

@@ -26,6 +26,9 @@ namespace Galdezo.Vfs
 
         public override void MoveTo(VfsEntry target, bool overwrite)
         {
+            if (!(target is LocalFile))
+                throw new System.NotSupportedException();
+
             if(target.Exists)
             {
                 if (overwrite)
@@ -33,9 +36,7 @@ namespace Galdezo.Vfs
                 else throw new IOException();
             }
 
-            if (target is LocalFile)
-                file.MoveTo(target.FullName);
-            else throw new System.NotSupportedException();
+            file.MoveTo(target.FullName);
         }
         public override void CopyTo(VfsEntry target, CopyPolicy policy)
         {
@@ -51,11 +52,11 @@ namespace Galdezo.Vfs
             }
             else
             {
-                if(target.Exists)
-                    target.Delete();
-
                 if(target is VfsFile)
                 {
+                    if(target.Exists)
+                        target.Delete();
+
                     using (var io = Read())
                         (target as VfsFile).Write(io);
                 }

@@ -31,6 +31,17 @@ namespace Galdezo.Tests.PList
             AssertContent(Galdezo.PList.PList.Parse(xml));
         }
 
+        [Fact]
+        public void BinaryKeepsUnsignedValuesAboveLongMax()
+        {
+            var plist = new Galdezo.PList.PList { ["Big"] = ulong.MaxValue };
+            var binary = new MemoryStream();
+            plist.WriteBinary(binary);
+
+            var again = Galdezo.PList.PList.Parse(binary);
+            Assert.Equal(new System.Numerics.BigInteger(ulong.MaxValue), again["Big"]);
+        }
+
         private static void AssertContent(Galdezo.PList.PList plist)
         {
             Assert.Equal("com.example.app", plist["CFBundleIdentifier"]);

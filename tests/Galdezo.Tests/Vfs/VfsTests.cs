@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Galdezo.Vfs;
+using Galdezo.WebServer;
 using Xunit;
 
 namespace Galdezo.Tests.Vfs
@@ -76,6 +79,51 @@ namespace Galdezo.Tests.Vfs
 
             Assert.Equal("short é", text);
             Assert.Equal(Encoding.UTF8.WebName, encoding.WebName);
+        }
+            [Fact]
+        public void MoveAndCopyOntoAnEntryOfAnotherKindKeepIt()
+        {
+            var file = VfsFile.Open(Make("f.txt", "f"));
+            var dirPath = Path.GetDirectoryName(Make("d/keep.txt", "keep"));
+            var dir = VfsDirectory.Open(dirPath);
+
+            Assert.Throws<NotSupportedException>(() => file.MoveTo(dir, true));
+            Assert.Throws<NotSupportedException>(() => file.CopyTo(dir, CopyPolicy.Always));
+            Assert.Throws<NotSupportedException>(() => dir.MoveTo(file, true));
+
+            Assert.Equal("keep", File.ReadAllText(Path.Combine(dirPath, "keep.txt")));
+            Assert.Equal("f", File.ReadAllText(Path.Combine(root, "f.txt")));
+        }
+
+        private sealed class ListingHandler : RequestHandlerAsync
+        {
+            public ListingHandler() : base("/dir/") { }
+            public override bool Dynamic => true;
+            public override bool Match(string path) => path.StartsWith("/dir/", StringComparison.OrdinalIgnoreCase);
+            protected override async Task HandleRequestAsync(HttpContext httpContext)
+            {
+                using Stream output = httpContext.Response.OutputStream;
+                if (httpContext.Request.RawUrl == "/dir/")
+                    await output.WriteAsync(Encoding.UTF8.GetBytes("<html><body><a href=\"a.txt\">a.txt</a></body></html>"));
+            }
+        }
+
+        [Fact]
+        public async Task HttpDirectoryRefreshListsEachEntryOnce()
+        {
+            var (listener, http) = await Loopback.StartAsync(new ListingHandler());
+            try
+            {
+                var directory = VfsDirectory.Open(new Uri(http.BaseAddress, "dir/"));
+                await Task.Run(directory.Refresh);
+
+                var names = await Task.Run(() => directory.GetEntries().Select(e => e.Name).ToList());
+                Assert.Equal(new[] { "a.txt" }, names);
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
     }
 }
