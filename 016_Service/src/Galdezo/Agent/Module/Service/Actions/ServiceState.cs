@@ -170,7 +170,7 @@ namespace Galdezo.Agent.Module.Service.Actions
                     }
                     else
                     {
-                        session = "system"; ;
+                        session = "system/"; ;
                     }
 
                     switch (c.Data.Action)

@@ -51,8 +51,8 @@ public sealed class PromptUser : ActionHandler<PromptUser.Data>
             Dictionary<string, object>? inputs = null;
             DialogResult action = Shared.Agent.Context == ActionContext.User ? DialogPrompt.Show(prompt, out inputs) : DialogResult.Cancel;
             int button = action switch {
-                DialogResult.Cancel or DialogResult.No => 0,
-                DialogResult.OK or DialogResult.Yes => 1,
+                DialogResult.OK or DialogResult.Yes => 0,
+                DialogResult.Cancel or DialogResult.No => 1,
                 DialogResult.None => d.Buttons != PromptButtons.OK ? 1 : 0,
                 _ => -1
             };

@@ -32,7 +32,7 @@ public sealed class Reboot : ActionHandler<Reboot.Data>
             else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) {
                 using Process proc = Process.Start(new ProcessStartInfo("/bin/bash") {
                     UseShellExecute = false,
-                    Arguments = $"-c \"sleep {(ctx.Data.Timeout > 0 ? MathF.Ceiling(ctx.Data.Timeout / 60f) : 0f)} && osascript -e 'tell app \\\"System Events\\\" to restart'\"",
+                    Arguments = $"-c \"sleep {(ctx.Data.Timeout > 0 ? ctx.Data.Timeout : 0)} && osascript -e 'tell app \\\"System Events\\\" to restart'\"",
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
