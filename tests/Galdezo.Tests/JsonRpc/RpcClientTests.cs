@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
 using System.Net.WebSockets;
 using System.Threading.Tasks;
 using Galdezo.Json.Rpc;
+using Galdezo.Json;
 using Galdezo.Json.Rpc.Clients;
+using Galdezo.Json.Rpc.Listeners;
 using Xunit;
 
 namespace Galdezo.Tests.JsonRpc
@@ -90,6 +94,45 @@ namespace Galdezo.Tests.JsonRpc
             client.Disconnect();
             Assert.Equal(RpcConnectionState.Disconnected, client.State);
             Assert.Throws<RpcDisconnectedException>(() => client.Request<int>("Add", 1, 2));
+        }
+
+        [Fact]
+        public async Task NotifyWithoutParametersSendsNone()
+        {
+            var (c, s) = await Loopback.TcpAsync();
+            var client = new RpcStreamClient(RpcConnectionDirection.Outgoing, c.GetStream(), null);
+
+            client.Notify("Ping");
+            var sent = (Dictionary<string, object>)JsonSerializer.FromStream(s.GetStream());
+            Assert.Equal("Ping", sent["method"]);
+            Assert.False(sent.ContainsKey("params"));
+        }
+
+        [Fact]
+        public async Task ReplyToNoPendingCallIsSkipped()
+        {
+            var (c, s) = await Loopback.TcpAsync();
+            var client = new RpcStreamClient(RpcConnectionDirection.Outgoing, c.GetStream(), null);
+            client.Timeout = 5000;
+
+            var call = client.RequestAsync<int>("Add", 1, 2);
+            var request = (Dictionary<string, object>)JsonSerializer.FromStream(s.GetStream());
+            var writer = new StreamWriter(s.GetStream()) { AutoFlush = true };
+            writer.Write("{\"jsonrpc\":\"2.0\",\"id\":999,\"result\":0}");   // late reply to a call given up on
+            writer.Write("{\"jsonrpc\":\"2.0\",\"id\":" + request["id"] + ",\"result\":3}");
+            Assert.Equal(3, await call);
+        }
+
+        [Fact]
+        public void StoppedPipeListenerTakesNoConnections()
+        {
+            var name = "galdezo-test-" + Guid.NewGuid().ToString("N");
+            var listener = new RpcPipeListener(name, new Service());
+            listener.Start();
+            listener.Stop();
+
+            using var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut);
+            Assert.Throws<TimeoutException>(() => pipe.Connect(1000));
         }
     }
 }

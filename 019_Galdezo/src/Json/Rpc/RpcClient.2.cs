@@ -153,7 +153,7 @@ namespace Galdezo.JSON.RPC
         public T Request<T>(String method)                          { var id = Interlocked.Increment(ref _requestID); return SendMessage<T>(new RpcRequest(id, method, (Object[])null), replyTimeout); }
         public T Request<T>(String method, params Object[] parameters) { var id = Interlocked.Increment(ref _requestID); return SendMessage<T>(new RpcRequest(id, method, parameters), replyTimeout); }
 
-        public void Notify(String method)                           { SendMessage<Object>(new RpcRequest(method, new Object[1]), replyTimeout); }
+        public void Notify(String method)                           { SendMessage<Object>(new RpcRequest(method, (Object[])null), replyTimeout); }
         public void Notify(String method, params Object[] parameters)  { SendMessage<Object>(new RpcRequest(method, parameters), replyTimeout); }
 
         void ReadStreamAsJSON(IAsyncResult result)

@@ -152,7 +152,7 @@ namespace Galdezo.Json.Rpc
 
 		public void Notify(string method)
 		{
-			var notification = new RpcRequest(method, new object[1]);
+			var notification = new RpcRequest(method, (object[])null);
 
 			__impl__SendRequest<object>(notification, replyTimeout);
 		}
@@ -202,7 +202,7 @@ namespace Galdezo.Json.Rpc
 
 		public Task NotifyAsync(string method)
 		{
-			var notification = new RpcRequest(method, new object[1]);
+			var notification = new RpcRequest(method, (object[])null);
 
 			return __impl__SendRequestAsync<object>(notification, replyTimeout);
 		}

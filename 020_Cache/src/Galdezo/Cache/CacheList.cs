@@ -234,6 +234,8 @@ namespace Galdezo.Cache
 							else return;
 						}
 					}
+					// A refresh is already running: keep serving the live values unless a sync was requested or they are stale
+					else if (refreshCount <= Interlocked.Read(ref _capturedRefreshCount) && !CacheTicker.HasElapsed(_lastRefreshTicks, _staleTimeout)) return;
 
 					future = _updateTask;
 				}

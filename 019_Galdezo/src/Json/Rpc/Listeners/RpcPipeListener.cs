@@ -52,7 +52,7 @@ namespace Galdezo.Json.Rpc.Listeners
             {
                 stream.EndWaitForConnection(ar);
             }
-            catch { }
+            catch { return; }
             try
             {
                 Pipe = new NamedPipeServerStream(pipeName: Name,
