@@ -9,7 +9,7 @@ internal sealed class CredentialDialog
 {
 
     private static readonly Dictionary<Guid, CredentialWorker> _handlerList = [];
-    private static readonly ManualResetEvent _resetEvent = new ManualResetEvent(false);
+    private readonly ManualResetEvent _resetEvent = new ManualResetEvent(false);
 
     private WebWindow? _window;
     private DialogBridge? _winAuthHandler;

@@ -184,9 +184,9 @@ internal static class MacShortcutSync
 			if (Directory.Exists(shortcutPath))
 			{
 				bool recreate = false;
-				ShortcutMac existing = new ShortcutMac(shortcutPath);
 				try
 				{
+					ShortcutMac existing = new ShortcutMac(shortcutPath);
 					if (existing.Description != ResourceStrings.lw("", 60377) + target.ToString())
 					{
 						recreate = true;
