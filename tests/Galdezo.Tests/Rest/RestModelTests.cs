@@ -59,20 +59,14 @@ namespace Galdezo.Tests.Rest
     public class RestModelTests
     {
         /// <summary>Answers GET /api/items in two pages, the first carrying the link to the second.</summary>
-        private sealed class PagedItemHandler : RequestHandlerAsync
+        private static Loopback.Handler PagedItemHandler() => new Loopback.Handler("/api/", async httpContext =>
         {
-            public PagedItemHandler() : base("/api/") { }
-            public override bool Dynamic => true;
-            public override bool Match(string path) => path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase);
-            protected override async Task HandleRequestAsync(HttpContext httpContext)
-            {
-                using Stream output = httpContext.Response.OutputStream;
-                string body = httpContext.Request.RawUrl.Contains("skiptoken")
-                    ? "{\"odata.count\":3,\"local\":[{\"id\":\"c\",\"name\":\"gamma\"}]}"
-                    : "{\"odata.count\":3,\"odata.nextLink\":\"/api/items?$skiptoken=2\",\"local\":[{\"id\":\"a\",\"name\":\"alpha\"},{\"id\":\"b\",\"name\":\"beta\"}]}";
-                await output.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body));
-            }
-        }
+            using Stream output = httpContext.Response.OutputStream;
+            string body = httpContext.Request.RawUrl.Contains("skiptoken")
+                ? "{\"odata.count\":3,\"local\":[{\"id\":\"c\",\"name\":\"gamma\"}]}"
+                : "{\"odata.count\":3,\"odata.nextLink\":\"/api/items?$skiptoken=2\",\"local\":[{\"id\":\"a\",\"name\":\"alpha\"},{\"id\":\"b\",\"name\":\"beta\"}]}";
+            await output.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body));
+        });
 
         [Fact]
         public void CastOnCollectionKeepsItemType()
@@ -143,7 +137,7 @@ namespace Galdezo.Tests.Rest
         [Fact]
         public async Task PagedListFollowsNextLink()
         {
-            var (listener, http) = await Loopback.StartAsync(new PagedItemHandler());
+            var (listener, http) = await Loopback.StartAsync(PagedItemHandler());
             try
             {
                 var client = new RestClient(new Uri(http.BaseAddress, "api"));

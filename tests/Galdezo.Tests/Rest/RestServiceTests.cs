@@ -73,24 +73,18 @@ namespace Galdezo.Tests.Rest
     public class RestServiceTests
     {
         /// <summary>Answers GET /api/items/a with an item and anything else with a fault written as the service writes it.</summary>
-        private sealed class FixedItemHandler : RequestHandlerAsync
+        private static Loopback.Handler FixedItemHandler() => new Loopback.Handler("/api/", async httpContext =>
         {
-            public FixedItemHandler() : base("/api/") { }
-            public override bool Dynamic => true;
-            public override bool Match(string path) => path.StartsWith("/api/", StringComparison.OrdinalIgnoreCase);
-            protected override async Task HandleRequestAsync(HttpContext httpContext)
+            HttpResponse response = httpContext.Response;
+            using Stream output = response.OutputStream;
+            if (httpContext.Request.RawUrl == "/api/items/a")
             {
-                HttpResponse response = httpContext.Response;
-                using Stream output = response.OutputStream;
-                if (httpContext.Request.RawUrl == "/api/items/a")
-                {
-                    await output.WriteAsync(System.Text.Encoding.UTF8.GetBytes("{\"id\":\"a\",\"name\":\"alpha\"}"));
-                    return;
-                }
-                response.StatusCode = HttpStatusCode.BadRequest;
-                await new RestMessageWriter(output).WriteErrorAsync(new RestBadRequestException("no such item"));
+                await output.WriteAsync(System.Text.Encoding.UTF8.GetBytes("{\"id\":\"a\",\"name\":\"alpha\"}"));
+                return;
             }
-        }
+            response.StatusCode = HttpStatusCode.BadRequest;
+            await new RestMessageWriter(output).WriteErrorAsync(new RestBadRequestException("no such item"));
+        });
 
         private static ItemService CreateService()
         {
@@ -278,7 +272,7 @@ namespace Galdezo.Tests.Rest
         [Fact]
         public async Task ClientReadsEntityAndFault()
         {
-            var (listener, http) = await Loopback.StartAsync(new FixedItemHandler());
+            var (listener, http) = await Loopback.StartAsync(FixedItemHandler());
             try
             {
                 var client = new RestClient(new Uri(http.BaseAddress, "api"));

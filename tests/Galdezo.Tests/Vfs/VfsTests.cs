@@ -95,23 +95,17 @@ namespace Galdezo.Tests.Vfs
             Assert.Equal("f", File.ReadAllText(Path.Combine(root, "f.txt")));
         }
 
-        private sealed class ListingHandler : RequestHandlerAsync
+        private static Loopback.Handler ListingHandler() => new Loopback.Handler("/dir/", async httpContext =>
         {
-            public ListingHandler() : base("/dir/") { }
-            public override bool Dynamic => true;
-            public override bool Match(string path) => path.StartsWith("/dir/", StringComparison.OrdinalIgnoreCase);
-            protected override async Task HandleRequestAsync(HttpContext httpContext)
-            {
-                using Stream output = httpContext.Response.OutputStream;
-                if (httpContext.Request.RawUrl == "/dir/")
-                    await output.WriteAsync(Encoding.UTF8.GetBytes("<html><body><a href=\"a.txt\">a.txt</a></body></html>"));
-            }
-        }
+            using Stream output = httpContext.Response.OutputStream;
+            if (httpContext.Request.RawUrl == "/dir/")
+                await output.WriteAsync(Encoding.UTF8.GetBytes("<html><body><a href=\"a.txt\">a.txt</a></body></html>"));
+        });
 
         [Fact]
         public async Task HttpDirectoryRefreshListsEachEntryOnce()
         {
-            var (listener, http) = await Loopback.StartAsync(new ListingHandler());
+            var (listener, http) = await Loopback.StartAsync(ListingHandler());
             try
             {
                 var directory = VfsDirectory.Open(new Uri(http.BaseAddress, "dir/"));

@@ -15,6 +15,14 @@ namespace Galdezo.Tests
             public TestListener(ushort port) : base("127.0.0.1", port) { }
         }
 
+        // A handler that answers every path under its prefix through the given function.
+        public sealed class Handler(string prefix, Func<HttpContext, Task> handle) : RequestHandlerAsync(prefix)
+        {
+            public override bool Dynamic => true;
+            public override bool Match(string path) => path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+            protected override Task HandleRequestAsync(HttpContext httpContext) => handle(httpContext);
+        }
+
         // A web listener on a free port that runs the handler, and a client pointed at it.
         public static async Task<(Listener, HttpClient)> StartAsync(RequestHandlerAsync handler)
         {
