@@ -36,12 +36,6 @@ namespace Galdezo.Tests.Agent
 
         public ServerProcess()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Address = new Uri($"http://127.0.0.1:{port}/");
-
             // The program reads Galdezo.Server.json beside itself; the host takes its folder from the real path of the dll.
             Directory.CreateDirectory(folder);
             foreach (var entry in new DirectoryInfo(AppContext.BaseDirectory).EnumerateFileSystemInfos())
@@ -49,7 +43,17 @@ namespace Galdezo.Tests.Agent
                     File.Copy(entry.FullName, Path.Combine(folder, entry.Name));
                 else if (entry.Name is not ("Galdezo.Server.json" or "data" or "logs"))
                     File.CreateSymbolicLink(Path.Combine(folder, entry.Name), entry.FullName);
-            File.WriteAllText(Path.Combine(folder, "Galdezo.Server.json"), $@"{{
+
+            // A port found free may be taken by another test's listener before the server binds it, which then never
+            // answers: the server is started again, on another port and with a new database.
+            for (var attempt = 1; ; attempt++)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                Address = new Uri($"http://127.0.0.1:{port}/");
+                File.WriteAllText(Path.Combine(folder, "Galdezo.Server.json"), $@"{{
   ""ServerID"": ""10000000-0000-4000-8000-000000000002"",
   ""SystemID"": ""10000000-0000-4000-8000-000000000001"",
   ""ConnectionString"": ""Initial Catalog=data/Galdezo.Server.db;Initial Scripts=sql/schema.sql,sql/change-tracking.sql,sql/first-run.sql"",
@@ -58,25 +62,38 @@ namespace Galdezo.Tests.Agent
   ""Tasks"": {{ ""Enabled"": false }},
   ""Logging"": {{ ""Level"": ""Info"", ""Path"": ""logs/Galdezo.Server.log"" }}
 }}");
-            // Without a terminal the server runs as a service until it is stopped.
-            process = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(folder, "Galdezo.Server.dll"))
-            {
-                WorkingDirectory = folder, UseShellExecute = false,
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
-            });
-            process.OutputDataReceived += (_, _) => { };
-            process.ErrorDataReceived += (_, _) => { };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
+                // Without a terminal the server runs as a service until it is stopped.
+                process = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(folder, "Galdezo.Server.dll"))
+                {
+                    WorkingDirectory = folder, UseShellExecute = false,
+                    RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+                });
+                process.OutputDataReceived += (_, _) => { };
+                process.ErrorDataReceived += (_, _) => { };
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
 
-            using var http = new HttpClient { BaseAddress = Address };
-            for (var i = 0; i < 600 && !process.HasExited; i++)
-            {
-                try { http.GetAsync("/").GetAwaiter().GetResult(); return; }
-                catch (HttpRequestException) { Thread.Sleep(100); }
+                using var http = new HttpClient { BaseAddress = Address, Timeout = TimeSpan.FromSeconds(15) };
+                for (var i = 0; i < 600 && !process.HasExited; i++)
+                {
+                    try { http.GetAsync("/").GetAwaiter().GetResult(); return; }
+                    catch (HttpRequestException) { Thread.Sleep(100); }
+                    catch (System.Threading.Tasks.TaskCanceledException) { break; }
+                }
+                if (attempt == 3)
+                {
+                    var log = Path.Combine(folder, "logs", "Galdezo.Server.log");
+                    var tail = File.Exists(log) ? string.Join("\n", File.ReadLines(log).TakeLast(20)) : "no log";
+                    Dispose();
+                    throw new TimeoutException("The server did not start:\n" + tail);
+                }
+                if (!process.HasExited)
+                    process.Kill(true);
+                process.WaitForExit();
+                foreach (var state in new[] { "data", "logs" })
+                    if (Directory.Exists(Path.Combine(folder, state)))
+                        Directory.Delete(Path.Combine(folder, state), true);
             }
-            Dispose();
-            throw new TimeoutException("The server did not start.");
         }
 
         public void Dispose()
