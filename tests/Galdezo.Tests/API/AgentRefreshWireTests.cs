@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Galdezo.API.Server.V2;
 using Galdezo.API.Server.V2.Common;
@@ -17,22 +15,10 @@ namespace Galdezo.Tests.API
     // as the server's refresh handler does: JsonSerializer with the default contract.
     public class AgentRefreshWireTests
     {
-        private static (HttpListener, string) Listen()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            return (listener, "http://127.0.0.1:" + port + "/");
-        }
-
         [Fact]
         public void RefreshRequestAndResponseKeepTheirFields()
         {
-            var (listener, zone) = Listen();
+            var (listener, zone) = Loopback.Listen();
             using (listener)
             {
                 Agent.RefreshRequest received = null;
@@ -89,7 +75,7 @@ namespace Galdezo.Tests.API
         [Fact]
         public void ServerFaultComesBackAsFaultException()
         {
-            var (listener, zone) = Listen();
+            var (listener, zone) = Loopback.Listen();
             using (listener)
             {
                 var server = Task.Run(() =>

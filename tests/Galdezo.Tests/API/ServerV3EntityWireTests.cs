@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Galdezo.API.Server.V3;
 using Galdezo.Json;
@@ -17,15 +15,10 @@ namespace Galdezo.Tests.API
         [Fact]
         public void ZoneIsReadAndPatchedWithTheServersNames()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
             var zoneId = Guid.NewGuid();
             var requests = new List<(string Method, string Path, string Authorization, string Body)>();
-            using var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
+            var (listener, address) = Loopback.Listen();
+            using var _ = listener;
             var server = System.Threading.Tasks.Task.Run(() =>
             {
                 for (int i = 0; i < 3; i++)
@@ -44,7 +37,7 @@ namespace Galdezo.Tests.API
                 }
             });
 
-            var root = new ServiceRoot(new ApiClient(new Uri("http://127.0.0.1:" + port + "/api/v3"), "secret"));
+            var root = new ServiceRoot(new ApiClient(new Uri(address + "api/v3"), "secret"));
             var zone = root.System.Zones.Get(zoneId);
             var patched = zone.Patch(new Zone { Name = "Renamed" }, new HashSet<string> { "name" });
             server.Wait();

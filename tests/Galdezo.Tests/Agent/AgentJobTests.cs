@@ -48,10 +48,7 @@ namespace Galdezo.Tests.Agent
             // answers: the server is started again, on another port and with a new database.
             for (var attempt = 1; ; attempt++)
             {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
+                var port = Loopback.FreePort();
                 Address = new Uri($"http://127.0.0.1:{port}/");
                 File.WriteAllText(Path.Combine(folder, "Galdezo.Server.json"), $@"{{
   ""ServerID"": ""10000000-0000-4000-8000-000000000002"",
@@ -291,14 +288,9 @@ namespace Galdezo.Tests.Agent
         [Fact]
         public void UploadIsSentAgainWithItsBodyAfterTheDeviceTokenIsRefreshed()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            using var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            var pool = typeof(Zone).GetProperty("ServerPool", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(OtherZone($"http://127.0.0.1:{port}/"));
+            var (listener, address) = Loopback.Listen();
+            using var _ = listener;
+            var pool = typeof(Zone).GetProperty("ServerPool", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(OtherZone(address));
             pool.GetType().GetMethod("SetToken", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pool, new object[] { new OAuth2Token(new Dictionary<string, object>
             {
                 ["access_token"] = "expired", ["refresh_token"] = "refresh", ["expires_in"] = 3600, ["token_type"] = "Bearer"

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using Galdezo.Server.Config;
@@ -31,10 +30,7 @@ namespace Galdezo.Tests.Server
 
         public RunningServer()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = Loopback.FreePort();
 
             Directory.CreateDirectory(folder);
             var config = Path.Combine(folder, "Galdezo.Server.json");

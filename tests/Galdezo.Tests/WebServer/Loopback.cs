@@ -23,13 +23,30 @@ namespace Galdezo.Tests
             protected override Task HandleRequestAsync(HttpContext httpContext) => handle(httpContext);
         }
 
-        // A web listener on a free port that runs the handler, and a client pointed at it.
-        public static async Task<(Listener, HttpClient)> StartAsync(RequestHandlerAsync handler)
+        // A port on 127.0.0.1 that is free now (another listener may take it before it is bound).
+        public static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
-            ushort port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
+
+        // An HttpListener started on a free port, and its address.
+        public static (HttpListener, string) Listen()
+        {
+            var address = "http://127.0.0.1:" + FreePort() + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(address);
+            listener.Start();
+            return (listener, address);
+        }
+
+        // A web listener on a free port that runs the handler, and a client pointed at it.
+        public static async Task<(Listener, HttpClient)> StartAsync(RequestHandlerAsync handler)
+        {
+            ushort port = (ushort)FreePort();
             var listener = new TestListener(port);
             listener.RegisterHandler(handler);
             _ = listener.Start();
